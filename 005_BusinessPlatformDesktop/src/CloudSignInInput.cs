@@ -1,0 +1,11 @@
+using BusinessPlatform.Application.UseCases;
+using BusinessPlatform.Web.Controllers;
+using BusinessPlatform.Web.Services;
+using Microsoft.AspNetCore.Mvc;
+
+namespace BusinessPlatform.Desktop;
+
+/// <summary>
+/// Email and password for signing in to the cloud service.
+/// </summary>
+public sealed record CloudSignInInput(string Email, string Password);

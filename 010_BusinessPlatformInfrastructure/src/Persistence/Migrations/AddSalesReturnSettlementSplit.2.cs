@@ -1,0 +1,7 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace BusinessPlatform.Infrastructure.Persistence.Migrations;
+
+public partial class AddSalesReturnSettlementSplit : Migration
+{
+}

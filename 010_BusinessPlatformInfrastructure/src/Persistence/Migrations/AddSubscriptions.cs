@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace BusinessPlatform.Infrastructure.Persistence.Migrations;
+
+/// <inheritdoc />
+public partial class AddSubscriptions : Migration
+{
+}

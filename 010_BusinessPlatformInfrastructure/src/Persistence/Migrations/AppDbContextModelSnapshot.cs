@@ -1,0 +1,7 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+
+namespace BusinessPlatform.Infrastructure.Persistence.Migrations;
+
+internal partial class AppDbContextModelSnapshot : ModelSnapshot
+{
+}

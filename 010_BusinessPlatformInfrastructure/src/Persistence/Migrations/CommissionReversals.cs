@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace BusinessPlatform.Infrastructure.Persistence.Migrations
+{
+    public partial class CommissionReversals : Microsoft.EntityFrameworkCore.Migrations.Migration
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using BusinessPlatform.Infrastructure.Persistence;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+#nullable disable
+
+namespace BusinessPlatform.Infrastructure.Persistence.Migrations
+{
+    public partial class DocumentCorrections : Migration
+    {
+    }
+}

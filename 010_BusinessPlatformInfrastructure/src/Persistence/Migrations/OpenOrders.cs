@@ -1,0 +1,5 @@
+namespace BusinessPlatform.Infrastructure.Persistence.Migrations;
+
+using Microsoft.EntityFrameworkCore.Migrations;
+
+public partial class OpenOrders() : Migration();

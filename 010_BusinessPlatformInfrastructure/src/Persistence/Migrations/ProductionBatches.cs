@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+namespace BusinessPlatform.Infrastructure.Persistence.Migrations
+{
+    /// <inheritdoc />
+    public partial class ProductionBatches : Migration
+    {
+    }
+}

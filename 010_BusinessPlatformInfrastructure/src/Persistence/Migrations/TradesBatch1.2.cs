@@ -1,0 +1,17 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace BusinessPlatform.Infrastructure.Persistence.Migrations;
+
+[DbContext(typeof(AppDbContext))]
+[Migration("20261114164800_TradesBatch1")]
+public partial class TradesBatch1 : Migration
+{
+    /// <summary>
+    /// EF Core's migration tooling creates migrations through a public parameterless constructor,
+    /// so keep it.
+    /// </summary>
+    public TradesBatch1() { }
+}

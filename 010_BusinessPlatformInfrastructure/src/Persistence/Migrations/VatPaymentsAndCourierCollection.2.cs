@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace BusinessPlatform.Infrastructure.Persistence.Migrations
+{
+    public partial class VatPaymentsAndCourierCollection : Migration
+    {
+    }
+}

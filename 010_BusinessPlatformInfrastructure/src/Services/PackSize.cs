@@ -1,0 +1,51 @@
+using BusinessPlatform.Domain.Catalog;
+
+namespace BusinessPlatform.Infrastructure.Services;
+
+/// <summary>
+/// What one pack of a unit weighs, once the PRODUCT's own catalogue is resolved first and a document's onward
+/// conversion only ever FILLS A GAP.
+/// </summary>
+internal static class PackSize
+{
+    /// <summary>
+    /// What one pack of <paramref name="unitId"/> weighs, or <c>null</c> where the product's catalogue and the
+    /// document both leave it undeclared.
+    /// </summary>
+    public static UnitConverter? Resolve(
+        IReadOnlyDictionary<(Guid ProductId, Guid? VariantId, Guid UnitId), decimal>? perUnitOnDocument,
+        Product product, IEnumerable<ProductUnit> productUnits, Guid? variantId, Guid unitId)
+    {
+        // The product's catalogue always wins; the document is consulted only when that yields
+        // nothing.
+        var conv = UnitConversion.Resolve(product, productUnits, unitId);
+        if (conv != null) return conv;
+        // A zero or negative document rate is ignored, so an undeclared unit stays null rather
+        // than becoming a zero-sized pack.
+        return perUnitOnDocument != null
+            && perUnitOnDocument.TryGetValue((product.Id, variantId, unitId), out var perUnit) && perUnit > 0
+            ? new UnitConverter(perUnit, false)
+            : null;
+    }
+
+    /// <summary>
+    /// <paramref name="qty"/> of <paramref name="unitId"/> in the product's base unit.
+    /// </summary>
+    /// <remarks>
+    /// The product's own conversion is what maps a pack onto the base unit. The document's figure only takes over
+    /// where it is materially different from that conversion, so rounding noise alone never replaces it.
+    /// </remarks>
+    public static decimal ToBase(
+        IReadOnlyDictionary<(Guid ProductId, Guid? VariantId, Guid UnitId), decimal>? perUnitOnDocument,
+        Guid productId, Guid? variantId, Guid unitId, decimal qty, UnitConverter conv)
+    {
+        // Kept as the result unless the document's rate differs by more than 0.0001 per pack.
+        var ours = conv.ToBase(qty);
+        // E.g. a catalogue box of 12: a document rate of 12.00005 keeps 12, but a rate of 10 turns
+        // 3 boxes into 30, rounded to 6 dp.
+        return perUnitOnDocument != null && perUnitOnDocument.TryGetValue((productId, variantId, unitId), out var perUnit)
+            && Math.Abs(perUnit - conv.ToBase(1m)) > 0.0001m
+            ? Math.Round(qty * perUnit, 6)
+            : ours;
+    }
+}

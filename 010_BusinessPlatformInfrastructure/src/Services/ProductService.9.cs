@@ -1,0 +1,7 @@
+using BusinessPlatform.Application.Catalog;
+
+namespace BusinessPlatform.Infrastructure.Services;
+
+public sealed partial class ProductService : IProductService
+{
+}

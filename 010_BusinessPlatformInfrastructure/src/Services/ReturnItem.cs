@@ -1,0 +1,10 @@
+using BusinessPlatform.Domain.Catalog;
+using BusinessPlatform.Domain.Enums;
+
+namespace BusinessPlatform.Infrastructure.Services;
+
+internal readonly record struct ReturnItem(Guid ProductId, Guid? VariantId)
+{
+    public static ReturnItem Of(Product product, Guid? variantId) =>
+        new(product.Id, product.Kind != ProductKind.Simple ? variantId : null);
+}

@@ -1,0 +1,7 @@
+using BusinessPlatform.Application.Sales;
+
+namespace BusinessPlatform.Infrastructure.Services;
+
+public sealed partial class VanTripService : IVanTripService
+{
+}

@@ -1,0 +1,3 @@
+namespace BusinessPlatform.Api.Controllers;
+
+public sealed record SmsMeasureRequest(string Body);

@@ -1,0 +1,13 @@
+using BusinessPlatform.Application.Common;
+
+namespace BusinessPlatform.Application.Inventory;
+
+/// <summary>Rows of the product-wide serial register (gold §14.4.11):
+/// lines with a serial number set; pure read.</summary>
+public interface ISerialRegisterService
+{
+    /// <summary>
+    /// One paged listing and nothing else; the register exposes no write path.
+    /// </summary>
+    Task<PagedResult<SerialRegisterRow>> ListAsync(PageRequest page, CancellationToken ct);
+}

@@ -1,0 +1,242 @@
+using System;
+using BusinessPlatform.Application.Stores;
+using BusinessPlatform.Application.Repositories;
+using BusinessPlatform.Application.Interfaces;
+using BusinessPlatform.Application.Platforms;
+using BusinessPlatform.Application.Microservices;
+using BusinessPlatform.Application.Ports;
+using BusinessPlatform.Application.Base;
+using BusinessPlatform.Application.Services;
+using BusinessPlatform.Domain.Entities;
+using BusinessPlatform.Domain.ValueObjects;
+using BusinessPlatform.Domain.Base;
+using BusinessPlatform.Domain.Exceptions;
+using BusinessPlatform.Application.Features.Appointments.DTOs.Queries;
+using BusinessPlatform.Application.Features.Appointments.DTOs.Commands;
+using BusinessPlatform.Application.Features.Appointments.DTOs;
+using BusinessPlatform.Application.Features.Appointments.DTOs.Results;
+using BusinessPlatform.Application.Features.Appointments.Commands.BulkCancelAppointment;
+using BusinessPlatform.Application.Features.Appointments.Commands.BulkConfirmAppointment;
+using BusinessPlatform.Application.Features.Appointments.Commands.BulkRescheduleAppointment;
+using BusinessPlatform.Application.Features.Appointments.Commands.CancelAppointment;
+using BusinessPlatform.Application.Features.Appointments.Commands.CancelAppointmentBooking;
+using BusinessPlatform.Application.Features.Appointments.Commands.CompleteAppointment;
+using BusinessPlatform.Application.Features.Appointments.Commands.ConfirmAppointment;
+using BusinessPlatform.Application.Features.Appointments.Commands.CreateAppointment;
+using BusinessPlatform.Application.Features.Appointments.Commands.DeleteAppointment;
+using BusinessPlatform.Application.Features.Appointments.Commands.MarkAppointmentNoShow;
+using BusinessPlatform.Application.Features.Appointments.Commands.RescheduleAppointment;
+using BusinessPlatform.Application.Features.Appointments.Commands.RescheduleAppointmentBooking;
+using BusinessPlatform.Application.Features.Appointments.Commands.SeedAppointmentDemo;
+using BusinessPlatform.Application.Features.Appointments.Queries.GetAppointmentBooking;
+using BusinessPlatform.Application.Features.Appointments.Queries.GetAppointmentById;
+using BusinessPlatform.Application.Features.Appointments.Queries.GetAppointmentCalendar;
+using BusinessPlatform.Application.Features.Appointments.Queries.GetAppointmentCalendarBooking;
+using BusinessPlatform.Application.Features.Appointments.Queries.GetAppointmentsList;
+using BusinessPlatform.Application.Features.Appointments.Queries.GetVetSchedule;
+using BusinessPlatform.Application.Features.BankAccounts.DTOs;
+using BusinessPlatform.Application.Features.BankAccounts.DTOs.Commands;
+using BusinessPlatform.Application.Features.BankAccounts.DTOs.Queries;
+using BusinessPlatform.Application.Features.BankAccounts.DTOs.Results;
+using BusinessPlatform.Application.Features.BankAccounts.Commands.ActivateBankAccount;
+using BusinessPlatform.Application.Features.BankAccounts.Commands.CreateBankAccount;
+using BusinessPlatform.Application.Features.BankAccounts.Commands.DeactivateBankAccount;
+using BusinessPlatform.Application.Features.BankAccounts.Commands.DeleteBankAccount;
+using BusinessPlatform.Application.Features.BankAccounts.Commands.ImportBankStatement;
+using BusinessPlatform.Application.Features.BankAccounts.Commands.RunBankReconciliation;
+using BusinessPlatform.Application.Features.BankAccounts.Commands.UpdateBankAccount;
+using BusinessPlatform.Application.Features.BankAccounts.Queries.GetBankAccountById;
+using BusinessPlatform.Application.Features.BankAccounts.Queries.GetBanksCatalog;
+using BusinessPlatform.Application.Features.BankAccounts.Queries.GetReconciliationSessionById;
+using BusinessPlatform.Application.Features.BankAccounts.Queries.ListBankAccounts;
+using BusinessPlatform.Application.Features.BankAccounts.Queries.ListBankStatement;
+using BusinessPlatform.Application.Features.BankAccounts.Queries.ListBankTransactions;
+using BusinessPlatform.Application.Features.BankAccounts.Queries.ListReconciliationSessions;
+using BusinessPlatform.Application.Features.Branches.DTOs;
+using BusinessPlatform.Application.Features.Branches.DTOs.Commands;
+using BusinessPlatform.Application.Features.Branches.DTOs.Queries;
+using BusinessPlatform.Application.Features.Branches.Commands.CreateBranch;
+using BusinessPlatform.Application.Features.Branches.Commands.DeleteBranch;
+using BusinessPlatform.Application.Features.Branches.Commands.UpdateBranch;
+using BusinessPlatform.Application.Features.Branches.Queries.GetBranchById;
+using BusinessPlatform.Application.Features.Branches.Queries.ListBranches;
+using BusinessPlatform.Application.Features.CashAccounts.DTOs;
+using BusinessPlatform.Application.Features.CashAccounts.DTOs.Commands;
+using BusinessPlatform.Application.Features.CashAccounts.DTOs.Queries;
+using BusinessPlatform.Application.Features.CashAccounts.Commands.ActivateCashAccount;
+using BusinessPlatform.Application.Features.CashAccounts.Commands.CreateCashAccount;
+using BusinessPlatform.Application.Features.CashAccounts.Commands.DeactivateCashAccount;
+using BusinessPlatform.Application.Features.CashAccounts.Commands.DeleteCashAccount;
+using BusinessPlatform.Application.Features.CashAccounts.Commands.UpdateCashAccount;
+using BusinessPlatform.Application.Features.CashAccounts.Queries.GetCashAccountById;
+using BusinessPlatform.Application.Features.CashAccounts.Queries.ListCashAccounts;
+using BusinessPlatform.Application.Features.CashRegisters.DTOs;
+using BusinessPlatform.Application.Features.CashRegisters.DTOs.Commands;
+using BusinessPlatform.Application.Features.CashRegisters.DTOs.Queries;
+using BusinessPlatform.Application.Features.CashRegisters.Commands.ActivateCashRegister;
+using BusinessPlatform.Application.Features.CashRegisters.Commands.CreateCashRegister;
+using BusinessPlatform.Application.Features.CashRegisters.Commands.DeactivateCashRegister;
+using BusinessPlatform.Application.Features.CashRegisters.Commands.DeleteCashRegister;
+using BusinessPlatform.Application.Features.CashRegisters.Commands.UpdateCashRegister;
+using BusinessPlatform.Application.Features.CashRegisters.Queries.GetCashRegisterById;
+using BusinessPlatform.Application.Features.CashRegisters.Queries.ListCashRegisters;
+using BusinessPlatform.Application.Features.CashSessions.DTOs;
+using BusinessPlatform.Application.Features.CashSessions.DTOs.Commands;
+using BusinessPlatform.Application.Features.CashSessions.DTOs.Queries;
+using BusinessPlatform.Application.Features.CashSessions.DTOs.Results;
+using BusinessPlatform.Application.Features.CashSessions.Commands.ApplyCashSessionSnapshot;
+using BusinessPlatform.Application.Features.CashSessions.Commands.AttachCashSessionClosingStatement;
+using BusinessPlatform.Application.Features.CashSessions.Commands.CloseCashSession;
+using BusinessPlatform.Application.Features.CashSessions.Commands.ConfirmCashSessionVoucher;
+using BusinessPlatform.Application.Features.CashSessions.Commands.DispatchCashSessionPdfVoucher;
+using BusinessPlatform.Application.Features.CashSessions.Commands.DispatchCashSessionReceipt;
+using BusinessPlatform.Application.Features.CashSessions.Commands.DispatchCashSessionVoucher;
+using BusinessPlatform.Application.Features.CashSessions.Commands.GenerateCashSessionPdfVoucher;
+using BusinessPlatform.Application.Features.CashSessions.Commands.OpenCashSession;
+using BusinessPlatform.Application.Features.CashSessions.Commands.RegisterCashSessionAdjustment;
+using BusinessPlatform.Application.Features.CashSessions.Commands.RegisterCashSessionTip;
+using BusinessPlatform.Application.Features.CashSessions.Commands.ReverseCashSessionAdjustment;
+using BusinessPlatform.Application.Features.CashSessions.Commands.ReverseCashSessionTip;
+using BusinessPlatform.Application.Features.CashSessions.Commands.SwitchCashSessionUser;
+using BusinessPlatform.Application.Features.CashSessions.Commands.VoidCashSessionPdfVoucher;
+using BusinessPlatform.Application.Features.CashSessions.Queries.DownloadCashSessionPdfVoucher;
+using BusinessPlatform.Application.Features.CashSessions.Queries.GetActiveCashSessionForCurrentUser;
+using BusinessPlatform.Application.Features.CashSessions.Queries.GetCashSessionById;
+using BusinessPlatform.Application.Features.CashSessions.Queries.GetCashSessionClosingPreview;
+using BusinessPlatform.Application.Features.CashSessions.Queries.GetCashSessionLiveBalancePreview;
+using BusinessPlatform.Application.Features.CashSessions.Queries.GetCashSessionPosInvoicePreview;
+using BusinessPlatform.Application.Features.CashSessions.Queries.GetCashSessionSnapshot;
+using BusinessPlatform.Application.Features.CashSessions.Queries.ListCashSessionDocumentAudits;
+using BusinessPlatform.Application.Features.CashSessions.Queries.ListCashSessions;
+using BusinessPlatform.Application.Features.Clients.DTOs;
+using BusinessPlatform.Application.Features.Clients.DTOs.Commands;
+using BusinessPlatform.Application.Features.Clients.DTOs.Queries;
+using BusinessPlatform.Application.Features.Clients.Commands.CreateClient;
+using BusinessPlatform.Application.Features.Clients.Commands.CreateClientFromDriversLicense;
+using BusinessPlatform.Application.Features.Clients.Commands.DeleteClient;
+using BusinessPlatform.Application.Features.Clients.Commands.FindClientByIdentity;
+using BusinessPlatform.Application.Features.Clients.Commands.RefreshClientSriValidation;
+using BusinessPlatform.Application.Features.Clients.Commands.UpdateClient;
+using BusinessPlatform.Application.Features.Clients.Queries.GetClientById;
+using BusinessPlatform.Application.Features.Clients.Queries.ListClients;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.DTOs.Commands;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.DTOs.Queries;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.DTOs.Results;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.Commands.ActivateClinicalNoteTemplate;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.Commands.CreateClinicalNoteTemplate;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.Commands.DeactivateClinicalNoteTemplate;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.Commands.DeleteClinicalNoteTemplate;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.Commands.DuplicateClinicalNoteTemplate;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.Commands.UpdateClinicalNoteTemplate;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.Queries.GetClinicalNoteTemplateById;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.Queries.ListClinicalNoteActionCatalog;
+using BusinessPlatform.Application.Features.ClinicalNoteTemplates.Queries.ListClinicalNoteTemplates;
+using BusinessPlatform.Application.Features.DeviceRegistrations.DTOs;
+using BusinessPlatform.Application.Features.DeviceRegistrations.DTOs.Commands;
+using BusinessPlatform.Application.Features.DeviceRegistrations.DTOs.Queries;
+using BusinessPlatform.Application.Features.DeviceRegistrations.Commands.ActivateDeviceRegistration;
+using BusinessPlatform.Application.Features.DeviceRegistrations.Commands.BlockDeviceRegistration;
+using BusinessPlatform.Application.Features.DeviceRegistrations.Commands.CreateDeviceRegistration;
+using BusinessPlatform.Application.Features.DeviceRegistrations.Commands.DeactivateDeviceRegistration;
+using BusinessPlatform.Application.Features.DeviceRegistrations.Commands.DeleteDeviceRegistration;
+using BusinessPlatform.Application.Features.DeviceRegistrations.Commands.RenameDeviceRegistration;
+using BusinessPlatform.Application.Features.DeviceRegistrations.Commands.UpdateDeviceRegistration;
+using BusinessPlatform.Application.Features.DeviceRegistrations.Queries.GetDeviceRegistrationById;
+using BusinessPlatform.Application.Features.DeviceRegistrations.Queries.ListDeviceRegistrations;
+using BusinessPlatform.Application.Features.Invoices.DTOs;
+using BusinessPlatform.Application.Features.Invoices.DTOs.Commands;
+using BusinessPlatform.Application.Features.Invoices.DTOs.Queries;
+using BusinessPlatform.Application.Features.Invoices.Commands.ActivateInvoice;
+using BusinessPlatform.Application.Features.Invoices.Commands.AdjustInvoice;
+using BusinessPlatform.Application.Features.Invoices.Commands.AuthorizeInvoice;
+using BusinessPlatform.Application.Features.Invoices.Commands.DeactivateInvoice;
+using BusinessPlatform.Application.Features.Invoices.Commands.DeleteInvoice;
+using BusinessPlatform.Application.Features.Invoices.Commands.PrepareInvoice;
+using BusinessPlatform.Application.Features.Invoices.Commands.RetrySendInvoice;
+using BusinessPlatform.Application.Features.Invoices.Commands.SendInvoice;
+using BusinessPlatform.Application.Features.Invoices.Commands.SyncInvoicePayment;
+using BusinessPlatform.Application.Features.Invoices.Commands.UpdateInvoice;
+using BusinessPlatform.Application.Features.Invoices.Commands.VoidInvoice;
+using BusinessPlatform.Application.Features.Invoices.Queries.GetInvoiceById;
+using BusinessPlatform.Application.Features.Invoices.Queries.GetInvoiceDocumentePdf;
+using BusinessPlatform.Application.Features.Invoices.Queries.GetInvoicePreview;
+using BusinessPlatform.Application.Features.Invoices.Queries.ListInvoices;
+using BusinessPlatform.Application.Features.PettyCashMovements.DTOs.Commands;
+using BusinessPlatform.Application.Features.PettyCashMovements.DTOs.Queries;
+using BusinessPlatform.Application.Features.PettyCashMovements.DTOs.Results;
+using BusinessPlatform.Application.Features.PettyCashMovements.Commands.CreatePettyCashMovement;
+using BusinessPlatform.Application.Features.PettyCashMovements.Commands.RejectPettyCashMovement;
+using BusinessPlatform.Application.Features.PettyCashMovements.Commands.ReversePettyCashMovement;
+using BusinessPlatform.Application.Features.PettyCashMovements.Commands.VoidPettyCashMovement;
+using BusinessPlatform.Application.Features.PettyCashMovements.Queries.GetPettyCashMovementById;
+using BusinessPlatform.Application.Features.PettyCashMovements.Queries.ListPettyCashMovements;
+using BusinessPlatform.Application.Features.Posters.DTOs;
+using BusinessPlatform.Application.Features.Posters.DTOs.Commands;
+using BusinessPlatform.Application.Features.Posters.DTOs.Queries;
+using BusinessPlatform.Application.Features.Posters.Commands.ActivatePoster;
+using BusinessPlatform.Application.Features.Posters.Commands.CreatePoster;
+using BusinessPlatform.Application.Features.Posters.Commands.DeactivatePoster;
+using BusinessPlatform.Application.Features.Posters.Commands.DeletePoster;
+using BusinessPlatform.Application.Features.Posters.Commands.UpdatePoster;
+using BusinessPlatform.Application.Features.Posters.Queries.GetPosterById;
+using BusinessPlatform.Application.Features.Posters.Queries.ListPosters;
+using BusinessPlatform.Application.Features.PricingTemplates.DTOs;
+using BusinessPlatform.Application.Features.PricingTemplates.DTOs.Commands;
+using BusinessPlatform.Application.Features.PricingTemplates.DTOs.Queries;
+using BusinessPlatform.Application.Features.PricingTemplates.Commands.AddPricingTemplateItem;
+using BusinessPlatform.Application.Features.PricingTemplates.Commands.CreatePricingTemplate;
+using BusinessPlatform.Application.Features.PricingTemplates.Commands.DeactivatePricingTemplate;
+using BusinessPlatform.Application.Features.PricingTemplates.Commands.DeletePricingTemplate;
+using BusinessPlatform.Application.Features.PricingTemplates.Commands.RemovePricingTemplateItem;
+using BusinessPlatform.Application.Features.PricingTemplates.Commands.UpdatePricingTemplate;
+using BusinessPlatform.Application.Features.PricingTemplates.Queries.GetPricingTemplateById;
+using BusinessPlatform.Application.Features.PricingTemplates.Queries.ListPricingTemplateLineSources;
+using BusinessPlatform.Application.Features.PricingTemplates.Queries.ListPricingTemplates;
+using BusinessPlatform.Application.Features.StockMovements.DTOs;
+using BusinessPlatform.Application.Features.StockMovements.DTOs.Commands;
+using BusinessPlatform.Application.Features.StockMovements.DTOs.Queries;
+using BusinessPlatform.Application.Features.StockMovements.Commands.CreateStockMovement;
+using BusinessPlatform.Application.Features.StockMovements.Commands.GenerateStockMovementAdjustmentDocument;
+using BusinessPlatform.Application.Features.StockMovements.Commands.GenerateStockMovementTransferDocument;
+using BusinessPlatform.Application.Features.StockMovements.Commands.ReverseStockMovement;
+using BusinessPlatform.Application.Features.StockMovements.Queries.GetStockMovementFolioPreview;
+using BusinessPlatform.Application.Features.StockMovements.Queries.GetStockMovementById;
+using BusinessPlatform.Application.Features.StockMovements.Queries.ListStockMovements;
+
+namespace BusinessPlatform.Application.Reports;
+
+/// <summary>
+/// One stock quantity for a product, optionally a variant, in one warehouse. A null VariantId marks
+/// a row that is not tied to a variant. WarehouseId is always present, but the Warehouse and Branch
+/// names may be null, so display code needs a fallback label. Qty is decimal and can hold
+/// fractional quantities. Nothing here stops it from being zero or negative. Because this is a
+/// positional record, two rows with the same product, variant, warehouse, names, default flag and
+/// quantity are equal. Deduplicating with a set would therefore merge them.
+/// </summary>
+public sealed record StockLocationRow(
+    Guid ProductId,
+    Guid? VariantId,
+    Guid WarehouseId,
+    string? Warehouse,
+    string? Branch,
+    bool IsDefault,
+    decimal Qty);
+
+/// <summary>
+/// Per-warehouse summary with an item count, the total quantity and the total value. Unlike
+/// StockLocationRow, BranchId is nullable and IsActive is carried, so a warehouse without a branch
+/// can still be totalled. Items is an int count, while Qty and Value are decimal sums. For example,
+/// two rows of 3 and 2.5 units would give Items 2 and Qty 5.5 if Items counts rows. Nothing here
+/// enforces that Items, Qty or Value agree with any set of rows. They are taken as given by the
+/// caller. Names may be null, as in StockLocationRow.
+/// </summary>
+public sealed record StockLocationTotal(
+    Guid WarehouseId,
+    string? Warehouse,
+    Guid? BranchId,
+    string? Branch,
+    bool IsDefault,
+    bool IsActive,
+    int Items,
+    decimal Qty,
+    decimal Value);

@@ -1,0 +1,19 @@
+using System.Text.Json.Serialization;
+using BusinessPlatform.Application.Access;
+using BusinessPlatform.Application.Common;
+using BusinessPlatform.Domain;
+using BusinessPlatform.Domain.Access;
+using BusinessPlatform.Domain.Contacts;
+using BusinessPlatform.Domain.Contacts.Security;
+using BusinessPlatform.Domain.Inventory;
+using BusinessPlatform.Domain.Sales;
+using BusinessPlatform.Domain.Services;
+using BusinessPlatform.Domain.Setup;
+
+namespace BusinessPlatform.Application.Sales;
+
+/// <summary>
+/// a6i.70 (Step 3) — EMI / installment plan carried on a POS cart. A markup is
+/// spread over equal monthly instalments.
+/// </summary>
+public sealed record EmiPlanDto(int Months, decimal MarkupPercent);

@@ -1,0 +1,48 @@
+namespace BusinessPlatform.Application.Subscriptions;
+
+/// <summary>
+/// Dashboard snapshot as one positional record. Members from SignupsToday onward default to zero,
+/// so a caller that omits them still compiles and reports zero rather than an unknown value. The
+/// decimal amounts sit beside a single CurrencyCode, and LastPaymentAtUtc may be null.
+/// </summary>
+public sealed record PlatformOverviewDto(
+    int TotalAccounts,
+    int ActiveSubscriptions,
+    int Trialing,
+    int PendingPayment,
+    int Suspended,
+    int PastDueOrExpired,
+    int Cancelled,
+    int TotalBusinesses,
+    int TotalUsers,
+    int PendingPaymentsQueue,
+    int NewSignups30d,
+    int TrialEndingIn7d,
+    decimal Mrr,
+    decimal Arr,
+    string CurrencyCode,
+    decimal GrossMrr,
+    decimal DiscountLeakage,
+    decimal RevenueThisMonth,
+    decimal RevenueLast30d,
+    decimal RevenueAllTime,
+    DateTimeOffset? LastPaymentAtUtc,
+    decimal DiscountsLast30d,
+    decimal DiscountsAllTime,
+    decimal CommissionLast30d,
+    decimal CommissionAllTime,
+    decimal NetRevenueLast30d,
+    decimal TrialConversionRate,
+    IReadOnlyList<PlanDistributionDto> PlanDistribution,
+    IReadOnlyList<StatusDistributionDto> StatusDistribution,
+    IReadOnlyList<AdminSubscriptionDto> RecentSignups,
+    int SignupsToday = 0,
+    decimal RevenueToday = 0m,
+    int PendingSmsTopUps = 0,
+    int PendingDesktopPayments = 0,
+    int FailedMessages7d = 0,
+    decimal LicenceRevenueLast30d = 0m,
+    decimal LicenceRevenueAllTime = 0m,
+    int LifetimeLicences = 0,
+    decimal LifetimeMrr = 0m,
+    int LifetimeOverlap = 0);

@@ -1,0 +1,5 @@
+namespace BusinessPlatform.Domain.Enums;
+/// <summary>
+/// Implicit values: append only.
+/// </summary>
+public enum CashMatchKind { Cash, Mfs, Bank }

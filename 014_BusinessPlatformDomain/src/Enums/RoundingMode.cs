@@ -1,0 +1,12 @@
+namespace BusinessPlatform.Domain.Enums;
+
+/// <summary>
+/// None is the default value.
+/// </summary>
+public enum RoundingMode
+{
+    None,
+    Nearest,
+    Up,
+    Down
+}

@@ -1,0 +1,26 @@
+using BusinessPlatform.Domain.Common;
+
+namespace BusinessPlatform.Domain.Planning;
+
+/// <summary>
+/// Monthly gross-profit target (income − cost) per branch, manual entry.
+/// </summary>
+public class ProfitTarget : TenantEntity
+{
+    /// <summary>Null = the whole tenant in one sheet; otherwise one branch.</summary>
+    public Guid? BranchId { get; set; }
+    /// <summary>Per branch per MONTH (normalized to the 1st) — one target at a time.</summary>
+    public DateOnly Month { get; set; }
+
+    /// <summary>The profit goal.</summary>
+    public decimal TargetProfit { get; set; }
+    /// <summary>Optional month-end expense estimate.</summary>
+    public decimal? ExpenseEstimate { get; set; }
+    /// <summary>Optional margin % hint; the projection prefers the real period margin.</summary>
+    public decimal? MarginPercent { get; set; }
+    /// <summary>Comma-separated closed-day dates.</summary>
+    public string? ClosedDays { get; set; }
+    /// <summary>Comma-separated weekly off-day names.</summary>
+    public string? WeeklyOff { get; set; }
+    public string? Note { get; set; }
+}
