@@ -47,4 +47,11 @@ public enum EmailTemplate
     /// <summary>Sent once when a subscriber first links their WhatsApp number: team setup, the
     /// four bot commands, the daily recap, and where to reach us for help.</summary>
     OutreachWelcomeHelp,
+
+    /// <summary>Admin campaign email: the dispatcher supplies the subject and the whole body
+    /// (paragraphs, button, unsubscribe footer) in note_html.</summary>
+    Campaign,
+
+    /// <summary>The account mailer's name for <see cref="VerifyEmail"/>.</summary>
+    EmailVerification = VerifyEmail,
 }

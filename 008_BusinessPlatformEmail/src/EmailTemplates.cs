@@ -275,6 +275,13 @@ internal static class EmailTemplates
             {{help_card_html}}
             """
         ),
+        EmailTemplate.Campaign => (
+            "{{subject}}",
+            """
+            <p style="margin:0 0 8px;font-size:15px;line-height:23px;color:#5E6B62;">Hi {{name}},</p>
+            {{note_html}}
+            """
+        ),
         _ => ("{{product_name}}", "<p>{{content}}</p>"),
     };
 }

@@ -44,6 +44,20 @@ public static partial class EntityIds
         return scope?.Next(type) ?? NewOrdered();
     }
 
+    /// <summary>A version-7 id whose millisecond stamp never repeats or goes back within this
+    /// process, so ids made one after another also sort one after another.</summary>
+    internal static Guid NewOrdered()
+    {
+        long last, stamp;
+        do
+        {
+            last = Interlocked.Read(ref _lastStamp);
+            stamp = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), last + 1);
+        }
+        while (Interlocked.CompareExchange(ref _lastStamp, stamp, last) != last);
+        return Guid.CreateVersion7(DateTimeOffset.FromUnixTimeMilliseconds(stamp));
+    }
+
     /// <summary>
     /// With no scope installed a release does nothing.
     /// </summary>

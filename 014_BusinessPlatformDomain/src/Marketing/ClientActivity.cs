@@ -20,6 +20,8 @@ public enum ClientChannel
     Api = 2,
     /// <summary>admin.cytanex.com back-office request.</summary>
     Admin = 3,
+    /// <summary>The desktop client (<c>X-Client: cytanex-desktop</c>) or a desktop replay.</summary>
+    Desktop = 4,
 }
 
 /// <summary>One (user, day, channel) row — the dedupe is the unique index plus

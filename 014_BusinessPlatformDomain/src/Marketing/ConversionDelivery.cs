@@ -18,6 +18,8 @@ public enum ConversionDeliveryStatus
     /// The destination accepted the event.
     /// </summary>
     Sent,
+    /// <summary>The tracker's name for Sent.</summary>
+    Succeeded = Sent,
     /// <summary>
     /// Delivery failed; unlike Unconfigured, it may be tried again.
     /// </summary>
@@ -26,6 +28,8 @@ public enum ConversionDeliveryStatus
     /// token). <b>A definitive answer, not a retryable failure</b> — the job stops
     /// re-picking these, so a deploy that's mid-configuration never burns retries.</summary>
     Unconfigured,
+    /// <summary>The tracker's name for Unconfigured, set on a log no destination took.</summary>
+    NotApplicable = Unconfigured,
 }
 
 /// <summary>

@@ -14,5 +14,8 @@ public enum CampaignChannels
     InApp = 1 << 1,
     Email = 1 << 2,
     Sms = 1 << 3,
-    WhatsApp = 1 << 4
+    WhatsApp = 1 << 4,
+    /// <summary>Names the template catalogue uses for Email and WhatsApp.</summary>
+    Mail = Email,
+    Whatsapp = WhatsApp
 }

@@ -2,13 +2,6 @@ using BusinessPlatform.Domain.Common;
 
 namespace BusinessPlatform.Domain.Messaging;
 
-/// <summary>What an admin broadcast asked for — distinct from PerformedChannel
-/// (what actually shipped). SmsOnly means SMS with push+email fallback (instant);
-/// SmsBdOnly means SMS to Bangladesh (+880) numbers only, no fallback (review-
-/// round4 #3, batched) — same value the send loop should treat as
-/// InstantSms+BdOnly+NoFallback.</summary>
-public enum CampaignChannels { Push = 0, Email = 1, Both = 2, SmsOnly = 3, SmsBdOnly = 4 }
-
 /// <summary>
 /// Platform-admin broadcast campaign (Phase 3): one row per broadcast, fanned
 /// out into one <see cref="PlatformCampaignRecipient"/> per matched account.

@@ -78,18 +78,18 @@ public class Purchase : TenantEntity, ICancelStamped
         if (s is DocumentStatus.Draft or DocumentStatus.Cancelled) return;
         // A return covering the whole bill bar its freight marks it fully
         // credited, any smaller return partly credited; otherwise paid plus
-        // settled returns decide between Paid, Partial and Confirmed.
+        // settled returns decide between Paid, PartiallyPaid and Confirmed.
         const decimal tol = 0.005m;
         var paidBack = PaidAmount + ReturnSettled;
         // Returns take precedence over payment state. For example, with Grand 1,000, freight 50
-        // and returns of 950, the bill is CreditedFully even if it is unpaid.
+        // and returns of 950, the bill is Returned even if it is unpaid.
         Status = ReturnedTotal > tol && ReturnedTotal >= GrandTotal - Math.Max(0m, FreightTotal) - tol
-            ? DocumentStatus.CreditedFully
+            ? DocumentStatus.Returned
             : ReturnedTotal > tol
-                ? DocumentStatus.CreditedPartially
+                ? DocumentStatus.PartiallyReturned
                 : paidBack >= GrandTotal - tol
                     ? DocumentStatus.Paid
-                    : paidBack > tol ? DocumentStatus.Partial : DocumentStatus.Confirmed;
+                    : paidBack > tol ? DocumentStatus.PartiallyPaid : DocumentStatus.Confirmed;
     }
 
     /// <summary>Change returned when an overpayment is applied at save time.</summary>
