@@ -30,7 +30,7 @@ public static class AgentCommission
         if (rule is null || amount <= 0) return 0m;
         // Example: fixed 5 on 2,500 gives 12.50. Percentage 1.5 on 333 gives 4.995, which rounds
         // to 5.00.
-        var fee = rule.Mode == CommissionMode.Percentage
+        var fee = rule.Mode == CommissionMode.Percent
             ? amount * rule.Value / 100m
             : amount * rule.Value / 1000m;   // fixed is per 1 000 handled
         return Math.Round(fee, 2, MidpointRounding.AwayFromZero);

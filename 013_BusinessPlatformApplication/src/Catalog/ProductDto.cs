@@ -36,7 +36,7 @@ public sealed record ProductDto(
     bool TracksExpiry = false,
     // Per-product flag for serial + warranty capture.
     bool IsSerialTracked = false,
-    WarrantyUnit WarrantyUnit = WarrantyUnit.UNDEFINED,
+    WarrantyUnit WarrantyUnit = WarrantyUnit.None,
     int WarrantyDuration = 0,
     // Medicine layer. MedicineId links a medicine master row.
     // ContainerProductId / ContainerValue model a usable-content unit stamped

@@ -3,7 +3,6 @@ using System.Linq;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Multitenancy;
 
 namespace BusinessPlatform.Application.Catalog;
 

@@ -1,6 +1,5 @@
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Catalog;
-using BusinessPlatform.Application.Payments;
 using BusinessPlatform.Domain.Common;
 
 namespace BusinessPlatform.Application.Dashboard;

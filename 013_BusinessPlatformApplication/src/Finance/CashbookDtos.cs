@@ -14,7 +14,7 @@ public sealed record CashbookEntryDto(
     decimal Amount,
     decimal TaxAmount,
     string Note,
-    DocumentStatus Status = DocumentStatus.Issued,
+    DocumentStatus Status = DocumentStatus.Confirmed,
     Sales.DocumentLink Replaces = null,
     Sales.DocumentLink ReplacedBy = null,
     DateTimeOffset? CorrectedAtUtc = null,

@@ -27,7 +27,7 @@ public sealed record PaymentDetailDto(
     string? Note,
     IReadOnlyList<PaymentAllocationDto> Allocations,
     DateTimeOffset CreatedAtUtc,
-    DocumentStatus Status = DocumentStatus.Posted,
+    DocumentStatus Status = DocumentStatus.Confirmed,
     string? OriginDocumentNumber = null)
 {
     /// <summary>The window this payment falls in, when one covers it.</summary>

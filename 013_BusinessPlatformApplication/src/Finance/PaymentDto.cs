@@ -22,7 +22,7 @@ public sealed record PaymentDto(
     DateTimeOffset? CreatedAtUtc = null,
     string? PartyName = null,
     string? AccountName = null,
-    DocumentStatus Status = DocumentStatus.Active,
+    DocumentStatus Status = DocumentStatus.Confirmed,
     DocumentLink? Replaces = null,
     DocumentLink? ReplacedBy = null,
     string? ChequeNo = null,

@@ -1,5 +1,3 @@
-using BusinessPlatform.Domain.Hardware.Entities;
-
 namespace BusinessPlatform.Application.Hardware;
 
 /// <summary>A hardware Sales Order — the admin/ops view of a synced checkout.</summary>

@@ -39,8 +39,8 @@ public static class HardwarePricing
         // gives 40.
         decimal advanceDue = option switch
         {
-            HardwarePaymentOption.Full => total,
-            HardwarePaymentOption.Advance =>
+            HardwarePaymentOption.FullAdvance => total,
+            HardwarePaymentOption.PartialAdvance =>
                 Math.Min(
                     Round(lines.Sum(l => l.UnitAdvance * l.Quantity)) is var adv && adv > 0
                         ? adv

@@ -1,13 +1,6 @@
 namespace BusinessPlatform.Application.Hardware;
 
 /// <summary>
-/// One contained item when an operator saves a hardware bundle.
-/// </summary>
-public sealed record HardwareBundleItemInput(
-    Guid CapabilityId,
-    int Quantity);
-
-/// <summary>
 /// The single operator save input for a hardware bundle
 /// (<c>Kind = &quot;bundle&quot;</c>).
 /// </summary>

@@ -1,7 +1,5 @@
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Entities;
-using BusinessPlatform.Domain.Interfaces;
 
 namespace BusinessPlatform.Application.Hr;
 

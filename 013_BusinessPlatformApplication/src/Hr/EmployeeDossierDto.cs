@@ -7,4 +7,3 @@ namespace BusinessPlatform.Application.Hr;
 public sealed record EmployeeDossierDto(int Year, EmployeeDto Employee, DateOnly PeriodFrom, DateOnly PeriodTo, AttendanceSummaryRow Attendance,
     LeaveBalanceRow Leave, IReadOnlyList<LeaveRequestDto> LeaveRequests, IReadOnlyList<DossierPayslipDto> Payslips,
     decimal YtdGross, decimal YtdDeductions, decimal YtdNet, decimal MonthlyGross, decimal MonthlyDeductions, decimal MonthlyNet);
-public sealed record DossierPayslipDto(Guid Id, string PayrollNumber, int Year, int Month, decimal BaseSalary, decimal GrossPay, decimal TotalDeductions, decimal NetPay, bool IsPaid, DateOnly? PaidAt);

@@ -5,14 +5,14 @@ using BusinessPlatform.Domain.Enums;
 public static class SalesCommission
 {
     /// <summary>
-    /// TargetOnly pays on the whole achieved amount once the target is met, not just the excess;
+    /// OnAchievement pays on the whole achieved amount once the target is met, not just the excess;
     /// other modes pay nothing.
     /// </summary>
     public static decimal Earned(SalesCommissionMode mode, decimal percent, decimal target, decimal achieved)
         => percent <= 0 || achieved <= 0 ? 0m : mode switch
         {
-            SalesCommissionMode.All => Math.Round(achieved * percent / 100m, 2),
-            SalesCommissionMode.TargetOnly when target > 0 && achieved >= target => Math.Round(achieved * percent / 100m, 2),
+            SalesCommissionMode.OnSales => Math.Round(achieved * percent / 100m, 2),
+            SalesCommissionMode.OnAchievement when target > 0 && achieved >= target => Math.Round(achieved * percent / 100m, 2),
             _ => 0m,
         };
     /// <summary>

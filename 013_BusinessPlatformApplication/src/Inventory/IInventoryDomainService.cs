@@ -1,6 +1,6 @@
 using BusinessPlatform.Application.Catalog;
-using BusinessPlatform.Domain.Entities.Inventory;
 using BusinessPlatform.Domain.Enums;
+using BusinessPlatform.Domain.Inventory;
 
 namespace BusinessPlatform.Application.Inventory;
 
@@ -38,7 +38,7 @@ public interface IInventoryDomainService
     /// look a balance up without one. A null result means no balance was found, so callers must
     /// handle it rather than assume zero stock.
     /// </summary>
-    Task<Balance?> GetBalanceAsync(Guid productId, Guid? warehouseId, TenantId? tenantId = null, CancellationToken ct = default);
+    Task<StockBalance?> GetBalanceAsync(Guid productId, Guid? warehouseId, TenantId? tenantId = null, CancellationToken ct = default);
 
     /// <summary>
     /// Re-prices a product's existing stock at the current moving-average weighted
@@ -80,26 +80,14 @@ public sealed record RevalueStockLine(
     IReadOnlyList<PackPriceInput>? NewPackPrices = null);
 
 /// <summary>The ticked products to revalue at one warehouse plus the shared re-valuation date and note.</summary>
-/// <param name="Reason">Why the stock is being revalued. Defaults to <see cref="AdjustmentReason.Correction"/>.</param>
-public sealed record RevalueStockBulk(IReadOnlyList<RevalueStockLine> Lines, Guid? WarehouseId = default, DateOnly Date = default, string? Note = null, AdjustmentReason Reason = AdjustmentReason.Correction);
+/// <param name="Reason">Why the stock is being revalued. Defaults to <see cref="AdjustmentReason.EntryCorrection"/>.</param>
+public sealed record RevalueStockBulk(IReadOnlyList<RevalueStockLine> Lines, Guid? WarehouseId = default, DateOnly Date = default, string? Note = null, AdjustmentReason Reason = AdjustmentReason.EntryCorrection);
 
 /// <summary>
 /// Revalued is a count and ValueDelta a money amount, so a zero count with a zero delta is a valid
 /// result for an empty or fully skipped request.
 /// </summary>
 public sealed record RevalueResultDto(int Revalued, decimal ValueDelta);
-
-/// <summary>One per-line row of the revalue preview (what the modal tables show, read-only).</summary>
-public sealed record RevaluePreviewLine(
-    Guid ProductId,
-    string ProductName,
-    string? BatchValueNumber,
-    decimal Quantity,
-    decimal CurrentUnitCost,
-    decimal NewUnitCost,
-    decimal ValueChange,
-    bool Present,
-    bool Returned);
 
 /// <summary>
 /// The revalue preview: the eligible lines plus the split of the inventory value

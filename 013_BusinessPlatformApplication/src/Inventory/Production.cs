@@ -1,7 +1,6 @@
 namespace BusinessPlatform.Application.Inventory;
 
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Domain.Entities;
 using BusinessPlatform.Domain.Enums;
 
 /// <summary>One line of a production run.</summary>

@@ -16,5 +16,5 @@ public sealed record RevalueStock(
     DateOnly Date = default,
     string? Note = null,
     decimal? NewSalePrice = null,
-    AdjustmentReason Reason = AdjustmentReason.RevalueOpening,
+    AdjustmentReason Reason = AdjustmentReason.EntryCorrection,
     decimal? NewMrpPrice = null);

@@ -1,4 +1,3 @@
-using BusinessPlatform.Domain.Entities;
 using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Application.Inventory;

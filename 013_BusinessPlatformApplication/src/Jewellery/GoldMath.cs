@@ -24,14 +24,14 @@ public static class GoldMath
                                   MakingType type, decimal makingValue, decimal extra)
     {
         decimal gold = Vori.ValueOf(weightRoti, sellPerVori);
-        // Percent applies to the gold value. PerTola divides the weight by 96 before multiplying
-        // by the rate. PerScruple multiplies the weight by 0.1215 and the rate. Any other type is
+        // Percent applies to the gold value. PerVori divides the weight by 96 before multiplying
+        // by the rate. PerGram multiplies the weight by 0.1215 and the rate. Any other type is
         // a flat amount.
         decimal making = type switch
         {
             MakingType.Percent        => R2(gold * makingValue / 100m),
-            MakingType.PerTola        => R2(weightRoti * makingValue / 96m),
-            MakingType.PerScruple     => R2(weightRoti * 0.1215m * makingValue),
+            MakingType.PerVori        => R2(weightRoti * makingValue / 96m),
+            MakingType.PerGram        => R2(weightRoti * 0.1215m * makingValue),
             _                         => R2(makingValue),
         };
         // A negative extra charge is treated as zero, so it can never lower the line price.

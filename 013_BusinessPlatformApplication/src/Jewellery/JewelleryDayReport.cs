@@ -1,5 +1,3 @@
-using BusinessPlatform.Domain.Entities;
-
 namespace BusinessPlatform.Application.Jewellery;
 
 /// <summary>One day (or period) roll-up for the day book — sale lines and old-gold purchase lines.</summary>

@@ -39,18 +39,3 @@ public sealed record ManualPayMethod(
     string? ReferenceLabel = null,
     bool Enabled = true,
     int SortOrder = 0);
-
-/// <summary>How a manual method moves money — wallet app or bank account.</summary>
-public enum ManualPayKind
-{
-    /// <summary>
-    /// Wallet kind: the account type must be personal, agent or merchant, and the number must be an
-    /// 01-prefixed mobile number unless the provider is banglaqr.
-    /// </summary>
-    Mfs,
-    /// <summary>
-    /// Bank kind: the account type must be current, savings or other, and a bank name is required.
-    /// Bank kind cannot be combined with banglaqr.
-    /// </summary>
-    Bank,
-}

@@ -1,5 +1,3 @@
-using BusinessPlatform.Domain.Tracking;
-
 namespace BusinessPlatform.Application.Marketing;
 
 /// <summary>Payload — visitorId + קליקים נצפים.</summary>

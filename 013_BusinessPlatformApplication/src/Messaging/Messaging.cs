@@ -1,8 +1,6 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Domain.Catalog;
-using BusinessPlatform.Domain.Identity;
 using BusinessPlatform.Domain.Messaging;
-using BusinessPlatform.Domain.Promotions;
 
 namespace BusinessPlatform.Application.Messaging;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using BusinessPlatform.Domain.Interfaces;
 
 namespace BusinessPlatform.Application.Parties;
 

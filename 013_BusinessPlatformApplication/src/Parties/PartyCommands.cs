@@ -2,7 +2,6 @@ namespace BusinessPlatform.Application.Parties;
 
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Ids;
 
 /// <summary>
 /// Request to write off part of a party's balance. The Amount sign and whether the receivable or

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Interfaces;
 
 namespace BusinessPlatform.Application.Parties;
 

@@ -1,8 +1,3 @@
-using BusinessPlatform.Domain.Entities;
-using BusinessPlatform.Domain.Entities.Catalog;
-using BusinessPlatform.Domain.Entities.Invoicing;
-using BusinessPlatform.Domain.Entities.Warranty;
-
 namespace BusinessPlatform.Application.Public;
 
 /// <summary>

@@ -1,8 +1,6 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Inventory;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Application.Suppliers;
-using BusinessPlatform.Domain.Entities;
 using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Application.Purchases;

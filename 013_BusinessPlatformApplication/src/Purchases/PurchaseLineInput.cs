@@ -1,13 +1,9 @@
 using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.DocPrefixes;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Purchases;
-using BusinessPlatform.Domain.Stock;
-using BusinessPlatform.Domain.StockIo;
 using BusinessPlatform.Domain.Tenancy;
-using BusinessPlatform.Domain.Units;
 
 namespace BusinessPlatform.Application.Purchases;
 

@@ -23,7 +23,7 @@ public sealed record PurchaseReturnDetailDto(
     decimal? CashRefunded = null,
     decimal? PayableReduced = null,
     string? RefundAccountName = null,
-    DocumentStatus Status = DocumentStatus.Active)
+    DocumentStatus Status = DocumentStatus.Confirmed)
 {
     /// <summary>نافذة تصحيح المستند.</summary>
     public WindowState Window { get; init; }

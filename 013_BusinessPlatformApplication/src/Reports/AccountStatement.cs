@@ -1,9 +1,6 @@
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Entities;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Repositories;
-using EntityCheque = BusinessPlatform.Domain.Entities.Cheque;
 
 namespace BusinessPlatform.Application.Reports;
 

@@ -1,5 +1,4 @@
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Domain.Entities;
 using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Application.Reports;

@@ -1,38 +1,4 @@
-using BusinessPlatform.Domain.ValueObjects;
-
 namespace BusinessPlatform.Application.Reports;
-
-/// <summary>One row in the document register — sales invoices OR purchase bills.
-/// Same fields for both sides; the consumer decides how to interpret them.</summary>
-/// <param name="Phone">Enriched at query time from Parties so operators reaching
-/// out to a debtor don't have to leave the report. Null when the party
-/// has no phone on file.</param>
-/// <param name="Containers">Number of container markers (empties
-/// only) carried on this transaction. Surfaced as a column on the
-/// sales / purchase register headed <c>Containers</c>. Computed at SQL
-/// time via a subquery against <c>TransactionLineContainers</c> +
-/// <c>ContainerTypes</c>; <c>0</c> when the transaction didn't use
-/// container tracking. Added in v1.9.47.</param>
-public sealed record DocumentRegisterRow(
-    Guid Id,
-    DateOnly Date,
-    string Number,
-    string? Party,
-    decimal SubTotal,
-    decimal Tax,
-    decimal GrandTotal,
-    decimal Paid,
-    decimal Due,
-    string Status,
-    string? Phone = null,
-    DateTimeOffset? Time = null,
-    decimal Containers = 0m,
-    // v2.8.1: tax-treatment flags carried through to the Detailed Sales
-    // and Detailed Purchases registers' Rate (%) column. The Simple
-    // reports intentionally ignore these (no Rate column there).
-    bool TaxInclusive = false,
-    bool TaxExempt = false,
-    bool ZeroRated = false);
 
 /// <summary>Operational totals (sub-total / discount / tax / grand) plus
 /// settlement totals (paid / due) for a date range over sales or

@@ -1,5 +1,4 @@
 using BusinessPlatform.Application.Catalog;
-using BusinessPlatform.Domain.Entities;
 
 namespace BusinessPlatform.Application.Reports;
 

@@ -1,5 +1,3 @@
-using BusinessPlatform.Application.ReferralPayouts;
-
 namespace BusinessPlatform.Application.Reports;
 
 /// <summary>

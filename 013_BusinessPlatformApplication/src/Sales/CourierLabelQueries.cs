@@ -1,5 +1,4 @@
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Domain.Setup;
 
 namespace BusinessPlatform.Application.Sales;
 

@@ -1,10 +1,8 @@
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Invoicing;
 using BusinessPlatform.Domain.Audit;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Parties;
-using BusinessPlatform.Domain.Products;
 using BusinessPlatform.Domain.Sales;
 
 namespace BusinessPlatform.Application.Sales;

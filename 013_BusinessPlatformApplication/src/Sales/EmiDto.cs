@@ -1,16 +1,6 @@
 namespace BusinessPlatform.Application.Sales;
 
 /// <summary>
-/// One scheduled instalment of an EMI sale.
-/// </summary>
-public sealed record EmiInstalmentDto(
-    int No,
-    DateOnly DueDate,
-    decimal Amount,
-    decimal PaidAmount,
-    EmiInstalmentStatus Status);
-
-/// <summary>
 /// The EMI plan attached to an instalment-payment invoice, with its schedule
 /// worked out: which instalments are paid, which are due, and what is still owed.
 /// </summary>

@@ -1,14 +1,8 @@
 using System.Text.Json.Serialization;
-using BusinessPlatform.Application.Access;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Domain;
-using BusinessPlatform.Domain.Access;
-using BusinessPlatform.Domain.Contacts;
-using BusinessPlatform.Domain.Contacts.Security;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Domain.Services;
-using BusinessPlatform.Domain.Setup;
 
 namespace BusinessPlatform.Application.Sales;
 

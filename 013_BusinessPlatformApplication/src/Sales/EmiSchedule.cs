@@ -58,8 +58,8 @@ public static class EmiSchedule
             // A leftover of half a paisa or less counts as settled, absorbing rounding dust.
             if (left <= 0.005m) status = EmiInstalmentStatus.Paid;
             else if (dueDate < today) status = EmiInstalmentStatus.Overdue;
-            else if (paid > 0.005m) status = EmiInstalmentStatus.Partial;
-            else status = EmiInstalmentStatus.Due;
+            else if (paid > 0.005m) status = EmiInstalmentStatus.PartPaid;
+            else status = EmiInstalmentStatus.Upcoming;
 
             if (status == EmiInstalmentStatus.Overdue)
             {

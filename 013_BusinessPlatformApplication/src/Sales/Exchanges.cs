@@ -3,7 +3,6 @@ using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
-using BusinessPlatform.Domain.People;
 using BusinessPlatform.Domain.Sales;
 
 namespace BusinessPlatform.Application.Sales;

@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using BusinessPlatform.Domain.Entities;
 using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Application.Sales;
@@ -51,4 +50,4 @@ public sealed record SalesReturnDto(
     decimal ContainerShortfallQty = 0,
     decimal ContainerBuyBack = 0,
     decimal ContainerBuyBackQty = 0,
-    DocumentStatus Status = DocumentStatus.Posted);
+    DocumentStatus Status = DocumentStatus.Confirmed);

@@ -10,8 +10,8 @@ public sealed record SettleVanTrip(
     Guid? DepositAccountId,
     decimal DepositAmount,
     decimal CommissionPercent = 0,
-    PayAdjustmentSettlement CommissionSettlement = PayAdjustmentSettlement.ZeroOut,
+    PayAdjustmentSettlement CommissionSettlement = PayAdjustmentSettlement.WithPayroll,
     string? Note = null,
     VanMissingGoods? MissingGoods = null,
-    PayAdjustmentSettlement MissingSettlement = PayAdjustmentSettlement.Note,
+    PayAdjustmentSettlement MissingSettlement = PayAdjustmentSettlement.WithPayroll,
     VanCommissionBasis? CommissionBasis = null);

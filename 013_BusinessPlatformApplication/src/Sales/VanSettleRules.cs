@@ -18,19 +18,19 @@ public static class VanSettleRules
         && Enum.IsDefined(b);
 
     /// <summary>
-    /// Any text IsMissingGoods rejects falls back to Ignore instead of throwing, so Parse only runs
+    /// Any text IsMissingGoods rejects falls back to WriteOff instead of throwing, so Parse only runs
     /// on checked input.
     /// </summary>
     public static VanMissingGoods MissingGoodsOf(string? v) =>
         IsMissingGoods(v) ? Enum.Parse<VanMissingGoods>(v!.Trim(), ignoreCase: true)
-                          : VanMissingGoods.Ignore;
+                          : VanMissingGoods.WriteOff;
 
     /// <summary>
-    /// Rejected or empty text falls back to OnCollection.
+    /// Rejected or empty text falls back to Collected.
     /// </summary>
     public static VanCommissionBasis BasisOf(string? v) =>
         IsBasis(v) ? Enum.Parse<VanCommissionBasis>(v!.Trim(), ignoreCase: true)
-                   : VanCommissionBasis.OnCollection;
+                   : VanCommissionBasis.Collected;
 }
 
 /// <summary>One SKU of the missing report (ST 3.7).</summary>

@@ -1,6 +1,4 @@
 using BusinessPlatform.Application.Booking;
-using BusinessPlatform.Domain.Entities.Directory;
-using BusinessPlatform.Domain.Entities.Scheduling;
 
 namespace BusinessPlatform.Application.Services;
 

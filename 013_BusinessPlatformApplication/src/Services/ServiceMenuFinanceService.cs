@@ -1,10 +1,4 @@
-using BusinessPlatform.Domain.Catalog.Enums;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Finance.Entities;
-using BusinessPlatform.Domain.Finance.Enums;
-using BusinessPlatform.Domain.Sales.Entities;
-using BusinessPlatform.Domain.Service.Entities;
-using BusinessPlatform.Domain.Service.Enums;
 
 namespace BusinessPlatform.Application.Services;
 

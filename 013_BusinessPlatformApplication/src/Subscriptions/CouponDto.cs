@@ -25,4 +25,4 @@ public sealed record CouponDto(
     bool                   IsPublic,
     bool                   AutoApply,
     int                    TimesRedeemed,
-    CouponScope            AppliesTo = CouponScope.Subscription);
+    CouponScope            AppliesTo = CouponScope.Plans);

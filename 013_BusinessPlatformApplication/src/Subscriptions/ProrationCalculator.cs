@@ -91,6 +91,6 @@ public static class ProrationCalculator
             newPlan.Id, newPlan.Name, newCycle, @new, credit, charge,
             newPlan.CurrencyCode,
             IsUpgrade: @new > current,
-            IsChange: isChange);
+            IsSamePlan: isChange);
     }
 }

@@ -22,7 +22,7 @@ public sealed record UpsertCouponInput(
     bool IsActive,
     bool IsPublic = false,
     bool AutoApply = false,
-    CouponScope AppliesTo = CouponScope.AllPlans);
+    CouponScope AppliesTo = CouponScope.Plans);
 
 /// <summary>
 /// Coupon as shown to customers. AppliesToPlanName accompanies AppliesToPlanId for display.
@@ -39,4 +39,4 @@ public sealed record PublicCouponDto(
     string? AppliesToPlanName,
     DateTimeOffset? ValidUntilUtc,
     bool AutoApply,
-    CouponScope AppliesTo = CouponScope.AllPlans);
+    CouponScope AppliesTo = CouponScope.Plans);

@@ -1,4 +1,4 @@
-namespace BusinessPlatform.Application.Vans;
+namespace BusinessPlatform.Application.Sales;
 
 /// <summary>
 /// QtyBase holds the quantity in base units, and Serials defaults to null when no serial numbers
