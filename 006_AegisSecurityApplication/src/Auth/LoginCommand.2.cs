@@ -141,9 +141,9 @@ public sealed class LoginHandler : IRequestHandler<LoginCommand, LoginResultDto>
             // If the stamp changes between password and MFA-code submission,
             // the token is invalidated.
             var mfaToken = MfaTokenCodec.Encode(user.Id, user.SecurityStamp, _clock.UtcNow.AddMinutes(5));
-            return new LoginResultDto(RequiresMfa: true,
+            return new LoginResultDto(MfaRequired: true,
                 Tokens: null,
-                Mfa: new MfaChallengeResponse(mfaToken));
+                MfaChallenge: new MfaChallengeResponse(mfaToken));
         }
 
         // Clearing the failure count and lockout happens only on this fully authenticated path.

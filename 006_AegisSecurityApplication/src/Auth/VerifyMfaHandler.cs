@@ -37,10 +37,10 @@ public sealed class VerifyMfaHandler : IRequestHandler<VerifyMfaCommand, LoginRe
         var decoded = MfaTokenCodec.DecodeUnverified(cmd.MfaToken)
             ?? throw new AegisAuthException("invalid_mfa_token", "Invalid MFA token.");
 
-        if (decoded.Value.ExpiresAt < _clock.UtcNow)
+        if (decoded.Expires < _clock.UtcNow)
             throw new AegisAuthException("mfa_token_expired", "MFA token expired.");
 
-        var user = await _repo.GetUserAsync(decoded.Value.UserId, ct)
+        var user = await _repo.GetUserAsync(decoded.UserId, ct)
             ?? throw new AegisAuthException("user_not_found", "User not found");
 
         // Verifying against the current stamp rejects tokens issued before a password reset or
@@ -87,6 +87,6 @@ public sealed class VerifyMfaHandler : IRequestHandler<VerifyMfaCommand, LoginRe
 
         return new LoginResultDto(false, new TokenResponse(
             pair.AccessToken, pair.RefreshToken, (int)pair.ExpiresIn.TotalSeconds, pair.RefreshExpiresAt,
-            user.ToDto(roles, perms)));
+            user.ToDto(roles, perms)), null);
     }
 }

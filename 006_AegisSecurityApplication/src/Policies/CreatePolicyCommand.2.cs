@@ -29,7 +29,7 @@ public sealed record UpdatePolicyCommand(
     IReadOnlyList<PolicyRuleInput> Rules
 ) : IRequest<PolicyDto>;
 
-public sealed record DeletePolicyCommand(Guid Id) : IRequest;
+public sealed record DeletePolicyCommand(Guid Id) : IRequest<Unit>;
 
 public sealed record PolicyRuleInput(
     string RuleType,
@@ -46,19 +46,19 @@ public sealed record AssignRoutePoliciesCommand(
     Guid RouteId,
     IReadOnlyList<Guid> PolicyIds,
     bool Replace = true
-) : IRequest;
+) : IRequest<Unit>;
 
 public sealed record AssignMenuPoliciesCommand(
     Guid MenuId,
     IReadOnlyList<Guid> PolicyIds,
     bool Replace = true
-) : IRequest;
+) : IRequest<Unit>;
 
 public sealed record AssignRolePoliciesCommand(
     Guid RoleId,
     IReadOnlyList<Guid> PolicyIds,
     bool Replace = true
-) : IRequest;
+) : IRequest<Unit>;
 
 /// <summary>
 /// Only the create command is validated here; update requests carry the same Effect and Combinator

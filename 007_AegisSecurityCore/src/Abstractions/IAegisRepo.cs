@@ -74,12 +74,12 @@ public interface IAegisRepo
     Task UpsertRoutesAsync(IReadOnlyList<AegisRoute> routes, CancellationToken ct = default);
 
     // Join loaders
-    Task<IReadOnlyDictionary<(string Area, string Controller), IReadOnlyList<RoutePermission>>> GetRoutePermissionsAsync(CancellationToken ct = default);
+    Task<IReadOnlyDictionary<(string Method, string Template), IReadOnlyList<RoutePermission>>> GetRoutePermissionsAsync(CancellationToken ct = default);
     /// <summary>
-    /// Keyed by (Area, Controller), so route rules are resolved per controller rather than per
-    /// route id.
+    /// Keyed by (Method, Template), so route rules are resolved per HTTP method and route template
+    /// rather than per route id.
     /// </summary>
-    Task<IReadOnlyDictionary<(string Area, string Controller), IReadOnlyList<RouteRole>>> GetRouteRolesAsync(CancellationToken ct = default);
+    Task<IReadOnlyDictionary<(string Method, string Template), IReadOnlyList<RouteRole>>> GetRouteRolesAsync(CancellationToken ct = default);
 
     // Refresh tokens
     Task<RefreshToken?> GetRefreshTokenAsync(string tokenHash, CancellationToken ct = default);

@@ -10,5 +10,6 @@ public enum DbProvider
     Postgres,
     MySql,
     Sqlite,
-    Oracle
+    Oracle,
+    NotSelected
 }
