@@ -9,10 +9,15 @@ public sealed record BranchAccess(
     VanSeller? Van = null, CashDrawers? Drawers = null)
 {
     public bool IsVanSeller => Van is not null;
+    public bool IsPinned => PinnedBranchId is not null;
 }
 
 public sealed record VanSeller(
     Guid UserId, Guid? EmployeeId, Guid? WarehouseId, Guid? CashAccountId, bool SeesAllCustomers);
 
 public sealed record CashDrawers(
-    Guid? Own, bool IsOwner, IReadOnlyCollection<Guid> Others);
+    Guid? Own, bool IsOwner, IReadOnlyCollection<Guid> Others)
+{
+    /// <summary>A user with a drawer of their own takes cash only into it.</summary>
+    public bool Locked => Own is not null;
+}

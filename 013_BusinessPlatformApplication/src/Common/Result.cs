@@ -39,4 +39,7 @@ public sealed class Result<T> : Result
     /// Lets a method returning Result&lt;T&gt; return an Error directly as a failure.
     /// </summary>
     public static implicit operator Result<T>(Error error) => Failure<T>(error);
+
+    /// <summary>Lets a method returning Result&lt;T&gt; return its value directly as a success.</summary>
+    public static implicit operator Result<T>(T value) => Success(value);
 }

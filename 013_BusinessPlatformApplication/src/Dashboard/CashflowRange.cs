@@ -4,14 +4,14 @@ namespace BusinessPlatform.Application.Dashboard;
 public enum CashflowRange
 {
     /// <summary>The last 7 days.</summary>
-    Last7 = 0,
+    Days7 = 0,
 
     /// <summary>The last 15 days.</summary>
-    Last15 = 1,
+    Days15 = 1,
 
     /// <summary>The current month.</summary>
-    ThisMonth = 2,
+    Month = 2,
 
     /// <summary>The current year.</summary>
-    ThisYear = 3,
+    Year = 3,
 }

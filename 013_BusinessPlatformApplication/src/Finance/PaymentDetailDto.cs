@@ -27,7 +27,7 @@ public sealed record PaymentDetailDto(
     string? Note,
     IReadOnlyList<PaymentAllocationDto> Allocations,
     DateTimeOffset CreatedAtUtc,
-    DocumentStatus Status = DocumentStatus.Confirmed,
+    DocumentStatus Status = DocumentStatus.Posted,
     string? OriginDocumentNumber = null)
 {
     /// <summary>The window this payment falls in, when one covers it.</summary>

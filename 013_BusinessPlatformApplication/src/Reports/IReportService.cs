@@ -63,10 +63,10 @@ public interface IReportService
     /// </summary>
     Task<PayrollReport> PayrollReportAsync(DateOnly from, DateOnly to, CancellationToken ct);
     /// <summary>
-    /// When isSelfOnly is set, the caller sees only their own figures; onlyEmployeeId narrows the
+    /// When restricted is set, the caller sees only their own figures; onlyEmployeeId narrows the
     /// report to one employee.
     /// </summary>
-    Task<SalesPersonReport> SalesPerformanceAsync(DateOnly from, DateOnly to, Guid? onlyEmployeeId, bool isSelfOnly, CancellationToken ct);
+    Task<SalesPersonReport> SalesPerformanceAsync(DateOnly from, DateOnly to, Guid? onlyEmployeeId, bool restricted, CancellationToken ct);
     /// <summary>
     /// Profit and loss over the window, derived on demand from the ledger rather than from stored
     /// totals.
@@ -153,7 +153,8 @@ public interface IReportService
     /// The per-account transaction listing behind the CASH/BANK Cashbook pages
     /// (BRD §17.2): one account's rows within the window, the balance carried
     /// in from before <paramref name="from"/>, and each row's running balance.
-    /// An account is cash when its class is <see cref="AccountType.Cash"/> — one
+    /// <paramref name="asset"/> picks the cash accounts (true) or the bank ones (false);
+    /// an account is cash when its class is <see cref="AccountType.Cash"/> — one
     /// report serves every Cashbook page, which differ only in the account set
     /// they pick. <paramref name="accountId"/> narrows the selection to exactly
     /// that account (the ledger-row drill-down links here); the report still
@@ -161,7 +162,7 @@ public interface IReportService
     /// carried correctly — unlike <c>/reports/transactions?account=</c>, whose
     /// balance column is that account's own posting running total.
     /// </summary>
-    Task<AccountStatementReport> AccountStatementAsync(bool cash, DateOnly from, DateOnly to, CancellationToken ct, Guid? accountId = null);
+    Task<AccountStatementReport> AccountStatementAsync(bool asset, DateOnly from, DateOnly to, CancellationToken ct, Guid? accountId = null);
     /// <summary>BRD §19.5 + §20.9: current on-hand per product/variant/warehouse — the
     /// single-SQL weighted-average query; value = qty × cost, uniformly. One row per
     /// storage bin when warehouse locations are enabled and tracking isn't warehouse-wide
@@ -250,7 +251,7 @@ public interface IReportService
     /// (custom / year-end / today), each with its budget-vs-actual against
     /// the same <c>ProductBudgets</c> source the dashboard and owner home read.
     /// </summary>
-    Task<ProductAnalysisDto> ProductAnalysisAsync(Guid productId, int months, CancellationToken ct);
+    Task<ProductAnalysisDto?> ProductAnalysisAsync(Guid productId, int months, CancellationToken ct);
     /// <summary>
     /// The category performance page (BRD §5 "Category Performance", reports
     /// index tile) — per-category sales revenue, cost, profit, margin, plus a
@@ -359,7 +360,7 @@ public interface IReportService
     Task<BalanceSheetReport> BalanceSheetAsync(DateOnly asOf, CancellationToken ct);
 
     /// <summary>One account's own postings over a window — every posted line against <paramref name="accountId"/>, in ledger order and running-balanced from the account's own normal side. BRD §5.2.2.2/2.3. Requires an active, company-owned account; otherwise empty.</summary>
-    Task<GeneralLedgerReport> GeneralLedgerAsync(Guid accountId, DateOnly from, DateOnly to, CancellationToken ct);
+    Task<GeneralLedgerReport?> GeneralLedgerAsync(Guid accountId, DateOnly from, DateOnly to, CancellationToken ct);
 
     /// <summary>VAT (Output − Input) over a sales/purchase register window, with a per-rate split for a return. BRD §5.2.2.4.1.</summary>
     Task<VatReturnReport> VatReturnAsync(DateOnly from, DateOnly to, CancellationToken ct);

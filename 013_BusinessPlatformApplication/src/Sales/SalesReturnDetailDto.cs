@@ -30,7 +30,7 @@ public sealed record SalesReturnDetailDto(
     decimal? RewardRestored = null,
     decimal? CustomerCredit = null,
     string? RefundAccountName = null,
-    DocumentStatus Status = DocumentStatus.Confirmed)
+    DocumentStatus Status = DocumentStatus.Posted)
 {
     /// <summary>
     /// When the customer had an active invoice window at the time of return,

@@ -50,4 +50,4 @@ public sealed record SalesReturnDto(
     decimal ContainerShortfallQty = 0,
     decimal ContainerBuyBack = 0,
     decimal ContainerBuyBackQty = 0,
-    DocumentStatus Status = DocumentStatus.Confirmed);
+    DocumentStatus Status = DocumentStatus.Posted);

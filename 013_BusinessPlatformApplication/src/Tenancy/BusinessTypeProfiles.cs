@@ -18,7 +18,7 @@ public static class BusinessTypeProfiles
     /// carry identical sets, and Minimarket differs from them only by opening on quick-sell. The
     /// quick-sell flag is the second constructor argument: true for the counter and food-service
     /// types such as Bakery, Restaurant, Cafe, Juice, Pastry, Dairy, Hardware, SinglePhoneShop and
-    /// ReadyMealsKitchen, false elsewhere. Fashion and Books are listed explicitly with None, which
+    /// ReadyMealsKitchen, false elsewhere. Fashion and Bookshop are listed explicitly with None, which
     /// gives the same result as the fallback.
     /// </summary>
     public static BusinessTypeProfile Resolve(BusinessType type) => type switch
@@ -60,7 +60,7 @@ public static class BusinessTypeProfiles
                                        | BusinessCapabilities.ServiceJobs, false),
         BusinessType.Salon or BusinessType.Barbershop
             => new BusinessTypeProfile(BusinessCapabilities.ErpAppointments, false),
-        BusinessType.Tailoring or BusinessType.LaundryDryCleaning
+        BusinessType.Tailoring or BusinessType.Laundry
             or BusinessType.CarWashing or BusinessType.PrintingPress
             => new BusinessTypeProfile(BusinessCapabilities.NamedClients | BusinessCapabilities.ServiceJobs, false),
         BusinessType.DrivingSchool or BusinessType.BodyArt
@@ -71,7 +71,7 @@ public static class BusinessTypeProfiles
             => new BusinessTypeProfile(BusinessCapabilities.Rentals, false),
         BusinessType.Gym
             => new BusinessTypeProfile(BusinessCapabilities.Memberships, false),
-        BusinessType.Books
+        BusinessType.Bookshop
             => new BusinessTypeProfile(BusinessCapabilities.None, false),
         BusinessType.Computers
             => new BusinessTypeProfile(BusinessCapabilities.Serials, false),
@@ -90,7 +90,7 @@ public static class BusinessTypeProfiles
             => new BusinessTypeProfile(BusinessCapabilities.DiningTables, true),
         BusinessType.Cafe
             => new BusinessTypeProfile(BusinessCapabilities.DiningTables | BusinessCapabilities.KitchenDisplay, true),
-        BusinessType.Jewelry
+        BusinessType.Jewellery
             => new BusinessTypeProfile(BusinessCapabilities.Serials, false),
         BusinessType.CourierLastMile
             => new BusinessTypeProfile(BusinessCapabilities.CourierDispatch, false),

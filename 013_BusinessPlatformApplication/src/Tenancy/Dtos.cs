@@ -43,21 +43,21 @@ public static class StarterProfiles
     {
         Domain.Enums.BusinessType.Grocery =>
             ["Rice & Dal · চাল-ডাল", "Oil & Spices · তেল-মসলা", "Packaged food · প্যাকেট খাবার", "Soap & Toiletries · সাবান-প্রসাধনী", "Drinks · পানীয়"],
-        Domain.Enums.BusinessType.supermarket =>
+        Domain.Enums.BusinessType.SuperShop =>
             ["Groceries · মুদি", "Fresh food · তাজা পণ্য", "Household · গৃহস্থালি", "Personal care · পার্সোনাল কেয়ার", "Drinks · পানীয়"],
         Domain.Enums.BusinessType.Pharmacy =>
             ["Tablet & Capsule · ট্যাবলেট-ক্যাপসুল", "Syrup · সিরাপ", "Injection · ইনজেকশন", "Cream & Ointment · ক্রিম-মলম", "OTC & Baby care · ওটিসি ও শিশু"],
-        Domain.Enums.BusinessType.readymade =>
+        Domain.Enums.BusinessType.Fashion =>
             ["Men · ছেলেদের", "Women · মেয়েদের", "Kids · শিশুদের", "Fabric · থান কাপড়"],
         Domain.Enums.BusinessType.Electronics =>
             ["TV & Audio · টিভি-অডিও", "Home appliances · হোম অ্যাপ্লায়েন্স", "Fans & Lights · ফ্যান-লাইট", "Accessories · এক্সেসরিজ"],
-        Domain.Enums.BusinessType.mobile =>
+        Domain.Enums.BusinessType.MobileShop =>
             ["Phones · মোবাইল ফোন", "Accessories · এক্সেসরিজ", "Chargers & Cables · চার্জার-ক্যাবল", "Repair parts · রিপেয়ার পার্টস"],
         Domain.Enums.BusinessType.Hardware =>
             ["Tools · যন্ত্রপাতি", "Pipes & Fittings · পাইপ-ফিটিংস", "Locks & Hinges · তালা-কবজা", "Paint · রং", "Electrical · ইলেকট্রিক"],
-        Domain.Enums.BusinessType.beauty =>
+        Domain.Enums.BusinessType.Cosmetics =>
             ["Skin care · স্কিন কেয়ার", "Makeup · মেকআপ", "Hair care · হেয়ার কেয়ার", "Perfume · পারফিউম"],
-        Domain.Enums.BusinessType.food_general or Domain.Enums.BusinessType.cafe or Domain.Enums.BusinessType.Catering =>
+        Domain.Enums.BusinessType.FoodShop or Domain.Enums.BusinessType.Cafe or Domain.Enums.BusinessType.Catering =>
             ["Main dishes · মেইন ডিশ", "Snacks · নাস্তা", "Drinks · পানীয়", "Desserts · মিষ্টান্ন"],
         Domain.Enums.BusinessType.Bakery =>
             ["Bread · পাউরুটি", "Cake · কেক", "Biscuits · বিস্কুট", "Sweets · মিষ্টি"],
@@ -80,9 +80,9 @@ public static class StarterProfiles
         // Food-type businesses get a third chip: food_general, cafe, catering, bakery, restaurant
         // and sweets. Restaurant and sweets are included here even though CategoriesFor has no
         // branch for them, so those types get the bazar chip but an empty category list.
-        if (type is Domain.Enums.BusinessType.food_general or Domain.Enums.BusinessType.cafe
+        if (type is Domain.Enums.BusinessType.FoodShop or Domain.Enums.BusinessType.Cafe
             or Domain.Enums.BusinessType.Catering or Domain.Enums.BusinessType.Bakery
-            or Domain.Enums.BusinessType.Restaurant or Domain.Enums.BusinessType.sweets)
+            or Domain.Enums.BusinessType.Restaurant or Domain.Enums.BusinessType.SweetConfectionery)
             heads.Add(("বাজার · Daily bazar", "6000"));
         // Each call builds a fresh list, so callers can't change what later calls return. The
         // order stays fixed: salary, then transport, then bazar when it applies.

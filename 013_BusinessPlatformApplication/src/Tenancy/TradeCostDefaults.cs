@@ -30,7 +30,7 @@ public static class TradeCostDefaults
     /// <summary>The business types that get the trade-cost layout.</summary>
     public static bool OnFor(BusinessType? type) => type is
         BusinessType.Trader or BusinessType.AgriculturalProducerSupplier or BusinessType.ImportExport or BusinessType.Distributor or BusinessType.CreditSupplier or BusinessType.FreelanceService
-        or BusinessType.Wholesaler or BusinessType.CommissionAgent or BusinessType.Supplier or BusinessType.Contractor;
+        or BusinessType.Wholesale or BusinessType.CommissionAgent or BusinessType.Supplier or BusinessType.Contractor;
 
     /// <summary>The built-in starter set for a business type: an agricultural supplier adds truck hire
     /// and unloading on the sale side, an import/export shop adds C&amp;F, port and transport, and a

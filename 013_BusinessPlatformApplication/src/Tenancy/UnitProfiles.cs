@@ -40,13 +40,13 @@ public static class UnitProfiles
         BusinessType.Grocery => new(With(CountCore,
             [Bag, Bottle, Sachet, Carton, Hali, Kilogram, Gram, Litre, Millilitre]), Piece),
 
-        BusinessType.FishMeat => new(With(
+        BusinessType.MeatFish => new(With(
             [Kilogram, Gram, Maund, Piece, Dozen, Hali, Bundle, Bag, Crate, Carton]), Kilogram, Gram),
 
         BusinessType.Market => new(With(CountCore,
             [Pair, Bag, Bottle, Sachet, Carton, Hali, Kilogram, Gram, Litre, Millilitre]), Piece),
 
-        BusinessType.GeneralStore => new(With(CountCore,
+        BusinessType.General => new(With(CountCore,
             [Pair, Bottle, Bag, Kilogram, Gram, Litre, Millilitre, Meter]), Piece),
 
         BusinessType.Paper => new(With(CountCore,
@@ -67,10 +67,10 @@ public static class UnitProfiles
         BusinessType.Hardware => new(With(CountCore,
             [Pair, Kilogram, Gram, Ton, Meter, Foot, Inch, Bundle, Bag, Roll, Sheet, Litre, Millilitre]), Piece),
 
-        BusinessType.BuildingMaterial => new(With(
+        BusinessType.BuildingMaterials => new(With(
             [Piece, Bag, Bundle, Ton, Kilogram, Gram, Maund, CubicFoot, Foot, Meter, SquareFoot, Sheet]), Ton, Kilogram),
 
-        BusinessType.Printing => new(With(CountCore,
+        BusinessType.PrintingPress => new(With(CountCore,
             [SquareFoot, SquareMeter, Meter, Foot, Carton, Bag, Kilogram]), Piece),
 
         BusinessType.Restaurant => new(With(
@@ -94,19 +94,19 @@ public static class UnitProfiles
         BusinessType.Consultancy => new(With(
             [Service, Session, Hour, Day, Month, Person, Piece]), Service),
 
-        BusinessType.BeautyParlour => new(With(
+        BusinessType.Salon => new(With(
             [Service, Session, Hour, Person, Piece, Bottle, Tube, Sachet, Millilitre, Gram]), Service),
 
         BusinessType.Clinic => new(With(
             [Session, Person, Hour, Test, Piece, Service]), Session),
 
-        BusinessType.DiagnosticLab => new(With(
+        BusinessType.Diagnostics => new(With(
             [Test, Sample, Person, Session, Piece]), Test),
 
         BusinessType.Transport => new(With(
             [Trip, Seat, Person, Kilometer, Day, Hour, Kilogram, Service]), Trip),
 
-        BusinessType.TravelAgency => new(With(
+        BusinessType.Travel => new(With(
             [Person, Trip, Seat, Night, Day, Service]), Person),
 
         BusinessType.MobileBanking => new(With(
@@ -157,7 +157,7 @@ public static class UnitProfiles
         BusinessType.DigitalCommerce => new(With(
             [Service, Piece, Copy, Sheet, Ream, Packet, Box, Roll, SquareFoot]), Piece),
 
-        BusinessType.EducationInstitute => new(With(
+        BusinessType.Education => new(With(
             [Month, Session, Hour, Person, Service, Piece]), Month),
 
         BusinessType.StudyPrepCenter => new(With(
@@ -166,10 +166,10 @@ public static class UnitProfiles
         BusinessType.Handicraft => new(With(
             [Piece, Pair, Set, Kilogram, Service]), Piece),
 
-        BusinessType.Vehicle => new(With(
+        BusinessType.VehicleShowroom => new(With(
             [Piece, Set, Pair, Litre]), Piece),
 
-        BusinessType.VegetableFruit => new(With(
+        BusinessType.FruitsVegetables => new(With(
             [Kilogram, Gram, Maund, Piece, Dozen, Hali, Crate, Litre, Bag]), Kilogram, Gram),
 
         BusinessType.SweetConfectionery => new(With(
@@ -184,7 +184,7 @@ public static class UnitProfiles
         BusinessType.Optical => new(With(
             [Piece, Pair, Set, Box, Bottle, Service]), Piece),
 
-        BusinessType.Electrical => new(With(CountCore,
+        BusinessType.ElectricalGoods => new(With(CountCore,
             [Meter, Foot, Yard, Roll, Pair, Carton]), Piece),
 
         BusinessType.FuelStation => new(With(
@@ -199,7 +199,7 @@ public static class UnitProfiles
         BusinessType.ColdStorage => new(With(
             [Bag, Maund, Kilogram, Ton, Month, Day, Service]), Bag),
 
-        BusinessType.Telecom => new(With(
+        BusinessType.TelecomFranchise => new(With(
             [Piece, Transaction, Service, Box, Packet]), Piece),
 
         BusinessType.PetFood => new(With(CountCore,

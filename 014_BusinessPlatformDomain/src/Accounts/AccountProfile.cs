@@ -11,6 +11,12 @@ public class AccountProfile : AuditableEntity
     public string? PreferredLocale { get; set; }
     public bool MarketingOptIn { get; set; }
     public DateTimeOffset? MarketingUnsubscribedAtUtc { get; set; }
+
+    // Derived, not stored.
+    public bool IsEmailVerified => EmailVerifiedAtUtc != null;
+    public bool IsPhoneVerified => PhoneVerifiedAtUtc != null;
+    /// <summary>Verified through either channel.</summary>
+    public bool IsVerified => IsEmailVerified || IsPhoneVerified;
 }
 /// <summary>
 /// Only the hash of the token is stored. A token counts as used once ConsumedAtUtc is set, and as
@@ -23,4 +29,5 @@ public class EmailVerificationToken : AuditableEntity
     public string TokenHash { get; set; } = default!;
     public DateTimeOffset ExpiresAtUtc { get; set; }
     public DateTimeOffset? ConsumedAtUtc { get; set; }
+    public bool IsConsumed => ConsumedAtUtc != null;
 }

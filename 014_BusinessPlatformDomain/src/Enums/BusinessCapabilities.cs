@@ -24,5 +24,22 @@ public enum BusinessCapabilities
     Booking           = 1 << 11,
     MedicineCatalog   = 1 << 12,
     ReturnableContainers = 1 << 13,
-    VanSales          = 1 << 14
+    VanSales          = 1 << 14,
+    NamedClients      = 1 << 15,
+    FreshNotes        = 1 << 16,
+    ServiceJobs       = 1 << 17,
+    ModelCatalog      = 1 << 18,
+    DiningTables      = 1 << 19,
+    KitchenDisplay    = 1 << 20,
+    ErpAppointments   = 1 << 21,
+    Vehicles          = 1 << 22,
+    Rentals           = 1 << 23,
+    Prescriptions     = 1 << 24,
+    Memberships       = 1 << 25,
+    CourierDispatch   = 1 << 26,
+
+    /// <summary>The names the business-type profiles use for the tracking flags.</summary>
+    Expiry            = TracksExpiry,
+    Batches           = TracksBatch,
+    Serials           = TracksSerials
 }

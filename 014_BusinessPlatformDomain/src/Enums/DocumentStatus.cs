@@ -11,5 +11,8 @@ public enum DocumentStatus
     Paid = 3,
     Cancelled = 9,
     Returned = 10,
-    PartiallyReturned = 11
+    PartiallyReturned = 11,
+    /// <summary>Other names the posting code uses for the same states.</summary>
+    Posted = Confirmed,
+    Voided = Cancelled
 }

@@ -10,5 +10,7 @@ public enum FinancialAccountType
     MobileWallet,
     Card,
     // Agent-banking float subledger.
-    MobileRecharge
+    MobileRecharge,
+    /// <summary>The name the float and cash-floor code uses for the same subledger.</summary>
+    Recharge = MobileRecharge
 }

@@ -43,4 +43,5 @@ public class OtpChallenge : AuditableEntity
     /// Set on successful use, so the same code can't be used twice.
     /// </summary>
     public DateTimeOffset? ConsumedAtUtc { get; set; }
+    public bool IsConsumed => ConsumedAtUtc != null;
 }

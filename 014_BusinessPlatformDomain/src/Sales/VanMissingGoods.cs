@@ -8,5 +8,7 @@ public enum VanMissingGoods
     /// ChargeToSr is 0, so it applies whenever no choice is stored.
     /// </summary>
     ChargeToSr = 0,
-    WriteOff = 1
+    WriteOff = 1,
+    /// <summary>Counted as sold by the SR: valued into the trip's sales.</summary>
+    Sellable = 2
 }
