@@ -60,7 +60,7 @@ public sealed class PolicyEvaluator : IPolicyEvaluator
     {
         // No policies → allowed.
         if (policies == null || policies.Count == 0)
-            return new PolicyEvaluationResult(PolicyDecision.Allowed, Array.Empty<string>(), Array.Empty<string>());
+            return new PolicyEvaluationResult(PolicyDecision.Allow, Array.Empty<string>(), Array.Empty<string>());
 
         var denies = new List<string>();
         var allows = new List<string>();
@@ -96,8 +96,8 @@ public sealed class PolicyEvaluator : IPolicyEvaluator
 
         // Any matching deny wins; otherwise if any allow failed to match, deny.
         var decision = (denies.Count > 0 || allows.Count > 0)
-            ? PolicyDecision.Denied
-            : PolicyDecision.Allowed;
+            ? PolicyDecision.Deny
+            : PolicyDecision.Allow;
 
         // The lists are returned even when the decision is Allowed; they are empty in that case.
         return new PolicyEvaluationResult(decision, denies, allows);

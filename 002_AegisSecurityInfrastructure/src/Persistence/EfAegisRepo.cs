@@ -26,7 +26,7 @@ public sealed class EfAegisRepo : IAegisRepo
 
     // ---- Users ----
 
-    public Task<AegisUser> GetUserAsync(Guid id, CancellationToken ct = default) =>
+    public Task<AegisUser?> GetUserAsync(Guid id, CancellationToken ct = default) =>
         _db.Users
             .Include(u => u.UserRoles)
             .ThenInclude(ur => ur.Role)
@@ -34,13 +34,13 @@ public sealed class EfAegisRepo : IAegisRepo
             .Include(u => u.UserClaims)
             .FirstOrDefaultAsync(u => u.Id == id, ct);
 
-    public Task<AegisUser> GetUserByNormalizedNameAsync(string normalizedName, CancellationToken ct = default) =>
+    public Task<AegisUser?> GetUserByNormalizedNameAsync(string normalizedName, CancellationToken ct = default) =>
         _db.Users
             .Include(u => u.UserRoles)
             .ThenInclude(ur => ur.Role)
             .FirstOrDefaultAsync(u => u.NormalizedUserName == normalizedName, ct);
 
-    public Task<AegisUser> GetUserByNormalizedEmailAsync(string normalizedEmail, CancellationToken ct = default) =>
+    public Task<AegisUser?> GetUserByNormalizedEmailAsync(string normalizedEmail, CancellationToken ct = default) =>
         _db.Users
             .Include(u => u.UserRoles)
             .ThenInclude(ur => ur.Role)
@@ -50,7 +50,7 @@ public sealed class EfAegisRepo : IAegisRepo
     /// IgnoreQueryFilters is needed because soft-deleted users are otherwise filtered out. The
     /// IsDeleted check limits the result to them.
     /// </summary>
-    public Task<AegisUser> GetDeletedUserByNormalizedNameAsync(string normalizedName, CancellationToken ct = default) =>
+    public Task<AegisUser?> GetDeletedUserByNormalizedNameAsync(string normalizedName, CancellationToken ct = default) =>
         _db.Users.IgnoreQueryFilters().FirstOrDefaultAsync(u => u.IsDeleted && u.NormalizedUserName == normalizedName, ct);
 
     public async Task AddUserAsync(AegisUser user, CancellationToken ct = default) =>
@@ -64,7 +64,7 @@ public sealed class EfAegisRepo : IAegisRepo
         return Task.CompletedTask;
     }
 
-    public async Task<IReadOnlyList<AegisUser>> ListUsersAsync(int skip, int take, string search, CancellationToken ct = default)
+    public async Task<IReadOnlyList<AegisUser>> ListUsersAsync(int skip, int take, string? search, CancellationToken ct = default)
     {
         IQueryable<AegisUser> q = _db.Users.AsNoTracking().Include(u => u.UserRoles).ThenInclude(ur => ur.Role);
         if (!string.IsNullOrWhiteSpace(search))
@@ -80,7 +80,7 @@ public sealed class EfAegisRepo : IAegisRepo
 
     // ---- Roles ----
 
-    public Task<AegisRole> GetRoleAsync(Guid id, CancellationToken ct = default) =>
+    public Task<AegisRole?> GetRoleAsync(Guid id, CancellationToken ct = default) =>
         _db.Roles
             .Include(r => r.RolePermissions)
             .ThenInclude(rp => rp.Permission)
@@ -90,7 +90,7 @@ public sealed class EfAegisRepo : IAegisRepo
     /// The name is upper-cased here, so callers pass the display name rather than the normalized
     /// one.
     /// </summary>
-    public Task<AegisRole> GetRoleByNameAsync(string name, CancellationToken ct = default) =>
+    public Task<AegisRole?> GetRoleByNameAsync(string name, CancellationToken ct = default) =>
         _db.Roles.FirstOrDefaultAsync(r => r.NormalizedName == name.ToUpperInvariant(), ct);
 
     public async Task<IReadOnlyList<AegisRole>> ListRolesAsync(CancellationToken ct = default) =>
@@ -119,10 +119,10 @@ public sealed class EfAegisRepo : IAegisRepo
 
     // ---- Permissions ----
 
-    public Task<AegisPermission> GetPermissionAsync(Guid id, CancellationToken ct = default) =>
+    public Task<AegisPermission?> GetPermissionAsync(Guid id, CancellationToken ct = default) =>
         _db.Permissions.FirstOrDefaultAsync(p => p.Id == id, ct);
 
-    public Task<AegisPermission> GetPermissionByNameAsync(string name, CancellationToken ct = default) =>
+    public Task<AegisPermission?> GetPermissionByNameAsync(string name, CancellationToken ct = default) =>
         _db.Permissions.FirstOrDefaultAsync(p => p.Name == name, ct);
 
     public async Task<IReadOnlyList<AegisPermission>> ListPermissionsAsync(CancellationToken ct = default) =>
@@ -181,10 +181,10 @@ public sealed class EfAegisRepo : IAegisRepo
     public async Task<IReadOnlyList<AegisModule>> ListModulesAsync(CancellationToken ct = default) =>
         await _db.Modules.AsNoTracking().OrderBy(m => m.Order).ThenBy(m => m.Name).ToListAsync(ct);
 
-    public Task<AegisModule> GetModuleAsync(Guid id, CancellationToken ct = default) =>
+    public Task<AegisModule?> GetModuleAsync(Guid id, CancellationToken ct = default) =>
         _db.Modules.FirstOrDefaultAsync(m => m.Id == id, ct);
 
-    public Task<AegisModule> GetModuleByNameAsync(string name, CancellationToken ct = default) =>
+    public Task<AegisModule?> GetModuleByNameAsync(string name, CancellationToken ct = default) =>
         _db.Modules.FirstOrDefaultAsync(m => m.Name == name, ct);
 
     public async Task AddModuleAsync(AegisModule module, CancellationToken ct = default) =>
@@ -214,7 +214,7 @@ public sealed class EfAegisRepo : IAegisRepo
             .ThenInclude(mr => mr.Role)
             .OrderBy(m => m.Order).ToListAsync(ct);
 
-    public Task<AegisMenu> GetMenuAsync(Guid id, CancellationToken ct = default) =>
+    public Task<AegisMenu?> GetMenuAsync(Guid id, CancellationToken ct = default) =>
         _db.Menus
             .Include(m => m.MenuPermissions)
             .Include(m => m.MenuRoles)
@@ -261,7 +261,7 @@ public sealed class EfAegisRepo : IAegisRepo
             .Include(r => r.RouteRoles)
             .OrderBy(r => r.Template).ToListAsync(ct);
 
-    public Task<AegisRoute> GetRouteAsync(Guid id, CancellationToken ct = default) =>
+    public Task<AegisRoute?> GetRouteAsync(Guid id, CancellationToken ct = default) =>
         _db.Routes
             .Include(r => r.RoutePermissions)
             .Include(r => r.RouteRoles)
@@ -368,7 +368,7 @@ public sealed class EfAegisRepo : IAegisRepo
 
     // ---- Refresh tokens ----
 
-    public Task<RefreshToken> GetRefreshTokenAsync(string tokenHash, CancellationToken ct = default) =>
+    public Task<RefreshToken?> GetRefreshTokenAsync(string tokenHash, CancellationToken ct = default) =>
         _db.RefreshTokens.FirstOrDefaultAsync(t => t.TokenHash == tokenHash, ct);
 
     /// <summary>
@@ -505,7 +505,7 @@ public sealed class EfAegisRepo : IAegisRepo
     }
 
     /// <summary>Looks up an external login bind by provider/key.</summary>
-    public Task<ExternalLogin> GetExternalLoginAsync(string provider, string providerKey, CancellationToken ct = default) =>
+    public Task<ExternalLogin?> GetExternalLoginAsync(string provider, string providerKey, CancellationToken ct = default) =>
         _db.ExternalLogins.FirstOrDefaultAsync(e => e.Provider == provider && e.ProviderKey == providerKey, ct);
 
     /// <summary>Adds an external login bind.</summary>
@@ -546,12 +546,12 @@ public sealed class EfAegisRepo : IAegisRepo
             .OrderBy(p => p.Priority).ThenBy(p => p.Name)
             .ToListAsync(ct);
 
-    public Task<AegisPolicy> GetPolicyAsync(Guid id, CancellationToken ct = default) =>
+    public Task<AegisPolicy?> GetPolicyAsync(Guid id, CancellationToken ct = default) =>
         _db.Policies
             .Include(p => p.Rules.OrderBy(r => r.Order))
             .FirstOrDefaultAsync(p => p.Id == id, ct);
 
-    public Task<AegisPolicy> GetPolicyByNameAsync(string name, CancellationToken ct = default) =>
+    public Task<AegisPolicy?> GetPolicyByNameAsync(string name, CancellationToken ct = default) =>
         _db.Policies
             .Include(p => p.Rules.OrderBy(r => r.Order))
             .FirstOrDefaultAsync(p => p.Name == name, ct);

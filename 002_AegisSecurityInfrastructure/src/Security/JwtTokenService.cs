@@ -209,7 +209,7 @@ public sealed class JwtTokenService : ITokenService
             if (ur.ExpiresAt is { } exp && exp <= now) continue;
             claims.Add(new Claim("role", ur.Role.Name));
         }
-        if (_opts.Jwt.PermissionEncoding == PermissionEncoding.Bitset)
+        if (_opts.Jwt.PermissionEncoding == PermissionEncoding.Bitmap)
         {
             claims.Add(new Claim("perm", Convert.ToBase64String(effective.ToBytes())));
         }

@@ -80,7 +80,7 @@ public sealed class SigningKeyProvider : ISigningKeyProvider, IDisposable
     }
 
     /// <summary>Returns (active, kid).</summary>
-    public (SigningCredentials credentials, string kid) GetActiveSigning() => (_active, _kid);
+    public (SigningCredentials Credentials, string KeyId) GetActiveSigning() => (_active, _kid);
     /// <summary>
     /// The previous RSA key, when present, follows the active one here, so the active key is tried
     /// first.

@@ -80,7 +80,7 @@ public sealed class AegisAuditMiddleware
             var row = new AuditLog
             {
                 Id         = Guid.NewGuid(),
-                Action     = AuditAction.Custom,
+                Action     = AuditAction.Other,
                 ActionName = $"{ctx.Request.Method} {ctx.Request.Path}",
                 ActorId    = ctx.User.GetUserId(),
                 ActorName  = ctx.User.GetUserName(),
