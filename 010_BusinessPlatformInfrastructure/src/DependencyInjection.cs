@@ -151,7 +151,7 @@ public static class DependencyInjection
         });
 
         services.AddScoped<INumberingService, NumberingService>();
-        services.AddScoped<IBranchAccess, BranchAccess>();
+        services.AddScoped<IBranchAccess, Services.BranchAccess>();
         services.AddScoped<IBranchService, BranchService>();
         services.AddScoped<ICounterService, CounterService>();
         services.AddScoped<IManualPayMethodStore, ManualPayMethodStore>();

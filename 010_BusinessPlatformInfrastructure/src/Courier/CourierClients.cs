@@ -3,7 +3,6 @@ namespace BusinessPlatform.Infrastructure.Courier;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using BusinessPlatform.Application.Couriers;
 
 /// <summary>
 /// Failure that is safe to show: status + the courier's own message, never an
@@ -32,7 +31,7 @@ internal sealed class CourierApiException : Exception
 
 internal sealed record CourierScore(
     int? Total, int? Delivered, int? DeliveryRatio,
-    string? Rating, int? Reports);
+    string? Rating, int? Reports = null);
 
 internal sealed record CourierBooking(
     string ConsignmentId, string TrackingCode,

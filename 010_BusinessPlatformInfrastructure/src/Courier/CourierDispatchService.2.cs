@@ -19,13 +19,13 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
     private sealed record CachedScore(CourierScore? Score);
 
     /// <summary>A carrier's webhook: an unknown reference stores nothing and still acknowledges.</summary>
-    public async Task<(int Status, IReadOnlyDictionary<string, string> Headers)> HandleWebhookAsync(
+    public async Task<(int Status, IReadOnlyDictionary<string, string> Body)> HandleWebhookAsync(
         CourierProvider provider, Guid accountId, string? bearerOrSignature, string? queryToken,
         string body, CancellationToken ct)
     {
         // Query filters are bypassed because the account is looked up by id alone. Matching the
         // provider too means an id belonging to another carrier answers 404.
-        CourierAccount? account = await srx.CourierAccounts.IgnoreQueryFilters().AsNoTracking()
+        CourierAccount? account = await _db.CourierAccounts.IgnoreQueryFilters().AsNoTracking()
             .FirstOrDefaultAsync(a => a.Id == accountId && a.Provider == provider, ct);
         if (account is null) return (404, NoHeaders);
         System.Text.Json.Nodes.JsonObject? json;
@@ -36,7 +36,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
         if (json is null) return (400, NoHeaders);
 
         // The token goes in exactly as read — Redx's `?token=` first, else the header — and an absent one just fails the comparison.
-        string? token = provider == CourierProvider.Redx ? queryToken ?? bearerOrSignature : bearerOrSignature;
+        string? token = provider == CourierProvider.RedX ? queryToken ?? bearerOrSignature : bearerOrSignature;
         if (!CourierSecrets.SameToken(token, account.WebhookToken)) return (401, NoHeaders);
 
         // Pathao's registration handshake carries no shape or reference, so it is answered before extraction, echoing the stored secret.
@@ -54,7 +54,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
                 CourierHttp.Str(json["merchant_order_id"]),
                 CourierHttp.Str(json["order_status_slug"]) ?? CourierHttp.Str(json["order_status"])
                     ?? CourierHttp.Str(json["event"])),
-            CourierProvider.Redx => (CourierHttp.Str(json["tracking_number"]),
+            CourierProvider.RedX => (CourierHttp.Str(json["tracking_number"]),
                 CourierHttp.Str(json["invoice_number"]), CourierHttp.Str(json["status"])),
             _ => ((string?)null, (string?)null, (string?)null)
         };
@@ -64,10 +64,10 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
         Guid biz = account.BusinessId;
         // The business and carrier are both part of the match, so the same consignment number used
         // by another shop or another carrier is never updated.
-        Domain.Courier.CourierConsignment? row = key is null ? null : await srx.CourierConsignments.IgnoreQueryFilters()
+        Domain.Courier.CourierConsignment? row = key is null ? null : await _db.CourierConsignments.IgnoreQueryFilters()
             .FirstOrDefaultAsync(c => c.BusinessId == biz && c.Courier == provider && c.ConsignmentKey == key, ct);
         // A miss on the canonical key still tries the reference, so a row recorded under it is found rather than left unmatched.
-        row ??= string.IsNullOrEmpty(reference) ? null : await srx.CourierConsignments.IgnoreQueryFilters()
+        row ??= string.IsNullOrEmpty(reference) ? null : await _db.CourierConsignments.IgnoreQueryFilters()
             .FirstOrDefaultAsync(c => c.BusinessId == biz && c.Courier == provider && c.InvoiceNo == reference, ct);
         // The carrier still gets 200 here even though nothing was stored.
         if (row is null)
@@ -76,7 +76,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
         Apply(row, status);
         // The status is saved before propagation, so it stays saved even if updating the sale
         // throws.
-        await srx.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         // The sale update runs with the account's business set as the tenant. The override ends
         // when this statement completes.
         using (TenantOverride.Begin(biz))
@@ -112,7 +112,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
         {
             IPaymentService payments = sp.GetRequiredService<IPaymentService>();
             Result<FinancialAccountDto> created = await payments.CreateAccountAsync(
-                new SaveFinancialAccount(name, FinancialAccountType.MobileBanking, null, 0m, false, true, null, false, null, null), ct);
+                new SaveFinancialAccount(name, FinancialAccountType.MobileWallet, null, 0m, false, true, null, false, null, null), ct);
             // On failure, nothing is remembered, so the next call tries again.
             if (created.IsFailure) return null;
             named = created.Value.Id;
@@ -136,7 +136,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
     private static readonly IReadOnlyDictionary<string, string> NoHeaders = new Dictionary<string, string>();
 
     /// <summary>A blank typed value falls back to the saved one.</summary>
-    internal static string? Name(string? typed, string? saved) => string.IsNullOrWhiteSpace(typed) ? saved : typed.Trim();
+    internal static string? Keep(string? typed, string? saved) => string.IsNullOrWhiteSpace(typed) ? saved : typed.Trim();
 
     private sealed class FlatDeliveryRow
     {

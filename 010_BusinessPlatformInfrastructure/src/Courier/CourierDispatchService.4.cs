@@ -3,10 +3,8 @@ using BusinessPlatform.Application.Courier;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Courier;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Exceptions;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Infrastructure.Commerce;
 using BusinessPlatform.Infrastructure.Persistence;
 using BusinessPlatform.Infrastructure.Tenancy;
 using BusinessPlatform.Sms;
@@ -14,16 +12,14 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Courier;
 
-public sealed partial class CourierDispatchService(
-    AppDbContext db, TenantContext tenant, ICourierClientFactory clientFactory,
-    SmsDispatcher sms, TimeProvider clock) : ICourierDispatchService
+public sealed partial class CourierDispatchService : ICourierDispatchService
 {
     /// <summary>
     /// Builds one page of the dispatch screen plus the summary counts. The summary ignores the tab,
     /// the search and the paging, so its counts stay the same while the user switches tabs or types
     /// a search.
     /// </summary>
-    public async Task<Result<DeliveryPageDto>> GetDispatchListAsync(DeliveryQuery query, CancellationToken ct)
+    public async Task<Result<DeliveryPageDto>> DeliveriesAsync(DeliveryQuery query, CancellationToken ct)
     {
         // A non-null gate result ends the request early, before any query runs.
         var gate = await GateAsync(ct);
@@ -46,8 +42,8 @@ public sealed partial class CourierDispatchService(
         // Dispatched "matrix" = courier-side counts, over the same date window and Courier filter but NOT the
         // search (a table filter, not segmentation). Invoice side is "to send".
         var matrixUndisp = db.SalesInvoices.AsNoTracking()
-            .Where(inv => inv.DeliveryStage != null && inv.DeliveryStage < DeliveryStage.SentToCourier && inv.Status != InvoiceStatus.Void
-                          && !db.CourierConsignments.Any(c => c.MatchedInvoiceId == inv.Id && c.Outcome != CourierOutcome.AttemptedFailed && c.Outcome != CourierOutcome.ReturnedToSender));
+            .Where(inv => inv.DeliveryStage != null && inv.DeliveryStage < DeliveryStage.SentToCourier && inv.Status != DocumentStatus.Cancelled
+                          && !db.CourierConsignments.Any(c => c.MatchedInvoiceId == inv.Id && c.Outcome != CourierOutcome.Cancelled && c.Outcome != CourierOutcome.Returned));
         // The inner join drops consignments whose invoice no longer exists, so the counts agree
         // with the rows the table can show.
         var matrixLive = from c in db.CourierConsignments.AsNoTracking()
@@ -68,7 +64,7 @@ public sealed partial class CourierDispatchService(
         var matrixRows = await matrixUndisp
             .Select(_ => new { Tab = 1, Cod = 0m })
             .Concat(matrixLive
-                .Select(x => new { Tab = x.c.Outcome == CourierOutcome.DeliveredConfirmed ? 3 : (x.c.Outcome == CourierOutcome.ReturnedToSender || x.c.Outcome == CourierOutcome.AttemptedFailed || x.c.Outcome == CourierOutcome.Void ? 4 : 2), Cod = (x.c.Outcome != CourierOutcome.DeliveredConfirmed && x.c.Outcome != CourierOutcome.ReturnedToSender && x.c.Outcome != CourierOutcome.AttemptedFailed && x.c.Outcome != CourierOutcome.Void) ? x.c.CodAmount : 0m }))
+                .Select(x => new { Tab = x.c.Outcome == CourierOutcome.Delivered ? 3 : (x.c.Outcome == CourierOutcome.Returned || x.c.Outcome == CourierOutcome.Cancelled || x.c.Outcome == CourierOutcome.Reversed ? 4 : 2), Cod = (x.c.Outcome != CourierOutcome.Delivered && x.c.Outcome != CourierOutcome.Returned && x.c.Outcome != CourierOutcome.Cancelled && x.c.Outcome != CourierOutcome.Reversed) ? x.c.CodAmount : 0m }))
             .GroupBy(_ => 1)
             .Select(g => new DeliverySummaryDto(
                 g.Count(x => x.Tab == 1),
@@ -83,8 +79,8 @@ public sealed partial class CourierDispatchService(
 
         // Pipeline A — undispatched invoices, via the (data-independent) delivery stage.
         var undisp = db.SalesInvoices.AsNoTracking()
-            .Where(inv => inv.DeliveryStage != null && inv.DeliveryStage < DeliveryStage.SentToCourier && inv.Status != InvoiceStatus.Void
-                          && !db.CourierConsignments.Any(c => c.MatchedInvoiceId == inv.Id && c.Outcome != CourierOutcome.AttemptedFailed && c.Outcome != CourierOutcome.ReturnedToSender));
+            .Where(inv => inv.DeliveryStage != null && inv.DeliveryStage < DeliveryStage.SentToCourier && inv.Status != DocumentStatus.Cancelled
+                          && !db.CourierConsignments.Any(c => c.MatchedInvoiceId == inv.Id && c.Outcome != CourierOutcome.Cancelled && c.Outcome != CourierOutcome.Returned));
 
         // Pipeline B — live consignments, narrowed to the tab and joined to the invoice they match.
         var cons = db.CourierConsignments.AsNoTracking().Where(c => c.MatchedInvoiceId != null);
@@ -94,16 +90,16 @@ public sealed partial class CourierDispatchService(
         switch (tab)
         {
             case "on-the-way":
-                cons = cons.Where(c => c.Outcome != CourierOutcome.DeliveredConfirmed &&
-                    c.Outcome != CourierOutcome.ReturnedToSender && c.Outcome != CourierOutcome.AttemptedFailed &&
-                    c.Outcome != CourierOutcome.Void);
+                cons = cons.Where(c => c.Outcome != CourierOutcome.Delivered &&
+                    c.Outcome != CourierOutcome.Returned && c.Outcome != CourierOutcome.Cancelled &&
+                    c.Outcome != CourierOutcome.Reversed);
                 break;
             case "delivered":
-                cons = cons.Where(c => c.Outcome == CourierOutcome.DeliveredConfirmed);
+                cons = cons.Where(c => c.Outcome == CourierOutcome.Delivered);
                 break;
             case "returned":
-                cons = cons.Where(c => c.Outcome == CourierOutcome.ReturnedToSender ||
-                    c.Outcome == CourierOutcome.AttemptedFailed || c.Outcome == CourierOutcome.Void);
+                cons = cons.Where(c => c.Outcome == CourierOutcome.Returned ||
+                    c.Outcome == CourierOutcome.Cancelled || c.Outcome == CourierOutcome.Reversed);
                 break;
         }
         if (provider is not null)

@@ -9,25 +9,25 @@ namespace BusinessPlatform.Infrastructure.Courier;
 public sealed partial class CourierDispatchService : ICourierDispatchService
 {
     /// <inheritdoc/>
-    public async Task<Result<FraudCheckDto>> CheckAsync(string phone, CancellationToken ct)
+    public async Task<Result<FraudCheckDto>> FraudCheckAsync(string phone, CancellationToken ct)
     {
         if (await GateAsync(ct) is { } denied) return denied;
         var resolved = CourierImportService.ResolvePhone(phone);
         if (resolved is null || !resolved.Value.Valid)
             return Error.Validation("Enter an 11-digit mobile number.");
-        var p = resolved.Value.Normalized;
+        var p = resolved.Value.Number;
 
         // consignment counts for this number, over finished deliveries only:
         // delivered versus returned or cancelled.
         var counts = await db.CourierConsignments.AsNoTracking().Where(c => c.PhoneNormalized == p).GroupBy(_ => 1)
             .Select(g => new
             {
-                Total = g.Count(c => c.Outcome == CourierConsignmentOutcome.Delivered
-                    || c.Outcome == CourierConsignmentOutcome.Returned
-                    || c.Outcome == CourierConsignmentOutcome.Cancelled),
-                Delivered = g.Count(c => c.Outcome == CourierConsignmentOutcome.Delivered),
-                Returned = g.Count(c => c.Outcome == CourierConsignmentOutcome.Returned
-                    || c.Outcome == CourierConsignmentOutcome.Cancelled),
+                Total = g.Count(c => c.Outcome == CourierOutcome.Delivered
+                    || c.Outcome == CourierOutcome.Returned
+                    || c.Outcome == CourierOutcome.Cancelled),
+                Delivered = g.Count(c => c.Outcome == CourierOutcome.Delivered),
+                Returned = g.Count(c => c.Outcome == CourierOutcome.Returned
+                    || c.Outcome == CourierOutcome.Cancelled),
             })
             .SingleOrDefaultAsync(ct);
 
@@ -36,10 +36,13 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
         var scores = (await Task.WhenAll(accounts.Select(a => (a, creds: CredsOf(a))).Where(t => CanCheck(t.creds.Provider) && t.creds.Valid)
             .Select(t => ScoreSafeAsync(t.a, biz, t.creds, p, ct)))).Where(s => s is not null).ToList()!;
 
-        var pooledRate = scores.Count == 0 ? (int?)null
-            : (int)Math.Round(scores.Sum(s => (decimal)s!.DeliveryRate!.Value) / scores.Sum(s => (decimal)s!.Delivered));
-        var pooledCount = scores.Sum(s => s!.Delivered);
-        var worstRate = scores.Count == 0 ? (int?)null : scores.Min(s => s!.DeliveryRate!.Value);
+        // The pooled rate weighs each courier's ratio by the parcels it counted (one when it gives
+        // no count); the count is every fraud report the couriers hold for the number.
+        var rated = scores.Where(s => s!.DeliveryRatio is not null).ToList();
+        var pooledRate = rated.Count == 0 ? (int?)null
+            : (int)Math.Round(rated.Sum(s => (decimal)s!.DeliveryRatio!.Value * Math.Max(1, s.Total ?? 1)) / rated.Sum(s => (decimal)Math.Max(1, s!.Total ?? 1)));
+        var pooledCount = scores.Sum(s => s!.Reports ?? 0);
+        var worstRate = rated.Count == 0 ? (int?)null : rated.Min(s => s!.DeliveryRatio!.Value);
         (int total, int delivered, int returned) = (counts?.Total ?? 0, counts?.Delivered ?? 0, counts?.Returned ?? 0);
         var risk = total == 0 && pooledRate is null ? "unknown"
             : pooledCount > 0 ? "high"

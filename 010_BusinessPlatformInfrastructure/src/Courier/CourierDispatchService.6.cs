@@ -22,17 +22,16 @@ namespace BusinessPlatform.Infrastructure.Courier;
 /// <c>Returned</c> ⇒ Returned. A sale with no delivery stage yet only receives the delivered load's COD.
 /// Advisory and best-effort: a failure here is logged and left for the owner to set.
 /// </summary>
-public sealed partial class CourierDispatchService(IServiceScopeFactory scopes, ILogger<CourierDispatchService> logger)
-    : ICourierDispatchService
+public sealed partial class CourierDispatchService : ICourierDispatchService
 {
-    public async Task CarryStatusToSaleAsync(CourierConsignment row, CancellationToken ct)
+    private async Task PropagateToSaleAsync(CourierConsignment row, CancellationToken ct)
     {
         // Only consignments matched to a sale carry — firm stock/suspense matches don't touch one.
         if (row.MatchedInvoiceId is not { } invoiceId) return;
         // New vocabulary (P44): Ready ⇒ OUT_FOR_DELIVERY, Delivered ⇒ DELIVERED, Returned ⇒ RETURNED.
         var stage = row.Outcome switch
         {
-            CourierOutcome.Ready => DeliveryStage.OutForDelivery,
+            CourierOutcome.OutForDelivery => DeliveryStage.OutForDelivery,
             CourierOutcome.Delivered => DeliveryStage.Delivered,
             CourierOutcome.Returned => DeliveryStage.Returned,
             _ => (DeliveryStage?)null
@@ -74,11 +73,10 @@ public sealed partial class CourierDispatchService(IServiceScopeFactory scopes, 
                 if (collection is null) return;
                 var today = (await TimeZoneResolver.TodayAsync(db, ct)).Date;
                 var paid = await sp.GetRequiredService<IPaymentService>().CreateAsync(
-                    new CreatePayment(PaymentDirection.Receive, collection.Value, PaymentMethod.CashOnDelivery, today, cod,
-                        PartyId: current.PartyId, Reference: null, Remarks: $"Collected on delivery — {current.Number}",
+                    new CreatePayment(PaymentDirection.In, collection.Value, PaymentMethod.CashOnDelivery, today, cod,
+                        PartyId: current.PartyId, Reference: null, Note: $"Collected on delivery — {current.Number}",
                         Allocations: [new PaymentAllocationInput(AllocationTargetType.SalesInvoice, invoiceId, cod)],
-                        CourierConsignmentId: row.Id,
-                        OwnerTopUp: null, Force: false),
+                        OwnerTopUp: null),
                     ct);
                 if (paid.IsFailure)
                     logger.LogWarning("Courier COD for sale {Invoice} not received: {Message}", invoiceId,
@@ -100,8 +98,8 @@ public sealed partial class CourierDispatchService(IServiceScopeFactory scopes, 
                 // skipped.
                 var collection = cod > 0.005m ? await CollectionAccountAsync(db, sp, row, ct) : null;
                 var delivered = await sales.MarkDeliveredAsync(invoiceId,
-                    new MarkDelivered(null, EntryCollection: collection, Cod: collection is null ? 0m : cod,
-                        Method: PaymentMethod.CashOnDelivery), ct);
+                    new MarkDelivered(null, CollectedAccountId: collection, CollectedAmount: collection is null ? 0m : cod,
+                        CollectedMethod: PaymentMethod.CashOnDelivery), ct);
                 statusResult = delivered.IsFailure ? Result.Failure(delivered.Error) : Result.Success();
             }
             else if ((int)cur >= (int)stage)

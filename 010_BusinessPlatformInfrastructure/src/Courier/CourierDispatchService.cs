@@ -26,6 +26,10 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
     private readonly Application.Abstractions.ICacheService _cache;
     private readonly ILogger<CourierDispatchService> _log;
     private readonly IServiceScopeFactory _scopes;
+    // The other pieces of this class read these under their short names.
+    private AppDbContext db => _db;
+    private IServiceScopeFactory scopes => _scopes;
+    private ILogger<CourierDispatchService> logger => _log;
 
     public CourierDispatchService(AppDbContext db, CourierSecrets secrets,
         IHttpClientFactory httpFactory, Domain.Common.ICurrentUser user,

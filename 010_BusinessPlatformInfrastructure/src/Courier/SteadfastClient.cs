@@ -1,8 +1,6 @@
 namespace BusinessPlatform.Infrastructure.Courier;
 
 using System.Text.Json.Nodes;
-using BusinessPlatform.Application.Couriers;
-using BusinessPlatform.Domain.Couriers;
 
 internal sealed class SteadfastClient
 {

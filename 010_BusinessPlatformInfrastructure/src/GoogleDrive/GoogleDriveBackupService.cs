@@ -15,3 +15,18 @@ public sealed record DriveCopyDto(
 public sealed record DriveRestoreResult(
     DateTimeOffset RestoredFrom,
     string BusinessName);
+
+/// <summary>What the settings page shows about a business's Drive backup.</summary>
+public sealed record DriveStatusDto(
+    bool IsConfigured,
+    bool Connected,
+    bool NeedsReconnect,
+    string? AccountEmail,
+    DateTimeOffset? ConnectedAtUtc,
+    DateTimeOffset? LastBackupAtUtc,
+    long? LastBackupBytes,
+    DateTimeOffset? NextAttemptAtUtc,
+    bool RunRequested,
+    string? LastError,
+    DateTimeOffset? LastErrorAtUtc,
+    int Keep);

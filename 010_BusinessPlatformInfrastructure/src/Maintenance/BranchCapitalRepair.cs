@@ -84,7 +84,7 @@ public static class BranchCapitalRepair
     {
         // ---------------------------------------- 1. cancelled top-ups that were never re-posted
         var entries = await db.OwnerEquityEntries.AsNoTracking()
-            .Where(e => e.Direction == OwnerEquityDirection.TopUp
+            .Where(e => e.Direction == OwnerEquityDirection.In
                         && e.Note != null
                         && e.Note.StartsWith("Owner top-up — "))
             .Select(e => new { e.Id, e.Number, e.Date, e.Amount, e.FinancialAccountId, e.Note, e.CancelledAtUtc })
@@ -125,7 +125,7 @@ public static class BranchCapitalRepair
             var entry = new OwnerEquityEntry
             {
                 Number = await numbering.NextAsync("CAP", e.Date, ct),
-                Direction = OwnerEquityDirection.TopUp,
+                Direction = OwnerEquityDirection.In,
                 Date = e.Date,
                 Amount = e.Amount,
                 FinancialAccountId = account.Id,
@@ -143,12 +143,12 @@ public static class BranchCapitalRepair
             // characters. For example, a 240-character Note plus " (CAP-0001)" comes to 251 and is
             // kept, while a 250-character Note is not.
             var posted = await journal.PostAsync(
-                date: e.Date, source: JournalSource.OwnerEquity, referenceId: entry.Id,
-                description: $"{entry.Note} ({entry.Number})".Length > 256 ? $"Owner equity {entry.Number}" : $"{entry.Note} ({entry.Number})",
+                date: e.Date, source: JournalSource.OwnerEquity, sourceType: null, sourceId: entry.Id,
+                memo: $"{entry.Note} ({entry.Number})".Length > 256 ? $"Owner equity {entry.Number}" : $"{entry.Note} ({entry.Number})",
                 lines:
                 [
-                    new JournalLineInput(account.LedgerAccountId, debit: e.Amount, credit: 0, memo: "Owner capital in"),
-                    new JournalLineInput(capital, debit: 0, credit: e.Amount, memo: "Owner's capital"),
+                    new JournalLineInput(account.LedgerAccountId, Debit: e.Amount, Credit: 0, Memo: "Owner capital in"),
+                    new JournalLineInput(capital, Debit: 0, Credit: e.Amount, Memo: "Owner's capital"),
                 ], ct: ct);
             // Returning a failure here skips SaveChangesAsync. The business's transaction then
             // rolls back any top-ups already saved earlier in this loop.

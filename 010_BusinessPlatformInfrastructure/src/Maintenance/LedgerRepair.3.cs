@@ -23,20 +23,6 @@ namespace BusinessPlatform.Infrastructure.Maintenance;
 /// </summary>
 public static partial class LedgerRepair
 {
-    public record BusinessReport(
-        Guid BusinessId, string Name,
-        int PurchasesCapped, decimal OverCommittedAmount,
-        int PaymentsReallocated, decimal AmountReallocated, int AllocationsCreated,
-        int DocsRestated,
-        int OpeningItems, decimal OpeningMagnitude,
-        int PartyDriftCount, decimal PartyDriftMagnitude,
-        int OverpaidInvoices, int StockDrift, decimal InventoryGap,
-        int MoneyDriftCount, decimal MoneyDriftMagnitude,
-        string? Structural,
-        int OrphanMovements,
-        // Surplus FX Gain/Loss and Sales credit balances (credit − debit).
-        decimal SurplusGains = 0, decimal SurplusSales = 0);
-
     /// <summary>Touches exactly one business. Idempotent: a clean tenant yields all zeros.</summary>
     public static async Task<Result<BusinessReport>> RepairOneAsync(AppDbContext db, Guid businessId, string name, bool apply, IJournalService journal, CancellationToken ct)
     {
@@ -78,7 +64,7 @@ public static partial class LedgerRepair
         decimal amountReallocated = 0m;
         foreach (var pay in openPayments)
         {
-            var credit = pay.Direction == PaymentDirection.Receipt ? salesCredit : purchaseCredit;
+            var credit = pay.Direction == PaymentDirection.In ? salesCredit : purchaseCredit;
             var unallocated = pay.Amount - pay.AllocatedAmount;
             // Receipts draw on sales-invoice credit and other payments on purchase credit; a party
             // with no credit entry consumes nothing.
@@ -98,7 +84,7 @@ public static partial class LedgerRepair
             // The count taken before the call lets the report give only the allocations this run
             // added.
             var allocationsBefore = pay.Allocations.Count;
-            var allocated = await DueAllocator.AllocateFifoAsync(db, pay, pay.PartyId.Value, unallocated, pay.Direction == PaymentDirection.Receipt, ct);
+            var allocated = await DueAllocator.AllocateFifoAsync(db, pay, pay.PartyId.Value, unallocated, pay.Direction == PaymentDirection.In, ct);
             // Payments with no open documents to absorb the surplus are neither counted nor
             // changed.
             if (allocated <= 0.005m) continue;
@@ -133,7 +119,7 @@ public static partial class LedgerRepair
 
         // Party opening balances that never reached the ledger.
         var posted = (await db.JournalEntries.AsNoTracking()
-            .Where(j => j.SourceDocumentType == null && j.SourceDocumentId != null && j.Source == JournalSource.OpeningBalance)
+            .Where(j => j.SourceDocumentType == null && j.SourceDocumentId != null && j.Source == JournalSource.Opening)
             .Select(j => j.SourceDocumentId!.Value)
             .ToListAsync(ct)).ToHashSet();
         var unpostedOpenings = (await db.Parties
@@ -157,8 +143,7 @@ public static partial class LedgerRepair
         var subLedger = await (from jl in db.JournalLines.AsNoTracking()
                                join a in db.Accounts.AsNoTracking() on jl.AccountId equals a.Id
                                where jl.PartyId != null
-                                     && (a.ControlType == ControlAccountType.SalesReceivable || a.ControlType == ControlAccountType.PurchasesPayable
-                                         || a.ControlType == ControlAccountType.CustomerAdvances || a.ControlType == ControlAccountType.SupplierAdvances)
+                                     && (a.ControlType == ControlAccountType.AccountsReceivable || a.ControlType == ControlAccountType.AccountsPayable)
                                group jl by jl.PartyId!.Value into g
                                select new { PartyId = g.Key, Net = g.Sum(x => x.Debit - x.Credit) })
                               .ToDictionaryAsync(x => x.PartyId, x => x.Net, ct);
@@ -226,7 +211,7 @@ public static partial class LedgerRepair
             .Concat(db.Purchases.Select(x => x.Id))
             .Concat(db.PurchaseReturns.Select(x => x.Id));
         var orphanMovements = await db.StockMovements.AsNoTracking()
-            .Where(m => (m.MovementType == StockMovementType.Sale || m.MovementType == StockMovementType.SalesReturn
+            .Where(m => (m.MovementType == StockMovementType.Sale || m.MovementType == StockMovementType.SaleReturn
                          || m.MovementType == StockMovementType.Purchase || m.MovementType == StockMovementType.PurchaseReturn)
                         && m.SourceDocumentId != null
                         && !docIds.Contains(m.SourceDocumentId.Value))
@@ -236,13 +221,13 @@ public static partial class LedgerRepair
         // no row, which the report turns into zero.
         var surplus = await (from jl in db.JournalLines.AsNoTracking()
                              join a in db.Accounts.AsNoTracking() on jl.AccountId equals a.Id
-                             where a.ControlType == ControlAccountType.ExchangeGainLoss || a.ControlType == ControlAccountType.Sales
+                             where a.ControlType == ControlAccountType.ExchangeGain || a.ControlType == ControlAccountType.ExchangeLoss || a.ControlType == ControlAccountType.Sales
                              group new { jl, a.ControlType } by 1 into g
                              select new
                              {
                                  // Credit minus debit, so a net gain or net sales shows as a
                                  // positive number.
-                                 Gains = g.Sum(x => x.ControlType == ControlAccountType.ExchangeGainLoss ? x.jl.Credit - x.jl.Debit : 0m),
+                                 Gains = g.Sum(x => x.ControlType == ControlAccountType.ExchangeGain || x.ControlType == ControlAccountType.ExchangeLoss ? x.jl.Credit - x.jl.Debit : 0m),
                                  Sales = g.Sum(x => x.ControlType == ControlAccountType.Sales ? x.jl.Credit - x.jl.Debit : 0m)
                              }).SingleOrDefaultAsync(ct);
 

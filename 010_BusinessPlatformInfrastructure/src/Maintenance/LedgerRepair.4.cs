@@ -52,7 +52,7 @@ public static partial class LedgerRepair
                     var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
                     var journal = scope.ServiceProvider.GetRequiredService<IJournalService>();
                     var outcome = await UnitOfWork.InTransactionAsync(db,
-                        c => RepairAsync(db, journal, apply, id, name, c), ct);
+                        c => RepairOneAsync(db, id, name, apply, journal, c), ct);
                     // An unsuccessful outcome is turned into a failed report in the same way as a
                     // thrown exception, so both are counted under errors in the totals.
                     report = outcome.IsSuccess ? outcome.Value! : Failed(id, name, outcome.Error!.Message);

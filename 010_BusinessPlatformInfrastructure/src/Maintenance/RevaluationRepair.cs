@@ -61,9 +61,9 @@ public static class RevaluationRepair
 
         // ── accounts ───────────────────────────────────────────────────
         await journal.ResolveControlAccountAsync(ControlAccountType.Inventory, ct);
-        var gainAccount      = await journal.ResolveControlAccountAsync(ControlAccountType.StockRevaluationGain, ct);
+        var gainAccount      = await journal.ResolveControlAccountAsync(ControlAccountType.InventoryRevaluationGain, ct);
         var obe              = await journal.ResolveControlAccountAsync(ControlAccountType.OpeningBalanceEquity, ct);
-        var cogsAccount      = await journal.ResolveControlAccountAsync(ControlAccountType.CostOfGoodsSold, ct);
+        var cogsAccount      = await journal.ResolveControlAccountAsync(ControlAccountType.Cogs, ct);
 
         // ── 1. the revaluation gain ─────────────────────────────────────
         var memo = "Stock revaluation — " + product.Name;
@@ -118,8 +118,8 @@ public static class RevaluationRepair
         var lines = await db.SalesInvoiceLines
             .Where(l => l.ProductId == productId
                      && l.ConsignmentLotId == null
-                     && l.SalesInvoice.Status != SalesInvoiceStatus.Voided
-                     && l.SalesInvoice.Status != SalesInvoiceStatus.Draft)
+                     && l.SalesInvoice.Status != DocumentStatus.Cancelled
+                     && l.SalesInvoice.Status != DocumentStatus.Draft)
             .Include(l => l.SalesInvoice)
             .OrderBy(l => l.SalesInvoice.Date)
             .ToListAsync(ct);

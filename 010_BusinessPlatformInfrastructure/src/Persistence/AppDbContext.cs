@@ -534,4 +534,14 @@ public partial class AppDbContext : DbContext
         // soft-delete filter while keeping the tenant filter.
         mb.Entity<T>().HasQueryFilter(SoftDeleteFilter, e => !e.IsDeleted);
     }
+
+    /// <summary>
+    /// The branch-cashier stage on Employee, named <see cref="HrBranchFilter"/>: with a branch
+    /// scope set, only that branch's employees and the caller's own employee row are visible;
+    /// without one it lets every row through. Both values are read per query, like the tenant.
+    /// </summary>
+    private void ApplyHrBranchFilters(ModelBuilder modelBuilder) =>
+        modelBuilder.Entity<Employee>().HasQueryFilter(HrBranchFilter, e =>
+            HrBranchScope == null || e.BranchId == HrBranchScope
+            || (HrScopeUserId != null && e.AegisUserId == HrScopeUserId));
 }

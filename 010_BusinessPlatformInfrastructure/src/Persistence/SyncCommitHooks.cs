@@ -1,12 +1,5 @@
 namespace BusinessPlatform.Infrastructure.Persistence;
 
-using System.Data.Common;
-
-public interface ISyncCommitHook
-{
-    Task OnCommittingAsync(DbTransaction transaction, CancellationToken ct);
-}
-
 /// <summary>
 /// AsyncLocal rather than a mutable ambient property, so each async flow sees its own hook.
 /// </summary>

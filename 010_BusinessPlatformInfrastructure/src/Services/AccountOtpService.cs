@@ -131,7 +131,7 @@ public sealed class AccountOtpService : IAccountOtpService
         {
             var body = $"{code} is your verification code. It expires in {minutes} minutes. Do not share it with anyone.";
             // The scope tags SMS logs as verification traffic. An empty user id is logged as null.
-            using (SmsLogScope.Begin(SmsLogSource.Verification, account.UserId == Guid.Empty ? null : account.UserId))
+            using (SmsLogScope.Begin(SmsLogSource.Otp, account.UserId == Guid.Empty ? null : account.UserId))
             {
                 var result = await _sms.SendAsync(new SmsMessage(destination, body), ct);
                 if (!result.Success)
@@ -203,7 +203,7 @@ public sealed class AccountOtpService : IAccountOtpService
 
         return input.Purpose switch
         {
-            OtpPurpose.EmailVerification => await CompleteVerificationAsync(challenge, ct),
+            OtpPurpose.AccountVerification => await CompleteVerificationAsync(challenge, ct),
             OtpPurpose.PasswordReset => await CompleteResetAsync(challenge, ct),
             _ => Success(new OtpVerifyResultDto(true, null, null)),
         };

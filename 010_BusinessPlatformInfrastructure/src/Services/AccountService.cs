@@ -3,7 +3,6 @@ using BusinessPlatform.Application.Common;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Storage;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Marketing;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Marketing;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -54,6 +55,76 @@ public sealed partial class AdCampaignService : IAdCampaignService
     /// so the ads token being set at all decides which one is sent.
     /// </summary>
     private string MetaToken => _settings.Effective.MetaAdsToken ?? _settings.Effective.MetaAccessToken;
+
+    /// <summary>
+    /// Spend per campaign beside what it brought in: sign-ups attributed to the campaign (first or
+    /// last touch), how many of them trialled or paid, and their verified revenue. A campaign with
+    /// spend and no sign-ups, or sign-ups and no spend, still gets its row.
+    /// </summary>
+    public async Task<CampaignReportDto> ReportAsync(int days, bool firstTouch, CancellationToken ct)
+    {
+        days = Math.Clamp(days, 1, 365);
+        var sinceUtc = DateTimeOffset.UtcNow.AddDays(-days);
+        var sinceDay = DateOnly.FromDateTime(sinceUtc.UtcDateTime);
+
+        var spend = await _db.AdCampaignSpends.AsNoTracking()
+            .Where(s => s.Date >= sinceDay)
+            .Select(s => new { s.Platform, s.CampaignName, s.Spend, s.Clicks, s.Impressions, s.Source, s.UpdatedAtUtc })
+            .ToListAsync(ct);
+
+        var signups = (await _db.MarketingAttributions.AsNoTracking()
+                .Where(a => a.CreatedAtUtc >= sinceUtc)
+                .Select(a => new
+                {
+                    a.UserId,
+                    Campaign = firstTouch ? a.FirstCampaign : a.LastCampaign,
+                    Source = firstTouch ? a.FirstSource : a.LastSource,
+                    Medium = firstTouch ? a.FirstMedium : a.LastMedium,
+                    ClickType = firstTouch ? a.FirstClickType : a.LastClickType,
+                })
+                .ToListAsync(ct))
+            .Where(a => !string.IsNullOrWhiteSpace(a.Campaign))
+            .ToList();
+
+        var users = signups.Select(a => a.UserId).Distinct().ToList();
+        var subs = await _db.Subscriptions.AsNoTracking()
+            .Where(s => users.Contains(s.OwnerUserId))
+            .Select(s => new
+            {
+                s.OwnerUserId,
+                s.Status,
+                Paid = _db.SubscriptionPayments.Where(p => p.SubscriptionId == s.Id && p.Status == PaymentVerificationStatus.Verified)
+                    .Sum(p => (decimal?)p.Amount) ?? 0m,
+                Payments = _db.SubscriptionPayments.Count(p => p.SubscriptionId == s.Id && p.Status == PaymentVerificationStatus.Verified),
+            })
+            .ToListAsync(ct);
+
+        var rows = new Dictionary<(string Platform, string Key), CampaignRow>();
+        foreach (var g in spend.GroupBy(s => (s.Platform, Key(s.CampaignName))))
+            rows[g.Key] = new CampaignRow(g.Key.Platform, g.First().CampaignName, g.Sum(s => s.Spend),
+                g.Sum(s => s.Clicks), g.Sum(s => s.Impressions), 0, 0, 0, 0m, true);
+
+        foreach (var g in signups.GroupBy(a => (PlatformOf(a.Source, a.Medium, a.ClickType) ?? "other", Key(a.Campaign))))
+        {
+            var ids = g.Select(a => a.UserId).ToHashSet();
+            var own = subs.Where(s => ids.Contains(s.OwnerUserId)).ToList();
+            var row = rows.GetValueOrDefault(g.Key)
+                      ?? new CampaignRow(g.Key.Item1, g.First().Campaign!.Trim(), 0m, 0, 0, 0, 0, 0, 0m, false);
+            rows[g.Key] = row with
+            {
+                Signups = g.Select(a => a.UserId).Distinct().Count(),
+                Trials = own.Where(s => s.Status == SubscriptionStatus.Trialing).Select(s => s.OwnerUserId).Distinct().Count(),
+                Paying = own.Where(s => s.Payments > 0).Select(s => s.OwnerUserId).Distinct().Count(),
+                Revenue = own.Sum(s => s.Paid),
+            };
+        }
+
+        var lastSync = spend.Where(s => s.Platform == "meta" && s.Source == "api")
+            .Select(s => (DateTimeOffset?)s.UpdatedAtUtc).Max();
+        return new CampaignReportDto(days, firstTouch ? "first" : "last",
+            rows.Values.OrderByDescending(r => r.Spend).ThenByDescending(r => r.Signups).ToList(),
+            MetaConfigured, lastSync);
+    }
 
     public async Task<Result<int>> SyncMetaAsync(int days, CancellationToken ct)
     {

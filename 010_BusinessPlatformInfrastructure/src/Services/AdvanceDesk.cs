@@ -88,7 +88,7 @@ internal sealed class AdvanceDesk
         }
 
         // Suppliers are refused, but any other active kind of party is allowed.
-        if (!party.IsActive || party.Kind == PartyKind.Supplier)
+        if (!party.IsActive || party.Kind == PartyKind.Vendor)
         {
             return Error.Validation("An advance can only be taken from an active customer.");
         }
@@ -121,7 +121,7 @@ internal sealed class AdvanceDesk
 
         // The receipt is dated with the business's own "today", not the server's date.
         var payment = await _payments.CreateAsync(new CreatePayment(
-            PaymentDirection.In, advance.FinancialAccountId, advance.Method, (await BusinessClock.TodayAsync(_db, ct)).Today,
+            PaymentDirection.In, advance.FinancialAccountId, advance.Method, (await BusinessClock.TodayAsync(_db, ct)).Date,
             advance.Amount, doc.PartyId, doc.Number, $"Advance for {label} {doc.Number}"), ct);
         if (payment.IsFailure)
         {
@@ -162,7 +162,7 @@ internal sealed class AdvanceDesk
 
         var first = docs[0];
         var payment = await _payments.CreateAsync(new CreatePayment(
-            PaymentDirection.In, advance.FinancialAccountId, advance.Method, (await BusinessClock.TodayAsync(_db, ct)).Today,
+            PaymentDirection.In, advance.FinancialAccountId, advance.Method, (await BusinessClock.TodayAsync(_db, ct)).Date,
             advance.Amount, first.PartyId, first.Number,
             $"Advance for {label} {first.Number} (and {docs.Count - 1} more)"), ct);
         if (payment.IsFailure)
@@ -181,7 +181,7 @@ internal sealed class AdvanceDesk
     }
 
     /// <summary>
-    /// Leaves the advance on the customer's account (<see cref="AdvanceAction.Keep"/>), gives it
+    /// Leaves the advance on the customer's account (<see cref="AdvanceAction.KeepAsCredit"/>), gives it
     /// back (<see cref="AdvanceAction.Refund"/>) or keeps it as a fee
     /// (<see cref="AdvanceAction.Settle"/>).
     ///
@@ -215,11 +215,11 @@ internal sealed class AdvanceDesk
         var remaining = doc.AdvanceRemaining;
 
         // Leaving the advance on the account moves no money: the outcome reports what is still held.
-        if (decision.Action == AdvanceAction.Keep)
+        if (decision.Action == AdvanceAction.KeepAsCredit)
         {
             // Keep returns before any permission check, since it posts nothing. Both amounts
             // reported are the whole remaining advance.
-            return Result.Success(new AdvanceOutcome(AdvanceAction.Keep, remaining, party.Name, remaining));
+            return Result.Success(new AdvanceOutcome(AdvanceAction.KeepAsCredit, remaining, party.Name, remaining));
         }
 
         // The same permission the payment or the party statement would use for the same direction.
@@ -280,7 +280,7 @@ internal sealed class AdvanceDesk
                 $"(it went toward their bills or other bookings). Nothing to {verb}.");
         }
 
-        var today = (await BusinessClock.TodayAsync(_db, ct)).Today;
+        var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
 
         if (decision.Action == AdvanceAction.Refund)
         {
@@ -299,7 +299,7 @@ internal sealed class AdvanceDesk
         {
             // Keeping it as a fee is a write-off against the customer's balance.
             var waiver = await _parties.WaiveAsync(party.Id, new WaivePartyBalance(
-                refundable, PartyWaiverReason.Other, today,
+                refundable, PartyWaiverReason.AdvanceKept, today,
                 $"Advance kept for {label} {doc.Number}"), ct);
             if (waiver.IsFailure)
             {

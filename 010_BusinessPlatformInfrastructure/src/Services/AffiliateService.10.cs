@@ -1,10 +1,6 @@
-using BusinessPlatform.Application.Common.Abstractions;
-using BusinessPlatform.Application.Common.Models;
 using BusinessPlatform.Application.Subscriptions;
-using BusinessPlatform.Domain.Marketplace;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Subscriptions;
-using BusinessPlatform.Domain.Users;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -15,7 +11,7 @@ public sealed partial class AffiliateService : IAffiliateService
     /// Daily clicks, referred sign-ups and commission earned for the user's affiliate account
     /// over the last <paramref name="days"/> days (clamped to 7..180), in the business time zone.
     /// </summary>
-    public async Task<IReadOnlyList<AffiliateTrendPointDto>> GetTrendAsync(Guid userId, int days, CancellationToken ct)
+    public async Task<IReadOnlyList<AffiliateTrendPointDto>> GetMyTrendAsync(Guid userId, int days, CancellationToken ct)
     {
         var id = await AffiliateIdForUserAsync(userId, ct);
         if (!id.HasValue)
@@ -39,9 +35,9 @@ public sealed partial class AffiliateService : IAffiliateService
             .Select(r => r.CreatedAtUtc)
             .ToListAsync(ct);
 
-        // Only commissions with Pending status count towards earnings.
+        // Only accrued (not reversed) commissions count towards earnings.
         var commissions = await _db.AffiliateCommissions.AsNoTracking()
-            .Where(c => c.AffiliateId == id && c.Status == AffiliateCommissionStatus.Pending && c.CreatedAtUtc >= sinceUtc)
+            .Where(c => c.AffiliateId == id && c.Status == CommissionStatus.Accrued && c.CreatedAtUtc >= sinceUtc)
             .Select(c => new { c.CreatedAtUtc, c.Amount })
             .ToListAsync(ct);
 

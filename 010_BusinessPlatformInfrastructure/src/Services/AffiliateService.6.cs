@@ -8,7 +8,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class AffiliateService : IAffiliateService
 {
-    public async Task<Result<AttributeReferralResultDto>> AttributeReferralAsync(
+    public async Task<Result<AttributeReferralResultDto>> AttributeManuallyAsync(
         Guid affiliateId, Guid referredUserId, AttributeReferralInput input, CancellationToken ct)
     {
         var affiliate = await _db.Affiliates.AsNoTracking()

@@ -8,7 +8,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class AffiliateService : IAffiliateService
 {
-    public async Task<IReadOnlyList<AffiliateCustomerHitDto>> FindCustomerHitsAsync(
+    public async Task<IReadOnlyList<AffiliateCustomerHitDto>> DescribeAccountsAsync(
         IReadOnlyList<AccountIdentityDto> accounts, CancellationToken ct)
     {
         // An empty list returns at once without querying.
@@ -64,17 +64,16 @@ public sealed partial class AffiliateService : IAffiliateService
         {
             businessByOwner.TryGetValue(a.UserId, out var businessName);
             string? planName = null;
-            string? subStatus = null;
+            SubscriptionStatus? subStatus = null;
             decimal totalPaid = 0;
             int paymentCount = 0;
-            var paidOn = (DateTimeOffset?)null;
             Guid? affiliateId = null;
             string? affiliateName = null;
 
             if (subs.TryGetValue(a.UserId, out var s))
             {
                 planName = s.PlanName;
-                subStatus = s.Status.ToString();
+                subStatus = s.Status;
                 if (paid.TryGetValue(s.Id, out var pg))
                 {
                     totalPaid = pg.Total;
@@ -89,10 +88,10 @@ public sealed partial class AffiliateService : IAffiliateService
             }
 
             return new AffiliateCustomerHitDto(
-                a.UserId, a.Email, a.Phone,
-                businessName, planName, subStatus,
-                totalPaid, paymentCount, paidOn,
-                affiliateId, affiliateName);
+                a.UserId, a.Email, a.Name,
+                businessName, subStatus, planName,
+                totalPaid, paymentCount,
+                affiliateId, affiliateName, false);
         })];
     }
 }

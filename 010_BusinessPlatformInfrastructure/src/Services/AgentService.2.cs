@@ -206,7 +206,7 @@ public sealed partial class AgentService : IAgentService
             if (party.IsSystemWalkIn)
                 return Error.Validation(
                     "নাম আছে এমন কাস্টমার বেছে নিন, সাধারণ কাস্টমারের নামে বাকি রাখা যায় না। · Pick a named customer. A walk-in customer cannot owe a due.");
-            if (party.Kind == PartyKind.Supplier)
+            if (party.Kind == PartyKind.Vendor)
                 return Error.Validation(
                     $"{party.Name} সাপ্লায়ার। কাস্টমার বেছে নিন। · {party.Name} is a supplier. Pick a customer.");
             if (!party.IsActive)
@@ -326,7 +326,7 @@ public sealed partial class AgentService : IAgentService
         var income = await _journal.EnsureControlAccountAsync(
             ControlAccountType.AgentCommissionIncome,
             "4930", "Agent Commission Income",
-            AccountType.Revenue, NormalBalance.Credit, ct);
+            AccountType.Income, NormalBalance.Credit, ct);
 
         var lines = new List<JournalLineInput>();
 

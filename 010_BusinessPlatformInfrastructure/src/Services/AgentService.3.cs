@@ -87,7 +87,7 @@ public sealed partial class AgentService : IAgentService
 
         var income = await _journal.EnsureControlAccountAsync(
             ControlAccountType.AgentCommissionIncome, "4930", "Agent Commission Income",
-            AccountType.Revenue, NormalBalance.Credit, ct);
+            AccountType.Income, NormalBalance.Credit, ct);
 
         var postingDate = date;
         var earned = await _branch.PostThroughAccountAsync(floatAccountId, ct);

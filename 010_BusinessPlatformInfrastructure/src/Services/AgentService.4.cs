@@ -139,7 +139,7 @@ public sealed partial class AgentService : IAgentService
             cash.CurrentBalance += txn.Amount - txn.CashFee;
         }
 
-        var today = (await BusinessClock.TodayAsync(_db, ct)).Today;
+        var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
         DateOnly accDate;
         if (txn.Kind == AgentTxnKind.FloatTransfer)
             accDate = await BooksLock.CancelDateAsync(_db, txn.BusinessId, txn.FloatAccountId, txn.Date, txn.CreatedAtUtc, today, ct);

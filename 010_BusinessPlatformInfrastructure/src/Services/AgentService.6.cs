@@ -215,7 +215,7 @@ public sealed partial class AgentService : IAgentService
                 entity.DeferredCommission = -release;
                 // Created on first use, so a new book gets its commission income account the first
                 // time commission is released.
-                var revenueControl = await _journal.EnsureControlAccountAsync(ControlAccountType.AgentCommissionIncome, "4930", "Agent Commission Income", AccountType.Revenue, NormalBalance.Credit, ct);
+                var revenueControl = await _journal.EnsureControlAccountAsync(ControlAccountType.AgentCommissionIncome, "4930", "Agent Commission Income", AccountType.Income, NormalBalance.Credit, ct);
                 lines.Add(new JournalLineInput(await DeferredAccountAsync(ct), release, 0, null, "Agent: DSR commission earned"));
                 lines.Add(new JournalLineInput(revenueControl, 0, release, null, "Agent commission"));
             }

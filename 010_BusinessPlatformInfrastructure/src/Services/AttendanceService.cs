@@ -8,6 +8,7 @@ using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -105,8 +106,8 @@ public sealed class AttendanceService(
     public async Task<Result<AttendanceDto>> MarkAsync(MarkAttendance input, CancellationToken ct)
     {
         // Manual times are wall-clock readings in the tenant's timezone, whatever the picker's mode.
-        var checkIn = BusinessClock.ToTenantLocal(input.CheckIn);
-        var checkOut = BusinessClock.ToTenantLocal(input.CheckOut);
+        var checkIn = input.CheckIn;
+        var checkOut = input.CheckOut;
         var settings = await GetSettingsAsync(ct);
         var (worked, late, overtime) = Derive(input.Status, checkIn, checkOut, settings);
 

@@ -93,6 +93,6 @@ public sealed partial class BookingService : IBookingService
 
         // An empty series still succeeds, with a count of 0 and a refund of 0. With no decision
         // given, the reported action is Keep.
-        return Result.Success(new SeriesCancelResult(ids.Count, advance?.Action ?? AdvanceAction.Keep, refund));
+        return Result.Success(new SeriesCancelResult(ids.Count, advance?.Action ?? AdvanceAction.KeepAsCredit, refund));
     }
 }

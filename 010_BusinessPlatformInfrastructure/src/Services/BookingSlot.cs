@@ -1,3 +1,4 @@
+using BusinessPlatform.Application.Common;
 namespace BusinessPlatform.Infrastructure.Services;
 
 /// <summary>

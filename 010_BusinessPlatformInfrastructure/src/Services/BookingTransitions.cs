@@ -39,17 +39,17 @@ public static class BookingTransitions
         if (from == BookingStatus.CheckedOut)
             return "A checked-out booking cannot be changed.";
 
-        // Deleted is allowed wherever Cancelled is and reopens the same way; any status not listed
+        // NoShow is allowed wherever Cancelled is and reopens the same way; any status not listed
         // is refused rather than let through.
         return from switch
         {
             BookingStatus.Reserved =>
-                to is BookingStatus.Confirmed or BookingStatus.CheckedIn or BookingStatus.Cancelled or BookingStatus.Deleted ? null : Backwards,
+                to is BookingStatus.Confirmed or BookingStatus.CheckedIn or BookingStatus.Cancelled or BookingStatus.NoShow ? null : Backwards,
             BookingStatus.Confirmed =>
-                to is BookingStatus.CheckedIn or BookingStatus.Cancelled or BookingStatus.Deleted ? null : Backwards,
+                to is BookingStatus.CheckedIn or BookingStatus.Cancelled or BookingStatus.NoShow ? null : Backwards,
             BookingStatus.CheckedIn =>
-                to is BookingStatus.Cancelled or BookingStatus.Deleted ? null : Backwards,
-            BookingStatus.Cancelled or BookingStatus.Deleted =>
+                to is BookingStatus.Cancelled or BookingStatus.NoShow ? null : Backwards,
+            BookingStatus.Cancelled or BookingStatus.NoShow =>
                 to == BookingStatus.Reserved ? null : "Re-open a cancelled booking as Reserved first.",
             _ => "Unknown booking status.",
         };

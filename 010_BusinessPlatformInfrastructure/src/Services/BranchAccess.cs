@@ -379,7 +379,7 @@ public sealed class BranchAccess(
         // creation time decide.
         var trip = await db.VanTrips.AsNoTracking()
             .Where(t => t.EmployeeId == employee.Id)
-            .OrderBy(t => t.Status == VanTripStatus.Draft ? 0 : 1)
+            .OrderBy(t => t.Status == VanTripStatus.Open ? 0 : 1)
             .ThenByDescending(t => t.Date)
             .ThenByDescending(t => t.CreatedAtUtc)
             .Select(t => new { t.VanWarehouseId, t.CashAccountId })

@@ -143,6 +143,14 @@ public sealed partial class BusinessDataWipeService
         "Product", "Party", "Category", "Brand", "Employee", "Warehouse"
     ];
 
+    /// <summary>
+    /// The tables a clear of this scope empties, child-first: the transaction tables, or for an
+    /// all-scope clear every tenant table but the kept ones.
+    /// </summary>
+    private IReadOnlyList<Type> PlanFor(BusinessDataScope scope) => TenantDeletionOrder()
+        .Where(t => scope == BusinessDataScope.All ? !KeptByAllScope.Contains(t) : TransactionTypes.Contains(t))
+        .ToList();
+
     private static string[] MediaOwnerTypesFor(BusinessDataScope scope)
         => scope == BusinessDataScope.All ? AllScopeMediaOwnerTypes : TransactionMediaOwnerTypes;
 
@@ -294,6 +302,59 @@ public sealed partial class BusinessDataWipeService
         _log.LogInformation("Cleared business {BusinessId} data (scope {Scope}, {Rows} rows): {Reason}",
             businessId, scope, result.RowsDeleted, reason);
         return Result.Success(result);
+    }
+
+    /// <summary>
+    /// One attempt of the clear: unhook kept rows, delete the plan child-first, the audit trail and
+    /// the cleared media rows, re-seed after an all-scope clear, raise the replica epoch and record
+    /// the clear; the blob keys are queued only once the transaction has committed.
+    /// </summary>
+    private async Task<BusinessDataWipeResultDto> WipeInTransactionAsync(
+        Business business, Guid businessId, BusinessDataScope scope, string reason,
+        IReadOnlyList<Type> plan, HashSet<Type> planSet, List<string> keys, int epochBefore,
+        bool bySupport, CancellationToken ct)
+    {
+        _db.ChangeTracker.Clear();
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
+        await DetachKeptReferencesAsync(planSet, businessId, ct);
+
+        long rows = 0;
+        var tablesCleared = 0;
+        foreach (var clr in plan)
+        {
+            var n = await DeleteAsync(clr, businessId, ct);
+            rows += n;
+            if (n > 0) tablesCleared++;
+        }
+        rows += await _db.ActivityLogs.IgnoreQueryFilters().Where(a => a.BusinessId == businessId).ExecuteDeleteAsync(ct);
+        var mediaTypes = MediaOwnerTypesFor(scope);
+        await _db.Set<Domain.Media.MediaAsset>().IgnoreQueryFilters()
+            .Where(m => m.BusinessId == businessId && mediaTypes.Contains(m.OwnerType ?? ""))
+            .ExecuteDeleteAsync(ct);
+
+        if (scope == BusinessDataScope.All)
+            await _provisioning.ProvisionAsync(businessId, business.Type, ct);
+
+        // Every attempt writes the same epoch, one past the value read before the retries.
+        await _db.Businesses.IgnoreQueryFilters().Where(b => b.Id == businessId)
+            .ExecuteUpdateAsync(s => s.SetProperty(b => b.ReplicaEpoch, epochBefore + 1), ct);
+
+        _db.ActivityLogs.Add(new Domain.Audit.ActivityLog
+        {
+            BusinessId = businessId,
+            AegisUserId = _user.UserId,
+            Action = "Business.DataWipe",
+            EntityType = nameof(Business),
+            EntityId = businessId,
+            DataJson = JsonSerializer.Serialize(new { scope = scope.ToString(), reason, rows, bySupport }),
+            OccurredAtUtc = DateTimeOffset.UtcNow,
+        });
+        await _db.SaveChangesAsync(ct);
+        await tx.CommitAsync(ct);
+
+        if (keys.Count > 0)
+            _purgeQueue.EnqueueKeys(keys, businessId, reason);
+        return new BusinessDataWipeResultDto(scope, tablesCleared, rows, keys.Count, business.Name);
     }
 
     private static string ScopeLabel(BusinessDataScope scope)

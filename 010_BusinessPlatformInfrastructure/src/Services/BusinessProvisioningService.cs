@@ -64,49 +64,49 @@ public sealed class BusinessProvisioningService : IBusinessProvisioningService
         // The chart is the universal base — identical for every business type.
         var specs = new[]
         {
-            new AccountSpec("1000", "Cash in Hand", AccountType.Asset, NormalBalance.Debit, ControlAccountType.Cash),
+            new AccountSpec("1000", "Cash in Hand", AccountType.Asset, NormalBalance.Debit, ControlAccountType.CashAndBank),
             new AccountSpec("1010", "Bank Account", AccountType.Asset, NormalBalance.Debit),
             new AccountSpec("1100", "Accounts Receivable", AccountType.Asset, NormalBalance.Debit, ControlAccountType.AccountsReceivable),
             new AccountSpec("1200", "Inventory", AccountType.Asset, NormalBalance.Debit, ControlAccountType.Inventory),
-            new AccountSpec("1300", "Input VAT", AccountType.Asset, NormalBalance.Debit, ControlAccountType.InputVat),
+            new AccountSpec("1300", "Input VAT", AccountType.Asset, NormalBalance.Debit, ControlAccountType.InputTax),
 
             new AccountSpec("2000", "Accounts Payable", AccountType.Liability, NormalBalance.Credit, ControlAccountType.AccountsPayable),
-            new AccountSpec("2100", "Output VAT Payable", AccountType.Liability, NormalBalance.Credit, ControlAccountType.OutputVat),
+            new AccountSpec("2100", "Output VAT Payable", AccountType.Liability, NormalBalance.Credit, ControlAccountType.OutputTax),
 
             // Fixed assets — gross book value, the offsetting accumulated-depreciation ledger, and
             // deferred recharge costs.
-            new AccountSpec("1500", "Fixed Assets", AccountType.Asset, NormalBalance.Debit, ControlAccountType.FixedAssets),
+            new AccountSpec("1500", "Fixed Assets", AccountType.Asset, NormalBalance.Debit, ControlAccountType.FixedAsset),
             new AccountSpec("1590", "Accumulated Depreciation", AccountType.Asset, NormalBalance.Credit, ControlAccountType.AccumulatedDepreciation),
-            new AccountSpec("1299", "Deferred Recharge Commission", AccountType.Asset, NormalBalance.Credit, ControlAccountType.DeferredRechargeCost),
+            new AccountSpec("1299", "Deferred Recharge Commission", AccountType.Asset, NormalBalance.Credit, ControlAccountType.DeferredRechargeCommission),
 
             new AccountSpec("2200", "Salary Payable", AccountType.Liability, NormalBalance.Credit),
             new AccountSpec("2210", "Commission Payable", AccountType.Liability, NormalBalance.Credit, ControlAccountType.CommissionPayable),
-            new AccountSpec("2300", "Loans Payable", AccountType.Liability, NormalBalance.Credit, ControlAccountType.Loan),
+            new AccountSpec("2300", "Loans Payable", AccountType.Liability, NormalBalance.Credit, ControlAccountType.LoanPayable),
 
             new AccountSpec("3000", "Owner's Capital", AccountType.Equity, NormalBalance.Credit, ControlAccountType.OwnerCapital),
-            new AccountSpec("3100", "Opening Balance Equity", AccountType.Equity, NormalBalance.Credit, ControlAccountType.Retained),
+            new AccountSpec("3100", "Opening Balance Equity", AccountType.Equity, NormalBalance.Credit, ControlAccountType.OpeningBalanceEquity),
             new AccountSpec("3200", "Owner's Drawings", AccountType.Equity, NormalBalance.Debit, ControlAccountType.OwnerDrawings),
 
-            new AccountSpec("4000", "Sales Revenue", AccountType.Income, NormalBalance.Credit, ControlAccountType.SalesRevenue),
+            new AccountSpec("4000", "Sales Revenue", AccountType.Income, NormalBalance.Credit, ControlAccountType.Sales),
             new AccountSpec("4100", "Sales Returns", AccountType.Income, NormalBalance.Debit),
             new AccountSpec("4900", "Other Income", AccountType.Income, NormalBalance.Credit),
-            new AccountSpec("4910", "Other Charges Income", AccountType.Income, NormalBalance.Credit, ControlAccountType.OtherChargesIncome),
-            new AccountSpec("4920", "Gain on Asset Disposal", AccountType.Income, NormalBalance.Credit, ControlAccountType.GainOnDisposal),
+            new AccountSpec("4910", "Other Charges Income", AccountType.Income, NormalBalance.Credit, ControlAccountType.ChargesIncome),
+            new AccountSpec("4920", "Gain on Asset Disposal", AccountType.Income, NormalBalance.Credit, ControlAccountType.AssetDisposalGain),
 
             new AccountSpec("5000", "Cost of Goods Sold", AccountType.Expense, NormalBalance.Debit, ControlAccountType.Cogs),
             new AccountSpec("5100", "Inventory Shrinkage", AccountType.Expense, NormalBalance.Debit, ControlAccountType.Shrinkage),
-            new AccountSpec("5110", "Damaged Goods", AccountType.Expense, NormalBalance.Debit, ControlAccountType.ShrinkageDamaged),
-            new AccountSpec("5120", "Stock Loss — Theft", AccountType.Expense, NormalBalance.Debit, ControlAccountType.ShrinkageTheft),
-            new AccountSpec("5130", "Expired Stock", AccountType.Expense, NormalBalance.Debit, ControlAccountType.ShrinkageExpired),
+            new AccountSpec("5110", "Damaged Goods", AccountType.Expense, NormalBalance.Debit, ControlAccountType.InventoryDamage),
+            new AccountSpec("5120", "Stock Loss — Theft", AccountType.Expense, NormalBalance.Debit, ControlAccountType.InventoryTheft),
+            new AccountSpec("5130", "Expired Stock", AccountType.Expense, NormalBalance.Debit, ControlAccountType.InventoryExpiry),
             new AccountSpec("6000", "General Expense", AccountType.Expense, NormalBalance.Debit),
             new AccountSpec("6100", "Rent Expense", AccountType.Expense, NormalBalance.Debit),
             new AccountSpec("6200", "Utilities Expense", AccountType.Expense, NormalBalance.Debit),
             new AccountSpec("6300", "Salary Expense", AccountType.Expense, NormalBalance.Debit),
             new AccountSpec("6310", "Commission Expense", AccountType.Expense, NormalBalance.Debit, ControlAccountType.CommissionExpense),
-            new AccountSpec("6400", "Depreciation Expense", AccountType.Expense, NormalBalance.Debit, ControlAccountType.Depreciation),
+            new AccountSpec("6400", "Depreciation Expense", AccountType.Expense, NormalBalance.Debit, ControlAccountType.DepreciationExpense),
             new AccountSpec("6500", "Interest Expense", AccountType.Expense, NormalBalance.Debit, ControlAccountType.InterestExpense),
-            new AccountSpec("6600", "Loss on Asset Disposal", AccountType.Expense, NormalBalance.Debit, ControlAccountType.LossOnDisposal),
-            new AccountSpec("6900", "Rounding Difference", AccountType.Expense, NormalBalance.Debit, ControlAccountType.Rounding),
+            new AccountSpec("6600", "Loss on Asset Disposal", AccountType.Expense, NormalBalance.Debit, ControlAccountType.AssetDisposalLoss),
+            new AccountSpec("6900", "Rounding Difference", AccountType.Expense, NormalBalance.Debit, ControlAccountType.RoundOff),
         };
 
         var accountsByCode = new Dictionary<string, Account>();
@@ -132,7 +132,7 @@ public sealed class BusinessProvisioningService : IBusinessProvisioningService
             accountsByCode[spec.Code] = account;
             // Only the account flagged Cash is kept here. The cash drawer below is seeded only
             // when the chart contains such an account.
-            if (spec.Control == ControlAccountType.Cash) cashControl = account;
+            if (spec.Control == ControlAccountType.CashAndBank) cashControl = account;
         }
 
         // Business-type defaults — the starting set of units and the default base/secondary unit.
@@ -285,7 +285,7 @@ public sealed class BusinessProvisioningService : IBusinessProvisioningService
         }
 
         // Feature switches seeded as tenant settings — the owner can flip any of them afterwards.
-        if (profile.Capabilities.HasFlag(BusinessCapabilities.Variants))
+        if (profile.Capabilities.HasFlag(BusinessCapabilities.TracksVariants))
         {
             // Product variants are only switched on when the type's capabilities include Variants.
             SeedSetting("feature.productVariants", "true");
@@ -302,16 +302,13 @@ public sealed class BusinessProvisioningService : IBusinessProvisioningService
 
         // Production-style business types start with production switched on. Any type not listed
         // here does not get the setting.
-        if (type is BusinessType.Manufacturing or BusinessType.Mill
-            or BusinessType.ProcessingUnit or BusinessType.RiceMill
-            or BusinessType.FlourMill or BusinessType.OilMill
-            or BusinessType.FeedMill or BusinessType.Bakery
-            or BusinessType.Furniture or BusinessType.Garments)
+        if (type is BusinessType.RiceMill or BusinessType.Bakery
+            or BusinessType.Furniture or BusinessType.Tailoring)
         {
             SeedSetting("feature.production", "true");
         }
 
-        if (type == BusinessType.DistributorShop)
+        if (type == BusinessType.Distributor)
         {
             SeedSetting("consignment.enabled", "true");
         }
@@ -323,7 +320,7 @@ public sealed class BusinessProvisioningService : IBusinessProvisioningService
 
         // Service businesses start with the job card switched on — a newly set-up garage or
         // electronics shop is one screen short of taking its first job instead.
-        if (type is BusinessType.Garage or BusinessType.ElectronicsRepair)
+        if (type is BusinessType.AutoParts or BusinessType.RepairShop)
         {
             SeedSetting("feature.jobs", "true");
         }

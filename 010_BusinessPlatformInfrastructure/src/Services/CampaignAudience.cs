@@ -118,8 +118,8 @@ internal static class CampaignAudience
         var q = db.SignupLeads.AsNoTracking()
             .Where(l => l.Kind == "owner"
                 && l.RegisteredUserId == null
-                && l.Status != SignupLead.StatusOptedOut
-                && l.Status != SignupLead.StatusSkipped
+                && l.Status != SignupLeadStatus.Dismissed
+                && l.Status != SignupLeadStatus.Registered
                 && (l.Email != null || l.Phone != null));
 
         var (from, to) = Range(f);

@@ -73,7 +73,7 @@ public sealed class CampaignService : ICampaignService
             return Error.NotFound("Campaign not found.");
         // Draft and Scheduled campaigns may be dispatched; a Scheduled one can be sent before its
         // time.
-        if (campaign.Status is CampaignStatus.Completed or CampaignStatus.Sending)
+        if (campaign.Status is CampaignStatus.Completed or CampaignStatus.Running)
             return Error.Conflict("Campaign has already been dispatched.");
         if (campaign.TemplateId is null)
             return Error.Validation("Campaign has no template.");
@@ -91,9 +91,9 @@ public sealed class CampaignService : ICampaignService
 
         var audience = await parties.ToListAsync(ct);
 
-        // Mark Sending so a concurrent dispatch cannot double-send.
-        campaign.Status = CampaignStatus.Sending;
-        // Saved before sending so another dispatch that loads the campaign afterwards sees Sending
+        // Mark Running so a concurrent dispatch cannot double-send.
+        campaign.Status = CampaignStatus.Running;
+        // Saved before sending so another dispatch that loads the campaign afterwards sees Running
         // and is rejected as a conflict.
         await _db.SaveChangesAsync(ct);
 

@@ -130,7 +130,7 @@ public sealed partial class CapitalService
                     new(acct.LedgerAccountId, loan.PrincipalAmount, 0m, null, "Loan received"),
                     new(await LoanPayableAccountAsync(token), 0m, loan.PrincipalAmount, null, $"Loan: {loan.Lender}")
                 };
-                var posted = await _journal.PostAsync(loan.Date, JournalSource.Sale, null, loan.Id,
+                var posted = await _journal.PostAsync(loan.Date, JournalSource.Auto, null, loan.Id,
                     $"Loan {loan.Number}", lines, token);
                 if (posted.IsFailure) return Result.Failure<LoanDto>(posted.Error!);
             }
@@ -261,7 +261,7 @@ public sealed partial class CapitalService
         var loan = await _db.Loans.FirstOrDefaultAsync(l => l.Id == loanId, ct);
         if (loan is null) return Error.NotFound("Loan not found.");
         if (loan.Status == LoanStatus.Cancelled) return Error.Conflict("This loan was cancelled.");
-        if (loan.Status == LoanStatus.Settled) return Error.Conflict("This loan is already fully repaid.");
+        if (loan.Status == LoanStatus.Closed) return Error.Conflict("This loan is already fully repaid.");
 
         // the earliest instalment still pending
         var inst = await _db.LoanInstallments
@@ -277,7 +277,7 @@ public sealed partial class CapitalService
         var principal = Math.Min(inst.PrincipalDue, loan.OutstandingPrincipal);
         // With no date supplied, the business's own today is used instead of the server's UTC
         // date.
-        var date = input.Date ?? (await BusinessClock.TodayAsync(_db, ct)).Today;
+        var date = input.Date ?? (await BusinessClock.TodayAsync(_db, ct)).Date;
 
         var result = await PostRepaymentAsync(loan, acct, date, principal, inst.InterestDue,
             input.Note ?? $"EMI #{inst.SeqNo}", ct);
@@ -291,7 +291,7 @@ public sealed partial class CapitalService
 
         // once this payment settles the loan, the instalments still pending go; the one
         // just paid is left out of that
-        if (loan.Status == LoanStatus.Settled)
+        if (loan.Status == LoanStatus.Closed)
             await ResyncScheduleAsync(loan, inst.Id, ct);
         await _db.SaveChangesAsync(ct);
         return result;
@@ -356,7 +356,7 @@ public sealed partial class CapitalService
         if (loan.OutstandingPrincipal <= 0.005m)
         {
             loan.OutstandingPrincipal = decimal.Zero;
-            loan.Status = LoanStatus.Settled;
+            loan.Status = LoanStatus.Closed;
         }
 
         // Repayments reduce the drawer without a below-zero check.
@@ -373,7 +373,7 @@ public sealed partial class CapitalService
 
         // The repayment's id is the journal source, which keeps repayment journals apart from the
         // loan's own draw-down journal.
-        var posted = await _journal.PostAsync(date, JournalSource.Sale, null, repayment.Id,
+        var posted = await _journal.PostAsync(date, JournalSource.Auto, null, repayment.Id,
             $"Loan repayment {repayment.Number}", lines, ct);
         if (posted.IsFailure) return posted.Error!;
 

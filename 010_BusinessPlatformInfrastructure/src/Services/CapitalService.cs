@@ -98,8 +98,8 @@ public sealed partial class CapitalService : ICapitalService
             .Select(g => new { Key = g.Key, Amount = g.Sum(x => x.Amount) })
             .ToListAsync(ct);
 
-        var contributed = active.Where(x => x.Key == OwnerEquityDirection.TopUp).Sum(x => x.Amount);
-        var drawings = active.Where(x => x.Key == OwnerEquityDirection.Drawing).Sum(x => x.Amount);
+        var contributed = active.Where(x => x.Key == OwnerEquityDirection.In).Sum(x => x.Amount);
+        var drawings = active.Where(x => x.Key == OwnerEquityDirection.Out).Sum(x => x.Amount);
 
         // The nullable cast lets an empty set sum to null, which becomes zero. Settled and
         // cancelled loans are left out of the outstanding figure.
@@ -150,7 +150,7 @@ public sealed partial class CapitalService : ICapitalService
 
         // Top-ups take their own permission check inside the posting helper, so the shared check
         // below applies only to drawings.
-        if (input.Direction == OwnerEquityDirection.TopUp)
+        if (input.Direction == OwnerEquityDirection.In)
         {
             var entry = await PostOwnerCapitalInAsync(acct, input.Amount, input.Date, input.Note, ct, standalone: true);
             if (entry.IsFailure) return entry.Error!;
@@ -166,7 +166,7 @@ public sealed partial class CapitalService : ICapitalService
         var drawing = new OwnerEquityEntry
         {
             Number = await _numbering.NextAsync("DRW", input.Date, ct),
-            Direction = OwnerEquityDirection.Drawing,
+            Direction = OwnerEquityDirection.Out,
             Date = input.Date,
             Amount = input.Amount,
             FinancialAccountId = acct.Id,
@@ -186,7 +186,7 @@ public sealed partial class CapitalService : ICapitalService
         };
         // The drawing's id is the journal's source id, which lets an edit or cancel later reverse
         // it by source.
-        var posted = await _journal.PostAsync(input.Date, JournalSource.Sale, null, drawing.Id,
+        var posted = await _journal.PostAsync(input.Date, JournalSource.Auto, null, drawing.Id,
             $"Owner equity {drawing.Number}", lines, ct);
         if (posted.IsFailure) return posted.Error!;
         await _db.SaveChangesAsync(ct);
@@ -222,7 +222,7 @@ public sealed partial class CapitalService : ICapitalService
         var entry = new OwnerEquityEntry
         {
             Number = await _numbering.NextAsync("CAP", date, ct),
-            Direction = OwnerEquityDirection.TopUp,
+            Direction = OwnerEquityDirection.In,
             Date = date,
             Amount = amount,
             FinancialAccountId = account.Id,
@@ -240,7 +240,7 @@ public sealed partial class CapitalService : ICapitalService
         };
         // The note and number are clipped together to 256 characters, so a long note can cut off
         // the trailing entry number.
-        var posted = await _journal.PostAsync(date, JournalSource.Sale, null, entry.Id,
+        var posted = await _journal.PostAsync(date, JournalSource.Auto, null, entry.Id,
             standalone || note is null ? $"Owner equity {entry.Number}" : Clip($"{note} ({entry.Number})"),
             lines, ct);
         if (posted.IsFailure) return posted.Error!;
@@ -342,7 +342,7 @@ public sealed partial class CapitalService : ICapitalService
                 if (oldAccount.Id != newAccount.Id && BelowZero(newAccount, newBefore) is { } newLow)
                     return Result.Failure<OwnerEquityDto>(newLow);
 
-                var posted = await _journal.PostAsync(entry.Date, JournalSource.Sale, null, entry.Id,
+                var posted = await _journal.PostAsync(entry.Date, JournalSource.Auto, null, entry.Id,
                     $"Owner equity {entry.Number}",
                     await EquityLinesAsync(entry.Direction, newAccount.LedgerAccountId, entry.Amount, token), token);
                 if (posted.IsFailure) return Result.Failure<OwnerEquityDto>(posted.Error!);
@@ -392,7 +392,7 @@ public sealed partial class CapitalService : ICapitalService
 
     /// <summary>The lines for a standalone owner-equity entry (top-up or drawing).</summary>
     private async Task<List<JournalLineInput>> EquityLinesAsync(OwnerEquityDirection d, Guid cashLedger, decimal amount, CancellationToken ct) =>
-        d == OwnerEquityDirection.TopUp
+        d == OwnerEquityDirection.In
             ? new List<JournalLineInput>(2)
             {
                 new(cashLedger, amount, 0m, null, "Owner capital in"),
@@ -426,7 +426,7 @@ public sealed partial class CapitalService : ICapitalService
             "If the owner takes it back, record a drawing.");
 
     private static decimal Signed(OwnerEquityDirection d, decimal amount) =>
-        d == OwnerEquityDirection.TopUp ? amount : -amount;
+        d == OwnerEquityDirection.In ? amount : -amount;
 
     /// <summary>
     /// Both cancel-date helpers pass the business's own "today" so the books lock can choose a date
@@ -434,11 +434,11 @@ public sealed partial class CapitalService : ICapitalService
     /// </summary>
     private async Task<DateOnly> LoanCancelDateAsync(Loan loan, CancellationToken ct) =>
         await BooksLock.CancelDateAsync(_db, loan.BusinessId, loan.FinancialAccountId, loan.Date, loan.CreatedAtUtc,
-            (await BusinessClock.TodayAsync(_db, ct)).Today, ct);
+            (await BusinessClock.TodayAsync(_db, ct)).Date, ct);
 
     private async Task<DateOnly> CancelDateAsync(OwnerEquityEntry entry, CancellationToken ct) =>
         await BooksLock.CancelDateAsync(_db, entry.BusinessId, entry.FinancialAccountId, entry.Date, entry.CreatedAtUtc,
-            (await BusinessClock.TodayAsync(_db, ct)).Today, ct);
+            (await BusinessClock.TodayAsync(_db, ct)).Date, ct);
 
     /// <summary>Only cash and bank drawers are kept from going below zero; other accounts pass.</summary>
     private static Error? BelowZero(FinancialAccount account, decimal before) =>
@@ -563,7 +563,7 @@ public sealed partial class CapitalService : ICapitalService
             new(acct.LedgerAccountId, input.PrincipalAmount, 0m, null, "Loan received"),
             new(await LoanPayableAccountAsync(ct), 0m, input.PrincipalAmount, null, $"Loan: {loan.Lender}")
         };
-        var posted = await _journal.PostAsync(input.Date, JournalSource.Sale, null, loan.Id,
+        var posted = await _journal.PostAsync(input.Date, JournalSource.Auto, null, loan.Id,
             $"Loan {loan.Number}", lines, ct);
         if (posted.IsFailure) return posted.Error!;
 

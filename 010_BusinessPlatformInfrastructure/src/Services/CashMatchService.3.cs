@@ -164,7 +164,7 @@ public sealed partial class CashMatchService : ICashMatchService
                 _ when memo.StartsWith(Prefix, StringComparison.Ordinal) => matched ? "other_income" : "expense",
                 _ when memo.StartsWith("Payment ", StringComparison.Ordinal) =>
                     matched
-                        ? (payKind == PartyKind.Supplier ? "supplier_refund" : payRow?.PartyId is null ? "other_in" : "due_collection")
+                        ? (payKind == PartyKind.Vendor ? "supplier_refund" : payRow?.PartyId is null ? "other_in" : "due_collection")
                         : (payKind == PartyKind.Customer ? "customer_refund" : payRow?.PartyId is null ? "other_out" : "supplier_payment"),
                 _ when memo.StartsWith("Payroll ", StringComparison.Ordinal) || memo.StartsWith("Salary", StringComparison.Ordinal)
                     || SalaryLabels.Any(w => memo.Contains(w, StringComparison.OrdinalIgnoreCase)) => matched ? "other_in" : "salary",

@@ -61,7 +61,7 @@ public sealed partial class CashMatchService : ICashMatchService
 
     private async Task<Result<DateOnly>> DateAsync(DateOnly? date, CancellationToken ct)
     {
-        var today = (await BusinessClock.TodayAsync(_db, ct)).Today;
+        var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
         var d = date ?? today;
         // Any past day is allowed, but a day after the business clock's today is refused. Leaving
         // the date out means today.
@@ -80,7 +80,7 @@ public sealed partial class CashMatchService : ICashMatchService
     // One day of one drawer: opening + in − out = expected, against the account's live balance.
     private async Task<AccountDayDto> BuildDayAsync(FinancialAccount acc, DateOnly date, CancellationToken ct)
     {
-        var today = (await BusinessClock.TodayAsync(_db, ct)).Today;
+        var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
         var isToday = date == today;
         var read = await ReadDayAsync(acc, date, isToday, ct);
         var opening = read.Opening;
@@ -121,7 +121,7 @@ public sealed partial class CashMatchService : ICashMatchService
         if (acc.IsFailure) return acc.Error!;
         var day = await DateAsync(date, ct);
         if (day.IsFailure) return day.Error!;
-        var today = (await BusinessClock.TodayAsync(_db, ct)).Today;
+        var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
         // Today is passed in the same way BuildDayAsync does, so the detail rows come from the
         // same read as the day's totals.
         var read = await ReadDayAsync(acc.Value!, day.Value, day.Value == today, ct);
@@ -168,7 +168,7 @@ public sealed partial class CashMatchService : ICashMatchService
     {
         var acc = await ReachAsync(accountId, access, false, ct);
         if (acc.IsFailure) return acc.Error!;
-        var today = (await BusinessClock.TodayAsync(_db, ct)).Today;
+        var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
         // With no bounds given, the window runs from 31 days before today through today. Both ends
         // are inclusive.
         var lo = from ?? today.AddDays(-31);

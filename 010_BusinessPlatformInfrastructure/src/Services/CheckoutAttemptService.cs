@@ -130,8 +130,8 @@ public sealed class CheckoutAttemptService : ICheckoutAttemptService
                 ? _db.SubscriptionPayments
                     .Where(p => p.Subscription.OwnerUserId == a.UserId
                              && p.SubmittedAtUtc >= a.StartedAtUtc)
-                    .OrderBy(p => p.Status == PaymentVerificationStatus.Approved ? 0
-                               : p.Status == PaymentVerificationStatus.Pending ? 1 : 2)
+                    .OrderBy(p => p.Status == PaymentVerificationStatus.Verified ? 0
+                               : p.Status == PaymentVerificationStatus.Submitted ? 1 : 2)
                     .ThenBy(p => p.SubmittedAtUtc)
                     .Select(p => (PaymentVerificationStatus?)p.Status)
                     .FirstOrDefault()
@@ -142,8 +142,8 @@ public sealed class CheckoutAttemptService : ICheckoutAttemptService
                                   && EF.Functions.Like(p.CustomerPhone, "%" + a.Phone.Substring(1))) // 8801XX… ↔ 01XX…
                                  || (a.Email != null && p.CustomerEmail != null
                                      && p.CustomerEmail.ToLower() == a.Email)))
-                    .OrderBy(p => p.Status == PaymentVerificationStatus.Approved ? 0
-                               : p.Status == PaymentVerificationStatus.Pending ? 1 : 2)
+                    .OrderBy(p => p.Status == PaymentVerificationStatus.Verified ? 0
+                               : p.Status == PaymentVerificationStatus.Submitted ? 1 : 2)
                     .ThenBy(p => p.CreatedAtUtc)
                     .Select(p => (PaymentVerificationStatus?)p.Status)
                     .FirstOrDefault()
@@ -155,8 +155,8 @@ public sealed class CheckoutAttemptService : ICheckoutAttemptService
         query = outcome switch
         {
             "abandoned" => query.Where(x => x.Paid == null),
-            "pending" => query.Where(x => x.Paid == PaymentVerificationStatus.Pending),
-            "paid" => query.Where(x => x.Paid == PaymentVerificationStatus.Approved),
+            "pending" => query.Where(x => x.Paid == PaymentVerificationStatus.Submitted),
+            "paid" => query.Where(x => x.Paid == PaymentVerificationStatus.Verified),
             "rejected" => query.Where(x => x.Paid == PaymentVerificationStatus.Rejected),
             _ => query,
         };
@@ -187,7 +187,7 @@ public sealed class CheckoutAttemptService : ICheckoutAttemptService
             abandoned.Count,
             abandoned.Sum(a => a.Value),
             // Recovered: contacted by the desk and then approved.
-            rows.Count(r => r.Status == CheckoutAttemptStatus.Contacted && r.Paid == PaymentVerificationStatus.Approved),
+            rows.Count(r => r.Status == CheckoutAttemptStatus.Contacted && r.Paid == PaymentVerificationStatus.Verified),
             rows.Count);
     }
 
@@ -221,8 +221,8 @@ public sealed class CheckoutAttemptService : ICheckoutAttemptService
     private static string OutcomeOf(PaymentVerificationStatus? s) => s switch
     {
         null => "abandoned",
-        PaymentVerificationStatus.Pending => "pending",
-        PaymentVerificationStatus.Approved => "paid",
+        PaymentVerificationStatus.Submitted => "pending",
+        PaymentVerificationStatus.Verified => "paid",
         _ => "rejected",
     };
 

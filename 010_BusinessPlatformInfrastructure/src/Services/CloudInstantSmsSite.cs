@@ -16,11 +16,11 @@ public sealed class CloudInstantSmsSite : IInstantSmsSite
     public CloudInstantSmsSite(AppDbContext db) => _db = db;
 
     /// <summary>
-    /// Returns false only when a desktop-managed row for this business has mode BackupAndSms; any
+    /// Returns false only when a desktop-managed row for this business has mode Exclusive; any
     /// other mode, or no row at all, means the cloud sends. AsNoTracking skips change tracking for
     /// this read-only check.
     /// </summary>
     public async Task<bool> SendsForAsync(Guid businessId, CancellationToken ct)
         => !await _db.DesktopManagedBusinesses.AsNoTracking()
-            .AnyAsync(m => m.BusinessId == businessId && m.Mode == DesktopManagedMode.BackupAndSms, ct);
+            .AnyAsync(m => m.BusinessId == businessId && m.Mode == DesktopSyncMode.Exclusive, ct);
 }

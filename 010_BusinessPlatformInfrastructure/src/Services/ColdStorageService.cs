@@ -174,7 +174,7 @@ public sealed partial class ColdStorageService : IStorageService
                 ReturnSettled = i.ReturnSettled
             }).ToListAsync(ct);
         var releases = releaseRows.Select(x => new StorageReleaseDto(
-            x.r.Id, x.r.Date, x.r.Bags, x.r.RatePerBag, x.r.Rent, x.r.SalesInvoiceId, x.Number,
+            x.r.Id, x.r.Date, x.r.Bags, x.r.RatePerBag, x.r.Rent, x.r.SalesInvoiceId ?? Guid.Empty, x.Number,
             x.GrandTotal, x.GrandTotal - x.PaidAmount - x.RewardRedeemed - x.ReturnSettled, x.r.Status, x.r.ReleasedWithAdvanceOpen)).ToList();
 
         // Dadon against this lot.
@@ -206,6 +206,55 @@ public sealed partial class ColdStorageService : IStorageService
 
     public Task<Result<StorageLotDto>> ReceiveAsync(ReceiveStorageLot input, CancellationToken ct)
         => UnitOfWork.InTransactionWithRaceRetryAsync(_db, c => ReceiveCoreAsync(input, c), ct, 3);
+
+    /// <summary>A farmer's delivery comes in as a numbered lot at the lot's rate (the setting's
+    /// rate when none is given) and in the current season unless one is named.</summary>
+    private async Task<Result<StorageLotDto>> ReceiveCoreAsync(ReceiveStorageLot input, CancellationToken ct)
+    {
+        var settings = await _settings.GetAsync(ct);
+        if (!(settings.EnableColdStorage ?? false))
+            return Off;
+        if (input.Bags <= 0)
+            return Error.Validation("Enter how many bags came in. | কত বস্তা এসেছে লিখুন।");
+        var rate = input.RatePerBag ?? settings.ColdStorageRatePerBag ?? 0m;
+        if (rate < 0)
+            return Error.Validation("The rent per bag can't be negative. | বস্তা প্রতি ভাড়া ঋণাত্মক হতে পারে না।");
+
+        // A retried delivery returns the lot it already made.
+        if (input.ClientRef is { } clientRef)
+        {
+            await UnitOfWork.LockDocumentAsync(_db, "client-ref", clientRef, ct);
+            var already = await _db.StorageLots.AsNoTracking().Where(l => l.ClientRef == clientRef)
+                .Select(l => (Guid?)l.Id).FirstOrDefaultAsync(ct);
+            if (already != null) return await GetAsync(already.Value, ct);
+        }
+
+        if (!await _db.Parties.AsNoTracking().AnyAsync(p => p.Id == input.PartyId, ct))
+            return Error.NotFound("Farmer not found.");
+        if (await BooksLock.CheckAsync(_db, _db.CurrentBusinessId, input.Date, ct) is { } locked)
+            return locked;
+
+        var branch = await _branch.GetAsync(ct);
+        var lot = new StorageLot
+        {
+            BranchId = branch.FilterBranchId ?? await _branch.DefaultBranchIdAsync(ct),
+            Number = await _numbering.NextAsync("SLOT", input.Date, ct),
+            PartyId = input.PartyId,
+            Season = Clean(input.Season, 30) ?? Clean(settings.ColdStorageSeason, 30) ?? SeasonOf(input.Date),
+            Commodity = Clean(input.Commodity, 120),
+            ReceivedOn = input.Date,
+            BagsIn = input.Bags,
+            RatePerBag = Poisha(rate),
+            Chamber = Clean(input.Chamber, 40),
+            Floor = Clean(input.Floor, 40),
+            Rack = Clean(input.Rack, 40),
+            Note = Clean(input.Note, 500),
+            ClientRef = input.ClientRef
+        };
+        _db.StorageLots.Add(lot);
+        await _db.SaveChangesAsync(ct);
+        return Result.Success(await ToDtoAsync(lot, ct));
+    }
 
     // ------------------------------------------------------------ cancel
 
@@ -350,9 +399,9 @@ public sealed partial class ColdStorageService : IStorageService
         var note = $"Storage rent {lot.Number} ({lot.Season}): {input.Bags} bags x {Tk(lot.RatePerBag)}"
                    + (string.IsNullOrWhiteSpace(input.Note) ? "" : " · " + input.Note.Trim());
         var inv = await _sales.CreateAsync(new CreateSalesInvoice(
-            lot.PartyId, null, input.Date, SaleType.Counter,
+            lot.PartyId, null, input.Date, input.Payments is { Count: > 0 } ? SaleType.Cash : SaleType.Credit,
             [new SalesLineInput(product.Value.Id, null, product.Value.BaseUnitId, null, input.Bags, lot.RatePerBag)],
-            input.Payments, Note: note, ClientRef: input.ClientRef), ct);
+            input.Payments, Notes: note, ClientRef: input.ClientRef), ct);
         if (inv.IsFailure) return inv.Error;
 
         // Cold-storage guard ("ভাড়া না দিলে খালাসই নেই"): when the setting is on, the rent
@@ -444,7 +493,7 @@ public sealed partial class ColdStorageService : IStorageService
 
         // Money lent against a cancelled or fully-closed lot would sit on the ledger with
         // no bag-out left to bill it against — reject up front.
-        if (lot.Status != StorageLotStatus.Active)
+        if (lot.Status != StorageLotStatus.Open)
             return Error.Conflict(lot.Status == StorageLotStatus.Cancelled
                 ? "This lot is cancelled, so no dadon can be lent against it. | লটটি বাতিল, এর বিপরীতে অগ্রিম দেওয়া যাবে না।"
                 : "This lot is closed (every bag is out), so no dadon can be lent against it. | লটটি বন্ধ, এর বিপরীতে অগ্রিম দেওয়া যাবে না।");

@@ -37,7 +37,7 @@ internal static class ComboIssueCost
             .Join(db.SalesInvoiceLines.AsNoTracking(),
                   m => m.SourceLineId, l => l.Id, (m, l) => new { m, l })
             .Where(x => x.m.SourceDocumentId == invoiceId
-                     && x.m.MovementType == Domain.Inventory.MovementType.StockIssue
+                     && x.m.MovementType == Domain.Enums.StockMovementType.Sale
                      && x.l.SalesInvoiceId == invoiceId
                      && comboIds.Contains(x.l.ProductId))
             .GroupBy(x => new { Combo = x.l.ProductId, x.m.ProductId, x.m.VariantId },

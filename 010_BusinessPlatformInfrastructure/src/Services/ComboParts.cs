@@ -1,5 +1,6 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Domain.Catalog;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -313,7 +314,7 @@ internal static class ComboParts
                 m => m.SourceLineId, l => (Guid?)l.Id,
                 (m, l) => new { m, l })
             .Where(x => x.m.SourceDocumentId == invoiceId
-                        && x.m.MovementType == StockMovementType.SaleComboAdd
+                        && x.m.MovementType == StockMovementType.Sale
                         && x.m.QtyBaseDelta < 0
                         && x.l.SalesInvoiceId == invoiceId
                         && x.m.ProductId != x.l.ProductId)
@@ -348,7 +349,7 @@ internal static class ComboParts
                 m => m.SourceLineId, l => (Guid?)l.Id,
                 (m, l) => new { m, l })
             .Where(x => x.m.SourceDocumentId == invoiceId
-                        && x.m.MovementType == StockMovementType.SaleComboAdd
+                        && x.m.MovementType == StockMovementType.Sale
                         && x.l.SalesInvoiceId == invoiceId
                         && x.m.ProductId != x.l.ProductId)
             .GroupBy(x => new { LineId = x.l.Id, x.l.LineNo, Combo = x.l.ProductId, x.m.ProductId, x.m.VariantId },

@@ -1,5 +1,6 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Sales;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Consignment;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -39,7 +40,7 @@ internal static class ConsignmentGuards
         if (soldLines.All(l => l.Lot == null)) return null;
 
         var alreadyReturned = await db.SalesReturns.AsNoTracking()
-            .Where(h => h.SalesInvoiceId == invoiceId && h.Status != SalesDocumentStatus.Cancelled)
+            .Where(h => h.SalesInvoiceId == invoiceId && h.Status != DocumentStatus.Cancelled)
             .Join(db.SalesReturnLines.AsNoTracking(), h => h.Id, l => l.SalesReturnId, (h, l) => new { h, l })
             .Where(x => x.l.QtyBase > 0)
             .Select(x => new { x.l.ProductId, x.l.VariantId, x.l.QtyBase })
@@ -98,7 +99,7 @@ internal static class ConsignmentGuards
                 .Where(l => l.Id == lotId)
                 .Select(l => new { l.Number, l.Status })
                 .FirstOrDefaultAsync(ct);
-            return Error.Conflict(lot != null && lot.Status == ConsignmentLotStatus.Issued
+            return Error.Conflict(lot != null && lot.Status == ConsignmentLotStatus.Settled
                 ? $"This item was sold from lot {lot.Number}, whose patti is already issued, so it can't be returned. Cancel the patti first."
                 : $"This item was sold for a consignor (lot {lot?.Number}), so it can't be returned here. Cancel the bill, which puts the quantity back on the lot, and bill what was kept.");
         }

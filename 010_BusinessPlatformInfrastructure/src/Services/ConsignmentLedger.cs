@@ -36,7 +36,7 @@ internal static class ConsignmentLedger
 
     public static Task<Guid> AdvanceAsync(IJournalService journal, CancellationToken ct)
         => journal.EnsureControlAccountAsync(
-            ControlAccountType.ConsignorAdvance, "1350", "Advance to Consignors",
+            ControlAccountType.AdvanceToConsignors, "1350", "Advance to Consignors",
             AccountType.Asset, NormalBalance.Debit, ct);
 
     /// <summary>
@@ -45,12 +45,12 @@ internal static class ConsignmentLedger
     /// </summary>
     public static Task<Guid> CommissionIncomeAsync(IJournalService journal, CancellationToken ct)
         => journal.EnsureControlAccountAsync(
-            ControlAccountType.ConsignmentCommission, "4950", "Arat Commission Income",
+            ControlAccountType.AratCommissionIncome, "4950", "Arat Commission Income",
             AccountType.Income, NormalBalance.Credit, ct);
 
     public static Task<Guid> ChargesRecoveredAsync(IJournalService journal, CancellationToken ct)
         => journal.EnsureControlAccountAsync(
-            ControlAccountType.ConsignmentCharges, "4951", "Arat Charges Recovered",
+            ControlAccountType.AratChargesRecovered, "4951", "Arat Charges Recovered",
             AccountType.Income, NormalBalance.Credit, ct);
 
     /// <summary>
@@ -124,7 +124,7 @@ internal static class ConsignmentLedger
         var accounts = await db.Accounts.AsNoTracking()
             .Where(a => a.IsControl
                         && (a.ControlType == ControlAccountType.ConsignorPayable
-                            || a.ControlType == ControlAccountType.ConsignorAdvance))
+                            || a.ControlType == ControlAccountType.AdvanceToConsignors))
             .Select(a => new { a.Id, a.ControlType })
             .ToListAsync(ct);
         if (accounts.Count == 0)
@@ -259,7 +259,7 @@ internal static class ConsignmentLedger
         // This query is tracked, not AsNoTracking, because AppliedAmount is changed below and has
         // to be saved with the payment.
         var advances = await db.ConsignmentAdvances
-            .Where(a => a.ConsignorPartyId == partyId && a.Status != ConsignmentAdvanceStatus.Settled
+            .Where(a => a.ConsignorPartyId == partyId && a.Status != DocumentStatus.Paid
                         && a.Amount - a.AppliedAmount > 0)
             .OrderBy(a => a.Date)
             .ThenBy(a => a.CreatedAtUtc)
@@ -278,7 +278,7 @@ internal static class ConsignmentLedger
         var holding = lotIds.Count == 0
             ? new List<Guid>()
             : await db.StorageLots.AsNoTracking()
-                .Where(l => lotIds.Contains(l.Id) && l.Status == StorageLotStatus.Received
+                .Where(l => lotIds.Contains(l.Id) && l.Status == StorageLotStatus.Open
                             && l.BagsIn > l.BagsOut)
                 .Select(l => l.Id)
                 .ToListAsync(ct);
@@ -295,7 +295,7 @@ internal static class ConsignmentLedger
         // This looks for the advance control account without seeding it. If it is missing, nothing
         // is cleared and Guid.Empty signals that no advance line is due.
         var advanceId = await db.Accounts.AsNoTracking()
-            .Where(a => a.IsControl && a.ControlType == ControlAccountType.ConsignorAdvance)
+            .Where(a => a.IsControl && a.ControlType == ControlAccountType.AdvanceToConsignors)
             .Select(a => (Guid?)a.Id)
             .FirstOrDefaultAsync(ct);
         if (advanceId is null)

@@ -26,7 +26,7 @@ public sealed partial class ConsignmentService : IConsignmentService
         if (party is null) return Error.NotFound("Party not found.");
 
         var consign = await _db.Accounts.AsNoTracking()
-            .Where(a => a.IsControl && (a.ControlType == ControlAccountType.ConsignmentPayable || a.ControlType == ControlAccountType.ConsignmentReceivable))
+            .Where(a => a.IsControl && (a.ControlType == ControlAccountType.ConsignorPayable || a.ControlType == ControlAccountType.ConsignmentReceivable))
             .Select(a => new { a.Id, a.ControlType })
             .ToListAsync(ct);
         var ids = consign.Select(a => a.Id).ToList();

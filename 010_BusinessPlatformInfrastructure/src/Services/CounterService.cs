@@ -388,7 +388,7 @@ public sealed partial class CounterService : ICounterService
         {
             BranchId = branchId,
             Number = await _numbering.NextAsync(over ? "RCV" : "PAY", date, ct),
-            Direction = over ? PaymentDirection.Received : PaymentDirection.Paid,
+            Direction = over ? PaymentDirection.In : PaymentDirection.Out,
             FinancialAccountId = drawer.Id,
             Method = PaymentMethod.Cash,
             Date = date,
@@ -552,6 +552,77 @@ public sealed partial class CounterService : ICounterService
         var shift = await _db.CounterShifts.AsNoTracking()
             .FirstOrDefaultAsync(s => s.OpenedByUserId == view && s.Status == ShiftStatus.Open, ct);
         return shift is null ? null : (await SummariesAsync([shift], ct))[0];
+    }
+
+    /// <summary>The counters the caller's branch scope shows, each with its open shift if any.</summary>
+    public async Task<IReadOnlyList<CounterDto>> ListAsync(CancellationToken ct)
+    {
+        var access = await _branch.GetAsync(ct);
+        var query = _db.Counters.AsNoTracking();
+        if (access.FilterBranchId is { } branchId) query = query.Where(c => c.BranchId == branchId);
+        var rows = await (
+            from c in query
+            join b in _db.Branches.AsNoTracking() on c.BranchId equals b.Id
+            join a in _db.FinancialAccounts.AsNoTracking() on c.CashAccountId equals a.Id into accounts
+            from a in accounts.DefaultIfEmpty()
+            join w in _db.Warehouses.AsNoTracking() on c.WarehouseId equals w.Id into warehouses
+            from w in warehouses.DefaultIfEmpty()
+            orderby b.Name, c.Code
+            select new { c, BranchName = b.Name, AccountName = a != null ? a.Name : "", WarehouseName = w != null ? w.Name : null })
+            .ToListAsync(ct);
+        var open = await OpenShiftsAsync(rows.Select(r => r.c.Id).ToList(), ct);
+        return rows.Select(r => new CounterDto(r.c.Id, r.c.BranchId, r.BranchName, r.c.Name, r.c.Code,
+            r.c.CashAccountId, r.AccountName, r.c.WarehouseId, r.WarehouseName, r.c.RequireShift, r.c.IsActive,
+            open.GetValueOrDefault(r.c.Id))).ToList();
+    }
+
+    /// <summary>
+    /// The X/Z report of a shift: the bills and returns rung up on it, the tenders taken against
+    /// those bills, and the drawer from the opening count to the expected and counted cash. An open
+    /// shift reads the drawer's live book; a closed one the book recorded at its close.
+    /// </summary>
+    private async Task<Result<ShiftReportDto>> BuildReportAsync(CounterShift shift, CancellationToken ct)
+    {
+        var counterName = await _db.Counters.AsNoTracking().IgnoreQueryFilters()
+            .Where(c => c.Id == shift.CounterId).Select(c => c.Name).FirstOrDefaultAsync(ct) ?? "";
+        var branchName = await _db.Branches.AsNoTracking().IgnoreQueryFilters()
+            .Where(b => b.Id == shift.BranchId).Select(b => b.Name).FirstOrDefaultAsync(ct) ?? "";
+        var drawer = await _db.FinancialAccounts.AsNoTracking()
+            .Where(a => a.Id == shift.CashAccountId)
+            .Select(a => new { a.Name, a.CurrentBalance }).FirstOrDefaultAsync(ct);
+
+        var invoices = await _db.SalesInvoices.AsNoTracking()
+            .Where(i => i.ShiftId == shift.Id && i.Status != DocumentStatus.Draft)
+            .Select(i => new { i.Id, i.Status, i.GrandTotal, i.PaidAmount, i.RewardRedeemed, i.ReturnSettled })
+            .ToListAsync(ct);
+        var active = invoices.Where(i => i.Status != DocumentStatus.Cancelled).ToList();
+        var activeIds = active.Select(i => i.Id).ToList();
+
+        var returns = await _db.SalesReturns.AsNoTracking()
+            .Where(r => r.ShiftId == shift.Id && r.Status != DocumentStatus.Draft && r.Status != DocumentStatus.Cancelled)
+            .Select(r => new { r.GrandTotal, r.CashRefunded })
+            .ToListAsync(ct);
+
+        var tenders = await (
+            from al in _db.PaymentAllocations.AsNoTracking()
+            join p in _db.Payments.AsNoTracking() on al.PaymentId equals p.Id
+            join a in _db.FinancialAccounts.AsNoTracking() on p.FinancialAccountId equals a.Id
+            where al.TargetType == AllocationTargetType.SalesInvoice && activeIds.Contains(al.TargetDocumentId)
+                  && p.Status != DocumentStatus.Cancelled
+            group al by a.Name into g
+            select new ShiftTenderLine(g.Key, g.Sum(x => x.AllocatedAmount), g.Count()))
+            .ToListAsync(ct);
+
+        var expected = shift.Status == ShiftStatus.Open ? drawer?.CurrentBalance ?? 0m : shift.ClosingBook;
+        return Result.Success(new ShiftReportDto(
+            await SummaryAsync(shift, counterName, ct), branchName, drawer?.Name,
+            active.Count, active.Sum(i => i.GrandTotal), active.Sum(i => i.PaidAmount),
+            active.Sum(i => Math.Max(0m, i.GrandTotal - i.PaidAmount - i.RewardRedeemed - i.ReturnSettled)),
+            invoices.Count - active.Count,
+            returns.Count, returns.Sum(r => r.GrandTotal), returns.Sum(r => r.CashRefunded ?? 0m),
+            tenders.OrderByDescending(t => t.Amount).ToList(),
+            shift.OpeningBook, shift.OpeningFloat, shift.OpeningFloat - shift.OpeningBook,
+            expected - shift.OpeningFloat, expected, shift.CountedCash, shift.Difference));
     }
 
     // ---------------------------------------------------------------------

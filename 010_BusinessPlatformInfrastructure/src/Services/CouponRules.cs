@@ -1,4 +1,5 @@
 using BusinessPlatform.Application.Common;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -114,7 +115,7 @@ internal static class CouponRules
         // Voided invoices give the use back. The same query feeds both the overall count and the
         // per-customer count, and it is read after the row lock.
         var uses = db.SalesInvoices.AsNoTracking()
-            .Where(i => i.CouponId == coupon.Id && i.Status != InvoiceStatus.Voided);
+            .Where(i => i.CouponId == coupon.Id && i.Status != DocumentStatus.Cancelled);
 
         // With a limit of 100 and 100 live invoices, the next bill is refused, because the count
         // already meets the limit.

@@ -159,16 +159,19 @@ public sealed class CouponService : ICouponService
             .Where(r => r.CouponId == couponId)
             .OrderByDescending(r => r.CreatedAtUtc)
             .Select(r => new CouponRedemptionDto(
+                r.Id,
+                r.CouponId,
+                r.Coupon!.Code,
                 r.OwnerUserId,
-                r.OwnerUserId == null ? null
-                    : _db.Users.Where(u => u.Id == r.OwnerUserId)
-                        .Select(u => u.PhoneNumber ?? u.DisplayName ?? u.Email).FirstOrDefault(),
-                r.BuyerPhone,
-                r.DesktopLicensePaymentId == null ? null
-                    : _db.Payments.Where(p => p.Id == r.DesktopLicensePaymentId).Select(p => (string?)p.Product).FirstOrDefault(),
-                r.CreatedAtUtc,
+                r.OwnerUserId == null ? ""
+                    : _db.AccountProfiles.Where(u => u.UserId == r.OwnerUserId)
+                        .Select(u => u.Email).FirstOrDefault() ?? "",
+                r.SubscriptionPaymentId,
                 r.DiscountAmount,
-                r.Status))
+                r.Status,
+                r.CreatedAtUtc,
+                r.DesktopLicensePaymentId,
+                r.BuyerPhone))
             .ToListAsync(ct);
     }
 
@@ -474,7 +477,7 @@ public sealed class CouponService : ICouponService
             return (windowError, baseAmount);
 
         if (coupon.AppliesToCycle is { } scopedCycle && scopedCycle != cycle)
-            return (Error.Validation($"This coupon applies to {scopedCycle.Label().ToLowerInvariant()} billing only."), baseAmount);
+            return (Error.Validation($"This coupon applies to {scopedCycle.ToString().ToLowerInvariant()} billing only."), baseAmount);
 
         if (coupon.AppliesToPlanId is { } scopedPlan && scopedPlan != planId)
             return (Error.Validation("This coupon does not apply to the selected plan."), baseAmount);
@@ -529,7 +532,7 @@ public sealed class CouponService : ICouponService
         if (input.MinPurchaseAmount is < 0) return Error.Validation("Minimum purchase cannot be negative.");
         // Any other combination of flags, or no flags at all, is rejected, so a stored scope is
         // always Plans, Licences or both.
-        if (input.AppliesTo is not (CouponScope.Plans or CouponScope.Licences or CouponScope.All))
+        if (input.AppliesTo is not (CouponScope.Plans or CouponScope.Licences or CouponScope.Both))
             return Error.Validation("Choose what the coupon applies to: plans, lifetime licences, or both.");
         // If only one end of the window is given, no ordering check is made.
         if (input.ValidFromUtc is { } from && input.ValidUntilUtc is { } until && until <= from)

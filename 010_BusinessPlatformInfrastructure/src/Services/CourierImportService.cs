@@ -137,12 +137,12 @@ public sealed class CourierImportService : ICourierImportService
             return Error.NotFound("Import batch not found.");
         // A repeated finish returns the counters stored the first time and ignores the new input,
         // so a client retry cannot change them.
-        if (batch.Status == CourierImportStatus.Succeeded)
+        if (batch.Status == CourierImportStatus.Completed)
             return Result.Success(new CourierFinishResult(batch.Written, batch.Accepted));
         if (batch.Status == CourierImportStatus.Failed)
             return Error.Conflict("This import was aborted and cannot be finished.");
 
-        batch.Status = CourierImportStatus.Succeeded;
+        batch.Status = CourierImportStatus.Completed;
         // Counts reported by the client are clamped at zero but not checked against TotalRows.
         batch.Written = Math.Max(0, input.Written);
         batch.Accepted = Math.Max(0, input.Accepted);
@@ -439,10 +439,10 @@ public sealed class CourierImportService : ICourierImportService
         if (s.Contains("deliver", StringComparison.Ordinal)) return CourierOutcome.Delivered;
         if (s.Contains("return", StringComparison.Ordinal)) return CourierOutcome.Returned;
         if (s.Contains("cancel", StringComparison.Ordinal)) return CourierOutcome.Cancelled;
-        if (s.Contains("refund", StringComparison.Ordinal)) return CourierOutcome.Reversed;
+        if (s.Contains("refund", StringComparison.Ordinal)) return CourierOutcome.Refunded;
         if (s.Contains("transit", StringComparison.Ordinal) || s.Contains("on the way", StringComparison.Ordinal)
             || s.Contains("picked", StringComparison.Ordinal) || s.Contains("shipped", StringComparison.Ordinal)
-            || s.Contains("out for", StringComparison.Ordinal)) return CourierOutcome.InTransit;
+            || s.Contains("out for", StringComparison.Ordinal)) return CourierOutcome.Shipped;
         // The literal text "unknown" is classified as Pending, not Unknown.
         if (s.Contains("pending", StringComparison.Ordinal) || s.Contains("hold", StringComparison.Ordinal)
             || s.Contains("review", StringComparison.Ordinal) || s.Contains("unknown", StringComparison.Ordinal))
@@ -472,8 +472,8 @@ public sealed class CourierImportService : ICourierImportService
     {
         CourierOutcome.Unknown => 0,
         CourierOutcome.Pending => 1,
-        CourierOutcome.Booked => 2,
-        CourierOutcome.InTransit => 3,
-        _ => 4 // Delivered / Returned / Cancelled / Reversed are final outcomes.
+        CourierOutcome.Processing => 2,
+        CourierOutcome.Shipped => 3,
+        _ => 4 // Delivered / Returned / Cancelled / Refunded are final outcomes.
     };
 }

@@ -36,9 +36,9 @@ public sealed partial class DashboardService : IDashboardService
             .Where(x => _branch == null || x.BranchId == _branch)
             .Where(p => p.Status != DocumentStatus.Cancelled)
             .OrderByDescending(p => p.Date).ThenByDescending(p => p.CreatedAtUtc).Take(10)
-            .Select(p => new SrcDoc(p.Id, (p.Direction == PaymentDirection.Received ? "paymentIn" : "paymentOut"), p.Date, p.PartyId, p.Number, p.Amount, p.Status, p.CreatedAtUtc, null, null, false,
-                p.Direction == PaymentDirection.Received
-                    && db.PaymentAllocations.Any(a => a.PaymentId == p.Id && a.TargetType == BillTargetType.Sales
+            .Select(p => new SrcDoc(p.Id, (p.Direction == PaymentDirection.In ? "paymentIn" : "paymentOut"), p.Date, p.PartyId, p.Number, p.Amount, p.Status, p.CreatedAtUtc, null, null, false,
+                p.Direction == PaymentDirection.In
+                    && db.PaymentAllocations.Any(a => a.PaymentId == p.Id && a.TargetType == AllocationTargetType.SalesInvoice
                         && db.SalesInvoices.Any(s => s.Id == a.TargetDocumentId && s.EmiMonths != null)),
                 false, p.ReplacesPaymentId, null, null))
             .ToListAsync(c), ct);

@@ -1,5 +1,4 @@
 using BusinessPlatform.Application.Dashboard;
-using BusinessPlatform.Domain.CRM;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Operations;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -13,7 +12,7 @@ public sealed partial class DashboardService : IDashboardService
     /// Top five products by summed LineTotal within the SalesEarned window for pFrom..pTo,
     /// excluding consignment lines; an empty period yields an empty list.
     /// </summary>
-    public async Task<IReadOnlyList<ProdAgg>> TopSellingProductsAsync(DateOnly pFrom, DateOnly pTo, CancellationToken ct)
+    private async Task<List<ProdAgg>> TopSellingProductsAsync(DateOnly pFrom, DateOnly pTo, CancellationToken ct)
     {
         var salesRows = await Q(async (db, c) => {
             var rows = await db.SalesInvoiceLines.AsNoTracking()
@@ -39,7 +38,7 @@ public sealed partial class DashboardService : IDashboardService
             .Where(e => e.Status != DocumentStatus.Cancelled)
             .OrderByDescending(e => e.Date).ThenByDescending(e => e.CreatedAtUtc).Take(10)
             .Join(db.CashbookCategories.AsNoTracking(), e => e.CategoryId, cat => cat.Id,
-                (e, cat) => new SrcDoc(e.Id, e.Kind == CashbookEntryKind.Income ? "income" : "expense", e.Date, e.PartyId, e.Number,
+                (e, cat) => new SrcDoc(e.Id, e.Kind == CashbookKind.Income ? "income" : "expense", e.Date, e.PartyId, e.Number,
                     e.Amount, e.Status, e.CreatedAtUtc, null, cat.Name, false, false, false, null, null, null))
             .ToListAsync(c), ct);
     }

@@ -1,6 +1,4 @@
-using BusinessPlatform.Application.Common.Interfaces;
 using BusinessPlatform.Application.Dashboard;
-using BusinessPlatform.Domain.Common.Exceptions;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Operations;
 using BusinessPlatform.Domain.Sales;

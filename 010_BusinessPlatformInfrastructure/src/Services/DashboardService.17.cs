@@ -48,13 +48,13 @@ public sealed partial class DashboardService : IDashboardService
     {
         var cashbook = (await db.CashbookEntries.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
-            .Where(e => e.Date >= from && e.Date <= to && e.Kind == CashbookKind.Expense && e.Status != DocumentStatus.Void)
+            .Where(e => e.Date >= from && e.Date <= to && e.Kind == CashbookKind.Expense && e.Status != DocumentStatus.Cancelled)
             .SumAsync(e => (decimal?)e.Amount, c)).GetValueOrDefault();
 
         var saleCost = (await db.SalesInvoices.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
             .Where(i => i.Date >= from && i.Date <= to &&
-                        (i.Status != DocumentStatus.Void || i.DeliveryStage == DeliveryStage.Delivered) &&
+                        (i.Status != DocumentStatus.Cancelled || i.DeliveryStage == DeliveryStage.Delivered) &&
                         i.SaleCostTotal > 0)
             .SumAsync(i => (decimal?)i.SaleCostTotal, c)).GetValueOrDefault();
 

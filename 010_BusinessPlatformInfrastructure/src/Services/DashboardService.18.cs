@@ -1,4 +1,5 @@
 using BusinessPlatform.Application.Dashboard;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -8,7 +9,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// <summary>EF-backed dashboard service. #672.</summary>
 public sealed partial class DashboardService : IDashboardService
 {
-    public async Task<PayThisWeek> GetPayThisWeekAsync(DateOnly asOf, bool withCash, CancellationToken ct = default)
+    private async Task<PayThisWeek> PayThisWeekUncached(DateOnly asOf, bool withCash, CancellationToken ct)
     {
         // The window ends seven days after asOf, and PayPlan.Build receives both ends.
         var to = asOf.AddDays(7);
@@ -16,14 +17,14 @@ public sealed partial class DashboardService : IDashboardService
         // H31: tenant-scoped context
         var billsTask = Q((db, cc) => db.Purchases.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
-            .Where(p => (p.Status == PurchaseStatus.Posted || p.Status == PurchaseStatus.PartiallyPaid || p.Status == PurchaseStatus.PartiallyReturned)
+            .Where(p => (p.Status == DocumentStatus.Confirmed || p.Status == DocumentStatus.PartiallyPaid || p.Status == DocumentStatus.PartiallyReturned)
                         && (p.GrandTotal - p.PaidAmount - p.ReturnSettled) > 0.005m)
             .Select(p => new OpenBill(p.PartyId, p.Date, p.DueDate, p.GrandTotal - p.PaidAmount - p.ReturnSettled))
             .ToListAsync(cc), ct);
 
         // With withCash false, no query is issued and CashAndBank stays null rather than zero.
         var cashTask = withCash
-            ? Q((db, cc) => db.FinancialAccounts.AsNoTracking().Where(x => _branch == null || x.BranchId == _branch).SumAsync(a => a.CurrentBalance, cc), ct)
+            ? Q((db, cc) => db.FinancialAccounts.AsNoTracking().Where(x => _branch == null || x.BranchId == _branch).SumAsync(a => (decimal?)a.CurrentBalance, cc), ct)
             : Task.FromResult<decimal?>(null);
 
         var bills = await billsTask;
@@ -46,17 +47,18 @@ public sealed partial class DashboardService : IDashboardService
         return res;
     }
 
-    public async Task<ReceivedThisWeek> GetReceivedThisWeekAsync(DateOnly asOf, CancellationToken ct = default)
+    private async Task<ReceivedThisWeek> ReceivedThisWeekUncached(DateOnly asOf, CancellationToken ct)
     {
         // Receipts Sat–Fri (#439 week divergence).
         var dow = ((int)asOf.DayOfWeek - (int)DayOfWeek.Saturday + 7) % 7;
         var from = asOf.AddDays(-dow);
 
         // H31: tenant-scoped context
-        var grouped = await Q(async (db, cc) => await db.Receipts.AsNoTracking()
+        var grouped = await Q(async (db, cc) => await db.Payments.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
-            .Where(r => r.Date >= from && r.Date <= asOf && r.Status == 2)
-            .GroupBy(r => r.PartyId)
+            .Where(r => r.Direction == PaymentDirection.In && r.PartyId != null
+                && r.Date >= from && r.Date <= asOf && r.Status != DocumentStatus.Cancelled)
+            .GroupBy(r => r.PartyId!.Value)
             .Select(g => new { PartyId = g.Key, Amount = g.Sum(r => r.Amount), Receipts = g.Count(), Last = g.Max(r => r.Date) })
             .ToListAsync(cc), ct);
 

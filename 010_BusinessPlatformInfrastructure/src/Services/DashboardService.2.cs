@@ -2,13 +2,11 @@ using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Dashboard;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Identity;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Inventory;
-using BusinessPlatform.Domain.People;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -69,12 +67,11 @@ public sealed partial class DashboardService : IDashboardService
     private async Task<PeriodFigures> FiguresAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         // The aggregates start together and are awaited in turn.
-        var salesT = Q(async (c, t) => await c.Sales.Where(x => x.SaleDate >= from && x.SaleDate <= to && VoucherKind.IsRevenue(x.VoucherKind))
-            .SumAsync(x => (decimal?)x.Total, t) ?? 0m, ct);
-        var returnsT = Q(async (c, t) => await c.SaleReturns.Where(x => x.ReturnDate >= from && x.ReturnDate <= to)
-            .SumAsync(x => (decimal?)x.Total, t) ?? 0m, ct);
-        var expenseT = Q(async (c, t) => await c.Expenses.Where(x => x.ExpenseDate >= from && x.ExpenseDate <= to)
-            .SumAsync(x => (decimal?)(x.Amount + x.Vat), t) ?? 0m, ct);
+        var salesT = Q((c, t) => SalesEarnedAsync(c, from, to, t), ct);
+        var returnsT = Q((c, t) => SalesReturnNetAsync(c, from, to, t), ct);
+        var expenseT = Q(async (c, t) => await c.CashbookEntries.Where(x => x.Kind == CashbookKind.Expense && x.Status != DocumentStatus.Cancelled
+                && x.Date >= from && x.Date <= to && (_branch == null || x.BranchId == _branch))
+            .SumAsync(x => (decimal?)(x.Amount + x.TaxAmount), t) ?? 0m, ct);
         var profitT = RunProfitAndLossAsync(from, to, ct);
         // Net sales is revenue-kind sales minus returns in the same window, and expenses include
         // VAT. For example, 1000 of sales and 150 of returns give 850.
@@ -87,29 +84,7 @@ public sealed partial class DashboardService : IDashboardService
         await ScopeBranchAsync(ct);
         // withCash is part of the key so that the two variants are cached separately.
         return await OwnerCachedAsync("pay-week", $"{asOf:yyyyMMdd}:{(withCash ? 1 : 0)}",
-            async token =>
-            {
-                var wd = WeekDays(asOf);
-                var f = wd[0]; var t7 = wd[6];
-                var purchases = await Q((c, t) => c.PurchaseBills.Where(x => x.BillDate >= f && x.BillDate <= t7 && x.Status != BillStatus.Cancelled)
-                    .SumAsync(x => (decimal?)x.Total, t), token);
-                // When withCash is false, salaries are reported as zero and the cash shortfall
-                // falls back to zero.
-                decimal? salaries = 0m;
-                decimal? cash = null;
-                if (withCash)
-                {
-                    // A payroll month counts if it falls within one month before the week start or
-                    // at any point up to the week's end.
-                    salaries = await Q((c, t) => c.Salaries.Where(x => x.PayrollMonth.AddMonths(1) >= f && x.PayrollMonth <= t7)
-                        .SumAsync(x => (decimal?)(x.Gross - x.Deductions + x.OTAmount), t), token);
-                    // Only overdrawn petty-cash balances count, and they are negated so the
-                    // shortfall adds up as a positive amount.
-                    cash = await Q((c, t) => c.PettyCashBalances.Where(x => x.Balance < 0)
-                        .SumAsync(x => (decimal?)(-x.Balance), t), token);
-                }
-                return new PayThisWeek(f, t7, purchases ?? 0, salaries ?? 0, cash ?? 0, WithCash: withCash);
-            }, ct);
+            token => PayThisWeekUncached(asOf, withCash, token), ct);
     }
 
     // ────────── 4. Received this week ──────────
@@ -131,7 +106,7 @@ public sealed partial class DashboardService : IDashboardService
     }
 
     private Task<List<UserDrawer>> DrawerDifferencesAsync(DateOnly from, DateOnly to, CancellationToken ct)
-        => Q((c, t) => LoadDrawerDifferencesAsync(c, from, to, t), ct);
+        => Q((c, t) => new DrawerGapScope { from = from, to = to, service = this }.LoadUserDrawersAsync(c, t), ct);
 
     public async Task<CostUpReport> CostUpAsync(DateOnly asOf, CancellationToken ct)
     {
@@ -154,7 +129,7 @@ public sealed partial class DashboardService : IDashboardService
     /// A null side yields the other side. When both have values the later one wins, and on a tie b
     /// is returned.
     /// </summary>
-    internal static DateTimeOffset? sja(DateTimeOffset? a, DateTimeOffset? b) => a == null ? b : b == null || a > b ? a : b;
+    internal static DateTimeOffset? LaterOf(DateTimeOffset? a, DateTimeOffset? b) => a == null ? b : b == null || a > b ? a : b;
 
     private sealed record ProductQty(Guid ProductId, Guid? VariantId, decimal Qty);
     private sealed record ProductReorder(Guid Id, decimal ReorderLevel);

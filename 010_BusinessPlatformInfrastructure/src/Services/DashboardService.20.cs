@@ -12,7 +12,7 @@ public sealed partial class DashboardService : IDashboardService
 {
     // ── Staff performance =================================================
 
-    public async Task<StaffWatch> GetStaffWatchAsync(DateOnly from, DateOnly to, bool withDrawers = false, CancellationToken ct = default)
+    private async Task<StaffWatch> StaffWatchUncached(DateOnly from, DateOnly to, bool withDrawers, CancellationToken ct)
     {
         // Day boundaries are taken at midnight UTC+6, so the range starts at 18:00 UTC on the day
         // before `from`. For example, from = 2024-03-10 gives 2024-03-09T18:00Z.
@@ -22,37 +22,35 @@ public sealed partial class DashboardService : IDashboardService
         var endUtc = new DateTimeOffset(to.AddDays(1).ToDateTime(TimeOnly.MinValue), TimeSpan.FromHours(6)).ToUniversalTime();
         // The three queries below start before any await so they run concurrently. Each one goes
         // through Q and receives its own context and token.
-        var returnsTask = Q((db, c) => db.SalesReturns.AsNoTracking()
+        var discountTask = Q((db, c) => db.SalesInvoices.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
-            .Where(r => r.ApprovedAtUtc != null && r.ApprovedAtUtc >= startUtc && r.ApprovedAtUtc < endUtc
-                        && r.Status != SalesReturnStatus.Approved
-                        && r.Status != SalesReturnStatus.Draft
-                        && r.Status != SalesReturnStatus.Void)
-            .GroupBy(r => r.ApprovedByUserId)
-            .Select(g => new UserSum(g.Key, g.Count(), g.Sum(x => x.TotalReturnAmount))).ToListAsync(c), ct);
+            .Where(i => i.Date >= from && i.Date <= to && i.Status != DocumentStatus.Cancelled
+                        && i.Status != DocumentStatus.Draft && i.DiscountTotal > 0)
+            .GroupBy(i => i.CreatedByUserId)
+            .Select(g => new UserSum(g.Key, g.Count(), g.Sum(x => x.DiscountTotal))).ToListAsync(c), ct);
         var cancelledTask = Q((db, c) => db.SalesInvoices.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
-            .Where(i => i.Status == InvoiceStatus.Cancelled
+            .Where(i => i.Status == DocumentStatus.Cancelled
                         && i.CancelledAtUtc >= startUtc && i.CancelledAtUtc < endUtc
-                        && i.ReplacedByInvoiceId == null && i.DeliveryStage != DeliveryStage.Cancelled)
+                        && i.ReplacedByInvoiceId == null && i.DeliveryStage != DeliveryStage.Returned)
             .GroupBy(i => i.CancelledByUserId)
             .Select(g => new UserSum(g.Key, g.Count(), g.Sum(x => x.GrandTotal))).ToListAsync(c), ct);
-        var receiptsTask = Q((db, c) => db.Receipts.AsNoTracking()
+        var returnsTask = Q((db, c) => db.SalesReturns.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
-            .Where(r => r.ApprovedAtUtc != null && r.ApprovedAtUtc >= startUtc && r.ApprovedAtUtc < endUtc)
-            .GroupBy(r => r.ApprovedByUserId)
-            .Select(g => new UserSum(g.Key, g.Count(), g.Sum(x => x.Amount))).ToListAsync(c), ct);
+            .Where(r => r.Date >= from && r.Date <= to && r.Status != DocumentStatus.Cancelled)
+            .GroupBy(r => r.CreatedByUserId)
+            .Select(g => new UserSum(g.Key, g.Count(), g.Sum(x => x.GoodsTotal > 0 ? x.GoodsTotal : x.GrandTotal))).ToListAsync(c), ct);
         // When drawers are not requested, an already completed empty list stands in. That keeps
         // the awaits and the id merge the same in both cases.
         var drawersTask = withDrawers ? DrawerDifferencesAsync(from, to, ct) : Task.FromResult(new List<UserDrawer>());
-        var returnsByUser = await returnsTask;
+        var discountByUser = await discountTask;
         var cancelledByUser = await cancelledTask;
-        var receiptsByUser = await receiptsTask;
+        var returnsByUser = await returnsTask;
         var drawers = await drawersTask;
         // Ids from all sources are merged. Null ids (unattributed rows) and Guid.Empty are
         // dropped, and duplicates are removed so each user is looked up once.
-        var ids = returnsByUser.Select(x => x.UserId).Concat(cancelledByUser.Select(x => x.UserId))
-            .Concat(receiptsByUser.Select(x => x.UserId)).Concat(drawers.Select(x => (Guid?)x.UserId))
+        var ids = discountByUser.Select(x => x.UserId).Concat(cancelledByUser.Select(x => x.UserId))
+            .Concat(returnsByUser.Select(x => x.UserId)).Concat(drawers.Select(x => (Guid?)x.UserId))
             .OfType<Guid>().Where(id => id != Guid.Empty).Distinct().ToList();
         IReadOnlyDictionary<Guid, string> names = new Dictionary<Guid, string>();
         // The directory is skipped when no ids remain. In that case rows are built with an empty
@@ -64,7 +62,7 @@ public sealed partial class DashboardService : IDashboardService
             using var scope = _scopes.CreateScope();
             names = await scope.ServiceProvider.GetRequiredService<IUserDirectory>().GetDisplayNamesAsync(ids, ct);
         }
-        var rows = StaffWatchRows.Build(returnsByUser, cancelledByUser, receiptsByUser, drawers, withDrawers, names);
+        var rows = StaffWatchRows.Build(discountByUser, cancelledByUser, returnsByUser, drawers, withDrawers, names);
         return new StaffWatch(from, to, rows);
     }
 

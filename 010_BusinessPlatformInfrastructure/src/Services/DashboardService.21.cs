@@ -32,8 +32,8 @@ public sealed partial class DashboardService : IDashboardService
         // cancelled invoices are left out.
         return await query
             .Where(i => i.CreatedByUserId == userId && i.Date >= from && i.Date <= to
-                && i.Status != SalesInvoiceStatus.Cancelled
-                && i.Status != SalesInvoiceStatus.Draft
+                && i.Status != DocumentStatus.Cancelled
+                && i.Status != DocumentStatus.Draft
                 && i.DiscountTotal > 0)
             .OrderByDescending(i => i.Date).ThenByDescending(i => i.CreatedAtUtc)
             .Take(DetailRows)
@@ -54,9 +54,9 @@ public sealed partial class DashboardService : IDashboardService
             .Where(x => _branch == null || x.BranchId == _branch);
 
         return await query
-            .Where(i => i.CancelledByUserId == userId && i.Status == SalesInvoiceStatus.Cancelled
+            .Where(i => i.CancelledByUserId == userId && i.Status == DocumentStatus.Cancelled
                 && i.CancelledAtUtc >= startUtc && i.CancelledAtUtc < endUtc
-                && i.ReplacedByInvoiceId == null && i.DeliveryStage != DeliveryStage.HasReturn)
+                && i.ReplacedByInvoiceId == null && i.DeliveryStage != DeliveryStage.Returned)
             .OrderByDescending(i => i.CancelledAtUtc)
             .Take(DetailRows)
             .Select(i => new DashboardDocumentRow(
@@ -75,7 +75,7 @@ public sealed partial class DashboardService : IDashboardService
 
         return await query
             .Where(r => r.CreatedByUserId == userId && r.Date >= from && r.Date <= to
-                && r.Status != SalesReturnStatus.Cancelled)
+                && r.Status != DocumentStatus.Cancelled)
             .OrderByDescending(r => r.Date).ThenByDescending(r => r.CreatedAtUtc)
             .Take(DetailRows)
             .Select(r => new DashboardDocumentRow(

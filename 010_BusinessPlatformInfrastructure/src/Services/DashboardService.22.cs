@@ -14,6 +14,10 @@ public sealed partial class DashboardService : IDashboardService
 {
     private sealed partial class PartyNameScope
     {
+        internal List<Guid> partyIds = [];
+
+        internal Dictionary<Guid, string> parties = [];
+
         internal Task<Dictionary<Guid, string>> LoadPartyNamesAsync(AppDbContext db, CancellationToken cc)
         {
             return db.PartiesForDocuments.AsNoTracking().Where((BusinessPlatform.Domain.Parties.Party p) => partyIds.Contains(p.Id)).Select((BusinessPlatform.Domain.Parties.Party p) => new
@@ -29,17 +33,17 @@ public sealed partial class DashboardService : IDashboardService
             return parties.GetValueOrDefault(id, "—");
         }
 
-        internal StaffWatchDoc ToWatchDocWithTotal(dynamic x)
+        internal StaffWatchDoc ToWatchDocWithTotal(DashboardDocumentRow x)
         {
             return new StaffWatchDoc(x.Id, x.Number, x.Date, PartyName(x.PartyId), x.Amount, x.Total);
         }
 
-        internal StaffWatchDoc ToWatchDoc(dynamic x)
+        internal StaffWatchDoc ToWatchDoc(DashboardDocumentRow x)
         {
             return new StaffWatchDoc(x.Id, x.Number, x.Date, PartyName(x.PartyId), x.Amount, null);
         }
 
-        internal StaffWatchDoc ToOtherWatchDoc(dynamic x)
+        internal StaffWatchDoc ToOtherWatchDoc(DashboardDocumentRow x)
         {
             return new StaffWatchDoc(x.Id, x.Number, x.Date, PartyName(x.PartyId), x.Amount, null);
         }
@@ -81,7 +85,7 @@ public sealed partial class DashboardService : IDashboardService
             // The map goes from drawer account to user. An account claimed by two or more users is
             // left out, so its gaps are not pinned on any one person. If per-user drawers are off,
             // the map is empty.
-            scope.holderByAccount = (perUserDrawers ? BranchAccess.ParseUserDrawers(settings.FirstOrDefault(s => s.Key == "cash.userDrawers")?.Value).GroupBy((KeyValuePair<Guid, Guid> kv) => kv.Value).Where((IGrouping<Guid, KeyValuePair<Guid, Guid>> g) => g.Count() == 1).ToDictionary((IGrouping<Guid, KeyValuePair<Guid, Guid>> g) => g.Key, (IGrouping<Guid, KeyValuePair<Guid, Guid>> g) => g.Single().Key) : new Dictionary<Guid, Guid>());
+            scope.holderByAccount = (perUserDrawers ? BusinessPlatform.Infrastructure.Services.BranchAccess.ParseUserDrawers(settings.FirstOrDefault(s => s.Key == "cash.userDrawers")?.Value).GroupBy((KeyValuePair<Guid, Guid> kv) => kv.Value).Where((IGrouping<Guid, KeyValuePair<Guid, Guid>> g) => g.Count() == 1).ToDictionary((IGrouping<Guid, KeyValuePair<Guid, Guid>> g) => g.Key, (IGrouping<Guid, KeyValuePair<Guid, Guid>> g) => g.Single().Key) : new Dictionary<Guid, Guid>());
             // Gaps that resolve to no user are discarded. Shortages are negated so both totals
             // come out non-negative; for example, differences of -5, -2 and +3 give a shortage of
             // 7 and an overage of 3.
@@ -89,5 +93,18 @@ public sealed partial class DashboardService : IDashboardService
                 .Select(g => new UserDrawer(g.Key, -g.Where(x => x.Difference < 0m).Sum(x => x.Difference), g.Where(x => x.Difference > 0m).Sum(x => x.Difference)))
                 .ToList();
         }
+    }
+
+    private sealed class DrawerHolderScope
+    {
+        public DrawerGapScope parent = null!;
+
+        public AppDbContext db = null!;
+
+        public Dictionary<Guid, Guid> holderByAccount = [];
+
+        // A gap is pinned on the one user holding that drawer, else on whoever counted it.
+        internal (Guid User, decimal Difference) ToUserGap(DrawerGaps.Count k) =>
+            (holderByAccount.TryGetValue(k.FinancialAccountId, out var holder) ? holder : k.CreatedByUserId, k.Difference);
     }
 }

@@ -1,5 +1,5 @@
 using BusinessPlatform.Application.Dashboard;
-using BusinessPlatform.Domain.Purchases;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -14,7 +14,7 @@ public sealed partial class DashboardService : IDashboardService
         // draft purchases never count, and both date bounds are inclusive.
         var bills = db.Purchases.AsNoTracking()
             .Where(p => (_branch == null || p.BranchId == _branch)
-                        && p.Status != PurchaseStatus.Cancelled && p.Status != PurchaseStatus.Draft
+                        && p.Status != DocumentStatus.Cancelled && p.Status != DocumentStatus.Draft
                         && p.Date >= lookback && p.Date <= asOf);
 
         // Items with at least one positive-quantity line on a qualifying purchase dated on or
@@ -32,5 +32,18 @@ public sealed partial class DashboardService : IDashboardService
                       && recentItems.Any(r => r.ProductId == l.ProductId && r.VariantId == l.VariantId)
                 select new CostUp.Line(l.ProductId, l.VariantId, p.Date, p.CreatedAtUtc, l.LandedUnitCost))
             .ToListAsync(cc);
+    }
+
+    private async Task<CostUpReport> CostUpUncached(DateOnly asOf, CancellationToken ct)
+    {
+        // The recent window's cost lines, judged against the lookback before them.
+        var recentFrom = asOf.AddDays(-(CostUp.RecentDays - 1));
+        var lookback = asOf.AddDays(-CostUp.LookbackDays);
+        var lines = await Q((db, c) => LoadCostLinesAsync(db, lookback, recentFrom, asOf, c), ct);
+        // With no cost lines there is no product to price, so the price query is skipped.
+        if (lines.Count == 0) return new CostUpReport(0, []);
+        var productIds = lines.Select(l => l.ProductId).Distinct().ToList();
+        var prices = await Q((db, c) => LoadCurrentPricesAsync(db, productIds, c), ct);
+        return CostUp.Build(lines, prices);
     }
 }

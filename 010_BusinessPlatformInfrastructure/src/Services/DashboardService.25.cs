@@ -1,22 +1,17 @@
-using CostUp;
+using static BusinessPlatform.Infrastructure.Services.CostUp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using BusinessPlatform.Application.Customers;
 using BusinessPlatform.Application.Dashboard;
-using BusinessPlatform.Application.Identity;
-using BusinessPlatform.Application.Money;
 using BusinessPlatform.Application.Purchases;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Catalog;
-using BusinessPlatform.Domain.Fuel;
 using BusinessPlatform.Domain.Hardware;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Domain.Transactions;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,4 +1,3 @@
-using BusinessPlatform.Application.Accounting.Parties;
 using BusinessPlatform.Application.Dashboard;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -10,8 +9,8 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class DashboardService : BusinessPlatform.Application.Dashboard.IDashboardService
 {
     /// <inheritdoc />
-    public async Task<StaffWatchDetail> GetStaffWatchDetailAsync(
-        Guid userId, DashboardPeriod period, CancellationToken ct = default)
+    public async Task<StaffWatchDetail> StaffWatchDetailAsync(
+        DashboardPeriod period, Guid userId, CancellationToken ct = default)
     {
         await ScopeBranchAsync(ct);
         var (from, to) = (period.From, period.To);
@@ -21,42 +20,19 @@ public sealed partial class DashboardService : BusinessPlatform.Application.Dash
         // End is exclusive: the day after To at UTC+6 midnight, so the whole of the last day is
         // included.
         var endUtc = new DateTimeOffset(to.AddDays(1).ToDateTime(TimeOnly.MinValue), TimeSpan.FromHours(6)).ToUniversalTime();
-        // Only timestamp filtering runs in the database; the branch check runs in memory after
-        // loading, so rows outside visible branches are still fetched.
-        var salesTask = Q(async (c, t) => (await c.Set<SalesInvoiceFacet>()
-                    .Where(f => f.VoucherDateOverride == null && f.ClientTimestamp >= startUtc && f.ClientTimestamp < endUtc)
-                    .ToListAsync(t))
-                .Where(f => BranchVisible(f.BranchId))
-                .Select(f => new { FacetId = f.Id, f.Number, Date = BdClock.DateOf(f.ClientTimestamp), f.PartyId,
-                    Total = f.GrandTotal, Paid = (decimal?)f.AmountPaid })
-                .ToList(), ct);
-        // Payments carry no paid amount, so Paid stays null to keep the same anonymous shape as
-        // sales.
-        var paymentsTask = Q(async (c, t) => (await c.Set<PaymentFacet>()
-                    .Where(f => f.VoucherDateOverride == null && f.ClientTimestamp >= startUtc && f.ClientTimestamp < endUtc)
-                    .ToListAsync(t))
-                .Where(f => BranchVisible(f.BranchId))
-                .Select(f => new { FacetId = f.Id, f.Number, Date = BdClock.DateOf(f.ClientTimestamp), f.PartyId,
-                    Total = f.Amount, Paid = (decimal?)null })
-                .ToList(), ct);
-        var receiptsTask = Q(async (c, t) => (await c.Set<ReceiptFacet>()
-                    .Where(f => f.VoucherDateOverride == null && f.ClientTimestamp >= startUtc && f.ClientTimestamp < endUtc)
-                    .ToListAsync(t))
-                .Where(f => BranchVisible(f.BranchId))
-                .Select(f => new { FacetId = f.Id, f.Number, Date = BdClock.DateOf(f.ClientTimestamp), f.PartyId,
-                    Total = f.Amount, Paid = (decimal?)null })
-                .ToList(), ct);
-        // All three queries were started before any await, so they run concurrently; each Q call
-        // presumably uses its own context.
+        // The three lists load side by side, each on its own context.
+        var salesTask = Q((c, t) => LoadRecentInvoicesAsync(c, userId, from, to, t), ct);
+        var cancelledTask = Q((c, t) => LoadCancelledInvoicesAsync(c, userId, startUtc, endUtc, t), ct);
+        var returnsTask = Q((c, t) => LoadRecentReturnsAsync(c, userId, from, to, t), ct);
         var sales = await salesTask;
-        var payments = await paymentsTask;
-        var receipts = await receiptsTask;
-        var partyIds = sales.Select(x => x.PartyId).Concat(payments.Select(x => x.PartyId))
-            .Concat(receipts.Select(x => x.PartyId)).Distinct().ToList();
+        var cancelled = await cancelledTask;
+        var returns = await returnsTask;
+        var names = new PartyNameScope
+        {
+            partyIds = sales.Concat(cancelled).Concat(returns).Select(x => x.PartyId).Distinct().ToList(),
+        };
         // Skips the lookup when no documents were found, avoiding an empty IN query.
-        var parties = partyIds.Count == 0 ? new Dictionary<Guid, string>() : await Q((c, t) => c.Set<Party>()
-            .Where(p => partyIds.Contains(p.Id)).Select(p => new { p.Id, p.PartyName }).ToDictionaryAsync(
-                p => p.Id, p => p.PartyName, t), ct);
+        if (names.partyIds.Count > 0) names.parties = await Q(names.LoadPartyNamesAsync, ct);
         string userName;
         // The user directory is resolved from a fresh scope rather than injected, and disposed
         // once the name is read.
@@ -64,16 +40,13 @@ public sealed partial class DashboardService : BusinessPlatform.Application.Dash
             userName = (await userScope.ServiceProvider.GetRequiredService<BusinessPlatform.Application.Abstractions.IUserDirectory>()
                 .GetDisplayNamesAsync([userId], ct)).GetValueOrDefault(userId, "—");
         return new StaffWatchDetail(userId, userName, from, to,
-            sales.Select(x => new StaffWatchDoc(x.FacetId, x.Number, x.Date, x.PartyId,
-                parties.GetValueOrDefault(x.PartyId, "—"), x.Total, x.Paid)).ToList(),
-            payments.Select(x => new StaffWatchDoc(x.FacetId, x.Number, x.Date, x.PartyId,
-                parties.GetValueOrDefault(x.PartyId, "—"), x.Total, null)).ToList(),
-            receipts.Select(x => new StaffWatchDoc(x.FacetId, x.Number, x.Date, x.PartyId,
-                parties.GetValueOrDefault(x.PartyId, "—"), x.Total, null)).ToList());
+            sales.Select(names.ToWatchDocWithTotal).ToList(),
+            cancelled.Select(names.ToWatchDoc).ToList(),
+            returns.Select(names.ToOtherWatchDoc).ToList());
     }
 
     /// <inheritdoc />
-    public async Task<DashboardSummary> GetSummaryAsync(
+    public async Task<DashboardSummary> SummaryAsync(
         DashboardPeriod period, DateOnly asOf, DashboardScope scope, CancellationToken ct = default)
     {
         await ScopeBranchAsync(ct);

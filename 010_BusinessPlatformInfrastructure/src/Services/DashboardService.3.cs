@@ -5,17 +5,6 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class DashboardService : IDashboardService
 {
-    private sealed partial record ProdAgg
-    {
-        /// <summary>
-        /// Properties read and write the backing fields declared in the other part of this partial
-        /// record, so value equality and with-copies go through those fields.
-        /// </summary>
-        public Guid ProductId { get => abds; init => abds = value; }
-        public decimal Amount { get => abdt; init => abdt = value; }
-        public decimal Qty { get => abdu; init => abdu = value; }
-    }
-
     private sealed record DayTotal(decimal Amount, int Count);
 
     private sealed record MineAgg(decimal SalesToday, int BillsToday, decimal SalesMonth, int BillsMonth, decimal Collected, decimal Due);
@@ -56,5 +45,16 @@ public sealed partial class DashboardService : IDashboardService
             this.DueDate = DueDate;
             this.Open = Open;
         }
+
+        public Guid PartyId { get; init; }
+        public DateOnly Date { get; init; }
+        public DateOnly? DueDate { get; init; }
+        public decimal Open { get; init; }
     }
+
+    internal sealed record PartyTerms(Guid Id, string Name, int? PaymentTermDays, decimal Balance);
+
+    internal sealed record UserSum(Guid? UserId, int Count, decimal Amount);
+
+    internal sealed record UserDrawer(Guid UserId, decimal Short, decimal Over);
 }

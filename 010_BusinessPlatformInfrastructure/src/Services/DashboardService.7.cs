@@ -1,8 +1,8 @@
 using System.Linq.Expressions;
-using BusinessPlatform.Application.Abstractions.Security;
 using BusinessPlatform.Application.Dashboard;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Common;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -14,7 +14,7 @@ public sealed partial class DashboardService : IDashboardService
     /// Returns (inflow, outflow) for one day, both non-negative; a null _branch takes every
     /// branch's cash accounts and entries.
     /// </summary>
-    async Task<(decimal, decimal)> GetCashMovementAsync(AppDbContext db, DateOnly day, CancellationToken ct)
+    async Task<(decimal In, decimal Out)> GetCashMovementAsync(AppDbContext db, DateOnly day, CancellationToken ct)
     {
         // Ledger accounts behind the branch's financial accounts (plus shared ones).
         var cashIds = await db.FinancialAccounts.AsNoTracking()
@@ -25,7 +25,7 @@ public sealed partial class DashboardService : IDashboardService
         if (cashIds.Count == 0) return (0m, 0m);
         // These stay unexecuted queries, so they run as subqueries inside the deltas query.
         var notTrading = db.Accounts.AsNoTracking()
-            .Where(a => a.Type == AccountType.Equity || a.ControlType == LedgerAccountControlType.RetainedEarnings)
+            .Where(a => a.Type == AccountType.Equity || a.ControlType == ControlAccountType.OpeningBalanceEquity)
             .Select(a => a.Id);
         // A reversed entry and its reversal both drop out of the day's movement.
         var reversed = db.JournalEntries.AsNoTracking()

@@ -1,8 +1,9 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Dashboard;
+using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Inventory.Entities;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -99,69 +100,19 @@ public sealed partial class DashboardService : IDashboardService
     private Task<List<CashDay>> CashLedgerFlowAsync(DateOnly from, DateOnly to, CancellationToken ct) =>
         Q(async (db, ct) =>
         {
-            // Date-only WhereBranch — same contract as every doc query, so a same-day Tuesday
-            // branch receipt never leaks into Wednesday's dashboard card.
-            var inq = db.CashEntries.Where(x => x.EntryType == CashEntryType.Receipt && x.Amount > 0
-                        && x.EntryDate >= from && x.EntryDate <= to)
-                .WhereBranch(_branch, _homeNull).GroupBy(x => x.EntryDate)
-                .Select(g => new { Date = g.Key, In = g.Sum(x => x.Amount) });
-            var outq = db.CashEntries.Where(x => (x.EntryType == CashEntryType.Payment || x.EntryType == CashEntryType.Withdrawal)
-                        && x.Amount > 0 && x.EntryDate >= from && x.EntryDate <= to)
-                .WhereBranch(_branch, _homeNull).GroupBy(x => x.EntryDate)
-                .Select(g => new { Date = g.Key, Out = g.Sum(x => x.Amount) });
-            var inL = await inq.ToListAsync(ct);
-            var outL = await outq.ToListAsync(ct);
-            // The union of dates from both sides means a day with only receipts or only payments
-            // still appears, with 0 on the missing side.
-            var all = inL.Select(x => x.Date).Union(outL.Select(x => x.Date)).Distinct()
-                .Select(d => new CashDay(d,
-                    inL.FirstOrDefault(x => x.Date == d)?.In ?? 0m,
-                    outL.FirstOrDefault(x => x.Date == d)?.Out ?? 0m))
-                .ToList();
-            // Unassigned cash is folded in only when the filter is the default branch. It is added
-            // as one extra CashDay dated at the window's first day, so it lands in the first
-            // bucket, not on its real dates. It is skipped when both sums are zero.
-            if (_homeNull) { var u = await UnassignedCashFlowAsync(db, from, to, ct); if (u.In + u.Out > 0m) all.Add(new CashDay(from, u.In, u.Out)); }
-            return all;
-        }, ct);
-
-    private Task<(decimal Sales, decimal Purchases)> TradingCashAsync(DateOnly day, CancellationToken ct) =>
-        Q(async (db, ct) =>
-        // Terms-legacy invoices/bills are NOT separate revenue streams — their cash is owned by the
-        // PaymentEntry rows below (TermsSettlement.PaymentStatusSql is the shared rule). Counting both
-        // here and the legs double-counted legacy Sales.
-        {
-            var sales = await db.Invoices.Where(x => x.InvoiceDate == day && x.InvoiceStatus != InvoiceStatus.Voided
-                    && x.PaymentFlow == PaymentFlow.Immediate)
-                .WhereBranch(_branch, _homeNull).SumAsync(x => (decimal?)x.GrandTotal, ct) ?? 0m;
-            var purchases = await db.Bills.Where(x => x.BillDate == day && x.BillStatus != PurchaseBillStatus.Voided
-                    && x.PaymentFlow == PaymentFlow.Immediate)
-                .WhereBranch(_branch, _homeNull).SumAsync(x => (decimal?)x.GrandTotal, ct) ?? 0m;
-            // Shared doc-kind rules — one source of truth with Purchase/Sale EntryPaymentView and the
-            // settlement screens (v2.8.8 review fixes 1–2).
-            var pin = PaymentEntry.DocKindCode(PaymentDocKind.SalesInvoice);
-            var pout = PaymentEntry.DocKindCode(PaymentDocKind.Bill);
-            // Date-only WhereBranch: branch scoping is unconditional (matches every invoice/bill query
-            // above) — a payment recorded on another branch must never hit this card.
-            sales += await db.PaymentEntries.Where(x => x.DocKind == pin && x.PaymentDate == day)
-                .WhereBranch(_branch, _homeNull).SumAsync(x => (decimal?)x.Amount, ct) ?? 0m;
-            purchases += await db.PaymentEntries.Where(x => x.DocKind == pout && x.PaymentDate == day)
-                .WhereBranch(_branch, _homeNull).SumAsync(x => (decimal?)x.Amount, ct) ?? 0m;
-            if (_homeNull)
+            // Day by day over the ledger, the same rule as the day's cash movement: a day with
+            // neither money in nor money out is left out, and the caller zero-fills it.
+            var all = new List<CashDay>();
+            for (var d = from; d <= to; d = d.AddDays(1))
             {
-                var (ls, lp) = await UnassignedTradingCashAsync(db, day, day, ct); sales += ls; purchases += lp;
+                var (inflow, outflow) = await GetCashMovementAsync(db, d, ct);
+                if (inflow + outflow > 0m) all.Add(new CashDay(d, inflow, outflow));
             }
-            return (sales, purchases);
+            return all;
         }, ct);
 
     public async Task<DashboardSummary> SummaryAsync(DateOnly asOf, DashboardScope scope, CancellationToken ct) =>
         await SummaryAsync(DashboardPeriod.MonthOf(asOf), asOf, scope, ct);
-
-    /// <summary>
-    /// The summary for the selected <paramref name="period"/>. It is cached per tenant under a
-    /// per-tenant version, so every user of a tenant shares one entry per period, scope and branch.
-    /// </summary>
-    public Task<DashboardSummary> SummaryAsync(DashboardPeriod period, DateOnly asOf, DashboardScope scope, CancellationToken ct) => SharedSummaryAsync(period, asOf, scope, ct);
 
     private async Task<DashboardSummary> SharedSummaryAsync(DashboardPeriod period, DateOnly asOf, DashboardScope scope, CancellationToken ct)
     {
@@ -176,137 +127,6 @@ public sealed partial class DashboardService : IDashboardService
             $"{period.From:yyyyMMdd}-{period.To:yyyyMMdd}:{scope.Token}:b{_branch:N}");
         return await _cache.GetOrSetAsync(key, SummaryTtl,
                         c => ComputeSummaryAsync(period, asOf, scope, c), ct);
-    }
-
-    private Task<MyPerformance> MyPerformanceAsync(DateOnly asOf, CancellationToken ct)
-    {
-        var monthStart = new DateOnly(asOf.Year, asOf.Month, 1);
-        // No WhereBranch: EF30002 — fold branch scoping into the expressions as plain && per entity.
-        var userId = _user.UserId;
-        return QSafe(async (db, ct) =>
-        {
-            MyPerformance Zero() => new(0m, 0, 0m, 0, 0m, 0m, 0m);
-            // With no signed-in user, every figure is zero. There is no query to run.
-            if (userId is not { } uid) return Zero();
-            // The SQL branch filter is added only for a non-default branch. The default branch,
-            // like no branch, sees every row.
-            var b = _branch.HasValue && !_homeNull;
-            // The branch parameter is always bound, even when the SQL does not reference it, so
-            // the parameter list is the same in both cases.
-            var bid = _branch ?? Guid.Empty;
-            // Own AmountSettled allocations only — the closer's weighted credit (§15), not
-            // invoice.Sales stamp, so settlement/claims never recredit and team splits flow.
-            var regberSql = @"SELECT COALESCE(SUM(LEAST(a.""AmountSettled"",iv.""GrandTotal""))/NULLIF(SUM(iv.""GrandTotal""),0),0)
-FROM ""Invoices"" iv JOIN ""InvoiceAllocations"" a ON a.""InvoiceId""=iv.""Id"" AND a.""Status"" IN (0,1)
-WHERE iv.""InvoiceStatus""<>2 AND a.""AssignedSalesUserId"" IS NOT NULL
-AND (a.""OwningBusinessId"") = (@uid) AND COALESCE(iv.""SettlementDate"",iv.""InvoiceDate"")>= (@start)" + (b ? @"
-AND (iv.""BranchId"")=(@branch)" : "");
-            var regV = await db.Invoices.FromSqlRaw(regberSql, new Npgsql.NpgsqlParameter("uid", (object)uid), new Npgsql.NpgsqlParameter("start", (object)monthStart),
-                    new Npgsql.NpgsqlParameter("branch", bid))
-                .Select(x => (decimal)x.GrandTotal).FirstAsync(ct);
-            var growth = await db.Leads.AsNoTracking()
-                .Where(x => x.Owner == uid && x.CreatedAt >= monthStart && x.ConvertedCustomerId != null)
-                .CountAsync(ct);
-            var winSql = @"SELECT COALESCE(SUM(a.""AmountSettled""),0) FROM ""Invoices"" iv JOIN ""InvoiceAllocations"" a ON a.""InvoiceId""=iv.""Id""
-AND a.""Status"" IN (0,1) JOIN ""Sales"" sl ON sl.""Id""=a.""AssignedSalesUserId"" WHERE iv.""InvoiceStatus""<>2
-AND COALESCE(iv.""SettlementDate"",iv.""InvoiceDate"")>= (@start) AND sl.""CommissionApplies"" AND (a.""OwningBusinessId"") = (@uid)"
- + (b ? @"
-AND (iv.""BranchId"")=(@branch)" : "");
-            var winningV = await db.Invoices.FromSqlRaw(winSql, new Npgsql.NpgsqlParameter("uid", (object)uid), new Npgsql.NpgsqlParameter("start", (object)monthStart),
-                    new Npgsql.NpgsqlParameter("branch", bid))
-                .Select(x => (decimal)x.GrandTotal).FirstAsync(ct);
-            var target = await db.SalesTargets
-                .Where(x => x.UserId == uid && x.MonthStart == monthStart)
-                .Select(x => x.TargetAmount)
-                .FirstOrDefaultAsync(ct);
-            // A personal target takes precedence. Only when there is none are the targets of the
-            // user's current teams (those with no EndDate) summed.
-            if (target is null)
-            {
-                var memberIds = await db.SalesTeamMembers
-                    .Where(m => m.UserId == uid && m.EndDate == null)
-                    .Select(m => m.SalesTeamId)
-                    .ToListAsync(ct);
-                if (memberIds.Count > 0)
-                    target = await db.SalesTargets
-                        .Where(x => x.SalesTeamId != null && memberIds.Contains(x.SalesTeamId.Value)
-                            && x.MonthStart == monthStart)
-                        .SumAsync(x => (decimal?)x.TargetAmount, ct);
-            }
-            // A missing or non-positive target yields null. Otherwise the value is the amount
-            // above target, never below zero: with regV 1200 and a target of 1000 it is 200, and
-            // with regV 800 it is 0.
-            var targetV = target is null || target.Value <= 0m ? (decimal?)null
-                : regV <= target.Value ? 0m : regV - target.Value;
-            return new MyPerformance(regV, 0, 0m, 0, 0m, targetV, 0m);
-        }, new MyPerformance(0m, 0, 0m, 0, 0m, 0m, 0m), "myPerformance", ct);
-    }
-
-    /// <summary>
-    /// The dashboard summary ALWAYS carries a value per widget kind (never null) — §12.1, §13 P17; a missing
-    /// viewModel prop silently renders as the absent state. VALUEMOVEMENT/LEADS/LAYBUY are model-projected
-    /// above; ReceivablesDue/PayablesDue/DueCollections are always computed; MyPerformance is user-scoped.
-    /// The widget-grant gate sits BELOW the resolver (D2035 §12.5) — derivation never sees RBAC.
-    /// </summary>
-    private async Task<DashboardSummary> ComputeSummaryAsync(DashboardPeriod period, DateOnly asOf, DashboardScope scope, CancellationToken ct)
-    {
-        var requested = scope.With(period);
-        // The resolver decides the effective period and the widget set. Every task below uses
-        // setup.Period, not the requested period.
-        var setup = await new DashboardPeriodResolver(_scopes)
-            .ResolveAsync(_user.UserId, requested, ct);
-        var needDue = setup.ActiveWidgets.Contains(DashboardWidgetCatalogue.ReceivablesDue)
-                || setup.ActiveWidgets.Contains(DashboardWidgetCatalogue.PayablesDue)
-                || setup.ActiveWidgets.Contains(DashboardWidgetCatalogue.PayablesDueActual)
-                || setup.ActiveWidgets.Contains(DashboardWidgetCatalogue.ReceivablesDueActual)
-                || setup.ActiveWidgets.Contains(DashboardWidgetCatalogue.CashflowSummary);
-        var mineT = setup.ActiveWidgets.Contains(DashboardWidgetCatalogue.LeadsMine)
-            ? MyPerformanceAsync(asOf, ct) : Task.FromResult(new MyPerformance(0m, 0, 0m, 0, 0m, 0m, 0m));
-        var setupT = ComposeWidgetSetupAsync(_user.UserId, setup, ct);
-        var period2 = setup.Period;
-        var rentalsT = BuildRentalsAsync(asOf, period2, period2.From, scope, ct);
-        var valueT = BuildValueMovementAsync(asOf, period2, requested.Branch, ct);
-        var firmT = BuildFirmPerformanceAsync(asOf, period2, requested.PerformanceParty, ct);
-        var cashT = BuildCashPositionAsync(asOf, setup.ActiveWidgets, ct);
-        // Only one due query runs, chosen in this order: PayablesDue, then PayablesDueActual, then
-        // ReceivablesDueActual. CashflowSummary alone yields empty lists.
-        var dueT = !needDue ? null
-            : setup.ActiveWidgets.Contains(DashboardWidgetCatalogue.PayablesDue)
-            ? DueCollectionsAsync(period2, asOf, ct)
-            : setup.ActiveWidgets.Contains(DashboardWidgetCatalogue.PayablesDueActual)
-            ? DueOpenAsync(period2, asOf, period2.From, true, ct)
-            : setup.ActiveWidgets.Contains(DashboardWidgetCatalogue.ReceivablesDueActual)
-            ? DueOpenAsync(period2, asOf, period2.From, false, ct)
-            : Task.FromResult(new DueCollections(Array.Empty<NameAmount>(), Array.Empty<NameAmount>(), 0m, 0m));
-        // Every widget task starts before this await, so they run concurrently. Each database hit
-        // still goes through the shared semaphore.
-        await Task.WhenAll(setupT, rentalsT, valueT, firmT, cashT, mineT, dueT ?? Task.CompletedTask);
-        var setup2 = await setupT;
-        var rent = await rentalsT;
-        var value = await valueT;
-        var firm = await firmT;
-        var cash = await cashT;
-        var mine = await mineT;
-        // When no due widget is active, the task was never started, so empty lists and zero totals
-        // stand in its place.
-        var due = dueT is null ? new DueCollections(Array.Empty<NameAmount>(), Array.Empty<NameAmount>(), 0m, 0m) : await dueT;
-        // D2035 §10.6/§10.9 — one grant gate, one list the page both walks and remembers.
-        var available = setup.ActiveWidgets.Where(k =>
-                DashboardWidgetCatalogue.RequiresWidgetGrant(k) is not string g || Has(g))
-            .ToList();
-        return new DashboardSummary(value with { ClosingDate = DueDays(value.ClosingDate, asOf) },
-            due.ReceivablesRows, due.PayablesRows, mine, value.LeadsCounted, value.LeadsTotal,
-            due.TotalReceivables, due.TotalPayables, value.LeadsByStatus,
-            rent.BookRows, rent.DeliverRows, rent.ReturnRows, rent.OutstandingRentals, rent.TotalSecurityHeld,
-            value.Recent, value.QuickAccess,
-            firm with { Centres = await StampCymdAsync(firm.Centres, setup.Year, ct) },
-            setup.Year, setup.Months, asOf, $"{firm.Party} · {setup.ScopeLabel}", _tenant.BusinessName, setup.From, setup.To, setup.Label,
-            cash, setup2.Registry, setup2.Personal, available,
-            // §6 D1/D2 — never overwrite a widget-owned APPLIED month; the header cascade uses its own AppliedMonth.
-            value.Applied == null ? setup.Month : setup.Month,
-            value.Applied == null ? setup.Months : setup.Months,
-            SelectedYear: setup.Year,
-            EffectivePeriod: new DashboardEffectivePeriod(setup.From, setup.To, setup.Label, setup.ScopeLabel));
     }
 
     /// <summary>
@@ -368,23 +188,18 @@ AND (iv.""BranchId"")=(@branch)" : "");
         return (points, Math.Round(conf, 1), hist.Count >= 10 ? "trend" : "trend-short");
     }
 
-    /// <summary>Starts the task only when <paramref name="on"/>; otherwise returns null.</summary>
-    private static Task<T>? If<T>(bool on, Func<Task<T>> start) => on ? start() : null;
-
     private Task<List<ExpenseSlice>> ExpenseByNatureAsync(DateOnly from, DateOnly to, bool expense, CancellationToken ct) =>
         QSafe(async (db, ct) =>
         {
-            var kinds = new[] { CashEntryType.Payment, CashEntryType.Withdrawal };
-            var baseRows = db.CashEntries.Where(x => kinds.Contains(x.EntryType))
-                .Where(x => x.EntryDate >= from && x.EntryDate <= to)
+            var kind = expense ? CashbookKind.Expense : CashbookKind.Income;
+            var baseRows = db.CashbookEntries.AsNoTracking().Where(x => x.Kind == kind && x.Status != DocumentStatus.Cancelled)
+                .Where(x => x.Date >= from && x.Date <= to)
                 .Where(x => x.Amount > 0);
-            var rows1 = await baseRows.WhereBranch(_branch, _homeNull)
-                .Join(db.LedgerAccounts.IgnoreQueryFilters(), e => e.AccountId, a => a.Id, (e, a) => new { e.AccountId, e.Amount })
-                .Join(db.AccountOpexNatures.IgnoreQueryFilters(), x => x.AccountId, opex => opex.AccountId,
-                    (x, opex) => new { Name = opex.Nature.Name, Amount = x.Amount })
+            var rows1 = await baseRows.Where(x => _branch == null || x.BranchId == _branch || (_homeNull && x.BranchId == null))
+                .Join(db.CashbookCategories.IgnoreQueryFilters(), e => e.CategoryId, c => c.Id, (e, c) => new { c.Name, e.Amount })
                 .GroupBy(x => x.Name)
                 .Select(g => new ExpenseSlice(g.Key, g.Sum(x => x.Amount)))
-                .OrderByDescending(x => x.Amount).ThenBy(x => x.Name)
+                .OrderByDescending(x => x.Amount).ThenBy(x => x.Category)
                 .Take(5)
                 .ToListAsync(ct);
             return rows1;
@@ -433,8 +248,8 @@ AND (iv.""BranchId"")=(@branch)" : "");
     /// <summary>Today included as the final bucket. Day: the last 7 days; Week: the last 15 days; Month: this month; Year: Jan–this month.</summary>
     private static (DateOnly from, DateOnly to, bool monthly) ResolveWindow(CashflowRange range, DateOnly asOf) => range switch
     {
-        CashflowRange.Day => (asOf.AddDays(-6), asOf, false),
-        CashflowRange.Week => (asOf.AddDays(-14), asOf, false),
+        CashflowRange.Days7 => (asOf.AddDays(-6), asOf, false),
+        CashflowRange.Days15 => (asOf.AddDays(-14), asOf, false),
         CashflowRange.Month => (new DateOnly(asOf.Year, asOf.Month, 1), asOf, false),
         CashflowRange.Year => (new DateOnly(asOf.Year, 1, 1), asOf, true),
         _ => (asOf.AddDays(-6), asOf, false)
@@ -457,24 +272,20 @@ AND (iv.""BranchId"")=(@branch)" : "");
         // An empty input skips the database round trip.
         if (rows.Count == 0) return Array.Empty<TopProduct>();
         var ids = rows.Select(r => r.ProductId).ToList();
-        // Groups only (non-EXPENSE); never bulk-load expense GROUPS.
-        var map = (await Q(async (db, ct) => await db.ProductGroups.Where(p => ids.Contains(p.Id)
-                            && p.ProductType != ProductType.Expense)
-            .Select(p => new { p.Id, p.Name, p.MeasuringTypeCode }).ToListAsync(ct), ct))
+        // Soft-deleted products still name their past sales.
+        var map = (await Q(async (db, ct) => await db.Products.IgnoreQueryFilters().Where(p => ids.Contains(p.Id))
+            .Select(p => new { p.Id, p.Name, p.ImageUrl }).ToListAsync(ct), ct))
             .ToDictionary(m => m.Id);
         return rows.Select(r =>
         {
-            // A missing or expense-type group leaves extra null, so the row's own name is used and
-            // the measuring type is null.
+            // A product that is gone keeps its id with a dash for a name.
             map.TryGetValue(r.ProductId, out var extra);
             return new TopProduct(
                 r.ProductId,
-                extra?.Name ?? r.FallbackName,
-                r.Quantity,
-                r.Revenue,
-                extra?.MeasuringTypeCode,
-                r.VariantId,
-                null);
+                extra?.Name ?? "—",
+                r.Amount,
+                r.Qty,
+                extra?.ImageUrl);
         }).ToList();
     }
 
@@ -513,9 +324,8 @@ AND (iv.""BranchId"")=(@branch)" : "");
         var partyIds = top.Where(s => s.PartyId is not null).Select(s => s.PartyId!.Value).Distinct().ToList();
         // When no party ids exist, the customer query is skipped entirely.
         var names = partyIds.Count == 0 ? new Dictionary<Guid, string>()
-            : await Q(async (db, ct) => await db.Customers.Where(c => partyIds.Contains(c.Id))
-                .Select(c => new { c.Id, c.Name, c.FatherName })
-                .ToDictionaryAsync(c => c.Id, c => CustomerDisplay.DisplayName(c.Name, c.FatherName), ct), ct);
+            : await Q(async (db, ct) => await db.PartiesForDocuments.AsNoTracking().Where(c => partyIds.Contains(c.Id))
+                .ToDictionaryAsync(c => c.Id, c => c.Name, ct), ct);
 
         // Bounded replacement lookup, one query per document kind.
         var replaced = new Dictionary<Guid, string>();
@@ -525,32 +335,16 @@ AND (iv.""BranchId"")=(@branch)" : "");
             .Select(g => (kind: g.Key, ids: g.Select(s => s.ReplacesId!.Value).Distinct().ToList())))
         {
             var (kind, ids) = grp;
-            foreach (var x in await Q(async (db, ct) =>
-            {
-                var query = kind switch
-                {
-                    "Invoice" => db.Invoices.Where(i => ids.Contains(i.Id))
-                        .Select(i => new { i.Id, Number = i.InvoiceNo }),
-                    "Bill" => db.Bills.Where(i => ids.Contains(i.Id))
-                        .Select(i => new { i.Id, Number = i.BillNo }),
-                    "PurchaseReturn" => db.PurchaseReturns.Where(i => ids.Contains(i.Id))
-                        .Select(i => new { i.Id, Number = i.ReturnNo }),
-                    "SalesReturn" => db.SalesReturns.Where(i => ids.Contains(i.Id))
-                        .Select(i => new { i.Id, Number = i.ReturnNo }),
-                    _ => null
-                };
-                // Unrecognised kinds resolve nothing, so their replacement number stays null.
-                return query is null ? [] : await query.ToListAsync(ct);
-            }, ct))
+            foreach (var x in await Q((db, ct) => OpenNumbersAsync(db, ids, kind, ct), ct))
                 replaced[x.Id] = x.Number;
         }
 
         return top.Select(s => new DashboardTxn(
-            s.DocKind, s.Id, s.Route, s.Number,
-            s.PartyId.HasValue && names.TryGetValue(s.PartyId.Value, out var n) ? n : null,
-            s.Amount, s.Date, s.PerformedByName,
-            s.ReplacesId is { } r && replaced.TryGetValue(r, out var rn) ? rn : null,
-            s.FindBy, s.Sales)).ToList();
+            s.Id, s.DocKind, s.Date, s.Number,
+            s.PartyId.HasValue && names.TryGetValue(s.PartyId.Value, out var n) ? n : "",
+            s.Amount, s.CreatedAtUtc, s.Status.ToString(), s.Due, s.Online, s.Emi, s.Wholesale,
+            s.ReplacesId is { } r && replaced.TryGetValue(r, out var rn) ? new DocumentLink(r, rn) : null,
+            s.Method, s.DeliveryStage)).ToList();
     }
 
     private static int CountLow(IReadOnlyList<ProductQty> onHand, IReadOnlyList<ProductReorder> products,

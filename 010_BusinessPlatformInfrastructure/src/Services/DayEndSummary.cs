@@ -1,4 +1,5 @@
 using System.Globalization;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Tenancy;
 using BusinessPlatform.Infrastructure.Persistence;
 using BusinessPlatform.Sms;
@@ -166,61 +167,55 @@ public static class DayEndSummary
         // The ids are materialised once so every query below gets the same list for its Contains
         // filter.
         var idList = ids.ToList();
-        // This filter is reused by both the sales and profit queries. Drafts, merged-away bills
+        // This filter is reused by both the sales and profit queries. Drafts, cancelled bills
         // and other days are excluded from both.
-        var earnedToday = db.Bills.AsNoTracking().IgnoreQueryFilters()
-            .Where(b => idList.Contains(b.BusinessId) && b.Status != BusinessPlatform.Domain.Billing.BillStatus.Draft
-                     && !b.IsMergedAway && b.BillDate == today);
+        var earnedToday = db.SalesInvoices.AsNoTracking().IgnoreQueryFilters()
+            .Where(b => idList.Contains(b.BusinessId) && b.Status != DocumentStatus.Draft
+                     && b.Status != DocumentStatus.Cancelled && b.Date == today);
         var sales = await earnedToday.GroupBy(b => b.BusinessId)
             .Select(g => new { BusinessId = g.Key, Amount = g.Sum(b => b.GrandTotal), Bills = g.Count() })
             .ToDictionaryAsync(x => x.BusinessId, ct);
         // একই দিনের ফেরত — বিক্রির হিসাব থেকে বাদ যায়
-        var returns = await db.BillReturns.AsNoTracking().IgnoreQueryFilters()
-            .Where(r => idList.Contains(r.BusinessId) && r.ReturnDate == today)
+        var returns = await db.SalesReturns.AsNoTracking().IgnoreQueryFilters()
+            .Where(r => idList.Contains(r.BusinessId) && r.Date == today
+                     && r.Status != DocumentStatus.Draft && r.Status != DocumentStatus.Cancelled)
             .GroupBy(r => r.BusinessId)
-            .Select(g => new { g.Key, Amount = g.Sum(r => r.RefundAmount) })
+            .Select(g => new { g.Key, Amount = g.Sum(r => r.GrandTotal) })
             .ToDictionaryAsync(x => x.Key, x => x.Amount, ct);
-        // Cost counts only lines with a product and is rounded per line before summing. Lines
-        // without a product add full revenue to profit. A business with no product lines gets cost
-        // 0 instead of a null sum.
+        // Profit is the day's bills less the cost of the goods they issued.
         var profit = await earnedToday.GroupBy(b => b.BusinessId)
-            .Select(g => new
-            {
-                g.Key,
-                Net = g.Sum(b => b.GrandTotal)
-                    - (g.SelectMany(b => b.Lines).Where(l => l.ProductId != null).Sum(l => (decimal?)Math.Round(l.CostAtTime * l.Quantity, 2)) ?? 0),
-            })
+            .Select(g => new { g.Key, Net = g.Sum(b => b.GrandTotal - b.CogsTotal) })
             .ToDictionaryAsync(x => x.Key, x => x.Net, ct);
 
-        // Only the most recent reconciliation of the day, by CreatedAtUtc, gives cash in hand.
-        // Earlier ones the same day are ignored.
-        var cash = await db.CashReconciliations.AsNoTracking().IgnoreQueryFilters()
-            .Where(c => idList.Contains(c.BusinessId) && c.ReconciliationDate == today)
-            .GroupBy(c => c.BusinessId)
-            .Select(g => new { BusinessId = g.Key, Amount = g.OrderByDescending(c => c.CreatedAtUtc).First().ClosingBalance })
+        // Cash in hand: what the active cash accounts hold now.
+        var cash = await db.FinancialAccounts.AsNoTracking().IgnoreQueryFilters()
+            .Where(a => idList.Contains(a.BusinessId) && a.IsActive && !a.IsDeleted && a.Type == FinancialAccountType.Cash)
+            .GroupBy(a => a.BusinessId)
+            .Select(g => new { BusinessId = g.Key, Amount = g.Sum(a => a.CurrentBalance) })
             .ToDictionaryAsync(x => x.BusinessId, x => x.Amount, ct);
-        // Collections are tied to businesses through their branches. A collection whose branch
-        // belongs to none of the ids is dropped.
-        var collected = await db.Branches.AsNoTracking().IgnoreQueryFilters()
-            .Where(b => idList.Contains(b.BusinessId))
-            .Join(db.CustomerCollections.AsNoTracking().IgnoreQueryFilters()
-                    .Where(c => c.CollectedOn == today),
-                b => b.Id, c => c.BranchId, (_, c) => new { c.BusinessId, c.CollectedAmount })
-            .GroupBy(c => c.BusinessId)
-            .Select(g => new { BusinessId = g.Key, Amount = g.Sum(c => c.CollectedAmount) })
+        // Dues collected: money received today against bills of earlier days.
+        var collected = await (
+            from al in db.PaymentAllocations.AsNoTracking().IgnoreQueryFilters()
+            join p in db.Payments.AsNoTracking().IgnoreQueryFilters() on al.PaymentId equals p.Id
+            join i in db.SalesInvoices.AsNoTracking().IgnoreQueryFilters() on al.TargetDocumentId equals i.Id
+            where idList.Contains(p.BusinessId) && al.TargetType == AllocationTargetType.SalesInvoice
+                  && p.Direction == PaymentDirection.In && p.Date == today && p.Status != DocumentStatus.Cancelled
+                  && i.Date < today
+            group al by p.BusinessId into g
+            select new { BusinessId = g.Key, Amount = g.Sum(x => x.AllocatedAmount) })
             .ToDictionaryAsync(x => x.BusinessId, x => x.Amount, ct);
 
-        // হিসাব-করা ড্রয়ার — ড্রয়ারপ্রতি গরমিলের যোগফল; প্রায় শূন্য গরমিল বাদ
-        var drawerRows = await db.FinancialAccounts.AsNoTracking().IgnoreQueryFilters()
-            .Where(a => idList.Contains(a.BusinessId) && a.IsAvailable && a.AccountType != FinancialAccountType.Vat)
-            .Select(a => new
+        // হিসাব-করা ড্রয়ার — আজকের গণনা, ড্রয়ারপ্রতি
+        var drawerRows = await (
+            from c in db.CashCounts.AsNoTracking().IgnoreQueryFilters()
+            join a in db.FinancialAccounts.AsNoTracking().IgnoreQueryFilters() on c.FinancialAccountId equals a.Id
+            where idList.Contains(c.BusinessId) && c.Date == today && a.Type == FinancialAccountType.Cash
+            select new
             {
-                a.BusinessId, a.Name,
-                Count = db.CashDrawerCounts.AsNoTracking().IgnoreQueryFilters()
-                    .Where(c => c.FinancialAccountId == a.Id && c.ReconciliationDate == today)
-                    .OrderByDescending(c => c.CreatedAtUtc)
-                    .Select(c => new DrawerGaps.Count(c.FinancialAccountId, c.Counted, c.Expected))
-                    .First()
+                c.BusinessId, a.Name,
+                Count = new DrawerGaps.Count(c.FinancialAccountId, c.CreatedByUserId, c.CreatedAtUtc, c.Difference,
+                    c.AdjustmentPaymentId != null || c.AdjustmentAgentTxnId != null
+                    || (c.Note != null && c.Note.StartsWith("Shift ") && c.Note.EndsWith(" close")))
             })
             .ToListAsync(ct);
         // Per drawer, gaps are summed through DrawerGaps. Gaps within half a paisa of zero, for

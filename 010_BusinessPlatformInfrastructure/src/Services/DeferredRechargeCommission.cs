@@ -32,7 +32,7 @@ internal static class DeferredRechargeCommission
     /// Ensures the control account exists before it is used, so callers need not create it first.
     /// </summary>
     public static Task<Guid> DeferredAccountAsync(IJournalService journal, CancellationToken ct) =>
-        journal.EnsureControlAccountAsync(ControlAccountType.BnplDeferredCommissionPayable, "1299", "Deferred Recharge Commission", AccountType.Liability, NormalBalance.Credit, ct);
+        journal.EnsureControlAccountAsync(ControlAccountType.DeferredRechargeCommission, "1299", "Deferred Recharge Commission", AccountType.Liability, NormalBalance.Credit, ct);
 
     public static Task<Guid> IncomeAccountAsync(IJournalService journal, CancellationToken ct) =>
         journal.EnsureControlAccountAsync(ControlAccountType.AgentCommissionIncome, "4930", "Agent Commission Income", AccountType.Income, NormalBalance.Credit, ct);

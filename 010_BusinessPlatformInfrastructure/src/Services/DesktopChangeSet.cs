@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
-public sealed record DesktopChange(string Table, Guid Id, bool Deleted, JsonElement? Row);
+public sealed record DesktopChange(string Table, Guid Id, bool Deleted, JsonElement? Row = null);
 /// <summary>
 /// Cursor is the position to resume from; More says whether another page follows.
 /// </summary>

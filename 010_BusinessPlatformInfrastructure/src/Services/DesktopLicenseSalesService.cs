@@ -1,8 +1,6 @@
 using System.Text.Json;
-using BusinessPlatform.Application.Audit;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Desktop;
-using BusinessPlatform.Application.Identity;
 using BusinessPlatform.Application.ManualPay;
 using BusinessPlatform.Application.Marketing;
 using BusinessPlatform.Application.Notifications;
@@ -96,7 +94,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
             .ToList();
 
         // Only the payment methods shown to the public.
-        var methods = await _methods.ListAsync(publicOnly: true, ct);
+        var methods = await _methods.ListAsync(enabledOnly: true, ct);
 
         return new(offers, methods);
     }
@@ -159,8 +157,8 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
         string? refusedCode = null;
         var order = new DesktopLicensePayment
         {
-            Purpose = DesktopPaymentPurpose.License,
-            Status = PaymentVerificationStatus.Pending,
+            Purpose = DesktopPaymentPurpose.Purchase,
+            Status = PaymentVerificationStatus.Submitted,
             Method = method.Id,
             MethodLabel = method.Label,
             Amount = amount,
@@ -236,7 +234,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
             "AddPaymentInfo",
             input.Tracking?.EventId ?? $"addpayment.desktop.{order.Id:N}",
             order.SubmittedAtUtc, Subject(order), amount, plan.CurrencyCode, Props(order),
-            Browser: input.Tracking?.EventId is not null), ct);
+            MirroredInBrowser: input.Tracking?.EventId is not null), ct);
 
         return Result.Success(new DesktopOrderPlacedDto(order.Id, amount, plan.CurrencyCode, order.DiscountAmount, refusedCode));
     }
@@ -290,7 +288,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
 
         // The pending queue is worked oldest first; every other view shows the
         // newest first.
-        var ordered = status == PaymentVerificationStatus.Pending
+        var ordered = status == PaymentVerificationStatus.Submitted
             ? query.OrderBy(p => p.SubmittedAtUtc)
             : query.OrderByDescending(p => p.SubmittedAtUtc);
 
@@ -356,7 +354,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
         _log.LogInformation("Desktop sales summary: month {Month} (refunds in it {Refunds})", thisMonth, monthRefunds);
 
         var pending = await _db.DesktopLicensePayments.AsNoTracking()
-            .CountAsync(p => p.Status == PaymentVerificationStatus.Pending, ct);
+            .CountAsync(p => p.Status == PaymentVerificationStatus.Submitted, ct);
 
         // Refunds are left out, so Sold counts sales and is not reduced by money going back.
         var byHow = await verified
@@ -373,17 +371,17 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
 
         // A device that is not android counts as a computer.
         return new DesktopSalesSummaryDto(
-            Earned: paid.Sum(m => m.Sum),
-            EarnedThisMonth: thisMonth,
-            PaidCurrency: "BDT",
-            Sold: byHow.Sum(m => m.Count),
-            GivenAway: earned.Where(m => m.Method == "free").Sum(m => m.Count),
-            GivenWithOffer: earned.Where(m => m.Method == "offer").Sum(m => m.Count),
-            AwaitingReview: pending,
-            OwnerDevices: devices.Where(d => !d.Trial && !d.Phone).Sum(d => d.Count),
-            TrialDevices: devices.Where(d => d.Trial && !d.Phone).Sum(d => d.Count),
-            PhoneDevices: devices.Where(d => !d.Trial && d.Phone).Sum(d => d.Count),
-            PhoneTrialDevices: devices.Where(d => d.Trial && d.Phone).Sum(d => d.Count));
+            RevenueTotal: paid.Sum(m => m.Sum),
+            RevenueThisMonth: thisMonth,
+            CurrencyCode: "BDT",
+            PaidCount: byHow.Sum(m => m.Count),
+            FreeCount: earned.Where(m => m.Method == "free").Sum(m => m.Count),
+            OfferCount: earned.Where(m => m.Method == "offer").Sum(m => m.Count),
+            PendingCount: pending,
+            ActiveComputers: devices.Where(d => !d.Trial && !d.Phone).Sum(d => d.Count),
+            TrialComputers: devices.Where(d => d.Trial && !d.Phone).Sum(d => d.Count),
+            ActivePhones: devices.Where(d => !d.Trial && d.Phone).Sum(d => d.Count),
+            TrialPhones: devices.Where(d => d.Trial && d.Phone).Sum(d => d.Count));
     }
 
     // --- verification ----------------------------------------------------
@@ -468,7 +466,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
         var order = await _db.DesktopLicensePayments.FirstOrDefaultAsync(p => p.Id == paymentId, ct);
         if (order is null) return Error.NotFound("Order not found.");
         // A linked licence also counts as reviewed, so a key is never issued twice for one order.
-        if (order.Status != PaymentVerificationStatus.Pending || order.LicenseId is not null)
+        if (order.Status != PaymentVerificationStatus.Submitted || order.LicenseId is not null)
             return Error.Conflict("This order has already been reviewed.");
 
         // An operator may switch the plan. Without an override the order's own plan is used, and a
@@ -510,15 +508,13 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
             CustomerPhone: order.CustomerPhone,
             CustomerEmail: order.CustomerEmail,
             order.Reference,
-            Note: $"Bought in the app · {ProductName(order.Product)} · {order.MethodLabel} {order.Reference}",
+            Notes: $"Bought in the app · {ProductName(order.Product)} · {order.MethodLabel} {order.Reference}",
             PlanCode: plan.Code,
             MaxDevices: input.MaxDevices ?? devices,
-            Entitlements: order.WithCloudSync ? new[] { "cloudSync", "cloudBackup" } : null,
-            ValidFromUtc: null,
+            Entitlements: order.WithCloudSync ? new[] { "cloudSync", "cloudBackup" } : [],
             ExpiresAtUtc: order.WithCloudSync ? now.AddYears(1) : null,
-            Delivery: null,
-            MaxMobileDevices: input.MaxMobileDevices ?? mobile,
-            Actor: null), order, ct);
+            CloudServicesUntilUtc: null,
+            MaxMobileDevices: input.MaxMobileDevices ?? mobile), order, ct);
 
         if (result.IsFailure) return result.Error;
 
@@ -536,7 +532,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
 
         var order = await _db.DesktopLicensePayments.FirstOrDefaultAsync(p => p.Id == paymentId, ct);
         if (order is null) return Error.NotFound("Order not found.");
-        if (order.Status != PaymentVerificationStatus.Pending)
+        if (order.Status != PaymentVerificationStatus.Submitted)
             return Error.Conflict("This order has already been reviewed.");
 
         order.Status = PaymentVerificationStatus.Rejected;
@@ -715,7 +711,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
 
         var license = await _db.DesktopLicenses.Include(l => l.Activations).FirstOrDefaultAsync(l => l.Id == licenseId, ct);
         if (license is null) return Error.NotFound("License not found.");
-        if (license.Kind != DesktopLicenseKind.Sold) return Error.Validation("Trials and subscription computers are paid for through the subscription.");
+        if (license.Kind != DesktopLicenseKind.Key) return Error.Validation("Trials and subscription computers are paid for through the subscription.");
 
         DateTimeOffset? cloudFrom = null;
 
@@ -767,7 +763,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
         // The cloud sync order still waiting on review, if any.
         var pending = await _db.DesktopLicensePayments.AsNoTracking()
             .Where(p => p.LicenseId == licence.Id && p.Purpose == DesktopPaymentPurpose.CloudSync
-                        && p.Status == PaymentVerificationStatus.Pending)
+                        && p.Status == PaymentVerificationStatus.Submitted)
             .OrderByDescending(p => p.SubmittedAtUtc)
             .Select(p => new LifetimeCloudSyncPendingDto(p.Id, p.Amount, p.CloudMonths, p.Reference, p.SubmittedAtUtc))
             .FirstOrDefaultAsync(ct);
@@ -832,7 +828,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
         // Checked only after the lock, so two orders for one key cannot both see no pending order.
         if (await _db.DesktopLicensePayments.AnyAsync(p =>
                 p.LicenseId == licence.Id && p.Purpose == DesktopPaymentPurpose.CloudSync &&
-                p.Status == PaymentVerificationStatus.Pending, ct))
+                p.Status == PaymentVerificationStatus.Submitted, ct))
             return Error.Conflict("Your last cloud sync payment is still being checked. " +
                                   "It will be on as soon as we confirm it.");
 
@@ -840,7 +836,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
         {
             LicenseId = licence.Id,
             Purpose = DesktopPaymentPurpose.CloudSync,
-            Status = PaymentVerificationStatus.Pending,
+            Status = PaymentVerificationStatus.Submitted,
             Method = method.Id,
             MethodLabel = method.Label,
             Amount = CloudSyncPrice(plan.PriceDesktopCloudYearly, input.Months),
@@ -877,7 +873,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
     /// <summary>The customer's own Lifetime key.</summary>
     private Task<DesktopLicense?> OwnedKeyAsync(Guid userId, DateTimeOffset now, CancellationToken ct)
         => _db.DesktopLicenses.AsNoTracking().Include(l => l.Activations)
-            .Where(l => l.OwnerUserId == userId && l.Kind == DesktopLicenseKind.Sold &&
+            .Where(l => l.OwnerUserId == userId && l.Kind == DesktopLicenseKind.Key &&
                         l.Status == DesktopLicenseStatus.Active &&
                         (l.ExpiresAtUtc == null || l.ExpiresAtUtc > now))
             // A key without a cloud end first, then the one whose cloud runs
@@ -891,7 +887,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
     {
         var order = await _db.DesktopLicensePayments.FirstOrDefaultAsync(p => p.Id == paymentId, ct);
         if (order is null) return Error.NotFound("Order not found.");
-        if (order.Status != PaymentVerificationStatus.Pending)
+        if (order.Status != PaymentVerificationStatus.Submitted)
             return Error.Conflict("This order has already been reviewed.");
         // A cloud sync payment must name its key and a term.
         if (order.LicenseId is not { } lid || order.CloudMonths <= 0)
@@ -940,7 +936,7 @@ public sealed class DesktopLicenseSalesService : IDesktopLicenseSalesService
         return new ConversionSubject(
             UserId: null,
             Email: o.CustomerEmail,
-            PhoneNumber: o.CustomerPhone,
+            Phone: o.CustomerPhone,
             Fbp: t?.Fbp, Fbc: t?.Fbc, UserAgent: t?.UserAgent, IpAddress: t?.IpAddress, SourceUrl: t?.SourceUrl,
             GaClientId: t?.GaClientId);
     }

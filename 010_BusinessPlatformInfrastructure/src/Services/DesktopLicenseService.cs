@@ -5,7 +5,6 @@ using BusinessPlatform.Application.Desktop;
 using BusinessPlatform.Application.Marketing;
 using BusinessPlatform.Application.Security;
 using BusinessPlatform.Application.Subscriptions;
-using BusinessPlatform.Domain.Auth;
 using BusinessPlatform.Domain.Desktop;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Subscriptions;
@@ -83,7 +82,7 @@ public sealed partial class DesktopLicenseService : IDesktopLicenseService
         var hash = DesktopLicenseToken.HashKey(input.LicenseKey);
         var license = await _db.DesktopLicenses
             .Include(l => l.Activations)
-            .FirstOrDefaultAsync(l => l.KeyHash == hash && l.Kind == DesktopLicenseKind.CustomerKey, ct);
+            .FirstOrDefaultAsync(l => l.KeyHash == hash && l.Kind == DesktopLicenseKind.Key, ct);
         // One message for not-found and wrong-kind; the distinctions below are
         // about the customer's own key.
         if (license is null)
@@ -108,7 +107,7 @@ public sealed partial class DesktopLicenseService : IDesktopLicenseService
         // room for this device, so nobody has to carry one key per computer.
         var usable = await _db.DesktopLicenses
             .Include(l => l.Activations)
-            .Where(l => l.OwnerUserId == userId && l.Kind == DesktopLicenseKind.CustomerKey)
+            .Where(l => l.OwnerUserId == userId && l.Kind == DesktopLicenseKind.Key)
             .OrderByDescending(l => l.CreatedAtUtc)
             .ToListAsync(ct);
         // The newest usable license that has seats for this kind of device.
@@ -215,7 +214,7 @@ public sealed partial class DesktopLicenseService : IDesktopLicenseService
                 $"trial.{(isPhone ? "mobile" : "desktop")}.{license.Id:N}",
                 DateTimeOffset.UtcNow,
                 new ConversionSubject(),
-                Metadata: new Dictionary<string, string>
+                Properties: new Dictionary<string, string>
                 {
                     ["content_name"] = isPhone ? "Phone trial" : "Desktop trial",
                     ["content_type"] = isPhone ? "mobile_license" : "desktop_license",
@@ -600,7 +599,7 @@ public sealed partial class DesktopLicenseService : IDesktopLicenseService
         if (settles is not null) settles.LicenseId = license.Id;
         if (input.Payment is { } paid)
             _db.DesktopLicensePayments.Add(RecordedPayment(license.Id, paid,
-                DesktopPaymentPurpose.License, input.PlanCode));
+                DesktopPaymentPurpose.Purchase, input.PlanCode));
         // One save commits the key, the settled row and the new payment together, or none of them.
         await _db.SaveChangesAsync(ct);
         // Cache invalidation comes after the save, so a re-read cannot pick up the old state.
@@ -705,7 +704,7 @@ public sealed partial class DesktopLicenseService : IDesktopLicenseService
 
         // Only a customer key can be connected to an account here. Empty clears
         // it, leaving a licence you can connect later.
-        if (input.AccountLogin is not null && license.Kind == DesktopLicenseKind.CustomerKey)
+        if (input.AccountLogin is not null && license.Kind == DesktopLicenseKind.Key)
         {
             if (string.IsNullOrWhiteSpace(input.AccountLogin))
             {
@@ -786,8 +785,8 @@ public sealed partial class DesktopLicenseService : IDesktopLicenseService
                 "SubscriptionCancel",
                 $"cancel.desktop.{license.Id:N}.{DateTimeOffset.UtcNow:yyyyMMddHHmm}",
                 DateTimeOffset.UtcNow,
-                new ConversionSubject(CustomerEmail: license.CustomerEmail, CustomerPhone: license.CustomerPhone),
-                Metadata: new Dictionary<string, string>
+                new ConversionSubject(Email: license.CustomerEmail, Phone: license.CustomerPhone),
+                Properties: new Dictionary<string, string>
                 {
                     ["content_type"] = "desktop_license",
                     ["reason"] = license.Status.ToString().ToLowerInvariant(),
@@ -1010,6 +1009,113 @@ public sealed partial class DesktopLicenseService : IDesktopLicenseService
             chars[i] = alphabet[System.Security.Cryptography.RandomNumberGenerator.GetInt32(alphabet.Length)];
         var s = new string(chars);
         return $"WELTERIA-{s[..5]}-{s[5..10]}-{s[10..15]}-{s[15..]}";
+    }
+
+    /// <summary>The admin view of a license: every activation, newest first, with the live
+    /// computer and phone seats counted apart.</summary>
+    internal static DesktopLicenseDto ToDto(DesktopLicense l)
+    {
+        var active = l.Activations.Where(a => a.IsActive).ToList();
+        return new DesktopLicenseDto(
+            l.Kind, l.Id, l.KeyHint ?? "", l.CustomerName, l.CustomerPhone, l.CustomerEmail, l.OrderRef, l.Notes,
+            l.PlanCode, l.MaxDevices, l.Entitlements.ToList(), l.Status, l.ExpiresAtUtc, l.CloudServicesUntilUtc,
+            l.CreatedAtUtc,
+            active.Count(a => a.Platform != DesktopPlatform.Android),
+            l.Activations.OrderByDescending(a => a.ActivatedAtUtc)
+                .Select(a => new DesktopActivationDto(a.Id, a.DeviceName ?? "", a.DeviceId, a.AppVersion, a.OsVersion,
+                    a.ActivatedAtUtc, a.LastSeenAtUtc, a.DeactivatedAtUtc, a.DeactivationReason, a.Platform, a.SeriesCode))
+                .ToList(),
+            l.MaxMobileDevices,
+            active.Count(a => a.Platform == DesktopPlatform.Android),
+            l.MaxDevices > 0 && l.MaxMobileDevices > 0 ? "combo" : l.MaxDevices <= 0 && l.MaxMobileDevices > 0 ? "mobile" : "desktop",
+            l.OwnerUserId != null);
+    }
+
+    /// <summary>One row per linked shop: when it last synced, what its device last reported and
+    /// how many changes it sent in the last day and week. A shop is quiet when nothing was heard
+    /// from it for <see cref="DesktopSyncQuery.QuietDays"/>, stale when its last sync is older
+    /// than a day, and has a problem when the device parks changes or reports a health other
+    /// than synced.</summary>
+    public async Task<DesktopSyncOverviewDto> SyncOverviewAsync(DesktopSyncQuery query, CancellationToken ct)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var daySince = now.AddDays(-1);
+        var weekSince = now.AddDays(-7);
+        var quietSince = now.AddDays(-Math.Max(1, query.QuietDays));
+
+        var links = await (
+            from m in _db.DesktopManagedBusinesses.AsNoTracking()
+            join l in _db.DesktopLicenses.AsNoTracking() on m.LicenseId equals l.Id
+            join b in _db.Businesses.IgnoreQueryFilters().AsNoTracking() on m.BusinessId equals b.Id
+            join a in _db.DesktopActivations.AsNoTracking() on m.ActivationId equals a.Id into acts
+            from a in acts.DefaultIfEmpty()
+            select new
+            {
+                Link = m, BusinessName = b.Name, l.Kind, l.CustomerName, l.KeyHint, l.CloudServicesUntilUtc,
+                DeviceName = a != null ? a.DeviceName : null,
+                AppVersion = a != null ? a.AppVersion : null,
+                LastSeen = a != null ? (DateTimeOffset?)a.LastSeenAtUtc : null,
+            }).ToListAsync(ct);
+        var changes = await _db.DesktopSyncReceipts.AsNoTracking()
+            .Where(r => r.AppliedAtUtc >= weekSince)
+            .GroupBy(r => r.BusinessId)
+            .Select(g => new { g.Key, Week = g.Count(), Day = g.Count(r => r.AppliedAtUtc >= daySince) })
+            .ToDictionaryAsync(x => x.Key, ct);
+
+        var rows = links.Select(x =>
+        {
+            var m = x.Link;
+            changes.TryGetValue(m.BusinessId, out var c);
+            return new DesktopSyncRowDto(m.BusinessId, x.BusinessName, m.LicenseId, x.Kind, x.CustomerName,
+                x.KeyHint ?? "", m.HeartbeatDeviceName ?? x.DeviceName ?? "", m.HeartbeatAppVersion ?? x.AppVersion,
+                m.Mode, m.LinkedAtUtc, m.LastSyncAtUtc, x.LastSeen, c?.Day ?? 0, c?.Week ?? 0, x.CloudServicesUntilUtc,
+                m.HeartbeatAtUtc, m.DeviceLastSyncAtUtc, m.PendingCount, m.ParkedCount, m.Health, m.HealthReason);
+        }).ToList();
+
+        bool Never(DesktopSyncRowDto r) => r.LastSyncAtUtc is null;
+        bool Stale(DesktopSyncRowDto r) => r.LastSyncAtUtc is { } at && at < daySince;
+        bool Problem(DesktopSyncRowDto r) => r.Parked > 0
+            || (r.Health is { Length: > 0 } h && !h.Equals("synced", StringComparison.OrdinalIgnoreCase));
+        bool Quiet(DesktopSyncRowDto r) =>
+            new[] { r.LastSyncAtUtc, r.DeviceLastSeenAtUtc, r.HeartbeatAtUtc }.Max() is not { } heard || heard < quietSince;
+        bool NoHeartbeat(DesktopSyncRowDto r) => r.HeartbeatAtUtc is null;
+        bool Healthy(DesktopSyncRowDto r) => !Never(r) && !Stale(r) && !Problem(r);
+
+        IEnumerable<DesktopSyncRowDto> shown = rows;
+        if (!string.IsNullOrWhiteSpace(query.Search))
+        {
+            var term = query.Search.Trim();
+            shown = shown.Where(r => r.BusinessName.Contains(term, StringComparison.OrdinalIgnoreCase)
+                || (r.CustomerName?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false)
+                || r.KeyHint.Contains(term, StringComparison.OrdinalIgnoreCase)
+                || r.DeviceName.Contains(term, StringComparison.OrdinalIgnoreCase));
+        }
+        shown = query.Filter?.Trim().ToLowerInvariant() switch
+        {
+            "healthy" => shown.Where(Healthy),
+            "stale" => shown.Where(Stale),
+            "never" or "neversynced" => shown.Where(Never),
+            "quiet" => shown.Where(Quiet),
+            "problems" or "problem" => shown.Where(Problem),
+            "noheartbeat" => shown.Where(NoHeartbeat),
+            _ => shown,
+        };
+        shown = query.Sort?.Trim().ToLowerInvariant() switch
+        {
+            "name" => shown.OrderBy(r => r.BusinessName, StringComparer.OrdinalIgnoreCase),
+            "changes" => shown.OrderByDescending(r => r.Changes7d),
+            "version" => shown.OrderBy(r => ParseVersion(r.AppVersion)),
+            "linked" => shown.OrderByDescending(r => r.LinkedAtUtc),
+            _ => shown.OrderByDescending(r => r.LastSyncAtUtc ?? DateTimeOffset.MinValue),
+        };
+        var list = shown.ToList();
+        var size = Math.Clamp(query.PageSize, 1, 200);
+        var pageNo = Math.Max(1, query.Page);
+
+        return new DesktopSyncOverviewDto(
+            rows.Count, rows.Count(Healthy), rows.Count(Stale), rows.Count(Never), rows.Sum(r => r.Changes24h),
+            list.Skip((pageNo - 1) * size).Take(size).ToList(), list.Count, pageNo, size,
+            rows.Count(Quiet), rows.Count(Problem), rows.Count(NoHeartbeat));
     }
 
     private static DesktopDeviceDto ToDevice(DesktopActivation a) =>

@@ -42,8 +42,8 @@ internal static class DueAllocator
             var openSales = await db.SalesInvoices
                 .Where(i => i.PartyId == partyId
                     && (i.GrandTotal - i.PaidAmount - i.RewardRedeemed - i.ReturnSettled) > 0.005m
-                    && i.Status != InvoiceStatus.Cancelled
-                    && i.Status != InvoiceStatus.Draft)
+                    && i.Status != DocumentStatus.Cancelled
+                    && i.Status != DocumentStatus.Draft)
                 .OrderBy(i => i.Date).ThenBy(i => i.CreatedAtUtc)
                 .ToListAsync(ct);
             foreach (var s in openSales)
@@ -78,8 +78,8 @@ internal static class DueAllocator
                 .Where(p => p.PartyId == partyId
                     && (p.GrandTotal - p.PaidAmount - p.ReturnSettled) > 0.005m
                     && p.Currency == null
-                    && p.Status != InvoiceStatus.Cancelled
-                    && p.Status != InvoiceStatus.Draft)
+                    && p.Status != DocumentStatus.Cancelled
+                    && p.Status != DocumentStatus.Draft)
                 .OrderBy(p => p.Date).ThenBy(p => p.CreatedAtUtc)
                 .ToListAsync(ct);
             foreach (var p in openPurchases)

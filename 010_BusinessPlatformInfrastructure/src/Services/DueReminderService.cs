@@ -147,7 +147,7 @@ public sealed partial class DueReminderService(
         var shop = await ShopAsync(ct);
         var result = await notifications.SendBulkBodyAsync(
             NotificationChannel.Sms,
-            NotificationKind.Manual,
+            NotificationKind.Transactional,
             BodyFor(rule, hasLink: shop.Link is not null),
             parties.Select(p => p.Id).ToList(),
             Tokens(shop),
@@ -225,13 +225,13 @@ public sealed partial class DueReminderService(
         // stable order across preview and run.
         var query = db.Parties.AsNoTracking()
             .Where(p => p.IsActive
-                        && p.Kind != PartyKind.Agent
+                        && p.Kind != PartyKind.Vendor
                         && p.Balance >= min
                         && p.Balance - (db.SalesInvoices
                                 .Where(i => i.PartyId == p.Id
                                             && i.DeliveryStage != null
                                             && i.DeliveryStage < DeliveryStage.Delivered
-                                            && i.Status != InvoiceStatus.Cancelled)
+                                            && i.Status != DocumentStatus.Cancelled)
                                 .Sum(i => (decimal?)(i.GrandTotal - i.PaidAmount - i.RewardRedeemed - i.ReturnSettled)) ?? 0m) >= min
                         && p.Phone != null && p.Phone != ""
                         && (p.PromiseDate == null || p.PromiseDate < today)

@@ -43,7 +43,7 @@ public sealed class EmployeePayService : IEmployeePayService
         // paid from, each joined on.
         var query = q
             .Join(_db.Employees, a => a.EmployeeId, e => e.Id,
-                (a, e) => new { a, EmployeeName = e.FirstName + " " + e.LastName })
+                (a, e) => new { a, EmployeeName = e.FullName })
             .GroupJoin(_db.FinancialAccounts, x => x.a.FinancialAccountId, f => (Guid?)f.Id,
                 (x, accts) => new { x.a, x.EmployeeName, AccountName = accts.Select(f => f.Name).FirstOrDefault() })
             .OrderByDescending(x => x.a.Date)
@@ -51,7 +51,9 @@ public sealed class EmployeePayService : IEmployeePayService
                 x.a.Amount, x.a.IsEarning, x.a.Settlement, x.a.FinancialAccountId, x.AccountName, x.a.Note,
                 x.a.PayslipId, x.a.CreatedAtUtc));
 
-        return await PagedResult<EmployeePayDto>.FromQueryAsync(query, page, ct);
+        var total = await query.CountAsync(ct);
+        var rows = await query.Skip(page.Skip).Take(page.NormalizedSize).ToListAsync(ct);
+        return new PagedResult<EmployeePayDto>(rows, total, page.NormalizedPage, page.NormalizedSize);
     }
 
     public async Task<EmployeePaySummaryDto> SummaryAsync(Guid? employeeId, CancellationToken ct)
@@ -70,8 +72,8 @@ public sealed class EmployeePayService : IEmployeePayService
         // Deductions are kept out of both earning totals whatever their settlement, so every
         // deduction lands only in the deductions figure; the count still covers all entries,
         // deductions included.
-        decimal acrossRuns = groups.Where(g => g.Settlement == PayAdjustmentSettlement.AcrossRuns && g.Kind != EmployeePayKind.Deduction).Sum(g => g.Amount);
-        decimal oneOffs = groups.Where(g => g.Settlement == PayAdjustmentSettlement.OneOff && g.Kind != EmployeePayKind.Deduction).Sum(g => g.Amount);
+        decimal acrossRuns = groups.Where(g => g.Settlement == PayAdjustmentSettlement.WithPayroll && g.Kind != EmployeePayKind.Deduction).Sum(g => g.Amount);
+        decimal oneOffs = groups.Where(g => g.Settlement == PayAdjustmentSettlement.PayNow && g.Kind != EmployeePayKind.Deduction).Sum(g => g.Amount);
         decimal deductions = groups.Where(g => g.Kind == EmployeePayKind.Deduction).Sum(g => g.Amount);
 
         return new EmployeePaySummaryDto(oneOffs, acrossRuns, deductions,
@@ -131,7 +133,7 @@ public sealed class EmployeePayService : IEmployeePayService
 
         string? accountName = null;
 
-        if (input.Settlement == PayAdjustmentSettlement.OneOff)
+        if (input.Settlement == PayAdjustmentSettlement.PayNow)
         {
             // It goes out, or comes back in, the moment it's recorded — so the account is needed now, and
             // a voucher is posted against it.
@@ -149,11 +151,11 @@ public sealed class EmployeePayService : IEmployeePayService
             // the staff member, which reduces the expense and comes back in.
             JournalLineInput[] lines = !entry.IsEarning
                 ? [
-                    new JournalLineInput(account.LedgerAccountId, Debit: amount, Credit: 0, Description: $"Recovered into {account.Name}"),
-                    new JournalLineInput(salaryExpense, Debit: 0, Credit: amount, Description: $"{KindLabel(entry.Kind)}: {employee.FullName}")]
+                    new JournalLineInput(account.LedgerAccountId, Debit: amount, Credit: 0, Memo: $"Recovered into {account.Name}"),
+                    new JournalLineInput(salaryExpense, Debit: 0, Credit: amount, Memo: $"{KindLabel(entry.Kind)}: {employee.FullName}")]
                 : [
-                    new JournalLineInput(salaryExpense, Debit: amount, Credit: 0, Description: $"{KindLabel(entry.Kind)}: {employee.FullName}"),
-                    new JournalLineInput(account.LedgerAccountId, Debit: 0, Credit: amount, Description: $"Paid from {account.Name}")];
+                    new JournalLineInput(salaryExpense, Debit: amount, Credit: 0, Memo: $"{KindLabel(entry.Kind)}: {employee.FullName}"),
+                    new JournalLineInput(account.LedgerAccountId, Debit: 0, Credit: amount, Memo: $"Paid from {account.Name}")];
 
             _db.EmployeePayAdjustments.Add(entry);
 
@@ -202,7 +204,7 @@ public sealed class EmployeePayService : IEmployeePayService
 
         // One-off entries already moved cash and posted a voucher on the day they were made, so they
         // are corrected with an opposite entry rather than deleted.
-        if (entry.Settlement == PayAdjustmentSettlement.OneOff)
+        if (entry.Settlement == PayAdjustmentSettlement.PayNow)
             return Result.Failure(Error.Conflict("This was already paid out, so it can't be deleted. Record an opposite entry to correct it."));
 
         // Only an across-runs entry that no payslip has picked up gets this far, so nothing was
@@ -221,7 +223,7 @@ public sealed class EmployeePayService : IEmployeePayService
         EmployeePayKind.Incentive => "Incentive",
         EmployeePayKind.Commission => "Commission",
         EmployeePayKind.Overtime => "Overtime",
-        EmployeePayKind.OtherEarning => "Extra pay",
+        EmployeePayKind.ExtraPay => "Extra pay",
         EmployeePayKind.Deduction => "Deduction",
         _ => "Adjustment",
     };

@@ -124,7 +124,7 @@ public sealed partial class EntitlementService : IEntitlementService
         var ownerId = await _cache.GetOrSetAsync(
             $"ent:owner-of:{userId:N}:{_db.CurrentBusinessId:N}",
             Ttl,
-            c => ResolveEntitlementOwnerAsync(userId, c),
+            c => ResolveAccountOwnerAsync(userId, c),
             ct);
 
         var result = await _cache.GetOrSetAsync(
@@ -204,7 +204,7 @@ public sealed partial class EntitlementService : IEntitlementService
             // The newest pending payment decides the plan when more than one is waiting.
             var pendingPlanId = await _db.SubscriptionPayments.AsNoTracking()
                 .Where(p => p.SubscriptionId == sub.Id
-                    && p.Status == SubscriptionPaymentStatus.Pending)
+                    && p.Status == PaymentVerificationStatus.Submitted)
                 .OrderByDescending(p => p.SubmittedAtUtc)
                 .Select(p => p.PlanId)
                 .FirstOrDefaultAsync(ct);
@@ -255,7 +255,7 @@ public sealed partial class EntitlementService : IEntitlementService
         var canAddUser = sub.HasAccessAt(now) && userCount < resolvedPlan.MaxUsers;
 
         return new EntitlementDto(
-            HasPlan: true,
+            HasSubscription: true,
             PlanId: plan.Id,
             PlanCode: plan.Code,
             PlanName: plan.Name,
@@ -269,8 +269,8 @@ public sealed partial class EntitlementService : IEntitlementService
             MaxUsers: resolvedPlan.MaxUsers,
             // A custom device cap on the subscription wins when it exceeds the plan's.
             MaxDevices: Math.Max(resolvedPlan.MaxDevices, sub.CustomMaxDevices ?? 0),
-            CurrentBusinessCount: businessCount,
-            CurrentUserCount: userCount,
+            BusinessCount: businessCount,
+            UserCount: userCount,
             CanAddBusiness: canAddBusiness,
             CanAddUser: canAddUser,
             Features: features,
@@ -297,7 +297,7 @@ public sealed partial class EntitlementService : IEntitlementService
     {
         var licence = await _db.DesktopLicenses.IgnoreQueryFilters().AsNoTracking()
             .Where(l => l.OwnerUserId == ownerId
-                && l.Kind == DesktopLicenseKind.Permanent
+                && l.Kind == DesktopLicenseKind.Key
                 && l.Status == DesktopLicenseStatus.Active
                 && (l.ExpiresAtUtc == null || l.ExpiresAtUtc > now))
             .OrderByDescending(l => l.CloudServicesUntilUtc ?? DateTimeOffset.MaxValue)
@@ -344,7 +344,7 @@ public sealed partial class EntitlementService : IEntitlementService
             daysRemaining = licence.CloudServicesUntilUtc is { } until ? DaysFromNow(until, now) : null;
 
         return new EntitlementDto(
-            HasPlan: true,
+            HasSubscription: true,
             PlanId: plan.Id,
             PlanCode: plan.Code,
             PlanName: plan.Name,
@@ -357,8 +357,8 @@ public sealed partial class EntitlementService : IEntitlementService
             MaxBusinesses: plan.MaxBusinesses,
             MaxUsers: plan.MaxUsers,
             MaxDevices: Math.Max(plan.MaxDevices, licence.MaxDevices + licence.MaxMobileDevices),
-            CurrentBusinessCount: ownedBusinessIds.Count,
-            CurrentUserCount: userCount,
+            BusinessCount: ownedBusinessIds.Count,
+            UserCount: userCount,
             CanAddBusiness: cloudIncluded && ownedBusinessIds.Count < plan.MaxBusinesses,
             CanAddUser: cloudIncluded && userCount < plan.MaxUsers,
             Features: cloudIncluded
@@ -372,14 +372,14 @@ public sealed partial class EntitlementService : IEntitlementService
                 LicenseId: licence.Id,
                 PlanCode: plan.Code,
                 PlanName: plan.Name,
-                MaxDevices: licence.MaxDevices,
-                MaxMobileDevices: licence.MaxMobileDevices,
-                Computers: licence.Computers,
-                Phones: licence.Phones,
-                CloudIncluded: cloudIncluded,
-                CloudServicesUntilUtc: licence.CloudServicesUntilUtc,
-                AnnualCloudRenewalPrice: plan.PriceDesktopCloudYearly,
-                AnnualCloudCurrency: plan.CurrencyCode));
+                Computers: licence.MaxDevices,
+                Phones: licence.MaxMobileDevices,
+                ActiveComputers: licence.Computers,
+                ActivePhones: licence.Phones,
+                CloudSyncActive: cloudIncluded,
+                CloudSyncUntilUtc: licence.CloudServicesUntilUtc,
+                CloudSyncYearlyPrice: plan.PriceDesktopCloudYearly,
+                CurrencyCode: plan.CurrencyCode));
     }
 
     public async Task<bool> CanAddBusinessAsync(Guid ownerUserId, CancellationToken ct)
@@ -402,7 +402,7 @@ public sealed partial class EntitlementService : IEntitlementService
     }
 
     private static EntitlementDto EmptyEntitlement() => new(
-        HasPlan: false,
+        HasSubscription: false,
         PlanId: null,
         PlanCode: null,
         PlanName: null,
@@ -415,8 +415,8 @@ public sealed partial class EntitlementService : IEntitlementService
         MaxBusinesses: 0,
         MaxUsers: 0,
         MaxDevices: 0,
-        CurrentBusinessCount: 0,
-        CurrentUserCount: 0,
+        BusinessCount: 0,
+        UserCount: 0,
         CanAddBusiness: false,
         CanAddUser: false,
         Features: Array.Empty<string>(),

@@ -40,7 +40,7 @@ public sealed class FallbackNotificationSender : INotificationSender
         }, ct);
 
         if (!ok) _log.LogWarning("Notification e-mail to {To} was not accepted by the mail server.", to);
-        return ok ? new(true) : new(false, null, "The e-mail could not be sent. Check the mail settings and try again.");
+        return ok ? new(true, null, null) : new(false, null, "The e-mail could not be sent. Check the mail settings and try again.");
     }
 
     public async Task<IReadOnlyList<NotificationSendResult>> SendBatchAsync(
@@ -86,7 +86,7 @@ public sealed class FallbackNotificationSender : INotificationSender
         {
             var ok = accepted[j];
             if (!ok) failed++;
-            results[indexOf[j]] = ok ? new(true) : new(false, null, "The e-mail could not be sent.");
+            results[indexOf[j]] = ok ? new(true, null, null) : new(false, null, "The e-mail could not be sent.");
         }
         if (failed > 0) _log.LogWarning("{Failed} of {Total} campaign e-mail(s) were not accepted.", failed, outbound.Count);
         return results;

@@ -54,7 +54,7 @@ public sealed partial class FixedAssetService : IFixedAssetService
     /// </summary>
     private Task<Guid> AssetAccountAsync(CancellationToken ct)
         => _journal.EnsureAccountByCodeAsync("1500", "Fixed Assets",
-            AccountType.Asset, NormalBalance.Debit, ControlAccountType.FixedAssets, ct);
+            AccountType.Asset, NormalBalance.Debit, ControlAccountType.FixedAsset, ct);
     private Task<Guid> AccumDepAccountAsync(CancellationToken ct)
         => _journal.EnsureAccountByCodeAsync("1590", "Accumulated Depreciation",
             AccountType.Asset, NormalBalance.Credit, ControlAccountType.AccumulatedDepreciation, ct);
@@ -114,7 +114,7 @@ public sealed partial class FixedAssetService : IFixedAssetService
     {
         // In use only — a disposed asset no longer sits on the balance sheet.
         var agg = await _db.FixedAssets.AsNoTracking()
-            .Where(a => a.Status == FixedAssetStatus.InUse)
+            .Where(a => a.Status == FixedAssetStatus.Active)
             .GroupBy(a => 1)
             .Select(g => new { Count = g.Count(), Cost = g.Sum(x => x.Cost),
                 Accum = g.Sum(x => x.AccumulatedDepreciation) })
@@ -159,7 +159,7 @@ public sealed partial class FixedAssetService : IFixedAssetService
             SalvageValue = input.SalvageValue,
             UsefulLifeMonths = input.UsefulLifeMonths,
             AccumulatedDepreciation = 0m,
-            Status = FixedAssetStatus.InUse,
+            Status = FixedAssetStatus.Active,
             Note = input.Note,
         };
         _db.FixedAssets.Add(asset);
@@ -193,7 +193,7 @@ public sealed partial class FixedAssetService : IFixedAssetService
             // Ids are read and locked in ascending order so that concurrent runs take the
             // per-asset locks in the same sequence. Reading them first keeps the lock set fixed
             // before any asset row is loaded.
-            var ids = await _db.FixedAssets.Where(a => a.Status == FixedAssetStatus.InUse)
+            var ids = await _db.FixedAssets.Where(a => a.Status == FixedAssetStatus.Active)
                 .Select(a => a.Id).OrderBy(a => a).ToListAsync(token);
             foreach (var id in ids)
                 await UnitOfWork.LockDocumentAsync(_db, "fixed-asset", id, token);
@@ -202,7 +202,7 @@ public sealed partial class FixedAssetService : IFixedAssetService
             // can be disposed or cancelled between the id query and acquiring its lock. Such an
             // asset then drops out here.
             var due = await _db.FixedAssets
-                .Where(a => ids.Contains(a.Id) && a.Status == FixedAssetStatus.InUse)
+                .Where(a => ids.Contains(a.Id) && a.Status == FixedAssetStatus.Active)
                 .ToListAsync(token);
 
             decimal total = 0m;
@@ -254,7 +254,7 @@ public sealed partial class FixedAssetService : IFixedAssetService
         if (asset is null) return Error.NotFound("Asset not found.");
         if (asset.Status == FixedAssetStatus.Disposed)
             return Error.Conflict("This asset has already been disposed.");
-        if (asset.Status != FixedAssetStatus.InUse)
+        if (asset.Status != FixedAssetStatus.Active)
             return Error.Conflict("This asset was cancelled, so there is nothing to dispose.");
         if (input.Date < asset.PurchaseDate)
             return Error.Validation("An asset can't be disposed of before the day it was bought.");
@@ -349,7 +349,7 @@ public sealed partial class FixedAssetService : IFixedAssetService
             await UnitOfWork.LockDocumentAsync(_db, "fixed-asset", id, token);
             var asset = await _db.FixedAssets.FirstOrDefaultAsync(a => a.Id == id, token);
             if (asset is null) return Result.Failure<FixedAssetDto>(Error.NotFound("Asset not found."));
-            if (asset.Status != FixedAssetStatus.InUse)
+            if (asset.Status != FixedAssetStatus.Active)
                 return Result.Failure<FixedAssetDto>(Error.Conflict("Only an asset still in use can be changed."));
             if (string.IsNullOrWhiteSpace(input.Name))
                 return Result.Failure<FixedAssetDto>(Error.Validation("Asset name is required."));
@@ -526,6 +526,24 @@ public sealed partial class FixedAssetService : IFixedAssetService
     /// seeders, anything that isn't a route's request) the account resolves as though
     /// the owner were asking.
     /// </summary>
+    /// <summary>
+    /// The money account the asset was paid from: the one whose ledger the standing (not
+    /// reversed) purchase journal credited. Null when it can't be found.
+    /// </summary>
+    private async Task<Guid?> PaidFromAsync(FixedAsset asset, CancellationToken ct)
+    {
+        var memo = "Asset purchase " + asset.Number;
+        var ledger = await _db.JournalEntries.AsNoTracking()
+            .Where(j => j.SourceDocumentId == asset.Id && !j.IsReversal && j.Memo == memo
+                        && !_db.JournalEntries.Any(r => r.IsReversal && r.ReversesJournalEntryId == j.Id))
+            .OrderByDescending(j => j.PostedAtUtc)
+            .SelectMany(j => j.Lines.Where(l => l.Credit > 0).Select(l => (Guid?)l.AccountId))
+            .FirstOrDefaultAsync(ct);
+        if (ledger is null) return null;
+        return await _db.FinancialAccounts.AsNoTracking()
+            .Where(a => a.LedgerAccountId == ledger).Select(a => (Guid?)a.Id).FirstOrDefaultAsync(ct);
+    }
+
     private async Task<Result<BusinessPlatform.Domain.Payments.FinancialAccount>> ThroughAsync(Guid? requested, CancellationToken ct)
     {
         // With branch access, the resolver returns its own failure. Without it, a missing account

@@ -75,7 +75,7 @@ public sealed class FunnelEventRecorder : IFunnelEventRecorder
 
             // First sale — a non-cancelled invoice.
             var issued = _db.SalesInvoices.IgnoreQueryFilters().AsNoTracking()
-                .Where(i => i.Status != Domain.Sales.SalesStatus.Cancelled
+                .Where(i => i.Status != Domain.Enums.DocumentStatus.Cancelled
                     && ids.Contains(i.BusinessId));
 
             var first = await issued.GroupBy(i => i.BusinessId)

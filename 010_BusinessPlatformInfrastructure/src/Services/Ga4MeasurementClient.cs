@@ -74,7 +74,7 @@ public sealed class Ga4MeasurementClient : IConversionDestination
     public bool Accepts(ConversionEvent conversion) =>
         Handles(conversion.EventName, conversion.MirroredInBrowser);
 
-    public async Task<(bool Ok, string? Error)> SendAsync(
+    public async Task<(bool ok, string? detail)> SendAsync(
         ConversionEvent conversion, CancellationToken ct)
     {
         if (!IsConfigured)

@@ -128,7 +128,7 @@ internal static class GoldPricing
         ProductSerial? piece, Product product)
     {
         var type = lineType ?? piece?.MakingType
-            ?? product.MakingType ?? MakingType.None;
+            ?? product.MakingType ?? MakingType.Fixed;
         var value = lineType is not null
             ? lineValue.GetValueOrDefault()
             : piece?.MakingType is not null
@@ -177,7 +177,6 @@ internal static class GoldPricing
 
         var prices = new Dictionary<int, GoldPrice>();
         var scans = new Dictionary<int, string>();
-        var converter = new UnitConverter(productUnits);
         for (var i = 0; i < lines.Count; i++)
         {
             var line = lines[i];
@@ -186,11 +185,8 @@ internal static class GoldPricing
                 continue;
             }
 
-            var replayedRow = replay && !today.Equals(rateDate);
-            var karat = replayedRow
-                ? GoldKarats.Clean(product.Karat)
-                : GoldKarats.ForProduct(product.Karat, db.GoldKaratsJson);
-            if (karat is null)
+            var karat = GoldKarats.Clean(product.GoldKarat);
+            if (karat.Length == 0)
             {
                 return Result.Failure<(CreateSalesInvoice,
                     Dictionary<int, GoldPrice>, Dictionary<int, string>)>(
@@ -207,7 +203,6 @@ internal static class GoldPricing
             // One piece may carry two tags. A scan by either one names
             // the same piece and charges its own making; a typed weight
             // still charges the shop's declared making.
-            decimal? purity = null;
             ProductSerial? scanned = null;
             if (line.Serial is not null)
             {
@@ -219,56 +214,44 @@ internal static class GoldPricing
                         Error.Validation($"{product.Name} ({line.Serial}) is not a piece you track."));
                 }
 
-                purity = scanned.Purity;
                 scans[i] = scanned.Serial;
             }
-            var making = Making(line.MakingType, line.MakingValue, scanned, product);
+            var making = Making(null, null, scanned, product);
             if (!making.IsSuccess)
             {
                 return Result.Failure<(CreateSalesInvoice,
                     Dictionary<int, GoldPrice>, Dictionary<int, string>)>(making.Error!);
             }
-            var computed = GoldMath.PriceLine(
-                line.Quantity ?? 1m,
-                converter.ToBase(
-                    line.ProductId,
-                    line.BaseQuantity ?? line.Quantity ?? 1m,
-                    line.UnitId),
-                purity ?? product.Purity,
-                rate.Value.SellPerVori,
-                making.Value.Type,
-                making.Value.Value,
-                product.Wastage,
-                purity is null ? product.Name : scanned!.Serial);
-            var returned = line.UnitPriceOverride;
-            var worthy = returned is null
-                ? computed.Unit
-                : Math.Round(returned.Value * (line.Quantity ?? 1m), 2);
-            if (returned is not null
-                && Math.Abs(computed.Unit - returned.Value) >= Rounding.CurrencyDrift)
+
+            // A tagged piece is priced by its own weight; an item sold by weight by the quantity in
+            // its base unit (vori), 96 roti to the vori.
+            var converter = UnitConversion.Resolve(product, productUnits, line.UnitId) ?? new UnitConverter(1m, false);
+            var roti = scanned?.WeightRoti ?? converter.ToBase(line.Qty) * Vori.RotiPerVori;
+            var computed = GoldMath.Price(roti, rate.Value.SellPerVori,
+                making.Value.Type, making.Value.Value, scanned?.ExtraCharge ?? 0m);
+            var qty = line.Qty == 0 ? 1m : line.Qty;
+            var unit = Math.Round(computed.LinePrice / qty, 4, MidpointRounding.AwayFromZero);
+            if (line.Rate != 0 && Math.Abs(unit - line.Rate) >= 0.005m)
             {
-                if (replay && computed.UsedFiled)
+                if (replay)
                 {
                     replayNote?.Invoke(
                         $"{karat} sell "
-                        + $"{M(computed.RateUsed)} on {D(rateDate)}'s rate sheet");
+                        + $"{M(rate.Value.SellPerVori)} on {D(rateDate)}'s rate sheet");
                 }
-                else if (replay && mayOverrideMaking is not null)
+                else if (mayOverrideMaking is not null && !await mayOverrideMaking(ct))
                 {
-                    if (!await mayOverrideMaking(ct))
-                    {
-                        return Result.Failure<(CreateSalesInvoice,
-                            Dictionary<int, GoldPrice>, Dictionary<int, string>)>(
-                            Error.Forbidden(
-                                $"An old bill of {product.Name} owes {M(worthy)}, and its note says "
-                                + $"{M(returned.Value)}. Repricing where the hand wrote in Bazaar "
-                                + "is the agent's call: the shop sends a forkable copy instead."));
-                    }
+                    return Result.Failure<(CreateSalesInvoice,
+                        Dictionary<int, GoldPrice>, Dictionary<int, string>)>(
+                        Error.Forbidden(
+                            $"{product.Name} comes to {M(computed.LinePrice)} at today's rate, "
+                            + $"not {M(line.Rate * qty)}. Only the owner or a manager may change a gold price."));
                 }
             }
 
-            prices[i] = new GoldPrice(computed.Unit, computed.Making, computed.Total, computed.RateUsed);
-            lines[i] = line with { UnitPriceOverride = returned ?? computed.Unit };
+            prices[i] = computed;
+            // A price the till sent is kept once it passed the check above; else the computed one.
+            lines[i] = line.Rate != 0 ? line : line with { Rate = unit };
         }
 
         return Result.Success((input with { Lines = lines }, prices, scans));

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Common.Currency;
 using BusinessPlatform.Application.Desktop;
 using BusinessPlatform.Application.Hardware;
 using BusinessPlatform.Application.Marketing;
@@ -12,7 +11,6 @@ using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Hardware;
 using BusinessPlatform.Domain.Notifications;
 using BusinessPlatform.Domain.Subscriptions;
-using BusinessPlatform.Application.Orders;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;

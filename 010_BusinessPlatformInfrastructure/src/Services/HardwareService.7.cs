@@ -4,7 +4,6 @@ using BusinessPlatform.Application.ManualPay;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Hardware;
-using BusinessPlatform.Domain.Orders;
 using BusinessPlatform.Domain.Subscriptions;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;

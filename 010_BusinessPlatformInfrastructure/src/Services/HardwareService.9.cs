@@ -1,8 +1,6 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Hardware;
 using BusinessPlatform.Domain;
-using BusinessPlatform.Domain.AI;
-using BusinessPlatform.Domain.Business;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Domain.Subscriptions;
 using Microsoft.EntityFrameworkCore;

@@ -58,7 +58,7 @@ public sealed class HrDossierService : IHrDossierService
         var payslips = await _db.Payslips.AsNoTracking()
             .Join(_db.PayrollRuns.AsNoTracking(), p => p.PayrollRunId, r => r.Id, (p, r) => new { p, r })
             .Where(x => x.p.EmployeeId == employeeId
-                        && x.p.Status != PayslipStatus.Draft && x.r.Status != PayrollStatus.Draft
+                        && x.p.Status != PayrollStatus.Draft && x.r.Status != PayrollStatus.Draft
                         && x.r.PeriodYear == y)
             .OrderBy(x => x.r.PeriodMonth)
             .Select(x => new DossierPayslipDto(x.r.PeriodYear, x.r.PeriodMonth, x.r.Number, x.r.Status,
@@ -73,8 +73,8 @@ public sealed class HrDossierService : IHrDossierService
 
         // Monthly base/benefit: a fixed employee carries it on the record; a daily/hourly one
         // restates the year's payslip average in the dossier.
-        var base_ = employee.Value.BaseSalary + Resolve(employee.Value, SalaryComponentType.Base);
-        var benefit = Resolve(employee.Value, SalaryComponentType.Benefit);
+        var base_ = employee.Value.BaseSalary + Resolve(employee.Value, SalaryComponentType.Earning);
+        var benefit = Resolve(employee.Value, SalaryComponentType.Deduction);
         // Non-monthly staff are not given the record figures. Their base becomes the payslip
         // average instead.
         if (employee.Value.PayType != PayType.Monthly)
@@ -93,14 +93,14 @@ public sealed class HrDossierService : IHrDossierService
             PeriodTo: to,
             Attendance: summary.Rows.FirstOrDefault(r => r.EmployeeId == employeeId),
             Leave: balances.Rows.FirstOrDefault(r => r.EmployeeId == employeeId),
-            Leaves: leaves.ToList(),
+            LeaveRequests: leaves.ToList(),
             Payslips: payslips,
-            Gross: payslips.Sum(p => p.Gross),
-            Deduction: payslips.Sum(p => p.Deduction),
-            Net: payslips.Sum(p => p.Net),
-            Base: base_,
-            Benefit: benefit,
-            Compensation: base_ - benefit));
+            YtdGross: payslips.Sum(p => p.Gross),
+            YtdDeductions: payslips.Sum(p => p.Deduction),
+            YtdNet: payslips.Sum(p => p.Net),
+            MonthlyGross: base_,
+            MonthlyDeductions: benefit,
+            MonthlyNet: base_ - benefit));
     }
 
     /// <summary>Sum of a component type, fixed or percentage-of-base.</summary>

@@ -145,7 +145,7 @@ public sealed class ImportService : IImportService
 
             // A new customer carries no limit, so any value at all is an
             // assignment — the rights check applies like everywhere else.
-            if (CreditLimitRights.IsRaise(current: null, requested: row.CreditLimit))
+            if (CreditLimitRights.IsRaise(old: null, @new: row.CreditLimit))
             {
                 // The rights lookup runs at most once per batch, on the first row that sets a
                 // limit, and its answer is reused for the rest.
@@ -215,7 +215,7 @@ public sealed class ImportService : IImportService
     private static PartyKind? ParsePartyKind(string? raw) => raw?.Trim().ToLowerInvariant() switch
     {
         null or "" or "customer" => PartyKind.Customer,
-        "supplier" or "vendor" => PartyKind.Supplier,
+        "supplier" or "vendor" => PartyKind.Vendor,
         "both" => PartyKind.Both,
         _ => null,
     };
@@ -406,7 +406,7 @@ public sealed class ImportService : IImportService
         if (!createMissing) return Error.Validation($"Unit '{name}' does not exist yet.");
 
         var created = await _catalog.CreateUnitAsync(
-            new SaveUnit(name, name, UnitKind.Whole, true), ct);
+            new SaveUnit(name, name, UnitKind.Count, true), ct);
         if (created.IsFailure) return created.Error;
 
         map[key] = created.Value.Id;
@@ -736,7 +736,7 @@ public sealed class ImportService : IImportService
                 var adjustment = await _adjustments.CreateAsync(new CreateAdjustment(
                     group.Key == Guid.Empty ? null : group.Key,
                     openingDate ?? today,
-                    AdjustmentReason.OpeningStock,
+                    AdjustmentReason.Opening,
                     chunk.Select(c => c.Input).ToList(),
                     "Opening stock (import)",
                     null), ct);

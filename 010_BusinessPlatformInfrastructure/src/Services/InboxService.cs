@@ -367,7 +367,7 @@ public sealed class InboxService : IInboxService
         {
             BusinessId = _tenant.BusinessId,
             AegisUserId = uid,
-            Type = UserNoticeType.Test,
+            Type = UserNoticeType.System,
             Title = "Test notification · টেস্ট নোটিফিকেশন",
             Body = "If you can read this, notifications reach this device.",
             LinkUrl = "/settings?tab=notifications",
@@ -386,7 +386,7 @@ public sealed class InboxService : IInboxService
             "Test notification · টেস্ট নোটিফিকেশন",
             "If you can read this, notifications reach this device.",
             "/settings?tab=notifications",
-            CollapseKey: $"test-{Guid.CreateVersion7():N}"), ct);
+            Tag: $"test-{Guid.CreateVersion7():N}"), ct);
         results.AddRange(pushBell);
 
         // A desktop row is judged by when its app last checked in.

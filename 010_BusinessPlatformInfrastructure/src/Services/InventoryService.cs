@@ -131,7 +131,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
         // opening: the expiry of the stock that is gone no longer applies.
         var clearExpiry = wasEmpty && expiry is null && batch.Length == 0
                           && existing?.ExpiryDate is not null
-                          && type is StockMovementType.Purchase or StockMovementType.Opening;
+                          && type is StockMovementType.Purchase or StockMovementType.OpeningStock;
         // Without this, the expiry of stock that has already gone would block sales of the fresh
         // stock.
         if (clearExpiry)
@@ -182,7 +182,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
             // Only sales and consumption are refused when the lot is expired, and only when its
             // expiry is before the movement date; write-offs and transfers still go through.
             // Shortfall issues are exempt.
-            if (allowNegativeAtCost is null && type is StockMovementType.Sale or StockMovementType.Consumption
+            if (allowNegativeAtCost is null && type is StockMovementType.Sale or StockMovementType.ProductionUsed
                                              && expiryAfter is { } expiredAt
                                              && expiredAt < date)
             {
@@ -324,7 +324,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
         // A batched arrival may cover stock that unbatched sales already took
         // below zero: that part moves over to the unbatched layer.
         if (netShortfall && qtyBaseDelta > 0 && batch.Length > 0
-            && type is StockMovementType.Purchase or StockMovementType.Opening
+            && type is StockMovementType.Purchase or StockMovementType.OpeningStock
                 or StockMovementType.TransferIn or StockMovementType.SaleReturn)
         {
             // The nested moves pass netShortfall false, so they never start another round of
@@ -368,7 +368,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
         var cost = receipt.MovingAvgCost;
 
         var fromLot = await ApplyAsync(
-            productId, variantId, warehouseId, batch, StockMovementType.Adjustment,
+            productId, variantId, warehouseId, batch, StockMovementType.AdjustmentOut,
             -settle, 0m, sourceType, sourceId, null, date, ct,
             receivedOn: lotDay, netShortfall: false);
         if (fromLot.IsFailure)
@@ -377,7 +377,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
         // The quantity actually taken, after any tolerance snap, is what goes back in.
         var moved = -fromLot.Value.QtyBaseDelta;
         var toShort = await ApplyAsync(
-            productId, variantId, warehouseId, null, StockMovementType.Adjustment,
+            productId, variantId, warehouseId, null, StockMovementType.AdjustmentIn,
             moved, cost, sourceType, sourceId, null, date, ct,
             netShortfall: false);
         if (toShort.IsFailure)
@@ -433,7 +433,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
             .OrderBy(g => g.Date)
             .ToList();
 
-        var cogs = await journal.ResolveControlAccountAsync(ControlAccountType.CostOfGoodsSold, ct);
+        var cogs = await journal.ResolveControlAccountAsync(ControlAccountType.Cogs, ct);
         var inventory = await journal.ResolveControlAccountAsync(ControlAccountType.Inventory, ct);
 
         foreach (var (day, amount, numbers) in byDay)
@@ -564,14 +564,14 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
                 var givenAt = ghost.ReceivedOn;
 
                 var toOld = await ApplyAsync(
-                    productId, variantId, warehouseId, null, StockMovementType.Adjustment,
+                    productId, variantId, warehouseId, null, StockMovementType.AdjustmentOut,
                     -givenUp, 0, sourceType, sourceId, null, date, ct,
                     netShortfall: false);
                 if (toOld.IsFailure)
                     return Result.Failure<LotIssue>(toOld.Error);
 
                 var restore = await ApplyAsync(
-                    productId, variantId, warehouseId, oldBatch, StockMovementType.Adjustment,
+                    productId, variantId, warehouseId, oldBatch, StockMovementType.AdjustmentIn,
                     givenUp, givenUpCost, sourceType, sourceId, null, date, ct,
                     expiry: givenExpiry, receivedOn: givenAt, netShortfall: false);
                 if (restore.IsFailure)
@@ -650,7 +650,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
         var expired = open.Where(l => LotOrder.IsExpired(l, date)).ToList();
 
         List<StockBalance> usable;
-        if (type is StockMovementType.Sale or StockMovementType.Consumption)
+        if (type is StockMovementType.Sale or StockMovementType.ProductionUsed)
             usable = fresh;
         else if (expiredFirst)
             usable = [.. expired, .. fresh];
@@ -664,7 +664,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
         {
             // Stock that is there but expired reports as expired, not as missing.
             var expiredLot = open.FirstOrDefault(l => LotOrder.IsExpired(l, date));
-            if (type is StockMovementType.Sale or StockMovementType.Consumption && expiredLot is not null)
+            if (type is StockMovementType.Sale or StockMovementType.ProductionUsed && expiredLot is not null)
             {
                 // This call goes through ApplyAsync's expiry check to get its expired-lot message;
                 // if that check passes, the insufficient-stock message below is used instead.
@@ -793,7 +793,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
                 BatchNo = batch,
                 ReceivedOn = layer.ReceivedOn,
                 ExpiryDate = layer.ExpiryDate,
-                MovementType = StockMovementType.CostAdjustment,
+                MovementType = StockMovementType.Revaluation,
                 QtyBaseDelta = 0,
                 UnitCost = newUnitCost,
                 RunningQty = layer.QtyBase,

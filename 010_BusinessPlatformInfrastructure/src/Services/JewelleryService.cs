@@ -178,7 +178,7 @@ internal sealed partial class JewelleryService(
         // The old-gold items are always left out, whether or not there is a search. The lists are
         // limited to 50, gold items first.
         var q = db.Products.AsNoTracking()
-            .Where(p => !p.IsService && p.Kind != ProductKind.Service && !p.Sku.StartsWith(OldGoldSkuPrefix));
+            .Where(p => !p.IsService && !p.Sku.StartsWith(OldGoldSkuPrefix));
 
         if (string.IsNullOrWhiteSpace(search))
         {
@@ -207,7 +207,7 @@ internal sealed partial class JewelleryService(
         var p = await db.Products.FirstOrDefaultAsync(x => x.Id == productId, ct);
         if (p is null)
             return Error.NotFound("Item not found.");
-        if (p.IsService || p.Kind == ProductKind.Service)
+        if (p.IsService)
             return Error.Validation("Only a stocked item can be a gold item.");
         // The prefix is compared ordinally here. In the SQL of ProductsAsync, StartsWith is
         // matched by the database.
@@ -257,7 +257,7 @@ internal sealed partial class JewelleryService(
         if (!Enum.IsDefined(type.Value)) return Error.Validation("Unknown making charge type.");
         if (value is null || value.Value < 0) return Error.Validation("The making charge can't be negative.");
         if (value > 1_000_000_000m) return Error.Validation("That making charge is too large.");
-        if (type == Domain.Enums.MakingType.PercentOfValue && value > 100m) return Error.Validation("The making charge can't be more than 100%.");
+        if (type == Domain.Enums.MakingType.Percent && value > 100m) return Error.Validation("The making charge can't be more than 100%.");
         return null;
     }
 
@@ -350,6 +350,20 @@ internal sealed partial class JewelleryService(
 
     private async Task<DateOnly> TodayAsync(CancellationToken ct) => (await BusinessClock.TodayAsync(db, ct)).Item1;
 
+    /// <summary>The owner's limits on old gold (Settings): the lowest and highest cut in percent, and the
+    /// most one line may weigh, in roti. Unset, 0%, 20% and 50 vori.</summary>
+    private async Task<(decimal MinCut, decimal MaxCut, decimal MaxRoti)> OldGoldLimitsAsync(CancellationToken ct)
+    {
+        var map = await db.BusinessSettings.AsNoTracking()
+            .Where(x => x.Key == "jewellery.oldGoldMinCut" || x.Key == "jewellery.oldGoldMaxCut" || x.Key == "jewellery.oldGoldMaxVori")
+            .ToDictionaryAsync(x => x.Key, x => x.Value, ct);
+        decimal Dec(string key, decimal fallback) =>
+            decimal.TryParse(map.GetValueOrDefault(key), System.Globalization.NumberStyles.Number,
+                System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : fallback;
+        return (Dec("jewellery.oldGoldMinCut", 0m), Dec("jewellery.oldGoldMaxCut", 20m),
+            Dec("jewellery.oldGoldMaxVori", 50m) * Vori.RotiPerVori);
+    }
+
     // ---- taking old gold in the bill ---------------------------------------------------------------
 
     /// <summary>Values each line of old gold at its karat's BUY rate on the bill's date, less the cut,
@@ -424,6 +438,82 @@ internal sealed partial class JewelleryService(
         return valued.IsFailure
             ? valued.Error
             : Result.Success(new OldGoldQuote(valued.Value, valued.Value.Sum(x => x.Value)));
+    }
+
+    /// <summary>The price of one gold line at today's sell rate: a tagged piece by its serial, else a typed
+    /// weight. The line's making, else the piece's, else the item's.</summary>
+    public async Task<Result<GoldPrice>> QuoteAsync(GoldQuoteInput input, CancellationToken ct)
+    {
+        var product = await db.Products.AsNoTracking().FirstOrDefaultAsync(p => p.Id == input.ProductId && p.IsGold, ct);
+        if (product is null)
+            return Error.NotFound("Gold item not found.");
+
+        ProductSerial? piece = null;
+        if (!string.IsNullOrWhiteSpace(input.Serial))
+        {
+            piece = await GoldPricing.PieceAsync(db, product.Id, input.Serial, ct);
+            if (piece is null)
+                return Error.NotFound($"{product.Name} ({input.Serial}) is not a piece you track.");
+        }
+
+        var roti = input.WeightRoti ?? piece?.WeightRoti ?? 0m;
+        if (roti <= 0 || roti > 100_000)
+            return Error.Validation("Enter the weight of the piece (above zero).");
+        if (MakingCheck(input.MakingType, input.MakingValue) is { } bad)
+            return bad;
+
+        var making = GoldPricing.Making(input.MakingType, input.MakingValue, piece, product);
+        if (making.IsFailure)
+            return making.Error;
+        var rate = await GoldPricing.RateAsync(db, await TodayAsync(ct), piece?.Karat ?? product.GoldKarat, ct, true);
+        if (rate.IsFailure)
+            return rate.Error;
+
+        return Result.Success(GoldMath.Price(Math.Round(roti, 3, MidpointRounding.AwayFromZero), rate.Value.SellPerVori,
+            making.Value.Type, making.Value.Value, piece?.ExtraCharge ?? 0m));
+    }
+
+    /// <summary>Gold sold and old gold bought in a date range, per karat.</summary>
+    public async Task<Result<JewelleryDayReport>> ReportAsync(DateOnly from, DateOnly to, CancellationToken ct)
+    {
+        if (to < from)
+            return Error.Validation("The end date is before the start date.");
+
+        var sold = await db.SalesInvoices.AsNoTracking()
+            .Where(i => i.Date >= from && i.Date <= to && i.Status != DocumentStatus.Cancelled)
+            .SelectMany(i => i.Lines)
+            .Where(l => l.GoldWeightRoti != null)
+            .GroupBy(l => l.GoldKarat ?? "")
+            .Select(g => new
+            {
+                Karat = g.Key,
+                Roti = g.Sum(l => l.GoldWeightRoti ?? 0m),
+                Gold = g.Sum(l => l.GoldValue),
+                Making = g.Sum(l => l.MakingAmount),
+                Extra = g.Sum(l => l.ExtraCharge),
+                Revenue = g.Sum(l => l.LineTotal),
+            })
+            .OrderBy(x => x.Karat)
+            .ToListAsync(ct);
+
+        // The old gold is the system-kept old-gold items bought in the range; the tail of the item's
+        // name is its karat.
+        var bought = await db.Purchases.AsNoTracking()
+            .Where(p => p.Date >= from && p.Date <= to && p.Status != DocumentStatus.Cancelled)
+            .SelectMany(p => p.Lines)
+            .Join(db.Products.AsNoTracking().Where(x => x.Sku.StartsWith(OldGoldSkuPrefix)),
+                l => l.ProductId, x => x.Id, (l, x) => new { x.Name, l.Qty, l.LineTotal })
+            .GroupBy(x => x.Name)
+            .Select(g => new { Name = g.Key, Roti = g.Sum(x => x.Qty), Value = g.Sum(x => x.LineTotal) })
+            .OrderBy(x => x.Name)
+            .ToListAsync(ct);
+
+        return Result.Success(new JewelleryDayReport(from, to,
+            sold.Select(x => new GoldSoldRow(x.Karat, x.Roti, Vori.Format(x.Roti), Vori.ToGrams(x.Roti),
+                x.Gold, x.Making, x.Extra, x.Revenue)).ToList(),
+            bought.Select(x => new OldGoldBoughtRow(
+                x.Name.StartsWith(OldGoldNamePrefix) ? x.Name[OldGoldNamePrefix.Length..] : x.Name,
+                x.Roti, Vori.Format(x.Roti), Vori.ToGrams(x.Roti), x.Value)).ToList()));
     }
 
     /// <summary>A jewellery bill: the sale, and when the customer hands in old gold, the old-gold purchase

@@ -26,7 +26,7 @@ internal static class JobRules
         AppDbContext db, Guid? jobId, Guid? partyId, PaymentDirection direction, CancellationToken ct)
     {
         if (jobId is not { } id) return null;                 // no tag — nothing to check
-        if (direction is not PaymentDirection.Received)
+        if (direction is not PaymentDirection.In)
             return Error.Validation("Only a receipt from the client can be tagged as a job's advance.");
         // The switch is checked after the direction test, so a payment sent out reports the
         // direction error even when job files are off.

@@ -1,9 +1,7 @@
 using BusinessPlatform.Application.Jobs;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Interfaces;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Exceptions;
 using BusinessPlatform.Domain.Jobs;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Payments;

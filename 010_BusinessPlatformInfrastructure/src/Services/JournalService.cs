@@ -39,7 +39,7 @@ public sealed class JournalService : IJournalService
 
         // The residual leg books to the rounding-difference control account, which is created with
         // code 6900 if the business has none yet.
-        Guid rounding = await EnsureControlAccountAsync(ControlAccountType.RoundingDifference, "6900", "Rounding Difference",
+        Guid rounding = await EnsureControlAccountAsync(ControlAccountType.RoundOff, "6900", "Rounding Difference",
             AccountType.Expense, NormalBalance.Debit, ct);
         return residual > 0m
             ? new JournalLineInput(rounding, residual, 0m, null, "Rounding difference")
@@ -120,7 +120,7 @@ public sealed class JournalService : IJournalService
         _db.JournalEntries.Add(entry);
         // A real posting advances the party's activity date to at least this voucher's date; imported
         // vouchers are deliberately not stamped.
-        if (source != JournalSource.Import) await StampPartyActivityAsync(lines, date, ct);
+        if (source != JournalSource.Opening) await StampPartyActivityAsync(lines, date, ct);
         return Result.Success();
     }
 

@@ -1,3 +1,4 @@
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Desktop;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -43,7 +44,7 @@ internal static class LicenceMoney
     /// additional-device payment is not a sale.
     /// </summary>
     public static IQueryable<Row> Verified(AppDbContext db) => db.DesktopLicensePayments.IgnoreQueryFilters().AsNoTracking()
-        .Where(p => p.Status == DesktopPaymentStatus.Verified)
+        .Where(p => p.Status == PaymentVerificationStatus.Verified)
         .Where(p => p.License == null || p.License.OwnerUserId == null
                     || !DemoAccounts.OwnerIds(db).Contains(p.License.OwnerUserId.Value))
         .Select(p => new Row
@@ -69,7 +70,7 @@ internal static class LicenceMoney
     public static async Task<Recurring> RecurringAsync(AppDbContext db, DateTimeOffset now, CancellationToken ct)
     {
         var rows = await db.DesktopLicensePayments.IgnoreQueryFilters().AsNoTracking()
-            .Where(p => p.Status == DesktopPaymentStatus.Verified)
+            .Where(p => p.Status == PaymentVerificationStatus.Verified)
             .Where(p => p.License == null || p.License.OwnerUserId == null
                         || !DemoAccounts.OwnerIds(db).Contains(p.License.OwnerUserId.Value))
             .Where(p => p.License == null || p.License.Status != DesktopLicenseStatus.Revoked)
@@ -103,7 +104,7 @@ internal static class LicenceMoney
         {
             // Complimentary and additional-device payments are skipped here as well as in the
             // query results, so they earn nothing even though they are loaded.
-            if (m.IsComplimentary || m.Purpose == DesktopPaymentPurpose.AdditionalDevice) continue;
+            if (m.IsComplimentary || m.Purpose == DesktopPaymentPurpose.Upgrade) continue;
             // Net of any refund recorded against this sale.
             var net = m.Amount - refunds.GetValueOrDefault(m.Id);
             // A sale that is fully refunded, or over-refunded, earns nothing, and this also keeps
@@ -114,7 +115,7 @@ internal static class LicenceMoney
             // check on Amount > 0 avoids dividing by zero.
             var netOfGross = m.Amount > 0 ? (m.Amount + m.DiscountAmount) * net / m.Amount : net;
             int paidMonths;
-            if (m.Purpose == DesktopPaymentPurpose.Renewal)
+            if (m.Purpose == DesktopPaymentPurpose.CloudSync)
             {
                 // A renewal with no cloud months has no term to spread over.
                 if (m.CloudMonths <= 0) continue;
@@ -184,7 +185,7 @@ internal static class LicenceMoney
         // Unlike MRR, this sum is not netted against refunds per sale. Amounts are added as they
         // are, inside a window that includes both ends.
         var sales = await db.DesktopLicensePayments.IgnoreQueryFilters().AsNoTracking()
-            .Where(p => p.Status == DesktopPaymentStatus.Verified
+            .Where(p => p.Status == PaymentVerificationStatus.Verified
                 && !p.IsComplimentary && ((int)p.Purpose == 0 || (int)p.Purpose == 2 || (int)p.Purpose == 3)
                 && (p.ReviewedAtUtc ?? p.SubmittedAtUtc) >= last30 && (p.ReviewedAtUtc ?? p.SubmittedAtUtc) <= now
                 && (p.License == null || p.License.OwnerUserId == null || !demo.Contains(p.License.OwnerUserId.Value)))

@@ -1,5 +1,6 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Desktop;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Desktop;
 using BusinessPlatform.Domain.Messaging;
@@ -146,7 +147,7 @@ public sealed class LifetimeAgreementService(AppDbContext db, IEmailSender email
             .FirstOrDefaultAsync(x => x.Id == licenseId, ct);
         // Other kinds of key are reported as not found, not as a conflict, so callers can't tell
         // them apart.
-        if (license is null || license.Kind != DesktopLicenseKind.Lifetime)
+        if (license is null || license.Kind != DesktopLicenseKind.Key)
             return Error.NotFound("Lifetime key not found.");
         // Either marker alone blocks the document, whichever the revoke path set.
         if (license.Status == DesktopLicenseStatus.Revoked || license.RevokedAtUtc is not null)
@@ -162,15 +163,15 @@ public sealed class LifetimeAgreementService(AppDbContext db, IEmailSender email
         // Only verified purchase and delivery payments that no refund points at are counted.
         // Oldest first, so the earliest purchase becomes the payment the document describes.
         var paid = await db.DesktopLicensePayments.AsNoTracking()
-            .Where(p => p.LicenseId == licenseId && p.Status == DesktopLicensePaymentStatus.Verified
-                        && (p.Purpose == DesktopPaymentPurpose.LicensePurchase
-                            || p.Purpose == DesktopPaymentPurpose.Delivery)
+            .Where(p => p.LicenseId == licenseId && p.Status == PaymentVerificationStatus.Verified
+                        && (p.Purpose == DesktopPaymentPurpose.Purchase
+                            || p.Purpose == DesktopPaymentPurpose.Other)
                         && !refunded.Contains(p.Id))
             .OrderBy(p => p.SubmittedAtUtc)
             .ToListAsync(ct);
         // Prefer the purchase payment for method, reference and discount label; when only a
         // delivery payment exists, fall back to it. This is null when nothing is paid.
-        var pay = paid.FirstOrDefault(p => p.Purpose == DesktopPaymentPurpose.LicensePurchase)
+        var pay = paid.FirstOrDefault(p => p.Purpose == DesktopPaymentPurpose.Purchase)
                   ?? paid.FirstOrDefault();
         var plan = await db.Plans.AsNoTracking().Where(p => p.Code == license.PlanCode)
             .Select(p => p.Name).FirstOrDefaultAsync(ct) ?? license.PlanCode;
@@ -232,7 +233,7 @@ public sealed class LifetimeAgreementService(AppDbContext db, IEmailSender email
             ? $"<p>Dear {customer},</p><p>Thank you for buying Bisnesy Lifetime. Your invoice and agreement ({d.DocumentNumber}) is attached; please keep it safe.</p><p>We are here if you need anything.</p><p>— {shop}</p>"
             : $"<p>প্রিয় {customer},</p><p>বিজনেসি লাইফটাইম লাইসেন্স কেনার জন্য ধন্যবাদ। আপনার ইনভয়েস ও চুক্তিপত্র ({d.DocumentNumber}) সংযুক্ত করা হলো। যত্ন করে রেখে দিন।</p><p>যেকোনো প্রয়োজনে আমাদের জানাবেন।</p><p>— {shop}</p>";
         // The scope tags the log entries of the send below; disposing it ends the tagging.
-        using var _ = EmailLogScope.Begin(EmailLogSource.System, "LifetimeAgreement");
+        using var _ = EmailLogScope.Begin(EmailLogSource.Other, "LifetimeAgreement");
         var ok = await email.SendAsync(new EmailMessage
         {
             To = new EmailAddress(to, d.CustomerName),

@@ -88,7 +88,7 @@ public sealed class LoggingEmailSender : IEmailSender
                     BusinessId = tag?.BusinessId,
                     ToAddress = Cut(messages[i].To.Address, 256),
                     // Subjects of onboarding invites are not stored.
-                    Subject = source == EmailLogSource.OnboardingInvite
+                    Subject = source == EmailLogSource.Account
                         ? null
                         : Cut(messages[i].Subject, 200),
                     Success = i < results.Count && results[i],

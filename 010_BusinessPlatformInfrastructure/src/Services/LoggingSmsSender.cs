@@ -191,11 +191,11 @@ public sealed class LoggingSmsSender : ISmsSender
                 context.SmsLogs.Add(new SmsLog
                 {
                     CreatedAtUtc = now,
-                    Source = tag?.Source ?? SmsLogSource.Unknown,
+                    Source = tag?.Source ?? SmsLogSource.Other,
                     OwnerUserId = tag?.OwnerUserId,
                     BusinessId = tag?.BusinessId,
                     ToPhone = Cut(messages[i].To, 20),
-                    Body = Cut(BodyFor(tag?.Source ?? SmsLogSource.Unknown, messages[i].Body), 1000),
+                    Body = Cut(BodyFor(tag?.Source ?? SmsLogSource.Other, messages[i].Body), 1000),
                     Segments = SmsSegments.Count(messages[i].Body),
                     Success = r.Success,
                     ProviderMessageId = Cut(r.MessageId, 100),
@@ -223,9 +223,9 @@ public sealed class LoggingSmsSender : ISmsSender
     /// </summary>
     internal static string BodyFor(SmsLogSource source, string body) => source switch
     {
-        SmsLogSource.TransferMint or SmsLogSource.BillingSms =>
+        SmsLogSource.Device =>
             $"[{body.Length} characters, text not kept]",
-        SmsLogSource.Unknown or SmsLogSource.Otp =>
+        SmsLogSource.Other or SmsLogSource.Otp =>
             Digits.Replace(body, "••••"),
         _ => body,
     };

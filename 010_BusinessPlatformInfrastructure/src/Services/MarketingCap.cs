@@ -1,4 +1,5 @@
 using System.Globalization;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Messaging;
 using BusinessPlatform.Domain.Subscriptions;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -100,15 +101,15 @@ public static class MarketingCap
         // tomorrow.
         var until = since.AddDays(1);
 
-        // Outreach messages count on email and push, whatever their campaign kind; failed ones are
+        // Outreach messages count on email and SMS, whatever their campaign kind; failed ones are
         // left out, so a failed send never uses up a user's allowance for the day.
         var messages = await db.OutreachMessages.AsNoTracking()
             .Where(m => ids.Contains(m.RecipientUserId)
                 && m.CreatedAtUtc >= since
                 && m.CreatedAtUtc < until
                 && (m.Channel == OutreachChannel.Email
-                    || m.Channel == OutreachChannel.Push)
-                && m.Status != OutreachMessageStatus.Failed)
+                    || m.Channel == OutreachChannel.Sms)
+                && m.Status != OutreachStatus.Failed)
             .GroupBy(m => m.RecipientUserId)
             .Select(g => new { UserId = g.Key, Count = g.Count() })
             .ToListAsync(ct);
@@ -122,8 +123,8 @@ public static class MarketingCap
                 && r.SentAtUtc != null
                 && r.SentAtUtc >= since
                 && r.SentAtUtc < until
-                && (r.SmsStatus == PlatformCampaignChannelDelivery.Sent
-                    || r.EmailStatus == PlatformCampaignChannelDelivery.Sent)
+                && (r.SmsStatus == ChannelOutcome.Sent
+                    || r.EmailStatus == ChannelOutcome.Sent)
                 && (exceptCampaign == null || r.CampaignId != exceptCampaign))
             .GroupBy(r => r.UserId!.Value)
             .Select(g => new { UserId = g.Key, Count = g.Count() })

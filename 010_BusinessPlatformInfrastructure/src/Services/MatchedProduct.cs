@@ -1,3 +1,4 @@
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -38,7 +39,7 @@ internal static class MatchedProduct
         var returned = await (
                 from r in db.SalesReturns.AsNoTracking()
                 join l in db.SalesReturnLines.AsNoTracking() on r.Id equals l.SalesReturnId
-                where r.Status != ReturnStatus.Draft
+                where r.Status != DocumentStatus.Draft
                     && r.SalesInvoiceId != null
                     && invoiceIds.Contains(r.SalesInvoiceId.Value)
                     && l.ProductId == productId
@@ -72,7 +73,7 @@ internal static class MatchedProduct
         var returned = await (
                 from r in db.PurchaseReturns.AsNoTracking()
                 join l in db.PurchaseReturnLines.AsNoTracking() on r.Id equals l.PurchaseReturnId
-                where r.Status != ReturnStatus.Draft
+                where r.Status != DocumentStatus.Draft
                     && r.PurchaseId != null
                     && purchaseIds.Contains(r.PurchaseId.Value)
                     && l.ProductId == productId

@@ -1,4 +1,5 @@
 using BusinessPlatform.Application.Messaging;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Messaging;
 using BusinessPlatform.Domain.Notifications;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -72,7 +73,7 @@ public sealed class MessagingQueueService : IMessagingQueueService
             .Join(_db.Businesses.AsNoTracking().IgnoreQueryFilters(),
                 c => c.BusinessId, b => b.Id, (c, b) => new { c, b })
             .Where(x => !x.b.IsDeleted && x.c.ScheduledAtUtc != null
-                && (x.c.Status == CampaignStatus.Queued
+                && (x.c.Status == CampaignStatus.Scheduled
                     || (x.c.Status == CampaignStatus.Draft
                         && x.c.ScheduledAtUtc <= now && x.c.ScheduledAtUtc >= weekAgo)))
             .OrderBy(x => x.c.ScheduledAtUtc)
@@ -82,20 +83,20 @@ public sealed class MessagingQueueService : IMessagingQueueService
 
         // Platform campaigns queued or running, with the count of recipients not yet done.
         var platformCampaigns = await _db.OutreachCampaigns.AsNoTracking()
-            .Where(c => c.Status == OutreachCampaignStatus.Queued || c.Status == OutreachCampaignStatus.Running)
+            .Where(c => c.Status == PlatformCampaignStatus.Scheduled || c.Status == PlatformCampaignStatus.Sending)
             .OrderBy(c => c.ScheduledAtUtc)
-            .Select(c => new PlatformCampaignQueueRow(c.Id, c.Name, c.Status == OutreachCampaignStatus.Running,
+            .Select(c => new PlatformCampaignQueueRow(c.Id, c.Name, c.Status == PlatformCampaignStatus.Sending,
                 c.ScheduledAtUtc, c.RecipientCount,
                 _db.PlatformCampaignRecipients.Count(r => r.CampaignId == c.Id && !r.IsDone)))
             .Take(MaxRows).ToListAsync(ct);
 
         // Outreach pending: queued + retrying rows, plus what's failed this week for a sanity read.
         var pending = await _db.OutreachMessages.AsNoTracking()
-            .CountAsync(m => m.Status == OutreachMessageStatus.Queued || m.Status == OutreachMessageStatus.Retrying, ct);
+            .CountAsync(m => m.Status == OutreachStatus.Queued || m.Status == OutreachStatus.Sending, ct);
         // Only failures created in the last seven days are counted, using the same cutoff as the
         // draft-campaign window.
         var failedWeek = await _db.OutreachMessages.AsNoTracking()
-            .CountAsync(m => m.Status == OutreachMessageStatus.Failed && m.CreatedAtUtc >= weekAgo, ct);
+            .CountAsync(m => m.Status == OutreachStatus.Failed && m.CreatedAtUtc >= weekAgo, ct);
 
         return new MessagingQueueDto(reminderRulesBoard, shopCampaigns, platformCampaigns,
             new OutreachQueueCounts(pending, failedWeek));

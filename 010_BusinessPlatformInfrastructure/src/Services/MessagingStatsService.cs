@@ -86,7 +86,7 @@ public sealed class MessagingStatsService : IMessagingStatsService
             .ToListAsync(ct);
 
         var campaign = await _db.PlatformCampaignRecipients.AsNoTracking()
-            .CountAsync(r => r.SmsStatus == OutreachStatus.Sent && r.SentAtUtc >= from && r.SentAtUtc < to, ct);
+            .CountAsync(r => r.SmsStatus == ChannelOutcome.Sent && r.SentAtUtc >= from && r.SentAtUtc < to, ct);
 
         // Only successful sends tied to a shop are counted here. Pages sums the segments of those
         // sends.
@@ -173,11 +173,11 @@ public sealed class MessagingStatsService : IMessagingStatsService
             })
             .ToListAsync(ct);
 
-        // Grouping on a constant gets all three counts in one query. When there are no push rows
+        // Grouping on a constant gets all three counts in one query. When there are no notification email rows
         // this month there is no group, so the result is null and the counts below fall back to 0.
-        // Query filters are ignored so that every shop's push logs are counted.
+        // Query filters are ignored so that every shop's notification email logs are counted.
         var push = await _db.NotificationLogs.IgnoreQueryFilters().AsNoTracking()
-            .Where(x => x.CreatedAtUtc >= month && x.Channel == NotificationChannel.Push)
+            .Where(x => x.CreatedAtUtc >= month && x.Channel == NotificationChannel.Email)
             .GroupBy(_ => 1)
             .Select(g => new
             {
@@ -220,7 +220,7 @@ public sealed class MessagingStatsService : IMessagingStatsService
                     x.Channel == OutreachChannel.Email ? x.Kind : $"{x.Kind} · {x.Channel}", x.Month, x.Failed))
                 .ToList(),
             Totals(OutreachChannel.Sms),
-            Totals(OutreachChannel.Voice),
+            Totals(OutreachChannel.WhatsApp),
             sms.OrderByDescending(x => x.Month)
                 .Select(x => new MessageKindCountDto(x.Source.ToString(), x.Month, x.Failed))
                 .ToList());
@@ -231,17 +231,17 @@ public sealed class MessagingStatsService : IMessagingStatsService
     /// </summary>
     private static string GroupOf(SmsLogSource s) => s switch
     {
-        SmsLogSource.ShopOperator or SmsLogSource.CampaignOperator => "business",
-        SmsLogSource.Verification or SmsLogSource.PlatformAutomation => "platform",
-        SmsLogSource.CustomerAccount => "account",
+        SmsLogSource.Customer or SmsLogSource.Device => "business",
+        SmsLogSource.Platform => "platform",
+        SmsLogSource.Otp => "account",
         _ => "other"
     };
 
     private static string GroupOf(EmailLogSource s) => s switch
     {
         EmailLogSource.Business => "business",
-        EmailLogSource.Platform => "platform",
-        EmailLogSource.Auth => "account",
+        EmailLogSource.Marketing => "platform",
+        EmailLogSource.Account => "account",
         _ => "other"
     };
 }

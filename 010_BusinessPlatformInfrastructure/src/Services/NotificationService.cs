@@ -1,14 +1,12 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Notifications;
-using BusinessPlatform.Domain.Constants;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Messaging;
 using BusinessPlatform.Domain.Notifications;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Email;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Application.Reporting;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -85,46 +83,46 @@ public sealed partial class NotificationService : INotificationService
     private static readonly (string Name, NotificationChannel Channel, NotificationKind Kind, string Body, string? Subject)[] DefaultTemplates =
     {
         // ── English, SMS ────────────────────────────────────────────────
-        ("Payment due reminder", NotificationChannel.Sms, NotificationKind.General,
+        ("Payment due reminder", NotificationChannel.Sms, NotificationKind.Transactional,
             "{{shop}}: Dear {{name}}, your due is Tk {{balance}}. Please pay soon. Thank you.", null),
-        ("Payment overdue notice", NotificationChannel.Sms, NotificationKind.General,
+        ("Payment overdue notice", NotificationChannel.Sms, NotificationKind.Transactional,
             "{{shop}}: Dear {{name}}, Tk {{amount}} is overdue since {{date}}. Please clear it soon.", null),
-        ("Payment received", NotificationChannel.Sms, NotificationKind.General,
+        ("Payment received", NotificationChannel.Sms, NotificationKind.Transactional,
             "{{shop}}: Received Tk {{amount}} from you on {{date}}. Balance due Tk {{balance}}. Thank you.", null),
-        ("Delivery ready", NotificationChannel.Sms, NotificationKind.General,
+        ("Delivery ready", NotificationChannel.Sms, NotificationKind.Transactional,
             "{{shop}}: Dear {{name}}, your order is ready. Collect it or expect delivery on {{date}}.", null),
-        ("Thank you for your purchase", NotificationChannel.Sms, NotificationKind.General,
+        ("Thank you for your purchase", NotificationChannel.Sms, NotificationKind.Transactional,
             "Thank you for shopping with {{shop}}, {{name}}. We look forward to serving you again.", null),
         // ── English, promotional ────────────────────────────────────────
-        ("Special offer", NotificationChannel.Sms, NotificationKind.Promotion,
+        ("Special offer", NotificationChannel.Sms, NotificationKind.Marketing,
             "{{shop}} offer: {{offer}}. Valid till {{date}}. Visit us or call to order.", null),
-        ("Festival greeting", NotificationChannel.Sms, NotificationKind.Promotion,
+        ("Festival greeting", NotificationChannel.Sms, NotificationKind.Marketing,
             "Festival greetings from {{shop}}, {{name}}. Wishing you and your family joy and prosperity.", null),
         // ── Bengali, SMS ────────────────────────────────────────────────
-        ("বাকির রিমাইন্ডার", NotificationChannel.Sms, NotificationKind.General,
+        ("বাকির রিমাইন্ডার", NotificationChannel.Sms, NotificationKind.Transactional,
             "{{shop}}: {{name}}, আপনার বাকি ৳{{balance}}। সুবিধামতো পরিশোধ করুন। ধন্যবাদ।", null),
-        ("বকেয়া পরিশোধের অনুরোধ", NotificationChannel.Sms, NotificationKind.General,
+        ("বকেয়া পরিশোধের অনুরোধ", NotificationChannel.Sms, NotificationKind.Transactional,
             "{{shop}}: {{name}}, {{date}} থেকে ৳{{amount}} বকেয়া আছে। দ্রুত পরিশোধ করুন।", null),
-        ("টাকা পেয়েছি", NotificationChannel.Sms, NotificationKind.General,
+        ("টাকা পেয়েছি", NotificationChannel.Sms, NotificationKind.Transactional,
             "{{shop}}: {{date}} তারিখে আপনার ৳{{amount}} পেয়েছি। বাকি ৳{{balance}}। ধন্যবাদ।", null),
-        ("অর্ডার প্রস্তুত", NotificationChannel.Sms, NotificationKind.General,
+        ("অর্ডার প্রস্তুত", NotificationChannel.Sms, NotificationKind.Transactional,
             "{{shop}}: {{name}}, আপনার অর্ডার তৈরি। {{date}} তারিখে নিয়ে যান বা ডেলিভারি পাবেন।", null),
-        ("কেনাকাটার জন্য ধন্যবাদ", NotificationChannel.Sms, NotificationKind.General,
+        ("কেনাকাটার জন্য ধন্যবাদ", NotificationChannel.Sms, NotificationKind.Transactional,
             "{{shop}} থেকে কেনাকাটার জন্য ধন্যবাদ, {{name}}। আবার আসবেন।", null),
         // ── Bengali, promotional ────────────────────────────────────────
-        ("বিশেষ অফার", NotificationChannel.Sms, NotificationKind.Promotion,
+        ("বিশেষ অফার", NotificationChannel.Sms, NotificationKind.Marketing,
             "{{shop}} অফার: {{offer}}। {{date}} পর্যন্ত। দোকানে আসুন বা ফোনে অর্ডার দিন।", null),
-        ("উৎসবের শুভেচ্ছা", NotificationChannel.Sms, NotificationKind.Promotion,
+        ("উৎসবের শুভেচ্ছা", NotificationChannel.Sms, NotificationKind.Marketing,
             "{{shop}}-এর পক্ষ থেকে {{name}}, আপনাকে ও আপনার পরিবারকে উৎসবের শুভেচ্ছা।", null),
         // ── WhatsApp ────────────────────────────────────────────────────
-        ("WhatsApp: due reminder", NotificationChannel.WhatsApp, NotificationKind.General,
+        ("WhatsApp: due reminder", NotificationChannel.WhatsApp, NotificationKind.Transactional,
             "Dear {{name}},\nYour balance with {{shop}} is Tk {{balance}}. Please pay when convenient. The statement is attached.\nThank you.\n— {{shop}}, {{shopPhone}}", null),
-        ("WhatsApp: বাকির রিমাইন্ডার", NotificationChannel.WhatsApp, NotificationKind.General,
+        ("WhatsApp: বাকির রিমাইন্ডার", NotificationChannel.WhatsApp, NotificationKind.Transactional,
             "প্রিয় {{name}},\n{{shop}}-এ আপনার বাকি ৳{{balance}}। সুবিধামতো পরিশোধ করুন। হিসাবের বিবরণী সংযুক্ত করা হলো।\nধন্যবাদ।\n— {{shop}}, {{shopPhone}}", null),
         // ── E-mail ──────────────────────────────────────────────────────
-        ("Email: account statement", NotificationChannel.Email, NotificationKind.General,
+        ("Email: account statement", NotificationChannel.Email, NotificationKind.Transactional,
             "Dear {{name}},\n\nPlease find attached your account statement with {{shop}}. Your current balance is Tk {{balance}}.\n\nIf anything looks wrong, reply to this e-mail or call us on {{shopPhone}}.\n\nThank you,\n{{shop}}", "{{shop}}: your account statement"),
-        ("ইমেইল: হিসাবের বিবরণী", NotificationChannel.Email, NotificationKind.General,
+        ("ইমেইল: হিসাবের বিবরণী", NotificationChannel.Email, NotificationKind.Transactional,
             "প্রিয় {{name}},\n\n{{shop}}-এর সাথে আপনার হিসাবের বিবরণী সংযুক্ত করা হলো। বর্তমান বাকি ৳{{balance}}।\n\nকোনো ভুল চোখে পড়লে এই ইমেইলের উত্তর দিন অথবা {{shopPhone}} নম্বরে ফোন করুন।\n\nধন্যবাদ,\n{{shop}}", "{{shop}}: আপনার হিসাবের বিবরণী"),
     };
 
@@ -150,7 +148,7 @@ public sealed partial class NotificationService : INotificationService
     public async Task<Result<NotificationLogDto>> SendAsync(SendNotification input, CancellationToken ct)
     {
         // ── Resolve the body: a template renders {{tokens}}; a custom body is sent as-is ──
-        var kind = NotificationKind.General;
+        var kind = NotificationKind.Transactional;
         string? subject = input.Subject;
         var body = input.Body;
 
@@ -211,7 +209,7 @@ public sealed partial class NotificationService : INotificationService
 
         // An e-mail sent through this path flows through the same mail account as a campaign blast — tag
         // the entries so a notification and its SMTP session are separate, attributable concerns per send.
-        using var emailTag = EmailLogScope.Begin(EmailLogSource.Notification, "notification", _db.CurrentBusinessId);
+        using var emailTag = EmailLogScope.Begin(EmailLogSource.Business, "notification", _db.CurrentBusinessId);
         var result = await _sender.SendAsync(input.Channel, to, renderedSubject, rendered, ct);
         if (result.Success)
         {
@@ -249,7 +247,7 @@ public sealed partial class NotificationService : INotificationService
     {
         if (string.IsNullOrWhiteSpace(body)) return Error.Validation("Nothing to send: the message is empty.");
 
-        return await SendBulkCoreAsync(channel, templateId: null, kind, body, subject: null,
+        return await SendBulkCoreAsync(channel, templateId: null, kind, body, templateSubject: null,
             partyIds, campaignId: null, extraTokens, ct);
     }
 
@@ -300,7 +298,7 @@ public sealed partial class NotificationService : INotificationService
         if (outbound.Count == 0)
             return Result.Success(new BulkSendResult(0, 0, skipped, 0, new Dictionary<Guid, Guid>(), Array.Empty<Guid>(), null));
 
-        using var emailTag = EmailLogScope.Begin(EmailLogSource.Notification, "notification", _db.CurrentBusinessId);
+        using var emailTag = EmailLogScope.Begin(EmailLogSource.Business, "notification", _db.CurrentBusinessId);
         var results = await _sender.SendBatchAsync(channel, outbound, ct);
 
         // The whole batch shares one send timestamp instead of a per-message clock.
@@ -412,12 +410,12 @@ public sealed partial class NotificationService : INotificationService
         var log = new NotificationLog
         {
             Channel = NotificationChannel.WhatsApp,
-            Kind = NotificationKind.General,
+            Kind = NotificationKind.Transactional,
             PartyId = party.Id,
             ToAddress = to,
             Body = Cut(input.Body.Trim(), 4000),
-            // QueuedExternal is the "the operator sent this themselves" status — it is never retried.
-            Status = NotificationStatus.QueuedExternal,
+            // HandedOff is the "the operator sent this themselves" status — it is never retried.
+            Status = NotificationStatus.HandedOff,
             SentAtUtc = DateTimeOffset.UtcNow,
             AttachmentName = Cut(input.AttachmentName?.Trim(), 200),
         };
@@ -459,7 +457,7 @@ public sealed partial class NotificationService : INotificationService
         var log = new NotificationLog
         {
             Channel = NotificationChannel.Email,
-            Kind = NotificationKind.General,
+            Kind = NotificationKind.Transactional,
             PartyId = party.Id,
             ToAddress = Cut(to, 256),
             Subject = Cut(subject, 300),
@@ -469,7 +467,7 @@ public sealed partial class NotificationService : INotificationService
         };
         _db.NotificationLogs.Add(log);
 
-        using var emailTag = EmailLogScope.Begin(EmailLogSource.Notification, "document", _db.CurrentBusinessId);
+        using var emailTag = EmailLogScope.Begin(EmailLogSource.Business, "document", _db.CurrentBusinessId);
         var sent = await _email.SendAsync(new EmailMessage
         {
             To = new EmailAddress(to, party.Name),
@@ -515,8 +513,7 @@ public sealed partial class NotificationService : INotificationService
     {
         var q = _db.NotificationLogs.AsNoTracking();
         var total = await q.CountAsync(ct);
-        var failed = await q.CountAsync(l => l.Status == NotificationStatus.Sent
-            || l.Status == NotificationStatus.FailedPermanent || l.Status == NotificationStatus.InvalidAddress, ct);
+        var failed = await q.CountAsync(l => l.Status == NotificationStatus.Failed, ct);
         return new NotificationLogSummaryDto(total, failed);
     }
 

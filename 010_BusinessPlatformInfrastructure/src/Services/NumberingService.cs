@@ -5,6 +5,7 @@ using BusinessPlatform.Infrastructure.Persistence;
 
 using Microsoft.EntityFrameworkCore;
 
+using Microsoft.EntityFrameworkCore.Storage;
 using Npgsql;
 
 namespace BusinessPlatform.Infrastructure.Services;

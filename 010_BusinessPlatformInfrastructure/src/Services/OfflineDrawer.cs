@@ -49,7 +49,7 @@ internal static class OfflineDrawer
         db.UserNotifications.Add(new UserNotification
         {
             AegisUserId = ownerUserId,
-            Type = Domain.Enums.UserNoticeType.OfflineDrawerNegative,
+            Type = Domain.Enums.UserNoticeType.System,
             Title = $"Drawer below zero (offline) · {account.Name}",
             // A bounced cheque is not "a spend", and "was paid offline" reads as though a
             // customer handed over money. Say what actually happened, and that the balance is

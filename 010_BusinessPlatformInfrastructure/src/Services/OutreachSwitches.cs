@@ -87,7 +87,7 @@ public static class OutreachSwitches
 
         var emailSent = await db.OutreachMessages.AsNoTracking()
             .Where(m => m.CreatedAtUtc >= since
-                && m.Status == OutreachMessageStatus.Sent
+                && m.Status == OutreachStatus.Sent
                 && m.Segment != null && m.Segment.StartsWith("auto:"))
             .GroupBy(m => m.Channel)
             .Select(g => new { Channel = g.Key, Count = g.Count() })
@@ -97,7 +97,7 @@ public static class OutreachSwitches
         // no matching rows it returns no group, which the null checks below read as zero.
         var smsTotals = await db.SmsLogs.AsNoTracking()
             .Where(l => l.CreatedAtUtc >= since
-                && l.Source == SmsSource.Automated
+                && l.Source == SmsLogSource.Platform
                 && l.Success)
             .GroupBy(_ => 1)
             .Select(g => new { Messages = g.Count(), Segments = g.Sum(l => l.Segments) })

@@ -41,7 +41,7 @@ internal static class OwnPayments
         {
             return Error.Conflict(
                 $"Money was recorded against this {what} separately from it. Cancel that " +
-                $"{(targetType == AllocationTargetType.Sale ? "receipt" : "payment")} first " +
+                $"{(targetType == AllocationTargetType.SalesInvoice ? "receipt" : "payment")} first " +
                 $"(open it under Payments and choose Cancel), then change the {what}.");
         }
 

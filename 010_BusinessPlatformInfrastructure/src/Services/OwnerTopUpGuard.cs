@@ -55,7 +55,7 @@ internal static class OwnerTopUpGuard
 
         // Only cash-in-hand and mobile-wallet accounts can take a top-up; every other type is
         // refused.
-        return paidFrom.Type is FinancialAccountType.CashInHand or FinancialAccountType.MobileWallet
+        return paidFrom.Type is FinancialAccountType.Cash or FinancialAccountType.MobileWallet
             ? null
             : Error.Validation(
                 $"'{paidFrom.Name}' is a bank or card account — it never runs short the way a drawer does, so it " +

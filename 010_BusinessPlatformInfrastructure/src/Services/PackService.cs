@@ -127,11 +127,11 @@ public sealed class PackService : IPackService
         // pack still expires with zero value.
         if (left > 0.005m)
         {
-            var liability = await _journal.EnsureControlAccountAsync(ControlAccountType.PackLiability, "2160", "Prepaid Packs (unearned)", AccountType.Liability, NormalBalance.Credit, ct);
-            var income = await _journal.ResolveControlAccountAsync(ControlAccountType.SalesRevenue, ct);
+            var liability = await _journal.EnsureControlAccountAsync(ControlAccountType.PrepaidPacks, "2160", "Prepaid Packs (unearned)", AccountType.Liability, NormalBalance.Credit, ct);
+            var income = await _journal.ResolveControlAccountAsync(ControlAccountType.Sales, ct);
             // The posting date is taken from the books lock, so the entry does not land in a locked period; the amount is unchanged.
             var postOn = await BooksLock.ReversalDateAsync(_db, pack.BusinessId, on, today, ct);
-            var posted = await _journal.PostAsync(postOn, JournalSource.Manual, AllocationTargetType.CustomerPack, pack.Id,
+            var posted = await _journal.PostAsync(postOn, JournalSource.Manual, AllocationTargetType.PackExpiry, pack.Id,
                 $"Pack expired: {pack.Name} (expired {on:dd MMM yyyy})",
                 new[]
                 {

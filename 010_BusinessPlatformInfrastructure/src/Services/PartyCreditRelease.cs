@@ -1,4 +1,4 @@
-using BusinessPlatform.Domain;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -37,9 +37,9 @@ internal static class PartyCreditRelease
         var invoices = await db.SalesInvoices
             .Where(i => i.PartyId == partyId
                 && i.CreditApplied > 0.005m
-                && i.Status != InvoiceStatus.Cancelled
-                && i.Status != InvoiceStatus.Draft
-                && i.Status != InvoiceStatus.Returned)
+                && i.Status != DocumentStatus.Cancelled
+                && i.Status != DocumentStatus.Draft
+                && i.Status != DocumentStatus.Returned)
             .OrderByDescending(i => i.Date).ThenByDescending(i => i.CreatedAtUtc)
             .ToListAsync(ct);
 
@@ -77,9 +77,9 @@ internal static class PartyCreditRelease
         var invoices = await db.Purchases
             .Where(p => p.PartyId == partyId
                 && p.CreditApplied > 0.005m
-                && p.Status != InvoiceStatus.Cancelled
-                && p.Status != InvoiceStatus.Draft
-                && p.Status != InvoiceStatus.Returned)
+                && p.Status != DocumentStatus.Cancelled
+                && p.Status != DocumentStatus.Draft
+                && p.Status != DocumentStatus.Returned)
             .OrderByDescending(p => p.Date).ThenByDescending(p => p.CreatedAtUtc)
             .ToListAsync(ct);
 
@@ -101,7 +101,7 @@ internal static class PartyCreditRelease
     private static Task<decimal> SaleDuesAsync(AppDbContext db, Guid partyId, CancellationToken ct)
         => db.SalesInvoices.AsNoTracking()
             .Where(i => i.PartyId == partyId
-                && i.Status != InvoiceStatus.Cancelled && i.Status != InvoiceStatus.Draft
+                && i.Status != DocumentStatus.Cancelled && i.Status != DocumentStatus.Draft
                 && (i.GrandTotal - i.PaidAmount - i.RewardRedeemed - i.ReturnSettled) > 0.005m)
             .SumAsync(i => i.GrandTotal - i.PaidAmount - i.RewardRedeemed - i.ReturnSettled, ct);
 
@@ -112,7 +112,7 @@ internal static class PartyCreditRelease
     private static Task<decimal> PurchaseDuesAsync(AppDbContext db, Guid partyId, CancellationToken ct)
         => db.Purchases.AsNoTracking()
             .Where(p => p.PartyId == partyId
-                && p.Status != InvoiceStatus.Cancelled && p.Status != InvoiceStatus.Draft
+                && p.Status != DocumentStatus.Cancelled && p.Status != DocumentStatus.Draft
                 && (p.GrandTotal - p.PaidAmount - p.ReturnSettled) > 0.005m)
             .SumAsync(p => p.GrandTotal - p.PaidAmount - p.ReturnSettled, ct);
 }

@@ -31,7 +31,7 @@ internal static class PartyOpeningJournal
         // above.
         if (party.OpeningBalance > 0)   // receivable
         {
-            var ar = await journal.ResolveControlAccountAsync(ControlAccountType.CustomerReceivable, ct);
+            var ar = await journal.ResolveControlAccountAsync(ControlAccountType.AccountsReceivable, ct);
             lines = new List<JournalLineInput>
             {
                 new(ar, amount, 0, party.Id, "Opening receivable"),
@@ -40,7 +40,7 @@ internal static class PartyOpeningJournal
         }
         else                            // payable
         {
-            var ap = await journal.ResolveControlAccountAsync(ControlAccountType.SupplierPayable, ct);
+            var ap = await journal.ResolveControlAccountAsync(ControlAccountType.AccountsPayable, ct);
             // Debit equity and credit the payable, so both lines total the same amount; only the
             // party's line carries its Id.
             lines = new List<JournalLineInput>
@@ -49,6 +49,6 @@ internal static class PartyOpeningJournal
                 new(ap, 0, amount, party.Id, "Opening payable"),
             };
         }
-        return await journal.PostAsync(date, JournalSource.SystemSeed, null, party.Id, memo, lines, ct);
+        return await journal.PostAsync(date, JournalSource.Opening, null, party.Id, memo, lines, ct);
     }
 }

@@ -102,7 +102,7 @@ public sealed class PartyOverviewService : IPartyOverviewService
         Guid partyId, DateOnly lo, DateOnly hi, bool cost, CancellationToken ct)
     {
         var agg = await _db.SalesInvoiceLines.AsNoTracking()
-            .Where(l => l.SalesInvoice.PartyId == partyId && l.SalesInvoice.Status != DocStatus.Cancelled
+            .Where(l => l.SalesInvoice.PartyId == partyId && l.SalesInvoice.Status != DocumentStatus.Cancelled
                         && l.SalesInvoice.Date >= lo && l.SalesInvoice.Date <= hi)
             .GroupBy(l => new { l.ProductId, l.VariantId })
             .Select(g => new Agg(g.Key.ProductId, g.Key.VariantId, g.Sum(x => x.QtyBase), g.Sum(x => x.LineTotal),
@@ -116,7 +116,7 @@ public sealed class PartyOverviewService : IPartyOverviewService
 
         // Returns net off the sales side: a customer return is goods back to us.
         var returned = await _db.SalesReturnLines.AsNoTracking()
-            .Where(l => l.SalesReturn.PartyId == partyId && l.SalesReturn.Status != DocStatus.Cancelled
+            .Where(l => l.SalesReturn.PartyId == partyId && l.SalesReturn.Status != DocumentStatus.Cancelled
                         && l.SalesReturn.Date >= lo && l.SalesReturn.Date <= hi)
             .GroupBy(l => new { l.ProductId, l.VariantId })
             .Select(g => new Agg(g.Key.ProductId, g.Key.VariantId, -g.Sum(x => x.QtyBase), -g.Sum(x => x.LineTotal),
@@ -130,7 +130,7 @@ public sealed class PartyOverviewService : IPartyOverviewService
         Guid partyId, DateOnly lo, DateOnly hi, CancellationToken ct)
     {
         var agg = await _db.PurchaseLines.AsNoTracking()
-            .Where(l => l.Purchase.PartyId == partyId && l.Purchase.Status != DocStatus.Cancelled
+            .Where(l => l.Purchase.PartyId == partyId && l.Purchase.Status != DocumentStatus.Cancelled
                         && l.Purchase.Date >= lo && l.Purchase.Date <= hi)
             .GroupBy(l => new { l.ProductId, l.VariantId })
             .Select(g => new Agg(g.Key.ProductId, g.Key.VariantId, g.Sum(x => x.QtyBase), g.Sum(x => x.LineTotal),
@@ -143,7 +143,7 @@ public sealed class PartyOverviewService : IPartyOverviewService
 
         // Returns net off the purchase side: a supplier return is goods back to the supplier.
         var returned = await _db.PurchaseReturnLines.AsNoTracking()
-            .Where(l => l.PurchaseReturn.PartyId == partyId && l.PurchaseReturn.Status != DocStatus.Cancelled
+            .Where(l => l.PurchaseReturn.PartyId == partyId && l.PurchaseReturn.Status != DocumentStatus.Cancelled
                         && l.PurchaseReturn.Date >= lo && l.PurchaseReturn.Date <= hi)
             .GroupBy(l => new { l.ProductId, l.VariantId })
             .Select(g => new Agg(g.Key.ProductId, g.Key.VariantId, -g.Sum(x => x.QtyBase), -g.Sum(x => x.LineTotal),

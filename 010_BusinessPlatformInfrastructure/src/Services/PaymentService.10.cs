@@ -1,16 +1,9 @@
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Files;
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Application.Inventory;
-using BusinessPlatform.Application.Rbac;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Application.Sales.Conditions;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Payments;
-using BusinessPlatform.Domain.Rbac;
-using BusinessPlatform.Infrastructure.Auth;
-using BusinessPlatform.Infrastructure.Files;
-using BusinessPlatform.Infrastructure.Lifecycle;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 

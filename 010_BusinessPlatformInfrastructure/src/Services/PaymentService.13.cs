@@ -1,11 +1,8 @@
 using System.Linq;
 using System.Linq.Expressions;
 using BusinessPlatform.Application.Branches;
-using BusinessPlatform.Application.Clock;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Errors;
 using BusinessPlatform.Application.Finance;
-using BusinessPlatform.Application.Posting;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Enums;

@@ -1,7 +1,6 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Copilot;
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Application.Purchases;
 using BusinessPlatform.Domain.Common;

@@ -1,17 +1,12 @@
 using BusinessPlatform.Application.Abstractions;
-using BusinessPlatform.Application.Accounting.PostingRules;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Capital;
-using BusinessPlatform.Application.Commissions;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Customers;
 using BusinessPlatform.Application.Finance;
-using BusinessPlatform.Application.Reporting;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Invoices;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Purchases;

@@ -9,7 +9,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PayrollService : IPayrollService
 {
-    public async Task<Result<PayrollRunDto>> RunAsync(RunPayroll input, CancellationToken ct)
+    private async Task<Result<PayrollRunDto>> RunCoreAsync(RunPayroll input, CancellationToken ct)
     {
         if (WholeBusinessOnly() is { } denied) return denied;
 
@@ -75,7 +75,7 @@ public sealed partial class PayrollService : IPayrollService
 
         // Piece-rate people are paid by their output (rate × Quantity) — pull their not-yet-paid entries up to
         // the period's end (one query, grouped) keyed to the employee.
-        var pieceIds = employees.Where(e => e.PayType == PayType.Piece).Select(e => e.Id).ToList();
+        var pieceIds = employees.Where(e => e.PayType == PayType.PerPiece).Select(e => e.Id).ToList();
         var entriesByEmployee = pieceIds.Count == 0
             ? new Dictionary<Guid, List<WorkEntry>>()
             : (await _db.WorkEntries.Where(w => w.PayslipId == null && w.Date <= periodEnd && pieceIds.Contains(w.EmployeeId)).ToListAsync(ct))
@@ -136,7 +136,7 @@ public sealed partial class PayrollService : IPayrollService
                         });
                     }
                     break;
-                case PayType.Piece:
+                case PayType.PerPiece:
                     // Piece entries are taken from any date up to period end that is not yet on a
                     // payslip, so earlier unpaid output is paid here too.
                     var pieceEntries = entriesByEmployee.GetValueOrDefault(emp.Id) ?? new List<WorkEntry>();

@@ -1,9 +1,6 @@
-using BusinessPlatform.Application.Base.Models;
 using BusinessPlatform.Application.Hr;
-using BusinessPlatform.Domain.Entities.Hr;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Shared.Common.Constants;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

@@ -34,7 +34,7 @@ public sealed partial class PayrollService : IPayrollService
                 if (marked && status == AttendanceStatus.HalfDay) { days += 0.5m; continue; }
                 // Absent and unpaid-leave marks count zero and are never listed as absences, so
                 // explicit marks outrank paid leave held for the same day.
-                if (marked && status is AttendanceStatus.Absent or AttendanceStatus.LeaveUnpaid) continue;
+                if (marked && status is AttendanceStatus.Absent or AttendanceStatus.Leave) continue;
                 // Paid leave on a week-off adds nothing; such a day falls through and, when
                 // unmarked, stays out of the absence list because it is a week-off.
                 if (PaidLeave.Contains((id, d)) && !Offs.Contains(d.DayOfWeek)) { days += 1; continue; }

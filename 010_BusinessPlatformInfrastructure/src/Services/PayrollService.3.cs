@@ -14,7 +14,7 @@ public sealed partial class PayrollService : IPayrollService
     /// A percentage of the basic is worked out from the payslip's basic lines for
     /// salaried staff, and from the base salary for everyone else.
     /// </summary>
-    public async Task<Result<PayrollRunDto>> AddPayslipLineAsync(
+    public async Task<Result<PayrollRunDto>> AddLineAsync(
         Guid runId, Guid payslipId, AddPayslipLine input, CancellationToken ct)
     {
         if (WholeBusinessOnly() is { } denied)
@@ -55,9 +55,9 @@ public sealed partial class PayrollService : IPayrollService
             .Select(e => new { e.BaseSalary, e.PayType })
             .FirstOrDefaultAsync(ct);
 
-        // Full-time and contract staff take the basic from the payslip's basic lines. Everyone
+        // Monthly (salaried) staff take the basic from the payslip's basic lines. Everyone
         // else takes the base salary. A missing employee gives a basic of zero.
-        var basicPay = employee is not null && employee.PayType is PayType.FullTime or PayType.Contract
+        var basicPay = employee is not null && employee.PayType is PayType.Monthly
             ? slip.Lines.Where(l => IsBasicLine(l.ComponentName)).Sum(l => l.Amount)
             : employee?.BaseSalary ?? 0m;
 
@@ -80,7 +80,7 @@ public sealed partial class PayrollService : IPayrollService
             ComponentName = input.Name.Trim(),
             Type = input.Type,
             Amount = amount,
-            PercentOfBase = input.IsPercentageOfBase && employee?.PayType == PayType.FullTime
+            PercentOfBase = input.IsPercentageOfBase && employee?.PayType == PayType.Monthly
                 ? input.Amount
                 : null,
         });

@@ -8,7 +8,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PayrollService : IPayrollService
 {
-    private async Task<DailyBook> LoadDailyBookAsync(
+    private async Task<DailyBook> DailyBookAsync(
         List<Guid> ids, DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         var book = new DailyBook();

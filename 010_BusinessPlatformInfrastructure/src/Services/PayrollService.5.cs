@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using BusinessPlatform.Application.Accounting;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Configuration;
 using BusinessPlatform.Application.Hr;
 using BusinessPlatform.Application.Notifications;
 using BusinessPlatform.Application.Security;
@@ -11,18 +10,15 @@ using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Hr;
 using BusinessPlatform.Domain.Notifications;
-using BusinessPlatform.Domain.Organization;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Pdf;
-using BusinessPlatform.Infrastructure.Persistence.Seeders;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PayrollService : IPayrollService
 {
-    public async Task<PayrollDeductionsDto> DeductionGlBalanceAsync(CancellationToken ct = default)
+    public async Task<PayrollDeductionsDto> DeductionsAsync(CancellationToken ct)
     {
         // Whenever WholeBusinessOnly returns a value, the caller gets a zero balance and no rows
         // rather than an error.
@@ -36,7 +32,7 @@ public sealed partial class PayrollService : IPayrollService
         // Each payroll deduction posts a recognition entry and its exact offset with the
         // same memo; leaving out the reversal keeps only the recognition and the payout.
         var activity = await _db.JournalEntries.AsNoTracking()
-            .Where(j => (int?)j.SourceDocumentType == (int)AllocationTargetType.PayrollRun && !j.IsReversal)
+            .Where(j => (int?)j.SourceDocumentType == (int)AllocationTargetType.PayrollDeductions && !j.IsReversal)
             .OrderByDescending(j => j.Date).ThenByDescending(j => j.PostedAtUtc).Take(20)
             .Select(j => new { j.Date, j.Memo, Amount = j.Lines.Sum(l => l.Debit) })
             .ToListAsync(ct);
@@ -74,7 +70,7 @@ public sealed partial class PayrollService : IPayrollService
             .SumAsync(l => (decimal?)(l.Credit - l.Debit), ct) ?? 0m;
     }
 
-    public async Task<IReadOnlyList<PayrollRunListItem>> ListRunsAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<PayrollRunListItem>> ListAsync(CancellationToken ct)
     {
         if (WholeBusinessOnly() is not null) return new List<PayrollRunListItem>();
 

@@ -8,7 +8,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class PayrollService : IPayrollService
 {
     // ===== Me-side =====
-    public async Task<IReadOnlyList<MyPayslipDto>> ListMyPayslipsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<MyPayslipDto>> MyPayslipsAsync(CancellationToken ct)
     {
         // The employee record bridges the Aegis login to the HR identity.
         var emp = await _db.Employees.AsNoTracking()
@@ -70,13 +70,13 @@ public sealed partial class PayrollService : IPayrollService
         var byPayslip = lines.GroupBy(l => l.PayslipId).ToDictionary(
             g => g.Key,
             g => (IReadOnlyList<PayslipLineDto>)g.Select(l
-                => new PayslipLineDto(l.Id, l.ComponentName, l.Type, l.Amount)).ToList());
+                => new PayslipLineDto(l.ComponentName, l.Type, l.Amount, l.Id)).ToList());
 
         // Rows keep the newest-period-first order from the query; a payslip with no lines gets an
         // empty list rather than being dropped.
         return rows.Select(r => new MyPayslipDto(r.Id, r.RunId, r.Number, r.PeriodYear, r.PeriodMonth,
             r.Status, r.PaidDate, r.Gross, r.Deduction, r.Net,
-            emp.FullName, emp.Code, emp.Designation, emp.JoinDate,
-            byPayslip.TryGetValue(r.Id, out var payslipLines) ? payslipLines : [])).ToList();
+            byPayslip.TryGetValue(r.Id, out var payslipLines) ? payslipLines : [],
+            emp.FullName, emp.Code, emp.Designation, emp.JoinDate)).ToList();
     }
 }

@@ -13,7 +13,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class PayrollService : IPayrollService
 {
-    public async Task<Result<PayrollRunDto>> PostAsync(Guid id, CancellationToken ct = default)
+    private async Task<Result<PayrollRunDto>> PostCoreAsync(Guid id, CancellationToken ct)
     {
         var wholeBusiness = WholeBusinessOnly();
         if (wholeBusiness.HasValue) return wholeBusiness.Value;
@@ -54,7 +54,7 @@ public sealed partial class PayrollService : IPayrollService
 
         // Pay already recovered against these payslips.
         var recoveredBySlip = await _db.EmployeePayAdjustments.AsNoTracking()
-            .Where(a => a.PayslipId != null && slipIds.Contains(a.PayslipId!.Value) && a.Kind == PayAdjustmentKind.Recovery)
+            .Where(a => a.PayslipId != null && slipIds.Contains(a.PayslipId!.Value) && a.Kind == EmployeePayKind.Deduction)
             .GroupBy(a => a.PayslipId!.Value)
             .Select(g => new { SlipId = g.Key, Amount = g.Sum(a => a.Amount) })
             .ToDictionaryAsync(x => x.SlipId, x => x.Amount, ct);
@@ -67,9 +67,9 @@ public sealed partial class PayrollService : IPayrollService
                       into g
                       select (
                           BranchId: g.Key,
-                          Gross: g.Sum(p => p.Gross - p.FineDeductions - p.PayAdjustmentTotal),
+                          Gross: g.Sum(p => p.Gross),
                           Recovered: g.Sum(p => recoveredBySlip.GetValueOrDefault(p.Id, 0m)),
-                          Deductions: g.Sum(p => p.Deductions),
+                          Deductions: g.Sum(p => p.Deduction),
                           // Net is already net of all adjustments; subtract the recoveries so the
                           // payable reflects what staff are actually owed.
                           Net: g.Sum(p => p.Net - recoveredBySlip.GetValueOrDefault(p.Id, 0m))))
@@ -110,12 +110,12 @@ public sealed partial class PayrollService : IPayrollService
             if (posted.IsFailure) return posted.Error!;
         }
 
-        run.Status = PayrollStatus.Posted;
-        foreach (var slip in run.Payslips) slip.Status = PayrollStatus.Posted;
+        run.Status = PayrollStatus.Approved;
+        foreach (var slip in run.Payslips) slip.Status = PayrollStatus.Approved;
 
         // Repairs run after the statuses change and before the save, so they see this run as
         // posted.
-        var repaired = await RepairLegacyAccrualsAsync(ct);
+        var repaired = await RepairSalaryPayableSettlementAsync(false, ct);
         if (repaired.IsFailure) return repaired.Error!;
 
         // Status changes and legacy repairs are saved together in this single call.

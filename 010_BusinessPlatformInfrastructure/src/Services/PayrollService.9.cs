@@ -30,7 +30,7 @@ public sealed partial class PayrollService : IPayrollService
         // that source, so a rerun skips the run. The query stays deferred and becomes a subquery
         // of the runs query.
         var repairedRuns = _db.JournalEntries
-            .Where(j => j.SourceDocumentType == AllocationTargetType.PayrollRun)
+            .Where(j => j.SourceDocumentType == AllocationTargetType.PayrollReclass)
             .Select(j => j.SourceDocumentId);
 
         // Summing the accrual's own credit to Salary Payable, rather than the run's totals,
@@ -55,7 +55,7 @@ public sealed partial class PayrollService : IPayrollService
         var numbers = creditByNumber.Keys.ToList();
 
         var runs = await _db.PayrollRuns.AsNoTracking()
-            .Where(r => r.Status != PayrollRunStatus.Draft)
+            .Where(r => r.Status != PayrollStatus.Draft)
             .Where(r => numbers.Contains(r.Number))
             .Where(r => !repairedRuns.Contains(r.Id))
             .Select(r => new { r.Id, r.Number, r.TotalNet, Slips = r.Payslips.Select(p => p.Id).ToList() })
@@ -72,7 +72,7 @@ public sealed partial class PayrollService : IPayrollService
 
             var tracked = await _db.EmployeePayAdjustments.AsNoTracking()
                 .Where(a => a.PayslipId != null && run.Slips.Contains(a.PayslipId.Value))
-                .Where(a => a.Kind == AdjustmentKind.SalaryAdjustment)
+                .Where(a => a.Kind == EmployeePayKind.Deduction)
                 .SumAsync(a => (decimal?)a.Amount, ct) ?? 0m;
             // The amount is capped at the gap, e.g. tracked 300 with gap 250 sends 250 to expense
             // and nothing to deductions, while tracked 100 sends 100 and 150.
@@ -94,8 +94,8 @@ public sealed partial class PayrollService : IPayrollService
                         NormalBalance.Credit, ct),
                     0m, gap - untracked, null, "Deductions withheld from salary"));
 
-            var posted = await _journal.PostAsync(today, JournalSource.Other,
-                AllocationTargetType.PayrollRun, run.Id,
+            var posted = await _journal.PostAsync(today, JournalSource.Auto,
+                AllocationTargetType.PayrollReclass, run.Id,
                 $"Payroll deductions reclassified — {run.Number}", lines, ct);
             // Processing stops at the first failure. Journals already posted for earlier runs
             // stay, and a rerun skips those runs.

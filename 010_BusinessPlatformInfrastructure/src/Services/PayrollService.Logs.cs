@@ -1,3 +1,4 @@
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Hr;
 using BusinessPlatform.Domain.Hr;
@@ -11,7 +12,7 @@ public sealed partial class PayrollService
     /// Returns earned bonus per employee id; the dictionary is empty when no target closes in the
     /// month.
     /// </summary>
-    public async Task<Dictionary<Guid, decimal>> SellerBonusEarnedAsync(
+    public async Task<Dictionary<Guid, decimal>> SalesCommissionForPeriodAsync(
         int year, int month, CancellationToken ct = default)
     {
         // Covers the whole calendar month: for year 2024, month 2 the window is 1 Feb to 29 Feb,
@@ -22,7 +23,7 @@ public sealed partial class PayrollService
         // A target is picked by the month its end date falls in, so each target pays out once, in
         // the month it closes.
         var targets = await _db.SalesTargets.AsNoTracking()
-            .Where(t => t.IsActive && t.CommissionMode != CommissionMode.None
+            .Where(t => t.IsActive && t.CommissionMode != SalesCommissionMode.None
                         && t.CommissionPercent > 0
                         && t.EndDate >= periodStart && t.EndDate <= periodEnd)
             .ToListAsync(ct);

@@ -9,8 +9,8 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PayrollService
 {
-    public async Task<Result<PayrollDeductionsDto>> SettleDeductionsAsync(
-        SettlePayrollDeductions input, CancellationToken ct = default)
+    private async Task<Result<PayrollDeductionsDto>> SettleDeductionsCoreAsync(
+        SettlePayrollDeductions input, CancellationToken ct)
     {
         if (WholeBusinessOnly() is { } denial) return denial;
         if (input.ClientRef == Guid.Empty)

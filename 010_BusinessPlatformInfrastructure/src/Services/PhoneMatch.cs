@@ -44,7 +44,7 @@ internal static class PhoneMatch
         IQueryable<Party> q = db.Parties.AsNoTracking()
             .Where(p => p.IsActive && !p.IsSystemWalkIn && p.Phone != null
                         && EF.Functions.Like(p.Phone, tail));
-        if (customersOnly) q = q.Where(p => p.Kind != PartyKind.Supplier);
+        if (customersOnly) q = q.Where(p => p.Kind != PartyKind.Vendor);
         // Ordering by Id before Take keeps the 50 candidates the same from call to call.
         var rows = await q.OrderBy(p => p.Id)
             .Select(p => new { p.Id, p.Name, p.Phone, p.Balance, p.RewardPoints })

@@ -98,8 +98,8 @@ public sealed class PlanService : IPlanService
         // price is used as is.
         plan.PriceYearly = input.YearlyDiscountType switch
         {
-            YearlyDiscountType.Percentage => Math.Round(input.PriceMonthly * 12m * (1m - Math.Clamp(input.YearlyDiscountValue, 0m, 100m) / 100m), 0, MidpointRounding.AwayFromZero),
-            YearlyDiscountType.Amount     => Math.Max(0m, input.PriceMonthly * 12m - Math.Max(0m, input.YearlyDiscountValue)),
+            YearlyDiscountType.Percent => Math.Round(input.PriceMonthly * 12m * (1m - Math.Clamp(input.YearlyDiscountValue, 0m, 100m) / 100m), 0, MidpointRounding.AwayFromZero),
+            YearlyDiscountType.FixedAmount => Math.Max(0m, input.PriceMonthly * 12m - Math.Max(0m, input.YearlyDiscountValue)),
             _                             => input.PriceYearly
         };
         // Optional fields: null keeps the stored value, and a negative price is stored as 0.

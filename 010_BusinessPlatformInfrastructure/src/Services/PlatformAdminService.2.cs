@@ -5,7 +5,6 @@ using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Subscriptions;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Notifications.Pipeline;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

@@ -1,5 +1,4 @@
 using BusinessPlatform.Application.Subscriptions;
-using BusinessPlatform.Application.Subscriptions.Lifecycle;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Purchases;

@@ -1,6 +1,3 @@
-using BusinessPlatform.Application.Contacts;
-using BusinessPlatform.Application.Common.Observability;
-using BusinessPlatform.Application.Features;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Entities;

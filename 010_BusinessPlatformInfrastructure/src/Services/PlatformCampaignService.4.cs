@@ -3,7 +3,6 @@ using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Messaging;
 using BusinessPlatform.Domain.Messaging;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Sms.Services;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

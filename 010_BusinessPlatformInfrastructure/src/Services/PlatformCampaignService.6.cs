@@ -1,4 +1,3 @@
-using BusinessPlatform.Application.Interfaces;
 using BusinessPlatform.Application.Messaging;
 using BusinessPlatform.Domain.Accounts;
 using BusinessPlatform.Domain.Enums;
@@ -6,7 +5,6 @@ using BusinessPlatform.Domain.Marketing;
 using BusinessPlatform.Domain.Notifications;
 using BusinessPlatform.Domain.Subscriptions;
 using BusinessPlatform.Domain.Tenancy;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

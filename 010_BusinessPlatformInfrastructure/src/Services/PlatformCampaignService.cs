@@ -1,9 +1,6 @@
 using System.Text.Json;
-using BusinessPlatform.Application.BusinessProfiles;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Messaging;
-using BusinessPlatform.Application.Metrics;
-using BusinessPlatform.Domain.Identity;
 using BusinessPlatform.Domain.Messaging;
 using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Infrastructure.Persistence;

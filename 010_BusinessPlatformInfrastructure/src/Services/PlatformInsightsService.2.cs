@@ -1,9 +1,6 @@
-using BusinessPlatform.Application.Common.Interfaces;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Identity;
 using BusinessPlatform.Domain.Subscriptions;
-using BusinessPlatform.Infrastructure.Identity;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 

@@ -1,8 +1,6 @@
 using BusinessPlatform.Application.Subscriptions;
-using BusinessPlatform.Domain.Analytics;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Identity;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Marketing;
 using BusinessPlatform.Domain.Subscriptions;

@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore;
 
 using Npgsql;
 
-using IdentityRole = BusinessPlatform.Domain.Identity.ApplicationRole;
-using IdentityUser = BusinessPlatform.Domain.Identity.ApplicationUser;
 
 namespace BusinessPlatform.Infrastructure.Services;
 

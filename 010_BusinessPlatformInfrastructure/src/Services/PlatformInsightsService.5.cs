@@ -5,7 +5,6 @@ using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Domain.Tenancy;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

@@ -2,7 +2,6 @@ using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Subscriptions;
-using BusinessPlatform.Infrastructure.ExtensionUse;
 using BusinessPlatformDbContextIntegration.PlatformDbContext.Data;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,5 +1,4 @@
 using BusinessPlatform.Application.Subscriptions;
-using BusinessPlatform.Domain.Content;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Subscriptions;
 using BusinessPlatform.Infrastructure.Persistence;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using BusinessPlatform.Application.Access;
 using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Hr;
@@ -16,7 +15,6 @@ using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Domain.Tenancy;
-using BusinessPlatform.Infrastructure.Extensions;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

@@ -3,7 +3,6 @@ using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Messaging;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Identity;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Domain.Subscriptions;
 using BusinessPlatform.Infrastructure.Persistence;

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using BusinessPlatform.Application.Auth;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Messaging;
 using BusinessPlatform.Domain.Enums;

@@ -4,7 +4,6 @@ using BusinessPlatform.Domain.Accounts;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Messaging;
 using BusinessPlatform.Domain.Tenancy;
-using BusinessPlatform.Domain.Tickets;
 using BusinessPlatform.Infrastructure.Persistence;
 using Lib.Net.Http.WebPush;
 using Microsoft.EntityFrameworkCore;

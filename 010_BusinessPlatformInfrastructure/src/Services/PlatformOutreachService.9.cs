@@ -1,11 +1,8 @@
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Identity;
 using BusinessPlatform.Application.Messaging;
 using BusinessPlatform.Domain.Accounts;
-using BusinessPlatform.Domain.Documents;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Messaging;
-using BusinessPlatform.Domain.Profile;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

@@ -2,7 +2,6 @@ using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

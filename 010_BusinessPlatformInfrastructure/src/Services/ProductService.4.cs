@@ -2,13 +2,11 @@ using System.Linq;
 using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Inventory;
-using BusinessPlatform.Application.Purchasing;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Tenancy;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Storage;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

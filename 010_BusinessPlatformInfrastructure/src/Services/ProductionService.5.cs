@@ -5,10 +5,8 @@ using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Inventory;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Persistence.Postgres;
 using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Domain.Branches;
-using BusinessPlatform.Application.Printing;
 
 namespace BusinessPlatform.Infrastructure.Services;
 

@@ -4,10 +4,8 @@ using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
-using BusinessPlatform.Domain.Ledger;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Purchases;
-using BusinessPlatform.Domain.Taxation;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 

@@ -6,7 +6,6 @@ using BusinessPlatform.Application.Planning;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Finance;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Planning;
 using BusinessPlatform.Domain.Sales;

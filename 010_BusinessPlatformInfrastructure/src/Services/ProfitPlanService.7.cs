@@ -1,12 +1,9 @@
-using BusinessPlatform.Application.Auth;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Payments;
 using BusinessPlatform.Application.Planning;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Operations;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Planning;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

@@ -1,16 +1,10 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Payments.Abstractions;
 using BusinessPlatform.Application.Public;
 using BusinessPlatform.Application.Services;
-using BusinessPlatform.Domain.Backoffice;
 using BusinessPlatform.Domain.Catalog;
-using BusinessPlatform.Domain.Customers;
-using BusinessPlatform.Domain.Delivery;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Orders;
-using BusinessPlatform.Infrastructure.Extensions;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,18 +1,13 @@
 using System.Security.Cryptography;
-using BusinessPlatform.Application.Audit;
-using BusinessPlatform.Application.Auth;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Public;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Notifications;
-using BusinessPlatform.Domain.Platform;
 using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Infrastructure.Catalog;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Postal;
 using BusinessPlatform.Infrastructure.Tenancy;
 using BusinessPlatform.Sms;
 

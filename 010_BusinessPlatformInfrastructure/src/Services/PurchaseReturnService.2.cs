@@ -1,6 +1,5 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Documents;
 using BusinessPlatform.Application.Parties;
 using BusinessPlatform.Application.Purchases;
 using BusinessPlatform.Domain.Enums;

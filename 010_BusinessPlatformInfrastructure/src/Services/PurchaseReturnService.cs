@@ -1,7 +1,6 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Financial;
 using BusinessPlatform.Application.Purchases;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Tenancy;

@@ -1,11 +1,8 @@
 using System.Text.Json;
 using System.Text.Encodings.Web;
 using BusinessPlatform.Application.Abstractions;
-using BusinessPlatform.Application.Auth;
-using BusinessPlatform.Application.Banking;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Interfaces;
 using BusinessPlatform.Application.Inventory;
 using BusinessPlatform.Application.Parties;
 using BusinessPlatform.Application.Purchases;

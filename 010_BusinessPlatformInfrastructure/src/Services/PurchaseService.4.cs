@@ -1,7 +1,6 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Purchases;
-using BusinessPlatform.Application.TenantSettings;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;

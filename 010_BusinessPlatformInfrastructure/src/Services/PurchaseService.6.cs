@@ -1,22 +1,13 @@
 using System.Linq.Expressions;
 using System.Security.Claims;
-using BusinessPlatform.Application.Auditing;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Application.Purchases;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Application.Licensing;
-using BusinessPlatform.Application.Operations;
-using BusinessPlatform.Application.Warehousing;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Finance;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Domain.Sales;
-using AccountHead = BusinessPlatform.Domain.Enums.AccountHead;
-using FinanceOptions = BusinessPlatform.Application.Finance.FinanceOptions;
-using BusinessPlatform.Domain.Stock;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Platform.Tenancy;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 

@@ -18,7 +18,6 @@ using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Infrastructure.Persistence;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Application.Users;
 using Microsoft.Extensions.Caching.Memory;
 using Error = BusinessPlatform.Application.Common.Error;
 

@@ -1,7 +1,6 @@
 using BusinessPlatform.Application.Purchases;
 using BusinessPlatform.Application.Accounting;
 using BusinessPlatform.Application.Branches;
-using BusinessPlatform.Application.Localization;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;

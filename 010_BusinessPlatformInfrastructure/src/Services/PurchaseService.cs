@@ -6,10 +6,8 @@ using BusinessPlatform.Application.Purchases;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Application.Tenancy;
-using BusinessPlatform.Domain.Purchasing;
 using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Application.Branches;
-using BusinessPlatform.Application.Workflow;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Infrastructure.Persistence;
 

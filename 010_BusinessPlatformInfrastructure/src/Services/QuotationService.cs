@@ -113,7 +113,7 @@ public sealed class QuotationService : IQuotationService
             PartyId = party.Id,
             Date = input.Date,
             ValidUntil = input.ValidUntil,
-            Status = DocumentStatus.Open,
+            Status = DocumentStatus.Draft,
             SalesPersonId = quoter.Value,
             Notes = input.Notes,
             StorefrontOrderId = input.StorefrontOrderId,
@@ -153,8 +153,8 @@ public sealed class QuotationService : IQuotationService
 
         var quote = await _db.Quotations.Include(q => q.Lines).Include(q => q.Charges).FirstOrDefaultAsync(q => q.Id == id, ct);
         if (quote is null) return Error.NotFound("Quotation not found.");
-        // Only an Open quotation is rebuilt; a Closed one keeps the lines it was billed from.
-        if (quote.Status != DocumentStatus.Open)
+        // Only a Draft quotation is rebuilt; a Confirmed one keeps the lines it was billed from.
+        if (quote.Status != DocumentStatus.Draft)
             return Error.Conflict("This quotation has already been converted or cancelled — it can no longer be edited.");
 
         var party = input.PartyId is { } pid
@@ -318,7 +318,7 @@ public sealed class QuotationService : IQuotationService
             .Include(q => q.Lines).Include(q => q.Charges)
             .FirstOrDefaultAsync(q => q.Id == id, ct);
         if (quote is null) return Error.NotFound("Quotation not found.");
-        if (quote.Status != DocumentStatus.Open)
+        if (quote.Status != DocumentStatus.Draft)
             return Error.Conflict("This quotation has already been converted or cancelled.");
 
         // Without a date of its own the invoice is dated on the business day.
@@ -459,7 +459,7 @@ public sealed class QuotationService : IQuotationService
             // A cancelled order is left as it is; the invoice is still created.
             if (order is not null && order.Status != StorefrontOrderStatus.Cancelled)
             {
-                order.Status = StorefrontOrderStatus.Fulfilled;
+                order.Status = StorefrontOrderStatus.Completed;
                 order.SalesInvoiceId = invoice.Value.Id;
                 // The order total follows the invoice, which can differ from the quote when the
                 // total change was accepted or a coupon changed it.
@@ -469,7 +469,7 @@ public sealed class QuotationService : IQuotationService
         }
 
         // Only after the invoice posts: the quotation stops existing as an editable quote.
-        quote.Status = DocumentStatus.Closed;
+        quote.Status = DocumentStatus.Confirmed;
         await _db.SaveChangesAsync(ct);
         return invoice;
     }

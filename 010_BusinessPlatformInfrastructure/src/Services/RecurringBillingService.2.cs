@@ -6,6 +6,8 @@ using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Application.Billing;
 using BusinessPlatform.Sms;
+using BusinessPlatform.Application.Import;
+using BusinessPlatform.Infrastructure.Persistence;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -25,7 +27,7 @@ public sealed partial class RecurringBillingService : IRecurringBillingService
         // Loaded once so every row is matched in memory. Walk-in, inactive and supplier parties
         // can never be matched.
         var parties = await _db.Parties.AsNoTracking()
-            .Where(p => !p.IsSystemWalkIn && p.IsActive && p.Kind != PartyKind.Supplier)
+            .Where(p => !p.IsSystemWalkIn && p.IsActive && p.Kind != PartyKind.Vendor)
             .Select(p => new { p.Id, p.Name, p.Phone }).ToListAsync(ct);
         var products = await _db.Products.AsNoTracking()
             .Select(p => new { p.Id, p.Name, p.Sku }).ToListAsync(ct);
@@ -117,4 +119,60 @@ public sealed partial class RecurringBillingService : IRecurringBillingService
         }
         return Result.Success(checkedRows);
     }
+
+    /// <summary>One checked import row: the matched party and item, or the reason it is skipped.</summary>
+    public sealed record CheckedRow(int Row, Guid PartyId, Guid ProductId, decimal Qty, decimal Rate,
+        RecurrenceInterval Interval, DateOnly StartDate, string? Notes, string? Error);
+
+    /// <summary>A blank interval means monthly; otherwise one of the four names.</summary>
+    private static bool TryInterval(string? raw, out RecurrenceInterval interval)
+    {
+        interval = RecurrenceInterval.Monthly;
+        switch ((raw ?? "").Trim().ToLowerInvariant())
+        {
+            case "": case "monthly": return true;
+            case "weekly": interval = RecurrenceInterval.Weekly; return true;
+            case "quarterly": interval = RecurrenceInterval.Quarterly; return true;
+            case "yearly": interval = RecurrenceInterval.Yearly; return true;
+            default: return false;
+        }
+    }
+
+    public async Task<Result<ImportResult>> PreviewImportAsync(IReadOnlyList<ImportRecurringRow> rows, CancellationToken ct)
+    {
+        var feature = await EnsureFeatureAsync(ct);
+        if (feature.IsFailure) return feature.Error;
+        var checkedRows = await CheckImportAsync(rows, ct);
+        if (checkedRows.IsFailure) return checkedRows.Error;
+        return Summary(checkedRows.Value, checkedRows.Value.Count(r => r.Error is null));
+    }
+
+    public Task<Result<ImportResult>> ImportAsync(IReadOnlyList<ImportRecurringRow> rows, CancellationToken ct) =>
+        UnitOfWork.InTransactionAsync(_db, async token =>
+        {
+            var feature = await EnsureFeatureAsync(token);
+            if (feature.IsFailure) return Result.Failure<ImportResult>(feature.Error);
+            var checkedRows = await CheckImportAsync(rows, token);
+            if (checkedRows.IsFailure) return Result.Failure<ImportResult>(checkedRows.Error);
+
+            var imported = 0;
+            foreach (var row in checkedRows.Value.Where(r => r.Error is null))
+            {
+                var (startDate, next, anchor) = PlanCycle(row.StartDate, null, true);
+                _db.RecurringInvoices.Add(new RecurringInvoice
+                {
+                    Number = await _numbering.NextAsync("REC", row.StartDate, token),
+                    PartyId = row.PartyId, ProductId = row.ProductId, Qty = row.Qty, Rate = row.Rate,
+                    Interval = row.Interval, StartDate = startDate, NextRunDate = next, CycleAnchor = anchor,
+                    Status = RecurringStatus.Active, Notes = row.Notes,
+                });
+                imported++;
+            }
+            await _db.SaveChangesAsync(token);
+            return Result.Success(Summary(checkedRows.Value, imported));
+        }, ct);
+
+    private static ImportResult Summary(List<CheckedRow> rows, int imported) =>
+        new(imported, rows.Count(r => r.Error is not null),
+            rows.Where(r => r.Error is not null).Select(r => new ImportRowError(r.Row, r.Error!)).ToList());
 }

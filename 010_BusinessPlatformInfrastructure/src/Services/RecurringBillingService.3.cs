@@ -2,6 +2,7 @@ using BusinessPlatform.Application.Billing;
 using BusinessPlatform.Domain.Billing;
 using BusinessPlatform.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
+using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -26,7 +27,7 @@ public sealed partial class RecurringBillingService : BusinessPlatform.Applicati
         // per invoice is GrandTotal minus payments, reward redemptions and settled returns; for
         // example 100 - 60 - 10 - 5 leaves 25 owed.
         var dues = (await _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.RecurringInvoiceId != null && i.Status != SalesInvoiceStatus.Cancelled)
+            .Where(i => i.RecurringInvoiceId != null && i.Status != DocumentStatus.Cancelled)
             .GroupBy(i => i.RecurringInvoiceId!.Value)
             .Select(g => new
             {
@@ -38,10 +39,18 @@ public sealed partial class RecurringBillingService : BusinessPlatform.Applicati
             .ToListAsync(ct)).ToDictionary(x => x.PlanId);
 
         // A plan with no billable invoices reports zero billed, zero due and no unpaid invoices.
-        return rows.Select(r => new RecurringDto(
-            r.Id, r.PartyId, parties.GetValueOrDefault(r.PartyId, ""), r.ProductId, products.GetValueOrDefault(r.ProductId, ""),
-            r.Frequency.ToString(), r.Quantity, r.PeriodQuantity, r.UnitLabel, r.IntervalDays, r.CommissionPercent,
-            r.StartDate, r.EndDate, r.NextRunDate, r.Notes, r.IsActive,
-            dues.TryGetValue(r.Id, out var d) ? d.Billed : 0, dues.TryGetValue(r.Id, out var d2) ? d2.Due : 0, dues.TryGetValue(r.Id, out var d3) ? d3.UnpaidCount : 0)).ToList();
+        return rows.Select(r =>
+        {
+            var d = dues.GetValueOrDefault(r.Id);
+            return new RecurringDto(
+                r.Id, r.Number, r.PartyId, parties.GetValueOrDefault(r.PartyId, ""), r.ProductId, products.GetValueOrDefault(r.ProductId, ""),
+                r.Qty, r.Rate, Math.Round(r.Qty * r.Rate, 2, MidpointRounding.AwayFromZero),
+                r.Interval, r.StartDate, r.NextRunDate, r.Status, r.GeneratedCount, r.LastRunDate, r.Notes,
+                d?.Billed ?? 0m, d?.Due ?? 0m, d?.UnpaidCount ?? 0,
+                r.BackBillUntil, 0, r.LastError, r.IntervalCount, r.BillOnDay, r.ProrateFirstBill,
+                r.CycleAnchor is { } anchor && r.GeneratedCount == 0
+                    ? PartPeriodAmount(r.Qty, r.Rate, r.StartDate, anchor, r.Interval, r.IntervalCount) : null,
+                r.CycleAnchor);
+        }).ToList();
     }
 }

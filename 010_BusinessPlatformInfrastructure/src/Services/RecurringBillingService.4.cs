@@ -5,7 +5,6 @@ using BusinessPlatform.Domain.Billing;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Procurement;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -46,7 +45,7 @@ public sealed partial class RecurringBillingService : IRecurringBillingService
         if (lockedUpTo is { } lockDate && date <= lockDate)
         {
             var existing = await _db.SalesInvoices.AsNoTracking()
-                .Where(x => x.RecurringInvoiceId == plan.Id && x.Status != SalesInvoiceStatus.Cancelled
+                .Where(x => x.RecurringInvoiceId == plan.Id && x.Status != DocumentStatus.Cancelled
                             && x.Date > lockDate)
                 .Select(x => x.Date).ToListAsync(ct);
             // Only bills dated after the lock matter, since the search starts the day after it.
@@ -67,7 +66,7 @@ public sealed partial class RecurringBillingService : IRecurringBillingService
         }
 
         // Created on credit and linked to the plan through plan.Id.
-        var dto = new CreateSalesInvoice(plan.PartyId, null, billDate, SaleType.OnCredit,
+        var dto = new CreateSalesInvoice(plan.PartyId, null, billDate, SaleType.Credit,
             new[] { line }, null, 0m, 0m, note, null, null, null, null, null, 0m, 0m, null, 0m,
             false, null, default(PaymentMethod), plan.Id, null, null, null, null, null, null, null,
             false, 0m, false, false, false, null, null, null, null, null, null);

@@ -1,9 +1,5 @@
 using BusinessPlatform.Application.Billing;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Common.Validation;
-using BusinessPlatform.Application.Documents;
-using BusinessPlatform.Application.Interfaces;
-using BusinessPlatform.Application.System;
 using BusinessPlatform.Domain.Billing;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
@@ -22,7 +18,7 @@ public sealed partial class RecurringBillingService : IRecurringBillingService
     /// </summary>
     private enum PeriodOutcome { NothingDue, Billed, AlreadyBilled }
 
-    public async Task<Result<RecurringDto>> EditAsync(Guid id, UpdateRecurring input, CancellationToken ct = default)
+    private async Task<Result<RecurringDto>> UpdateCoreAsync(Guid id, UpdateRecurring input, CancellationToken ct)
     {
         var gate = await EnsureFeatureAsync(ct);
         if (gate.IsFailure) return (Error)gate.Error;
@@ -43,8 +39,8 @@ public sealed partial class RecurringBillingService : IRecurringBillingService
 
         var plan = await _db.RecurringInvoices.FirstOrDefaultAsync(r => r.Id == id, ct);
         if (plan is null) return Error.NotFound("Plan not found.");
-        // Plans with Terminated status are refused before any field is touched.
-        if (plan.Status == RecurringStatus.Terminated)
+        // Plans with Cancelled status are refused before any field is touched.
+        if (plan.Status == RecurringStatus.Cancelled)
             return Error.Conflict("A cancelled plan can't be edited.");
 
         if (!await _db.Products.AnyAsync(p => p.Id == input.ProductId, ct))
@@ -60,16 +56,16 @@ public sealed partial class RecurringBillingService : IRecurringBillingService
         {
             // The period the new date falls in, under the interval the user may have
             // chosen alongside it.
-            var (from, to) = input.Interval == RecurrenceInterval.Week
+            var (from, to) = input.Interval == RecurrenceInterval.Weekly
                 ? (input.NextRunDate.AddDays(-6), input.NextRunDate.AddDays(6))
                 : (new DateOnly(input.NextRunDate.Year, input.NextRunDate.Month, 1),
                     new DateOnly(input.NextRunDate.Year, input.NextRunDate.Month, DateTime.DaysInMonth(input.NextRunDate.Year, input.NextRunDate.Month)));
 
-            // Bills with Deleted status do not count, so their period can be billed again. The
+            // Bills with Cancelled status do not count, so their period can be billed again. The
             // earliest bill in the period is named in the message.
             var taken = await _db.SalesInvoices.AsNoTracking()
                 .Where(i => i.RecurringInvoiceId == plan.Id &&
-                            i.Status != DocumentStatus.Deleted &&
+                            i.Status != DocumentStatus.Cancelled &&
                             i.Date >= from && i.Date <= to)
                 .OrderBy(i => i.Date)
                 .Select(i => (DateOnly?)i.Date)

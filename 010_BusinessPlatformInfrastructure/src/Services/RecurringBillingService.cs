@@ -3,7 +3,6 @@ using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Subscriptions;
-using BusinessPlatform.Application.Tax;
 using BusinessPlatform.Application.Notifications;
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Domain.Billing;
@@ -92,7 +91,7 @@ public sealed partial class RecurringBillingService : AppBilling.IRecurringBilli
     {
         RecurrenceInterval.Quarterly => 3,
         RecurrenceInterval.Yearly => 12,
-        RecurrenceInterval.EveryMonths => count is >= 2 and <= 12 ? count.Value : 1,
+        RecurrenceInterval.EveryNMonths => count is >= 2 and <= 12 ? count.Value : 1,
         _ => 1,
     };
 
@@ -144,7 +143,7 @@ public sealed partial class RecurringBillingService : AppBilling.IRecurringBilli
 
     private static Result<(int? Count, int? Day)> CheckCycle(RecurrenceInterval interval, int? count, int? day)
     {
-        if (interval == RecurrenceInterval.EveryMonths)
+        if (interval == RecurrenceInterval.EveryNMonths)
         {
             // A count is required only for EveryMonths. Every other interval drops whatever count
             // was sent.
@@ -162,26 +161,6 @@ public sealed partial class RecurringBillingService : AppBilling.IRecurringBilli
         return Result.Success<(int? Count, int? Day)>((count, day));
     }
 
-    public async Task<IReadOnlyList<AppBilling.RecurringDto>> ListAsync(CancellationToken ct)
-    {
-        var plans = await _db.RecurringInvoices.AsNoTracking().OrderByDescending(r => r.CreatedAtUtc).ToListAsync(ct);
-        if (plans.Count == 0) return [];
-
-        // Names are fetched in one query for all plan products, and a plan whose product or party
-        // is gone shows a null name.
-        var products = await _db.Products.AsNoTracking()
-            .Where(p => plans.Select(r => r.ProductId).Contains(p.Id))
-            .Select(p => new { p.Id, p.Name }).ToDictionaryAsync(p => p.Id, p => p.Name, ct);
-
-        var parties = await _db.Parties.AsNoTracking()
-            .Where(p => plans.Select(r => r.PartyId).Contains(p.Id))
-            .Select(p => new { p.Id, p.Name, p.Type }).ToDictionaryAsync(p => p.Id, ct);
-
-        // Balances are loaded for every person account at once and matched to each plan by party.
-        var balances = await AccountBalances.ForAllAsync(_db, AccountKind.Person, ct: ct);
-        return plans.Select(r => new AppBilling.RecurringDto(r.Id, r.Number, r.PartyId, parties.GetValueOrDefault(r.PartyId)?.Name, parties.GetValueOrDefault(r.PartyId)?.Type, r.ProductId, products.GetValueOrDefault(r.ProductId), r.Qty, r.Rate, r.Interval, r.IntervalCount, r.BillOnDay, r.ProrateFirstBill, r.Status, r.StartDate, r.NextRunDate, r.LastRunDate, r.EndDate, r.OccurrencesDone, r.OccurrenceLimit, r.LastInvoiceId, r.LastError, balances.GetValueOrDefault(r.PartyId))).ToList();
-    }
-
     public async Task<int> DueCountAsync(CancellationToken ct)
     {
         var (today, _) = await BusinessClock.TodayAsync(_db, ct);
@@ -190,18 +169,13 @@ public sealed partial class RecurringBillingService : AppBilling.IRecurringBilli
     }
 
     /// <summary>
-    /// Same rows as plans that are due, but one per person instead of one per
-    /// plan - the reminder side wants to know who owes you, not which of their
-    /// two plans. A member on both gets the later date and the sum of what
-    /// they owe on it.
+    /// The plans that are due within the window, one row per plan, with the member to remind.
     /// </summary>
     public async Task<PagedResult<AppBilling.MemberDueRow>> MembersDueAsync(int days, PageRequest page, CancellationToken ct)
     {
         var rows = await GroupedAsync(days, ct);
-        // With no page size and no limit the whole list is returned. Paging happens in memory over
-        // the grouped rows, and the total is the number of members.
-        var take = page.PageSize ?? page.Limit ?? int.MaxValue;
-        return new PagedResult<AppBilling.MemberDueRow>(rows.Skip(page.Offset).Take(take).ToList(), rows.Count, null, null);
+        // Paging happens in memory over the rows, and the total is the number of rows.
+        return new PagedResult<AppBilling.MemberDueRow>(rows.Skip(page.Skip).Take(page.NormalizedSize).ToList(), rows.Count, page.NormalizedPage, page.NormalizedSize);
     }
 
     /// <summary>How many active plans come due within the window.</summary>
@@ -210,8 +184,8 @@ public sealed partial class RecurringBillingService : AppBilling.IRecurringBilli
         var (today, _) = await BusinessClock.TodayAsync(_db, ct);
         // The window is clamped to 0 to 365 days, so a negative value means due today or earlier.
         var until = today.AddDays(Math.Clamp(days, 0, MaxMemberWindowDays));
-        // This counts plans, not members, and does not leave out the walk-in party. It can
-        // therefore differ from the total of MembersDueAsync.
+        // This does not leave out the walk-in party, so it can differ from the total of
+        // MembersDueAsync.
         return await _db.RecurringInvoices.AsNoTracking()
             .CountAsync(r => r.Status == RecurringStatus.Active && r.NextRunDate <= until, ct);
     }
@@ -221,10 +195,10 @@ public sealed partial class RecurringBillingService : AppBilling.IRecurringBilli
         var (today, _) = await BusinessClock.TodayAsync(_db, ct);
         var until = today.AddDays(Math.Clamp(days, 0, MaxMemberWindowDays));
 
-        // Grouped in memory: one person can hold several plans.
+        // One row per due plan: the reminder is sent per plan.
         var rows = await _db.RecurringInvoices.AsNoTracking()
             .Where(r => r.Status == RecurringStatus.Active && r.NextRunDate <= until)
-            .Select(r => new { r.PartyId, Date = r.NextRunDate, Bill = r.Qty * r.Rate })
+            .Select(r => new { r.Id, r.Number, r.PartyId, r.ProductId, r.NextRunDate, r.Status, r.LastReminderOn, Bill = r.Qty * r.Rate })
             .ToListAsync(ct);
 
         // The walk-in party is left out on purpose: it has no real mobile
@@ -235,20 +209,22 @@ public sealed partial class RecurringBillingService : AppBilling.IRecurringBilli
             .ToDictionaryAsync(p => p.Id, ct);
         // If none of the due plans belongs to a messageable party, the result is an empty list.
         if (parties.Count == 0) return [];
+        var products = await _db.Products.AsNoTracking()
+            .Where(p => rows.Select(r => r.ProductId).Contains(p.Id))
+            .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
 
         return rows
             .Where(r => parties.ContainsKey(r.PartyId))
-            .GroupBy(r => r.PartyId)
-            .Select(g =>
+            .Select(r =>
             {
-                var p = parties[g.Key];
-                return new AppBilling.MemberDueRow(p.Id, p.Name,
-                    BusinessPlatform.Sms.MemberCodes.For(p.Id).Code,
-                    BusinessPlatform.Sms.Msisdn.Normalize(p.Phone, "880"),
-                    g.Max(x => x.Date),
-                    g.Sum(x => x.Bill));
+                var p = parties[r.PartyId];
+                return new AppBilling.MemberDueRow(r.Id, r.Number, p.Id, p.Name,
+                    BusinessPlatform.Sms.Msisdn.Normalize(p.Phone, "880"), products.GetValueOrDefault(r.ProductId),
+                    Math.Round(r.Bill, 2, MidpointRounding.AwayFromZero), r.NextRunDate,
+                    r.NextRunDate.DayNumber - today.DayNumber, r.NextRunDate < today, r.Status,
+                    r.LastReminderOn == today);
             })
-            .OrderBy(r => r.Name)
+            .OrderBy(r => r.PartyName).ThenBy(r => r.NextRunDate)
             .ToList();
     }
 
@@ -301,7 +277,7 @@ public sealed partial class RecurringBillingService : AppBilling.IRecurringBilli
         try
         {
             sent = await _notifications.SendBulkBodyAsync(
-                NotificationChannel.WhatsApp, NotificationKind.PaymentReminder,
+                NotificationChannel.WhatsApp, NotificationKind.Transactional,
                 "প্রিয় {{name}}, আপনার {{plan}} এর ৳{{amount}} বিল {{date}} তারিখে প্রযোজ্য। অনুগ্রহ করে পরিশোধ করুন। {{shop}}",
                 new[] { party.Id }, tokens, ct);
         }

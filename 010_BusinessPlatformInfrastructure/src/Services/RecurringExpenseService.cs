@@ -42,19 +42,19 @@ public sealed class RecurringExpenseService : IRecurringExpenseService
     public async Task<IReadOnlyList<RecurringExpenseDto>> ListAsync(CancellationToken ct)
     {
         var (today, _) = await BusinessClock.TodayAsync(_db, ct);
-        var scope = await _branch.CurrentAsync(ct);
+        var scope = await _branch.GetAsync(ct);
         var q = _db.RecurringExpenses.AsNoTracking();
-        if (!scope.IsUnrestricted)
+        if (scope.FilterBranchId is Guid only)
         {
             // Query filters are skipped so rows without their own branch are still scoped by their
             // account's branch, even when the account itself is filtered out.
             var accounts = _db.FinancialAccounts.IgnoreQueryFilters().AsNoTracking();
             q = q.Where(r =>
-                (r.BranchId != null && scope.Branches!.Contains(r.BranchId!.Value))
+                (r.BranchId != null && r.BranchId == only)
                 || (r.BranchId == null
                     && accounts.Where(a => a.Id == r.FinancialAccountId)
                                .Select(a => a.BranchId)
-                               .Any(b => b != null && scope.Branches!.Contains(b!.Value))));
+                               .Any(b => b == only)));
         }
         var rows = await (
             from r in q
@@ -316,7 +316,7 @@ public sealed class RecurringExpenseService : IRecurringExpenseService
                 return Error.Validation("That branch was not found.");
             if (await _branch.GuardDocumentAsync(branch, ct) is { } branchDenied) return branchDenied;
         }
-        return (start, end);
+        return Result.Success<(DateOnly Start, DateOnly? End)>((start, end));
     }
 
     static void Apply(RecurringExpense row, SaveRecurringExpense input, DateOnly start, DateOnly? end)

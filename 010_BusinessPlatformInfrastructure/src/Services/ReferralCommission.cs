@@ -2,6 +2,7 @@ using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Domain.Services;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
+using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -38,7 +39,7 @@ internal static class ReferralCommission
             .Where(l => l.ServiceProviderId != null
                      && l.CommissionAmount > 0
                      && (only == null || l.ServiceProviderId == only)
-                     && db.SalesInvoices.Any(i => i.Id == l.SalesInvoiceId && i.Status != SalesStatus.Cancelled))
+                     && db.SalesInvoices.Any(i => i.Id == l.SalesInvoiceId && i.Status != DocumentStatus.Cancelled))
             .GroupBy(l => l.ServiceProviderId)
             .Select(g => new { ProviderId = g.Key!.Value, Amount = g.Sum(x => x.CommissionAmount) })
             .ToListAsync(ct);
@@ -49,7 +50,7 @@ internal static class ReferralCommission
             .Where(l => l.ReferrerId != null
                      && l.ReferrerCommission > 0
                      && (only == null || l.ReferrerId == only)
-                     && db.SalesInvoices.Any(i => i.Id == l.SalesInvoiceId && i.Status != SalesStatus.Cancelled))
+                     && db.SalesInvoices.Any(i => i.Id == l.SalesInvoiceId && i.Status != DocumentStatus.Cancelled))
             .GroupBy(l => l.ReferrerId)
             .Select(g => new { ProviderId = g.Key!.Value, Amount = g.Sum(x => x.ReferrerCommission) })
             .ToListAsync(ct);

@@ -17,16 +17,16 @@ public sealed class ReminderService : IReminderService
     // Open first (oldest date first), then the rest, newest date first.
     public async Task<IReadOnlyList<ReminderDto>> ListAsync(CancellationToken ct) =>
         await _db.CustomReminders.AsNoTracking()
-            .OrderBy(r => r.Status)                       // Open(0) sorts first
-            .ThenBy(r => r.Status == ReminderStatus.Open ? r.RemindOn : DateOnly.MinValue)
-            .ThenByDescending(r => r.Status == ReminderStatus.Open ? DateOnly.MinValue : r.RemindOn)
+            .OrderBy(r => r.Status)                       // Pending(0) sorts first
+            .ThenBy(r => r.Status == ReminderStatus.Pending ? r.RemindOn : DateOnly.MinValue)
+            .ThenByDescending(r => r.Status == ReminderStatus.Pending ? DateOnly.MinValue : r.RemindOn)
             .Take(MaxRows)
             .Select(r => new ReminderDto(
                 r.Id, r.Title, r.Note, r.PartyId,
                 // No Party navigation here — the name is read from PartiesForDocuments.
                 r.PartyId == null ? null : _db.PartiesForDocuments.Where(p => p.Id == r.PartyId).Select(p => p.Name).FirstOrDefault(),
                 r.RemindOn,
-                r.Status == ReminderStatus.Done,
+                r.Status == ReminderStatus.Sent,
                 r.SentAtUtc,
                 r.SalesInvoiceLineId != null))
             .ToListAsync(ct);
@@ -34,7 +34,7 @@ public sealed class ReminderService : IReminderService
     // For one customer/account's page — their open reminders, soonest first.
     public async Task<IReadOnlyList<ReminderDto>> ListForPartyAsync(Guid partyId, CancellationToken ct) =>
         await _db.CustomReminders.AsNoTracking()
-            .Where(r => r.PartyId == partyId && r.Status == ReminderStatus.Open)
+            .Where(r => r.PartyId == partyId && r.Status == ReminderStatus.Pending)
             .OrderBy(r => r.RemindOn)
             .Take(50)
             .Select(r => new ReminderDto(

@@ -1,7 +1,7 @@
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Expenses;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Purchases;
@@ -17,16 +17,17 @@ public sealed partial class ReportService : IReportService
     /// The receivables flag picks the ledger: true gives "AR" from sales invoices plus agent dues,
     /// and false gives "AP" from purchases.
     /// </summary>
-    private async Task<AgeingReport> AgeingAsync(bool receivables, DateOnly asOf, CancellationToken ct)
+    public async Task<AgeingReport> AgeingAsync(bool receivables, DateOnly asOf, CancellationToken ct)
     {
         var today = (await BusinessClock.TodayAsync(_db, ct)).Item1;
         // A past as-of is rebuilt from history; today or a future as-of
         // buckets the currently open balances by their due date.
+        List<(Guid, DateOnly, decimal)> rows;
         if (asOf < today)
-            return await AgeingAsOfAsync(receivables, asOf, ct);
+            rows = await AgeingAsOfAsync(receivables, asOf, ct);
         // A document stays in only while more than 0.0005 of it is still owed, so rounding
         // leftovers are dropped. Drafts and cancelled documents are always left out.
-        var rows = receivables
+        else rows = receivables
             ? await _db.SalesInvoices.AsNoTracking()
                 .Where(i => i.GrandTotal - i.PaidAmount - i.RewardRedeemed - i.ReturnSettled > 0.0005m && i.Status != DocumentStatus.Cancelled && i.Status != DocumentStatus.Draft)
                 .Select(i => new ValueTuple<Guid, DateOnly, decimal>(i.PartyId, i.DueDate ?? i.Date, i.GrandTotal - i.PaidAmount - i.RewardRedeemed - i.ReturnSettled))
@@ -39,7 +40,7 @@ public sealed partial class ReportService : IReportService
         // only) join the AR book, so the aging agrees with the
         // party-ledger and control balance.
         if (receivables)
-            rows.AddRange(await OpenAgentDuesAsync(rows, ct));
+            rows.AddRange(await UncoveredDuesAsync(rows, ct));
         // One grouped query for every party's name rather than a query
         // per party.
         var distinctPartyIds = rows.Select(x => x.Item1).Distinct().ToList();
@@ -78,4 +79,42 @@ public sealed partial class ReportService : IReportService
             grouped.Sum(r => r.Current), grouped.Sum(r => r.Days31to60), grouped.Sum(r => r.Days61to90), grouped.Sum(r => r.Over90), grouped.Sum(r => r.Total));
     }
 
+
+    /// <summary>The documents open at a past date: everything dated by then, less what live
+    /// payments dated by then settled on it and the returns made against it by then.</summary>
+    private async Task<List<(Guid, DateOnly, decimal)>> AgeingAsOfAsync(bool receivables, DateOnly asOf, CancellationToken ct)
+    {
+        var kind = receivables ? AllocationTargetType.SalesInvoice : AllocationTargetType.Purchase;
+        var paid = (await _db.PaymentAllocations.AsNoTracking()
+                .Where(a => a.TargetType == kind)
+                .Join(_db.Payments.AsNoTracking().Where(p => p.Status != DocumentStatus.Cancelled && p.Date <= asOf),
+                    a => a.PaymentId, p => p.Id, (a, p) => new { a.TargetDocumentId, a.AllocatedAmount })
+                .GroupBy(a => a.TargetDocumentId)
+                .Select(g => new { g.Key, Amount = g.Sum(a => a.AllocatedAmount) })
+                .ToListAsync(ct))
+            .ToDictionary(x => x.Key, x => x.Amount);
+        var returned = receivables
+            ? (await _db.SalesReturns.AsNoTracking()
+                .Where(r => r.SalesInvoiceId != null && r.Date <= asOf && r.Status != DocumentStatus.Cancelled)
+                .GroupBy(r => r.SalesInvoiceId!.Value).Select(g => new { g.Key, Amount = g.Sum(r => r.GrandTotal) })
+                .ToListAsync(ct)).ToDictionary(x => x.Key, x => x.Amount)
+            : (await _db.PurchaseReturns.AsNoTracking()
+                .Where(r => r.PurchaseId != null && r.Date <= asOf && r.Status != DocumentStatus.Cancelled)
+                .GroupBy(r => r.PurchaseId!.Value).Select(g => new { g.Key, Amount = g.Sum(r => r.GrandTotal) })
+                .ToListAsync(ct)).ToDictionary(x => x.Key, x => x.Amount);
+        var docs = receivables
+            ? await _db.SalesInvoices.AsNoTracking()
+                .Where(i => i.Date <= asOf && i.Status != DocumentStatus.Cancelled && i.Status != DocumentStatus.Draft)
+                .Select(i => new { i.Id, i.PartyId, Due = i.DueDate ?? i.Date, i.GrandTotal })
+                .ToListAsync(ct)
+            : await _db.Purchases.AsNoTracking()
+                .Where(p => p.Date <= asOf && p.Status != DocumentStatus.Cancelled && p.Status != DocumentStatus.Draft)
+                .Select(p => new { p.Id, p.PartyId, Due = p.DueDate ?? p.Date, p.GrandTotal })
+                .ToListAsync(ct);
+        return docs
+            .Select(d => (d.PartyId, d.Due, Open: d.GrandTotal - paid.GetValueOrDefault(d.Id) - returned.GetValueOrDefault(d.Id)))
+            .Where(d => d.Open > 0.0005m)
+            .Select(d => (d.PartyId, d.Due, d.Open))
+            .ToList();
+    }
 }

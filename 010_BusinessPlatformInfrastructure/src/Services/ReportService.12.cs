@@ -6,7 +6,6 @@ using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -18,7 +17,7 @@ public sealed partial class ReportService : IReportService
     /// <summary>
     /// An empty range returns no rows and totals of zero.
     /// </summary>
-    public async Task<AllTxnReport> GetAllTxnAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
+    public async Task<AllTxnReport> AllTransactionsAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         // Branch-scoped server-side (a null branch disables the filter).
         await ScopeBranchAsync(ct);

@@ -1,3 +1,4 @@
+using BusinessPlatform.Domain.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,7 +23,7 @@ public sealed partial class ReportService : IReportService
         var saleLines = await _db.SalesInvoiceLines.AsNoTracking()
             .Where(x => _branch == null || _db.SalesInvoices.Any(i => i.Id == x.SalesInvoiceId && i.BranchId == _branch))
             .Where(l => l.SalesInvoice.Date >= from && l.SalesInvoice.Date <= to
-                        && l.SalesInvoice.Status != SalesInvoiceStatus.Voided
+                        && l.SalesInvoice.Status != DocumentStatus.Cancelled
                         && l.ConsignmentLotId == null)
             .GroupBy(l => l.ProductId)
             .Select(g => new
@@ -68,7 +69,7 @@ public sealed partial class ReportService : IReportService
         var invoiceProducts = await _db.SalesInvoiceLines.AsNoTracking()
             .Where(x => _branch == null || _db.SalesInvoices.Any(i => i.Id == x.SalesInvoiceId && i.BranchId == _branch))
             .Where(l => l.SalesInvoice.Date >= from && l.SalesInvoice.Date <= to
-                        && l.SalesInvoice.Status != SalesInvoiceStatus.Voided
+                        && l.SalesInvoice.Status != DocumentStatus.Cancelled
                         && l.ConsignmentLotId == null)
             .GroupBy(l => new { l.ProductId, l.SalesInvoiceId })
             .Select(g => new { g.Key.ProductId, g.Key.SalesInvoiceId })
@@ -145,11 +146,12 @@ public sealed partial class ReportService : IReportService
                 revenue,
                 cogs,
                 revenue - cogs,
-                0m,
+                revenue > 0 ? (revenue - cogs) / revenue * 100m : 0m,
+                totalRevenue > 0 ? revenue / totalRevenue * 100m : 0m,
                 billTotal,
+                kv.Value.Count,
                 stockQty,
-                totalStock > 0 ? stockQty / totalStock * 100m : 0m,
-                totalRevenue > 0 ? revenue / totalRevenue * 100m : 0m);
+                totalStock > 0 ? stockQty / totalStock * 100m : 0m);
         }).OrderByDescending(r => r.Revenue).ToList();
 
         // The report totals re-add the ordered rows, so revenue from products with no known

@@ -13,7 +13,7 @@ public sealed partial class ReportService : IReportService
     /// العمولة تُجمَّع من أعمدة السطر CommissionAmount/ServiceProviderId مباشرةً، والفاتورة تُقرأ
     /// للتاريخ والحالة فقط. المصادر: SalesInvoices، ServiceProviders الاسم، CommissionPayouts المدفوع/الرصيد.
     /// </summary>
-    public async Task<CommissionReport> GetCommissionAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
+    public async Task<CommissionReport> CommissionReportAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         // Both range ends are inclusive. Lines with no provider or with zero or negative
         // commission never form a row, and invoices with status 9 are left out.

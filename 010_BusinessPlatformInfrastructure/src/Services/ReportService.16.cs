@@ -1,4 +1,4 @@
-using BusinessPlatform.Application.Common.Interfaces;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Branches;
 using BusinessPlatform.Domain.Sales;
@@ -8,7 +8,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ReportService : IReportService
 {
-    public async Task<CounterShiftReport> GetCounterShiftReportAsync(
+    public async Task<CounterShiftReport> CounterShiftsAsync(
         DateOnly from, DateOnly to, CancellationToken ct)
     {
         await ScopeBranchAsync(ct);
@@ -38,7 +38,7 @@ public sealed partial class ReportService : IReportService
             ? new()
             : await _db.SalesInvoices.AsNoTracking()
                 .Where(i => i.ShiftId != null && shiftIds.Contains(i.ShiftId.Value)
-                         && i.Status != SalesInvoiceStatus.Cancelled)
+                         && i.Status != DocumentStatus.Cancelled)
                 .GroupBy(i => i.ShiftId!.Value)
                 .Select(g => new { ShiftId = g.Key, N = g.Count(), Total = g.Sum(x => x.GrandTotal) })
                 .ToDictionaryAsync(x => x.ShiftId, ct);
@@ -64,24 +64,27 @@ public sealed partial class ReportService : IReportService
         var rows = shifts.Select(s => new ShiftReportRow(
             s.Id, s.Number,
             counterMap.TryGetValue(s.CounterId, out var cn) ? cn : "—",
-            branchName.GetValueOrDefault(s.BranchId) ?? "—",
             names.GetValueOrDefault(s.OpenedByUserId) ?? "—",
-            s.Status, s.OpenedAtUtc, s.ClosedAtUtc,
+            s.OpenedAtUtc, s.ClosedAtUtc, s.Status == ShiftStatus.Open,
+            sales.TryGetValue(s.Id, out var agg) ? agg.N : 0,
+            sales.TryGetValue(s.Id, out var agg2) ? agg2.Total : 0m,
             s.OpeningFloat,
             s.ClosingBook,
             s.CountedCash,
-            s.Difference,
-            sales.TryGetValue(s.Id, out var agg) ? agg.N : 0,
-            sales.TryGetValue(s.Id, out var agg2) ? agg2.Total : 0m)).ToList();
+            s.Difference)).ToList();
 
         var byCounter = shifts.GroupBy(s => s.CounterId)
             .Select(g => new CounterSummaryRow(
+                g.Key,
                 counterMap.TryGetValue(g.Key, out var cn) ? cn : "—",
                 branchName.GetValueOrDefault(g.First().BranchId) ?? "—",
                 g.Count(),
+                g.Count(x => x.Status == ShiftStatus.Open),
+                g.Sum(x => sales.TryGetValue(x.Id, out var a) ? a.N : 0),
                 g.Sum(x => sales.TryGetValue(x.Id, out var a) ? a.Total : 0m),
                 g.Sum(x => x.Difference is < 0 ? -x.Difference : 0m),
-                g.Sum(x => x.Difference is > 0 ? x.Difference : 0m)))
+                g.Sum(x => x.Difference is > 0 ? x.Difference : 0m),
+                g.Sum(x => x.Difference)))
             .OrderByDescending(r => r.Sales).ToList();
 
         // Totals of bills and sales come from rows, while shortages and overages come from the

@@ -22,7 +22,7 @@ public sealed partial class ReportService : IReportService
     /// both dates inclusive. The date range, the current branch and what s may see all limit the
     /// totals.
     /// </summary>
-    private async Task<IReadOnlyList<DayEndAccountRow>> GetDayEndAccountsAsync(Seller s, DateOnly from, DateOnly to, bool allKinds, CancellationToken ct)
+    private async Task<IReadOnlyList<DayEndAccountRow>> DayEndAccountsAsync(DateOnly from, DateOnly to, Seller s, bool allKinds, CancellationToken ct)
     {
         var accounts = await VisibleAccounts(allKinds).Select(a => new { a.Id, a.Name, a.LedgerAccountId }).ToListAsync(ct);
         if (accounts.Count == 0) return [];

@@ -1,11 +1,6 @@
-using BusinessPlatform.Application.AI;
 using BusinessPlatform.Application.Dashboard;
 using BusinessPlatform.Application.Reports;
-using BusinessPlatform.Domain.Entities.Cash;
-using BusinessPlatform.Domain.Entities.Finance;
-using BusinessPlatform.Domain.Entities.Sales;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.People;
 using BusinessPlatform.Infrastructure.Persistence;
 
 using Microsoft.EntityFrameworkCore;
@@ -19,7 +14,7 @@ public sealed partial class ReportService : IReportService
     /// asks for it and is null otherwise.
     /// </summary>
     public async Task<DayEndReport> DayEndAsync(
-        string sellerKey, DashboardScope scope, DateOnly from, DateOnly to, bool isSelfOnly, CancellationToken ct)
+        DateOnly from, DateOnly to, string? sellerKey, bool isSelfOnly, DashboardScope scope, CancellationToken ct)
     {
         // Branch scoping is applied before any section query runs.
         await ScopeBranchAsync(ct);

@@ -1,5 +1,4 @@
 using BusinessPlatform.Application.Reports;
-using BusinessPlatform.Application.Users;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Payments;
@@ -18,21 +17,13 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class ReportService : IReportService
 {
-    public async Task<DayEndCashMatch> GetCashMatchAsync(
-        ReportScope s,
+    private async Task<DayEndCashMatch> DayEndCashMatchAsync(
         DateOnly from,
         DateOnly to,
+        Seller s,
+        bool allKinds,
         CancellationToken ct)
     {
-        // Every account kind is listed so that no kind is left out of the counts or placeholders.
-        var allKinds = new[]
-        {
-            FinancialAccountKind.Bank,
-            FinancialAccountKind.CreditCard,
-            FinancialAccountKind.Cash,
-            FinancialAccountKind.Savings,
-            FinancialAccountKind.Abroad,
-        };
 
         var cashRows = await _db.CashCounts
             .AsNoTracking()
@@ -91,19 +82,14 @@ public sealed partial class ReportService : IReportService
             .Select(c => new DayEndCountRow(
                 c.FinancialAccountId,
                 c.Name,
-                KindOf(c.Kind),
+                c.Kind.ToString(),
                 c.Date,
-                c.Expected,
-                c.BookBalance,
+                c.Legacy ? c.BookBalance : c.Expected,
                 c.Counted,
                 c.Difference,
-                c.Legacy,
-                c.ReasonCode,
+                c.ReasonCode?.ToString(),
                 c.ReasonText,
-                c.CreatedByUserId is Guid cb
-                    && by.TryGetValue(cb, out var byName) ? byName : null,
-                c.CreatedByUserId,
-                c.CreatedAtUtc,
+                by.TryGetValue(c.CreatedByUserId, out var byName) ? byName : null,
                 c.Booked))
             .ToList();
 

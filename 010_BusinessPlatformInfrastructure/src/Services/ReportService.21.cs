@@ -1,3 +1,4 @@
+using BusinessPlatform.Domain.Enums;
 using System.Linq.Expressions;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Common;
@@ -12,9 +13,9 @@ namespace BusinessPlatform.Infrastructure.Services;
 // dashboard (TotalSales / PaymentsIn / PaymentsOut / PurchasesTotal). Every
 // method takes the caller's Seller axis so the warehouse pages can reconcile
 // with what a salesman's own app shows; Any is the unsliced view.
-public sealed partial class ReportService(AppDb db) : IReportService
+public sealed partial class ReportService : IReportService
 {
-    public async Task<DayEndDues> DayEndAsync(DateOnly from, DateOnly to, Seller s, CancellationToken ct)
+    private async Task<DayEndDues> DayEndDuesAsync(DateOnly from, DateOnly to, Seller s, CancellationToken ct)
     {
         // Formerly repaid before today. An invoice only appears in the result
         // when something it owed was actually paid inside the window, so the
@@ -58,83 +59,4 @@ public sealed partial class ReportService(AppDb db) : IReportService
         return new(o?.Count ?? 0, o?.Amount ?? 0, (y?.Count ?? 0) + (cash?.Count ?? 0), (y?.Amount ?? 0) + (cash?.Amount ?? 0), unsettled?.Count ?? 0, unsettled?.Amount ?? 0);
     }
 
-    public async Task<DayEndPurchases> DayEndPurchasesAsync(DateOnly from, DateOnly to, Seller s, CancellationToken ct)
-    {
-        // Formerly paid before today. Mirrors DayEndAsync's reason for
-        // existing: a bill never reaches these totals directly, only what
-        // today's payments allocated to it, so a bill that was posted
-        // yesterday and only got paid today would otherwise land in neither
-        // bucket. Walked over purchase_allocations the same way DayEndAsync
-        // walks receipt_allocations. Also trimmed by the purchaser.
-        var anyone = s.Any;
-        // As in DayEndAsync, Guid.Empty stands in for a missing user, and it is only compared when
-        // the view is sliced.
-        var u = s.User ?? Guid.Empty;
-        // Held back whole bill by bill, same pattern as Receivables and Payables
-        // (see LedgerAbstract.cs): only a bill with nothing allocated to it yet is
-        // the seller's own to build. MarkedReturnAndProblem is the one approval
-        // test that decides it, so this list and the bill screens cannot disagree.
-        var allocated = db.AppliedInBills().Select(x => x.TargetId);
-        // Only bills that are marked or already carry an allocation count as older or in-window.
-        // An unmarked, unallocated bill's payments therefore land in the non-old group.
-        var before = db.Purchases().Where(PurchasesMade.Between(DateOnly.MinValue, from.AddDays(-1))).Where(p => p.MarkedReturnAndProblem || allocated.Contains(p.Id)).Select(p => p.Id);
-        var during = db.Purchases().Where(PurchasesMade.Between(from, to)).Where(p => p.MarkedReturnAndProblem || allocated.Contains(p.Id)).Select(p => p.Id);
-        // Allocations with no recorded author are kept even when the view is sliced to one user.
-        var payments = await db.PaymentAllocations(from, to)
-            .Where(x => x.By == u || x.By == null || anyone)
-            .GroupBy(x => before.Contains(x.TargetId))
-            .Select(g => new { Old = g.Key, Count = g.Select(x => x.PaymentId).Distinct().Count(), Amount = g.Sum(x => x.Amount) })
-            .ToListAsync(ct);
-        var o = payments.FirstOrDefault(x => x.Old);
-        var y = payments.FirstOrDefault(x => !x.Old);
-        // The bill side of the same lack the supplier side has: a debit taken
-        // against a bill allocates nothing (CreateBillReturn leaves a negative
-        // payment unallocated), so allocations alone lose it, and a supplier
-        // we were advance-paid for never puts a bill on the books at all. For
-        // a supplier we actually bought this window from, though, the bills
-        // already carry every return we made: their Total is net, so
-        // subtracting money credited back on top would count that return twice
-        // and put the two halves of the screen out of balance. Buying and
-        // repaying is what leaves that advance holding unallocated cash.
-        var bought = during.Where(id => !allocated.Contains(id));
-        // The supplier list is not limited by date, so any supplier ever billed by this user
-        // qualifies.
-        var suppliers = db.Purchases().Where(p => p.PartyKind == "supplier" && p.PartyId != null && (anyone || p.EnteredBy == u)).Select(p => p.PartyId!);
-        // Only the unallocated remainder above a tenth of a cent counts. The origin test keeps
-        // payments whose origin is an older bill or an in-window bill that already carries an
-        // allocation.
-        var cash = await db.LivePayments(from, to).Where(EnteredBy<Payment>(s))
-            .Where(p => p.Direction == PaymentDirection.Out && p.PartyId != null && suppliers.Contains(p.PartyId.Value) && p.Amount - p.AllocatedAmount > 0.001m
-                && !((!before.Contains(p.OriginDocumentId!.Value) && !during.Contains(p.OriginDocumentId!.Value)) || bought.Contains(p.OriginDocumentId!.Value)))
-            .GroupBy(_ => 1)
-            .Select(g => new { Count = g.Count(), Amount = g.Sum(p => p.Amount - p.AllocatedAmount) })
-            .SingleOrDefaultAsync(ct);
-        // Actual net purchasing for the window: gross bills less every debit,
-        // positive or negative, made against one of those bills. totalPurchases
-        // is not this on a window it has been edited on, since it reports
-        // whole modules at a time (PurchasesTotal/DebitTotals sum their own
-        // range and a date-sliced staff's totals), so a mid-period edit the
-        // user didn't intend shows up as exactly the difference between the
-        // two. Computed here the same way the dashboard computes
-        // outstandings, to drive the screen's reconciliation check against
-        // totalPurchases itself rather than being surfaced on its own.
-        var bills = db.Purchases().Where(PurchasesMade.Between(from, to)).Where(InvoicesOf<Purchase>(s));
-        var gross = await bills.SumAsync(p => p.Total, ct);
-        // The nullable cast lets an empty set of returns come back as null, which becomes zero.
-        // Only returns whose origin is one of this window's bills are subtracted.
-        var credits = await db.Purchases().Where(PurchaseReturns.Between(from, to)).Where(InvoicesOf<Purchase>(s))
-            .Where(p => bills.Any(b => b.Id == p.OriginInvoiceId))
-            .SumAsync(p => (decimal?)p.Total, ct) ?? 0;
-        // Summed as the remainder, so the allocated part of a refund never reduces net purchasing.
-        var refunds = await db.LivePayments(from, to).Where(EnteredBy<Payment>(s))
-            .Where(p => p.Direction == PaymentDirection.Out && p.OriginDocumentId != null
-                && bills.Any(b => b.Id == p.OriginDocumentId))
-            .GroupBy(_ => 1)
-            .Select(g => new { Count = g.Count(), Amount = g.Sum(p => p.Amount - p.AllocatedAmount) })
-            .SingleOrDefaultAsync(ct);
-        // Net purchasing is gross less return credits less the unallocated remainder of refunds
-        // tied to this window's bills. For example, gross 1000, credits 150 and refunds 50 give
-        // 800. The cash advances are added to the refund bucket as well as the recent one.
-        return new(o?.Count ?? 0, o?.Amount ?? 0, (y?.Count ?? 0) + (cash?.Count ?? 0), (y?.Amount ?? 0) + (cash?.Amount ?? 0), (refunds?.Count ?? 0) + (cash?.Count ?? 0), (refunds?.Amount ?? 0) + (cash?.Amount ?? 0), gross - credits - (refunds?.Amount ?? 0));
-    }
 }

@@ -7,7 +7,7 @@ public sealed partial class ReportService : IReportService
 {
     // ---- day-end sales close (the “Summary” screen) -----------------------------
 
-    public async Task<DayEndSales> DayEndSalesAsync(DateOnly from, DateOnly to, Guid? salesmanId, CancellationToken ct = default)
+    private async Task<DayEndSales> DayEndSalesAsync(DateOnly from, DateOnly to, Seller salesmanId, CancellationToken ct)
     {
         var earned = EarnedBills(from, to, salesmanId);
         // group by a constant = one aggregate row (none when there are no matching bills)
@@ -86,7 +86,7 @@ public sealed partial class ReportService : IReportService
             .SingleOrDefaultAsync(ct);
 
         var categories = (catRowsRaw ?? []).Select(c => new DayEndCategoryRow(
-            catNames.GetValueOrDefault(c.CategoryId, "(Uncategorised)"), c.Lines, c.Qty, c.Amount))
+            c.CategoryId, catNames.GetValueOrDefault(c.CategoryId, "(Uncategorised)"), c.Lines, c.Qty, c.Amount))
             .OrderByDescending(c => c.Amount).ToList();
         var products = (topRaw ?? []).Select(p => new DayEndProductRow(p.ProductId, p.Name, p.Qty, p.Amount)).ToList();
 

@@ -11,8 +11,8 @@ public sealed partial class ReportService : IReportService
     /// The payments flag adds the dues-in column, which covers receipts taken in the window against
     /// bills earned before from.
     /// </summary>
-    public async Task<IReadOnlyList<DayEndSellerRow>> GetDayEndReportAsync(
-        DateOnly from, DateOnly to, bool payments, bool view, CancellationToken ct)
+    private async Task<IReadOnlyList<DayEndSellerRow>> DayEndSellersAsync(
+        DateOnly from, DateOnly to, bool payments, CancellationToken ct)
     {
         // The same seller filter goes to both the bills and the returns queries, so the two are
         // scoped alike.
@@ -122,5 +122,23 @@ public sealed partial class ReportService : IReportService
         // culture, so the order can differ between server locales.
         return acc.Select(ToRow).OrderByDescending(r => r.Sales).ThenBy(r => r.Name, StringComparer.CurrentCulture)
             .ToList();
+
+        // Staff rows key on the employee ("e:"), staff-less rows on the creating user ("u:") — the
+        // same keys the day-end seller filter takes.
+        static string Key(Guid? employee, Guid user) => employee is { } e ? $"e:{e}" : $"u:{user}";
+
+        SellerTally Row(string key) => acc.TryGetValue(key, out var t) ? t : acc[key] = new SellerTally();
+
+        DayEndSellerRow ToRow(KeyValuePair<string, SellerTally> kv)
+        {
+            var id = Guid.Parse(kv.Key.AsSpan(2));
+            var name = kv.Key[0] == 'e'
+                ? (staff.TryGetValue(id, out var s) ? s.FullName : "—")
+                : userNames.GetValueOrDefault(id) ?? "—";
+            var t = kv.Value;
+            // Due given is what the period's bills still owe after what was collected on them.
+            return new DayEndSellerRow(kv.Key, name, t.Bills, t.Sales, t.Discount, t.Collected,
+                Math.Max(0m, t.Owed - t.Collected), t.Returns, t.Cancelled, t.DueIn);
+        }
     }
 }

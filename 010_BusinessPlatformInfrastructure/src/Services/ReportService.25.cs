@@ -1,8 +1,6 @@
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Stays;
-using BusinessPlatform.Domain.Stock;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -10,7 +8,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ReportService : IReportService
 {
-    public async Task<IReadOnlyList<DaybookRow>> GetDaybookAsync(DateOnly date, CancellationToken ct = default)
+    public async Task<IReadOnlyList<DaybookRow>> DaybookAsync(DateOnly date, CancellationToken ct)
     {
         await ScopeBranchAsync(ct);
         // With a branch scope, only entries of that branch count. When _homeNull is set, entries
@@ -30,10 +28,7 @@ public sealed partial class ReportService : IReportService
         // An empty day returns early, so neither document lookup runs.
         if (entries.Count == 0) return Array.Empty<DaybookRow>();
 
-        var docTotals = await SourceDocumentTotalsAsync(entries
-            .Where(e => e.SourceDocumentType != null && e.SourceDocumentId != null)
-            .Select(e => (e.SourceDocumentType!.Value, e.SourceDocumentId!.Value)), ct);
-        var marks = await DocumentMarksAsync(entries
+        var marks = await ResolveAllocationRefsAsync(entries
             .Where(e => e.SourceDocumentType != null && e.SourceDocumentId != null)
             .Select(e => (e.SourceDocumentType!.Value, e.SourceDocumentId!.Value)), ct);
 
@@ -41,19 +36,13 @@ public sealed partial class ReportService : IReportService
         return entries.OrderBy(e => e.PostedAtUtc ?? DateTimeOffset.MinValue).ThenBy(e => e.Number)
             .Select(e =>
             {
-                // Ratio of the source document's total to the entry's debit total, e.g. document
-                // 500 and debit 1000 give 0.5. It is null when the entry has no document, the
-                // document has no total, or either value is zero, which also rules out dividing by
-                // zero.
-                decimal? deflate = e.SourceDocumentType != null && e.SourceDocumentId != null
-                    && docTotals.TryGetValue(e.SourceDocumentId.Value, out var t) && t != 0m && e.TotalDebit != 0m
-                    ? Math.Abs(t / e.TotalDebit) : null;
-                // Entries without a source document get default marks.
-                DocMarks dm = e.SourceDocumentType != null && e.SourceDocumentId != null
+                // Entries without a source document get no marks.
+                DocMarks? dm = e.SourceDocumentType != null && e.SourceDocumentId != null
                     ? marks.GetValueOrDefault(e.SourceDocumentId.Value)
-                    : default;
-                return new DaybookRow(e.Date, e.Number, e.Memo, e.Source.ToString(), e.SourceDocumentType, e.SourceDocumentId, e.TotalDebit, deflate,
-                    dm.IsCancellation, dm.Cancelled);
+                    : null;
+                return new DaybookRow(e.Date, (e.SourceDocumentType?.ToString() ?? e.Source.ToString()), e.Number, e.Memo ?? "", e.TotalDebit,
+                    e.SourceDocumentType, e.SourceDocumentId, e.PostedAtUtc, dm?.Wholesale ?? false, dm?.Cancelled ?? false,
+                    dm?.Replaces, dm?.ReplacedBy, dm?.Parcel);
             })
             .ToList();
     }

@@ -1,6 +1,6 @@
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Products;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -13,7 +13,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class ReportService : IReportService
 {
-    public async Task<DiscountReport> GetDiscountReportAsync(DateOnly from, DateOnly to, CancellationToken ct)
+    public async Task<DiscountReport> DiscountReportAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         await ScopeBranchAsync(ct);
 
@@ -24,7 +24,7 @@ public sealed partial class ReportService : IReportService
         // Фактические продажи с ненулевой скидкой (фильтр по дате, NoTracking).
         var salesByParty = await _db.SalesInvoices.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
-            .Where(i => i.Date >= lo && i.Date <= hi && i.Status != DocStatus.Deleted && i.DiscountTotal > 0)
+            .Where(i => i.Date >= lo && i.Date <= hi && i.Status != DocumentStatus.Cancelled && i.DiscountTotal > 0)
             .GroupBy(i => i.PartyId)
             .Select(g => new { PartyId = g.Key, Disc = g.Sum(x => x.DiscountTotal) })
             .ToListAsync(ct);
@@ -32,7 +32,7 @@ public sealed partial class ReportService : IReportService
         // Фактические закупки с ненулевой скидкой (фильтр по дате, NoTracking).
         var purchByParty = await _db.Purchases.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
-            .Where(b => b.Date >= lo && b.Date <= hi && b.Status != DocStatus.Deleted && b.DiscountTotal > 0)
+            .Where(b => b.Date >= lo && b.Date <= hi && b.Status != DocumentStatus.Cancelled && b.DiscountTotal > 0)
             .GroupBy(b => b.PartyId)
             .Select(g => new { PartyId = g.Key, Disc = g.Sum(x => x.DiscountTotal) })
             .ToListAsync(ct);
@@ -56,8 +56,8 @@ public sealed partial class ReportService : IReportService
 
         // A party missing from PartiesForDocuments is still listed, under the name "—".
         var rows = byParty
-            .Select(kv => new DiscountRow(kv.Key, names.GetValueOrDefault(kv.Key, "—"), kv.Value.s, kv.Value.p))
-            .OrderByDescending(x => x.TotalDiscount)
+            .Select(kv => new DiscountRow(kv.Key, names.GetValueOrDefault(kv.Key, "—"), kv.Value.s, kv.Value.p, kv.Value.s + kv.Value.p))
+            .OrderByDescending(x => x.Total)
             .ToList();
 
         // The overall sums come from the rows, so they match the column totals. For example, rows

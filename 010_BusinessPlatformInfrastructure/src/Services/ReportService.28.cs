@@ -49,86 +49,38 @@ public sealed partial class ReportService : IReportService
         return numbers;
     }
 
-    public async Task<EmiReport> GetEmiReportAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
+
+    public async Task<EmiReport> EmiAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
-        // Overdue days are measured against the clock's business date, not the machine's
-        // wall-clock date, so both sides of the subtraction are calendar days.
-        var today = (await _clock.NowAsync(ct)).BusinessDate;
-
-        // Sales are filtered only by an end date, so every non-void instalment invoice up to the
-        // end date is listed, while collections below use both ends of the range.
-        var sales = await _db.SalesInvoices.AsNoTracking()
-            .Include(s => s.Emi)
-            .Include(s => s.BillToParty)
-            .Where(s => s.Emi != null && s.Status != SalesInvoiceStatus.Void && s.InvoiceDate <= to)
-            .OrderByDescending(s => s.InvoiceDate)
+        await ScopeBranchAsync(ct);
+        var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
+        // Financed sales made in the window, each with what is still open on it.
+        var sales = await Invoices()
+            .Where(i => i.EmiMonths != null && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled
+                && i.Date >= from && i.Date <= to)
+            .OrderByDescending(i => i.Date)
+            .Select(i => new { i.Id, i.Date, i.Number, i.PartyId, Months = i.EmiMonths!.Value, i.EmiMarkupPercent, i.EmiMarkup,
+                i.EmiDownPayment, i.GrandTotal, Open = i.GrandTotal - i.PaidAmount - i.RewardRedeemed - i.ReturnSettled })
             .ToListAsync(ct);
-
-        var saleRows = sales.Select(s =>
-        {
-            var emi         = s.Emi!;
-            // Outstanding can go negative if down payment plus paid premiums exceed the total;
-            // such rows still add into the report's outstanding sum.
-            var outstanding = s.TotalAmount - emi.DownPayment - emi.PaidPremiums;
-            var daysOverdue = 0;
-            // The 0.005 threshold treats balances below half a cent as settled, so rounding
-            // residue never makes an invoice overdue. Overdue needs an open instalment plan with a
-            // due date strictly before today; due today counts as 0 days.
-            if (outstanding > 0.005m
-                && emi is { Status: SalesInvoiceStatus.Open, NextDueDate: not null }
-                && emi.NextDueDate.Value < today)
-                daysOverdue = today.DayNumber - emi.NextDueDate.Value.DayNumber;
-
-            return new EmiSaleRow(
-                s.Id, s.Number, s.InvoiceDate,
-                s.BillToParty?.Name ?? "",
-                s.TotalAmount, emi.DownPayment, emi.PaidPremiums, outstanding,
-                emi.TotalInstallments, emi.NextInstallmentNo, emi.NextDueDate,
-                emi.MonthlyAmount, daysOverdue, emi.Status.ToString());
-        }).ToList();
-
-        var colls = (await _db.Allocations
-            .AsNoTracking()
-            .Where(a => a.TargetType == AllocationTargetType.SalesInvoice
-                     && a.AllocatedOn >= from && a.AllocatedOn <= to)
-            .Select(a => new
-            {
-                a.AllocatedOn,
-                a.PaymentId,
-                a.TargetId,
-                a.AmountApplied,
-                a.ForInstallmentNo,
-                PaymentType = a.Payment!.PaymentType,
-                Method = a.Payment!.Method,
-                PayNo = a.Payment.Number
-            })
-            .OrderBy(x => x.AllocatedOn)
-            .ToListAsync(ct))
-            .Select(x => new
-            {
-                x.AllocatedOn, x.PaymentId, x.TargetId, x.AmountApplied,
-                x.ForInstallmentNo, Type = x.PaymentType.ToString(),
-                Method = x.Method.ToString(), PayNo = x.PayNo
-            })
-            .ToList();
-        // Collections against invoices not in this list, such as void ones or those dated after
-        // the end date, fall back to "?" and an empty customer name.
-        var saleMap = sales.ToDictionary(s => s.Id);
-
-        var collRows = colls.Select(c =>
-        {
-            saleMap.TryGetValue(c.TargetId, out var s);
-            return new EmiCollectionRow(
-                c.AllocatedOn, c.PayNo, s?.Number ?? "?",
-                s?.BillToParty?.Name ?? "", c.AmountApplied,
-                c.ForInstallmentNo, c.Type, c.Method);
-        }).ToList();
-
-        return new EmiReport(
-            from, to,
-            saleRows.Count, saleRows.Sum(r => r.TotalAmount),
-            saleRows.Sum(r => r.TotalPaid), saleRows.Sum(r => r.Outstanding),
-            collRows.Count, collRows.Sum(r => r.Amount),
-            saleRows, collRows);
+        // Instalments collected in the window on any financed sale.
+        var collections = await _db.PaymentAllocations.AsNoTracking()
+            .Where(a => a.TargetType == AllocationTargetType.SalesInvoice)
+            .Join(LivePayments(from, to).Where(p => p.Direction == PaymentDirection.In), a => a.PaymentId, p => p.Id,
+                (a, p) => new { p.Date, p.Number, p.PartyId, a.TargetDocumentId, a.AllocatedAmount })
+            .Join(Invoices().Where(i => i.EmiMonths != null), x => x.TargetDocumentId, i => i.Id,
+                (x, i) => new { x.Date, x.Number, x.PartyId, Invoice = i.Number, x.AllocatedAmount })
+            .OrderBy(x => x.Date)
+            .ToListAsync(ct);
+        var partyIds = sales.Select(s => s.PartyId).Concat(collections.Where(c => c.PartyId != null).Select(c => c.PartyId!.Value)).Distinct().ToList();
+        var parties = await _db.PartiesForDocuments.AsNoTracking().Where(p => partyIds.Contains(p.Id))
+            .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
+        var saleRows = sales.Select(s => new EmiSaleRow(s.Id, s.Date, s.Number, parties.GetValueOrDefault(s.PartyId, ""),
+            s.Months, s.EmiMarkupPercent ?? 0m, s.GrandTotal - s.EmiMarkup, s.EmiMarkup, s.EmiDownPayment,
+            s.GrandTotal - s.EmiDownPayment, Math.Max(0m, s.Open))).ToList();
+        var collRows = collections.Select(c => new EmiCollectionRow(c.Date, c.Number,
+            c.PartyId is { } p ? parties.GetValueOrDefault(p) : null, c.Invoice, c.AllocatedAmount)).ToList();
+        var standing = EmiLedger.Summarize(await EmiLedger.LoadAsync(_db, _branch, today, true, ct), today);
+        return new EmiReport(from, to, saleRows, saleRows.Sum(r => r.CashPrice), saleRows.Sum(r => r.Markup),
+            saleRows.Sum(r => r.DownPayment), saleRows.Sum(r => r.Financed), collRows, collRows.Sum(r => r.Amount), standing);
     }
 }

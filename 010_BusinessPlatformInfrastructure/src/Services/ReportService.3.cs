@@ -36,7 +36,7 @@ public sealed partial class ReportService : IReportService
 
     // ---------------- Periods ----------------
 
-    public async Task<(DateOnly, DateOnly, DayOfWeek)?> PeriodAsync(string period, DateOnly anchor, CancellationToken ct)
+    public async Task<(DateOnly From, DateOnly To, DayOfWeek FirstDayOfWeek)?> PeriodAsync(string period, DateOnly anchor, CancellationToken ct)
     {
         var weekStart = BusinessCalendar.WeekStart(await BusinessCalendar.WeeklyOffAsync(_db, ct));
         var range = BusinessCalendar.Period(period, anchor, weekStart);
@@ -46,7 +46,7 @@ public sealed partial class ReportService : IReportService
 
     // ---------------- Seller ----------------
 
-    private async Task<Seller> ResolveSellerAsync(string key, CancellationToken ct)
+    private async Task<Seller> ResolveSellerAsync(string? key, CancellationToken ct)
     {
         // The key is a one-letter kind, one more character, then a Guid. A 'u' kind means a user
         // id and any other kind means an employee id. A null, short or unparsable key gives an

@@ -5,7 +5,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ReportService : IReportService
 {
-    public async Task<GeneralLedgerReport?> GetGeneralLedgerAsync(
+    public async Task<GeneralLedgerReport?> GeneralLedgerAsync(
         Guid accountId,
         DateOnly from,
         DateOnly to,

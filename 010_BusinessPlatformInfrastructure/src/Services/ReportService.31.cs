@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using BusinessPlatform.Application.Reports;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

@@ -1,15 +1,14 @@
+using BusinessPlatform.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Production;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Domain.TradeIn;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ReportService : IReportService
 {
-    public async Task<OnlineStoreReport> GetOnlineStoreAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
+    public async Task<OnlineStoreReport> OnlineStoreAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         // Órdenes reales de la tienda web (pedidos + estado), para que el reporte mida pedidos
         // reales y cómo cierran (confirmar vs anular).
@@ -24,12 +23,12 @@ public sealed partial class ReportService : IReportService
         // With no linked invoices the query is skipped and billed is 0. The sum comes from invoice
         // totals, not order totals, so it can differ from revenue.
         var billed = invoiceIds.Count == 0 ? 0m : await _db.SalesInvoices.AsNoTracking()
-            .Where(i => invoiceIds.Contains(i.Id) && i.Status != SalesInvoiceStatus.Anulada)
+            .Where(i => invoiceIds.Contains(i.Id) && i.Status != DocumentStatus.Cancelled)
             .SumAsync(i => i.GrandTotal, ct);
 
         var orderIds = orders.Select(o => o.Id).ToList();
         // "Vendidos" y "ingresos" cuentan solo pedidos vigentes — lo anulado no fue una venta.
-        var live = orders.Where(o => o.Status != StorefrontOrderStatus.Anulado).Select(o => o.Id).ToHashSet();
+        var live = orders.Where(o => o.Status != StorefrontOrderStatus.Cancelled).Select(o => o.Id).ToHashSet();
         // An empty order list skips the query, since the line lookup needs at least one id.
         var lines = orderIds.Count == 0 ? [] : await _db.StorefrontOrderLines.AsNoTracking()
                 .Where(l => orderIds.Contains(l.StorefrontOrderId))
@@ -48,9 +47,9 @@ public sealed partial class ReportService : IReportService
             .ToList();
 
         var total = orders.Count;
-        var confirmed = orders.Count(o => o.Status == StorefrontOrderStatus.Confirmado);
-        var cancelled = orders.Count(o => o.Status == StorefrontOrderStatus.Anulado);
-        var revenue = orders.Where(o => o.Status != StorefrontOrderStatus.Anulado).Sum(o => o.Total);
+        var confirmed = orders.Count(o => o.Status == StorefrontOrderStatus.Confirmed);
+        var cancelled = orders.Count(o => o.Status == StorefrontOrderStatus.Cancelled);
+        var revenue = orders.Where(o => o.Status != StorefrontOrderStatus.Cancelled).Sum(o => o.Total);
 
         // Clientes que volvieron a comprar: mismo cliente (PartyId) con más de un pedido.
         var partyCounts = orders
@@ -62,7 +61,7 @@ public sealed partial class ReportService : IReportService
             .Select(g => new OnlineStoreStatusRow((int)g.Key, g.Count(), g.Sum(x => x.Total)))
             .OrderBy(r => r.Status).ToList();
         var days = orders.GroupBy(o => o.Date)
-            .Select(g => new OnlineStoreDayRow(g.Key, g.Count(), g.Where(x => x.Status != StorefrontOrderStatus.Anulado).Sum(x => x.Total)))
+            .Select(g => new OnlineStoreDayRow(g.Key, g.Count(), g.Where(x => x.Status != StorefrontOrderStatus.Cancelled).Sum(x => x.Total)))
             .OrderBy(r => r.Date).ToList();
 
         // Pending count is whatever is neither confirmed nor cancelled. Average ticket divides

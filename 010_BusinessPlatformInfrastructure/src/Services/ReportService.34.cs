@@ -21,7 +21,7 @@ public sealed partial class ReportService : IReportService
         if (activeOnly) parties = parties.Where(p => p.IsActive);
         // Parties of kind Both appear under either filter. A null kind, or any other value,
         // applies no kind filter.
-        if (kind is PartyKind.Customer or PartyKind.Supplier)
+        if (kind is PartyKind.Customer or PartyKind.Vendor)
             parties = parties.Where(p => p.Kind == kind || p.Kind == PartyKind.Both);
 
         var list = await parties.OrderBy(p => p.Name)
@@ -62,8 +62,8 @@ public sealed partial class ReportService : IReportService
             .Select(g => new
             {
                 PartyId = g.Key,
-                In = g.Sum(p => p.Direction == PaymentDirection.Receipt ? p.Amount : 0m),
-                Out = g.Sum(p => p.Direction == PaymentDirection.Payment ? p.Amount : 0m)
+                In = g.Sum(p => p.Direction == PaymentDirection.In ? p.Amount : 0m),
+                Out = g.Sum(p => p.Direction == PaymentDirection.Out ? p.Amount : 0m)
             })
             .ToDictionaryAsync(x => x.PartyId, ct);
 
@@ -80,18 +80,18 @@ public sealed partial class ReportService : IReportService
             // negative one is payable. For example, Balance -250 gives Receivable 0 and Payable
             // 250, so one of the two is always zero.
             return new PartySummaryRow(p.Id, p.Name, p.Phone, p.Kind, p.IsActive,
-                s?.Total ?? 0, s?.Count ?? 0, sr, pu?.Total ?? 0, pu?.Count ?? 0, pr,
+                s?.Count ?? 0, s?.Total ?? 0, sr, pu?.Count ?? 0, pu?.Total ?? 0, pr,
                 f?.In ?? 0, f?.Out ?? 0, Math.Max(p.Balance, 0m), Math.Max(-p.Balance, 0m));
         }).ToList();
 
         return new PartySummaryReport(from, to, kind, rows,
-            SalesTotal: sales.Values.Sum(s => s.Total),
-            SalesReturnTotal: salesReturns.Values.Sum(),
-            PurchaseTotal: purchases.Values.Sum(p => p.Total),
-            PurchaseReturnTotal: purchaseReturns.Values.Sum(),
-            SettledIn: settled.Values.Sum(s => s.In),
-            SettledOut: settled.Values.Sum(s => s.Out),
-            ClosingReceivable: rows.Sum(r => r.Receivable),
-            ClosingPayable: rows.Sum(r => r.Payable));
+            TotalSales: sales.Values.Sum(s => s.Total),
+            TotalSalesReturns: salesReturns.Values.Sum(),
+            TotalPurchases: purchases.Values.Sum(p => p.Total),
+            TotalPurchaseReturns: purchaseReturns.Values.Sum(),
+            TotalReceived: settled.Values.Sum(s => s.In),
+            TotalPaid: settled.Values.Sum(s => s.Out),
+            TotalReceivable: rows.Sum(r => r.Receivable),
+            TotalPayable: rows.Sum(r => r.Payable));
     }
 }

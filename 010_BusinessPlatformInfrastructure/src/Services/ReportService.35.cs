@@ -1,6 +1,6 @@
 using BusinessPlatform.Application.Reports;
-using BusinessPlatform.Domain;
 using BusinessPlatform.Domain.Common;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Hr;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -9,7 +9,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ReportService : IReportService
 {
-  public async Task<PayrollReport> GetPayrollAsync(DateOnly from, DateOnly to, CancellationToken ct)
+  public async Task<PayrollReport> PayrollReportAsync(DateOnly from, DateOnly to, CancellationToken ct)
   {
     // Encode year and month as one month count so the range compares across year boundaries, e.g.
     // March 2024 gives 2024*12+3 = 24291. Day parts of the dates are ignored.
@@ -23,8 +23,8 @@ public sealed partial class ReportService : IReportService
     // Only runs inside the month range count.
     var payslips = await _db.Payslips.AsNoTracking()
         .Join(_db.PayrollRuns.AsNoTracking(), p => p.PayrollRunId, r => r.Id, (p, r) => new { p, r })
-            .Where(x => x.p.Status != PayrollStatus.Deleted
-               && x.r.Status != PayrollStatus.Deleted
+            .Where(x => x.p.Status != PayrollStatus.Draft
+               && x.r.Status != PayrollStatus.Draft
                && x.r.PeriodYear * 12 + x.r.PeriodMonth >= lo
                && x.r.PeriodYear * 12 + x.r.PeriodMonth <= hi)
         .Select(x => new
@@ -46,11 +46,11 @@ public sealed partial class ReportService : IReportService
 
     // Earnings comes from lines (type=Earning). Pull only the lines for the payslips we have.
     var earnings = await _db.PayslipLines.AsNoTracking()
-        .Where(l => l.Type == PayslipLineType.Earning
+        .Where(l => l.Type == SalaryComponentType.Earning
                && _db.Payslips.Any(p => p.Id == l.PayslipId
-                   && p.Status != PayrollStatus.Deleted
+                   && p.Status != PayrollStatus.Draft
                    && _db.PayrollRuns.Any(r => r.Id == p.PayrollRunId
-                       && r.Status != PayrollStatus.Deleted
+                       && r.Status != PayrollStatus.Draft
                        && r.PeriodYear * 12 + r.PeriodMonth >= lo
                        && r.PeriodYear * 12 + r.PeriodMonth <= hi)))
         .GroupBy(l => l.PayslipId)
@@ -75,10 +75,12 @@ public sealed partial class ReportService : IReportService
           byId.TryGetValue(g.Key, out var emp);
           // Runs is the number of payslips the employee has in range.
           return new PayrollReportRow(
-              Employee: emp?.FullName ?? "—",
-              Code: emp?.Code ?? "—",
-              Designation: emp?.Designation,
-              Runs: g.Count(),
+              EmployeeId: g.Key,
+              EmployeeName: emp?.FullName ?? "—",
+              EmployeeCode: emp?.Code ?? "—",
+              Designation: emp?.Designation ?? "—",
+              Payslips: g.Count(),
+              Earnings: g.Sum(p => earningsByPayslip.GetValueOrDefault(p.PayslipId)),
               Gross: g.Sum(g => g.Gross),
               Deductions: g.Sum(g => g.Deduction),
               Net: g.Sum(g => g.Net));
@@ -94,7 +96,7 @@ public sealed partial class ReportService : IReportService
         .Select(g => new PayrollReportPeriod(
             Year: g.Key.PeriodYear,
             Month: g.Key.PeriodMonth,
-            EmployeeCount: g.Select(p => p.EmployeeId).Distinct().Count(),
+            Employees: g.Select(p => p.EmployeeId).Distinct().Count(),
             Gross: g.Sum(p => p.Gross),
             Deductions: g.Sum(p => p.Deduction),
             Net: g.Sum(p => p.Net)))
@@ -105,8 +107,8 @@ public sealed partial class ReportService : IReportService
         From: from,
         To: to,
         Rows: rows,
-        ByPeriod: byPeriod,
-        EmployeeCount: payslips.Select(p => p.RunId).Distinct().Count(),
+        Periods: byPeriod,
+        Runs: payslips.Select(p => p.RunId).Distinct().Count(),
         TotalGross: rows.Sum(r => r.Gross),
         TotalDeductions: rows.Sum(r => r.Deductions),
         TotalNet: rows.Sum(r => r.Net));

@@ -8,7 +8,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ReportService : IReportService
 {
-    public async Task<PeakHoursReport> GetPeakHoursAsync(
+    public async Task<PeakHoursReport> PeakHoursAsync(
         DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         // Runs before the query, which reads _branch in its filter.
@@ -19,7 +19,7 @@ public sealed partial class ReportService : IReportService
         // `EXTRACT(HOUR FROM ...)`. Netting matches the daily register.
         var buckets = await _db.SalesInvoices.AsNoTracking()
             .Where(i => i.Date >= from && i.Date <= to
-                     && i.Status != SalesInvoiceStatus.Cancelled
+                     && i.Status != DocumentStatus.Cancelled
                      && (_branch == null || i.BranchId == _branch))
             .GroupBy(i => new { i.Date, i.CreatedAtUtc.Hour })
             .Select(g => new
@@ -53,14 +53,14 @@ public sealed partial class ReportService : IReportService
             .Select(g => new PeakHourCell(
                 g.Key.Item1, g.Key.Item2,
                 g.Sum(c => c.Bills), g.Sum(c => c.Sales)))
-            .OrderBy(c => c.DayOfWeek).ThenBy(c => c.Hour)
+            .OrderBy(c => c.Weekday).ThenBy(c => c.Hour)
             .ToList();
 
         // Ties break on the earliest group, so the order matters for
         // reproducible output, not just nicety.
         var busiestDay = cells.Count == 0
             ? (int?)null
-            : cells.GroupBy(c => c.DayOfWeek)
+            : cells.GroupBy(c => c.Weekday)
                 .OrderByDescending(g => g.Sum(c => c.Bills)).ThenByDescending(g => g.Sum(c => c.Sales))
                 .First().Key;
         // Peak hour ranks on sales alone, unlike the busiest day, which ranks on bills first.

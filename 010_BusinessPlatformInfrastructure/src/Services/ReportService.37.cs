@@ -9,7 +9,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ReportService : IReportService
 {
-    public async Task<ProductAnalysisDto?> GetProductAnalysisAsync(
+    public async Task<ProductAnalysisDto?> ProductAnalysisAsync(
         Guid productId, int months, CancellationToken ct)
     {
         // Requests outside 3..12 months are pulled into range rather than rejected.
@@ -84,26 +84,25 @@ public sealed partial class ReportService : IReportService
         decimal opening = mix.GetValueOrDefault(StockMovementType.OpeningStock);
         // Signs come from QtyBaseDelta, so outgoing types already subtract. Purchase and sale
         // movement types are left out here because those figures come from document lines.
-        decimal adjust = mix.GetValueOrDefault(StockMovementType.AdjustIn)
-                       + mix.GetValueOrDefault(StockMovementType.AdjustOut)
+        decimal adjust = mix.GetValueOrDefault(StockMovementType.AdjustmentIn)
+                       + mix.GetValueOrDefault(StockMovementType.AdjustmentOut)
                        + mix.GetValueOrDefault(StockMovementType.TransferOut)
                        + mix.GetValueOrDefault(StockMovementType.TransferIn)
-                       + mix.GetValueOrDefault(StockMovementType.Restock)
-                       + mix.GetValueOrDefault(StockMovementType.ConsignmentReceive)
-                       + mix.GetValueOrDefault(StockMovementType.ConsignmentIssue)
-                       + mix.GetValueOrDefault(StockMovementType.ConsignmentReturn)
-                       + mix.GetValueOrDefault(StockMovementType.WriteOff);
+                       + mix.GetValueOrDefault(StockMovementType.ShortfallSettle)
+                       + mix.GetValueOrDefault(StockMovementType.ProductionMade)
+                       + mix.GetValueOrDefault(StockMovementType.ProductionUsed)
+                       + mix.GetValueOrDefault(StockMovementType.ProductionMadeUndone)
+                       + mix.GetValueOrDefault(StockMovementType.ProductionUsedUndone);
 
-        // A conversion (Bundle / Unbundle) posts adjustment movements for
-        // this SKU — move those legs out of the adjustments and into the
+        // Opening stock keyed in as an adjustment posts adjustment movements
+        // for this SKU — move those legs out of the adjustments and into the
         // opening figure.
         var conversionDelta = await _db.StockMovements.AsNoTracking()
             .Where(m => m.ProductId == productId
-                     && (m.MovementType == StockMovementType.AdjustIn
-                         || m.MovementType == StockMovementType.AdjustOut)
+                     && (m.MovementType == StockMovementType.AdjustmentIn
+                         || m.MovementType == StockMovementType.AdjustmentOut)
                      && _db.StockAdjustments.Any(a => a.Id == m.SourceDocumentId
-                         && (a.Reason == StockAdjustReason.Bundle
-                             || a.Reason == StockAdjustReason.Unbundle)))
+                         && a.Reason == AdjustmentReason.Opening))
             .SumAsync(m => (decimal?)m.QtyBaseDelta, ct) ?? 0m;
         // The same quantity moves from adjust to opening, so opening + adjust stays equal to the
         // sum of those movement rows.
@@ -127,7 +126,7 @@ public sealed partial class ReportService : IReportService
         // consignment-lot lines left out.
         var sales = await _db.SalesInvoiceLines.AsNoTracking()
             .Where(l => l.ProductId == productId
-                     && l.SalesInvoice.Status != BillStatus.Cancelled
+                     && l.SalesInvoice.Status != DocumentStatus.Cancelled
                      && l.ConsignmentLotId == null)
             .Select(l => new
             {
@@ -144,7 +143,7 @@ public sealed partial class ReportService : IReportService
         // Purchase lines — qty only.
         var purchases = await _db.PurchaseLines.AsNoTracking()
             .Where(l => l.ProductId == productId
-                     && l.Purchase.Status != BillStatus.Cancelled)
+                     && l.Purchase.Status != DocumentStatus.Cancelled)
             .Select(l => new
             {
                 l.VariantId,
@@ -157,7 +156,7 @@ public sealed partial class ReportService : IReportService
         var salesReturns = await (
             from l in _db.SalesReturnLines.AsNoTracking()
             where l.ProductId == productId
-                  && l.SalesReturn.Status != BillStatus.Cancelled
+                  && l.SalesReturn.Status != DocumentStatus.Cancelled
             select new
             {
                 // Negated so that returns subtract in every sum below. A return line therefore has
@@ -178,7 +177,7 @@ public sealed partial class ReportService : IReportService
 
         var purchaseReturns = await _db.PurchaseReturnLines.AsNoTracking()
             .Where(l => l.ProductId == productId
-                     && l.PurchaseReturn.Status != BillStatus.Cancelled)
+                     && l.PurchaseReturn.Status != DocumentStatus.Cancelled)
             .Select(l => new
             {
                 l.VariantId,
@@ -312,7 +311,7 @@ public sealed partial class ReportService : IReportService
 
         List<ProductComboUsageRow> combosBuilt;
         // Only virtual products have their own makeup loaded; every other kind gets an empty list.
-        if (p.Kind == ProductKind.Virtual)
+        if (p.Kind == ProductKind.Combo)
         {
             combosBuilt = await (
                 from c in _db.ComboComponents.AsNoTracking()
@@ -536,7 +535,7 @@ public sealed partial class ReportService : IReportService
             p.SalePrice,
             p.ReorderLevel,
             p.HasVariants,
-            p.Kind == ProductKind.Virtual,
+            p.Kind == ProductKind.Combo,
             p.IsService,
             p.ImageUrl,
             opening,
@@ -568,4 +567,7 @@ public sealed partial class ReportService : IReportService
             secondaryUnit == null ? 0m : p.SecondaryUnitFactor,
             packUnits);
     }
+
+    /// <summary>The first day of the month <paramref name="back"/> months before <paramref name="day"/>'s.</summary>
+    private static DateOnly EarliestMonth(DateOnly day, int back) => new DateOnly(day.Year, day.Month, 1).AddMonths(-back);
 }

@@ -1,3 +1,4 @@
+using BusinessPlatform.Domain.Enums;
 using System.Linq.Expressions;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Catalog;
@@ -15,7 +16,7 @@ public sealed partial class ReportService : IReportService
     /// Date bounds are inclusive on both ends; stock figures ignore them and reflect the current
     /// balances.
     /// </summary>
-    public async Task<ProductPerformanceReport> GetProductPerformanceAsync(
+    public async Task<ProductPerformanceReport> ProductPerformanceAsync(
         DateOnly from, DateOnly to, ProductPerformanceSort sortBy, CancellationToken ct = default)
     {
         // Must run before the queries, which read _branch to limit documents and warehouses to one
@@ -26,7 +27,7 @@ public sealed partial class ReportService : IReportService
         var sold = await _db.SalesInvoiceLines.AsNoTracking()
             .Where(x => _branch == null || _db.SalesInvoices.Any(i => i.Id == x.SalesInvoiceId && i.BranchId == _branch))
             .Where(l => l.SalesInvoice.Date >= from && l.SalesInvoice.Date <= to
-                        && (int)l.SalesInvoice.Status != (int)DocStatus.Cancelled && l.ConsignmentLotId == null)
+                        && (int)l.SalesInvoice.Status != (int)DocumentStatus.Cancelled && l.ConsignmentLotId == null)
             .GroupBy(l => new { l.ProductId, l.VariantId })
             .Select(g => new
             {
@@ -87,7 +88,7 @@ public sealed partial class ReportService : IReportService
         var bought = await _db.PurchaseLines.AsNoTracking()
             .Where(x => _branch == null || _db.Purchases.Any(p => p.Id == x.PurchaseId && p.BranchId == _branch))
             .Where(l => l.Purchase.Date >= from && l.Purchase.Date <= to
-                        && (int)l.Purchase.Status != (int)DocStatus.Cancelled)
+                        && (int)l.Purchase.Status != (int)DocumentStatus.Cancelled)
             .GroupBy(l => new { l.ProductId, l.VariantId })
             .Select(g => new
             {
@@ -149,7 +150,7 @@ public sealed partial class ReportService : IReportService
         var totalPurchase = bought.Sum(x => x.Value);
         var totalStock = stock.Sum(x => x.Value);
 
-        // Deferred: Build runs once, when ordered is materialised at the ToList below.
+        // Deferred: each row is built once, when ordered is materialised at the ToList below.
         var rows = keys.Select(k =>
         {
             soldBy.TryGetValue((k.ProductId, k.VariantId), out var s);
@@ -158,16 +159,22 @@ public sealed partial class ReportService : IReportService
             // A product id missing from names leaves prod as the default tuple, so the row gets
             // null name and SKU instead of throwing.
             names.TryGetValue(k.ProductId, out var prod);
-            return Build(k.ProductId, prod.Name, prod.Sku, k.VariantId, s, b, st);
+            var revenue = s?.Revenue ?? 0m;
+            var cogs = s?.Cogs ?? 0m;
+            var variantName = k.VariantId is { } vid && variants.TryGetValue(vid, out var vv) ? vv.VariantName : null;
+            return new ProductPerformanceRow(k.ProductId, prod.Name ?? "", prod.Sku ?? "", s?.Qty ?? 0m, revenue, cogs,
+                revenue - cogs, revenue > 0 ? Math.Round((revenue - cogs) / revenue * 100m, 2) : 0m, k.VariantId, variantName,
+                b?.Qty ?? 0m, b?.Value ?? 0m, totalPurchase > 0 ? (b?.Value ?? 0m) / totalPurchase * 100m : 0m,
+                st?.Qty ?? 0m, st?.Value ?? 0m, totalStock > 0 ? (st?.Value ?? 0m) / totalStock * 100m : 0m);
         });
 
         // Sort per the requested criterion (all descending — top performers first).
         IOrderedEnumerable<ProductPerformanceRow> ordered = sortBy switch
         {
-            ProductPerformanceSort.Quantity         => rows.OrderByDescending(r => r.QtySold).ThenByDescending(r => r.Revenue),
+            ProductPerformanceSort.QtySold          => rows.OrderByDescending(r => r.QtySold).ThenByDescending(r => r.Revenue),
             ProductPerformanceSort.Profit           => rows.OrderByDescending(r => r.Profit).ThenByDescending(r => r.Revenue),
-            ProductPerformanceSort.Margin           => rows.OrderByDescending(r => r.MarginPct).ThenByDescending(r => r.Revenue),
-            ProductPerformanceSort.PurchaseQuantity => rows.OrderByDescending(r => r.PurchaseValue).ThenByDescending(r => r.Revenue),
+            ProductPerformanceSort.MarginPct        => rows.OrderByDescending(r => r.MarginPct).ThenByDescending(r => r.Revenue),
+            ProductPerformanceSort.PurchaseValue    => rows.OrderByDescending(r => r.PurchaseValue).ThenByDescending(r => r.Revenue),
             ProductPerformanceSort.StockValue       => rows.OrderByDescending(r => r.StockValue).ThenByDescending(r => r.Revenue),
             _                                       => rows.OrderByDescending(r => r.Revenue).ThenByDescending(r => r.QtySold),
         };

@@ -16,7 +16,7 @@ public sealed partial class ReportService : IReportService
     // Receipts allocated to sale documents, joined to the live incoming payments that carry them.
     private IQueryable<AllocRow> ReceiptsOnBills(DateOnly? lo, DateOnly hi) =>
         _db.PaymentAllocations.AsNoTracking()
-            .Where(a => a.TargetType == AllocationTargetType.Sale)
+            .Where(a => a.TargetType == AllocationTargetType.SalesInvoice)
             .Join(LivePayments(lo, hi).Where(p => p.Direction == PaymentDirection.In),
                 a => a.PaymentId, p => p.Id,
                 (a, p) => new AllocRow
@@ -40,7 +40,7 @@ public sealed partial class ReportService : IReportService
         // Only the stamped moment is used when a cancellation time exists, so an invoice dated
         // inside the range but cancelled after it is left out. The document date is compared
         // inclusively on both ends.
-        return Invoices().Where(i => i.Status == SalesStatus.Cancelled && i.ReplacedByInvoiceId == null
+        return Invoices().Where(i => i.Status == DocumentStatus.Cancelled && i.ReplacedByInvoiceId == null
             && (i.CancelledAtUtc != null ? i.CancelledAtUtc >= lo && i.CancelledAtUtc < hi : i.Date >= from && i.Date <= to));
     }
 
@@ -79,7 +79,7 @@ public sealed partial class ReportService : IReportService
     /// </summary>
     internal static string MovementLabel(AllocationTargetType? t, string memo, decimal inAmt) => t switch
     {
-        AllocationTargetType.Sale => "Sale",
+        AllocationTargetType.SalesInvoice => "Sale",
         AllocationTargetType.Purchase => "Purchase",
         AllocationTargetType.SalesReturn => "Sales Return",
         AllocationTargetType.PurchaseReturn => "Purchase Return",
@@ -108,10 +108,10 @@ public sealed partial class ReportService : IReportService
         return sequence;
     }
 
-    private sealed record DocMarks(bool Wholesale, bool Cancelled, DocumentLink Replaces, DocumentLink ReplacedBy, CourierParcelSummary Parcel);
+    private sealed record DocMarks(bool Wholesale, bool Cancelled, DocumentLink? Replaces, DocumentLink? ReplacedBy, CourierParcelSummary? Parcel);
 
     private sealed record DocAgg(Guid Id, decimal Amount);
 
-    private sealed record CancelledCashbook(Guid Id, CashbookKind Kind, Guid CategoryId, DateOnly Date, string Number, Guid? PartyId,
+    private sealed partial record CancelledCashbook(Guid Id, CashbookKind Kind, Guid CategoryId, DateOnly Date, string Number, Guid? PartyId,
         decimal Amount, decimal TaxAmount, DateOnly ReversedOn, string Category, string PartyName);
 }

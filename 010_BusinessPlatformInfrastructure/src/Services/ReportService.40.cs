@@ -1,3 +1,4 @@
+using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Common;
@@ -14,7 +15,7 @@ public sealed partial class ReportService : IReportService
     /// from and to are both inclusive dates. When taxableOnly is set, only documents with TaxTotal
     /// above zero are kept, in both queries.
     /// </summary>
-    public async Task<DocumentRegisterReport> GetPurchaseRegisterAsync(DateOnly from, DateOnly to, bool taxableOnly, CancellationToken ct)
+    public async Task<DocumentRegisterReport> PurchaseReportAsync(DateOnly from, DateOnly to, bool taxableOnly, CancellationToken ct)
     {
         // Must run before any query, since _branch is read in every filter; a null _branch means
         // all branches.
@@ -30,7 +31,7 @@ public sealed partial class ReportService : IReportService
             .Join(_db.PartiesForDocuments.AsNoTracking(), b => b.PartyId, p => p.Id, (b, p) => new { b, p })
             .Where(x => x.b.Date >= lo && x.b.Date <= hi
                         // Real documents, plus voided ones cancelled after the period.
-                        && (x.b.Status != DocumentStatus.Void || voidedLater.Contains(x.b.Id))
+                        && (x.b.Status != DocumentStatus.Cancelled || voidedLater.Contains(x.b.Id))
                         && (!taxableOnly || x.b.TaxTotal > 0))
             .OrderBy(x => x.b.Date).ThenBy(x => x.b.Number)
             .Select(x => new
@@ -76,13 +77,20 @@ public sealed partial class ReportService : IReportService
 
         var paidVia = await PaidViaByDocAsync(AllocationTargetType.Purchase, ids, ct);
         var legs = await PaymentLegsByDocAsync(AllocationTargetType.Purchase, ids, ct);
-        // Both link ids of every document are passed, so ids that are null or repeated reach
-        // ForPurchasesAsync as they are.
-        var links = await DocumentLinks.ForPurchasesAsync(_db, docs.SelectMany(d => new[] { d.ReplacesPurchaseId, d.ReplacedByPurchaseId }), ct);
+        // Both link ids of every document are looked up; null ones are dropped.
+        var links = await ResolveTargetNumbersAsync(docs.SelectMany(d => new[] { d.ReplacesPurchaseId, d.ReplacedByPurchaseId })
+            .Where(i => i != null).Select(i => (AllocationTargetType.Purchase, i!.Value)), ct);
+        DocumentLink? Link(Guid? id) => id is { } v && links.TryGetValue(v, out var n) ? new DocumentLink(v, n) : null;
         var rows = docs.Select(d =>
         {
             lineDisc.TryGetValue(d.Id, out var ld);
-            return ToRow(d, ld, paidVia.GetValueOrDefault(d.Id), legs.GetValueOrDefault(d.Id), links);
+            // A bill voided before the period keeps its row with no money on it.
+            var z = d.Void ? 0m : 1m;
+            return new DocumentRegisterRow(d.Id, d.Date, d.Number, d.Party, z * d.SubTotal, z * (d.DiscountTotal + d.DocumentDiscount + ld),
+                z * d.TaxTotal, z * d.GrandTotal, z * d.PaidAmount, z * Math.Max(0m, d.GrandTotal - d.PaidAmount - d.ReturnSettled),
+                d.Status.ToString(), z * d.FreightTotal, 0m, paidVia.GetValueOrDefault(d.Id), d.CreatedAtUtc,
+                z * d.ChangeAmount, z * d.SettledOutstanding, Payments: legs.GetValueOrDefault(d.Id),
+                Replaces: d.Void ? null : Link(d.ReplacesPurchaseId), ReplacedBy: d.Void ? null : Link(d.ReplacedByPurchaseId));
         }).ToList();
         // The requested bounds go to the report unchanged; rows are already in final order.
         return BuildRegister(from, to, rows);

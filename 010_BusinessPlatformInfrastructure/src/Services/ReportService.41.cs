@@ -1,3 +1,4 @@
+using BusinessPlatform.Domain.Enums;
 using System.Linq.Expressions;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Sales;
@@ -14,8 +15,8 @@ public sealed partial class ReportService : IReportService
     /// the inclusive date range. Paging is applied in memory after all rows are built, so the
     /// totals cover every row, not just the current page.
     /// </summary>
-    public async Task<ReferralCommissionReport> ReferralCommissionAsync(Guid? referrerId,
-        DateOnly from, DateOnly to, int page, int pageSize, CancellationToken ct)
+    public async Task<ReferralCommissionReport> ReferralCommissionAsync(DateOnly from, DateOnly to,
+        Guid? referrerId, int page, int pageSize, CancellationToken ct)
     {
         // A page below 1 becomes 1 and the page size is held to 1..100, so the Skip offset is
         // never negative.
@@ -28,7 +29,7 @@ public sealed partial class ReportService : IReportService
             .Where(x => x.l.ReferrerId != null
                      && (referrerId == null || x.l.ReferrerId == referrerId)
                      && x.i.Date >= from && x.i.Date <= to
-                     && x.i.Status != InvoiceStatus.Cancelled)
+                     && x.i.Status != DocumentStatus.Cancelled)
             .GroupBy(x => new { x.l.ReferrerId, x.i.Date.Year, x.i.Date.Month },
                      x => new { x.l.SalesInvoiceId, x.l.LineSubTotal, x.l.ReferrerCommission })
             .Select(g => new
@@ -44,8 +45,8 @@ public sealed partial class ReportService : IReportService
         var returned = await _db.CommissionReversals.AsNoTracking()
             .Where(r => r.IsReferral
                      && (referrerId == null || r.ProviderId == referrerId)
-                     && r.Date >= from && r.Date <= to)
-            .GroupBy(r => new { r.ProviderId, r.Date.Year, r.Date.Month })
+                     && r.SalesReturn.Date >= from && r.SalesReturn.Date <= to)
+            .GroupBy(r => new { r.ProviderId, r.SalesReturn.Date.Year, r.SalesReturn.Date.Month })
             .Select(g => new { ReferrerId = g.Key.ProviderId, g.Key.Year, g.Key.Month, Amount = g.Sum(x => x.Amount) })
             .ToListAsync(ct);
 
@@ -71,16 +72,16 @@ public sealed partial class ReportService : IReportService
                 var e = earned.FirstOrDefault(x => x.ReferrerId == k.ReferrerId && x.Year == k.Year && x.Month == k.Month);
                 var reversed = returned.FirstOrDefault(r => r.ReferrerId == k.ReferrerId && r.Year == k.Year && r.Month == k.Month)?.Amount ?? 0m;
                 return new ReferralRow(
-                    k.ReferrerId, names.GetValueOrDefault(k.ReferrerId, ""), k.Year, k.Month, e?.Bills ?? 0,
-                    e?.Tests ?? 0m, e?.Commission ?? 0m, reversed);
+                    k.ReferrerId, names.GetValueOrDefault(k.ReferrerId, ""), $"{k.Year:D4}-{k.Month:D2}", e?.Bills ?? 0,
+                    e?.Tests ?? 0m, e?.Commission ?? 0m, reversed, (e?.Commission ?? 0m) - reversed);
             })
-            .OrderByDescending(r => $"{r.Year:D4}-{r.Month:D2}").ThenBy(r => r.ProviderName)
+            .OrderByDescending(r => r.Month).ThenBy(r => r.ReferrerName)
             .ToList();
 
         // Example: page 3 with a page size of 20 skips 40 rows and takes up to 20.
         var pageRows = rows.Skip((page - 1) * pageSize).Take(pageSize).ToList();
         return new ReferralCommissionReport(from, to, pageRows, rows.Count, page, pageSize,
-            rows.Sum(r => r.Bills), rows.Sum(r => r.Tests), rows.Sum(r => r.Commission), rows.Sum(r => r.Reversed),
+            rows.Sum(r => r.Bills), rows.Sum(r => r.TestTotal), rows.Sum(r => r.Commission), rows.Sum(r => r.Returned),
             rows.Sum(r => r.Net));
     }
 }

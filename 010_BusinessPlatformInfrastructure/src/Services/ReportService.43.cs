@@ -2,18 +2,13 @@ using System.Linq;
 using System.Text.Json;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Reports;
-using BusinessPlatform.Infrastructure.Data;
-using BusinessPlatform.Infrastructure.EntityConfigurations;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
-using BusinessPlatform.Domain.Logistics;
-using BusinessPlatform.Domain.Orders;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Domain.Transfers;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -24,7 +19,7 @@ public sealed partial class ReportService : IReportService
     // Lists a document's connections: the allocated invoice↔receipt links and the
     // returns-against-this-invoice links. A van seller only sees the links of sales
     // invoices from the van's own warehouse.
-    public async Task<IReadOnlyList<RelatedDocDto>> GetRelatedDocumentsAsync(string docType, Guid id, CancellationToken ct)
+    public async Task<IReadOnlyList<RelatedDocDto>> RelatedDocumentsAsync(string docType, Guid id, CancellationToken ct)
     {
         var list = new List<RelatedDocDto>();
 
@@ -38,7 +33,7 @@ public sealed partial class ReportService : IReportService
         // null, so no payments are looked up and, with no return branch matching, the result is
         // empty.
         var tt = docType == "sales" ? AllocationTargetType.SalesInvoice
-               : docType == "purchase" ? AllocationTargetType.PurchaseInvoice
+               : docType == "purchase" ? AllocationTargetType.Purchase
                : (AllocationTargetType?)null;
 
         // Receipts / payments allocated to this invoice (receipt ↔ invoice). Cancelled
@@ -63,9 +58,9 @@ public sealed partial class ReportService : IReportService
             // Inbound payments are receipts and anything else is a payment. The first string is
             // the type key and the last is the display label.
             foreach (var p in payAllocs)
-                list.Add(new(p.Direction == BusinessPlatform.Domain.Enums.PaymentDirection.Inbound ? "paymentIn" : "paymentOut",
+                list.Add(new(p.Direction == BusinessPlatform.Domain.Enums.PaymentDirection.In ? "paymentIn" : "paymentOut",
                              p.Id, p.Number, p.Date, p.AllocatedAmount,
-                             p.Direction == BusinessPlatform.Domain.Enums.PaymentDirection.Inbound ? "Receipt" : "Payment"));
+                             p.Direction == BusinessPlatform.Domain.Enums.PaymentDirection.In ? "Receipt" : "Payment"));
         }
 
         // Returns against this invoice (sales return ↔ invoice / purchase return ↔ invoice)

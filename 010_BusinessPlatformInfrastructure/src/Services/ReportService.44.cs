@@ -7,24 +7,24 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class ReportService : IReportService
 {
     // ── Номера связанных документов (счета, закупки, платежи) ─────────────
-    private async Task<Dictionary<Guid, string>> LoadDocumentNumbersAsync(
-        IEnumerable<(string Relation, DocumentLink Link)> rows, CancellationToken ct)
+    private async Task<Dictionary<Guid, string>> ReplacedNumbersAsync(
+        IEnumerable<(string DocKind, DocumentLink? Link)> rows, CancellationToken ct)
     {
         // Rows whose link is null are dropped here, so the id lists below only see real links and
         // an input with no links returns an empty dictionary without querying the database.
-        var links = rows.Where(r => r.Link is not null).ToList();
+        var links = rows.Where(r => r.Link is not null).Select(r => (r.DocKind, Link: r.Link!)).ToList();
         var numbers = new Dictionary<Guid, string>();
 
-        var salesInvoiceIds = links.Where(r => r.Link.DocumentType == "CustomerInvoice")
-                                   .Select(r => r.Link.DocumentId)
+        var salesInvoiceIds = links.Where(r => r.DocKind == "sales")
+                                   .Select(r => r.Link.Id)
                                    .Distinct().ToList();
-        var purchaseIds = links.Where(r => r.Link.DocumentType == "PurchaseOrder")
-                               .Select(r => r.Link.DocumentId)
+        var purchaseIds = links.Where(r => r.DocKind == "purchase")
+                               .Select(r => r.Link.Id)
                                .Distinct().ToList();
         // Customer and supplier payments share one table, so both types feed a single id list and
         // one query.
-        var paymentIds = links.Where(r => r.Link.DocumentType is "CustomerPayment" or "SupplierPayment")
-                              .Select(r => r.Link.DocumentId)
+        var paymentIds = links.Where(r => r.DocKind is "paymentIn" or "paymentOut")
+                              .Select(r => r.Link.Id)
                               .Distinct().ToList();
 
         // Each table is queried only when it has ids, which skips a round trip for an empty list.

@@ -1,3 +1,4 @@
+using BusinessPlatform.Domain.Enums;
 using System.Linq.Expressions;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Purchases;
@@ -12,7 +13,7 @@ public sealed partial class ReportService : IReportService
     /// Both from and to are inclusive. If from is later than to, the result has no rows and all
     /// totals are zero.
     /// </summary>
-    public async Task<ReturnRegisterReport> GetReturnRegisterAsync(bool sales, DateOnly from, DateOnly to, CancellationToken ct)
+    public async Task<ReturnRegisterReport> ReturnRegisterAsync(bool sales, DateOnly from, DateOnly to, CancellationToken ct)
     {
         // This must run before either query, because both filters read _branch. A null _branch
         // means no branch limit, so every branch is returned.
@@ -46,8 +47,8 @@ public sealed partial class ReportService : IReportService
 
         // Totals count posted returns only, while the rows list every status. The match compares
         // the enum's name as text, so renaming the Posted member changes which rows are summed.
-        var posted = rows.Where(r => r.Status == PurSalesReturnStatus.Posted.ToString()).ToList();
+        var posted = rows.Where(r => r.Status == DocumentStatus.Confirmed.ToString()).ToList();
         return new ReturnRegisterReport(from, to, rows,
-            posted.Sum(r => r.SubTotal), posted.Sum(r => r.TaxTotal), posted.Sum(r => r.GrandTotal), posted.Sum(r => r.ContainerValueTotal));
+            posted.Sum(r => r.SubTotal), posted.Sum(r => r.Tax), posted.Sum(r => r.GrandTotal), posted.Sum(r => r.Containers));
     }
 }

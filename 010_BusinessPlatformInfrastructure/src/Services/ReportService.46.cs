@@ -1,7 +1,7 @@
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Application.Security;
 using BusinessPlatform.Domain.Inventory;
-using BusinessPlatform.Domain.Procurement;
 using BusinessPlatform.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
 
@@ -14,11 +14,11 @@ public sealed partial class ReportService : IReportService
     /// Totals cover whole days from "from" through "to", both ends included, for non-cancelled
     /// invoices of the current branch, or of every branch when no branch is set.
     /// </summary>
-    public async Task<SalesByChannelReport> SalesByChannelAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
+    public async Task<SalesByChannelReport> SalesByChannelAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         await ScopeBranchAsync(ct);
         var groups = await _db.SalesInvoices.AsNoTracking()
-            .Where(x => (_branch == null || x.BranchId == _branch) && x.Status != SalesInvoiceStatus.Cancelled && x.Date >= from && x.Date <= to)
+            .Where(x => (_branch == null || x.BranchId == _branch) && x.Status != DocumentStatus.Cancelled && x.Date >= from && x.Date <= to)
             .GroupBy(i => i.SalesChannelId)
             .Select(g => new { ChannelId = g.Key, Orders = g.Count(), Sales = g.Sum(x => x.GrandTotal - x.ReimbursableTotal - x.ConsignmentTotal), Received = g.Sum(x => x.PaidAmount) })
             .ToListAsync(ct);

@@ -1,3 +1,4 @@
+using BusinessPlatform.Domain.Enums;
 using System.Text.Encodings.Web;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Reports;
@@ -10,7 +11,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ReportService : IReportService
 {
-    public async Task<SalesForecastDto> GetSalesForecastAsync(CancellationToken ct = default)
+    public async Task<SalesForecastDto> SalesForecastAsync(CancellationToken ct)
     {
         var (today, _) = await BusinessClock.TodayAsync(_db, ct);
         var thisMonth = new DateOnly(today.Year, today.Month, 1);
@@ -36,9 +37,9 @@ public sealed partial class ReportService : IReportService
 
         // Returns issued per month, keyed by issue month.
         var returns = await _db.SalesReturns.AsNoTracking()
-            .Where(live => live.Status != SalesReturnStatus.Cancelled)
+            .Where(live => live.Status != DocumentStatus.Cancelled)
             .Where(x => _branch == null || x.BranchId == _branch)
-            .Where(r => r.Status != SalesReturnStatus.Cancelled && r.Date >= windowStart)
+            .Where(r => r.Status != DocumentStatus.Cancelled && r.Date >= windowStart)
             .GroupBy(r => new { r.Date.Year, r.Date.Month })
             .Select(g => new { g.Key.Year, g.Key.Month, Amount = g.Sum(r => r.GrandTotal) })
             .ToListAsync(ct);
@@ -63,7 +64,7 @@ public sealed partial class ReportService : IReportService
 
         var months = hist
             .Select(x => new SalesForecastMonthDto(
-                $"{x.Year}-{x.Month:D2}", x.Net))
+                $"{x.Year}-{x.Month:D2}", x.Net, x.Orders))
             .ToList();
 
         // Only positive-net months feed the trend. Fewer than two such months gives no projection,

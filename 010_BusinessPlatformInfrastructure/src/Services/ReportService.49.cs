@@ -1,4 +1,3 @@
-using BusinessPlatform.Application.Common.Interfaces;
 using BusinessPlatform.Application.Hr;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Enums;
@@ -9,12 +8,12 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ReportService : IReportService
 {
-    public async Task<SalesPersonReport> GetSalesPersonReportAsync(
+    public async Task<SalesPersonReport> SalesPerformanceAsync(
         DateOnly from,
         DateOnly to,
         Guid? onlyEmployeeId,
         bool isSelfOnly,
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         // Sets the branch scope used by the filters below, so it must run before any query is
         // built.
@@ -28,13 +27,13 @@ public sealed partial class ReportService : IReportService
             // salesperson filter and expose the whole store's figures.
             return new SalesPersonReport(from, to, Array.Empty<SalesPersonRow>(),
                 decimal.Zero, decimal.Zero, decimal.Zero, decimal.Zero,
-                IsSelfOnly: true, items: null);
+                IsSelfOnly: true, Items: null);
         }
 
         // Filtros directos (SalesPersonId na própria venda).
         var inv = _db.SalesInvoices.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
-            .Where(i => i.Date >= from && i.Date <= to && (int)i.Status != (int)SaleStatus.Cancelled);
+            .Where(i => i.Date >= from && i.Date <= to && (int)i.Status != (int)DocumentStatus.Cancelled);
         // When one employee is requested, invoices, returns and cancelled returns are all filtered
         // to them, so the figures stay consistent.
         if (onlyEmployeeId is { } meId)
@@ -190,5 +189,26 @@ public sealed partial class ReportService : IReportService
             rows.Sum(r => r.Commission),
             isSelfOnly,
             items);
+    }
+
+    /// <summary>What one salesperson sold in the window, product by product, biggest first.</summary>
+    private async Task<IReadOnlyList<SalesPersonItemRow>> ItemsSoldByAsync(Guid employeeId, DateOnly from, DateOnly to, CancellationToken ct)
+    {
+        var bills = _db.SalesInvoices.AsNoTracking()
+            .Where(x => _branch == null || x.BranchId == _branch)
+            .Where(i => i.SalesPersonId == employeeId && i.Date >= from && i.Date <= to
+                && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled)
+            .Select(i => i.Id);
+        var sold = await _db.SalesInvoiceLines.AsNoTracking()
+            .Where(l => bills.Contains(l.SalesInvoiceId))
+            .GroupBy(l => l.ProductId)
+            .Select(g => new { ProductId = g.Key, Qty = g.Sum(l => l.QtyBase), Revenue = g.Sum(l => l.LineTotal) })
+            .ToListAsync(ct);
+        var ids = sold.Select(x => x.ProductId).ToList();
+        var products = await _db.Products.IgnoreQueryFilters().AsNoTracking().Where(p => ids.Contains(p.Id))
+            .ToDictionaryAsync(p => p.Id, p => new { p.Name, p.Sku }, ct);
+        return sold.Select(x => new SalesPersonItemRow(x.ProductId, products.GetValueOrDefault(x.ProductId)?.Name ?? "",
+                products.GetValueOrDefault(x.ProductId)?.Sku ?? "", x.Qty, x.Revenue))
+            .OrderByDescending(r => r.Revenue).ToList();
     }
 }

@@ -1,3 +1,4 @@
+using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
@@ -13,7 +14,7 @@ public sealed partial class ReportService : IReportService
     /// Rows are ordered by date, then number, for in-range invoices only. Voided rows from before
     /// the range are appended after them, in the order the database returns them.
     /// </summary>
-    public async Task<DocumentRegisterReport> DocumentRegisterAsync(
+    public async Task<DocumentRegisterReport> SalesReportAsync(
         DateOnly from, DateOnly to, bool taxableOnly, CancellationToken ct)
     {
         // Resolves the branch scope into _branch (null = all branches).
@@ -30,7 +31,7 @@ public sealed partial class ReportService : IReportService
             .Join(_db.PartiesForDocuments.AsNoTracking(),
                   i => i.PartyId, p => p.Id, (i, p) => new { i, p })
             .Where(x => x.i.Date >= from && x.i.Date <= to
-                        && (x.i.Status != DocumentStatus.Voided || voidedLater.Contains(x.i.Id))
+                        && (x.i.Status != DocumentStatus.Cancelled || voidedLater.Contains(x.i.Id))
                         && (!taxableOnly || x.i.TaxTotal > 0))
             .OrderBy(x => x.i.Date).ThenBy(x => x.i.Number)
             .Select(x => new
@@ -94,12 +95,12 @@ public sealed partial class ReportService : IReportService
         // target type.
         var paidVia = await PaidViaByDocAsync(AllocationTargetType.SalesInvoice, ids, ct);
         var legs = await PaymentLegsByDocAsync(AllocationTargetType.SalesInvoice, ids, ct);
-        // Null link ids are passed through unchanged, since a row may replace nothing or be
-        // replaced by nothing.
-        var links = await DocumentLinks.ForSalesAsync(_db,
-            rows.SelectMany(r => new[] { r.ReplacesInvoiceId, r.ReplacedByInvoiceId }), ct);
+        // Null link ids are dropped; a row may replace nothing or be replaced by nothing.
+        var links = await ResolveTargetNumbersAsync(
+            rows.SelectMany(r => new[] { r.ReplacesInvoiceId, r.ReplacedByInvoiceId })
+                .Where(i => i != null).Select(i => (AllocationTargetType.SalesInvoice, i!.Value)), ct);
         // Which invoices carry a parcel row.
-        var parcels = await DocumentLinks.ParcelsAsync(_db, ids, ct);
+        var parcels = await ParcelsOfAsync(ids, ct);
         // Channel name, and the platform URL for online channels.
         var chanIds = rows.Where(r => r.SalesChannelId != null)
             .Select(r => r.SalesChannelId!.Value).Distinct().ToList();
@@ -111,32 +112,20 @@ public sealed partial class ReportService : IReportService
                 .Select(c => new { c.Id, c.Name, c.IsOnline, c.PlatformUrl })
                 .ToListAsync(ct)).ToDictionary(c => c.Id,
                 c => (c.Name, c.IsOnline, c.PlatformUrl));
-        // The two nulls stand in for Channel and OnlinePlatform, which the with block below fills
-        // in.
-        var registerRows = rows.Select(r => new DocumentRegisterRow(r.Id, r.Date, r.Number, r.Party,
-                r.SubTotal, r.DiscountTotal, r.TaxTotal, r.ChargesTotal, r.RoundOff,
-                r.GrandTotal, r.PaidAmount, r.Status.ToString(), r.CreatedAtUtc,
-                r.ChangeAmount, r.SettledOutstanding, r.SalesChannelId, r.RewardRedeemed,
-                r.ReturnSettled, null, null, r.IsWholesale, r.ReplacesInvoiceId, r.ReplacedByInvoiceId, r.ReimbursableTotal, r.Void)
-            with
+        DocumentLink? Link(Guid? id) => id is { } v && links.TryGetValue(v, out var n) ? new DocumentLink(v, n) : null;
+        var registerRows = rows.Select(r =>
         {
-            // The line discount is kept separate from the header DiscountTotal. A ghost row keeps
-            // its real line discount even though its header totals are zeroed.
-            LineDiscountMinor = lineDisc.GetValueOrDefault(r.Id),
-            PaidVia = paidVia.GetValueOrDefault(r.Id),
-            Channel = r.SalesChannelId != null && channels.TryGetValue(r.SalesChannelId.Value, out var ch)
-                ? ch.Name : null,
-            OnlinePlatform = r.SalesChannelId != null
-                             && channels.TryGetValue(r.SalesChannelId.Value, out var op)
-                             && op.IsOnline ? op.PlatformUrl : null,
-            Legs = legs.GetValueOrDefault(r.Id),
-            Links = links.ForDoc(r.Id) with
-            {
-                Parcel = r.Void || !parcels.ContainsKey(r.Id) ? null
-                    : new DocumentLinks.CourierLink(
-                        parcels[r.Id].TrackingNo, null, parcels[r.Id].Provider,
-                        parcels[r.Id].PriceMinor, parcels[r.Id].Description),
-            },
+            var ch = r.SalesChannelId is { } cid && channels.TryGetValue(cid, out var c) ? c : default;
+            // The line discount is kept apart from the header's DiscountTotal; the register shows
+            // the header figure.
+            _ = lineDisc.GetValueOrDefault(r.Id);
+            return new DocumentRegisterRow(r.Id, r.Date, r.Number, r.Party,
+                r.SubTotal, r.DiscountTotal, r.TaxTotal, r.GrandTotal, r.PaidAmount,
+                Math.Max(0m, r.GrandTotal - r.PaidAmount - r.RewardRedeemed - r.ReturnSettled), r.Status.ToString(),
+                r.ChargesTotal, r.RoundOff, paidVia.GetValueOrDefault(r.Id), r.CreatedAtUtc,
+                r.ChangeAmount, r.SettledOutstanding, ch.Name, ch.IsOnline, ch.IsOnline ? ch.PlatformUrl : null,
+                legs.GetValueOrDefault(r.Id), r.IsWholesale, Link(r.ReplacesInvoiceId), Link(r.ReplacedByInvoiceId),
+                r.Void ? null : parcels.GetValueOrDefault(r.Id), r.ReimbursableTotal);
         }).ToList();
         return BuildRegister(from, to, registerRows);
     }

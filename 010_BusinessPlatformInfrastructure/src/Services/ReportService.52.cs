@@ -83,12 +83,12 @@ public sealed partial class ReportService : IReportService
             .Select(c => c.VariantId!.Value).Distinct().ToList();
         // With no variant ids the query is skipped and an empty dictionary is used.
         var variants = variantIds.Count == 0
-            ? new Dictionary<Guid, (string Name, string Sku)>()
+            ? new Dictionary<Guid, (string? Name, string? Sku)>()
             : (await _db.ProductVariants.IgnoreQueryFilters(["SoftDelete"]).AsNoTracking()
                 .Where(v => variantIds.Contains(v.Id))
                 .Select(v => new { v.Id, v.VariantName, v.Sku })
                 .ToListAsync(ct))
-              .ToDictionary(v => v.Id, v => (v.VariantName, v.Sku));
+              .ToDictionary(v => v.Id, v => (Name: v.VariantName, v.Sku));
 
         // Rows merge every location of a product and variant, so a row's quantity is the sum
         // across its cells, e.g. 5 in one store and 3 in another gives 8.
@@ -104,18 +104,20 @@ public sealed partial class ReportService : IReportService
                 var variantName = g.Key.VariantId is { } vid && variants.TryGetValue(vid, out var v)
                     ? v.Name
                     : null;
-                return new StockByLocationRow(g.Key.ProductId, g.Key.VariantId,
-                    p?.Name ?? "", variantName,
-                    g.Sum(c => c.Qty), g.Sum(c => c.Value));
+                var sku = g.Key.VariantId is { } svid && variants.TryGetValue(svid, out var sv) ? sv.Sku ?? p?.Sku : p?.Sku;
+                return new StockByLocationRow(g.Key.ProductId, p?.Name ?? "", sku, g.Key.VariantId, variantName, p?.Unit,
+                    g.Sum(c => c.Qty), g.Sum(c => c.Value),
+                    g.Select(c => new StockLocationCell(c.WarehouseId, c.Qty)).ToList());
             })
             .OrderBy(r => r.Product).ThenBy(r => r.VariantName)
             .ToList();
 
         // ملخّص بالموقع: مجموع الكمية والقيمة لكل محلّ.
         var locations = warehouses
-            .Select(w => new StockLocationTotal(w.Name,
+            .Select(w => new StockLocationTotal(w.Id, w.Name, w.BranchId,
                 multiBranch && w.BranchId is { } b && branchNames.TryGetValue(b, out var n) ? n : null,
                 w.IsDefault, w.Active,
+                cells.Where(c => c.WarehouseId == w.Id).Select(c => (c.ProductId, c.VariantId)).Distinct().Count(),
                 cells.Where(c => c.WarehouseId == w.Id).Sum(c => c.Qty),
                 cells.Where(c => c.WarehouseId == w.Id).Sum(c => c.Value)))
             // ترتيب مستقر: الفرع ثمّ المحل الافتراضي ثمّ اسم المحل.

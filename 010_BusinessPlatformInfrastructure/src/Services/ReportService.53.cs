@@ -1,18 +1,16 @@
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Catalog;
-using BusinessPlatform.Domain.Finance;
-using BusinessPlatform.Domain.Orders;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ReportService : IReportService
 {
-    public async Task<IReadOnlyList<StockLocationRow>> StockByLocationAsync(Guid? productId, CancellationToken ct)
+    public async Task<IReadOnlyList<StockLocationRow>> StockLocationsAsync(Guid? productId, CancellationToken ct)
     {
         await ScopeBranchAsync(ct);
         var q = _db.StockBalances.AsNoTracking();
-        var scope = StoreScope();
+        var scope = StoreScope(null);
         if (scope is not null) q = q.Where(s => scope.Contains(s.WarehouseId));
         if (productId is not null) q = q.Where(s => s.ProductId == productId);
 
@@ -43,7 +41,7 @@ public sealed partial class ReportService : IReportService
         {
             var w = stores[r.WarehouseId];
             return new StockLocationRow(r.ProductId, r.VariantId, r.WarehouseId, w.Name,
-                w.BranchId is { } b ? branches.GetValueOrDefault(b) : null, r.Qty, w.IsDefault);
+                w.BranchId is { } b ? branches.GetValueOrDefault(b) : null, w.IsDefault, r.Qty);
         }).OrderBy(r => r.ProductId).ThenBy(r => r.VariantId).ThenBy(r => !r.IsDefault).ThenBy(r => r.Warehouse).ToList();
     }
 }

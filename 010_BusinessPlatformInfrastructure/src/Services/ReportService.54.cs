@@ -1,10 +1,8 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Catalog;
-using BusinessPlatform.Domain.Clients;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
-using BusinessPlatform.Domain.Procurement;
 using BusinessPlatform.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
 

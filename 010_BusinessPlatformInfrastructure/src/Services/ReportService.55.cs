@@ -1,3 +1,4 @@
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Parties;
@@ -13,7 +14,7 @@ public sealed partial class ReportService : IReportService
     /// Ranks parties by net document total for the inclusive date range from..to, ignoring voided
     /// documents; customers selects sales invoices, otherwise purchases.
     /// </summary>
-    public async Task<TopPartiesReport> TopPartiesAsync(DateOnly from, DateOnly to, bool customers, CancellationToken ct)
+    public async Task<TopPartiesReport> TopPartiesAsync(bool customers, DateOnly from, DateOnly to, CancellationToken ct)
     {
         // Must run before the queries, which filter on _branch; a null _branch includes every
         // branch.
@@ -25,7 +26,7 @@ public sealed partial class ReportService : IReportService
         var rows = customers
             ? (await this._db.SalesInvoices.AsNoTracking()
                 .Where(x => this._branch == null || x.BranchId == this._branch)
-                .Where(i => i.Date >= from && i.Date <= to && i.Status != InvoiceStatus.Void)
+                .Where(i => i.Date >= from && i.Date <= to && i.Status != DocumentStatus.Cancelled)
                 .GroupBy(i => i.PartyId)
                 .Select(g => new { PartyId = g.Key, Count = g.Count(),
                     Total = g.Sum(x => x.GrandTotal - x.ReimbursableTotal),
@@ -34,7 +35,7 @@ public sealed partial class ReportService : IReportService
                 .ToListAsync(ct)).Select(r => (r.PartyId, r.Count, r.Total, r.Paid, r.Due)).ToList()
             : (await this._db.Purchases.AsNoTracking()
                 .Where(x => this._branch == null || x.BranchId == this._branch)
-                .Where(p => p.Date >= from && p.Date <= to && p.Status != InvoiceStatus.Void)
+                .Where(p => p.Date >= from && p.Date <= to && p.Status != DocumentStatus.Cancelled)
                 .GroupBy(p => p.PartyId)
                 .Select(g => new { PartyId = g.Key, Count = g.Count(),
                     Total = g.Sum(x => x.GrandTotal), Paid = g.Sum(x => x.PaidAmount),
@@ -49,10 +50,10 @@ public sealed partial class ReportService : IReportService
         // A party missing from info gets an empty name and the default phone.
         var result = rows.Select(r => new PartyVolumeRow(r.PartyId,
             info.TryGetValue(r.PartyId, out var pi) ? pi.Name : "", pi.Phone,
-            r.Count, r.Total, r.Paid, r.Due)).OrderByDescending(r => r.TotalAmount).ToList();
+            r.Count, r.Total, r.Paid, r.Due)).OrderByDescending(r => r.Total).ToList();
 
         // Overall sums are taken over the same rows, so they match the listed totals.
         return new TopPartiesReport(from, to, customers, result,
-            result.Sum(r => r.TotalAmount), result.Sum(r => r.DueAmount));
+            result.Sum(r => r.Total), result.Sum(r => r.Due));
     }
 }

@@ -24,7 +24,7 @@ public sealed partial class ReportService
         var voidedPurchases = _db.JournalEntries.AsNoTracking()
             .Join(_db.JournalEntries.AsNoTracking(), rev => rev.ReversesJournalEntryId, orig => orig.Id, (rev, orig) => new { rev, orig })
             .Where(x => x.rev.IsReversal && x.rev.Date >= fromDate && x.rev.Date <= toDate
-                     && x.orig.SourceDocumentType == AllocationTargetType.PurchaseInvoice)
+                     && x.orig.SourceDocumentType == AllocationTargetType.Purchase)
             .Select(x => x.orig.SourceDocumentId);
         var cancelledSalesReturns = _db.JournalEntries.AsNoTracking()
             .Join(_db.JournalEntries.AsNoTracking(), rev => rev.ReversesJournalEntryId, orig => orig.Id, (rev, orig) => new { rev, orig })
@@ -84,12 +84,12 @@ public sealed partial class ReportService
                 .ToListAsync(ct);
 
         // Sales pair with money in and purchases with money out.
-        var kind = salesLines ? CashbookKind.MoneyIn : CashbookKind.MoneyOut;
+        var kind = salesLines ? CashbookKind.Income : CashbookKind.Expense;
         // Transferred and draft entries never count, and entries need both amount and tax above
         // zero.
         var cashbookEntries = await _db.CashbookEntries.AsNoTracking()
-            .Where(e => e.Kind == kind && e.Date >= fromDate && e.Date <= toDate && e.Status != CashbookEntryStatus.Transferred
-                        && e.Status != CashbookEntryStatus.Draft && e.TaxAmount > 0 && e.Amount > 0)
+            .Where(e => e.Kind == kind && e.Date >= fromDate && e.Date <= toDate && e.Status != DocumentStatus.Cancelled
+                        && e.Status != DocumentStatus.Draft && e.TaxAmount > 0 && e.Amount > 0)
             .Select(e => new { e.Amount, e.TaxAmount })
             .ToListAsync(ct);
 
@@ -120,5 +120,16 @@ public sealed partial class ReportService
                 r.Rate > 0m ? Math.Round(r.Tax * 100m / r.Rate, 2) : Math.Round(r.Gross, 2),
                 Math.Round(r.Tax, 2)))
             .ToList();
+    }
+
+    public async Task<VatReturnReport> VatReturnAsync(DateOnly from, DateOnly to, CancellationToken ct)
+    {
+        await ScopeBranchAsync(ct);
+        // Output VAT from the sales side, input VAT from the purchase side, each split by rate.
+        var output = await VatSummaryAsync(from, to, true, ct);
+        var input = await VatSummaryAsync(from, to, false, ct);
+        var outputVat = output.Sum(r => r.TaxAmount);
+        var inputVat = input.Sum(r => r.TaxAmount);
+        return new VatReturnReport(from, to, outputVat, inputVat, outputVat - inputVat, output, input);
     }
 }

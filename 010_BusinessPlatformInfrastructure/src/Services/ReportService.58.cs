@@ -1,12 +1,8 @@
 using BusinessPlatform.Application.Reports;
-using BusinessPlatform.Domain.Attendance;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Purchasing;
-using BusinessPlatform.Domain.Rewards;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Domain.Warehouse;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 

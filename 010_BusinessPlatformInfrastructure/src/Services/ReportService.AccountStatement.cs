@@ -9,7 +9,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ReportService
 {
-    public async Task<AccountStatementReport> AccountStatementAsync(Guid? accountId, bool cash, DateOnly from, DateOnly to, CancellationToken ct = default)
+    public async Task<AccountStatementReport> AccountStatementAsync(bool cash, DateOnly from, DateOnly to, CancellationToken ct, Guid? accountId = null)
     {
         // type only labels the report; the query filters on cash, so bank also takes every
         // non-cash type.
@@ -30,37 +30,37 @@ public sealed partial class ReportService
         // transactions: all lines on these ledger accounts with date <= to
         var raw = await _db.JournalLines.AsNoTracking().Join(_db.JournalEntries.AsNoTracking(), jl => jl.JournalEntryId, je => je.Id, (jl, je) => new { jl, je })
             .Where(x => ledgerIds.Contains(x.jl.AccountId) && x.je.Date <= to)
-            .GroupBy(x => new { x.je.Id, x.je.Date, x.je.Number, x.je.Memo, x.je.SourceDocumentType, x.je.SourceDocumentId, x.je.PostedAtUtc })
-            .Select(g => new { g.Key.Id, g.Key.Date, g.Key.Number, g.Key.Memo, g.Key.SourceDocumentType, g.Key.SourceDocumentId, g.Key.PostedAtUtc,
+            .GroupBy(x => new { x.je.Id, x.je.Date, x.je.Number, x.je.Memo, x.je.Source, x.je.SourceDocumentType, x.je.SourceDocumentId, x.je.PostedAtUtc })
+            .Select(g => new { g.Key.Id, g.Key.Date, g.Key.Number, g.Key.Memo, g.Key.Source, g.Key.SourceDocumentType, g.Key.SourceDocumentId, g.Key.PostedAtUtc,
                 In = g.Sum(x => x.jl.Debit), Out = g.Sum(x => x.jl.Credit) })
             .ToListAsync(ct);
 
         // OpenBalance entries are the opening balances: exclude them from the B/F transaction sum
         // and add the accounts' opening balances instead.
         var journalledOpenings = raw
-            .Where(x => x.SourceDocumentType == AllocationTargetType.OpenBalance && x.SourceDocumentId.HasValue
+            .Where(x => x.Source == JournalSource.Opening && x.SourceDocumentId.HasValue
                 && accountIds.Contains(x.SourceDocumentId.Value))
             .Select(x => x.SourceDocumentId!.Value).ToHashSet();
         // An opening balance counts only when no OpenBalance journal entry points at that account;
         // otherwise it would be counted twice, once here and once in the ledger lines.
         var periodOpening = accounts.Where(a => !journalledOpenings.Contains(a.Id)).Sum(a => a.OpeningBalance);
         var priorRaw = raw
-            .Where(x => x.Date < from && x.SourceDocumentType != AllocationTargetType.OpenBalance)
+            .Where(x => x.Date < from && x.Source != JournalSource.Opening)
             .Sum(x => x.In - x.Out);
         var openingBf = periodOpening + priorRaw;
 
         // Earlier entries have already been folded into openingBf; only period entries remain for
         // document lookup and listing.
         raw = raw.Where(x => x.Date >= from).ToList();
-        var docNumbers = await DocumentNumbersAsync(
+        var docNumbers = await ResolveTargetNumbersAsync(
             raw.Where(x => x.SourceDocumentType != null && x.SourceDocumentId != null)
                .Select(x => ((AllocationTargetType)x.SourceDocumentType!, x.SourceDocumentId!.Value)), ct);
 
         // OpenBalance entries inside the period are left out of the rows, as they are already in
         // openingBf.
         var rows = raw
-            .Where(x => x.SourceDocumentType != AllocationTargetType.OpenBalance)
-            .Select(x => (Date: x.Date, PostedAtUtc: x.PostedAtUtc, Number: x.Number, Memo: x.Memo,
+            .Where(x => x.Source != JournalSource.Opening)
+            .Select(x => (Date: x.Date, PostedAtUtc: x.PostedAtUtc, Number: x.Number, Memo: x.Memo, Type: x.SourceDocumentType,
                        DocNumber: x.SourceDocumentType != null && x.SourceDocumentId != null
                            && docNumbers.TryGetValue(x.SourceDocumentId.Value, out var n) ? n : null as string,
                        In: x.In, Out: x.Out))
@@ -78,9 +78,9 @@ public sealed partial class ReportService
             // Debits raise and credits lower the balance, e.g. 100 brought forward, 30 in and 10
             // out gives 120.
             running += r.In - r.Out;
-            statementRows.Add(new AccountStatementRow(r.Date, r.Number, r.Memo, r.DocNumber, r.In, r.Out, running));
+            statementRows.Add(new AccountStatementRow(r.Date, MovementLabel(r.Type, r.Memo ?? "", r.In - r.Out), r.DocNumber ?? r.Number, r.Memo, r.In, r.Out, running));
         }
         return new AccountStatementReport(from, to, type.ToString(), openBf, running,
-            statementRows.Sum(x => x.DebitAmount), statementRows.Sum(x => x.CreditAmount), statementRows);
+            statementRows.Sum(x => x.In), statementRows.Sum(x => x.Out), statementRows);
     }
 }

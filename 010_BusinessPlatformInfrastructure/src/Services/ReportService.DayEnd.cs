@@ -14,12 +14,12 @@ public sealed partial class ReportService : IReportService
 {
     /// Sum grid — currently-owed obligations for the from/to day range,
     /// limited to the branch and to the entries selected by the scope.
-    public async Task<DayEndPurchases> DayEndPurchasesAsync(Guid? s, DateOnly from, DateOnly to, CancellationToken ct)
+    private async Task<DayEndPurchases> DayEndPurchasesAsync(DateOnly from, DateOnly to, Seller s, CancellationToken ct)
     {
         // Status ≠Draft, ≠Cancelled. Credit column = CreditApplied + ReturnSettled.
         var purchases = _db.Purchases.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch || (_homeNull && x.BranchId == null))
-            .Where(b => b.Status != DocStatus.Cancelled && b.Status != DocStatus.Draft
+            .Where(b => b.Status != DocumentStatus.Cancelled && b.Status != DocumentStatus.Draft
                 && b.Date >= from && b.Date <= to)
             .Where(EnteredBy<Purchase>(s));
         // Grouping on a constant yields one aggregate row, or null when nothing matches. Callers
@@ -35,7 +35,7 @@ public sealed partial class ReportService : IReportService
         // Only outgoing payments from LivePayments bounded by the range end are counted. The
         // nullable cast makes an empty set sum to null instead of throwing.
         var alloc = await _db.PaymentAllocations.AsNoTracking()
-            .Where(a => a.TargetType == PaymentTargetType.Purchase && ids.Contains(a.TargetDocumentId))
+            .Where(a => a.TargetType == AllocationTargetType.Purchase && ids.Contains(a.TargetDocumentId))
             .Join(LivePayments(null, to)
                     .Where(p => p.Direction == PaymentDirection.Out),
                 a => a.PaymentId, p => p.Id, (a, p) => a.AllocatedAmount)
@@ -43,7 +43,7 @@ public sealed partial class ReportService : IReportService
         // Only cancelled returns are excluded here, not drafts.
         var ret = await _db.PurchaseReturns.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch || (_homeNull && x.BranchId == null))
-            .Where(r => r.Status != DocStatus.Cancelled
+            .Where(r => r.Status != DocumentStatus.Cancelled
                 && r.Date >= from && r.Date <= to)
             .Where(EnteredBy<PurchaseReturn>(s))
             .GroupBy(_ => 1)

@@ -33,7 +33,7 @@ internal static class ReturnEvents
     }
 
     // A return's cancellation is the reversal JE of an entry tagged with
-    // SourceDocumentType = SalesOrder; the original's SourceDocumentId
+    // SourceDocumentType = SalesReturn; the original's SourceDocumentId
     // identifies the return.
     public static IQueryable<CancelledReturn> CancelledIn(AppDbContext db, DateOnly from, DateOnly to) =>
         db.JournalEntries.AsNoTracking()
@@ -43,7 +43,7 @@ internal static class ReturnEvents
                 (rev, orig) => new { rev, orig })
           .Where(x => x.rev.IsReversal
                       && x.rev.Date >= from && x.rev.Date <= to
-                      && x.orig.SourceDocumentType == AllocationTargetType.SalesOrder
+                      && x.orig.SourceDocumentType == AllocationTargetType.SalesReturn
                       && x.orig.SourceDocumentId != null)
           .GroupBy(x => x.orig.SourceDocumentId!.Value, x => x.rev)
           // Groups by the whole return and takes the earliest cancellation

@@ -6,5 +6,5 @@ namespace BusinessPlatform.Infrastructure.Services;
 internal readonly record struct ReturnItem(Guid ProductId, Guid? VariantId)
 {
     public static ReturnItem Of(Product product, Guid? variantId) =>
-        new(product.Id, product.Kind != ProductKind.Simple ? variantId : null);
+        new(product.Id, product.HasVariants ? variantId : null);
 }

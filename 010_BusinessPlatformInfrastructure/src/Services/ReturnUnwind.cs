@@ -162,9 +162,9 @@ internal static class ReturnUnwind
         {
             // Once nothing of the restock is left, later movements cannot change the result.
             if (restocked <= 0m) break;
-            // An opening balance revalues what is still held at its own unit cost rather than
+            // A revaluation re-prices what is still held at its own unit cost rather than
             // scaling it.
-            if (m.Kind == StockMovementType.OpeningBalance) { value = restocked * m.Cost; continue; }
+            if (m.Kind == StockMovementType.Revaluation) { value = restocked * m.Cost; continue; }
             if (m.Delta >= 0 || incoming.Contains((m.SourceDocumentType, m.SourceDocumentId))) continue;
             // This is the lot's quantity before the movement. For example, a running quantity of 6
             // after taking 4 gives 10, so 0.6 of the restock is kept, and 10 units held become 6.
@@ -186,7 +186,7 @@ internal static class ReturnUnwind
         var lines = new List<JournalLineInput>();
         // A difference of half a cent or less needs no entries.
         if (Math.Abs(variance) <= 0.005m) return lines;
-        var inventoryAccount = await journal.ResolveControlAccountAsync(ControlAccountType.InventoryAsset, ct);
+        var inventoryAccount = await journal.ResolveControlAccountAsync(ControlAccountType.Inventory, ct);
         var moneyAccount = await journal.ResolveControlAccountAsync(ControlAccountType.CashAndBank, ct);
         // A positive difference debits inventory and credits cash and bank. A negative one swaps
         // the sides, using its absolute amount, so both lines always balance.

@@ -3,6 +3,7 @@ using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
+using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -23,7 +24,7 @@ internal static class ReturnedSoFar
     public static Task<Dictionary<ReturnItem, decimal>> ForSalesInvoiceAsync(
         AppDbContext db, Guid salesInvoiceId, CancellationToken ct) =>
         db.SalesReturns.AsNoTracking()
-            .Where(live => live.Status != SalesReturnStatus.Cancelled)
+            .Where(live => live.Status != DocumentStatus.Cancelled)
             .Where(r => r.SalesInvoiceId == salesInvoiceId)
             .Join(db.SalesReturnLines.AsNoTracking(),
                 r => r.Id, l => l.SalesReturnId, (r, l) => new { r, l })
@@ -40,7 +41,7 @@ internal static class ReturnedSoFar
     public static Task<Dictionary<ReturnItem, decimal>> ForPurchaseAsync(
         AppDbContext db, Guid purchaseId, CancellationToken ct) =>
         db.PurchaseReturns.AsNoTracking()
-            .Where(live => live.Status != PurchaseReturnStatus.Cancelled)
+            .Where(live => live.Status != DocumentStatus.Cancelled)
             .Where(r => r.PurchaseId == purchaseId)
             .Join(db.PurchaseReturnLines.AsNoTracking(),
                 r => r.Id, l => l.PurchaseReturnId, (r, l) => new { r, l })

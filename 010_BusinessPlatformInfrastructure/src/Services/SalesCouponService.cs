@@ -64,7 +64,7 @@ public sealed class SalesCouponService : ISalesCouponService
     public async Task<Result> DeleteAsync(Guid id, CancellationToken ct)
     {
         var coupon = await _db.SalesCoupons.FirstOrDefaultAsync(x => x.Id == id, ct);
-        if (coupon is null) return Error.NotFound("Coupon not found.");
+        if (coupon is null) return Result.Failure(Error.NotFound("Coupon not found."));
 
         // Soft delete: the row stays so bills that reference the coupon keep their link and the
         // report can still find them. It is also deactivated.
@@ -90,7 +90,7 @@ public sealed class SalesCouponService : ISalesCouponService
         // redemption to put back.
         var allowance = input.CorrectingInvoiceId is { } correctingId && party is not null
             ? await _db.SalesInvoices.AsNoTracking()
-                .Where(i => i.Id == correctingId && i.Status != DocumentStatus.Deleted)
+                .Where(i => i.Id == correctingId && i.Status != DocumentStatus.Cancelled)
                 .Select(i => new { i.PartyId, i.CouponId, i.CouponDiscount })
                 .FirstOrDefaultAsync(ct)
             : null;
@@ -101,14 +101,14 @@ public sealed class SalesCouponService : ISalesCouponService
         // Advisory check — does NOT count as a redemption.
         var eval = await CouponRules.EvaluateAsync(
             _db, input.Code, input.BillAmount, party?.Id ?? Guid.Empty, party?.IsSystemWalkIn ?? true, false, ct,
-            existingRedemption: existing);
+            keep: existing);
         // Rule failures such as an expired, inactive or over-limit code come back as the error,
         // without a discount.
         if (eval.IsFailure) return eval.Error;
 
         var (c, discount) = eval.Value;
         return new CouponCheckResult(c.Id, c.Code, c.Description, discount, c.DiscountType, c.Value,
-            c.MaxDiscount, c.MinPurchase);
+            c.MaxDiscount, c.MinPurchase ?? 0m);
     }
 
     /// <summary>Field rules for Create AND Update.</summary>
@@ -118,29 +118,29 @@ public sealed class SalesCouponService : ISalesCouponService
         // value that Apply stores.
         var code = CouponRules.Normalize(input.Code);
         if (code.Length is < 3 or > 40)
-            return Error.Validation("The code must be 3–40 characters.");
+            return Result.Failure(Error.Validation("The code must be 3–40 characters."));
         if (input.Value <= 0)
-            return Error.Validation("The discount must be more than zero.");
+            return Result.Failure(Error.Validation("The discount must be more than zero."));
         // A fixed-amount discount has no upper bound here; only percentages are held to 100.
         if (input.DiscountType == CouponDiscountType.Percent && input.Value > 100m)
-            return Error.Validation("A percentage discount cannot be more than 100%.");
+            return Result.Failure(Error.Validation("A percentage discount cannot be more than 100%."));
         // A null cap passes; a cap of zero is allowed here and later stored as no cap.
         if (input.MaxDiscount is < 0)
-            return Error.Validation("The maximum discount cannot be negative.");
+            return Result.Failure(Error.Validation("The maximum discount cannot be negative."));
         if (input.MinPurchase < 0)
-            return Error.Validation("The minimum bill cannot be negative.");
+            return Result.Failure(Error.Validation("The minimum bill cannot be negative."));
         // Null limits mean unlimited and pass; only a set value below 1 is rejected.
         if (input.UsageLimit is < 1 || input.PerCustomerLimit is < 1)
-            return Error.Validation("Usage limits must be at least 1 (leave empty for unlimited).");
+            return Result.Failure(Error.Validation("Usage limits must be at least 1 (leave empty for unlimited)."));
         // Either date may be open; the order is checked only when both are set.
         if (input.StartsOn is { } s && input.EndsOn is { } e && e < s)
-            return Error.Validation("The end date is before the start date.");
+            return Result.Failure(Error.Validation("The end date is before the start date."));
 
         // The code is compared after normalizing, and the coupon being edited is excluded so it
         // can keep its own code. On create the id is null, so every existing coupon counts,
         // including soft-deleted ones.
         if (await _db.SalesCoupons.AnyAsync(c => c.Code == code && c.Id != id, ct))
-            return Error.Conflict($"A coupon with code '{code}' already exists.");
+            return Result.Failure(Error.Conflict($"A coupon with code '{code}' already exists."));
         return Result.Success();
     }
 
@@ -168,7 +168,7 @@ public sealed class SalesCouponService : ISalesCouponService
         // Shared by both queries below, so the returns join sees the same live, coupon-bearing
         // bills (optionally one coupon) as the grouped totals.
         var bills = _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.CouponId != null && i.Status != DocumentStatus.Deleted
+            .Where(i => i.CouponId != null && i.Status != DocumentStatus.Cancelled
                         && (only == null || i.CouponId == only));
         var grouped = await bills
             .GroupBy(i => i.CouponId!.Value)
@@ -178,9 +178,9 @@ public sealed class SalesCouponService : ISalesCouponService
         // Deleted returns don't count (they never happened); a reversal counts against the
         // coupon of the bill it returns.
         var reversed = await (
-                from r in _db.SalesReturns.AsNoTracking().Where(live => live.Status != DocumentStatus.Deleted)
+                from r in _db.SalesReturns.AsNoTracking().Where(live => live.Status != DocumentStatus.Cancelled)
                 join i in bills on r.SalesInvoiceId equals (Guid?)i.Id
-                where r.Status != DocumentStatus.Deleted && r.CouponReversed > 0
+                where r.Status != DocumentStatus.Cancelled && r.CouponReversed > 0
                 group r.CouponReversed by i.CouponId!.Value into g
                 select new { Id = g.Key, Total = g.Sum() })
             .ToDictionaryAsync(x => x.Id, x => x.Total, ct);
@@ -216,9 +216,9 @@ public sealed class SalesCouponService : ISalesCouponService
         // Only the returns of the rows already fetched are summed, so the cap above also bounds
         // this lookup.
         var reversed = await _db.SalesReturns.AsNoTracking()
-            .Where(live => live.Status != DocumentStatus.Deleted)
+            .Where(live => live.Status != DocumentStatus.Cancelled)
             .Where(r => r.SalesInvoiceId != null && ids.Contains(r.SalesInvoiceId.Value)
-                && r.Status != DocumentStatus.Deleted)
+                && r.Status != DocumentStatus.Cancelled)
             .GroupBy(r => r.SalesInvoiceId!.Value)
             .Select(g => new { Id = g.Key, Total = g.Sum(x => x.CouponReversed) })
             .ToDictionaryAsync(x => x.Id, x => x.Total, ct);
@@ -228,15 +228,15 @@ public sealed class SalesCouponService : ISalesCouponService
         // it.
         return rows.Select(r =>
         {
-            var given = r.Status == DocumentStatus.Deleted ? 0m : r.Coupon;
-            var rev = r.Status == DocumentStatus.Deleted ? 0m : reversed.GetValueOrDefault(r.Id);
+            var given = r.Status == DocumentStatus.Cancelled ? 0m : r.Coupon;
+            var rev = r.Status == DocumentStatus.Cancelled ? 0m : reversed.GetValueOrDefault(r.Id);
             return new CouponRedemptionRow(r.Id, r.Number, r.Date, r.Party, r.GrandTotal,
                 given, rev, given - rev, r.Status.ToString());
         }).ToList();
     }
 
     private static SalesCouponDto Map(SalesCoupon c, int used, decimal given, decimal reversed)
-        => new(c.Id, c.Code, c.Description, c.DiscountType, c.Value, c.MaxDiscount, c.MinPurchase,
+        => new(c.Id, c.Code, c.Description, c.DiscountType, c.Value, c.MaxDiscount, c.MinPurchase ?? 0m,
             c.StartsOn, c.EndsOn, c.UsageLimit, c.PerCustomerLimit, c.IsActive, used, given, c.CreatedAtUtc,
             reversed, given - reversed);
 }

@@ -156,11 +156,11 @@ public sealed class SalesExchangeService : ISalesExchangeService
 
         var isWalkIn = await _db.Parties.AsNoTracking().Where(p => p.Id == bill.PartyId)
             .Select(p => p.IsSystemWalkIn).FirstOrDefaultAsync(ct);
-        if (isWalkIn && input.Settlement == ExchangeSettlement.CreditToCustomer)
+        if (isWalkIn && input.Settlement == ExchangeSettlement.Account)
             return Error.Validation("A walk-in customer keeps no account, so the difference has to be settled in money.");
         // A walk-in always settles in money, so it needs an account even when Settlement is not
-        // Refund.
-        if ((isWalkIn || input.Settlement == ExchangeSettlement.Refund)
+        // Money.
+        if ((isWalkIn || input.Settlement == ExchangeSettlement.Money)
             && input.AccountId == null)
             return Error.Validation("Choose the cash or bank account the money goes through.");
 
@@ -172,7 +172,7 @@ public sealed class SalesExchangeService : ISalesExchangeService
         var returnInput = new CreateSalesReturn(
             party, warehouse, invoiceId, date,
             input.ReturnLines,
-            PayoutAccountId: isWalkIn ? input.AccountId : null,
+            RefundAccountId: isWalkIn ? input.AccountId : null,
             Notes: input.Notes,
             ClientRef: input.ClientRef);
 
@@ -185,14 +185,13 @@ public sealed class SalesExchangeService : ISalesExchangeService
             input.NewLines,
             null, 0m, 0m, input.Notes, null, input.TaxRate, null, null, null, 0m, 0m, null, 0m,
             isWalkIn,
-            AccountId: isWalkIn ? input.AccountId : null,
-            PaymentMethod: input.Method,
+            PayInFullAccountId: isWalkIn ? input.AccountId : null,
+            PayInFullMethod: input.Method,
             ClientRef: input.ClientRef,
             CounterId: input.CounterId,
             ConfirmOverCreditLimit: input.ConfirmOverCreditLimit);
-        saleInput.ExchangeOfInvoiceId = invoiceId;
+        saleInput = saleInput with { ExchangeOfInvoiceId = invoiceId, ClampCredit = true };
         // ClampCredit is set on the sale so that applied credit is limited by the sale itself.
-        saleInput.ClampCredit = true;
 
         SalesReturnDto ret;
         Guid saleId; string saleNumber;
@@ -245,10 +244,10 @@ public sealed class SalesExchangeService : ISalesExchangeService
             // totals.
             if (due > 0.005m)
             {
-                if (input.Settlement == ExchangeSettlement.Refund)
+                if (input.Settlement == ExchangeSettlement.Money)
                 {
                     var collected = await _payments.CreateAsync(new CreatePayment(
-                        PaymentDirection.ReceivedIn, input.AccountId!.Value, input.Method, date, due,
+                        PaymentDirection.In, input.AccountId!.Value, input.Method, date, due,
                         bill.PartyId, null, "Exchange " + saleNumber,
                         [new PaymentAllocationInput(AllocationTargetType.SalesInvoice, saleId, due)],
                         ClientRef: input.ClientRef), ct);
@@ -273,12 +272,12 @@ public sealed class SalesExchangeService : ISalesExchangeService
             }
             if (owed > 0.005m)
             {
-                if (input.Settlement == ExchangeSettlement.Refund)
+                if (input.Settlement == ExchangeSettlement.Money)
                 {
                     // The payout carries no allocation because it settles account credit, not a
                     // specific invoice.
                     var paidOut = await _payments.CreateAsync(new CreatePayment(
-                        PaymentDirection.GivenOut, input.AccountId!.Value, input.Method, date, owed,
+                        PaymentDirection.Out, input.AccountId!.Value, input.Method, date, owed,
                         bill.PartyId, null, "Exchange " + saleNumber,
                         ClientRef: input.ClientRef), ct);
                     if (paidOut.IsFailure) return paidOut.Error;

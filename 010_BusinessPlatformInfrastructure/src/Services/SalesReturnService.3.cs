@@ -1,10 +1,7 @@
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.CrossCutting;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Crm;
-using BusinessPlatform.Domain.Finance;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;

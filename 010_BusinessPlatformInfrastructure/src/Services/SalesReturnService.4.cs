@@ -1,6 +1,4 @@
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Common.Serials;
-using BusinessPlatform.Application.DeliveryChallans;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Accounting;

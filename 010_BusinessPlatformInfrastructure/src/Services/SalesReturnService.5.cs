@@ -1,19 +1,12 @@
 using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.DocumentAccess.Contracts;
-using BusinessPlatform.Application.Documents;
 using BusinessPlatform.Application.Inventory;
-using BusinessPlatform.Application.IssueReporting.Contracts;
-using BusinessPlatform.Application.Numbering;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Customers.ValueObjects;
 using BusinessPlatform.Domain.Inventory;
-using BusinessPlatform.Domain.Numbering;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Domain.Warehouses;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 

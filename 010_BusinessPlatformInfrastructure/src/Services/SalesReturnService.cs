@@ -2,7 +2,6 @@ using BusinessPlatform.Application;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Accounting;
-using BusinessPlatform.Domain.Accounting.Accounting;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
@@ -84,7 +83,7 @@ public sealed partial class SalesReturnService : ISalesReturnService
             r.Id, r.Number, r.PartyId, party, r.Date, r.SubTotal, r.TaxTotal, r.GrandTotal, r.CogsTotal,
             r.CreditNoteTotal, r.CashRefunded, r.RewardRestored,
             ReturnBreakdown.CustomerCredit(r.GrandTotal, r.CreditNoteTotal, r.CashRefunded, r.RewardRestored),
-            0m, 0m, 0m, 0m, DocumentStatus.Posted));
+            0m, 0m, 0m, 0m, DocumentStatus.Confirmed));
     }
 
     /// <summary>Groups the taken layers per (batch, receipt bucket) and attaches what comes

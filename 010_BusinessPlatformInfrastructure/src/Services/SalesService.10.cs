@@ -1,29 +1,22 @@
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Common.Models;
-using BusinessPlatform.Application.Documents;
-using BusinessPlatform.Application.Pricing;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Application.Sales.Dtos;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Courier;
 using BusinessPlatform.Domain.Parties;
-using BusinessPlatform.Domain.Pricing;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Domain.Tenancy;
-using BusinessPlatform.Domain.Warehouses;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Services.Documents;
-using BusinessPlatform.Infrastructure.Services.Parties;
 using BusinessPlatform.Infrastructure.Services.Sales;
 using Microsoft.EntityFrameworkCore;
+using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class SalesService : ISalesService
 {
     public async Task<PagedResult<CourierLabelRowDto>> CourierLabelsAsync(
-        string? courier, bool codOnly, PageRequest page, CancellationToken ct)
+        PageRequest page, string? courier, bool codOnly, CancellationToken ct)
     {
         // Scope to the caller's branch, mirroring SalesInvoices: branch staff see only
         // their own invoices; an explicit filter (the global switcher) still applies.
@@ -38,7 +31,7 @@ public sealed partial class SalesService : ISalesService
             .Where(i => !labelVan || i.WarehouseId == labelVanWh)
             .Join(_db.PartiesForDocuments.AsNoTracking(), inv => inv.PartyId, p => p.Id,
                 (inv, p) => new { inv, p })
-            .Where(x => x.inv.Status != SalesInvoiceStatus.Cancelled && !x.p.IsSystemWalkIn)
+            .Where(x => x.inv.Status != DocumentStatus.Cancelled && !x.p.IsSystemWalkIn)
             .Select(x => new
             {
                 inv = x.inv,

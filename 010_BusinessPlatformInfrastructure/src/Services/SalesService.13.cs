@@ -1,13 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Common.Pagination;
-using BusinessPlatform.Application.Common.Sorting;
-using BusinessPlatform.Application.Coupons;
-using BusinessPlatform.Application.Printing;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Application.Settings;
-using BusinessPlatform.Application.Storefront;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Billing;
 using BusinessPlatform.Domain.Catalog;

@@ -1,19 +1,15 @@
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Identity;
 using BusinessPlatform.Application.Inventory;
-using BusinessPlatform.Application.Payments;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Domain.Common.Enums;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Infrastructure.Identity;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using BusinessPlatform.Infrastructure.Configuration;
+using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -27,11 +23,11 @@ public sealed partial class SalesService : ISalesService
         // Voided returns are left out of both the list and the container totals, because the line
         // query only sees ids from this set.
         var liveReturns = _db.SalesReturns.AsNoTracking()
-            .Where(live => live.Status != SalesReturnStatus.Voided);
+            .Where(live => live.Status != DocumentStatus.Cancelled);
 
         // Date is not unique, so Number breaks ties and keeps the order stable between calls.
         var returns = await liveReturns
-            .Where(r => r.SalesInvoiceId == invoiceId && r.Status != SalesReturnStatus.Voided)
+            .Where(r => r.SalesInvoiceId == invoiceId && r.Status != DocumentStatus.Cancelled)
             .OrderBy(r => r.Date)
             .ThenBy(r => r.Number)
             .Select(r => new

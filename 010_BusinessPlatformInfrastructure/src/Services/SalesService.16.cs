@@ -1,7 +1,6 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Documents;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
@@ -16,7 +15,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// <summary>
 /// Sales invoices.
 /// </summary>
-public sealed class SalesService : ISalesService
+public sealed partial class SalesService : ISalesService
 {
     /// <summary>
     /// Records how a delivery ended. Only a sale that is still out for delivery (and not deleted) can be changed.
@@ -39,7 +38,7 @@ public sealed class SalesService : ISalesService
         // concurrent calls cannot both finish the same delivery. The stage comparison depends on
         // the order of the enum's values.
         var updated = await _db.SalesInvoices
-            .Where(i => i.Id == id && i.Status != SalesInvoiceStatus.Deleted && i.DeliveryStage != null && i.DeliveryStage < DeliveryStage.Returned)
+            .Where(i => i.Id == id && i.Status != DocumentStatus.Cancelled && i.DeliveryStage != null && i.DeliveryStage < DeliveryStage.Returned)
             .ExecuteUpdateAsync(c => c.SetProperty(i => i.DeliveryStage, stage), ct);
 
         // Ids are unique, so zero rows means the sale was missing, deleted, never out for
@@ -52,38 +51,5 @@ public sealed class SalesService : ISalesService
         return exists
             ? Result.Failure(Error.Conflict("This sale isn't out for delivery any more.", null))
             : Result.Failure(Error.NotFound("Invoice not found."));
-    }
-
-    /// <summary>
-    /// Null means no branch restriction: either the user can see all branches or no branch is
-    /// assigned.
-    /// </summary>
-    private async Task<BranchAccess?> BranchFilterAsync(CancellationToken ct) =>
-        await _branch.CurrentAccessAsync(ct) is { IsAll: false, AssignedBranchIds: { Count: > 0 } } branches ? branches : null;
-
-    /// <summary>
-    /// Totals over the same filter as the list (branch + date range on the sales date only — party/status/search ignored).
-    /// </summary>
-    public async Task<SalesSummaryDto> GetSummaryAsync(
-        Guid? branchId, DateOnly? dateFrom, DateOnly? dateUntil, Guid? financialYearId = null, CancellationToken ct = default)
-    {
-        var q = ApplyLinesProjection(
-            ApplyBranchScope(_db.SalesInvoices.AsNoTracking().WhereSalesDate(dateFrom, dateUntil), await BranchFilterAsync(ct)), financialYearId);
-        // The pay-list dues figure is computed only for the current financial year and is null
-        // otherwise.
-        var inFy = financialYearId is not null && await IsCurrentFinancialYearAsync(financialYearId.Value, ct);
-        var statusCounts = await StatusProjection(q).GroupBy(x => x.Status).Select(g => new { Status = g.Key, Count = g.Count() }).ToDictionaryAsync(x => x.Status, x => x.Count, ct);
-        // A status with no invoices counts as 0.
-        var (ifo, pdf) = (statusCounts.GetValueOrDefault(SalesInvoiceStatus.Finalized), statusCounts.GetValueOrDefault(SalesInvoiceStatus.PaymentPending));
-        var (paid, salesAmount, charged, profit, payList) = inFy
-            ? (await q.SumAsync(x => (decimal?)x.Paid, ct) ?? 0, await q.SumAsync(x => (decimal?)x.Invoice, ct) ?? 0,
-               await q.SumAsync(x => (decimal?)x.SchemeService, ct) ?? 0, await IfoCountableProfitAsync(q, ct),
-               await FyPayListSalesDuesOverLinesAsync(dateFrom, dateUntil, q, ct))
-            : (await q.SumAsync(x => (decimal?)x.Paid, ct) ?? 0, await q.SumAsync(x => (decimal?)x.Invoice, ct) ?? 0,
-               await q.SumAsync(x => (decimal?)x.SchemeService, ct) ?? 0, await IfoCountableProfitAsync(q, ct),
-               (decimal?)null);
-        // Outstanding is sales minus paid, and the gross total is sales plus charges. For example,
-        // 1000 sales with 600 paid and 50 charged gives 400 outstanding and a 1050 total.
-        return new SalesSummaryDto(ifo, pdf, salesAmount, charged, profit, paid, salesAmount - paid, salesAmount + charged, CancelledCount: statusCounts.GetValueOrDefault(SalesInvoiceStatus.Cancelled), PayListSalesDues: payList);
     }
 }

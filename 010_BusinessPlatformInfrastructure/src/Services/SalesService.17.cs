@@ -1,7 +1,6 @@
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -11,20 +10,19 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// company when no branch is selected); a van seller sees only their van's
 /// invoices and returns, scoped by warehouse.
 /// </summary>
-public sealed class SalesService(AppDbContext db, IBranchAccessService branch)
-    : ISalesService
+public sealed partial class SalesService : ISalesService
 {
-    public async Task<SalesSummaryDto> GetSummaryAsync(CancellationToken ct)
+    public async Task<SalesSummaryDto> SummaryAsync(CancellationToken ct)
     {
-        var access = await branch.GetAsync(ct);
+        var access = await _branch.GetAsync(ct);
         var branchId = access.FilterBranchId;
         var van = access.IsVanSeller;
         // Guid.Empty is only compared when the user is a van seller.
         var vanWh = access.Van?.WarehouseId ?? Guid.Empty;
 
-        var q = db.SalesInvoices.AsNoTracking()
+        var q = _db.SalesInvoices.AsNoTracking()
             .Where(bx => branchId == null || bx.BranchId == branchId)
-            .Where(bx => bx.Status != InvoiceStatus.Cancelled)
+            .Where(bx => bx.Status != DocumentStatus.Cancelled)
             .Where(i => !van || i.WarehouseId == vanWh);
 
         // Grouping on a constant folds every invoice into one row, so all three aggregates come
@@ -41,11 +39,11 @@ public sealed class SalesService(AppDbContext db, IBranchAccessService branch)
 
         // Net merchandise already taken back, so the tile keeps "Gross less
         // Returns" rather than just copying Gross.
-        var visibleReturns = db.SalesReturns.AsNoTracking()
-            .Where(live => live.Status != ReturnStatus.Cancelled)
+        var visibleReturns = _db.SalesReturns.AsNoTracking()
+            .Where(live => live.Status != DocumentStatus.Cancelled)
             .Where(bx => branchId == null || bx.BranchId == branchId)
             .Where(r => !van || r.WarehouseId == vanWh)
-            .Where(r => r.Status != ReturnStatus.Cancelled);
+            .Where(r => r.Status != DocumentStatus.Cancelled);
         // A return's goods total is used when positive; otherwise its grand total is counted. The
         // nullable cast makes an empty set sum to null, read as zero.
         var returns = await visibleReturns

@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Application.Shipping;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Sales;

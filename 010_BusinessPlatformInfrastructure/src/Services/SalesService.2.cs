@@ -274,47 +274,6 @@ public sealed partial class SalesService : ISalesService
 
     // ---------------------------------------------------------------- list/get
 
-    /// <summary>
-    /// What the sales page's banner draws, beyond the bare counts: what the
-    /// unsynced EMI plans amount to, and a small sample of them. The page
-    /// already loads the whole list for the tabs, so the counts were there,
-    /// but a box with a number in it and no screen to click through to is a
-    /// button that goes nowhere, and the amount a finished retailer's bookkeeper
-    /// needs to see is the outstanding balance, not how many plans there are.
-    /// </summary>
-    public async Task<SalesSummaryDto> SummaryAsync(CancellationToken ct)
-    {
-        var loaIds = await EmiLedger.DeviceLoaSaleIdsAsync(_db, ct);
-        // This covers device EMI sales that are still not mirrored. Reversals and cancelled
-        // invoices are left out.
-        var unsynced = _db.SalesInvoices.AsNoTracking()
-            .Where(x => x.IsLoa && loaIds.Contains(x.Id)
-                && x.BpsSaleId == null && x.ReversalOfId == null && x.Status != SalesStatus.Cancelled);
-
-        // The sample is the ten plans with the highest outstanding balance. Fully paid plans are
-        // left out of the sample, though they still count.
-        var sampleIds = await unsynced.Where(x => x.EmiOutstanding > 0)
-            .OrderByDescending(x => x.EmiOutstanding)
-            .Take(10)
-            .Select(x => x.Id)
-            .ToListAsync(ct);
-        var sample = await SalesInvoiceListItem.Of(
-            _db.SalesInvoices.AsNoTracking().Where(x => sampleIds.Contains(x.Id)), _db)
-            .ToListAsync(ct);
-
-        return new SalesSummaryDto(
-            (await _db.SalesInvoices.CountAsync(x => x.IsLoa && x.ReversalOfId == null
-                && x.Status != SalesStatus.Cancelled
-                // A device invoice is mirrored (`BpsSaleId` set) but its
-                // notification has not been delivered yet; Treated as mirrored
-                // it just stopped counting whenever the collection job ran.
-                && (x.BpsSaleId == null || loaIds.Contains(x.Id))), ct),
-            await unsynced.CountAsync(ct),
-            await unsynced.SumAsync(x => (decimal?)x.EmiOutstanding, ct) ?? 0m,
-            await unsynced.SumAsync(x => (decimal?)x.EmiOutstandingWithServiceCharge, ct) ?? 0m,
-            sample);
-    }
-
     public Task<Result> CancelAsync(Guid id, CancelDocument input, CancellationToken ct)
     {
         // Cancellation runs inside one transaction, so reopened bookings and other cancel steps

@@ -1,7 +1,5 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Items;
-using BusinessPlatform.Application.Nrv;
 using BusinessPlatform.Application.Parties;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Common;
@@ -9,10 +7,8 @@ using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Email;
-using BusinessPlatform.Infrastructure.Delivery;
 using BusinessPlatform.Sms;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Persistence.Queries;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -282,7 +278,7 @@ public sealed partial class SalesService : ISalesService
         // Void invoices are excluded in the update itself, so the check and the write happen in
         // one statement.
         var changed = await _db.SalesInvoices
-            .Where(i => i.Id == id && i.Status != InvoiceStatus.Void)
+            .Where(i => i.Id == id && i.Status != DocumentStatus.Cancelled)
             .ExecuteUpdateAsync(s => s.SetProperty(i => i.DispatchJson, json), ct);
         // Zero rows changed means either a void invoice or no invoice at all. The extra lookup
         // tells the two apart.

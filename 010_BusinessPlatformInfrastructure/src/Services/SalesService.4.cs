@@ -1,7 +1,6 @@
 using System.Text.Json;
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Compliance;
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Application.Inventory;
 using BusinessPlatform.Application.Jobs;
@@ -9,13 +8,10 @@ using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Finance;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Jobs;
 using BusinessPlatform.Domain.Parties;
-using BusinessPlatform.Domain.Rules;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Domain.Serials;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 

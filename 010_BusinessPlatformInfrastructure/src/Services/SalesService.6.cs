@@ -5,7 +5,6 @@ using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Inventory;
-using BusinessPlatform.Application.Locations;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Enums;
@@ -222,7 +221,7 @@ public sealed partial class SalesService : ISalesService
     {
         // An invoice with no live release succeeds as a no-op, so calling this twice is harmless.
         var release = await _db.StorageReleases.FirstOrDefaultAsync(
-            r => r.SalesInvoiceId == inv.Id && r.Status != DocumentStatus.Voided, ct);
+            r => r.SalesInvoiceId == inv.Id && r.Status != DocumentStatus.Cancelled, ct);
         if (release is null) return Result.Success();
         // Locks the party first, then the lot, taking both locks in one fixed order.
         await UnitOfWork.LockDocumentAsync(_db, "party", release.PartyId, ct);
@@ -235,7 +234,7 @@ public sealed partial class SalesService : ISalesService
         lot.BagsOut -= release.Bags;
         // Returning bags to a cleared lot reopens it as storing out.
         if (lot.Status == StorageLotStatus.Cleared) lot.Status = StorageLotStatus.StoringOut;
-        release.Status = DocumentStatus.Voided;
+        release.Status = DocumentStatus.Cancelled;
         return Result.Success();
     }
 
@@ -282,7 +281,7 @@ public sealed partial class SalesService : ISalesService
     {
         // Walk-ins and instalment sales never count as owing here.
         if (walkIn || inv.EmiMonths.HasValue) return null;
-        if (inv.Status is DocumentStatus.Draft or DocumentStatus.Voided or DocumentStatus.Cancelled) return null;
+        if (inv.Status is DocumentStatus.Draft or DocumentStatus.Cancelled or DocumentStatus.Cancelled) return null;
         // A sale still in a delivery stage short of Delivered owes nothing yet; one with no stage
         // is treated as delivered.
         if (inv.DeliveryStage is not (null or DeliveryStage.Delivered)) return null;

@@ -1,8 +1,6 @@
 using System.Data;
 using System.Text.Json;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Common.Dtos;
-using BusinessPlatform.Application.Common.Pagination;
 using BusinessPlatform.Application.Purchases;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Accounting;
@@ -23,7 +21,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class SalesService : ISalesService
 {
-    public async Task<Result<SalesInvoiceDto>> CorrectAsync(Guid id, CorrectSalesInvoice input,
+    private async Task<Result<SalesInvoiceDto>> CorrectCoreAsync(Guid id, CorrectSalesInvoice input,
         CancellationToken ct)
     {
         if (input?.Sale is not { } sale)

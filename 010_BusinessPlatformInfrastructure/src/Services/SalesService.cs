@@ -8,20 +8,13 @@ using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Audit;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.DigitalAssets;
 using BusinessPlatform.Domain.Consignment;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Storefront;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Infrastructure.Persistence;
 using BusinessPlatform.Domain.Parties;
-using BusinessPlatform.Domain.Rental;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Domain.Serialisation;
-using BusinessPlatform.Domain.Service;
-using BusinessPlatform.Domain.Service.Enums;
 using BusinessPlatform.Domain.Subscriptions;
-using BusinessPlatform.Domain.Warranty;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -368,20 +361,6 @@ public sealed partial class SalesService : ISalesService
     public async Task<Result<SalesInvoiceDto>> CorrectAsync(Guid id, CorrectSalesInvoice input, CancellationToken ct)
         => await UnitOfWork.InTransactionAsync(_db, token => CorrectCoreAsync(id, input, token), ct);
 
-    /// <summary>Correction only: no mid-state is saved, so a refusal rolls the poster's pending
-    /// journal back with it (a correction posts immediately).</summary>
-    private async Task<Result<SalesInvoiceDto>> CorrectCoreAsync(Guid id, CorrectSalesInvoice input, CancellationToken ct)
-    {
-        // A bill that sells goods for others is never corrected by stamping new lines over
-        // the old ones: the lines carry no truthful reversal for their consignors, and a
-        // replacement's stamp would break the patti that already reconciles against them.
-        // Void the bill (which can release the lots) and re-sell, or record a correction.
-        var refusal = await RefuseConsignmentCorrectionAsync(id, input, ct);
-        if (refusal is not null) return refusal.Value;
-        // This is reached only when no consignment line is involved on either side.
-        return await new Poster(this).CorrectPostedAsync(id, input, config: null, ct, savePointAbove: true);
-    }
-
     private async Task<DocumentLink> LinkAsync(Guid? invoiceId, CancellationToken ct)
     {
         var links = await _db.DocumentLinks.AsNoTracking().Where(l => l.SalesInvoiceId == invoiceId)
@@ -391,25 +370,4 @@ public sealed partial class SalesService : ISalesService
         return links.Count == 0 ? DocumentLink.Empty : new DocumentLink(links.Select(l => l.JobNumber).Distinct().ToList(),
             links.Select(l => l.LinkType).Distinct().ToList());
     }
-
-    public async Task<PagedResult<CourierLabelRowDto>> CourierLabelsAsync(PageRequest page, string? courier, bool codOnly, CancellationToken ct)
-    {
-        // Only posted delivery bills appear, so drafts and voided bills never get a label.
-        var query = _db.SalesInvoices.AsNoTracking().Where(i => i.IsForDelivery && i.Status == SalesStatus.Posted);
-        var current = _branch.Current;
-        // With no current branch, bills from every branch are listed.
-        if (current is not null) query = query.Where(i => i.BranchId == current);
-        if (!string.IsNullOrWhiteSpace(courier)) query = query.Where(i => i.Courier == courier);
-        if (codOnly) query = query.Where(i => i.CodAmount > 0);
-        var placed = await query.OrderByDescending(i => i.Date).ThenByDescending(i => i.CreatedAt)
-            .Select(i => new { i.Id, i.Number, i.Date, i.CustomerName, i.CustomerPhone, i.CreatedAt, i.IsCod, i.CodAmount, i.Courier, i.DispatchStatus, i.DeliveryAddress, i.DestinationName, i.DestinationPhone, i.DeliveryNotes })
-            .Paginate(page, ct);
-        // Parcels are fetched for the current page only.
-        var parcels = await ParcelsAsync(placed.Items.Select(i => i.Id).ToArray(), ct);
-        // A bill with no parcel record still gets a row, with an empty parcel summary.
-        return placed.Cast(i => new CourierLabelRowDto(i.Id, i.Number, i.Date, i.CustomerName, i.CustomerPhone, i.CreatedAt, i.IsCod, i.CodAmount, i.Courier, i.DispatchStatus, i.DeliveryAddress, i.DestinationName, i.DestinationPhone, i.DeliveryNotes, DispatchService.BundleCount(i.DeliveryNotes), parcels.TryGetValue(i.Id, out var parcel) ? parcel : CourierParcelSummary.Empty));
-    }
-
-    private Task<Dictionary<Guid, CourierParcelSummary>> ParcelsAsync(IReadOnlyCollection<Guid> invoiceIds, CancellationToken ct)
-        => DocumentLinks.ParcelsAsync(_db, invoiceIds, ct);
 }

@@ -50,6 +50,36 @@ public sealed class SalesTargetService : ISalesTargetService
         return await ProjectAsync(targets, ct);
     }
 
+    public async Task<Result<SalesTargetDto>> UpsertAsync(UpsertSalesTarget input, CancellationToken ct)
+    {
+        if (input.TargetAmount <= 0) return Error.Validation("The target amount must be above zero.");
+        if (input.CommissionPercent is < 0 or > 100) return Error.Validation("Commission must be between 0 and 100 percent.");
+        if (!await _db.Employees.AnyAsync(e => e.Id == input.EmployeeId, ct)) return Error.NotFound("Employee not found.");
+
+        // One target per employee, period and start: a second save of the same window replaces it.
+        var target = await _db.SalesTargets.FirstOrDefaultAsync(t =>
+            t.EmployeeId == input.EmployeeId && t.Period == input.Period && t.StartDate == input.StartDate, ct);
+        if (target is null)
+        {
+            target = new SalesTarget { EmployeeId = input.EmployeeId, Period = input.Period, StartDate = input.StartDate };
+            _db.SalesTargets.Add(target);
+        }
+        target.EndDate = (input.Period switch
+        {
+            SalesTargetPeriod.Quarterly => input.StartDate.AddMonths(3),
+            SalesTargetPeriod.HalfYearly => input.StartDate.AddMonths(6),
+            SalesTargetPeriod.Yearly => input.StartDate.AddYears(1),
+            _ => input.StartDate.AddMonths(1),
+        }).AddDays(-1);
+        target.TargetAmount = input.TargetAmount;
+        target.CommissionMode = input.CommissionMode;
+        target.CommissionPercent = input.CommissionPercent;
+        target.IsActive = input.IsActive;
+        target.Note = string.IsNullOrWhiteSpace(input.Note) ? null : input.Note.Trim();
+        await _db.SaveChangesAsync(ct);
+        return (await ProjectAsync([target], ct))[0];
+    }
+
     public async Task<Result> DeleteAsync(Guid id, CancellationToken ct)
     {
         var target = await _db.SalesTargets.FirstOrDefaultAsync(t => t.Id == id, ct);

@@ -6,6 +6,7 @@ using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
+using WordForm = BusinessPlatform.Application.Common.SearchTerms.WordForm;
 
 namespace BusinessPlatform.Infrastructure.Services;
 

@@ -142,7 +142,7 @@ public sealed class SearchService(AppDbContext db, IBranchAccess branchAccess) :
                                  || (p.PartyId != null && partyIds.Contains(p.PartyId.Value))))
                     .OrderByDescending(p => p.Date).ThenByDescending(p => p.CreatedAtUtc).Take(TxnTake)
                     .Select(p => new Src(p.Id,
-                        p.Direction == PaymentDirection.PaymentIn ? "paymentIn" : "paymentOut",
+                        p.Direction == PaymentDirection.In ? "paymentIn" : "paymentOut",
                         p.Date, p.Number, p.PartyId, p.Amount, p.Status, p.CreatedAtUtc, null))
                     .ToListAsync(ct));
             if (sections.Cashbook)
@@ -156,7 +156,7 @@ public sealed class SearchService(AppDbContext db, IBranchAccess branchAccess) :
                                  || (h.e.PartyId != null && partyIds.Contains(h.e.PartyId.Value))))
                     .OrderByDescending(h => h.e.Date).ThenByDescending(h => h.e.CreatedAtUtc).Take(TxnTake)
                     .Select(h => new Src(h.e.Id,
-                        h.e.Kind == CashbookEntryKind.Income ? "income" : "expense",
+                        h.e.Kind == CashbookKind.Income ? "income" : "expense",
                         h.e.Date, h.e.Number, h.e.PartyId, h.e.Amount, h.e.Status, h.e.CreatedAtUtc,
                         h.c.Name))
                     .ToListAsync(ct));

@@ -1,6 +1,7 @@
 using BusinessPlatform.Application.Hr;
 using BusinessPlatform.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
+using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -33,7 +34,7 @@ internal sealed class SellerSales
             .Where(i => i.SalesPersonId != null
                      && employeeIds.Contains(i.SalesPersonId!.Value)
                      && i.Date >= from && i.Date <= to
-                     && i.Status != SalesInvoiceStatus.Cancelled)
+                     && i.Status != DocumentStatus.Cancelled)
             .Select(i => new
             {
                 Id = i.SalesPersonId!.Value,

@@ -305,9 +305,9 @@ internal static class SerialLedger
             var row = rows.FirstOrDefault(r => string.Equals(r.Serial, serial, StringComparison.OrdinalIgnoreCase) && r.Status == SerialStatus.InStock);
             if (row is null)
                 return Result.Failure(Error.Conflict($"IMEI / serial {serial} is not in stock."));
-            // Damaged is the status UndoAdjustmentAsync and SellAsync look for; AdjustmentId ties
+            // WrittenOff is the status UndoAdjustmentAsync and SellAsync look for; AdjustmentId ties
             // the write-off back to this adjustment.
-            row.Status = SerialStatus.Damaged;
+            row.Status = SerialStatus.WrittenOff;
             row.AdjustmentId = adjustmentId;
         }
         return Result.Success();
@@ -338,9 +338,9 @@ internal static class SerialLedger
             // not fail on its own units.
             if (row is not null && row.Status == SerialStatus.Sold && row.SalesInvoiceId != invoiceId && !replay)
                 return Result.Failure(Error.Conflict($"IMEI / serial {serial} is already sold."));
-            if (row is not null && row.Status == SerialStatus.Damaged && !replay)
+            if (row is not null && row.Status == SerialStatus.WrittenOff && !replay)
                 return Result.Failure(Error.Conflict($"IMEI / serial {serial} was written off (damaged / lost), so it can't be sold. Undo the write-off first."));
-            if (row is not null && row.Status == SerialStatus.Returned && !replay)
+            if (row is not null && row.Status == SerialStatus.ReturnedToSupplier && !replay)
                 return Result.Failure(Error.Conflict($"IMEI / serial {serial} was sent back to the supplier, so it can't be sold."));
             if (row is not null && row.Status == SerialStatus.InTransit && !replay)
                 return Result.Failure(Error.Conflict($"IMEI / serial {serial} is on its way to another store (transfer not received yet)."));
@@ -411,7 +411,7 @@ internal static class SerialLedger
                 r.UnitCost = decimal.Round(u.CogsAmount / u.QtyBase, 4, MidpointRounding.AwayFromZero);
             // The damaged list is matched on the primary number only.
             r.Status = damaged is not null && damaged.Contains(r.Serial, StringComparer.OrdinalIgnoreCase)
-                ? SerialStatus.Damaged : SerialStatus.InStock;
+                ? SerialStatus.WrittenOff : SerialStatus.InStock;
             r.SalesInvoiceId = null;
             // A unit that came back carries SalesReturnId, so the return stays provable while the unit is back
             // on the shelf; cancelling the return clears this again.
@@ -438,7 +438,7 @@ internal static class SerialLedger
         // The && operators bind tighter than ||. A unit blocks cancellation when it is neither in
         // stock nor damaged, or when it is in stock in a different recorded store. An in-stock
         // unit with no store passes.
-        var taken = rows.FirstOrDefault(r => r.Status != SerialStatus.InStock && r.Status != SerialStatus.Damaged
+        var taken = rows.FirstOrDefault(r => r.Status != SerialStatus.InStock && r.Status != SerialStatus.WrittenOff
             || r.Status == SerialStatus.InStock && r.WarehouseId is { } w && w != warehouseId);
         if (taken is not null)
             return Result.Failure(Error.Conflict($"IMEI / serial {taken.Serial} from this return has been sold or sent on since, so the return can't be cancelled."));
@@ -471,7 +471,7 @@ internal static class SerialLedger
             // An in-stock unit under an adjustment was created by it and is deleted. A damaged one
             // was written off by it and goes back in stock. Other statuses are left alone.
             if (r.Status == SerialStatus.InStock) db.ProductSerials.Remove(r);
-            else if (r.Status == SerialStatus.Damaged) { r.Status = SerialStatus.InStock; r.AdjustmentId = null; }
+            else if (r.Status == SerialStatus.WrittenOff) { r.Status = SerialStatus.InStock; r.AdjustmentId = null; }
         }
     }
 
@@ -603,7 +603,7 @@ internal static class SerialLedger
 
         foreach (var row in picked.Value)
         {
-            row.Status = SerialStatus.Returned;
+            row.Status = SerialStatus.ReturnedToSupplier;
             row.PurchaseReturnId = purchaseReturnId;
         }
         // Units already flagged Returned keep that status even when no cost can be given back.
@@ -615,7 +615,7 @@ internal static class SerialLedger
     {
         // Only units still Returned under this return come back. One put back in stock some other
         // way is not touched.
-        var rows = await db.ProductSerials.Where(x => x.PurchaseReturnId == purchaseReturnId && x.Status == SerialStatus.Returned).ToListAsync(ct);
+        var rows = await db.ProductSerials.Where(x => x.PurchaseReturnId == purchaseReturnId && x.Status == SerialStatus.ReturnedToSupplier).ToListAsync(ct);
         foreach (var r in rows) { r.Status = SerialStatus.InStock; r.PurchaseReturnId = null; }
     }
 
@@ -659,7 +659,7 @@ internal static class SerialLedger
                 // Units are taken in serial order. Example: 3 in transit with 2 arrived puts the
                 // two lowest numbers on the shelf and marks the third damaged.
                 if (intact-- > 0) { row.Status = SerialStatus.InStock; row.WarehouseId = to; }
-                else row.Status = SerialStatus.Damaged;
+                else row.Status = SerialStatus.WrittenOff;
             }
         }
     }

@@ -41,7 +41,7 @@ internal sealed class SerialRegisterService : ISerialRegisterService
             "instock" => q.Where(x => x.Status == SerialStatus.InStock),
             "sold" => q.Where(x => x.Status == SerialStatus.Sold),
             "writtenoff" => q.Where(x => x.Status == SerialStatus.WrittenOff),
-            "returned" => q.Where(x => x.Status == SerialStatus.Returned),
+            "returned" => q.Where(x => x.Status == SerialStatus.ReturnedToSupplier),
             _ => q,
         };
         if (!string.IsNullOrWhiteSpace(page.Search))

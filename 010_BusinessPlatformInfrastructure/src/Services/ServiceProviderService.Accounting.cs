@@ -124,8 +124,8 @@ public sealed partial class ServiceProviderService
             $"Commission payout {payout.Number}",
             new[]
             {
-                new JournalLineInput(payableId, input.Amount, 0, Description: $"Commission paid: {provider.Name}"),
-                new JournalLineInput(account.LedgerAccountId, 0, input.Amount, Description: "Commission payout"),
+                new JournalLineInput(payableId, input.Amount, 0, null, $"Commission paid: {provider.Name}"),
+                new JournalLineInput(account.LedgerAccountId, 0, input.Amount, null, "Commission payout"),
             }, ct);
         if (journalResult.IsFailure) return journalResult;
 
@@ -144,20 +144,19 @@ public sealed partial class ServiceProviderService
             .Where(p => p.Id == providerId).Select(p => p.Name).FirstOrDefaultAsync(ct);
         if (name is null) return Error.NotFound("Provider not found.");
 
-        // The invoice date range is half-open, from the start of `from` up to but excluding the
-        // start of the day after `to`. Payouts below are compared by their date directly.
-        var lo = ReportRange.Start(from);
-        var hi = ReportRange.EndExclusive(to);
-        var invoices = _db.InvoiceServiceProviders.AsNoTracking()
-            .Where(l => l.ProviderId == providerId && l.Invoice.DocumentDate >= lo && l.Invoice.DocumentDate < hi)
-            .Select(l => new { Date = l.Invoice.DocumentDate, Number = l.Invoice.InvoiceNumber, l.ProductId, l.Qty, l.LineTotal, CommissionAmount = l.Commission });
-        var referrals = _db.InvoiceReferrals.AsNoTracking()
-            .Where(l => l.ProviderId == providerId && l.Invoice.DocumentDate >= lo && l.Invoice.DocumentDate < hi)
-            .Select(l => new { Date = l.Invoice.DocumentDate, Number = l.Invoice.InvoiceNumber, l.ProductId, l.Qty, l.LineTotal, l.Commission });
+        // Both ends of the range are inclusive, on the invoice's date.
+        var live = _db.SalesInvoices.AsNoTracking()
+            .Where(i => i.Status != DocumentStatus.Cancelled && i.Date >= from && i.Date <= to);
+        var invoices = _db.SalesInvoiceLines.AsNoTracking()
+            .Where(l => l.ServiceProviderId == providerId)
+            .Join(live, l => l.SalesInvoiceId, i => i.Id, (l, i) => new { Date = i.Date, Number = i.Number, l.ProductId, l.Qty, l.LineTotal, l.CommissionAmount });
+        var referrals = _db.SalesInvoiceLines.AsNoTracking()
+            .Where(l => l.ReferrerId == providerId)
+            .Join(live, l => l.SalesInvoiceId, i => i.Id, (l, i) => new { Date = i.Date, Number = i.Number, l.ProductId, l.Qty, l.LineTotal, Commission = l.ReferrerCommission });
         // The commission given back, dated with the return.
         var reversed = await _db.CommissionReversals.AsNoTracking()
             .Where(r => r.ProviderId == providerId
-                && r.SalesReturn.DocumentDate >= lo && r.SalesReturn.DocumentDate < hi)
+                && r.SalesReturn.Date >= from && r.SalesReturn.Date <= to)
             .SumAsync(r => (decimal?)r.Amount, ct) ?? 0m;
 
         // Lines that earned no commission are left out of the history.
@@ -187,7 +186,7 @@ public sealed partial class ServiceProviderService
             .Include(p => p.FinancialAccount)
             .Where(p => p.ProviderId == providerId && p.Date >= from && p.Date <= to)
             .OrderByDescending(p => p.Date).ThenByDescending(p => p.Number)
-            .Select(p => new ProviderPayoutRow(p.Id, p.Date, p.Number, p.Amount, p.FinancialAccount.Name, p.Note))
+            .Select(p => new ProviderPayoutRow(p.Date, p.Number, p.FinancialAccount.Name, p.Amount, p.Note ?? ""))
             .ToListAsync(ct);
         // Earned, Reversed and Paid cover the chosen range only, while Outstanding is the all-time
         // balance. The figures therefore need not add up across the statement.
@@ -195,17 +194,10 @@ public sealed partial class ServiceProviderService
             .Where(p => p.ProviderId == providerId && p.Date >= from && p.Date <= to)
             .SumAsync(p => (decimal?)p.Amount, ct) ?? 0m;
 
-        return Result.Success(new ProviderStatementDto
-        {
-            ProviderId = providerId,
-            ProviderName = name,
-            Earned = lines.Sum(x => x.CommissionAmount) + referred.Sum(x => x.Commission),
-            Reversed = reversed,
-            Paid = paid,
-            Outstanding = await OwedAsync(providerId, ct),
-            History = history,
-            Payouts = payouts,
-        });
+        // The earned figure is net of the commission given back on returns in the range.
+        return Result.Success(new ProviderStatementDto(providerId, name, from, to,
+            lines.Sum(x => x.CommissionAmount) + referred.Sum(x => x.Commission) - reversed,
+            paid, await OwedAsync(providerId, ct), history, payouts, false));
     }
 
     /// <summary>Earned net of reversals net of payouts.</summary>

@@ -193,7 +193,8 @@ public sealed partial class ServiceProviderService : IServiceProviderService
     private async Task<IReadOnlyList<ReferrerRuleDto>> RulesOfAsync(Guid providerId, CancellationToken ct) =>
         await _db.ReferrerCommissionRules.AsNoTracking()
             .Where(r => r.ProviderId == providerId).OrderBy(r => r.CategoryId == null)
-            .Select(r => new ReferrerRuleDto(r.Id, r.CategoryId, r.Percent))
+            .Select(r => new ReferrerRuleDto(r.CategoryId,
+                r.CategoryId == null ? null : _db.Categories.Where(c => c.Id == r.CategoryId).Select(c => c.Name).FirstOrDefault(), r.Percent))
             .ToListAsync(ct);
 
     /// <summary>

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Security;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -13,7 +12,7 @@ public sealed partial class SettingsService : ISettingsService
     /// Builds the print settings for the current business. Every value has a fallback, so a
     /// business with no stored settings still gets a full, printable configuration.
     /// </summary>
-    public async Task<InvoicePrintSettingsDto> GetInvoicePrintSettingsAsync(CancellationToken ct = default)
+    public async Task<InvoicePrintSettingsDto> GetPrintSettingsAsync(CancellationToken ct)
     {
         // A missing business row yields null here; the profile fields below then become empty or
         // null instead of throwing, with BusinessName falling back to an empty string.
@@ -30,11 +29,11 @@ public sealed partial class SettingsService : ISettingsService
         // unknown A4 template falls back to "classic". The signature, logo and contact details
         // come from the business profile rather than the settings map.
         return new InvoicePrintSettingsDto(
-            DefaultType: Str(map, "print.defaultType", "regular"),
-            PageSize: Str(map, "print.regular.pageSize", "A4"),
+            DefaultPrintType: Str(map, "print.defaultType", "regular"),
+            RegularPageSize: Str(map, "print.regular.pageSize", "A4"),
             ThermalPageSize: Str(map, "print.thermal.pageSize", "58mm"),
-            ThermalMode: Str(map, "print.thermal.mode", "bluetooth"),
-            ShowLogo: Bool(map, "print.show.logo", true),
+            ThermalPrintMode: Str(map, "print.thermal.mode", "bluetooth"),
+            ShowBusinessLogo: Bool(map, "print.show.logo", true),
             ShowBankQr: Bool(map, "print.show.bankQr", false),
             ShowPhone: Bool(map, "print.show.phone", true),
             ShowAddress: Bool(map, "print.show.address", true),
@@ -50,10 +49,10 @@ public sealed partial class SettingsService : ISettingsService
             HideBranding: Bool(map, "print.hideBranding", false),
             BankQrUrl: map.GetValueOrDefault("print.bankQrUrl"),
             SignatureUrl: biz?.SignatureUrl,
-            Terms: map.GetValueOrDefault("print.terms"),
-            MaxReturnDays: ClampReturnDays(Int(map, "feature.maxReturnDays", DefaultMaxReturnDays)),
+            TermsText: map.GetValueOrDefault("print.terms"),
+            ReturnDays: ClampReturnDays(Int(map, "feature.maxReturnDays", DefaultMaxReturnDays)),
             BankAccountText: map.GetValueOrDefault("print.bankAccountText"),
-            ShowSocial: Bool(map, "print.show.social", false),
+            ShowSocialLinks: Bool(map, "print.show.social", false),
             Facebook: map.GetValueOrDefault("social.facebook"),
             Instagram: map.GetValueOrDefault("social.instagram"),
             WhatsApp: map.GetValueOrDefault("social.whatsapp"),
@@ -72,7 +71,7 @@ public sealed partial class SettingsService : ISettingsService
             A4Template: OneOf(Str(map, "print.template.a4", "classic"), A4Templates, "classic"),
             ThermalTemplate: OneOf(Str(map, "print.template.thermal", "classic"), ThermalTemplates, "classic"),
             BrandColor: HexColor(map.GetValueOrDefault("print.brandColor")) ?? "",
-            Watermark: Bool(map, "print.watermark", false),
+            ShowWatermark: Bool(map, "print.watermark", false),
             WatermarkOpacity: Math.Clamp(Int(map, "print.watermarkOpacity", 6), 2, 30),
             FooterMessage: map.GetValueOrDefault("print.footerMessage") ?? "",
             DrugLicenceNo: map.GetValueOrDefault("print.drugLicenceNo") ?? "",
@@ -81,7 +80,7 @@ public sealed partial class SettingsService : ISettingsService
             ShowVerifyQr: Bool(map, "print.show.verifyQr", true),
             ShowReturnPolicy: Bool(map, "print.show.returnPolicy", true),
             ShowAmountInWords: Bool(map, "print.show.amountInWords", true),
-            Language: OneOf(Str(map, "print.language", "auto"), PrintLanguages, "auto"),
+            PrintLanguage: OneOf(Str(map, "print.language", "auto"), PrintLanguages, "auto"),
             ReportTemplate: OneOf(Str(map, "print.template.report", "modern"), ReportTemplates, "modern"),
             LabelSize: OneOf(Str(map, "print.label.size", "roll-100x150"), LabelSizes, "roll-100x150"),
             LabelStyle: OneOf(Str(map, "print.label.style", "standard"), LabelStyles, "standard"),
@@ -90,8 +89,8 @@ public sealed partial class SettingsService : ISettingsService
             LabelShowCodWording: Bool(map, "print.label.showCodWording", true),
             ShowCustomerPhone: Bool(map, "print.show.customerPhone", true),
             ShowCustomerAddress: Bool(map, "print.show.customerAddress", true),
-            RegularWidthMm: ClampPaperMm(Int(map, "print.regular.widthMm", 150)),
-            RegularHeightMm: ClampPaperMm(Int(map, "print.regular.heightMm", 210)),
+            PaperWidthMm: ClampPaperMm(Int(map, "print.regular.widthMm", 150)),
+            PaperHeightMm: ClampPaperMm(Int(map, "print.regular.heightMm", 210)),
             ReturnNotice: OneOf(Str(map, "print.returnNotice", "policy"), ReturnNotices, "policy"),
             ReturnNoticeText: map.GetValueOrDefault("print.returnNoticeText") ?? "",
             MemoTagline: map.GetValueOrDefault("print.memoTagline") ?? "");

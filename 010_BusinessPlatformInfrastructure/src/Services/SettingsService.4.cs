@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Application.Accounting;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Consignment;
-using BusinessPlatform.Application.Entitlements;
-using BusinessPlatform.Application.Payments;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Storage;
 using BusinessPlatform.Application.Tenancy;
@@ -21,7 +19,7 @@ public sealed partial class SettingsService : ISettingsService
     /// time; nothing is stored until SaveChangesAsync at the end, so any later validation return
     /// leaves the staged changes unsaved.
     /// </summary>
-    public async Task<Result<BusinessSettingsDto>> SaveAsync(SaveBusinessSettingsRequest input, CancellationToken ct)
+    public async Task<Result<BusinessSettingsDto>> UpdateAsync(BusinessSettingsDto input, CancellationToken ct)
     {
         if (input.DefaultTaxRate is < 0 or > 100)
             return Error.Validation("Tax rate must be between 0 and 100.");
@@ -78,10 +76,10 @@ public sealed partial class SettingsService : ISettingsService
         var current = await CurrentAsync(ct);
         // Plan checks apply only when a feature is being switched on; a business that already has
         // it keeps it even after losing the plan feature.
-        if (input.EnableMembership && !current.Membership
+        if (input.EnableMembership && !current.MembershipEnabled
             && !await _entitlements.HasFeatureAsync(_currentUser.UserId, "membership", ct))
             return Error.Forbidden("Membership & reward points is not included in your plan. Upgrade to enable it.");
-        if (input.EnableEmi == true && !current.Emi
+        if (input.EnableEmi == true && !current.EmiEnabled
             && !await _entitlements.HasFeatureAsync(_currentUser.UserId, "emi_sales", ct))
             return Error.Forbidden("EMI selling is not included in your plan. Upgrade to Pro to enable it.");
         // The business is loaded after validation and the plan checks, so a rejected request never
@@ -95,9 +93,9 @@ public sealed partial class SettingsService : ISettingsService
         if (!string.IsNullOrWhiteSpace(input.CurrencyCode))
             business.CurrencyCode = input.CurrencyCode.Trim();
         business.LogoUrl = input.LogoUrl;
-        business.Capabilities = WithFlag(business.Capabilities, BusinessCapabilities.BatchTracking, input.EnableBatchTracking);
-        business.Capabilities = WithFlag(business.Capabilities, BusinessCapabilities.ExpiryTracking, input.EnableExpiry);
-        business.Capabilities = WithFlag(business.Capabilities, BusinessCapabilities.SerialTracking, input.EnableSerialTracking);
+        business.Capabilities = WithFlag(business.Capabilities, BusinessCapabilities.TracksBatch, input.EnableBatchTracking);
+        business.Capabilities = WithFlag(business.Capabilities, BusinessCapabilities.TracksExpiry, input.EnableExpiry);
+        business.Capabilities = WithFlag(business.Capabilities, BusinessCapabilities.TracksSerials, input.EnableSerialTracking);
         business.Capabilities = WithFlag(business.Capabilities, BusinessCapabilities.Services, input.EnableServices);
         // Appointments depend on services: turning services off clears appointments even if the
         // request asks for them.

@@ -1,8 +1,6 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Tenancy;
-using BusinessPlatform.Application.Tenancy.Input;
 using BusinessPlatform.Domain.Tenancy;
-using BusinessPlatform.Infrastructure.Caching;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.EntityFrameworkCore;

@@ -2,6 +2,7 @@ using BusinessPlatform.Application.Accounts;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Marketing;
 using BusinessPlatform.Application.Messaging;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Marketing;
 using BusinessPlatform.Domain.Messaging;
 using BusinessPlatform.Domain.Subscriptions;
@@ -158,7 +159,7 @@ public sealed class SignupLeadService : ISignupLeadService
                 Lead = l,
                 Paid = l.RegisteredUserId != null && _db.Subscriptions.Any(sub =>
                     sub.OwnerUserId == l.RegisteredUserId &&
-                    sub.Payments.Any(pay => pay.Status == PaymentStatus.Succeeded)),
+                    sub.Payments.Any(pay => pay.Status == PaymentVerificationStatus.Verified)),
             })
             .ToListAsync(ct);
 
@@ -185,17 +186,17 @@ public sealed class SignupLeadService : ISignupLeadService
 
         var paid = await _db.SignupLeads.AsNoTracking().Where(l => l.RegisteredUserId != null).CountAsync(l =>
             _db.Subscriptions.Any(sub => sub.OwnerUserId == l.RegisteredUserId &&
-                sub.Payments.Any(pay => pay.Status == PaymentStatus.Succeeded)), ct);
+                sub.Payments.Any(pay => pay.Status == PaymentVerificationStatus.Verified)), ct);
 
         return new SignupLeadStatsDto(
             Total: groups.Sum(g => g.Count),
-            Unconverted: N(SignupLeadStatus.New) + N(SignupLeadStatus.Contacted),
+            Open: N(SignupLeadStatus.New) + N(SignupLeadStatus.Contacted),
             Contacted: N(SignupLeadStatus.Contacted),
             Registered: N(SignupLeadStatus.Registered),
             Recovered: groups.Sum(g => g.Recovered),
             Paid: paid,
-            Contactable: N(SignupLeadStatus.Contactable),
-            Recent: groups.Sum(g => g.Recent));
+            Dismissed: N(SignupLeadStatus.Dismissed),
+            Last7Days: groups.Sum(g => g.Recent));
     }
 
     /// <summary>An operator marks a lead. Moving someone back from a registered state is refused:
@@ -253,7 +254,7 @@ public sealed class SignupLeadService : ISignupLeadService
                 var msisdn = Msisdn.Normalize(lead.Phone, "880");
                 if (msisdn is null) return Error.Validation("This lead has no mobile number.");
 
-                using var tag = SmsLogScope.Begin(SmsLogSource.Auto);
+                using var tag = SmsLogScope.Begin(SmsLogSource.Platform);
                 var sent = await _sms.SendAsync(new SmsMessage(msisdn, text), ct);
                 // A gateway refusal is returned as a success result with one failure, and the lead
                 // is not stamped as contacted.
@@ -282,7 +283,7 @@ public sealed class SignupLeadService : ISignupLeadService
                     : input.Subject!.Trim();
                 var rendered = _outreach.Render(OutreachCatalog.FindTemplate("OutreachCustom"),
                     lead.FullName, null, text, subject, lead.Locale);
-                using var tag = EmailLogScope.Begin(EmailLogSource.Auto, "lead");
+                using var tag = EmailLogScope.Begin(EmailLogSource.Marketing, "lead");
                 if (!await _email.SendAsync(
                         new EmailMessage { To = new EmailAddress(lead.Email, lead.FullName), Subject = rendered.Subject, HtmlBody = rendered.HtmlBody }, ct))
                     return Result.Success(new LeadContactResultDto(0, 1, 0, null, "The mail server refused the message."));
@@ -354,7 +355,7 @@ public sealed class SignupLeadService : ISignupLeadService
         if (messages.Count == 0)
             return Result.Success(new LeadContactResultDto(0, 0, noNumber.Count, null, null));
 
-        using var tag = SmsLogScope.Begin(SmsLogSource.Auto);
+        using var tag = SmsLogScope.Begin(SmsLogSource.Platform);
         var results = await _sms.SendBatchAsync(messages.Select(b => b.Sms).ToList(), ct);
 
         var sentIds = new List<Guid>();

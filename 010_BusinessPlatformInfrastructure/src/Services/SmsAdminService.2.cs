@@ -1,8 +1,6 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Catalog;
-using BusinessPlatform.Application.Common.Results;
 using BusinessPlatform.Application.Messaging;
-using BusinessPlatform.DataAccess;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Messaging;

@@ -1,6 +1,5 @@
 using BusinessPlatform.Application.Messaging;
 using BusinessPlatform.Domain.Messaging;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

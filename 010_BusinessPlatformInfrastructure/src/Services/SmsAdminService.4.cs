@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using System.Net.Http.Json;
 using System.Text.Json;
-using BusinessPlatform.Application.Common.Interfaces;
 using BusinessPlatform.Application.Messaging;
 using BusinessPlatform.Domain.Messaging;
 using BusinessPlatform.Domain.Notifications;

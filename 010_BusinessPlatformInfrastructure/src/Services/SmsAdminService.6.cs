@@ -3,7 +3,6 @@ using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Notifications;
 using BusinessPlatform.Domain.Tenancy;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Sms;
 using BusinessPlatform.Sms;
 using Microsoft.EntityFrameworkCore;
 

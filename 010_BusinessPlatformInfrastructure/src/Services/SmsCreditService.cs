@@ -78,19 +78,19 @@ public sealed class SmsCreditService : ISmsCreditService
             IncludedGrant: w?.IncludedGrant ?? 0,
             IncludedRemaining: included,
             PurchasedRemaining: purchased,
-            TotalRemaining: included + purchased,
+            Balance: included + purchased,
             LifetimeUsed: w?.LifetimeUsed ?? 0,
             PeriodEndUtc: w?.PeriodEndUtc,
-            Rate: rate,
-            Currency: "BDT",
+            RatePerSms: rate,
+            CurrencyCode: "BDT",
             LowBalanceThreshold: s.LowBalanceThreshold,
-            PlatformOutboundConfigured: _gateway.IsConfigured,
+            GatewayReady: _gateway.IsConfigured,
             PurchasedExpiresAtUtc: purchased > 0 ? w?.PurchasedExpiresAtUtc : null,
             PurchaseValidityDays: s.PurchaseValidityDays,
             PurchaseExpiringSoon: purchased > 0
                 && w?.PurchasedExpiresAtUtc is { } exp
                 && exp <= now.AddDays(ExpiryWarningDays),
-            ValidityTiersSummary: SmsValidity.Format(s.ValidityTiers));
+            PurchaseValidityTiers: SmsValidity.Format(s.ValidityTiers));
     }
 
     /// <summary>The account's billed rate - its plan's, else the platform default.</summary>
@@ -247,7 +247,7 @@ public sealed class SmsCreditService : ISmsCreditService
             """, ct);
         if (rows == 0) return; // already granted for this period
 
-        await WriteEntryAsync(ownerUserId, SmsCreditKind.PlanAllowance, credits, referenceId,
+        await WriteEntryAsync(ownerUserId, SmsCreditKind.PlanGrant, credits, referenceId,
             $"Plan allowance for the period starting {periodStartUtc:yyyy-MM-dd}.", ct);
     }
 
@@ -315,7 +315,7 @@ public sealed class SmsCreditService : ISmsCreditService
 
         // The ledger records the requested amount, even when the floor at zero removed less.
         return Result.Success(await WriteEntryAsync(
-            ownerUserId, SmsCreditKind.Adjustment, credits, null, note.Trim(), ct));
+            ownerUserId, SmsCreditKind.AdminAdjustment, credits, null, note.Trim(), ct));
     }
 
     /// <summary>
@@ -351,7 +351,7 @@ public sealed class SmsCreditService : ISmsCreditService
         _db.SmsCreditEntries.AddRange(lapsed.Select(w => new SmsCreditEntry
         {
             OwnerUserId = w.OwnerUserId,
-            Kind = SmsCreditKind.Expired,
+            Kind = SmsCreditKind.Expiry,
             Credits = -w.PurchasedRemaining,
             BalanceAfter = w.IncludedRemaining,
             Note = "Bought credits reached the end of their validity.",
@@ -417,14 +417,14 @@ public sealed class SmsCreditService : ISmsCreditService
                 .ToDictionaryAsync(s => s.Key, s => s.Value, c);
 
             return new SmsSettings(
-                DefaultRate: ReadDecimal(rows, "sms.default_rate", 0.35m),
+                DefaultRate: ReadDecimal(rows, SmsSettingKeys.DefaultRate, 0.35m),
                 LowBalanceThreshold: ReadInt(rows, "sms.low_balance_threshold", 100),
-                MinTopUpCredits: ReadInt(rows, "sms.min_topup_credits", 500),
-                PurchaseValidityDays: ReadInt(rows, MessagingController.PurchaseValidityKey, 180),
-                ValidityTiersText: rows.TryGetValue(MessagingController.ValidityTiersKey, out var tiersText)
+                MinTopUpCredits: ReadInt(rows, SmsSettingKeys.MinTopUpCredits, 500),
+                PurchaseValidityDays: ReadInt(rows, SmsSettingKeys.PurchaseValidityDays, 180),
+                ValidityTiersText: rows.TryGetValue(SmsSettingKeys.PurchaseValidityTiers, out var tiersText)
                     && !string.IsNullOrWhiteSpace(tiersText)
                         ? tiersText
-                        : MessagingController.ValidityTiersDefault);
+                        : SmsDefaults.PurchaseValidityTiers);
         }, ct);
 
     /// <summary>

@@ -315,7 +315,7 @@ public sealed class SmsNotificationSender : INotificationSender, ISmsRelay
         return await _cache.GetOrSetAsync(cacheKey, OwnerTtl,
             async c => await _db.DesktopManagedBusinesses.AsNoTracking()
                 .AnyAsync(m => m.BusinessId == businessId
-                    && m.Mode == DesktopManagementMode.Live, c), ct);
+                    && m.Mode == DesktopSyncMode.Exclusive, c), ct);
     }
 
     /// <summary>

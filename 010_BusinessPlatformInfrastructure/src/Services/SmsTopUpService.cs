@@ -16,7 +16,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// <summary>
 /// Lifecycle of manual bKash top-up orders. The only side effect is the credit
 /// grant through <see cref="ISmsCreditService.AddPurchasedAsync"/>. Verification
-/// first claims the order (<c>Pending -&gt; Verified</c> as a guarded update),
+/// first claims the order (<c>Submitted -&gt; Verified</c> as a guarded update),
 /// so only one request can reach the grant for each order.
 /// </summary>
 public sealed class SmsTopUpService : ISmsTopUpService
@@ -85,7 +85,7 @@ public sealed class SmsTopUpService : ISmsTopUpService
         var reused = await _db.SmsTopUpOrders
             .AnyAsync(o => o.TrxId == trxId && o.Status != PaymentVerificationStatus.Rejected, ct);
         // Rejected orders are excluded from this check, so a buyer can resubmit the same TrxID
-        // after a rejection. A Pending or Verified order blocks it.
+        // after a rejection. A Submitted or Verified order blocks it.
         if (reused)
             return Error.Conflict("That Transaction ID has already been submitted.");
 
@@ -101,7 +101,7 @@ public sealed class SmsTopUpService : ISmsTopUpService
             TrxId = trxId,
             ScreenshotUrl = string.IsNullOrWhiteSpace(input.ScreenshotUrl) ? null : input.ScreenshotUrl.Trim(),
             Note = string.IsNullOrWhiteSpace(input.Note) ? null : input.Note.Trim(),
-            Status = PaymentVerificationStatus.Pending,
+            Status = PaymentVerificationStatus.Submitted,
             SubmittedAtUtc = DateTimeOffset.UtcNow,
         };
 
@@ -299,12 +299,12 @@ public sealed class SmsTopUpService : ISmsTopUpService
     public async Task<Result<SmsTopUpOrderDto>> VerifyAsync(Guid id, Guid reviewerUserId, CancellationToken ct)
     {
         var now = DateTimeOffset.UtcNow;
-        // Claim the Pending row without loading it. ExecuteUpdateAsync does not
+        // Claim the Submitted row without loading it. ExecuteUpdateAsync does not
         // write back into the change tracker, so an entity loaded beforehand
         // could not reliably tell whether the claim succeeded - re-reading
         // after the write does.
         var claimed = await _db.SmsTopUpOrders
-            .Where(o => o.Id == id && o.Status == PaymentVerificationStatus.Pending)
+            .Where(o => o.Id == id && o.Status == PaymentVerificationStatus.Submitted)
             .ExecuteUpdateAsync(s => s
                 .SetProperty(o => o.Status, PaymentVerificationStatus.Verified)
                 .SetProperty(o => o.ReviewedByUserId, (Guid?)reviewerUserId)
@@ -319,7 +319,7 @@ public sealed class SmsTopUpService : ISmsTopUpService
         if (order is null)
             return Error.NotFound("Top-up order not found.");
 
-        // A zero count means the row was not Pending. Verified is answered with success, so a
+        // A zero count means the row was not Submitted. Verified is answered with success, so a
         // repeated verify neither fails nor grants credits a second time.
         if (claimed == 0)
             return order.Status == PaymentVerificationStatus.Verified
@@ -345,7 +345,7 @@ public sealed class SmsTopUpService : ISmsTopUpService
 
         var now = DateTimeOffset.UtcNow;
         var claimed = await _db.SmsTopUpOrders
-            .Where(o => o.Id == id && o.Status == PaymentVerificationStatus.Pending)
+            .Where(o => o.Id == id && o.Status == PaymentVerificationStatus.Submitted)
             .ExecuteUpdateAsync(s => s
                 .SetProperty(o => o.Status, PaymentVerificationStatus.Rejected)
                 .SetProperty(o => o.RejectionReason, reason.Trim())

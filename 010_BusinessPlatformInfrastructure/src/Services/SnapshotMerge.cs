@@ -1,7 +1,5 @@
 using System.IO.Compression;
 using System.Text.Json;
-using BusinessPlatform.Application.Common.Models;
-using BusinessPlatform.Application.DataTransfer.Models;
 using BusinessPlatform.Domain.Enums;
 using Microsoft.Extensions.Logging;
 using Npgsql;

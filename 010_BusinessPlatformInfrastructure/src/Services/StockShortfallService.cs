@@ -7,6 +7,7 @@ using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
+using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -37,7 +38,7 @@ public sealed class StockShortfallService(
 
         // "Open shortfalls" = not reviewed AND parent sale not voided.
         if (open) joined = joined.Where(x => x.Shortfall.ReviewedAtUtc == null
-                                          && x.Invoice.Status != InvoiceStatus.Voided);
+                                          && x.Invoice.Status != DocumentStatus.Cancelled);
         // A null stores means no store restriction for this caller and request.
         if (stores is not null) joined = joined.Where(x => stores.Contains(x.Shortfall.WarehouseId));
 
@@ -108,7 +109,7 @@ public sealed class StockShortfallService(
         // page. A line's figure must not change with the page or filter it is seen through.
         var allShortfalls = await db.StockShortfalls.AsNoTracking()
             .Join(db.SalesInvoices.AsNoTracking(), s => s.SalesInvoiceId, inv => inv.Id, (s, inv) => new { s, inv })
-            .Where(x => x.inv.Status != InvoiceStatus.Voided
+            .Where(x => x.inv.Status != DocumentStatus.Cancelled
                      && productIds.Contains(x.s.ProductId) && warehouseIds.Contains(x.s.WarehouseId))
             .Select(x => new
             {

@@ -99,6 +99,142 @@ public sealed partial class StockTransferService : IStockTransferService
       UnitOfWork.InTransactionAsync(_db, token =>
           Idempotency.IdempotentAsync(_db, input.ClientRef, "inventory.transfer", t => CreateCoreAsync(input, t), token), ct);
 
+  // ---------------------------------------------------------------------------
+  // SEND
+  // ---------------------------------------------------------------------------
+  private async Task<Result<TransferDto>> CreateCoreAsync(CreateTransfer input, CancellationToken ct)
+  {
+    if (input.FromWarehouseId == input.ToWarehouseId)
+    {
+      return Error.Validation("Pick two different warehouses.");
+    }
+
+    if (input.Lines is null || input.Lines.Count == 0 || input.Lines.Any(l => l.QtyBase <= 0))
+    {
+      return Error.Validation("Add at least one line with a quantity above zero.");
+    }
+
+    var houses = await _db.Warehouses.AsNoTracking()
+        .Where(w => w.Id == input.FromWarehouseId || w.Id == input.ToWarehouseId)
+        .ToDictionaryAsync(w => w.Id, w => w.BranchId, ct);
+    if (!houses.ContainsKey(input.FromWarehouseId) || !houses.ContainsKey(input.ToWarehouseId))
+    {
+      return Error.NotFound("Warehouse not found.");
+    }
+
+    // The SENDING warehouse's branch sends, and the send posts there.
+    var acting = await _branch.ForWarehouseAsync(input.FromWarehouseId, ct);
+    if (acting.IsFailure)
+    {
+      return acting.Error;
+    }
+
+    _branch.PostingBranchId = acting.Value;
+
+    var onTheRoad = GoesOnTheRoad(houses[input.FromWarehouseId], houses[input.ToWarehouseId]);
+    var (today, _) = await BusinessClock.TodayAsync(_db, ct);
+    var date = input.Date == default ? today : input.Date;
+
+    var productIds = input.Lines.Select(l => l.ProductId).Distinct().ToList();
+    var products = await _db.Products.AsNoTracking()
+        .Where(p => productIds.Contains(p.Id))
+        .ToDictionaryAsync(p => p.Id, p => new { p.Name, p.IsSerialTracked }, ct);
+
+    var t = new StockTransfer
+    {
+      Number = await _numbering.NextAsync("TRF", date, ct),
+      FromWarehouseId = input.FromWarehouseId,
+      ToWarehouseId = input.ToWarehouseId,
+      Date = date,
+      Status = TransferStatus.InTransit,
+      Note = string.IsNullOrWhiteSpace(input.Note) ? null : input.Note.Trim(),
+    };
+    _db.StockTransfers.Add(t);
+
+    decimal sent = 0;
+    foreach (var l in input.Lines)
+    {
+      if (!products.TryGetValue(l.ProductId, out var p))
+      {
+        return Error.NotFound("Product not found.");
+      }
+
+      var line = new StockTransferLine
+      {
+        StockTransferId = t.Id, ProductId = l.ProductId, VariantId = l.VariantId,
+        BatchNo = string.IsNullOrWhiteSpace(l.BatchNo) ? null : l.BatchNo.Trim(), QtyBase = l.QtyBase,
+      };
+      t.Lines.Add(line);
+
+      if (p.IsSerialTracked)
+      {
+        var moved = await SerialLedger.TransferAsync(_db, l.ProductId, l.VariantId, t.FromWarehouseId, t.ToWarehouseId,
+            l.Serials?.ToList() ?? [], l.QtyBase, t.Id, p.Name, ct, onTheRoad);
+        if (moved.IsFailure)
+        {
+          return moved.Error;
+        }
+      }
+
+      var applied = await _inventory.ApplyAsync(
+          l.ProductId, l.VariantId, t.FromWarehouseId,
+          line.BatchNo ?? string.Empty, StockMovementType.TransferOut,
+          -l.QtyBase, 0m, null, t.Id, line.Id, date, ct);
+      if (applied.IsFailure)
+      {
+        return applied.Error;
+      }
+
+      line.CostAmount = Math.Round(Math.Abs(applied.Value.CostAmount), 4, MidpointRounding.AwayFromZero);
+      line.UnitCost = Math.Round(line.CostAmount / l.QtyBase, 4, MidpointRounding.AwayFromZero);
+      sent += line.CostAmount;
+    }
+
+    if (onTheRoad)
+    {
+      // The goods leave the sending branch's stock and sit in transit until received.
+      if (sent > 0)
+      {
+        var (invAccount, transit) = await AccountsAsync(ct);
+        var r = await _journal.PostAsync(date, JournalSource.Auto, null, null, $"Transfer {t.Number} sent",
+            new List<JournalLineInput>
+            {
+              new(transit, sent, 0, null, "Goods in transit"),
+              new(invAccount, 0, sent, null, "Stock sent to another branch"),
+            }, ct);
+        if (r.IsFailure)
+        {
+          return r.Error;
+        }
+      }
+    }
+    else
+    {
+      // Within one branch there is no road: the goods land in the other warehouse at once, at
+      // the cost they left with, and inventory's value does not move.
+      foreach (var line in t.Lines)
+      {
+        var landed = await _inventory.ApplyAsync(
+            line.ProductId, line.VariantId, t.ToWarehouseId,
+            line.BatchNo ?? string.Empty, StockMovementType.TransferIn,
+            line.QtyBase, line.UnitCost, null, t.Id, line.Id, date, ct);
+        if (landed.IsFailure)
+        {
+          return landed.Error;
+        }
+
+        line.ReceivedQtyBase = line.QtyBase;
+      }
+
+      t.Status = TransferStatus.Received;
+      t.ClosedAtUtc = DateTimeOffset.UtcNow;
+      t.ClosedByUserId = _currentUser.UserId;
+    }
+
+    await _db.SaveChangesAsync(ct);
+    return new TransferDto(t.Id, t.Number, t.FromWarehouseId, t.ToWarehouseId, t.Date, t.Status, t.Lines.Count);
+  }
+
   public async Task<Result<TransferDetailDto>> GetAsync(Guid id, CancellationToken ct)
   {
     var t = await _db.StockTransfers.AsNoTracking()
@@ -240,7 +376,7 @@ public sealed partial class StockTransferService : IStockTransferService
         // Damaged goods are WRITTEN OFF against their own loss account, which keeps them
         // visible instead of burying them in Inventory Shrinkage. It posts in the
         // RECEIVING branch.
-        var w = await _journal.EnsureControlAccountAsync(ControlAccountType.GoodsDamaged, "5110", "Damaged Goods", AccountType.Expense, NormalBalance.Debit, ct);
+        var w = await _journal.EnsureControlAccountAsync(ControlAccountType.InventoryDamage, "5110", "Damaged Goods", AccountType.Expense, NormalBalance.Debit, ct);
         lines.Add(new JournalLineInput(w, damagedValue, 0, null, $"Damaged in transfer {t.Number}"));
       }
 
@@ -248,7 +384,7 @@ public sealed partial class StockTransferService : IStockTransferService
       {
         // Missing on arrival without being reported as damaged — written off as shrinkage.
         var shrink = await _journal.EnsureControlAccountAsync(
-            ControlAccountType.InventoryShrinkage, "5100", "Inventory Shrinkage",
+            ControlAccountType.Shrinkage, "5100", "Inventory Shrinkage",
             AccountType.Expense, NormalBalance.Debit, ct);
 
         lines.Add(new JournalLineInput(shrink, shortValue, 0, null, $"Short in transfer {t.Number}"));
@@ -265,7 +401,7 @@ public sealed partial class StockTransferService : IStockTransferService
       // short debits above are what balance it.
       lines.Add(new JournalLineInput(transit, 0, sent, null, "Goods in transit cleared"));
 
-      var r = await _journal.PostAsync(today, JournalSource.Inventory, null, null,
+      var r = await _journal.PostAsync(today, JournalSource.Auto, null, null,
           $"Transfer {t.Number} received", lines, ct);
 
       if (r.IsFailure)
@@ -376,14 +512,14 @@ public sealed partial class StockTransferService : IStockTransferService
       if (diff != 0)
       {
         var w = await _journal.EnsureControlAccountAsync(
-            ControlAccountType.InventoryShrinkage, "5100", "Inventory Shrinkage",
+            ControlAccountType.Shrinkage, "5100", "Inventory Shrinkage",
             AccountType.Expense, NormalBalance.Debit, ct);
         // A positive diff (less came back than left) is debited as a loss. A negative diff is
         // credited, so the entry still balances against the full transit credit.
         lines.Add(new JournalLineInput(w, diff > 0 ? diff : 0, diff < 0 ? -diff : 0, null, "Rounding"));
       }
 
-      var r = await _journal.PostAsync(today, JournalSource.Inventory, null, null,
+      var r = await _journal.PostAsync(today, JournalSource.Auto, null, null,
           $"Transfer {t.Number} cancelled", lines, ct);
 
       if (r.IsFailure)

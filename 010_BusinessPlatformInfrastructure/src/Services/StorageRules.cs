@@ -3,6 +3,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 using global::BusinessPlatform.Domain.Storage;
 using Microsoft.EntityFrameworkCore;
 using Persistence;
+using BusinessPlatform.Domain.Enums;
 
 /// <summary>
 /// Storage-state guards for sales invoices, queried across aggregates
@@ -18,5 +19,5 @@ internal static class StorageRules
         AppDbContext db, Guid invoiceId, CancellationToken ct)
         => db.StorageReleases.AsNoTracking()
             .AnyAsync(r => r.SalesInvoiceId == invoiceId
-                        && r.Status != StorageReleaseStatus.Released, ct);
+                        && r.Status != DocumentStatus.Cancelled, ct);
 }

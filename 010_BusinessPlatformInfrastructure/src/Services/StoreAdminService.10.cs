@@ -1,13 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Inventory.Dtos;
 using BusinessPlatform.Application.Public;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Domain.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -19,7 +17,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
     /// line units, same delivery charge. Conversion then turns it into a
     /// tax invoice the ordinary way. One click, one number, one invoice.
     /// </summary>
-    public async Task<Result<StorefrontOrderDto>> GenerateQuotationAsync(
+    private async Task<Result<StorefrontOrderDto>> ToQuotationCoreAsync(
         Guid id, CancellationToken ct)
     {
         // Lines are loaded eagerly because each one is copied onto the quotation.

@@ -8,7 +8,6 @@ using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Domain.Tenancy;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Security;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -33,11 +32,11 @@ public sealed partial class StoreAdminService : IStoreAdminService
     {
         var rows = await _db.StorefrontOrders.AsNoTracking()
             .GroupBy(o => o.Status).Select(g => new { g.Key, Count = g.Count() }).ToListAsync(ct);
-        // Statuses with no orders produce no group, so they read as zero. The total sums every
-        // group, including statuses without their own field.
+        // Statuses with no orders produce no group, so they read as zero.
         int Of(StorefrontOrderStatus s) => rows.FirstOrDefault(r => r.Key == s)?.Count ?? 0;
-        return new StorefrontOrderCounts(Of(StorefrontOrderStatus.Pending), Of(StorefrontOrderStatus.Confirmed),
-            Of(StorefrontOrderStatus.Delivered), Of(StorefrontOrderStatus.Cancelled), rows.Sum(r => r.Count));
+        return new StorefrontOrderCounts(Of(StorefrontOrderStatus.New), Of(StorefrontOrderStatus.Confirmed),
+            Of(StorefrontOrderStatus.Processing), Of(StorefrontOrderStatus.OutForDelivery),
+            Of(StorefrontOrderStatus.Completed), Of(StorefrontOrderStatus.Cancelled));
     }
 
     private async Task<StorefrontOrderDto> MapAsync(StorefrontOrder o, CancellationToken ct)

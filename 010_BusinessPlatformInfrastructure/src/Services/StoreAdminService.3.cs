@@ -6,7 +6,6 @@ using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Infrastructure.Identity;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;

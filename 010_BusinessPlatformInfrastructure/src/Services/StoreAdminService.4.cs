@@ -7,8 +7,6 @@ using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Finance;
-using BusinessPlatform.Domain.Identity;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Identity;
@@ -18,7 +16,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class StoreAdminService : IStoreAdminService
 {
-    public async Task<Result<StorefrontOrderDto>> UpdateAsync(Guid id, UpdateStorefrontOrder input, CancellationToken ct = default)
+    private async Task<Result<StorefrontOrderDto>> ApplyOrderEditAsync(Guid id, UpdateStorefrontOrder input, CancellationToken ct)
     {
         // One writer at a time, so the stock check below still holds when the edit is saved.
         await StorefrontStock.LockAsync(_db, _db.CurrentBusinessId, ct);

@@ -1,24 +1,19 @@
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Identity;
 using BusinessPlatform.Application.Parties;
 using BusinessPlatform.Application.Public;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Application.Stock;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Identity;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Services.Public;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using BusinessPlatform.Application.Catalog;
-using BusinessPlatform.Application.Sales.CreditNotes;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -43,19 +38,17 @@ public sealed partial class StoreAdminService : IStoreAdminService
         var productIds = order.Lines.Select(l => l.ProductId).Distinct().ToList();
         var kindRows = await _db.Products.IgnoreQueryFilters().AsNoTracking()
             .Where(p => productIds.Contains(p.Id)).Select(p => new { p.Id, p.Kind, p.IsService }).ToDictionaryAsync(p => p.Id, p => p, ct);
-        var variantPairs = order.Lines.Where(l => l.VariantId != null).Select(l => new { l.ProductId, l.VariantId }).Distinct().ToList();
         var free = await StorefrontStock.FreeAsync(_db,
-            variantPairs.Select(p => (p.ProductId, (Guid?)p.VariantId)).ToList(), order.Id, ct);
+            order.Lines.Select(l => (l.ProductId, l.VariantId)).Distinct().ToList(), order.Id, ct);
         var stock = order.Lines.Select(l => (l.ProductId, l.VariantId)).Distinct().Select(key =>
         {
             // The indexer throws if a product on the order has no row; filters are ignored at the
             // query above so products hidden by global query filters still resolve here.
             var k = kindRows[key.ProductId];
-            // Stock comes from the free-stock lookup when it has the line's key; otherwise it is
-            // null, meaning untracked, only when the product is both Kind Service and IsService,
-            // and 0 for everything else.
-            return new StorefrontLineStock(k.Kind, k.IsService,
-                free.TryGetValue(key, out var f) ? f : (k.Kind == ProductKind.Service && k.IsService ? null : 0m));
+            // A service carries no stock, so it is untracked; everything else shows its free
+            // stock, or 0 when the lookup has no row for it.
+            return new StorefrontLineStock(key.ProductId, key.VariantId,
+                free.TryGetValue(key, out var f) ? f : 0m, !k.IsService);
         }).ToList();
 
         // Each reward point is worth RedeemValue; points count only when positive and at or above the redeem floor.

@@ -1,8 +1,6 @@
-using BusinessPlatform.Application.Admin;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Public;
 using BusinessPlatform.Domain.Catalog;
-using BusinessPlatform.Domain.Crm;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,4 @@
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Common.Interfaces;
 using BusinessPlatform.Application.Public;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Tenancy;
@@ -302,22 +301,6 @@ public sealed partial class StoreAdminService : IStoreAdminService
         return Result.Success(await MapAsync(o, ct));
     }
 
-    public async Task<Result<StorefrontOrderContext>> GetOrderAsync(Guid id, CancellationToken ct)
-    {
-        // The order is loaded twice. The first read decides NotFound, and the second uses
-        // FirstAsync, which throws if the row has disappeared between the two reads.
-        var dto = await OrderByIdAsync(id, ct);
-        if (dto is null)
-            return Error.NotFound("Order not found.");
-
-        var o = await _db.StorefrontOrders.AsNoTracking()
-            .Where(x => x.Id == id)
-            .Select(x => new { x.Channel, x.ExternalRef, x.CustomerPhone, x.CustomerAddress, x.Notes })
-            .FirstAsync(ct);
-        return Result.Success(new StorefrontOrderContext(dto, o.Channel, o.ExternalRef,
-            o.CustomerPhone, o.CustomerAddress, o.Notes));
-    }
-
     public Task<Result<StorefrontOrderDto>> UpdateOrderAsync(Guid id, UpdateStorefrontOrder input, CancellationToken ct) =>
         _db.InTransactionAsync(async token =>
         {
@@ -326,9 +309,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
             await StorefrontStock.LockAsync(_db, _db.CurrentBusinessId, token);
 
             var r = await ApplyOrderEditAsync(id, input, token);
-            // The edit result carries more than the DTO; only the DTO is returned, and failures
-            // pass through unchanged.
-            return r.IsFailure ? Result.Failure<StorefrontOrderDto>(r.Error!) : Result.Success(r.Value!.Dto);
+            return r;
         }, ct);
 
     public Task<Result<StorefrontOrderDto>> DeliverAsync(Guid id, DeliverStorefrontOrder input, CancellationToken ct) =>

@@ -1,4 +1,3 @@
-using BusinessPlatform.Application.StorefrontCheckout;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Sales;
@@ -14,7 +13,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 internal static partial class StorefrontStock
 {
-    public static readonly StorefrontOrderStatus[] OpenStatuses = [StorefrontOrderStatus.Requested, StorefrontOrderStatus.Processing];
+    public static readonly StorefrontOrderStatus[] OpenStatuses = [StorefrontOrderStatus.New, StorefrontOrderStatus.Processing];
 
     public readonly record struct Want(Guid ProductId, Guid? VariantId, decimal QtyBase);
 
@@ -121,6 +120,21 @@ internal static partial class StorefrontStock
         return ComboParts.WithAnyVariant(rows
             .GroupBy(r => (r.ProductId, r.VariantId))
             .ToDictionary(g => g.Key, g => g.Sum(x => x.Qty)));
+    }
+
+    /// <summary>
+    /// What the open orders (all but <paramref name="exceptOrderId"/>) already hold, per
+    /// (product, variant), with combo lines expanded into their components.
+    /// </summary>
+    public static async Task<Dictionary<(Guid ProductId, Guid? VariantId), decimal>> HeldAsync(
+        AppDbContext db, Guid? exceptOrderId = null, CancellationToken ct = default)
+    {
+        var wants = await db.StorefrontOrderLines.AsNoTracking()
+            .Where(l => l.StorefrontOrderId != exceptOrderId
+                        && db.StorefrontOrders.Any(o => o.Id == l.StorefrontOrderId && OpenStatuses.Contains(o.Status)))
+            .Select(l => new Want(l.ProductId, l.VariantId, l.Qty))
+            .ToListAsync(ct);
+        return await ExpandAsync(db, wants, ct);
     }
 
     /// <summary>

@@ -146,7 +146,7 @@ public sealed class SubscriptionPaymentService(
             BonusMonths = BillingCycles.BonusMonths(plan, input.BillingCycle),
             Amount = input.Amount,
             CurrencyCode = plan.CurrencyCode,
-            Provider = SubscriptionPaymentProvider.Bkash,
+            Provider = SubscriptionPaymentProvider.BkashManual,
             SenderMsisdn = input.SenderMsisdn.Trim(),
             TrxId = trx,
             // Snapshot the account's name so a later rename or deletion doesn't rewrite the history.
@@ -231,7 +231,7 @@ public sealed class SubscriptionPaymentService(
 
         // Accounts without access (trial, expired or cancelled) are reactivated here.
         if (!sub.HasAccessAt(now) &&
-            (sub.Status is SubscriptionStatus.Trial or SubscriptionStatus.Expired or SubscriptionStatus.Cancelled))
+            (sub.Status is SubscriptionStatus.Trialing or SubscriptionStatus.Expired or SubscriptionStatus.Cancelled))
             sub.Status = SubscriptionStatus.Active;
 
         // An active account without access doesn't wait for the operator: the service opens now
@@ -300,13 +300,13 @@ public sealed class SubscriptionPaymentService(
         // The total is counted before paging, over the same filter.
         var total = await q.CountAsync(ct);
         var rows = await q
-            .Skip(page.Skip).Take(page.Take)
+            .Skip(page.Skip).Take(page.NormalizedSize)
             .ToListAsync(ct);
 
         return new PagedResult<SubscriptionPaymentDto>(
             await EnrichAsync(rows.Select(r => (r.p, r.PlanName, r.OwnerUserId, r.CouponCode)).ToList(), ct),
             total,
-            page.Page, page.Take);
+            page.NormalizedPage, page.NormalizedSize);
     }
 
     public async Task<PagedResult<SubscriptionPaymentDto>> ListReviewedAsync(
@@ -330,12 +330,12 @@ public sealed class SubscriptionPaymentService(
 
         var total = await q.CountAsync(ct);
         var rows = await q
-            .Skip(page.Skip).Take(page.Take)
+            .Skip(page.Skip).Take(page.NormalizedSize)
             .ToListAsync(ct);
         return new PagedResult<SubscriptionPaymentDto>(
             await EnrichAsync(rows.Select(r => (r.p, r.PlanName, r.OwnerUserId, r.CouponCode)).ToList(), ct),
             total,
-            page.Page, page.Take);
+            page.NormalizedPage, page.NormalizedSize);
     }
 
     public async Task<Result<SubscriptionPaymentDto>> VerifyAsync(Guid paymentId, Guid reviewerUserId, CancellationToken ct,
@@ -617,7 +617,7 @@ public sealed class SubscriptionPaymentService(
                 db.UserNotifications.Add(new Domain.Notifications.UserNotification
                 {
                     BusinessId = shopId, AegisUserId = ownerUserId,
-                    Type = Domain.Enums.UserNoticeType.Billing,
+                    Type = Domain.Enums.UserNoticeType.System,
                     Title = title.Length > 256 ? title[..256] : title,
                     Body = body.Length > 1024 ? body[..1024] : body,
                     LinkUrl = "/billing", CreatedAtUtc = now, DedupeKey = dedupeKey,
@@ -649,7 +649,7 @@ public sealed class SubscriptionPaymentService(
                        && profile.PreferredLocale.StartsWith("en", StringComparison.OrdinalIgnoreCase)
                 ? en : bn;
             // System-triggered, so it is logged as a system send.
-            using var origin = SmsLogScope.Begin(Domain.Messaging.SmsLogSource.System, ownerUserId);
+            using var origin = SmsLogScope.Begin(Domain.Messaging.SmsLogSource.Platform, ownerUserId);
             var delivery = await sms.SendAsync(
                 new SmsMessage(profile.Phone.Trim(), body.Length > MaxPaymentSmsChars ? body[..MaxPaymentSmsChars] : body), ct);
             if (!delivery.Success)

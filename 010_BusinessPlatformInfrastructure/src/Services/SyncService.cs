@@ -175,11 +175,10 @@ public sealed class SyncService : ISyncService
         // A null drawer map leaves the database balances as they are.
         if (drawers is not null)
         {
-            // The drawer map replaces each account's balance with the cashier's own figure; an
-            // account missing from the map is sent as zero.
+            // Another cashier's till is sent with a zero balance unless the user is the owner.
             accounts = [.. accounts.Select(a => a with
             {
-                Balance = drawers.TryGetValue(a.Id, out var mine) ? mine : 0,
+                CurrentBalance = !drawers.IsOwner && drawers.Others.Contains(a.Id) ? 0 : a.CurrentBalance,
             })];
         }
 

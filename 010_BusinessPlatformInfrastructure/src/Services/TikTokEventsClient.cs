@@ -22,6 +22,10 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class TikTokEventsClient : BusinessPlatform.Application.Marketing.IConversionDestination
 {
     private static readonly JsonSerializerOptions JsonOpts = new(JsonSerializerDefaults.Web);
+    private const string Endpoint = "https://business-api.tiktok.com/open_api/v1.3/event/track/";
+    private readonly IHttpClientFactory _http;
+    private readonly TrackingSettings _settings;
+    private readonly ILogger<TikTokEventsClient> _log;
 
     public TikTokEventsClient(IHttpClientFactory http, ITrackingSettings settings, ILogger<TikTokEventsClient> log)
     {
@@ -65,7 +69,7 @@ public sealed partial class TikTokEventsClient : BusinessPlatform.Application.Ma
         _ => null,
     };
 
-    public async Task<(bool Delivered, string Error)> SendAsync(ConversionEvent conversion, CancellationToken ct)
+    public async Task<(bool ok, string detail)> SendAsync(ConversionEvent conversion, CancellationToken ct)
     {
         if (!IsConfigured)
         {

@@ -287,7 +287,7 @@ public sealed class TrackingAdminService : ITrackingAdminService
                     j.s.Status,
                     // Revenue comes from the money, not Subscription.Amount — that's an operator-entered figure,
                     // where Stripe's is what was actually charged, proration and currency included.
-                    _db.SubscriptionPayments.Where(p => p.SubscriptionId == j.s.Id && p.Status == SubscriptionPaymentStatus.Paid)
+                    _db.SubscriptionPayments.Where(p => p.SubscriptionId == j.s.Id && p.Status == PaymentVerificationStatus.Verified)
                         .Sum(p => (decimal?)p.Amount) ?? 0m))
             .ToListAsync(ct);
 
@@ -311,7 +311,7 @@ public sealed class TrackingAdminService : ITrackingAdminService
         // Any invoice that is not cancelled counts as a sale. Distinct plus the hash set keep one
         // entry per shop however many invoices it has.
         var soldShops = (await _db.SalesInvoices.AsNoTracking().IgnoreQueryFilters()
-            .Where(i => shopIds.Contains(i.BusinessId) && i.Status != SalesInvoiceStatus.Cancelled)
+            .Where(i => shopIds.Contains(i.BusinessId) && i.Status != DocumentStatus.Cancelled)
             .Select(i => i.BusinessId).Distinct().ToListAsync(ct))
             .ToHashSet();
         var opened = shops.Select(b => b.OwnerUserId).ToHashSet();

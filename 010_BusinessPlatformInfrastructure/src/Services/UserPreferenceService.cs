@@ -3,6 +3,7 @@ using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Tenancy;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using NpgsqlTypes;
 using System.Data;
 using System.Text.Json;

@@ -4,6 +4,7 @@ using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
+using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -17,7 +18,7 @@ internal static class VanScope
     {
         // A sale always needs A party, so this excludes only the picker's noise; the
         // walk-in stays visible so the fallback selection exists.
-        q = q.Where(p => p.Kind != PartyKind.Supplier);
+        q = q.Where(p => p.Kind != PartyKind.Vendor);
 
         // Sellers allowed to see every customer only get the supplier filter.
         if (van.SeesAllCustomers) return q;

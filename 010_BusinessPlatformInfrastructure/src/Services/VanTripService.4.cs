@@ -6,6 +6,7 @@ using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
+using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -15,7 +16,7 @@ public sealed partial class VanTripService : IVanTripService
     /// Returns NotFound when the trip id doesn't exist; otherwise combines transfers, balances and
     /// sales into one view.
     /// </summary>
-    public async Task<Result<VanTripDetailDto>> GetDetailAsync(Guid id, CancellationToken ct)
+    public async Task<Result<VanTripDetailDto>> GetAsync(Guid id, CancellationToken ct)
     {
         var trip = await _db.VanTrips.AsNoTracking().FirstOrDefaultAsync(t => t.Id == id, ct);
         if (trip is null) return Error.NotFound("Trip not found.");
@@ -57,7 +58,7 @@ public sealed partial class VanTripService : IVanTripService
         var variantIds = keys.Where(k => k.VariantId != null).Select(k => k.VariantId!.Value).ToList();
         var variantNames = await _db.ProductVariants.IgnoreQueryFilters().AsNoTracking()
             .Where(z => z.BusinessId == _db.CurrentBusinessId && variantIds.Contains(z.Id))
-            .ToDictionaryAsync(x => x.Id, x => x.Name, ct);
+            .ToDictionaryAsync(x => x.Id, x => x.VariantName, ct);
 
         var items = keys.Select(k =>
         {
@@ -68,11 +69,11 @@ public sealed partial class VanTripService : IVanTripService
             // Quantities are rounded to three decimals, midpoint away from zero, so 1.2345 becomes
             // 1.235 and -1.2345 becomes -1.235.
             decimal Q(decimal q) => Math.Round(q, 3, MidpointRounding.AwayFromZero);
-            return new VanTripItemDto(k.ProductId, name, product?.Unit, k.VariantId, variant,
+            return new VanTripItemDto(k.ProductId, k.VariantId, variant is null ? name : $"{name} — {variant}", product?.Unit ?? "",
                 Q(loaded.FirstOrDefault(x => x.ProductId == k.ProductId && x.VariantId == k.VariantId)?.Qty ?? 0m),
-                Q(inVan.FirstOrDefault(x => x.ProductId == k.ProductId && x.VariantId == k.VariantId)?.Qty ?? 0m),
-                Q(sales.Sold.GetValueOrDefault(k)));
-        }).OrderBy(x => x.ProductName).ToList();
+                Q(sales.Sold.GetValueOrDefault(k)),
+                Q(inVan.FirstOrDefault(x => x.ProductId == k.ProductId && x.VariantId == k.VariantId)?.Qty ?? 0m));
+        }).OrderBy(x => x.Name).ToList();
 
         // With no matching cash account this yields the default balance of 0.
         var vanBalance = await _db.FinancialAccounts.AsNoTracking().Where(a => a.Id == trip.CashAccountId).Select(a => a.CurrentBalance).FirstOrDefaultAsync(ct);

@@ -12,7 +12,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class VanTripService : IVanTripService
 {
-    private async Task<Result<IReadOnlyList<TransferLineInput>>> ExpandLinesAsync(
+    private async Task<Result<IReadOnlyList<TransferLineInput>>> LoadLinesAsync(
         IReadOnlyList<VanTripLineInput> lines, CancellationToken ct)
     {
         var ids = lines.Select(l => l.ProductId).Distinct().ToList();

@@ -1,6 +1,7 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Catalog;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Domain.Tenancy;
@@ -12,12 +13,12 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// <summary>Van-sales trips and their reconciliation.</summary>
 public sealed partial class VanTripService : IVanTripService
 {
-    public async Task<Result<SettlePlan>> PlanSettleAsync(VanTrip trip, SettleVanTripInput input, CancellationToken ct = default)
+    private async Task<Result<SettlePlan>> PlanAsync(VanTrip trip, SettleVanTrip input, CancellationToken ct)
     {
         if (input.DepositAmount < 0) return Error.Validation("The deposit can't be negative.");
         if (input.CommissionPercent is < 0 or > 100) return Error.Validation("Commission must be between 0 and 100%.");
         // Null return or damage lists count as empty here and below.
-        if ((input.Returned ?? []).Concat(input.Damaged ?? []).Any(l => l.Qty < 0)) return Error.Validation("Quantities can't be negative.");
+        if ((input.Returned ?? []).Concat(input.Damaged ?? []).Any(l => l.QtyBase < 0)) return Error.Validation("Quantities can't be negative.");
 
         // What's left in the van: the trip's balances, at what they cost.
         var left = await _db.StockBalances.AsNoTracking()
@@ -32,14 +33,14 @@ public sealed partial class VanTripService : IVanTripService
             var inVan = left.Where(x => x.ProductId == g.Key.ProductId && x.VariantId == g.Key.VariantId).Sum(x => x.Qty);
             // The 0.0001 tolerance matches that four-place rounding, so totals that differ from
             // the van stock only by rounding still pass.
-            if (g.Sum(l => l.Qty) > inVan + 0.0001m) return Error.Validation("More is being returned and written off than is in the van for one of the items.");
+            if (g.Sum(l => l.QtyBase) > inVan + 0.0001m) return Error.Validation("More is being returned and written off than is in the van for one of the items.");
         }
 
         var sold = new List<(Guid ProductId, Guid? VariantId, decimal Loaded, decimal Returned, decimal Damaged, decimal Remaining, decimal AvgCost)>();
         foreach (var x in left)
         {
-            var r = (input.Returned ?? []).Where(l => l.ProductId == x.ProductId && l.VariantId == x.VariantId).Sum(l => l.Qty);
-            var d = (input.Damaged ?? []).Where(l => l.ProductId == x.ProductId && l.VariantId == x.VariantId).Sum(l => l.Qty);
+            var r = (input.Returned ?? []).Where(l => l.ProductId == x.ProductId && l.VariantId == x.VariantId).Sum(l => l.QtyBase);
+            var d = (input.Damaged ?? []).Where(l => l.ProductId == x.ProductId && l.VariantId == x.VariantId).Sum(l => l.QtyBase);
             // Rounding to four places absorbs decimal noise, so an item whose returns and damage
             // use up its load comes to zero and is skipped rather than listed with a tiny
             // leftover.
@@ -62,14 +63,15 @@ public sealed partial class VanTripService : IVanTripService
         var vNames = await _db.ProductVariants.AsNoTracking().IgnoreQueryFilters()
             .Where(z => z.BusinessId == _db.CurrentBusinessId)
             .Where(v => vIds.Contains(v.Id))
-            .ToDictionaryAsync(v => v.Id, v => v.Name, ct);
+            .ToDictionaryAsync(v => v.Id, v => v.VariantName, ct);
 
         // An item whose product isn't found gets an empty name and unit. Sorting is by the
         // combined product and variant name.
         var missing = sold.Select(s => new VanMissingItemDto(s.ProductId, s.VariantId,
                 names.TryGetValue(s.ProductId, out var p) ? p.Name + (s.VariantId is { } v && vNames.TryGetValue(v, out var vn) ? " — " + vn : "") : "",
-                names.TryGetValue(s.ProductId, out var p2) ? p2.Unit : "", s.Loaded, s.Returned, s.Damaged, s.Remaining, s.AvgCost))
-            .OrderBy(m => m.Product).ToList();
+                names.TryGetValue(s.ProductId, out var p2) ? p2.Unit ?? "" : "", s.Loaded, s.Returned, s.Damaged, s.Remaining, s.AvgCost,
+                Math.Round(s.Remaining * s.AvgCost, 2, MidpointRounding.AwayFromZero)))
+            .OrderBy(m => m.Name).ToList();
 
         var settings = await _db.BusinessSettings.AsNoTracking()
             .Where(x => x.Key == "vanTrips.missingGoods" || x.Key == "vanTrips.commissionBasis")
@@ -87,6 +89,27 @@ public sealed partial class VanTripService : IVanTripService
         // For example, 1234.50 eligible at 5% is 61.725, which rounds away from zero to 61.73.
         var commission = Math.Round(eligible * input.CommissionPercent / 100m, 2, MidpointRounding.AwayFromZero);
 
-        return Result.Success(new SettlePlan(missing, missing.Sum(m => m.Remaining), missingGoods, basis, eligible, commission, s2));
+        return Result.Success(new SettlePlan(missing, missing.Sum(m => m.Value), missingGoods, basis, eligible, commission, s2));
+    }
+
+    /// <summary>
+    /// What the van sold on this trip: the bills from its store since the trip began (up to its
+    /// settlement), their net, what was collected, and the quantities sold.
+    /// </summary>
+    private async Task<TripSales> SalesOfAsync(VanTrip trip, CancellationToken ct)
+    {
+        var bills = _db.SalesInvoices.AsNoTracking()
+            .Where(i => i.WarehouseId == trip.VanWarehouseId && i.Date >= trip.Date && i.Status != DocumentStatus.Cancelled
+                        && (trip.SettledAtUtc == null || i.CreatedAtUtc <= trip.SettledAtUtc));
+        var totals = await bills.GroupBy(_ => 1)
+            .Select(g => new { Net = g.Sum(i => i.GrandTotal - i.ReturnedTotal), Collected = g.Sum(i => i.PaidAmount), Bills = g.Count() })
+            .FirstOrDefaultAsync(ct);
+        var sold = await _db.SalesInvoiceLines.AsNoTracking()
+            .Where(l => bills.Any(i => i.Id == l.SalesInvoiceId))
+            .GroupBy(l => new { l.ProductId, l.VariantId })
+            .Select(g => new { g.Key.ProductId, g.Key.VariantId, Qty = g.Sum(l => l.QtyBase) })
+            .ToListAsync(ct);
+        return new TripSales(totals?.Net ?? 0m, totals?.Collected ?? 0m, totals?.Bills ?? 0,
+            sold.ToDictionary(x => (x.ProductId, x.VariantId), x => x.Qty));
     }
 }

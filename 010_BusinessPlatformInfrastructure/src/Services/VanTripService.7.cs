@@ -13,7 +13,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class VanTripService : IVanTripService
 {
-    public async Task<Result<VanTripDto>> SettleAsync(Guid id, SettleVanTripInput input, CancellationToken ct)
+    private async Task<Result<VanTripDto>> SettleCoreAsync(Guid id, SettleVanTrip input, CancellationToken ct)
     {
         var trip = await _db.VanTrips.FirstOrDefaultAsync(t => t.Id == id, ct);
         if (trip is null)
@@ -41,10 +41,10 @@ public sealed partial class VanTripService : IVanTripService
         var staffActive = staff?.IsActive ?? true;
         var stamp = $"Van trip {trip.Number} ({staffName})";
 
-        // Lines that are null, have no warehouse or have a non-positive quantity are dropped. An
+        // Lines that are null or have a non-positive quantity are dropped. An
         // empty list creates no transfer.
         var returned = (input.Returned ?? [])
-            .Where(l => l is not null && l.WarehouseId != Guid.Empty && l.Quantity > 0)
+            .Where(l => l is not null && l.QtyBase > 0)
             .ToList();
 
         if (returned.Count > 0)
@@ -55,7 +55,7 @@ public sealed partial class VanTripService : IVanTripService
                     trip.VanWarehouseId,
                     trip.SourceWarehouseId,
                     asOn,
-                    returned.Select(l => new TransferLineInput(l.ProductId, l.VariantId, l.Quantity)).ToList(),
+                    returned.Select(l => new TransferLineInput(l.ProductId, l.VariantId, null, l.QtyBase, Serials: l.Serials)).ToList(),
                     Note: $"{stamp} — unsold goods back"),
                 ct);
             if (move.IsFailure)
@@ -67,7 +67,7 @@ public sealed partial class VanTripService : IVanTripService
         }
 
         var damaged = (input.Damaged ?? [])
-            .Where(l => l is not null && l.WarehouseId != Guid.Empty && l.Quantity > 0)
+            .Where(l => l is not null && l.QtyBase > 0)
             .ToList();
 
         if (damaged.Count > 0)
@@ -78,8 +78,8 @@ public sealed partial class VanTripService : IVanTripService
                 new CreateAdjustment(
                     trip.VanWarehouseId,
                     asOn,
-                    AdjustmentReason.Damaged,
-                    damaged.Select(l => new AdjustmentLineInput(l.ProductId, l.VariantId, Note: null, QtyDelta: -l.Quantity)).ToList(),
+                    AdjustmentReason.Damage,
+                    damaged.Select(l => new AdjustmentLineInput(l.ProductId, l.VariantId, "", -l.QtyBase, Serials: l.Serials)).ToList(),
                     Note: $"{stamp} — damaged"),
                 ct);
             if (loss.IsFailure)
@@ -110,8 +110,8 @@ public sealed partial class VanTripService : IVanTripService
 
                 // The quantity written off stays the full missing count, even when no serials were
                 // found and Serials is null.
-                lines.Add(new AdjustmentLineInput(m.ProductId, m.VariantId, null,
-                    QtyDelta: -m.Missing,
+                lines.Add(new AdjustmentLineInput(m.ProductId, m.VariantId, "",
+                    QtyBaseDelta: -m.Missing,
                     Serials: serials.Count > 0 ? serials : null));
             }
 
@@ -119,7 +119,7 @@ public sealed partial class VanTripService : IVanTripService
                 new CreateAdjustment(
                     trip.VanWarehouseId,
                     asOn,
-                    AdjustmentReason.Damaged,
+                    AdjustmentReason.Damage,
                     lines,
                     Note: $"{stamp} — goods missing"),
                 ct);
@@ -139,18 +139,18 @@ public sealed partial class VanTripService : IVanTripService
 
             // A salary charge is only raised for a positive value. Zero-cost missing goods still
             // get written off but nobody is charged.
-            if (settlement.Mode == VanMissingGoods.Salary && trip.MissingValue > 0)
+            if (settlement.Mode == VanMissingGoods.ChargeToSr && trip.MissingValue > 0)
             {
                 var charge = await _pay.CreateAsync(
                     new CreateEmployeePay(
                         trip.EmployeeId,
-                        EmployeePayKind.AdjustmentCharge,
+                        EmployeePayKind.Deduction,
                         trip.MissingValue,
                         asOn,
                         input.MissingSettlement,
                         false,
-                        input.MissingSettlement == PayAdjustmentSettlement.Cash ? trip.CashAccountId : null,
-                        $"গাড়ির মাল কম — ট্রিপ {trip.Number}: {string.Join(", ", settlement.Missing.Select(m => $"{m.ProductName} ×{m.Missing:0.##}"))}" + (staffActive ? "" : " (স্টাফ এখন নিষ্ক্রিয়)"),
+                        input.MissingSettlement == PayAdjustmentSettlement.PayNow ? trip.CashAccountId : null,
+                        $"গাড়ির মাল কম — ট্রিপ {trip.Number}: {string.Join(", ", settlement.Missing.Select(m => $"{m.Name} ×{m.Missing:0.##}"))}" + (staffActive ? "" : " (স্টাফ এখন নিষ্ক্রিয়)"),
                         null,
                         true),
                     ct);
@@ -173,7 +173,7 @@ public sealed partial class VanTripService : IVanTripService
 
         if (trip.CommissionAmount > 0)
         {
-            var commissionCash = input.CommissionSettlement == PayAdjustmentSettlement.Cash;
+            var commissionCash = input.CommissionSettlement == PayAdjustmentSettlement.PayNow;
 
             // What the bag can pay is what it holds now.
             var the = trip.CommissionAmount;
@@ -204,7 +204,7 @@ public sealed partial class VanTripService : IVanTripService
                         EmployeePayKind.Commission,
                         the,
                         asOn,
-                        commissionCash ? PayAdjustmentSettlement.Cash : PayAdjustmentSettlement.Payroll,
+                        commissionCash ? PayAdjustmentSettlement.PayNow : PayAdjustmentSettlement.WithPayroll,
                         false,
                         commissionCash ? trip.CashAccountId : null,
                         $"{stamp} — {computed}{staffLabel}",
@@ -225,7 +225,7 @@ public sealed partial class VanTripService : IVanTripService
                         EmployeePayKind.Commission,
                         asPayroll,
                         asOn,
-                        PayAdjustmentSettlement.Payroll,
+                        PayAdjustmentSettlement.WithPayroll,
                         false,
                         null,
                         $"{stamp} — {computed}: the bag held only {the:0.##}, so this part goes with payroll{staffLabel}",

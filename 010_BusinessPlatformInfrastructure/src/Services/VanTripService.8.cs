@@ -1,6 +1,5 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Inventory;
-using BusinessPlatform.Application.Payments;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Domain.Catalog;
@@ -15,7 +14,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// carries cash gets a cash bag.</summary>
 public sealed partial class VanTripService : IVanTripService
 {
-    public async Task<Result<VanTripDto>> StartAsync(StartVanTrip input, CancellationToken ct)
+    private async Task<Result<VanTripDto>> StartCoreAsync(StartVanTrip input, CancellationToken ct)
     {
         // A single line with zero or negative quantity rejects the whole request.
         if (input.Lines == null || input.Lines.Count == 0 || input.Lines.Any(l => l.QtyBase <= 0))
@@ -30,7 +29,7 @@ public sealed partial class VanTripService : IVanTripService
 
         // One trip open per SR at a time; settle the current one first
         if (await _db.VanTrips.AnyAsync(t => t.EmployeeId == employee.Id &&
-                                             t.Status == VanTripStatus.Loading, ct))
+                                             t.Status == VanTripStatus.Open, ct))
             return Error.Conflict($"{employee.FullName} already has an open trip. " +
                                   "Settle it first, or add goods to it.");
 
@@ -66,7 +65,7 @@ public sealed partial class VanTripService : IVanTripService
                 // Any non-zero balance counts as held goods, negative balances included.
                 var used = await _db.StockBalances.AnyAsync(b => b.WarehouseId == given && b.QtyBase != 0, ct)
                         || await _db.VanTrips.AnyAsync(t => t.VanWarehouseId == given
-                                                         && t.Status == VanTripStatus.Loading, ct);
+                                                         && t.Status == VanTripStatus.Open, ct);
                 if (used) return Error.Validation(
                     "That store already holds goods or is on another trip. Pick an empty store, or leave it " +
                     "blank to use the SR's own van.");
@@ -151,7 +150,7 @@ public sealed partial class VanTripService : IVanTripService
             EmployeeId = employee.Id,
             SourceWarehouseId = source.Id,
             VanWarehouseId = vanId,
-            CashAccountId = bagAccountId,
+            CashAccountId = bagAccountId!.Value,
             LoadTransferId = load.Value!.Id,
             Note = string.IsNullOrWhiteSpace(input.Note) ? null : input.Note.Trim()
         };

@@ -118,16 +118,16 @@ public sealed partial class VatService : IVatService
         var balances = await (
             from jl in _db.JournalLines.AsNoTracking()
             join a in _db.Accounts.AsNoTracking() on jl.AccountId equals a.Id
-            where a.ControlType == ControlAccountType.OutputVat
-               || a.ControlType == ControlAccountType.InputVat
+            where a.ControlType == ControlAccountType.OutputTax
+               || a.ControlType == ControlAccountType.InputTax
             group jl by a.ControlType into g
             select new { Control = g.Key, Net = g.Sum(x => x.Debit - x.Credit) })
             .ToListAsync(ct);
 
         // Output VAT is normally credit-balanced (liability).
-        var outputBalance = -(balances.FirstOrDefault(b => b.Control == ControlAccountType.OutputVat)?.Net ?? 0m);
+        var outputBalance = -(balances.FirstOrDefault(b => b.Control == ControlAccountType.OutputTax)?.Net ?? 0m);
         // Input VAT is normally debit-balanced (an asset), so it keeps its sign.
-        var inputBalance = balances.FirstOrDefault(b => b.Control == ControlAccountType.InputVat)?.Net ?? 0m;
+        var inputBalance = balances.FirstOrDefault(b => b.Control == ControlAccountType.InputTax)?.Net ?? 0m;
 
         // History is filtered by the period the payment was filed for, not by its payment date, so
         // a July payment for June stays in June's year.
@@ -168,10 +168,10 @@ public sealed partial class VatService : IVatService
         // month's running total.
         bool UpToMonth(Movement m) => m.Year == 0 || new DateOnly(m.Year, m.Month, 1) <= first;
 
-        var output = movements.Where(m => m.Control == ControlAccountType.OutputVat && InMonth(m)).Sum(m => m.Amount);
-        var input = movements.Where(m => m.Control == ControlAccountType.InputVat && InMonth(m)).Sum(m => m.Amount);
-        var outputToDate = movements.Where(m => m.Control == ControlAccountType.OutputVat && UpToMonth(m)).Sum(m => m.Amount);
-        var inputToDate = movements.Where(m => m.Control == ControlAccountType.InputVat && UpToMonth(m)).Sum(m => m.Amount);
+        var output = movements.Where(m => m.Control == ControlAccountType.OutputTax && InMonth(m)).Sum(m => m.Amount);
+        var input = movements.Where(m => m.Control == ControlAccountType.InputTax && InMonth(m)).Sum(m => m.Amount);
+        var outputToDate = movements.Where(m => m.Control == ControlAccountType.OutputTax && UpToMonth(m)).Sum(m => m.Amount);
+        var inputToDate = movements.Where(m => m.Control == ControlAccountType.InputTax && UpToMonth(m)).Sum(m => m.Amount);
 
         // Cancelled payments stay listed in history but never reduce what is owed.
         var live = payments.Where(p => p.Status != DocumentStatus.Cancelled).ToList();
@@ -198,6 +198,29 @@ public sealed partial class VatService : IVatService
             Round(Math.Max(0m, outstanding)),
             Round(Math.Max(0m, -outstanding)),
             locked is { } lockedUpTo && last <= lockedUpTo);
+    }
+
+    /// <summary>
+    /// The VAT control accounts' movement from <paramref name="from"/> to <paramref name="to"/>,
+    /// one row per account and month, plus everything before <paramref name="from"/> under Year 0.
+    /// The payments' own entries (and their reversals) are left out: they are counted as payments.
+    /// </summary>
+    private async Task<List<Movement>> MovementsAsync(DateOnly from, DateOnly to, CancellationToken ct)
+    {
+        var settlements = Settlements(_db).Select(je => je.Id);
+        var since = from;
+        var rows = await (
+            from jl in _db.JournalLines.AsNoTracking()
+            join je in _db.JournalEntries.AsNoTracking() on jl.JournalEntryId equals je.Id
+            join a in _db.Accounts.AsNoTracking() on jl.AccountId equals a.Id
+            where (a.ControlType == ControlAccountType.OutputTax || a.ControlType == ControlAccountType.InputTax)
+                  && je.Date <= to && !settlements.Contains(je.Id)
+            group jl by new { a.ControlType, Before = (je.Date < since), je.Date.Year, je.Date.Month } into g
+            select new { g.Key.ControlType, g.Key.Before, g.Key.Year, g.Key.Month, Net = g.Sum(x => x.Debit - x.Credit) })
+            .ToListAsync(ct);
+        // Output is credit-balanced and input debit-balanced, so each comes out positive.
+        return rows.Select(r => new Movement(r.ControlType, r.Before ? 0 : r.Year, r.Before ? 0 : r.Month,
+                                             r.ControlType == ControlAccountType.OutputTax ? -r.Net : r.Net)).ToList();
     }
 
     private static decimal Round(decimal v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
@@ -241,6 +264,78 @@ public sealed partial class VatService : IVatService
     /// </summary>
     public Task<Result<VatPaymentDto>> PayAsync(PayVat input, CancellationToken ct) =>
         UnitOfWork.InTransactionAsync<Result<VatPaymentDto>>(_db, token => PayCoreAsync(input, token), ct);
+
+    private async Task<Result<VatPaymentDto>> PayCoreAsync(PayVat input, CancellationToken ct)
+    {
+        if (input.PeriodMonth is < 1 or > 12 || input.PeriodYear is < 2000 or > 2100)
+            return Error.Validation("Pick the month the payment is for.");
+        var amount = Round(input.Amount);
+        if (amount <= 0) return Error.Validation("Amount must be above zero.");
+        var (today, _) = await BusinessClock.TodayAsync(_db, ct);
+        if (input.Date > today) return Error.Validation("The payment date can't be in the future.");
+        if (await BooksLock.CheckAsync(_db, _db.CurrentBusinessId, input.Date, ct) is { } closed) return closed;
+        if (input.FinancialAccountId is not { } accountId) return Error.Validation("Pick the account it is paid from.");
+        if (await _branch.GuardDrawerAsync(accountId, ct) is { } denied) return denied;
+        var account = await _db.FinancialAccounts.FirstOrDefaultAsync(a => a.Id == accountId, ct);
+        if (account is null) return Error.Validation("Pick the account it is paid from.");
+
+        // Payments of one business queue on the same lock the cancellation takes.
+        await UnitOfWork.LockDocumentAsync(_db, "vat-settlement", _db.CurrentBusinessId, ct);
+        // A repeated submit with the same client reference gets the payment it already made.
+        if (input.ClientRef is { } clientRef
+            && await _db.VatPayments.AsNoTracking().FirstOrDefaultAsync(p => p.ClientRef == clientRef, ct) is { } same)
+            return (await PaymentsAsync(ct)).First(p => p.Id == same.Id);
+
+        // The input VAT up to the period's end that no earlier payment has set off yet.
+        var first = new DateOnly(input.PeriodYear, input.PeriodMonth, 1);
+        var movements = await MovementsAsync(first, first.AddMonths(1).AddDays(-1), ct);
+        var inputToDate = movements.Where(m => m.Control == ControlAccountType.InputTax).Sum(m => m.Amount);
+        var credited = await _db.VatPayments.AsNoTracking()
+            .Where(p => p.Status != DocumentStatus.Cancelled
+                        && (p.PeriodYear < input.PeriodYear || (p.PeriodYear == input.PeriodYear && p.PeriodMonth <= input.PeriodMonth)))
+            .SumAsync(p => p.InputCredit, ct);
+        var inputCredit = Round(Math.Max(0m, inputToDate - credited));
+
+        var payment = new VatPayment
+        {
+            Number = await _numbering.NextAsync("VAT", input.Date, ct),
+            PeriodYear = input.PeriodYear,
+            PeriodMonth = input.PeriodMonth,
+            Date = input.Date,
+            InputCredit = inputCredit,
+            Amount = amount,
+            FinancialAccountId = accountId,
+            ChallanNo = string.IsNullOrWhiteSpace(input.ChallanNo) ? null : input.ChallanNo.Trim(),
+            Note = string.IsNullOrWhiteSpace(input.Note) ? null : input.Note.Trim(),
+            ClientRef = input.ClientRef,
+        };
+        _db.VatPayments.Add(payment);
+        await _db.SaveChangesAsync(ct);
+
+        // Output VAT is cleared by the input set off against it and by the money paid.
+        var output = await _journal.ResolveControlAccountAsync(ControlAccountType.OutputTax, ct);
+        var lines = new List<JournalLineInput> { new(output, amount + inputCredit, 0m, null, "VAT payment " + payment.Number) };
+        if (inputCredit > 0)
+            lines.Add(new(await _journal.ResolveControlAccountAsync(ControlAccountType.InputTax, ct), 0m, inputCredit, null, "Input VAT set off"));
+        lines.Add(new(account.LedgerAccountId, 0m, amount, null, "VAT payment " + payment.Number));
+        var posted = await _journal.PostAsync(input.Date, JournalSource.Auto, AllocationTargetType.VatPayment, payment.Id,
+                                              $"VAT payment {payment.Number} for {first:MMM yyyy}", lines, ct);
+        if (posted.IsFailure) return posted.Error!;
+        account.CurrentBalance -= amount;
+
+        // Closing the books with the payment closes them up to the period's last day, once it has ended.
+        var last = first.AddMonths(1).AddDays(-1);
+        if (input.LockBooks && last < today)
+        {
+            var business = await _db.Businesses.IgnoreQueryFilters().FirstAsync(b => b.Id == _db.CurrentBusinessId, ct);
+            if (business.BooksLockedUpTo is null || business.BooksLockedUpTo < last) business.BooksLockedUpTo = last;
+        }
+        var saved = await ConcurrencySafeSave.SaveGuardedAsync(
+            _db, "The account changed while the payment was being saved. Try again.", ct);
+        if (saved.IsFailure) return saved.Error!;
+        if (input.LockBooks) BooksLock.Invalidate(_db);
+        return (await PaymentsAsync(ct)).First(p => p.Id == payment.Id);
+    }
 
     /// <summary>
     /// Cancels a VAT payment without removing it.

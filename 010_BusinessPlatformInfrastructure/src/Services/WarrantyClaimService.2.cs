@@ -1,9 +1,7 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Operations;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Application.Sales.Documents;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;

@@ -1,6 +1,4 @@
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Numbering;
-using BusinessPlatform.Application.Persistence;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Sales;

@@ -1,10 +1,8 @@
-using BusinessPlatform.Application.Catalogs.Services;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Security;
 using BusinessPlatform.Application.Storage;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 

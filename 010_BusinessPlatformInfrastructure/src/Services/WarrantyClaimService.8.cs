@@ -1,6 +1,5 @@
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;

@@ -3,11 +3,9 @@ using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Numbering;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Validation;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -232,7 +230,7 @@ internal sealed partial class WarrantyClaimService(AppDbContext db, INumberingSe
     /// wrong ledger.
     /// </summary>
     private Task<bool> IsVendorAsync(Guid id, CancellationToken ct) =>
-        db.Parties.AnyAsync(p => p.Id == id && (p.Kind == PartyKind.Supplier || p.Kind == PartyKind.Both), ct);
+        db.Parties.AnyAsync(p => p.Id == id && (p.Kind == PartyKind.Vendor || p.Kind == PartyKind.Both), ct);
 
     // -----------------------------------------------------------------
     // Lifecycle actions

@@ -271,3 +271,33 @@ public sealed class WebPushSender : IPushSender
     /// </summary>
     private static readonly JsonSerializerOptions JsonOpts = new(JsonSerializerDefaults.Web);
 }
+
+/// <summary>Short human labels for a push device: which browser on which system, and how long ago.</summary>
+internal static class DeviceLabels
+{
+    public static string Browser(string? userAgent)
+    {
+        if (string.IsNullOrWhiteSpace(userAgent)) return "Browser";
+        var ua = userAgent;
+        string browser = ua.Contains("Edg/") ? "Edge"
+            : ua.Contains("OPR/") || ua.Contains("Opera") ? "Opera"
+            : ua.Contains("SamsungBrowser") ? "Samsung Internet"
+            : ua.Contains("Firefox/") ? "Firefox"
+            : ua.Contains("Chrome/") || ua.Contains("CriOS/") ? "Chrome"
+            : ua.Contains("Safari/") ? "Safari"
+            : "Browser";
+        string? system = ua.Contains("Android") ? "Android"
+            : ua.Contains("iPhone") || ua.Contains("iPad") ? "iOS"
+            : ua.Contains("Windows") ? "Windows"
+            : ua.Contains("Mac OS") ? "macOS"
+            : ua.Contains("Linux") ? "Linux"
+            : null;
+        return system is null ? browser : $"{browser} on {system}";
+    }
+
+    public static string Ago(TimeSpan age) =>
+        age.TotalMinutes < 1 ? "just now"
+        : age.TotalHours < 1 ? $"{(int)age.TotalMinutes} min ago"
+        : age.TotalDays < 1 ? $"{(int)age.TotalHours} h ago"
+        : $"{(int)age.TotalDays} days ago";
+}

@@ -223,7 +223,7 @@ public sealed class WorkEntryService(AppDbContext db) : IWorkEntryService
     {
         Payslip payslip = run.Payslips.First(p => p.Id == payslipId);
         PayslipLine? line = payslip.Lines.FirstOrDefault(l =>
-            l.ComponentName.StartsWith(PayrollService.PiecesComponent + " (", StringComparison.Ordinal));
+            l.ComponentName.StartsWith(PayrollService.PiecesLine + " (", StringComparison.Ordinal));
 
         if (line is null) return;
 
@@ -245,7 +245,7 @@ public sealed class WorkEntryService(AppDbContext db) : IWorkEntryService
         // The label is rebuilt with the new figures, keeping the "name (" prefix this method
         // searches for.
         line.ComponentName =
-            $"{PayrollService.PiecesComponent} ({Num(quantity)} × {Num(rate)})";
+            $"{PayrollService.PiecesLine} ({Num(quantity)} × {Num(rate)})";
 
         //   Anything computed from the wage must be re-worked from it whenever the wage changes.
         // These lines were saved against the old pieces wage, so left alone they would be wrong.

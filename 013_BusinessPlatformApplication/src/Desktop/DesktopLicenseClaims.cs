@@ -4,7 +4,7 @@ namespace BusinessPlatform.Application.Desktop;
 
 /// <summary>What a signed desktop licence token says: the licence, the computer it is bound to,
 /// its entitlements and dates, and the plan it runs on.</summary>
-public sealed class DesktopLicenseClaims
+public sealed record DesktopLicenseClaims
 {
     public Guid LicenseId { get; init; }
     public Guid ActivationId { get; init; }

@@ -16,5 +16,36 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
         public AddAffiliateLifetimeCommissionRate()
         {
         }
+
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<bool>(
+                name: "RecurringCommission",
+                table: "affiliates",
+                type: "boolean",
+                nullable: false,
+                defaultValue: false);
+
+            migrationBuilder.AddColumn<decimal>(
+                name: "RecurringCommissionPercent",
+                table: "affiliates",
+                type: "numeric(7,4)",
+                precision: 7,
+                scale: 4,
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "RecurringCommission",
+                table: "affiliates");
+
+            migrationBuilder.DropColumn(
+                name: "RecurringCommissionPercent",
+                table: "affiliates");
+        }
     }
 }

@@ -12,5 +12,23 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
     /// <inheritdoc />
     public partial class AddDesktopReleaseStoreUrl : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<string>(
+                name: "StoreUrl",
+                table: "desktop_releases",
+                type: "character varying(500)",
+                maxLength: 500,
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "StoreUrl",
+                table: "desktop_releases");
+        }
     }
 }

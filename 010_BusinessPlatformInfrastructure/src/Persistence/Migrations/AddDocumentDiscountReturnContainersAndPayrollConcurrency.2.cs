@@ -9,8 +9,6 @@ using NpgsqlTypes;
 
 namespace BusinessPlatform.Infrastructure.Persistence.Migrations
 {
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20260820113202_AddDocumentDiscountReturnContainersAndPayrollConcurrency")]
     public partial class AddDocumentDiscountReturnContainersAndPayrollConcurrency : Migration
     {
         public AddDocumentDiscountReturnContainersAndPayrollConcurrency()

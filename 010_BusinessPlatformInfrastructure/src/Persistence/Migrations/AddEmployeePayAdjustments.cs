@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Microsoft.EntityFrameworkCore.Migrations.Builders;
 using Microsoft.EntityFrameworkCore.Migrations.Operations.Builders;
 
 #nullable disable

@@ -14,5 +14,34 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
     public partial class AddExpiryBatchTracking : Migration
     {
         public AddExpiryBatchTracking() { }
+
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<DateOnly>(
+                name: "ExpiryDate",
+                table: "stock_movements",
+                type: "date",
+                nullable: true);
+
+            migrationBuilder.AddColumn<bool>(
+                name: "TracksExpiry",
+                table: "products",
+                type: "boolean",
+                nullable: false,
+                defaultValue: false);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "ExpiryDate",
+                table: "stock_movements");
+
+            migrationBuilder.DropColumn(
+                name: "TracksExpiry",
+                table: "products");
+        }
     }
 }

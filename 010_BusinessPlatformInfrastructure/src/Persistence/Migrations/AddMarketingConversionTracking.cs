@@ -10,7 +10,7 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
         /// <inheritdoc />
         protected override void Up(global::Microsoft.EntityFrameworkCore.Migrations.MigrationBuilder migrationBuilder)
         {
-            // Value is numeric(18,2), so amounts are rounded to two decimal places. Currency holds
+            // Value is numeric(18,2), so amounts are rounded to two decimal places. CurrencyCode holds
             // at most three characters. OccurredAtUtc and CreatedAtUtc are separate columns, so
             // when an event happened and when its row was written can differ.
             migrationBuilder.CreateTable(
@@ -23,13 +23,13 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
                     OccurredAtUtc = table.Column<global::System.DateTimeOffset>(type: "timestamp with time zone", nullable: false),
                     UserId = table.Column<global::System.Guid>(type: "uuid", nullable: true),
                     Value = table.Column<decimal>(type: "numeric(18,2)", precision: 18, scale: 2, nullable: true),
-                    Currency = table.Column<global::System.String>(type: "character varying(3)", maxLength: 3, nullable: true),
-                    ContentKey = table.Column<global::System.String>(type: "character varying(2000)", maxLength: 2000, nullable: true),
-                    MailingSegmentationOptIn = table.Column<global::System.Boolean>(type: "boolean", nullable: false),
+                    CurrencyCode = table.Column<global::System.String>(type: "character varying(3)", maxLength: 3, nullable: true),
+                    PropertiesJson = table.Column<global::System.String>(type: "character varying(2000)", maxLength: 2000, nullable: true),
+                    MirroredInBrowser = table.Column<global::System.Boolean>(type: "boolean", nullable: false),
                     Status = table.Column<global::System.Int32>(type: "integer", nullable: false),
                     Attempts = table.Column<global::System.Int32>(type: "integer", nullable: false),
-                    SentAtUtc = table.Column<global::System.DateTimeOffset>(type: "timestamp with time zone", nullable: true),
-                    LastError = table.Column<global::System.String>(type: "character varying(1000)", maxLength: 1000, nullable: true),
+                    DeliveredAtUtc = table.Column<global::System.DateTimeOffset>(type: "timestamp with time zone", nullable: true),
+                    Error = table.Column<global::System.String>(type: "character varying(1000)", maxLength: 1000, nullable: true),
                     CreatedAtUtc = table.Column<global::System.DateTimeOffset>(type: "timestamp with time zone", nullable: false)
                 },
                 constraints: table =>
@@ -45,12 +45,12 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
                 {
                     Id = table.Column<global::System.Guid>(type: "uuid", nullable: false),
                     UserId = table.Column<global::System.Guid>(type: "uuid", nullable: false),
-                    CrmContactId = table.Column<global::System.String>(type: "character varying(200)", maxLength: 200, nullable: true),
-                    CrmCompanyId = table.Column<global::System.String>(type: "character varying(400)", maxLength: 400, nullable: true),
-                    CrmDealId = table.Column<global::System.String>(type: "character varying(400)", maxLength: 400, nullable: true),
-                    RowVersion = table.Column<global::System.String>(type: "character varying(64)", maxLength: 64, nullable: true),
-                    CrmMappingKey = table.Column<global::System.String>(type: "character varying(500)", maxLength: 500, nullable: true),
-                    ExportedAtUtc = table.Column<global::System.DateTimeOffset>(type: "timestamp with time zone", nullable: false)
+                    Fbp = table.Column<global::System.String>(type: "character varying(200)", maxLength: 200, nullable: true),
+                    Fbc = table.Column<global::System.String>(type: "character varying(400)", maxLength: 400, nullable: true),
+                    UserAgent = table.Column<global::System.String>(type: "character varying(400)", maxLength: 400, nullable: true),
+                    IpAddress = table.Column<global::System.String>(type: "character varying(64)", maxLength: 64, nullable: true),
+                    SourceUrl = table.Column<global::System.String>(type: "character varying(500)", maxLength: 500, nullable: true),
+                    UpdatedAtUtc = table.Column<global::System.DateTimeOffset>(type: "timestamp with time zone", nullable: false)
                 },
                 constraints: table =>
                 {

@@ -16,6 +16,55 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
     public partial class AddRecurringBilling : Migration
     {
         /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "recurring_invoices",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "uuid", nullable: false),
+                    Number = table.Column<string>(type: "character varying(40)", maxLength: 40, nullable: false),
+                    PartyId = table.Column<Guid>(type: "uuid", nullable: false),
+                    ProductId = table.Column<Guid>(type: "uuid", nullable: false),
+                    Qty = table.Column<decimal>(type: "numeric(18,4)", precision: 18, scale: 4, nullable: false),
+                    Rate = table.Column<decimal>(type: "numeric(18,4)", precision: 18, scale: 4, nullable: false),
+                    Interval = table.Column<int>(type: "integer", nullable: false),
+                    StartDate = table.Column<DateOnly>(type: "date", nullable: false),
+                    NextRunDate = table.Column<DateOnly>(type: "date", nullable: false),
+                    Status = table.Column<int>(type: "integer", nullable: false),
+                    Notes = table.Column<string>(type: "character varying(1000)", maxLength: 1000, nullable: true),
+                    LastRunDate = table.Column<DateOnly>(type: "date", nullable: true),
+                    LastInvoiceId = table.Column<Guid>(type: "uuid", nullable: true),
+                    GeneratedCount = table.Column<int>(type: "integer", nullable: false),
+                    CreatedAtUtc = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false),
+                    CreatedByUserId = table.Column<Guid>(type: "uuid", nullable: false),
+                    UpdatedAtUtc = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: true),
+                    UpdatedByUserId = table.Column<Guid>(type: "uuid", nullable: true),
+                    BusinessId = table.Column<Guid>(type: "uuid", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_recurring_invoices", x => x.Id);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_recurring_invoices_BusinessId_Number",
+                table: "recurring_invoices",
+                columns: new[] { "BusinessId", "Number" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_recurring_invoices_BusinessId_PartyId",
+                table: "recurring_invoices",
+                columns: new[] { "BusinessId", "PartyId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_recurring_invoices_Status_NextRunDate",
+                table: "recurring_invoices",
+                columns: new[] { "Status", "NextRunDate" });
+        }
+
+        /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.DropTable(

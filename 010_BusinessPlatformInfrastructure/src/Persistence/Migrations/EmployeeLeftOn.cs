@@ -10,5 +10,22 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
     [Migration("20261115071844_EmployeeLeftOn")]
     public partial class EmployeeLeftOn : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<DateOnly>(
+                name: "LeftOn",
+                table: "employees",
+                type: "date",
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "LeftOn",
+                table: "employees");
+        }
     }
 }

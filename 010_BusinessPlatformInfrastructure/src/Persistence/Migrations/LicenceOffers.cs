@@ -9,5 +9,36 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations {
     [Migration("20261008143752_LicenceOffers")]
     public partial class LicenceOffers : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<string>(
+                name: "CouponCode",
+                table: "desktop_license_payments",
+                type: "character varying(64)",
+                maxLength: 64,
+                nullable: true);
+
+            migrationBuilder.AddColumn<decimal>(
+                name: "DiscountAmount",
+                table: "desktop_license_payments",
+                type: "numeric(18,2)",
+                precision: 18,
+                scale: 2,
+                nullable: false,
+                defaultValue: 0m);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "CouponCode",
+                table: "desktop_license_payments");
+
+            migrationBuilder.DropColumn(
+                name: "DiscountAmount",
+                table: "desktop_license_payments");
+        }
     }
 }

@@ -116,6 +116,32 @@ public partial class LotReceivedOn : Migration
             WHERE "ReceivedOn" IS NULL;
             """);
 
+        // Both SQL steps above store "no batch" as '' instead of NULL, so BatchNo can now be
+        // required on balances and movements.
+        migrationBuilder.AlterColumn<string>(
+            name: "BatchNo",
+            table: "stock_balances",
+            type: "character varying(64)",
+            maxLength: 64,
+            nullable: false,
+            defaultValue: "",
+            oldClrType: typeof(string),
+            oldType: "character varying(64)",
+            oldMaxLength: 64,
+            oldNullable: true);
+
+        migrationBuilder.AlterColumn<string>(
+            name: "BatchNo",
+            table: "stock_movements",
+            type: "character varying(64)",
+            maxLength: 64,
+            nullable: false,
+            defaultValue: "",
+            oldClrType: typeof(string),
+            oldType: "character varying(64)",
+            oldMaxLength: 64,
+            oldNullable: true);
+
         // This is only valid after the backfill above, which leaves no NULL ReceivedOn in
         // stock_balances. Rows inserted between the two steps would make this ALTER fail.
         migrationBuilder.AlterColumn<DateOnly>(
@@ -177,6 +203,26 @@ public partial class LotReceivedOn : Migration
         migrationBuilder.DropColumn(
             name: "ReceivedOn",
             table: "stock_balances");
+
+        migrationBuilder.AlterColumn<string>(
+            name: "BatchNo",
+            table: "stock_balances",
+            type: "character varying(64)",
+            maxLength: 64,
+            nullable: true,
+            oldClrType: typeof(string),
+            oldType: "character varying(64)",
+            oldMaxLength: 64);
+
+        migrationBuilder.AlterColumn<string>(
+            name: "BatchNo",
+            table: "stock_movements",
+            type: "character varying(64)",
+            maxLength: 64,
+            nullable: true,
+            oldClrType: typeof(string),
+            oldType: "character varying(64)",
+            oldMaxLength: 64);
 
         // This restores uniqueness on the five columns without ReceivedOn. The '' batch values
         // written by Up stay as they are.

@@ -15,4 +15,16 @@ public partial class ProductSerialXmin : Migration
     public ProductSerialXmin()
     {
     }
+
+    /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+
+    }
+
+    /// <inheritdoc />
+    protected override void Down(MigrationBuilder migrationBuilder)
+    {
+
+    }
 }

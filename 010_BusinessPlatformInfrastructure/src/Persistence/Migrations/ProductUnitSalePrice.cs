@@ -13,5 +13,24 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
     [Migration("20261031205246_ProductUnitSalePrice")]
     public partial class ProductUnitSalePrice : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<decimal>(
+                name: "SalePrice",
+                table: "product_units",
+                type: "numeric(18,4)",
+                precision: 18,
+                scale: 4,
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "SalePrice",
+                table: "product_units");
+        }
     }
 }

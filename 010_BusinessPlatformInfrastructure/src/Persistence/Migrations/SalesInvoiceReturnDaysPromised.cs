@@ -14,5 +14,22 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
     [Migration("20261007061148_SalesInvoiceReturnDaysPromised")]
     public partial class SalesInvoiceReturnDaysPromised : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<int>(
+                name: "ReturnDaysPromised",
+                table: "sales_invoices",
+                type: "integer",
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "ReturnDaysPromised",
+                table: "sales_invoices");
+        }
     }
 }

@@ -10,5 +10,24 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
     /// <inheritdoc />
     public partial class SubscriptionExpectedAmount : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<decimal>(
+                name: "ExpectedAmount",
+                table: "subscription_payments",
+                type: "numeric(18,4)",
+                precision: 18,
+                scale: 4,
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "ExpectedAmount",
+                table: "subscription_payments");
+        }
     }
 }

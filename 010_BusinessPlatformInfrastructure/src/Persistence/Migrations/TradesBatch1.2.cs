@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace BusinessPlatform.Infrastructure.Persistence.Migrations;
 
-[DbContext(typeof(AppDbContext))]
-[Migration("20261114164800_TradesBatch1")]
 public partial class TradesBatch1 : Migration
 {
     /// <summary>

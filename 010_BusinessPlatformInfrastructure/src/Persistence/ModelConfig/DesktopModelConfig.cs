@@ -19,7 +19,7 @@ internal static class DesktopModelConfig
             // can mint a replacement.
             e.HasIndex(x => x.OwnerUserId).IsUnique()
                 .HasFilter("\"OwnerUserId\" IS NOT NULL AND \"Kind\" = 1");
-            e.Property(x => x.Kind).HasDefaultValue(DesktopLicenseKind.Desktop);
+            e.Property(x => x.Kind).HasDefaultValue(DesktopLicenseKind.Key);
             e.Property(x => x.KeyHint).HasMaxLength(8);
             e.Property(x => x.CustomerName).HasMaxLength(200);
             e.Property(x => x.CustomerPhone).HasMaxLength(32);
@@ -74,7 +74,7 @@ internal static class DesktopModelConfig
             // license, which is why LicenseId has a plain index.
             e.HasIndex(x => x.BusinessId).IsUnique();
             e.HasIndex(x => x.LicenseId);
-            e.Property(x => x.Mode).HasDefaultValue(DesktopSyncMode.AutoSync);
+            e.Property(x => x.Mode).HasDefaultValue(DesktopSyncMode.Exclusive);
             e.Property(x => x.Health).HasMaxLength(32);
             e.Property(x => x.HealthReason).HasMaxLength(300);
             e.Property(x => x.HeartbeatAppVersion).HasMaxLength(32);
