@@ -1,9 +1,6 @@
-using BusinessPlatform.Application.Common.Errors;
-using BusinessPlatform.Application.Configuration;
 using BusinessPlatform.Application.Subscriptions;
-using BusinessPlatform.Domain.Common;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Subscriptions;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -23,8 +20,8 @@ public sealed partial class AffiliateService : IAffiliateService
             .Select(g => new
             {
                 Total = g.Count(),
-                Active = g.Count(a => a.Status == AffiliateStatusConstants.Active),
-                Pending = g.Count(a => a.Status == AffiliateStatusConstants.Pending)
+                Active = g.Count(a => a.Status == AffiliateStatus.Approved),
+                Pending = g.Count(a => a.Status == AffiliateStatus.Pending)
             })
             .SingleOrDefaultAsync(ct);
 
@@ -42,7 +39,7 @@ public sealed partial class AffiliateService : IAffiliateService
         // Matured sums just the amounts whose MaturesAtUtc is at or before now.
         var commissions = await _db.AffiliateCommissions
             .AsNoTracking()
-            .Where(c => c.Status == AffiliateCommissionStatusConstants.Accrued)
+            .Where(c => c.Status == CommissionStatus.Accrued)
             .GroupBy(_ => 1)
             .Select(g => new
             {
@@ -56,15 +53,15 @@ public sealed partial class AffiliateService : IAffiliateService
         // pending means Requested or Approved only.
         var payouts = await _db.AffiliatePayouts
             .AsNoTracking()
-            .Where(p => p.Status != AffiliatePayoutStatusConstants.Rejected)
+            .Where(p => p.Status != PayoutStatus.Rejected)
             .GroupBy(_ => 1)
             .Select(g => new
             {
-                Paid = g.Sum(p => p.Status == AffiliatePayoutStatusConstants.Paid ? p.Amount : 0m),
-                PendingCount = g.Count(p => p.Status == AffiliatePayoutStatusConstants.Requested
-                    || p.Status == AffiliatePayoutStatusConstants.Approved),
-                PendingAmount = g.Sum(p => p.Status == AffiliatePayoutStatusConstants.Requested
-                    || p.Status == AffiliatePayoutStatusConstants.Approved ? p.Amount : 0m)
+                Paid = g.Sum(p => p.Status == PayoutStatus.Paid ? p.Amount : 0m),
+                PendingCount = g.Count(p => p.Status == PayoutStatus.Requested
+                    || p.Status == PayoutStatus.Approved),
+                PendingAmount = g.Sum(p => p.Status == PayoutStatus.Requested
+                    || p.Status == PayoutStatus.Approved ? p.Amount : 0m)
             })
             .SingleOrDefaultAsync(ct);
 
@@ -72,7 +69,7 @@ public sealed partial class AffiliateService : IAffiliateService
         // which partner is kept can vary between runs.
         var topEarnersRaw = await _db.AffiliateCommissions
             .AsNoTracking()
-            .Where(c => c.Status == AffiliateCommissionStatusConstants.Accrued)
+            .Where(c => c.Status == CommissionStatus.Accrued)
             .GroupBy(c => c.AffiliateId)
             .Select(g => new
             {
@@ -91,7 +88,7 @@ public sealed partial class AffiliateService : IAffiliateService
         var names = await _db.Affiliates
             .AsNoTracking()
             .Where(a => topIds.Contains(a.Id))
-            .ToDictionaryAsync(a => a.Id, a => a.Code, ct);
+            .ToDictionaryAsync(a => a.Id, a => a.Name, ct);
 
         var refCounts = await _db.AffiliateReferrals
             .AsNoTracking()
@@ -114,10 +111,10 @@ public sealed partial class AffiliateService : IAffiliateService
                 return new AffiliateLeaderRowDto(
                     x.AffiliateId,
                     names.GetValueOrDefault(x.AffiliateId) ?? "",
-                    x.Earned,
-                    x.Revenue,
                     refs?.Total ?? 0,
-                    refs?.Converted ?? 0);
+                    refs?.Converted ?? 0,
+                    x.Revenue,
+                    x.Earned);
             })
             .ToList();
 
@@ -131,19 +128,19 @@ public sealed partial class AffiliateService : IAffiliateService
         return new AffiliateOverviewDto(
             TotalAffiliates: counts?.Total ?? 0,
             ActiveAffiliates: counts?.Active ?? 0,
-            PendingAffiliates: counts?.Pending ?? 0,
-            TotalReferrals: totalReferrals,
+            PendingApplications: counts?.Pending ?? 0,
+            Referrals: totalReferrals,
             ConvertedReferrals: convertedReferrals,
-            ConversionRatePct: totalReferrals == 0
+            ConversionRate: totalReferrals == 0
                 ? 0m
                 : Math.Round(convertedReferrals * 100m / totalReferrals, 1),
-            RevenueGeneratedUah: Math.Round(commissions?.Revenue ?? 0m, 2),
-            CommissionAccruedUah: Math.Round(accrued, 2),
-            CommissionPendingUah: Math.Round(accrued - paid, 2),
-            CommissionPaidUah: Math.Round(paid, 2),
-            PendingPayoutCount: payouts?.PendingCount ?? 0,
-            PendingPayoutUah: Math.Round(payouts?.PendingAmount ?? 0m, 2),
-            Currency: await CurrencyAsync(ct),
-            TopEarners: topEarners);
+            RevenueFromAffiliates: Math.Round(commissions?.Revenue ?? 0m, 2),
+            CommissionAccrued: Math.Round(accrued, 2),
+            CommissionOutstanding: Math.Round(accrued - paid, 2),
+            CommissionPaid: Math.Round(paid, 2),
+            PendingPayouts: payouts?.PendingCount ?? 0,
+            PendingPayoutAmount: Math.Round(payouts?.PendingAmount ?? 0m, 2),
+            CurrencyCode: await CurrencyAsync(ct),
+            TopAffiliates: topEarners);
     }
 }

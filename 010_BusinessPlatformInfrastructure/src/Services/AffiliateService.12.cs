@@ -1,4 +1,5 @@
 using BusinessPlatform.Application.Subscriptions;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Subscriptions;
 using Microsoft.EntityFrameworkCore;
 
@@ -35,7 +36,7 @@ public sealed partial class AffiliateService : IAffiliateService
         var activeOwners = from r in _db.AffiliateReferrals.AsNoTracking()
                            join s in _db.Subscriptions.AsNoTracking()
                                on r.ReferredUserId equals s.OwnerUserId
-                           where r.AffiliateId == affiliateId && s.Status == SubscriptionStatus.Created
+                           where r.AffiliateId == affiliateId && s.Status == SubscriptionStatus.Active
                            select r.Id;
         var converted = await activeOwners.CountAsync(ct);
 

@@ -1,4 +1,5 @@
 using BusinessPlatform.Application.Subscriptions;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Subscriptions;
 using Microsoft.EntityFrameworkCore;
 
@@ -8,16 +9,10 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class AffiliateService : IAffiliateService
 {
     /// <summary>
-    /// Per-affiliate figures; an affiliate with no rows in any source gets 0, 0 and 0m rather than
-    /// being left out.
-    /// </summary>
-    private sealed record Totals(long Clicks, int Signups, decimal PendingBalance);
-
-    /// <summary>
     /// Four grouped queries serve every id at once, however many ids are passed; duplicate ids make
     /// ToDictionary throw.
     /// </summary>
-    private async Task<Dictionary<Guid, Totals>> GetTotalsAsync(IReadOnlyList<Guid> ids, CancellationToken ct = default)
+    private async Task<Dictionary<Guid, Totals>> LoadTotalsAsync(IReadOnlyList<Guid> ids, CancellationToken ct = default)
     {
         // Captured once so a single cut-off applies throughout the call.
         var now = DateTimeOffset.UtcNow;
@@ -29,7 +24,7 @@ public sealed partial class AffiliateService : IAffiliateService
             .ToDictionaryAsync(x => x.Id, x => x, ct);
 
         var earnings = await _db.AffiliateCommissions.AsNoTracking()
-            .Where(c => ids.Contains(c.AffiliateId) && c.Status == CommissionStatus.Pending)
+            .Where(c => ids.Contains(c.AffiliateId) && c.Status == CommissionStatus.Accrued)
             .GroupBy(c => c.AffiliateId)
             .Select(g => new
             {
@@ -63,15 +58,12 @@ public sealed partial class AffiliateService : IAffiliateService
             referrals.TryGetValue(id, out var r);
             earnings.TryGetValue(id, out var e);
             payouts.TryGetValue(id, out var p);
-            var lifetime = e?.Lifetime ?? 0m;
-            var withdrawn = p?.Withdrawn ?? 0m;
-
-            // Negative differences are clamped: 100m pending with 150m in non-rejected payouts
-            // yields 0m, not -50m.
+            // Raw figures; the callers clamp and round what they show.
             return new Totals(
-                clicks.GetValueOrDefault(id),
-                r?.Total ?? 0,
-                Math.Max(0m, lifetime - withdrawn));
+                r?.Total ?? 0, r?.Converted ?? 0,
+                e?.Lifetime ?? 0m, e?.Matured ?? 0m,
+                p?.Withdrawn ?? 0m, p?.Paid ?? 0m,
+                clicks.GetValueOrDefault(id));
         });
     }
 }

@@ -7,7 +7,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class AffiliateService : IAffiliateService
 {
-    public async Task<Dictionary<Guid, string>> GetCodesAsync(
+    public async Task<Dictionary<Guid, string>> PrimaryCodesAsync(
         IReadOnlyList<Guid> ids, CancellationToken ct = default)
     {
         // Coupons with no AffiliateId are excluded.

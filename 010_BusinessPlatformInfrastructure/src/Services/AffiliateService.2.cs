@@ -81,7 +81,7 @@ public sealed partial class AffiliateService : IAffiliateService
             AccountName    = affiliate.PayoutAccountName,
             BankName       = affiliate.PayoutBankName,
 
-            Status         = input.MarkPaid ? PayoutStatus.Paid : PayoutStatus.Pending,
+            Status         = input.MarkPaid ? PayoutStatus.Paid : PayoutStatus.Requested,
             RequestedAtUtc = now,
             ProcessedAtUtc = input.MarkPaid ? now : null,
             ProcessedByUserId = input.MarkPaid ? operatorUserId : null,

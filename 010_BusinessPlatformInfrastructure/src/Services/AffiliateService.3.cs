@@ -120,177 +120,6 @@ public sealed partial class AffiliateService : IAffiliateService
 
     // ── Partner portal reads ────────────────────────────────────────────
 
-    public async Task<IReadOnlyList<AffiliateCodeDto>> ListCodesAsync(Guid affiliateId, CancellationToken ct)
-    {
-        var codes = await _db.Coupons
-            .Where(c => c.AffiliateId == affiliateId)
-            .OrderByDescending(c => c.CreatedAtUtc)
-            .ToListAsync(ct);
-
-        var couponIds = codes.Select(c => c.Id).ToArray();
-
-        // Attribution count and net revenue per code, so the code list is not a bare string.
-        var referralsByCoupon = await _db.AffiliateReferrals.AsNoTracking()
-            .Where(r => r.CouponId != null && couponIds.Contains(r.CouponId!.Value))
-            .GroupBy(r => r.CouponId!.Value)
-            .Select(g => new { CouponId = g.Key, Count = g.Count() })
-            .ToDictionaryAsync(x => x.CouponId, x => x.Count, ct);
-
-        // Net revenue is base minus discount summed per coupon, before any commission; a
-        // redemption of 1000 with 150 off adds 850.
-        var revenueByCoupon = await _db.CouponRedemptions.AsNoTracking()
-            .Where(r => couponIds.Contains(r.CouponId))
-            .GroupBy(r => r.CouponId)
-            .Select(g => new { CouponId = g.Key, Net = g.Sum(x => x.BaseAmount - x.DiscountAmount) })
-            .ToDictionaryAsync(x => x.CouponId, x => x.Net, ct);
-
-        // Codes with no referrals or no redemptions get zero from GetValueOrDefault rather than
-        // being left out of the list.
-        return codes.Select(c => new AffiliateCodeDto(
-            c.Id, c.Code, c.Type, c.Value,
-            c.CommissionPercent,
-            referralsByCoupon.GetValueOrDefault(c.Id),
-            revenueByCoupon.GetValueOrDefault(c.Id),
-            c.ExpiresAtUtc,
-            c.MaxRedemptions,
-            c.IsActive,
-            c.CreatedAtUtc)).ToList();
-    }
-
-    public async Task<PagedResult<AffiliateReferralDto>> ListReferralsAsync(
-        Guid? affiliateId, PageRequest page, CancellationToken ct)
-    {
-        var q = _db.AffiliateReferrals.AsNoTracking();
-        if (affiliateId is not null)
-            q = q.Where(r => r.AffiliateId == affiliateId);
-
-        // The total is counted before paging so it reflects every matching referral, not just the
-        // page returned.
-        var total = await q.CountAsync(ct);
-
-        // A converted referral carries the net amount of its first verified payment —
-        // joined in rather than left as a bare "converted: true", because an operator
-        // reading this list needs to see which ones are worth something and which are names.
-        var rows = await (
-            from r in q.OrderByDescending(x => x.ReferredAtUtc).Skip(page.Skip).Take(page.Take)
-            from sub in _db.Subscriptions.Where(s => s.UserId == r.ReferredUserId).DefaultIfEmpty()
-            from f in _db.Users.Where(u => u.Id == r.ReferredUserId).Select(u => u.FullName).DefaultIfEmpty()
-            from e in _db.Users.Where(u => u.Id == r.ReferredUserId).Select(u => u.Email).DefaultIfEmpty()
-            from a in _db.Affiliates.Where(x => x.Id == r.AffiliateId).Select(x => x.Name).DefaultIfEmpty()
-            // Conversion is measured from the first verified PAYMENT, not from
-            // Subscription.ConvertedAtUtc — that column is a lifecycle event ("left trial"):
-            // it stays null on a customer whose cohort did not lapse on intro, so it would
-            // report a paying customer as not converted.
-            let conversion = _db.SubscriptionPayments
-                .Where(p => p.UserId == r.ReferredUserId && p.Status == PaymentStatus.Verified)
-                .OrderBy(p => p.PaidAtUtc)
-                .Select(p => new { p.Currency, Value = p.BaseAmount - p.DiscountAmount })
-                .FirstOrDefault()
-            // Closed as soon as they are gone. Retention is a legal period, but the
-            // partner's list is "my customers", and a former user is not one.
-            let alive = f != null || e != null
-            select new AffiliateReferralDto(
-                r.Id, r.AffiliateId, a,
-                alive ? r.ReferredUserId : (Guid?)null,
-                f, e, r.Code, r.LandingPath, r.ReferredAtUtc,
-                // A released referral reports ClosedReason, never DeletedUser. The
-                // latter is the account's outcome and only the account gets it.
-                r.ConvertedAtUtc != null ? AttributionStatus.Converted
-                    : r.ClosedReason != null ? AttributionStatus.Closed
-                    : sub != null && sub.Status == SubscriptionStatus.Cancelled ? AttributionStatus.Lost
-                    : AttributionStatus.Open,
-                r.ClosedReason,
-                r.CustomerTrustOverridden,
-                r.ConvertedAtUtc != null,
-                conversion == null ? (decimal?)null : Math.Round(conversion.Value, 2, MidpointRounding.AwayFromZero),
-                conversion == null ? null : conversion.Currency,
-                r.CommissionPercent)).ToListAsync(ct);
-
-        return new PagedResult<AffiliateReferralDto>(rows, total, page.Page, page.Take);
-    }
-
-    public async Task<PagedResult<AffiliateCommissionDto>> ListCommissionsAsync(
-        Guid? affiliateId, PageRequest page, CancellationToken ct)
-    {
-        var q = _db.AffiliateCommissions.AsNoTracking();
-        if (affiliateId is not null)
-            q = q.Where(c => c.AffiliateId == affiliateId);
-
-        // Count the unpaged filter first; the join below only enriches the current page and never
-        // changes the total.
-        var total = await q.CountAsync(ct);
-
-        // `DefaultIfEmpty` is an outer join — INNER would drop every commission whose
-        // subscription payment has since been ARCHIVED OUT of SubscriptionPayments (those
-        // rows live in their own table), and the ledger, the list and the summary would all
-        // silently lose earnings the moment retention runs. An affiliate that vanishes
-        // from the query takes its name with it, which is why INNER cannot stay.
-        var rows = await (
-            from c in q.OrderByDescending(x => x.CreatedAtUtc).Skip(page.Skip).Take(page.Take)
-            from p in _db.SubscriptionPayments.Where(x => x.Id == c.SubscriptionPaymentId).DefaultIfEmpty()
-            from l in _db.DesktopLicenses.Where(x => x.PaymentId == c.DesktopLicensePaymentId).DefaultIfEmpty()
-            from a in _db.Affiliates.Where(x => x.Id == c.AffiliateId).Select(x => x.Name).DefaultIfEmpty()
-            from f in _db.Users.Where(u => u.Id == c.CustomerUserId).Select(u => u.FullName).DefaultIfEmpty()
-            // Display only: the owning user's plan + cycle, read from Subscription. Sparsely
-            // populated on a hand-typed renewal and absent on an archived payment, so the
-            // columns can be blank — acceptable for a ledger column, and far cheaper than
-            // denormalising subscription context onto every commission row.
-            let owner = _db.Users.Where(u => p != null && u.Id == p.UserId).Select(u => u.Id).FirstOrDefault()
-            let sub = _db.Subscriptions.Where(s => owner != default && s.UserId == owner).FirstOrDefault()
-            let plan = sub == null ? null : _db.SubscriptionPlans.Where(x => x.Id == sub.PlanId).FirstOrDefault()
-            select new AffiliateCommissionDto(
-                c.Id, c.AffiliateId, a, c.SubscriptionPaymentId, f,
-                p != null ? p.GatewayPaymentId : null,
-                plan == null ? (string?)null : plan.Name,
-                sub == null ? (SubscriptionCycle?)null : sub.Cycle,
-                c.BaseAmount, c.Percent, c.Amount,
-                c.CurrencyCode, c.Status, c.MaturesAtUtc, c.CreatedAtUtc,
-                c.ReferralId, c.DesktopLicensePaymentId,
-                l == null ? (string?)null : l.Code,
-                l == null ? (string?)null : l.CompanyName,
-                l == null ? (decimal?)null : l.Amount,
-                l == null ? (string?)null : l.CurrencyCode)).ToListAsync(ct);
-
-        return new PagedResult<AffiliateCommissionDto>(rows, total, page.Page, page.Take);
-    }
-
-    public async Task<PagedResult<AffiliatePayoutDto>> ListPayoutsAsync(
-        Guid? affiliateId, PayoutStatus? status, PageRequest page, CancellationToken ct, bool openOnly = false)
-    {
-        var q = _db.AffiliatePayouts.AsNoTracking();
-        if (affiliateId is not null)
-            q = q.Where(p => p.AffiliateId == affiliateId);
-        // An explicit status wins; openOnly is ignored whenever a status is given.
-        if (status is not null)
-            q = q.Where(p => p.Status == status);
-        else if (openOnly)
-            // "Still waiting on us" = requested OR approved-but-not-yet-transferred.
-            q = q.Where(p => p.Status == PayoutStatus.Requested || p.Status == PayoutStatus.Approved);
-
-        var total = await q.CountAsync(ct);
-
-        // `DefaultIfEmpty` is an outer join — INNER would drop every payout whose
-        // subscription payment has since been ARCHIVED OUT of SubscriptionPayments (those
-        // rows live in their own table), and the ledger, the list and the summary would all
-        // silently lose earnings the moment retention runs. An affiliate that vanishes
-        // from the query takes its name with it, which is why INNER cannot stay.
-        var rows = await (
-            from p in q.OrderByDescending(x => x.RequestedAtUtc).Skip(page.Skip).Take(page.Take)
-            from a in _db.Affiliates.Where(x => x.Id == p.AffiliateId).DefaultIfEmpty()
-            from sp in _db.SubscriptionPayments.Where(x => x.Id == p.SubscriptionPaymentId).DefaultIfEmpty()
-            from u in _db.Users.Where(x => x.Id == p.ProcessedByUserId).Select(x => x.FullName).DefaultIfEmpty()
-            select new AffiliatePayoutDto(
-                p.Id, p.AffiliateId, a == null ? "(missing)" : a.Name,
-                p.Amount, p.Fee, p.NetAmount, p.CurrencyCode, p.Method, p.Status, p.Destination,
-                p.RequestedAtUtc, p.ProcessedAtUtc, p.TrxId, u, p.RejectionReason, p.Note,
-                p.SubscriptionPaymentId,
-                // A rejected payment's gateway reference is not shown.
-                sp != null && sp.Status == PaymentStatus.Rejected ? null : sp != null ? sp.GatewayPaymentId : null))
-            .ToListAsync(ct);
-
-        return new PagedResult<AffiliatePayoutDto>(rows, total, page.Page, page.Take);
-    }
-
     public async Task<Result<AffiliatePayoutDto>> SettlePayoutAsync(
         Guid payoutId, PayoutStatus status, SettlePayoutInput input, Guid operatorUserId, CancellationToken ct)
     {
@@ -339,101 +168,6 @@ public sealed partial class AffiliateService : IAffiliateService
         return Result.Success(MapPayout(payout, name));
     }
 
-    public async Task<AffiliateOverviewDto> GetOverviewAsync(CancellationToken ct)
-    {
-        var now = DateTimeOffset.UtcNow;
-        var affiliates = _db.Affiliates.AsNoTracking();
-
-        var approvedTotal    = await _db.AffiliateCommissions.Where(c => c.Status == CommissionStatus.Approved).SumAsync(c => (decimal?)c.Amount, ct) ?? 0m;
-        var paidTotal        = await _db.AffiliatePayouts.Where(p => p.Status == PayoutStatus.Paid).SumAsync(p => (decimal?)p.Amount, ct) ?? 0m;
-        var paidFeeTotal     = await _db.AffiliatePayouts.Where(p => p.Status == PayoutStatus.Paid).SumAsync(p => (decimal?)p.Fee, ct) ?? 0m;
-        // Open payouts reserve their amount against approved commission; the available figure
-        // below floors at zero, so 500 approved with 600 reserved shows 0, not -100.
-        var openReserved     = await _db.AffiliatePayouts
-                                   .Where(p => p.Status == PayoutStatus.Requested || p.Status == PayoutStatus.Approved)
-                                   .SumAsync(p => (decimal?)p.Amount, ct) ?? 0m;
-        var pendingCommission = await _db.AffiliateCommissions.Where(c => c.Status == CommissionStatus.Pending).SumAsync(c => (decimal?)c.Amount, ct) ?? 0m;
-
-        // Sparkline: last 14 days of clicks and new signups.
-        var from14 = now.AddDays(-13).UtcDateTime.Date;
-        var signupDays = await _db.AffiliateReferrals
-            .Where(r => r.ReferredAtUtc >= from14)
-            .GroupBy(r => r.ReferredAtUtc.Date)
-            .Select(g => new { g.Key, N = g.Count() })
-            .ToDictionaryAsync(x => x.Key, x => x.N, ct);
-        var clickDays = await _db.AffiliateClicks
-            .Where(c => c.OccurredAtUtc >= from14)
-            .GroupBy(c => c.OccurredAtUtc.Date)
-            .Select(g => new { g.Key, N = g.Count() })
-            .ToDictionaryAsync(x => x.Key, x => x.N, ct);
-
-        var series = Enumerable.Range(0, 14)
-            .Select(i => {
-                var day = now.AddDays(i - 13).UtcDateTime.Date;
-                return new AffiliateDayPoint(day, clickDays.GetValueOrDefault(day), signupDays.GetValueOrDefault(day));
-            }).ToList();
-
-        // Funnel by current state of each referral, the headline numbers partners watch.
-        var converted = await _db.AffiliateReferrals.CountAsync(r => r.ConvertedAtUtc != null, ct);
-        // Every referral lands in exactly one of converted or still open, so the two counts sum to
-        // the referral total.
-        var stillOpen = await _db.AffiliateReferrals.CountAsync(r => r.ConvertedAtUtc == null, ct);
-
-        return new AffiliateOverviewDto(
-            await affiliates.CountAsync(ct),
-            await affiliates.CountAsync(a => a.Status == AffiliateStatus.Approved && a.FirstClickAtUtc != null, ct),
-            await affiliates.CountAsync(a => a.Status == AffiliateStatus.Applied, ct),
-            await _db.AffiliateClicks.CountAsync(ct),
-            await _db.AffiliateReferrals.CountAsync(ct),
-            converted,
-
-            stillOpen,
-            0,
-            approvedTotal,
-            pendingCommission,
-            Math.Max(0m, approvedTotal - openReserved),
-            paidTotal,
-            paidFeeTotal,
-            await _db.AffiliatePayouts.CountAsync(p => p.Status == PayoutStatus.Requested, ct),
-
-            series);
-    }
-
-    public async Task<ReferralResolveDto> ResolveAsync(string code, bool countClick, CancellationToken ct)
-    {
-        var trimmed = (code ?? "").Trim();
-        // A null or blank code resolves to nothing and never touches the database.
-        if (trimmed.Length == 0) return new ReferralResolveDto(null, null);
-
-        // Both are Codes: an affiliate code and a CREDIT COUPON. Resolving only Affiliates
-        // would miss a coupon-backed `?ref=`: it would pass checkout's identity check
-        // ("same code, empty body") and then be dropped for having no AffiliateId.
-        // Shadowing is checked at issue time in each direction, so two rows with the same
-        // trimmed code never resolve to different promotions here.
-        var target = await _db.ReferralCodes.AsNoTracking()
-            .Where(x => x.Code.ToUpper() == trimmed.ToUpper())
-            .Select(x => new { x.Code, x.Kind })
-            .FirstOrDefaultAsync(ct);
-        if (target is null) return new ReferralResolveDto(null, null);
-
-        // A click is recorded only when asked AND the code is a partner's — a credit
-        // coupon's clicks fire on every checkout attempt and would inflate the count.
-        if (countClick && target.Kind == ReferralCodeKind.Affiliate)
-        {
-            // The owner is looked up by code in Affiliates on its own, so a code that names a
-            // credit coupon never reaches the click path.
-            var owner = await _db.Affiliates.AsNoTracking().Where(x => x.Code.ToUpper() == trimmed.ToUpper())
-                .Select(x => new { x.Id, x.Status }).FirstOrDefaultAsync(ct);
-
-            // Pending / suspended / rejected must not accrue programme traffic —
-            // `?ref=CODE` is anyone's string. Only an APPROVED owner counts.
-            if (owner is not null && owner.Status == AffiliateStatus.Approved)
-                await RecordClickAsync(owner.Id, ct);
-        }
-
-        return new ReferralResolveDto(target.Code, target.Kind);
-    }
-
     /// <summary>
     /// One row per (affiliate, day), bumped atomically. Deliberately its own save: a
     /// click happens on an anonymous page load, and it must not drag any other write.
@@ -469,7 +203,10 @@ DO UPDATE SET ""Clicks"" = affiliate_clicks_daily.""Clicks"" + 1", ct);
         // arbitrary-code problem to avoid; `?ref=CODE` attributes only when the code
         // resolves to a REAL affiliate.
         var normalized = code.Trim().ToUpperInvariant();
-        var affiliate = await _db.Affiliates.FirstOrDefaultAsync(a => a.Code.ToUpper() == normalized, ct);
+        var coupon = await _db.Coupons.AsNoTracking()
+            .FirstOrDefaultAsync(c => c.Code == normalized && c.AffiliateId != null, ct);
+        var affiliate = coupon is null ? null
+            : await _db.Affiliates.FirstOrDefaultAsync(a => a.Id == coupon.AffiliateId, ct);
         // An unknown code and a partner that is not approved are treated the same way: the sign-up
         // stays unattributed and nothing is written.
         if (affiliate == null || affiliate.Status != AffiliateStatus.Approved)
@@ -500,10 +237,9 @@ DO UPDATE SET ""Clicks"" = affiliate_clicks_daily.""Clicks"" + 1", ct);
         {
             AffiliateId = affiliate.Id,
             ReferredUserId = referredUserId,
-            Code = affiliate.Code,
-            ReferredAtUtc = DateTimeOffset.UtcNow,
-            // One-tier-only, level 1. The second tier was scoped out of this programme.
-            Level = 1,
+            Code = normalized,
+            CouponId = coupon!.Id,
+            ReferredEmail = referredEmail?.Trim(),
         });
 
         // Attribution is saved here, unlike the accrual and reversal methods, which only stage
@@ -596,7 +332,7 @@ DO UPDATE SET ""Clicks"" = affiliate_clicks_daily.""Clicks"" + 1", ct);
             Percent = percent,
             Amount = amount,
             CurrencyCode = currency,
-            Status = CommissionStatus.Pending,
+            Status = CommissionStatus.Accrued,
             MaturesAtUtc = now.AddDays(settings.HoldDays),
         });
     }
@@ -629,7 +365,7 @@ DO UPDATE SET ""Clicks"" = affiliate_clicks_daily.""Clicks"" + 1", ct);
             Percent = percent,
             Amount = amount,
             CurrencyCode = currency,
-            Status = CommissionStatus.Pending,
+            Status = CommissionStatus.Accrued,
             // Refundable up to the 30-day window, so never settle money before that day has passed.
             MaturesAtUtc = DateTimeOffset.UtcNow.AddDays(
                 Math.Max(settings.HoldDays, LicenceRefundDays))
@@ -638,21 +374,21 @@ DO UPDATE SET ""Clicks"" = affiliate_clicks_daily.""Clicks"" + 1", ct);
 
     public async Task ReverseForLicenceOrderAsync(Guid orderId, CancellationToken ct)
     {
-        // A refund takes the credit back. Left Pending, the hold would release it into
+        // A refund takes the credit back. Left Accrued, the hold would release it into
         // the available balance and the money would settle despite the refund.
         var commission = await _db.AffiliateCommissions
             .FirstOrDefaultAsync(c => c.DesktopLicensePaymentId == orderId
-                                    && c.Status == CommissionStatus.Pending, ct);
+                                    && c.Status == CommissionStatus.Accrued, ct);
         if (commission is not null)
-            commission.Status = CommissionStatus.Rejected;
+            commission.Status = CommissionStatus.Reversed;
     }
 
     public async Task ReverseForPaymentAsync(Guid paymentId, CancellationToken ct)
     {
         var commission = await _db.AffiliateCommissions
-            .FirstOrDefaultAsync(c => c.SubscriptionPaymentId == paymentId && c.Status == CommissionStatus.Pending, ct);
+            .FirstOrDefaultAsync(c => c.SubscriptionPaymentId == paymentId && c.Status == CommissionStatus.Accrued, ct);
         if (commission is not null)
-            commission.Status = CommissionStatus.Rejected;
+            commission.Status = CommissionStatus.Reversed;
 
         // A subscription paid for with affiliate credit is bought by exactly one payment.
         // Rejecting the credit payout hands the money back to the affiliate's balance.

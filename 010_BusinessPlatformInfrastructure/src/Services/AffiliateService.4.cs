@@ -24,8 +24,8 @@ public sealed partial class AffiliateService : IAffiliateService
     /// </summary>
     private static readonly AffiliateProgramSettingsDto Defaults = new(
         Enabled: true, CommissionPercent: 20, RecurringCommission: true, RecurringCommissionPercent: 10,
-        DiscountPercent: 30, DiscountCycle: null, MinWithdrawalAmount: 500,
-        ClickWindowDays: 7, CommissionHoldDays: 90, AutoApprove: true);
+        DiscountPercent: 30, DiscountCycle: null, MinPayoutAmount: 500,
+        HoldDays: 90, CookieDays: 7, AutoApprove: true);
 
     /// <summary>
     /// Takes the affiliate's earnings off a customer's payment, as far as they go. Called while the
@@ -63,7 +63,7 @@ public sealed partial class AffiliateService : IAffiliateService
             AffiliateId = affiliate.Id,
             Amount = take,
             CurrencyCode = currency,
-            Method = PayoutMethod.Balance,
+            Method = PayoutMethod.SubscriptionCredit,
             Status = PayoutStatus.Requested,
             RequestedAtUtc = DateTimeOffset.UtcNow,
             SubscriptionPaymentId = paymentId,
@@ -82,10 +82,10 @@ public sealed partial class AffiliateService : IAffiliateService
     /// </summary>
     public async Task SettleWalletCreditAsync(Guid paymentId, CancellationToken ct)
     {
-        // The lookup matches only Balance rows that are still Requested, so a second settle for
+        // The lookup matches only SubscriptionCredit rows that are still Requested, so a second settle for
         // the same payment finds nothing and changes nothing.
         var credit = await _db.AffiliatePayouts.FirstOrDefaultAsync(
-            p => p.SubscriptionPaymentId == paymentId && p.Method == PayoutMethod.Balance
+            p => p.SubscriptionPaymentId == paymentId && p.Method == PayoutMethod.SubscriptionCredit
                  && p.Status == PayoutStatus.Requested, ct);
 
         // A payment that had no affiliate credit applied, or was already settled, has no row to
@@ -147,16 +147,16 @@ public sealed partial class AffiliateService : IAffiliateService
         {
             Code = code,
             Description = input?.Description?.Trim() ?? "Referral code — " + affiliate.Name,
-            Type = CouponType.Percentage,
+            Type = CouponType.Percent,
             Value = terms.DiscountPercent,
             AppliesToCycle = input?.AppliesToCycle ?? terms.DiscountCycle,
             ValidUntilUtc = input?.ValidUntilUtc,
             PerUserLimit = 1,
-            IsActive = (input?.IsActive ?? true) && affiliate.Status == AffiliateStatus.Active,
+            IsActive = (input?.IsActive ?? true) && affiliate.Status == AffiliateStatus.Approved,
             IsPublic = false,
             AutoApply = false,
             AffiliateId = affiliate.Id,
-            AppliesTo = CouponScope.Subscription
+            AppliesTo = CouponScope.Plans
         };
     }
 
@@ -237,7 +237,7 @@ public sealed partial class AffiliateService : IAffiliateService
     private Task<int> RedeemedCountAsync(Guid couponId, CancellationToken ct)
     {
         return _db.CouponRedemptions.CountAsync(
-            r => r.CouponId == couponId && r.Status != RedemptionStatus.Reversed, ct);
+            r => r.CouponId == couponId && r.Status != CouponRedemptionStatus.Reversed, ct);
     }
 
     private async Task<string> CurrencyAsync(CancellationToken ct)
@@ -280,7 +280,7 @@ public sealed partial class AffiliateService : IAffiliateService
         AffiliateCommission c, string? affiliateName, string? customerEmail, DateTimeOffset now) => new(
         c.Id, c.AffiliateId, affiliateName, c.SubscriptionPaymentId, c.CustomerUserId, customerEmail,
         c.BaseAmount, c.Percent, c.Amount, c.CurrencyCode, c.Status, c.MaturesAtUtc,
-        c.Status == CommissionStatus.Held && c.MaturesAtUtc <= now, c.CreatedAtUtc, c.DesktopLicensePaymentId);
+        c.Status == CommissionStatus.Accrued && c.MaturesAtUtc <= now, c.CreatedAtUtc, c.DesktopLicensePaymentId);
 
     private static AffiliatePayoutDto MapPayout(AffiliatePayout p, string? affiliateName) => new(
         p.Id, p.AffiliateId, affiliateName, p.Amount, p.CurrencyCode, p.Method, p.AccountNumber, p.AccountName,

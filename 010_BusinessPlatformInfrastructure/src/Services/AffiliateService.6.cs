@@ -70,7 +70,7 @@ public sealed partial class AffiliateService : IAffiliateService
             var verified = await _db.SubscriptionPayments.AsNoTracking()
                 .Join(_db.Subscriptions.AsNoTracking(),
                     p => p.SubscriptionId, s => s.Id, (p, s) => new { p, s })
-                .Where(x => x.s.OwnerUserId == referredUserId && x.p.Status == PaymentStatus.Verified)
+                .Where(x => x.s.OwnerUserId == referredUserId && x.p.Status == PaymentVerificationStatus.Verified)
                 .OrderBy(x => x.p.SubmittedAtUtc)
                 .Select(x => new { x.p.Id, x.p.Amount, x.p.CurrencyCode })
                 .ToListAsync(ct);

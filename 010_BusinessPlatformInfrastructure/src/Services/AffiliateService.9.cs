@@ -1,5 +1,5 @@
-using BusinessPlatform.Application.Common.Interfaces;
 using BusinessPlatform.Application.Subscriptions;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Subscriptions;
 using Microsoft.EntityFrameworkCore;
 
@@ -10,52 +10,11 @@ public sealed partial class AffiliateService : IAffiliateService
     public Task<Affiliate?> GetByUserAsync(Guid userId, CancellationToken ct = default) =>
         _db.Affiliates.FirstOrDefaultAsync(a => a.UserId == userId, ct);
 
-    public async Task<IReadOnlyList<AffiliateCustomerHitDto>> GetCustomerTrendAsync(Guid userId, int days, CancellationToken ct = default)
-    {
-        // Out-of-range requests are pulled into 7 to 90 days, so the result always has between 7
-        // and 90 entries.
-        var clamped = Math.Clamp(days, 7, 90);
-        var to = DateTimeOffset.UtcNow;
-        // The window includes today. For example, days = 30 starts at midnight 29 days back and
-        // yields 30 days.
-        var from = to.AddDays(-(clamped - 1)).Date;
-        var affiliate = await _db.Affiliates.AsNoTracking().FirstOrDefaultAsync(a => a.UserId == userId, ct);
-        if (affiliate is null) return [];
-
-        var rows = await _db.AffiliateClicks.AsNoTracking()
-            .Where(c => c.AffiliateId == affiliate.Id && c.ClickedAtUtc >= from.ToUniversalTime())
-            .Select(c => new { c.ClickedAtUtc, c.UaHash, c.DeviceCookie })
-            .ToListAsync(ct);
-
-        var buckets = new Dictionary<DateOnly, int>();
-        var seenDevice = new Dictionary<DateOnly, HashSet<string>>();
-        foreach (var r in rows)
-        {
-            var day = DateOnly.FromDateTime(r.ClickedAtUtc.UtcDateTime);
-            // Clicks with neither a cookie nor a hash share one key, so they count as one visitor
-            // per day.
-            var key = r.DeviceCookie ?? r.UaHash ?? "";
-            if (!seenDevice.TryGetValue(day, out var seen)) { seen = []; seenDevice[day] = seen; }
-            // A visitor counts once per day. The same device seen on two days counts on both.
-            if (!seen.Add(key)) continue;
-            buckets[day] = buckets.GetValueOrDefault(day) + 1;
-        }
-
-        // Days with no clicks still appear, with a count of 0.
-        return Enumerable.Range(0, clamped)
-            .Select(i => DateOnly.FromDateTime(from.AddDays(i)))
-            .Select(d => new AffiliateCustomerHitDto(
-                new DateTimeOffset(d.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero),
-                buckets.GetValueOrDefault(d)
-            ))
-            .ToList();
-    }
-
     public async Task<AffiliateBalanceDto> GetBalanceAsync(Affiliate affiliate, AffiliateProgramSettingsDto terms, CancellationToken ct = default)
     {
         var now = DateTimeOffset.UtcNow;
         var buckets = await _db.AffiliateCommissions.AsNoTracking()
-            .Where(c => c.AffiliateId == affiliate.Id && c.Status == AffiliateCommissionStatus.Earned)
+            .Where(c => c.AffiliateId == affiliate.Id && c.Status == CommissionStatus.Accrued)
             .GroupBy(_ => 1)
             .Select(g => new
             {
@@ -66,7 +25,7 @@ public sealed partial class AffiliateService : IAffiliateService
 
         // The nullable cast makes an empty sum come back as null, which becomes 0.
         var paidOut = await _db.AffiliatePayouts.AsNoTracking()
-            .Where(p => p.AffiliateId == affiliate.Id && p.Status != AffiliatePayoutStatus.Failed)
+            .Where(p => p.AffiliateId == affiliate.Id && p.Status != PayoutStatus.Rejected)
             .SumAsync(p => (decimal?)p.Amount, ct) ?? 0m;
 
         var lifetime  = buckets?.Lifetime ?? 0m;

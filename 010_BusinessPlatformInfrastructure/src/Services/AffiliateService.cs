@@ -1,6 +1,5 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Files;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Subscriptions;
@@ -178,7 +177,7 @@ public sealed partial class AffiliateService : IAffiliateService
 			PayoutAccountNumber = input.PayoutAccountNumber?.Trim(),
 			PayoutAccountName = input.PayoutAccountName?.Trim(),
 			PayoutBankName = input.PayoutBankName?.Trim(),
-			Status = terms.AutoApprove ? AffiliateStatus.Active : AffiliateStatus.Pending,
+			Status = terms.AutoApprove ? AffiliateStatus.Approved : AffiliateStatus.Pending,
 			ApprovedAtUtc = terms.AutoApprove ? DateTimeOffset.UtcNow : null,
 		};
 		_db.Affiliates.Add(affiliate);
@@ -223,7 +222,7 @@ public sealed partial class AffiliateService : IAffiliateService
 		var affiliate = await _db.Affiliates.FirstOrDefaultAsync(a => a.UserId == userId, ct);
 		if (affiliate is null)
 			return Error.NotFound("You have not joined the affiliate programme yet.");
-		if (affiliate.Status != AffiliateStatus.Active)
+		if (affiliate.Status != AffiliateStatus.Approved)
 			return Error.Forbidden("Your affiliate account is not active yet.");
 
 		return await CreateCodeAsync(affiliate.Id, input, ct);
@@ -318,7 +317,7 @@ public sealed partial class AffiliateService : IAffiliateService
 		var affiliate = await _db.Affiliates.FirstOrDefaultAsync(a => a.UserId == userId, ct);
 		if (affiliate is null)
 			return Error.NotFound("You have not joined the affiliate programme yet.");
-		if (affiliate.Status != AffiliateStatus.Active)
+		if (affiliate.Status != AffiliateStatus.Approved)
 			return Error.Forbidden("Your affiliate account is not active yet.");
 
 		// The stored account is checked again here, because it may have been saved before

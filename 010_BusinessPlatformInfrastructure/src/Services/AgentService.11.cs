@@ -7,7 +7,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class AgentService : IAgentService
 {
-    public async Task<AgentSummaryDto> GetSummaryAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
+    public async Task<AgentSummaryDto> SummaryAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         var groups = await _db.AgentTransactions.AsNoTracking()
             .Where(t => t.Date >= from && t.Date <= to && t.CancelledAtUtc == null)
@@ -52,8 +52,8 @@ public sealed partial class AgentService : IAgentService
             ourEarnings += g.Fee - g.CashFee;
             // Deposit offers still count toward earnings above but add no collection, cashback or
             // drive amount.
-            if (g.Kind == AgentTxnKind.DepositOffer) continue;
-            if (g.Kind == AgentTxnKind.CashWithdrawal)
+            if (g.Kind == AgentTxnKind.Commission) continue;
+            if (g.Kind == AgentTxnKind.CashOut)
             {
                 // Cash withdrawals pay the customer the amount less the cash fee, e.g. 1000 amount
                 // with 20 cash fee gives 980 cashback.
@@ -70,11 +70,11 @@ public sealed partial class AgentService : IAgentService
         }
 
         var kinds = groups
-            .Where(k => k.Kind != AgentTxnKind.DepositOffer && !IsDsrFloat(k.Kind))
+            .Where(k => k.Kind != AgentTxnKind.Commission && !IsDsrFloat(k.Kind))
             .ToList();
 
-        var dsr = groups.FirstOrDefault(k => k.Kind == AgentTxnKind.DsrFloatCredit);
-        var dsrDrawdown = groups.FirstOrDefault(k => k.Kind == AgentTxnKind.DsrFloatDebit);
+        var dsr = groups.FirstOrDefault(k => k.Kind == AgentTxnKind.FloatIn);
+        var dsrDrawdown = groups.FirstOrDefault(k => k.Kind == AgentTxnKind.FloatOut);
 
         // Grouped again by float account rather than kind; Count and Amount skip offers and DSR
         // kinds, while Fee includes every kind plus released commission.
@@ -84,8 +84,8 @@ public sealed partial class AgentService : IAgentService
             .Select(g => new
             {
                 Id = g.Key,
-                Count = g.Count(t => t.Kind != AgentTxnKind.DepositOffer && t.Kind != AgentTxnKind.DsrFloatCredit && t.Kind != AgentTxnKind.DsrFloatDebit),
-                Amount = g.Sum(t => t.Kind != AgentTxnKind.DepositOffer && t.Kind != AgentTxnKind.DsrFloatCredit && t.Kind != AgentTxnKind.DsrFloatDebit ? t.Amount : 0m),
+                Count = g.Count(t => t.Kind != AgentTxnKind.Commission && t.Kind != AgentTxnKind.FloatIn && t.Kind != AgentTxnKind.FloatOut),
+                Amount = g.Sum(t => t.Kind != AgentTxnKind.Commission && t.Kind != AgentTxnKind.FloatIn && t.Kind != AgentTxnKind.FloatOut ? t.Amount : 0m),
                 Fee = g.Sum(t => t.Fee + (t.DeferredCommission < 0 ? -t.DeferredCommission : 0m)),
             })
             .ToListAsync(ct);
@@ -93,11 +93,11 @@ public sealed partial class AgentService : IAgentService
         var names = await _db.FinancialAccounts.AsNoTracking()
             .Where(a => floatIds.Contains(a.Id))
             .ToDictionaryAsync(a => a.Id, a => new { a.Name, a.Type, a.Provider }, ct);
-        // Accounts not found get "?" as name; only bank, DSR and wallet types are passed through.
+        // Accounts not found get "?" as name and type 0.
         var floats = floatRows
-            .Select(f => new AgentFloatTotal(f.Id, names.TryGetValue(f.Id, out var n) ? n.Name : "?", f.Count, f.Amount, f.Fee,
-                names.TryGetValue(f.Id, out var ty) && ty.Type is FinancialAccountType.Bank or FinancialAccountType.Dsr or FinancialAccountType.Wallet ? ty.Type : null,
-                names.TryGetValue(f.Id, out var pr) ? pr.Provider : null))
+            .Select(f => new AgentFloatTotal(f.Id, names.TryGetValue(f.Id, out var n) ? n.Name : "?",
+                names.TryGetValue(f.Id, out var ty) ? (int)ty.Type : 0,
+                names.TryGetValue(f.Id, out var pr) ? pr.Provider : null, f.Count, f.Amount, f.Fee))
             .OrderByDescending(f => f.Fee).ThenByDescending(f => f.Amount).ToList();
 
         // Released commission is added back onto fees here, per kind and per float, but not into

@@ -1,14 +1,11 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Agent;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Settings;
 using BusinessPlatform.Domain.Agent;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Payments;
-using BusinessPlatform.Domain.Settings;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Services.Parties;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -277,7 +274,7 @@ public sealed partial class AgentService : IAgentService
         // A SIM that earns its commission when its load is bought from the DSR
         // earns none on each sale.
         if (!isCommission && !input.OfferCashback && commission > 0 &&
-            await CommissionPointAsync(floatAcct, ct) is AgentCommissionPoint.PerRecharge)
+            await CommissionPointAsync(floatAcct, ct) is AgentCommissionPoint.AtPurchase)
             return Error.Validation(
                 $"{floatAcct.Name}-এর কমিশন DSR থেকে কেনার সময়েই পাওয়া গেছে, প্রতি লেনদেনে আর কমিশন হবে না। কমিশন ০ রাখুন। · {floatAcct.Name} already got its commission as extra load when you bought from the DSR, so a sale from it earns no more. Leave commission at 0. If the company sent cashback for an offer, turn on the offer option.");
 
@@ -412,7 +409,7 @@ public sealed partial class AgentService : IAgentService
 
         // Journal lines and balance changes are saved together in the single save below.
         var post = await _journal.PostAsync(
-            input.Date, JournalSource.Agent, null, txn.Id,
+            input.Date, JournalSource.Auto, null, txn.Id,
             $"{VoucherPrefix}{input.Kind} {txn.Number}", lines, ct);
         if (post.IsFailure)
             return post.Error;

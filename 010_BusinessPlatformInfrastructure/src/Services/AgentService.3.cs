@@ -21,7 +21,7 @@ public sealed partial class AgentService : IAgentService
     /// Records a commission earned on a mobile wallet or bank account: the account
     /// is credited and the amount is booked against commission income.
     /// </summary>
-    public async Task<Result<(Guid Id, string Number)>> StageCommissionAsync(
+    public async Task<Result<(Guid, string)>> StageCommissionAsync(
         Guid floatAccountId, decimal amount, DateOnly date, string? note, CancellationToken ct)
     {
         if (!await _entitlements.HasFeatureAsync(_currentUser.UserId, "agent_services", ct))
@@ -70,7 +70,7 @@ public sealed partial class AgentService : IAgentService
         var txn = new AgentTransaction
         {
             Number = await _numbering.NextAsync("AGT", date, ct),
-            Kind = AgentTxnKind.WalletCommission,
+            Kind = AgentTxnKind.Commission,
             Date = date,
             FloatAccountId = floatAccountId,
             CashAccountId = floatAccountId,
@@ -99,8 +99,8 @@ public sealed partial class AgentService : IAgentService
         var jr = await _journal.PostAsync(postingDate, JournalSource.Manual, null, txn.Id,
             $"{VoucherPrefix}{txn.Kind} {txn.Number}",
             [
-                new JournalLineInput(floatAcct.LedgerAccountId, amount, 0, Narration: "Agent: commission received"),
-                new JournalLineInput(income, 0, amount, Narration: "Agent commission"),
+                new JournalLineInput(floatAcct.LedgerAccountId, amount, 0, Memo: "Agent: commission received"),
+                new JournalLineInput(income, 0, amount, Memo: "Agent commission"),
             ], ct);
         if (jr.IsFailure)
         {
@@ -224,8 +224,7 @@ public sealed partial class AgentService : IAgentService
                 && (t.Kind == AgentTxnKind.CashIn
                     || t.Kind == AgentTxnKind.SendMoney
                     || t.Kind == AgentTxnKind.Recharge
-                    || t.Kind == AgentTxnKind.BillPayment
-                    || t.Kind == AgentTxnKind.MerchantPayment), ct))
+                    || t.Kind == AgentTxnKind.BillPay), ct))
         {
             return true;
         }
@@ -234,7 +233,7 @@ public sealed partial class AgentService : IAgentService
         // a sale.
         return await _db.Payments.AnyAsync(p => p.FinancialAccountId == floatId
             && p.Direction == PaymentDirection.Out
-            && p.Status != PaymentStatus.Voided
+            && p.Status != DocumentStatus.Voided
             && p.CreatedAtUtc > after, ct);
     }
 

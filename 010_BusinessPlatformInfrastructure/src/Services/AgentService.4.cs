@@ -4,7 +4,6 @@ using BusinessPlatform.Application.Billing;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Parties;
-using BusinessPlatform.Application.Payments;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Agent;
 using BusinessPlatform.Domain.Common;
@@ -12,7 +11,6 @@ using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Parties;
 using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Services.Calculations;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -20,12 +18,11 @@ public sealed partial class AgentService : IAgentService
 {
     private static readonly AgentCommissionRule[] DefaultRules =
     [
-        new(AgentTxnKind.CashIn, CommissionMode.NonBank, 2.50m),
-        new(AgentTxnKind.CashOut, CommissionMode.NonBank, 4.10m),
-        new(AgentTxnKind.SendMoney, CommissionMode.NonBank, 0m),
-        new(AgentTxnKind.Merchant, CommissionMode.NonBank, 0m),
-        new(AgentTxnKind.Bill, CommissionMode.NonBank, 0m),
-        new(AgentTxnKind.DsrIn, CommissionMode.DsrEarning, 2.75m),
+        new(AgentTxnKind.CashIn, CommissionMode.PerThousand, 2.50m),
+        new(AgentTxnKind.CashOut, CommissionMode.PerThousand, 4.10m),
+        new(AgentTxnKind.SendMoney, CommissionMode.PerThousand, 0m),
+        new(AgentTxnKind.BillPay, CommissionMode.PerThousand, 0m),
+        new(AgentTxnKind.FloatIn, CommissionMode.PerThousand, 2.75m),
     ];
 
     // `floatAccountId` — `null` ⇒ any float; with a value, only that float.
@@ -85,14 +82,14 @@ public sealed partial class AgentService : IAgentService
         floatAcct.DeferredCommission -= txn.DeferredCommission;
         // The part of the fee not taken as cash; it went through the float and is reversed there.
         var principalCash = txn.Fee - txn.CashFee;
-        if (txn.Kind == AgentTxnKind.FloatTransfer)
+        if (txn.Kind == AgentTxnKind.Commission)
         {
             floatAcct.CurrentBalance -= txn.Amount;
         }
         else if (IsDsrFloat(txn.Kind))
         {
             var settled = SettledOf(txn);
-            var isIn = txn.Kind == AgentTxnKind.DsrIn;
+            var isIn = txn.Kind == AgentTxnKind.FloatIn;
             // A DSR-in added float and paid out the settled cash; cancelling swaps both signs, and
             // DSR-out the reverse.
             floatAcct.CurrentBalance += isIn ? -txn.Amount : txn.Amount;
@@ -141,7 +138,7 @@ public sealed partial class AgentService : IAgentService
 
         var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
         DateOnly accDate;
-        if (txn.Kind == AgentTxnKind.FloatTransfer)
+        if (txn.Kind == AgentTxnKind.Commission)
             accDate = await BooksLock.CancelDateAsync(_db, txn.BusinessId, txn.FloatAccountId, txn.Date, txn.CreatedAtUtc, today, ct);
         else if (IsDsrFloat(txn.Kind))
         {

@@ -15,11 +15,11 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class AgentService : IAgentService
 {
     /// <summary>
-    /// Records one stock move with a DSR: either balance received from them (DsrSettlement) or
+    /// Records one stock move with a DSR: either balance received from them (FloatIn) or
     /// balance given to them. Every check runs before any entity is changed, so a validation error
     /// leaves the context untouched.
     /// </summary>
-    public async Task<Result<AgentTxnDto>> FloatTxnAsync(CreateDsrFloatTxn input, CancellationToken ct = default)
+    private async Task<Result<AgentTxnDto>> CreateFloatCoreAsync(CreateDsrFloatTxn input, CancellationToken ct)
     {
         // Agent banking is a paid module — refused before any work is done.
         if (!await _entitlements.HasFeatureAsync(_currentUser.UserId, "agent_services", ct))
@@ -35,7 +35,7 @@ public sealed partial class AgentService : IAgentService
         }
 
         // Every other kind that passed IsDsrFloat is treated as balance given to the DSR.
-        var fromDsr = input.Kind == AgentTxnKind.DsrSettlement;
+        var fromDsr = input.Kind == AgentTxnKind.FloatIn;
         var amount = Money.ToPoisha(input.Amount);
         var settled = Money.ToPoisha(input.Settled);
         var due = Money.ToPoisha(input.Due);
@@ -86,7 +86,7 @@ public sealed partial class AgentService : IAgentService
         switch (floatAccount.Type)
         {
             case FinancialAccountType.MobileWallet:
-            case FinancialAccountType.AgentFloat:
+            case FinancialAccountType.MobileRecharge:
                 // With no cash moved, the wallet stands in as the cash account, so cashAccount is
                 // never null and the ledger and active checks below still hold.
                 cashAccount = floatAccount;
@@ -251,7 +251,7 @@ public sealed partial class AgentService : IAgentService
 
         // Balances and journal lines are only staged up to here; one SaveChanges writes them all
         // together or not at all.
-        var posted = await _journal.PostAsync(date, JournalSource.Sales, null, entity.Id, $"{VoucherPrefix}{input.Kind} {entity.Number}", lines, ct);
+        var posted = await _journal.PostAsync(date, JournalSource.Auto, null, entity.Id, $"{VoucherPrefix}{input.Kind} {entity.Number}", lines, ct);
         if (posted.IsFailure) return posted.Error!;
 
         try

@@ -13,7 +13,7 @@ public sealed partial class AgentService : IAgentService
     /// Soft-warn on a transaction reference that already exists on this SAME float account
     /// within a ±30-day window. Blank references are never checked.
     /// </summary>
-    private async Task<Error?> CheckDuplicateReferenceAsync(FinancialAccount floatAcct, string? reference, DateOnly date, CancellationToken ct)
+    private async Task<Error?> DuplicateReferenceAsync(FinancialAccount floatAcct, string? reference, DateOnly date, CancellationToken ct)
     {
         var refValue = reference?.Trim();
         if (string.IsNullOrEmpty(refValue)) return null;
@@ -77,7 +77,7 @@ public sealed partial class AgentService : IAgentService
         // numeric order.
         var withFees = await _db.AgentTransactions.AsNoTracking()
             .Where(t => rest.Contains(t.FloatAccountId) && t.CancelledAtUtc == null
-                && t.Fee > 0m && t.Kind <= AgentTxnKind.BalanceOut && !t.OfferCashback)
+                && t.Fee > 0m && t.Kind <= AgentTxnKind.SendMoney && !t.OfferCashback)
             .Select(t => t.FloatAccountId)
             .Distinct()
             .ToListAsync(ct);

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using BusinessPlatform.Application.Agent;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Payments;
 using BusinessPlatform.Application.Security;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Payments;
@@ -13,7 +12,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class AgentService : IAgentService
 {
-    public async Task<Result<AgentSettingsDto>> SaveSettingsAsync(AgentSettingsUpdate input, CancellationToken ct = default)
+    public async Task<Result<AgentSettingsDto>> SaveSettingsAsync(SaveAgentSettings input, CancellationToken ct = default)
     {
         if (!await _entitlements.HasFeatureAsync(_currentUser.UserId, "agent_services", ct))
             return Errors.Forbidden("এজেন্ট সেবা আপনার প্ল্যানে নেই। · Agent banking is not part of your plan.");
@@ -48,7 +47,7 @@ public sealed partial class AgentService : IAgentService
                 ? []
                 : (await _db.FinancialAccounts.AsNoTracking()
                     .Where(a => ids.Contains(a.Id)
-                        && (a.Type == FinancialAccountType.MobileWallet || a.Type == FinancialAccountType.RechargeSim))
+                        && (a.Type == FinancialAccountType.MobileWallet || a.Type == FinancialAccountType.MobileRecharge))
                     .Select(a => a.Id).ToListAsync(ct)).ToHashSet();
             if (ids.Any(id => !floats.Contains(id)) || input.Points.Any(p => !Enum.IsDefined(p.Point)))
                 return Errors.Validation("কমিশন কোথা থেকে আসে, তা একটি ওয়ালেট বা সিমের জন্য ঠিক নয়। · A commission source is set for a wallet or SIM that was not found.");
@@ -90,7 +89,7 @@ public sealed partial class AgentService : IAgentService
             var sims = simIds.Count == 0
                 ? []
                 : (await _db.FinancialAccounts.AsNoTracking().IgnoreQueryFilters(["SoftDelete"])
-                    .Where(a => simIds.Contains(a.Id) && a.Type == FinancialAccountType.RechargeSim)
+                    .Where(a => simIds.Contains(a.Id) && a.Type == FinancialAccountType.MobileRecharge)
                     .Select(a => new { a.Id, a.IsActive, a.IsDeleted }).ToListAsync(ct));
             var knownSims = sims.Select(a => a.Id).ToHashSet();
             var inactive = sims.Where(a => !a.IsActive || a.IsDeleted).Select(a => a.Id).ToHashSet();
@@ -126,7 +125,7 @@ public sealed partial class AgentService : IAgentService
             var ids = input.Defaults.Select(d => d.FloatAccountId).Distinct().ToList();
             var floatTypes = ids.Count == 0 ? new Dictionary<Guid, FinancialAccountType>()
                 : await _db.FinancialAccounts.AsNoTracking()
-                    .Where(a => ids.Contains(a.Id) && (a.Type == FinancialAccountType.MobileWallet || a.Type == FinancialAccountType.RechargeSim))
+                    .Where(a => ids.Contains(a.Id) && (a.Type == FinancialAccountType.MobileWallet || a.Type == FinancialAccountType.MobileRecharge))
                     .ToDictionaryAsync(a => a.Id, a => a.Type, ct);
             if (ids.Any(id => !floatTypes.ContainsKey(id)))
                 return Errors.Validation("ডিফল্ট শুধু মোবাইল ওয়ালেট বা রিচার্জ সিমের জন্য দেওয়া যায়। · A default can only be set for a mobile wallet or a recharge SIM.");
@@ -144,7 +143,7 @@ public sealed partial class AgentService : IAgentService
                 if (pct is < 0 or > 100)
                     return Errors.Validation("ক্যাশব্যাকের হার ০ থেকে ১০০ শতাংশের মধ্যে দিন। · Give the cashback rate as a percent between 0 and 100.");
                 if (pct == 0) pct = null;
-                if (pct is not null && floatTypes[d.FloatAccountId] != FinancialAccountType.RechargeSim)
+                if (pct is not null && floatTypes[d.FloatAccountId] != FinancialAccountType.MobileRecharge)
                     return Errors.Validation("অফারের ক্যাশব্যাক শুধু রিচার্জ সিমে হয়। · An offer cashback rate belongs to a recharge SIM only.");
                 var party = d.DsrPartyId is not null && d.DsrPartyId != Guid.Empty ? d.DsrPartyId : null;
 

@@ -47,14 +47,14 @@ public sealed partial class AgentService : IAgentService
     /// Every kind not listed here counts as a send; the summary's FloatIn and FloatOut split on
     /// this test, so a new kind that moves float out must be added to the list.
     /// </summary>
-    private static bool IsSend(AgentTxnKind k) => k is not (AgentTxnKind.Withdraw or AgentTxnKind.FloatPurchase or AgentTxnKind.DsrFloatIn or AgentTxnKind.DsrFloatOut);
-    private static bool IsDsrFloat(AgentTxnKind k) => k is AgentTxnKind.DsrFloatIn or AgentTxnKind.DsrFloatOut;
+    private static bool IsSend(AgentTxnKind k) => k is not (AgentTxnKind.CashOut or AgentTxnKind.Commission or AgentTxnKind.FloatIn or AgentTxnKind.FloatOut);
+    private static bool IsDsrFloat(AgentTxnKind k) => k is AgentTxnKind.FloatIn or AgentTxnKind.FloatOut;
     // The amount settled on a DSR transaction: the amount net of the due and of fee / deferred commission / charge.
     // Zero for a non-DSR kind.
     private static decimal SettledOf(AgentTransaction t) => t.Kind switch
     {
-        AgentTxnKind.DsrFloatIn => t.Amount - t.DsrDue - t.Fee - t.DeferredCommission,
-        AgentTxnKind.DsrFloatOut => t.Amount - t.DsrDue - t.DsrCharge,
+        AgentTxnKind.FloatIn => t.Amount - t.DsrDue - t.Fee - t.DeferredCommission,
+        AgentTxnKind.FloatOut => t.Amount - t.DsrDue - t.DsrCharge,
         _ => 0m,
     };
 
@@ -116,21 +116,6 @@ public sealed partial class AgentService : IAgentService
     private static decimal ReleaseFor(decimal deferred, decimal sold, decimal floatBefore, decimal floatAfter) =>
         DeferredRechargeCommission.ReleaseFor(deferred, sold, floatBefore, floatAfter);
 
-    public async Task<AgentSummaryDto> SummaryAsync(DateOnly from, DateOnly to, CancellationToken ct)
-    {
-        var txns = await _db.AgentTransactions.AsNoTracking().Where(t => t.Date >= from && t.Date <= to).ToListAsync(ct);
-        var accounts = await _db.FinancialAccounts
-            .Where(a => a.Type == FinancialAccountType.Float && a.IsActive)
-            .OrderBy(a => a.Provider).ThenBy(a => a.Name).ToListAsync(ct);
-        return new AgentSummaryDto(
-            FloatIn: txns.Where(t => IsSend(t.Kind)).Sum(t => t.Amount),
-            FloatOut: txns.Where(t => !IsSend(t.Kind)).Sum(t => t.Amount),
-            Commission: txns.Where(t => t.Kind is AgentTxnKind.FloatPurchase or AgentTxnKind.CommissionPayout).Sum(t => t.Amount),
-            Deferred: txns.Where(t => IsDsrFloat(t.Kind)).Sum(t => t.Fee + t.DeferredCommission),
-            Accounts: accounts.Select(a => new AgentFloatAccountDto(
-                a.Id, a.Name, a.Provider, a.Balance, CommissionPointCode(a.CommissionPoint))).ToList());
-    }
-
     public async Task<AgentSettingsDto> GetSettingsAsync(CancellationToken ct)
     {
         var rows = await _db.BusinessSettings.AsNoTracking()
@@ -140,49 +125,23 @@ public sealed partial class AgentService : IAgentService
         // An absent, empty or unreadable rule set falls back to the built-in defaults, so the page
         // never shows an empty rule list; an explicitly saved empty set also reads back as the
         // defaults.
-        if (rules.Count == 0) rules = AgentCommissionRule.Default;
+        if (rules.Count == 0) rules = DefaultRules;
         var accounts = await _db.FinancialAccounts.AsNoTracking()
-            .Where(a => a.Type == FinancialAccountType.Float && a.IsActive)
+            .Where(a => (a.Type == FinancialAccountType.MobileWallet || a.Type == FinancialAccountType.MobileRecharge) && a.IsActive)
             .OrderBy(a => a.Provider).ThenBy(a => a.Name).ToListAsync(ct);
         var points = ParsePoints(rows.Where(s => s.Key == PointsKey).Select(s => s.Value).FirstOrDefault());
         var offers = ParseOffers(rows.Where(s => s.Key == OffersKey).Select(s => s.Value).FirstOrDefault());
         var defaults = ParseDefaults(rows.Where(s => s.Key == DefaultsKey).Select(s => s.Value).FirstOrDefault());
         return new AgentSettingsDto(rules,
-            accounts.Select(a => new AgentFloatAccountDto(
-                a.Id, a.Name, a.Provider, a.Balance,
-                CommissionPointCode(points.GetValueOrDefault(a.Id, DefaultPoint(a.Type))))).ToList(),
-            offers, defaults);
+            accounts.Select(a => new AgentFloatPoint(
+                a.Id, points.GetValueOrDefault(a.Id, DefaultPoint(a.Type)), !points.ContainsKey(a.Id))).ToList(),
+            offers, null, defaults);
     }
 
     // The commission earn point by account type: a wallet float pays on CASH-IN (the recharge), any other account on
     // SEND.
     private static AgentCommissionPoint DefaultPoint(FinancialAccountType type) =>
-        type == FinancialAccountType.Float ? AgentCommissionPoint.AtPurchase : AgentCommissionPoint.Send;
-
-    /// <summary>Which of <paramref name="sims"/> earn commission per transaction, judged by their commission-earn
-    /// points against the pooled batches of <paramref name="rules"/>.</summary>
-    private async Task<HashSet<Guid>> EarnsPerTransactionAsync(IReadOnlyList<Guid> sims, IReadOnlyList<AgentCommissionRule> rules, CancellationToken ct)
-    {
-        var earning = new HashSet<Guid>();
-        var pooled = AgentCommissionPooling.PooledBatches(rules);
-        // With no pooled batches or no accounts, nothing earns per transaction and the database is
-        // not queried.
-        if (pooled.Count == 0 || sims.Count == 0) return earning;
-
-        var accts = await _db.FinancialAccounts.AsNoTracking()
-            .Where(a => sims.Contains(a.Id) && a.IsActive)
-            .Select(a => new { a.Id, a.Type, a.CommissionPoint }).ToListAsync(ct);
-        if (accts.Count == 0) return earning;
-
-        var settings = await _db.BusinessSettings.AsNoTracking()
-            .Where(s => s.Key == PointsKey).Select(s => s.Value).FirstOrDefaultAsync(ct);
-        var points = ParsePoints(settings);
-        // Each account's key uses the stored point, or the type default when none is stored, so an
-        // account absent from the settings map still takes part.
-        var keys = accts.ToDictionary(a => a.Id, a => AgentCommissionPooling.PointKey(points.GetValueOrDefault(a.Id, DefaultPoint(a.Type))));
-
-        return AgentCommissionPooling.PointsEarn(keys, pooled);
-    }
+        type == FinancialAccountType.MobileRecharge ? AgentCommissionPoint.AtPurchase : AgentCommissionPoint.PerTransaction;
 
     /// <summary>The commission-earn point of a float account, stored under its own <see cref="PointsKey"/> setting;
     /// an account with no stored point takes its type's default.</summary>
@@ -207,116 +166,6 @@ public sealed partial class AgentService : IAgentService
         }
         catch (JsonException) { }
         return result;
-    }
-
-    public async Task<Result<AgentSettingsDto>> SaveSettingsAsync(SaveAgentSettings input, CancellationToken ct)
-    {
-        // Reject a bad rule set rather than store it: a rule the calculator can't price would silently accrue nothing.
-        foreach (var r in input.Rules ?? Array.Empty<AgentCommissionRule>())
-        {
-            // Kind is checked through its int value; any int can be cast to an enum, so without
-            // this an out-of-range value from the request would be serialised and then silently
-            // dropped by ParseRules on the next read.
-            if (!Enum.IsDefined(typeof(AgentTxnKind), (int)r.Kind)) return Result.Fail<AgentSettingsDto>("Unknown transaction type.");
-            if (!Enum.IsDefined(typeof(CommissionMode), r.Mode)) return Result.Fail<AgentSettingsDto>("Unknown commission mode.");
-            if (r.Value < 0) return Result.Fail<AgentSettingsDto>("A commission value can't be negative.");
-        }
-
-        // Stored as plain ints with lower-case names, the shape ParseRules reads back through
-        // RuleRow; renaming a field here orphans every saved rule set.
-        var json = JsonSerializer.Serialize((input.Rules ?? Array.Empty<AgentCommissionRule>()).Select(r => new
-        {
-            kind = (int)r.Kind, mode = (int)r.Mode, value = r.Value, floatAccountId = r.FloatAccountId,
-        }));
-        var setting = await _db.BusinessSettings.FirstOrDefaultAsync(s => s.Key == CommissionKey, ct);
-        if (setting is null) _db.BusinessSettings.Add(new BusinessSetting { Key = CommissionKey, Value = json });
-        else setting.Value = json;
-
-        // The earn point per float account, stored under its own key as the int map; only a real account id is kept.
-        var requested = (input.Points ?? new Dictionary<Guid, AgentCommissionPoint>())
-            .Where(kv => Enum.IsDefined(typeof(AgentCommissionPoint), (int)kv.Value)).ToDictionary(kv => kv.Key, kv => kv.Value);
-        // All accounts, active or not and of any type, make up the known-id set, so a point or
-        // default for an inactive account is kept.
-        var accounts = await _db.FinancialAccounts.AsNoTracking()
-            .Select(a => new { a.Id, a.Type, a.CommissionPoint }).ToListAsync(ct);
-        var knownIds = accounts.Select(a => a.Id).ToHashSet();
-        var saved = await _db.FinancialAccounts.AsNoTracking().Where(a => a.Type == FinancialAccountType.Float)
-            .ToDictionaryAsync(a => a.Id, a => a.CommissionPoint, ct);
-        // The requested points are merged with the account's stored point over the known ids;
-        // points is the full map that both gets stored and drives the reapportioning below.
-        var enum_ = AgentCommissionPooling.ApplyPoints(saved, requested, knownIds);
-        var points = enum_.ToDictionary(kv => kv.Key, kv => (int)kv.Value);
-        var pattr = await _db.BusinessSettings.FirstOrDefaultAsync(s => s.Key == PointsKey, ct);
-        var pjson = JsonSerializer.Serialize(points);
-        if (pattr is null) _db.BusinessSettings.Add(new BusinessSetting { Key = PointsKey, Value = pjson });
-        else pattr.Value = pjson;
-
-        // Offer packs: a surge pack with free codes but no codes is dropped; the codes themselves are not stored.
-        var offers = (input.OfferPacks ?? Array.Empty<AgentOfferPack>())
-            .Where(o => !string.IsNullOrWhiteSpace(o.Code) && o.Amount > 0 && Enum.IsDefined(typeof(AgentOfferKind), o.Kind)
-                        && !(o.Kind == AgentOfferKind.Surge && o.FreeCodes > 0 && o.Codes.Length == 0))
-            .Select(o => new AgentOfferPack(o.Code.Trim(), o.Amount, o.Points,
-                o.Kind == AgentOfferKind.Bonus ? 0m : o.Cost, o.Kind,
-                (o.Renewals ?? Array.Empty<AgentOfferPack>())
-                    .Where(r => !string.IsNullOrWhiteSpace(r.Code) && r.Amount > 0 && !r.Offline && Enum.IsDefined(typeof(AgentOfferKind), r.Kind))
-                    .Select(r => new AgentOfferPack(r.Code.Trim(), r.Amount, r.Points,
-                        r.Kind == AgentOfferKind.Bonus ? 0m : r.Cost, r.Kind)).ToArray(),
-                o.FreeCodes,
-                o.Codes.Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c.Trim()).Distinct().ToArray()))
-            .ToList();
-        var oattr = await _db.BusinessSettings.FirstOrDefaultAsync(s => s.Key == OffersKey, ct);
-        var ojson = JsonSerializer.Serialize(offers.Select(o => new
-        {
-            code = o.Code, amount = o.Amount, points = o.Points, cost = o.Cost, kind = (int)o.Kind,
-            renewals = o.Renewals.Select(r => new { code = r.Code, amount = r.Amount, points = r.Points, cost = r.Cost, kind = (int)r.Kind }),
-            freeCodes = o.FreeCodes,
-        }));
-        if (oattr is null) _db.BusinessSettings.Add(new BusinessSetting { Key = OffersKey, Value = ojson });
-        else oattr.Value = ojson;
-
-        // The per-float start-of-day amounts; a figure for an account that no longer exists is dropped.
-        var defaults = (input.FloatDefaults ?? Array.Empty<AgentFloatDefault>())
-            .Where(d => knownIds.Contains(d.FloatAccountId)).ToList();
-        var dattr = await _db.BusinessSettings.FirstOrDefaultAsync(s => s.Key == DefaultsKey, ct);
-        var djson = JsonSerializer.Serialize(defaults.Select(d => new { floatAccountId = d.FloatAccountId, credit = d.Credit, debit = d.Debit }));
-        if (dattr is null) _db.BusinessSettings.Add(new BusinessSetting { Key = DefaultsKey, Value = djson });
-        else dattr.Value = djson;
-
-        // Re-pointing a float changes how an existing batch divides between its members, so the batch's transactions
-        // are reapportioned over the dates they span.
-        var affected = accounts.Where(a => a.Type == FinancialAccountType.Float && points.ContainsKey(a.Id) && (AgentCommissionPoint)points[a.Id] != DefaultPoint(a.Type))
-            .Select(a => a.Id).ToList();
-        var batch = AgentCommissionPooling.OnPoints(points).ToList();
-        if (affected.Count > 0 && batch.Count > 1)
-        {
-            // The date range covers every transaction ever posted on the batch's floats, not the
-            // settings date, so a re-point can repost the batch's whole history.
-            var spans = await _db.AgentTransactions.AsNoTracking()
-                .Where(t => batch.Contains(t.FloatAccountId)).Select(t => t.Date).ToListAsync(ct);
-            if (spans.Count > 0)
-            {
-                var from = spans.Min(); var to = spans.Max();
-                var scope = AgentAccess.Active(_currentUser)?.Id;
-                // The repost runs in its own database transaction and saves inside it; the
-                // settings rows staged above are added to the same context, so they may be written
-                // by that save before the final one.
-                var repost = await UnitOfWork.InTransactionAsync<int>(_db, async token =>
-                {
-                    var from2 = await ReapportionAsync(batch, from, to, scope, token);
-                    await _db.SaveChangesAsync(token);
-                    return from2;
-                }, ct);
-                // A positive count means ReapportionAsync reported reposted work; this save is
-                // separate from the one inside the transaction.
-                if (repost > 0) await _db.SaveChangesAsync(ct);
-            }
-        }
-
-        // This save writes the settings when nothing was reapportioned; the settings are then
-        // re-read from the database so the response reflects what was stored, including the
-        // default rule fallback.
-        await _db.SaveChangesAsync(ct);
-        return Result.Ok(await GetSettingsAsync(ct));
     }
 
     /// <summary>Stages a float account onto AT PURCHASE when it has no stored point. Only an absent entry is filled,
@@ -371,4 +220,20 @@ public sealed partial class AgentService : IAgentService
 
     public Task<Result<AgentTxnDto>> CreateAsync(CreateAgentTxn input, CancellationToken ct) =>
         UnitOfWork.InTransactionAsync(_db, token => CreateCoreAsync(input, token, null), ct);
+
+    /// <summary>Cancel the entry and book the corrected one in its place, in one database transaction:
+    /// a refused cancel or a refused new entry leaves the original standing.</summary>
+    public Task<Result<AgentTxnDto>> CorrectAsync(Guid id, CreateAgentTxn input, CancellationToken ct) =>
+        UnitOfWork.InTransactionAsync(_db, async token =>
+        {
+            var cancelled = await CancelCoreAsync(id, token);
+            if (cancelled.IsFailure) return Result.Failure<AgentTxnDto>(cancelled.Error);
+            return await CreateCoreAsync(input, token, null);
+        }, ct);
+
+    private static AgentTxnDto ToDto(AgentTransaction t, string floatName, string cashName, string? provider, string? partyName) =>
+        new(t.Id, t.Number, t.Kind, t.Date, t.FloatAccountId, floatName, t.CashAccountId, cashName,
+            t.Amount, t.Fee, t.CustomerMsisdn, t.Reference, t.Note, t.CashFee, provider, t.CancelledAtUtc is not null,
+            t.PartyId, partyName, t.Due, t.CustomerDiscount ?? 0m, t.DsrDue, t.DsrCharge, SettledOf(t),
+            t.DeferredCommission, t.OfferCashback);
 }

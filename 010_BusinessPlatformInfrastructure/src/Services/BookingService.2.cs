@@ -1,14 +1,11 @@
 using BusinessPlatform.Application.Booking;
 using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Common.Search;
 using BusinessPlatform.Application.Reports;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Booking;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Identity;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Domain.Stock;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -121,7 +118,7 @@ public sealed partial class BookingService : IBookingService
                 EndTime = input.EndTime,
                 Units = input.Units,
                 Rate = input.Rate,
-                Status = BookingStatus.Open,
+                Status = BookingStatus.Confirmed,
                 Notes = input.Notes,
                 SeriesId = seriesId,
             };
@@ -150,182 +147,13 @@ public sealed partial class BookingService : IBookingService
         return Result.Success(new BookingSeriesResult(seriesId, dtos, clashing));
     }
 
-    public async Task<Result<SeriesCancelResult>> CancelSeriesRestAsync(
+    public Task<Result<BookingSeriesResult>> CreateSeriesAsync(CreateBookingSeries input, CancellationToken ct)
+        => UnitOfWork.InTransactionAsync<Result<BookingSeriesResult>>(_db, token => CreateSeriesCoreAsync(input, token), ct);
+
+    // One transaction for the whole series: a failure part-way cancels none of them.
+    public Task<Result<SeriesCancelResult>> CancelSeriesRestAsync(
         Guid id, AdvanceDecision? advance, CancellationToken ct)
-    {
-        // All the checks and writes for the cancel run inside one transaction.
-        return await UnitOfWork.InTransactionAsync(_db, async token =>
-        {
-            var booking = await _db.Bookings.FirstOrDefaultAsync(x => x.Id == id, token);
-            if (booking is null) return Error.NotFound("Booking not found.");
-            if (booking.SeriesId is null) return Error.Validation("This booking isn't part of a repeat.");
-            if (booking.Status == BookingStatus.Cancelled)
-                return Error.Conflict("This booking is already cancelled.");
-            if (booking.RefundedAt is not null)
-                return Error.Conflict("This advance was refunded. Put it back first, then cancel.");
-            if (booking.SalesInvoiceId is not null)
-                return Error.Conflict("Open this invoice in Sales to correct it.");
-            // Only stays with a check-out can run on. Hourly bookings carry a time and no
-            // check-out.
-            if (booking.CheckOut is null)
-                return Error.Validation("Only a stay that runs into another runs on. An hourly booking doesn't.");
-
-            var resource = booking.ResourceId is { } rid
-                ? await _db.BookableResources.FirstOrDefaultAsync(r => r.Id == rid, token)
-                : null;
-            // Event resources are not rooms, so cancelling frees nothing on them.
-            if (resource is null || resource.Kind == ResourceKind.Event)
-                return Error.Validation("This repeat isn't on a room, so there is nothing to free up.");
-
-            // Only later, still-open, nightly bookings of the same series are picked up, shortest
-            // stay first.
-            var rest = await _db.Bookings
-                .Where(x => x.SeriesId == booking.SeriesId
-                         && x.Id != booking.Id
-                         && x.Status != BookingStatus.Cancelled
-                         && x.CheckIn > booking.CheckIn
-                         && x.CheckOut != null
-                         && x.StartTime == null)
-                .OrderBy(x => x.CheckOut!.Value.DayNumber - x.CheckIn.DayNumber)
-                .ToListAsync(token);
-
-            // The stay is counted in nights: check-in on the 1st and check-out on the 4th is 3.
-            var stay = booking.CheckOut.Value.DayNumber - booking.CheckIn.DayNumber;
-            // The floor is the latest check-out among the rest. With none left it is 0, so every
-            // length passes the filter below.
-            var floor = rest.Select(x => x.CheckOut!.Value.DayNumber).DefaultIfEmpty(0).Max();
-
-            // The full stay is tried first, then one night shorter. A length is kept only if it is
-            // at least the floor.
-            var wanted = new[] { stay, stay - 1 }.Where(n => n >= floor).Distinct().ToList();
-
-            var kept = stay;
-            var cancelling = rest;
-            foreach (var n in wanted)
-            {
-                var tried = rest.Where(x => x.CheckOut!.Value.DayNumber <= booking.CheckIn.DayNumber + n)
-                    .ToList();
-
-                var (clash, _) = await FirstClashAsync(resource, token);
-                if (clash is not null) continue;
-
-                foreach (var r in tried) r.Status = BookingStatus.Cancelled;
-                rest = tried;
-                kept = n;
-                cancelling = rest.Where(x => !tried.Contains(x)).ToList();
-                break;
-            }
-
-            var droppedNights = stay - kept;
-            // A refund is needed only while an advance is held and hasn't been refunded yet.
-            var refund = booking.RefundedAt is null && booking.AdvanceAmount > 0m;
-            // Nothing has been written yet, so the caller can ask the guest and call again with a
-            // decision.
-            if (refund && advance is null)
-                return new Error(
-                    ErrorKind.Conflict,
-                    StayMath.RefundQuestion(droppedNights, booking.AdvanceAmount, cancelling.Count),
-                    new Dictionary<string, object?>
-                    {
-                        ["code"] = "booking.advance_decision_required",
-                        ["advanceRemaining"] = booking.AdvanceRemaining,
-                    });
-
-            BookingAdvance? choice = null;
-            if (refund && advance is not null)
-            {
-                var normalized = AdvanceDesk.Normalize(advance);
-                if (normalized.IsFailure) return normalized.Error;
-                choice = normalized.Value;
-            }
-
-            // The split depends on how many nights were dropped and whether a refund choice was
-            // made.
-            var decision = StayMath.Split(booking.AdvanceAmount, droppedNights, choice is not null);
-
-            if (booking.AdvanceAmount > 0m)
-            {
-                // The advance kept covers the remaining nights at the booking's rate, as
-                // KeepRemaining × Rate.
-                booking.ConsumeAdvanceTo(
-                    decision.KeepRemaining * booking.Rate, bust: !refund, except: choice?.Kind);
-                // The stay is shortened to the length that was kept.
-                booking.CheckOut = booking.CheckIn.AddDays(kept);
-            }
-
-            await _db.SaveChangesAsync(token);
-
-            Result<AdvanceOutcome>? outcome = null;
-            if (refund)
-            {
-                // The refund runs after the trimmed booking is saved, so it sees the new amounts.
-                outcome = await _advance.RefundAsync(booking, choice!, "booking", user: null);
-                if (outcome.IsFailure) return outcome.Error;
-                if (decision.OfferContinue)
-                    await _db.SaveChangesAsync(token);
-            }
-
-            // The booking is marked cancelled last, after any refund has been recorded.
-            booking.Status = BookingStatus.Cancelled;
-            await _db.SaveChangesAsync(token);
-
-            var dto = await GetDtoAsync(booking.Id, token);
-            if (dto.IsFailure) return dto.Error;
-
-            var listed = new BookingDto[cancelling.Count];
-            for (var i = 0; i < cancelling.Count; i++)
-            {
-                var cancelled = await GetDtoAsync(cancelling[i].Id, token);
-                if (cancelled.IsFailure) return cancelled.Error;
-                listed[i] = cancelled.Value;
-            }
-
-            // The cast gives the lambda one return type alongside the Error returns above.
-            return (Result<SeriesCancelResult>)new SeriesCancelResult(
-                dto.Value with { AdvanceOutcome = outcome?.Value },
-                cancelling.Count,
-                listed,
-                booking.SeriesId!.Value);
-        }, ct);
-    }
-
-    public async Task<Result<IReadOnlyList<DepartureDto>>> DeparturesAsync(
-        Guid resourceId, DateOnly date, CancellationToken ct)
-    {
-        // Fetch the party and product names once, not per booking.
-        var rows = await _db.Bookings.AsNoTracking()
-            .Where(b => b.ResourceId == resourceId
-                     && (b.SalesInvoiceId == null || b.RefundedAt != null)
-                     && b.SeatNos == null
-                     && b.Status != BookingStatus.Cancelled
-                     && b.CheckOut == date)
-            .OrderBy(b => b.StartTime)
-            .ThenByDescending(b => b.CreatedAt)
-            .Select(b => new
-            {
-                b.Id, b.PartyId, b.ProductId, b.StartTime, b.EndTime,
-                b.AdvanceRemaining, Units = b.Units * b.Rate,
-            })
-            .ToListAsync(ct);
-
-        // Repeated party ids do no harm here, because Contains matches each one once.
-        var partyIds = rows.Select(r => r.PartyId).ToList();
-        var parties = await _db.Parties.AsNoTracking()
-            .Where(p => partyIds.Contains(p.Id))
-            .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
-
-        var productIds = rows.Select(r => r.ProductId).Distinct().ToList();
-        var products = await _db.Products.AsNoTracking()
-            .Where(p => productIds.Contains(p.Id))
-            .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
-
-        IReadOnlyList<DepartureDto> dtos = rows.Select(r => new DepartureDto(
-            r.Id,
-            parties.GetValueOrDefault(r.PartyId) ?? "",
-            products.GetValueOrDefault(r.ProductId) ?? "",
-            r.StartTime, r.EndTime, r.AdvanceRemaining, r.Units)).ToList();
-        return Result.Success(dtos);
-    }
+        => UnitOfWork.InTransactionAsync<Result<SeriesCancelResult>>(_db, token => CancelSeriesAsync(id, advance, token), ct);
 
     private async Task<Result<BookingDto>> GetDtoAsync(Guid id, CancellationToken ct)
     {
@@ -358,4 +186,64 @@ public sealed partial class BookingService : IBookingService
     // A booking already holding a resource, as read for a clash check.
     private sealed record Held(string Number, DateOnly CheckIn, DateOnly? CheckOut,
         TimeOnly? StartTime, TimeOnly? EndTime);
+
+    /// <summary>
+    /// Null when <paramref name="resource"/> is free for this booking, else the clash. A shared
+    /// departure is sold by the seat: the seats left and the seat numbers asked for are checked.
+    /// Anything else may not overlap a live booking: a stay holds check-in up to (not including)
+    /// check-out, a day without check-out holds that day, and two slots on one day clash only
+    /// when their times overlap.
+    /// </summary>
+    private async Task<Error?> ClashAsync(BookableResource resource, Guid? self, DateOnly checkIn, DateOnly? checkOut,
+        TimeOnly? startTime, TimeOnly? endTime, decimal units, string? seatNos, CancellationToken ct)
+    {
+        // Two requests for the same resource queue here, so both cannot pass before either is saved.
+        await UnitOfWork.LockDocumentAsync(_db, "booking-resource", resource.Id, ct);
+        var rid = resource.Id;
+        var live = _db.Bookings.AsNoTracking()
+            .Where(b => b.ResourceId == rid && b.Id != self
+                        && (b.Status == BookingStatus.Reserved || b.Status == BookingStatus.Confirmed
+                            || b.Status == BookingStatus.CheckedIn));
+
+        if (IsDeparture(resource, startTime))
+        {
+            var others = await live.Where(b => b.CheckIn == checkIn && b.StartTime == startTime)
+                .Select(b => new { b.Units, b.SeatNos }).ToListAsync(ct);
+            var booked = others.Sum(b => b.Units);
+            if (booked + units > resource.Capacity)
+            {
+                var left = Math.Max(0, resource.Capacity - booked);
+                return Error.Conflict($"Only {left:0.##} seats left on this departure.",
+                    new Dictionary<string, object> { ["code"] = "booking.seats_full", ["left"] = left, ["capacity"] = resource.Capacity });
+            }
+            // Seat numbers match without regard to case, so "a1" and "A1" are the same seat.
+            var taken = others.SelectMany(b => SeatList.Split(b.SeatNos)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var dupes = SeatList.Split(seatNos).Where(taken.Contains).ToList();
+            return dupes.Count == 0 ? null
+                : Error.Conflict($"Seat {string.Join(", ", dupes)} is already taken on this departure.",
+                    new Dictionary<string, object> { ["code"] = "booking.seat_taken", ["seats"] = string.Join(", ", dupes) });
+        }
+
+        var end = checkOut is { } co && co > checkIn ? co : checkIn.AddDays(1);
+        var held = await live
+            .Where(b => b.CheckIn < end
+                        && (b.CheckOut != null && b.CheckOut > b.CheckIn ? b.CheckOut > checkIn : b.CheckIn >= checkIn))
+            .OrderBy(b => b.CheckIn).ThenBy(b => b.StartTime)
+            .Select(b => new Held(b.Number, b.CheckIn, b.CheckOut, b.StartTime, b.EndTime))
+            .ToListAsync(ct);
+        var clash = held.FirstOrDefault(h =>
+            startTime is not { } s || endTime is not { } e || h.StartTime is not { } hs || h.EndTime is not { } he
+            || BookingSlot.Overlaps(s, e, hs, he));
+        return clash is null ? null : Taken(resource, clash);
+    }
+
+    // "Taken" wording: a timed booking names its time, a stay names its dates.
+    private static Error Taken(BookableResource r, Held h)
+    {
+        var when = h.StartTime is { } t
+            ? $"on {h.CheckIn:d MMM yyyy} at {t:HH:mm}"
+            : $"{h.CheckIn:d MMM yyyy} to {h.CheckOut ?? h.CheckIn.AddDays(1):d MMM yyyy}";
+        return Error.Conflict($"{r.Name} is already booked {when} (booking {h.Number}).",
+            new Dictionary<string, object> { ["code"] = "booking.held", ["number"] = h.Number, ["name"] = r.Name });
+    }
 }

@@ -9,7 +9,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class BookingService : IBookingService
 {
-    public async Task<Result<IReadOnlyList<DepartureDto>>> ListDeparturesAsync(Guid resourceId,
+    public async Task<Result<IReadOnlyList<DepartureDto>>> DeparturesAsync(Guid resourceId,
         DateOnly date, CancellationToken cancellationToken)
     {
         // Everything comes from one scan of the day's bookings. A resource of
@@ -21,8 +21,8 @@ public sealed partial class BookingService : IBookingService
 
         var rows = await (from b in _db.Bookings.AsNoTracking()
                           where b.ResourceId == resourceId && b.CheckIn == date
-                          where b.Status == BookingStatus.Booked || b.Status == BookingStatus.CheckedIn
-                                || b.Status == BookingStatus.Completed
+                          where b.Status == BookingStatus.Reserved || b.Status == BookingStatus.Confirmed
+                                || b.Status == BookingStatus.CheckedIn || b.Status == BookingStatus.CheckedOut
                           select new { b.StartTime, b.EndTime, b.Units, b.SeatNos }).ToListAsync(cancellationToken);
 
         // Build the per-sailing aggregate filtered by resource.
@@ -45,7 +45,7 @@ public sealed partial class BookingService : IBookingService
                         .OrderBy(s => s, StringComparer.OrdinalIgnoreCase)
                         .ToList());
             })
-            .OrderBy(d => d.DepartureTime)
+            .OrderBy(d => d.StartTime)
             .ToList();
         return Result.Success(dto);
     }
@@ -64,11 +64,11 @@ public sealed partial class BookingService : IBookingService
         var (today, _) = await BusinessClock.TodayAsync(_db, token);
 
         // A booking must come after the anchor, must not fall before the business day's date, must
-        // still be Booked and must have no sales invoice. The anchor itself is never included.
+        // still be Reserved or Confirmed and must have no sales invoice. The anchor itself is never included.
         var ids = await _db.Bookings.AsNoTracking()
             .Where(b => b.SeriesId == seriesId
                         && b.Id != id
-                        && b.Status == BookingStatus.Booked
+                        && (b.Status == BookingStatus.Reserved || b.Status == BookingStatus.Confirmed)
                         && b.CheckIn > anchor.CheckIn
                         && b.CheckIn >= today
                         && b.SalesInvoiceId == null)

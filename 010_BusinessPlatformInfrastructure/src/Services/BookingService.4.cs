@@ -11,9 +11,9 @@ public sealed partial class BookingService : IBookingService
     /// <summary>
     /// Bills the whole stay against its guest: the booked units and any
     /// extras become one sales invoice for the party, the booking is linked
-    /// to it and the room moves on to cleaning.
+    /// to it and it is checked out.
     /// </summary>
-    public async Task<Result<BookingCheckoutResult>> CheckOutAsync(
+    public async Task<Result<BookingCheckoutResult>> CheckoutAsync(
         Guid id, BookingCheckout? payment, CancellationToken ct = default)
     {
         var gate = await EnsureFeatureAsync(ct);
@@ -63,11 +63,12 @@ public sealed partial class BookingService : IBookingService
             // The stay itself: the booked units at the booked rate.
             new(
                 booking.ProductId,
-                ProductVariantId: null,
+                VariantId: null,
                 UnitId: product.BaseUnitId,
+                BatchNo: null!,
                 Qty: booking.Units,
                 Rate: booking.Rate,
-                Discount: discountPercent),
+                DiscountPercent: discountPercent),
         };
 
         // Extra items added at checkout. Each is checked the way a billed
@@ -123,11 +124,12 @@ public sealed partial class BookingService : IBookingService
                 // applies across the whole bill.
                 lines.Add(new SalesLineInput(
                     item.Id,
-                    ProductVariantId: extra.VariantId,
+                    VariantId: extra.VariantId,
                     UnitId: item.BaseUnitId,
+                    BatchNo: null!,
                     Qty: extra.Qty,
                     Rate: rate,
-                    Discount: discountPercent));
+                    DiscountPercent: discountPercent));
             }
         }
 
@@ -141,15 +143,15 @@ public sealed partial class BookingService : IBookingService
         var checkout = await _sales.CreateAsync(
             new CreateSalesInvoice(
                 PartyId: booking.PartyId,
-                RegisterId: null,
+                WarehouseId: null,
                 Date: today,
-                Type: paymentsIn is null ? SaleType.Credit : SaleType.Cash,
+                SaleType: paymentsIn is null ? SaleType.Credit : SaleType.Cash,
                 Lines: lines,
                 Payments: paymentsIn,
-                SalesDiscount: discountAmount,
-                Narration: $"From booking {booking.Number}",
+                DocumentDiscount: discountAmount,
+                Notes: $"From booking {booking.Number}",
                 ConfirmOverCreditLimit: payment?.ConfirmOverCreditLimit ?? false,
-                AmountReceived: advance,
+                CreditApplied: advance,
                 ServiceChargePercent: payment?.ServiceChargePercent)
             { IsCheckout = true }, ct);
 
@@ -157,9 +159,9 @@ public sealed partial class BookingService : IBookingService
         // tried again.
         if (checkout.IsFailure) return (Result<BookingCheckoutResult>)checkout.Error;
 
-        // Link the invoice and send the room to cleaning.
+        // Link the invoice and close the booking: checked out is reached only here, billed.
         booking.SalesInvoiceId = checkout.Value!.Id;
-        booking.Status = BookingStatus.Cleaning;
+        booking.Status = BookingStatus.CheckedOut;
         await _db.SaveChangesAsync(ct);
 
         return Result.Success(new BookingCheckoutResult(

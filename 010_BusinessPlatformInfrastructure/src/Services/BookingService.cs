@@ -9,12 +9,8 @@ using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Booking;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Finance;
-using BusinessPlatform.Domain.Identity;
-using BusinessPlatform.Domain.Journal;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Posting;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -305,7 +301,7 @@ public sealed partial class BookingService : IBookingService
     /// a <c>StartTime</c> (the boarding point) — a safari, one departure for many guests.
     /// </summary>
     private static bool IsDeparture(BookableResource? r, TimeOnly? startTime)
-        => r is { Capacity: > 1, Type: ResourceType.Fleet or ResourceType.Court } && startTime is not null;
+        => r is { Capacity: > 1, Type: ResourceType.Vehicle or ResourceType.Field } && startTime is not null;
 
     // Status changes run in a transaction holding the booking's document lock.
     public Task<Result<BookingDto>> UpdateBookingStatusAsync(Guid id, BookingStatus status, CancellationToken ct, AdvanceDecision? advance = null)
@@ -317,4 +313,89 @@ public sealed partial class BookingService : IBookingService
             await UnitOfWork.LockDocumentAsync(_db, "booking", id, token);
             return await UpdateBookingStatusCoreAsync(id, status, advance, token);
         }, ct);
+
+    private async Task<Result<BookingDto>> UpdateBookingStatusCoreAsync(Guid id, BookingStatus status, AdvanceDecision? advance, CancellationToken ct)
+    {
+        var featureError = await EnsureFeatureAsync(ct);
+        if (featureError.IsFailure) return featureError.Error;
+        var booking = await _db.Bookings.FirstOrDefaultAsync(b => b.Id == id, ct);
+        if (booking is null) return Error.NotFound("Booking not found.");
+        if (BookingTransitions.Refusal(booking.Status, status) is { } refusal) return Error.Validation(refusal);
+
+        // Re-opening puts the booking back on its resource, so it must still be free.
+        if (status == BookingStatus.Reserved && booking.Status != status && booking.ResourceId is { } rid)
+        {
+            var resource = await _db.BookableResources.AsNoTracking().FirstOrDefaultAsync(r => r.Id == rid, ct);
+            if (resource is not null
+                && await ClashAsync(resource, booking.Id, booking.CheckIn, booking.CheckOut, booking.StartTime, booking.EndTime, booking.Units, booking.SeatNos, ct) is { } clash)
+                return clash;
+        }
+
+        // A no-show or cancellation settles a held advance as the desk decided; with no decision
+        // the advance stays on the customer's account.
+        AdvanceOutcome? outcome = null;
+        if (status is BookingStatus.Cancelled or BookingStatus.NoShow && advance is not null && booking.AdvanceRemaining > 0m)
+        {
+            var settled = await _advance.SettleAsync(booking, advance, "booking", ct);
+            if (settled.IsFailure) return settled.Error;
+            outcome = settled.Value;
+        }
+
+        booking.Status = status;
+        await _db.SaveChangesAsync(ct);
+        var dto = await GetDtoAsync(booking.Id, ct);
+        if (dto.IsFailure) return dto.Error;
+        return dto.Value with { AdvanceOutcome = outcome };
+    }
+
+    // Edits run under the same document lock as status changes.
+    public Task<Result<BookingDto>> UpdateBookingAsync(Guid id, UpdateBooking input, CancellationToken ct)
+        => UnitOfWork.InTransactionAsync<Result<BookingDto>>(_db, async token =>
+        {
+            await UnitOfWork.LockDocumentAsync(_db, "booking", id, token);
+            return await UpdateBookingCoreAsync(id, input, token);
+        }, ct);
+
+    private async Task<Result<BookingDto>> UpdateBookingCoreAsync(Guid id, UpdateBooking input, CancellationToken ct)
+    {
+        var booking = await _db.Bookings.FirstOrDefaultAsync(b => b.Id == id, ct);
+        if (booking is null) return Error.NotFound("Booking not found.");
+        if (booking.SalesInvoiceId is not null
+            || booking.Status is BookingStatus.CheckedOut or BookingStatus.Cancelled or BookingStatus.NoShow)
+            return Error.Validation("Only an open booking can be changed.");
+
+        // A field left out keeps what the booking has; the dates, times and rate are always sent.
+        var units = input.Units ?? booking.Units;
+        var resourceId = input.ResourceId ?? booking.ResourceId;
+        var prepared = await PrepareAsync(input.PartyId ?? booking.PartyId, booking.ProductId, resourceId,
+            input.CheckIn, input.CheckOut, input.StartTime, input.EndTime, units, input.Rate, ct);
+        if (prepared.IsFailure) return prepared.Error;
+        var (party, resource, shared) = prepared.Value;
+
+        // The advance was taken from this customer, so it stays with them.
+        if (party.Id != booking.PartyId && booking.AdvanceRemaining > 0m)
+            return Error.Validation("This booking holds an advance from its customer, so the customer can't be changed.");
+
+        var wanted = SeatList.For(shared, input.SeatNos ?? booking.SeatNos, units);
+        if (wanted.IsFailure) return wanted.Error;
+
+        if (resource is not null)
+        {
+            var clash = await ClashAsync(resource, booking.Id, input.CheckIn, input.CheckOut, input.StartTime, input.EndTime, units, wanted.Value, ct);
+            if (clash is { } clashError) return clashError;
+        }
+
+        booking.PartyId = party.Id;
+        booking.ResourceId = resourceId;
+        booking.CheckIn = input.CheckIn;
+        booking.CheckOut = input.StartTime is null ? input.CheckOut : null;
+        booking.StartTime = input.StartTime;
+        booking.EndTime = input.EndTime;
+        booking.Units = units;
+        booking.Rate = input.Rate;
+        booking.Notes = input.Notes ?? booking.Notes;
+        booking.SeatNos = wanted.Value;
+        await _db.SaveChangesAsync(ct);
+        return await GetDtoAsync(booking.Id, ct);
+    }
 }

@@ -1,6 +1,7 @@
 using System.Text;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Common;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Payments;
@@ -224,7 +225,7 @@ public sealed partial class BusinessSnapshotService {
         if (!byName.TryGetValue(serials, out var staged) || !staged.Columns.Contains("SalesInvoiceId") || !staged.Columns.Contains("Status")) {
             return;
         }
-        var sold = (int)ProductSerialStatus.Sold;
+        var sold = (int)SerialStatus.Sold;
         // A serial already sold on another bill at the destination is set to state 3, so the
         // destination bill stays and the incoming sale is reported.
         await ExecAsync(conn, tx, $"""

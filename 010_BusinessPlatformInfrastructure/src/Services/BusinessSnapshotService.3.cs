@@ -2,6 +2,7 @@ using System.Data.Common;
 using System.Text;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Domain.Common;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -267,20 +268,20 @@ WHERE s.merge_state = 0 AND EXISTS (SELECT 1 FROM public.{Q(name)} t WHERE t.""I
         // members, and the check is skipped.
         if (media.Temp == null || media.Columns == null) return;
         var folder = biz.ToString("N");
-        var keyShared = Shared("m.\"StorageKey\"", folder);
+        var keyShared = NotUnderFolder("m.\"StorageKey\"", folder);
         // Without a StorageKey column the condition is true, so any media row makes the file be
         // refused.
         var conn0 = new List<string> { media.Columns.Contains("StorageKey") ? keyShared : "true" };
         if (media.Columns.Contains("Url"))
-            conn0.Add(SharedUrl("m.\"Url\"", folder));
+            conn0.Add(UrlNotUnderFolder("m.\"Url\"", folder));
         // VariantsJson that is present but not an array is refused as well. An array is refused
         // when any element has a key or url outside this shop's folder, in either letter case.
         if (media.Columns.Contains("VariantsJson"))
             conn0.Add(
                 $@"(m.""VariantsJson"" IS NOT NULL AND (jsonb_typeof(m.""VariantsJson""::jsonb) <> 'array' OR EXISTS (
     SELECT 1 FROM jsonb_array_elements(CASE WHEN jsonb_typeof(m.""VariantsJson""::jsonb) = 'array' THEN m.""VariantsJson""::jsonb ELSE '[]'::jsonb END) v
-    WHERE (coalesce(v->>'key', v->>'Key') IS NOT NULL AND {Shared(@"coalesce(v->>'key', v->>'Key')", folder)})
-       OR {SharedUrl(@"coalesce(v->>'url', v->>'Url')", folder)})))");
+    WHERE (coalesce(v->>'key', v->>'Key') IS NOT NULL AND {NotUnderFolder(@"coalesce(v->>'key', v->>'Key')", folder)})
+       OR {UrlNotUnderFolder(@"coalesce(v->>'url', v->>'Url')", folder)})))");
         var foreign = await ScalarLongAsync(conn, tx,
             $"SELECT count(*) FROM {media.Temp} m WHERE " + string.Join(" OR ", conn0), ct);
         if (foreign > 0)
@@ -377,10 +378,10 @@ WHERE s.merge_state = 0 AND EXISTS (SELECT 1 FROM public.{Q(name)} t WHERE t.""I
             // shop's rows are updated.
             var shop = t.IsBusiness ? "Id" : "BusinessId";
             foreach (var c in
-                     cols.Where(c => c.Type == "uuid" && c.Column != "Id" && c.Column != "BusinessId"))
+                     cols.Where(c => c.TypeName == "uuid" && c.ColumnName != "Id" && c.ColumnName != "BusinessId"))
                 sql.Append(
-                    $@"UPDATE public.{Q(t.Name)} c SET {Q(c.Column)} = m.new FROM merge_local_ids m
-WHERE c.{Q(c.Column)} = m.old AND c.{Q(shop)} = '{biz}';");
+                    $@"UPDATE public.{Q(t.Name)} c SET {Q(c.ColumnName)} = m.new FROM merge_local_ids m
+WHERE c.{Q(c.ColumnName)} = m.old AND c.{Q(shop)} = '{biz}';");
         }
         // The batch is empty when no known table has a uuid column to rewrite.
         if (sql.Length > 0)

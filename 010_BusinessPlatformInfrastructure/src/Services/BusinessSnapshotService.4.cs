@@ -101,7 +101,7 @@ public sealed partial class BusinessSnapshotService
     }
 
     public async Task<Guid> CloneAsync(Guid templateId, Guid ownerUserId, string name, int shiftDays,
-        Func<NpgsqlConnection, NpgsqlTransaction, Guid, Task>? insideClone, CancellationToken ct)
+        Func<NpgsqlConnection, NpgsqlTransaction, Guid, Task>? insideClone = null, CancellationToken ct = default)
     {
         await using var conn = await _dataSource.OpenConnectionAsync(ct);
         // RepeatableRead gives every read of the template one consistent snapshot.
@@ -110,7 +110,7 @@ public sealed partial class BusinessSnapshotService
         var template = await ReadBusinessAsync(conn, tx, templateId, ct)
             ?? throw new BusinessSnapshotException("The demo template is missing.");
         var newId = Guid.CreateVersion7();
-        var tables = TenantTables().Where(t => !t.IsBusiness).ToList();
+        var tables = TenantTables().Where(t => !NotCloned.Contains(t.Name)).ToList();
         var types = await ColumnTypesAsync(conn, tx, tables.Select(t => t.Name).ToList(), ct);
 
         // 1. The map from every template id to its counterpart in the copy.
@@ -137,16 +137,16 @@ public sealed partial class BusinessSnapshotService
         foreach (var (table, temp, columns) in staged)
         {
             var colTypes = types[table.Name];
-            // Every column whose name ends in "Id" is translated. A value with no mapping keeps
+            // Every uuid column whose name ends in "Id" is translated. A value with no mapping keeps
             // its old value through COALESCE.
-            var sets = colTypes.Where(c => c.ColumnName.EndsWith("Id", StringComparison.Ordinal))
+            var sets = colTypes.Where(c => c.TypeName == "uuid" && c.ColumnName.EndsWith("Id", StringComparison.Ordinal))
                 .Select(c =>
                 {
                     var q = Q(c.ColumnName);
                     var map = $"(SELECT m.new FROM clone_ids m WHERE m.old = {q})";
                     // A user reference to the template's own id is handed to the new owner.
                     return c.ColumnName.EndsWith("UserId", StringComparison.Ordinal)
-                        ? $"{q} = CASE WHEN {q} = '{template.Id}' THEN '{ownerUserId}'::uuid ELSE COALESCE({map}, {q}) END"
+                        ? $"{q} = CASE WHEN {q} = '{template.Owner}' THEN '{ownerUserId}'::uuid ELSE COALESCE({map}, {q}) END"
                         : $"{q} = COALESCE({map}, {q})";
                 })
                 .ToList();
@@ -161,7 +161,7 @@ public sealed partial class BusinessSnapshotService
                 sb.Append($"UPDATE {temp} SET {string.Join(',', sets)};");
 
             // A reference that points outside the copy is cleared; one that cannot be cleared stops the copy.
-            foreach (var fk in ForeignKeys().Where(f => f.From == table.Name))
+            foreach (var fk in ForeignKeys().Where(f => f.From == table.Name && TenantTableNames().Contains(f.To) && staged.All(s => s.Table.Name != f.To)))
             {
                 if (!fk.Nullable)
                     throw new BusinessSnapshotException(
@@ -193,7 +193,7 @@ public sealed partial class BusinessSnapshotService
             await cmd.ExecuteNonQueryAsync(ct);
         }
 
-        await ReconcileGlobalReferencesAsync(conn, tx, staged, ct);
+        await DetachMissingSharedReferencesAsync(staged, conn, tx, ct);
         await InsertInDependencyOrderAsync(conn, tx, staged, ct);
         if (insideClone is not null)
             // Before the commit: a copy that cannot be prepared is no copy at all, and commits nothing.

@@ -7,10 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
-using BusinessPlatform.Application.Backup;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Directory;
-using BusinessPlatform.Domain.Email;
 using BusinessPlatform.Domain.Tenancy;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -307,7 +304,7 @@ public sealed partial class BusinessSnapshotService
             if (header is null || header.Format != FormatName)
                 throw new BusinessSnapshotException("This file is not a Cytanex business backup. Choose the .bsnap file downloaded from Settings → Backup.");
             if (header.Version != 1)
-                throw new BusinessSnapshotTooNewException("snapshot format " + header.Version);
+                throw new BusinessSnapshotTooNewException(["snapshot format " + header.Version]);
             // The business id is compared only after the format and version are accepted, so the
             // business name shown comes from a header that has already been validated.
             if (header.BusinessId != expectedBusinessId)

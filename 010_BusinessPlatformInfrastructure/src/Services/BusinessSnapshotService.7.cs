@@ -100,14 +100,14 @@ public sealed partial class BusinessSnapshotService
         }
         // All the rewrites run in one batch, so the media and reference checks see the already
         // remapped values.
-        await ExecAsync(connection, transaction, sql.ToString(), ct);
+        await ExecAsync(connection, transaction, sql.ToString(), ct, ("media_from", options.MediaFrom ?? ""), ("media_to", options.MediaTo ?? ""));
         await CheckStagedMediaAsync(connection, transaction, tables, sourceBusinessId, ct);
         await CheckReferencesStayInShopAsync(connection, transaction, tables, columnTypes, sourceBusinessId, ct);
-        await ReconcileGlobalReferencesAsync(connection, transaction, tables, ct);
+        await DetachMissingSharedReferencesAsync(tables, connection, transaction, ct);
 
         var byName = tables.ToDictionary(s => s.Item1.Name, StringComparer.Ordinal);
         var allForeignKeys = ForeignKeys().ToList();
-        var foreignKeys = allForeignKeys.Where(fk => byName.ContainsKey(fk.Table) && byName.ContainsKey(fk.References)).ToList();
+        var foreignKeys = allForeignKeys.Where(fk => byName.ContainsKey(fk.From) && byName.ContainsKey(fk.To)).ToList();
         var (order, deferred) = DependencyOrder(new HashSet<string>(byName.Keys, StringComparer.Ordinal), foreignKeys);
 
         // "posted" is worked out from every foreign key, not only those between staged tables.

@@ -2,9 +2,9 @@ using System.Data;
 using System.Security.Cryptography;
 using System.Text;
 using BusinessPlatform.Application.Abstractions;
-using BusinessPlatform.Application.Documents;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Infrastructure.Persistence;
+using Microsoft.EntityFrameworkCore;
 using Npgsql;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -58,7 +58,7 @@ public sealed partial class BusinessSnapshotService
         {
             // Tables that have no column info in the database are skipped.
             if (!types.TryGetValue(table.Name, out var cols)) continue;
-            var names = cols.Select(c => c.Name).ToHashSet(StringComparer.Ordinal);
+            var names = cols.Select(c => c.ColumnName).ToHashSet(StringComparer.Ordinal);
             // The latest change time is UpdatedAtUtc, or CreatedAtUtc where UpdatedAtUtc is null.
             // Without either column the time is null.
             var latest = (names.Contains("UpdatedAtUtc"), names.Contains("CreatedAtUtc")) switch
@@ -228,12 +228,14 @@ public sealed partial class BusinessSnapshotService
         return matched;
 
         // Marks staged rows as matched (merge_state 1) to the lowest Id among the clashing local
-        // rows, so the choice is deterministic. It records whether any row matched in this call.
+        // rows, so the choice is deterministic. It records whether any row matched in this call,
+        // and lists each match in merge_ids so the staged references follow it.
         async Task NameMatches(string restHit, string weakWhere)
         {
             var found = await ScalarLongAsync(conn, tx, $"""
-                WITH c AS (UPDATE {temp} s SET merge_state = 1, merge_match_id = (SELECT t."Id" {restHit} ORDER BY t."Id" LIMIT 1)
-                      WHERE {weakWhere} AND EXISTS (SELECT 1 {restHit}) RETURNING 1)
+                WITH c AS (UPDATE {temp} s SET merge_state = 1, merge_target = (SELECT t."Id" {restHit} ORDER BY t."Id" LIMIT 1)
+                      WHERE {weakWhere} AND EXISTS (SELECT 1 {restHit}) RETURNING s."Id", s.merge_target),
+                m AS (INSERT INTO merge_ids (old, new) SELECT "Id", merge_target FROM c ON CONFLICT DO NOTHING)
                 SELECT count(*) FROM c
                 """, ct);
             if (found > 0) matched = true;

@@ -17,4 +17,15 @@ public sealed partial class CashMatchService : ICashMatchService
     /// </summary>
     private sealed record PayFact(string Number, Guid Id, PaymentDirection Direction,
         Guid? PartyId, string? Note);
+
+    /// <summary>One journal entry as it touched the drawer's ledger account that day; Net is
+    /// debit minus credit on that account, so money in is positive.</summary>
+    private sealed record Entry(Guid Id, DateOnly Date, DateTimeOffset? At, string Number, string? Memo,
+        AllocationTargetType? SrcType, Guid? SrcId, bool IsReversal, Guid CreatedBy, decimal Net);
+
+    /// <summary>The "why" of an entry: its document number, party, detail and source document.</summary>
+    private sealed record Facts(string Number, string? Party, string? Detail, string? DocType, Guid? DocId);
+
+    /// <summary>Who holds a drawer: a user (per-user drawers) or a van warehouse, and a name.</summary>
+    private sealed record Holder(Guid? UserId, Guid? WarehouseId, string? Name);
 }

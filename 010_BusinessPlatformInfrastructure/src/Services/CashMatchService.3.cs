@@ -4,6 +4,7 @@ using BusinessPlatform.Domain.Operations;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Purchases;
 using BusinessPlatform.Domain.Sales;
+using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -18,7 +19,19 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class CashMatchService : ICashMatchService
 {
-    public async Task<IReadOnlyList<(Entry Entry, string Match, Facts Facts)>> ClassifyAndResolveAsync(
+    // A document number as the numbering service writes it, e.g. "RCV-2026-0012" or "S1-INV-2026-0003".
+    private static readonly Regex DocNumber = new(@"\b(?:[A-Z0-9]+-)?[A-Z]{2,5}-\d{4}-\d+\b", RegexOptions.Compiled);
+
+    private static readonly string[] SalaryLabels = ["salary", "wage", "বেতন"];
+
+    private static string? NumberIn(string memo) => DocNumber.Match(memo) is { Success: true } m ? m.Value : null;
+
+    // Entries the payment service posts carry the payment's number in the memo.
+    private static bool CarriesPayment(Entry e) => e.Memo is { } m
+        && (m.StartsWith("Payment ", StringComparison.Ordinal) || m.StartsWith("Add money ", StringComparison.Ordinal)
+            || m.StartsWith("Reduce money ", StringComparison.Ordinal));
+
+    private async Task<IReadOnlyList<(Entry Entry, string Kind, Facts Facts)>> ClassifyAsync(
         IReadOnlyList<Entry> entries, CancellationToken ct = default)
     {
         // ---- 2a. resolve each link to its record ----
@@ -36,7 +49,7 @@ public sealed partial class CashMatchService : ICashMatchService
                                  .Select(x => new { x.Id, x.Number, x.PartyId }).ToListAsync(ct))
                         byId[x.Id] = (x.Number, x.PartyId, "sale");
                     break;
-                case AllocationTargetType.PurchaseInvoice:
+                case AllocationTargetType.Purchase:
                     foreach (var x in await _db.Purchases.AsNoTracking().Where(x => ids.Contains(x.Id))
                                  .Select(x => new { x.Id, x.Number, x.PartyId }).ToListAsync(ct))
                         byId[x.Id] = (x.Number, x.PartyId, "purchase");
@@ -146,7 +159,7 @@ public sealed partial class CashMatchService : ICashMatchService
             var match = reversal ? (matched ? "cancelled_in" : "cancelled_out") : e.SrcType switch
             {
                 AllocationTargetType.SalesInvoice => matched ? "sale" : "other_out",
-                AllocationTargetType.PurchaseInvoice => matched ? "supplier_refund" : "purchase_paid",
+                AllocationTargetType.Purchase => matched ? "supplier_refund" : "purchase_paid",
                 AllocationTargetType.SalesReturn => matched ? "other_in" : "customer_refund",
                 AllocationTargetType.PurchaseReturn => matched ? "supplier_refund" : "other_out",
                 _ when memo.StartsWith("Transfer", StringComparison.OrdinalIgnoreCase) => matched ? "transfer_in" : "transfer_out",

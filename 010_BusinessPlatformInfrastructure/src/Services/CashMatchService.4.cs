@@ -13,7 +13,7 @@ public sealed partial class CashMatchService : ICashMatchService
     /// drawer setting maps the account to. Otherwise it is the employee on the most recent van
     /// trip that used the account. Non-cash accounts have no holder.
     /// </summary>
-    private async Task<Holder> ResolveAccountHolderAsync(FinancialAccount acc, CancellationToken ct)
+    private async Task<Holder> HolderAsync(FinancialAccount acc, CancellationToken ct)
     {
         if (acc.Type != FinancialAccountType.Cash)
             return new Holder(null, null, null);

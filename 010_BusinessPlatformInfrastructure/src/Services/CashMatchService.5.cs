@@ -3,7 +3,6 @@ using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Persistence;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -19,10 +18,10 @@ public sealed partial class CashMatchService : ICashMatchService
     /// Unmatched totals go out in poisha, while the counts give the number of documents with an
     /// open balance.
     /// </summary>
-    public async Task<DayInfo> GetTodayAnalysisAsync(
+    private async Task<DayInfo> InfoAsync(
         DateOnly date,
-        BP.UserAccessHolderSnapshot holder,
         bool isToday,
+        Holder holder,
         CancellationToken ct = default)
     {
         var access = await _branch.GetAsync(ct);
@@ -52,7 +51,7 @@ public sealed partial class CashMatchService : ICashMatchService
             var paymentSums = await _db.Payments.AsNoTracking()
                 .Where(p => p.OriginDocumentId != null
                             && ids.Contains(p.OriginDocumentId.Value)
-                            && p.Status != PaymentStatus.Cancelled)
+                            && p.Status != DocumentStatus.Cancelled)
                 .GroupBy(p => p.OriginDocumentId!.Value)
                 .Select(g => new { Id = g.Key, Sum = g.Sum(x => x.Amount) })
                 .ToListAsync(ct);

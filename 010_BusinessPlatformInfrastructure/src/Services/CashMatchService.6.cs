@@ -1,7 +1,6 @@
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Payments;
-using BusinessPlatform.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -20,22 +19,22 @@ public sealed partial class CashMatchService : ICashMatchService
         var scope = await _branch.GetAsync(ct);
         var branch = scope.FilterBranchId;
 
-        // Accounts with no branch pass the branch filter; without full access only bank accounts
+        // Accounts with no branch pass the branch filter; without full access only cash drawers
         // are listed.
         var accounts = await _db.FinancialAccounts.AsNoTracking()
             .Where(a => a.IsActive && (branch == null || a.BranchId == branch || a.BranchId == null))
-            .Where(a => access.SeesAllAccounts || a.Type == FinancialAccountType.BankAccount)
+            .Where(a => access.SeesAllAccounts || a.Type == FinancialAccountType.Cash)
             .OrderBy(a => a.Type)
             .ThenByDescending(a => a.IsDefault)
             .ThenBy(a => a.Name)
             .ToListAsync(ct);
 
         var reach = await _branch.GetAsync(ct);
-        accounts = accounts.Where(a => a.Name != CashDrawerName).ToList();
+        accounts = accounts.Where(a => MayOpen(reach, a)).ToList();
         if (reach.Drawers?.Own is { } own)
         {
             // OrderBy is stable, so the type, default and name order holds within each group.
-            accounts = accounts.OrderBy(a => a.BranchId == own ? 0 : 1).ToList();
+            accounts = accounts.OrderBy(a => a.Id == own ? 0 : 1).ToList();
         }
 
         var ids = accounts.Select(a => a.Id).ToList();
@@ -57,12 +56,14 @@ public sealed partial class CashMatchService : ICashMatchService
                 ct))[0];
         }
 
-        var rows = accounts.Select(a => new MatchOverviewRow(
-            a.Id,
-            a.Name,
-            a.BranchId,
-            a.LedgerAccount.ToString().ToLowerInvariant(),
-            summaries.GetValueOrDefault(a.Id))).ToList();
+        var rows = new List<MatchOverviewRow>(accounts.Count);
+        foreach (var a in accounts)
+        {
+            // Expected is today's opening + in − out, the same figure the account's day shows.
+            var read = await ReadDayAsync(a, today, true, ct);
+            rows.Add(new MatchOverviewRow(a.Id, a.Name, a.Type, KindOf(a.Type), a.Provider,
+                Money.ToPoisha(read.Opening + read.Entries.Sum(e => e.Net)), summaries.GetValueOrDefault(a.Id)));
+        }
 
         return new MatchOverview(today, rows);
     }

@@ -1,7 +1,7 @@
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Finance;
+using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
@@ -14,7 +14,7 @@ public sealed partial class CashMatchService : ICashMatchService
     /// Opening balance plus all earlier movements, then the day's entries netted per journal entry;
     /// with isToday, later-dated entries are also listed.
     /// </summary>
-    public async Task<DayRead> ReadDayAsync(CashAccount acc, DateOnly date, bool isToday, CancellationToken ct = default)
+    private async Task<DayRead> ReadDayAsync(FinancialAccount acc, DateOnly date, bool isToday, CancellationToken ct = default)
     {
         var ledger = acc.LedgerAccountId;
         var lines = from jl in _db.JournalLines.AsNoTracking()

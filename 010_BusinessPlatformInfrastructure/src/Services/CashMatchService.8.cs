@@ -2,6 +2,7 @@ using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Domain.Agent;
 using BusinessPlatform.Domain.Common;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -10,15 +11,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class CashMatchService : ICashMatchService
 {
-    public async Task<Result<CashMatchDetail>> GetDetailAsync(Guid accountId, CancellationToken ct)
-    {
-        // Newest first, so the summaries keep that order.
-        var rows = await _db.CashCounts.AsNoTracking().Where(c => c.FinancialAccountId == accountId)
-            .OrderByDescending(c => c.CreatedAtUtc).ToListAsync(ct);
-        return new CashMatchDetail(await MapAsync(accountId, rows, ct));
-    }
-
-    public async Task<IReadOnlyList<CashMatchSummary>> MapAsync(Guid accountId, IReadOnlyList<CashCount> rows, CancellationToken ct)
+    private async Task<IReadOnlyList<CashMatchSummary>> SummariesAsync(Guid accountId, IReadOnlyList<CashCount> rows, CancellationToken ct)
     {
         if (rows.Count == 0)
             return Array.Empty<CashMatchSummary>();
@@ -29,7 +22,7 @@ public sealed partial class CashMatchService : ICashMatchService
         // exist.
         var cancelled = adjIds.Count == 0
             ? new HashSet<Guid>()
-            : (await _db.Payments.AsNoTracking().Where(p => adjIds.Contains(p.Id) && p.Status == EntryStatus.Cancelled)
+            : (await _db.Payments.AsNoTracking().Where(p => adjIds.Contains(p.Id) && p.Status == DocumentStatus.Cancelled)
                 .Select(p => p.Id).ToListAsync(ct)).ToHashSet();
         var agentIds = rows.Where(r => r.AdjustmentAgentTxnId.HasValue).Select(r => r.AdjustmentAgentTxnId!.Value).ToList();
         if (agentIds.Count > 0)
@@ -45,13 +38,24 @@ public sealed partial class CashMatchService : ICashMatchService
         var names = await _users.GetDisplayNamesAsync(
             rows.Select(r => r.CreatedByUserId).Distinct().ToList(), ct);
 
-        // Missing opening balance or collections show as 0, and a creator with no display name
-        // gets null.
+        // A creator with no display name gets an empty name.
         return rows.Select(r => new CashMatchSummary(
-            r.CreatedByUserId, names.TryGetValue(r.CreatedByUserId, out var n) ? n : null,
-            r.CreatedAtUtc.ToDateTime(), r.OpeningBalance ?? 0, r.CashInHand, r.Hasalat ?? 0, r.Difference,
-            WalletRows(r.Matching, lastMatched, cancelled), CashRows(r.Matching, lastMatched, cancelled), r.Note,
-            r.Id, r.AdjustmentPaymentId.HasValue, r.AdjustmentAgentTxnId.HasValue))
+            r.Id, r.Date, r.Expected, r.Counted, r.Difference,
+            StatusOf(r, lastMatched, cancelled), r.ReasonCode, r.ReasonText,
+            names.TryGetValue(r.CreatedByUserId, out var n) ? n : "", r.CreatedAtUtc, r.FinancialAccountId))
             .ToList();
+    }
+
+    /// <summary>
+    /// A count with no difference is Matched. A booked difference is Booked until its
+    /// payment or agent transaction is cancelled (BookingCancelled); a difference left open is
+    /// ClearedLater once a later count of the account matched, else Open.
+    /// </summary>
+    internal static CashMatchStatus StatusOf(CashCount r, DateTimeOffset? lastMatched, IReadOnlySet<Guid> cancelled)
+    {
+        if (r.Difference == 0m) return CashMatchStatus.Matched;
+        if ((r.AdjustmentPaymentId ?? r.AdjustmentAgentTxnId) is { } adj)
+            return cancelled.Contains(adj) ? CashMatchStatus.BookingCancelled : CashMatchStatus.Booked;
+        return lastMatched > r.CreatedAtUtc ? CashMatchStatus.ClearedLater : CashMatchStatus.Open;
     }
 }

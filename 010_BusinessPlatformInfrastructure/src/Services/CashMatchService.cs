@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using BusinessPlatform.Application;
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Agent;
@@ -8,7 +9,6 @@ using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Domain;
 using BusinessPlatform.Domain.Agent;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Finance;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -111,7 +111,7 @@ public sealed partial class CashMatchService : ICashMatchService
             await InfoAsync(date, isToday, holder, ct), latestSummary, holder.UserId, holder.WarehouseId, holder.Name);
     }
 
-    private static bool MayOpen(BranchAccess reach, FinancialAccount acc) => BranchAccess.MayOpenDrawer(reach, acc.Id, acc.Type);
+    private static bool MayOpen(Application.Branches.BranchAccess reach, FinancialAccount acc) => BranchAccess.MayOpenDrawer(reach, acc.Id, acc.Type);
 
     // -------------------------------------------------------------- the day's transactions (details)
     public async Task<Result<PagedResult<DayTransactionDto>>> DayTransactionsAsync(Guid accountId, DateOnly? date, string kind,
@@ -154,13 +154,97 @@ public sealed partial class CashMatchService : ICashMatchService
             t => RecordCoreAsync(accountId, input, access, t), token), ct);
     }
 
+    private async Task<Result<CashMatchDetail>> RecordCoreAsync(Guid accountId, RecordCashMatch input, MatchAccess access, CancellationToken ct)
+    {
+        var reached = await ReachAsync(accountId, access, true, ct);
+        if (reached.IsFailure) return reached.Error!;
+        var acc = reached.Value!;
+        var day = await DateAsync(input.Date, ct);
+        if (day.IsFailure) return day.Error!;
+        var counted = Money.ToPoisha(input.Counted);
+        if (counted < 0) return Error.Validation("গোনা টাকা শূন্যের কম হতে পারে না। · The counted amount can't be negative.");
+
+        // The expected figure is read again on the server; a count made against a figure that has
+        // moved since it was shown is refused, so the difference booked is the one the operator saw.
+        var figures = await BuildDayAsync(acc, day.Value, ct);
+        if (Money.ToPoisha(input.ExpectedSeen) != figures.Expected)
+            return Error.Conflict($"হিসাব বদলে গেছে, আবার দেখুন। · The expected amount is now {figures.Expected:0.00}. Reload and count again.");
+        var difference = Money.ToPoisha(counted - figures.Expected);
+
+        Guid? paymentId = null, agentTxnId = null;
+        if (difference != 0)
+        {
+            if (input.Reason is not { } reason)
+                return Error.Validation("গরমিলের কারণ দিন। · Give a reason for the difference.");
+            if (input.Resolution == CashMatchResolution.None)
+                return Error.Validation("গরমিল বই করুন অথবা খোলা রাখুন। · Book the difference or leave it open.");
+            if (input.Resolution == CashMatchResolution.Book)
+            {
+                if (!access.MayBook) return Error.Forbidden("গরমিল বই করার অনুমতি নেই। · You may not book the difference.");
+                var note = $"{NotePrefix} — {ReasonLabel(reason)}" + (string.IsNullOrWhiteSpace(input.ReasonText) ? "" : $": {input.ReasonText.Trim()}");
+                // A commission the provider credited to a wallet or bank is booked as agent commission;
+                // every other difference is an add/reduce money on the Cash Short & Over ledger.
+                if (reason == CashMismatchReason.CommissionCredited && difference > 0 && acc.Type != FinancialAccountType.Cash)
+                {
+                    var txn = await _agent.StageCommissionAsync(acc.Id, difference, day.Value, note, ct);
+                    if (txn.IsFailure) return txn.Error!;
+                    agentTxnId = txn.Value.Item1;
+                }
+                else
+                {
+                    var pay = await _payments.StageCountAdjustmentAsync(acc.Id, Math.Abs(difference), difference > 0, day.Value, note, ct);
+                    if (pay.IsFailure) return pay.Error!;
+                    paymentId = pay.Value;
+                }
+            }
+        }
+
+        var row = new CashCount
+        {
+            FinancialAccountId = acc.Id, Date = day.Value, BookBalance = figures.Opening,
+            Counted = counted, Difference = difference, Note = string.IsNullOrWhiteSpace(input.Note) ? null : input.Note.Trim(),
+            Opening = figures.Opening, InTotal = figures.InTotal, OutTotal = figures.OutTotal, Expected = figures.Expected,
+            DenominationsJson = input.Notes is null && input.Loose is null ? null : JsonSerializer.Serialize(new Denoms(input.Notes, input.Loose)),
+            ReasonCode = difference == 0 ? null : input.Reason,
+            ReasonText = difference == 0 || string.IsNullOrWhiteSpace(input.ReasonText) ? null : input.ReasonText.Trim(),
+            AdjustmentPaymentId = paymentId, AdjustmentAgentTxnId = agentTxnId, Kind = figures.Kind,
+        };
+        _db.CashCounts.Add(row);
+        await _db.SaveChangesAsync(ct);
+        return await MatchAsync(acc.Id, row.Id, access, ct);
+    }
+
+    /// <summary>The denominations a count was made of, as kept in <see cref="CashCount.DenominationsJson"/>.</summary>
+    private sealed record Denoms(IReadOnlyList<NoteCount>? Notes, decimal? Loose);
+
+    private async Task<CashMatchDetail> DetailAsync(CashCount row, string? docNumber, CancellationToken ct)
+    {
+        var d = row.DenominationsJson is null ? null : JsonSerializer.Deserialize<Denoms>(row.DenominationsJson);
+        return new CashMatchDetail((await SummariesAsync(row.FinancialAccountId, [row], ct))[0], row.Kind,
+            row.Opening, row.InTotal, row.OutTotal, d?.Notes, d?.Loose, row.Note,
+            row.AdjustmentPaymentId ?? row.AdjustmentAgentTxnId, docNumber);
+    }
+
+    private static CashMatchKind KindOf(FinancialAccountType type) => type switch
+    {
+        FinancialAccountType.Cash => CashMatchKind.Cash,
+        FinancialAccountType.Bank => CashMatchKind.Bank,
+        _ => CashMatchKind.Mfs,
+    };
+
+    // One line per kind of movement, largest first.
+    private static IReadOnlyList<DayLine> Lines(IEnumerable<(Entry Entry, string Kind, Facts Facts)> rows) =>
+        rows.GroupBy(r => r.Kind)
+            .Select(g => new DayLine(g.Key, Money.ToPoisha(g.Sum(r => Math.Abs(r.Entry.Net))), g.Count()))
+            .OrderByDescending(l => l.Amount).ToList();
+
     // The label shown for a mismatch reason.
     private static string ReasonLabel(CashMismatchReason r) => r switch
     {
-        CashMismatchReason.Counted => "গোনায় ভুল", CashMismatchReason.MissedEntry => "এন্ট্রি বাদ পড়েছে",
-        CashMismatchReason.Change => "ভাংতি দেওয়া", CashMismatchReason.LostStolen => "চুরি / হারিয়েছে",
+        CashMismatchReason.CountingError => "গোনায় ভুল", CashMismatchReason.MissingEntry => "এন্ট্রি বাদ পড়েছে",
+        CashMismatchReason.ChangeGiven => "ভাংতি দেওয়া", CashMismatchReason.TheftLost => "চুরি / হারিয়েছে",
         CashMismatchReason.BankCharge => "ব্যাংক চার্জ", CashMismatchReason.MfsCharge => "MFS চার্জ",
-        CashMismatchReason.AgentCommission => "কমিশন জমা হয়েছে (লেখা হয়নি)", _ => "অন্যান্য",
+        CashMismatchReason.CommissionCredited => "কমিশন জমা হয়েছে (লেখা হয়নি)", _ => "অন্যান্য",
     };
 
     // --------------------------------------------------------------------------------- the history

@@ -247,16 +247,24 @@ internal static class ComboParts
 
     /// <summary>
     /// What has come back of each component of each combo on this invoice, by combo,
-    /// product and variant.
+    /// product and variant: the component rows a live return of the invoice put back
+    /// under its combo lines (the mirror of <see cref="IssuedAsync"/>).
     /// </summary>
     public static async Task<Dictionary<(Guid Combo, Guid ProductId, Guid? VariantId), decimal>> ReturnedAsync(
         AppDbContext db, Guid invoiceId, CancellationToken ct)
     {
         // Query filters are bypassed, so returns are matched only by invoice id.
-        var rows = await db.Set<ComboReturn>().IgnoreQueryFilters().AsNoTracking()
-            .Where(r => r.SalesInvoiceId == invoiceId)
-            .GroupBy(r => new { Combo = r.ComboProductId, r.ProductId, r.VariantId })
-            .Select(g => new { g.Key.Combo, g.Key.ProductId, g.Key.VariantId, Qty = g.Sum(r => r.Amount) })
+        var rows = await db.StockMovements.IgnoreQueryFilters().AsNoTracking()
+            .Join(db.SalesReturnLines.IgnoreQueryFilters().AsNoTracking(),
+                m => m.SourceLineId, l => (Guid?)l.Id, (m, l) => new { m, l })
+            .Join(db.SalesReturns.IgnoreQueryFilters().AsNoTracking(),
+                x => x.l.SalesReturnId, r => r.Id, (x, r) => new { x.m, x.l, r })
+            .Where(x => x.r.SalesInvoiceId == invoiceId && x.r.Status != DocumentStatus.Cancelled
+                        && x.m.SourceDocumentId == x.r.Id
+                        && x.m.MovementType == StockMovementType.SaleReturn
+                        && x.m.ProductId != x.l.ProductId)
+            .GroupBy(x => new { Combo = x.l.ProductId, x.m.ProductId, x.m.VariantId })
+            .Select(g => new { g.Key.Combo, g.Key.ProductId, g.Key.VariantId, Qty = g.Sum(x => x.m.QtyBaseDelta) })
             .ToListAsync(ct);
 
         // The grouping makes each key unique, so ToDictionary cannot throw on a duplicate.

@@ -1,15 +1,11 @@
-using BusinessPlatform.Application.Auditing;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Consignment;
-using BusinessPlatform.Application.Contracts;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Consignment;
-using BusinessPlatform.Domain.Contracts;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Parties;
-using BusinessPlatform.Domain.Products;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -21,7 +17,7 @@ public sealed partial class ConsignmentService : IConsignmentService
     /// Returns one page of settlements, newest date first, filtered by the caller's branch, an
     /// optional inclusive date range and search terms.
     /// </summary>
-    public async Task<PagedResult<SettlementListItem>> SettlementsPageAsync(PageQuery page, CancellationToken ct = default)
+    public async Task<PagedResult<SettlementListItem>> ListSettlementsAsync(PageRequest page, CancellationToken ct)
     {
         var branch = (await _branch.GetAsync(ct)).FilterBranchId;
 

@@ -16,8 +16,8 @@ public sealed partial class ConsignmentService : IConsignmentService
     /// <summary>
     /// Null product or variant means no filter on that field.
     /// </summary>
-    public async Task<IReadOnlyList<OpenLotDto>> GetOpenLotsAsync(
-        Guid? productId = null, Guid? variantId = null, CancellationToken ct = default)
+    public async Task<IReadOnlyList<OpenLotDto>> OpenLotsAsync(
+        Guid? productId, Guid? variantId, CancellationToken ct)
     {
         // Null = all branches, else the selected branch only.
         var branch = (await _branch.GetAsync(ct)).FilterBranchId;
@@ -48,7 +48,7 @@ public sealed partial class ConsignmentService : IConsignmentService
         // A consignor with no name found gets an empty string, so the list never carries a null
         // name.
         return rows
-            .Select(r => new OpenLotDto(r.LotId, r.Number,
+            .Select(r => new OpenLotDto(r.LotId, r.Number, r.ConsignorPartyId,
                 names.GetValueOrDefault(r.ConsignorPartyId) ?? "", r.Date,
                 r.ProductId, r.VariantId, r.Remaining))
             .ToList();

@@ -1,12 +1,10 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Consignment;
-using BusinessPlatform.Application.Persistence;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Consignment;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Financial;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Sales;
@@ -16,7 +14,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ConsignmentService : IConsignmentService
 {
-    public async Task<Result<ConsignorStatementDto>> GetConsignorStatementAsync(Guid partyId, CancellationToken ct)
+    public async Task<Result<ConsignorStatementDto>> StatementAsync(Guid partyId, CancellationToken ct)
     {
         // Query filters are bypassed, so the business is matched explicitly.
         var party = await _db.Parties.AsNoTracking().IgnoreQueryFilters()
@@ -26,7 +24,7 @@ public sealed partial class ConsignmentService : IConsignmentService
         if (party is null) return Error.NotFound("Party not found.");
 
         var consign = await _db.Accounts.AsNoTracking()
-            .Where(a => a.IsControl && (a.ControlType == ControlAccountType.ConsignorPayable || a.ControlType == ControlAccountType.ConsignmentReceivable))
+            .Where(a => a.IsControl && (a.ControlType == ControlAccountType.ConsignorPayable || a.ControlType == ControlAccountType.AdvanceToConsignors))
             .Select(a => new { a.Id, a.ControlType })
             .ToListAsync(ct);
         var ids = consign.Select(a => a.Id).ToList();

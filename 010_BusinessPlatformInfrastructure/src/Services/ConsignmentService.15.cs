@@ -1,6 +1,7 @@
 using BusinessPlatform.Application.Consignment;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Consignment;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -24,24 +25,20 @@ public sealed partial class ConsignmentService : IConsignmentService
         var units = await UnitSymbolLookup.LoadAsync(_db, products.Values.Select(p => p.BaseUnitId), ct);
         var variantNames = await VariantLineNames.LoadAsync(_db, lot.Lines.Select(l => l.VariantId), ct);
 
-        // Remaining is received less sold less expense, and OpeningStock plays no part. For
-        // example, 100 received, 60 sold and 5 expense leave 35. A line whose product, unit or
-        // variant isn't found gets an empty name or a null variant name instead of failing.
+        // Remaining is received less sold, returned and wasted. A line whose product, unit or
+        // variant isn't found gets an empty name or no variant part instead of failing.
         var lines = lot.Lines.OrderBy(l => l.LineNo).Select(l => new LotLineDto(
-            l.Id, l.LineNo, l.ProductId,
-            products.TryGetValue(l.ProductId, out var p) ? p.Name : "",
-            l.VariantId, l.VariantId is { } vid && variantNames.TryGetValue(vid, out var vn) ? vn : null,
-            l.OpeningStock, l.ReceivedQty, l.SoldQty, l.ExpenseQty,
-            l.ReceivedQty - l.SoldQty - l.ExpenseQty,
-            units.TryGetValue(l.BaseUnitId, out var u) ? u : "",
-            l.PurchaseRate, l.SaleRate)).ToList();
+            l.Id, l.LineNo, l.ProductId, l.VariantId,
+            VariantLineNames.Compose(products.TryGetValue(l.ProductId, out var p) ? p.Name : "", l.VariantId, variantNames),
+            p is not null && units.TryGetValue(p.BaseUnitId, out var u) ? u : "",
+            l.QtyReceived, l.QtySold, l.QtyReturned, l.QtyWasted, l.Remaining, l.Note)).ToList();
 
         // Sales made from this lot, excluding reversed invoices, with each
         // line's consignment amount.
         var sales = await _db.SalesInvoiceLines.AsNoTracking()
             .Join(_db.SalesInvoices.AsNoTracking(), l => l.SalesInvoiceId, i => i.Id,
                   (l, i) => new { l, i })
-            .Where(x => x.l.ConsignmentLotId == lot.Id && x.i.Status != InvoiceStatus.Reversed)
+            .Where(x => x.l.ConsignmentLotId == lot.Id && x.i.Status != DocumentStatus.Cancelled)
             .OrderBy(x => x.i.Date).ThenBy(x => x.i.Number).ThenBy(x => x.l.LineNo)
             .Select(x => new
             {
@@ -56,21 +53,18 @@ public sealed partial class ConsignmentService : IConsignmentService
         var saleDtos = sales.Select(r => new LotSaleDto(
             r.Id, r.Number, r.Date, r.PartyId,
             partyNames.GetValueOrDefault(r.PartyId, ""),
-            r.ProductId,
-            products.TryGetValue(r.ProductId, out var sp) ? sp.Name : "",
-            r.VariantId,
-            r.VariantId is { } vid && variantNames.TryGetValue(vid, out var sv) ? sv : null,
+            VariantLineNames.Compose(products.TryGetValue(r.ProductId, out var sp) ? sp.Name : "", r.VariantId, variantNames),
             r.Qty, r.Rate, r.ConsignmentAmount)).ToList();
 
         // The settlement of this lot that is not reversed, if any.
         var settlement = await _db.ConsignmentSettlements.AsNoTracking()
-            .Where(s => s.ConsignmentLotId == lot.Id && s.Status != InvoiceStatus.Reversed)
+            .Where(s => s.ConsignmentLotId == lot.Id && s.Status != DocumentStatus.Cancelled)
             .Select(s => new SettlementSummary(s.Id, s.Number, s.Date, s.NetPayable))
             .FirstOrDefaultAsync(ct);
 
         // Unapplied portion of this consignor's advances.
         var advanceBalance = await _db.ConsignmentAdvances.AsNoTracking()
-            .Where(a => a.ConsignorPartyId == lot.ConsignorPartyId && a.Status != InvoiceStatus.Reversed)
+            .Where(a => a.ConsignorPartyId == lot.ConsignorPartyId && a.Status != DocumentStatus.Cancelled)
             .SumAsync(a => (decimal?)(a.Amount - a.AppliedAmount), ct) ?? 0;
 
         // Totals are summed from the built DTOs rather than queried again, so they match the lines

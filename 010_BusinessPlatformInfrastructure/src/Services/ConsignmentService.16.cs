@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Consignment;
 using BusinessPlatform.Domain.Consignment;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 
@@ -9,12 +10,12 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ConsignmentService : IConsignmentService
 {
-    private async Task<Result<Worked>> WorkSettlementAsync(ConsignmentLot lot, SettleLotWorkInput input, CancellationToken ct)
+    private async Task<Result<Worked>> WorkAsync(ConsignmentLot lot, SettleLot input, CancellationToken ct)
     {
         var billed = await _db.SalesInvoiceLines
             .AsNoTracking()
             .Where(l => l.ConsignmentLotId == lot.Id
-                        && _db.SalesInvoices.Any(i => i.Id == l.SalesInvoiceId && i.Status != BillStatus.Cancelled))
+                        && _db.SalesInvoices.Any(i => i.Id == l.SalesInvoiceId && i.Status != DocumentStatus.Cancelled))
             .GroupBy(_ => 1)
             .Select(g => new { Gross = g.Sum(x => x.ConsignmentAmount), Qty = g.Sum(x => x.QtyBase) })
             .SingleOrDefaultAsync(ct);
@@ -93,7 +94,7 @@ public sealed partial class ConsignmentService : IConsignmentService
 
         // 3. DADON — the one balance every rule about an advance is reckoned against.
         List<ConsignmentAdvance> outstanding = await _db.ConsignmentAdvances
-            .Where(a => a.ConsignorPartyId == lot.ConsignorPartyId && a.Status != BillStatus.Cancelled && a.Amount - a.AppliedAmount > 0m)
+            .Where(a => a.ConsignorPartyId == lot.ConsignorPartyId && a.Status != DocumentStatus.Cancelled && a.Amount - a.AppliedAmount > 0m)
             .OrderBy(a => a.Date).ThenBy(a => a.CreatedAtUtc)
             .ToListAsync(ct);
         decimal outstandingAdvances = outstanding.Sum(a => a.Amount - a.AppliedAmount);
@@ -132,4 +133,9 @@ public sealed partial class ConsignmentService : IConsignmentService
             chargesKept, chargesPaid, outstandingAdvances, advanceApplied, remittance - advanceApplied, lotReturned, lotWasted);
         return Result.Success(new Worked(figures, charges, allocations, lines));
     }
+
+    /// <summary>A settlement worked out: its figures, the charges kept, the advances it draws on and what comes back
+    /// or is wasted per lot line.</summary>
+    private sealed record Worked(SettlementFigures Figures, List<SettlementChargeDto> Charges,
+        List<(ConsignmentAdvance Advance, decimal Amount)> Allocations, Dictionary<Guid, (decimal Returned, decimal Wasted)> Lines);
 }

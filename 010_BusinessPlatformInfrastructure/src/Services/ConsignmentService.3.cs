@@ -1,10 +1,9 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Consignment;
+using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Notifications;
-using BusinessPlatform.Application.Payments;
 using BusinessPlatform.Application.Storage;
-using BusinessPlatform.Application.Verification;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Consignment;
 using BusinessPlatform.Domain.Enums;
@@ -12,16 +11,15 @@ using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Storage;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ConsignmentService : IConsignmentService
 {
-    public async Task<Result> CancelDadonAsync(
+    private async Task<Result> CancelAdvanceCoreAsync(
         Guid id,
-        CancelDocumentInput input,
+        CancelDocument input,
         CancellationToken ct)
     {
         // The nullable projection turns a missing dadon into null rather than an empty Guid.
@@ -108,7 +106,7 @@ public sealed partial class ConsignmentService : IConsignmentService
             adv.Id,
             postingDate,
             $"Cancelled dadon {receiptPayment.Number}{(note is null ? "" : $" — {note}")}",
-            ct: ct);
+            null, ct);
 
         // Balances were already changed in memory, but returning here skips the save, so none of
         // it is written by this method.

@@ -1,18 +1,12 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Consignment;
-using BusinessPlatform.Application.ExpenseEntry;
-using BusinessPlatform.Application.Payments;
-using BusinessPlatform.Application.Production;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Application.StockOut;
 using BusinessPlatform.Domain.Consignment;
-using BusinessPlatform.Domain.Expenses;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Sales;
-using BusinessPlatform.Domain.StockOut;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Services.Financial;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -33,30 +27,13 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// FinancialPosting in the same transaction: one truth for the balance and the
 /// day book, whether or not a brokerage ledger is linked.
 /// </summary>
-public sealed partial class ConsignmentService(
-    AppDbContext db,
-    IConsignmentAccounts accounts,
-    IConsignmentPattiNumbers pattiNumbers,
-    IConsignmentAdvances advances,
-    IConsignmentDispatch dispatch,
-    ISalesAccounts salesAccounts,
-    ISalesInvoiceNumbers numbers,
-    ISalesNotifier notifier,
-    ISalesPrint print,
-    IBranchAuthorization branch,
-    IConsignmentReceipts receipts,
-    IBrokerLedgers ledger,
-    IExpenseAccounts expenseAccounts,
-    IExpenseDayNumbers dayNumbers,
-    IExpenseEntryPrint expensePrint,
-    BusinessPlatform.Infrastructure.Automation.AutomationCore? automation = null
-) : IConsignmentService
+public sealed partial class ConsignmentService : IConsignmentService
 {
     /// <summary>
     /// Returns a failed Result for every refusal and never throws for one; the lot is left
     /// unchanged unless every check passes.
     /// </summary>
-    public async Task<Result> CancelAsync(Guid id, CancelDocument input, CancellationToken ct = default)
+    private async Task<Result> CancelLotCoreAsync(Guid id, CancellationToken ct)
     {
         // The SAME per-document lock the patti uses, taken FIRST — so a cancel
         // can never interleave with a settle on the same lot, and never
@@ -88,7 +65,7 @@ public sealed partial class ConsignmentService(
         // run for bill lines that still point at this lot on a bill that is not cancelled. A line
         // on a cancelled bill does not block the cancel.
         if (!sold && await db.SalesInvoiceLines.AnyAsync(l => l.ConsignmentLotId == id
-                && db.SalesInvoices.Any(i => i.Id == l.SalesInvoiceId && i.Status != InvoiceStatus.Cancelled), ct))
+                && db.SalesInvoices.Any(i => i.Id == l.SalesInvoiceId && i.Status != DocumentStatus.Cancelled), ct))
             sold = true;
         if (sold)
             return Result.Failure(Error.Conflict(

@@ -4,8 +4,7 @@ using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Consignment;
-using BusinessPlatform.Application.Connect;
-using BusinessPlatform.Application.Files;
+using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -16,7 +15,7 @@ public sealed partial class ConsignmentService : IConsignmentService
     // Cancel a आदत patti: reverse its journal, take its advances back, clear the lot's returns and wastage,
     // restore what the settlement charged the consignor, and refuse if he has already been paid more than
     // that leaves.
-    public async Task<Result> CancelSettlementAsync(Guid id, BusinessPlatform.Application.Documents.DocumentActionInput input, CancellationToken ct = default)
+    private async Task<Result> CancelSettlementCoreAsync(Guid id, CancelDocument input, CancellationToken ct)
     {
         // Read untracked only to learn which party and lot to lock; the settlement is loaded again
         // after locking.
@@ -76,7 +75,7 @@ public sealed partial class ConsignmentService : IConsignmentService
             line.QtyWasted = 0;
         }
         // Cancelling the patti reopens the lot: it is unsettled again and needs a new patti to complete.
-        if (lot.Status == ConsignmentLotStatus.Completed)
+        if (lot.Status == ConsignmentLotStatus.Settled)
         {
             lot.Status = ConsignmentLotStatus.Open;
         }

@@ -1,13 +1,12 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Consignment;
 using BusinessPlatform.Domain.Consignment;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
-using BusinessPlatform.Domain.Party;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Infrastructure.Persistence;
 using BusinessPlatform.Storage;
 using Microsoft.EntityFrameworkCore;
-using static BusinessPlatform.Application.Common.Dates;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -37,7 +36,7 @@ public sealed partial class ConsignmentService : IConsignmentService
 
         // Advances with no rows sum to null, so the nullable cast and the 0m fallback give zero.
         var openAdvanceBalance = await _db.ConsignmentAdvances.AsNoTracking()
-            .Where(a => a.ConsignorPartyId == s.ConsignorPartyId && a.Status != ConsignmentAdvanceStatus.Settled)
+            .Where(a => a.ConsignorPartyId == s.ConsignorPartyId && a.Status != DocumentStatus.Cancelled)
             .SumAsync(a => (decimal?)(a.Amount - a.AppliedAmount), ct) ?? 0m;
 
         // Charges are listed in line-number order.

@@ -4,6 +4,8 @@ using BusinessPlatform.Application.Consignment;
 using BusinessPlatform.Domain;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Consignment;
+using BusinessPlatform.Domain.Enums;
+using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -13,16 +15,17 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// <summary>
 /// Hubungan konsinyasi (consignment-supplier).
 /// </summary>
-public sealed partial class ConsignmentService(AppDbContext db, IBranchAccessor branch) : IConsignmentService
+public sealed partial class ConsignmentService : IConsignmentService
 {
     private readonly AppDbContext _db = db;
-    private readonly IBranchAccessor _branch = branch;
+    private readonly IBranchAccess _branch = branch;
+    private readonly IJournalService _journal = journal;
 
     /// <summary>
     /// Lists one page of lots with per-lot totals, consignor name and any settlement that is not
     /// voided. Totals are loaded in separate queries for only the lot ids on the page.
     /// </summary>
-    public async Task<PagedResult<LotListItem>> ListLotsAsync(ConsignmentLotStatus? status, Guid? consignorId, PageQuery page, CancellationToken ct = default)
+    public async Task<PagedResult<LotListItem>> ListLotsAsync(PageRequest page, ConsignmentLotStatus? status, Guid? consignorId, CancellationToken ct)
     {
         var access = await _branch.GetAsync(ct);
         var branchId = access.FilterBranchId;
@@ -68,7 +71,7 @@ public sealed partial class ConsignmentService(AppDbContext db, IBranchAccessor 
             .ToDictionaryAsync(x => x.Lot, ct);
         var gross = await GrossByLotAsync(ids, ct);
         var pattis = await _db.ConsignmentSettlements.AsNoTracking()
-            .Where(s => ids.Contains(s.ConsignmentLotId) && s.Status != SettlementStatus.Voided)
+            .Where(s => ids.Contains(s.ConsignmentLotId) && s.Status != DocumentStatus.Cancelled)
             .Select(s => new { s.ConsignmentLotId, s.Id, s.Number })
             .ToListAsync(ct);
         var names = await PartyNamesAsync(rows.Select(l => l.ConsignorPartyId), ct);
@@ -84,10 +87,23 @@ public sealed partial class ConsignmentService(AppDbContext db, IBranchAccessor 
                 var patti = pattis.FirstOrDefault(s => s.ConsignmentLotId == l.Id);
                 return new LotListItem(
                     l.Id, l.Number, l.ConsignorPartyId,
-                    names.GetValueOrDefault(l.ConsignorPartyId, "—"), l.Date, l.Status, l.Note,
-                    t?.Received ?? 0m, t?.Sold ?? 0m, t?.Returned ?? 0m, t?.Wasted ?? 0m,
-                    gross.GetValueOrDefault(l.Id, 0m), patti?.Id, patti?.Number);
+                    names.GetValueOrDefault(l.ConsignorPartyId, "—"), l.Date, l.Status,
+                    t?.Received ?? 0m, t?.Sold ?? 0m,
+                    t is null ? 0m : t.Received - t.Sold - t.Returned - t.Wasted,
+                    gross.GetValueOrDefault(l.Id, 0m), patti?.Id, patti?.Number, l.Note);
             }).ToList(),
             total, page.NormalizedPage, page.NormalizedSize);
+    }
+
+    /// <summary>What each lot sold for: the consignment amount on lines of bills that are not cancelled.</summary>
+    private async Task<Dictionary<Guid, decimal>> GrossByLotAsync(List<Guid> lotIds, CancellationToken ct)
+    {
+        if (lotIds.Count == 0) return new Dictionary<Guid, decimal>();
+        return await _db.SalesInvoiceLines.AsNoTracking()
+            .Where(l => l.ConsignmentLotId != null && lotIds.Contains(l.ConsignmentLotId.Value)
+                && _db.SalesInvoices.Any(i => i.Id == l.SalesInvoiceId && i.Status != DocumentStatus.Cancelled))
+            .GroupBy(l => l.ConsignmentLotId!.Value)
+            .Select(g => new { Lot = g.Key, Gross = g.Sum(x => x.ConsignmentAmount) })
+            .ToDictionaryAsync(x => x.Lot, x => x.Gross, ct);
     }
 }

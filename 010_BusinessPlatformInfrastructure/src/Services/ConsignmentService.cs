@@ -5,14 +5,12 @@ using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Consignment;
 using BusinessPlatform.Application.Inventory;
-using BusinessPlatform.Application.Journal;
 using BusinessPlatform.Application.Sales;
-using BusinessPlatform.Application.Numbering;
-using BusinessPlatform.Application.Payments;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Consignment;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Parties;
+using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -64,37 +62,6 @@ public sealed partial class ConsignmentService(
 
     // ------------------------------------------------------------------ register
 
-    public async Task<PagedResult<LotListItem>> ListLotsAsync(PageRequest page, ConsignmentLotStatus? status,
-        Guid? consignorId, CancellationToken ct)
-    {
-        // Filters stack in order: status, then consignor, then branch. A null filter branch means
-        // the user sees every branch.
-        var q = db.ConsignmentLots.AsNoTracking();
-        if (status is not null) q = q.Where(l => l.Status == status);
-        if (consignorId is not null) q = q.Where(l => l.ConsignorPartyId == consignorId);
-
-        var filter = await branch.GetAsync(ct);
-        if (filter.FilterBranchId is { } bId) q = q.Where(l => l.BranchId == bId);
-
-        var rows = await q
-            .OrderByDescending(l => l.ReceivedOn).ThenByDescending(l => l.CreatedAtUtc)
-            .Skip(page.Skip).Take(page.Clamped())
-            .Select(l => new
-            {
-                l.Id, l.LotNumber, l.ConsignorPartyId,
-                ConsignorName = l.ConsignorParty.Name, l.ReceivedOn,
-                l.Quantity, Remaining = l.Quantity, l.Status, l.CommissionPercent,
-            })
-            .ToListAsync(ct);
-        // The count runs on the filtered query without paging, so it is the full match count for
-        // the pager.
-        var total = await q.CountAsync(ct);
-
-        return new PagedResult<LotListItem>([.. rows.Select(r => new LotListItem(
-            r.Id, r.LotNumber, r.ConsignorPartyId, r.ConsignorName, r.ReceivedOn,
-            r.Quantity, r.Remaining, r.Status, r.CommissionPercent))], total, page.Page, page.Clamped());
-    }
-
     public async Task<Result<LotDto>> GetLotAsync(Guid id, CancellationToken ct)
     {
         var lot = await db.ConsignmentLots.AsNoTracking().Include(l => l.Lines)
@@ -117,244 +84,59 @@ public sealed partial class ConsignmentService(
     /// sequence row back refunds the number; the retry then allocates afresh.
     /// </summary>
     public Task<Result<LotDto>> ReceiveLotAsync(ReceiveLot input, CancellationToken ct) =>
-        UnitOfWork.InTransactionWithRaceRetryAsync(db, token => ReceiveLotCoreAsync(input, token), ct);
+        UnitOfWork.InTransactionWithRaceRetryAsync(db, token => db.IdempotentAsync(input.ClientRef, "consignment.lot", t => ReceiveLotCoreAsync(input, t), token), ct);
 
     private async Task<Result<LotDto>> ReceiveLotCoreAsync(ReceiveLot input, CancellationToken ct)
     {
-        // A new lot is stamped with the active branch, not the list filter branch.
-        var access = await branch.GetAsync(ct);
-        var branchId = access.ActiveBranchId;
         var consignor = await db.Parties.FirstOrDefaultAsync(p => p.Id == input.ConsignorPartyId, ct);
         if (consignor is null) return Error.NotFound("Consignor not found.");
         // Walk-in and customer-only parties are refused as consignors. Suppliers, and parties that
         // are both customer and supplier, pass.
         if (ConsignorKindError(consignor) is { } badKind) return badKind;
+        if (input.Lines is not { Count: > 0 } || input.Lines.Any(l => l.Qty <= 0))
+            return Error.Validation("A lot must contain at least one item, each with a quantity above zero.");
 
-        // The flow's whole point: a commodity and a graded one live on two
-        // legs, and a lot belongs to exactly one. "Grading" reports for the
-        // payout receipt; "Quote and You Grade" prices both legs from the
-        // range the supplier quotes. Empty means "you decide at settlement".
-        var type = input.LotType?.Trim()
-            ?? throw new ArgumentException("LotType is required.");
-        // The value is trimmed before the check, so padded input passes. A null type throws before
-        // any lookup that depends on it.
-        if (type is not (ConsignmentLotType.Graded or ConsignmentLotType.Commodity or ConsignmentLotType.QuoteAndYouGrade))
-            throw new ArgumentException("LotType must be Graded, Commodity or QuoteAndYouGrade.");
+        // The goods come into the warehouse named, or the default one of the user's branch; the lot
+        // is stamped with that warehouse's branch, not the list filter branch.
+        var access = await branch.GetAsync(ct);
+        var warehouseId = input.WarehouseId ?? await branch.DefaultWarehouseIdAsync(access.PinnedBranchId, ct);
+        if (warehouseId is null) return Error.Validation("Pick the warehouse the goods came into.");
+        var branchId = await branch.ForWarehouseAsync(warehouseId.Value, ct);
+        if (branchId.IsFailure) return branchId.Error;
 
-        // A source bill is OPTIONAL (doctrine 21): a lot may be captured from
-        // a stock count long before the bepari's bill arrives. When one IS
-        // cited it still has to be the bepari's own un-voided bill, never
-        // over-assigned — one source bill must not spawn two lots.
-        if (input.SourceGrn?.GrnId is { } grnId)
-        {
-            var grn = await db.GoodsReceipts.Include(g => g.Lines)
-                .FirstOrDefaultAsync(g => g.Id == grnId, ct);
-            if (grn is null)
-                throw new ArgumentException("Goods receipt not found.");
-            if (grn.LifecycleStatus == RecordLifecycleStatus.Cancelled)
-                throw new InvalidOperationException("A voided goods receipt carries no stock to make into a lot.");
-            if (grn.ConsignorPartyId != input.ConsignorPartyId)
-                throw new InvalidOperationException("That bill belongs to a different bepari.");
-            // Only lines of the cited origin count toward the cap, so each origin of one bill is
-            // capped separately.
-            var sourceQty = grn.Lines.Where(l => l.LineOrigin == input.SourceGrn.LineOrigin)
-                .Sum(l => l.Quantity);
-            var receiving = input.Lines.Sum(l => l.Quantity);
-            if (receiving > sourceQty)
-                throw new ArgumentException("A lot's quantity can never exceed the goods receipt line it is taken from.");
-            // This counts what earlier lots already drew from the same bill line. The nullable
-            // cast turns "no rows" into 0 instead of a failed sum. With 100 on the bill, 60
-            // already taken and 50 arriving, 110 exceeds 100 and the receive is refused.
-            var taken = await db.ConsignmentLotLines
-                .Where(l => l.SourceGrnId == grnId && l.SourceGrnLineOrigin == input.SourceGrn.LineOrigin)
-                .SumAsync(l => (decimal?)l.Quantity, ct) ?? 0m;
-            if (taken + receiving > sourceQty)
-                throw new InvalidOperationException("That receipt line is already assigned to lots.");
-
-            // #34 — the bill's OWN value, visible when composing. A lot may be
-            // BOUGHT for more than the bill says (bilti near-tripled a lot), so
-            // the bill is shown as information and never caps the lot.
-            if (input.SourceGrn.LineOrigin == GoodsReceiptLineOrigin.AsGiven)
-            {
-                var billValue = grn.Lines.Where(l => l.LineOrigin == GoodsReceiptLineOrigin.AsGiven)
-                    .Sum(l => l.Cost);
-                var billQty = grn.Lines.Where(l => l.LineOrigin == GoodsReceiptLineOrigin.AsGiven)
-                    .Sum(l => l.Quantity);
-                // The bill-value note is traced only when this lot takes the whole line, because a
-                // partial lot's value cannot be compared with the bill.
-                if (receiving == sourceQty && billValue > 0m)
-                    Capture(PosTrace.Step(
-                        $"Bill {grn.Number}: {billQty:0.##} kg for {billValue:#,0.##} on the bill — " +
-                        $"as bought {input.UnitCost:0.##}/kg. A lot follows what you paid; the bill never caps it."));
-            }
-        }
-
-        // STAMP, do not summarise: a settlement must replay the gross as it
-        // waited at receipt, so a rate change between receipt and settlement
-        // can never touch a held lot. An unknown type is refused — there is no
-        // honest formula for it, and silence here would price it as Graded.
-        var settlementType = settings.ConsignorSettlementType(type) ?? throw new ArgumentException(
-            $"Lot type '{type}' has no settlement formula.");
-        // A rate given on the request takes precedence over the configured default for the
-        // settlement kind.
+        // A rate given on the request takes precedence over the business's default rate.
         var commission = input.CommissionPercent
-            ?? settings.ConsignmentCommissionPercent(settlementType);
-        // Magnitude forms must agree with the stamped kind: applied to full GST
-        // they would invent far more documentary value than was deposited — an
-        // over-settlement the chain could settle "gross square" while the
-        // consignor was shortchanged. Commission is not validated here:
-        // arrival-only standing deals carry NO agreed percentage by design, and
-        // the settling bill supplies whatever the deal settled at.
-        if (settlementType is SettlementType.MinusTax or SettlementType.PlusTax)
-            throw new ArgumentException(
-                $"A '{type}' lot cannot carry settlement kind '{settlementType}'.");
-        // A magnitude deduction must stay BELOW full price — 1.00 would
-        // configure gross to zero and let "settling" deposit nothing while
-        // clearing stock and books. Only the commission arm admits 1.
-        if (commission is null || commission < 0m ||
-            (settlementType == SettlementType.CommissionOnProductPrice ? commission > 1m : commission >= 1m))
-            throw new ArgumentException("The commission rate must be zero or more and below 100%.");
+            ?? (await settings.GetAsync(ct)).ConsignmentCommissionPercent ?? ConsignmentDefaults.CommissionPercent;
+        if (commission is < 0 or > 100) return Error.Validation("Commission must be between 0 and 100%.");
+        if (input.CommissionPerUnit is < 0) return Error.Validation("Commission per unit can't be negative.");
+        var productIds = input.Lines.Select(l => l.ProductId).Distinct().ToList();
+        if (await db.Products.CountAsync(p => productIds.Contains(p.Id), ct) != productIds.Count)
+            return Error.Validation("An item on the lot was not found.");
 
-        // The number is drawn inside the transaction, so any throw below rolls it back along with
-        // the lot.
-        using var no = await numbering.AllocateAsync(BranchId.FromDomain(branchId), DocumentType.ConsignmentLot, ct);
-        var lotNo = no.Number;
-
-        decimal total = 0;
-        int qty = 0;
-        var lines = new List<ConsignmentLotLine>();
-        foreach (var l in input.Lines)
+        // The number is drawn inside the transaction, so a failure below rolls it back along with
+        // the lot. A received lot books no accounting entry: the goods are the consignor's.
+        var lot = new ConsignmentLot
         {
-            // Each line is rounded to the poisha before it is summed, so the lot total always
-            // equals the sum of the line totals it stores. For example, 3 × 33.335 = 100.005
-            // becomes 100.01 on that line.
-            var lineTotal = Poisha(l.Quantity * l.UnitCost);
-            total += lineTotal;
-            qty += l.Quantity;
-            lines.Add(new ConsignmentLotLine(l.ProductId, l.VariantId, l.Quantity, l.UnitCost, lineTotal,
-                input.SourceGrn?.GrnId, input.SourceGrn?.LineOrigin));
-        }
-        // This check runs after the loop, so an empty line list or all-zero quantities is refused.
-        // The throw rolls back the number just drawn.
-        if (qty <= 0) throw new ArgumentException("A lot must contain at least one unit.");
-
-        // Gross is figured over the lot's whole quantity, so adding quantities of different units
-        // would be meaningless.
-        ThrowIfMixedUnits(await LinesMixUnitsAsync(lines.Select(l => l.ProductId), ct),
-            "A lot holds goods of one unit — the lot's gross is computed across all its quantity.");
-
-        var lot = new ConsignmentLot(lotNo, consignor.Id, input.ReceivedOn, qty,
-            type, settlementType, commission, total, branchId, input.Note);
-        lines.ForEach(l => lot.Lines.Add(l));
+            Number = await numbering.NextAsync("LOT", input.Date, ct), ConsignorPartyId = consignor.Id,
+            WarehouseId = warehouseId.Value, BranchId = branchId.Value, Date = input.Date,
+            Status = ConsignmentLotStatus.Open, CommissionPercent = commission,
+            CommissionPerUnit = input.CommissionPerUnit, Note = string.IsNullOrWhiteSpace(input.Note) ? null : input.Note.Trim(),
+            ClientRef = input.ClientRef,
+        };
+        var lineNo = 1;
+        foreach (var l in input.Lines)
+            lot.Lines.Add(new ConsignmentLotLine
+            {
+                LineNo = lineNo++, ProductId = l.ProductId, VariantId = l.VariantId, QtyReceived = l.Qty,
+                Note = string.IsNullOrWhiteSpace(l.Note) ? null : l.Note.Trim(),
+            });
         db.ConsignmentLots.Add(lot);
-
-        // The source receipt's attention is consumed only when a bill was cited. It happens in the
-        // same save as the lot.
-        if (input.SourceGrn is { } source)
-            await ConsumeSourceAttentionAsync(source.GrnId,
-                $"BUSINESS ACTION: Bepari lot {lotNo} was registered from this receipt. A lot is valuation — it moved no further stock.",
-                ct);
-
-        // The save must come first so the outbox can stage events for rows that now exist.
         await db.SaveChangesAsync(ct);
-        await db.StageOutboxAsync(ct);
-
-        // At receipt nothing is sold yet, so remaining equals the quantity received.
-        return Result.Success(new LotDto(lot.Id, lotNo, consignor.Id, consignor.Name, input.ReceivedOn,
-            qty, qty, ConsignmentLotStatus.Open, commission, Trace(),
-            [.. lines.Select(l => new LotLineDto(l.ProductId, l.VariantId, l.Quantity, l.Quantity,
-                l.UnitCost, l.UnitCost, l.TotalCost))],
-            qty, input.LotType?.Trim(), SettlementType: settlementType));
+        return Result.Success(await ToLotDtoAsync(lot, ct));
     }
 
     public Task<Result> CancelLotAsync(Guid id, CancelDocument input, CancellationToken ct) =>
         UnitOfWork.InTransactionAsync(db, token => CancelLotCoreAsync(id, token), ct);
-
-    private async Task<Result> CancelLotCoreAsync(Guid id, CancellationToken ct)
-    {
-        var lot = await db.ConsignmentLots.Include(l => l.Lines).FirstOrDefaultAsync(l => l.Id == id, ct);
-        if (lot is null) return Error.NotFound("Lot not found.");
-        if (await branch.GuardDocumentAsync(lot.BranchId, ct) is { } denied)
-            return denied;
-        // Only an open lot can be cancelled; any other status has already moved on.
-        if (lot.Status != ConsignmentLotStatus.Open)
-            return Error.Conflict("A lot that has already sold something cannot be cancelled.");
-        // A lame duck can never hold Remaining = 0 (only Cancel flips it, and
-        // any settlement line refuses a cancelled lot), but that reasoning
-        // lives far away — pin it here so the invariant is local and cannot
-        // silently rot: a lot with nothing left to sell has sold something.
-        if (lot.Remaining <= 0m)
-            return Error.Conflict("A lot with nothing left to sell has sold something.");
-        // An open no-receipt lot carries a deferred settlement promise.
-        // Cancelling the lot would orphan it: the source bill must settle
-        // against a LIVE lot, so the promise could never come due.
-        if ((await SourceForNoReceiptLotAsync(id, ct)).SettlementPromiseLive)
-            return Error.Conflict(
-                "This lot carries a live settlement promise — resolve its " +
-                "facts (reopen or correct the source bill first) before " +
-                "cancelling the lot.");
-
-        // The compensating moves are numbered from the stock-receipt sequence, not the lot's own
-        // sequence.
-        var receipt = await numbering.AllocateAsync(BranchId.FromDomain(lot.BranchId),
-            DocumentType.StockReceipt, ct);
-        const string reason = "Lot cancelled — undone stock receipt.";
-        // Lines without a product carry no stock, so they are left out of the unit check.
-        var linesWithProduct = await db.ConsignmentLotLines.AsNoTracking()
-            .Where(l => l.ConsignmentLotId == lot.Id && l.ProductId != null)
-            .Select(l => new { l.ProductId, l.VariantId, l.Quantity, l.TotalCost })
-            .ToListAsync(ct);
-        ThrowIfMixedUnits(await LinesMixUnitsAsync(linesWithProduct.Select(l => l.ProductId), ct),
-            "A lot holds goods of one unit — its inverse line must be a single, valid unit move.");
-        // Project the WHOLE lot first, before one line mutates: per-line guards
-        // throw partway through the loop and would leave the lot half-reversed
-        // when the caller opens its own (nested) transaction.
-        InventoryService.ThrowIfOutcomesOutOfOrder(lot.Lines.Select(cl => new InventoryService.LineOutcome(
-            InventoryDirection.Out, cl.ProductId, cl.VariantId,
-            cl.Quantity, cl.TotalCost, cl.Quantity, cl.TotalCost)));
-
-        // Movement line numbers start at 1 and advance only for lines that actually produce a
-        // reversal.
-        int i = 1;
-        foreach (var line in lot.Lines)
-        {
-            // A line with nothing sold directly needs no stock move. It is only marked cancelled,
-            // with no movement linked.
-            if (line.QuantitySoldDirect == 0m)
-            {
-                line.MarkCancelled();
-                continue;
-            }
-            // The frame form keeps an even live class riding on an odd
-            // residual into the branch that now holds it — a bare quantity is
-            // stranded against an empty classes-only opening there.
-            var inverse = new InventoryMovement(InventoryDirection.Out, line.ProductId, line.VariantId,
-                line.QuantitySoldDirect, line.TotalCost, MovementReason.CompensatingReversal, lot.BranchId,
-                receipt.Number, new MovementSource(SourceDocumentType.ConsignmentLot, lot.Id, SourceLineId: line.Id),
-                lineNumber: i++, reason: reason,
-                serial: line.FrameClassQuantity > 0m
-                    ? new MovementSerial(null, line.FrameClassQuantity)
-                    : null);
-            // The movement is linked back to its lot line through the source, so the reversal can
-            // be traced per line.
-            db.InventoryMovements.Add(inverse);
-            line.MarkCancelled(inverse.Id);
-        }
-
-        // The lot flips to cancelled only after every line is handled. The checks above ran first,
-        // so the loop never fails partway through.
-        lot.Cancel();
-        // Balances are applied after the save, so they follow the movements that were persisted.
-        // Outbox staging comes last.
-        await db.SaveChangesAsync(ct);
-        // Every product line yields a delta, including lines with zero quantity sold directly.
-        await db.ApplyBalanceBatchAsync(
-            lot.Lines.Where(l => l.ProductId != null).Select(l => new InventoryService.BalanceDelta(
-                InventoryDirection.Out, lot.BranchId, l.ProductId!.Value, l.VariantId, l.QuantitySoldDirect,
-                l.TotalCost, $"{DocumentType.ConsignmentLot.Code()}:{lot.Id}")), ct);
-        await db.StageOutboxAsync(ct);
-        return Result.Success();
-    }
 
     // ---------------------------------------------------------------- settlement
 
@@ -377,13 +159,13 @@ public sealed partial class ConsignmentService(
     }
 
     public Task<Result<SettlementDto>> SettleLotAsync(Guid lotId, SettleLot input, CancellationToken ct) =>
-        UnitOfWork.InTransactionAsync(db, token => SettleLotCoreAsync(lotId, input, token), ct);
+        UnitOfWork.InTransactionAsync(db, token => db.IdempotentAsync(input.ClientRef, "consignment.settle", t => SettleLotCoreAsync(lotId, input, t), token), ct);
 
     public Task<Result> CancelSettlementAsync(Guid id, CancelDocument input, CancellationToken ct) =>
         UnitOfWork.InTransactionAsync(db, token => CancelSettlementCoreAsync(id, input, token), ct);
 
     public Task<Result<AdvanceDto>> RecordAdvanceAsync(RecordAdvance input, CancellationToken ct) =>
-        UnitOfWork.InTransactionWithRaceRetryAsync(db, token => RecordAdvanceCoreAsync(input, token), ct);
+        UnitOfWork.InTransactionWithRaceRetryAsync(db, token => db.IdempotentAsync(input.ClientRef, "consignment.advance", t => RecordAdvanceCoreAsync(input, t), token), ct);
 
     public async Task<IReadOnlyList<AdvanceDto>> ListAdvancesAsync(Guid? consignorId, CancellationToken ct)
     {
@@ -445,5 +227,142 @@ public sealed partial class ConsignmentService(
         return await db.Parties.AsNoTracking().IgnoreQueryFilters()
             .Where(p => p.BusinessId == db.CurrentBusinessId && list.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
+    }
+
+    /// <summary>
+    /// The patti: the lot's sales less commission, charges and the dadon taken back. The consignor's
+    /// payable is debited with everything taken out of it, against commission income, charges
+    /// recovered, the account that paid charges on his behalf and the advance account; the net
+    /// stays on the payable until he is paid.
+    /// </summary>
+    private async Task<Result<SettlementDto>> SettleLotCoreAsync(Guid lotId, SettleLot input, CancellationToken ct)
+    {
+        var owner = await db.ConsignmentLots.AsNoTracking().Where(l => l.Id == lotId)
+            .Select(l => (Guid?)l.ConsignorPartyId).FirstOrDefaultAsync(ct);
+        if (owner is null) return Error.NotFound("Lot not found.");
+        // Party first, then the lot: the order a bill selling from the lot takes them in.
+        await UnitOfWork.LockDocumentAsync(db, "party", owner.Value, ct);
+        await UnitOfWork.LockDocumentAsync(db, "consignment-lot", lotId, ct);
+        var lot = await db.ConsignmentLots.Include(l => l.Lines).FirstAsync(l => l.Id == lotId, ct);
+        if (await branch.GuardDocumentAsync(lot.BranchId, ct) is not null) return Error.NotFound("Lot not found.");
+        if (lot.Status != ConsignmentLotStatus.Open) return Error.Conflict("This lot is not open.");
+
+        var worked = await WorkAsync(lot, input, ct);
+        if (worked.IsFailure) return worked.Error;
+        var f = worked.Value.Figures;
+        FinancialAccount? paidFrom = null;
+        if (f.ChargesPaidOn > 0)
+        {
+            paidFrom = input.PaidOnAccountId is { } accountId
+                ? await db.FinancialAccounts.FirstOrDefaultAsync(a => a.Id == accountId, ct) : null;
+            if (paidFrom is null) return Error.Validation("Pick the account the charges were paid from.");
+        }
+
+        var s = new ConsignmentSettlement
+        {
+            Number = await numbering.NextAsync("PATTI", input.Date, ct), ConsignmentLotId = lot.Id,
+            ConsignorPartyId = lot.ConsignorPartyId, BranchId = lot.BranchId, Date = input.Date,
+            GrossSales = f.GrossSales, QtySold = f.QtySold, CommissionPercent = f.CommissionPercent,
+            CommissionPerUnit = f.CommissionPerUnit, CommissionAmount = f.CommissionAmount,
+            ChargesKept = f.ChargesKept, ChargesPaidOn = f.ChargesPaidOn, AdvanceApplied = f.AdvanceApplied,
+            NetPayable = f.NetPayable, PaidOnAccountId = paidFrom?.Id,
+            Note = string.IsNullOrWhiteSpace(input.Note) ? null : input.Note.Trim(), ClientRef = input.ClientRef,
+        };
+        var no = 1;
+        foreach (var c in worked.Value.Charges)
+            s.Charges.Add(new ConsignmentSettlementCharge { LineNo = no++, Label = c.Label, RatePerUnit = c.RatePerUnit, Amount = c.Amount, KeptByArat = c.KeptByArat });
+        foreach (var (advance, amount) in worked.Value.Allocations)
+        {
+            advance.AppliedAmount += amount;
+            s.Advances.Add(new ConsignmentSettlementAdvance { ConsignmentAdvanceId = advance.Id, Amount = amount });
+        }
+        foreach (var line in lot.Lines)
+            (line.QtyReturned, line.QtyWasted) = worked.Value.Lines[line.Id];
+        lot.Status = ConsignmentLotStatus.Settled;
+        db.ConsignmentSettlements.Add(s);
+
+        // What the patti charged the consignor comes off what he is owed; the dadon only nets the
+        // payable against the advance, so it leaves his balance as it is.
+        var charged = f.CommissionAmount + f.ChargesKept + f.ChargesPaidOn;
+        (await db.Parties.FirstAsync(p => p.Id == lot.ConsignorPartyId, ct)).Balance += charged;
+        if (paidFrom is not null) paidFrom.CurrentBalance -= f.ChargesPaidOn;
+        if (charged + f.AdvanceApplied > 0)
+        {
+            var lines = new List<JournalLineInput>
+            {
+                new(await ConsignmentLedger.PayableAsync(journal, ct), charged + f.AdvanceApplied, 0, lot.ConsignorPartyId, "Patti " + s.Number),
+            };
+            if (f.CommissionAmount > 0) lines.Add(new(await ConsignmentLedger.CommissionIncomeAsync(journal, ct), 0, f.CommissionAmount));
+            if (f.ChargesKept > 0) lines.Add(new(await ConsignmentLedger.ChargesRecoveredAsync(journal, ct), 0, f.ChargesKept));
+            if (paidFrom is not null) lines.Add(new(paidFrom.LedgerAccountId, 0, f.ChargesPaidOn));
+            if (f.AdvanceApplied > 0) lines.Add(new(await ConsignmentLedger.AdvanceAsync(journal, ct), 0, f.AdvanceApplied, lot.ConsignorPartyId));
+            branch.PostingBranchId = lot.BranchId;
+            var posted = await journal.PostAsync(input.Date, JournalSource.Auto, AllocationTargetType.ConsignmentSettlement, s.Id,
+                $"Patti {s.Number} — lot {lot.Number}", lines, ct);
+            if (posted.IsFailure) return posted.Error;
+        }
+        await db.SaveChangesAsync(ct);
+        return await GetSettlementAsync(s.Id, ct);
+    }
+
+    /// <summary>
+    /// Dadon: money handed to a consignor ahead of his sales, out of a money account, as a payment
+    /// out. It sits on the advance account until a patti or a repayment takes it back.
+    /// </summary>
+    private async Task<Result<AdvanceDto>> RecordAdvanceCoreAsync(RecordAdvance input, CancellationToken ct)
+    {
+        var amount = Poisha(input.Amount);
+        if (amount <= 0) return Error.Validation("The dadon must be more than zero.");
+        await UnitOfWork.LockDocumentAsync(db, "party", input.ConsignorPartyId, ct);
+        var party = await db.Parties.FirstOrDefaultAsync(p => p.Id == input.ConsignorPartyId, ct);
+        if (party is null) return Error.NotFound("Consignor not found.");
+        // Without an account named, the money leaves the default cash account.
+        var account = input.FinancialAccountId is { } accountId
+            ? await db.FinancialAccounts.FirstOrDefaultAsync(a => a.Id == accountId, ct)
+            : await db.FinancialAccounts.Where(a => a.IsActive && a.Type == FinancialAccountType.Cash)
+                .OrderByDescending(a => a.IsDefault).ThenBy(a => a.Name).FirstOrDefaultAsync(ct);
+        if (account is null) return Error.NotFound("Account not found.");
+        if (!account.IsActive) return Error.Validation("This account is inactive.");
+        var postBranch = await branch.PostThroughAccountAsync(account.Id, ct);
+        if (postBranch.IsFailure) return postBranch.Error;
+
+        var note = string.IsNullOrWhiteSpace(input.Note) ? null : input.Note.Trim();
+        var payment = new Payment
+        {
+            BranchId = postBranch.Value, Number = await numbering.NextAsync("PAY", input.Date, ct),
+            Direction = PaymentDirection.Out, PartyId = party.Id, FinancialAccountId = account.Id,
+            Method = account.Type switch
+            {
+                FinancialAccountType.Bank => PaymentMethod.Bank, FinancialAccountType.Card => PaymentMethod.Card,
+                FinancialAccountType.Cash => PaymentMethod.Cash, _ => PaymentMethod.MobileMoney,
+            },
+            Date = input.Date, Amount = amount, Note = note, ClientRef = input.ClientRef,
+        };
+        var advance = new ConsignmentAdvance
+        {
+            ConsignorPartyId = party.Id, BranchId = postBranch.Value, PaymentId = payment.Id,
+            FinancialAccountId = account.Id, Date = input.Date, Amount = amount, Note = note,
+            ClientRef = input.ClientRef, StorageLotId = input.StorageLotId,
+        };
+        db.Payments.Add(payment);
+        db.ConsignmentAdvances.Add(advance);
+        account.CurrentBalance -= amount;
+        // The consignor now owes the dadon back; cancelling it takes this off again.
+        party.Balance += amount;
+
+        branch.PostingBranchId = postBranch.Value;
+        var posted = await journal.PostAsync(input.Date, JournalSource.Auto, AllocationTargetType.ConsignmentAdvance, advance.Id,
+            $"Dadon {payment.Number}",
+            [new(await ConsignmentLedger.AdvanceAsync(journal, ct), amount, 0, party.Id), new(account.LedgerAccountId, 0, amount)], ct);
+        if (posted.IsFailure) return posted.Error;
+        await db.SaveChangesAsync(ct);
+        return await AdvanceDtoAsync(advance.Id, ct);
+    }
+
+    private async Task<Dictionary<Guid, string>> PaymentNumbersAsync(IEnumerable<Guid> ids, CancellationToken ct)
+    {
+        var list = ids.Distinct().ToList();
+        if (list.Count == 0) return new Dictionary<Guid, string>();
+        return await db.Payments.AsNoTracking().Where(p => list.Contains(p.Id)).ToDictionaryAsync(p => p.Id, p => p.Number, ct);
     }
 }

@@ -198,11 +198,11 @@ public sealed partial class DashboardService : IDashboardService
             var rows1 = await baseRows.Where(x => _branch == null || x.BranchId == _branch || (_homeNull && x.BranchId == null))
                 .Join(db.CashbookCategories.IgnoreQueryFilters(), e => e.CategoryId, c => c.Id, (e, c) => new { c.Name, e.Amount })
                 .GroupBy(x => x.Name)
-                .Select(g => new ExpenseSlice(g.Key, g.Sum(x => x.Amount)))
-                .OrderByDescending(x => x.Amount).ThenBy(x => x.Category)
+                .Select(g => new { Name = g.Key, Amount = g.Sum(x => x.Amount) })
+                .OrderByDescending(x => x.Amount).ThenBy(x => x.Name)
                 .Take(5)
                 .ToListAsync(ct);
-            return rows1;
+            return rows1.Select(x => new ExpenseSlice(x.Name, x.Amount)).ToList();
         }, new List<ExpenseSlice>(), expense ? "expenseByNature" : "incomeByNature", ct);
 
     public async Task<CashflowSeries> CashflowAsync(CashflowRange range, DateOnly asOf, CancellationToken ct)

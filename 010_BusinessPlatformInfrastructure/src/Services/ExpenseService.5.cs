@@ -12,7 +12,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class ExpenseService : IExpenseService
 {
     public async Task<PagedResult<CashbookEntryDto>> ListAsync(
-        PageRequest page, CashbookKind kind, CancellationToken ct = default)
+        PageRequest page, CashbookKind? kind, CancellationToken ct)
     {
         /* Branch scope via BranchAccess. */
         var access = await _branch.GetAsync(ct);
@@ -64,21 +64,17 @@ public sealed partial class ExpenseService : IExpenseService
         // page belongs to one business.
         var movedTo = corrected.Count == 0 ? Array.Empty<DateOnly?>() : await BooksLock.MovedCancelDatesAsync(
             _db, corrected[0].BusinessId,
-            corrected.Select(x => (x.Id, x.Date, x.CreatedAtUtc)).ToList(),
+            corrected.Select(x => (x.FinancialAccountId, x.Date, x.CreatedAtUtc)).ToList(),
             (await BusinessClock.TodayAsync(_db, ct)).Item1, ct);
         // Pairs each corrected row with its slot and keeps only non-null dates; rows left out of
         // the map get null from GetValueOrDefault.
         var correctsOn = corrected.Select((x, i) => (x.Id, movedTo[i]))
             .Where(p => p.Item2 != null)
             .ToDictionary(p => p.Item1, p => p.Item2);
-        // The replacing entry's id, display text and date are shown only when the document links
-        // allow its use; otherwise all three are null.
+        // Replaces / ReplacedBy carry the linked entry's id and number; null when there is no link.
         return new PagedResult<CashbookEntryDto>(rows.Select(x => new CashbookEntryDto(
                 x.Id, x.Number, x.Kind, x.CategoryId, x.cat, x.FinancialAccountId, x.Date, x.Amount,
-                x.TaxAmount, x.Note, x.Status, x.ReplacesEntryId, x.ReplacedByEntryId, x.CorrectedAtUtc, x.PartyId,
-                links.CanUse("CashbookEntry", x.ReplacedByEntryId) ? x.ReplacedByEntryId : null,
-                links.CanUse("CashbookEntry", x.ReplacedByEntryId) ? links.DisplayOf("CashbookEntry", x.ReplacedByEntryId) : null,
-                links.CanUse("CashbookEntry", x.ReplacedByEntryId) ? links.AtOf("CashbookEntry", x.ReplacedByEntryId) : null,
+                x.TaxAmount, x.Note, x.Status, links.Of(x.ReplacesEntryId), links.Of(x.ReplacedByEntryId), x.CorrectedAtUtc, x.PartyId,
                 correctsOn.GetValueOrDefault(x.Id)))
             .ToList(), total, page.NormalizedPage, page.NormalizedSize);
     }

@@ -29,7 +29,7 @@ public sealed partial class ExpenseService
     /// allow.</description></item>
     /// </list>
     /// </summary>
-    public async Task<Result<CashbookEntryDto>> CorrectAsync(
+    private async Task<Result<CashbookEntryDto>> CorrectCoreAsync(
         Guid id, CorrectCashbookEntry input, CancellationToken ct)
     {
         var fresh = input?.Entry;
@@ -138,7 +138,7 @@ public sealed partial class ExpenseService
         // Cancel FIRST, so the original and its replacement are never both
         // active at once.
         var undone = await CancelCoreAsync(id,
-            recordAs: note is null ? "corrected" : $"corrected, {note}", ct);
+            reason: note is null ? "corrected" : $"corrected, {note}", ct);
         // If the cancel fails, the method returns before any replacement row exists.
         if (undone.IsFailure) return undone.Error;
 

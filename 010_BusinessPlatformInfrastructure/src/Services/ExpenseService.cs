@@ -5,17 +5,13 @@ using BusinessPlatform.Application.Accounting;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Capital;
 using BusinessPlatform.Application.Common;
-using BusinessPlatform.Application.Customers;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Application.Inventory;
-using BusinessPlatform.Application.Payments;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Customers;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Finance;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Operations;
 using BusinessPlatform.Domain.Payments;
@@ -53,98 +49,6 @@ public sealed partial class ExpenseService : IExpenseService
     public Task<Result<CashbookEntryDto>> CorrectAsync(Guid id, CorrectCashbookEntry input,
         CancellationToken ct)
         => UnitOfWork.InTransactionAsync(_db, token => CorrectCoreAsync(id, input, token), ct);
-
-    private async Task<Result<CashbookEntryDto>> CorrectCoreAsync(Guid id, CorrectCashbookEntry input,
-        CancellationToken ct)
-    {
-        await UnitOfWork.LockDocumentAsync(_db, "cashbook", id, ct);
-        var entry = await _db.CashbookEntries.FirstOrDefaultAsync(e => e.Id == id, ct);
-        if (entry is null) return Error.NotFound("Entry not found.");
-        var scope = await ScopeKindAsync(entry.Kind, ct);
-        if (!scope.Allowed) return Error.Forbidden(KindNotOnPlan(entry.Kind));
-        var branchGuard = await _branch.GuardDocumentAsync(entry.BranchId, ct);
-        if (branchGuard is not null) return branchGuard.Value;
-        var statusNow = entry.Status;
-        if (statusNow == DocumentStatus.Cancelled)
-            return Error.Conflict("This entry is already cancelled and cannot be corrected.");
-        var windowGuard = await ChangeWindow.CheckAsync(_db, entry.Date, entry.CreatedAtUtc,
-            $"{(entry.Kind == CashbookKind.Expense ? "expense" : "income")} {entry.Number}", "corrected", ct);
-        if (windowGuard is not null) return windowGuard.Value;
-
-        var to = await _db.FinancialAccounts.FirstOrDefaultAsync(a => a.Id == input.FinancialAccountId, ct);
-        if (to is null) return Error.Validation("Account not found.");
-        var branchDrawGuard = await _branch.GuardDrawerAsync(to.Id, ct);
-        if (branchDrawGuard is not null) return branchDrawGuard.Value;
-        if (await _db.Accounts.AnyAsync(a => a.Id == to.LedgerAccountId && a.IsGroup, ct))
-            return Error.Conflict("That account has group ledgers under it — pick one of those instead.");
-        if (input.CategoryId is not null)
-        {
-            var category = await _db.CashbookCategories.AsNoTracking()
-                .FirstOrDefaultAsync(c => c.Id == input.CategoryId, ct);
-            if (category is null) return Error.Validation("Category not found.");
-            if (!category.IsActive) return Error.Validation("That category is retired — pick another.");
-            if (category.Kind != entry.Kind) return Error.Conflict("The category must match the entry kind.");
-        }
-
-        var reason = string.IsNullOrWhiteSpace(input.Reason) ? null : input.Reason.Trim();
-        if (reason is not null && reason.Length > ReasonMax)
-            return Error.Validation($"Keep the reason under {ReasonMax} characters.");
-        var metaOnly = input.CategoryId == entry.CategoryId && input.Amount == entry.Amount
-            && input.TaxAmount == entry.TaxAmount && input.FinancialAccountId == entry.FinancialAccountId;
-        if (statusNow == DocumentStatus.Posted && !metaOnly)
-            return Error.Conflict("This entry is posted to the books — cancel and redo is the way to change amounts or the account (the posted-entry editing screen is coming).");
-
-        var account   = await _db.FinancialAccounts.FirstOrDefaultAsync(a => a.Id == entry.FinancialAccountId, ct);
-        if (account is null) return Error.Validation("The account this entry moved money through no longer exists.");
-        to    = await _db.FinancialAccounts.FirstOrDefaultAsync(a => a.Id == input.FinancialAccountId, ct);
-        if (to is null) return Error.Validation("Account not found.");
-        if (entry.Kind == CashbookKind.Expense && account.Type == FinancialAccountType.Bank && !to.IsLiability
-            && to.Id != account.Id
-            && (account.OpeningBalanceDate is null || entry.Date < account.OpeningBalanceDate.Value))
-            return Error.Validation($"Bank accounts take expenses on or after their opening-balance date ({account.OpeningBalanceDate:d MMM yyyy}) — credit card purchases may be backdated.");
-
-        decimal newTotal         = input.Amount + input.TaxAmount;
-        if (statusNow == DocumentStatus.Posted)
-        {
-            var oldTotal = entry.Amount + entry.TaxAmount;
-            var source   = entry.Kind == CashbookKind.Expense ? account : to;
-            var target   = entry.Kind == CashbookKind.Expense ? to : account;
-            if (source.Type != FinancialAccountType.CreditCard && source.CurrentBalance + oldTotal < newTotal)
-                return Error.Validation($"{source.Name} only has {source.CurrentBalance + oldTotal:0.##} available, less than {newTotal:0.##}.");
-            source.CurrentBalance += oldTotal - newTotal;
-            target.CurrentBalance += newTotal - oldTotal;
-            var postedRun = (await BusinessClock.TodayAsync(_db, ct)).Local;
-            var postedBooksDate = await BooksLock.PostingDateAsync(_db, entry.BusinessId,
-                entry.FinancialAccountId, today: postedRun);
-            var who = BusinessPlatform.Application.Accounting.OperationCtx.Who();
-            var reversed = await _journal.ReverseUntaggedAsync($"Cashbook {entry.Number}",
-                entry.Date, postedBooksDate, $"Edited — {entry.Number}{(reason is null ? "" : " · " + reason)}"
-                    + (who is null ? "" : " · by " + who), ct);
-            if (reversed.IsFailure) return reversed.Error;
-            var newLegs = entry.Kind == CashbookKind.Expense
-                ? Tx([
-                    Post(JournalSide.Debit, entry.LedgerAccountId, newTotal, $"Edited — {entry.Number}"),
-                    Post(JournalSide.Credit, to.LedgerAccountId, newTotal, $"Edited — {entry.Number}")
-                ])
-                : Tx([
-                    Post(JournalSide.Debit, to.LedgerAccountId, newTotal, $"Edited — {entry.Number}"),
-                    Post(JournalSide.Credit, entry.LedgerAccountId, newTotal, $"Edited — {entry.Number}")
-                ]);
-            var reposted = await _journal.PostAsync(DocumentKind.Cashbook, entry.Number,
-                entry.Date, newLegs, $"Edited — {entry.Number}", ct);
-            if (reposted.IsFailure) return reposted.Error;
-        }
-        entry.CategoryId = input.CategoryId;
-        entry.BeneficiaryId = input.BeneficiaryId;
-        entry.Amount = input.Amount;
-        entry.TaxAmount = input.TaxAmount;
-        entry.FinancialAccountId = input.FinancialAccountId;
-        entry.Note = input.Note;
-        var save = await ConcurrencySafeSave.SaveGuardedAsync(_db,
-            "Another user changed this entry while you were editing. Reload and try again.", ct);
-        if (save.IsFailure) return BalanceRules.Ensure(save.Error);
-        return await EntryDtoAsync(id, ct);
-    }
 
     private async Task<Result<CashbookEntryDto>> EntryDtoAsync(Guid id, CancellationToken ct)
     {
@@ -242,103 +146,72 @@ public sealed partial class ExpenseService : IExpenseService
         return new CashbookSummaryDto(count, total, tax);
     }
 
-    public async Task<PagedResult<CashbookEntryDto>> ListAsync(PageRequest page, CashbookKind? kind, CancellationToken ct)
-    {
-        var query = _db.CashbookEntries.AsNoTracking();
-        var branch = (await _branch.GetAsync(ct)).FilterBranchId;
-        if (branch != null) query = query.Where(e => e.BranchId == branch);
-        var scope = await ScopeKindAsync(kind, ct);
-        if (!scope.Allowed)
-            return new PagedResult<CashbookEntryDto>([], 0, Math.Clamp(page.Page < 1 ? 1 : page.Page, 1, int.MaxValue), 20);
-        if (scope.Scope is { } scoped)
-        {
-            query = query.Where(e => e.Kind == scoped);
-        }
-
-        var total = await query.CountAsync(ct);
-        var safePage = page.Page < 1 ? 1 : page.Page;
-        var pageSize = Math.Clamp(page.PageSize < 1 ? 20 : page.PageSize, 1, 100);
-        var rows = await query.OrderByDescending(e => e.Date).ThenByDescending(e => e.CreatedAtUtc)
-            .Skip((safePage - 1) * pageSize).Take(pageSize)
-            .Join(_db.CashbookCategories, e => e.CategoryId, c => c.Id,
-                (e, c) => new { e, CategoryName = c.Name }).ToListAsync(ct);
-        return new PagedResult<CashbookEntryDto>(rows.Select(r => new CashbookEntryDto(r.e.Id, r.e.Number,
-             r.e.Kind, r.e.CategoryId, r.CategoryName, r.e.FinancialAccountId,
-             r.e.Date, r.e.Amount, r.e.TaxAmount, r.e.Note, r.e.Status, null, null,
-            null, null, null)).ToList(), total, safePage, pageSize);
-    }
-
-    public async Task<Result<CashbookEntryDto>> GetAsync(Guid id, CancellationToken ct)
-    {
-        var e = await _db.CashbookEntries.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct);
-        if (e is null) return Error.NotFound("Entry not found.");
-        var denied = await _branch.GuardDocumentAsync(e.BranchId, ct);
-        if (denied is not null) return denied.Value;
-        var scope = await ScopeKindAsync(e.Kind, ct);
-        if (!scope.Allowed) return Error.Forbidden(KindNotOnPlan(e.Kind));
-        var catName = await _db.CashbookCategories.AsNoTracking()
-            .Where(c => c.Id == e.CategoryId).Select(c => c.Name).FirstOrDefaultAsync(ct);
-        return Result.Success(new CashbookEntryDto(e.Id, e.Number, e.Kind, e.CategoryId, catName ?? "", e.FinancialAccountId,
-            e.Date, e.Amount, e.TaxAmount, e.Note, e.Status, null, null,
-            null, null, null));
-    }
-
     public Task<Result<CashbookEntryDto>> CreateAsync(CreateCashbookEntry input, CancellationToken ct)
         => UnitOfWork.InTransactionWithRaceRetryAsync(
             _db, token => CreateCoreAsync(input, token), ct, 3);
 
     private async Task<Result<CashbookEntryDto>> CreateCoreAsync(CreateCashbookEntry input, CancellationToken ct)
     {
-        if (input.CategoryId is not null)
-        {
-            var category = await _db.CashbookCategories.AsNoTracking()
-                .FirstOrDefaultAsync(c => c.Id == input.CategoryId, ct);
-            if (category is null) return Error.Validation("Category not found.");
-            if (!category.IsActive) return Error.Validation("That category is retired — pick another.");
-            if (category.Kind != input.Kind) return Error.Conflict("The category must match the entry kind.");
-        }
+        var category = await _db.CashbookCategories.AsNoTracking()
+            .FirstOrDefaultAsync(c => c.Id == input.CategoryId, ct);
+        if (category is null) return Error.Validation("Category not found.");
+        if (!category.IsActive) return Error.Validation("That category is retired — pick another.");
+        if (category.Kind != input.Kind) return Error.Conflict("The category must match the entry kind.");
 
         var account = await _db.FinancialAccounts.FirstOrDefaultAsync(a => a.Id == input.FinancialAccountId, ct);
         if (account is null) return Error.Validation("Account not found.");
-        if (await _db.Accounts.AnyAsync(a => a.Id == account.LedgerAccountId && a.IsGroup, ct))
+        if (await _db.Accounts.AnyAsync(a => a.Id == account.LedgerAccountId && a.Children.Any(), ct))
             return Error.Conflict("That account has group ledgers under it — pick one of those instead.");
-        var beneficiary = await CounterpartyResolver.ResolveAsync(_db, input.CustomerId, input.BeneficiaryId,
-            input.Kind == CashbookKind.Expense ? BusinessPlatform.Application.Customers.CounterpartyNature.PaidTo
-                : BusinessPlatform.Application.Customers.CounterpartyNature.ReceivedFrom, ct);
-        if (beneficiary is not null) return Error.Validation(beneficiary);
+        if (input.PartyId is { } partyId && !await _db.Parties.AnyAsync(p => p.Id == partyId, ct))
+            return Error.Validation("Party not found.");
+        // A retry of the same submission returns the entry it already recorded.
+        if (input.ClientRef is { } clientRef
+            && await _db.CashbookEntries.AsNoTracking().Where(x => x.ClientRef == clientRef)
+                .Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct) is { } recorded)
+            return await EntryDtoAsync(recorded, ct);
         var total = input.Amount + input.TaxAmount;
-        if (input.Kind == CashbookKind.Expense && account.Type == FinancialAccountType.Bank)
-        {
-            if (account.OpeningBalanceDate is null)
-                return Error.Conflict("Set this account's opening-balance date before posting expenses — otherwise they would land in the opening balance.");
-            if (input.Date < account.OpeningBalanceDate.Value)
-                return Error.Validation($"Bank accounts take expenses on or after their opening-balance date ({account.OpeningBalanceDate:d MMM yyyy}) — credit card purchases may be backdated.");
-        }
-        var balanceDate = (await BusinessClock.TodayAsync(_db, ct)).Local;
-        var bookBalance = await BalanceRules.GuardForwardAsync(_db, account, input.Kind == CashbookKind.Income, total, input.Date, balanceDate, "This account", ct);
-        if (bookBalance is not null) return bookBalance.Value;
-        string number;
-        var reserved = await _numbering.TryReserveAsync("cashbook", null, DateTime.UtcNow, ct);
-        if (reserved.IsFailure) return reserved.Error;
-        number = reserved.Value!;
+        // The category's own ledger, else the general other-expense / other-income account.
+        var ledgerId = category.LedgerAccountId
+            ?? await _db.Accounts.Where(a => a.Code == (input.Kind == CashbookKind.Expense ? "6000" : "4900"))
+                .Select(a => (Guid?)a.Id).FirstOrDefaultAsync(ct);
+        if (ledgerId is null) return Error.Validation("This category has no ledger account to post to.");
+        // Cash-out and cash-in vouchers number apart (CB-D-… and CB-…).
+        var number = await _numbering.NextAsync(input.Kind == CashbookKind.Expense ? "CB-D" : "CB", input.Date, ct);
         var e = new CashbookEntry
         {
             Number = number,
             Kind = input.Kind,
             CategoryId = input.CategoryId,
-            BeneficiaryId = input.BeneficiaryId,
+            PartyId = input.PartyId,
+            BranchId = input.BranchId,
             FinancialAccountId = input.FinancialAccountId,
             Date = input.Date,
             Amount = input.Amount,
             TaxAmount = input.TaxAmount,
+            Reference = input.Reference,
             Note = input.Note,
-            Status = DocumentStatus.Draft
+            ClientRef = input.ClientRef,
+            Status = DocumentStatus.Confirmed
         };
         _db.CashbookEntries.Add(e);
-        var capitalProject = await _capital.ProjectFundingAsync(CapitalSource.Cashbook,
-            BusinessPlatform.Application.Capital.CapitalType.LeadPartner, e.Date, input.Amount,
-            input.FundingLedgerId, $"Lead partner — {e.Number}", DocumentKind.Cashbook, e.Number ?? "", ct);
-        if (capitalProject.IsFailure) return BalanceRules.Ensure(capitalProject.Error);
+        // The owner's own money, put in first so the account can pay this expense.
+        if (input.OwnerTopUp is { Amount: > 0 } topUp)
+        {
+            var topUpAccount = topUp.FinancialAccountId is { } topUpId && topUpId != account.Id
+                ? await _db.FinancialAccounts.FirstOrDefaultAsync(a => a.Id == topUpId, ct)
+                : account;
+            if (topUpAccount is null) return Error.Validation("Account not found.");
+            var capitalIn = await _capital.PostOwnerCapitalInAsync(topUpAccount, topUp.Amount, e.Date, $"Owner's money — {e.Number}", ct);
+            if (capitalIn.IsFailure) return capitalIn.Error;
+        }
+        // The voucher CancelAsync reverses: untagged, found by its memo and date.
+        _branch.PostingBranchId = input.BranchId;
+        var memo = input.Note;
+        var posted = await _journal.PostAsync(e.Date, JournalSource.Manual, null, null, $"Cashbook {e.Number}",
+            input.Kind == CashbookKind.Expense
+                ? [new JournalLineInput(ledgerId.Value, total, 0m, null, memo), new JournalLineInput(account.LedgerAccountId, 0m, total, null, memo)]
+                : [new JournalLineInput(account.LedgerAccountId, total, 0m, null, memo), new JournalLineInput(ledgerId.Value, 0m, total, null, memo)], ct);
+        if (posted.IsFailure) return posted.Error;
         account.CurrentBalance += input.Kind == CashbookKind.Expense ? -total : total;
         await _db.SaveChangesAsync(ct);
         return await EntryDtoAsync(e.Id, ct);
@@ -380,7 +253,7 @@ public sealed partial class ExpenseService : IExpenseService
                     "Count the drawer or move money back into it first.");
         }
         account.CurrentBalance += isExpense ? total : -total;
-        var issueDate = (await BusinessClock.TodayAsync(_db, ct)).Local;
+        var issueDate = (await BusinessClock.TodayAsync(_db, ct)).Date;
         var booksDate = await BooksLock.CancelDateAsync(_db, entry.BusinessId, entry.FinancialAccountId,
             entry.Date, entry.CreatedAtUtc, issueDate, ct);
         var tag = $"Cancelled {what} {entry.Number}{(reason is null ? "" : " — " + reason)}";

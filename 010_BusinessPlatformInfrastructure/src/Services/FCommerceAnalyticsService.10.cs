@@ -9,7 +9,7 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
   /// Single aggregate-only round-trip: only tiny projected columns are
   /// fetched (At + Outcome + CodAmount), grouped and summarised in memory.
   /// </summary>
-  public async Task<IReadOnlyList<TrendPointDto>> GetTrendAsync(
+  public async Task<IReadOnlyList<TrendPointDto>> TrendAsync(
     DateOnly from,
     DateOnly to,
     CancellationToken ct = default)

@@ -1,7 +1,6 @@
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Courier;
 using BusinessPlatform.Domain.Courier;
-using BusinessPlatform.Persistence;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -22,7 +21,7 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
     /// Buyer profiles are looked up per page rather than for the whole
     /// distinct-phone set.
     /// </summary>
-    public async Task<PagedResult<BuyerDto>> GetBuyersPageAsync(ParcelQuery query, CancellationToken ct)
+    public async Task<PagedResult<BuyerDto>> BuyersAsync(ParcelQuery query, CancellationToken ct)
     {
         var req = new PageRequest(query.Page, query.PageSize);
 
@@ -59,13 +58,13 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
         {
             Phone = g.Key,
             Parcels = g.Count(),
-            Delivered = g.Count(x => x.Outcome == ParcelStatus.Delivered),
-            Terminal = g.Count(x => x.Outcome == ParcelStatus.Delivered
-                                 || x.Outcome == ParcelStatus.Cancelled
-                                 || x.Outcome == ParcelStatus.ReturnedToSender
-                                 || x.Outcome == ParcelStatus.ReturnPending),
-            LifetimeCod = g.Where(x => x.Outcome == ParcelStatus.Delivered)
-                           .Sum(x => x.CodAmount) ?? 0,
+            Delivered = g.Count(x => x.Outcome == CourierOutcome.Delivered),
+            Terminal = g.Count(x => x.Outcome == CourierOutcome.Delivered
+                                 || x.Outcome == CourierOutcome.Cancelled
+                                 || x.Outcome == CourierOutcome.Returned
+                                 || x.Outcome == CourierOutcome.Refunded),
+            LifetimeCod = g.Where(x => x.Outcome == CourierOutcome.Delivered)
+                           .Sum(x => (decimal?)x.CodAmount) ?? 0,
             First = g.Min(x => x.OrderedAt ?? x.CreatedAtUtc),
             Last = g.Max(x => x.OrderedAt ?? x.CreatedAtUtc),
             Valid = g.Any(x => x.PhoneValid)
@@ -112,25 +111,13 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
             .Skip(req.Skip).Take(req.NormalizedSize).ToListAsync(ct);
         // Profiles are fetched only for the phones on this page. A phone with no profile leaves pr
         // as null, and every profile field then falls back to null, 0 or false.
-        var profiles = await LatestProfilesAsync(page.Select(p => p.Phone).ToList(), ct);
+        var profiles = await LoadBuyerProfilesAsync(page.Select(p => p.Phone).ToList(), ct);
 
         var buyers = page.Select(g =>
         {
             profiles.TryGetValue(g.Phone, out var pr);
-            // Recency counts as within the last 48 hours, by either the last order or a reply on
-            // the buyer's profile. A profile with no RepliedAt only counts through the last order.
-            return new BuyerDto(g.Phone, g.Parcels, g.Delivered, g.Terminal, g.LifetimeCod, g.First, g.Last,
-                                g.Last >= DateTimeOffset.UtcNow.AddHours(-48) || pr is { RepliedAt: { } } && pr.RepliedAt >= DateTimeOffset.UtcNow.AddHours(-48),
-                                g.Valid, Purchased: pr?.LastPurchasedAt, LifetimeQtyFromReply: pr?.LifetimeQty ?? 0,
-                                RepliedAt: pr?.RepliedAt,
-                                ReplyLanding: pr == null ? null : DisplayNormalizer.NormPhone(pr.LandingPhone),
-                                Addresses: pr?.Addresses,
-                                ApprovedAt: pr?.LastApprovedAt,
-                                OperationStatus: WaSendService.OperationStatusOf(pr?.LastOperationReason),
-                                OperationStatusLabel: WaSendService.OperationStatusLabelOf(pr?.LastOperationReason),
-                                OperationReason: pr?.LastOperationReason,
-                                LastCallAt: pr?.LastCallAt,
-                                PendingCall: pr?.LastCallNeedsRecall == true);
+            return new BuyerDto(g.Phone, pr?.Name, pr?.District, pr?.Address, g.Valid, g.Parcels, g.Delivered,
+                                g.Terminal == 0 ? 0 : g.Delivered * 100d / g.Terminal, g.LifetimeCod, g.First, g.Last);
         }).ToList();
         return new PagedResult<BuyerDto>(buyers, total, req.NormalizedPage, req.NormalizedSize);
     }

@@ -69,7 +69,7 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
         }
 
         // Find each buyer's latest known profile.
-        var profiles = await LatestConvertProfilesAsync(toCreate, ct);
+        var profiles = await LoadBuyerProfilesAsync(toCreate, ct);
 
         var created = 0;
         var skippedNoName = 0;
@@ -126,12 +126,12 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
             {
                 Courier = g.Key,
                 Parcels = g.Count(),
-                Delivered = g.Count(x => x.Outcome == ConsignmentOutcome.Delivered),
-                Terminal = g.Count(x => x.Outcome == ConsignmentOutcome.Delivered
-                    || x.Outcome == ConsignmentOutcome.Lost
-                    || x.Outcome == ConsignmentOutcome.Damaged
-                    || x.Outcome == ConsignmentOutcome.Returned),
-                Collected = g.Where(x => x.Outcome == ConsignmentOutcome.Delivered)
+                Delivered = g.Count(x => x.Outcome == CourierOutcome.Delivered),
+                Terminal = g.Count(x => x.Outcome == CourierOutcome.Delivered
+                    || x.Outcome == CourierOutcome.Cancelled
+                    || x.Outcome == CourierOutcome.Refunded
+                    || x.Outcome == CourierOutcome.Returned),
+                Collected = g.Where(x => x.Outcome == CourierOutcome.Delivered)
                     .Sum(x => (decimal?)x.CodAmount) ?? 0m,
                 Fees = g.Sum(x => (decimal?)(x.DeliveryCharge + x.CodCharge)) ?? 0m
             })
@@ -142,28 +142,5 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
             r.Courier, r.Parcels, r.Delivered,
             r.Terminal == 0 ? 0 : r.Delivered * 100.0 / r.Terminal,
             r.Collected, r.Fees)).ToList();
-    }
-
-    /// <summary>Per-district breakdown for the period, ordered by parcel volume.</summary>
-    public async Task<IReadOnlyList<DistrictRowDto>> DistrictsAsync(
-        DateOnly from, DateOnly to, CancellationToken ct)
-    {
-        var rows = await InRange(from, to)
-            .GroupBy(c => c.District)
-            .Select(g => new
-            {
-                District = g.Key,
-                Parcels = g.Count(),
-                Delivered = g.Count(x => x.Outcome == ConsignmentOutcome.Delivered),
-                Returned = g.Count(x => x.Outcome == ConsignmentOutcome.Returned
-                    || x.Outcome == ConsignmentOutcome.Cancelled),
-                Fees = g.Sum(x => (decimal?)(x.DeliveryCharge + x.CodCharge)) ?? 0m
-            })
-            .OrderByDescending(x => x.Parcels)
-            .ToListAsync(ct);
-
-        return rows.Select(r => new DistrictRowDto(
-            r.District, r.Parcels, r.Delivered,
-            r.Parcels == 0 ? 0 : r.Delivered * 100.0 / r.Parcels, r.Fees)).ToList();
     }
 }

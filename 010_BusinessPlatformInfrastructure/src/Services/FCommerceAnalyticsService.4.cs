@@ -10,7 +10,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsService
 {
-    public async Task<IReadOnlyList<DistrictRowDto>> GetDistrictsAsync(DateOnly from, DateOnly to, CancellationToken ct)
+    public async Task<IReadOnlyList<DistrictRowDto>> DistrictsAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         // Missing or empty districts are pooled as "Unknown". Only the 100 districts with the most
         // parcels are kept.
@@ -23,8 +23,8 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
                 Delivered = g.Count(x => x.Outcome == CourierOutcome.Delivered),
                 Terminal = g.Count(x => x.Outcome == CourierOutcome.Delivered
                                      || x.Outcome == CourierOutcome.Returned
-                                     || x.Outcome == CourierOutcome.Refused
-                                     || x.Outcome == CourierOutcome.PartialDelivery),
+                                     || x.Outcome == CourierOutcome.Cancelled
+                                     || x.Outcome == CourierOutcome.Refunded),
                 Collected = g.Where(x => x.Outcome == CourierOutcome.Delivered).Sum(x => (decimal?)x.CodAmount) ?? 0m,
             })
             .OrderByDescending(x => x.Parcels)
@@ -37,7 +37,7 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
             r.Terminal == 0 ? 0d : r.Delivered * 100d / r.Terminal, r.Collected)).ToList();
     }
 
-    public async Task<ForecastDto> GetForecastAsync(CancellationToken ct)
+    public async Task<ForecastDto> ForecastAsync(CancellationToken ct)
     {
         // Load the delivered parcels once and group them by month in memory.
         var delivered = await _db.CourierConsignments.AsNoTracking()
@@ -61,7 +61,7 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
         if (history.Count > 12) history = history.TakeLast(12).ToList();
 
         var historyDto = history.Select(h => new ForecastMonthDto(
-            $"{h.Y}-{h.M:D2}", h.Cod, h.Delivered, null)).ToList();
+            $"{h.Y}-{h.M:D2}", h.Cod, h.Delivered)).ToList();
 
         var todayDhaka = FCommerceAnalyticsService.ToDhakaDate(DateTimeOffset.UtcNow);
         // Fit on completed months only — drop the current (partial) one when present

@@ -6,7 +6,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsService
 {
-    public async Task<IReadOnlyList<FunnelRowDto>> GetFunnelAsync(DateOnly from, DateOnly to, CancellationToken ct)
+    public async Task<IReadOnlyList<FunnelRowDto>> FunnelAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         // Grouping and counting run in the database, so only one count per outcome present comes
         // back.

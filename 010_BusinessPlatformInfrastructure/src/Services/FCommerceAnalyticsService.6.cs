@@ -11,7 +11,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsService
 {
-    public async Task<IReadOnlyList<InsightDto>> GetInsightsAsync(
+    public async Task<IReadOnlyList<InsightDto>> InsightsAsync(
         DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         // A reversed range is swapped rather than rejected, so callers may pass the dates in
@@ -65,22 +65,22 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
         // 3. One server-side pass: COD health + delivery slump + fee drag inputs.
         var m = await scoped.GroupBy(_ => 1).Select(g => new
         {
-            Delivered = g.Count(x => x.Outcome == ConsignmentOutcome.Delivered),
-            Terminal = g.Count(x => x.Outcome == ConsignmentOutcome.Delivered
-                                 || x.Outcome == ConsignmentOutcome.Cancelled
-                                 || x.Outcome == ConsignmentOutcome.Refused
-                                 || x.Outcome == ConsignmentOutcome.Returned),
-            LiveParcels = g.Count(x => x.Outcome == ConsignmentOutcome.RiderAccepted
-                                    || x.Outcome == ConsignmentOutcome.InHold
-                                    || x.Outcome == ConsignmentOutcome.OutForDelivery),
-            LiveCod = g.Where(x => x.Outcome == ConsignmentOutcome.RiderAccepted
-                                || x.Outcome == ConsignmentOutcome.InHold
-                                || x.Outcome == ConsignmentOutcome.OutForDelivery)
+            Delivered = g.Count(x => x.Outcome == CourierOutcome.Delivered),
+            Terminal = g.Count(x => x.Outcome == CourierOutcome.Delivered
+                                 || x.Outcome == CourierOutcome.Cancelled
+                                 || x.Outcome == CourierOutcome.Refunded
+                                 || x.Outcome == CourierOutcome.Returned),
+            LiveParcels = g.Count(x => x.Outcome == CourierOutcome.Pending
+                                    || x.Outcome == CourierOutcome.Processing
+                                    || x.Outcome == CourierOutcome.Shipped),
+            LiveCod = g.Where(x => x.Outcome == CourierOutcome.Pending
+                                || x.Outcome == CourierOutcome.Processing
+                                || x.Outcome == CourierOutcome.Shipped)
                        .Sum(x => (decimal?)x.CodAmount) ?? 0m,
-            Collected = g.Where(x => x.Outcome == ConsignmentOutcome.Delivered)
+            Collected = g.Where(x => x.Outcome == CourierOutcome.Delivered)
                          .Sum(x => (decimal?)x.CodAmount) ?? 0m,
             // fees recorded on delivered parcels
-            Fees = g.Where(x => x.Outcome == ConsignmentOutcome.Delivered)
+            Fees = g.Where(x => x.Outcome == CourierOutcome.Delivered)
                     .Sum(x => (decimal?)(x.DeliveryCharge + x.CodCharge)) ?? 0m,
         }).SingleOrDefaultAsync(ct);
 
@@ -107,9 +107,9 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
             var weekAgo = DateTimeOffset.UtcNow.AddDays(-7);
             // live (not terminal) AND ordered before weekAgo
             var stuck = await scoped
-                .CountAsync(c => (c.Outcome == ConsignmentOutcome.RiderAccepted
-                               || c.Outcome == ConsignmentOutcome.InHold
-                               || c.Outcome == ConsignmentOutcome.OutForDelivery)
+                .CountAsync(c => (c.Outcome == CourierOutcome.Pending
+                               || c.Outcome == CourierOutcome.Processing
+                               || c.Outcome == CourierOutcome.Shipped)
                               && (c.OrderedAt ?? c.CreatedAtUtc) < weekAgo, ct);
             // The stuck count comes from the same live set as LiveParcels, so it can never exceed
             // it.
@@ -192,14 +192,14 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
 
         // 7. Return-watch (period-bound: returns among finished parcels).
         var finished = await scoped
-            .CountAsync(c => c.Outcome == ConsignmentOutcome.Delivered
-                          || c.Outcome == ConsignmentOutcome.Cancelled
-                          || c.Outcome == ConsignmentOutcome.Refused
-                          || c.Outcome == ConsignmentOutcome.Returned, ct);
+            .CountAsync(c => c.Outcome == CourierOutcome.Delivered
+                          || c.Outcome == CourierOutcome.Cancelled
+                          || c.Outcome == CourierOutcome.Refunded
+                          || c.Outcome == CourierOutcome.Returned, ct);
         var returned = await scoped
-            .CountAsync(c => c.Outcome == ConsignmentOutcome.Returned, ct);
+            .CountAsync(c => c.Outcome == CourierOutcome.Returned, ct);
         // For example, 5 returned of 20 finished is 25% and triggers the card. Cancelled and
-        // refused parcels count as finished but not as returned.
+        // refunded parcels count as finished but not as returned.
         if (finished >= 20 && returned * 100d / finished >= 20)
             insights.Add(new InsightDto("return_watch", "warn", new Dictionary<string, string>
             {

@@ -16,7 +16,7 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
     /// counts need not sum to the number of buyers. Consignments without a normalized phone are
     /// never counted.
     /// </summary>
-    public async Task<IReadOnlyList<BuyerSegmentDto>> GetBuyerSegmentsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<BuyerSegmentDto>> SegmentsAsync(CancellationToken ct)
     {
         // Per-phone aggregates: parcel count, delivered, terminal, first/last.
         var agg = _db.CourierConsignments.AsNoTracking()
@@ -27,7 +27,7 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
                 Parcels = g.Count(),
                 Delivered = g.Count(x => x.Outcome == CourierOutcome.Delivered),
                 Terminal = g.Count(x => x.Outcome == CourierOutcome.Delivered || x.Outcome == CourierOutcome.Returned
-                     || x.Outcome == CourierOutcome.Refused || x.Outcome == CourierOutcome.DamagedLost),
+                     || x.Outcome == CourierOutcome.Cancelled || x.Outcome == CourierOutcome.Refunded),
                 First = g.Min(x => x.OrderedAt ?? x.CreatedAtUtc),
                 Last = g.Max(x => x.OrderedAt ?? x.CreatedAtUtc)
             });

@@ -12,7 +12,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsService
 {
-    public async Task<FCourierSummaryDto> GetSummaryAsync(
+    public async Task<FCourierSummaryDto> SummaryAsync(
         DateOnly from,
         DateOnly to,
         CancellationToken ct)
@@ -40,11 +40,11 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
                 Shipped     = g.Count(x => x.Outcome == CourierOutcome.Shipped),
                 Unknown     = g.Count(x => x.Outcome == CourierOutcome.Unknown),
                 Collected   = g.Where(x => x.Outcome == CourierOutcome.Delivered)
-                              .Sum(x => x.CodAmount) ?? 0m,
+                              .Sum(x => (decimal?)x.CodAmount) ?? 0m,
                 PendingCod  = g.Where(x => x.Outcome == CourierOutcome.Pending
                                         || x.Outcome == CourierOutcome.Processing
                                         || x.Outcome == CourierOutcome.Shipped)
-                              .Sum(x => x.CodAmount) ?? 0m,
+                              .Sum(x => (decimal?)x.CodAmount) ?? 0m,
                 Fees        = g.Where(x => x.Outcome == CourierOutcome.Delivered)
                               .Sum(x => (decimal?)(x.DeliveryCharge + x.CodCharge)) ?? 0m,
             })
@@ -105,18 +105,18 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
             To:                 to,
             Parcels:            counts?.Parcels ?? 0,
             Delivered:          delivered,
-            Pending:            pending,
+            InTransit:          pending,
             Returned:           returned,
             Cancelled:          cancelled,
             Refunded:           refunded,
             Unknown:            counts?.Unknown ?? 0,
-            DeliveryRatePct:    deliveryRatePct,
-            ReturnRatePct:      returnRatePct,
-            Revenue:            counts?.Collected ?? 0m,
-            PendingRevenue:     counts?.PendingCod ?? 0m,
-            AvgCodPerDelivery:  avgCodPerDelivery,
-            Fees:               counts?.Fees ?? 0m,
-            Customers:          uniqueCustomers,
-            RepeatCustomers:    repeatCustomers);
+            DeliveryRate:       deliveryRatePct,
+            ReturnRate:         returnRatePct,
+            CodCollected:       counts?.Collected ?? 0m,
+            CodPending:         counts?.PendingCod ?? 0m,
+            AvgParcelValue:     avgCodPerDelivery,
+            TotalFees:          counts?.Fees ?? 0m,
+            Buyers:             uniqueCustomers,
+            RepeatBuyers:       repeatCustomers);
     }
 }

@@ -7,7 +7,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsService
 {
-    public async Task<TimingDto> GetTimingAsync(DateOnly from, DateOnly to, CancellationToken ct)
+    public async Task<TimingDto> TimingAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         // Reversed bounds are swapped so callers may pass the dates in either order.
         if (to < from) { var t = to; to = from; from = t; }
@@ -49,7 +49,7 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
             d.ToString(),
             dowParcels[d],
             dowDelivered[d],
-            (decimal)dowDelivered[d] / Math.Max(1, dowParcels[d])
+            (double)dowParcels[d] / total
         )).ToList();
 
         var peakHour = 0;

@@ -76,7 +76,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
         // The "open" filter also takes shipped letters, because both still accept margin, bills
         // and retirements.
         if (page.IsFilter("open"))
-            query = query.Where(x => x.lc.Status == LcStatus.Open || x.lc.Status == LcStatus.Shipped);
+            query = query.Where(x => x.lc.Status == LcStatus.Opened || x.lc.Status == LcStatus.Shipped);
 
         // Every search pattern must match the number or the supplier name. A backslash escapes
         // wildcard characters in the pattern.
@@ -112,7 +112,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
         // does not grow with the whole list.
         var retired = (await _db.LetterOfCreditSteps.AsNoTracking()
             .Where(t => ids.Contains(t.LetterOfCreditId)
-                     && t.Kind == LcStepKind.Retirement && !t.IsCancelled)
+                     && t.Kind == LcStepKind.Retire && !t.IsCancelled)
             .GroupBy(t => t.LetterOfCreditId)
             .Select(g => new { g.Key, Fc = g.Sum(t => t.ForeignAmount ?? 0m) })
             .ToListAsync(ct))
@@ -174,11 +174,11 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
         // A cancelled step is a step that never happened; it stays in the timeline but doesn't earn or cost
         // anything, and it doesn't count towards the money in and out.
         var live = lc.Steps.Where(s => !s.IsCancelled).ToList();
-        var retired = live.Where(s => s.Kind == LcStepKind.Retirement).Sum(s => s.ForeignAmount ?? 0m);
+        var retired = live.Where(s => s.Kind == LcStepKind.Retire).Sum(s => s.ForeignAmount ?? 0m);
 
-        var opened = lc.Status is LcStatus.Open or LcStatus.Shipped;
-        var canMargin = opened && live.All(s => s.Kind != LcStepKind.MarginPayment);
-        var hasRetirement = live.Any(s => s.Kind == LcStepKind.Retirement);
+        var opened = lc.Status is LcStatus.Opened or LcStatus.Shipped;
+        var canMargin = opened && live.All(s => s.Kind != LcStepKind.Margin);
+        var hasRetirement = live.Any(s => s.Kind == LcStepKind.Retire);
 
         // Cancelled steps stay in the list in date order so the timeline is complete. The last
         // flag says whether the step can still be cancelled. A margin payment can't be while a
@@ -190,7 +190,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
                 s.PurchaseId, s.PurchaseId is { } b ? billNumbers.GetValueOrDefault(b) : null, s.PaymentId,
                 s.MarginUsed, s.Note, s.IsCancelled,
                 !s.IsCancelled && lc.Status is not LcStatus.Cancelled
-                 && !(s.Kind == LcStepKind.MarginPayment && hasRetirement)))
+                 && !(s.Kind == LcStepKind.Margin && hasRetirement)))
             .ToList();
 
         return new LcDto(
@@ -198,7 +198,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
             lc.Currency, lc.AmountFc, lc.MarginPercent, lc.OpenedOn, lc.ExpiryOn,
             lc.Status, lc.ShippedOn, lc.RetiredOn, lc.MarginHeld, lc.Notes,
             retired, lc.CreatedAtUtc, steps, billDtos,
-            CanStillBeCancelled: lc.Status == LcStatus.Open,
+            CanCancel: lc.Status == LcStatus.Opened,
             CanPayMargin: canMargin && canMargin && lc.MarginPercent > 0,
             CanRetire: opened && billDtos.Any(b => b.Status != DocumentStatus.Cancelled && b.ForeignOpen > 0.005m),
             CanCancel: lc.Status != LcStatus.Cancelled,
@@ -209,6 +209,63 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
 
     public Task<Result<LcDto>> OpenAsync(OpenLc input, CancellationToken ct) =>
         UnitOfWork.InTransactionAsync(_db, token => OpenCoreAsync(input, token), ct);
+
+    private async Task<Result<LcDto>> OpenCoreAsync(OpenLc input, CancellationToken ct)
+    {
+        if (!await OnAsync(ct)) return Off;
+        if (input.ClientRef is { } key)
+        {
+            await UnitOfWork.LockDocumentAsync(_db, "client-ref", key, ct);
+            var again = await _db.LettersOfCredit.AsNoTracking().Include(l => l.Steps).FirstOrDefaultAsync(l => l.ClientRef == key, ct);
+            if (again is not null) return Result.Success(await ToDtoAsync(again, ct));
+        }
+
+        var number = input.Number?.Trim();
+        if (string.IsNullOrEmpty(number) || number.Length > 50) return Error.Validation("Enter the LC number the bank gave (up to 50 characters).");
+        var currency = input.Currency?.Trim().ToUpperInvariant();
+        if (currency is not { Length: 3 }) return Error.Validation("Enter the LC's currency as a 3-letter code, e.g. USD.");
+        if (input.AmountFc <= 0) return Error.Validation("The LC amount must be more than zero.");
+        if (input.MarginPercent is < 0 or > 100) return Error.Validation("The margin must be from 0% to 100%.");
+        if (input.ExpiryOn is { } e && e < input.OpenedOn) return Error.Validation("The LC can't expire before it was opened.");
+        var (notes, noteError) = Clip(input.Notes);
+        if (noteError is { } error) return error;
+
+        var bank = await _db.FinancialAccounts.AsNoTracking().FirstOrDefaultAsync(a => a.Id == input.BankAccountId, ct);
+        if (bank is null || bank.Type != FinancialAccountType.Bank) return Error.Validation("Pick the bank account the LC is opened through.");
+        var supplier = await _db.Parties.AsNoTracking().FirstOrDefaultAsync(p => p.Id == input.SupplierId, ct);
+        if (supplier is null || supplier.Kind == PartyKind.Customer) return Error.Validation("Pick the supplier the LC pays.");
+        if (await _db.LettersOfCredit.AnyAsync(l => l.Number == number, ct))
+            return Error.Conflict($"LC {number} is already recorded.");
+        var branch = await _branch.PostThroughAccountAsync(bank.Id, ct);
+        if (branch.IsFailure) return branch.Error;
+
+        var lc = new LetterOfCredit
+        {
+            Number = number,
+            BankAccountId = bank.Id,
+            SupplierId = supplier.Id,
+            BranchId = branch.Value,
+            Currency = currency,
+            AmountFc = input.AmountFc,
+            MarginPercent = input.MarginPercent,
+            OpenedOn = input.OpenedOn,
+            ExpiryOn = input.ExpiryOn,
+            Notes = notes,
+            ClientRef = input.ClientRef,
+            Status = LcStatus.Opened,
+        };
+        _db.LettersOfCredit.Add(lc);
+        await _db.SaveChangesAsync(ct);
+        return Result.Success(await ToDtoAsync(lc, ct));
+    }
+
+    /// <summary>Saves a step with its letter, refusing when someone else changed the letter meanwhile.</summary>
+    private async Task<Result<LcDto>> SaveAsync(LetterOfCredit lc, LetterOfCreditStep step, CancellationToken ct)
+    {
+        var saved = await ConcurrencySafeSave.SaveGuardedAsync(_db,
+            $"LC {lc.Number} was changed by someone else while {step.Number} was being recorded, so nothing was saved. Reload it and try again.", ct);
+        return saved.IsFailure ? saved.Error : Result.Success(await ToDtoAsync(lc, ct));
+    }
 
     /// <summary>Only the expiry date and the notes of a letter can be changed, and not once it is cancelled.</summary>
     public Task<Result<LcDto>> UpdateAsync(Guid id, UpdateLc input, CancellationToken ct) =>
@@ -248,7 +305,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
 
             // Only an open letter can be marked shipped. Shipping twice, or after payment or
             // cancellation, is refused.
-            if (lc.Status != LcStatus.Open)
+            if (lc.Status != LcStatus.Opened)
                 return Error.Conflict($"LC {lc.Number} is {lc.Status.ToString().ToLowerInvariant()}, not waiting for shipment.");
 
             lc.Status = LcStatus.Shipped;
@@ -288,11 +345,11 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
         if (await Replay(lc, input.ClientRef, ct) is { } replayed)
             return replayed;
 
-        if (lc.Status is not (LcStatus.Open or LcStatus.Shipped))
+        if (lc.Status is not (LcStatus.Opened or LcStatus.Shipped))
             return Error.Conflict($"LC {lc.Number} is {lc.Status.ToString().ToLowerInvariant()}.");
         // Only one live margin payment is allowed at a time. Paying again needs the earlier one
         // cancelled first.
-        if (lc.Steps.Any(s => s.Kind == LcStepKind.MarginPayment && !s.IsCancelled))
+        if (lc.Steps.Any(s => s.Kind == LcStepKind.Margin && !s.IsCancelled))
             return Error.Conflict(
                 $"The margin of LC {lc.Number} is already paid. Cancel that step first to pay it again.");
         if (input.Date < lc.OpenedOn)
@@ -323,7 +380,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
         var step = new LetterOfCreditStep
         {
             LetterOfCreditId = lc.Id,
-            Kind = LcStepKind.MarginPayment,
+            Kind = LcStepKind.Margin,
             Date = input.Date,
             Amount = margin,
             ExchangeRate = rate,
@@ -388,7 +445,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
         if (await Replay(lc, input.ClientRef, ct) is { } replayed)
             return replayed;
 
-        if (lc.Status is not (LcStatus.Open or LcStatus.Shipped))
+        if (lc.Status is not (LcStatus.Opened or LcStatus.Shipped))
             return Error.Conflict($"LC {lc.Number} is {lc.Status.ToString().ToLowerInvariant()}.");
         if (input.Date < lc.OpenedOn)
             return Error.Validation(
@@ -409,7 +466,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
         // shipment's share of it.
         var settles = bills.All(b => b.ForeignOpen - (b.Id == bill.Id ? fc : 0m) <= 0.005m);
 
-        var marginPaid = lc.Steps.Where(s => s.Kind == LcStepKind.MarginPayment && !s.IsCancelled)
+        var marginPaid = lc.Steps.Where(s => s.Kind == LcStepKind.Margin && !s.IsCancelled)
             .Sum(s => s.Amount);
         // On the last retirement the whole remaining margin is released. Otherwise the release is
         // this payment's share of the margin paid, rounded to two places and never more than is
@@ -432,8 +489,8 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
             // A loan must be an active liability that is not a trade or VAT control account, so
             // retirement can't be booked against receivables, payables or tax.
             if (loan.Type != AccountType.Liability
-                || loan.ControlType is ControlAccountType.TradeReceivable or ControlAccountType.TradePayable
-                                       or ControlAccountType.CustomerVat or ControlAccountType.SupplierVat)
+                || loan.ControlType is ControlAccountType.AccountsReceivable or ControlAccountType.AccountsPayable
+                                       or ControlAccountType.OutputTax or ControlAccountType.InputTax)
                 return Error.Validation($"'{loan.Name}' is not a loan or liability account that can finance an LC.");
             loanId = loan.Id;
         }
@@ -442,7 +499,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
         // drive them, and the payment service also checks the rate against the band.
         var paid = await _payments.CreateForLcRetirementAsync(
             new CreatePayment(
-                PaymentDirection.Out, lc.BankAccountId, PaymentMethod.BankTransfer, input.Date, 0m,
+                PaymentDirection.Out, lc.BankAccountId, PaymentMethod.Bank, input.Date, 0m,
                 PartyId: lc.SupplierId,
                 Reference: $"LC {lc.Number}",
                 Note: note ?? $"LC {lc.Number} retired",
@@ -466,7 +523,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
         var step = new LetterOfCreditStep
         {
             LetterOfCreditId = lc.Id,
-            Kind = LcStepKind.Retirement,
+            Kind = LcStepKind.Retire,
             Date = input.Date,
             Amount = goods,
             ForeignAmount = fc,
@@ -490,10 +547,10 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
         // done; otherwise it's the current shipment that's closed out.
         if (settles)
         {
-            lc.Status = LcStatus.Paid;
+            lc.Status = LcStatus.Retired;
             lc.RetiredOn = input.Date;
         }
-        else if (lc.Status == LcStatus.Open)
+        else if (lc.Status == LcStatus.Opened)
         {
             // A supplier who's handed over goods without the margin leaving for the bank has still shipped.
             lc.Status = LcStatus.Shipped;
@@ -554,7 +611,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
         account.Value.CurrentBalance -= amount;
         // The expense account is created on first use if it doesn't exist yet.
         var charges = await _journal.EnsureAccountByCodeAsync(
-            "6700", "Bank Charges", AccountType.Expense, ct: ct);
+            "6700", "Bank Charges", AccountType.Expense, NormalBalance.Debit, ControlAccountType.None, ct);
         // A charge is an expense paid from the bank account. Unlike a margin, nothing comes back
         // when the letter is retired.
         var posted = await _journal.PostAsync(
@@ -592,8 +649,8 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
 
         // The bank can't be unpaid, and the margin it's holding can't come back, once it's paid out against
         // the supplier. Cancel the retirement first.
-        if (step.Kind == LcStepKind.MarginPayment
-            && lc.Steps.Any(s => s.Kind == LcStepKind.Retirement && !s.IsCancelled))
+        if (step.Kind == LcStepKind.Margin
+            && lc.Steps.Any(s => s.Kind == LcStepKind.Retire && !s.IsCancelled))
             return Error.Conflict("The bank has already paid the supplier under this LC, so its margin " +
                                   "can't be cancelled. Cancel the retirement first.");
 
@@ -625,12 +682,12 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
             if (b.IsFailure) return b.Error;
             var lc = b.Value;
 
-            if (lc.Status is not (LcStatus.Open or LcStatus.Shipped))
+            if (lc.Status is not (LcStatus.Opened or LcStatus.Shipped))
                 return Error.Conflict($"LC {lc.Number} is {lc.Status.ToString().ToLowerInvariant()}, " +
                                       "so it can't be cancelled.");
             // A live retirement blocks cancelling the letter because its payment has already left
             // the bank.
-            if (lc.Steps.Any(s => s.Kind == LcStepKind.Retirement && !s.IsCancelled))
+            if (lc.Steps.Any(s => s.Kind == LcStepKind.Retire && !s.IsCancelled))
                 return Error.Conflict("The bank has already paid the supplier under this LC. " +
                                       "Cancel the retirement first.");
 
@@ -641,7 +698,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
             // Undone inside this transaction, so a failed journal reversal leaves the whole letter — bills,
             // margin, account balance — exactly as it was.
             foreach (var margin in lc.Steps
-                .Where(s => s.Kind == LcStepKind.MarginPayment && !s.IsCancelled).ToList())
+                .Where(s => s.Kind == LcStepKind.Margin && !s.IsCancelled).ToList())
             {
                 if (await ChangeWindow.CheckAsync(_db, margin.Date, margin.CreatedAtUtc,
                         $"LC step {margin.Number}", "cancelled", token) is { } unlocked2)
@@ -680,7 +737,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
     {
         var why = "Cancelled " + step.Number + (reason is null ? "" : " — " + reason);
 
-        if (step.Kind == LcStepKind.Retirement)
+        if (step.Kind == LcStepKind.Retire)
         {
             // Cancelling it puts its payment through the same checks — the bill it paid off is restored and its
             // own journal reversed — then the margin that paid for it comes back.
@@ -694,7 +751,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
             // The margin this retirement used goes back to being held, and a paid letter reopens
             // as shipped. The payment cancellation above has already restored the bill.
             lc.MarginHeld += step.MarginUsed;
-            if (lc.Status == LcStatus.Paid)
+            if (lc.Status == LcStatus.Retired)
             {
                 lc.Status = LcStatus.Shipped;
                 lc.RetiredOn = null;
@@ -706,7 +763,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
                 _db, _branch, lc.BankAccountId, ct);
             if (account.IsFailure) return Result.Failure(account.Error);
 
-            var prefix = step.Kind == LcStepKind.MarginPayment ? "LC margin " : "LC charge ";
+            var prefix = step.Kind == LcStepKind.Margin ? "LC margin " : "LC charge ";
 
             var today = (await BusinessClock.TodayAsync(_db, ct)).Item1;
             // The reversal date comes from the books lock. A step dated in a closed period may be
@@ -719,7 +776,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
             // Margin and charge steps both took their amount out of the letter's bank account, so
             // undoing either puts the same amount back.
             account.Value.CurrentBalance += step.Amount;
-            if (step.Kind == LcStepKind.MarginPayment)
+            if (step.Kind == LcStepKind.Margin)
                 lc.MarginHeld = Math.Max(0m, lc.MarginHeld - step.Amount);
         }
 
@@ -741,7 +798,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
             if (b.IsFailure) return b.Error;
             var lc = b.Value;
 
-            if (lc.Status is not (LcStatus.Open or LcStatus.Shipped))
+            if (lc.Status is not (LcStatus.Opened or LcStatus.Shipped))
                 return Error.Conflict($"LC {lc.Number} is {lc.Status.ToString().ToLowerInvariant()}; " +
                                       "no more bills can go under it.");
 
@@ -780,7 +837,7 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
             if (bill is null) return Error.NotFound("That bill is not under this LC.");
             // A bill paid by a live retirement stays linked until that retirement is cancelled, so
             // the step's bill reference keeps pointing under this letter.
-            if (lc.Steps.Any(s => s.PurchaseId == bill.Id && s.Kind == LcStepKind.Retirement && !s.IsCancelled))
+            if (lc.Steps.Any(s => s.PurchaseId == bill.Id && s.Kind == LcStepKind.Retire && !s.IsCancelled))
                 return Error.Conflict(
                     $"The bank has already paid bill {bill.Number} under this LC. Cancel that retirement first.");
 

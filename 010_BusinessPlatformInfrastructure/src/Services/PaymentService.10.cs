@@ -18,7 +18,7 @@ public sealed partial class PaymentService : IPaymentService
     /// same two directions, always, and the linked invoice — when there is one
     /// — is corrected by the invoice rather than by the payment.
     /// </summary>
-    public async Task<Result<PaymentDto>> CorrectAsync(Guid id, CorrectPayment input, CancellationToken ct)
+    private async Task<Result<PaymentDto>> CorrectCoreAsync(Guid id, CorrectPayment? input, CancellationToken ct)
     {
         var body = input?.Payment;
         if (body is null) return Error.Validation("Send the corrected voucher.");
@@ -58,7 +58,7 @@ public sealed partial class PaymentService : IPaymentService
         var denied = await _branch.GuardDocumentAsync(original.BranchId, ct);
         if (denied is not null) return denied.Value;
 
-        var noun = original.Direction == PaymentDirection.Collection ? "receipt" : "payment";
+        var noun = original.Direction == PaymentDirection.In ? "receipt" : "payment";
         // Keyed by the correction's own reference rather than by the
         // replacement-points-here link.
         //

@@ -1,6 +1,7 @@
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Application.Sales;
+using BusinessPlatform.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -13,7 +14,7 @@ public sealed partial class PaymentService : IPaymentService
     /// </summary>
     public async Task<IReadOnlyList<FinancialAccountDto>> GetFinancialAccountsAsync(CancellationToken ct)
     {
-        BranchAccess access = await _branch.GetAsync(ct);
+        var access = await _branch.GetAsync(ct);
         Guid? branchId = access.FilterBranchId;
         bool van = access.IsVanSeller;
         // Guid.Empty stands in when there is no van, so a van seller with no cash account assigned
@@ -31,16 +32,17 @@ public sealed partial class PaymentService : IPaymentService
 
         // Il drawer del POS vede SOLO i cassetti di pagamento ammessi: mai casse, banche
         // né il cassetto di un altro venditore o dell'Owner.
-        return access.Drawers is null
+        return access.Drawers is not { } drawers || drawers.IsOwner
             ? items
-            : items.Where(a => access.Drawers.Contains(a.Type)).OrderByDescending(a => a.IsDefault)
-                .ThenBy(a => a.Name).ToList();
+            : items.Where(a => !drawers.Others.Contains(a.Id)
+                    && (!(drawers.Locked && a.Type == FinancialAccountType.Cash) || a.Id == drawers.Own))
+                .OrderByDescending(a => a.IsDefault).ThenBy(a => a.Name).ToList();
     }
 
     /// <summary>
     /// Returns null both when no payment id is given and when no payment with that id exists.
     /// </summary>
-    private async Task<DocumentLink?> GetPaymentLinkAsync(Guid? paymentId, CancellationToken ct)
+    private async Task<DocumentLink?> LinkAsync(Guid? paymentId, CancellationToken ct)
     {
         if (paymentId is not { } linked) return null;
         return await _db.Payments.AsNoTracking()

@@ -3,6 +3,7 @@ using System.Linq.Expressions;
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Finance;
+using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Enums;
@@ -15,12 +16,15 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PaymentService : IPaymentService
 {
+    public Task<PagedResult<PaymentDto>> ListAsync(PageRequest page, PaymentDirection? direction, CancellationToken ct) =>
+        SearchAsync(page, direction, null, ct);
+
     public async Task<PagedResult<PaymentDto>> SearchAsync(PageRequest page, PaymentDirection? direction = null, Guid? cashAccountId = null, CancellationToken ct = default)
     {
         var branch = await _branch.GetAsync(ct);
         var vs = branch.Van;
 
-        var q = _db.Payments.AsNoTracking().Where(p => branch.FilterBranchId is null || p.BranchId == branch.FilterBranchId);
+        var q = _db.Payments.AsNoTracking().Where(p => branch.FilterBranchId == null || p.BranchId == branch.FilterBranchId);
         // A van seller with no cash account filters on the empty Guid, so he sees no payments
         // rather than every payment in the branch.
         if (vs is not null) { var accId = vs.CashAccountId ?? Guid.Empty; q = q.Where(p => p.FinancialAccountId == accId); }
@@ -62,7 +66,9 @@ public sealed partial class PaymentService : IPaymentService
         // Party names and replacement links are looked up for the current page only, after it has
         // been loaded.
         var names = await ResolvePartyNamesAsync(items.Select(r => (Guid?)r.PartyId), ct);
-        var links = await DocumentLinks.ForPaymentsAsync(_db, items.SelectMany(r => new[] { r.ReplacesPaymentId, r.ReplacedByPaymentId }), ct);
+        var links = new Dictionary<Guid, DocumentLink>();
+        foreach (var linked in items.SelectMany(r => new[] { r.ReplacesPaymentId, r.ReplacedByPaymentId }).OfType<Guid>().Distinct())
+            if (await LinkAsync(linked, ct) is { } link) links[linked] = link;
         return new PagedResult<PaymentDto>(items.Select(r => r.Payment(names, links)).ToList(), total, page.NormalizedPage, page.NormalizedSize);
     }
 
@@ -70,5 +76,12 @@ public sealed partial class PaymentService : IPaymentService
         Guid Id, string Number, PaymentDirection Direction, Guid? PartyId, Guid FinancialAccountId, PaymentMethod Method, DateOnly Date, decimal Amount,
         decimal AllocatedAmount, string? Reference, DateTimeOffset CreatedAtUtc, string? AccountName,
         DocumentStatus Status, Guid? ReplacesPaymentId, Guid? ReplacedByPaymentId,
-        string? ChequeNo, string? ChequeBank, DateOnly? ChequeDate, ChequeStatus? ChequeStatus);
+        string? ChequeNo, string? ChequeBank, DateOnly? ChequeDate, ChequeStatus? ChequeStatus)
+    {
+        public PaymentDto Payment(IReadOnlyDictionary<Guid, string> names, IReadOnlyDictionary<Guid, DocumentLink> links) => new(
+            Id, Number, Direction, PartyId, FinancialAccountId, Method, Date, Amount, AllocatedAmount, Reference, CreatedAtUtc,
+            PartyId is { } p ? names.GetValueOrDefault(p) : null, AccountName, Status,
+            ReplacesPaymentId is { } r ? links.GetValueOrDefault(r) : null, ReplacedByPaymentId is { } b ? links.GetValueOrDefault(b) : null,
+            ChequeNo, ChequeBank, ChequeDate, ChequeStatus);
+    }
 }

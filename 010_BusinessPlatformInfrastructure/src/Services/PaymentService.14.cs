@@ -16,7 +16,7 @@ public sealed partial class PaymentService : IPaymentService
     /// Lists cheques of one status, scoped to the caller's branch when one is set, optionally
     /// narrowed to a party. Returns one page plus the total count before paging.
     /// </summary>
-    public async Task<PagedResult<ChequeDto>> GetChequesAsync(PageRequest page, Guid? partyId, CancellationToken ct)
+    public async Task<PagedResult<ChequeDto>> ListChequesAsync(PageRequest page, Guid? partyId, CancellationToken ct)
     {
         var access = await _branch.GetAsync(ct);
         var branch = access.FilterBranchId;
@@ -85,7 +85,7 @@ public sealed partial class PaymentService : IPaymentService
             {
                 h.p.Id, h.p.Number, h.p.Direction, h.p.PartyId, h.p.FinancialAccountId, AccountName = fa != null ? fa.Name : null,
                 h.p.Amount, h.p.Date, h.p.ChequeNo, h.p.ChequeBank, h.p.ChequeDate, h.p.ChequeSettledOn,
-                h.p.Status, h.p.ChequeBounceCharge,
+                h.p.Status, h.p.ChequeBounceCharge, h.p.ChequeStatus,
             })
             .ToListAsync(ct);
 
@@ -94,7 +94,8 @@ public sealed partial class PaymentService : IPaymentService
         var dtos = rows.Select(r => new ChequeDto(
             r.Id, r.Number, r.Direction,
             r.PartyId, r.PartyId == null ? null : names.GetValueOrDefault(r.PartyId!.Value),
-            r.AccountName, r.Amount, r.Date, r.ChequeNo, r.ChequeBank, r.ChequeDate, r.ChequeSettledOn,
+            r.FinancialAccountId, r.AccountName, r.Amount, r.Date, r.ChequeNo, r.ChequeBank, r.ChequeDate ?? r.Date,
+            r.ChequeStatus ?? ChequeStatus.Pending, r.ChequeSettledOn, (r.ChequeDate ?? r.Date).DayNumber - today.DayNumber,
             r.Status, r.ChequeBounceCharge)).ToList();
         return new PagedResult<ChequeDto>(dtos, total, page.NormalizedPage, page.NormalizedSize);
     }

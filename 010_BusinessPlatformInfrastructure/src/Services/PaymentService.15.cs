@@ -48,7 +48,7 @@ public sealed partial class PaymentService : IPaymentService
 
         // The Payment leg is the source account and the other leg the destination, whichever leg
         // the edit was opened from.
-        var (from, to) = p.Direction == PaymentDirection.Payment
+        var (from, to) = p.Direction == PaymentDirection.Out
             ? (p.FinancialAccountId, twin.FinancialAccountId)
             : (twin.FinancialAccountId, p.FinancialAccountId);
 
@@ -59,7 +59,7 @@ public sealed partial class PaymentService : IPaymentService
 
         // A missing account name yields just "Transfer to " or "Transfer from " with nothing after
         // it.
-        var counter = p.Direction == PaymentDirection.Payment
+        var counter = p.Direction == PaymentDirection.Out
             ? "Transfer to " + names.GetValueOrDefault(to)
             : "Transfer from " + names.GetValueOrDefault(from);
 

@@ -12,7 +12,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class PaymentService : IPaymentService
 {
   /// <summary>Batch-load party names (tenant-scoped, no N+1).</summary>
-  private async Task<Dictionary<Guid, string>> PartyNamesAsync(
+  private async Task<Dictionary<Guid, string>> ResolvePartyNamesAsync(
       IEnumerable<Guid?> partyIds, CancellationToken ct)
   {
     var ids = partyIds.Where(x => x.HasValue).Select(x => x!.Value).Distinct().ToList();
@@ -30,7 +30,7 @@ public sealed partial class PaymentService : IPaymentService
   /// Payment count and inbound / outbound totals visible to the current user
   /// (branch filter; a van seller sees only the van's cash account).
   /// </summary>
-  public async Task<PaymentSummaryDto> GetSummaryAsync(CancellationToken ct = default)
+  public async Task<PaymentSummaryDto> SummaryAsync(CancellationToken ct)
   {
     var access = await _branch.GetAsync(ct);
     var branch = access.FilterBranchId;
@@ -42,14 +42,14 @@ public sealed partial class PaymentService : IPaymentService
     var rows = await _db.Payments.AsNoTracking()
         .Where(bx => branch == null || bx.BranchId == branch)
         .Where(p => !van || p.FinancialAccountId == vanCash)
-        .Where(p => p.Status != PaymentStatus.Voided)
+        .Where(p => p.Status != DocumentStatus.Voided)
         .GroupBy(p => p.Direction)
         .Select(g => new { Direction = g.Key, Amount = g.Sum(x => x.Amount), Count = g.Count() })
         .ToListAsync(ct);
 
     // A direction with no payments has no group, so its total sums to zero rather than failing.
-    var inbound = rows.Where(g => g.Direction == PaymentDirection.Inbound).Sum(g => g.Amount);
-    var outbound = rows.Where(g => g.Direction == PaymentDirection.Outbound).Sum(g => g.Amount);
+    var inbound = rows.Where(g => g.Direction == PaymentDirection.In).Sum(g => g.Amount);
+    var outbound = rows.Where(g => g.Direction == PaymentDirection.Out).Sum(g => g.Amount);
     // The count covers every direction returned, including any besides inbound and outbound.
     return new PaymentSummaryDto(rows.Sum(g => g.Count), inbound, outbound);
   }

@@ -28,7 +28,10 @@ public sealed partial class PaymentService : IPaymentService
         _capital = capital;
     }
 
-    public async Task<IReadOnlyList<FinancialAccountDto>> ListAccountsAsync(CancellationToken ct)
+    public Task<IReadOnlyList<FinancialAccountDto>> ListAccountsAsync(CancellationToken ct)
+        => GetFinancialAccountsAsync(ct);
+
+    private async Task<IReadOnlyList<FinancialAccountDto>> AllAccountsAsync(CancellationToken ct)
         => await _db.FinancialAccounts.AsNoTracking()
             .Select(a => new FinancialAccountDto(a.Id, a.Name, a.Type, a.AccountNumber,
                 a.CurrentBalance, a.IsDefault, a.IsActive, a.BranchId, a.Provider, a.IsAgent))
@@ -69,7 +72,7 @@ public sealed partial class PaymentService : IPaymentService
             IsDefault = input.IsDefault, IsActive = true,
             Provider = CleanProvider(input.Provider),
             // A mobile-finance wallet is always an agent account.
-            IsAgent = input.Type == FinancialAccountType.MobileFinance || input.IsAgent == true,
+            IsAgent = input.Type == FinancialAccountType.MobileWallet || input.IsAgent == true,
         };
         _db.FinancialAccounts.Add(account);
 
@@ -88,7 +91,7 @@ public sealed partial class PaymentService : IPaymentService
             var lines = input.OpeningBalance > 0m
                 ? new List<JournalLineInput> { new(ledger.Id, amt, 0m, null, "Opening balance"), new(equity, 0m, amt, null, "Opening balance") }
                 : new List<JournalLineInput> { new(equity, amt, 0m, null, "Opening balance"), new(ledger.Id, 0m, amt, null, "Opening balance") };
-            var posted = await _journal.PostAsync((await BusinessClock.TodayAsync(_db, ct)).Item1, JournalSource.OpeningBalance, null, account.Id, "Opening balance — " + name, lines, ct);
+            var posted = await _journal.PostAsync((await BusinessClock.TodayAsync(_db, ct)).Item1, JournalSource.Opening, null, account.Id, "Opening balance — " + name, lines, ct);
             // Returning here skips SaveChanges, so the account and its ledger entry are not stored
             // when the posting fails.
             if (posted.IsFailure) return posted.Error!;

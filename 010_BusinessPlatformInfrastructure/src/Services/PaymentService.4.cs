@@ -32,13 +32,13 @@ public sealed partial class PaymentService : IPaymentService
         var note = payment.Note ?? "";
         var number = payment.Reference;
         var order = await _db.Appointments.AsNoTracking()
-            .Where(a => a.Status != DocumentStatus.Cancelled && a.Status != DocumentStatus.Converted
+            .Where(a => a.Status != AppointmentStatus.Cancelled && a.Status != AppointmentStatus.Completed
                         && (a.AdvancePaymentId == payment.Id || (number != null && a.Number == number && note.StartsWith("Advance for order "))))
             .OrderBy(a => a.Number).Select(a => a.Number).FirstOrDefaultAsync(ct);
         if (order != null) return $"order {order}";
         // Orders are checked before bookings, so when both match, the order is the one reported.
         var booking = await _db.Bookings.AsNoTracking()
-            .Where(b => b.Status != DocumentStatus.Cancelled && b.Status != DocumentStatus.Converted
+            .Where(b => b.Status != BookingStatus.Cancelled && b.Status != BookingStatus.CheckedOut
                         && (b.AdvancePaymentId == payment.Id || (number != null && b.Number == number && note.StartsWith("Advance for booking "))))
             .OrderBy(b => b.Number).Select(b => b.Number).FirstOrDefaultAsync(ct);
         return booking == null ? null : $"booking {booking}";
@@ -86,7 +86,7 @@ public sealed partial class PaymentService : IPaymentService
         // The Cash Short & Over ledger is created on first use, so the counter ledger always
         // exists before posting.
         var shortOver = await _journal.EnsureAccountByCodeAsync(
-            ShortOverCode, "Cash Short & Over", AccountType.Expense, NormalBalance.Debit, ControlAccountType.CashShortOver, ct);
+            ShortOverCode, "Cash Short & Over", AccountType.Expense, NormalBalance.Debit, ControlAccountType.None, ct);
         var staged = new List<Payment>();
         // The staged list is how the new Payment's id gets back out; StageAdjustmentAsync adds to
         // it right after staging, so staged[0] exists whenever the result is a success.
@@ -149,7 +149,7 @@ public sealed partial class PaymentService : IPaymentService
         // swapping these lines would pass the already-reduced balance as the "before" figure.
         account.CurrentBalance += isIn ? amount : -amount;
 
-        var counter = counterLedgerId ?? await _journal.ResolveControlAccountAsync(ControlAccountType.BalanceAdjustment, ct);
+        var counter = counterLedgerId ?? await _journal.ResolveControlAccountAsync(ControlAccountType.OpeningBalanceEquity, ct);
         // A receipt debits the account's ledger and credits the counter ledger; a payment out
         // reverses the sides. Both lines carry the same amount, so the entry balances before any
         // commission lines are added.
@@ -169,7 +169,7 @@ public sealed partial class PaymentService : IPaymentService
         if (released > 0)
             lines.AddRange(await DeferredRechargeCommission.LinesAsync(_journal, released, ct));
 
-        var posted = await _journal.PostAsync(date, JournalSource.Payment, null, null,
+        var posted = await _journal.PostAsync(date, JournalSource.Manual, null, null,
             $"{reference} {payment.Number}", lines, ct);
         return posted.IsFailure ? Result.Failure(posted.Error) : Result.Success();
     }
@@ -180,7 +180,7 @@ public sealed partial class PaymentService : IPaymentService
     private static PaymentMethod MethodFor(FinancialAccountType type) => type switch
     {
         FinancialAccountType.Bank => PaymentMethod.Bank,
-        FinancialAccountType.MobileWallet => PaymentMethod.MobileWallet,
+        FinancialAccountType.MobileWallet => PaymentMethod.MobileMoney,
         FinancialAccountType.Card => PaymentMethod.Card,
         _ => PaymentMethod.Cash,
     };
@@ -218,7 +218,7 @@ public sealed partial class PaymentService : IPaymentService
                 invoice.RecomputeStatus();
                 break;
             }
-            case AllocationTargetType.PurchaseBill:
+            case AllocationTargetType.Purchase:
             {
                 if (isIn)
                     return Result.Failure(Error.Validation("A receipt can't settle a purchase bill."));

@@ -188,7 +188,7 @@ public sealed partial class PaymentService : IPaymentService
         }
         else if (fx.Diff < 0)
         {
-            var gain = await _journal.EnsureControlAccountAsync(ControlAccountType.ExchangeGain, "4980", "Exchange Gain", AccountType.Revenue, NormalBalance.Credit, ct);
+            var gain = await _journal.EnsureControlAccountAsync(ControlAccountType.ExchangeGain, "4980", "Exchange Gain", AccountType.Income, NormalBalance.Credit, ct);
             lines.Add(new(gain, 0m, -fx.Diff, Memo: $"Exchange gain {fx.Currency}"));
         }
 
@@ -229,7 +229,7 @@ public sealed partial class PaymentService : IPaymentService
     /// The account a letter of credit's margin is paid from, resolved by its code.
     /// </summary>
     internal static Task<Guid> LcMarginAccountAsync(IJournalService journal, CancellationToken ct) =>
-        journal.EnsureAccountByCodeAsync("1280", "LC margin with bank", AccountType.Asset, NormalBalance.Debit, ct: ct);
+        journal.EnsureAccountByCodeAsync("1280", "LC margin with bank", AccountType.Asset, NormalBalance.Debit, ControlAccountType.None, ct);
 
     /// <summary>
     /// Closes a foreign bill whose leftover is a rounding nothing in banking can settle.
@@ -282,14 +282,14 @@ public sealed partial class PaymentService : IPaymentService
                     $"Bill {purchase.Number} has {residue:0.##} left open: that is more than rounding. Ask the accountant.");
             }
 
-            var apId = await _journal.ResolveControlAccountAsync(ControlAccountType.Payables, token);
+            var apId = await _journal.ResolveControlAccountAsync(ControlAccountType.AccountsPayable, token);
             var gain = await _journal.EnsureControlAccountAsync(
-                ControlAccountType.ExchangeGain, "4980", "Exchange Gain", AccountType.Revenue, NormalBalance.Credit, token);
+                ControlAccountType.ExchangeGain, "4980", "Exchange Gain", AccountType.Income, NormalBalance.Credit, token);
 
             // A debit to the payable and a credit to the gain, balanced to the paisa. The
             // payable is cleared exactly; the gain is whatever was left, by definition.
             var posted = await _journal.PostAsync(
-                input.Date, JournalSource.SystemAdjustment, AllocationTargetType.Purchase, purchase.Id,
+                input.Date, JournalSource.Auto, AllocationTargetType.Purchase, purchase.Id,
                 $"Rounding settled on {purchase.Number}",
                 [
                     new(apId, residue, 0m, PartyId: purchase.PartyId, Memo: "Rounding left on the foreign bill"),

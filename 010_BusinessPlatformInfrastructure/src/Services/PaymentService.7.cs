@@ -4,6 +4,7 @@ using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Consignment;
 using BusinessPlatform.Application.Finance;
 using BusinessPlatform.Application.Purchases;
+using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Consignment;
@@ -18,8 +19,8 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PaymentService : IPaymentService
 {
-    public async Task<Result> CancelAsync(Guid id, CancelPaymentInput input, bool chequeBounce, bool fromLc,
-        CancellationToken ct = default)
+    private async Task<Result> CancelCoreAsync(Guid id, CancelDocument input, CancellationToken ct,
+        bool chequeBounce = false, bool fromLc = false)
     {
         // The party is read and locked before the payment row, so every path takes the
         // locks in the same order.
@@ -149,7 +150,7 @@ public sealed partial class PaymentService : IPaymentService
                 inv.PaidAmount -= a.AllocatedAmount;
                 inv.RecomputeStatus();
             }
-            else if (a.TargetType == AllocationTargetType.PurchaseInvoice)
+            else if (a.TargetType == AllocationTargetType.Purchase)
             {
                 var pur = await _db.Purchases.FirstOrDefaultAsync(b => b.Id == a.TargetDocumentId, ct);
                 if (pur is null || pur.Status == DocumentStatus.Cancelled) continue;
@@ -315,8 +316,8 @@ public sealed partial class PaymentService : IPaymentService
         // Allocated amount is zeroed alongside removing the allocations, since their amounts were
         // already taken off the documents above.
         payment.AllocatedAmount = 0m;
-        // A bounced cheque keeps its state; a held cheque on a plain cancel is cleared.
-        if (!chequeBounce && payment.ChequeStatus == ChequeStatus.Held)
+        // A bounced cheque keeps its state; a pending cheque on a plain cancel is cleared.
+        if (!chequeBounce && payment.ChequeStatus == ChequeStatus.Pending)
             payment.ChequeStatus = null;
 
         _db.PaymentAllocations.RemoveRange(payment.Allocations);

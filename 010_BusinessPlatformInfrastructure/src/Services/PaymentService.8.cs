@@ -74,7 +74,7 @@ public sealed partial class PaymentService : IPaymentService
         }
 
         // Other account types may go negative when the incoming money is taken back out.
-        var willBe = to.Type is FinancialAccountType.CashBox or FinancialAccountType.CardsMachine or FinancialAccountType.BankAccount;
+        var willBe = to.Type is FinancialAccountType.Cash or FinancialAccountType.Card or FinancialAccountType.Bank;
         // Only cash boxes, card machines and bank accounts are held to their balance. The 0.005
         // margin absorbs rounding below half a cent, so a balance of 99.996 still covers a
         // transfer of 100.00.
@@ -131,7 +131,7 @@ public sealed partial class PaymentService : IPaymentService
             .ToListAsync(ct);
         foreach (var cheque in clearedCheques)
         {
-            cheque.ChequeStatus = ChequeStatus.Open;
+            cheque.ChequeStatus = ChequeStatus.Pending;
             cheque.ChequeSettledOn = null;
             cheque.ChequeClearOutPaymentId = null;
             cheque.ChequeClearInPaymentId = null;

@@ -12,7 +12,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// <inheritdoc />
 public sealed partial class PaymentService : BusinessPlatform.Application.Finance.IPaymentService
 {
-    public async Task<ChequeDueDto> GetChequeDueAsync(CancellationToken ct)
+    public async Task<ChequeDueDto> ChequesDueAsync(CancellationToken ct)
     {
         var access = await _branch.GetAsync(ct);
         // A null filter means no branch applies, and the query then counts every branch.
@@ -21,7 +21,7 @@ public sealed partial class PaymentService : BusinessPlatform.Application.Financ
 
         // Portföyde olup vadesi bugün olan ya da geçmiş çekler; toplamlar DB'de hesaplanır.
         var due     = _db.Payments.AsNoTracking()
-            .Where(p => p.ChequeStatus == ChequeStatus.Portfoyde && (int)p.Status != 9
+            .Where(p => p.ChequeStatus == ChequeStatus.Pending && (int)p.Status != 9
                         && p.ChequeDate <= today && (branch == null || p.BranchId == branch));
         // Grouping on the date test yields at most two rows, one per bucket; a bucket with no
         // cheques is simply absent, and overdue means dated before today.

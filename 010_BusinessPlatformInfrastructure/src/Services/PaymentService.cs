@@ -93,7 +93,7 @@ public sealed partial class PaymentService : IPaymentService
         }
 
         // A bounce charge is billed to a customer; a supplier's cheque takes none.
-        if (party.Kind == PartyKind.Supplier)
+        if (party.Kind == PartyKind.Vendor)
         {
             return Result.Failure(Error.Validation("A bounce charge is billed to a customer. This cheque is with a supplier."));
         }
@@ -105,7 +105,7 @@ public sealed partial class PaymentService : IPaymentService
 
         var accountsReceivable = await _journal.ResolveControlAccountAsync(ControlAccountType.AccountsReceivable, ct);
         var income = await _journal.EnsureControlAccountAsync(
-            ControlAccountType.ChequeBounceChargeIncome, "4970", "Cheque bounce charges recovered",
+            ControlAccountType.ChequeBounceRecovery, "4970", "Cheque bounce charges recovered",
             AccountType.Income, NormalBalance.Credit, ct);
         var posted = (await BusinessClock.TodayAsync(_db, ct)).Item1;
         // The posting date comes from the books lock, so a bounce dated into a closed period is
@@ -275,7 +275,7 @@ public sealed partial class PaymentService : IPaymentService
         {
             // Only a received payment with a party can carry a charge, since it is billed to that
             // party's receivable.
-            if (p.Direction != PaymentDirection.Received || p.PartyId is null)
+            if (p.Direction != PaymentDirection.In || p.PartyId is null)
             {
                 return Error.Validation("A bounce charge is billed to the customer whose cheque it was.");
             }

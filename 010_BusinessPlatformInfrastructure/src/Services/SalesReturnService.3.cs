@@ -24,7 +24,7 @@ public sealed partial class SalesReturnService : ISalesReturnService
         // Only serials still marked Sold count, so serials that already came back cannot be
         // returned twice.
         var onInvoice = await _db.ProductSerials.AsNoTracking()
-            .Where(x => x.SalesInvoiceId == invoiceId && x.Status == ProductSerialStatus.Sold && productIds.Contains(x.ProductId))
+            .Where(x => x.SalesInvoiceId == invoiceId && x.Status == SerialStatus.Sold && productIds.Contains(x.ProductId))
             .Select(x => new { x.ProductId, x.VariantId, x.Serial })
             .ToListAsync(ct);
 

@@ -3,6 +3,7 @@ using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Accounting;
 using BusinessPlatform.Domain.Catalog;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Sales;
@@ -115,7 +116,7 @@ public sealed partial class SalesReturnService : ISalesReturnService
         {
             PartyId = party.Id,
             SalesInvoiceId = invoice.Id,
-            Type = RewardMovementKind.ReturnReversal,
+            Type = RewardPointsEntryType.Adjust,
             Points = points,
             Date = date,
             Note = note,
@@ -129,7 +130,7 @@ public sealed partial class SalesReturnService : ISalesReturnService
         // Earlier reversals on this invoice: negatives are earned points already taken back,
         // positives are redeemed points already restored.
         var posted = await _db.RewardPointsLedger
-            .Where(l => l.SalesInvoiceId == invoice.Id && l.Type == RewardMovementKind.ReturnReversal)
+            .Where(l => l.SalesInvoiceId == invoice.Id && l.Type == RewardPointsEntryType.Adjust)
             .Select(l => l.Points)
             .ToListAsync(ct);
         if (invoice.RewardPointsEarned > 0)
@@ -150,7 +151,7 @@ public sealed partial class SalesReturnService : ISalesReturnService
         }
         if (rewardBack > 0.0005m && invoice.RewardRedeemed > 0.0005m)
         {
-            var redeemedInvoice = await _db.RewardPointsLedger.Where(l => l.SalesInvoiceId == invoice.Id && l.Type == RewardMovementKind.Redeemed).SumAsync(l => (int?)l.Points, ct);
+            var redeemedInvoice = await _db.RewardPointsLedger.Where(l => l.SalesInvoiceId == invoice.Id && l.Type == RewardPointsEntryType.Redeem).SumAsync(l => (int?)l.Points, ct);
             var pointsRedeemed = -(redeemedInvoice ?? 0);
             // Value per point from this invoice's own redemption; the settings rate is used only
             // when no redeemed movement was found.

@@ -3,6 +3,7 @@ using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Inventory;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Catalog;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Payments;
@@ -28,7 +29,7 @@ public sealed partial class SalesReturnService : ISalesReturnService
             // defined order.
             var allocatedAccountId = await _db.PaymentAllocations.AsNoTracking()
                 .Join(_db.Payments.AsNoTracking(), al => al.PaymentId, p => p.Id, (al, p) => new { al, p })
-                .Where(x => x.al.TargetType == PaymentTargetType.SalesInvoice && x.al.TargetDocumentId == invoice.Id)
+                .Where(x => x.al.TargetType == AllocationTargetType.SalesInvoice && x.al.TargetDocumentId == invoice.Id)
                 .GroupBy(x => x.p.FinancialAccountId)
                 .OrderByDescending(g => g.Sum(x => x.al.AllocatedAmount))
                 .Select(g => (Guid?)g.Key)

@@ -139,33 +139,21 @@ public sealed partial class SalesService : ISalesService
         // Counted across active branches visible to the caller, not just those on this page.
         var multi = (await _db.Branches.AsNoTracking().CountAsync(b => b.IsActive, ct)) > 1;
 
-        var items = rows.Select(r => new CourierLabelRowDto
+        var items = rows.Select(r =>
         {
-            InvoiceId = r.inv.Id,
-            InvoiceNumber = r.inv.Number,
-            Date = r.inv.Date,
-            GrandTotal = r.inv.GrandTotal,
-            Balance = r.inv.GrandTotal - r.inv.PaidAmount - r.inv.RewardRedeemed - r.inv.ReturnSettled,
-            Recipient = r.Name,
-            Phone = r.Phone,
-            AddressLine = r.AddressLine,
-            City = r.City,
-            // Packet contents: qty + short name; sizes are dropped where a label binds
-            // them together.
-            Contents = linesBy.TryGetValue(r.inv.Id, out var ls)
-                ? string.Join(" + ", ls.Select(l => $"{l.Qty:0.##}× {Sanitize(l.Name)}"))
-                : null,
-            ConsignmentNo = parcelBy.TryGetValue(r.inv.Id, out var ct0) ? ct0.ConsignmentNo : null,
-            Barcode = parcelBy.TryGetValue(r.inv.Id, out var ct1) ? ct1.TrackingCode : null,
+            // Packet contents: qty + short name, in line order.
+            var ls = linesBy.GetValueOrDefault(r.inv.Id);
+            var parcel = parcelBy.GetValueOrDefault(r.inv.Id);
             // Sender = the invoice's OWN branch.
-            SenderBranchName = r.inv.BranchId != null && branches.TryGetValue(r.inv.BranchId.Value, out var br)
-                ? br.Name : null,
-            SenderAddress = r.inv.BranchId != null && branches.TryGetValue(r.inv.BranchId.Value, out var bq)
-                ? bq.AddressLine : null,
-            SenderPhone = r.inv.BranchId != null && branches.TryGetValue(r.inv.BranchId.Value, out var bp)
-                ? bp.Phone : null,
-            ReturnPhone = parcelBy.TryGetValue(r.inv.Id, out var ct2) ? ct2.PhoneNormalized : null,
-            BranchMulti = multi,
+            var br = r.inv.BranchId != null && branches.TryGetValue(r.inv.BranchId.Value, out var b0) ? b0
+                : ((string Name, string AddressLine, string? Phone)?)null;
+            return new CourierLabelRowDto(
+                r.inv.Id, r.inv.Number, r.inv.Date, r.Name, r.Phone, r.AddressLine, r.City,
+                r.inv.GrandTotal - r.inv.PaidAmount - r.inv.RewardRedeemed - r.inv.ReturnSettled,
+                r.inv.GrandTotal, ls?.Count ?? 0,
+                ls?.Select(l => new CourierLabelItemDto(l.Name, l.Qty)).ToList() ?? [],
+                r.inv.Notes, br?.Name, br?.AddressLine, br?.Phone, multi,
+                parcel?.Courier.ToString(), parcel?.ConsignmentNo, parcel?.TrackingCode);
         }).ToList();
 
         // Page number and size are the normalized values that Skip and Take actually used.

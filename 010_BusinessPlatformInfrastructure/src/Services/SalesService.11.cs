@@ -11,7 +11,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class SalesService : ISalesService
 {
-    public async Task<Result<SalesInvoiceDto>> CreateFromJobAsync(Guid jobId, CreateJobBill input, CancellationToken ct)
+    private async Task<Result<SalesInvoiceDto>> CreateJobBillCoreAsync(Guid jobId, CreateJobBill input, CancellationToken ct)
     {
         // A bill is a sales invoice raised against a job: the party comes from the job, and the
         // lines are the firm's service items. A commission may be typed as a percent of the job's
@@ -45,9 +45,8 @@ public sealed partial class SalesService : ISalesService
             // unknown id fails the whole bill before anything is built.
             if (!byId.TryGetValue(l.ProductId, out var p))
                 return Error.Validation("A service item on the bill was not found.");
-            // A product flagged as a service but of the disbursement kind is still refused,
-            // because costs paid for the client must not appear as the firm's own lines.
-            if (!p.IsService || p.Kind == BusinessPlatform.Domain.Enums.ProductKind.Disbursement)
+            // Costs paid for the client must not appear as the firm's own lines.
+            if (!p.IsService)
                 return Error.Validation($"'{p.Name}' is not a service item. A job bill's own lines are services (commission, documentation); costs paid for the client are recorded as disbursements.");
 
             var qty = l.Qty;
@@ -114,7 +113,7 @@ public sealed partial class SalesService : ISalesService
             0m,
             false,
             null,
-            BusinessPlatform.Domain.Enums.PaymentMethod.Credit,
+            BusinessPlatform.Domain.Enums.PaymentMethod.Cash,
             null,
             null,
             input.ClientRef,
@@ -144,7 +143,7 @@ public sealed partial class SalesService : ISalesService
         // stored invoice actually carries a job id.
         var inv = await _db.SalesInvoices.AsNoTracking().FirstAsync(i => i.Id == created.Value.Id, ct);
         return Result.Success(inv.JobId.HasValue
-            ? await WithJobAsync(created.Value, inv, ct)
+            ? await EnrichJobAsync(inv, created.Value, ct)
             : created.Value);
     }
 }

@@ -15,7 +15,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class SalesService : ISalesService
 {
-    public async Task<Result<IReadOnlyList<SaleLotDto>>> LotsToDrawAsync(Guid productId, Guid? variantId, Guid? warehouseId,
+    public async Task<Result<IReadOnlyList<SaleLotDto>>> LotsAsync(Guid productId, Guid? variantId, Guid? warehouseId,
         CancellationToken ct = default)
     {
         // A warehouse passed in is used as it is. The branch default is looked up only when none
@@ -36,9 +36,8 @@ public sealed partial class SalesService : ISalesService
         // from is rank 0.
         return Result.Success<IReadOnlyList<SaleLotDto>>(LotOrder.Sort(stock)
             .Select(s => new SaleLotDto(
-                s.LotId, s.ProductId, s.VariantId, s.WarehouseId, s.QtyBase,
-                s.LotId is null ? null : UnitRates.QtyIn(s.QtyBase, 1m),
-                s.BestBefore, s.BestBefore is { } bb && !(bb > today), rank++))
+                s.Id, s.BatchNo, s.ReceivedOn, s.ExpiryDate, s.QtyBase,
+                LotOrder.IsExpired(s, today), rank++))
             .ToList()); // the explicit order, not the order the rows came out in
     }
 
@@ -66,9 +65,9 @@ public sealed partial class SalesService : ISalesService
         // still carry one.
         if (sells && !string.IsNullOrWhiteSpace(input.CouponCode))
             return Error.Validation("A coupon can't be used on a bill that sells a prepaid pack.");
-        // Any referral code on any line blocks the whole bill, even one that neither sells nor
+        // Any consignment lot on any line blocks the whole bill, even one that neither sells nor
         // uses a pack.
-        if (input.Lines.Any(l => l.ReferralCode is not null))
+        if (input.Lines.Any(l => l.ConsignmentLotId is not null))
             return Error.Validation("A bill that sells goods for others can't also sell or use a prepaid pack.");
 
         foreach (var line in input.Lines)
@@ -118,7 +117,7 @@ public sealed partial class SalesService : ISalesService
                 return Error.Validation("That pack was not found for this customer.");
             if (pack.Status != PackStatus.Active)
                 return Error.Conflict(
-                    $"The pack '{pack.Name}' is {(pack.Status == PackStatus.Spent ? "fully used" : pack.Status == PackStatus.Expired ? "expired" : "cancelled")}.");
+                    $"The pack '{pack.Name}' is {(pack.Status == PackStatus.Used ? "fully used" : pack.Status == PackStatus.Expired ? "expired" : "cancelled")}.");
             if (input.Date < pack.SoldOn)
                 return Error.Validation(
                     $"The pack '{pack.Name}' was sold on {pack.SoldOn:dd-MM-yyyy}, so a session can't be used on {input.Date:dd-MM-yyyy}.");

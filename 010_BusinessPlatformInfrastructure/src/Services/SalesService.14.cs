@@ -70,7 +70,7 @@ public sealed partial class SalesService : ISalesService
 
         foreach (var line in consignedLines)
         {
-            var lotLine = lots[line.ConsignmentLotId!.Value].Lines.FirstOrDefault(ll => ll.ItemId == line.ItemId);
+            var lotLine = lots[line.ConsignmentLotId!.Value].Lines.FirstOrDefault(ll => MatchesLine(ll, line));
             // The small tolerance lets quantities that differ only by rounding still match.
             // Returning more than the lot shows as sold is refused, so the lot is never driven
             // below what it really sold.
@@ -87,7 +87,7 @@ public sealed partial class SalesService : ISalesService
             .OrderBy(g => g.Key);
         foreach (var group in byConsignor)
         {
-            var owed = group.Sum(l => l.LineAmount);
+            var owed = group.Sum(l => l.ConsignmentAmount);
             // A consignor whose lines total zero or less has nothing to take back and skips the
             // ledger check.
             if (owed <= 0m) continue;

@@ -82,11 +82,13 @@ public sealed partial class SalesService : ISalesService
                 r.Id,
                 r.Number,
                 r.Date,
-                TotalValue: value, TotalQty: qty,
-                r.GrandTotal, r.GoodsTotal, r.SubTotal, r.TaxTotal,
-                r.RefundAccountId,
-                r.RefundAccountId != null && accountNames.TryGetValue(r.RefundAccountId.Value, out var rn) ? rn : null,
-                r.CreditNoteTotal, r.CashRefunded, r.RewardRestored);
+                ReturnBreakdown.Goods(r.GrandTotal, r.GoodsTotal, value, r.SubTotal),
+                value, qty,
+                ReturnBreakdown.Compensation(r.GrandTotal, r.GoodsTotal, value),
+                r.GrandTotal,
+                r.CreditNoteTotal, r.CashRefunded, r.RewardRestored,
+                ReturnBreakdown.CustomerCredit(r.GrandTotal, r.CreditNoteTotal, r.CashRefunded, r.RewardRestored),
+                r.RefundAccountId != null && accountNames.TryGetValue(r.RefundAccountId.Value, out var rn) ? rn : null);
         }).ToList();
     }
 }

@@ -22,9 +22,7 @@ public sealed partial class SalesService : ISalesService
     /// </summary>
     public async Task<Result> SetDeliveryStageAsync(Guid id, DeliveryStage stage, CancellationToken ct = default)
     {
-        // Failed is accepted here too, even though the message names only the two usual end
-        // stages.
-        if (stage is not (DeliveryStage.Delivered or DeliveryStage.Returned or DeliveryStage.Failed))
+        if (stage is not (DeliveryStage.Delivered or DeliveryStage.Returned))
             return Result.Failure(Error.Validation("Use 'Delivered' or 'Returned' to finish a delivery."));
 
         // The branch lookup returns null for an unknown id, so the guard runs before existence is

@@ -12,6 +12,7 @@ using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Domain.Services;
 using BusinessPlatform.Infrastructure.Persistence;
+using BusinessPlatform.Infrastructure.Services.Sales;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -91,7 +92,7 @@ public sealed partial class SalesService : ISalesService
                     ["balance"] = after,
                 });
             }
-            kind = CreditOverrideKind.PosConfirmed;
+            kind = CreditOverrideKind.Checkout;
         }
         // A receipt rung up offline and sent later. The customer walked out
         // with the goods, so the server does not try to block a sale that
@@ -124,7 +125,7 @@ public sealed partial class SalesService : ISalesService
                     ["balance"] = after,
                 });
             }
-            kind = CreditOverrideKind.Waived;
+            kind = CreditOverrideKind.Permission;
         }
         else
         {
@@ -137,7 +138,7 @@ public sealed partial class SalesService : ISalesService
                     ["balance"] = after,
                 });
             }
-            kind = CreditOverrideKind.Acknowledged;
+            kind = CreditOverrideKind.Confirmed;
         }
 
         // These are set only on a sale that crossed the limit and went ahead. Every return above
@@ -150,7 +151,7 @@ public sealed partial class SalesService : ISalesService
 
         // Somebody sold to a customer past their limit. The owner is the one
         // this exists for, so tell them, unless it was them.
-        if (actor != ownerId && (kind == CreditOverrideKind.Waived || kind == CreditOverrideKind.Offline)
+        if (actor != ownerId && (kind == CreditOverrideKind.Permission || kind == CreditOverrideKind.Offline)
             && ownerId != Guid.Empty)
         {
             // When the directory has no display name, the notice says "Staff".
@@ -160,7 +161,7 @@ public sealed partial class SalesService : ISalesService
             _db.UserNotifications.Add(new BusinessPlatform.Domain.Notifications.UserNotification
             {
                 AegisUserId = ownerId,
-                Type = UserNoticeType.CreditLimitExceeded,
+                Type = UserNoticeType.CreditOverride,
                 Title = (kind == CreditOverrideKind.Offline ? "Sold over credit limit (offline)" : "Sold over credit limit")
                     + $" · {party.Name}",
                 Body = $"{invoice.Number}: {summary} {name} "
@@ -249,29 +250,6 @@ public sealed partial class SalesService : ISalesService
             await SerialLedger.InStockAsync(_db, productId, variantId, wh, ct));
     }
 
-    public async Task<Result<IReadOnlyList<SaleLotDto>>> LotsAsync(Guid productId,
-        Guid? variantId, Guid? warehouseId, CancellationToken ct)
-    {
-        var wh = warehouseId ?? await _branch.DefaultWarehouseIdAsync(null, ct);
-        if (wh is null)
-        {
-            return Error.Validation("No warehouse specified and this branch has no warehouse.");
-        }
-        var access = await _branch.ForWarehouseAsync(wh.Value, ct);
-        if (access.IsFailure)
-        {
-            return access.Error!;
-        }
-
-        var on = LineKeyed
-            .ForVariant(_db.StockLevels.Where(x => x.ProductId == productId && x.WarehouseId == wh),
-                variantId);
-        return await on.Select(x => new SaleLotDto(x.LotId, x.Lot!.LotNumber,
-            x.Lot!.CostPrice, x.Lot.ExpiryDate, x.Lot.ManufacturedDate, x.QuantityOnHand))
-            .OrderBy(x => x.ExpiryDate ?? DateOnly.MaxValue)
-            .ToListAsync(ct);
-    }
-
     // ---------------------------------------------------------------- list/get
 
     public Task<Result> CancelAsync(Guid id, CancelDocument input, CancellationToken ct)
@@ -290,14 +268,10 @@ public sealed partial class SalesService : ISalesService
     {
         foreach (var appointment in await _db.Appointments.Where(x => x.SalesInvoiceId == invoiceId).ToListAsync(ct))
         {
-            // Clearing the link is what lets the appointment be billed again. A status other than
-            // Billed is left as it is.
+            // Clearing the link is what lets the appointment be billed again. Its status is left
+            // as it is.
             appointment.SalesInvoiceId = null;
             appointment.FreeFollowUp = false;
-            if (appointment.Status == AppointmentStatus.Billed)
-            {
-                appointment.Status = AppointmentStatus.Completed;
-            }
         }
         foreach (var booking in await _db.Bookings.Where(x => x.SalesInvoiceId == invoiceId).ToListAsync(ct))
         {
@@ -351,58 +325,6 @@ public sealed partial class SalesService : ISalesService
         return new EmiBookDto(shown is List<EmiAccountDto> l ? l : shown.ToList(),
             summary.Active, summary.Outstanding, summary.OverdueAmount, summary.OverdueAccounts,
             summary.DueThisMonth);
-    }
-
-    private async Task<SalesInvoiceDto> WithBranchAsync(SalesInvoiceDto dto, Guid? branchId, Guid? counterId, Guid? shiftId, CancellationToken ct)
-    {
-        var name = branchId is null ? null : await _db.Branches.AsNoTracking()
-            .Where(x => x.Id == branchId).Select(x => x.Name).FirstOrDefaultAsync(ct);
-        var caseName = counterId is null ? null : await _db.Warehouses.AsNoTracking()
-            .Where(x => x.Id == counterId).Select(x => x.Name).FirstOrDefaultAsync(ct);
-        var shift = shiftId is null ? null : await _db.CashierShifts.AsNoTracking()
-            .Where(x => x.Id == shiftId.Value).Select(x => x.ShiftNumber).FirstOrDefaultAsync(ct);
-        return dto with
-        {
-            BranchName = name, Counter = caseName, ShiftId = shiftId, ShiftNumber = shift,
-        };
-    }
-
-    /// <summary>
-    /// The returns already taken against an invoice. The two figures keep apart
-    /// goods that came back from store-credit money that left, because a defect
-    /// write-off is one without the other.
-    /// </summary>
-    private async Task<IReadOnlyList<SalesInvoiceReturnDto>> ReturnsAgainstAsync(Guid invoiceId, CancellationToken ct)
-    {
-        var returns = await _db.SalesInvoices.AsNoTracking()
-            .Where(x => x.ReversalOfId == invoiceId && x.Status != SalesStatus.Cancelled)
-            .OrderByDescending(x => x.Date)
-            .ToListAsync(ct);
-        if (returns.Count == 0)
-        {
-            return [];
-        }
-        // Stock that came back in is a write-off only when it was 100% defective.
-        // Read the condition and note from the matching goods lines.
-        var returnedLines = await _db.Movements.AsNoTracking()
-            .Where(m => m.ReferenceId != null && returns.Select(r => r.Id).Contains(m.ReferenceId!.Value)
-                && m.ReferenceType == InventoryReferenceTypes.SalesInvoice
-                && m.Type == MovementType.Return && m.Direction == MovementDirection.In)
-            .Select(m => new { m.ReferenceId, m.Condition, m.Reason })
-            .ToListAsync(ct);
-        return returns.Select(r => new SalesInvoiceReturnDto(
-                r.Id, r.Number, r.Date, r.Total, r.ReturnMode,
-                r.ReturnMode switch
-                {
-                    SalesReturnMode.Refund => r.CashBack,
-                    SalesReturnMode.StoreCredit => r.CreditAmount,
-                    _ => 0m,
-                },
-                r.ReturnMode == SalesReturnMode.Exchange ? r.Total - r.CashBack : 0m,
-                IsWriteOff: returnedLines.Any(l => l.ReferenceId == r.Id && l.Condition is StockCondition.Write_Off or StockCondition.Damaged),
-                returnedLines.Where(l => l.ReferenceId == r.Id).Select(l => l.Reason)
-                    .FirstOrDefault(s => !string.IsNullOrWhiteSpace(s))))
-            .ToList();
     }
 
     // -------------------------------------------------------------- create

@@ -18,23 +18,23 @@ public sealed partial class SalesService : ISalesService
 
         // Distinct keeps the IN list small when several lines share one lot; with no lots the
         // query is skipped.
-        var lotIds = inv.Lines.Where(l => l.LotId is not null).Select(l => l.LotId!.Value).Distinct().ToList();
+        var lotIds = inv.Lines.Where(l => l.ConsignmentLotId is not null).Select(l => l.ConsignmentLotId!.Value).Distinct().ToList();
         if (lotIds.Count > 0)
         {
             var numbers = await _db.ConsignmentLots.AsNoTracking()
                 .Where(l => lotIds.Contains(l.Id))
                 .ToDictionaryAsync(l => l.Id, l => l.Number, ct);
-            // dto.Lines is matched to invoice lines by position after sorting by SortOrder, so the
+            // dto.Lines is matched to invoice lines by position after sorting by LineNo, so the
             // DTO lines must be built in that same order and count; a shorter ordered list throws
             // on ordered[i].
-            var ordered = inv.Lines.OrderBy(l => l.SortOrder).ToList();
+            var ordered = inv.Lines.OrderBy(l => l.LineNo).ToList();
             var lines = dto.Lines.Select((l, i) =>
             {
                 var src = ordered[i];
                 // A line with no lot, or whose lot id is absent from the lookup, gets an empty lot
                 // number rather than null.
-                var number = src.LotId is { } lotId && numbers.TryGetValue(lotId, out var n) ? n : "";
-                return l with { LotNumber = number };
+                var number = src.ConsignmentLotId is { } lotId && numbers.TryGetValue(lotId, out var n) ? n : "";
+                return l with { ConsignmentLotNumber = number };
             }).ToList();
             dto = dto with { Lines = lines };
         }

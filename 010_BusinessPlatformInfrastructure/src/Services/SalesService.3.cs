@@ -37,26 +37,31 @@ public sealed partial class SalesService : ISalesService
         new(inv.Id, inv.Number, inv.PartyId, partyName, inv.WarehouseId, inv.Date, inv.SaleType,
             inv.Status, inv.SubTotal, inv.DiscountTotal, inv.ChargesTotal, inv.TaxTotal,
             inv.GrandTotal, inv.PaidAmount, inv.CogsTotal,
-            inv.Lines.OrderBy(l => l.LineNo).Select(l => new SalesLineDto(l.LineNo, l.ProductId,
-                productNames.TryGetValue(l.ProductId, out var n) ? n : "", l.Quantity, l.UnitPrice,
-                l.DiscountPercent + "% / " + Money.Format(l.DiscountAmount), l.TaxAmount,
-                l.LineTotal, l.CostPrice,
-                (variantNames != null && l.VariantId != null
-                    && variantNames.TryGetValue((Guid)l.VariantId, out var vn))
-                    ? vn : null,
-                serialsByLine != null && serialsByLine.TryGetValue(l.ProductId, out var si) ? si
-                    : null,
+            inv.Lines.OrderBy(l => l.LineNo).Select(l => new SalesLineDto(l.ProductId,
+                VariantLineNames.Compose(productNames.TryGetValue(l.ProductId, out var n) ? n : "",
+                    l.VariantId, variantNames ?? EmptyNames),
+                l.UnitId, l.BatchNo ?? "", l.Qty, l.QtyBase, l.Rate, l.DiscountAmount, l.TaxRate,
+                l.TaxAmount, l.LineTotal, l.ServiceProviderId, null, l.CommissionAmount,
                 warrantyByLine != null && warrantyByLine.TryGetValue(l.ProductId, out var wp)
                     ? wp.Unit : warranty != null
                 && warranty.TryGetValue(l.ProductId, out var w) ? w.Unit : WarrantyUnit.None,
-                oversoldByLine != null && oversoldByLine.TryGetValue(l.ProductId, out var os)
-                    ? os : null,
                 warrantyByLine != null && warrantyByLine.TryGetValue(l.ProductId, out var wpp)
                     ? wpp.Period : warranty != null
                 && warranty.TryGetValue(l.ProductId, out var w2) ? w2.Period : 0,
-                unitSymbols != null && unitSymbols.TryGetValue(l.ProductId, out var us) ? us : null,
-                containerNames != null && l.ContainerId is { } cid
-                    && containerNames.TryGetValue(cid, out var cn) ? cn : null)).ToList(),
+                null,
+                unitSymbols != null && unitSymbols.TryGetValue(l.UnitId, out var us) ? us : "",
+                l.ContainerQty, l.ContainerValue,
+                containerNames != null && containerNames.TryGetValue(l.ProductId, out var cn) ? cn : null,
+                l.VariantId,
+                returnedPerLine != null && returnedPerLine.TryGetValue(l.LineNo, out var rq) ? rq : 0m,
+                0m,
+                serialsByLine != null && serialsByLine.TryGetValue(l.ProductId, out var si) ? si
+                    : null,
+                l.LineNo, null, null,
+                oversoldByLine != null && oversoldByLine.TryGetValue(l.ProductId, out var os)
+                    ? os : 0m,
+                l.ConsignmentLotId, null, l.ConsignmentAmount, l.Note, l.PackAmount, l.RedeemedPackId,
+                null, l.ReferrerCommissionPercent ?? 0m, l.ReferrerCommission)).ToList(),
             ((AuditableEntity)inv).CreatedAtUtc, ((AuditableEntity)inv).CreatedByUserId,
             createdByName, payments, inv.RoundOff, inv.ChargesLabel, channelName,
             inv.ChangeAmount, inv.SettledOutstanding, channelIsOnline, channelUrl,
@@ -184,8 +189,8 @@ public sealed partial class SalesService : ISalesService
     /// </summary>
     private static PaymentMethod MethodFor(FinancialAccountType type) => type switch
     {
-        FinancialAccountType.Bank => PaymentMethod.BankTransfer,
-        FinancialAccountType.MobileWallet => PaymentMethod.MobileWallet,
+        FinancialAccountType.Bank => PaymentMethod.Bank,
+        FinancialAccountType.MobileWallet => PaymentMethod.MobileMoney,
         FinancialAccountType.Card => PaymentMethod.Card,
         _ => PaymentMethod.Cash,
     };
@@ -222,12 +227,12 @@ public sealed partial class SalesService : ISalesService
             "Sales Awaiting Delivery", AccountType.Liability, NormalBalance.Credit, ct);
 
     /// <summary>
-    /// The held lines' totals: everything off the cash account as credit minus debit, and the
-    /// cash account as debit minus credit.
+    /// The held lines' totals: everything off the cost-of-sales account as credit minus debit, and
+    /// the cost of sales as debit minus credit.
     /// </summary>
     private static (decimal Goods, decimal Other) HeldTotals(IReadOnlyList<HeldLine> held) =>
-        (held.Where(h => h.Control != ControlAccountType.CashInHand).Sum(h => h.Credit - h.Debit),
-         held.Where(h => h.Control == ControlAccountType.CashInHand).Sum(h => h.Debit - h.Credit));
+        (held.Where(h => h.Control != ControlAccountType.Cogs).Sum(h => h.Credit - h.Debit),
+         held.Where(h => h.Control == ControlAccountType.Cogs).Sum(h => h.Debit - h.Credit));
 
     /// <summary>
     /// Each listed control account is created on first use with a fixed code and name. Any other
@@ -235,13 +240,13 @@ public sealed partial class SalesService : ISalesService
     /// </summary>
     private Task<Guid> HeldAccountAsync(ControlAccountType control, CancellationToken ct) => control switch
     {
-        ControlAccountType.OtherIncome =>
+        ControlAccountType.ChargesIncome =>
             _journal.EnsureControlAccountAsync(control, "4910", "Other Charges Income", AccountType.Income, NormalBalance.Credit, ct),
         ControlAccountType.DiscountAllowed =>
             _journal.EnsureControlAccountAsync(control, "6330", "Coupon Discounts", AccountType.Expense, NormalBalance.Debit, ct),
-        ControlAccountType.RoundingDifference =>
+        ControlAccountType.RoundOff =>
             _journal.EnsureControlAccountAsync(control, "6900", "Rounding Difference", AccountType.Expense, NormalBalance.Debit, ct),
-        ControlAccountType.RewardPoints =>
+        ControlAccountType.LoyaltyExpense =>
             _journal.EnsureControlAccountAsync(control, "6320", "Reward Points / Loyalty", AccountType.Expense, NormalBalance.Debit, ct),
         ControlAccountType.CommissionExpense =>
             _journal.EnsureControlAccountAsync(control, "6310", "Commission Expense", AccountType.Expense, NormalBalance.Debit, ct),

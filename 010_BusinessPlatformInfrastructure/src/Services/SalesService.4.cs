@@ -54,8 +54,8 @@ public sealed partial class SalesService : ISalesService
         if (delivered is not null && delivered.Collect > 0.005m && input.CollectedAccountId is { } accountId)
         {
             var receipt = await _payments.CreateAsync(new CreatePayment(
-                PaymentDirection.Receive, accountId, input.CollectedMethod, delivered.On, delivered.Collect,
-                PartyId: delivered.PartyId, Memo: "Collected on delivery — " + delivered.Number,
+                PaymentDirection.In, accountId, input.CollectedMethod, delivered.On, delivered.Collect,
+                PartyId: delivered.PartyId, Note: "Collected on delivery — " + delivered.Number,
                 Allocations: [new PaymentAllocationInput(AllocationTargetType.SalesInvoice, id, delivered.Collect)]), ct);
             // The delivery above has already committed, so a failed collection is reported as a conflict rather than passed off as a success.
             // The bill itself stays open and uncollected until the receipt lands.
@@ -81,7 +81,7 @@ public sealed partial class SalesService : ISalesService
         if (!inv.AwaitingDelivery || inv.Status == DocumentStatus.Cancelled) return Error.Conflict("This parcel was returned or the sale was cancelled, so it can't be marked delivered.");
 
         // Without a date, the business's own calendar day is used rather than the server clock.
-        var on = input.Date ?? (await BusinessClock.TodayAsync(_db, ct)).Today;
+        var on = input.Date ?? (await BusinessClock.TodayAsync(_db, ct)).Date;
         if (on < inv.Date) return Error.Validation("The delivery date can't be before the bill's date.");
         // The cap belongs here as well as on the client, since this endpoint can be called directly
         if (input.CollectedAmount > inv.OpenDue + 0.005m)
@@ -123,7 +123,7 @@ public sealed partial class SalesService : ISalesService
         // entry would be refused.
         if (lines.Count > 0)
         {
-            var posted = await _journal.PostAsync(on, JournalSource.Sales, AllocationTargetType.Delivery, inv.Id, "Delivered — invoice " + inv.Number, lines, ct);
+            var posted = await _journal.PostAsync(on, JournalSource.Auto, AllocationTargetType.SalesDelivery, inv.Id, "Delivered — invoice " + inv.Number, lines, ct);
             if (posted.IsFailure) return posted.Error;
         }
 
@@ -136,9 +136,8 @@ public sealed partial class SalesService : ISalesService
             var customer = await _db.Parties.FirstOrDefaultAsync(p => p.Id == inv.PartyId, ct);
             if (customer is { IsSystemWalkIn: false })
             {
-                // Points are earned on sales revenue net of returns only, so flat charges posted to other accounts earn nothing
-                var earnable = held.Where(h => h.Control == ControlAccountType.SalesRevenue).Sum(h => h.Credit - h.Debit)
-                             - held.Where(h => h.Control == ControlAccountType.SalesReturn).Sum(h => h.Debit - h.Credit);
+                // Points are earned on sales revenue only, so flat charges posted to other accounts earn nothing
+                var earnable = held.Where(h => h.Control == ControlAccountType.Sales).Sum(h => h.Credit - h.Debit);
                 // Points are floored to a whole number after the redeemed amount is taken off and
                 // any negative is clamped to zero. For example, earnable 1,250.00 with 200.00
                 // redeemed at a rate of 0.01 gives floor(10.5) = 10 points.
@@ -177,7 +176,7 @@ public sealed partial class SalesService : ISalesService
     /// </summary>
     public async Task<Result> ReturnUndeliveredAsync(Guid id, ReturnParcel input, CancellationToken ct)
     {
-        var on = input.Date ?? (await BusinessClock.TodayAsync(_db, ct)).Today;
+        var on = input.Date ?? (await BusinessClock.TodayAsync(_db, ct)).Date;
 
         // Damaged quantities are summed per line first, because the same line may be listed twice
         var damaged = new Dictionary<int, decimal>();
@@ -228,7 +227,7 @@ public sealed partial class SalesService : ISalesService
             return Error.Validation($"A job bill can't be dated before the job was opened ({job.OpenedOn:yyyy-MM-dd}). | জব বিল জব খোলার তারিখ ({job.OpenedOn:yyyy-MM-dd}) এর আগে হতে পারে না।");
 
         // Only costs not yet billed are passed on, oldest first
-        var costs = await _db.JobDisbursements.Where(d => d.JobId == jobId && d.Status == DisbursementStatus.Unbilled && d.BilledInvoiceId == null).OrderBy(d => d.Date).ThenBy(d => d.Number).ToListAsync(ct);
+        var costs = await _db.JobDisbursements.Where(d => d.JobId == jobId && d.Status != DocumentStatus.Cancelled && d.BilledInvoiceId == null).OrderBy(d => d.Date).ThenBy(d => d.Number).ToListAsync(ct);
 
         // A bill dated before its newest cost would leave that cost outside the bill's date, so it's refused, the way one dated before the job opened is
         if (costs.Count > 0)

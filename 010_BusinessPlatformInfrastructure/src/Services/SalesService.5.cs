@@ -8,6 +8,7 @@ using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Packs;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
+using BusinessPlatform.Infrastructure.Services.Sales;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -62,7 +63,7 @@ public sealed partial class SalesService : ISalesService
     /// <summary>Resolves or lazily creates the Prepaid Packs (unearned) control account.</summary>
     private Task<Guid> EnsurePrepaidPacksAsync(CancellationToken ct) =>
         _journal.EnsureControlAccountAsync(
-            ControlAccountType.CustomerPack, "2160", "Prepaid Packs (unearned)",
+            ControlAccountType.PrepaidPacks, "2160", "Prepaid Packs (unearned)",
             AccountType.Liability, NormalBalance.Credit, ct);
 
     /// <summary>
@@ -139,11 +140,11 @@ public sealed partial class SalesService : ISalesService
             if (released > 0.005m)
             {
                 var liability = await EnsurePrepaidPacksAsync(ct);
-                var incomeId = await _journal.ResolveControlAccountAsync(ControlAccountType.PackIncome, ct);
+                var incomeId = await _journal.ResolveControlAccountAsync(ControlAccountType.Sales, ct);
                 // The journal is keyed to the redemption id, which is the key the cancel path
                 // passes to ReverseAsync.
                 var post = await _journal.PostAsync(
-                    date, JournalSource.SalesInvoice, AllocationTargetType.PackRedemption, redemption.Id,
+                    date, JournalSource.Auto, AllocationTargetType.PackRedemption, redemption.Id,
                     $"Pack session used: {pack.Name} ({invoice.Number})",
                     [
                         new JournalLineInput(liability, released, 0m, pack.PartyId, "Pack session used"),
@@ -238,7 +239,7 @@ public sealed partial class SalesService : ISalesService
     {
         // Checks the incoming lines for redemptions and the stored rows for packs sold by this
         // bill or sessions it still holds unreversed.
-        var touchesPacks = input.Sale.Lines?.Any(l => l.RedeemedPackId is not null) == true
+        var touchesPacks = input.Sale.Lines?.Any(l => l.RedeemPackId is not null) == true
             || await _db.CustomerPacks.AsNoTracking().AnyAsync(p => p.SalesInvoiceId == invoiceId, ct)
             || await _db.PackRedemptions.AsNoTracking().AnyAsync(r => r.SalesInvoiceId == invoiceId && !r.Reversed, ct);
         return touchesPacks

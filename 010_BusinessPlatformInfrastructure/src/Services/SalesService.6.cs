@@ -28,11 +28,11 @@ public sealed partial class SalesService : ISalesService
         // An explicitly allowed shortfall is Authorized and raises no notice. Otherwise the
         // request item marks an offline settlement, and anything else is Unflagged.
         var source = input.AllowShortfall
-            ? ShortfallSource.Authorized
+            ? ShortfallSource.Correction
             // A journalled receipt rung up on another device and confirmed here now.
             : _http.HttpContext?.Items.ContainsKey("cytanex.desktop-replay") == true
-                ? ShortfallSource.OfflineSettlement
-                : ShortfallSource.Unflagged;
+                ? ShortfallSource.Desktop
+                : ShortfallSource.Offline;
         // Lines reported more than once for the same product and variant are merged. Unit cost is
         // the quantity-weighted mean, e.g. 2 at 10 and 3 at 15 gives 65/5 = 13. A zero total
         // quantity gives cost 0 instead of dividing by zero.
@@ -50,7 +50,7 @@ public sealed partial class SalesService : ISalesService
             });
         // A shortfall the owner did not authorise raises a notice for the owner, naming
         // each line by its product and variant and counting the quantity short.
-        if (source == ShortfallSource.Authorized) return;
+        if (source == ShortfallSource.Correction) return;
         // With no owner found the shortfall rows are still recorded; only the notice is skipped.
         var ownerId = await _db.Businesses.AsNoTracking()
             .Where(b => b.Id == _db.CurrentBusinessId)
@@ -96,7 +96,7 @@ public sealed partial class SalesService : ISalesService
         {
             BusinessId = _db.CurrentBusinessId,
             AegisUserId = ownerId,
-            Type = UserNoticeType.SaleExceedsStock,
+            Type = UserNoticeType.StockShortfall,
             Title = "Sold more than in stock · " + invoice.Number,
             Body = body,
             LinkUrl = "/products?tab=stock&stock=oversold",
@@ -122,7 +122,7 @@ public sealed partial class SalesService : ISalesService
         {
             BusinessId = _db.CurrentBusinessId,
             AegisUserId = ownerId,
-            Type = UserNoticeType.OfflineBelowCost,
+            Type = UserNoticeType.BelowCostOffline,
             Title = "Sold below the lowest price (offline) · " + invoice.Number,
             Body = string.Join(", ", items
                        .Select(n => n.Length == 0 ? "Bill discount" : n).Distinct())
@@ -146,7 +146,7 @@ public sealed partial class SalesService : ISalesService
         {
             BusinessId = _db.CurrentBusinessId,
             AegisUserId = ownerId,
-            Type = UserNoticeType.OfflineAdjusted,
+            Type = UserNoticeType.OfflineSaleAdjusted,
             Title = "Offline sale kept with a change · " + invoice.Number,
             Body = string.Join("; ", notes) + ". The till made this sale offline; things changed before it synced · অফলাইনে করা বিক্রি সিঙ্ক হওয়ার আগে কিছু বদলেছিল, বিক্রিটি রাখা হয়েছে।",
             LinkUrl = "/sales?q=" + Uri.EscapeDataString(invoice.Number),
@@ -202,7 +202,7 @@ public sealed partial class SalesService : ISalesService
         // the drawer's ledger account, matching the cash payment out.
         var overAccount = await _journal.EnsureAccountByCodeAsync(
             "6960", "Cash Short & Over",
-            AccountType.Expense, NormalBalance.Debit, ct: ct);
+            AccountType.Expense, NormalBalance.Debit, ControlAccountType.None, ct);
         // The reversal lands on the shift's branch, like the payment above.
         _branch.PostingBranchId = shift.BranchId;
         return await _journal.PostAsync(invoice.Date, JournalSource.Manual, null, null,
@@ -233,7 +233,7 @@ public sealed partial class SalesService : ISalesService
             return Result.Failure(Error.Conflict("This rent bill's bags are no longer on the lot. Reload the lot and check its releases."));
         lot.BagsOut -= release.Bags;
         // Returning bags to a cleared lot reopens it as storing out.
-        if (lot.Status == StorageLotStatus.Cleared) lot.Status = StorageLotStatus.StoringOut;
+        if (lot.Status == StorageLotStatus.Closed) lot.Status = StorageLotStatus.Open;
         release.Status = DocumentStatus.Cancelled;
         return Result.Success();
     }
@@ -253,17 +253,12 @@ public sealed partial class SalesService : ISalesService
     private static readonly IReadOnlyDictionary<Guid, string> EmptyNames =
         new Dictionary<Guid, string>();
 
-    // Control accounts whose money is held until an operation delivers.
+    // Control accounts whose lines are held until the sale delivers: the revenue and the cost of
+    // sales (see ApplyDeferredPostingAsync and DeliverCoreAsync).
     private static readonly HashSet<ControlAccountType> HeldUntilDelivered =
     [
-        ControlAccountType.SupplierAdvance,
-        ControlAccountType.CustomerAdvance,
-        ControlAccountType.GoodsInTransit,
-        ControlAccountType.UnearnedRevenue,
-        ControlAccountType.ConsignmentPayable,
-        ControlAccountType.EmployeeAdvance,
-        ControlAccountType.CustomerDeposit,
-        ControlAccountType.SupplierDeposit,
+        ControlAccountType.Sales,
+        ControlAccountType.Cogs,
     ];
 
     /// <summary>

@@ -88,7 +88,7 @@ public sealed partial class SalesService : ISalesService
         {
             if (old.ReplacedByInvoiceId is { } replacement)
             {
-                var link = await LinkAsync(replacement, ct);
+                var link = await GetDocumentLinkAsync(replacement, ct);
                 return Error.Conflict(
                     $"Invoice {old.Number} was already corrected as {link?.Number}. Open that bill instead.");
             }
@@ -134,7 +134,7 @@ public sealed partial class SalesService : ISalesService
 
         if (old.ShiftId is { } shift
             && !await _db.CounterShifts.AsNoTracking()
-                .AnyAsync(s => s.Id == shift && s.Status == CounterShiftStatus.Open, ct))
+                .AnyAsync(s => s.Id == shift && s.Status == ShiftStatus.Open, ct))
             return Error.Conflict(
                 "The shift this bill was rung up in is closed and its cash counted, so it can't be corrected. Raise a sales return, or cancel it and bill again in the open shift.");
 
@@ -206,7 +206,7 @@ public sealed partial class SalesService : ISalesService
             sale = sale with
             {
                 Lines = saleLines.Select(l => pinned.TryGetValue((l.ProductId, l.VariantId), out var pin)
-                    ? l with { PinnedLot = pin }
+                    ? l with { LotId = pin.LotId }
                     : l).ToList(),
             };
 
@@ -300,7 +300,7 @@ public sealed partial class SalesService : ISalesService
                     Lines = corrected.Select(l =>
                     {
                         var key = (l.ProductId, l.VariantId);
-                        var serials = (l.Serials ?? []).Distinct(Str.Ci).ToList();
+                        var serials = (l.Serials ?? []).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
                         // No serials named: the held ones come back, as many as the corrected
                         // quantity covers.

@@ -91,7 +91,7 @@ public sealed partial class SalesService : ISalesService
         {
             // A lot id that is on a line but did not load refuses the whole bill.
             if (!sale.Lots.TryGetValue(lotId, out var lot)) return Error.Validation("The consignment lot was not found.");
-            if (lot.Status != ConsignmentLotStatus.Received)
+            if (lot.Status != ConsignmentLotStatus.Open)
                 return Error.Conflict(lot.Status == ConsignmentLotStatus.Settled
                     ? $"Lot {lot.Number} is already settled (its patti is issued), so nothing more can be sold from it."
                     : $"Lot {lot.Number} was cancelled.");
@@ -175,7 +175,7 @@ public sealed partial class SalesService : ISalesService
         // of 0.015 is closed here, while a gap of 0.03 or a gap of zero returns untouched.
         var gap = Math.Round(lines.Sum(l => l.Debit) - lines.Sum(l => l.Credit), 4, MidpointRounding.AwayFromZero);
         if (gap == 0 || Math.Abs(gap) > (0.005m * (consignmentLines + 1))) return;
-        var rounding = await _journal.EnsureControlAccountAsync(ControlAccountType.RoundingDifference,
+        var rounding = await _journal.EnsureControlAccountAsync(ControlAccountType.RoundOff,
             "6900", "Rounding Difference", AccountType.Expense, NormalBalance.Debit, ct);
         // A positive gap means debits exceed credits, so the rounding account is credited to
         // balance them. A negative gap is debited instead.
@@ -216,128 +216,6 @@ public sealed partial class SalesService : ISalesService
         }
     }
 
-    /// <summary>
-    /// Puts the consignor's share of a voided bill back where it was: the goods to their lots,
-    /// as already received, and what was owed to the consignors to nothing (net of any patti
-    /// already issued against those lots).
-    /// </summary>
-    private async Task<Result> ReleaseConsignmentOnVoidAsync(SalesInvoice inv, CancellationToken ct)
-    {
-        // ShelfLife lines are left out of the release even when they carry a lot id.
-        var comLines = inv.Lines.Where(l => l.ConsignmentLotId is not null && l.Kind != SalesLineKind.ShelfLife).ToList();
-        if (comLines.Count == 0) return Result.Success();
-        var payable = await ConsignmentLedger.PayableAsync(_journal, ct);
-        var lotIds = comLines.Select(l => l.ConsignmentLotId!.Value).Distinct().OrderBy(x => x).ToList();
-        var consignorIds = await _db.ConsignmentLots.AsNoTracking().Where(l => lotIds.Contains(l.Id)).Select(l => l.ConsignorPartyId).Distinct().ToListAsync(ct);
-        // Consignor rows are locked before the lots and their pattis are read, so a patti cannot
-        // be issued between the checks below and the writes.
-        foreach (var id in consignorIds) await UnitOfWork.LockDocumentAsync(_db, "party", id, ct);
-        var lots = await _db.ConsignmentLots.Include(l => l.Lines).Include(l => l.Pattis).Where(l => lotIds.Contains(l.Id)).ToListAsync(ct);
-        // A bill that sold a lot's last item and was then corrected back must be able to come
-        // back exactly: its consignor's part comes off the balance the bill added, not off
-        // what the lot is worth at the moment the correction is made.
-        var soldFrom = comLines.GroupBy(l => l.ConsignmentLotId!.Value).ToDictionary(g => g.Key, g => g.Sum(l => l.ConsignmentAmount));
-        // The lot the bill left the consignor; null when the lot is already gone (removed, or
-        // its cost recorded elsewhere).
-        decimal? LotBalance(ConsignmentLot l) =>
-            soldFrom.TryGetValue(l.Id, out var fromBill) ? l.Consignor.Balance - fromBill : null;
-        // What every patti on the lot has taken out so far, by the lot it sold and the goods
-        // in it. Nothing else will, so the lot can be put back to where it was.
-        static decimal Settled(IEnumerable<ConsignmentPatti> pattis, Guid lotId, Guid productId, Guid? variantId) =>
-            pattis.SelectMany(p => p.Lines.Where(l => l.ConsignmentLotId == lotId && l.ProductId == productId && l.VariantId == variantId)).Sum(l => l.Amount);
-
-        // What the business now owes each consignor and each lot, agreed with what is actually
-        // there. An ordinary cash sale makes its drawer short by the sum of its lines; a
-        // consignment line shorts the till only by the business's cut, and the journal, which
-        // reverses the bill to the cent, is no longer a proof of this.
-        var sold = new Dictionary<Guid, ConsignmentSoldRows.Portion>();
-        foreach (var l in comLines)
-        {
-            // The first line for a lot starts from the default Portion, with zero goods and zero
-            // total.
-            var p = sold.GetValueOrDefault(l.ConsignmentLotId!.Value);
-            sold[l.ConsignmentLotId!.Value] = new ConsignmentSoldRows.Portion(p.Goods + l.QtyBase, p.Total + l.ConsignmentAmount);
-        }
-        foreach (var lotId in lotIds)
-        {
-            // Lots whose lines were all stamped at zero have nothing owed to take back, so they
-            // are not checked.
-            if (!(sold.GetValueOrDefault(lotId).Total > 0)) continue;
-            var lot = lots.FirstOrDefault(l => l.Id == lotId);
-            if (lot is null) return Error.Conflict("The consignment lot is no longer there, so the bill that sold it can't be taken back: record the patti out of band, then retry the void.");
-            var consignorAmount = LotBalance(lot);
-            if (consignorAmount is null) return Error.Conflict("The consignor's ledger has moved against this lot, so the bill can't be taken back safely: record a correction, then retry the void.");
-            foreach (var l in comLines.Where(l => l.ConsignmentLotId == lotId))
-            {
-                var goods = lot.Lines.FirstOrDefault(x => x.ProductId == l.ProductId && x.VariantId == l.VariantId);
-                var settled = Settled(lot.Pattis, lotId, l.ProductId, l.VariantId);
-                // When the lot no longer has the goods line, the void is refused once the patti
-                // has settled more than this line returns.
-                if (goods is null ? settled - l.QtyBase > 0 : LotGoods.HasBeenSettled(goods, l.QtyBase, settled))
-                    return Error.Conflict("A patti has already taken this lot out, so the bill can't be taken back safely: record a correction, then retry the void.");
-            }
-        }
-        // Reconciliation runs over every lot before anything is written. A conflict returns with
-        // the tracked entities untouched by this method.
-        var summary = ConsignmentSoldRows.Reconcile(sold, lots.Select(l => new ConsignmentSoldRows.Lot(l.Id, LotBalance(l))).ToList());
-        if (summary.Conflict) return Error.Conflict("The consignor's ledger has moved against this bill, so the bill can't be taken back safely: record a correction, then retry the void.");
-
-        // What is put back on each lot, worked out before any of it is written, so a consignor
-        // paid since the bill stops near zero instead of being pushed past what is legitimately
-        // owed (never negative).
-        var returns = new List<(ConsignmentLotLine Goods, decimal Back, decimal ToLot)>();
-        {
-            foreach (var l in comLines)
-            {
-                ConsignmentLot lot;
-                var found = lots.FirstOrDefault(x => x.Id == l.ConsignmentLotId!.Value);
-                if (found is null) return Error.NotFound("The consignment lot was not found.");
-                lot = found;
-                var goods = lot.Lines.FirstOrDefault(x => x.ProductId == l.ProductId && x.VariantId == l.VariantId);
-                if (goods is null) return Error.NotFound("The consignment lot changed since this bill.");
-                // Only what the pattis have not already settled can go back to the lot.
-                var back = goods.ReturnableQty(l.QtyBase, Settled(lot.Pattis, lot.Id, l.ProductId, l.VariantId));
-                // Sold to somebody who picks it up: back on the shelf, and a stocked line out of
-                // the warehouse again. A service or a container never left the shop.
-                var toLot = back - (l.IsForCollection && !l.IsService && l.ContainerQty <= 0 ? (l.DeliveredQty ?? 0) : 0);
-                // Clamped so that QtySold never goes below zero.
-                goods.QtySold = Math.Max(0, goods.QtySold - back);
-                returns.Add((goods, back, toLot));
-            }
-        }
-        foreach (var (lotId, portion) in sold)
-        {
-            var l = lots.FirstOrDefault(x => x.Id == lotId);
-            if (l is null) continue;
-            var give = summary.Give.GetValueOrDefault(lotId).Total;
-            if (give > 0) l.Consignor.Balance += give;
-            else if (give < 0) l.Consignor.Balance += -give;
-        }
-
-        // The lot and balance changes are saved before any stock row is touched.
-        await UnitOfWork.SaveWithRefreshAsync(_db);
-        var now = DateTime.UtcNow;
-        // Lines where nothing returns to stock, such as fully delivered or service lines, make no
-        // stock movement.
-        foreach (var (goods, _, toLot) in returns.Where(r => r.ToLot > 0))
-        {
-            if (goods.WarehouseId is Guid lotWarehouseId)
-            {
-                var moving = await _db.StockBalances.FirstAsync(b => b.ProductId == goods.ProductId && b.VariantId == goods.VariantId && b.WarehouseId == goods.WarehouseId && b.LocationId == goods.LocationId, ct);
-                moving.Qty -= toLot;
-                moving.AvgCost = goods.Cost;
-                moving.UpdatedAt = now;
-                var warehouse = await _db.StockBalances.FirstOrDefaultAsync(b => b.ProductId == goods.ProductId && b.VariantId == goods.VariantId && b.WarehouseId == lotWarehouseId && b.LocationId == null, ct);
-                // A product with no unlocated row in the lot's warehouse gets a new row holding
-                // just the returned quantity.
-                if (warehouse is null) _db.StockBalances.Add(new StockBalance { ProductId = goods.ProductId, VariantId = goods.VariantId, WarehouseId = lotWarehouseId, QtyOnHand = toLot, AvgCost = goods.Cost });
-                else { warehouse.Qty += toLot; warehouse.AvgCost = goods.Cost; warehouse.UpdatedAt = now; }
-                _inventory.Log(goods.ProductId, goods.VariantId, goods.WarehouseId, lotWarehouseId, toLot, goods.Cost, StockLogType.Return, inv.Id, "Credit note");
-            }
-        }
-        return Result.Success();
-    }
-
 
     /// <summary>A consignment bill is never corrected: there is no truthful reversal for it
     /// (its lines cannot be put back on the lots) and rebuilding it is not possible either,
@@ -353,21 +231,11 @@ public sealed partial class SalesService : ISalesService
         // line refuses the correction, so lot lines can neither be changed nor added this way.
         if (lines.Any(IsConsignment)) return Error.Validation(
             "A bill that sells goods for others is saved as it was sold: void it to take it back and sell it again, or record a correction. The goods and the money belong to the consignor until their patti is issued.");
-        if (input.Lines.Any(l => l.ConsignmentLotId is not null)) return Error.Validation(
+        if (input.Sale.Lines.Any(l => l.ConsignmentLotId is not null)) return Error.Validation(
             "A bill that sells goods for others can't be corrected in this way: void it to take it back and sell it again, or record a correction. The goods and the money belong to the consignor until their patti is issued.");
         return null;
     }
 
     public async Task<Result<SalesInvoiceDto>> CorrectAsync(Guid id, CorrectSalesInvoice input, CancellationToken ct)
         => await UnitOfWork.InTransactionAsync(_db, token => CorrectCoreAsync(id, input, token), ct);
-
-    private async Task<DocumentLink> LinkAsync(Guid? invoiceId, CancellationToken ct)
-    {
-        var links = await _db.DocumentLinks.AsNoTracking().Where(l => l.SalesInvoiceId == invoiceId)
-            .Join(_db.RepairJobs.AsNoTracking(), l => l.RepairJobId, r => r.Id, (l, r) => new { l.LinkType, r.JobNumber })
-            .ToListAsync(ct);
-        // A bill with no linked repair job gets Empty rather than empty lists.
-        return links.Count == 0 ? DocumentLink.Empty : new DocumentLink(links.Select(l => l.JobNumber).Distinct().ToList(),
-            links.Select(l => l.LinkType).Distinct().ToList());
-    }
 }

@@ -20,8 +20,10 @@ internal static class AuditModelConfig
         {
             e.ToTable("activity_logs");
             e.Property(x => x.Action).HasMaxLength(128);
-            e.Property(x => x.EntityType).HasMaxLength(80);
-            e.Property(x => x.DataJson).HasColumnType("text");
+            e.Property(x => x.EntityType).HasMaxLength(128).IsRequired();
+            e.Property(x => x.DataJson).HasColumnType("jsonb");
+            e.HasIndex(x => new { x.AegisUserId, x.OccurredAtUtc });
+            e.HasIndex(x => new { x.EntityType, x.EntityId });
             e.Property(x => x.IpAddress).HasMaxLength(64);
             e.HasIndex(x => new { x.BusinessId, x.OccurredAtUtc });
             // Retention deletes by age.
@@ -31,11 +33,11 @@ internal static class AuditModelConfig
         b.Entity<OutboxMessage>(e =>
         {
             e.ToTable("outbox_messages");
-            e.Property(x => x.Type).HasMaxLength(200);
-            e.Property(x => x.Payload).HasColumnType("text");
-            e.Property(x => x.Error).HasMaxLength(2000);
+            e.Property(x => x.Type).HasMaxLength(256);
+            e.Property(x => x.Payload).HasColumnType("jsonb").IsRequired();
+            e.Property(x => x.Error).HasMaxLength(2048);
             // The dispatcher claims unprocessed rows in order.
-            e.HasIndex(x => new { x.ProcessedAtUtc, x.OccurredAtUtc });
+            e.HasIndex(x => x.OccurredAtUtc).HasFilter("\"ProcessedAtUtc\" IS NULL");
         });
 
         b.Entity<ApprovalRequest>(e =>

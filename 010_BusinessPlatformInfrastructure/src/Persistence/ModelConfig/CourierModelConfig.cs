@@ -11,7 +11,7 @@ internal static class CourierModelConfig
         {
             e.ToTable("courier_consignments");
             e.Property(x => x.ConsignmentNo).HasMaxLength(64);
-            e.Property(x => x.ConsignmentKey).HasMaxLength(64);
+            e.Property(x => x.ConsignmentKey).HasMaxLength(64).IsRequired();
             e.Property(x => x.TrackingCode).HasMaxLength(64);
             e.Property(x => x.InvoiceNo).HasMaxLength(64);
             e.Property(x => x.RecipientName).HasMaxLength(120);

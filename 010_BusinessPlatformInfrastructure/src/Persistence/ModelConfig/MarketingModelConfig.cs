@@ -21,7 +21,8 @@ internal static class MarketingModelConfig
             e.HasIndex(x => new { x.Status, x.CreatedAtUtc });
             e.HasIndex(x => new { x.UserId, x.OccurredAtUtc });
             e.Property(x => x.CurrencyCode).HasMaxLength(3);
-            e.Property(x => x.PropertiesJson).HasColumnType("text");
+            e.Property(x => x.PropertiesJson).HasMaxLength(2000);
+            e.Property(x => x.Value).HasPrecision(18, 2);
             e.Property(x => x.Error).HasMaxLength(1000);
         });
 
@@ -48,7 +49,7 @@ internal static class MarketingModelConfig
             e.Property(x => x.Country).HasMaxLength(8);
             e.Property(x => x.City).HasMaxLength(100);
             e.Property(x => x.Region).HasMaxLength(100);
-            e.Property(x => x.SourceUrl).HasMaxLength(2000);
+            e.Property(x => x.SourceUrl).HasMaxLength(500);
             e.Property(x => x.GaClientId).HasMaxLength(100);
         });
 
@@ -84,7 +85,7 @@ internal static class MarketingModelConfig
             e.Property(x => x.SummaryEn).HasMaxLength(500);
             e.Property(x => x.LessonKey).HasMaxLength(80);
             e.Property(x => x.PageTags).HasMaxLength(400);
-            e.Property(x => x.PromoPlacement).HasMaxLength(16);
+            e.Property(x => x.PromoPlacement).HasMaxLength(256);
             e.HasIndex(x => new { x.PlaylistSlug, x.SortOrder });
         });
 

@@ -73,7 +73,7 @@ internal static class SalesModelConfig
                 .HasDatabaseName("ix_sales_invoices_emi");
             // Scale 4 keeps markups like 12.3456 percent exact. Values of 100000 or more do not
             // fit precision 9.
-            e.Property(x => x.EmiMarkupPercent).HasPrecision(9, 4);
+            e.Property(x => x.EmiMarkupPercent).HasPrecision(9, 4).IsRequired();
             // B2 — the two per-stage delivery filtered indexes.
             e.HasIndex(x => new { x.BusinessId, x.DeliveryStage })
                 .HasFilter("\"DeliveryStage\" IN (1,2,3)").HasDatabaseName("ix_sales_invoices_out_for_delivery");
@@ -117,7 +117,7 @@ internal static class SalesModelConfig
             e.HasIndex(x => new { x.BusinessId, x.ServiceProviderId }, "ix_sales_invoice_lines_provider")
                 .IncludeProperties(x => new { x.SalesInvoiceId, x.CommissionAmount })
                 .HasFilter("\"ServiceProviderId\" IS NOT NULL");
-            e.Property(x => x.ReferrerCommissionPercent).HasPrecision(7, 4);
+            e.Property(x => x.ReferrerCommissionPercent).HasPrecision(7, 4).IsRequired();
             e.Property(x => x.ReferrerCommission).HasPrecision(18, 4);
             e.HasIndex(x => new { x.BusinessId, x.ReferrerId }, "ix_sales_invoice_lines_referrer")
                 .IncludeProperties(x => new { x.SalesInvoiceId, x.ReferrerCommission })

@@ -29,6 +29,10 @@ internal static class ServicesModelConfig
 
         b.Entity<ReferrerCommissionRule>(e =>
         {
+            e.Property(x => x.CreatedAtUtc).HasColumnName("CreatedAt");
+            e.Property(x => x.CreatedByUserId).HasColumnName("CreatedById");
+            e.Property(x => x.UpdatedAtUtc).HasColumnName("UpdatedAt");
+            e.Property(x => x.UpdatedByUserId).HasColumnName("UpdatedById");
             e.ToTable("referrer_commission_rules");
             e.Property(x => x.Percent).HasPrecision(7, 4);
             // Rejects percentages outside 0 to 100 at the database level as well.
