@@ -1,6 +1,4 @@
 using BusinessPlatform.Application.UseCases;
-using BusinessPlatform.Web.Controllers;
-using BusinessPlatform.Web.Services;
 using Microsoft.AspNetCore.Mvc;
 
 namespace BusinessPlatform.Desktop;

@@ -3,6 +3,7 @@ using BusinessPlatform.Desktop.Sync;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 

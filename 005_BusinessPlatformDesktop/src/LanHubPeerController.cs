@@ -4,8 +4,10 @@ using System.Text.Json;
 using BusinessPlatform.Desktop.Sync;
 using BusinessPlatform.Infrastructure.Services;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Npgsql;
 
@@ -151,7 +153,7 @@ public sealed class LanHubPeerController(
             businessId = peer.BusinessId,
             businessName,
             hubOwnerUserId,
-            migration = lastMigration,
+            lastMigration,
             appVersion = options.Value.AppVersion,
             serverTimeUtc = DateTimeOffset.UtcNow,
         });

@@ -1,7 +1,5 @@
 using BusinessPlatform.Application.UseCases;
 using BusinessPlatform.Domain.Entities;
-using BusinessPlatform.Web.Controllers;
-using BusinessPlatform.Web.Services;
 using Microsoft.AspNetCore.Mvc;
 
 namespace BusinessPlatform.Desktop;

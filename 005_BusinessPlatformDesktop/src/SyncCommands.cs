@@ -1,8 +1,6 @@
 using BusinessPlatform.Application.Desktop;
 using BusinessPlatform.Desktop.Sync;
 using BusinessPlatform.Domain.Entities;
-using BusinessPlatform.Web.Controllers;
-using BusinessPlatform.Web.Services;
 
 namespace BusinessPlatform.Desktop;
 
@@ -13,7 +11,7 @@ public sealed record BusinessInput(Guid BusinessId);
 /// <summary>Apply a won resolution's data effect (plus its preview's local settings) to the new
 /// database. DeviceIsMain defaults to true: the main computer is the authority, so a fresh move
 /// normally applies Example A (everything pushed up).</summary>
-public sealed record MergeInput(Guid BusinessId, DesktopMergeMode Mode = DesktopMergeMode.Local,
+public sealed record MergeInput(Guid BusinessId, DesktopMergeMode Mode = DesktopMergeMode.DeviceWins,
     bool DeviceIsMain = true);
 /// <summary>
 /// Carries one decision per duplicate record for the given business; the list may be empty.

@@ -11,7 +11,7 @@ public sealed record CloudResult<T>(
     T? Value,
     HttpStatusCode? Status,
     string? Error,
-    bool Offline,
+    bool Offline = false,
     string? Title = null)
 {
     /// <summary>

@@ -113,7 +113,7 @@ public sealed class DesktopSyncCaptureMiddleware
                         await _store.CaptureOutsideAsync(
                             new CapturedRequest(Guid.CreateVersion7(), businessId.Value, request.Method, request.Path.Value!,
                                 null, null, null),
-                            new Dictionary<string, Guid[]>(), new Dictionary<string, string[]>(), TooLarge);
+                            new Dictionary<string, Guid[]>(), new Dictionary<string, string[]>(), TooLarge, context.RequestAborted);
                     return;
                 }
             }
@@ -138,7 +138,7 @@ public sealed class DesktopSyncCaptureMiddleware
         // If a hook is already active during replay, both run. Otherwise this capture is the only
         // hook.
         var hook = replaying
-            ? SyncCommitHooks.Current is { } inner ? new CompositeCommitHook(inner, capture) : capture
+            ? SyncCommitHooks.Current is { } inner ? new CompositeCommitHook(inner, capture) : (ISyncCommitHook)capture
             : capture;
 
         // Begin and End bracket the command by its id. End and Nudge sit in finally so they run

@@ -232,7 +232,7 @@ public sealed class DesktopSyncWorker : BackgroundService
         var licenseToken = _licenses.Token;
         if (licenseToken is null) return;
         var (state, token) = await _session.AccessTokenAsync(ct);
-        if (state != CloudTokenState.Ready) return;
+        if (state != CloudTokenState.Ok) return;
 
         string? version;
         await using (var scope = _scopes.CreateAsyncScope())
@@ -331,7 +331,7 @@ public sealed class DesktopSyncWorker : BackgroundService
             return due;
 
         var (state, token) = await _session.AccessTokenAsync(ct);
-        if (state != CloudTokenState.Ready) return due;
+        if (state != CloudTokenState.Ok) return due;
 
         var cloud = await _cloud.BusinessesAsync(token, ct);
         if (!cloud.Ok || cloud.Value is null) return due;
@@ -402,7 +402,7 @@ public sealed class DesktopSyncWorker : BackgroundService
     private async Task LinkWhenSyncIsSwitchedOnAsync(CancellationToken ct)
     {
         // Only a valid one-off licence goes further; subscriptions return here straight away.
-        if (_licenses.Current is not { IsValid: true, Claims: { IsSubscription: false } claims }) return;
+        if (_licenses.Current is not { IsValid: true, Claims: { Kind: not "subscription" } claims }) return;
 
         var now = DateTimeOffset.UtcNow;
         if (!claims.HasCloudService("cloudSync", now))
@@ -582,7 +582,7 @@ public sealed class DesktopSyncWorker : BackgroundService
                         await _store.MarkSentAsync(sent, ct);
                         sent.Clear();
                         (state, token) = await _session.AccessTokenAsync(ct, true);
-                        if (state != CloudTokenState.Ready)
+                        if (state != CloudTokenState.Ok)
                         {
                             var needsSignIn = state == CloudTokenState.NeedsSignIn;
                             await _store.SetLinkStateAsync(link.BusinessId,

@@ -293,7 +293,7 @@ public sealed class LanHubClient
         }
         // With nothing waiting to be sent, seeding cannot overwrite unsent work, so it starts
         // right away; otherwise a round is nudged to push first.
-        if ((await _store.CountsAsync(parsed.BusinessId, ct)).Pending == 0)
+        if ((await _store.CountsAsync(parsed.BusinessId, ct)).queued == 0)
         {
             return await SeedAsync(parsed.BusinessId, joiningUserId, ct);
         }

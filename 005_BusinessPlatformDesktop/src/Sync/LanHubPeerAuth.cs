@@ -240,7 +240,7 @@ public sealed class LanHubPeerAuth
             keys.Add((deviceKey, false, false));
         }
 
-        if (rule == LanDeviceRule.Any)
+        if (rule == LanDeviceRule.Pairing)
         {
             keys.Add((shop.KeyProtected, true, false));
         }
