@@ -42,7 +42,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
         // Dispatched "matrix" = courier-side counts, over the same date window and Courier filter but NOT the
         // search (a table filter, not segmentation). Invoice side is "to send".
         var matrixUndisp = db.SalesInvoices.AsNoTracking()
-            .Where(inv => inv.DeliveryStage != null && inv.DeliveryStage < DeliveryStage.SentToCourier && inv.Status != DocumentStatus.Cancelled
+            .Where(inv => inv.DeliveryStage != null && inv.DeliveryStage < DeliveryStage.Shipped && inv.Status != DocumentStatus.Cancelled
                           && !db.CourierConsignments.Any(c => c.MatchedInvoiceId == inv.Id && c.Outcome != CourierOutcome.Cancelled && c.Outcome != CourierOutcome.Returned));
         // The inner join drops consignments whose invoice no longer exists, so the counts agree
         // with the rows the table can show.
@@ -64,7 +64,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
         var matrixRows = await matrixUndisp
             .Select(_ => new { Tab = 1, Cod = 0m })
             .Concat(matrixLive
-                .Select(x => new { Tab = x.c.Outcome == CourierOutcome.Delivered ? 3 : (x.c.Outcome == CourierOutcome.Returned || x.c.Outcome == CourierOutcome.Cancelled || x.c.Outcome == CourierOutcome.Reversed ? 4 : 2), Cod = (x.c.Outcome != CourierOutcome.Delivered && x.c.Outcome != CourierOutcome.Returned && x.c.Outcome != CourierOutcome.Cancelled && x.c.Outcome != CourierOutcome.Reversed) ? x.c.CodAmount : 0m }))
+                .Select(x => new { Tab = x.c.Outcome == CourierOutcome.Delivered ? 3 : (x.c.Outcome == CourierOutcome.Returned || x.c.Outcome == CourierOutcome.Cancelled || x.c.Outcome == CourierOutcome.Refunded ? 4 : 2), Cod = (x.c.Outcome != CourierOutcome.Delivered && x.c.Outcome != CourierOutcome.Returned && x.c.Outcome != CourierOutcome.Cancelled && x.c.Outcome != CourierOutcome.Refunded) ? x.c.CodAmount : 0m }))
             .GroupBy(_ => 1)
             .Select(g => new DeliverySummaryDto(
                 g.Count(x => x.Tab == 1),
@@ -79,7 +79,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
 
         // Pipeline A — undispatched invoices, via the (data-independent) delivery stage.
         var undisp = db.SalesInvoices.AsNoTracking()
-            .Where(inv => inv.DeliveryStage != null && inv.DeliveryStage < DeliveryStage.SentToCourier && inv.Status != DocumentStatus.Cancelled
+            .Where(inv => inv.DeliveryStage != null && inv.DeliveryStage < DeliveryStage.Shipped && inv.Status != DocumentStatus.Cancelled
                           && !db.CourierConsignments.Any(c => c.MatchedInvoiceId == inv.Id && c.Outcome != CourierOutcome.Cancelled && c.Outcome != CourierOutcome.Returned));
 
         // Pipeline B — live consignments, narrowed to the tab and joined to the invoice they match.
@@ -92,14 +92,14 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
             case "on-the-way":
                 cons = cons.Where(c => c.Outcome != CourierOutcome.Delivered &&
                     c.Outcome != CourierOutcome.Returned && c.Outcome != CourierOutcome.Cancelled &&
-                    c.Outcome != CourierOutcome.Reversed);
+                    c.Outcome != CourierOutcome.Refunded);
                 break;
             case "delivered":
                 cons = cons.Where(c => c.Outcome == CourierOutcome.Delivered);
                 break;
             case "returned":
                 cons = cons.Where(c => c.Outcome == CourierOutcome.Returned ||
-                    c.Outcome == CourierOutcome.Cancelled || c.Outcome == CourierOutcome.Reversed);
+                    c.Outcome == CourierOutcome.Cancelled || c.Outcome == CourierOutcome.Refunded);
                 break;
         }
         if (provider is not null)

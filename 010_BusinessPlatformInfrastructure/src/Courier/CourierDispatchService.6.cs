@@ -31,7 +31,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
         // New vocabulary (P44): Ready ⇒ OUT_FOR_DELIVERY, Delivered ⇒ DELIVERED, Returned ⇒ RETURNED.
         var stage = row.Outcome switch
         {
-            CourierOutcome.OutForDelivery => DeliveryStage.OutForDelivery,
+            CourierOutcome.Shipped => DeliveryStage.Shipped,
             CourierOutcome.Delivered => DeliveryStage.Delivered,
             CourierOutcome.Returned => DeliveryStage.Returned,
             _ => (DeliveryStage?)null
@@ -73,7 +73,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
                 if (collection is null) return;
                 var today = (await TimeZoneResolver.TodayAsync(db, ct)).Date;
                 var paid = await sp.GetRequiredService<IPaymentService>().CreateAsync(
-                    new CreatePayment(PaymentDirection.In, collection.Value, PaymentMethod.CashOnDelivery, today, cod,
+                    new CreatePayment(PaymentDirection.In, collection.Value, PaymentMethod.Cash, today, cod,
                         PartyId: current.PartyId, Reference: null, Note: $"Collected on delivery — {current.Number}",
                         Allocations: [new PaymentAllocationInput(AllocationTargetType.SalesInvoice, invoiceId, cod)],
                         OwnerTopUp: null),
@@ -99,7 +99,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
                 var collection = cod > 0.005m ? await CollectionAccountAsync(db, sp, row, ct) : null;
                 var delivered = await sales.MarkDeliveredAsync(invoiceId,
                     new MarkDelivered(null, CollectedAccountId: collection, CollectedAmount: collection is null ? 0m : cod,
-                        CollectedMethod: PaymentMethod.CashOnDelivery), ct);
+                        CollectedMethod: PaymentMethod.Cash), ct);
                 statusResult = delivered.IsFailure ? Result.Failure(delivered.Error) : Result.Success();
             }
             else if ((int)cur >= (int)stage)

@@ -344,14 +344,14 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
         }
         if (s.Contains("pickup", StringComparison.Ordinal))
         {
-            return CourierOutcome.InTransit;
+            return CourierOutcome.Shipped;
         }
         // This runs before the return check, so "returning" and "failed" count as still out for
         // delivery. Only the exact texts "return" and "paid return" mean Returned.
         if (new[] { "fail", "in progress", "ready for", "assigned for", "returning", "area change", "hub" }
             .Any(w => s.Contains(w, StringComparison.Ordinal)))
         {
-            return CourierOutcome.OutForDelivery;
+            return CourierOutcome.Shipped;
         }
         if (s == "return" || s == "paid return")
         {

@@ -277,7 +277,7 @@ public sealed class GoogleDriveBackupService
         try
         {
             var header = await snapshots.ImportAsync(
-                file, businessId, userId, reason: null, cancellationToken: ct, excludeSections: exclude);
+                file, businessId, userId, ownerSql: null, ct: ct, tables: exclude);
             log.LogWarning(
                 "Business {BusinessId} RESTORED from Google Drive copy taken {TakenAt:u} by {UserId}.",
                 businessId, header.ExportedAtUtc, userId);

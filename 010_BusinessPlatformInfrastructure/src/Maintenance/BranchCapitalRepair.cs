@@ -143,7 +143,7 @@ public static class BranchCapitalRepair
             // characters. For example, a 240-character Note plus " (CAP-0001)" comes to 251 and is
             // kept, while a 250-character Note is not.
             var posted = await journal.PostAsync(
-                date: e.Date, source: JournalSource.OwnerEquity, sourceType: null, sourceId: entry.Id,
+                date: e.Date, source: JournalSource.Auto, sourceType: null, sourceId: entry.Id,
                 memo: $"{entry.Note} ({entry.Number})".Length > 256 ? $"Owner equity {entry.Number}" : $"{entry.Note} ({entry.Number})",
                 lines:
                 [

@@ -15,7 +15,7 @@ internal static class EmiLedger
     public static EmiDto? Of(SalesInvoice inv, DateOnly today) => inv.EmiMonths is { } m
         && inv.EmiFirstDueDate is { } first
         && inv.Status != DocumentStatus.Draft
-        ? EmiSchedule.Build(m, inv.EmiMarkupPercent ?? 0m, inv.EmiMarkup, inv.EmiDownPayment,
+        ? EmiSchedule.Build(m, inv.EmiMarkupPercent, inv.EmiMarkup, inv.EmiDownPayment,
             inv.GrandTotal, inv.OpenDue, first, today)
         : null;
 

@@ -14,7 +14,15 @@ public sealed partial class HardwareService : IHardwareService
     /// Reversed bounds are swapped rather than rejected, and the returned from/to reflect the
     /// swapped order.
     /// </summary>
-    public async Task<HardwareProfitReportDto> GetProfitAsync(DateOnly from, DateOnly to, CancellationToken ct)
+    /// <summary>The plans a software line can be sold on, in the order the store shows them.</summary>
+    public async Task<IReadOnlyList<HardwarePlanOptionDto>> PlanOptionsAsync(CancellationToken ct) =>
+        await _db.Plans.AsNoTracking()
+            .Where(p => p.IsActive)
+            .OrderBy(p => p.DisplayOrder)
+            .Select(p => new HardwarePlanOptionDto(p.Id, p.Code, p.Name))
+            .ToListAsync(ct);
+
+    public async Task<HardwareProfitReportDto> ProfitReportAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         // Calendar days interpreted at the local offset, converted to UTC for the filter.
         // `to` is inclusive → end is the start of the following day.

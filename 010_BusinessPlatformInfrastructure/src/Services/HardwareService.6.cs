@@ -51,26 +51,6 @@ public sealed partial class HardwareService : IHardwareService
     private static int StatusCount(HardwareOrderStatus s, IEnumerable<StatusCountRow> counts)
         => counts.FirstOrDefault(c => c.Key == s)?.N ?? 0;
 
-    public async Task<Result<HardwareOrderDto>> GetOrderAsync(Guid id, CancellationToken ct)
-    {
-        // Lines are loaded with the order because the serial-number needs are worked out from
-        // them.
-        var order = await _db.HardwareOrders.AsNoTracking().Include(o => o.Lines).FirstOrDefaultAsync(o => o.Id == id, ct);
-        if (order is null) return Error.NotFound("Order not found.");
-        // The serial-number needs are filled in after mapping, so the mapped order is copied with
-        // that one property replaced.
-        var dto = ToDto(order) with { SerialNeeds = await SerialNeedsAsync(order, ct) };
-        return Result.Success(dto);
-    }
-
-    public Task<PagedResult<HardwareStockMovementDto>> ListMovementsAsync(Guid productId, PageRequest page, CancellationToken ct)
-    {
-        // Movements whose product is gone are left out even when the product id matches.
-        var q = _db.HardwareStockMovements.AsNoTracking().Where(m => m.ProductId == productId && m.Product != null)
-            .OrderByDescending(m => m.CreatedAt).ThenByDescending(m => m.Id);
-        return PaginationExtensions.ToPagedResultAsync(q, page, m => HardwareCommon.ToDto(m), ct);
-    }
-
     private sealed class StatusCountRow { public HardwareOrderStatus Key { get; set; } public int N { get; set; } }
 
     private sealed class ShelfRow { public int StockOnHand { get; set; } public decimal CostPrice { get; set; } }

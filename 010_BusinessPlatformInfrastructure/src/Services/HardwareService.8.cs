@@ -15,7 +15,7 @@ public sealed partial class HardwareService : IHardwareService
     // ----- orders ----------------------------------------------------------
 
     public async Task<Result<HardwareOrderPlacedDto>> PlaceOrderAsync(
-        HardwareOrderRequest input, CancellationToken ct)
+        HardwareOrderInput input, CancellationToken ct)
     {
         // ---- replay --------------------------------------------------------
         //

@@ -198,11 +198,11 @@ public sealed partial class LetterOfCreditService : ILetterOfCreditService
             lc.Currency, lc.AmountFc, lc.MarginPercent, lc.OpenedOn, lc.ExpiryOn,
             lc.Status, lc.ShippedOn, lc.RetiredOn, lc.MarginHeld, lc.Notes,
             retired, lc.CreatedAtUtc, steps, billDtos,
-            CanCancel: lc.Status == LcStatus.Opened,
+            CanShip: lc.Status == LcStatus.Opened,
             CanPayMargin: canMargin && canMargin && lc.MarginPercent > 0,
             CanRetire: opened && billDtos.Any(b => b.Status != DocumentStatus.Cancelled && b.ForeignOpen > 0.005m),
             CanCancel: lc.Status != LcStatus.Cancelled,
-            CanAddBill: opened && !hasRetirement);
+            CanCharge: opened && !hasRetirement);
     }
 
     // ── create / edit ──────────────────────────────────────────────────────────────

@@ -75,7 +75,7 @@ public sealed partial class ReportService : IReportService
         var parties = await _db.PartiesForDocuments.AsNoTracking().Where(p => partyIds.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
         var saleRows = sales.Select(s => new EmiSaleRow(s.Id, s.Date, s.Number, parties.GetValueOrDefault(s.PartyId, ""),
-            s.Months, s.EmiMarkupPercent ?? 0m, s.GrandTotal - s.EmiMarkup, s.EmiMarkup, s.EmiDownPayment,
+            s.Months, s.EmiMarkupPercent, s.GrandTotal - s.EmiMarkup, s.EmiMarkup, s.EmiDownPayment,
             s.GrandTotal - s.EmiDownPayment, Math.Max(0m, s.Open))).ToList();
         var collRows = collections.Select(c => new EmiCollectionRow(c.Date, c.Number,
             c.PartyId is { } p ? parties.GetValueOrDefault(p) : null, c.Invoice, c.AllocatedAmount)).ToList();

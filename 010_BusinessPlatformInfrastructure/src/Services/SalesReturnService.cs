@@ -205,6 +205,9 @@ public sealed partial class SalesReturnService : ISalesReturnService
         var cash = input.RefundAmount is { } asked ? Money.ToPoisha(asked) : input.RefundAccountId is null ? 0m : grand - settled;
         if (cash < 0 || cash > grand - settled + 0.005m)
             return Error.Validation("The refund can't be more than what the return is worth beyond what the bill still owes.");
+        // A walk-in customer keeps no credit, so what isn't settled on the bill goes back in cash.
+        if (party.IsSystemWalkIn && cash < grand - settled - 0.005m)
+            return Error.Validation("A walk-in customer is refunded in full. Select the account the refund is paid from.");
         var refund = cash > 0.005m ? await ResolveSalesOriginAccountAsync(invoice?.Id, ct, invoice) : null;
         if (cash > 0.005m && input.RefundAccountId is { } refundId)
             refund = await _db.FinancialAccounts.FirstOrDefaultAsync(a => a.Id == refundId, ct);

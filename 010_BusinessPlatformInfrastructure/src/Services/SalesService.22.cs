@@ -113,8 +113,6 @@ public sealed partial class SalesService : ISalesService
             RxDoctor = ClipRx(input.RxDoctor, 120),
             RxPatient = ClipRx(input.RxPatient, 120),
             RxNote = ClipRx(input.RxNote, 500),
-            // The column is NOT NULL (0 on every bill without an EMI markup).
-            EmiMarkupPercent = 0m,
         };
         // The drawer shift the counter has open takes the sale.
         if (input.CounterId is { } counterId)
@@ -798,13 +796,12 @@ public sealed partial class SalesService : ISalesService
             .Where(l => ordered.Select(x => x.ConsignmentLotId).Contains(l.Id)).ToDictionaryAsync(l => l.Id, l => l.Number, ct);
         var packNames = await _db.CustomerPacks.AsNoTracking()
             .Where(p => ordered.Select(x => x.RedeemedPackId).Contains(p.Id)).ToDictionaryAsync(p => p.Id, p => p.Name, ct);
-        var taken = (await ComboParts.IssuedLotsAsync(_db, id, ct)).Select(t => (t.LineId, t.ProductId, t.BatchNo, t.ReceivedOn, t.ExpiryDate, t.Qty))
-            .Concat(await _db.StockMovements.AsNoTracking()
-                .Where(m => m.SourceDocumentType == AllocationTargetType.SalesInvoice && m.SourceDocumentId == id
-                            && m.MovementType == StockMovementType.Sale && m.QtyBaseDelta < 0 && m.SourceLineId != null)
-                .Select(m => new { LineId = m.SourceLineId!.Value, m.ProductId, m.BatchNo, m.ReceivedOn, m.ExpiryDate, Qty = -m.QtyBaseDelta })
-                .ToListAsync(ct) is var own ? own.Select(m => (m.LineId, m.ProductId, m.BatchNo, m.ReceivedOn, m.ExpiryDate, m.Qty)) : [])
-            .ToList();
+        var moved = await _db.StockMovements.AsNoTracking()
+            .Where(m => m.SourceDocumentType == AllocationTargetType.SalesInvoice && m.SourceDocumentId == id
+                        && m.MovementType == StockMovementType.Sale && m.QtyBaseDelta < 0 && m.SourceLineId != null)
+            .Select(m => new { LineId = m.SourceLineId!.Value, m.ProductId, m.BatchNo, m.ReceivedOn, m.ExpiryDate, Qty = -m.QtyBaseDelta })
+            .ToListAsync(ct);
+        var taken = moved.Select(m => (m.LineId, m.ProductId, m.BatchNo, m.ReceivedOn, m.ExpiryDate, m.Qty)).ToList();
         var lineIds = ordered.Select(l => l.Id).ToList();
         dto = dto with
         {

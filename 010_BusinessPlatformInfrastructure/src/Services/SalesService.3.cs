@@ -61,7 +61,7 @@ public sealed partial class SalesService : ISalesService
                 oversoldByLine != null && oversoldByLine.TryGetValue(l.ProductId, out var os)
                     ? os : 0m,
                 l.ConsignmentLotId, null, l.ConsignmentAmount, l.Note, l.PackAmount, l.RedeemedPackId,
-                null, l.ReferrerCommissionPercent ?? 0m, l.ReferrerCommission)).ToList(),
+                null, l.ReferrerCommissionPercent, l.ReferrerCommission)).ToList(),
             ((AuditableEntity)inv).CreatedAtUtc, ((AuditableEntity)inv).CreatedByUserId,
             createdByName, payments, inv.RoundOff, inv.ChargesLabel, channelName,
             inv.ChangeAmount, inv.SettledOutstanding, channelIsOnline, channelUrl,

@@ -1,4 +1,5 @@
 using BusinessPlatform.Application.Messaging;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Messaging;
 using Microsoft.EntityFrameworkCore;
 
@@ -61,17 +62,17 @@ public sealed partial class SmsAdminService : ISmsAdminService
             .GroupBy(_ => 1)
             .Select(g => new
             {
-                CustomerAll = g.Sum(l => l.Source == SmsSource.Customer || l.Source == SmsSource.Api ? l.Segments : 0),
-                PlatformAll = g.Sum(l => l.Source == SmsSource.Customer || l.Source == SmsSource.Api ? 0 : l.Segments),
-                CustomerMonth = g.Sum(l => l.CreatedAtUtc >= monthStart && (l.Source == SmsSource.Customer || l.Source == SmsSource.Api) ? l.Segments : 0),
-                PlatformMonth = g.Sum(l => l.CreatedAtUtc >= monthStart && l.Source != SmsSource.Customer && l.Source != SmsSource.Api ? l.Segments : 0),
+                CustomerAll = g.Sum(l => l.Source == SmsLogSource.Customer ? l.Segments : 0),
+                PlatformAll = g.Sum(l => l.Source == SmsLogSource.Customer ? 0 : l.Segments),
+                CustomerMonth = g.Sum(l => l.CreatedAtUtc >= monthStart && l.Source == SmsLogSource.Customer ? l.Segments : 0),
+                PlatformMonth = g.Sum(l => l.CreatedAtUtc >= monthStart && l.Source != SmsLogSource.Customer ? l.Segments : 0),
                 Last30 = g.Sum(l => l.CreatedAtUtc >= since30 ? l.Segments : 0),
             })
             .SingleOrDefaultAsync(ct);
 
         // Funding = approved top-up orders, attributed by when we acted.
         var xf = await _db.SmsTopUpOrders.AsNoTracking()
-            .Where(o => o.Status == SmsTopUpOrderStatus.Approved)
+            .Where(o => o.Status == PaymentVerificationStatus.Verified)
             .GroupBy(_ => 1)
             .Select(g => new
             {

@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using System.Net.Http.Json;
 using System.Text.Json;
 using BusinessPlatform.Application.Messaging;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Messaging;
 using BusinessPlatform.Domain.Notifications;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -12,7 +13,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class SmsAdminService : ISmsAdminService
 {
-    public async Task<SmsGatewayStatusDto> GetGatewayStatusAsync(CancellationToken ct)
+    public async Task<SmsGatewayStatusDto> GetStatusAsync(CancellationToken ct)
     {
         var settings = await ReadSettingsAsync(ct);
         var balance = await _gateway.GetProviderBalanceAsync(ct);
@@ -44,7 +45,7 @@ public sealed partial class SmsAdminService : ISmsAdminService
 
         // Unlike the logs and credit entries above, this count keeps the default query filters.
         var pendingOrders = await _db.SmsTopUpOrders.AsNoTracking()
-            .CountAsync(o => (int)o.Status == (int)SmsTopUpStatus.PendingAdminConfirmation, ct);
+            .CountAsync(o => (int)o.Status == (int)PaymentVerificationStatus.Submitted, ct);
 
         var dailySeries = await DailySeriesAsync(now, ct);
         var topBusinesses = await TopBusinessesAsync(monthStart, ct);
@@ -56,10 +57,10 @@ public sealed partial class SmsAdminService : ISmsAdminService
             .SumAsync(w => (int?)w.PurchasedRemaining, ct) ?? 0;
 
         // Credit entries are read with IgnoreQueryFilters, so this total covers every tenant.
-        // System adjustments are stored as negative credits, and the negation reports them as
+        // Expiry entries are stored as negative credits, and the negation reports them as
         // positive consumption. Month counts only entries dated from monthStart.
         var systemUsage = await _db.SmsCreditEntries.IgnoreQueryFilters().AsNoTracking()
-            .Where(e => (int)e.Kind == (int)SmsCreditKind.SystemAdjust)
+            .Where(e => (int)e.Kind == (int)SmsCreditKind.Expiry)
             .GroupBy(_ => 1)
             .Select(g => new
             {
@@ -71,27 +72,27 @@ public sealed partial class SmsAdminService : ISmsAdminService
         // messageStats and systemUsage are null when no rows match, so every figure falls back to
         // 0 instead of failing.
         return new SmsGatewayStatusDto(
-            ProviderName: _gateway.ProviderName,
-            IsConfigured: _gateway.IsConfigured,
+            Provider: _gateway.ProviderName,
+            Configured: _gateway.IsConfigured,
             SenderId: _gateway.SenderId,
             DryRun: _options.DryRun,
             balance,
-            BalanceCredits: settings.Credits,
-            Currency: "BDT",
-            InitialCredits: settings.Initial,
-            LowCreditThreshold: settings.Low,
-            CriticalCreditThreshold: settings.Critical,
+            DefaultRate: settings.Rate,
+            CurrencyCode: "BDT",
+            LowBalanceThreshold: settings.Threshold,
+            MinTopUpCredits: settings.MinTopUp,
+            PurchaseValidityDays: settings.ValidityDays,
             Today: new SmsUsageDto(messageStats?.TodayMessages ?? 0, messageStats?.TodayCredits ?? 0,
                 messageStats?.TodayFailed ?? 0),
-            Month: new SmsUsageDto(messageStats?.MonthMessages ?? 0, messageStats?.MonthCredits ?? 0,
+            ThisMonth: new SmsUsageDto(messageStats?.MonthMessages ?? 0, messageStats?.MonthCredits ?? 0,
                 messageStats?.MonthFailed ?? 0),
             PendingTopUps: pendingOrders,
-            DailySeries: dailySeries,
+            Daily: dailySeries,
             TopBusinesses: topBusinesses,
-            CampaignCreditsInCirculation: campaignCredits,
-            settings.Item5,
-            SystemUsageMonthCredits: systemUsage?.Month ?? 0,
-            SystemUsageCredits: systemUsage?.All ?? 0,
-            Economics: await EconomicsAsync(settings.Credits, balance, now, monthStart, ct));
+            OutstandingCredits: campaignCredits,
+            PurchaseValidityTiers: settings.ValidityTiers,
+            ExpiredThisMonth: systemUsage?.Month ?? 0,
+            ExpiredAllTime: systemUsage?.All ?? 0,
+            Economics: await GetEconomicsAsync(now, monthStart, balance, settings.Rate, ct));
     }
 }

@@ -8,7 +8,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class SmsAdminService : ISmsAdminService
 {
-    public async Task<IReadOnlyList<SmsAccountMatchDto>> FindOwnersAsync(string query, CancellationToken ct)
+    public async Task<IReadOnlyList<SmsAccountMatchDto>> SearchAccountsAsync(string query, CancellationToken ct)
     {
         var q = (query ?? string.Empty).Trim();
         // Blank, null or one-character input returns no matches without querying.
@@ -105,14 +105,12 @@ public sealed partial class SmsAdminService : ISmsAdminService
             })
             .ToDictionaryAsync(w => w.OwnerUserId, w => w.Balance, ct);
 
-        // Blank names, emails and phones become null. An account without a wallet gets balance 0
-        // and the flag false.
+        // Blank names, emails and phones become null. An account without a wallet gets balance 0.
         return ids.Select(id => new SmsAccountMatchDto(id,
             names.TryGetValue(id, out var displayName) && !string.IsNullOrWhiteSpace(displayName) ? displayName : null,
             emails.TryGetValue(id, out var email) && !string.IsNullOrWhiteSpace(email) ? email : null,
             profiles.TryGetValue(id, out var phone) && !string.IsNullOrWhiteSpace(phone) ? phone : null,
             shopNames.TryGetValue(id, out var owns) ? owns : null,
-            balances.TryGetValue(id, out var balance) && balance > 0,
             balances.TryGetValue(id, out var bal) ? bal : 0)).ToList();
     }
 }

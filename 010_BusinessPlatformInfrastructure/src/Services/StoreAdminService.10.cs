@@ -53,10 +53,10 @@ public sealed partial class StoreAdminService : IStoreAdminService
         // unit product has no single physical unit. If one has crept onto an
         // order — from an older build, or an edited one — say so, and let the
         // operator quote it by hand in the units they know.
-        foreach (var line in order.Lines)
+        foreach (var line in order.Lines.Where(l => l.SecondaryQty is not null))
         {
             var u = units[line.ProductId];
-            // Every line must still have a secondary unit with a factor above 1. The first failing
+            // Every line ordered in the secondary unit must still have one with a factor above 1. The first failing
             // line stops the whole conversion before anything is written.
             if (u.SecondaryUnitId is null || u.SecondaryUnitFactor <= 1)
                 return Error.Conflict($"'{line.ProductName}' is no longer sold in pieces; edit the order first.");
@@ -84,13 +84,11 @@ public sealed partial class StoreAdminService : IStoreAdminService
             today.AddDays(7),
             (from l in order.Lines
              select new QuotationLineInputDto(
-                 (byte)(l.ProductId == null ? LineType.Text : LineType.Product),
-                 l.ProductId, l.ProductName, null, null,
-                 l.Quantity,
+                 l.ProductId, l.VariantId,
                  units[l.ProductId].Base,
-                 l.Price, 0, l.Amount)).ToList(),
+                 l.Qty, l.Rate)).ToList(),
             string.Join(" — ", notes),
-            DiscountAmount: order.DiscountAmount,
+            DocumentDiscount: order.DiscountAmount,
             Charges: order.DeliveryCharge > 0
                 ? [new QuotationChargeInput("Delivery", order.DeliveryCharge)]
                 : null,
@@ -101,8 +99,8 @@ public sealed partial class StoreAdminService : IStoreAdminService
         // The order is linked only after the quotation exists. Setting QuotationId makes the guard
         // at the top refuse a second conversion.
         order.QuotationId = quotation.Value.Id;
-        // Only a Placed order moves to Confirmed. Any other non-cancelled status is kept as it is.
-        if (order.Status == StorefrontOrderStatus.Placed)
+        // Only a New order moves to Confirmed. Any other non-cancelled status is kept as it is.
+        if (order.Status == StorefrontOrderStatus.New)
             order.Status = StorefrontOrderStatus.Confirmed;
         await _db.SaveChangesAsync(ct);
 

@@ -46,7 +46,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
         // Active products only, with the base unit's symbol for the line snapshot.
         var products = await _db.Products.AsNoTracking()
             .Where(p => ids.Contains(p.Id) && p.IsActive)
-            .Select(p => new { p.Id, p.Name, p.HasVariants, p.Kind, p.SecondaryUnitId, p.SecondaryUnitFactor,
+            .Select(p => new { p.Id, p.Name, p.HasVariants, p.IsService, p.SecondaryUnitId, p.SecondaryUnitFactor,
                 Unit = _db.Units.Where(u => u.Id == p.BaseUnitId).Select(u => u.Symbol).FirstOrDefault() })
             .ToDictionaryAsync(p => p.Id, ct);
         // Ids are de-duplicated first, so any missing or inactive product makes the counts differ.
@@ -60,7 +60,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
             decimal? SecondaryQty, decimal? SecondaryRate)>();
         // Rate is part of the key, so the same product and variant at two different prices stays
         // as two lines. Only lines with identical prices are merged.
-        foreach (var g in input.Lines.GroupBy(l => (l.ProductId, l.VariantId, AsSecondary: l.AsSecondaryQty, Rate: l.Rate)))
+        foreach (var g in input.Lines.GroupBy(l => (l.ProductId, l.VariantId, AsSecondary: l.SecondaryQty is not null, Rate: l.SecondaryRate ?? l.Rate)))
         {
             if (!g.Key.AsSecondary)
             {
@@ -75,7 +75,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
                 return Result.Failure<StorefrontOrderDto>(Error.Validation($"Pick a valid unit for '{p.Name}'."));
             // The secondary quantity keeps 3 decimals and the base quantity keeps 4, so a very
             // small secondary quantity divided by a large factor can round to zero.
-            var secondaryQty = Math.Round(g.Sum(l => l.Qty), 3);
+            var secondaryQty = Math.Round(g.Sum(l => l.SecondaryQty ?? l.Qty), 3);
             // The line total is rounded once; the base-unit rate is derived from it.
             var altRate = g.Key.Rate;
             var lineTotal = Math.Round(secondaryQty * altRate, 2, MidpointRounding.AwayFromZero);
@@ -96,14 +96,14 @@ public sealed partial class StoreAdminService : IStoreAdminService
         // The query is skipped when no line names a variant.
         var variants = variantIds.Count == 0 ? new Dictionary<Guid, (Guid ProductId, string Name)>() : await _db.ProductVariants.AsNoTracking()
             .Where(v => variantIds.Contains(v.Id) && v.IsActive)
-            .ToDictionaryAsync(v => v.Id, v => (v.ProductId, v.Name), ct);
+            .ToDictionaryAsync(v => v.Id, v => (v.ProductId, Name: v.VariantName ?? ""), ct);
         foreach (var r in rows)
         {
             var p = products[r.Product];
             if (r.Variant is { } vid && (!variants.TryGetValue(vid, out var v) || v.ProductId != p.Id))
                 return Result.Failure<StorefrontOrderDto>(Error.Validation($"Pick a valid option for '{p.Name}'."));
             // A product with options must carry one, unless it's a service.
-            if (r.Variant is null && p.HasVariants && p.Kind != ProductKind.Service)
+            if (r.Variant is null && p.HasVariants && !p.IsService)
                 return Result.Failure<StorefrontOrderDto>(Error.Validation($"Pick an option (size / colour) for '{p.Name}'."));
         }
 
@@ -162,7 +162,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
             // The basket changed — re-run the coupon against the new subtotal instead of
             // keeping a discount for a smaller (or larger) order. Auto-apply semantics: if
             // it no longer qualifies, keep the discount but never exceed the new subtotal.
-            var recheck = await CouponRules.EvaluateAsync(_db, order.CouponCode, order.SubTotal, order.PartyId, ct: ct);
+            var recheck = await CouponRules.EvaluateAsync(_db, order.CouponCode, order.SubTotal, order.PartyId, false, false, ct);
             // The second item of a successful re-check is taken as the new coupon discount.
             order.CouponDiscount = recheck.IsSuccess ? recheck.Value.Item2 : Math.Min(order.CouponDiscount, order.SubTotal);
         }

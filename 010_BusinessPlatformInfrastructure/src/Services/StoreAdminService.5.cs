@@ -12,7 +12,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
 {
     /// <summary>Stock-decrement lock + order load + bill pieces + save.</summary>
     private async Task<Result<StorefrontOrderDto>> AcceptCoreAsync(
-        Guid id, AcceptStorefrontOrder input, CancellationToken token)
+        Guid id, DeliverStorefrontOrder input, CancellationToken token)
     {
         // Serialize stock decrements for the WHOLE accept — validation reads and the
         // PIECES line-level stock check below must not see pre-sale quantities when
@@ -43,7 +43,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
         if (units.Count != productIds.Count)
             return Result.Failure<StorefrontOrderDto>(
                 Error.Conflict("A product on this order no longer exists. Edit the order first."));
-        foreach (var line in order.Lines.Where(l => string.Equals(l.Unit, CatalogUnits.Pcs, StringComparison.OrdinalIgnoreCase)))
+        foreach (var line in order.Lines.Where(l => l.SecondaryQty is not null))
         {
             // A pieces line needs both a secondary unit and a factor above 1; a factor of exactly
             // 1 is rejected too.
@@ -72,7 +72,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
             // e.g. subtotal 500 with discount 50 gives 450.
             var pretaxRef = order.SubTotal - discountAmount;
             var check = await CouponRules.EvaluateAsync(
-                _db, order.CouponCode, pretaxRef, order.PartyId, token: token);
+                _db, order.CouponCode, pretaxRef, order.PartyId, false, false, token);
             if (check.IsSuccess)
                 couponCode = order.CouponCode;
             else
@@ -83,7 +83,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
         // rounds to 0.00 and records no payment.
         var received = Math.Max(0m, Math.Round(input.Received, 2));
         IReadOnlyList<SalesPaymentInput>? applyPayment = null;
-        // A full receipt is passed through PayInFull and ReceiveFromAccountId rather than as a
+        // A full receipt is passed through PayInFull and PayInFullAccountId rather than as a
         // payment line, so the two paths never both record money.
         if (!input.ReceiveFull && received > 0.005m)
         {
@@ -115,25 +115,22 @@ public sealed partial class StoreAdminService : IStoreAdminService
             input.WarehouseId,
             dateToday,
             input.ReceiveFull ? SaleType.Cash : SaleType.Credit,
-            order.Lines.OrderBy(l => l.LineNo).Select(l => new SalesLineInput(
-                l.ProductId, l.ProductName, l.Quantity, l.Rate,
-                null, null, l.DiscountPercent, l.DiscountAmount, l.IsTaxable, l.BatchNo, l.Expiry, Unit: l.Unit)).ToList(),
+            order.Lines.OrderBy(l => l.ProductName).Select(l => new SalesLineInput(
+                l.ProductId, l.VariantId, units[l.ProductId].BaseUnitId, null!, l.Qty, l.Rate)).ToList(),
             applyPayment,
             discountAmount,
             order.DeliveryCharge + order.OtherCharge,
             string.Join(" — ", narration),
             TaxRate: order.TaxRate,
-            ExtraChargesLabel: label,
+            ChargesLabel: label,
             DueDate: input.DueDate,
             SalesChannelId: channelId,
-            DiscountAmount2: 0m,
-            TaxAmount: 0m,
             RewardRedeemed: Math.Max(0m, input.RewardRedeemed),
             PayInFull: input.ReceiveFull,
-            ReceiveFromAccountId: input.ReceiveFull ? input.FinancialAccountId : null,
-            ReceiveMethod: input.Method,
+            PayInFullAccountId: input.ReceiveFull ? input.FinancialAccountId : null,
+            PayInFullMethod: input.Method,
             CouponCode: couponCode,
-            SourceStorefrontOrderId: order.Id, ConfirmOverCreditLimit: input.ConfirmOverCreditLimit), token);
+            StorefrontOrderId: order.Id, ConfirmOverCreditLimit: input.ConfirmOverCreditLimit), token);
         if (created.IsFailure) return Result.Failure<StorefrontOrderDto>(created.Error!);
 
         // The order is updated and saved only after the invoice was created; on failure the method
@@ -143,7 +140,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
         // including any discount folded in above.
         order.Total = created.Value.GrandTotal;
         order.TaxAmount = created.Value.TaxTotal;
-        order.Status = StorefrontOrderStatus.Accepted;
+        order.Status = StorefrontOrderStatus.Completed;
         order.StatusChangedAtUtc = DateTimeOffset.UtcNow;
         await _db.SaveChangesAsync(token);
         return Result.Success<StorefrontOrderDto>(await MapAsync(order, token));

@@ -59,8 +59,8 @@ public sealed partial class StoreAdminService : IStoreAdminService
 
         var orderDto = await MapAsync(order, ct);
         var itemRates = await ItemTaxRatesAsync(order, ct);
-        // The tax flag is true only for CommercialInvoice computation; the account balance falls
+        // The tax flag is true only for Inclusive computation; the account balance falls
         // back to 0 when no party row matched.
-        return Result.Success(new StorefrontOrderContext(orderDto, stock, s.EnableMembership, balancePoints, s.RewardRedeemValue, redeemValue, s.VatEnabled, s.DefaultTaxRate, s.TaxComputation == TaxComputation.CommercialInvoice, party?.Balance ?? 0m, itemRates));
+        return Result.Success(new StorefrontOrderContext(orderDto, stock, s.EnableMembership, balancePoints, s.RewardRedeemValue, redeemValue, s.VatEnabled, s.DefaultTaxRate, s.TaxComputation == TaxComputation.Inclusive, party?.Balance ?? 0m, itemRates));
     }
 }

@@ -9,7 +9,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class StoreAdminService : IStoreAdminService
 {
-    public async Task<PublicLinksSettingsDto> GetLinksSettingsAsync(CancellationToken ct)
+    public async Task<PublicLinksSettingsDto> GetSettingsAsync(CancellationToken ct)
     {
         // Null when no business row matches the current id; every business field then comes back
         // null rather than throwing.
@@ -38,11 +38,15 @@ public sealed partial class StoreAdminService : IStoreAdminService
             biz?.District, biz?.Thana, biz?.Area, biz?.AddressLine);
     }
 
+    /// <summary>A flag from the settings bag; SetAsync writes flags as "true"/"false", and a missing key reads as off.</summary>
+    private static bool B(Dictionary<string, string> bag, string key) =>
+        bag.TryGetValue(key, out var v) && bool.TryParse(v, out var on) && on;
+
     /// <summary>
     /// Rate of the active tax code on each product of the order, keyed by
     /// product id. Products without an active tax code are left out.
     /// </summary>
-    private async Task<IReadOnlyDictionary<Guid, decimal>?> DiscountMapAsync(StorefrontOrder o, CancellationToken ct)
+    private async Task<IReadOnlyDictionary<Guid, decimal>?> ItemTaxRatesAsync(StorefrontOrder o, CancellationToken ct)
     {
         // Distinct keeps the IN list free of repeats when the same product appears on several
         // lines.
@@ -55,69 +59,5 @@ public sealed partial class StoreAdminService : IStoreAdminService
             .Select(x => new { x.p.Id, x.t.Rate })
             .ToDictionaryAsync(x => x.Id, x => x.Rate, ct);
         return rows;
-    }
-
-    public async Task<StorefrontOrderCounts> OrderCountsAsync(CancellationToken ct)
-    {
-        // One grouped count per status; a status with no rows counts as zero.
-        var rows = await _db.StorefrontOrders.AsNoTracking()
-            .GroupBy(o => o.Status)
-            .Select(g => new { g.Key, Count = g.Count() })
-            .ToListAsync(ct);
-        // Linear search over at most one row per status value, so the list stays small.
-        int For(StorefrontOrderStatus s) =>
-            rows.FirstOrDefault(x => x.Key == s)?.Count ?? 0;
-        return new StorefrontOrderCounts(
-            For(StorefrontOrderStatus.Pending), For(StorefrontOrderStatus.Confirmed),
-            For(StorefrontOrderStatus.Delivered), For(StorefrontOrderStatus.Cancelled),
-            For(StorefrontOrderStatus.Rejected), For(StorefrontOrderStatus.Expired));
-    }
-
-    public async Task<PagedResult<StorefrontOrderDto>> ListOrdersAsync(
-        StorefrontOrderStatus? status, int page, int pageSize, CancellationToken ct)
-    {
-        // Tenant filter rides the query: orders and their lines carry
-        // BusinessId, same as every other business-owned table.
-        var q = _db.StorefrontOrders.AsQueryable();
-        if (status is not null) q = q.Where(o => o.Status == status);
-        // Total is counted with the same status filter before paging, so it reflects all matching
-        // orders, not just this page.
-        var total = await q.CountAsync(ct);
-        // Newest first; page is 1-based, so page 1 with pageSize 20 skips 0 and takes 20, and page
-        // 3 skips 40.
-        var rows = await q.OrderByDescending(o => o.CreatedAt)
-            .Skip((page - 1) * pageSize).Take(pageSize).ToListAsync(ct);      // bearclaw:allow-unbounded — page-bounded
-        // Customer codes from one indexed batch, not a lookup per order.
-        var k = rows.Select(r => r.CustomerId).ToList();
-        // Customers missing from the batch show as "?" rather than failing the whole page.
-        var codes = await _db.Customers.AsNoTracking()
-            .Where(c => k.Contains(c.Id)).ToDictionaryAsync(c => c.Id, c => c.Code, ct);
-        return PagedResult<StorefrontOrderDto>.Create(
-            rows.Select(o => new StorefrontOrderDto(
-                o.Id, codes.GetValueOrDefault(o.CustomerId, "?"),
-                o.Status, o.FulfilmentMethod, o.Subtotal, o.DiscountTotal, o.Total,
-                o.Note, o.RejectionReason, o.CreatedAt, o.ResolvedAt, o.ResolvedByName,
-                o.SaleId, o.DeliveryStatus, o.DeliveredAt,
-                // Compared in UTC — ExpiryUtc was stamped then; a local read of it is an error.
-                o.Status == StorefrontOrderStatus.Pending && o.ExpiryUtc <= DateTime.UtcNow)).ToList(),
-            total, page, pageSize);
-    }
-
-    public async Task<Result<StorefrontOrderContext>> GetOrderContextAsync(Guid orderId, CancellationToken ct)
-    {
-        // Lines are read from the order without an explicit Include, so this relies on how the
-        // entity maps them.
-        var o = await _db.StorefrontOrders.AsNoTracking()
-            .FirstOrDefaultAsync(x => x.Id == orderId, ct);
-        if (o is null) return Result<StorefrontOrderContext>.NotFound("Order not found.");
-
-        // The result is keyed by product id; a product missing from it reads as a zero rate
-        // through GetValueOrDefault below.
-        var discounts = await DiscountMapAsync(o, ct);
-        return Result<StorefrontOrderContext>.Ok(new StorefrontOrderContext(
-            o.Id, o.ViewToken, o.CustomerId, o.Subtotal, o.DiscountTotal, o.Total,
-            o.Lines.Select(l => new PublicCheckoutLine(l.ProductId, l.Quantity, l.UnitPrice,
-                ItemDiscount: discounts == null ? 0m : QuantityMath.CappedDiscountValue(
-                    discounts.GetValueOrDefault(l.ProductId), l.UnitPrice, l.Quantity))).ToList()));
     }
 }

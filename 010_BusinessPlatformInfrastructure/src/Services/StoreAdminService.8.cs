@@ -14,8 +14,8 @@ public sealed partial class StoreAdminService : IStoreAdminService
     /// names, invoice numbers and line unit symbols resolved by separate batched queries rather
     /// than navigations.
     /// </summary>
-    public async Task<PagedResult<StorefrontOrderDto>> GetOrdersAsync(
-        int page, int pageSize, StorefrontOrderStatus? status, CancellationToken ct)
+    public async Task<PagedResult<StorefrontOrderDto>> OrdersAsync(
+        StorefrontOrderStatus? status, int page, int pageSize, CancellationToken ct)
     {
         page = Math.Max(1, page);
         // Page size is forced into 10..100, so a request for 5 gets 10 and 500 gets 100; page
@@ -72,15 +72,10 @@ public sealed partial class StoreAdminService : IStoreAdminService
                 .ToDictionaryAsync(x => x.Id, x => x.Symbol, ct);
 
         // An order with an invoice id whose invoice is not found gets a null number.
-        var items = orders.Select(o => new StorefrontOrderDto(
-            o.Id, o.OrderNumber,
+        var items = orders.Select(o => Map(o,
             names.GetValueOrDefault(o.PartyId, "—"),
-            o.CustomerName, o.CustomerPhone, o.CustomerEmail, o.Address,
-            o.Subtotal, o.Total, o.Status, o.InvoicePostedAtUtc, o.CreatedAtUtc,
             o.SalesInvoiceId is { } invId ? invoiceNos.GetValueOrDefault(invId) : null,
-            o.Lines.Select(l => new StorefrontOrderLineDto(
-                l.ProductId, l.Qty, l.SecondaryQty, l.UnitPrice, l.LineTotal,
-                secSymbols.GetValueOrDefault(l.ProductId))).ToList())).ToList();
+            secSymbols)).ToList();
         return new PagedResult<StorefrontOrderDto>(items, total, page, pageSize);
     }
 }

@@ -4,6 +4,7 @@ using BusinessPlatform.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Application.Public;
 using BusinessPlatform.Domain.Catalog;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Infrastructure.Persistence;
 
 namespace BusinessPlatform.Infrastructure.Services;
@@ -11,8 +12,8 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class StoreAdminService : IStoreAdminService
 {
     /// <summary>Katalog listelemesi (sayfalı, aramalı).</summary>
-    public async Task<PagedResult<StoreProductRow>> GetProductsAsync(
-        int page, int pageSize, bool onlyListed, string? search, CancellationToken ct = default)
+    public async Task<PagedResult<StoreProductRow>> ProductsAsync(
+        string? search, bool onlyListed, int page, int pageSize, CancellationToken ct)
     {
         page = Math.Max(1, page);
         // Page size is forced into 10..100, so a request for 5 gets 10 and one for 500 gets 100.
@@ -40,7 +41,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
                               .Min(v => (decimal?)(v.PriceOverride ?? p.SalePrice)) ?? p.SalePrice)
                     : p.SalePrice,
                 p.ImageUrl, p.ShowInStore, p.IsActive, p.HasVariants,
-                p.Kind == ProductKind.Service))
+                p.Kind == ProductKind.Combo))
             .ToListAsync(ct);
 
         return new PagedResult<StoreProductRow>(rows, total, page, pageSize);

@@ -31,27 +31,6 @@ public sealed partial class StoreAdminService : IStoreAdminService
         _settings = settings;
     }
 
-    public async Task<PublicLinksSettingsDto> GetSettingsAsync(CancellationToken ct)
-    {
-        // FirstAsync throws when the current business row is missing, whereas SaveSettingsAsync
-        // returns NotFound in that case.
-        var business = await _db.Businesses.FirstAsync(b => b.Id == _db.CurrentBusinessId, ct);
-        return new PublicLinksSettingsDto(
-            business.PublicSlug,
-            await _db.SettingStore.GetBoolAsync("public.dueCheck", ct),
-            await _db.SettingStore.GetBoolAsync("public.warrantyCheck", ct),
-            await _db.SettingStore.GetBoolAsync("store.enabled", ct),
-            await _db.SettingStore.GetBoolAsync("store.ordering", ct),
-            await _db.SettingStore.GetBoolAsync("store.discoverable", ct),
-            await _settings.GetStringAsync("store.headline", ct, limit: 120) ?? "",
-            business.District, business.Thana, business.Area, business.AddressLine,
-            await _settings.GetStringAsync("store.heroImage", ct, limit: 500) ?? "",
-            await _settings.GetStringAsync("store.heroTitle", ct, limit: 80) ?? "",
-            await _settings.GetStringAsync("store.themeFont", ct, limit: 10) ?? "",
-            await _settings.GetStringAsync("store.cardStyle", ct, limit: 10) ?? "",
-            await _settings.GetStringAsync("store.brandColor", ct, limit: 7) ?? "");
-    }
-
     public async Task<Result<PublicLinksSettingsDto>> SaveSettingsAsync(PublicLinksSettingsDto input, CancellationToken ct)
     {
         var business = await _db.Businesses.FirstOrDefaultAsync(b => b.Id == _db.CurrentBusinessId, ct);
@@ -77,10 +56,10 @@ public sealed partial class StoreAdminService : IStoreAdminService
         }
 
         // Service-location address (stamped on the public quote/invoice).
-        if (input.District is not null) business.District = TrimAndClip(input.District, 60);
-        if (input.Thana is not null) business.Thana = TrimAndClip(input.Thana, 80);
-        if (input.Area is not null) business.Area = TrimAndClip(input.Area, 120);
-        if (input.AddressLine is not null) business.AddressLine = TrimAndClip(input.AddressLine, 256);
+        if (input.District is not null) business.District = Clip(input.District, 60);
+        if (input.Thana is not null) business.Thana = Clip(input.Thana, 80);
+        if (input.Area is not null) business.Area = Clip(input.Area, 120);
+        if (input.AddressLine is not null) business.AddressLine = Clip(input.AddressLine, 256);
         // Keep the City column populated: mirror the district into it when it is empty.
         if (business.City is null && business.District is not null) business.City = business.District;
 
@@ -161,33 +140,6 @@ public sealed partial class StoreAdminService : IStoreAdminService
         return Result.Success(await GetSettingsAsync(ct));
     }
 
-    public async Task<PagedResult<StoreProductRow>> ProductsAsync(string? search, bool onlyListed, int page, int pageSize, CancellationToken ct)
-    {
-        // Inactive products are never listed, whatever the search or filter.
-        var query = _db.Products.AsNoTracking().Where(p => p.IsActive);
-        if (!string.IsNullOrWhiteSpace(search))
-        {
-            var term = search.Trim();
-            query = query.Where(p =>
-                EF.Functions.ILike(p.Name, $"%{term}%") ||
-                (p.Sku != null && EF.Functions.ILike(p.Sku, $"%{term}%")));
-        }
-        if (onlyListed)
-            query = query.Where(p => p.ShowInStore);
-
-        // The total is counted before paging, so it reflects every match and not just the current
-        // page.
-        var total = await query.CountAsync(ct);
-        var items = await query
-            .OrderByDescending(p => p.ShowInStore)
-            .ThenBy(p => p.Name)
-            .Skip((page - 1) * pageSize)
-            .Take(pageSize)
-            .Select(p => new StoreProductRow(p.Id, p.Name, p.Sku, p.Category, p.SalePrice, p.ShowInStore))
-            .ToListAsync(ct);
-        return new PagedResult<StoreProductRow>(items, page, pageSize, total);
-    }
-
     public async Task<Result> SetVisibilityAsync(SetStoreVisibility input, CancellationToken ct)
     {
         // A null or empty id list is a successful no-op, not a validation error.
@@ -205,22 +157,6 @@ public sealed partial class StoreAdminService : IStoreAdminService
             .Where(p => ids.Contains(p.Id))
             .ExecuteUpdateAsync(s => s.SetProperty(p => p.ShowInStore, input.Visible), ct);
         return Result.Success();
-    }
-
-    public async Task<PagedResult<StorefrontOrderDto>> OrdersAsync(StorefrontOrderStatus? status, int page, int pageSize, CancellationToken ct)
-    {
-        var query = _db.StorefrontOrders.AsNoTracking();
-        if (status is not null)
-            query = query.Where(o => o.Status == status);
-
-        var total = await query.CountAsync(ct);
-        // Newest orders come first, ordered by when they were placed.
-        var rows = await query.OrderByDescending(o => o.PlacedAtUtc)
-            .Skip((page - 1) * pageSize)
-            .Take(pageSize)
-            .ToListAsync(ct);
-        var items = await MapRowsAsync(rows, ct);
-        return new PagedResult<StorefrontOrderDto>(items, page, pageSize, total);
     }
 
     public Task<Result<StorefrontOrderDto>> SetOrderStatusAsync(Guid id, StorefrontOrderStatus status, CancellationToken ct) =>
@@ -243,12 +179,12 @@ public sealed partial class StoreAdminService : IStoreAdminService
 
         // A closed order may be "set" to its own status, which falls through as a no-op save; any
         // other target is refused.
-        if (o.Status is StorefrontOrderStatus.Fulfilled or StorefrontOrderStatus.Cancelled && status != o.Status)
+        if (o.Status is StorefrontOrderStatus.Completed or StorefrontOrderStatus.Cancelled && status != o.Status)
             return Error.Conflict("This order is already closed.");
 
         // Delivered means "the sale is recorded" — a label can't stand in for the invoice.
         // The supported path is "Deliver & bill", which makes the sale.
-        if (status == StorefrontOrderStatus.Fulfilled && o.QuotationId is null && o.SalesInvoiceId is null)
+        if (status == StorefrontOrderStatus.Completed && o.QuotationId is null && o.SalesInvoiceId is null)
             return Error.Validation("Use “Deliver & bill” to complete an order — it makes the sale.");
         // An order that already has a quotation cannot be reopened as New.
         if (o.QuotationId is not null && status == StorefrontOrderStatus.New)
@@ -313,119 +249,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
         }, ct);
 
     public Task<Result<StorefrontOrderDto>> DeliverAsync(Guid id, DeliverStorefrontOrder input, CancellationToken ct) =>
-        _db.InTransactionAsync(async token =>
-        {
-            // Billing moves stock: serialise with the storefront's own stock updates.
-            await StorefrontStock.LockAsync(_db, _db.CurrentBusinessId, token);
-
-            var o = await _db.StorefrontOrders.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id, token);
-            if (o is null)
-                return Result.Failure<StorefrontOrderDto>(Error.NotFound("Order not found."));
-            if (o.Status is StorefrontOrderStatus.Cancelled or StorefrontOrderStatus.Fulfilled)
-                return Result.Failure<StorefrontOrderDto>(Error.Conflict("This order is already closed."));
-            // Checking for an existing quotation or invoice stops a second delivery from billing
-            // the order twice.
-            if (o.QuotationId is not null || o.SalesInvoiceId is not null)
-                return Result.Failure<StorefrontOrderDto>(Error.Conflict("This order is already billed."));
-
-            QuotationDto quote;
-            var customerSet = input.CustomerId.HasValue;
-            if (customerSet)
-            {
-                quote = (await _quotations.CreateAsync(new SaveQuotation(
-                    input.CustomerId!.Value, [], false, 0, null, null, o.CustomerAddress,
-                    Notes: SummarizeOrder(o), FixedDate: o.PlacedAtUtc), token)).Value!;
-            }
-            else // walk-in: the stock is already out (held), so no reservation check
-            {
-                quote = (await _quotations.CreateAsync(new SaveQuotation(
-                    null, [], false, 0, null, null, o.CustomerAddress,
-                    Notes: SummarizeOrder(o), WalkInName: o.CustomerName, WalkInPhone: o.CustomerPhone,
-                    FixedDate: o.PlacedAtUtc), token)).Value!;
-            }
-
-            // A reservation counted by the quotation flow must be returned now,
-            // by exactly what was counted.
-            async Task DrainReservationAsync()
-            {
-                var reservation = await _db.ProductSiblings.PairStatesFrom(quote.SiblingGroupId, token);
-                await _db.ProductSiblings.ReleaseHeldAsync(reservation, _db.CurrentBusinessId, token);
-            }
-
-            var lines = GroupForBilling(o, quote.Lines)
-                .Select(l => new QuotationLineInput(l.ProductId, l.Quantity, l.UnitPrice, ProductId: l.ProductId)).ToList();
-            // The storefront coupon becomes the (capped) bill discount.
-            var coupon = RecordedCoupon(o);
-            var repricedCoupon = RepriceCoupon(coupon, lines, o);
-            // Stock is already physically out: forcing a below-cost price here
-            // must not trigger the manual-sale loss prompt.
-            var update = await _quotations.UpdateDraftAsync(quote.Id, new SaveQuotation(
-                quote.CustomerId, lines, false, input.CustomerDiscount, null, null, o.CustomerAddress,
-                Notes: SummarizeOrder(o), ForceNegativeSalePrice: true,
-                ExtraDiscount: customerSet ? ExtraDiscountFrom(coupon, repricedCoupon) : coupon), token);
-            // The reservation is drained before the failure check, so held stock is returned even
-            // when the draft update fails.
-            await DrainReservationAsync();
-            if (update.IsFailure)
-                return Result.Failure<StorefrontOrderDto>(update.Error!);
-            var final = update.Value!;
-
-            // Prepaid orders are recorded as an online payment for the full total; every other
-            // option is recorded as cash with nothing paid yet.
-            var payment = input.Payment == DeliveryPayment.PrepaidOnline
-                ? (SalePaymentMethod.Online, final.Total)
-                : (SalePaymentMethod.Cash, 0m);
-            // Save the draft's totals before they are read as the sale numbers below.
-            await _db.SaveChangesAsync(token);
-            var invoice = await _sales.CreateFromQuotationAsync(final.Id, discount: 0, extraDiscount: 0m,
-                allowOverSale: false, payment.Item1, payment.Item2, token);
-            if (invoice.IsFailure)
-                return Result.Failure<StorefrontOrderDto>(invoice.Error!);
-
-            // Prepayment is due credit on the invoiced customer: walk-ins have no
-            // customer and customers with no online account have no login to show
-            // it in the storefront ledger — both cases collect the money.
-            if (input.Payment == DeliveryPayment.PrepaidOnline
-                && (o.CustomerGuestId is null || invoice.Value!.CustomerId is null))
-            {
-                var reason = invoice.Value!.CustomerId is null ? OrderClosedReason.WalkIn : OrderClosedReason.NoOnline;
-                await CloseOrderAsync(o, StorefrontOrderStatus.Fulfilled, new
-                {
-                    outcome = "fulfilled",
-                    reason = reason.ToString().ToLowerInvariant(),
-                    invoiceId = invoice.Value.Id,
-                    prepaidKept = final.Total
-                }, token, reason, invoice.Value.InvoiceNumber, prepaidAmount: final.Total);
-                await _db.SaveChangesAsync(token);
-                return Result.Success(await MapAsync(o, token));
-            }
-
-            // Only an invoiced customer with an online account reaches this point, so CustomerId
-            // is non-null and the prepayment is credited to that customer's ledger.
-            if (input.Payment == DeliveryPayment.PrepaidOnline)
-            {
-                _db.CustomerCreditEntries.Add(new CustomerCreditEntry
-                {
-                    BusinessId = _db.CurrentBusinessId,
-                    CustomerId = invoice.Value!.CustomerId!.Value,
-                    Amount = final.Total,
-                    Kind = CreditEntryKind.Credit,
-                    Reason = CreditReason.Prepaid,
-                    ReferenceNumber = invoice.Value.InvoiceNumber,
-                    OccurredAtUtc = DateTimeOffset.UtcNow
-                });
-            }
-
-            await CloseOrderAsync(o, StorefrontOrderStatus.Fulfilled, new
-            {
-                outcome = "fulfilled",
-                invoiceId = invoice.Value!.Id,
-                prepaid = input.Payment == DeliveryPayment.PrepaidOnline ? final.Total : 0m
-            }, token, invoiceNumber: invoice.Value.InvoiceNumber,
-                prepaidAmount: input.Payment == DeliveryPayment.PrepaidOnline ? final.Total : 0m);
-            await _db.SaveChangesAsync(token);
-            return Result.Success(await MapAsync(o, token));
-        }, ct);
+        _db.InTransactionAsync(token => AcceptCoreAsync(id, input, token), ct);
 
     /// <summary>
     /// Charges + editable fields are moot once the order is closed or has gone
@@ -435,7 +259,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
     {
         // The closed check comes first, so a closed order that also has a quotation reports
         // "closed".
-        why = o.Status is StorefrontOrderStatus.Fulfilled or StorefrontOrderStatus.Cancelled
+        why = o.Status is StorefrontOrderStatus.Completed or StorefrontOrderStatus.Cancelled
             ? Error.Conflict("This order is already closed.")
             : o.QuotationId is not null
                 ? Error.Conflict("This order was turned into a quotation — continue it from the quotation.")
@@ -452,7 +276,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
         // The taxable base never drops below zero, even if the coupon and the discount together
         // exceed the subtotal.
         var taxable = Math.Max(0m, o.SubTotal - o.CouponDiscount - o.DiscountAmount);
-        var inclusive = settings.TaxComputation == TaxComputation.AutoByHsn;
+        var inclusive = settings.TaxComputation == TaxComputation.Inclusive;
         var productIds = o.Lines.Select(l => l.ProductId).Distinct().ToList();
         var products = await _db.Products.AsNoTracking()
             .Where(p => productIds.Contains(p.Id))
@@ -468,26 +292,6 @@ public sealed partial class StoreAdminService : IStoreAdminService
         // Exclusive example: taxable 900, tax 45, delivery 60 gives a total of 1005.
         o.Total = Math.Round((inclusive ? taxable : taxable + o.TaxAmount) + o.DeliveryCharge + o.OtherCharge,
             2, MidpointRounding.AwayFromZero);
-    }
-
-    /// <summary>
-    /// Each line's VAT rate, for the re-tax in <see cref="ToQuotationAsync"/>.
-    /// </summary>
-    private async Task<IReadOnlyDictionary<Guid, decimal>> ItemTaxRatesAsync(StorefrontOrder o, CancellationToken ct)
-    {
-        var productIds = o.Lines.Select(l => l.ProductId).Distinct().ToList();
-        var products = await _db.Products.AsNoTracking()
-            .Where(p => productIds.Contains(p.Id))
-            .ToDictionaryAsync(p => p.Id, ct);
-        var visibleRates = new Dictionary<Guid, decimal>(productIds.Count);
-        foreach (var id in productIds)
-        {
-            visibleRates.TryGetValue(id, out var prior);
-            visibleRates[id] = products.TryGetValue(id, out var p)
-                ? Math.Max(prior, p.TaxRate)
-                : o.TaxRate;
-        }
-        return StorefrontTax.Apportion(o.Lines.Select(l => (l.ProductId, l.WaterfallTaxRate)), visibleRates);
     }
 
     /// <summary>Turns the order into a quotation.</summary>

@@ -33,7 +33,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
             return Error.Conflict(
                 "The vendor can refuse only a replacement already given from stock that it has not yet made good.");
 
-        var today = (await BusinessClock.TodayAsync(_db, ct)).Today;
+        var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
         var on = input.On ?? today;
         // The receivable was set when the replacement was given from stock. If it is zero, the
         // refusal is recorded without any journal entry.
@@ -48,7 +48,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
             var expense = await ExpenseAsync(ct);
             var receivable = await ReceivableAsync(ct);
             var posted = await _journal.PostAsync(on, JournalSource.Manual,
-                AllocationTargetType.VendorReturnReceivable, voucherId,
+                AllocationTargetType.WarrantyClaimReject, voucherId,
                 $"Warranty claim {c.Number}: vendor refused",
                 [
                     new(expense, amount, 0m, null, "Vendor refused — warranty cost is ours"),
@@ -63,7 +63,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
         if (!string.IsNullOrWhiteSpace(input.Note)) c.Notes = Append(c.Notes, input.Note);
         // A unit still at the vendor counts as back once the vendor has refused, which lets the
         // claim move on to delivery.
-        if (c.Status == WarrantyClaimStatus.AtVendor) c.Status = WarrantyClaimStatus.VendorReceived;
+        if (c.Status == WarrantyClaimStatus.SentToVendor) c.Status = WarrantyClaimStatus.BackFromVendor;
 
         return await SavedAsync(c, ct);
     }
@@ -80,7 +80,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
 
             // A claim that was replaced from stock can be delivered while the vendor still has the
             // original unit.
-            if (c.Status == WarrantyClaimStatus.AtVendor && c.ReplacedFromStock is false)
+            if (c.Status == WarrantyClaimStatus.SentToVendor && c.ReplacedFromStock is false)
                 return Error.Conflict("The unit is still with the vendor. Record that it came back first.");
 
             var serial = string.IsNullOrWhiteSpace(input.ReplacementSerial)
@@ -97,7 +97,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
             {
                 // Without a stock replacement, Replaced is only possible once the vendor's unit
                 // has come back. The warranty then moves to that unit.
-                if (c.Status != WarrantyClaimStatus.VendorReceived)
+                if (c.Status != WarrantyClaimStatus.BackFromVendor)
                     return Error.Validation(
                         "Replaced needs either a replacement from stock or a unit back from the vendor.");
 
@@ -106,7 +106,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
                 await MoveWarrantyAsync(c, c.ProductId, c.VariantId, serial, token);
             }
 
-            var today = (await BusinessClock.TodayAsync(_db, token)).Today;
+            var today = (await BusinessClock.TodayAsync(_db, token)).Date;
             c.Resolution = input.Resolution;
             c.Status = WarrantyClaimStatus.Delivered;
             // Honoured, not silently today: a Saturday job closed on Monday is still
@@ -146,7 +146,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
             var c = await LockAsync(id, token);
             if (c is null) return Error.NotFound("Claim not found.");
 
-            var store = (await BusinessClock.TodayAsync(_db, token)).Today;
+            var store = (await BusinessClock.TodayAsync(_db, token)).Date;
             var on = input.On ?? store;
 
             // Step names are trimmed and lower-cased before matching. A missing step falls through
@@ -186,17 +186,17 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
         var voucherId = c.ReplaceVoucherId!.Value;
 
         // STOCK comes back first.
-        var applied = await _inventory.ApplyAsync(productId, variantId, wh, null,
-            StockMovementType.CustomerWarrantyReplacement, 1m, c.ReplacementCost,
-            AllocationTargetType.WarrantyReplacement, voucherId, null,
-            on, ct, reversal: true);
+        var applied = await _inventory.ApplyAsync(productId, variantId, wh, null!,
+            StockMovementType.AdjustmentIn, 1m, c.ReplacementCost,
+            AllocationTargetType.WarrantyClaimReplace, voucherId, null,
+            on, ct);
         if (applied.IsFailure) return applied.Error;
 
         // A replacement given at zero cost posted nothing to the journal, so there is nothing to
         // reverse.
         if (c.ReplacementCost > 0m)
         {
-            var reversed = await _journal.ReverseAsync(AllocationTargetType.WarrantyReplacement,
+            var reversed = await _journal.ReverseAsync(AllocationTargetType.WarrantyClaimReplace,
                 voucherId, on, $"Warranty claim {c.Number}: replacement taken back", null, ct);
             if (reversed.IsFailure) return reversed.Error;
         }
@@ -246,10 +246,10 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
         }
 
         var value = c.VendorUnitValue;
-        var applied = await _inventory.ApplyAsync(productId, variantId, wh, null,
-            StockMovementType.RepairedStockInAfterCustomerReturn, -1m, 0m,
-            AllocationTargetType.WarrantyClaim, voucherId, null,
-            on, ct, overrideCost: value, reversal: true);
+        var applied = await _inventory.ApplyAsync(productId, variantId, wh, null!,
+            StockMovementType.AdjustmentOut, -1m, 0m,
+            AllocationTargetType.WarrantyClaimVendorReceive, voucherId, null,
+            on, ct, undoReceiptValue: value);
         if (applied.IsFailure) return applied.Error;
 
         // Rounded to 4 places, away from zero, so the gap below is worked out on the same scale as
@@ -272,7 +272,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
             if (Math.Abs(gap) > 0.005m)
             {
                 var inv = await _journal.ResolveControlAccountAsync(
-                    ControlAccountType.InventoryAsset, ct);
+                    ControlAccountType.Inventory, ct);
                 var expense = await ExpenseAsync(ct);
                 extra = gap > 0m
                     ? [
@@ -285,7 +285,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
                     ];
             }
 
-            var reversed = await _journal.ReverseAsync(AllocationTargetType.WarrantyClaim,
+            var reversed = await _journal.ReverseAsync(AllocationTargetType.WarrantyClaimVendorReceive,
                 voucherId, on, $"Warranty claim {c.Number}: vendor's unit taken back out", extra, ct);
             if (reversed.IsFailure) return reversed.Error;
         }
@@ -310,7 +310,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
         // receivable was above zero.
         if (c.ReceivableAmount > 0m)
         {
-            var reversed = await _journal.ReverseAsync(AllocationTargetType.VendorReturnReceivable,
+            var reversed = await _journal.ReverseAsync(AllocationTargetType.WarrantyClaimReject,
                 voucherId, on, $"Warranty claim {c.Number}: vendor refusal withdrawn", null, ct);
             if (reversed.IsFailure) return reversed.Error;
         }
@@ -323,7 +323,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
     // ──────────────────────────────────────────────── helpers
 
     private Task<Guid> ReceivableAsync(CancellationToken ct) =>
-        _journal.EnsureControlAccountAsync(ControlAccountType.WarrantyReceivable,
+        _journal.EnsureControlAccountAsync(ControlAccountType.WarrantyClaimsReceivable,
             "1290", "Warranty claims receivable", AccountType.Asset, NormalBalance.Debit, ct);
 
     private Task<Guid> ExpenseAsync(CancellationToken ct) =>

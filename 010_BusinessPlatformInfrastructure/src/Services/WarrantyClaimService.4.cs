@@ -18,7 +18,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 internal sealed partial class WarrantyClaimService : IWarrantyClaimService
 {
-    public async Task<Result<WarrantyClaimDto>> OpenAsync(OpenClaimInput input, CancellationToken ct)
+    private async Task<Result<WarrantyClaimDto>> CreateCoreAsync(CreateWarrantyClaim input, CancellationToken ct)
     {
         var fault = input.Fault?.Trim() ?? "";
         if (fault.Length == 0)
@@ -157,8 +157,8 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
         // record to look at.
         var opened = await _db.WarrantyClaims.AsNoTracking()
             .Where(c => c.ProductId == productId && c.Serial == serial
-                     && (c.Status == WarrantyClaimStatus.Open
-                         || c.Status == WarrantyClaimStatus.AtVendor
+                     && (c.Status == WarrantyClaimStatus.Received
+                         || c.Status == WarrantyClaimStatus.SentToVendor
                          || c.Status == WarrantyClaimStatus.BackFromVendor))
             .Select(c => c.Number)
             .FirstOrDefaultAsync(ct);
@@ -187,7 +187,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
             Fault = fault,
             ReceivedOn = received,
             ExpectedOn = input.ExpectedOn,
-            Status = WarrantyClaimStatus.Open,
+            Status = WarrantyClaimStatus.Received,
             VendorPartyId = input.VendorPartyId,
             Notes = string.IsNullOrWhiteSpace(input.Notes) ? null : input.Notes.Trim(),
             OutOfWarranty = outOfWarranty,

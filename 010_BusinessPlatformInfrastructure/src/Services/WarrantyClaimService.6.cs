@@ -15,19 +15,19 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
     /// Lists claims newest first, one page at a time; the total counts every claim matching the
     /// filter, dates and search, not just the rows on this page.
     /// </summary>
-    public async Task<PagedResult<WarrantyClaimListItem>> SearchAsync(PageRequest page, CancellationToken ct)
+    public async Task<PagedResult<WarrantyClaimListItem>> ListAsync(PageRequest page, CancellationToken ct)
     {
         var q = _db.WarrantyClaims.AsNoTracking();
         // An unknown or empty filter leaves every status in; "open" covers the three states before
         // a claim is delivered or rejected.
         q = (page.Filter ?? "").Trim().ToLowerInvariant() switch
         {
-            "received" => q.Where(c => c.Status == WarrantyStatus.Received),
-            "sent" => q.Where(c => c.Status == WarrantyStatus.SentToVendor),
-            "back" => q.Where(c => c.Status == WarrantyStatus.BackFromVendor),
-            "delivered" => q.Where(c => c.Status == WarrantyStatus.Delivered),
-            "rejected" => q.Where(c => c.Status == WarrantyStatus.Rejected),
-            "open" => q.Where(c => c.Status == WarrantyStatus.Received || c.Status == WarrantyStatus.SentToVendor || c.Status == WarrantyStatus.BackFromVendor),
+            "received" => q.Where(c => c.Status == WarrantyClaimStatus.Received),
+            "sent" => q.Where(c => c.Status == WarrantyClaimStatus.SentToVendor),
+            "back" => q.Where(c => c.Status == WarrantyClaimStatus.BackFromVendor),
+            "delivered" => q.Where(c => c.Status == WarrantyClaimStatus.Delivered),
+            "rejected" => q.Where(c => c.Status == WarrantyClaimStatus.Rejected),
+            "open" => q.Where(c => c.Status == WarrantyClaimStatus.Received || c.Status == WarrantyClaimStatus.SentToVendor || c.Status == WarrantyClaimStatus.BackFromVendor),
             _ => q,
         };
         // Both date bounds are inclusive, so From and To may be the same day.
@@ -68,10 +68,9 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
         return new PagedResult<WarrantyClaimListItem>(list.Select(r =>
         {
             var vid = r.C.VendorPartyId;
-            return new WarrantyClaimListItem(r.C.Id, r.C.Number, r.PartyName, r.Phone,
-                r.Product, r.C.Serial, r.C.ReceivedOn, r.C.Status, vid is { } vv ? vendors.GetValueOrDefault(vv) : null,
-                r.C.ReplacementSerial, r.C.HasInHandReplacement,
-                variants.GetValueOrDefault(r.C.VariantId ?? Guid.Empty));
+            return new WarrantyClaimListItem(r.C.Id, r.C.Number, r.C.Status, r.C.ReceivedOn, r.C.ExpectedOn,
+                r.PartyName, r.Product, variants.GetValueOrDefault(r.C.VariantId ?? Guid.Empty), r.C.Serial, r.C.Fault,
+                vid is { } vv ? vendors.GetValueOrDefault(vv) : null, r.C.OutOfWarranty, r.C.ReplacedFromStock, VendorOpen(r.C));
         }).ToList(), total, page.NormalizedPage, page.NormalizedSize);
     }
 }

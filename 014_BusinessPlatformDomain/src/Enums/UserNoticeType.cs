@@ -34,4 +34,6 @@ public enum UserNoticeType
     OfflineSaleAdjusted = 17, // approval workflow: the deferred below-cost decision was resolved — sale adjusted or later revised (ref_type 'offline_sale' → /api/app/offline-sales/{t})
     DayEndSummary = 18,   // reports: the once-a-day business digest (sales / purchases / payables / receivables)
     ExpenseDue = 19,      // expense planning: a planned (next due) or recurring expense falling due
+    SubscriptionRenewal = 20, // subscription: the plan is due for renewal
+    SubscriptionGrace = 21,   // subscription: the plan lapsed and runs in its grace days
 }

@@ -122,7 +122,7 @@ public class SalesInvoice : TenantEntity, ICancelStamped
 
     // EMI
     public int? EmiMonths { get; set; }
-    public decimal? EmiMarkupPercent { get; set; }
+    public decimal EmiMarkupPercent { get; set; }
     public decimal EmiMarkup { get; set; }
     public decimal EmiDownPayment { get; set; }
     public DateOnly? EmiFirstDueDate { get; set; }

@@ -37,7 +37,7 @@ public class SalesInvoiceLine : TenantEntity
     public decimal CommissionAmount { get; set; }
     // Referrer commission (denormalised from the invoice for the filtered index)
     public Guid? ReferrerId { get; set; }
-    public decimal? ReferrerCommissionPercent { get; set; }
+    public decimal ReferrerCommissionPercent { get; set; }
     public decimal ReferrerCommission { get; set; }
 
     /// <summary>Container reconciliation: units charged at the container value.</summary>

@@ -28,8 +28,9 @@ namespace BusinessPlatform.Tests.Services.Commerce;
 
 /// <summary>
 /// The courier sums the F-Commerce tabs read (Dhaka book days, terminal-only rates, COD by
-/// outcome, repeat buyers) and the cash book's one-time money move: an expense leaves its
-/// account once, posts the voucher its cancel reverses, and a retry records nothing twice.
+/// outcome, repeat buyers); the cash book's one-time money move (an expense leaves its account
+/// once, posts the voucher its cancel reverses, and a retry records nothing twice); and the
+/// booking book, where a resource is never held twice and a departure sells only its seats.
 /// </summary>
 public class CommerceSumsTests : IAsyncLifetime
 {
