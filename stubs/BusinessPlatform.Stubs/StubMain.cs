@@ -1,0 +1,60 @@
+// Runs one stand-in by itself for a manual try:
+//   dotnet run --project stubs/BusinessPlatform.Stubs -- smtp [port] [user password] [--ssl]
+//   dotnet run --project stubs/BusinessPlatform.Stubs -- sms  [port] [apiKey senderId [balance]]
+//   dotnet run --project stubs/BusinessPlatform.Stubs -- push [port]
+// It prints the settings that point the program at it, then each message it receives, until Ctrl+C.
+namespace BusinessPlatform.Stubs;
+
+internal static class StubMain
+{
+    private static int Main(string[] args)
+    {
+        bool ssl = args.Contains("--ssl");
+        args = args.Where(a => a != "--ssl").ToArray();
+        string? Arg(int i) => args.Length > i ? args[i] : null;
+        int port = int.TryParse(Arg(1), out int p) ? p : 0;
+        IDisposable stub;
+        switch (Arg(0))
+        {
+            case "smtp":
+                var smtp = new SmtpStub(Arg(2), Arg(3), ssl, port).Start();
+                smtp.Messages.OnAdded = m => Console.WriteLine(
+                    $"MAIL from {m.MailFrom} to {string.Join(", ", m.Recipients)} (user {m.User ?? "-"}): {m.Subject}\n{m.TextBody}\n");
+                Print(smtp.Settings);
+                Console.WriteLine($"CA: SSL_CERT_FILE={Environment.GetEnvironmentVariable("SSL_CERT_FILE")} (the program needs the same)");
+                stub = smtp;
+                break;
+            case "sms":
+                var sms = new SmsGatewayStub(Arg(2) ?? "stub-api-key", Arg(3) ?? "8809600000000",
+                    decimal.TryParse(Arg(4), out decimal b) ? b : 100m, port).Start();
+                sms.Messages.OnAdded = m => Console.WriteLine(
+                    $"SMS #{m.MessageId} from {m.SenderId} to {m.To} ({m.Segments} segment(s), balance now {sms.Balance}): {m.Message}");
+                Print(sms.Settings);
+                stub = sms;
+                break;
+            case "push":
+                var push = new WebPushStub(port).Start();
+                push.Messages.OnAdded = m => Console.WriteLine($"PUSH to {m.Endpoint} (TTL {m.Ttl}, topic {m.Topic ?? "-"}): {m.Payload}");
+                PushStubSubscription s = push.CreateSubscription();
+                Console.WriteLine($"POST /api/inbox/push/subscribe with {{\"endpoint\":\"{s.Endpoint}\",\"p256dh\":\"{s.P256dh}\",\"auth\":\"{s.Auth}\"}}");
+                Console.WriteLine($"CA: SSL_CERT_FILE={Environment.GetEnvironmentVariable("SSL_CERT_FILE")} (the program needs the same)");
+                stub = push;
+                break;
+            default:
+                Console.WriteLine("usage: smtp [port] [user password] [--ssl] | sms [port] [apiKey senderId [balance]] | push [port]");
+                return 2;
+        }
+
+        using var stop = new ManualResetEventSlim();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
+        stop.Wait();
+        stub.Dispose();
+        return 0;
+    }
+
+    private static void Print(IReadOnlyDictionary<string, string?> settings)
+    {
+        foreach (var (key, value) in settings)
+            Console.WriteLine($"{key.Replace(":", "__")}={value}");
+    }
+}
