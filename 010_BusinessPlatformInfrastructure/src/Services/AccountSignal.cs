@@ -21,7 +21,8 @@ internal sealed record AccountSignal(
     DateOnly? FirstSaleOn = null,
     decimal SoldYesterday = 0m,
     bool OffCloud = false,
-    decimal SalesTotal = 0m)
+    decimal SalesTotal = 0m,
+    DateTimeOffset? LastActivityAt = null)
 {
     /// <summary>Headline stage bucket from the outreach catalog.</summary>
     [JsonIgnore]

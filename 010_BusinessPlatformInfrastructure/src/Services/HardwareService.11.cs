@@ -10,7 +10,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class HardwareService : IHardwareService
 {
-    public async Task<HardwareOrderSummaryDto> GetOrderSummaryAsync(CancellationToken ct)
+    public async Task<HardwareOrderSummaryDto> SummaryAsync(CancellationToken ct)
     {
         var counts = await _db.HardwareOrders.AsNoTracking()
             .GroupBy(o => o.Status)
@@ -31,12 +31,12 @@ public sealed partial class HardwareService : IHardwareService
             .SumAsync(o => (decimal?)o.Total, ct) ?? 0m;
 
         return new HardwareOrderSummaryDto(
-            Get(HardwareOrderStatus.Placed),
+            Get(HardwareOrderStatus.Pending),
             Get(HardwareOrderStatus.Confirmed),
-            Get(HardwareOrderStatus.AwaitingPayment),
-            Get(HardwareOrderStatus.Processing),
             Get(HardwareOrderStatus.Shipped),
             Get(HardwareOrderStatus.Delivered),
+            Get(HardwareOrderStatus.Cancelled),
+            Get(HardwareOrderStatus.Rejected),
             revenue);
     }
 

@@ -68,6 +68,13 @@ public sealed partial class HardwareService : IHardwareService
         return new PagedResult<HardwareOrderDto>(rows.Select(ToDto).ToList(), total, page.NormalizedPage, page.NormalizedSize);
     }
 
+    /// <summary>
+    /// A list filtered to a state that still needs work (pending, confirmed, shipped) shows the
+    /// oldest order first, so the queue is worked in arrival order; every other list is newest first.
+    /// </summary>
+    private static bool OldestFirst(string? status) =>
+        ParseStatus(status) is HardwareOrderStatus.Pending or HardwareOrderStatus.Confirmed or HardwareOrderStatus.Shipped;
+
     public async Task<Result<HardwareOrderDto>> GetOrderAsync(Guid id, CancellationToken ct)
     {
         HardwareOrder? order = await _db.HardwareOrders.AsNoTracking()
@@ -79,58 +86,7 @@ public sealed partial class HardwareService : IHardwareService
         }
 
         HardwareOrderDto dto = ToDto(order);
-        return dto with { SerialNeeds = await SerialNeedsAsync(order, ct) };
-    }
-
-    /// <summary>
-    /// How many refrigerators EACH LINE covers whose serial must be recorded
-    /// — stock kept one serial at a time only. A price-list line is free of
-    /// this, and recording serials on it is refused.
-    /// </summary>
-    private async Task<List<HardwareSerialNeedDto>> SerialNeedsAsync(HardwareOrder order, CancellationToken ct)
-    {
-        Dictionary<Guid, int> covered = await CoverBySerialLastAsync(_db, StockNeeds(order), ct);
-        if (covered.Count == 0)
-        {
-            return [];
-        }
-
-        var products = await _db.HardwareProducts.AsNoTracking()
-            .Where(p => covered.Keys.Contains(p.Id))
-            .Select(p => new { p.Id, p.Name })
-            .ToListAsync(ct);
-        // Only lines with a product that needs serials are listed; lines needing zero units are
-        // dropped.
-        return order.Lines.Where(l => l.ProductId is not null && covered.ContainsKey(l.ProductId.Value))
-            .Select(l =>
-            {
-                Guid id = l.ProductId!.Value;
-                // The product may have been deleted since the order; the line is still shown under
-                // a placeholder name.
-                string make = products.FirstOrDefault(x => x.Id == id)?.Name ?? "(Deleted product)";
-                return new HardwareSerialNeedDto(
-                    l.ProductId.Value, $"{make} — {l.Description}", l.Quantity, covered[id]);
-            })
-            .Where(n => n.Units > 0)
-            .ToList();
-    }
-
-    public async Task<HardwareOrderSummaryDto> SummaryAsync(CancellationToken ct)
-    {
-        int newCount = await _db.HardwareOrders.CountAsync(o => o.Status == HardwareOrderStatus.New, ct);
-        int confirmed = await _db.HardwareOrders.CountAsync(o => o.Status == HardwareOrderStatus.Confirmed, ct);
-        int onAHills = await _db.HardwareOrders.CountAsync(o => o.Status == HardwareOrderStatus.Shipped, ct);
-        // Only the last 30 days count towards active orders and revenue; revenue counts delivered
-        // orders only.
-        DateTimeOffset since = DateTimeOffset.UtcNow.AddDays(-30);
-        var recent = await _db.HardwareOrders.AsNoTracking()
-            .Where(o => o.SubmittedAtUtc >= since && o.Status != HardwareOrderStatus.Cancelled)
-            .Select(o => new { o.Status, o.Total })
-            .ToListAsync(ct);
-        int active = recent.Count(o => o.Status is HardwareOrderStatus.New or HardwareOrderStatus.Confirmed or
-            HardwareOrderStatus.Shipped or HardwareOrderStatus.Delivered);
-        decimal revenue = recent.Where(o => o.Status == HardwareOrderStatus.Delivered).Sum(o => o.Total);
-        return new HardwareOrderSummaryDto(newCount, confirmed, onAHills, active, revenue);
+        return dto with { SerialNeeds = await GetInStockSerialServiceableAsync(order, ct) };
     }
 
     // ─── Lifecycle ───────────────────────────────────────────────────────────
@@ -165,13 +121,13 @@ public sealed partial class HardwareService : IHardwareService
     {
         Result<HardwareOrderDto> result = await ChangeAsync(id, async (order, c) =>
         {
-            if (order.Status != HardwareOrderStatus.New)
+            if (order.Status != HardwareOrderStatus.Pending)
             {
                 return Result.Failure(Error.Conflict("This order has already been dealt with."));
             }
             // Pay-on-delivery orders have no transaction to check; every other payment option
             // needs a transaction ID first.
-            if (order.PaymentOption != HardwarePaymentOption.PayOnDelivery && string.IsNullOrWhiteSpace(order.TrxId))
+            if (order.PaymentOption != HardwarePaymentOption.CashOnDelivery && string.IsNullOrWhiteSpace(order.TrxId))
             {
                 return Result.Failure(Error.Validation("This order has no transaction ID to check."));
             }
@@ -387,7 +343,7 @@ public sealed partial class HardwareService : IHardwareService
         return ChangeAsync(id, async (order, c) =>
         {
             // Delivered and already cancelled orders cannot be cancelled.
-            if (order.Status is not (HardwareOrderStatus.New or HardwareOrderStatus.Confirmed or HardwareOrderStatus.Shipped))
+            if (order.Status is not (HardwareOrderStatus.Pending or HardwareOrderStatus.Confirmed or HardwareOrderStatus.Shipped))
             {
                 return Result.Failure(Error.Conflict("This order can no longer be cancelled."));
             }

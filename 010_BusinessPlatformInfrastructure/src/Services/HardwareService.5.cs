@@ -119,8 +119,8 @@ namespace BusinessPlatform.Infrastructure.Services
         // A cancelled order's reference is free to use again -- a cancelled order never reserved it.
         private async Task<bool> TrxUsedAsync(string trx, CancellationToken ct) =>
             await _db.HardwareOrders.AnyAsync(o => o.TrxId == trx && o.Status != HardwareOrderStatus.Cancelled && o.Status != HardwareOrderStatus.Rejected, ct) ||
-            await _db.DesktopLicensePayments.AnyAsync(p => p.Reference == trx && p.Status != DesktopLicensePaymentStatus.Rejected, ct) ||
-            await _db.SubscriptionPayments.AnyAsync(p => p.TrxId == trx && p.Status != SubscriptionPaymentStatus.Rejected, ct);
+            await _db.DesktopLicensePayments.AnyAsync(p => p.Reference == trx && p.Status != PaymentVerificationStatus.Rejected, ct) ||
+            await _db.SubscriptionPayments.AnyAsync(p => p.TrxId == trx && p.Status != PaymentVerificationStatus.Rejected, ct);
 
         // == products + bundles ==
 
@@ -222,8 +222,8 @@ namespace BusinessPlatform.Infrastructure.Services
         /// </summary>
         private static string OptionName(HardwarePaymentOption o) => o switch
         {
-            HardwarePaymentOption.Full => "full",
-            HardwarePaymentOption.Partial => "partial",
+            HardwarePaymentOption.FullAdvance => "full",
+            HardwarePaymentOption.PartialAdvance => "partial",
             _ => "cod"
         };
 
@@ -273,6 +273,11 @@ namespace BusinessPlatform.Infrastructure.Services
                 b.PlanId is { } planId && plans.TryGetValue(planId, out string? planName) ? planName : null,
                 b.BillingCycle?.ToString().ToLowerInvariant(), items, available);
         }
+
+        /// <summary>A bundle item with its product's name, first image and stock.</summary>
+        private static HardwareBundleItemDto ToDto(HardwareBundleItem i) =>
+            new(i.ProductId, i.Product?.Name ?? "", i.Product?.NameBn, i.Quantity,
+                i.Product?.Images.FirstOrDefault(), i.Product?.StockOnHand ?? 0);
 
         private static HardwareOrderLineDto ToDto(HardwareOrderLine l) =>
             new(l.Id, l.Kind, l.ProductId, l.BundleId, l.Name, l.NameBn, l.UnitPrice, l.Quantity, l.LineTotal,

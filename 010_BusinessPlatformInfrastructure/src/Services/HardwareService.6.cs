@@ -45,7 +45,7 @@ public sealed partial class HardwareService : IHardwareService
     }
 
     /// <summary>True when a stored status parses to the awaiting-payment step.</summary>
-    internal static bool IsAwaitingPaymentStatus(string st) => ParseStatus(st) == HardwareOrderStatus.AwaitingPayment;
+    internal static bool IsAwaitingPaymentStatus(string st) => ParseStatus(st) == HardwareOrderStatus.Pending;
 
     /// <summary>Per-status order counts as a status→count lookup (0 for unset statuses).</summary>
     private static int StatusCount(HardwareOrderStatus s, IEnumerable<StatusCountRow> counts)

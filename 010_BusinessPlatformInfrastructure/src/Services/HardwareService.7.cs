@@ -13,7 +13,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// <summary>Storefront catalog + ordering + pad-only subscriptions, and the admin catalog/inventory/purchases/orders.</summary>
 public sealed partial class HardwareService : IHardwareService
 {
-    public async Task<PagedResult<HardwareStockMovementDto>> ListStockMovementsAsync(Guid productId, PageRequest page, CancellationToken ct)
+    public async Task<PagedResult<HardwareStockMovementDto>> ListMovementsAsync(Guid productId, PageRequest page, CancellationToken ct)
     {
         var q = _db.HardwareStockMovements
             .AsNoTracking()
@@ -50,7 +50,7 @@ public sealed partial class HardwareService : IHardwareService
         return new PagedResult<HardwareStockMovementDto>(items, total, page.NormalizedPage, page.NormalizedSize);
     }
 
-    public async Task<PagedResult<HardwareProductDto>> ListProductsAsync(string? kind, bool? active, PageRequest page, CancellationToken ct)
+    public async Task<PagedResult<HardwareProductDto>> ListProductsAsync(PageRequest page, string? kind, bool? active, CancellationToken ct)
     {
         var q = _db.HardwareProducts.AsNoTracking().AsQueryable();
 

@@ -224,7 +224,7 @@ public sealed partial class HardwareService : IHardwareService
 
         var stock = await _db.HardwareProducts.AsNoTracking()
             .Where(p => need.Keys.Contains(p.Id))
-            .ToDictionaryAsync(p => p.Id, p => p.Stock, ct);
+            .ToDictionaryAsync(p => p.Id, p => p.StockOnHand, ct);
 
         foreach (var (id, wanted) in need)
         {
@@ -236,8 +236,8 @@ public sealed partial class HardwareService : IHardwareService
         }
 
         var priced = HardwarePricing.Compute(orderLines.Select(l => new HardwarePriceLine(
-            l.Kind, l.ProductId, l.Quantity, l.LineTotal, l.UnitAdvance, false)).ToList(),
-            inDhaka: zone == "dhaka", payment.Value, settings);
+            l.UnitPrice, l.Quantity, l.UnitAdvance)).ToList(),
+            insideDhaka: zone == "dhaka", payment.Value, settings);
 
         // A cart with nothing to advance has no business on the advance options.
         if (payment == HardwarePaymentOption.PartialAdvance && priced.AdvanceDue <= 0)
@@ -251,7 +251,7 @@ public sealed partial class HardwareService : IHardwareService
 
         var order = new HardwareOrder
         {
-            Status = HardwareOrderStatus.Placed,
+            Status = HardwareOrderStatus.Pending,
             CustomerName = name,
             CustomerPhone = phone,
             CustomerEmail = email,
@@ -283,26 +283,28 @@ public sealed partial class HardwareService : IHardwareService
         {
             // The stock check above was only informative: checkouts running together all see the
             // same stock, so each product is taken off the shelf again inside the transaction.
-            await UnitOfWork.InTransactionAsync<Result>(_db, async token =>
+            var placed = await UnitOfWork.InTransactionAsync<Result>(_db, async token =>
             {
                 // The document number is drawn inside the same transaction as the stock
                 // decrements.
-                var number = await _counters.NextAsync(Key, Prefix, token);
-                order.Number = number.Doc;
+                order.Number = await NextOrderNumberAsync(token);
                 foreach (var (id, wanted) in need)
                 {
                     // The condition Stock >= wanted sits in the WHERE clause, so the check and the
                     // decrement are one statement. Two checkouts taking the last unit cannot both
                     // succeed, and stock never goes below zero.
                     var affected = await _db.HardwareProducts
-                        .Where(p => p.Id == id && p.Stock >= wanted)
-                        .ExecuteUpdateAsync(s => s.SetProperty(p => p.Stock, p => p.Stock - wanted), token);
+                        .Where(p => p.Id == id && p.StockOnHand >= wanted)
+                        .ExecuteUpdateAsync(s => s.SetProperty(p => p.StockOnHand, p => p.StockOnHand - wanted), token);
                     // A zero affected rows is a loss of a concurrency race. This transaction rolls back with the order row.
                     if (affected == 0)
-                        return Error.Conflict($"{names[id]} ran out of stock while you were paying. Nothing was taken. Please try again.");
+                        return Result.Failure(Error.Conflict($"{names[id]} ran out of stock while you were paying. Nothing was taken. Please try again."));
                 }
+                _db.HardwareOrders.Add(order);
+                await _db.SaveChangesAsync(token);
                 return Result.Success();
             }, ct);
+            if (placed.IsFailure) return placed.Error;
         }
         catch (DbUpdateException)
         {
@@ -337,5 +339,14 @@ public sealed partial class HardwareService : IHardwareService
         // The freshly written order is returned in the same shape as a replayed one, so the client
         // handles both alike.
         return Result.Success(ToPlaced(order));
+    }
+
+    /// <summary>The next order number, one above the highest so far (the first is 1001). Drawn
+    /// under a transaction-scoped lock so two checkouts never get the same number.</summary>
+    private async Task<long> NextOrderNumberAsync(CancellationToken ct)
+    {
+        await UnitOfWork.LockDocumentAsync(_db, "hardware-order-number", Guid.Empty, ct);
+        var last = await _db.HardwareOrders.MaxAsync(o => (long?)o.Number, ct);
+        return (last ?? 1000) + 1;
     }
 }

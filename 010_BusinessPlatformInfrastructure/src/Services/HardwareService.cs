@@ -39,13 +39,13 @@ public sealed partial class HardwareService : IHardwareService
             .ToDictionaryAsync(s => s.Key, s => s.Value, ct);
 
         return new HardwareSettingsDto(
-            DeliveryInsideDhaka: Num(rows, "hardware.delivery.inside", 80),
-            DeliveryOutsideDhaka: Num(rows, "hardware.delivery.outside", 150),
-            CodEnabled: Flag(rows, "hardware.pay.cod", true),
-            FullAdvanceEnabled: Flag(rows, "hardware.pay.full", true),
-            PartialAdvanceEnabled: Flag(rows, "hardware.pay.partial", true),
-            DefaultAdvance: Num(rows, "hardware.advance.default", 0),
-            ContactPhone: Str(rows, "hardware.contact.phone"));
+            DeliveryInsideDhaka: SettingNumber("hardware.delivery.inside", 80, rows),
+            DeliveryOutsideDhaka: SettingNumber("hardware.delivery.outside", 150, rows),
+            CodEnabled: SettingFlag("hardware.pay.cod", true, rows),
+            FullAdvanceEnabled: SettingFlag("hardware.pay.full", true, rows),
+            PartialAdvanceEnabled: SettingFlag("hardware.pay.partial", true, rows),
+            DefaultAdvance: SettingNumber("hardware.advance.default", 0, rows),
+            ContactPhone: SettingText("hardware.contact.phone", rows));
     }
 
     public async Task<HardwareSettingsDto> SaveSettingsAsync(HardwareSettingsDto input, CancellationToken ct)
@@ -100,23 +100,7 @@ public sealed partial class HardwareService : IHardwareService
             Products: products.Select(ToDto).ToList(),
             Bundles: bundles.Select(b => ToDto(b, plans)).ToList(),
             Settings: await GetSettingsAsync(ct),
-            PaymentMethods: await _methods.ListAsync(true, ct));
-    }
-
-    public async Task<PagedResult<HardwareProductDto>> ListProductsAsync(
-        PageRequest page, string? kind, bool? active, CancellationToken ct)
-    {
-        var query = _db.HardwareProducts.AsNoTracking();
-        if (kind is not null) query = query.Where(p => p.Kind == kind);
-        if (active is not null) query = query.Where(p => p.IsActive == active.Value);
-
-        // With a search term the query is left unordered here, and only without a term is the
-        // kind, sort order and name ordering applied.
-        query = Search(page) is { } term
-            ? query.Where(p => p.Name.Contains(term) || (p.NameBn != null && p.NameBn.Contains(term)))
-            : query.OrderBy(p => p.Kind).ThenBy(p => p.SortOrder).ThenBy(p => p.Name);
-
-        return await query.Select(p => ToAdminDto(p)).PageAsync(page.Normalized(), ct);
+            Methods: await _methods.ListAsync(true, ct));
     }
 
     public async Task<Result<HardwareProductDto>> SaveProductAsync(
@@ -149,7 +133,7 @@ public sealed partial class HardwareService : IHardwareService
             if (product is null) return Error.NotFound("Product not found.");
         }
 
-        var slug = await UniqueSlugAsync(input.Slug, name, excludingId: product?.Id, excludingBundleId: null, ct);
+        var slug = await UniqueSlugAsync(input.Slug, name, product?.Id, null, ct);
         if (slug.IsFailure) return slug.Error;
 
         var isNew = product is null;
@@ -296,24 +280,5 @@ public sealed partial class HardwareService : IHardwareService
 
         if (outcome.IsFailure) return outcome.Error;
         return Result.Success(ToAdminDto(await _db.HardwareProducts.AsNoTracking().FirstAsync(p => p.Id == id, ct)));
-    }
-
-    public async Task<PagedResult<HardwareStockMovementDto>> ListMovementsAsync(
-        Guid productId, PageRequest page, CancellationToken ct)
-    {
-        IQueryable<HardwareStockMovement> query = _db.HardwareStockMovements.AsNoTracking()
-            .Where(m => m.HardwareProductId == productId);
-
-        // With a search term, matches on supplier, note or memo are returned without the
-        // newest-first ordering applied below.
-        query = Search(page) is { } term
-            ? query.Where(m => m.Supplier != null && m.Supplier.Contains(term) ||
-                               m.Note != null && m.Note.Contains(term) ||
-                               m.Memo != null && m.Memo.Contains(term))
-            : query.OrderByDescending(m => m.CreatedAt);
-
-        return await query.Select(m => new HardwareStockMovementDto(
-                m.Id, m.Kind, m.Delta, m.UnitCost, m.OnHand, m.CostPrice, m.Supplier, m.Note, m.OrderNumber, m.CreatedAt))
-            .PageAsync(page.Normalized(), ct);
     }
 }

@@ -56,7 +56,7 @@ public sealed partial class JobService : IJobService
         // Costs that were actually paid are real movement of the business's money — not
         // something to unwind silently. Each one has to be cancelled individually first.
         if (await _db.JobDisbursements.AsNoTracking().AnyAsync(
-                d => d.JobId == jobId && d.Status == DocumentStatus.Active, ct))
+                d => d.JobId == jobId && d.Status == DocumentStatus.Posted, ct))
             return Error.Conflict(
                 "Costs were paid for this job. Cancel each cost first (an unbilled one can be cancelled), " +
                 "then cancel the job.");
@@ -130,16 +130,16 @@ public sealed partial class JobService : IJobService
     // ===== Queries =================================================================
 
     /// <summary>Clients with jobs in scope, with what was spent on them and billed to them.</summary>
-    public async Task<IReadOnlyList<JobClientRow>> ListClientsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<JobClientRow>> ClientsAsync(CancellationToken ct)
     {
         // With job files switched off, the list is empty rather than an error.
         if (!await JobRules.IsOnAsync(_db, ct)) return [];
 
         // Scope it to where the employee works.
-        BranchAccess scope = await _branch.GetAsync(ct);
+        var scope = await _branch.GetAsync(ct);
         // A scoped user sees only their own branch; an unscoped one gets null here, which the
         // filter below treats as every branch.
-        Guid? branchId = scope.IsScoped ? scope.RequiredBranchIdOrThrow : null;
+        Guid? branchId = scope.FilterBranchId;
 
         // Job ids, clients and the per-client job count all come from this one fetch.
         var jobs = await _db.ServiceJobs.AsNoTracking()
@@ -156,7 +156,7 @@ public sealed partial class JobService : IJobService
 
         // Job costs, grouped per client.
         var spent = (await _db.JobDisbursements.AsNoTracking()
-                .Where(d => jobIds.Contains(d.JobId) && d.Status == DocumentStatus.Active)
+                .Where(d => jobIds.Contains(d.JobId) && d.Status == DocumentStatus.Posted)
                 .Join(_db.ServiceJobs, d => d.JobId, j => j.Id,
                     (d, j) => new { j.PartyId, d.Amount, d.BilledInvoiceId })
                 .GroupBy(x => x.PartyId)
@@ -175,7 +175,7 @@ public sealed partial class JobService : IJobService
                 .Where(i => i.JobId != null && jobIds.Contains(i.JobId.Value)
                             && i.Status != DocumentStatus.Voided)
                 .Join(_db.ServiceJobs, i => i.JobId!.Value, j => j.Id,
-                    (i, j) => new { j.PartyId, i.GrandTotal, i.Due })
+                    (i, j) => new { j.PartyId, i.GrandTotal, Due = i.GrandTotal - i.PaidAmount - i.RewardRedeemed - i.ReturnSettled })
                 .GroupBy(x => x.PartyId)
                 .Select(g => new
                 {

@@ -1,6 +1,7 @@
 using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Jobs;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Jobs;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -14,7 +15,7 @@ public sealed partial class JobService : IJobService
     /// Lists one page of service jobs for the caller's branch, with approved spend, its unbilled
     /// part and the invoiced total added per job. Filters stack as AND conditions.
     /// </summary>
-    public async Task<PagedResult<JobListItem>> ListAsync(JobStatus? status, Guid? partyId, ListPage page, CancellationToken ct)
+    public async Task<PagedResult<JobListItem>> ListAsync(PageRequest page, JobStatus? status, Guid? partyId, CancellationToken ct)
     {
         var access = await _branch.GetAsync(ct);
         var branchId = access.FilterBranchId;
@@ -40,11 +41,11 @@ public sealed partial class JobService : IJobService
         // Jobs with approved disbursements that are not billed yet.
         if (page.IsFilter("unbilled"))
             q = q.Where(x => _db.JobDisbursements
-                .Any(d => d.JobId == x.j.Id && d.Status == ChargeStatus.Approved && d.BilledInvoiceId == null));
+                .Any(d => d.JobId == x.j.Id && d.Status == DocumentStatus.Posted && d.BilledInvoiceId == null));
 
-        // Open jobs only — Open + InProgress — for the "what's still running" view.
+        // Open jobs only — Open + Billed — for the "what's still running" view.
         if (page.IsFilter("open"))
-            q = q.Where(x => x.j.Status == JobStatus.Open || x.j.Status == JobStatus.InProgress);
+            q = q.Where(x => x.j.Status == JobStatus.Open || x.j.Status == JobStatus.Billed);
 
         // Each search pattern adds its own Where, so every term must match at least one field.
         // Backslash is the escape character for the patterns.
@@ -96,7 +97,7 @@ public sealed partial class JobService : IJobService
 
         // Spend per job from approved disbursements: everything, and the part not billed yet.
         var spent = await _db.JobDisbursements.AsNoTracking()
-            .Where(d => ids.Contains(d.JobId) && d.Status == ChargeStatus.Approved)
+            .Where(d => ids.Contains(d.JobId) && d.Status == DocumentStatus.Posted)
             .GroupBy(d => d.JobId)
             .Select(g => new
             {
@@ -109,7 +110,7 @@ public sealed partial class JobService : IJobService
 
         // Cancelled invoices are left out of the invoiced total.
         var billed = await _db.SalesInvoices.AsNoTracking()
-            .Where(i => i.JobId != null && ids.Contains(i.JobId!.Value) && i.Status != InvoiceStatus.Cancelled)
+            .Where(i => i.JobId != null && ids.Contains(i.JobId!.Value) && i.Status != DocumentStatus.Cancelled)
             .GroupBy(i => i.JobId!.Value)
             .Select(g => new { Key = g.Key, Total = g.Sum(i => i.GrandTotal) })
             .ToListAsync(ct);
@@ -119,9 +120,13 @@ public sealed partial class JobService : IJobService
         {
             // A job with no approved disbursements or no invoices gets zero for those amounts.
             var sp = spentByJob.GetValueOrDefault(r.j.Id);
-            return r.j.ToListItem(r.Party, sp?.All ?? 0m, sp?.Unbilled ?? 0m, billedByJob.GetValueOrDefault(r.j.Id));
+            return ToListItem(r.j, r.Party, sp?.All ?? 0m, sp?.Unbilled ?? 0m, billedByJob.GetValueOrDefault(r.j.Id));
         }).ToList();
 
         return new PagedResult<JobListItem>(items, total, page.NormalizedPage, page.NormalizedSize);
     }
+
+    private static JobListItem ToListItem(ServiceJob j, string party, decimal spent, decimal spentNotBilled, decimal billed) =>
+        new(j.Id, j.Number, j.PartyId, party, j.OpenedOn, j.Title, j.Status, j.LcNo, j.BlNo,
+            spent, spentNotBilled, billed, j.CreatedAtUtc);
 }

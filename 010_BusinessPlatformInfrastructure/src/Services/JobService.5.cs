@@ -20,7 +20,7 @@ public sealed partial class JobService : IJobService
     /// Builds the job card from four reads: the client, the disbursements, the bills and the
     /// customer payments tagged with the job. Everything after them is summed in memory.
     /// </summary>
-    private async Task<JobDto> BuildDto(ServiceJob job, CancellationToken ct)
+    private async Task<JobDto> ToDtoAsync(ServiceJob job, CancellationToken ct)
     {
         var tenant = _db.CurrentBusinessId;
 
@@ -42,8 +42,8 @@ public sealed partial class JobService : IJobService
             }).ToListAsync(ct);
 
         var advances = await _db.Payments.AsNoTracking()
-            .Where(p => p.JobId == job.Id && p.Direction == DocumentParty.Customer
-                && p.Status != DocumentStatus.Deleted)
+            .Where(p => p.JobId == job.Id && p.Direction == PaymentDirection.In
+                && p.Status != DocumentStatus.Cancelled)
             .OrderBy(p => p.Date).ThenBy(p => p.Number)
             .Select(p => new JobAdvanceDto(p.Id, p.Number, p.Date, p.Amount)).ToListAsync(ct);
 
@@ -57,20 +57,21 @@ public sealed partial class JobService : IJobService
         var billNumbers = bills.ToDictionary(b => b.Id, b => b.Number);
 
         var lines = disbursements.Select(d => new JobDisbursementDto(
-            d.Id, d.Number, d.Date, d.Amount, d.FinancialAccountId,
-            accountNames.GetValueOrDefault(d.FinancialAccountId, "—"), d.Explanation,
-            d.BillableToClient, d.BilledInvoiceId, d.BilledInvoiceId is { } b
-                ? billNumbers.GetValueOrDefault(b) : null, d.Status)).ToList();
+            d.Id, d.Number, d.Date, d.Head, d.Amount, d.FinancialAccountId,
+            accountNames.GetValueOrDefault(d.FinancialAccountId, "—"), d.VoucherNo, d.Note,
+            d.Status, d.BilledInvoiceId, d.BilledInvoiceId is { } b
+                ? billNumbers.GetValueOrDefault(b) : null,
+            d.Status == DocumentStatus.Posted && d.BilledInvoiceId is null, d.CancelNote)).ToList();
 
-        var activeDisbursements = disbursements.Where(d => d.Status == DocumentStatus.Active).ToList();
+        var activeDisbursements = disbursements.Where(d => d.Status == DocumentStatus.Posted).ToList();
         // Bills count in the totals unless deleted, while disbursements count only when Active.
         // Any other disbursement status is dropped from out-of-pocket.
-        var activeBills = bills.Where(b => b.Status != DocumentStatus.Deleted).ToList();
+        var activeBills = bills.Where(b => b.Status != DocumentStatus.Cancelled).ToList();
         var outOfPocket = activeDisbursements.Sum(d => d.Amount);
         var disbursementsUnbilled = activeDisbursements.Where(d => d.BilledInvoiceId == null).Sum(d => d.Amount);
-        // Only an Open or Reopened job exposes actions. The flags are given in constructor order,
+        // Only an Open or Billed job exposes actions. The flags are given in constructor order,
         // and the third also requires that no active disbursement is still unbilled.
-        var canClose = job.Status is JobStatus.Open or JobStatus.Reopened;
+        var canClose = job.Status is JobStatus.Open or JobStatus.Billed;
         return new JobDto(job.Id, job.Number, job.PartyId, partyName, job.BranchId, job.OpenedOn,
             job.Title, job.Status, job.LcNo, job.BlNo, job.BillOfEntryNo, job.ContainerNos,
             job.Port, job.GoodsDescription, job.AssessableValue, job.Notes, job.ClosedOn,
@@ -83,6 +84,6 @@ public sealed partial class JobService : IJobService
                 b.TaxTotal, b.GrandTotal, b.Due)).ToList(),
             advances,
             canClose, canClose, canClose && !activeDisbursements.Any(d => d.BilledInvoiceId is null),
-            job.Status == JobStatus.Cancelled, canClose && activeDisbursements.Count == 0 && activeBills.Count == 0);
+            job.Status == JobStatus.Closed, canClose && activeDisbursements.Count == 0 && activeBills.Count == 0);
     }
 }

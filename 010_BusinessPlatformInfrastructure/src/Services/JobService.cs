@@ -24,73 +24,12 @@ public sealed partial class JobService(
     IBranchAccess branch,
     ISalesService sales) : IJobService
 {
+    private readonly AppDbContext _db = db;
+    private readonly IBranchAccess _branch = branch;
+
     private const int HeadMax = 60;
 
     // ── Jobs ───────────────────────────────────────────────────────────────
-
-    public async Task<PagedResult<JobListItem>> ListAsync(
-        PageRequest page, JobStatus? status, Guid? partyId, CancellationToken ct)
-    {
-        // Branch + SalesStaff filter scopes this to what the caller may see.
-        var jobs = db.ServiceJobs.AsNoTracking().AsQueryable();
-        if (status is not null) jobs = jobs.Where(j => j.Status == status.Value);
-        if (partyId is not null) jobs = jobs.Where(j => j.PartyId == partyId.Value);
-
-        var term = page.Search?.Trim();
-        if (!string.IsNullOrEmpty(term))
-            jobs = jobs.Where(j =>
-                EF.Functions.ILike(j.Number, $"%{term}%")
-                || EF.Functions.ILike(j.Title, $"%{term}%")
-                || (j.LcNo != null && EF.Functions.ILike(j.LcNo, $"%{term}%"))
-                || (j.BlNo != null && EF.Functions.ILike(j.BlNo, $"%{term}%"))
-                || (j.BillOfEntryNo != null && EF.Functions.ILike(j.BillOfEntryNo, $"%{term}%"))
-                || (j.ContainerNos != null && EF.Functions.ILike(j.ContainerNos, $"%{term}%")));
-
-        // The count is taken on the filtered query before paging, so total reflects every match,
-        // not just this page.
-        var total = await jobs.CountAsync(ct);
-
-        var pageRows = await jobs
-            .OrderationBy(page, j => j.Date)
-            .Skip((page.Number - 1) * page.Size).Take(page.Size)
-            .Select(j => new JobListItem(
-                j.Id, j.Number, j.Date, j.Title, j.Status, j.ClosedOn,
-                j.PartyId, j.Party.Name, j.FinancialAccountId, j.FinancialAccount.Name,
-                j.LcNo, j.BlNo, j.BillOfEntryNo, j.ContainerNos,
-                j.Disbursements.Where(d => d.Status == DocumentStatus.Posted).Sum(d => d.Amount),
-                j.Invoices.Where(i => i.Status != DocumentStatus.Cancelled).Sum(i => (decimal?)i.BalanceDue) ?? 0,
-                j.Invoices.Count(i => i.Status != DocumentStatus.Cancelled)))
-            .ToListAsync(ct);
-
-        return new PagedResult<JobListItem>(pageRows, page.Number, page.Size, total);
-    }
-
-    public async Task<IReadOnlyList<JobClientRow>> ClientsAsync(CancellationToken ct)
-    {
-        // Every client that has a job, not only those holding money today — so a client
-        // you have opened a job for is selectable before you have paid anything for them.
-        var rows = await db.ServiceJobs.AsNoTracking()
-            .Where(j => j.Status != JobStatus.Cancelled)
-            .Select(j => new
-            {
-                j.PartyId, ClientName = j.Party.Name, j.PartyType,
-                Balance = j.BalanceDue, InPort = j.IsInPort, TinNo = j.Party.TinNo,
-            })
-            .ToListAsync(ct);
-
-        // Grouping runs in memory after the query. A client whose name or TIN reads differently
-        // across jobs is keyed on all four fields, so it would show as separate rows.
-        return rows
-            .GroupBy(r => new { r.PartyId, r.ClientName, r.PartyType, r.TinNo })
-            .Select(g => new JobClientRow(
-                g.Key.PartyId, g.Key.ClientName, g.Key.PartyType, g.Key.TinNo,
-                g.Sum(x => x.Balance),
-                g.Count(x => x.Balance > 0),
-                g.Count(x => x.InPort)))
-            .OrderByDescending(r => r.OpenBalance)
-            .ThenBy(r => r.ClientName)
-            .ToList();
-    }
 
     public async Task<IReadOnlyList<string>> HeadsAsync(CancellationToken ct)
     {
@@ -121,36 +60,6 @@ public sealed partial class JobService(
         return Result.Success(await ToDtoAsync(job, ct));
     }
 
-    private async Task<JobDto> ToDtoAsync(ServiceJob job, CancellationToken ct)
-    {
-        // Everything cancelled or double-entry-corrected is left out: a job is what its
-        // live costs add to and what its client still owes on.
-        var costs = await db.JobDisbursements.AsNoTracking()
-            .Where(d => d.JobId == job.Id && d.Status == DocumentStatus.Posted)
-            .OrderByDescending(d => d.Date)
-            .Select(d => new JobDisbursementDto(
-                d.Id, d.Number, d.Date, d.Head, d.Amount, d.Status, "Posted",
-                d.FinancialAccountId, d.FinancialAccount.Name, d.ChequeNo, d.Reference,
-                d.BilledInvoiceId, d.BilledInvoice == null ? null : d.BilledInvoice.Number, d.CreatedAtUtc))
-            .ToListAsync(ct);
-
-        // Ordered by number after date so two bills on the same day list in a fixed order.
-        var bills = await db.SalesInvoices.AsNoTracking()
-            .Where(i => i.JobId == job.Id && i.Status != DocumentStatus.Cancelled)
-            .OrderByDescending(i => i.Date)
-            .ThenByDescending(i => i.Number)
-            .Select(i => new JobBillDto(i.Id, i.Number, i.Date, i.Status, i.GrandTotal, i.BalanceDue))
-            .ToListAsync(ct);
-
-        return new JobDto(
-            job.Id, job.Number, job.Date, job.Title, job.LcNo, job.BlNo, job.BillOfEntryNo,
-            job.ContainerNos, job.Port, job.GoodsDescription, job.AssessableValue,
-            job.Notes, job.Status, job.ClosedOn, job.PartyId,
-            job.Party.Name, job.PartyType, job.FinancialAccountId, job.FinancialAccount.Name,
-            costs, bills,
-            costs.Sum(d => d.Amount), job.BalanceDue);
-    }
-
     // ── Writes ─────────────────────────────────────────────────────────────
 
     public Task<Result<JobDto>> OpenAsync(OpenJob input, CancellationToken ct) =>
@@ -165,15 +74,11 @@ public sealed partial class JobService(
 
         // Whoever pays on the job is an ordinary sales-side person — the same records the
         // Clients register offers.
-        var (party, service) = await ParticipantResolver.ResolveAsync(
-            db, input.PartyId, input.ParticipantName, input.ParticipantPhone, input.ParticipantTin, ct);
-        if (service is not null) return service;
+        var party = await db.Parties.AsNoTracking().FirstOrDefaultAsync(p => p.Id == input.PartyId, ct);
+        if (party is null) return Error.NotFound("Client not found.");
 
         // The number is minted per branch.
-        var branchId = await SalesNumbers.PostingBranchAsync(db, branch, ct);
-        // Numbering runs inside the open transaction, so a failed save does not leave a
-        // half-recorded job.
-        var number = await numbering.NextAsync(DocumentSeries.Job, branchId, ct);
+        var branchId = (await branch.GetAsync(ct)).PinnedBranchId ?? await branch.DefaultBranchIdAsync(ct);
 
         var now = DateTimeOffset.UtcNow;
 
@@ -182,15 +87,18 @@ public sealed partial class JobService(
         // The job is dated by the business clock's first value, not by the time the request
         // arrived.
         var today = bookClosedThrough;
+        // Numbering runs inside the open transaction, so a failed save does not leave a
+        // half-recorded job.
+        var number = await numbering.NextAsync("JOB", today, ct);
 
         var row = new ServiceJob
         {
             Id = Guid.NewGuid(),
             BranchId = branchId,
-            Date = today,
+            OpenedOn = today,
             Number = number,
             PartyId = party.Id,
-            Title = input.Title.Trim(),
+            Title = input.Title?.Trim() ?? "",
             LcNo = Clean(input.LcNo),
             BlNo = Clean(input.BlNo),
             BillOfEntryNo = Clean(input.BillOfEntryNo),
@@ -232,7 +140,7 @@ public sealed partial class JobService(
 
         // Status is not written here, so an update cannot change it.
         if (job.Status is JobStatus.Closed or JobStatus.Cancelled)
-            return Result<JobDto>.Fail(Error.Conflict(
+            return Result.Failure<JobDto>(Error.Conflict(
                 $"Job {job.Number} is {(job.Status == JobStatus.Closed ? "closed" : "cancelled")}, so it can't be edited. Reopen it first."));
 
         // A null title is stored as an empty string, not null.
@@ -257,6 +165,78 @@ public sealed partial class JobService(
         Guid jobId, RecordDisbursement input, CancellationToken ct) =>
         UnitOfWork.InTransactionWithRaceRetryAsync(
             db, token => DisburseCoreAsync(jobId, input, token), ct);
+
+    private async Task<Result<JobDto>> DisburseCoreAsync(Guid jobId, RecordDisbursement input, CancellationToken ct)
+    {
+        if (!await JobRules.IsOnAsync(db, ct)) return Off;
+
+        var head = input.Head?.Trim();
+        if (string.IsNullOrEmpty(head)) return Error.Validation("Say what the money was spent on.");
+        if (head.Length > HeadMax) return Error.Validation($"Keep the description under {HeadMax} characters.");
+        var amount = decimal.Round(input.Amount, 2, MidpointRounding.AwayFromZero);
+        if (amount <= 0) return Error.Validation("The amount must be more than zero.");
+        if (input.VoucherNo is { Length: > 80 }) return Error.Validation("Keep the voucher number under 80 characters.");
+        if (input.Note is { Length: > 1000 }) return Error.Validation("Keep the note under 1000 characters.");
+
+        // The job row is locked first, so a cost can't land on a job being closed or cancelled
+        // at the same moment.
+        var load = await LockAndLoadAsync(jobId, ct);
+        if (load.IsFailure) return load.Error;
+        var job = load.Value;
+
+        if (job.Status is JobStatus.Closed or JobStatus.Cancelled)
+            return Error.Conflict($"Job {job.Number} is {(job.Status == JobStatus.Closed ? "closed. Reopen it first" : "cancelled")}.");
+
+        // A retried request with the same client reference records nothing twice.
+        if (input.ClientRef is { } clientRef
+            && await db.JobDisbursements.AsNoTracking().AnyAsync(d => d.ClientRef == clientRef, ct))
+            return Result.Success(await ToDtoAsync(job, ct));
+
+        if (await branch.GuardDrawerAsync(input.FinancialAccountId, ct) is { } drawer) return drawer;
+        var account = await db.FinancialAccounts
+            .FirstOrDefaultAsync(a => a.Id == input.FinancialAccountId, ct);
+        if (account is null) return Error.Validation("The account the money was paid from was not found.");
+
+        // The cost is posted in the job's branch.
+        branch.PostingBranchId = job.BranchId;
+        var number = await numbering.NextAsync("SD", input.Date, ct);
+
+        var cost = new JobDisbursement
+        {
+            Id = Guid.NewGuid(),
+            Number = number,
+            JobId = job.Id,
+            PartyId = job.PartyId,
+            BranchId = job.BranchId,
+            Date = input.Date,
+            Head = head,
+            Amount = amount,
+            FinancialAccountId = account.Id,
+            VoucherNo = Clean(input.VoucherNo),
+            Note = Clean(input.Note),
+            ClientRef = input.ClientRef,
+            Status = DocumentStatus.Posted,
+        };
+        db.JobDisbursements.Add(cost);
+
+        // Paying the cost out lowers the account's balance; the client owes it back until billed.
+        account.CurrentBalance -= amount;
+        var reimbursable = await journal.EnsureControlAccountAsync(ControlAccountType.ReimbursableFromClients,
+            "1270", "Reimbursable from Clients", AccountType.Asset, NormalBalance.Debit, ct);
+        var posted = await journal.PostAsync(cost.Date, JournalSource.Auto, null, cost.Id,
+            "Job disbursement " + cost.Number + " — " + job.Number,
+            [
+                new JournalLineInput(reimbursable, amount, 0, job.PartyId, head),
+                new JournalLineInput(account.LedgerAccountId, 0, amount, null, "Paid on job " + job.Number),
+            ], ct);
+        if (posted.IsFailure) return posted.Error;
+
+        var saved = await ConcurrencySafeSave.SaveGuardedAsync(
+            db, "This job was changed by someone else while the cost was being saved. Reload it and try again.", ct);
+        if (saved.IsFailure) return saved.Error;
+
+        return Result.Success(await ToDtoAsync(job, ct));
+    }
 
     public Task<Result<JobDto>> CancelDisbursementAsync(
         Guid jobId, Guid disbursementId, CancelDocument input, CancellationToken ct) =>
@@ -359,7 +339,7 @@ public sealed partial class JobService(
 
         // Billed is closable as well as Open; billing does not end the file.
         if (job.Status is not (JobStatus.Open or JobStatus.Billed))
-            return Result<JobDto>.Fail(Error.Conflict(
+            return Result.Failure<JobDto>(Error.Conflict(
                 $"Job {job.Number} is already {(job.Status == JobStatus.Closed ? "closed" : "cancelled")}."));
 
         // Do not close a job over money that was paid out and was never billed. Billing
@@ -370,7 +350,7 @@ public sealed partial class JobService(
         // Only posted, unbilled costs count. Cancelled costs and costs already on a bill never
         // block closing, and a job with no costs closes straight away.
         if (unbilled > 0)
-            return Result<JobDto>.Fail(Error.Conflict(
+            return Result.Failure<JobDto>(Error.Conflict(
                 $"{unbilled:#,0.##} was paid for the client and is not billed yet. Bill it, or cancel the cost, before closing {job.Number}."));
 
         job.Status = JobStatus.Closed;
@@ -402,7 +382,7 @@ public sealed partial class JobService(
         var job = load.Value;
 
         if (job.Status != JobStatus.Closed)
-            return Result<JobDto>.Fail(Error.Conflict($"Job {job.Number} is not closed."));
+            return Result.Failure<JobDto>(Error.Conflict($"Job {job.Number} is not closed."));
 
         // Reopening returns the job to Billed if it was ever billed, Open otherwise — a
         // closed-but-billed job should not read as though it had never been invoiced.

@@ -126,7 +126,7 @@ public sealed class OutreachDispatcher : IOutreachDispatcher
         {
             // The scope is disposed at the end of this block, so it covers only the email batch.
             // SMS is tagged by its own scope below.
-            using var tag = EmailLogScope.Begin(Domain.Messaging.EmailLogSource.OutreachWorker, "outreach");
+            using var tag = EmailLogScope.Begin(Domain.Messaging.EmailLogSource.Marketing, "outreach");
             var results = await _sender.SendBatchAsync(renderable.Select(r => r.Mail).ToList(), ct);
 
             // SendBatchAsync returns a result for every message, so the two lists
@@ -145,7 +145,7 @@ public sealed class OutreachDispatcher : IOutreachDispatcher
 
         if (texts.Count > 0)
         {
-            using var tag = SmsLogScope.Begin(Domain.Messaging.SmsLogSource.OutreachWorker);
+            using var tag = SmsLogScope.Begin(Domain.Messaging.SmsLogSource.Platform);
             var results = await _sms.SendBatchAsync(texts.Select(t => t.Text).ToList(), ct);
             for (var i = 0; i < texts.Count; i++)
             {

@@ -118,7 +118,7 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
             if (new[] { input.MaxDevices, input.DesktopDevices, input.MobileDevices }.Any(n => n is < 0 or > 100))
                 return Error.Validation("Devices must be between 0 and 100.");
 
-            SubscriptionService.Activate(sub, plan, cycle, now, discount: 0m, termMonths: input.TermMonths);
+            SubscriptionService.Activate(sub, plan, cycle, now, couponDiscount: 0m, termMonths: input.TermMonths);
 
             // Device overrides.
             sub.CustomMaxDevices = input.MaxDevices;
@@ -151,9 +151,9 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
                 CurrencyCode = plan.CurrencyCode,
                 Provider = payment.Method switch
                 {
-                    "bkash" => SubscriptionPaymentProvider.Bkash,
-                    "nagad" => SubscriptionPaymentProvider.Nagad,
-                    _ => SubscriptionPaymentProvider.Manual,
+                    "bkash" => SubscriptionPaymentProvider.BkashManual,
+                    "nagad" => SubscriptionPaymentProvider.NagadManual,
+                    _ => SubscriptionPaymentProvider.Other,
                 },
                 MethodKey = "offline:" + payment.Method,
                 MethodLabel = OfflinePaymentInput.Label(payment.Method),
@@ -181,18 +181,24 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
     /// row says active but period end has passed → past_due. Same as tenant-facing views.</summary>
     private async Task<AdminSubscriptionDto?> LoadDtoAsync(Guid ownerUserId, CancellationToken ct)
     {
-        var sub = await _db.Subscriptions.AsNoTracking()
+        var sub = await SubRows(_db.Subscriptions.AsNoTracking()
             .Where(s => s.OwnerUserId == ownerUserId)
-            .OrderByDescending(s => s.CreatedAtUtc)
-            .Select(s => new SubRow(s.Id, s.OwnerUserId, s.Owner.Email, s.Owner.Name,
-                s.PlanId, s.Plan.Code, s.Plan.Name, s.MrrAmount, s.BillingCycle, s.Status,
-                s.TrialEndUtc, s.CurrentPeriodStartUtc, s.CurrentPeriodEndUtc, s.SuspendedAtUtc, s.SuspensionReason, s.CreatedAtUtc))
+            .OrderByDescending(s => s.CreatedAtUtc))
             .FirstOrDefaultAsync(ct);
 
         // Only the newest subscription by CreatedAtUtc is shown. It goes through the same row
         // builder as lists, so one account gets the same metrics as in a list.
         return sub is null ? null : (await BuildRowsAsync([sub], ct))[0];
     }
+
+    /// <summary>The flat row of each subscription; the owner's email and name come from the
+    /// account profile, and are blank when the account has none.</summary>
+    private IQueryable<SubRow> SubRows(IQueryable<Subscription> subscriptions) =>
+        subscriptions.Select(s => new SubRow(s.Id, s.OwnerUserId,
+            _db.AccountProfiles.Where(p => p.UserId == s.OwnerUserId).Select(p => p.Email).FirstOrDefault() ?? "",
+            _db.AccountProfiles.Where(p => p.UserId == s.OwnerUserId).Select(p => p.FullName).FirstOrDefault() ?? "",
+            s.PlanId, s.Plan.Code, s.Plan.Name, s.MrrAmount, s.BillingCycle, s.Status,
+            s.TrialEndUtc, s.CurrentPeriodStartUtc, s.CurrentPeriodEndUtc, s.SuspendedAtUtc, s.SuspensionReason, s.CreatedAtUtc));
 
     private static SubscriptionStatus EffectiveStatus(SubRow r) =>
         SubscriptionState.At(r.Status, r.TrialEndUtc, r.CurrentPeriodEndUtc, DateTimeOffset.UtcNow);
@@ -201,54 +207,30 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
 
     private async Task<IReadOnlyList<AdminSubscriptionDto>> BuildRowsAsync(IReadOnlyList<SubRow> rows, CancellationToken ct)
     {
+        var ids = rows.Select(r => r.SubscriptionId).ToList();
         var ownerIds = rows.Select(r => r.OwnerUserId).Distinct().ToList();
 
-        var today = DateOnly.FromDateTime(DateTime.UtcNow);
-        var metrics = await _db.TenantUsageMetrics.AsNoTracking()
-            .Where(m => ownerIds.Contains(m.OwnerUserId) && m.UsageDate <= today)
-            .GroupBy(m => m.OwnerUserId)
+        // The real payment totals: verified payments only, summed, counted and dated per
+        // subscription.
+        var paid = await _db.SubscriptionPayments.AsNoTracking()
+            .Where(p => ids.Contains(p.SubscriptionId) && p.Status == PaymentVerificationStatus.Verified)
+            .GroupBy(p => p.SubscriptionId)
             .Select(g => new
             {
-                OwnerUserId   = g.Key,
-                UserCount     = g.Max(m => m.UserCount),
-                StorageBytes  = g.OrderByDescending(m => m.UsageDate).First().StorageBytes,
-                InvoiceCount  = g.Sum(m => m.InvoiceCount),
-                SaleAmount    = g.Sum(m => m.SaleAmount),
-                GrossProfit   = g.Sum(m => m.GrossProfit),
-                NetProfit     = g.Sum(m => m.NetProfit),
-                LiveForSeconds = g.Sum(m => m.LiveForAppSeconds),
+                SubscriptionId = g.Key,
+                Total = g.Sum(p => p.Amount),
+                Count = g.Count(),
+                Last = g.Max(p => p.ReviewedAtUtc ?? p.SubmittedAtUtc),
             })
-            .ToDictionaryAsync(m => m.OwnerUserId, ct);
+            .ToDictionaryAsync(x => x.SubscriptionId, ct);
 
-        // Current SMS balance per tenant — the admin customer pages show spend, so they must
-        // show the balance it draws down. Absent rows = zero balance.
-        var smsBalances = await _db.TenantSmsWallets.AsNoTracking()
-            .Where(w => ownerIds.Contains(w.OwnerUserId))
-            .ToDictionaryAsync(w => w.OwnerUserId, w => w, ct);
-
-        var onlineLimit = NotificationDefaults.TenantOnlineWindow;
-        // Only sessions active within the online window are counted. ActiveCount covers web and
-        // desktop sessions only, while OnlineCount counts any platform with IsOnline set.
-        var sessionCutoff = DateTimeOffset.UtcNow.Subtract(onlineLimit);
-        var sessionStats = await _db.UserSessions.AsNoTracking()
-            .Where(s => ownerIds.Contains(s.OwnerUserId) && s.LastActivityAtUtc >= sessionCutoff)
-            .GroupBy(s => s.OwnerUserId)
-            .Select(g => new
-            {
-                OwnerUserId = g.Key,
-                ActiveCount = g.Count(s => s.Platform == (int)SessionPlatform.Web || s.Platform == (int)SessionPlatform.Desktop),
-                OnlineCount = g.Count(s => s.IsOnline),
-            })
-            .ToDictionaryAsync(g => g.OwnerUserId, ct);
+        // Lifetime licences run beside the subscription; owners without one get null.
+        var lifetime = await LifetimeAccounts.ForOwnersAsync(_db, ownerIds, ct);
 
         return rows.Select(r =>
         {
-            // An account with no metrics, wallet or recent sessions gets null here, and every
-            // derived field falls back to zero.
-            metrics.TryGetValue(r.OwnerUserId, out var m);
-            smsBalances.TryGetValue(r.OwnerUserId, out var wallet);
-            sessionStats.TryGetValue(r.OwnerUserId, out var stats);
-
+            // A subscription with no verified payment reports zero paid and no last payment.
+            paid.TryGetValue(r.SubscriptionId, out var p);
             return new AdminSubscriptionDto(
                 r.SubscriptionId,
                 r.OwnerUserId,
@@ -257,241 +239,45 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
                 r.PlanId,
                 r.PlanCode,
                 r.PlanName,
-                r.MrrAmount,
                 r.BillingCycle,
                 EffectiveStatus(r),
                 r.TrialEndUtc,
                 r.CurrentPeriodStartUtc,
                 r.CurrentPeriodEndUtc,
-                IsPaidNow(r),
                 r.SuspendedAtUtc,
                 r.SuspensionReason,
+                // Only a subscription that is paid now contributes recurring revenue.
+                IsPaidNow(r) ? r.MrrAmount : 0m,
+                p?.Total ?? 0m,
+                p?.Count ?? 0,
+                p?.Last,
                 r.CreatedAtUtc,
-                m?.UserCount     ?? 0,
-                m?.StorageBytes  ?? 0L,
-                m?.InvoiceCount  ?? 0,
-                m?.SaleAmount    ?? 0m,
-                m?.GrossProfit   ?? 0m,
-                m?.NetProfit     ?? 0m,
-                m?.LiveForSeconds ?? 0,
-                stats?.ActiveCount ?? 0,
-                stats?.OnlineCount ?? 0,
-                wallet?.Balance ?? 0L);
+                lifetime.GetValueOrDefault(r.OwnerUserId));
         }).ToList();
-    }
-
-    public async Task<Result<AnnouncementResult>> BroadcastAsync(SendAnnouncement input, Guid? targetUserId, Guid sentByUserId, CancellationToken ct)
-    {
-        // The audience is clamped before it is used, so the stored kind and plan match what the
-        // targeting below restricts to.
-        var audience = NotificationAudience.Clamp(input.Audience);
-
-        // Clamp on the tenant FK length, not the display title: an announcement title may run to
-        // MaxTitleLength, but its Digest row only stores MaxTenantTitleLength characters, so a
-        // longer display title would build an over-long Digest and crash SaveChanges.
-        var announcement = new Announcement
-        {
-            AudienceKind = (AnnouncementAudienceKind)audience.Kind,
-            PlanId = audience.PlanId,
-            Title = Clip(input.Title, Domain.Notifications.Digest.MaxTenantTitleLength),
-            Message = Clip(input.Message, Domain.Notifications.Digest.MaxTenantMessageLength),
-            ActionUrl = Clip(input.ActionUrl, Domain.Notifications.Digest.MaxTenantActionUrlLength),
-            ImageUrl = Clip(input.ImageUrl, Domain.Notifications.Digest.MaxTenantActionUrlLength),
-            PushTitle = Clip(input.PushTitle, Domain.Notifications.Digest.MaxTenantTitleLength),
-            PushMessage = Clip(input.PushMessage, Domain.Notifications.Digest.MaxTenantMessageLength),
-            PushActionUrl = Clip(input.PushActionUrl, Domain.Notifications.Digest.MaxTenantActionUrlLength),
-            HighPriority = input.HighPriority,
-            TargetUserId = targetUserId,
-            Channels = input.Channels & AnnouncementChannels.All,
-            Status = AnnouncementStatus.Queued,
-            SentByUserId = sentByUserId,
-        };
-        _db.Announcements.Add(announcement);
-        // The announcement is saved first so it has an id before in-app rows, audit entries and
-        // push work items reference it.
-        await _db.SaveChangesAsync(ct);
-
-        var resolver = new SubscriptionChannelResolver(_db);
-        var planCode = audience.PlanId is null
-            ? null
-            : await _db.Plans.AsNoTracking()
-                .Where(plan => plan.Id == audience.PlanId)
-                .Select(plan => plan.Code)
-                .FirstOrDefaultAsync(ct);
-
-        // In-app delivery is immediate and tenant-scoped. The retrying background digest/cloud
-        // pushers should never need to wait on external provider latency or reconstruct a
-        // broadcast from a noisy audit row.
-        var changes = await resolver.ComputeAsync();
-        // The resolver's changes are narrowed to the requested audience before any channel uses
-        // them. Every later channel reuses this same restricted set.
-        NotificationTargeting.RestrictToAudience(changes, audience);
-        var inAppResult = (announcement.Channels & AnnouncementChannels.InApp) == 0
-            ? AnnouncementPublisher.InAppResult.None
-            : await new AnnouncementPublisher(_db, resolver).AddInAppAsync(announcement, changes);
-        MarkPersistentDelivery(announcement, inAppResult, PlatformLogEntry.ChannelInApp);
-
-        // Desktop accounts marked for a cloud refresh are signalled to the cloud and push
-        // delivery workers.
-        if ((announcement.Channels & AnnouncementChannels.CloudPush) != 0 && resolver.PushDirtyDesktopAccounts(changes) > 0)
-        {
-            // Pending desktop refresh work is saved before the notification is sent, so a worker
-            // woken by pg_notify finds the rows.
-            await _db.SaveChangesAsync();
-            try
-            {
-                await _db.Database.ExecuteSqlAsync(
-                    $"""
-                    SELECT pg_notify({CloudPushJob.NotifyChannel}, {CloudPushJob.QueuedPayload});
-                    SELECT pg_notify({PushDeliveryJob.NotifyChannel}, {PushDeliveryJob.QueuedPayload});
-                    """,
-                    ct);
-            }
-            catch (InvalidOperationException)
-            {
-                // Non-transactional test/provider path; the durable poll still finds the work.
-            }
-        }
-
-        await new PlatformAuditWriter(_db).WriteAsync(
-            PlatformAuditAction.SubscriptionBroadcasted,
-            sentByUserId.ToString(),
-            "Broadcast",
-            targetUserId?.ToString() ?? audience.Description,
-            $"{(targetUserId is null ? audience.Description : "Direct message")} · {announcement.Title}",
-            new
-            {
-                announcement.Id,
-                audience = NotificationAudience.Name(audience.Kind),
-                audience.PlanId,
-                planCode,
-                targetUserId,
-                announcement.Title,
-                announcement.Message,
-                announcement.ActionUrl,
-                announcement.ImageUrl,
-                channels = announcement.Channels,
-                channelNames = AnnouncementChannels.Names(announcement.Channels),
-                announcement.HighPriority,
-                announcement.InAppRecipientCount,
-                announcement.PushRecipientCount,
-            },
-            ct);
-        // This save persists the in-app counts and the audit entry before the slower web push and
-        // FCM target resolution runs.
-        await _db.SaveChangesAsync(ct);
-
-        // Web Push stays in the database outbox. It can take hours under a large fanout and must
-        // survive process restart, queue saturation, and vendor backoff without pinning a worker.
-        var accepted = announcement.Channels;
-        var webTargets = (accepted & AnnouncementChannels.WebPush) == 0
-            ? await ((AnnouncementPublisher?)null).ResolveSubscriptionTargetsAsync()
-            : await new AnnouncementPublisher(_db).ResolveSubscriptionTargetsAsync(announcement, changes);
-        var webWorkItems = webTargets.Recipients.Count;
-        MarkPersistentDelivery(announcement, accepted, webTargets, AnnouncementChannels.WebPush, PlatformLogEntry.ChannelWebPush);
-        // Workers are only woken when there are both recipients and templates. Otherwise web push
-        // leaves nothing to deliver.
-        if (webTargets.Recipients.Count > 0 && webTargets.Templates.Count > 0)
-        {
-            try
-            {
-                await _db.Database.ExecuteSqlAsync($"SELECT pg_notify({PushDeliveryJob.NotifyChannel}, {PushDeliveryJob.QueuedPayload})", ct);
-            }
-            catch (InvalidOperationException)
-            {
-                // Non-transactional provider/test path. The durable poll still finds the work.
-            }
-        }
-
-        // Android follows the same crash-safe boundary as Desktop: the tenant DB owns each Data-only
-        // FCM request until a 2xx/logged terminal/poison transition.
-        var fcmTargets = (accepted & AnnouncementChannels.FcmPush) == 0
-            ? await ((AnnouncementPublisher?)null).ResolveFcmTargetsAsync()
-            : await new AnnouncementPublisher(_db).ResolveFcmTargetsAsync(announcement, changes);
-        var fcmWorkItems = fcmTargets.Recipients.Count;
-        MarkPersistentDelivery(announcement, accepted, fcmTargets, AnnouncementChannels.FcmPush, PlatformLogEntry.ChannelFcmPush);
-        if (fcmTargets.Recipients.Count > 0)
-        {
-            try
-            {
-                await _db.Database.ExecuteSqlAsync($"SELECT pg_notify({PushDeliveryJob.NotifyChannel}, {PushDeliveryJob.QueuedPayload})", ct);
-            }
-            catch (InvalidOperationException)
-            {
-                // Non-transactional provider/test path. The durable poll still finds the work.
-            }
-        }
-
-        // The announcement counts as Sent if any channel other than digest was requested, or if
-        // any push work items were queued. Digest alone with no work items is marked Failed.
-        announcement.Status = (accepted & ~AnnouncementChannels.Digest) != 0 || webWorkItems > 0 || fcmWorkItems > 0
-            ? AnnouncementStatus.Sent
-            : AnnouncementStatus.Failed;
-        if (announcement.Status == AnnouncementStatus.Failed)
-        {
-            // The error text depends on whether digest was among the requested channels.
-            announcement.Error = (announcement.Channels & AnnouncementChannels.Digest) != 0 ? "No active tenant recipients." : "No eligible channel recipients.";
-        }
-
-        _db.PlatformLogEntries.AddRange([
-            new PlatformLogEntry
-            {
-                Level = PlatformLogLevel.Audit,
-                Category = PlatformLogCategory.Notification,
-                Action = APlatformAuditLog.SubscriptionBroadcasted,
-                Message = "Notification broadcast accepted.",
-                ActorId = sentByUserId,
-                SubjectId = announcement.Id,
-                PropertiesJson = System.Text.Json.JsonSerializer.Serialize(new { announcement.HighPriority, announcement.Channels, audience.Kind }),
-            },
-            // Durable work-unit counters. Digest and provider accepted counts are separate
-            // operational states, not one ambiguous "sent" number.
-            new() { Level = PlatformLogLevel.Info, Category = PlatformLogCategory.Notification, Action = PlatformLogEntry.DeliveryQueued, Message = "In-app notification recipients queued.", SubjectId = announcement.Id, PropertiesJson = $"{{\"channel\":\"in_app\",\"recipients\":{announcement.InAppRecipientCount}}}" },
-            new() { Level = PlatformLogLevel.Info, Category = PlatformLogCategory.Notification, Action = PlatformLogEntry.DeliveryQueued, Message = "Web Push recipients queued.", SubjectId = announcement.Id, PropertiesJson = $"{{\"channel\":\"web_push\",\"recipients\":{webWorkItems}}}" },
-            new() { Level = PlatformLogLevel.Info, Category = PlatformLogCategory.Notification, Action = PlatformLogEntry.DeliveryQueued, Message = "Desktop Cloud refresh recipients queued.", SubjectId = announcement.Id, PropertiesJson = $"{{\"channel\":\"cloud_push\",\"recipients\":{resolver.PushDirtyDesktopAccounts(changes)}}}" },
-            new() { Level = PlatformLogLevel.Info, Category = PlatformLogCategory.Notification, Action = PlatformLogEntry.DeliveryQueued, Message = "FCM recipients queued.", SubjectId = announcement.Id, PropertiesJson = $"{{\"channel\":\"fcm_push\",\"recipients\":{fcmWorkItems}}}" },
-            new() { Level = PlatformLogLevel.Info, Category = PlatformLogCategory.Notification, Action = PlatformLogEntry.DeliveryQueued, Message = "Email digest recipients queued.", SubjectId = announcement.Id, PropertiesJson = $"{{\"channel\":\"digest\",\"recipients\":{announcement.DigestRecipientCount}}}" },
-        ]);
-        await _db.SaveChangesAsync(ct);
-
-        return Result.Success(new AnnouncementResult(
-            announcement.Id,
-            announcement.InAppRecipientCount,
-            announcement.PushRecipientCount,
-            announcement.DigestRecipientCount,
-            webWorkItems + fcmWorkItems));
     }
 
     /// <summary>
     /// The caller chooses how many announcements to list. They are returned newest first.
     /// </summary>
-    public async Task<IReadOnlyList<AnnouncementSummaryDto>> ListAnnouncementsAsync(int take, CancellationToken ct) =>
-        await _db.Announcements.AsNoTracking()
-            .OrderByDescending(a => a.CreatedAtUtc)
+    public async Task<IReadOnlyList<AnnouncementSummaryDto>> ListAnnouncementsAsync(int take, CancellationToken ct)
+    {
+        var broadcasts = await _db.AnnouncementBroadcasts.AsNoTracking()
+            .OrderByDescending(a => a.SentAtUtc)
             .Take(take)
-            .Select(a => new AnnouncementSummaryDto(
-                a.Id,
-                a.AudienceKind,
-                a.PlanId,
-                a.Title,
-                a.Message,
-                a.Channels,
-                a.HighPriority,
-                a.TargetUserId,
-                a.WebPushRecipientCount,
-                a.FcmPushRecipientCount,
-                a.InAppRecipientCount,
-                a.DigestRecipientCount,
-                a.WebPushAttemptedAtUtc,
-                a.WebPushLastCompletedAtUtc,
-                a.WebPushCompletionState,
-                a.FcmPushAttemptedAtUtc,
-                a.FcmPushLastCompletedAtUtc,
-                a.FcmPushCompletionState,
-                a.Status,
-                a.Error,
-                a.CreatedAtUtc))
             .ToListAsync(ct);
+
+        var result = new List<AnnouncementSummaryDto>(broadcasts.Count);
+        foreach (var a in broadcasts)
+        {
+            // A broadcast's inbox rows carry its id in their dedupe key; the read ones count.
+            var prefix = $"announcement-{a.Id:N}:";
+            var read = await _db.UserNotifications.IgnoreQueryFilters().AsNoTracking()
+                .CountAsync(n => n.DedupeKey != null && n.DedupeKey.StartsWith(prefix) && n.ReadAtUtc != null, ct);
+            result.Add(new AnnouncementSummaryDto(a.Id, a.Title, a.Body, a.LinkUrl, a.Audience,
+                a.SentByUserId, a.SentAtUtc, a.RecipientCount, read));
+        }
+        return result;
+    }
 
     private sealed partial record SubRow(
         Guid SubscriptionId,

@@ -51,7 +51,7 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
         // This query is not run here; the three queries below each run it again with their own
         // filters.
         var validSales = _db.SalesInvoices.IgnoreQueryFilters().AsNoTracking()
-            .Where(x => ids.Contains(x.BusinessId) && x.Status != InvoiceStatus.Void);
+            .Where(x => ids.Contains(x.BusinessId) && x.Status != Domain.Enums.DocumentStatus.Voided);
 
         var withSale = await validSales.Select(x => x.BusinessId).Distinct().ToListAsync(ct);
         // A sale counts as credit when more than half a cent is still unpaid, so rounding
@@ -64,13 +64,13 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
             .Select(g => g.Key).ToListAsync(ct);
 
         var withPurchase = await _db.Purchases.IgnoreQueryFilters().AsNoTracking()
-            .Where(x => ids.Contains(x.BusinessId) && x.Status != InvoiceStatus.Void)
+            .Where(x => ids.Contains(x.BusinessId) && x.Status != Domain.Enums.DocumentStatus.Voided)
             .Select(x => x.BusinessId).Distinct().ToListAsync(ct);
 
         // Paid counts owners with at least one captured payment, whether or not they opened a
         // shop, so it can exceed the shop-based steps.
         var paid = await _db.SubscriptionPayments.AsNoTracking()
-            .Where(p => p.Status == PaymentStatus.Captured && owners.Contains(p.Subscription.OwnerUserId))
+            .Where(p => p.Status == Domain.Enums.PaymentVerificationStatus.Verified && owners.Contains(p.Subscription.OwnerUserId))
             .Select(p => p.Subscription.OwnerUserId).Distinct().CountAsync(ct);
 
         // Each step counts distinct owners, not shops, so an owner with two shops that both made a

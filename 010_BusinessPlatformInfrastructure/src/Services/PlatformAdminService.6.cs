@@ -17,7 +17,7 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
     /// Statystyki kanałów klienta i urządzeń licencji dla panelu platformy. KPI liczone z
     /// <c>ClientActivityDays</c>; konta demo są z nich wykluczone.
     /// </summary>
-    public async Task<ChannelStatsDto> GetChannelsAsync(CancellationToken ct)
+    public async Task<ChannelStatsDto> GetChannelStatsAsync(CancellationToken ct)
     {
         var today = PlatformClock.Today();
         // Windows are inclusive of today: today minus 29 gives 30 days, minus 6 gives 7. For
@@ -36,6 +36,7 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
             .ToListAsync(ct);
         var last30 = await ActiveUsersByChannelAsync(from30, ct);
         var last7 = await ActiveUsersByChannelAsync(from7, ct);
+        var lastToday = await ActiveUsersByChannelAsync(today, ct);
 
         // Aktywni: dziś / 7 / 30 dni (<see cref="PeopleActiveDto"/>).
         var active = await activity.Where(a => a.Day >= from30).GroupBy(_ => 1)
@@ -53,11 +54,13 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
         var trackedSince = firstDay ?? today;
         // Every channel enum value gets an entry, even one with no activity.
         var usage = Enum.GetValues<ClientChannel>()
-            .Select(ch => ChannelUsage(ch, last30, last7)).ToList();
+            .Select(ch => new ChannelUsageDto(ch, lastToday.GetValueOrDefault(ch), last7.GetValueOrDefault(ch), last30.GetValueOrDefault(ch))).ToList();
         // Days older than from30 get empty dictionaries because daily only covers 30 days.
         // Grouping by day and channel keeps the dictionary keys unique.
         var days = Enumerable.Range(0, MaxGrantedTrialDays).Select(i => today.AddDays(-i))
-            .Select(d => new ChannelDayDto(d, daily.Where(x => x.Day == d).ToDictionary(x => x.Channel, x => x.Count))).ToList();
+            .Select(d => new ChannelDayDto(d, DayCount(d, ClientChannel.Web), DayCount(d, ClientChannel.Mobile),
+                DayCount(d, ClientChannel.Desktop))).ToList();
+        int DayCount(DateOnly d, ClientChannel ch) => daily.Where(x => x.Day == d && x.Channel == ch).Sum(x => x.Count);
 
         // Licencje aktywne i nieodwołane: tylko komputer / tylko telefon / oba.
         var seen = DateTimeOffset.UtcNow.AddDays(-30);
@@ -81,9 +84,8 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
             .ToListAsync(ct);
         // Rows match by equal or case-sensitive prefix name. When status is true, Total holds the
         // seen count instead of all seats; Active is always the seen count.
-        PlatformSeatsDto Seats(string p, bool status) => byPlatform.Where(x => x.Platform == p || x.Platform.StartsWith(p))
-            .Aggregate(new PlatformSeatsDto(p, 0, 0), (acc, x) => new PlatformSeatsDto(
-                p, acc.Total + (status ? x.Seen : x.Seats), acc.Active + x.Seen));
+        int Seats(string p, bool status) => byPlatform.Where(x => x.Platform == p || x.Platform.StartsWith(p))
+            .Sum(x => status ? x.Seen : x.Seats);
 
         // GroupBy(_ => 1) yields no group on an empty set, so null results fall back to zeros.
         return new ChannelStatsDto(
@@ -93,5 +95,17 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
                 Seats("windows", false), Seats("android", false), Seats("windows", true), Seats("android", true)),
             trackedSince,
             new PeopleActiveDto(active?.Today ?? 0, active?.Last7 ?? 0, active?.Last30 ?? 0));
+    }
+
+    /// <summary>Distinct users per client channel active on or after a platform-clock day; demo
+    /// accounts are left out.</summary>
+    private async Task<Dictionary<ClientChannel, int>> ActiveUsersByChannelAsync(DateOnly from, CancellationToken ct)
+    {
+        var demoOwners = DemoAccounts.OwnerIds(_db);
+        return await _db.ClientActivityDays.AsNoTracking()
+            .Where(a => a.Day >= from && !demoOwners.Contains(a.UserId))
+            .GroupBy(a => a.Channel)
+            .Select(g => new { g.Key, Users = g.Select(a => a.UserId).Distinct().Count() })
+            .ToDictionaryAsync(x => x.Key, x => x.Users, ct);
     }
 }

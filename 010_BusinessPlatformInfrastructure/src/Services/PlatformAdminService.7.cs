@@ -172,14 +172,14 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
         var collected = await _db.SubscriptionPayments.AsNoTracking()
             .GroupBy(_ => 1).Select(g => new
             {
-                All = g.Sum(p => p.Status == PaymentStatus.Verified ? p.Amount : 0m),
-                Month = g.Sum(p => p.Status == PaymentStatus.Verified && p.ReviewedAtUtc >= monthStart ? p.Amount : 0m),
-                Last30 = g.Sum(p => p.Status == PaymentStatus.Verified && p.ReviewedAtUtc >= last30 ? p.Amount : 0m),
-                Today = g.Sum(p => p.Status == PaymentStatus.Verified && p.ReviewedAtUtc >= dayStart ? p.Amount : 0m),
-                Discounts30 = g.Sum(p => p.Status == PaymentStatus.Verified && p.ReviewedAtUtc >= last30 ? p.DiscountAmount : 0m),
-                DiscountsAll = g.Sum(p => p.Status == PaymentStatus.Verified ? p.DiscountAmount : 0m),
-                Pending = g.Count(p => p.Status == PaymentStatus.Pending),
-                LastVerifiedAtUtc = g.Max(p => p.Status == PaymentStatus.Verified ? p.ReviewedAtUtc : null),
+                All = g.Sum(p => p.Status == PaymentVerificationStatus.Verified ? p.Amount : 0m),
+                Month = g.Sum(p => p.Status == PaymentVerificationStatus.Verified && p.ReviewedAtUtc >= monthStart ? p.Amount : 0m),
+                Last30 = g.Sum(p => p.Status == PaymentVerificationStatus.Verified && p.ReviewedAtUtc >= last30 ? p.Amount : 0m),
+                Today = g.Sum(p => p.Status == PaymentVerificationStatus.Verified && p.ReviewedAtUtc >= dayStart ? p.Amount : 0m),
+                Discounts30 = g.Sum(p => p.Status == PaymentVerificationStatus.Verified && p.ReviewedAtUtc >= last30 ? p.DiscountAmount : 0m),
+                DiscountsAll = g.Sum(p => p.Status == PaymentVerificationStatus.Verified ? p.DiscountAmount : 0m),
+                Pending = g.Count(p => p.Status == PaymentVerificationStatus.Submitted),
+                LastVerifiedAtUtc = g.Max(p => p.Status == PaymentVerificationStatus.Verified ? p.ReviewedAtUtc : null),
             }).SingleOrDefaultAsync(ct);
 
         // Verified desktop licence payments count into the platform's revenue.
@@ -208,7 +208,7 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
         // Affiliate commissions on payments that are still pending.
         var awaiting = await _db.AffiliateCommissions.AsNoTracking()
             .Where(c => (c.SubscriptionPaymentId != null || c.DesktopLicensePaymentId != null)
-                && c.Status == CommissionStatus.Pending)
+                && c.Status == CommissionStatus.Accrued)
             .GroupBy(_ => 1).Select(g => new
             {
                 All = g.Sum(c => c.Amount),
@@ -228,18 +228,18 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
 
         // The two manual-payment queues an operator works through.
         var pendingSms = await _db.SmsTopUpOrders.AsNoTracking().IgnoreQueryFilters()
-            .CountAsync(o => o.Status == SmsTopUpOrderStatus.PendingVerification, ct);
+            .CountAsync(o => o.Status == PaymentVerificationStatus.Submitted, ct);
         // Desktop payments not yet reviewed are counted across all query filters, next to the SMS
         // queue. Demo owners are not excluded here.
         var pendingDesktop = await _db.DesktopLicensePayments.AsNoTracking().IgnoreQueryFilters()
-            .CountAsync(p => p.Status == PaymentStatus.Pending, ct);
+            .CountAsync(p => p.Status == PaymentVerificationStatus.Submitted, ct);
 
         // Outreach volume over the last week.
         var weekAgo = now.AddDays(-7);
         // Only messages already marked Sent within the rolling seven days are counted. Queued or
         // failed ones are excluded.
         var outreachSent7d = await _db.OutreachMessages.AsNoTracking()
-            .CountAsync(m => m.Status == OutreachMessageStatus.Sent && m.CreatedAtUtc >= weekAgo, ct);
+            .CountAsync(m => m.Status == OutreachStatus.Sent && m.CreatedAtUtc >= weekAgo, ct);
 
         // The display currency is the first plan's, by display order.
         var currencyCode = plans
@@ -278,7 +278,7 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
 
         // Share of subscribers that ever had a verified payment.
         var paidEver = await subscriptions
-            .CountAsync(s => _db.SubscriptionPayments.Any(p => p.SubscriptionId == s.Id && p.Status == PaymentStatus.Verified), ct);
+            .CountAsync(s => _db.SubscriptionPayments.Any(p => p.SubscriptionId == s.Id && p.Status == PaymentVerificationStatus.Verified), ct);
         // Guards against dividing by zero when there are no subscribers. For example, 37 paid out
         // of 120 gives 30.8 (percent, one decimal).
         var paidConversion = total == 0 ? 0m : Math.Round((decimal)paidEver * 100 / total, 1);
@@ -287,7 +287,7 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
             total,
             paidLive,
             trialLive,
-            Count(SubscriptionStatus.Pending),
+            Count(SubscriptionStatus.PendingPayment),
             Count(SubscriptionStatus.Suspended),
             Count(SubscriptionStatus.PastDue) + Count(SubscriptionStatus.Expired) + trialEnded + paidLapsed,
             Count(SubscriptionStatus.Cancelled),

@@ -7,7 +7,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PlatformAdminService : IPlatformAdminService
 {
-    public async Task<IReadOnlyList<RevenuePointDto>> GetRevenueTrendAsync(int months,
+    public async Task<IReadOnlyList<RevenuePointDto>> GetRevenueAsync(int months,
         CancellationToken ct = default)
     {
         // An out-of-range request falls back to a 12-month window instead of failing, so the
@@ -20,12 +20,12 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
         var since = start.ToUniversalTime();
 
         var payments = await _db.SubscriptionPayments.AsNoTracking()
-            .Where(p => p.Status == PaymentStatus.Approved && p.ReviewedAtUtc >= since)
+            .Where(p => p.Status == Domain.Enums.PaymentVerificationStatus.Verified && p.ReviewedAtUtc >= since)
             .Select(p => new { p.ReviewedAtUtc, p.Amount, p.DiscountAmount })
             .ToListAsync(ct);
         var commissions = await _db.AffiliateCommissions.AsNoTracking()
             .Where(c => (c.SubscriptionPaymentId != null || c.DesktopLicensePaymentId != null)
-                        && c.Status == CommissionStatus.Unpaid
+                        && c.Status == Domain.Enums.CommissionStatus.Accrued
                         && c.CreatedAtUtc >= since)
             .Select(c => new { c.CreatedAtUtc, c.Amount })
             .ToListAsync(ct);

@@ -50,7 +50,7 @@ public sealed partial class PlatformAdminService
         // Subscriptions that became paying, dated by their first approved
         // payment — a later renewal of the same subscription never counts again.
         var payers = await _db.SubscriptionPayments.AsNoTracking()
-            .Where(p => p.Status == BusinessPlatform.Domain.Subscriptions.PaymentStatus.Approved
+            .Where(p => p.Status == BusinessPlatform.Domain.Enums.PaymentVerificationStatus.Verified
                         && p.ReviewedAtUtc != null
                         && !demoOwners.Contains(p.Subscription.OwnerUserId))
             .GroupBy(p => p.SubscriptionId)
@@ -58,7 +58,7 @@ public sealed partial class PlatformAdminService
             .Where(at => at >= from).ToListAsync(ct);
         // Paid sales and revenue on the approval timestamp (not the request time).
         var sales = await _db.SubscriptionPayments.AsNoTracking()
-            .Where(p => p.Status == BusinessPlatform.Domain.Subscriptions.PaymentStatus.Approved
+            .Where(p => p.Status == BusinessPlatform.Domain.Enums.PaymentVerificationStatus.Verified
                         && p.ReviewedAtUtc != null && !demoOwners.Contains(p.Subscription.OwnerUserId)
                         && p.ReviewedAtUtc >= from)
             .Select(p => new { At = p.ReviewedAtUtc!.Value, p.Amount }).ToListAsync(ct);
@@ -77,7 +77,7 @@ public sealed partial class PlatformAdminService
         var currency = await _db.Plans.AsNoTracking().OrderBy(p => p.DisplayOrder).ThenBy(p => p.Id)
             .Select(p => p.CurrencyCode).FirstOrDefaultAsync(ct) ?? "BDT";
         var series = starts.Select((s, i) => new PlatformTrendPointDto(
-            Label(s, weekly), points[i][0], points[i][1], points[i][2], points[i][3],
+            s, points[i][0], points[i][1], points[i][2], points[i][3],
             Math.Round(revenue[i], 2))).ToList();
 
         DateOnly StartOf(DateOnly day) => weekly

@@ -13,61 +13,9 @@ public sealed partial class PlatformAdminService
 {
     // ---- help: manually add free months to a running subscription ------------------
 
-    public async Task<Result<bool>> AddFreeMonthsAsync(Guid ownerUserId, int months, CancellationToken ct)
-    {
-        var sub = await _db.Subscriptions.FirstOrDefaultAsync(s => s.OwnerUserId == ownerUserId, ct);
-        if (sub is null) return Error.NotFound("No subscription found for this account.");
-
-        var now = DateTimeOffset.UtcNow;
-        // The period must still be running. An end equal to now already counts as expired, as does
-        // a missing end or a non-active status.
-        if (sub.Status != SubscriptionStatus.Active || sub.CurrentPeriodEndUtc is not { } end || end <= now)
-            return Error.Conflict("Free months can only be added to a running paid period.", null);
-
-        // Only pending payments that carry applied credit block the extension. A pending payment
-        // with zero credit does not.
-        var hasPendingPayment = await _db.SubscriptionPayments.AnyAsync(p =>
-            p.SubscriptionId == sub.Id && p.Status == PaymentStatus.Pending && p.CreditApplied > 0, ct);
-        if (hasPendingPayment)
-            return Error.Conflict(
-                "This account has a plan change waiting for verification. Decide that payment first.", null);
-
-        // Capture the pre-update totals, apply the extension to the loaded entity, then write
-        // it back in ONE statement guarded by those totals (and the period we just read), so a
-        // concurrent change makes the update match no row instead of being overwritten.
-        var bonusBefore = sub.PeriodBonusMonths;
-        var mrrBefore = sub.MrrAmount;
-        // Extend changes only the in-memory entity. Nothing is saved until the guarded update
-        // copies its three fields.
-        Extend(sub, months);
-
-        // The filter repeats the period end and the totals read above. If another writer moved any
-        // of them, zero rows match and the conflict below is returned instead of overwriting that
-        // change.
-        var updated = await _db.Subscriptions
-            .Where(s => s.Id == sub.Id
-                        && s.CurrentPeriodEndUtc == end
-                        && s.PeriodBonusMonths == bonusBefore
-                        && s.MrrAmount == mrrBefore)
-            .ExecuteUpdateAsync(u => u
-                .SetProperty(s => s.PeriodBonusMonths, sub.PeriodBonusMonths)
-                .SetProperty(s => s.CurrentPeriodEndUtc, sub.CurrentPeriodEndUtc)
-                .SetProperty(s => s.NextChargeAmount, sub.NextChargeAmount),
-                ct);
-        if (updated == 0)
-            return Error.Conflict("This subscription just changed. Reload and try again.", null);
-
-        // ExecuteUpdate bypasses change tracking, so the entity instance we loaded is now stale.
-        // Detach it before returning so any caller that keeps this context and reads Subscriptions
-        // back doesn't see (or clobber with a later save) values the database no longer holds.
-        _db.Entry(sub).State = EntityState.Detached;
-
-        return Result.Success(true);
-    }
-
     // ---- broadcast in-app notifications ---------------------------------------------
 
-    public async Task<Result<AnnouncementResult>> SendAnnouncementAsync(
+    public async Task<Result<AnnouncementResult>> BroadcastAsync(
         SendAnnouncement input, Guid? targetUserId, Guid sentByUserId, CancellationToken ct)
     {
         var title = input.Title?.Trim();
@@ -97,7 +45,7 @@ public sealed partial class PlatformAdminService
         // produce two copies of the same notification.
         var members = _db.BusinessMembers.AsNoTracking().IgnoreQueryFilters()
             .Where(m => m.IsActive);
-        if (audience == "owners") members = members.Where(m => m.Role == MemberRole.Owner);
+        if (audience == "owners") members = members.Where(m => m.Role == BusinessRole.Owner);
         // One user can belong to several businesses, so this can still yield several (business,
         // user) targets.
         if (audience == "user") members = members.Where(m => m.AegisUserId == targetUserId);
@@ -125,13 +73,12 @@ public sealed partial class PlatformAdminService
 
         _db.UserNotifications.AddRange(targets.Select(t => new UserNotification
         {
-            ContextBusinessId = t.BusinessId,
+            BusinessId = t.BusinessId,
             AegisUserId = t.AegisUserId,
             Title = title,
             Body = body,
             LinkUrl = link,
-            Importance = AppNotificationImportance.Info,
-            IconKey = "megaphone",
+            Type = UserNoticeType.Announcement,
             DedupeKey = $"announcement-{broadcast.Id:N}:{t.BusinessId:N}:{t.AegisUserId:N}",
             CreatedAtUtc = now,
         }));

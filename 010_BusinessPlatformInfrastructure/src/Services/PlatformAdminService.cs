@@ -57,160 +57,6 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
         _storage = storage.Value;
     }
 
-    public async Task<ChannelStatsDto> GetChannelStatsAsync(CancellationToken ct)
-    {
-        var wa = await _notifications.GetWhatsAppStatusAsync(ct);
-        var push = await _push.GetCapabilityAsync(ct);
-        // Sandbox takes precedence over a configured production channel. When both senders give a
-        // note, the WhatsApp note wins.
-        return new ChannelStatsDto(
-            Channel: wa.SandboxLive ? "sandbox" : (WhatsAppConfigured() ? "meta" : "none"),
-            PushSenderLive: push.SenderLive,
-            PushSubscriptions: push.TotalDevices,
-            PushDevices: push.TotalDevices,
-            PushUsers: push.TotalUsers,
-            Note: wa.Note ?? push.Note);
-    }
-
-    public async Task<ActivationFunnelDto> GetActivationFunnelAsync(int days, CancellationToken ct)
-    {
-        // Out-of-range windows are clamped instead of rejected, so a request for 0 days reports 7.
-        days = Math.Clamp(days, 7, 365);
-        var now = DateTimeOffset.UtcNow;
-        var sinceUtc = now.AddDays(-days);
-
-        // Cohort = accounts that were registered (or first began their trial) in the window.
-        var registered = await _db.Users.AsNoTracking().CountAsync(u => u.CreatedAt >= sinceUtc, ct);
-        var converted = await _db.Conversions.AsNoTracking()
-            .CountAsync(c => c.Type == ConversionType.EmailVerification && c.EventTimeUtc >= sinceUtc, ct);
-
-        var cohortSubs = await _db.Subscriptions.AsNoTracking()
-            .Where(s => s.Status != SubscriptionStatus.Cancelled
-                     && (s.CreatedAt >= sinceUtc || (s.TrialStartUtc != null && s.TrialStartUtc >= sinceUtc)))
-            .Select(s => new { s.Id, s.Status })
-            .ToListAsync(ct);
-
-        var trials = cohortSubs.Count;
-        var paid = cohortSubs.Count(s => s.Status == SubscriptionStatus.Active || s.Status == SubscriptionStatus.PastDue);
-        var convert = _db.SubscriptionConversions.AsNoTracking()
-            .Where(c => c.FromStatus == SubscriptionStatus.Trialing);
-        // Counts use the raw status and reason strings together with the FromStatus filter. This
-        // count is not limited to the cohort window, so the Activated rate can go above 100%.
-        var activations = await convert.CountAsync(c => c.RawFromStatus == "trialing" && c.Reason == "payment_approved", ct);
-
-        // A zero or negative denominator gives 0 rather than dividing by zero. Results are
-        // percentages with one decimal place, for example 3 of 7 gives 42.9.
-        static double Rate(int part, int total) => total <= 0 ? 0 : Math.Round(part * 100.0 / total, 1);
-
-        var steps = new[]
-        {
-            new FunnelStepDto("registered", "Registered", registered, 100, 0),
-            new FunnelStepDto("verified", "Verified email", converted, Rate(converted, registered), 0),
-            new FunnelStepDto("trial", "Started a trial", trials, Rate(trials, registered), 0),
-            new FunnelStepDto("paid", "Paid", paid, Rate(paid, registered), 0),
-            new FunnelStepDto("active", "Activated", activations, Rate(activations, paid), 0),
-        };
-        return new ActivationFunnelDto(days, sinceUtc, steps);
-    }
-
-    public async Task<PlatformTrendDto> GetTrendAsync(bool weekly, int periods, CancellationToken ct)
-    {
-        // Daily: 14–90 days; weekly: 8–26 weeks. Each bucket starts on a UTC boundary.
-        periods = weekly ? Math.Clamp(periods, 8, 26) : Math.Clamp(periods, 14, 90);
-        var now = DateTimeOffset.UtcNow;
-        var topDay = new DateTimeOffset(now.UtcDateTime.Date, TimeSpan.Zero);
-        // Steps back to the most recent Sunday (DayOfWeek is 0 for Sunday), so weekly buckets run
-        // Sunday to Saturday in UTC.
-        var topWeek = topDay.AddDays(-(int)topDay.DayOfWeek);
-        var top = weekly ? topWeek : topDay;
-        // The range holds exactly `periods` buckets ending with the current one. Example: daily
-        // with 14 periods starts 13 days before today.
-        var from = weekly ? top.AddDays(-7 * (periods - 1)) : top.AddDays(-(periods - 1));
-        // A weekly key snaps any timestamp to its 7-day bucket counted from `from`, so bucket keys
-        // built in the loop and keys built from row times agree. Example: from = Sunday 1st, a row
-        // on Wednesday 10th gives (9 / 7) * 7 = 7 days, which is key W of the 8th.
-        string key(DateTimeOffset d) => weekly ? "W" + from.AddDays(7 * ((d - from).Days / 7)).ToString("yyyyMMdd")
-                                               : d.UtcDateTime.ToString("yyyyMMdd");
-
-        // One pass over the lifecycle log; bucket in memory (periods are bounded).
-        var rows = await _db.SubscriptionConversions.AsNoTracking()
-            .Where(c => c.CreatedAt >= from)
-            .Select(c => new { c.CreatedAt, c.ToStatus, c.FromStatus, c.Reason, c.RawToStatus })
-            .ToListAsync(ct);
-
-        var buckets = new Dictionary<string, TrendPointDto>();
-        for (var i = 0; i < periods; i++)
-        {
-            var day = weekly ? from.AddDays(7 * i) : from.AddDays(i);
-            buckets[key(day)] = new TrendPointDto(day, weekly ? "Week of " + day.ToString("d MMM") : day.ToString("d MMM"), 0, 0, 0, 0);
-        }
-
-        foreach (var r in rows)
-        {
-            // Records are immutable and used with `with`, so the updated copy has to be written
-            // back under the same key.
-            var p = buckets.GetValueOrDefault(key(r.CreatedAt));
-            // Rows outside the prebuilt buckets are dropped, so the result always has exactly
-            // `periods` points, including zero-count ones.
-            if (p is null) continue;
-            // A raw "paid" target counts as Paid before the status switch runs, so such a row is
-            // never counted under its mapped status as well.
-            p = r.RawToStatus == "paid"
-                    ? p with { Paid = p.Paid + 1 }
-                    : r.ToStatus switch
-                    {
-                        SubscriptionStatus.Cancelled => p with { Cancelled = p.Cancelled + 1 },
-                        SubscriptionStatus.Trialing when r.FromStatus == SubscriptionStatus.Cancelled && r.Reason == "trial_grant"
-                            => p with { TrialGranted = p.TrialGranted + 1 },
-                        SubscriptionStatus.PastDue => p with { PastDue = p.PastDue + 1 },
-                        _ => p,
-                    };
-            buckets[key(r.CreatedAt)] = p;
-        }
-
-        return new PlatformTrendDto(weekly, from, buckets.Values.OrderBy(p => p.PeriodStartUtc).ToList());
-    }
-
-    public async Task<PlatformOverviewDto> GetOverviewAsync(CancellationToken ct)
-    {
-        var now = DateTimeOffset.UtcNow;
-        var soon = now.AddDays(7);
-        // The month start is in UTC, so collected revenue rolls over at UTC midnight on the 1st.
-        var monthStart = new DateTimeOffset(now.UtcDateTime.Year, now.UtcDateTime.Month, 1, 0, 0, 0, TimeSpan.Zero);
-
-        var counts = await _db.Subscriptions.AsNoTracking()
-            .GroupBy(s => s.Status)
-            .Select(g => new { Status = g.Key, Count = g.Count() })
-            .ToListAsync(ct);
-        int Count(SubscriptionStatus s) => counts.FirstOrDefault(c => c.Status == s)?.Count ?? 0;
-
-        var active = await _db.Subscriptions.AsNoTracking()
-            .Where(s => s.Status == SubscriptionStatus.Active || s.Status == SubscriptionStatus.PastDue)
-            .Select(s => (decimal?)s.MrrAmount).SumAsync(ct) ?? 0m;
-
-        var trialEndingSoon = await _db.Subscriptions.AsNoTracking()
-            .CountAsync(s => s.Status == SubscriptionStatus.Trialing
-                             && s.TrialEndUtc != null && s.TrialEndUtc <= soon && s.TrialEndUtc > now, ct);
-
-        var collected = await _db.SubscriptionPayments.AsNoTracking()
-            .Where(p => p.Status == PaymentVerificationStatus.Approved && p.ReviewedAtUtc >= monthStart)
-            .Select(p => (decimal?)p.Amount).SumAsync(ct) ?? 0m;
-
-        return new PlatformOverviewDto(
-            Subscriptions: counts.Sum(c => c.Count),
-            Active: Count(SubscriptionStatus.Active),
-            Trialing: Count(SubscriptionStatus.Trialing),
-            Grace: Count(SubscriptionStatus.Grace),
-            PastDue: Count(SubscriptionStatus.PastDue),
-            Expired: Count(SubscriptionStatus.Expired),
-            Cancelled: Count(SubscriptionStatus.Cancelled),
-            Suspended: Count(SubscriptionStatus.Suspended),
-            MrrBdt: decimal.Round(active, 2),
-            ArrBdt: decimal.Round(active * 12m, 2),
-            TrialEndingSoon: trialEndingSoon,
-            CollectedThisMonthBdt: decimal.Round(collected, 2));
-    }
-
     // ---------------------------------------------------------------- system health
 
     public async Task<PlatformHealthDto> GetHealthAsync(CancellationToken ct)
@@ -284,60 +130,21 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
         !string.IsNullOrWhiteSpace(_config.GetConnectionString("Redis")
                                    ?? Environment.GetEnvironmentVariable("BP_REDIS"));
 
-    public async Task<IReadOnlyList<RevenuePointDto>> GetRevenueAsync(int months, CancellationToken ct)
-    {
-        months = Math.Clamp(months, 1, 24);
-        var today = DateTimeOffset.UtcNow;
-        var monthStart = new DateTimeOffset(today.UtcDateTime.Year, today.UtcDateTime.Month, 1, 0, 0, 0, TimeSpan.Zero);
-        // The current month is included, so `months` = 1 covers only this month. With 3, `from` is
-        // the first of the month two months back.
-        var from = monthStart.AddMonths(-(months - 1));
-
-        var payments = await _db.SubscriptionPayments.AsNoTracking()
-            .Where(p => p.Status == PaymentVerificationStatus.Approved && p.ReviewedAtUtc >= from)
-            .Select(p => new { p.ReviewedAtUtc, p.Amount })
-            .ToListAsync(ct);
-
-        // ReviewedAtUtc is non-null here only because the query filters on `>= from`; a null never
-        // matches that comparison. Months are grouped by UTC year and month, to match the buckets
-        // below.
-        var byMonth = payments.GroupBy(p => new { p.ReviewedAtUtc!.Value.Year, p.ReviewedAtUtc.Value.Month })
-            .ToDictionary(g => (g.Key.Year, g.Key.Month), g => (Bdt: g.Sum(p => p.Amount), Count: g.Count()));
-
-        var points = new List<RevenuePointDto>(months);
-        for (var i = 0; i < months; i++)
-        {
-            var start = from.AddMonths(i);
-            // A month with no payments gives a default tuple, which reports 0 collected and a
-            // count of 0.
-            var hit = byMonth.GetValueOrDefault((start.Year, start.Month));
-            points.Add(new RevenuePointDto(
-                PeriodStartUtc: start,
-                Label: start.ToString("MMM yyyy"),
-                CollectedBdt: decimal.Round(hit.Bdt, 2),
-                PaymentCount: hit.Count));
-        }
-        return points;
-    }
-
     // ---------------------------------------------------------------- subscriptions
 
     public async Task<PagedResult<AdminSubscriptionDto>> ListSubscriptionsAsync(
         AdminSubscriptionFilter filter, PageRequest page, CancellationToken ct)
     {
         var query = _db.Subscriptions.AsNoTracking()
-            .Include(s => s.Plan)
             .AsQueryable();
 
         if (filter.Status is { } status) query = query.Where(s => s.Status == status);
-        if (filter.ExpiringWithinDays is { } within)
-        {
-            var now = DateTimeOffset.UtcNow;
-            var horizon = now.AddDays(within);
-            query = query.Where(s =>
-                (s.Status == SubscriptionStatus.Trialing && s.TrialEndUtc != null && s.TrialEndUtc <= horizon && s.TrialEndUtc > now) ||
-                (s.Status == SubscriptionStatus.Active && s.CurrentPeriodEndUtc != null && s.CurrentPeriodEndUtc <= horizon && s.CurrentPeriodEndUtc > now));
-        }
+        if (filter.PlanId is { } planId) query = query.Where(s => s.PlanId == planId);
+        // Demo accounts are listed only when the filter asks for them, and then on their own.
+        var demoOwners = DemoAccounts.OwnerIds(_db);
+        query = filter.Demo
+            ? query.Where(s => demoOwners.Contains(s.OwnerUserId))
+            : query.Where(s => !demoOwners.Contains(s.OwnerUserId));
 
         // Free-text search matches the account holder. Resolve the matching owner ids up front
         // and filter by Id.
@@ -345,138 +152,43 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
         {
             // Owner matches are capped at SearchMatchLimit, so a broad term can leave out
             // subscriptions past the first 200 owners matched by name.
-            var matchedIds = await MatchingOwnerIdsAsync(filter.Search!.Trim(), ct);
+            var matchedIds = await SearchUsersAsync(filter.Search!.Trim(), ct);
             query = query.Where(s => matchedIds.Contains(s.OwnerUserId));
         }
 
         // The total is counted before paging, so it reflects every filtered row, not just this
         // page.
         var total = await query.CountAsync(ct);
-        var items = await query
-            .OrderByDescending(s => s.CreatedAt)
-            .Skip((page.Page - 1) * page.PageSize).Take(page.PageSize)
+        var items = await SubRows(query
+            .OrderByDescending(s => s.CreatedAtUtc)
+            .Skip(page.Skip).Take(page.NormalizedSize))
             .ToListAsync(ct);
 
-        // Resolve the human-facing detail for just this page from the identity store.
-        var owners = await _directory.FindUsersAsync(items.Select(s => s.OwnerUserId).Distinct(), ct);
-
-        var dtos = items.Select(s =>
-        {
-            owners.TryGetValue(s.OwnerUserId, out var u);
-            return new AdminSubscriptionDto(
-                s.Id, s.OwnerUserId, u?.Name, u?.PhoneE164, u?.Email,
-                s.Plan.Code, s.Plan.Name, s.Plan.MaxOutlets, s.Plan.MaxUsers,
-                s.BillingCycle, s.Status, s.MrrAmount, s.TrialStartUtc, s.TrialEndUtc,
-                s.CurrentPeriodStartUtc, s.CurrentPeriodEndUtc, s.CancelledAtUtc,
-                s.SuspendedAtUtc, s.SuspensionReason, s.TrialEverUsed,
-                s.TrialGrantedDays, s.TrialGrantReason, s.TrialGrantedAtUtc);
-        }).ToList();
-        return new PagedResult<AdminSubscriptionDto>(dtos, page.Page, page.PageSize, total);
-    }
-
-    /// <summary>Narrows a search term to owner ids in the identity store, bounded and non-tracking.</summary>
-    private async Task<List<Guid>> MatchingOwnerIdsAsync(string search, CancellationToken ct)
-    {
-        // A phone-shaped term matches on digits too.
-        var digits = new string(search.Where(char.IsDigit).ToArray());
-        // Only the last 9 digits are compared, so a number typed with or without a country or
-        // trunk prefix still matches PhoneLocal. Terms with fewer than 9 digits skip phone
-        // matching.
-        var tail = digits.Length >= 9 ? digits[^9..] : null;
-
-        return await _db.Users.AsNoTracking()
-            .Where(u => (u.Name != null && EF.Functions.ILike(u.Name, $"%{search}%"))
-                     || (u.Email != null && EF.Functions.ILike(u.Email, $"%{search}%"))
-                     || (tail != null && u.PhoneLocal != null && u.PhoneLocal.Contains(tail)))
-            .OrderBy(u => u.Name)
-            .Select(u => u.Id)
-            .Take(SearchMatchLimit)
-            .ToListAsync(ct);
+        // The page's rows go through the same builder as a single account, so both agree.
+        var dtos = await BuildRowsAsync(items, ct);
+        return new PagedResult<AdminSubscriptionDto>(dtos, total, page.NormalizedPage, page.NormalizedSize);
     }
 
     public async Task<AdminSubscriptionDetailDto?> GetSubscriptionAsync(Guid ownerUserId, CancellationToken ct)
     {
-        var sub = await _db.Subscriptions.AsNoTracking()
-            .Include(s => s.Plan)
-            .FirstOrDefaultAsync(s => s.OwnerUserId == ownerUserId, ct);
-        if (sub is null) return null;
+        var dto = await LoadDtoAsync(ownerUserId, ct);
+        if (dto is null) return null;
 
-        // The store-usage card stays inside this context (Branches aside); the two display
-        // counts are scoped to one account, so targeted lookups beat listing every identity.
-        var storesUsed = await _db.Branches.AsNoTracking()
-            .CountAsync(b => b.OwnerUserId == ownerUserId && b.DeletedAt == null && b.Status == BranchStatus.Active, ct);
-
-        var identity = await _directory.FindUsersAsync(new[] { ownerUserId }, ct);
-        identity.TryGetValue(ownerUserId, out var owner);
-
-        var usersQuery = _db.Users.AsNoTracking()
-            .Where(u => u.OwnerUserId == ownerUserId && !u.IsDeleted);
-        var usersUsed = await usersQuery.CountAsync(ct);
-        var activeUsersUsed = await usersQuery.CountAsync(u => u.Status == UserStatus.Active, ct);
-
-        var dto = new AdminSubscriptionDto(
-            sub.Id, sub.OwnerUserId, owner?.Name, owner?.PhoneE164, owner?.Email,
-            sub.Plan.Code, sub.Plan.Name, sub.Plan.MaxOutlets, sub.Plan.MaxUsers,
-            sub.BillingCycle, sub.Status, sub.MrrAmount, sub.TrialStartUtc, sub.TrialEndUtc,
-            sub.CurrentPeriodStartUtc, sub.CurrentPeriodEndUtc, sub.CancelledAtUtc,
-            sub.SuspendedAtUtc, sub.SuspensionReason, sub.TrialEverUsed,
-            sub.TrialGrantedDays, sub.TrialGrantReason, sub.TrialGrantedAtUtc);
-
-        var branches = await _db.Branches.AsNoTracking()
-            .Where(b => b.OwnerUserId == ownerUserId)
-            .OrderBy(b => b.Name)
-            .Select(b => new OutletSummaryDto(
-                b.Id, b.Name, b.Slug, b.Type, b.Status, b.CityId,
-                b.City.NameEn, b.CreatedAt, b.DeletedAt))
-            .ToListAsync(ct);
-
+        // The latest 25 payments of the subscription shown, newest first.
         var payments = await _db.SubscriptionPayments.AsNoTracking()
-            .Include(p => p.Plan)
-            .Where(p => p.SubscriptionId == sub.Id)
+            .Where(p => p.SubscriptionId == dto.SubscriptionId)
             .OrderByDescending(p => p.SubmittedAtUtc).Take(25)
-            .Select(p => new PaymentSummaryDto(
-                p.Id, p.Provider, p.Status, p.Plan!.Code, p.Plan.Name, p.BillingCycle,
-                p.Amount, p.FeeAmount, p.CurrencyCode, p.ProviderReference,
-                p.SubmittedAtUtc, p.ReviewedAtUtc, p.RejectionReason))
+            .Select(p => new
+            {
+                Payment = p,
+                PlanName = _db.Plans.Where(x => x.Id == p.PlanId).Select(x => x.Name).FirstOrDefault() ?? "",
+                CouponCode = p.Coupon != null ? p.Coupon.Code : null,
+            })
             .ToListAsync(ct);
 
-        var history = await _db.SubscriptionConversions.AsNoTracking()
-            .Where(c => c.SubscriptionId == sub.Id)
-            .OrderByDescending(c => c.CreatedAt).Take(30)
-            .Select(c => new { c.RawFromStatus, c.RawToStatus, c.Reason,
-                                c.Amount, c.CreatedAt })
-            .ToListAsync(ct);
-
-        var mapped = history.Select(c =>
-        {
-            (SubscriptionStatus? f, SubscriptionStatus t, string? r, decimal? amt) = (null, c.RawToStatus switch
-            {
-                "trialing" => SubscriptionStatus.Trialing,
-                "active" => SubscriptionStatus.Active,
-                "past_due" => SubscriptionStatus.PastDue,
-                "grace" => SubscriptionStatus.Grace,
-                "cancelled" => SubscriptionStatus.Cancelled,
-                "suspended" => SubscriptionStatus.Suspended,
-                "expired" => SubscriptionStatus.Expired,
-                _ => SubscriptionStatus.Active,
-            }, c.Reason, c.Amount);
-
-            var from = c.RawFromStatus switch
-            {
-                "trialing" => (SubscriptionStatus?)SubscriptionStatus.Trialing,
-                "active" => SubscriptionStatus.Active,
-                "past_due" => SubscriptionStatus.PastDue,
-                "grace" => SubscriptionStatus.Grace,
-                "cancelled" => SubscriptionStatus.Cancelled,
-                "suspended" => SubscriptionStatus.Suspended,
-                "expired" => SubscriptionStatus.Expired,
-                _ => null,
-            };
-            return new LifecycleEventDto(from, t, r, amt, c.CreatedAt);
-        }).ToList();
-
-        return new AdminSubscriptionDetailDto(
-            dto, storesUsed, usersUsed, activeUsersUsed, branches, payments, mapped);
+        return new AdminSubscriptionDetailDto(dto, payments
+            .Select(x => SubscriptionPaymentService.Map(x.Payment, x.PlanName, ownerUserId, x.CouponCode, dto.OwnerName, dto.OwnerEmail))
+            .ToList());
     }
 
     public async Task<Result<AdminSubscriptionDto>> SuspendAsync(Guid ownerUserId, string reason, Guid actorUserId, CancellationToken ct)
@@ -575,7 +287,7 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
             // window should be worth exactly what the operator meant, not one price per day.
             Extend(sub, months);
             // Extending a window can un-expire a lapsed account back to Active.
-            if (sub.Status is SubscriptionStatus.Grace or SubscriptionStatus.PastDue)
+            if (sub.Status is SubscriptionStatus.PastDue)
                 sub.Status = SubscriptionStatus.Active;
         }
 
@@ -657,8 +369,8 @@ public sealed partial class PlatformAdminService : IPlatformAdminService
             Amount = due,
             CreditApplied = credit,
             CurrencyCode = target.CurrencyCode,
-            Provider = SubscriptionPaymentProvider.Admin,
-            Status = PaymentVerificationStatus.Approved,
+            Provider = SubscriptionPaymentProvider.Other,
+            Status = PaymentVerificationStatus.Verified,
             Note = string.IsNullOrWhiteSpace(input.Note) ? "Operator plan migration" : input.Note.Trim(),
             SubmittedAtUtc = now,
             ReviewedByUserId = actorUserId,

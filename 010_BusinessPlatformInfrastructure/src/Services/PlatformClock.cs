@@ -12,6 +12,9 @@ internal static class PlatformClock
     /// <summary>Fixed offset used for all calendar decisions.</summary>
     public static readonly TimeSpan Offset = TimeSpan.FromHours(6);
 
+    /// <summary>The current instant, read from the system clock.</summary>
+    public static DateTimeOffset Now => DateTimeOffset.UtcNow;
+
     /// <summary>Today's date on the platform clock.</summary>
     public static DateOnly Today() => DayOf(DateTimeOffset.UtcNow);
 

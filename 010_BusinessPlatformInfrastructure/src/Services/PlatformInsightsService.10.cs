@@ -8,7 +8,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PlatformInsightsService : IPlatformInsightsService
 {
-    public async Task<PlatformGrowthDto> GetGrowthAsync(CancellationToken ct = default)
+    private async Task<PlatformGrowthDto> LoadGrowthAsync(CancellationToken ct)
     {
         var now = DateTimeOffset.UtcNow;
         var last30 = now.AddDays(-30);
@@ -21,7 +21,7 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
             .Where(s => !demoOwners.Contains(s.OwnerUserId))
             .Where(s => !_db.Affiliates.Any(a => a.UserId == s.OwnerUserId
                                                  && !_db.Businesses.Any(b => b.OwnerUserId == s.OwnerUserId)));
-        var verified = _db.SubscriptionPayments.AsNoTracking().Where(p => p.Status == BillingPaymentStatus.Confirmed);
+        var verified = _db.SubscriptionPayments.AsNoTracking().Where(p => p.Status == PaymentVerificationStatus.Verified);
 
         // Active = activated and not yet lapsed.
         var activeRows = await billsElsewhere
@@ -92,7 +92,7 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
         // conversion rather than dividing by zero.
         var conversion = funnel is { All: > 0 } ? (decimal)funnel.Paid / funnel.All : 0m;
 
-        var trialsEnding30d = await billsElsewhere.CountAsync(s => s.Status == SubscriptionStatus.Trial
+        var trialsEnding30d = await billsElsewhere.CountAsync(s => s.Status == SubscriptionStatus.Trialing
             && s.TrialEndUtc >= now && s.TrialEndUtc <= next30, ct);
         // Expected trial revenue prices each converting trial at the blended average per account,
         // licences included.

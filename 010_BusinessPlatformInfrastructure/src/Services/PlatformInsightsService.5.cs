@@ -1,5 +1,6 @@
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Catalog;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Hr;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Purchases;
@@ -11,7 +12,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PlatformInsightsService : IPlatformInsightsService
 {
-    public async Task<Dictionary<Guid, BusinessStats>> GetStatsAsync(
+    private async Task<Dictionary<Guid, BusinessStats>> GetStatsAsync(
         IReadOnlyCollection<Guid> ids, CancellationToken ct)
     {
         var result = new Dictionary<Guid, BusinessStats>();
@@ -39,7 +40,7 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
         // Void invoices are excluded from every figure; the 30-day value sums zero for older
         // invoices so one grouped query yields both totals.
         var invoices = await _db.SalesInvoices.IgnoreQueryFilters().AsNoTracking()
-            .Where(i => ids.Contains(i.BusinessId) && i.Status != SalesInvoiceStatus.Void)
+            .Where(i => ids.Contains(i.BusinessId) && i.Status != DocumentStatus.Cancelled)
             .GroupBy(i => i.BusinessId)
             .Select(g => new
             {
@@ -53,7 +54,7 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
             .ToDictionaryAsync(x => x.Id, x => x, ct);
 
         var purchases = await _db.Purchases.IgnoreQueryFilters().AsNoTracking()
-            .Where(p => ids.Contains(p.BusinessId) && p.Status != PurchaseStatus.Void)
+            .Where(p => ids.Contains(p.BusinessId) && p.Status != DocumentStatus.Cancelled)
             .GroupBy(p => p.BusinessId)
             .Select(g => new { Id = g.Key, Docs = g.Count() })
             .ToDictionaryAsync(x => x.Id, x => x.Docs, ct);

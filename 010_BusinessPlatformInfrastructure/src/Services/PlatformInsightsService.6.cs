@@ -2,23 +2,13 @@ using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Subscriptions;
-using BusinessPlatformDbContextIntegration.PlatformDbContext.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
-public sealed partial class PlatformInsightsService(IPlatformDbContext db) : IPlatformInsightsService
+public sealed partial class PlatformInsightsService : IPlatformInsightsService
 {
-    /// <summary>
-    /// One shape for both subscription payments and licence sales, so window totals and breakdowns
-    /// treat them alike.
-    /// </summary>
-    private sealed record PaymentRow(
-        DateTimeOffset ReviewedAtUtc, decimal Amount, decimal DiscountAmount,
-        decimal CreditApplied, decimal WalletApplied, SubscriptionPaymentProvider Provider,
-        Guid PlanId, string? PlanName, bool IsSale);
-
-    public async Task<PlatformIncomeReportDto> GetAsync(int months, CancellationToken ct)
+    public async Task<PlatformIncomeReportDto> GetIncomeAsync(int months, CancellationToken ct)
     {
         // Out-of-range month counts fall back to twelve rather than failing, so the window is
         // always one to thirty-six months.
@@ -30,23 +20,23 @@ public sealed partial class PlatformInsightsService(IPlatformDbContext db) : IPl
         var first = start.AddMonths(-(months - 1));
         var since = first.ToUniversalTime();
 
-        var subQuery = db.SubscriptionPayments.AsNoTracking()
-            .Join(db.Plans.AsNoTracking(), p => p.PlanId, pl => pl.Id, (p, pl) => new { p, pl })
-            .Where(x => x.p.Status == SubscriptionPaymentStatus.Approved && x.p.ReviewedAtUtc >= since)
+        var subQuery = _db.SubscriptionPayments.AsNoTracking()
+            .Join(_db.Plans.AsNoTracking(), p => p.PlanId, pl => pl.Id, (p, pl) => new { p, pl })
+            .Where(x => x.p.Status == PaymentVerificationStatus.Verified && x.p.ReviewedAtUtc >= since)
             .Select(x => new PaymentRow(
                 x.p.ReviewedAtUtc!.Value, x.p.Amount, x.p.DiscountAmount, x.p.CreditApplied,
                 x.p.WalletApplied, x.p.Provider, x.pl.Id, x.pl.Name, true));
 
         var rows = await subQuery.ToListAsync(ct);
 
-        var licenceRows = await LicenceMoney.Verified(db)
+        var licenceRows = await LicenceMoney.Verified(_db)
             .Where(p => p.At >= since)
             .ToListAsync(ct);
         rows.AddRange(licenceRows.Select(LicenceRow));
 
-        var commissions = await db.AffiliateCommissions.AsNoTracking()
+        var commissions = await _db.AffiliateCommissions.AsNoTracking()
             .Where(c => (c.SubscriptionPaymentId != null || c.DesktopLicensePaymentId != null)
-                     && c.Status == AffiliateCommissionStatus.Earned
+                     && c.Status == CommissionStatus.Accrued
                      && c.CreatedAtUtc >= since)
             .Select(c => new { c.CreatedAtUtc, c.Amount })
             .ToListAsync(ct);
@@ -54,8 +44,8 @@ public sealed partial class PlatformInsightsService(IPlatformDbContext db) : IPl
         // These all-time totals ignore the window; GroupBy on a constant folds every row into one
         // group so a single query returns all sums, and an empty table yields null, hence the null
         // fallbacks below.
-        var totalsByMonth = await db.SubscriptionPayments.AsNoTracking()
-            .Where(p => p.Status == SubscriptionPaymentStatus.Approved)
+        var totalsByMonth = await _db.SubscriptionPayments.AsNoTracking()
+            .Where(p => p.Status == PaymentVerificationStatus.Verified)
             .GroupBy(_ => 1)
             .Select(g => new
             {
@@ -67,7 +57,7 @@ public sealed partial class PlatformInsightsService(IPlatformDbContext db) : IPl
             })
             .SingleOrDefaultAsync(ct);
 
-        var licenceTotals = await LicenceMoney.Verified(db)
+        var licenceTotals = await LicenceMoney.Verified(_db)
             .GroupBy(_ => 1)
             .Select(g => new
             {
@@ -77,17 +67,17 @@ public sealed partial class PlatformInsightsService(IPlatformDbContext db) : IPl
             })
             .SingleOrDefaultAsync(ct);
 
-        var commissionAll = await db.AffiliateCommissions.AsNoTracking()
+        var commissionAll = await _db.AffiliateCommissions.AsNoTracking()
             .Where(c => (c.SubscriptionPaymentId != null || c.DesktopLicensePaymentId != null)
-                     && c.Status == AffiliateCommissionStatus.Earned)
+                     && c.Status == CommissionStatus.Accrued)
             .SumAsync(c => (decimal?)c.Amount, ct) ?? 0m;
 
-        var payoutTotals = await db.AffiliatePayouts.AsNoTracking()
-            .Where(p => p.Status != AffiliatePayoutStatus.Rejected)
+        var payoutTotals = await _db.AffiliatePayouts.AsNoTracking()
+            .Where(p => p.Status != PayoutStatus.Rejected)
             .GroupBy(_ => 1)
             .Select(g => new
             {
-                Settled = g.Sum(p => p.Status == AffiliatePayoutStatus.Paid ? p.Amount : 0m),
+                Settled = g.Sum(p => p.Status == PayoutStatus.Paid ? p.Amount : 0m),
                 Committed = g.Sum(p => p.Amount)
             })
             .SingleOrDefaultAsync(ct);
@@ -135,11 +125,4 @@ public sealed partial class PlatformInsightsService(IPlatformDbContext db) : IPl
             Breakdown(rows, p => p.PlanId.ToString(), p => p.PlanName),
             Breakdown(rows, p => ((int)p.Provider).ToString(), p => p.Provider.ToString()));
     }
-
-    /// <summary>
-    /// Licence rows have no plan, so they share an empty plan id and group together in the plan
-    /// breakdown under their own plan name.
-    /// </summary>
-    private static PaymentRow LicenceRow(LicenceMoney.Row p) =>
-        new(p.At, p.Amount, p.Discount, 0m, 0m, p.Provider, Guid.Empty, p.Plan, p.IsSale);
 }

@@ -25,7 +25,7 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
         var subs = _db.Subscriptions.AsNoTracking().Where(s => !demoOwners.Contains(s.OwnerUserId))
             .Where(s => !_db.Affiliates.Any(a => a.UserId == s.OwnerUserId
                                                  && !_db.Businesses.Any(b => b.OwnerUserId == s.OwnerUserId)));
-        var reviewed = _db.SubscriptionPayments.AsNoTracking().Where(p => p.Status == PaymentStatus.Approved);
+        var reviewed = _db.SubscriptionPayments.AsNoTracking().Where(p => p.Status == PaymentVerificationStatus.Verified);
 
         var collected = await reviewed
             .Join(subs, p => p.SubscriptionId, s => s.Id,
@@ -72,8 +72,8 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
                 // an empty owner id.
                 standing.TryGetValue(a.SubscriptionId, out var s);
                 var outOfStanding = s is not null && (s.Status == SubscriptionStatus.Cancelled ||
-                                                      s.Status == SubscriptionStatus.Lapsed ||
-                                                      s.Status == SubscriptionStatus.PendingDeletion);
+                                                      s.Status == SubscriptionStatus.Expired ||
+                                                      s.Status == SubscriptionStatus.Suspended);
                 // Out of standing wins over renewal: a subscription with several payments that is
                 // now cancelled counts as lapsed, and only a single-payment subscription in
                 // standing is first-cycle.
@@ -84,7 +84,7 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
                     Kind = outOfStanding ? 'L' : a.Payments > 1 ? 'R' : 'F',
                     Ended = outOfStanding
                         ? s!.Status == SubscriptionStatus.Cancelled ? s.CancelledAtUtc
-                        : s.Status == SubscriptionStatus.Lapsed ? s.CurrentPeriodEndUtc
+                        : s.Status == SubscriptionStatus.Expired ? s.CurrentPeriodEndUtc
                         : s.SuspendedAtUtc
                         : (DateTimeOffset?)null,
                     Month = (a.First.At.Year, a.First.At.Month)
@@ -121,7 +121,7 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
             .ThenByDescending(r => r.Ended)
             .Take(50)
             .ToList();
-        var lapsed = await BuildLapsedAsync(
+        var lapsed = await ListLapsedAccountsAsync(
             lapsedRank.Select(r => (r.OwnerUserId, r.Account.First.PlanId, r.Account.First.BillingCycle,
                 r.Account.First.Amount, r.Account.First.At, r.Ended)).ToList(),
             ct);
@@ -134,11 +134,11 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
             retained,
             lapsedCount,
             rows.Count(r => r.Kind == 'F'),
-            RetentionRate(retained, lapsedCount),
+            RenewalRate(retained, lapsedCount),
             monthlyPay.Count,
             monthlyRetained,
             monthlyLapsed,
-            RetentionRate(monthlyRetained, monthlyLapsed),
+            RenewalRate(monthlyRetained, monthlyLapsed),
             retention,
             lapsed);
     }

@@ -26,7 +26,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class PlatformInsightsService : IPlatformInsightsService
 {
-    public async Task<PlatformBusinessSummaryDto> GetBusinessSummaryAsync(CancellationToken ct)
+    private async Task<PlatformBusinessSummaryDto> LoadBusinessSummaryAsync(CancellationToken ct)
     {
         var last30 = DateTimeOffset.UtcNow.AddDays(-30);
         var since90 = PlatformClock.Today().AddDays(-90);
@@ -59,7 +59,7 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
             {
                 Total = g.Count(),
                 Customers = g.Count(p => p.Kind == PartyKind.Customer || p.Kind == PartyKind.Both),
-                Suppliers = g.Count(p => p.Kind == PartyKind.Supplier || p.Kind == PartyKind.Both),
+                Suppliers = g.Count(p => p.Kind == PartyKind.Vendor || p.Kind == PartyKind.Both),
             })
             .SingleOrDefaultAsync(ct);
 

@@ -47,9 +47,9 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
         r.At, r.Amount, r.Discount, 0m, 0m,
         r.Method switch
         {
-            "bkash" => SubscriptionPaymentProvider.Bkash,
-            "nagad" => SubscriptionPaymentProvider.Nagad,
-            _ => SubscriptionPaymentProvider.Manual,
+            "bkash" => SubscriptionPaymentProvider.BkashManual,
+            "nagad" => SubscriptionPaymentProvider.NagadManual,
+            _ => SubscriptionPaymentProvider.Other,
         }, LifetimePlanKey, "Lifetime", r.IsSale);
 
     private static readonly Guid LifetimePlanKey = new("00000000-0000-0000-0000-00000000117e");
@@ -67,15 +67,15 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
         var net = collected - commission;
         return new IncomeTotalsDto(
             Gross: Round(collected + discount + credit + wallet),
-            DiscountTotal: Round(discount),
-            CreditTotal: Round(credit),
-            WalletTotal: Round(wallet),
-            AfterDeductions: Round(collected),
-            CommissionTotalRetained: Round(commission),
-            AfterCommission: Round(net),
-            MarginPercent: collected == 0 ? 0m : Math.Round(net * 100m / collected, 1),
-            Count: count,
-            AverageRevenue: count == 0 ? 0m : Round(collected / count));
+            Discount: Round(discount),
+            Credit: Round(credit),
+            Wallet: Round(wallet),
+            Collected: Round(collected),
+            Commission: Round(commission),
+            Net: Round(net),
+            NetMarginPercent: collected == 0 ? 0m : Math.Round(net * 100m / collected, 1),
+            Payments: count,
+            AveragePayment: count == 0 ? 0m : Round(collected / count));
     }
 
     private static IReadOnlyList<IncomeBreakdownRowDto> Breakdown(
@@ -112,7 +112,7 @@ public sealed partial class PlatformInsightsService : IPlatformInsightsService
         // are counted across all tenants, and deleted invoices are skipped.
         var demoBusinesses = DemoAccounts.BusinessIds(_db);
         return _db.SalesInvoices.IgnoreQueryFilters().AsNoTracking()
-            .Where(i => i.Status != SalesInvoiceStatus.Deleted && i.Date >= since && !demoBusinesses.Contains(i.BusinessId))
+            .Where(i => i.Status != DocumentStatus.Cancelled && i.Date >= since && !demoBusinesses.Contains(i.BusinessId))
             .Select(i => i.BusinessId).Distinct().CountAsync(ct);
     }
 

@@ -91,7 +91,7 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
             var row = NewMessage(recipient, template.Key, null, rendered.Subject, note, actorUserId, language);
 
             // Tags the send with its source so the email log can tell outreach apart.
-            using (EmailLogScope.Begin(EmailLogSource.Outreach, "outreach"))
+            using (EmailLogScope.Begin(EmailLogSource.Marketing, "outreach"))
             {
             var ok0 = await _sender.SendAsync(new EmailMessage
             {
@@ -112,8 +112,8 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
             await _db.SaveChangesAsync(ct);
 
             return Result.Success(new OutreachSendResultDto(
-                Attempted: ok ? 1 : 0, Queued: 0, Skipped: 0, Failed: ok ? 0 : 1,
-                BatchId: null, Warning: ok ? null : row.Error));
+                Sent: ok ? 1 : 0, Queued: 0, Skipped: 0, Failed: ok ? 0 : 1,
+                BatchId: null, Error: ok ? null : row.Error));
             }
         }
 
@@ -193,8 +193,8 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
 
         // The owner gets an answer now; the fan-out does not make them wait on it.
         return Result.Success(new OutreachSendResultDto(
-            Attempted: 0, Queued: rows.Count, Skipped: skipped, Failed: 0,
-            BatchId: batchId, Warning: null));
+            Sent: 0, Queued: rows.Count, Skipped: skipped, Failed: 0,
+            BatchId: batchId, Error: null));
     }
 
     private OutreachMessage NewMessage(
@@ -253,7 +253,7 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
         // can be checked against any chosen moment.
         var age    = now - s.SignedUpAtUtc;
         var inFlow = age <= TimeSpan.FromDays(30);
-        var paying = s.SubStatus is SubscriptionStatus.Active or SubscriptionStatus.Comp;
+        var paying = s.SubStatus is SubscriptionStatus.Active;
 
         // A trial nudge outranks the quieter ones.
         var t = TrialRung(s, now);

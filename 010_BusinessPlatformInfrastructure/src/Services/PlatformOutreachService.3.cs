@@ -56,7 +56,7 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
             // An empty recipient id is passed to the SMS log scope as null rather than as an
             // all-zero id.
             Guid? recipient = row.RecipientUserId == Guid.Empty ? null : row.RecipientUserId;
-            using (SmsLogScope.Begin(SmsLogSource.Outreach, recipient, row.BusinessId, false))
+            using (SmsLogScope.Begin(SmsLogSource.Platform, recipient, row.BusinessId, false))
             {
                 var sent = await _sms.SendAsync(new SmsMessage(number, body), ct);
                 row.Status = sent.Success ? OutreachStatus.Sent : OutreachStatus.Failed;

@@ -10,11 +10,11 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
 {
     // ================== HISTORY ==================
 
-    public async Task<PagedResult<OutreachLogRowDto>> GetOutreachLogAsync(
-        PageRequest page,
+    public async Task<PagedResult<OutreachLogRowDto>> ListAsync(
         Guid? recipientUserId,
         string? segment,
         OutreachStatus? status,
+        PageRequest page,
         CancellationToken ct)
     {
         // Rows are read-only here, so change tracking is skipped.

@@ -18,7 +18,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class PlatformOutreachService : IPlatformOutreachService
 {
-    public async Task<IReadOnlyList<AccountSignal>> QueryAsync(CancellationToken ct)
+    private async Task<List<AccountSignal>> LoadSignalsAsync(CancellationToken ct)
     {
         // The named demo accounts are a fixed test population, never outreach targets.
         var demoOwners = DemoAccounts.OwnerIds(_db);
@@ -56,7 +56,7 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
         var sales = businessIds.Count == 0
             ? new Dictionary<Guid, (int Docs, int Docs30, DateOnly? First, decimal Yesterday, decimal Total)>()
             : (await _db.SalesInvoices.IgnoreQueryFilters().AsNoTracking()
-                .Where(i => i.Status != SalesDocumentStatus.Draft)
+                .Where(i => i.Status != DocumentStatus.Draft)
                 .GroupBy(i => i.BusinessId)
                 .Select(g => new
                 {
@@ -85,15 +85,15 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
         // instant feeds the cloud check below.
         var activated = await _db.DesktopLicenses.IgnoreQueryFilters().AsNoTracking()
             .Where(l => l.OwnerUserId != null
-                && l.Kind == LicenseKind.Online
-                && l.Status == LicenseStatus.Active
+                && l.Kind == DesktopLicenseKind.Key
+                && l.Status == DesktopLicenseStatus.Active
                 && (l.ExpiresAtUtc == null || l.ExpiresAtUtc > nowUtc))
             .Select(l => new { Owner = l.OwnerUserId!.Value, l.Entitlements, l.CloudServicesUntilUtc })
             .ToListAsync(ct);
 
         var paid = activated.Select(l => l.Owner).ToHashSet();
         var hasCloud = activated
-            .Where(l => ProvisioningConstraints.ConfersCloud(l.Entitlements, l.CloudServicesUntilUtc, nowUtc))
+            .Where(l => LifetimeCloud.IsOn(l.Entitlements, l.CloudServicesUntilUtc, nowUtc))
             .Select(l => l.Owner).ToHashSet();
 
         var byOwner = businesses
@@ -115,6 +115,13 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
         var refers = affiliates.ToHashSet();
 
         var profileIds = profiles.Select(p => p.UserId).ToHashSet();
+
+        // The last platform-clock day each user was active in a client app; users with no
+        // activity rows get no entry.
+        var lastActive = await _db.ClientActivityDays.AsNoTracking()
+            .GroupBy(a => a.UserId)
+            .Select(g => new { g.Key, Last = g.Max(a => a.Day) })
+            .ToDictionaryAsync(x => x.Key, x => x.Last, ct);
 
         // Owners with businesses but no profile row are looked up in the
         // directory instead.
@@ -171,7 +178,10 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
                 owned.Select(b => sales.GetValueOrDefault(b.Id).First).Where(d => d.HasValue).Min(),
                 owned.Sum(b => sales.GetValueOrDefault(b.Id).Yesterday),
                 paid.Contains(owner) && !hasCloud.Contains(owner) && state != SubscriptionStatus.Active,
-                owned.Sum(b => sales.GetValueOrDefault(b.Id).Total)));
+                owned.Sum(b => sales.GetValueOrDefault(b.Id).Total),
+                lastActive.TryGetValue(owner, out var seen)
+                    ? new DateTimeOffset(seen.ToDateTime(TimeOnly.MinValue), PlatformClock.Offset)
+                    : null));
         }
 
         return signals;

@@ -22,10 +22,10 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
     /// a basic record. Returns null only when there is no signal, no profile and no directory
     /// entry.
     /// </summary>
-    public async Task<AccountSignal?> FindAccountSignalAsync(Guid userId, CancellationToken ct)
+    internal async Task<AccountSignal?> ResolveAccountAsync(Guid userId, CancellationToken ct)
     {
         var signals = await SignalsAsync(ct);
-        var hit = signals.FirstOrDefault(s => s.UserId == userId);
+        var hit = signals.FirstOrDefault(s => s.OwnerUserId == userId);
         if (hit is not null && LooksLikeEmail(hit.Email))
             return hit;
 

@@ -19,7 +19,7 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
     /// nothing is due, or every candidate is filtered out. Nothing is written unless at least one
     /// message survives.
     /// </summary>
-    public async Task<int> SendLifecycleRoundAsync(DateTimeOffset now, CancellationToken ct)
+    public async Task<int> RunLifecycleAsync(DateTimeOffset now, CancellationToken ct)
     {
         var switches = await OutreachSwitches.LoadAsync(_db, ct);
         var emailOn = _email.IsConfigured && switches.LifecycleEmail;
@@ -50,7 +50,7 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
 
         // Everything already sent to these accounts, whatever segment it was sent under.
         var recent = await _db.OutreachMessages.AsNoTracking()
-            .Where(m => ids.Contains(m.RecipientUserId) && m.Status != MessageStatus.Failed)
+            .Where(m => ids.Contains(m.RecipientUserId) && m.Status != OutreachStatus.Failed)
             .GroupBy(m => new { m.RecipientUserId, m.TemplateKey, m.Segment, m.Channel })
             .Select(g => new { g.Key.RecipientUserId, g.Key.TemplateKey, g.Key.Segment, g.Key.Channel, Count = g.Count(), Last = g.Max(m => m.CreatedAtUtc) })
             .ToListAsync(ct);

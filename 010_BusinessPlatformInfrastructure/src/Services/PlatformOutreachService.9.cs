@@ -10,7 +10,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class PlatformOutreachService
     : IPlatformOutreachService
 {
-    public async Task<IReadOnlyList<WelcomeQueueRowDto>> ListWelcomeQueueAsync(
+    public async Task<IReadOnlyList<WelcomeQueueRowDto>> WelcomeQueueAsync(
         CancellationToken ct)
     {
         var signals = await LoadSignalsAsync(ct);
@@ -18,21 +18,21 @@ public sealed partial class PlatformOutreachService
         var since = DateTimeOffset.UtcNow.AddDays(-14);
         // A generous cap that still bounds the comparison-sender query below.
         var candidates = signals
-            .Where(s => s.LastSeenUtc >= since)
-            .OrderByDescending(s => s.LastSeenUtc)
+            .Where(s => s.LastActivityAt >= since)
+            .OrderByDescending(s => s.LastActivityAt)
             .Take(300)
             .ToList();
         // Returning early skips both follow-up queries when nobody was active in the window.
         if (candidates.Count == 0) return Array.Empty<WelcomeQueueRowDto>();
 
-        var ids = candidates.Select(c => c.UserId).ToList();
+        var ids = candidates.Select(c => c.OwnerUserId).ToList();
 
         // Skipped messages are excluded, so a skipped welcome still leaves the user in the
         // not-yet-welcomed group.
         var welcomed = await _db.OutreachMessages.AsNoTracking()
             .Where(m => ids.Contains(m.RecipientUserId)
                 && m.TemplateKey == "OutreachWelcomeHelp"
-                && m.Status != OutreachMessageStatus.Skipped)
+                && m.Status != OutreachStatus.Failed)
             .Select(m => new
             {
                 m.RecipientUserId,
@@ -52,8 +52,8 @@ public sealed partial class PlatformOutreachService
         // null locale below.
         var locales = await _db.AccountProfiles.AsNoTracking()
             .Where(p => ids.Contains(p.UserId))
-            .Select(p => new { p.UserId, p.PreferredLocale })
-            .ToDictionaryAsync(p => p.UserId, p => p.PreferredLocale, ct);
+            .Select(p => new { p.UserId, p.PreferredLocale, p.EmailVerifiedAtUtc, p.PhoneVerifiedAtUtc })
+            .ToDictionaryAsync(p => p.UserId, ct);
 
         // False sorts before true, so users not yet welcomed come first; a missing LastSeenUtc
         // sorts last within each group.
@@ -62,29 +62,32 @@ public sealed partial class PlatformOutreachService
             {
                 // When no welcome exists, sent stays null, giving ContactedByUser false and a null
                 // channel and time.
-                welcomedByUser.TryGetValue(c.UserId, out var sent);
+                welcomedByUser.TryGetValue(c.OwnerUserId, out var sent);
+                var profile = locales.GetValueOrDefault(c.OwnerUserId);
+                // The account signal carries no sign-in, password, MFA or task facts, so those
+                // columns stay empty here.
                 return new WelcomeQueueRowDto(
-                    c.UserId,
-                    c.FullName,
+                    c.OwnerUserId,
+                    c.Name,
                     c.Email,
                     c.Phone,
-                    c.JourneyStage,
-                    c.NextStepTitle,
-                    c.Source,
-                    c.HasPassword,
-                    c.EmailVerified,
-                    c.PhoneVerified,
-                    c.HasMfa,
-                    c.EmailTrusted,
-                    locales.GetValueOrDefault(c.UserId),
-                    c.LastSeenUtc,
-                    c.LastWebLoginUtc,
-                    c.LastMobileLoginUtc,
-                    c.LastPushSentUtc,
-                    c.OpenTasks,
-                    c.OpenRequests,
-                    c.BlockedRequests,
-                    c.GapCount,
+                    c.Stage,
+                    null,
+                    null,
+                    false,
+                    profile?.EmailVerifiedAtUtc is not null,
+                    profile?.PhoneVerifiedAtUtc is not null,
+                    false,
+                    false,
+                    profile?.PreferredLocale,
+                    c.LastActivityAt,
+                    null,
+                    null,
+                    null,
+                    0,
+                    0,
+                    0,
+                    0,
                     sent is not null,
                     sent?.Channel,
                     sent?.At);

@@ -73,7 +73,7 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
         "paid_no_use" => s.SubStatus == SubscriptionStatus.Active && s.SalesDocs30d <= 2,
         "trial_ending" => s.SubStatus == SubscriptionStatus.Trialing
             && s.TrialEndUtc > now && s.TrialEndUtc <= now.AddDays(TrialEndingWithinDays),
-        "trial_ended" => (s.SubStatus == SubscriptionStatus.Trialing || (s.SubStatus == SubscriptionStatus.CancelledAtPeriodEnd && s.PeriodStartUtc == null))
+        "trial_ended" => (s.SubStatus == SubscriptionStatus.Trialing || (s.SubStatus == SubscriptionStatus.Cancelled && s.PeriodStartUtc == null))
             && s.TrialEndUtc <= now && s.TrialEndUtc > now.AddDays(-TrialEndedWithinDays),
         _ => false
     };

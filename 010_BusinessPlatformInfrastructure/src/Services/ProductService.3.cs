@@ -2,6 +2,7 @@ using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Enums;
+using BusinessPlatform.Infrastructure.Services.Sales;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
@@ -28,7 +29,7 @@ public sealed partial class ProductService : IProductService
     // the reference cost and the layered cost of the product/variant.
     private static decimal UnitFloorOf(bool guardOn, IReadOnlyDictionary<(Guid, Guid?), decimal> layerCost, decimal minProfit,
         Guid productId, Guid? variantId, decimal refCost, bool service, ProductKind kind)
-        => guardOn && !service && kind != ProductKind.Service
+        => guardOn && !service
             ? PriceGuard.UnitFloor(Math.Max(refCost, layerCost.GetValueOrDefault((productId, variantId))), minProfit)
             : 0m;
     /// <summary>
@@ -44,9 +45,9 @@ public sealed partial class ProductService : IProductService
     /// price override is left as given.
     /// </summary>
     private static SaveProductVariant ApplyVariantDefaults(SaveProductVariant iv, SaveProduct input)
-        => iv with { MrpOverride = NormalizeOverride(iv.MrpOverride, input.MrpPrice),
-            WholesalePriceOverride = NormalizeOverride(iv.WholesalePriceOverride, input.WholesalePrice),
-            CostPriceOverride = NormalizeOverride(iv.CostPriceOverride, input.CostPrice) };
+        => iv with { MrpOverride = PositiveUnlessSame(iv.MrpOverride, input.MrpPrice),
+            WholesalePriceOverride = PositiveUnlessSame(iv.WholesalePriceOverride, input.WholesalePrice),
+            CostPriceOverride = PositiveUnlessSame(iv.CostPriceOverride, input.CostPrice) };
     /// <summary>
     /// A null override means the variant sells at the product's sale price.
     /// </summary>

@@ -17,9 +17,9 @@ public sealed partial class ProductService : IProductService
     /// Creates a product, its barcode row, variants and pack units, then books opening stock. Every
     /// check that can fail runs before the first save.
     /// </summary>
-    public async Task<Result<ProductDto>> CreateAsync(SaveProduct input, CancellationToken ct)
+    private async Task<Result<ProductDto>> CreateCoreAsync(SaveProduct input, CancellationToken ct)
     {
-        var validation = await ValidateAsync(input, ct);
+        var validation = await ValidateAsync(input, null, ct);
         if (validation.IsFailure) return validation.Error;
 
         // The pack barcode rides on the product row, stored cleaned; the tenant-wide
@@ -81,9 +81,9 @@ public sealed partial class ProductService : IProductService
         }
 
         var scale = CleanScaleCode(input.ScaleCode);
-        if (!scale.Valid) return Error.Validation(ScaleCodeProblem);
+        if (!scale.Ok) return Error.Validation(ScaleCodeProblem);
         // Passing null means no existing product is excluded from the clash check.
-        if (await ScaleCodeTakenAsync(scale.Value, null, ct) is { } scaleTaken) return scaleTaken;
+        if (await ScaleCodeTakenAsync(scale.Code, null, ct) is { } scaleTaken) return scaleTaken;
 
         // No brand picked: fall back to the medicine's brand.
         var brandId = input.BrandId ?? await ResolveMedicineBrandAsync(input.MedicineId, ct);
@@ -126,11 +126,11 @@ public sealed partial class ProductService : IProductService
             Fits = CleanFits(input.Fits),
             SerialLabel = CleanLabel(input.SerialLabel) ?? (input.IsSerialTracked && !input.IsService ? labels.SerialLabel : null),
             Serial2Label = CleanLabel(input.Serial2Label) ?? (input.IsSerialTracked && !input.IsService ? labels.Serial2Label : null),
-            ScaleCode = scale.Value,
+            ScaleCode = scale.Code,
             ImageUrl = input.ImageUrl,
             // A unit with no duration falls back to End of service.
             WarrantyUnit = input.WarrantyUnit is (WarrantyUnit.Days or WarrantyUnit.Months or WarrantyUnit.Years)
-                && input.WarrantyDuration <= 0 ? WarrantyUnit.EndOfService : input.WarrantyUnit,
+                && input.WarrantyDuration <= 0 ? WarrantyUnit.Lifetime : input.WarrantyUnit,
             WarrantyDuration = input.WarrantyUnit is (WarrantyUnit.Days or WarrantyUnit.Months or WarrantyUnit.Years)
                 ? Math.Max(0, input.WarrantyDuration) : 0,
             ContainerProductId = input.ContainerProductId,
@@ -158,7 +158,7 @@ public sealed partial class ProductService : IProductService
         // Filled by SyncVariantsAsync with each variant's opening stock. These are booked only
         // after the product is saved.
         var variantGroups = new List<(Guid Id, decimal OpeningQty, Guid? WarehouseId, decimal OpeningCost, DateOnly? OpeningExpiry, IReadOnlyList<string> OpeningSerials)>();
-        var variants = await SyncVariantsAsync(product, input, ct, variantGroups);
+        var variants = await SaveVariantsAsync(product, input, variantGroups, ct);
         if (variants.IsFailure) return variants.Error;
 
         var pack = await SyncPackUnitsAsync(product, input.PackUnits, ct);
@@ -181,7 +181,7 @@ public sealed partial class ProductService : IProductService
         {
             var adjust = await _adjustments.CreateAsync(new CreateAdjustment(
                 input.OpeningStockWarehouseId,
-                (await BusinessClock.TodayAsync(_db, ct)).Day,
+                (await BusinessClock.TodayAsync(_db, ct)).Date,
                 AdjustmentReason.Opening,
                 [new AdjustmentLineInput(product.Id, null, product.IsBatchTracked ? input.OpeningBatchNo?.Trim() : null,
                     input.OpeningStockQty, openingCost, product.TracksExpiry ? input.OpeningExpiry : null,
@@ -193,7 +193,7 @@ public sealed partial class ProductService : IProductService
 
         // The business clock is read only when some variant needs opening stock.
         var today = variantGroups.Count == 0 ? default
-            : (await BusinessClock.TodayAsync(_db, ct)).Day;
+            : (await BusinessClock.TodayAsync(_db, ct)).Date;
         foreach (var (id, qty, warehouseId, cost, groupExpiry, serial) in variantGroups)
         {
             var grouped = await _adjustments.CreateAsync(new CreateAdjustment(

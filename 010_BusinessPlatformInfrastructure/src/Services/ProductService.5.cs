@@ -7,12 +7,12 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ProductService : IProductService
 {
-    public async Task<PagedResult<ProductDto>> GetFilteredAsync(
-        PageQuery page, Guid? categoryId, CancellationToken ct)
+    public async Task<PagedResult<ProductDto>> ListAsync(
+        PageRequest page, Guid? categoryId, CancellationToken ct)
     {
         // AsNoTracking: read-only listing — the change tracker adds work for
         // nothing, since these rows are projected to DTOs and discarded.
-        var q = _db.Products.AsNoTracking().Where(p => p.Kind == ProductKind.Item);                    // exclude Container merchandise
+        var q = _db.Products.AsNoTracking().Where(p => !p.IsContainer);                    // exclude Container merchandise
         if (categoryId.HasValue)
         {
             var ids = await ExpandCategoryAsync(categoryId.Value, ct);                                 // selected + all descendants
@@ -38,18 +38,18 @@ public sealed partial class ProductService : IProductService
             .Select(p => Map(p))
             .ToListAsync(ct);
 
-        // Contents is looked up by the item's own Id, so a container gets its own name.
-        var containerIds = items.Where(i => i.IsContainer).Select(i => i.Id).Distinct().ToList();
+        // The container's name is looked up by the item's ContainerProductId.
+        var containerIds = items.Where(i => i.ContainerProductId != null).Select(i => i.ContainerProductId!.Value).Distinct().ToList();
         if (containerIds.Count > 0)
         {
             var names = await _db.Products.AsNoTracking()
                 .Where(c => containerIds.Contains(c.Id))
                 .Select(c => new { c.Id, c.Name })
                 .ToDictionaryAsync(c => c.Id, c => c.Name, ct);
-            items = [.. items.Select(i => i with { Contents = names.GetValueOrDefault(i.Id) })];
+            items = [.. items.Select(i => ApplyContainerName(i, names))];
         }
 
-        var variantIds = items.Where(i => i.Kind == ProductKind.Item).Select(i => i.Id).ToList();
+        var variantIds = items.Where(i => i.HasVariants).Select(i => i.Id).ToList();
         if (variantIds.Count > 0)
         {
             // Only active variants count. Each variant's price is its override, or else the
@@ -72,8 +72,8 @@ public sealed partial class ProductService : IProductService
             // Products with no active variants have no entry in ranges and keep the price fields
             // Map gave them.
             items = [.. items.Select(i => ranges.TryGetValue(i.Id, out var r)
-                ? i with { MinPrice = r.Min, MaxPrice = r.Max,
-                           MrpMin = r.MrpMin, MrpMax = r.MrpMax, Unpriced = r.Unpriced }
+                ? i with { PriceMin = r.Min, PriceMax = r.Max,
+                           MrpMin = r.MrpMin, MrpMax = r.MrpMax, UnpricedVariants = r.Unpriced }
                 : i)];
         }
 

@@ -1,4 +1,5 @@
 using BusinessPlatform.Application.Catalog;
+using BusinessPlatform.Infrastructure.Services.Sales;
 using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Domain.Enums;
 
@@ -9,7 +10,7 @@ public sealed partial class ProductService : IProductService
     /// <summary>PriceFloor v1 — أرضيّة السعر لسطر بيع:
     /// لكل منتج/متغيّر أرضيّة الوحدة من كلفته (CostPriceOverride للمتغيّر إن وُجد)، وأرضيّة مرفوعة لكل طبقة أغلى في سلسلته؛ سعر الحاوية = ContainerValue × Factor.
     /// استعلام واحد للمنتجات + واحد للمتغيّرات — بلا استعلام/متغيّر.</summary>
-    public async Task<IReadOnlyList<PriceFloorRow>> PriceFloorBasesAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<PriceFloorRow>> ListPriceFloorsAsync(CancellationToken ct)
     {
         var (enabled, factor) = await PriceGuard.ReadSettingsAsync(_db, ct);
         // With the guard off, no floors are produced.
@@ -17,7 +18,7 @@ public sealed partial class ProductService : IProductService
         var f = PriceGuard.Factor(factor);
 
         var prodList = await _db.Products.AsNoTracking()
-            .Where(p => p.IsActive && !p.IsService && p.Kind != ProductKind.Service)
+            .Where(p => p.IsActive && !p.IsService)
             .Select(p => new { p.Id, p.CostPrice, p.ContainerValue, p.HasVariants })
             .ToListAsync(ct);
         var overrides = await _db.ProductVariants.AsNoTracking()

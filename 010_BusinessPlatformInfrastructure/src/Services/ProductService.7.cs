@@ -63,7 +63,7 @@ public sealed partial class ProductService : IProductService
 
         // A One-price product must keep its whole combination at one price per
         // unit. Checked against the submitted variants, not the saved ones.
-        incoming = incoming.Select(v => v with { VariantName = ComboParts.NormalizeCode(v.VariantName) }).ToList();
+        incoming = incoming.Select(v => v with { VariantName = CleanLabel(v.VariantName) }).ToList();
         // Only rows carrying prices take part; a missing price counts as 0.
         var onePriceRefusal = await ComboParts.OnePriceRefusalAsync(
             _db, p.Id, input.Name,

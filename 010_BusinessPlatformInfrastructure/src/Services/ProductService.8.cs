@@ -15,43 +15,43 @@ public sealed partial class ProductService : IProductService
     // Update — edit the product card after creation. Validates the input, applies the
     // editable fields, reconciles variants and pack units, saves, and then posts any
     // opening stock collected while syncing the variants.
-    public async Task<Result<ProductDto>> UpdateAsync(Guid id, SaveProductInput input, CancellationToken ct = default)
+    private async Task<Result<ProductDto>> UpdateCoreAsync(Guid id, SaveProduct input, CancellationToken ct)
     {
         var p = await _db.Products.FirstOrDefaultAsync(x => x.Id == id, ct);
-        if (p is null) return Result<ProductDto>.Failure(Error.NotFound("Product not found."));
+        if (p is null) return Result.Failure<ProductDto>(Error.NotFound("Product not found."));
         // The product's own id is excluded so its current values don't count as clashes with
         // itself.
-        var check = await ValidateAsync(input, ct, excludeProductId: id);
-        if (check.IsFailure) return Result<ProductDto>.Failure(check.Error!);
+        var check = await ValidateAsync(input, id, ct);
+        if (check.IsFailure) return Result.Failure<ProductDto>(check.Error!);
 
         // Scale code — cleaned first, then checked against other products only when
         // the caller sent it.
         var (codeOk, scaleCode) = CleanScaleCode(input.ScaleCode);
-        if (!codeOk) return Result<ProductDto>.Failure(Error.Validation(ScaleCodeProblem));
+        if (!codeOk) return Result.Failure<ProductDto>(Error.Validation(ScaleCodeProblem));
         // A null scale code skips the uniqueness check and also leaves the stored code unchanged
         // further down.
         if (input.ScaleCode is not null)
         {
-            var taken = await ScaleCodeTakenAsync(scaleCode, excludeProductId: id, ct);
-            if (taken is not null) return Result<ProductDto>.Failure(taken.Value);
+            var taken = await ScaleCodeTakenAsync(scaleCode, id, ct);
+            if (taken is not null) return Result.Failure<ProductDto>(taken.Value);
         }
 
         // Opening IMEIs on an EDIT would land on the card's stock with no cost layers
         // behind them, so an edit refuses them — on the item and on existing variants.
         if (input.OpeningSerials is { Count: > 0 } ||
             input.Variants?.Any(v => v.Id.HasValue && v.OpeningSerials is { Count: > 0 }) == true)
-            return Result<ProductDto>.Failure(Error.Validation(
+            return Result.Failure<ProductDto>(Error.Validation(
                 "IMEI / serial numbers can't be added by editing an item. Receive more stock with a purchase and enter them there, or add them in the item's serial register."));
 
         // The item-level list was already refused above, so it is cleared in this copy of the
         // input; only entries on new variants still go through the shared opening-serial check.
         var openingTrace = CheckOpeningSerials(input with { OpeningSerials = null });
-        if (openingTrace.IsFailure) return Result<ProductDto>.Failure(openingTrace.Error!);
+        if (openingTrace.IsFailure) return Result.Failure<ProductDto>(openingTrace.Error!);
 
         // The unit-change rule belongs on the server too: the editor disables the
         // control for items that already moved, but an API caller bypasses the UI.
         if (p.BaseUnitId != input.BaseUnitId && await IsBaseUnitLockedAsync(p.Id, ct))
-            return Result<ProductDto>.Failure(new Error(ErrorKind.Validation,
+            return Result.Failure<ProductDto>(new Error(ErrorKind.Validation,
                 "This item already has stock history, so its base unit can't change. Add a bigger pack or a loose unit instead.",
                 new Dictionary<string, object?> { ["code"] = "product.base_unit_locked" }));
 
@@ -62,7 +62,7 @@ public sealed partial class ProductService : IProductService
             // This is a read-only existence query, so no balance rows are tracked into the save
             // below.
             var hasStock = await _db.StockBalances.AsNoTracking().AnyAsync(b => b.ProductId == p.Id && b.QtyBase != 0, ct);
-            if (hasStock) return Result<ProductDto>.Failure(new Error(ErrorKind.Validation,
+            if (hasStock) return Result.Failure<ProductDto>(new Error(ErrorKind.Validation,
                 "This item still has stock, so it can't become a service. Sell or write off the stock first, or add the service as a new item.",
                 new Dictionary<string, object?> { ["code"] = "product.service_has_stock" }));
         }
@@ -126,7 +126,7 @@ public sealed partial class ProductService : IProductService
             // leaving it on, skips the query.
             if (!wantsPack && p.IsPack &&
                 await _db.CustomerPacks.AsNoTracking().AnyAsync(c => c.PackProductId == p.Id, ct))
-                return Result<ProductDto>.Failure(Error.Validation(
+                return Result.Failure<ProductDto>(Error.Validation(
                     "Packs have already been sold from this item, so it can't stop being a pack. Switch it off in the till instead (untick Active)."));
 
             // If a non-service asks to be a pack, it ends up not a pack, and its session, validity
@@ -141,7 +141,7 @@ public sealed partial class ProductService : IProductService
         else if (!input.IsService && p.IsPack)
         {
             if (await _db.CustomerPacks.AsNoTracking().AnyAsync(c => c.PackProductId == p.Id, ct))
-                return Result<ProductDto>.Failure(Error.Validation(
+                return Result.Failure<ProductDto>(Error.Validation(
                     "Packs have already been sold from this item, so it can't become a stock item."));
             p.IsPack = false;
             p.PackSessions = null;
@@ -171,18 +171,18 @@ public sealed partial class ProductService : IProductService
 
         // Opening stock for variants is collected while syncing them and posted after the save.
         var openingLines = new List<(Guid Id, decimal Qty, Guid? Vendor, decimal Cost, DateOnly? Expiry, IReadOnlyList<string>? Serials)>();
-        var syncVariants = await SyncVariantsAsync(p, input, ct, openingLines);
-        if (syncVariants.IsFailure) return Result<ProductDto>.Failure(syncVariants.Error!);
+        var syncVariants = await SaveVariantsAsync(p, input, openingLines, ct);
+        if (syncVariants.IsFailure) return Result.Failure<ProductDto>(syncVariants.Error!);
 
         var syncPackUnits = await SyncPackUnitsAsync(p, input.PackUnits, ct);
-        if (syncPackUnits.IsFailure) return Result<ProductDto>.Failure(syncPackUnits.Error!);
+        if (syncPackUnits.IsFailure) return Result.Failure<ProductDto>(syncPackUnits.Error!);
 
         // Rates are replaced only when the key was sent. A write failure returns before the save,
         // so the card is left untouched.
         if (input.TradeCostRates is { } ratesOut)
         {
             var r = TradeCostRateJson.Write(ratesOut);
-            if (r.IsFailure) return Result<ProductDto>.Failure(r.Error!);
+            if (r.IsFailure) return Result.Failure<ProductDto>(r.Error!);
             p.TradeCostRatesJson = r.Value;
         }
         // This single save has to come before the adjustments, because the opening lines refer to
@@ -201,12 +201,12 @@ public sealed partial class ProductService : IProductService
                 // pack units are already saved by then, so a failure here returns an error while
                 // those changes stay saved, along with any adjustments posted before it.
                 var added = await _adjustments.CreateAsync(new CreateAdjustment(
-                    vendor, today, AdjustmentReason.OpeningStock,
+                    vendor, today, AdjustmentReason.Opening,
                     [new AdjustmentLineInput(p.Id, vid, null, qty, cost,
                         p.TracksExpiry ? expiry : null, null, null,
                         null, serials)],
                     "Opening stock", null), ct);
-                if (added.IsFailure) return Result<ProductDto>.Failure(added.Error!);
+                if (added.IsFailure) return Result.Failure<ProductDto>(added.Error!);
             }
         }
         // The product is reloaded so the result reflects the saved card plus any posted opening

@@ -27,10 +27,8 @@ public sealed partial class ProductService : IProductService
             ?? ProductLimits.TooLong("Second number label", input.Serial2Label, 30)
             ?? ProductLimits.TooLong("Batch / lot number", input.OpeningBatchNo, 64)
             ?? (input.Variants ?? Array.Empty<SaveProductVariant>())
-                .Select(v => ProductLimits.TooLong($"Option \"{v.Option}\"", v.Value, ProductLimits.VariantValue)
-                   ?? ProductLimits.TooLong("SKU", v.Sku, ProductLimits.Code)
-                   ?? ProductLimits.TooLong("Vendor article no.", v.ArticleNumber, ProductLimits.Code)
-                   ?? ProductLimits.TooLong("Batch / lot number", v.BatchNo, ProductLimits.Code))
+                .Select(v => ProductLimits.TooLong("Variant name", v.VariantName, ProductLimits.VariantName)
+                   ?? ProductLimits.TooLong("SKU", v.Sku, ProductLimits.Sku))
                 .FirstOrDefault(m => m != null);
         // Variant limits are checked only after every top-level field passes. Within the variants,
         // the first one with an over-long field decides the message.
@@ -105,17 +103,17 @@ public sealed partial class ProductService : IProductService
             // there would fail for duplicates even when all units exist.
             if (packUnits.Select(u => u.UnitId).Distinct().Count() != packUnits.Count)
                 return Result.Failure(Error.Validation("Each packaging level needs its own unit."));
-            if (packUnits.Any(u => u.UnitId == input.BaseUnitId || u.UnitId == input.LooseUnitId))
+            if (packUnits.Any(u => IsBaseOrSecondaryUnit(u, input)))
                 return Result.Failure(Error.Validation("A packaging level must be a unit other than the product's main and loose units."));
             // Values must be above 1. For example, 1 carton = 10 packs gives ItemsPerUnit 10,
             // while 1 would just repeat the base unit.
-            if (packUnits.Any(u => u.ItemsPerUnit <= 1))
+            if (packUnits.Any(u => u.PerBase <= 1))
                 return Result.Failure(Error.Validation("A packaging level holds more than one base unit (e.g. 1 carton = 10 packs)."));
-            if (packUnits.Any(u => u.Price < 0))
+            if (packUnits.Any(u => u.SalePrice < 0))
                 return Result.Failure(Error.Validation("A packaging level's price can't be negative."));
             // Two levels with the same quantity would make converting a quantity to a level
             // ambiguous.
-            if (packUnits.Select(u => u.ItemsPerUnit).Distinct().Count() != packUnits.Count)
+            if (packUnits.Select(u => u.PerBase).Distinct().Count() != packUnits.Count)
                 return Result.Failure(Error.Validation("Two packaging levels can't hold the same quantity."));
 
             var ids = packUnits.Select(u => u.UnitId).ToList();

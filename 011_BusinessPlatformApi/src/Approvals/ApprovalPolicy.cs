@@ -19,14 +19,11 @@ public static class ApprovalPolicy
     /// </summary>
     public const string SettingKey = "approval.actions";
 
-    /// <summary>Group name → the kinds it covers. The one definition of the mapping.</summary>
+    /// <summary>Group name → the kinds it covers. The one definition of the mapping: each kind is a
+    /// group of its own (ChequeBounce, PriceBelowFloor, StockWriteOff and every other kind a filter names).</summary>
     public static readonly IReadOnlyDictionary<string, ApprovalKind[]> Groups =
-        new Dictionary<string, ApprovalKind[]>(StringComparer.Ordinal)
-        {
-            [ApprovalKind.ChequeBounce.GroupName()] = [ApprovalKind.ChequeBounce],
-            [ApprovalKind.PriceBelowFloor.GroupName()] = [ApprovalKind.PriceBelowFloor],
-            [ApprovalKind.StockWriteOff.GroupName()] = [ApprovalKind.StockWriteOff],
-        };
+        Enum.GetValues<ApprovalKind>().Distinct()
+            .ToDictionary(k => k.GroupName(), k => new[] { k }, StringComparer.Ordinal);
 
     /// <summary>The group a kind belongs to.</summary>
     public static string GroupOf(ApprovalKind kind) =>

@@ -2,6 +2,7 @@ using BusinessPlatform.Domain.Approvals;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Infrastructure.Persistence;
 using Aegis.Security.Core.Abstractions;
+using ITenantContext = BusinessPlatform.Domain.Common.ITenantContext;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;

@@ -20,6 +20,7 @@ using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Aegis.Security.Core.Abstractions;
+using ITenantContext = BusinessPlatform.Domain.Common.ITenantContext;
 
 namespace BusinessPlatform.Api.Approvals;
 
@@ -144,7 +145,7 @@ public sealed class OwnerApprovalFilter(ApprovalKind kind, AppDbContext db, ITen
             {
                 BusinessId = tenant.BusinessId,
                 AegisUserId = ownerId,
-                Type = UserNoticeType.ApprovalRequested,
+                Type = UserNoticeType.ApprovalRequest,
                 Title = bell,
                 Body = entry.Summary,
                 LinkUrl = "/settings/approvals",
@@ -250,12 +251,12 @@ public sealed class OwnerApprovalFilter(ApprovalKind kind, AppDbContext db, ITen
     {
         // A stock adjustment is gated unless its reason is Initial.
         if (kind == ApprovalKind.Adjustment)
-            return context.ActionArguments.Values.OfType<CreateAdjustment>().Any(a => a.Reason != AdjustmentReason.Initial);
+            return context.ActionArguments.Values.OfType<CreateAdjustment>().Any(a => a.Reason != AdjustmentReason.Opening);
         // A revaluation, single or bulk, is gated unless its reason is Initial or Recount; Recount
         // is exempt here but not for plain adjustments.
         if (kind == ApprovalKind.Revaluation)
-            return context.ActionArguments.Values.OfType<RevalueStockBulk>().Any(r => r.Reason is not (AdjustmentReason.Initial or AdjustmentReason.Recount))
-                || context.ActionArguments.Values.OfType<RevalueStock>().Any(r => r.Reason is not (AdjustmentReason.Initial or AdjustmentReason.Recount));
+            return context.ActionArguments.Values.OfType<RevalueStockBulk>().Any(r => r.Reason is not (AdjustmentReason.Opening or AdjustmentReason.CountCorrection))
+                || context.ActionArguments.Values.OfType<RevalueStock>().Any(r => r.Reason is not (AdjustmentReason.Opening or AdjustmentReason.CountCorrection));
         return true;
     }
 

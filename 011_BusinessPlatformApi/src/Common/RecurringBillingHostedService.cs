@@ -76,7 +76,7 @@ public sealed class RecurringBillingHostedService : BackgroundService
         var tenants = await db.RecurringInvoices.IgnoreQueryFilters().AsNoTracking()
             .Join(db.Businesses.IgnoreQueryFilters().AsNoTracking(),
                 r => r.BusinessId, b => b.Id, (r, b) => new { r, b })
-            .Where(x => x.r.Status == RecurringInvoiceStatus.Active &&
+            .Where(x => x.r.Status == Domain.Enums.RecurringStatus.Active &&
                         x.r.NextRunDate <= horizon && x.b.IsActive && !x.b.IsDeleted)
             .Select(x => new { x.r.BusinessId, x.b.OwnerUserId })
             .Distinct()

@@ -6,9 +6,8 @@ using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Desktop;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Messaging;
-using BusinessPlatform.Infrastructure.Jobs;
 using BusinessPlatform.Application.Messaging;
-using BusinessPlatform.Infrastructure.Services.DayEndSummary;
+using static BusinessPlatform.Infrastructure.Services.DayEndSummary;
 
 namespace BusinessPlatform.Api.Common;
 
@@ -20,72 +19,6 @@ namespace BusinessPlatform.Api.Common;
 /// </summary>
 public sealed partial class ReminderSchedulerHostedService : BackgroundService
 {
-    /// <summary>Owner per business and directory accounts by user id.</summary>
-    private sealed record PermissionIndex(
-        IReadOnlyDictionary<Guid, Guid> OwnerByBusiness,
-        IReadOnlyDictionary<Guid, DirectoryAccount> AccountById);
-
-    private readonly IServiceScopeFactory _scopes;
-    private readonly ILogger<ReminderSchedulerHostedService> _log;
-
-    public ReminderSchedulerHostedService(IServiceScopeFactory scopes, ILogger<ReminderSchedulerHostedService> log)
-    {
-        _scopes = scopes;
-        _log = log;
-    }
-
-    protected override async Task ExecuteAsync(CancellationToken ct)
-    {
-        // Let the host finish starting before the first wake (keeps the cold-start off any request path).
-        try { await Task.Delay(TimeSpan.FromSeconds(20), ct); } catch (OperationCanceledException) { return; }
-
-        while (!ct.IsCancellationRequested)
-        {
-            try
-            {
-                var now = DateTime.UtcNow;
-                var slot = M11ManagerReminderJob.NextRunUtc(now);
-                using var scope = _scopes.CreateScope();
-                var reminders = scope.ServiceProvider.GetRequiredService<ReminderService>();
-
-                await reminders.DrainRequestQueueAsync(slot, ct);                                         // cheap, every minute
-                if (now.Minute * 60 + now.Second < 5) await reminders.RetentionSweepAsync(ct);            // ~once per hour
-                await reminders.PermissionExpirySweepAsync(slot, ct);                                     // cheap (narrow query), every minute
-
-                // The user-date sweeps walk every active business, so they only run on their cadence slot.
-                if (now == slot)
-                {
-                    await reminders.BirthdaySweepAsync(slot, ct);
-                    await reminders.AppraisalDueSweepAsync(slot, ct);
-                    await reminders.ProbationEndingSweepAsync(slot, ct);
-                    await reminders.ContractEndingSweepAsync(slot, ct);
-                    await reminders.PaymentRemindersSweepAsync(slot, ct);
-                    await reminders.DayEndSummarySweepAsync(slot, ct);
-                    var daySends = await reminders.GetPendingDayEndSmsAsync(now, ct);
-                    if (daySends.Count > 0)
-                        await DispatchDayEndSmsAsync(daySends, scope.ServiceProvider.GetRequiredService<AppDbContext>(), ct, scope.ServiceProvider);
-                }
-
-                // Expired deletion holds: one global query, idempotent (re-running finds nothing extra).
-                await scope.ServiceProvider.GetRequiredService<DeletionService>().PurgeExpiredAsync(ct);
-
-                if (now == slot)
-                {
-                    await reminders.StorageLowSweepAsync(slot, ct);
-                    await reminders.CreditLowSweepAsync(slot, ct);
-                    await reminders.PlanExpiringSweepAsync(slot, ct);
-                }
-            }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
-            catch (Exception ex)
-            {
-                _log.LogError(ex, "Reminder scheduler tick failed — will retry next wake.");
-            }
-
-            try { await Task.Delay(TimeSpan.FromMinutes(1), ct); } catch (OperationCanceledException) { break; }
-        }
-    }
-
     private async Task DispatchDayEndSmsAsync(
         List<(Figures, string)> sends, AppDbContext db, CancellationToken ct, IServiceProvider sp)
     {
@@ -119,7 +52,7 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
                 charged = segments;
                 chargedOwner = ownerId;
 
-                using var logScope = SmsLogScope.Begin(SmsLogSource.System, ownerId, figures.BusinessId);
+                using var logScope = SmsLogScope.Begin(SmsLogSource.Platform, ownerId, figures.BusinessId);
 
                 var result = await sms.SendAsync(new SmsMessage(account.Phone!, message), ct);
                 if (!result.Success)

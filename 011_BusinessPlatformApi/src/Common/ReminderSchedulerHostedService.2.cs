@@ -38,7 +38,7 @@ namespace BusinessPlatform.Api.Common
             // Each count is at least 1 because it comes from a non-empty group. Plural() handles
             // the "1 appointment" versus "n appointments" wording.
             notices.AddRange(counts.Select(result => new BusinessNotice(result.BusinessId,
-                                                               UserNoticeType.Services,
+                                                               UserNoticeType.AppointmentToday,
                                                                $"{result.Count} appointment{Plural(result.Count)} today",
                                                                $"You have {result.Count} service appointment{Plural(result.Count)} scheduled for today.",
                                                                "/services",
@@ -55,11 +55,11 @@ namespace BusinessPlatform.Api.Common
             // by local clock time rather than by UTC.
             int hour = (DateTimeOffset.UtcNow + BusinessDayOffset).Hour;
             var txtmsgs = new List<(DayEndSummary.Figures Figures, string Text)>();
-            foreach (var slot in new[] { DayEndSummary.Slot.Midday, DayEndSummary.Slot.EndOfDay })
+            foreach (var slot in new[] { DayEndSummary.Slot.Midday, DayEndSummary.Slot.Evening })
             {
                 // Both slots share one dedupe key per day. ClaimAsync, which takes the slot, is
                 // what keeps them apart.
-                var due = await DayEndSummary.DueAsync(db, today, hour, DedupeKey(UserNoticeType.DailyReport, today), ct, slot);
+                var due = await DayEndSummary.DueAsync(db, today, hour, DedupeKey(UserNoticeType.DayEndSummary, today), ct, slot);
                 if (due.Count == 0)
                 {
                     continue;
@@ -81,7 +81,7 @@ namespace BusinessPlatform.Api.Common
                     }
                     (string title, string body) = DayEndSummary.Text(business, slot);
                     notices.Add(new BusinessNotice(business.BusinessId,
-                                          UserNoticeType.DailyReport,
+                                          UserNoticeType.DayEndSummary,
                                           title,
                                           body,
                                           "/dashboard",

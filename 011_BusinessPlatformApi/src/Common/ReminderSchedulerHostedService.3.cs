@@ -24,7 +24,7 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
         var candidates = await db.SalesInvoices.IgnoreQueryFilters().AsNoTracking()
             .Where(i => i.EmiMonths != null &&
                         i.EmiFirstDueDate < today &&   // there is at least one past instalment
-                        i.Status != InvoiceStatus.Void &&
+                        i.Status != DocumentStatus.Voided &&
                         (i.GrandTotal - i.PaidAmount - i.RewardRedeemed + i.ReturnSettled) > 0.005m)
             .Select(i => new
             {
@@ -40,8 +40,8 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
         var overdueNotices = candidates
                 .Select(x => (
                     x.BusinessId,
-                    Emi: EmiCalculator.Compute(x.Months, x.First, x.EmiMarkupPercent, x.EmiMarkup,
-                        x.EmiDownPayment, x.GrandTotal, x.EmiMarkup, x.Open, true, null, today)))
+                    Emi: EmiSchedule.Build(x.Months, x.EmiMarkupPercent, x.EmiMarkup,
+                        x.EmiDownPayment, x.GrandTotal, x.Open, x.First, today)))
                 .Where(x => x.Emi.OverdueCount > 0)
                 .GroupBy(x => x.BusinessId)
                 .Select(g => new
@@ -55,9 +55,9 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
         // notice. The count is of invoices, not instalments, and N0 rounds the amount to whole
         // units, so 1234.6 shows as 1,235.
         notices.AddRange(overdueNotices.Select(r => new BusinessNotice(
-                r.BusinessId, UserNoticeType.EmiOverdue,
+                r.BusinessId, UserNoticeType.EmiDue,
                 $"{r.Count} EMI customer{Plural(r.Count)} overdue",
                 $"৳{r.Due:N0} in EMI instalments is overdue. Call them and collect.",
-                LinkRoute: "/sales/emi?filter=overdue")));
+                Link: "/sales/emi?filter=overdue")));
     }
 }

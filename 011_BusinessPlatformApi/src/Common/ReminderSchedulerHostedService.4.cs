@@ -50,7 +50,7 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
             // record-by-hand wording.
             var anyManual = list.Any(e => !e.AutoPost);
             notices.Add(new BusinessNotice(grp.Key,
-                UserNoticeType.UpcomingExpense,
+                UserNoticeType.ExpenseDue,
                 $"{list.Count} monthly expense{Plural(list.Count)} due soon · ৳{total:#,0.##}",
                 names + more + "." + (anyManual ? " Open Expenses to record them." : " They post by themselves on the day."),
                 "/expenses"));

@@ -66,7 +66,7 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
                     .ToList() ?? new List<string>();
                 if (samples.Count > 0)
                     message = $"{message} {string.Join("; ", samples)}{(total > samples.Count ? "; …" : ".")}";
-                notices.Add(new BusinessNotice(shop.Key, UserNoticeType.InventoryExpiring,
+                notices.Add(new BusinessNotice(shop.Key, UserNoticeType.StockExpiry,
                     $"{total} batch{(total == 1 ? "" : "es")} {(fresh != 0 ? "expiring soon" : "expired")}", message, "/reports/expiry", null));
             }
         }

@@ -20,9 +20,9 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
         // raises no notice. Only invoices due strictly before today count.
         var overdue = await db.SalesInvoices.IgnoreQueryFilters().AsNoTracking()
             .Where(i => i.DueDate != null && i.DueDate < today &&
-                        (i.Status == SalesInvoiceStatus.Issued ||
-                         i.Status == SalesInvoiceStatus.PartiallyPaid ||
-                         i.Status == SalesInvoiceStatus.Delivered) &&
+                        (i.Status == DocumentStatus.Confirmed ||
+                         i.Status == DocumentStatus.PartiallyPaid ||
+                         i.Status == DocumentStatus.PartiallyReturned) &&
                         i.GrandTotal - i.PaidAmount - i.RewardRedeemed - i.ReturnSettled > 0.005m)
             .GroupBy(i => i.BusinessId)
             .Select(g => new
@@ -37,7 +37,7 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
         notices.AddRange(overdue
             .Select(r => new BusinessNotice(
                 r.BusinessId,
-                UserNoticeType.Warning,
+                UserNoticeType.InvoiceOverdue,
                 $"{r.Count} overdue invoice{Plural(r.Count)}",
                 $"Customers owe ৳{r.Due:N0} on {r.Count} invoice{Plural(r.Count)} past the due date.",
                 "/sales?filter=overdue",
@@ -54,7 +54,7 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
         // A plan whose run date has passed but has not generated yet still counts, since the test
         // is on or before today.
         var recurringDue = await db.RecurringInvoices.IgnoreQueryFilters().AsNoTracking()
-            .Where(r => r.Status == Domain.Billing.RecurringInvoiceStatus.Active &&
+            .Where(r => r.Status == RecurringStatus.Active &&
                         r.NextRunDate <= today)
             .GroupBy(r => r.BusinessId)
             .Select(g => new { BusinessId = g.Key, Count = g.Count() })
@@ -63,7 +63,7 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
         // Singular wording only when exactly one plan is due.
         notices.AddRange(recurringDue.Select(r => new BusinessNotice(
             r.BusinessId,
-            UserNoticeType.Reminder,
+            UserNoticeType.RecurringDue,
             $"{r.Count} recurring bill{Plural(r.Count)} due",
             $"{r.Count} recurring billing plan{Plural(r.Count)} {(r.Count == 1 ? "is" : "are")} due to raise an invoice.",
             "/recurring",

@@ -1,3 +1,4 @@
+using Aegis.Security.Infrastructure.Persistence;
 using BusinessPlatform.Application.Notifications;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -14,10 +15,10 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
     /// </summary>
     private async Task FanOutNoticesAsync(
         AppDbContext db,
-        Aegis.Security.Core.Services.IAegisService aegis,
+        AegisDbContext aegis,
         IPushSender push,
         List<BusinessNotice> notices,
-        DateTime today,
+        DateOnly today,
         CancellationToken ct)
     {
         var businessIds = notices.Select(n => n.BusinessId).Distinct().ToList();
@@ -46,8 +47,8 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
         // The needed bits from every notice type are combined so access is resolved in a single
         // call rather than once per notice.
         var allPerms = notices.SelectMany(n => PermissionsFor(n.Type)).Distinct().ToList();
-        var access = await ResolveAccessAsync(
-            aegis, recipients.Select(m => m.AegisUserId).Distinct().ToList(), allPerms, ct);
+        var access = await LoadPermissionIndexAsync(
+            aegis, allPerms, recipients.Select(m => m.AegisUserId).Distinct().ToList(), ct);
 
         // Owner of each business.
         var owners = await db.Businesses.AsNoTracking().IgnoreQueryFilters()
@@ -85,7 +86,7 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
                 // go through the normal permission check.
                 var isOwner = userId == ownerId;
                 // Owner ⇒ full access; otherwise need every relevant bit.
-                if (!isOwner && !needed.All(p => access.Has(userId, p)))
+                if (!isOwner && !needed.All(p => access.Allows(userId, p)))
                 {
                     // This counter also includes the branch-pinned skips below, not just
                     // permission failures.

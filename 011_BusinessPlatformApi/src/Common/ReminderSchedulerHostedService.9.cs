@@ -1,11 +1,5 @@
-using BusinessPlatform.Application.Reminders;
-using BusinessPlatform.Domain.Crm.Enums;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Financial.Enums;
-using BusinessPlatform.Domain.Tax.Enums;
-using BusinessPlatform.Email.Abstractions;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Sms.Abstractions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

@@ -1,17 +1,13 @@
 using Aegis.Security.Infrastructure.Persistence;
-using BusinessPlatform.Api.Notifications;
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Messaging;
 using BusinessPlatform.Application.Notifications;
-using BusinessPlatform.Application.Products;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Entities;
-using BusinessPlatform.Domain.Expenses;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Domain.Finance;
 using BusinessPlatform.Domain.Notifications;
 using BusinessPlatform.Infrastructure.Persistence;
-using BusinessPlatform.Infrastructure.Services.DayEndSummary;
+using BusinessPlatform.Infrastructure.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Npgsql;
@@ -83,24 +79,23 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
     /// screen wouldn't. Null for types left informational for now.</summary>
     private static string? PermissionFor(UserNoticeType type) => type switch
     {
-        UserNoticeType.OverdueInvoice => "Sales.List",
-        UserNoticeType.OverdueBill => "Purchase.List",
+        UserNoticeType.InvoiceOverdue => "Sales.List",
+        UserNoticeType.BillOverdue => "Purchase.List",
         UserNoticeType.LowStock => "Inventory.View",
-        UserNoticeType.ExpiringStock => "Inventory.View",
-        UserNoticeType.ExpiredStock => "Inventory.View",
+        UserNoticeType.StockExpiry => "Inventory.View",
         UserNoticeType.RecurringDue => "Recurring.View",
         UserNoticeType.LoanDue => "Accounting.ViewAccounts",
         UserNoticeType.ExpenseDue => "Expense.List",
-        UserNoticeType.EmiOverdue => "Sales.List",
-        UserNoticeType.Appointment => "Service.View",
-        UserNoticeType.Custom => "Notification.View",
+        UserNoticeType.EmiDue => "Sales.List",
+        UserNoticeType.AppointmentToday => "Service.View",
+        UserNoticeType.CustomReminder => "Notification.View",
         _ => null
     };
 
     /// <summary>Every permission under which a notice of this type may be seen in the bell. Most
-    /// need one; <see cref="UserNoticeType.DaySummary"/> may be seen under any of the permissions
+    /// need one; <see cref="UserNoticeType.DayEndSummary"/> may be seen under any of the permissions
     /// behind its figures.</summary>
-    private static string[] PermissionsFor(UserNoticeType type) => type == UserNoticeType.DaySummary
+    private static string[] PermissionsFor(UserNoticeType type) => type == UserNoticeType.DayEndSummary
         ? ["Reports.View", "Cost.View", "Accounting.ViewAccounts"]
         : PermissionFor(type) is { } one ? [one] : [];
 
@@ -117,23 +112,23 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
         // The collectors run in a fixed order and all append to this one list. The custom and
         // day-end collectors also return their own results for the steps after fan-out.
         var notices = new List<BusinessNotice>();
-        await CollectOverdueInvoicesAsync(db, today, notices, ct);
-        await CollectOverdueBillsAsync(db, today, notices, ct);
+        await AddOverdueNoticesAsync(db, today, notices, ct);
+        await AddOverdueSupplierBillNoticesAsync(db, today, ct, notices);
         await CollectLowStockAsync(db, notices, ct);
-        await CollectExpiringStockAsync(db, today, notices, ct);
-        await CollectRecurringDueAsync(db, today, notices, ct);
-        await CollectLoanDueAsync(db, today, notices, ct);
-        await CollectExpenseDueAsync(db, today, notices, ct);
-        await CollectEmiOverdueAsync(db, today, notices, ct);
-        await CollectAppointmentsTodayAsync(db, today, notices, ct);
+        await CollectExpiryNoticesAsync(db, today, notices, ct);
+        await AddRecurringNoticesAsync(db, today, notices, ct);
+        await AddLoanInstallmentNoticesAsync(db, today, ct, notices);
+        await CollectUpcomingExpensesAsync(today, db, ct, notices);
+        await AddEmiOverdueNoticesAsync(today, db, notices, ct);
+        await FireTodaysServicesAsync(today, db, ct, notices);
         var dueReminderIds = await CollectCustomRemindersAsync(db, today, notices, ct);
-        var dayEnd = await CollectDayEndAsync(db, today, notices, ct);
+        var dayEnd = await FireDailyRunsAsync(db, today, ct, notices);
         // Fan-out is skipped when nothing was collected. Day-end SMS is driven by its own list, so
         // it can still go out when there are no bell notices.
-        if (notices.Count > 0) await FanOutAsync(db, aegis, push, today, notices, ct);
+        if (notices.Count > 0) await FanOutNoticesAsync(db, aegis, push, notices, today, ct);
         // The desktop edition sends no SMS. The same check gates DueReminderSmsJob below.
         if (dayEnd.Count > 0 && !scope.ServiceProvider.GetRequiredService<IEditionInfo>().IsDesktop)
-            await SendDayEndSmsAsync(scope.ServiceProvider, db, dayEnd, ct);
+            await DispatchDayEndSmsAsync(dayEnd, db, ct, scope.ServiceProvider);
 
         if (dueReminderIds.Count > 0)
         {
@@ -142,7 +137,7 @@ public sealed partial class ReminderSchedulerHostedService : BackgroundService
             // filter means a reminder that was cancelled or already sent in the meantime is not
             // overwritten.
             await db.CustomReminders.IgnoreQueryFilters()
-                .Where(r => dueReminderIds.Contains(r.Id) && r.Status == ReminderStatus.Scheduled)
+                .Where(r => dueReminderIds.Contains(r.Id) && r.Status == ReminderStatus.Pending)
                 .ExecuteUpdateAsync(s => s
                     .SetProperty(r => r.Status, ReminderStatus.Sent)
                     .SetProperty(r => r.SentAtUtc, DateTimeOffset.UtcNow), ct);

@@ -138,7 +138,7 @@ public sealed class AffiliateController : ControllerBase
         await _permissions.InvalidateAsync(userId, ct);
         // The profile is ensured with emailVerified false. That is why the verification mail at
         // the end goes out unless the profile already existed as verified.
-        var profile = await _profiles.EnsureAsync(userId, input.Email, input.FullName, input.Phone, input.Locale, emailVerified: false, ct);
+        var profile = await _profiles.EnsureAsync(userId, input.Email, input.FullName, input.Phone, input.Locale, marketingOptIn: false, ct);
 
         // The visitor's lead is now registered. Failing to mark it doesn't undo a real sign-up.
         try { await _leads.MarkRegisteredAsync(userId, profile.Phone, profile.Email, ct); }

@@ -20,6 +20,7 @@ using FluentValidation;
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using ITenantContext = BusinessPlatform.Domain.Common.ITenantContext;
 
 namespace BusinessPlatform.Api.Controllers;
 

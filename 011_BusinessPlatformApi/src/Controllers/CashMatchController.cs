@@ -6,6 +6,7 @@ using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Infrastructure.Persistence;
 using Aegis.Security.Core.Abstractions;
 using Microsoft.AspNetCore.Mvc;
+using ITenantContext = BusinessPlatform.Domain.Common.ITenantContext;
 
 namespace BusinessPlatform.Api.Controllers;
 

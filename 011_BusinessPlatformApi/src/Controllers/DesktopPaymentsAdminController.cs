@@ -2,7 +2,6 @@ using BusinessPlatform.Api.Common;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Desktop;
 using BusinessPlatform.Domain.Common;
-using BusinessPlatform.Domain.Constants;
 using BusinessPlatform.Domain.Enums;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -107,7 +107,7 @@ public sealed class DesktopSyncController : ControllerBase
     [AnyMember("licence- and owner-checked in DesktopSyncReceiverService")]
     public async Task<IActionResult> Merge(
         Guid businessId, [FromQuery] Guid mergeId,
-        [FromQuery] DesktopMergeMode mode = DesktopMergeMode.UsePortal,
+        [FromQuery] DesktopMergeMode mode = DesktopMergeMode.CloudWins,
         [FromQuery] bool deviceIsMain = true,
         [FromQuery] bool dryRun = false,
         CancellationToken ct = default)

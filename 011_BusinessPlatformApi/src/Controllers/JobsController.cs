@@ -1,4 +1,5 @@
 using BusinessPlatform.Api.Common;
+using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Jobs;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Jobs;

@@ -141,9 +141,9 @@ public sealed class OnboardingController : ControllerBase
                     UserId: userId,
                     Email: !string.IsNullOrWhiteSpace(input.Email) && !PhoneIdentity.IsDerivedEmail(input.Email)
                         ? input.Email : null,
-                    PhoneNumber: input.Phone,
+                    Phone: input.Phone,
                     UserAgent: Request.Headers.UserAgent.ToString() is { Length: > 0 } ua ? ua : null,
-                    ClientIp: HttpContext.Connection.RemoteIpAddress?.ToString()),
+                    IpAddress: HttpContext.Connection.RemoteIpAddress?.ToString()),
                 Properties: new Dictionary<string, string>
                 {
                     // The plan the server actually granted — not anything the caller
@@ -180,7 +180,7 @@ public sealed class OnboardingController : ControllerBase
         var entitlement = await _entitlements.GetForUserAsync(userId, ct);
         // HasBusiness is always true here, because reaching this point means the caller was not
         // staff elsewhere and EnsureOwnerRoleAsync and EnsureTrialAsync have both run.
-        return Ok(new OnboardingStateDto(profile.EmailVerified, HasBusiness: true, entitlement, profile.PhoneVerified, profile.Verified, profile.Phone, profile.Email));
+        return Ok(new OnboardingStateDto(profile.EmailVerified, IsOwner: true, entitlement, profile.PhoneVerified, profile.Verified, profile.Phone, profile.Email));
     }
 
     // Whether an e-mail address / phone number is already taken — driven off the
@@ -250,9 +250,8 @@ public sealed class OnboardingController : ControllerBase
                 UserId: result.Value.UserId,
                 Email: result.Value.Email,
                 UserAgent: Request.Headers.UserAgent.ToString(),
-                ClientIp: HttpContext.Connection.RemoteIpAddress?.ToString()),
-            Properties: null,
-            Outcome: true), ct);
+                IpAddress: HttpContext.Connection.RemoteIpAddress?.ToString()),
+            Properties: null), ct);
 
         return Ok(new { verified = true, email = result.Value.Email, eventId });
     }
@@ -310,9 +309,8 @@ public sealed class OnboardingController : ControllerBase
                 UserId: _user.UserId,
                 Email: profile.Email,
                 UserAgent: Request.Headers.UserAgent.ToString(),
-                ClientIp: HttpContext.Connection.RemoteIpAddress?.ToString()),
-            Properties: null,
-            Outcome: true), ct);
+                IpAddress: HttpContext.Connection.RemoteIpAddress?.ToString()),
+            Properties: null), ct);
 
         return Ok(new { verified = true, email = profile.Email, eventId });
     }

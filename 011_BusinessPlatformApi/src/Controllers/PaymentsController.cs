@@ -117,7 +117,7 @@ public sealed class PaymentsController : TenantControllerBase
     {
         // Status is not passed here, so the payment list cannot be filtered by status. The named
         // arguments fill sort and the date range while status stays at its default.
-        var result = await _payments.ListAsync(new PageRequest(page, pageSize, search, SortBy: sort, From: from, To: to), direction, ct);
+        var result = await _payments.ListAsync(new PageRequest(page, pageSize, search, Sort: sort, From: from, To: to), direction, ct);
         return Ok(result);
     }
 
@@ -150,13 +150,13 @@ public sealed class PaymentsController : TenantControllerBase
     // رجوع الشيك — يسترجع المبلغ (وكلفة الارتجاع إن أُرفقت) ويضع
     // الشيك راجعًا
     [HttpPost("{id:guid}/cheque/bounce")]
-    [RefuseWhenApprovalNeeded(ApprovalKind.PaymentCorrection)]
+    [RefuseWhenApprovalNeeded(ApprovalKind.ChequeBounce)]
     public async Task<IActionResult> BounceCheque(Guid id, [FromBody] BounceCheque? input, CancellationToken ct = default)
         => (await _payments.BounceChequeAsync(id, input ?? new BounceCheque(), ct)).ToOk();
 
     // التراجع عن كلفة رجوع الشيك
     [HttpPost("{id:guid}/cheque/bounce-charge/undo")]
-    [RefuseWhenApprovalNeeded(ApprovalKind.PaymentCorrection)]
+    [RefuseWhenApprovalNeeded(ApprovalKind.ChequeBounce)]
     public async Task<IActionResult> UndoBounceCharge(Guid id, CancellationToken ct = default)
         => (await _payments.UndoBounceChargeAsync(id, ct)).ToOk();
 

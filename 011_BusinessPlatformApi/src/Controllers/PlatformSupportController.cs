@@ -47,9 +47,9 @@ public sealed partial class PlatformSupportController : ControllerBase
         [FromBody] StartImpersonationInput input,
         CancellationToken ct)
     {
-        if (input.Scope == ImpersonationScope.ReadWrite && !await CanWriteAsync(ct))
+        if (input.Scope == ImpersonationScope.Full && !await CanWriteAsync(ct))
         {
-            return this.Problem(Error.Forbidden(
+            return ApiResults.Problem(Error.Forbidden(
                 "You can open a read-only support session, but not one that changes the customer's data."));
         }
 
@@ -328,7 +328,7 @@ public sealed partial class PlatformSupportController : ControllerBase
 
         if (business is null || business.IsDeleted)
         {
-            return this.Problem(Error.NotFound("That business no longer exists."));
+            return ApiResults.Problem(Error.NotFound("That business no longer exists."));
         }
 
         var members = await _db.BusinessMembers.AsNoTracking().IgnoreQueryFilters()

@@ -1,5 +1,3 @@
-using BusinessPlatform.Application.DesktopReleases.Queries;
-
 namespace BusinessPlatform.Api.Controllers;
 
 /// <summary>

@@ -37,7 +37,7 @@ public sealed class PublicSignupLeadsController : ControllerBase
     {
         var geo = ClientGeo.Of(HttpContext);
         await _leads.CaptureAsync(input, new LeadOrigin(
-            Ip: HttpContext.Connection.RemoteIpAddress?.ToString(),
+            IpAddress: HttpContext.Connection.RemoteIpAddress?.ToString(),
             Country: geo?.Country,
             City: geo?.City,
             UserAgent: Request.Headers.UserAgent.ToString()), ct);

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using BusinessPlatform.Api.Security;
-using BusinessPlatform.Infrastructure.Data;
-using BusinessPlatform.Infrastructure.Support;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

@@ -80,7 +80,7 @@ public sealed class SmsAdminController(
     public async Task<IActionResult> Account(Guid ownerUserId, CancellationToken ct)
     {
         var balance = await credits.GetBalanceAsync(ownerUserId, ct);
-        var entries = await credits.ListEntriesAsync(ownerUserId, limit: 50, ct);
+        var entries = await credits.ListEntriesAsync(ownerUserId, take: 50, ct);
         return Ok(new { balance, entries });
     }
 

@@ -193,7 +193,7 @@ public sealed class SmsController : ControllerBase
             using var _ = SmsLogScope.Begin(SmsLogSource.Relay, ownerId);
             var sent = await _relay.SendForOwnerAsync(ownerId,
                 messages.Select(m => new OutboundMessage(m.To.Trim(), null, m.Body)).ToList(),
-                ct, preferManaged: licence?.Kind == "key");
+                ct, purchasedOnly: licence?.Kind == "key");
             var results = sent.ToList();
 
             // All refused → full refund; otherwise release the unused reservation.

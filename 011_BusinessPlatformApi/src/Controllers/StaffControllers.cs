@@ -1,9 +1,7 @@
 using BusinessPlatform.Api.Common;
 using BusinessPlatform.Api.Security;
-using BusinessPlatform.Application.HumanResources;
 using BusinessPlatform.Application.Media;
 using BusinessPlatform.Application.Notifications;
-using BusinessPlatform.Application.Recycle;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Common;
 using Microsoft.AspNetCore.Authorization;
@@ -77,7 +75,7 @@ public sealed class MarketingController(ICurrentUser user, BusinessPlatform.Appl
                 user.UserId, null, null,
                 Clip(input.Fbp, 200), Clip(input.Fbc, 400), UserAgent(), ClientIp(), input.SourceUrl,
                 Clip(input.GaClientId, 100), null, null, null),
-            input.Value, input.CurrencyCode, input.Properties, PreValidated: true), ct);
+            input.Value, input.CurrencyCode, input.Properties, MirroredInBrowser: true), ct);
 
         // Captured where the order is born: the plan the caller is about to check out.
         if (input.EventName == "InitiateCheckout" && user.UserId != Guid.Empty)

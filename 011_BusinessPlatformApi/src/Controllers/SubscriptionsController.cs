@@ -123,7 +123,7 @@ public sealed class SubscriptionsController : ControllerBase
     [Security.AnyMember("the account's own plan, entitlement and payment history")]
     public async Task<IActionResult> PaymentMethods(
         [FromServices] IManualPayMethodStore methods, CancellationToken ct)
-        => Ok(await methods.ListAsync(activeOnly: true, ct));
+        => Ok(await methods.ListAsync(enabledOnly: true, ct));
 
     /// <summary>Read-only platform transfer details for the subscription portal screen.</summary>
     [HttpGet("payment-info")]

@@ -4,6 +4,7 @@ using BusinessPlatform.Api.Security;
 using BusinessPlatform.Application.Desktop;
 using BusinessPlatform.Application.Sync;
 using BusinessPlatform.Domain.Common;
+using ITenantContext = BusinessPlatform.Domain.Common.ITenantContext;
 using BusinessPlatform.Infrastructure.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Net.Http.Headers;

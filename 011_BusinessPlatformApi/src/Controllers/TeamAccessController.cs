@@ -10,6 +10,7 @@ using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Application.Security;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Common;
+using ITenantContext = BusinessPlatform.Domain.Common.ITenantContext;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Tenancy;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -279,7 +280,7 @@ public sealed class TeamAccessController(
             ? new List<AegisPermission>()
             : await _aegis.Permissions.AsNoTracking().Where(p => p.ModuleId == module.Id).ToListAsync(ct);
 
-        var staticGroups = PlatformPermissions.All.ToDictionary(x => x.Name, x => x.Group, StringComparer.Ordinal);
+        var staticGroups = PlatformPermissions.All.ToDictionary(x => x.Permission, x => x.Group, StringComparer.Ordinal);
         return (catalogue,
             name => staticGroups.TryGetValue(name, out var group)
                 ? group
@@ -310,7 +311,7 @@ public sealed class TeamAccessController(
         "MANAGER" => BusinessRole.Manager,
         "ACCOUNTANT" => BusinessRole.Accountant,
         "CASHIER" or "SUPERVISOR" => BusinessRole.Cashier,
-        "STOREKEEPER" => BusinessRole.Storekeeper,
+        "STOREKEEPER" => BusinessRole.StoreKeeper,
         "VIEWER" => BusinessRole.Viewer,
         _ => BusinessRole.Manager,
     };

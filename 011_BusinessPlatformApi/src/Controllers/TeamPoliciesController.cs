@@ -4,10 +4,10 @@ using Aegis.Security.Core.Entities;
 using Aegis.Security.Core.Entities.Joins;
 using Aegis.Security.Infrastructure.Persistence;
 using BusinessPlatform.Api.Common;
-using BusinessPlatform.Api.Filters;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Common;
+using ITenantContext = BusinessPlatform.Domain.Common.ITenantContext;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 

@@ -16,7 +16,7 @@ using Aegis.Security.Core.Models;
 using Aegis.Security.Infrastructure.Persistence;
 using AegisRole = Aegis.Security.Core.Entities.AegisRole;
 using AegisUser = Aegis.Security.Core.Entities.AegisUser;
-using SellerRoles = BusinessPlatform.Api.Security.SellerRoles;
+using SellerRoles = BusinessPlatform.Application.Security.PlatformRoles;
 using MediatR;
 using Aegis.Security.Application.Dtos;
 
@@ -202,7 +202,7 @@ public sealed class DemoService
             OwnerUserId = user.Id,
             PlanId = plan.Id,
             BillingCycle = BillingCycle.Monthly,
-            Status = SubscriptionStatus.Trial,
+            Status = SubscriptionStatus.Trialing,
             TrialStartUtc = now,
             TrialEndUtc = expires,
         });

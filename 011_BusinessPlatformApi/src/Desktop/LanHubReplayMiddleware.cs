@@ -70,7 +70,7 @@ public sealed class LanHubReplayMiddleware
 
         // Refusals that need no body are answered before anything is read.
         var forbidden = await auth.PrecheckAsync(
-            context.Request, LanDeviceRule.Bookkeeping, context.RequestAborted);
+            context.Request, LanDeviceRule.Paired, context.RequestAborted);
         if (forbidden is not null)
         {
             context.Response.StatusCode = forbidden.Status;
@@ -106,7 +106,7 @@ public sealed class LanHubReplayMiddleware
         var body = ms.ToArray();
 
         var (peer, refusal) = await auth.AuthenticateAsync(
-            context.Request, body, LanDeviceRule.Bookkeeping, context.RequestAborted);
+            context.Request, body, LanDeviceRule.Paired, context.RequestAborted);
         if (peer is null)
         {
             // A refusal that names a peer to sign as is signed for that peer. Any other refusal
@@ -302,7 +302,7 @@ public sealed class LanHubOwnerTokens
                 .IgnoreQueryFilters()
                 .AsNoTracking()
                 .Where(b => b.Id == businessId && !b.IsDeleted)
-                .Select(b => b.OwnerUserId)
+                .Select(b => (Guid?)b.OwnerUserId)
                 .FirstOrDefaultAsync(ct);
             if (ownerId is null)
             {

@@ -24,25 +24,20 @@ public sealed class AegisAccountPhoneWriter(AegisDbContext aegis, AppDbContext d
         string[] normalizedForms = [.. forms.Select(f => f.ToUpperInvariant())];
 
         // Is the number already confirmed by some OTHER user, in either database?
-        var identitySql = db.AppUsers.Where(u =>
-            u.Id != userId && u.PhoneConfirmed
-            && (u.PhoneNumber == canonicalPhone
-                || (u.PhoneNumber != null && normalizedForms.Contains(u.PhoneNumber.ToUpper()))));
         // Any profile with a non-null VerifiedPhone counts, since that field is only set while the
         // number is confirmed.
         var businessSql = db.Set<AccountProfile>().Where(p =>
-            p.UserId != userId && p.VerifiedPhone != null
-            && (p.VerifiedPhone == canonicalPhone
-                || normalizedForms.Contains(p.VerifiedPhone.ToUpper())));
+            p.UserId != userId && p.Phone != null && p.PhoneVerifiedAtUtc != null
+            && (p.Phone == canonicalPhone
+                || normalizedForms.Contains(p.Phone.ToUpper())));
         var aegisSql = aegis.Set<Aegis.Security.Core.Entities.AegisUser>().Where(u =>
             u.Id != userId
-            && u.PhoneNumber != null && u.PhoneConfirmed
+            && u.PhoneNumber != null && u.PhoneNumberConfirmed
             && (u.PhoneNumber == canonicalPhone
                 || normalizedForms.Contains(u.PhoneNumber.ToUpper())));
         // Checks run one after another and stop at the first hit, so later queries are skipped
         // once a clash is found.
-        if (await identitySql.AnyAsync(ct)
-            || await businessSql.AnyAsync(ct)
+        if (await businessSql.AnyAsync(ct)
             || await aegisSql.AnyAsync(ct))
         {
             return false;
@@ -63,10 +58,10 @@ public sealed class AegisAccountPhoneWriter(AegisDbContext aegis, AppDbContext d
         var ownMatches = ownStored is not null
             && (ownStored == canonicalPhone
                 || forms.Contains(ownStored, StringComparer.Ordinal));
-        var keepConfirmed = user.PhoneConfirmed && ownMatches;
+        var keepConfirmed = user.PhoneNumberConfirmed && ownMatches;
 
         user.PhoneNumber = canonicalPhone;
-        user.PhoneConfirmed = keepConfirmed;
+        user.PhoneNumberConfirmed = keepConfirmed;
 
         // The profile row is optional (the phone may be set on a fresh account).
         var profile = await db.Set<AccountProfile>().FirstOrDefaultAsync(p => p.UserId == userId, ct);
@@ -74,7 +69,8 @@ public sealed class AegisAccountPhoneWriter(AegisDbContext aegis, AppDbContext d
         {
             // Mirrors the Aegis flag: the profile carries the number only while it is confirmed,
             // otherwise it is cleared.
-            profile.VerifiedPhone = user.PhoneConfirmed ? canonicalPhone : null;
+            profile.Phone = canonicalPhone;
+            profile.PhoneVerifiedAtUtc = user.PhoneNumberConfirmed ? profile.PhoneVerifiedAtUtc ?? DateTimeOffset.UtcNow : null;
         }
 
         // Two separate contexts are saved in turn; if the second save fails, the Aegis change

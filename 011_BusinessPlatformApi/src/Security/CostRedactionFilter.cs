@@ -1,4 +1,3 @@
-using BusinessPlatform.Api.Filters;
 using BusinessPlatform.Application.Catalog;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Inventory;

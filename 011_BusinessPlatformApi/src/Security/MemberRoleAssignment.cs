@@ -119,4 +119,40 @@ internal static class MemberRoleAssignment
         db.Businesses
             .IgnoreQueryFilters()
             .AnyAsync(b => b.OwnerUserId == userId && !b.IsDeleted, ct);
+
+    /// <summary>
+    /// True when the user is an active member of a non-deleted business other than
+    /// <paramref name="businessId"/> that has a different owner. Unfiltered, like
+    /// <see cref="OwnsABusinessAsync"/>: the other business is outside the current tenant.
+    /// </summary>
+    internal static async Task<bool> WorksForAnotherOwnerAsync(
+        AppDbContext db, Guid userId, Guid businessId, CancellationToken ct)
+    {
+        var ownerUserId = await db.Businesses
+            .IgnoreQueryFilters()
+            .Where(b => b.Id == businessId)
+            .Select(b => (Guid?)b.OwnerUserId)
+            .FirstOrDefaultAsync(ct);
+
+        return await (
+            from m in db.BusinessMembers.IgnoreQueryFilters()
+            join b in db.Businesses.IgnoreQueryFilters() on m.BusinessId equals b.Id
+            where m.AegisUserId == userId && m.IsActive && m.BusinessId != businessId
+                && !b.IsDeleted && b.OwnerUserId != ownerUserId
+            select m.Id)
+            .AnyAsync(ct);
+    }
+
+    /// <summary>
+    /// True when the user owns no live business and is an active member of a live business
+    /// someone else owns — personnel of another business. Unfiltered like
+    /// <see cref="OwnsABusinessAsync"/>.
+    /// </summary>
+    internal static async Task<bool> IsStaffOfAnotherAsync(AppDbContext db, Guid userId, CancellationToken ct) =>
+        !await OwnsABusinessAsync(db, userId, ct)
+        && await db.BusinessMembers
+            .IgnoreQueryFilters()
+            .Where(m => m.AegisUserId == userId && m.IsActive)
+            .Join(db.Businesses.IgnoreQueryFilters(), m => m.BusinessId, b => b.Id, (m, b) => b)
+            .AnyAsync(b => !b.IsDeleted && b.OwnerUserId != userId, ct);
 }

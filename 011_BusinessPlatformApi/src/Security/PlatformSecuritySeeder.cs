@@ -105,7 +105,7 @@ public sealed class PlatformSecuritySeeder : IHostedService
 
         var superAdmin = await db.Roles.FirstOrDefaultAsync(r => r.NormalizedName == "SuperAdmin".ToUpperInvariant(), ct);
         if (superAdmin is not null)
-            await GrantAsync(db, superAdmin.Id, PlatformPermissions.All.Select(p => p.Name), perms, now, ct);
+            await GrantAsync(db, superAdmin.Id, PlatformPermissions.All.Select(p => p.Permission), perms, now, ct);
 
         // Seed roles: created when missing, then topped up. Re-grant only adds, so an admin's
         // extra grants survive.

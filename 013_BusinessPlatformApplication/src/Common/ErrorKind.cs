@@ -30,4 +30,7 @@ public enum ErrorKind
     /// OK before it is re-issued with confirmation. HTTP 409.
     /// </summary>
     NeedsConfirmation,
+
+    /// <summary>A unique value is already taken. HTTP 409.</summary>
+    Duplicate,
 }

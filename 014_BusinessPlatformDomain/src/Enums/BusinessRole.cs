@@ -11,5 +11,7 @@ public enum BusinessRole
     Accountant,
     Salesman,
     StoreKeeper,
-    Viewer
+    Viewer,
+    Partner,
+    Cashier
 }

@@ -13,5 +13,6 @@ public enum SmsLogSource
     /// logs tab.
     /// </summary>
     Otp = 4,
-    Test = 5
+    Test = 5,
+    Relay = 6           // a device relaying its owner's alerts through the account (api/sms/relay)
 }

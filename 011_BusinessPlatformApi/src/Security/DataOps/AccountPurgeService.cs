@@ -196,7 +196,7 @@ public sealed class AccountPurgeService
         // non-reversed rows are a blocker.
         var earned = await _db.AffiliateCommissions.AsNoTracking()
             .CountAsync(c => c.CustomerUserId == targetUserId
-                          && c.Status != AffiliateCommissionStatus.Reversed
+                          && c.Status != Domain.Enums.CommissionStatus.Reversed
                           && c.MaturesAtUtc <= now, ct);
         // Commissions that have not matured yet, or that were reversed, do not block. They are
         // deleted with the account later.
@@ -216,7 +216,7 @@ public sealed class AccountPurgeService
             // requests as well as paid ones.
             var blockingPayouts = await _db.AffiliatePayouts.AsNoTracking()
                 .CountAsync(p => p.AffiliateId == id
-                              && p.Status != AffiliatePayoutStatus.Rejected, ct);
+                              && p.Status != Domain.Enums.PayoutStatus.Rejected, ct);
             if (blockingPayouts > 0)
                 return $"This account is an affiliate partner with {blockingPayouts} payout(s) that are requested or paid. " +
                        "Settle or reject them first — erasing the account would delete the ledger those payments came from.";

@@ -1,11 +1,8 @@
 using System.Security.Claims;
 using BusinessPlatform.Application.Abstractions;
-using BusinessPlatform.Application.Identity;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Entities;
 using BusinessPlatform.Domain.Enums;
-using BusinessPlatform.Infrastructure.Data;
-using BusinessPlatform.Infrastructure.Identity;
 using MediatR;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
