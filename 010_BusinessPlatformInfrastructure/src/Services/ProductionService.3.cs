@@ -43,13 +43,13 @@ public sealed partial class ProductionService : IProductionService
         foreach (var o in outputs)
         {
             var landed = await _db.StockMovements.AsNoTracking()
-                .Where(m => m.SourceDocumentId == x.Id && m.SourceLineId == o.LineId && m.MovementType == (short)StockMovementType.ProductionOutput)
+                .Where(m => m.SourceDocumentId == x.Id && m.SourceLineId == o.LineId && m.MovementType == StockMovementType.ProductionMade)
                 .Select(m => new { m.ReceivedOn, m.QtyBaseDelta })
                 .FirstOrDefaultAsync(ct);   // the batch's own arrival, so the reversal takes its received-on date and quantity
             // Takes off the quantity that actually arrived, falling back to the line quantity only
             // when no arrival movement is found.
-            var off = await _inventory.ApplyAsync(o.ProductId, o.VariantId, x.WarehouseId, o.BatchNo, StockMovementType.ProductionConsume, -(landed?.QtyBaseDelta ?? o.Qty), 0m,
-                null, x.Id, o.LineId, reverseOn, ct, receivedOn: landed?.ReceivedOn, outValue: o.Value);
+            var off = await _inventory.ApplyAsync(o.ProductId, o.VariantId, x.WarehouseId, o.BatchNo, StockMovementType.ProductionMadeUndone, -(landed?.QtyBaseDelta ?? o.Qty), 0m,
+                null, x.Id, o.LineId, reverseOn, ct, receivedOn: landed?.ReceivedOn, undoReceiptValue: o.Value);
             // A conflict here means the stock isn't there to remove, so it gets the same message
             // as the check above.
             if (off.IsFailure) return off.Error.Kind == ErrorKind.Conflict ? Error.Conflict("Some of this batch has already been sold or moved, so it can't be cancelled. Record wastage or an adjustment instead.") : off.Error;
@@ -60,7 +60,7 @@ public sealed partial class ProductionService : IProductionService
             // Uses the value the batch recorded per base unit, for example 120 / 40 = 3. A zero
             // quantity falls back to the line's unit cost and avoids dividing by zero.
             var unitValue = l.QtyBase > 0 ? l.Value / l.QtyBase : l.UnitCost;
-            var back = await _inventory.ApplyAsync(l.ProductId, l.VariantId, x.WarehouseId, l.BatchNo, StockMovementType.ProductionReceipt, l.QtyBase, unitValue, null, x.Id, l.Id, reverseOn, ct, expiryDate: l.ExpiryDate, receivedOn: l.ReceivedOn);
+            var back = await _inventory.ApplyAsync(l.ProductId, l.VariantId, x.WarehouseId, l.BatchNo!, StockMovementType.ProductionUsedUndone, l.QtyBase, unitValue, null, x.Id, l.Id, reverseOn, ct, expiry: l.ExpiryDate, receivedOn: l.ReceivedOn);
             if (back.IsFailure) return back.Error;
         }
         // The other cost paid for the batch goes back to the account it was paid from, and its journal entries are reversed.

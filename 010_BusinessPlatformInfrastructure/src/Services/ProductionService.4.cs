@@ -10,17 +10,14 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
-public sealed partial class ProductionService(AppDbContext db, IBranchAccessor branch) : IProductionService
+public sealed partial class ProductionService : IProductionService
 {
-    private readonly AppDbContext _db = db;
-    private readonly IBranchAccessor _branch = branch;
-
     /// <summary>
     /// Lists one page of production batches for the current business, narrowed to the caller's
     /// branch when access carries one, with input and output line counts, unit symbol and variant
     /// name per row.
     /// </summary>
-    public async Task<PagedResult<ProductionListItem>> ListAsync(ProductionPageQuery page, CancellationToken ct)
+    public async Task<PagedResult<ProductionListItem>> ListAsync(PageRequest page, CancellationToken ct)
     {
         var access = await _branch.GetAsync(ct);
         var branchId = access.FilterBranchId;
@@ -89,13 +86,16 @@ public sealed partial class ProductionService(AppDbContext db, IBranchAccessor b
         return new PagedResult<ProductionListItem>(
             rows.Select(r => new ProductionListItem(
                 r.b.Id, r.b.Number, r.b.Date,
-                r.Product, r.Warehouse,
-                counts.TryGetValue(r.b.Id, out var n) ? n : 0,
-                outCounts.TryGetValue(r.b.Id, out var on) ? on : 0,
-                r.b.QtyBase, units[r.BaseUnitId],
-                r.b.CostPerBase, r.b.OutputValue,
+                r.b.WarehouseId, r.Warehouse,
+                r.b.ProductId, r.Product,
                 r.b.VariantId is Guid v ? variantNames.GetValueOrDefault(v) : null,
-                r.b.Status)).ToList(),
+                units[r.BaseUnitId],
+                r.b.QtyBase,
+                r.b.IngredientCost, r.b.OtherCost, r.b.OutputValue, r.b.UnitCost,
+                r.b.Status,
+                counts.TryGetValue(r.b.Id, out var n) ? n : 0,
+                r.b.CreatedAtUtc,
+                outCounts.TryGetValue(r.b.Id, out var on) ? on : 0)).ToList(),
             total, page.NormalizedPage, page.NormalizedSize);
     }
 }

@@ -2,6 +2,7 @@ using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Inventory;
 using BusinessPlatform.Domain.Catalog;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
@@ -15,7 +16,7 @@ public sealed partial class ProductionService : IProductionService
     /// A null variantId matches only batches that have no variant, because EF Core translates the
     /// comparison with null to IS NULL.
     /// </summary>
-    public async Task<ProductionRecipeDto?> GetLastRecipeAsync(Guid productId, Guid? variantId, CancellationToken ct)
+    public async Task<ProductionRecipeDto?> RecipeAsync(Guid productId, Guid? variantId, CancellationToken ct)
     {
         var access = await _branch.GetAsync(ct);
         // A null scope applies no branch filter, so every branch's batches are considered.
@@ -23,7 +24,7 @@ public sealed partial class ProductionService : IProductionService
 
         // Son (Taslak hariç) parti; branşa göre filtreli.
         var last = await _db.ProductionBatches.AsNoTracking()
-            .Where(b => b.ProductId == productId && b.VariantId == variantId && b.Status != ProductionBatchStatus.Draft
+            .Where(b => b.ProductId == productId && b.VariantId == variantId && b.Status != DocumentStatus.Draft
                         && (scope == null || b.BranchId == scope))
             .OrderByDescending(b => b.Date).ThenByDescending(b => b.CreatedAtUtc)
             .Select(b => new { b.Id, b.Number, b.QtyBase })

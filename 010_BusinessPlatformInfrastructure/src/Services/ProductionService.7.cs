@@ -13,17 +13,6 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ProductionService : IProductionService
 {
-    public async Task<Result<ProductionRecipeDto>> GetRecipeAsync(Guid productId, Guid? variantId, CancellationToken ct)
-    {
-        var resolved = await BomResolverService.ResolveActiveAsync(_db, productId, variantId, ct);
-        // With no active bill of materials, the recipe is reported as absent with no lines rather
-        // than as an error.
-        var lines = resolved is null
-            ? new List<BomRecipeLineDto>()
-            : BomLayoutMapper.ToLines(await BomLayoutMapper.LoadLayoutAsync(_db, resolved.BillOfMaterialsId, ct));
-        return Result.Success(new ProductionRecipeDto(resolved is not null, resolved is null ? null : BomResolverService.Describe(resolved.Scope), lines));
-    }
-
     // "Insufficient stock for 'X': on hand a, needed b, short s." — any other
     // cause is handed back verbatim.
     private async Task<Error> InsufficientStockErrorAsync(Guid productId, Guid? variantId, Guid warehouseId, decimal needed, string name, Error cause, CancellationToken ct)
@@ -80,14 +69,14 @@ public sealed partial class ProductionService : IProductionService
                 ? new Dictionary<Guid, decimal?>()
                 : await _db.ProductVariants.AsNoTracking()
                     .Where(v => variantIds.Contains(v.Id))
-                    .ToDictionaryAsync(v => v.Id, v => v.SalePriceOverride, ct);
+                    .ToDictionaryAsync(v => v.Id, v => v.PriceOverride, ct);
 
             decimal PriceOf(Guid productId, Guid? variantId) =>
                 variantId is Guid id && overrides.TryGetValue(id, out var price) && price is decimal overridePrice
                     ? overridePrice
                     : products[productId].SalePrice;
 
-            var valued = others.Select(o => (Input: o, Value: o.Qty * PriceOf(o.ProductId, o.VariantId))).ToList();
+            var valued = others.Select(o => (Input: o, Value: o.QtyBase * PriceOf(o.ProductId, o.VariantId))).ToList();
             var mainValue = mainQty * PriceOf(mainProductId, mainVariantId);
             var unpriced = valued.Where(x => x.Value <= 0m).Select(x => products[x.Input.ProductId].Name).ToList();
             // The main product is listed first in the error.

@@ -59,10 +59,11 @@ public sealed partial class ProductionService : IProductionService
         // Sorted by creation time, then id as a tiebreak, so equal timestamps still list in a
         // stable order.
         var outputs = b.Outputs.OrderBy(o => o.CreatedAtUtc).ThenBy(o => o.Id).Select(o => new ProductionOutputDto(
-            o.Id, prods.TryGetValue(o.ProductId, out var op) ? op.Name : "",
+            o.Id, o.ProductId, prods.TryGetValue(o.ProductId, out var op) ? op.Name : "",
             o.VariantId,
             o.VariantId is { } ovid ? vnames.GetValueOrDefault(ovid) : null,
-            o.QtyBase, o.BatchNo)).ToList();
+            op is { BaseUnitId: var ou } && units.TryGetValue(ou, out var osu) ? osu : "",
+            o.QtyBase, o.SharePercent, o.BatchNo, o.ExpiryDate, o.UnitCost, o.Value, null)).ToList();
         return new ProductionDto(
             b.Id, b.Number, b.Date, b.WarehouseId, whName, b.ProductId,
             prods.TryGetValue(b.ProductId, out var p) ? p.Name : "",
@@ -73,13 +74,12 @@ public sealed partial class ProductionService : IProductionService
             costs, b.OtherCostAccountId, acctName,
             b.Status, b.Note, b.CancelNote, b.CreatedAtUtc, b.CancelledAtUtc,
             b.Lines.OrderBy(l => l.CreatedAtUtc).ThenBy(l => l.Id).Select(l => new ProductionLineDto(
-                l.Id, prods.TryGetValue(l.ProductId, out var lp) ? lp.Name : "",
-                lp is { BaseUnitId: var u } && units.TryGetValue(u, out var su) ? su : "",
+                l.Id, l.ProductId, prods.TryGetValue(l.ProductId, out var lp) ? lp.Name : "",
                 l.VariantId, l.VariantId is { } vid2 ? vnames.GetValueOrDefault(vid2) : null,
-                l.QtyBase, l.UnitCost, l.LineCost)).ToList(),
+                lp is { BaseUnitId: var u } && units.TryGetValue(u, out var su) ? su : "",
+                l.BatchNo, l.ExpiryDate,
+                l.QtyBase, l.UnitCost, l.Value)).ToList(),
             CanCancel: await CanCancelAsync(b, ct),
-            Outputs: outputs,
-            AvailableToConvertQty: RemainingConvertQty(b.QtyBase),
-            Cancelable: b.Lines.Count == 0);
+            ByProducts: outputs);
     }
 }

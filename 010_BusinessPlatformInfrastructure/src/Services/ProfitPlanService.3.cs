@@ -10,7 +10,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class ProfitPlanService : IProfitPlanService
 {
     /// <summary>Закрытые дни (ClosedDays) из месяцев плана, начиная с месяца <paramref name="from"/> и до <paramref name="before"/>.</summary>
-    private async Task<HashSet<DateOnly>> ClosedDaysSetAsync(DateOnly from, DateOnly before, Guid? branch, CancellationToken ct)
+    private async Task<HashSet<DateOnly>> ClosedDatesAsync(DateOnly from, DateOnly before, Guid? branch, CancellationToken ct)
     {
         // Rounds from down to the first of its month so a range starting mid-month still includes
         // that month's target, e.g. 2024-03-15 becomes 2024-03-01.

@@ -14,7 +14,7 @@ public sealed partial class ProfitPlanService : IProfitPlanService
 {
     // Maliyet boşluğu: COGS'u sıfır kaydedilmiş satış satırlarında maliyeti bulunamayan
     // ürünler Top 8 + toplam maliyetsiz satış + toplam ürün sayısı.
-    private async Task<CostGap> CreateCostGapAsync(
+    private async Task<CostGap> CostGapAsync(
         DateOnly start, DateOnly toExclusive, Guid? branch,
         CancellationToken ct)
     {
@@ -26,7 +26,7 @@ public sealed partial class ProfitPlanService : IProfitPlanService
                 from l in _db.SalesInvoiceLines.AsNoTracking()
                 join i in _db.SalesInvoices.AsNoTracking() on l.SalesInvoiceId equals i.Id
                 where i.Date >= start && i.Date < toExclusive
-                      && i.Status != BusinessPlatform.Domain.Sales.Enums.SalesInvoiceStatus.Void
+                      && i.Status != BusinessPlatform.Domain.Enums.DocumentStatus.Cancelled
                       && (branch == null || i.BranchId == branch)
                       && l.ConsignmentLotId == null
                       && l.CogsAmount == 0 && l.QtyBase > 0

@@ -354,7 +354,7 @@ public sealed partial class ProfitPlanService : IProfitPlanService
         // Closed days weigh zero, so Allocate gives them no target. Open days weigh 1 without a
         // profile, or their weekday's profile weight.
         decimal Weight(DateOnly d) =>
-            !IsOpen(d) ? 0m : profile is null ? 1m : profile.GetValueOrDefault(d.DayOfWeek);
+            !IsOpen(d) ? 0m : profile is null ? 1m : profile.Weight[(int)d.DayOfWeek];
 
         decimal Usual(DateOnly d) => Weight(d) * flatUsual;
 
@@ -362,8 +362,9 @@ public sealed partial class ProfitPlanService : IProfitPlanService
             index + 1,
             week[0].Date,
             week[^1].Date,
+            week.Count(d => d.Open),
             week.Sum(d => d.Target),
-            week.Any(d => d.Actual is not null) ? week.Sum(d => d.Actual ?? 0m) : null,
-            week[0].Date <= today && today <= week[^1].Date);
+            week.Sum(d => d.Actual ?? 0m),
+            week[^1].Date < today);
     }
 }

@@ -5,8 +5,8 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ProfitPlanService : IProfitPlanService
 {
-    private async Task<List<PlanMonthHistoryDto>> MonthHistoryAsync(
-        DateOnly first, Guid? branch, List<DayLedger> ledger, DateOnly thisMonth, CancellationToken ct)
+    private async Task<List<PlanMonthHistoryDto>> HistoryAsync(
+        DateOnly first, DateOnly thisMonth, List<DayLedger> ledger, Guid? branch, CancellationToken ct)
     {
         var from = first.AddMonths(-6);
         // A null branch matches only targets stored without a branch.
@@ -22,28 +22,28 @@ public sealed partial class ProfitPlanService : IProfitPlanService
         while (cursor < first && cursor < thisMonth)
         {
             var end = cursor.AddMonths(1);
-            var inM = ledger.Where(l => l.Day >= cursor && l.Day < end)
+            var inM = ledger.Where(l => l.Date >= cursor && l.Date < end)
                 .ToList();
             var target = targets.FirstOrDefault(t => t.Month == cursor)?.TargetProfit;
             // Months with no ledger rows and no target are skipped, so the result can hold fewer
             // than six entries.
             if (inM.Count > 0 || target is not null)
             {
-                decimal monthProfit = inM.Sum(l => l.Sales - l.Cost - l.Expense);
-                var monthWithdrawn = inM.Sum(l => l.Withdrawal);
+                decimal monthProfit = inM.Sum(NetOf);
+                var monthSales = inM.Sum(l => l.Sales);
                 var denominator = target;
-                // Progress is withdrawals over the month's target; with no target, or a target of
-                // zero or below, it stays null. Example: 1,250 withdrawn against 4,000 gives 31.3.
+                // Progress is the month's net profit over its target; with no target, or a target of
+                // zero or below, it stays null. Example: 1,250 earned against 4,000 gives 31.3.
                 decimal? pct = denominator is > 0
-                    ? Math.Round(monthWithdrawn / denominator.Value * 100, 1, MidpointRounding.AwayFromZero)
+                    ? Math.Round(monthProfit / denominator.Value * 100, 1, MidpointRounding.AwayFromZero)
                     : null;
 
                 history.Add(new PlanMonthHistoryDto(
-                    MonthKey: MonthKey(cursor),
-                    Profit: monthProfit,
-                    Withdrawn: monthWithdrawn,
+                    Month: MonthKey(cursor),
+                    Sales: monthSales,
+                    NetProfit: monthProfit,
                     TargetProfit: target,
-                    ProgressPercent: pct));
+                    ProfitPercent: pct));
             }
             cursor = cursor.AddMonths(1);
         }

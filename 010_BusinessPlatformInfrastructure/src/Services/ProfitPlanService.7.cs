@@ -14,7 +14,7 @@ public sealed partial class ProfitPlanService : Application.Planning.IProfitPlan
     /// Lists recurring expenses active in month: started on or before it and with no end or an end
     /// on or after it. A null branch returns every branch. Ordered by day of month, then name.
     /// </summary>
-    public async Task<List<PlanRecurringDto>> GetRecurringAsync(
+    public async Task<List<PlanRecurringDto>> RecurringAsync(
         DateOnly month, Guid? branch, CancellationToken ct)
     {
         // Soft-deleted accounts are kept in the join so their expenses still appear; the expense's
@@ -35,8 +35,9 @@ public sealed partial class ProfitPlanService : Application.Planning.IProfitPlan
                     x.r.DayOfMonth, x.r.AutoPost, x.r.NextDueDate })
                 .ToListAsync(ct);
         // Mapping to the record runs in memory after the query, not inside the SQL projection.
+        // Once this month's charge has posted, the next due date has moved on past the month.
         return rows.Select(row => new PlanRecurringDto(
                 row.Id, row.Name, row.Amount,
-                row.DayOfMonth, row.AutoPost, row.NextDueDate)).ToList();
+                row.DayOfMonth, row.AutoPost, row.NextDueDate >= month.AddMonths(1))).ToList();
     }
 }

@@ -8,7 +8,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class ProfitPlanService : IProfitPlanService
 {
-    public async Task<Result<ProfitTargetDto>> SetAsync(Guid? branchId, DateOnly month,
+    public async Task<Result<ProfitTargetDto>> SaveAsync(DateOnly month, Guid? branchId,
         SaveProfitTarget input, CancellationToken ct)
     {
         // The branch has to be in scope before the target is written to it
@@ -18,10 +18,10 @@ public sealed partial class ProfitPlanService : IProfitPlanService
             return scope.Error;
         }
 
-        var branch = scope.Value.branchId;
+        var branch = scope.Value.BranchId;
 
         // The business's clock, never the server's: a target set in the small hours still belongs to today's month
-        var today = (await BusinessClock.TodayAsync(_db, ct)).date;
+        var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
         if (CheckMonth(month, today) is { } monthProblem)
         {
             return monthProblem;

@@ -22,6 +22,8 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class ProfitPlanService(AppDbContext db, IBranchAccess branchAccess, IReportService reports)
     : IProfitPlanService
 {
+  private readonly AppDbContext _db = db;
+
   private const string SalesReturnsCode = "4100";
 
   // The last three months are the recent basis and six past months the history strip.
@@ -40,7 +42,7 @@ public sealed partial class ProfitPlanService(AppDbContext db, IBranchAccess bra
     var branch = scope.Value.BranchId;
 
     // Month limits are measured from the business clock's date, not the server date.
-    var (today, _) = await BusinessClock.TodayAsync(db, ct);
+    var (today, _) = await BusinessClock.TodayAsync(_db, ct);
 
     var check = CheckMonth(month, today);
     if (check is not null)
@@ -48,13 +50,13 @@ public sealed partial class ProfitPlanService(AppDbContext db, IBranchAccess bra
 
     // Targets are keyed by the first day of the month, so any day in the month finds the same row.
     var first = new DateOnly(month.Year, month.Month, 1);
-    var target = await db.ProfitTargets
+    var target = await _db.ProfitTargets
         .FirstOrDefaultAsync(t => t.Month == first && t.BranchId == branch, ct);
     if (target is null)
       return Result.Failure(Error.NotFound("There is no target for that month."));
 
-    db.ProfitTargets.Remove(target);
-    await db.SaveChangesAsync(ct);
+    _db.ProfitTargets.Remove(target);
+    await _db.SaveChangesAsync(ct);
     return Result.Success();
   }
 
@@ -67,15 +69,16 @@ public sealed partial class ProfitPlanService(AppDbContext db, IBranchAccess bra
   {
     if (control == ControlAccountType.Sales)
       return 0;
-    if (control is ControlAccountType.Cash or ControlAccountType.Bank or ControlAccountType.Inventory
-        or ControlAccountType.Receivables or ControlAccountType.Payables)
+    if (control is ControlAccountType.CashAndBank or ControlAccountType.Inventory
+        or ControlAccountType.AccountsReceivable or ControlAccountType.AccountsPayable)
       return 5;
-    if (control == ControlAccountType.SalesReturns)
-      return 1;
-    if (type == AccountType.CostOfSales)
+    // Sales returns have no control type of their own in this chart; they are told apart by their
+    // account code (SalesReturnsCode) where the accounts are read.
+    if (control == ControlAccountType.Cogs)
       return 2;
-    if (control is ControlAccountType.Salaries or ControlAccountType.Rent or ControlAccountType.Utilities
-        or ControlAccountType.Depreciation or ControlAccountType.BankCharges)
+    // Salaries, rent and utilities have no control type here either: their accounts count as fixed
+    // where recurring expenses post to them.
+    if (control is ControlAccountType.DepreciationExpense)
       return 4;
     return 3;
   }
@@ -122,7 +125,7 @@ public sealed partial class ProfitPlanService(AppDbContext db, IBranchAccess bra
 
     foreach (var x in lines.Where(x => x.Profit > 0 && x.Stock > 0).OrderByDescending(x => x.Profit).Take(5))
       suggestions.Add(new PlanSuggestionDto("push", x.Id, null, x.Name, x.Revenue, x.Profit, x.Margin,
-          x.Stock, DaysOfCover(x.Stock, x.PerDay), null, null, null));
+          x.Stock, DaysCover(x.Stock, x.PerDay), null, null, null));
 
     // Restock when stock covers fewer than 14 days of demand. Negative stock is treated as zero.
     // Requiring PerDay > 0 keeps this division safe.
@@ -131,7 +134,7 @@ public sealed partial class ProfitPlanService(AppDbContext db, IBranchAccess bra
         .OrderByDescending(x => x.Profit)
         .Take(5))
       suggestions.Add(new PlanSuggestionDto("restock", x.Id, null, x.Name, x.Revenue, x.Profit, x.Margin,
-          x.Stock, DaysOfCover(x.Stock, x.PerDay), Math.Ceiling(x.PerDay * 30 - Math.Max(0, x.Stock)), null, null));
+          x.Stock, DaysCover(x.Stock, x.PerDay), Math.Ceiling(x.PerDay * 30 - Math.Max(0, x.Stock)), null, null));
 
     // Qty must be at least 90 / 7, about 12.9, which is roughly one sale a week. A null margin
     // fails the > 0 test, so zero-revenue lines are excluded.
@@ -140,7 +143,7 @@ public sealed partial class ProfitPlanService(AppDbContext db, IBranchAccess bra
         .OrderByDescending(x => x.Margin)
         .Take(3))
       suggestions.Add(new PlanSuggestionDto("margin", x.Id, null, x.Name, x.Revenue, x.Profit, x.Margin,
-          x.Stock, DaysOfCover(x.Stock, x.PerDay), null, null, null));
+          x.Stock, DaysCover(x.Stock, x.PerDay), null, null, null));
 
     foreach (var c in categories.Rows.Where(c => c.Profit > 0).OrderByDescending(c => c.Profit).Take(4))
       suggestions.Add(new PlanSuggestionDto("category", null, c.CategoryId, c.Category, c.Revenue, c.Profit,
@@ -167,7 +170,7 @@ public sealed partial class ProfitPlanService(AppDbContext db, IBranchAccess bra
     string? name = null;
     if (branch is { } id)
     {
-      name = await db.Branches.AsNoTracking()
+      name = await _db.Branches.AsNoTracking()
           .Where(x => x.Id == id)
           .Select(x => x.Name)
           .FirstOrDefaultAsync(ct);

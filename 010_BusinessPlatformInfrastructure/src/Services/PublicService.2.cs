@@ -14,14 +14,7 @@ using Microsoft.Extensions.Configuration;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
-public sealed partial class PublicService(
-    ShopDbContext shopDb,
-    ISmsProvider sms,
-    IConfiguration config,
-    IQrCodeService qr,
-    ShopTextsService texts,
-    RealtimePublisher realtime,
-    BalanceNotificationService balanceNotif) : IPublicService
+public sealed partial class PublicService : IPublicService
 {
     /// <summary>
     /// Settings keys readable through the public surface. Deliberately
@@ -75,79 +68,79 @@ public sealed partial class PublicService(
     public async Task<IReadOnlyList<PublicShopSummary>> ListShopsAsync(
         int take, string? area, string? district, string? thana, CancellationToken ct)
     {
-        // The discoverable and enabled flags must both be exactly "on" in the database. The
-        // comparison is case-sensitive, so "On" or "ON" keeps a shop unlisted.
-        var tenants = await shopDb.SetupState
-            .Where(x => x.Enabled
-                && x.SaleSettings.Any(s => s.Key == "store.discoverable" && s.Value == "on")
-                && x.SaleSettings.Any(s => s.Key == "store.enabled" && s.Value == "on"))
-            .Select(x => new
-            {
-                x.CompanyId,
-                Shop = x.SaleSettings.Where(s => s.Key == "company.displayName").Select(s => s.Value).FirstOrDefault(),
-                Slug = x.SaleSettings.Where(s => s.Key == "store.slug").Select(s => s.Value).FirstOrDefault(),
-                Logo = x.SaleSettings.Where(s => s.Key == "receipt.logo").Select(s => s.Value).FirstOrDefault(),
-                Theme = x.SaleSettings.Where(s => s.Key == "store.themeFont").Select(s => s.Value).FirstOrDefault(),
-                Hero = x.SaleSettings.Where(s => s.Key == "store.heroImage").Select(s => s.Value).FirstOrDefault(),
-            })
+        // The discoverable and enabled flags must both be on (stored as "true") for a shop to be listed. This is the
+        // one read that crosses tenants, so the tenant filter is lifted and every business is checked by hand.
+        var listed = await _db.BusinessSettings.IgnoreQueryFilters().AsNoTracking()
+            .Where(s => (s.Key == Keys.StoreDiscoverable || s.Key == Keys.StoreEnabled) && s.Value.ToLower() == "true")
+            .GroupBy(s => s.BusinessId)
+            .Where(g => g.Select(s => s.Key).Distinct().Count() == 2)
+            .Select(g => g.Key)
             .ToListAsync(ct);
-        // Returning early skips the product and area queries when no tenant qualifies.
+        var tenants = await _db.Businesses.IgnoreQueryFilters().AsNoTracking()
+            .Where(b => listed.Contains(b.Id) && b.IsActive && !b.IsDeleted && b.PublicSlug != null)
+            .Select(b => new { CompanyId = b.Id, Shop = b.Name, Slug = b.PublicSlug, Logo = b.LogoUrl, b.City, b.District, b.Thana, b.Area })
+            .ToListAsync(ct);
+        // Returning early skips the product and settings queries when no tenant qualifies.
         if (tenants.Count == 0) return [];
+        var ids = tenants.Select(t => t.CompanyId).ToList();
 
         // Product count is the cheap signal that a shop is real, not abandoned.
-        var counts = await shopDb.Products
-            .Where(p => p.IsActive && tenants.Select(t => t.CompanyId).Contains(p.CompanyId))
-            .GroupBy(p => p.CompanyId)
+        var counts = await _db.Products.IgnoreQueryFilters().AsNoTracking()
+            .Where(p => ids.Contains(p.BusinessId) && !p.IsDeleted && p.IsActive && p.ShowInStore)
+            .GroupBy(p => p.BusinessId)
             .Select(g => new { g.Key, N = g.Count() })
             .ToListAsync(ct);
         // Tenants with no active products have no entry in this dictionary. GetValueOrDefault then
         // yields 0, so they are filtered out.
         var countBy = counts.ToDictionary(x => x.Key, x => x.N);
 
-        // When a tenant has several areas, only the first row returned is used. No ordering is
-        // applied, so which area wins is not fixed.
-        var areaRows = await shopDb.Areas.Where(a => tenants.Select(t => t.CompanyId).Contains(a.CompanyId))
-            .Select(a => new { a.CompanyId, a.Name })
-            .ToListAsync(ct);
-        var areaBy = areaRows.GroupBy(x => x.CompanyId).ToDictionary(g => g.Key, g => g.First().Name);
+        string[] shown = [Keys.StoreHeadline, Keys.StoreHeroImage, Keys.StoreBrandColor, Keys.StoreOrdering];
+        var bags = (await _db.BusinessSettings.IgnoreQueryFilters().AsNoTracking()
+                .Where(s => ids.Contains(s.BusinessId) && shown.Contains(s.Key))
+                .Select(s => new { s.BusinessId, s.Key, s.Value })
+                .ToListAsync(ct))
+            .GroupBy(s => s.BusinessId)
+            .ToDictionary(g => g.Key, g => g.ToDictionary(s => s.Key, s => s.Value));
 
-        // Tenants without a slug, or with no active products, are dropped before the area filters
-        // and before Take. This means take caps the filtered result.
+        // Tenants with no active products are dropped before the area filters and before Take.
+        // This means take caps the filtered result.
         var list = tenants
-            .Where(t => !string.IsNullOrEmpty(t.Slug) && countBy.GetValueOrDefault(t.CompanyId) > 0)
+            .Where(t => countBy.GetValueOrDefault(t.CompanyId) > 0)
             .Select(t =>
             {
-                // A tenant with no area leaves an as null. The area, district and thana filters
-                // then reject it whenever any of those filters is given.
-                areaBy.TryGetValue(t.CompanyId, out var an);
-                AreaSplit.Split(an, out var city);
+                var bag = bags.GetValueOrDefault(t.CompanyId) ?? new Dictionary<string, string>();
                 // The score is simply the active product count. Shops with more products rank
                 // first, and ties are broken by shop name ignoring case.
                 decimal score = countBy[t.CompanyId];
                 return new
                 {
                     t.CompanyId,
-                    Area = string.IsNullOrWhiteSpace(an) ? null : an.Trim(),
-                    City = city,
-                    District = AreaSplit.Admin(an).District,
-                    Thana = AreaSplit.Admin(an).Thana,
-                    t.Shop, t.Slug, t.Logo, t.Theme, t.Hero,
+                    Area = string.IsNullOrWhiteSpace(t.Area) ? null : t.Area.Trim(),
+                    City = CanonicalPlace(t.City),
+                    District = CanonicalPlace(t.District),
+                    Thana = CanonicalPlace(t.Thana),
+                    t.Shop, t.Slug, t.Logo,
+                    Headline = FirstNonBlank(bag.GetValueOrDefault(Keys.StoreHeadline)),
+                    Hero = bag.GetValueOrDefault(Keys.StoreHeroImage),
+                    Brand = bag.GetValueOrDefault(Keys.StoreBrandColor),
+                    Ordering = bag.TryGetValue(Keys.StoreOrdering, out var o) && bool.TryParse(o, out var on) && on,
                     Score = score,
                 };
             })
             .Where(x => area is null || string.Equals(x.Area, area, StringComparison.OrdinalIgnoreCase))
-            .Where(x => district is null || string.Equals(x.District, district, StringComparison.OrdinalIgnoreCase))
-            .Where(x => thana is null || string.Equals(x.Thana, thana, StringComparison.OrdinalIgnoreCase))
+            .Where(x => district is null || string.Equals(x.District, CanonicalPlace(district), StringComparison.OrdinalIgnoreCase))
+            .Where(x => thana is null || string.Equals(x.Thana, CanonicalPlace(thana), StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(x => x.Score)
             .ThenBy(x => x.Shop, StringComparer.OrdinalIgnoreCase)
             .Take(take)
             .Select(x =>
-                new PublicShopSummary(x.CompanyId, x.Area, City: x.City,
-                    x.District, x.Thana,
-                    string.IsNullOrWhiteSpace(x.Shop) ? x.Slug! : x.Shop!.Trim(), x.Slug!,
-                    string.IsNullOrWhiteSpace(x.Logo) ? null : x.Logo.Trim(),
-                    x.Theme is { Length: > 0 } ? x.Theme.Trim() : null,
-                    string.IsNullOrWhiteSpace(x.Hero) ? null : x.Hero.Trim()))
+                new PublicShopSummary(x.Slug!,
+                    string.IsNullOrWhiteSpace(x.Shop) ? x.Slug! : x.Shop.Trim(),
+                    string.IsNullOrWhiteSpace(x.Logo) ? "" : x.Logo.Trim(),
+                    x.City ?? "", x.Headline ?? "",
+                    x.District, x.Thana, x.Area,
+                    string.IsNullOrWhiteSpace(x.Hero) ? null : x.Hero.Trim(),
+                    x.Brand?.Trim() ?? "", x.Ordering, (int)x.Score))
             .ToList();
         return list;
     }

@@ -12,12 +12,12 @@ public sealed partial class PublicService : IPublicService
     /// يسعّر بنود الطلب العام: السعر = سعر الخيار (لون/قياس) إن وُجد وإلا سعر المنتج الأساسي،
     /// مع التحقق من أن المنتج ظاهر في المتجر ونشط وأن الخيار نشط ويتبع المنتج.
     /// </summary>
-    public async Task<Result<(IReadOnlyList<PricedLine> Lines, decimal Subtotal)>> PriceLinesAsync(IReadOnlyList<PublicOrderLineInput> lines, CancellationToken ct)
+    private async Task<Result<(IReadOnlyList<PricedLine> Lines, decimal Subtotal)>> PriceLinesAsync(IReadOnlyList<PublicOrderLineInput> lines, CancellationToken ct)
     {
         // تجميع البنود المتكررة (المنتج/الخيار/الوحدة الثانوية) بجمع كمياتها.
         var grouped = lines
-            .GroupBy(l => (ProductId: l.ProductId, VariantId: l.ProductVariantId, InSecondaryUnit: l.UseSecondaryUnit))
-            .ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
+            .GroupBy(l => (ProductId: l.ProductId, VariantId: l.VariantId, InSecondaryUnit: l.UseSecondary))
+            .ToDictionary(g => g.Key, g => g.Sum(x => x.Qty));
 
         var ids = grouped.Keys.Select(k => k.ProductId).Distinct().ToList();
         var products = await _db.Products.AsNoTracking()
@@ -31,6 +31,7 @@ public sealed partial class PublicService : IPublicService
                 p.SecondaryUnitFactor,
                 p.HasVariants,
                 p.Kind,
+                p.IsService,
                 p.SecondarySalePrice,
                 Unit = _db.Units.Where(u => u.Id == p.BaseUnitId).Select(u => u.Symbol).FirstOrDefault()
             })
@@ -66,7 +67,7 @@ public sealed partial class PublicService : IPublicService
                         : null;
                     variantName = variant.VariantName;
                 }
-                else if (p.HasVariants && p.Kind != ProductKind.Service)
+                else if (p.HasVariants && !p.IsService)
                 {
                     return Error.Validation("unavailable");
                 }

@@ -12,7 +12,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class PublicService : IPublicService
 {
-    public async Task<RecentSignupsDto> GetRecentSignupsAsync(int take, CancellationToken ct)
+    public async Task<RecentSignupsDto> RecentSignupsAsync(int take, CancellationToken ct)
     {
         // Caps the row fetch at 800 (4 × 200), since up to four rows are read per requested
         // signup.

@@ -19,8 +19,8 @@ public sealed partial class PublicService : IPublicService
     // a shopper who has gone past the last page simply gets an empty products
     // list with `Total` intact.
 
-    public async Task<Result<PublicStorePage>> GetStoreAsync(
-        string slug, Guid? categoryId, string? search, int page, CancellationToken ct)
+    public async Task<Result<PublicStorePage>> StoreAsync(
+        string slug, string? search, Guid? categoryId, int page, CancellationToken ct)
     {
         var shop = await ResolveAsync(slug, default, "online_store", ct);
         // A shop with its store turned off gets the same not_found as a missing slug, so the
@@ -125,31 +125,40 @@ public sealed partial class PublicService : IPublicService
         foreach (var k in compStock.Keys.Where(k => k.V != null).ToList())
             compStock[k] -= held.GetValueOrDefault(k);
 
+        // Free stock is what is on hand less what open web orders already hold, never below zero.
+        decimal Free(Guid productId, Guid? variantId) =>
+            Math.Max(0m, onHand.GetValueOrDefault((productId, variantId)) - held.GetValueOrDefault((productId, variantId)));
         var products = rows.Select(p =>
         {
             if (!p.HasVariants)
-                return new PublicStoreProduct(p.Id, p.Name, p.Description, p.SalePrice, p.MrpPrice,
-                    p.ImageUrl, p.CategoryId, p.IsService, (int)p.Kind, p.HasVariants, p.Unit,
-                    StorefrontStock.Available(onHand.GetValueOrDefault((p.Id, null)),
-                        held.GetValueOrDefault((p.Id, null)), p.IsService),
-                    p.SecondaryUnitId, p.SecondaryUnit, p.SecondaryUnitFactor, p.SecondarySalePrice);
+            {
+                // A service keeps no stock, so it is always available and shows no count.
+                var qty = p.IsService ? 0m : Free(p.Id, null);
+                return new PublicStoreProduct(p.Id, p.Name, p.Description ?? "", p.SalePrice, p.MrpPrice > 0 ? p.MrpPrice : null,
+                    p.ImageUrl ?? "", p.Unit ?? "", p.IsService || qty > 0, p.CategoryId, qty,
+                    p.Kind == ProductKind.Combo, p.HasVariants, null,
+                    p.SecondaryUnit ?? "", p.SecondaryUnitFactor, p.SecondarySalePrice);
+            }
             // Variant rows hold the cart's Add to cart and stock badge; the
             // parent's on-hand/held totals span all of them, so reading the parent
             // badges each card with the product's summed stock.
             var vs = variantsByProduct.GetValueOrDefault(p.Id) ?? [];
             // A combo flagged as a service still gets its variant stock computed from real
-            // quantities; only a non-combo service variant is passed to Available as a service.
+            // quantities; only a non-combo service variant counts as always available.
             var svcP = p.IsService && p.Kind != ProductKind.Combo;
-            // For a variant product, the parent's own stock is always 0; each variant carries its
+            // For a variant product, the parent's own stock is the sum of its variants; each variant carries its
             // own availability, computed as on-hand minus held for that (product, variant) key.
-            return new PublicStoreProduct(p.Id, p.Name, p.Description, p.SalePrice, p.MrpPrice,
-                p.ImageUrl, p.CategoryId, p.IsService, (int)p.Kind, p.HasVariants, p.Unit, 0,
-                p.SecondaryUnitId, p.SecondaryUnit, p.SecondaryUnitFactor, p.SecondarySalePrice,
-                vs.Select(v => new PublicStoreProductVariant(v.Id, v.VariantName,
-                    StorefrontStock.Available(onHand.GetValueOrDefault((p.Id, v.Id)),
-                        held.GetValueOrDefault((p.Id, v.Id)), svcP),
-                    v.BarcodeId, v.SalePrice, v.MrpPrice, v.SecondarySalePrice,
-                    v.SecondaryUnitRatio, v.ImageUrl)).ToList());
+            var variantRows = vs.Select(v =>
+            {
+                var q = svcP ? 0m : Free(p.Id, v.Id);
+                return new PublicStoreVariant(v.Id, v.VariantName ?? "", v.PriceOverride ?? p.SalePrice,
+                    v.MrpOverride ?? (p.MrpPrice > 0 ? p.MrpPrice : null), svcP || q > 0, q,
+                    v.SecondaryPriceOverride ?? p.SecondarySalePrice);
+            }).ToList();
+            return new PublicStoreProduct(p.Id, p.Name, p.Description ?? "", p.SalePrice, p.MrpPrice > 0 ? p.MrpPrice : null,
+                p.ImageUrl ?? "", p.Unit ?? "", variantRows.Any(v => v.InStock), p.CategoryId, variantRows.Sum(v => v.StockQty),
+                p.Kind == ProductKind.Combo, p.HasVariants, variantRows,
+                p.SecondaryUnit ?? "", p.SecondaryUnitFactor, p.SecondarySalePrice);
         }).ToList();
         // The page returned is the clamped value, so the client sees which page was actually
         // served.

@@ -4,6 +4,7 @@ using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Public;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Domain.Catalog;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Notifications;
 using BusinessPlatform.Domain.Parties;
@@ -22,6 +23,8 @@ public sealed partial class PublicService(
     IPublicLinkTokens tokens,
     BusinessPlatform.Application.Notifications.IPushSender push) : IPublicService
 {
+    private readonly AppDbContext _db = db;
+
     // Customer portal. Every method here is callable with NO login: the slug is the business identifier and the
     // invoice token is the customer's secret.
 
@@ -36,48 +39,73 @@ public sealed partial class PublicService(
     // tenant is known the customer-facing data runs WITH isolation on (TenantOverride.Begin).
     private async Task<Shop?> ResolveAsync(string slug, Guid? businessId, string feature, CancellationToken ct)
     {
-        var id = businessId ?? await db.Businesses.IgnoreQueryFilters().AsNoTracking()
-            .Where(b => b.PublicSlug == slug)
-            .Select(b => (Guid?)b.Id).FirstOrDefaultAsync(ct);
-        if (id is null) return null;
-
-        using var _ = TenantOverride.Begin(id.Value);
-        if (!await entitlements.IsAvailableAsync(feature, ct)) return null;
-
-        var shop = await db.Businesses.FirstOrDefaultAsync(b => b.Id == id.Value, ct);
+        var shop = await _db.Businesses.IgnoreQueryFilters().AsNoTracking()
+            .Where(b => businessId != null ? b.Id == businessId : b.PublicSlug == slug)
+            .Where(b => b.IsActive && !b.IsDeleted)
+            .Select(b => new { b.Id, b.OwnerUserId, b.Name, b.PublicSlug, b.LogoUrl, b.Phone, b.AddressLine, b.City, b.District, b.Thana, b.Area })
+            .FirstOrDefaultAsync(ct);
         if (shop is null) return null;
 
-        var s = await sales.GetSettingsAsync(ct);
-        var b = await settings.GetAsync(ct);
-        return new Shop(id.Value, new PublicShopDto(
-            shop.Name, shop.BrandColor,
-            s.AllowOnlineBooking, s.CustomerLinksEnabled, s.PublicResultsEnabled, s.OnlineStoreEnabled, s.AllowStoreOrdering,
-            b.Tagline, b.Website, b.PhoneNumbers, b.LogoUrl, b.WhatsApp, b.Facebook, b.OperatingHours));
+        // The plan that pays for the shop is its owner's, so the feature is read off the owner.
+        if (!await entitlements.HasFeatureAsync(shop.OwnerUserId, feature, ct)) return null;
+
+        // Only the allow-listed public keys are read, across the tenant filter (a visitor has no tenant yet).
+        var bag = await _db.BusinessSettings.IgnoreQueryFilters().AsNoTracking()
+            .Where(s => s.BusinessId == shop.Id && Keys.All.Contains(s.Key))
+            .ToDictionaryAsync(s => s.Key, s => s.Value, ct);
+        // Flags are written as "true"/"false"; a missing key reads as off.
+        bool On(string key) => bag.TryGetValue(key, out var v) && bool.TryParse(v, out var on) && on;
+        string? Str(string key) => bag.TryGetValue(key, out var v) && !string.IsNullOrWhiteSpace(v) ? v.Trim() : null;
+        return new Shop(shop.Id, shop.OwnerUserId, new PublicShopDto(
+            shop.PublicSlug ?? slug, shop.Name, shop.LogoUrl, shop.Phone, shop.AddressLine, shop.City,
+            On(Keys.DueCheck), On(Keys.WarrantyCheck), On(Keys.StoreEnabled), On(Keys.StoreEnabled) && On(Keys.StoreOrdering),
+            Str(Keys.StoreHeadline), Str(Keys.StoreBrandColor) ?? Str("print.brandColor"),
+            Str(Keys.StoreHeroImage), Str(Keys.StoreHeroTitle), Str(Keys.StoreThemeFont), Str(Keys.StoreCardStyle),
+            shop.District, shop.Thana, shop.Area));
     }
 
-    // GET /api/public/invoice/{token} — the token carries the business id, so this needs no slug resolution.
+    // GET /api/public/invoice/{token} — the token names the invoice, and the invoice names its business, so this
+    // needs no slug resolution.
     public async Task<Result<PublicInvoicePage>> InvoiceAsync(string token, CancellationToken ct)
     {
-        if (!tokens.TryExtract(token, out var businessId) || businessId is null)
-            return Error.NotFound("not_found");
+        if (!tokens.TryReadInvoice(token, out var invoiceId)) return Error.NotFound("not_found");
+        var businessId = await _db.SalesInvoices.IgnoreQueryFilters().AsNoTracking()
+            .Where(i => i.Id == invoiceId).Select(i => (Guid?)i.BusinessId).FirstOrDefaultAsync(ct);
+        if (businessId is null) return Error.NotFound("not_found");
+        var shop = await ResolveAsync("", businessId, "customer_links", ct);
+        if (shop is null) return Error.NotFound("not_found");
 
-        using var _ = TenantOverride.Begin(businessId.Value);
-        if (!await entitlements.IsAvailableAsync("customer_links", ct)) return Error.NotFound("not_found");
-
-        var page = await sales.InvoiceViewAsync(token, ct);
-        if (page is null) return Error.NotFound("not_found");
-
-        var shop = await db.Businesses.FirstOrDefaultAsync(x => x.Id == businessId.Value, ct);
-        var s = await sales.GetSettingsAsync(ct, branchId: null);
-        var b = await settings.GetAsync(ct);
-        var balance = await sales.TokenBalanceAsync(token, ct);
-        return Result.Success(new PublicInvoicePage(
-            new PublicShopDto(shop!.Name, shop.BrandColor,
-                s.AllowOnlineBooking, s.CustomerLinksEnabled, s.PublicResultsEnabled, s.OnlineStoreEnabled, s.AllowStoreOrdering,
-                b.Tagline, b.Website, b.PhoneNumbers, b.LogoUrl, b.WhatsApp, b.Facebook, b.OperatingHours),
-            page, balance,
-            tokens.InvoiceUrl(businessId.Value, page.Number),
-            tokens.ReceiptUrl(businessId.Value, page.Number)));
+        using var _ = TenantOverride.Begin(shop.Id);
+        var inv = await _db.SalesInvoices.AsNoTracking().Include(i => i.Lines).FirstOrDefaultAsync(i => i.Id == invoiceId, ct);
+        // A draft was never issued, so its link shows nothing.
+        if (inv is null || inv.Status == DocumentStatus.Draft) return Error.NotFound("not_found");
+        var party = await _db.PartiesForDocuments.AsNoTracking().Where(p => p.Id == inv.PartyId)
+            .Select(p => new { p.Name, p.Phone, p.AddressLine, p.City }).FirstOrDefaultAsync(ct);
+        var productIds = inv.Lines.Select(l => l.ProductId).Distinct().ToList();
+        var products = await _db.Products.AsNoTracking().IgnoreQueryFilters()
+            .Where(p => p.BusinessId == shop.Id && productIds.Contains(p.Id))
+            .Select(p => new { p.Id, p.Name, p.WarrantyUnit, p.WarrantyDuration }).ToDictionaryAsync(p => p.Id, ct);
+        var variantNames = await VariantLineNames.LoadAsync(_db, inv.Lines.Select(l => l.VariantId), ct);
+        var symbols = await UnitSymbolLookup.LoadAsync(_db, inv.Lines.Select(l => l.UnitId), ct);
+        var warrantyEnds = await _db.WarrantyRecords.AsNoTracking().Where(w => w.SalesInvoiceId == inv.Id)
+            .GroupBy(w => w.SalesInvoiceLineId).Select(g => new { g.Key, End = g.Max(x => x.EndDate) })
+            .ToDictionaryAsync(x => x.Key, x => x.End, ct);
+        var branch = inv.BranchId is { } bid
+            ? await _db.Branches.AsNoTracking().Where(b => b.Id == bid).Select(b => new { b.Name, b.AddressLine, b.Phone }).FirstOrDefaultAsync(ct)
+            : null;
+        var lines = inv.Lines.OrderBy(l => l.LineNo).Select(l =>
+        {
+            var p = products.GetValueOrDefault(l.ProductId);
+            return new PublicInvoiceLineDto(VariantLineNames.Compose(p?.Name ?? "", l.VariantId, variantNames), l.Qty,
+                symbols.GetValueOrDefault(l.UnitId, ""), l.Rate, l.DiscountAmount, l.TaxRate,
+                p?.WarrantyUnit ?? Domain.Enums.WarrantyUnit.None, p?.WarrantyDuration ?? 0, warrantyEnds.GetValueOrDefault(l.Id));
+        }).ToList();
+        var invoice = new PublicInvoiceDto(inv.Number, inv.Date, inv.CreatedAtUtc, inv.Status, party?.Name, party?.Phone, lines,
+            inv.SubTotal, inv.DiscountTotal, inv.TaxTotal, inv.ChargesTotal, inv.ChargesLabel ?? "", inv.RoundOff, inv.GrandTotal,
+            inv.PaidAmount, inv.RewardRedeemed, inv.ReturnedTotal, inv.ReturnSettled, inv.CouponCode, inv.CouponDiscount, inv.Notes,
+            branch?.Name, branch?.AddressLine, branch?.Phone,
+            BusinessPlatform.Application.Parties.PartyContact.Address(party?.AddressLine, party?.City), inv.CreditApplied);
+        return Result.Success(new PublicInvoicePage(shop.Dto, invoice, await settings.GetPrintSettingsAsync(ct)));
     }
 
     public async Task<Result<PublicShopDto>> ShopAsync(string slug, CancellationToken ct)
@@ -99,13 +127,13 @@ public sealed partial class PublicService(
         if (local is null) return Error.Validation("bad_phone");
 
         using var _ = TenantOverride.Begin(shop.Id);
-        var matches = await PhoneMatch.PartiesAsync(db, local, false, ct);
+        var matches = await PhoneMatch.PartiesAsync(_db, local, false, ct);
         if (matches.Count == 0) return Result.Success(new PublicDueResult(false, null, 0m, null));
 
         var ids = matches.Select(m => m.Id).ToList();
-        var last = await db.Payments.AsNoTracking()
-            .Where(p => p.PartyId != null && ids.Contains(p.PartyId.Value) && p.Direction == Domain.Enums.PaymentDirection.CustomerReceipt
-                        && p.Status != Domain.Enums.PaymentStatus.Void)
+        var last = await _db.Payments.AsNoTracking()
+            .Where(p => p.PartyId != null && ids.Contains(p.PartyId.Value) && p.Direction == Domain.Enums.PaymentDirection.In
+                        && p.Status != DocumentStatus.Cancelled)
             .MaxAsync(p => (DateOnly?)p.Date, ct);
 
         return Result.Success(new PublicDueResult(true, MaskName(matches[0].Name),
@@ -123,102 +151,26 @@ public sealed partial class PublicService(
         if (q.Length > 200) q = q[..200];
 
         using var _ = TenantOverride.Begin(shop.Id);
-        var hits = await db.StockUnits.AsNoTracking()
-            .Where(u => u.Status == StockUnitStatus.InStock
-                        && (u.SerialNumber == q
-                            || u.ProductName.Contains(q) || (u.VariantName != null && u.VariantName.Contains(q))
-                            || (u.Product!.Code != null && u.Product.Code.Contains(q))
-                            || u.Variant!.Barcode == q))
-            .OrderByDescending(u => u.CreatedAtUtc)
-            .Select(u => new
-            {
-                u.Id, u.SerialNumber, u.ProductName, u.VariantName, u.UnitCost, u.Mode, u.CreatedAtUtc, u.Lines,
-                Assets = u.Assets
-                    .Select(a => new { a.Id, a.DueDate, a.Sale!.Number, FirstLine = a.Sale.Lines.OrderBy(l => l.Sort).First().ProductName })
-                    .ToList(),
-            })
+        var today = (await BusinessClock.TodayAsync(_db, ct)).Item1;
+        var hits = await (
+                from w in _db.WarrantyRecords.AsNoTracking()
+                join p in _db.Products.AsNoTracking().IgnoreQueryFilters() on w.ProductId equals p.Id
+                join i in _db.SalesInvoices.AsNoTracking() on w.SalesInvoiceId equals i.Id
+                where i.Status != DocumentStatus.Cancelled
+                      && (w.Serial == q || p.Name.Contains(q))
+                orderby w.StartAtUtc descending
+                select new { p.Name, w.Serial, w.StartDate, w.EndDate, w.Unit, i.Number })
             .Take(3)
             .ToListAsync(ct);
 
-        var items = hits.Select(u => new PublicWarrantyItem(
-            u.Id, u.SerialNumber, u.ProductName, u.VariantName, u.UnitCost, u.Mode, u.CreatedAtUtc, u.Lines,
-            u.Assets.Select(a => new PublicWarrantyAsset(a.Id, MaskName(a.FirstLine), a.Number, a.DueDate)).ToList())).ToList();
+        var items = hits.Select(h => new PublicWarrantyItem(
+            h.Name, h.Serial ?? "", h.StartDate, h.EndDate, h.Unit == Domain.Enums.WarrantyUnit.Lifetime,
+            h.Unit == Domain.Enums.WarrantyUnit.Lifetime || (h.EndDate is { } end && end >= today), h.Number)).ToList();
         return Result.Success(new PublicWarrantyResult(items));
     }
 
     // GET /api/public/store — the online shop catalogue with live sale-branch stock, paginated.
     private const int StorePageSize = 24;
-
-    public async Task<Result<PublicStorePage>> StoreAsync(string slug, string? search, Guid? categoryId, int page, CancellationToken ct)
-    {
-        var shop = await ResolveAsync(slug, null, "online_store", ct);
-        if (shop is null || !shop.Dto.Store) return Error.NotFound("not_found");
-
-        using var _ = TenantOverride.Begin(shop.Id);
-        if (await BusinessResets.Active(db, shop.Id, ct))
-            return Result.Success(new PublicStorePage([], 1, 1, StorePageSize, 1, 1, shop.Dto));
-        var branchId = await StorefrontStock.DefaultBranchAsync(db, ct);
-
-        var p = StorefrontStock.SearchPredicate(search);
-        var filterCatId = categoryId.HasValue && await db.ProductCategories.AsNoTracking().AnyAsync(k => k.Id == categoryId.Value, ct) ? categoryId : null;
-
-        if ((shop.Dto.StoreTotalStockLimit is not null && (await StorefrontStock.StorefrontTotalAsync(db, ct)) >= shop.Dto.StoreTotalStockLimit.Value)
-            || (shop.Dto.StoreCategoryStockLimit is not null && filterCatId.HasValue && (await StorefrontStock.StorefrontCategoryAsync(db, filterCatId.Value, ct)) >= shop.Dto.StoreCategoryStockLimit.Value)
-            || (shop.Dto.StoreProductStockLimit is not null && filterCatId.HasValue && await db.StorefrontProducts.IgnoreQueryFilters().AnyAsync(pp => !pp.IsDeleted && pp.CategoryId == filterCatId && (pp.Product == null || pp.Product.Category == null || !pp.Product.Category.IsVariable) && (pp.Product == null || pp.Product.IsVariable || StorefrontStock.CoveredOnline(pp.InStorefrontSince, pp.Product.StockUnits.Where(u => u.Status == StockUnitStatus.Available && (u.Mode == StockUnitMode.Quantity ? u.BranchId == branchId : u.Branch!.Sells && u.Branch.IsActive)))) && pp.StockUnits.Count(u => u.Status == StockUnitStatus.Available && (u.Mode == StockUnitMode.Quantity ? u.BranchId == branchId : u.Branch!.Sells && u.Branch.IsActive)) >= shop.Dto.StoreProductStockLimit.Value, ct)))
-            return Result.Success(new PublicStorePage([], 1, 1, StorePageSize, 1, 1, shop.Dto));
-
-        // The grid shows only products with a category and available stock at a selling branch.
-        System.Linq.Expressions.Expression<Func<StorefrontProduct, bool>> store = pp =>
-            pp.Product != null && pp.Product.Category != null && pp.StockUnits.Any(u =>
-            u.Status == StockUnitStatus.Available
-            && (u.Mode == StockUnitMode.Quantity
-                    ? u.BranchId == branchId
-                    : u.Branch!.Sells && u.Branch.IsActive));
-        var min = shop.Dto.StoreMinPrice;
-        var max = shop.Dto.StoreMaxPrice;
-        var query = db.StorefrontProducts.AsNoTracking()
-            .OrderBy(x => x.Sort).ThenBy(x => x.Id)
-            .Where(x => x.Product != null
-                        && (x.Product.Category == null || !x.Product.Category.IsVariable || x.Variant != null))
-            .Where(StorefrontStock.DemoStockPredicate(shop.Dto.DemoStockPercent, shop.Dto.DemoStockUnits))
-            .Where(p)
-            .Where(store)
-            .Where(d => filterCatId == null || d.CategoryId == filterCatId)
-            .Where(d => (min == null || (d.RetailRate != null && d.RetailRate.Value >= min.Value))
-                        && (max == null || (d.RetailRate != null && d.RetailRate.Value <= max.Value)));
-        if (shop.Dto.StoreEnforceStockCover)
-            query = query.Where(ep => ep.Product != null && (ep.Product.Category!.IsVariable
-                                                             || StorefrontStock.CoveredOnline(ep.InStorefrontSince, ep.Product.StockUnits.Where(u => u.Status == StockUnitStatus.Available && (u.Mode == StockUnitMode.Quantity ? u.BranchId == branchId : u.Branch!.Sells && u.Branch.IsActive)))));
-        query = query.OrderBy(x => x.InStorefrontSince == null && x.StockUnits.Any(u => u.Status == StockUnitStatus.Available && (u.Mode == StockUnitMode.Quantity ? u.BranchId == branchId : u.Branch!.Sells && u.Branch.IsActive)))
-                     .ThenBy(x => x.Sort).ThenBy(x => x.Id);
-
-        var total = await query.CountAsync(ct);
-        var effPage = StorefrontStock.EffectivePage(total, StorePageSize, page);
-        var rows = await query.Skip((effPage - 1) * StorePageSize).Take(StorePageSize).ToListAsync(ct);
-        if (shop.Dto.StoreMaxPages is not null && total > StorePageSize * shop.Dto.StoreMaxPages.Value)
-            rows = [];
-        var storeTotalFull = shop.Dto.StoreTotalStockLimit is not null && (await StorefrontStock.StorefrontTotalAsync(db, ct)) >= shop.Dto.StoreTotalStockLimit.Value;
-
-        await StorefrontStock.RefreshHashesAsync(db, rows, ct);
-
-        var trim = shop.Dto.DemoStockPercent > 0 || shop.Dto.DemoStockUnits is not null;
-        var entries = new List<PublicStoreEntryDto>(rows.Count);
-        foreach (var r in rows)
-        {
-            var d = await StorefrontStock.ProductDtoForAsync(db, r, branchId, ct);
-            if (d is null) continue;
-            if ((shop.Dto.StoreProductStockLimit is not null && filterCatId.HasValue && d.CategoryId == filterCatId && d.SecondaryStock + d.PrimaryStock >= shop.Dto.StoreProductStockLimit.Value)
-                || (shop.Dto.StoreCategoryStockLimit is not null && filterCatId.HasValue && storeTotalFull))
-                continue;
-            var v = r.Variant;
-            var hash = d.SecondaryRate ?? d.RetailRate ?? 0m;
-            if (trim && r.StockHash <= 0m)
-                r.StockHash = hash;
-            entries.Add(new PublicStoreEntryDto(d, d.CategoryId, Effective(d, r.StockHash), v is not null ? Parsing.StripParenthesised(v.Name) : d.Name));
-        }
-
-        return Result.Success(new PublicStorePage(entries, effPage, entries.Count, StorePageSize, StorePageSize, StorefrontStock.TotalPages(total, StorePageSize), shop.Dto));
-    }
 
     // POST /api/public/order-request — the customer's order request: captured as a pending storefront order, linked to
     // the party, for the shop's staff to accept and fulfil. The response carries the order number, total and line count.
@@ -239,12 +191,12 @@ public sealed partial class PublicService(
         if (couponCode is { Length: > 40 }) return Error.Validation("bad_coupon");
 
         using var _ = TenantOverride.Begin(shop.Id);
-        var party = await PhoneMatch.PartiesAsync(db, local, true, ct) is { Count: > 0 } parties ? parties[0] : null;
+        var party = await PhoneMatch.PartiesAsync(_db, local, true, ct) is { Count: > 0 } parties ? parties[0] : null;
         if (party is null) return Error.NotFound("not_customer");
 
-        var placed = await UnitOfWork.InTransactionAsync(db, async token =>
+        var placed = await UnitOfWork.InTransactionAsync(_db, async token =>
         {
-            await StorefrontStock.LockAsync(db, shop.Id, token);
+            await StorefrontStock.LockAsync(_db, shop.Id, token);
 
             var priced = await PriceLinesAsync(input.Lines, token);
             if (priced.IsFailure) return Result.Failure<PublicOrderResult>(priced.Error);
@@ -258,13 +210,13 @@ public sealed partial class PublicService(
             var couponDiscount = 0m;
             if (couponCode is not null)
             {
-                var applied = await CouponRules.EvaluateAsync(db, couponCode, subTotal, party.Id, false, true, token);
+                var applied = await CouponRules.EvaluateAsync(_db, couponCode, subTotal, party.Id, false, true, token);
                 if (applied.IsFailure) return Result.Failure<PublicOrderResult>(Error.Validation("bad_coupon"));
                 coupon = applied.Value.Item1.Code;
                 couponDiscount = applied.Value.Item2;
             }
 
-            var today = (await BusinessClock.TodayAsync(db, token)).Item1;
+            var today = (await BusinessClock.TodayAsync(_db, token)).Item1;
             var phone = input.Phone.Trim();
             var now = DateTimeOffset.UtcNow;
             var order = new Domain.Sales.StorefrontOrder
@@ -272,7 +224,7 @@ public sealed partial class PublicService(
                 Number = await numbering.NextAsync("WEB", today, token),
                 PartyId = party.Id,
                 Date = today,
-                Status = Domain.Sales.StorefrontOrderStatus.Pending,
+                Status = Domain.Sales.StorefrontOrderStatus.New,
                 StatusChangedAtUtc = now,
                 Phone = phone.Length <= 32 ? phone : phone[..32],
                 Note = note,
@@ -291,11 +243,11 @@ public sealed partial class PublicService(
                     Qty = l.Qty, Rate = l.Rate, LineTotal = l.LineTotal,
                     SecondaryQty = l.SecondaryQty, SecondaryRate = l.SecondaryRate,
                 });
-            db.StorefrontOrders.Add(order);
+            _db.StorefrontOrders.Add(order);
 
             // The shop owner's in-app alert, written inside this transaction so it lands atomically with the order;
             // the push goes out best-effort after commit below.
-            db.UserNotifications.Add(new UserNotification
+            _db.UserNotifications.Add(new UserNotification
             {
                 BusinessId = shop.Id,
                 AegisUserId = shop.OwnerUserId,
@@ -306,7 +258,7 @@ public sealed partial class PublicService(
                 CreatedAtUtc = now,
             });
 
-            await db.SaveChangesAsync(token);
+            await _db.SaveChangesAsync(token);
             return Result.Success(new PublicOrderResult(order.Number!, order.Total, order.Lines.Count));
         }, ct);
 
@@ -340,7 +292,7 @@ public sealed partial class PublicService(
         var couponCode = string.IsNullOrWhiteSpace(input.CouponCode) ? null : CouponRules.Normalize(input.CouponCode);
 
         using var _ = TenantOverride.Begin(shop.Id);
-        var party = (await PhoneMatch.PartiesAsync(db, local, true, ct)).FirstOrDefault();
+        var party = (await PhoneMatch.PartiesAsync(_db, local, true, ct)).FirstOrDefault();
         if (party is null) return Error.NotFound("not_customer");
 
         var priced = await PriceLinesAsync(input.Lines, ct);
@@ -358,7 +310,7 @@ public sealed partial class PublicService(
         if (couponCode is null)
             return Result.Success(new PublicCouponPreview("", subTotal, 0m, subTotal, true, null, true, masked, points, pointsValue, shortages));
 
-        var applied = await CouponRules.EvaluateAsync(db, couponCode, subTotal, party.Id, false, false, ct);
+        var applied = await CouponRules.EvaluateAsync(_db, couponCode, subTotal, party.Id, false, false, ct);
         if (applied.IsFailure)
             return Result.Success(new PublicCouponPreview(couponCode, subTotal, 0m, subTotal, false,
                 CouponRules.FailureCode(applied.Error.Message), true, masked, points, pointsValue, shortages));
@@ -371,10 +323,10 @@ public sealed partial class PublicService(
     private async Task<IReadOnlyList<PublicStockShortage>> ShortagesAsync(IReadOnlyList<PricedLine> lines, CancellationToken ct)
     {
         var wants = lines.Select(l => new StorefrontStock.Want(l.ProductId, l.VariantId, l.Qty)).ToList();
-        var shortStock = await StorefrontStock.ShortAsync(db, wants, null, ct);
+        var shortStock = await StorefrontStock.ShortAsync(_db, wants, null, ct);
         if (shortStock.Count == 0) return [];
 
-        var perLine = await StorefrontStock.ExpandEachAsync(db, wants, ct);
+        var perLine = await StorefrontStock.ExpandEachAsync(_db, wants, ct);
         var demand = new Dictionary<(Guid, Guid?), decimal>();
         foreach (var each in perLine)
             foreach (var (key, qty) in each)
@@ -403,26 +355,5 @@ public sealed partial class PublicService(
             result.Add(new PublicStockShortage(line.ProductId, line.VariantId, line.UseSecondary, canOrder));
         }
         return result;
-    }
-
-    // GET /api/public/store/recent-signups — the newest sign-ups, with only the readable part of each username.
-    public async Task<RecentSignupsDto> RecentSignupsAsync(int take, CancellationToken ct)
-    {
-        take = Math.Clamp(take, 1, 200);
-
-        var users = await UserSqlReads.RecentSignupsAsync(db, take, ct);
-
-        var all = users
-            .Select(u => new PublicStoreUserDto(u.Id, UsernameLabel(u.UserName), u.CreatedAtUtc))
-            .ToList();
-
-        PublicStoreUserDto? Pick(string prefix) =>
-            all.FirstOrDefault(e => e.Username.StartsWith(prefix + ".", StringComparison.OrdinalIgnoreCase));
-
-        return new RecentSignupsDto(
-            all.Take(take).ToList(),
-            Pick("shop"),
-            Pick(AegisCode.ErpPrefix),
-            Pick("pelvirio"));
     }
 }

@@ -2,6 +2,7 @@ using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Parties;
 using BusinessPlatform.Application.Purchases;
+using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Payments;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -19,7 +20,7 @@ public sealed partial class PurchaseReturnService : IPurchaseReturnService
     /// cash, supplier balance, journal and serial records, then saves once so a concurrent change
     /// to any of them records nothing.
     /// </summary>
-    public async Task<Result> CancelAsync(Guid id, SalesDocumentActionInput input, CancellationToken ct)
+    private async Task<Result> CancelCoreAsync(Guid id, CancelDocument input, CancellationToken ct)
     {
         if (input.Reason is { Length: > 150 })
             return Result.Failure(Error.Validation($"Keep the reason under {150} characters."));
@@ -100,7 +101,7 @@ public sealed partial class PurchaseReturnService : IPurchaseReturnService
                     var before = (await _db.PartyWaivers
                             .Join(_db.PartyWaiverAllocations, w => w.Id, a => a.PartyWaiverId,
                                 (w, a) => new { w, a })
-                            .Where(x => x.a.TargetType == AllocationTargetType.PurchaseBill
+                            .Where(x => x.a.TargetType == AllocationTargetType.Purchase
                                      && x.a.TargetDocumentId == billId && !x.w.IsCancelled)
                             .SumAsync(x => (decimal?)x.a.Amount, ct)) ?? 0m;
                     settled = Math.Min(goods, Math.Max(0m, bill.ReturnSettled - before));
@@ -125,7 +126,7 @@ public sealed partial class PurchaseReturnService : IPurchaseReturnService
         // Stock is reversed before any balances change, so a stock failure returns with only the
         // bill edits pending and nothing saved.
         var stock = await ReturnUnwind.StockAsync(_db, _inventory, AllocationTargetType.PurchaseReturn,
-            ret.Id, returnDate, StockMovementType.PurchaseReturnIn, StockMovementType.PurchaseReturnCancel, ct);
+            ret.Id, returnDate, StockMovementType.PurchaseReturn, StockMovementType.Purchase, ct);
         if (stock.IsFailure) return Result.Failure(stock.Error);
 
         if (refundAccount is not null) refundAccount.CurrentBalance -= cash;

@@ -85,7 +85,7 @@ public sealed partial class PurchaseService : IPurchaseService
 
         // The current payments are loaded before anything is changed, and their failure stops the
         // edit with nothing modified.
-        var own = await OwnPayments.ForDocumentAsync(_db, AllocationTargetType.PurchaseInvoice,
+        var own = await OwnPayments.ForDocumentAsync(_db, AllocationTargetType.Purchase,
             id, "bill", ct);
         if (own.IsFailure) return own.Error;
         if (input.Date != purchase.Date)
@@ -204,7 +204,7 @@ public sealed partial class PurchaseService : IPurchaseService
             // AllocatedAmount equal to Amount.
             payRow.Allocations.Add(new PaymentAllocation
             {
-                TargetType = AllocationTargetType.PurchaseInvoice,
+                TargetType = AllocationTargetType.Purchase,
                 TargetDocumentId = purchase.Id,
                 AllocatedAmount = pay.Amount,
             });
@@ -253,7 +253,7 @@ public sealed partial class PurchaseService : IPurchaseService
 
         // The journal is replaced before the bill's fields change and before the save. A failure
         // returns early, and none of the tracked balance and payment changes above are saved.
-        var replace = await ReplacePurchaseJournalAsync(purchase, journalLines, ct);
+        var replace = await RepostJournalAsync(purchase, journalLines, ct);
         if (replace.IsFailure) return replace.Error;
 
         purchase.PartyId = newParty.Id;

@@ -124,7 +124,7 @@ public sealed partial class PurchaseService : IPurchaseService
             return;
         }
         // The control account is resolved only when a variance line is actually needed.
-        var varianceAccount = await _journal.ResolveControlAccountAsync(ControlAccountType.InventoryAdjustment, ct);
+        var varianceAccount = await _journal.ResolveControlAccountAsync(ControlAccountType.Shrinkage, ct);
         journalLines.Add(variance > 0
             ? new JournalLineInput(varianceAccount, 0m, variance, null, "Container exchange gain")
             : new JournalLineInput(varianceAccount, -variance, 0m, null, "Container exchange loss"));
@@ -163,7 +163,7 @@ public sealed partial class PurchaseService : IPurchaseService
         // = 11.5 net per base unit on both lines. A group whose base quantity sums to zero or less
         // gets (0, 0) rather than a division by zero.
         var perBase = pur.Lines
-            .GroupBy(l => new BusinessPlatform.Domain.Catalog.ReturnItem(l.ProductId, l.VariantId))
+            .GroupBy(l => new ReturnItem(l.ProductId, l.VariantId))
             .ToDictionary(g => g.Key, g =>
             {
                 var tq = g.Sum(x => x.QtyBase);
@@ -217,8 +217,8 @@ public sealed partial class PurchaseService : IPurchaseService
                     containerNames?.GetValueOrDefault(l.ProductId),
                     l.VariantId,
                     returnedPerLine?.GetValueOrDefault(l.LineNo) ?? 0m,
-                    PerEnteredUnit(l, perBase[new BusinessPlatform.Domain.Catalog.ReturnItem(l.ProductId, l.VariantId)].Item1),
-                    PerEnteredUnit(l, perBase[new BusinessPlatform.Domain.Catalog.ReturnItem(l.ProductId, l.VariantId)].Item2),
+                    PerEnteredUnit(l, perBase[new ReturnItem(l.ProductId, l.VariantId)].Item1),
+                    PerEnteredUnit(l, perBase[new ReturnItem(l.ProductId, l.VariantId)].Item2),
                     l.ExpiryDate,
                     null))
                 .ToList(),

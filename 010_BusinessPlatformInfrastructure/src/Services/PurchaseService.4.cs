@@ -1,6 +1,7 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Purchases;
+using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Common;
 using BusinessPlatform.Domain.Enums;
@@ -21,7 +22,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class PurchaseService : IPurchaseService
 {
-    public async Task<Result> CancelAsync(Guid id, VoidBillRequest input, CancellationToken ct)
+    private async Task<Result> CancelCoreAsync(Guid id, CancelDocument input, CancellationToken ct)
     {
         // Lines are loaded eagerly because the stock reversal walks each one.
         var purchase = await _db.Purchases.Include(p => p.Lines).FirstOrDefaultAsync(p => p.Id == id, ct);
@@ -44,7 +45,7 @@ public sealed partial class PurchaseService : IPurchaseService
         _branch.PostingBranchId = purchase.BranchId;
         var clock = await BusinessClock.TodayAsync(_db, ct);
         // The books lock picks the reversal's book date from the bill's date and today.
-        var asOf = await BooksLock.ReversalDateAsync(_db, purchase.BusinessId, purchase.Date, clock.Today, ct);
+        var asOf = await BooksLock.ReversalDateAsync(_db, purchase.BusinessId, purchase.Date, clock.Date, ct);
 
         // Goods already sent back against this bill are sitting with the supplier — unwinding
         // the whole bill now would leave that return allocated to a document that no longer
@@ -61,7 +62,7 @@ public sealed partial class PurchaseService : IPurchaseService
             && await _db.PartyWaiverAllocations
                 .Join(_db.PartyWaivers, a => a.PartyWaiverId, w => w.Id,
                     (a, w) => new { a, w })
-                .Where(x => x.a.TargetType == AllocationTargetType.PurchaseInvoice
+                .Where(x => x.a.TargetType == AllocationTargetType.Purchase
                     && x.a.TargetDocumentId == purchase.Id
                     && !x.w.IsCancelled)
                 .Select(x => x.a.Id)
@@ -80,7 +81,7 @@ public sealed partial class PurchaseService : IPurchaseService
 
         // Collects only the payments this bill owns, along with their allocations. A failure here
         // stops the cancellation before anything is touched.
-        var paymentRows = await OwnPayments.ForDocumentAsync(_db, AllocationTargetType.PurchaseInvoice, id, "bill", ct);
+        var paymentRows = await OwnPayments.ForDocumentAsync(_db, AllocationTargetType.Purchase, id, "bill", ct);
         if (paymentRows.IsFailure) return Result.Failure(paymentRows.Error);
         var paymentAllocations = paymentRows.Value.Allocations;
         var payments = paymentRows.Value.Payments;
@@ -91,7 +92,7 @@ public sealed partial class PurchaseService : IPurchaseService
 
         // What this bill brought in, per product, variant and batch, with its cost and arrival date.
         var inboundBatches = await _db.StockMovements.AsNoTracking()
-            .Where(m => m.SourceDocumentType == AllocationTargetType.PurchaseInvoice
+            .Where(m => m.SourceDocumentType == AllocationTargetType.Purchase
                 && m.SourceDocumentId == purchase.Id
                 && m.MovementType == StockMovementType.Purchase
                 && m.QtyBaseDelta > 0)
@@ -109,7 +110,7 @@ public sealed partial class PurchaseService : IPurchaseService
 
         // What this bill sent out, per product, with its cost (the containers handed back).
         var outbound = await _db.StockMovements.AsNoTracking()
-            .Where(m => m.SourceDocumentType == AllocationTargetType.PurchaseInvoice
+            .Where(m => m.SourceDocumentType == AllocationTargetType.Purchase
                 && m.SourceDocumentId == purchase.Id
                 && m.MovementType == StockMovementType.Sale
                 && m.QtyBaseDelta < 0)
@@ -147,14 +148,13 @@ public sealed partial class PurchaseService : IPurchaseService
                 decimal? costDelta = received ? got.Value * Math.Min(1m, line.QtyBase / got.Qty) : null;
 
                 var apply = await _inventory.ApplyAsync(productId: line.ProductId, variantId: line.VariantId,
-                    warehouseId: purchase.WarehouseId, batchNo: line.BatchNo,
-                    movementType: StockMovementType.Sale,
-                    qtyBaseDelta: -line.QtyBase, unitCost: 0,
-                    sourceDocumentType: AllocationTargetType.PurchaseInvoice, sourceDocumentId: purchase.Id,
-                    sourceBranchId: null, asOf: asOf, ct: ct,
-                    costDelta: costDelta,
-                    receivedOn: received ? got.ReceivedOn : null,
-                    allowNegative: true);
+                    warehouseId: purchase.WarehouseId, batchNo: line.BatchNo!,
+                    type: StockMovementType.Sale,
+                    qtyBaseDelta: -line.QtyBase, unitCostForReceipt: 0,
+                    sourceType: AllocationTargetType.Purchase, sourceId: purchase.Id,
+                    sourceLineId: null, date: asOf, ct: ct,
+                    undoReceiptValue: costDelta,
+                    receivedOn: received ? got.ReceivedOn : null);
                 // The inventory service reports sold-through stock as a Conflict, and only that
                 // case is reworded for the user. Any other error passes through unchanged.
                 if (apply.IsFailure)
@@ -179,11 +179,11 @@ public sealed partial class PurchaseService : IPurchaseService
                     : line.ContainerValue;
 
                 var apply = await _inventory.ApplyAsync(
-                    productId: packageId, variantId: null, warehouseId: purchase.WarehouseId, batchNo: null,
-                    movementType: StockMovementType.Purchase,
-                    qtyBaseDelta: line.ContainerQty, unitCost: packageValue,
-                    sourceDocumentType: AllocationTargetType.PurchaseInvoice, sourceDocumentId: purchase.Id,
-                    sourceBranchId: null, asOf: asOf, ct: ct);
+                    productId: packageId, variantId: null, warehouseId: purchase.WarehouseId, batchNo: null!,
+                    type: StockMovementType.Purchase,
+                    qtyBaseDelta: line.ContainerQty, unitCostForReceipt: packageValue,
+                    sourceType: AllocationTargetType.Purchase, sourceId: purchase.Id,
+                    sourceLineId: null, date: asOf, ct: ct);
                 if (apply.IsFailure) return Result.Failure(apply.Error);
                 // Containers come back in, so their cost is added as reported.
                 voidCost += apply.Value.CostAmount;
@@ -241,7 +241,7 @@ public sealed partial class PurchaseService : IPurchaseService
         if (Math.Abs(unexplained) > 0.005m)
         {
             var stockAccount = await _journal.ResolveControlAccountAsync(ControlAccountType.Inventory, ct);
-            var revenueAccount = await _journal.ResolveControlAccountAsync(ControlAccountType.SalesRevenue, ct);
+            var revenueAccount = await _journal.ResolveControlAccountAsync(ControlAccountType.Sales, ct);
             lines.Add(unexplained > 0
                 ? new JournalLineInput(stockAccount, unexplained, 0, Memo: "Cost revaluation on void")
                 : new JournalLineInput(stockAccount, 0, -unexplained, Memo: "Cost revaluation on void"));
@@ -255,7 +255,7 @@ public sealed partial class PurchaseService : IPurchaseService
         // The reversal is posted on the books-lock date, and the user's reason is trimmed and
         // appended to the description. A failure returns before any status change, so nothing is
         // saved.
-        var reversed = await _journal.ReverseAsync(AllocationTargetType.PurchaseInvoice, purchase.Id, asOf,
+        var reversed = await _journal.ReverseAsync(AllocationTargetType.Purchase, purchase.Id, asOf,
             "Cancelled purchase " + purchase.Number + (reason is null ? "" : " — " + reason), lines, ct);
         if (reversed.IsFailure) return reversed;
 

@@ -97,7 +97,7 @@ public sealed partial class PurchaseService : IPurchaseService
                 return Error.Validation($"LC {lc.Number} is with another supplier.");
             if (lc.Currency != currency)
                 return Error.Validation($"LC {lc.Number} is in {lc.Currency}, this bill is in {currency}.");
-            if (lc.Status is not (LcStatus.Open or LcStatus.Partial))
+            if (lc.Status is not (LcStatus.Opened or LcStatus.Shipped))
                 return Error.Conflict($"LC {lc.Number} is already {lc.Status.ToString().ToLowerInvariant()}; no more bills can go under it.");
         }
 

@@ -112,7 +112,7 @@ public sealed partial class PurchaseService : IPurchaseService
         // Re-key the corrected lines from the bill's own record — never from what the
         // caller typed. The original is cancelled later in this same transaction, so its
         // receipts still count here.
-        var held = await _db.HeldByAsync(null, id, ct);
+        var held = await SerialLedger.HeldByAsync(_db, null, id, ct);
         // Re-keying only happens when something still holds the original's stock. Otherwise the
         // lines go in as sent, apart from the dates above.
         if (held.Count > 0)
@@ -122,7 +122,7 @@ public sealed partial class PurchaseService : IPurchaseService
             var factors = await BaseFactorsAsync(id, ct);
             bill = bill with
             {
-                Lines = bill.Lines.Select(PurchaseReceipts.Rekeyed(dated, factors)).ToList(),
+                Lines = bill.Lines.Select(PurchaseReceipts.Rekeyed(held, factors)).ToList(),
             };
         }
         // A reason of only whitespace counts as no reason.

@@ -25,7 +25,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PurchaseService : IPurchaseService
 {
-    public async Task<Result<PurchaseDto>> CreateAsync(CreatePurchase input, CancellationToken ct)
+    private async Task<Result<PurchaseDto>> CreateCoreAsync(CreatePurchase input, CancellationToken ct)
     {
         // Payment amounts go through Money.ToPoisha before any check, so every later sum and
         // comparison uses the same converted figures as the stored payments.
@@ -109,7 +109,7 @@ public sealed partial class PurchaseService : IPurchaseService
         {
             // After this call, input holds base-currency figures. Everything below must read the
             // reassigned input, not the original one.
-            var converted = await ConvertForeignAsync(input, party, settings.EnableForeignCurrency ?? false, ct);
+            var converted = await ResolveForeignCurrencyAsync(input, party, settings.EnableForeignCurrency ?? false, ct);
             if (converted.IsFailure) return converted.Error;
             (input, billCurrency, exchangeRate, foreignTotal) = converted.Value;
         }
@@ -414,7 +414,7 @@ public sealed partial class PurchaseService : IPurchaseService
         // Credit counts as settlement. A bill is Paid within half a paisa of its total, Partial
         // when anything was settled, and Posted otherwise.
         received.Status = paidAmount + creditApplied >= grandTotal - 0.005m ? DocumentStatus.Paid
-            : paidAmount + creditApplied > 0 ? DocumentStatus.Partial : DocumentStatus.Posted;
+            : paidAmount + creditApplied > 0 ? DocumentStatus.PartiallyPaid : DocumentStatus.Posted;
 
         _db.Purchases.Add(received);
 
@@ -513,7 +513,7 @@ public sealed partial class PurchaseService : IPurchaseService
         party.Balance -= netPayable;
 
         var inventoryAcc = await _journal.ResolveControlAccountAsync(ControlAccountType.Inventory, ct);
-        var vatAccount = await _journal.ResolveControlAccountAsync(ControlAccountType.TaxInput, ct);
+        var vatAccount = await _journal.ResolveControlAccountAsync(ControlAccountType.InputTax, ct);
         var ap = await _journal.ResolveControlAccountAsync(ControlAccountType.AccountsPayable, ct);
 
         entryLines.Add(new JournalLineInput(inventoryAcc, subTotal, 0, null, "Inventory received"));
@@ -550,7 +550,7 @@ public sealed partial class PurchaseService : IPurchaseService
                 Direction = PaymentDirection.Out,
                 PartyId = party.Id,
                 FinancialAccountId = settleAcc.Id,
-                Method = settleAcc.Type switch { FinancialAccountType.BankAccount => PaymentMethod.Bank, FinancialAccountType.MobileWallet => PaymentMethod.MobileWallet, FinancialAccountType.Card => PaymentMethod.Card, _ => PaymentMethod.Cash },
+                Method = settleAcc.Type switch { FinancialAccountType.Bank => PaymentMethod.Bank, FinancialAccountType.MobileWallet => PaymentMethod.MobileMoney, FinancialAccountType.Card => PaymentMethod.Card, _ => PaymentMethod.Cash },
                 Date = input.Date,
                 Amount = settledOutstanding,
                 Note = "Pay-out against outstanding",
@@ -559,7 +559,7 @@ public sealed partial class PurchaseService : IPurchaseService
             // Older dues are allocated oldest first. Any amount not allocated is then matched
             // against receivable debits through PayOutDebitsAsync.
             settlePay.AllocatedAmount = await DueAllocator.AllocateFifoAsync(
-                _db, settlePay, party.Id, received.SettledOutstanding, incoming: false, ct);
+                _db, settlePay, party.Id, received.SettledOutstanding, isIn: false, ct);
             _db.Payments.Add(settlePay);
             settleAcc.CurrentBalance -= settledOutstanding;
 

@@ -18,7 +18,7 @@ public sealed partial class PurchaseService : IPurchaseService
     /// Resolves a linked purchase to its id and number; null when no purchase is linked
     /// or the purchase no longer exists.
     /// </summary>
-    private async Task<DocumentLink?> GetLinkedPurchaseAsync(Guid? purchaseId, CancellationToken ct)
+    private async Task<DocumentLink?> LinkAsync(Guid? purchaseId, CancellationToken ct)
     {
         // A null id short-circuits without querying the database.
         if (purchaseId is not { } linked)
@@ -68,7 +68,7 @@ public sealed partial class PurchaseService : IPurchaseService
 
         // Posted even when no earlier entry exists, so a first posting and a repost share this
         // path.
-        return await _journal.PostAsync(purchase.Date, JournalSource.Document,
+        return await _journal.PostAsync(purchase.Date, JournalSource.Manual,
             AllocationTargetType.Purchase, purchase.Id,
             $"Purchase {purchase.Number}",
             lines, ct);

@@ -9,7 +9,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PurchaseService : IPurchaseService
 {
-    public async Task<PurchaseSummaryDto> GetSummaryAsync(CancellationToken ct)
+    public async Task<PurchaseSummaryDto> SummaryAsync(CancellationToken ct)
     {
         // Branch-scoped; cancelled purchases are left out of the count and the totals.
         var access = await _branch.GetAsync(ct);
@@ -18,7 +18,7 @@ public sealed partial class PurchaseService : IPurchaseService
         // A null FilterBranchId means no branch filter, so every branch is included.
         var q = _db.Purchases.AsNoTracking()
             .Where(bx => branch == null || bx.BranchId == branch)
-            .Where(p => p.Status != PurchaseStatus.Cancelled);
+            .Where(p => p.Status != BusinessPlatform.Domain.Enums.DocumentStatus.Cancelled);
 
         var open = await q.CountAsync(ct);
         // The nullable cast makes an empty set sum to null rather than throw, so no matching

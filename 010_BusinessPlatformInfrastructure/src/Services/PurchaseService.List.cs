@@ -12,39 +12,36 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PurchaseService
 {
-    public async Task<PurchasePagedResult> ListAsync(PurchaseListFilter filter, CancellationToken ct)
+    public async Task<PagedResult<PurchaseListItem>> ListAsync(PageRequest page, CancellationToken ct)
     {
-        var tenant = _tenant.TenantId;
         var q = from p in _db.Purchases.AsNoTracking()
-                where p.TenantId == tenant && !p.IsDeleted
                 select p;
 
-        if (filter.FromDate is { } from) q = q.Where(p => p.Date >= from);
-        if (filter.ToDate is { } to) q = q.Where(p => p.Date <= to);
+        if (page.From is { } from) q = q.Where(p => p.Date >= from);
+        if (page.To is { } to) q = q.Where(p => p.Date <= to);
 
         // Own-branch scoping: a scoped user sees only their branch's purchases.
-        if (await _auth.OwnBranchScopeAsync(ct) is { } scopeBranch) q = q.Where(p => p.BranchId == scopeBranch);
-        else if (filter.BranchId is not null) q = q.Where(p => p.BranchId == filter.BranchId);
+        if ((await _branch.GetAsync(ct)).FilterBranchId is { } scopeBranch) q = q.Where(p => p.BranchId == scopeBranch);
 
-        // An explicit status filter wins, so asking for Cancelled returns cancelled rows even when
-        // IncludeCancelled is false.
-        if (filter.Status is not null) q = q.Where(p => p.Status == filter.Status);
-        else if (!filter.IncludeCancelled) q = q.Where(p => p.Status != DocumentStatus.Cancelled);
+        // An explicit status filter wins, so asking for Cancelled returns cancelled rows; without
+        // one, cancelled rows are left out.
+        if (Enum.TryParse<DocumentStatus>(page.Filter, true, out var status)) q = q.Where(p => p.Status == status);
+        else q = q.Where(p => p.Status != DocumentStatus.Cancelled);
 
-        // The supplier-name filter and the free-text query can both apply, and a row must then
+        // The supplier filter and the free-text query can both apply, and a row must then
         // match both.
-        if (!string.IsNullOrWhiteSpace(filter.NameQuery))
-            q = q.Where(p => _db.Parties.Any(pa => pa.Id == p.PartyId && pa.Name.Contains(filter.NameQuery)));
+        if (page.PartyId is { } supplier)
+            q = q.Where(p => p.PartyId == supplier);
 
-        if (!string.IsNullOrWhiteSpace(filter.Query))
+        if (!string.IsNullOrWhiteSpace(page.Search))
         {
-            // Only the free-text query is trimmed; the name query is matched exactly as given.
-            var s = filter.Query.Trim();
+            // The free-text query is trimmed before matching.
+            var s = page.Search.Trim();
             q = q.Where(x =>
                 x.Number.Contains(s)
                 || x.SupplierInvoiceNo.Contains(s)
                 || _db.Parties.Any(pa => pa.Id == x.PartyId && (pa.Name.Contains(s)
-                    || (pa.Phone != null && pa.Phone.Contains(s)) || (pa.Mobile != null && pa.Mobile.Contains(s)))));
+                    || (pa.Phone != null && pa.Phone.Contains(s)))));
         }
 
         // The count runs on the filtered query before the join and paging, so the total covers
@@ -59,11 +56,11 @@ public sealed partial class PurchaseService
                           from pa in pj.DefaultIfEmpty()
                           orderby p.Date descending, p.CreatedAtUtc descending
                           select new { Pur = p, Name = pa != null ? pa.Name : "" })
-            .Skip(filter.Skip).Take(filter.Take).ToListAsync(ct);
+            .Skip(page.Skip).Take(page.NormalizedSize).ToListAsync(ct);
 
         var qty = await LoadPurchaseQtyAsync(rows.Select(x => x.Pur.Id), ct);
 
-        var clerks = await _clerkCache.ResolveAsync(rows.Select(x => x.Pur.CreatedByUserId), ct);
+        var clerks = await _users.GetDisplayNamesAsync(rows.Select(x => x.Pur.CreatedByUserId).Distinct().ToList(), ct);
 
         // Each row's payment wording from its own cash/bank allocations — one
         // grouped read for the page.
@@ -71,8 +68,8 @@ public sealed partial class PurchaseService
         // A purchase paid both ways gets both method names, de-duplicated and sorted, so its label
         // does not depend on allocation order. Other payment methods never show here.
         var payByPurchase = (await _db.PaymentAllocations.AsNoTracking()
-            .Where(a => ids.Contains(a.OriginId) && a.OriginType == PaymentOriginKind.Purchase)
-            .Join(_db.Payments, a => a.PaymentId, p => p.Id, (a, p) => new { a.OriginId, p.Method })
+            .Where(a => ids.Contains(a.TargetDocumentId) && a.TargetType == AllocationTargetType.Purchase)
+            .Join(_db.Payments.Where(p => p.Status != DocumentStatus.Cancelled), a => a.PaymentId, p => p.Id, (a, p) => new { OriginId = a.TargetDocumentId, p.Method })
             .Where(x => x.Method == PaymentMethod.Cash || x.Method == PaymentMethod.Bank)
             .Select(x => new { x.OriginId, x.Method })
             .ToListAsync(ct))
@@ -81,14 +78,14 @@ public sealed partial class PurchaseService
 
         // All of the tenant's branches are read, not just those on the page; a branch id with no
         // entry gives a null branch name.
-        var branchNames = await _db.Branches.AsNoTracking().Where(b => b.TenantId == tenant)
+        var branchNames = await _db.Branches.AsNoTracking()
             .ToDictionaryAsync(b => b.Id, b => b.Name, ct);
 
         // Replacement chains ride along — one query for the page.
-        var links = await Links.BatchAsync(_db, rows.SelectMany(x => new[] { x.Pur.ReplacesPurchaseId, x.Pur.ReplacedByPurchaseId }).Where(g => g is not null).Select(g => g!.Value), ct);
-
-        // Matched totals — one grouped read for the whole page.
-        var matched = await AllocTotals.ForPurchasesAsync(_db, rows.Select(x => x.Pur.Id), ct);
+        var linkIds = rows.SelectMany(x => new[] { x.Pur.ReplacesPurchaseId, x.Pur.ReplacedByPurchaseId }).Where(g => g is not null).Select(g => g!.Value).Distinct().ToList();
+        var links = linkIds.Count == 0 ? new Dictionary<Guid, DocumentLink>() : await _db.Purchases.AsNoTracking()
+            .Where(p => linkIds.Contains(p.Id)).ToDictionaryAsync(p => p.Id, p => new DocumentLink(p.Id, p.Number), ct);
+        DocumentLink? LinkOf(Guid? id) => id is { } g ? links.GetValueOrDefault(g) : null;
 
         var items = rows.Select(x =>
         {
@@ -105,30 +102,30 @@ public sealed partial class PurchaseService
             var createdBy = clerks.GetValueOrDefault(x.Pur.CreatedByUserId);
             var paidBy = PaymentLabel(payByPurchase.GetValueOrDefault(x.Pur.Id));
             var branch = x.Pur.BranchId is { } bid ? branchNames.GetValueOrDefault(bid) : null;
-            var replaces = links.Of(x.Pur.ReplacesPurchaseId);
-            var replacedBy = links.Of(x.Pur.ReplacedByPurchaseId);
+            var replaces = LinkOf(x.Pur.ReplacesPurchaseId);
+            var replacedBy = LinkOf(x.Pur.ReplacedByPurchaseId);
             var partyId = x.Pur.PartyId;
             var units = qty.GetValueOrDefault(x.Pur.Id);
             var currency = x.Pur.Currency;
             var exchangeRate = x.Pur.ExchangeRate;
             var foreignTotal = x.Pur.ForeignTotal;
             var foreignPaid = x.Pur.ForeignPaid;
-            // A purchase with no matched entry gets the default totals rather than an error.
-            var paidInFull = matched?.GetValueOrDefault(x.Pur.Id).Paid;
-            var returnedInFull = matched?.GetValueOrDefault(x.Pur.Id).Returned;
+            // No matched totals are kept for purchases here, so both stay unset.
+            decimal? paidInFull = null;
+            decimal? returnedInFull = null;
             return new PurchaseListItem(id, number, supplier, date, type, status, grandTotal,
                 paid, returnAmount, createdAt, createdBy, paidBy, branch, replaces, replacedBy, partyId, units,
                 currency, exchangeRate, foreignTotal, foreignPaid, paidInFull, returnedInFull);
         }).ToList();
 
-        return new PurchasePagedResult(items, total, filter.Skip, filter.Take);
+        return new PagedResult<PurchaseListItem>(items, total, page.NormalizedPage, page.NormalizedSize);
     }
 
     /// <summary>
     /// Returns base units per line unit for each (product, unit) pair on one purchase. Example: 3
     /// paid plus 1 free line units holding 48 base units in total give a factor of 12.
     /// </summary>
-    private async Task<Dictionary<(Guid, Guid), decimal>> LoadLineFactorsAsync(Guid purchaseId, CancellationToken ct)
+    private async Task<Dictionary<(Guid, Guid), decimal>> BaseFactorsAsync(Guid purchaseId, CancellationToken ct)
     {
         // Lines with no paid or free quantity are dropped here, so the division below never has a
         // zero divisor.
@@ -142,5 +139,21 @@ public sealed partial class PurchaseService
         return lines
             .GroupBy(l => (l.ProductId, l.UnitId))
             .ToDictionary(g => g.Key, g => g.Sum(x => x.QtyBase) / g.Sum(x => x.Qty + x.FreeQty));
+    }
+
+    /// <summary>
+    /// Each listed purchase's bought quantity, summed per unit symbol (paid and free together).
+    /// </summary>
+    private async Task<Dictionary<Guid, List<UnitQty>>> LoadPurchaseQtyAsync(IEnumerable<Guid> purchaseIds, CancellationToken ct)
+    {
+        var ids = purchaseIds.ToList();
+        var lines = await _db.PurchaseLines.AsNoTracking()
+            .Where(l => ids.Contains(l.PurchaseId))
+            .GroupBy(l => new { l.PurchaseId, l.UnitId })
+            .Select(g => new { g.Key.PurchaseId, g.Key.UnitId, Qty = g.Sum(x => x.Qty + x.FreeQty) })
+            .ToListAsync(ct);
+        var symbols = await UnitSymbolLookup.LoadAsync(_db, lines.Select(l => l.UnitId), ct);
+        return lines.GroupBy(l => l.PurchaseId).ToDictionary(g => g.Key,
+            g => g.Select(l => new UnitQty(symbols.GetValueOrDefault(l.UnitId, ""), l.Qty)).ToList());
     }
 }

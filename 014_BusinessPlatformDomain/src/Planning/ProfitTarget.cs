@@ -23,4 +23,19 @@ public class ProfitTarget : TenantEntity
     /// <summary>Comma-separated weekly off-day names.</summary>
     public string? WeeklyOff { get; set; }
     public string? Note { get; set; }
+
+    /// <summary>
+    /// Writes a saved target's figures. Closed days are stored as comma-separated day numbers
+    /// ("1,15,26"); none stores null.
+    /// </summary>
+    public void Apply(decimal targetProfit, decimal? marginPercent, decimal? expenseEstimate,
+        IEnumerable<int> closedDays, string? note)
+    {
+        TargetProfit = targetProfit;
+        MarginPercent = marginPercent;
+        ExpenseEstimate = expenseEstimate;
+        var days = string.Join(",", closedDays.Select(d => d.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+        ClosedDays = days.Length == 0 ? null : days;
+        Note = note;
+    }
 }
