@@ -1,5 +1,9 @@
 using BusinessPlatform.Application.Messaging;
+using BusinessPlatform.Domain.Accounts;
+using BusinessPlatform.Domain.Desktop;
+using BusinessPlatform.Domain.Enums;
 using BusinessPlatform.Domain.Marketing;
+using BusinessPlatform.Domain.Subscriptions;
 using BusinessPlatform.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -156,5 +160,150 @@ internal static class CampaignAudience
         }
 
         return q;
+    }
+
+    /// <summary>
+    /// The people an account audience holds: every account profile, narrowed by the filter. Plan,
+    /// cycle and lifecycle read each owner's newest subscription. Query filters are off — this is
+    /// cross-tenant, operator-only data — so deleted shops are left out by hand.
+    /// </summary>
+    public static IQueryable<AccountProfile> Accounts(AppDbContext db, AudienceFilter f, DateTimeOffset now)
+    {
+        var q = db.AccountProfiles.IgnoreQueryFilters().AsNoTracking();
+        var subs = db.Subscriptions.IgnoreQueryFilters();
+        var latest = subs.Where(s => s.CreatedAtUtc == subs.Where(o => o.OwnerUserId == s.OwnerUserId).Max(o => o.CreatedAtUtc));
+        var shops = db.Businesses.IgnoreQueryFilters().Where(b => !b.IsDeleted);
+
+        var (from, to) = Range(f);
+        if (f.SignedUpFrom is not null)
+        {
+            q = q.Where(p => p.CreatedAtUtc >= from);
+        }
+
+        if (f.SignedUpTo is not null)
+        {
+            q = q.Where(p => p.CreatedAtUtc < to);
+        }
+
+        if (f.PlanCodes is { Count: > 0 })
+        {
+            var codes = f.PlanCodes.Select(c => c.Trim().ToLowerInvariant()).ToList();
+            var onPlan = latest.Where(s => codes.Contains(s.Plan.Code.ToLower()));
+            q = q.Where(p => onPlan.Any(s => s.OwnerUserId == p.UserId));
+        }
+
+        if (f.BillingCycles is { Count: > 0 })
+        {
+            var cycles = f.BillingCycles.Select(c => Enum.Parse<BillingCycle>(c, true)).ToList();
+            var onCycle = latest.Where(s => cycles.Contains(s.BillingCycle));
+            q = q.Where(p => onCycle.Any(s => s.OwnerUserId == p.UserId));
+        }
+
+        if (f.Lifecycle is not null)
+        {
+            var inStage = Stage(latest, f.Lifecycle, f.LifecycleDays, now);
+            q = q.Where(p => inStage.Any(s => s.OwnerUserId == p.UserId));
+        }
+
+        if (f.InactiveDays is { } idle)
+        {
+            // No app activity on or after the day N days back — or none ever.
+            var since = PlatformClock.DayOf(now).AddDays(-idle);
+            q = q.Where(p => !db.ClientActivityDays.Any(a => a.UserId == p.UserId && a.Day >= since));
+        }
+
+        if (f.Adoption == "no_shop")
+        {
+            q = q.Where(p => !shops.Any(b => b.OwnerUserId == p.UserId));
+        }
+        else if (f.Adoption == "no_sale")
+        {
+            // A shop, but no sale in any of the owner's shops; drafts don't count.
+            q = q.Where(p => shops.Any(b => b.OwnerUserId == p.UserId)
+                && !db.SalesInvoices.IgnoreQueryFilters().Any(i => i.Status != DocumentStatus.Draft
+                    && shops.Any(b => b.Id == i.BusinessId && b.OwnerUserId == p.UserId)));
+        }
+
+        if (f.Licence is not null || f.CloudSyncExpiringDays is not null)
+        {
+            // Live licence keys only, the same set the admin account pages count.
+            var licences = db.DesktopLicenses.IgnoreQueryFilters()
+                .Where(l => l.OwnerUserId != null && l.Kind == DesktopLicenseKind.Key && l.Status == DesktopLicenseStatus.Active
+                    && (l.ExpiresAtUtc == null || l.ExpiresAtUtc > now));
+            licences = f.Licence switch
+            {
+                "desktop" => licences.Where(l => l.MaxDevices > 0 && l.MaxMobileDevices <= 0),
+                "phone" => licences.Where(l => l.MaxDevices <= 0 && l.MaxMobileDevices > 0),
+                "combo" => licences.Where(l => l.MaxDevices > 0 && l.MaxMobileDevices > 0),
+                _ => licences,
+            };
+            if (f.CloudSyncExpiringDays is { } days)
+            {
+                var until = now.AddDays(days);
+                licences = licences.Where(l => l.CloudServicesUntilUtc != null && l.CloudServicesUntilUtc > now && l.CloudServicesUntilUtc <= until);
+            }
+
+            q = q.Where(p => licences.Any(l => l.OwnerUserId == p.UserId));
+        }
+
+        if (f.UsedChannels is { Count: > 0 })
+        {
+            var channels = f.UsedChannels
+                .Select(c => c switch { "phone" => ClientChannel.Mobile, "desktop" => ClientChannel.Desktop, _ => ClientChannel.Web })
+                .Distinct().ToList();
+            q = q.Where(p => db.ClientActivityDays.Any(a => a.UserId == p.UserId && channels.Contains(a.Channel)));
+        }
+
+        // Source and campaign are what the sign-up lead recorded before the account was made;
+        // matched whole and without case, as for leads.
+        if (!string.IsNullOrWhiteSpace(f.SignupSource))
+        {
+            var src = f.SignupSource.Trim();
+            q = q.Where(p => db.SignupLeads.Any(l => l.RegisteredUserId == p.UserId && l.Source != null && EF.Functions.ILike(l.Source, src)));
+        }
+
+        if (!string.IsNullOrWhiteSpace(f.SignupCampaign))
+        {
+            var camp = f.SignupCampaign.Trim();
+            q = q.Where(p => db.SignupLeads.Any(l => l.RegisteredUserId == p.UserId && l.Campaign != null && EF.Functions.ILike(l.Campaign, camp)));
+        }
+
+        if (!string.IsNullOrWhiteSpace(f.Place))
+        {
+            // An account's place is where its shops are.
+            var like = Like(f.Place);
+            q = q.Where(p => shops.Any(b => b.OwnerUserId == p.UserId
+                && ((b.City != null && EF.Functions.ILike(b.City, like, "\\")) || (b.District != null && EF.Functions.ILike(b.District, like, "\\")))));
+        }
+
+        return q;
+    }
+
+    /// <summary>
+    /// The newest subscriptions in a lifecycle stage. The time-windowed stages read their window
+    /// from <paramref name="days"/>; without one, the ending/renewing stages look a week ahead,
+    /// the lapsed and ended stages take every age, and "lapsed long" means over 90 days.
+    /// </summary>
+    private static IQueryable<Subscription> Stage(IQueryable<Subscription> latest, string stage, int? days, DateTimeOffset now)
+    {
+        var ahead = now.AddDays(days ?? 7);
+        var back = now.AddDays(-(days ?? 0));
+        var longBack = now.AddDays(-(days ?? 90));
+        var windowed = days is not null;
+        return stage switch
+        {
+            CampaignLifecycle.InTrial => latest.Where(s => s.Status == SubscriptionStatus.Trialing && s.TrialEndUtc > now),
+            CampaignLifecycle.TrialEnding => latest.Where(s => s.Status == SubscriptionStatus.Trialing && s.TrialEndUtc > now && s.TrialEndUtc <= ahead),
+            CampaignLifecycle.TrialEndedUnpaid => latest.Where(s => s.CurrentPeriodStartUtc == null && s.Status != SubscriptionStatus.Active
+                && s.TrialEndUtc <= now && (!windowed || s.TrialEndUtc > back)),
+            CampaignLifecycle.PayingActive => latest.Where(s => s.Status == SubscriptionStatus.Active && s.CurrentPeriodEndUtc > now),
+            CampaignLifecycle.RenewingSoon => latest.Where(s => s.Status == SubscriptionStatus.Active && s.CurrentPeriodEndUtc > now && s.CurrentPeriodEndUtc <= ahead),
+            CampaignLifecycle.PaidLapsed => latest.Where(s => s.CurrentPeriodStartUtc != null && s.CurrentPeriodEndUtc <= now
+                && s.Status != SubscriptionStatus.Cancelled && s.Status != SubscriptionStatus.Suspended && (!windowed || s.CurrentPeriodEndUtc > back)),
+            CampaignLifecycle.PaidLapsedLong => latest.Where(s => s.CurrentPeriodStartUtc != null && s.CurrentPeriodEndUtc <= longBack
+                && s.Status != SubscriptionStatus.Cancelled && s.Status != SubscriptionStatus.Suspended),
+            CampaignLifecycle.Cancelled => latest.Where(s => s.Status == SubscriptionStatus.Cancelled),
+            _ => latest.Where(s => s.Status == SubscriptionStatus.Suspended),
+        };
     }
 }

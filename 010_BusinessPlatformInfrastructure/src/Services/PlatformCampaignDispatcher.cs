@@ -525,7 +525,7 @@ public sealed class PlatformCampaignDispatcher(
                 {
                     BusinessId = businessId,
                     AegisUserId = row.UserId.Value,
-                    Type = UserNoticeType.Campaign,
+                    Type = UserNoticeType.Announcement,
                     Title = Trim(title, 256),
                     Body = Trim(body, 1024),
                     LinkUrl = campaign.LinkPath,
@@ -576,7 +576,7 @@ public sealed class PlatformCampaignDispatcher(
             });
         }
 
-        using var emailTag = EmailLogScope.Begin(EmailLogSource.Campaign, "campaign", null);
+        using var emailTag = EmailLogScope.Begin(EmailLogSource.Marketing, "campaign", null);
         IReadOnlyList<bool> sent;
         try
         {
@@ -642,7 +642,7 @@ public sealed class PlatformCampaignDispatcher(
         IReadOnlyList<SmsSendResult> results;
         try
         {
-            using (SmsLogScope.Begin(SmsLogSource.Campaign, null, null, false))
+            using (SmsLogScope.Begin(SmsLogSource.Platform, null, null, false))
                 results = await sms.SendBatchAsync(messages, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -11,14 +11,14 @@ public sealed partial class PlatformCampaignService : IPlatformCampaignService
     {
         var now = DateTimeOffset.UtcNow;
 
-        // Only a campaign that hasn't started (Draft or Scheduled) can be cancelled. The status
+        // Only a campaign that hasn't finished (Scheduled or Sending) can be cancelled. The status
         // check and the flip happen in one guarded statement, so a cancellation racing the worker
         // can't overwrite a campaign that a job has already moved on; zero rows means it had.
         var cancelled = await _db.OutreachCampaigns
-        .Where(c => c.Id == id && (c.Status == CampaignStatus.Draft || c.Status == CampaignStatus.Scheduled))
+        .Where(c => c.Id == id && (c.Status == PlatformCampaignStatus.Scheduled || c.Status == PlatformCampaignStatus.Sending))
         .ExecuteUpdateAsync(s => s
-            .SetProperty(c => c.Status, CampaignStatus.Cancelled)
-            .SetProperty(c => c.UpdatedAt, now), ct);
+            .SetProperty(c => c.Status, PlatformCampaignStatus.Cancelled)
+            .SetProperty(c => c.UpdatedAtUtc, now), ct);
 
         // The campaign is read after the update so the returned summary shows the Cancelled
         // status. ExecuteUpdateAsync bypasses the change tracker, so a tracked copy could hold
@@ -30,7 +30,7 @@ public sealed partial class PlatformCampaignService : IPlatformCampaignService
             return Error.NotFound("Campaign not found.");
         }
 
-        // The campaign exists but updated no rows, so it was no longer Draft or Scheduled.
+        // The campaign exists but updated no rows, so it was no longer Scheduled or Sending.
         if (cancelled == 0)
         {
             return Error.Validation("This campaign has already finished.");
@@ -43,10 +43,10 @@ public sealed partial class PlatformCampaignService : IPlatformCampaignService
         .Where(r => r.CampaignId == id && !r.IsDone)
         .ExecuteUpdateAsync(s => s.SetProperty(r => r.IsDone, true), ct);
 
-        // Only queued sends are superseded. Sends already out keep their recorded outcome.
+        // Only pending WhatsApp sends are skipped. Sends already out keep their recorded outcome.
         _ = await _db.PlatformCampaignRecipients
-        .Where(r => r.CampaignId == id && r.WhatsAppStatus == ChannelOutcome.Queued)
-        .ExecuteUpdateAsync(s => s.SetProperty(r => r.WhatsAppStatus, ChannelOutcome.Superseded), ct);
+        .Where(r => r.CampaignId == id && r.WhatsAppStatus == ChannelOutcome.Pending)
+        .ExecuteUpdateAsync(s => s.SetProperty(r => r.WhatsAppStatus, ChannelOutcome.Skipped), ct);
 
         var summaries = await SummariesAsync([campaign], ct);
         return Result.Success(summaries[0]);

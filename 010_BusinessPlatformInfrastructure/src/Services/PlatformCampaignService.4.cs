@@ -9,7 +9,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PlatformCampaignService : BusinessPlatform.Application.Messaging.IPlatformCampaignService
 {
-    public async Task<Result<CampaignSummaryDto>> CreateAsync(CreateCampaignInput input, CancellationToken ct)
+    public async Task<Result<CampaignSummaryDto>> CreateAsync(CreateCampaignInput input, Guid actorUserId, CancellationToken ct)
     {
         // Idempotency BEFORE normalization/validation: a retry of an already-scheduled campaign (the
         // client's at-least-once save path, or Apply clicked again off the same selection snapshot)
@@ -38,9 +38,9 @@ public sealed partial class PlatformCampaignService : BusinessPlatform.Applicati
             if (at > now.AddDays(90)) return Error.Validation("Schedule at most 90 days ahead.");
             if (at < now) at = now;                               // a few minutes of clock drift
         }
-        // OfferAsync may rewrite the input, so the row is built from the returned value and not
+        // WithOfferAsync may rewrite the input, so the row is built from the returned value and not
         // from the input as validated.
-        var offered = await OfferAsync(input, at, ct);
+        var offered = await WithOfferAsync(input, at, ct);
         if (offered.IsFailure) return offered.Error;
         input = offered.Value;
         var row = new OutreachCampaign
@@ -58,6 +58,7 @@ public sealed partial class PlatformCampaignService : BusinessPlatform.Applicati
             Status = PlatformCampaignStatus.Scheduled, ScheduledAtUtc = at,
             OverrideQuietHours = input.OverrideQuietHours, IgnoreFrequencyCap = input.IgnoreFrequencyCap,
             ClientRequestId = input.ClientRequestId,
+            CreatedByUserId = actorUserId,
         };
         _db.OutreachCampaigns.Add(row);
         try
@@ -83,7 +84,7 @@ public sealed partial class PlatformCampaignService : BusinessPlatform.Applicati
     /// An unknown or null outcome applies no outcome filter. "pending" means the recipient is not
     /// done yet, not a channel status. "clicked" means a click was recorded.
     /// </summary>
-    public async Task<PagedResult<CampaignRecipientRowDto>> RecipientsAsync(Guid id, PageRequest page, string? outcome, CancellationToken ct)
+    public async Task<PagedResult<CampaignRecipientRowDto>> ListRecipientsAsync(Guid id, string? outcome, PageRequest page, CancellationToken ct)
     {
         var query = _db.PlatformCampaignRecipients.AsNoTracking().Where(r => r.CampaignId == id);
         // Channel verdicts are the per-channel enum (pending/sent/failed/skipped), so the filter

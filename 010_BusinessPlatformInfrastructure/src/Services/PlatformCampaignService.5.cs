@@ -47,7 +47,7 @@ public sealed partial class PlatformCampaignService : IPlatformCampaignService
             return Error.Validation($"Coupon {coupon.Code} is switched off.");
         if (coupon.AffiliateId is not null)
             return Error.Validation($"{coupon.Code} is a partner's referral code. Use a campaign coupon.");
-        if (coupon.AppliesTo == CouponScope.LifetimeOnly)
+        if (coupon.AppliesTo == CouponScope.Licences)
             return Error.Validation($"{coupon.Code} only applies to lifetime licences, not plans.");
 
         // Validity is judged at the send time, not now, so a coupon that starts later still passes

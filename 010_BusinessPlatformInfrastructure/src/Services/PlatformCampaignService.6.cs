@@ -16,7 +16,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed partial class PlatformCampaignService : IPlatformCampaignService
 {
-    public async Task<(List<Person> People, int Total)> ListAsync(CampaignFilter f, DateTimeOffset now, int skip,
+    private async Task<(List<Person> People, int Total)> ListAsync(AudienceFilter f, DateTimeOffset now, int skip,
         int take, CancellationToken ct)
     {
         if (CampaignAudience.IsLeads(f))
@@ -39,7 +39,7 @@ public sealed partial class PlatformCampaignService : IPlatformCampaignService
             // "a:", so the two kinds of person never share a key.
             return (page.Select(l => new Person(
                 $"l:{l.Id:N}", null, l.Id, l.FullName, l.Email, l.Phone, LanguageOf(l.Locale), l.FirstSeenAtUtc,
-                l.MarketingUnsubscribedAtUtc is not null)).ToList(), total);
+                l.MarketingUnsubscribedAtUtc is not null, null, null, null, null, false, null)).ToList(), total);
         }
 
         var profiles = CampaignAudience.Accounts(_db, f, now);
@@ -99,15 +99,17 @@ public sealed partial class PlatformCampaignService : IPlatformCampaignService
             var b = shopBy.GetValueOrDefault(id);   // the newest active business, else none
             subBy.TryGetValue(id, out var sub);
             lastSeen.TryGetValue(id, out var d);
-            // The fourteenth argument is true only when the person has an email and
-            // PhoneVerifiedAtUtc is set.
+            // The subscription end is the end of the current period for a paid plan and the
+            // trial end for a trial. The last argument is true only when the person has an email
+            // and PhoneVerifiedAtUtc is set.
             return new Person(
                 $"a:{id}", id, null, name, email, phone,
                 LanguageOf(preferredLocale),
                 createdAt,
                 unsubscribed is not null,
                 b?.Id, b?.Name, sub is null ? null : plans.GetValueOrDefault(sub.PlanId),
-                unsubscribed, email is not null && verified, DaysSince(d, today), devices.Contains(id));
+                sub is { Status: not SubscriptionStatus.Trialing } ? sub.CurrentPeriodEndUtc ?? sub.TrialEndUtc : sub?.TrialEndUtc,
+                devices.Contains(id), DaysSince(d, today), email is not null && verified);
         }
     }
 }

@@ -8,34 +8,11 @@ using BusinessPlatform.Infrastructure.Persistence;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
-/// <summary>Campaign metrics, listing, click redirect and link rewriting.</summary>
+/// <summary>Campaign click redirect.</summary>
 public sealed partial class PlatformCampaignService : IPlatformCampaignService
 {
-    /// <summary>Fetches campaigns and maps them to DTOs with batched metric counts.</summary>
-    private async Task<List<CampaignSummaryDto>> MapCampaignsAsync(IReadOnlyList<OutreachCampaign> campaigns, CancellationToken ct)
-    {
-        var ids = campaigns.Select(c => c.Id).ToList();
-        // Skips the counts query when there are no campaigns; campaigns absent from the result get
-        // the all-zero counts below.
-        var counts = ids.Count == 0 ? new Dictionary<Guid, CampaignCounts>() : await GetCountsAsync(ids, ct);
-        var empty = new CampaignCounts();
-        return campaigns.Select(c =>
-        {
-            var k = counts.GetValueOrDefault(c.Id, empty);
-            // Click rate is measured against started recipients, while the other rates use the
-            // total recipient count.
-            var rate = CampaignRules.Rate(k.Clicked, k.Started);
-            return new CampaignSummaryDto(
-                c.Id, c.Title, c.Slug, c.TargetUrl, c.LinkPath, c.ProposalId, c.LandingPage?.Name, c.CreatedAt,
-                k.Total, k.Sent, k.Opened, k.Clicked, k.Started, k.Failed, rate, BounceCounts.Number(k.Bounced), BounceCounts.Number(k.SpamComplaint),
-                k.Delivered, CampaignRules.Rate(k.Delivered, k.Total), CampaignRules.Rate(k.Opened, k.Total), CampaignRules.Rate(k.BookedCall, k.Total),
-                CampaignRules.Rate(k.Confirmed, k.Total), CampaignRules.Rate(k.Won, k.Total),
-                k.EmailClicked, k.SmsClicked, k.ChatOpened, k.UrlClicked, CampaignRules.Rate(k.UrlClicked, k.Total), k.LastActivityAt, c.DriftStatus);
-        }).ToList();
-    }
-
     /// <summary>Resolves a campaign click to a safe destination path.</summary>
-    public async Task<string> ResolveClickPathAsync(Guid recipientId, CancellationToken ct = default)
+    public async Task<string> RegisterClickAsync(Guid recipientId, CancellationToken ct = default)
     {
         var row = await _db.PlatformCampaignRecipients.AsNoTracking().Where(r => r.Id == recipientId)
             .Select(r => new { r.CampaignId }).FirstOrDefaultAsync(ct);
@@ -47,8 +24,7 @@ public sealed partial class PlatformCampaignService : IPlatformCampaignService
         // each other.
         await _db.PlatformCampaignRecipients.Where(r => r.Id == recipientId && r.ClickedAtUtc == null)
             .ExecuteUpdateAsync(s => s
-                .SetProperty(r => r.ClickedAtUtc, now)
-                .SetProperty(r => r.UpdatedAtUtc, now), ct);
+                .SetProperty(r => r.ClickedAtUtc, now), ct);
         var destination = await _db.OutreachCampaigns.AsNoTracking()
             .Where(c => c.Id == row.CampaignId)
             .Select(c => c.LinkPath)

@@ -4,11 +4,31 @@ using BusinessPlatform.Application.Messaging;
 using BusinessPlatform.Domain.Messaging;
 using Microsoft.EntityFrameworkCore;
 using BusinessPlatform.Infrastructure.Persistence;
+using BusinessPlatform.Application.Notifications;
+using BusinessPlatform.Email;
+using BusinessPlatform.Sms;
+using Microsoft.Extensions.Options;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class PlatformCampaignService : IPlatformCampaignService
 {
+    private readonly AppDbContext _db;
+    private readonly CampaignOptions _options;
+    private readonly EmailOptions _email;
+    private readonly ISmsSender _sms;
+    private readonly IPushSender _push;
+
+    public PlatformCampaignService(AppDbContext db, IOptions<CampaignOptions> options, IOptions<EmailOptions> email,
+        ISmsSender sms, IPushSender push)
+    {
+        _db = db;
+        _options = options.Value;
+        _email = email.Value;
+        _sms = sms;
+        _push = push;
+    }
+
     private sealed record Person(string Key, Guid? UserId, Guid? LeadId, string? Name, string? Email, string? Phone,
         string? Language, DateTimeOffset SignedUpAtUtc, bool Unsubscribed, Guid? BusinessId, string? BusinessName,
         string? PlanName, DateTimeOffset? EndsAtUtc, bool HasDevice, int? DaysInactive, bool PhoneVerified = false);
@@ -18,70 +38,257 @@ public sealed partial class PlatformCampaignService : IPlatformCampaignService
     /// </summary>
     internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
-    public async Task<PagedResult<CampaignRecipientRowDto>> ListRecipientsAsync(Guid id, string? outcome, PageRequest page, CancellationToken ct)
-    {
-        var q = _db.PlatformCampaignRecipients.AsNoTracking().Where(r => r.CampaignId == id);
-        // Null or "all" applies no filter, and neither does a value that doesn't parse as a
-        // ChannelOutcome. The match is case-insensitive, and a row matches if any one of its
-        // channels has that outcome.
-        if (outcome is null or "all") { }
-        else if (Enum.TryParse<ChannelOutcome>(outcome, true, out var o)) q = q.Where(r => r.EmailStatus == o || r.SmsStatus == o || r.WhatsAppStatus == o);
-        q = SearchRecipients(q, page.Search);
-        var total = await q.CountAsync(ct);
-        // Id breaks ties between equal names so that page boundaries stay stable.
-        var rows = await q.OrderBy(r => r.Name).ThenBy(r => r.Id).Skip(page.Skip).Take(page.NormalizedSize).ToListAsync(ct);
-        return new(rows.Select(r => new CampaignRecipientRowDto(r.Id, r.PersonKey, r.Name, r.ToEmail, r.ToPhone, r.Language,
-            r.EmailStatus.ToString(), r.SmsStatus.ToString(), r.WhatsAppStatus.ToString())).ToList(), total, page.NormalizedPage, page.NormalizedSize);
-    }
+    /// <summary>Where an offer campaign's text names the coupon; filled in at creation.</summary>
+    private const string OfferToken = "{offerCode}";
 
-    public async Task<Result<CampaignSummaryDto>> CancelAsync(Guid id, CancellationToken ct)
-    {
-        var u = await CampaignAdmin.FindAsync(_db, id, ct);
-        if (u is null) return Result<CampaignSummaryDto>.Failure(Error.NotFound("Campaign not found."));
-        var payouts = await PostLaunchContextService.PayoutsAsync(_db, u.Id, ct);
-        // Cancellation is refused while any payouts exist for the campaign. The error message
-        // names the merchant and those payouts.
-        if (payouts.Count != 0) return Result<CampaignSummaryDto>.Failure(Error.Invalid(PostLaunchContextService.Sentence(u.Merchant.DisplayName, payouts)));
-        var d = CampaignAdmin.Diff(u);
-        u.Status = CampaignStatus.Cancelled;
-        // Each channel is updated separately because a recipient's email, SMS and WhatsApp
-        // statuses move independently. Only Pending values become Skipped; finished outcomes stay
-        // as they are. ExecuteUpdate writes straight to the database without going through the
-        // change tracker.
-        await _db.PlatformCampaignRecipients.Where(r => r.CampaignId == u.Id && r.EmailStatus == ChannelOutcome.Pending).ExecuteUpdateAsync(s => s.SetProperty(r => r.EmailStatus, ChannelOutcome.Skipped), ct);
-        await _db.PlatformCampaignRecipients.Where(r => r.CampaignId == u.Id && r.SmsStatus == ChannelOutcome.Pending).ExecuteUpdateAsync(s => s.SetProperty(r => r.SmsStatus, ChannelOutcome.Skipped), ct);
-        await _db.PlatformCampaignRecipients.Where(r => r.CampaignId == u.Id && r.WhatsAppStatus == ChannelOutcome.Pending).ExecuteUpdateAsync(s => s.SetProperty(r => r.WhatsAppStatus, ChannelOutcome.Skipped), ct);
-        // The recount must run after the three bulk updates so the Skipped rows are included in
-        // the totals.
-        await CampaignAdmin.RecountOutcomesAsync(_db, u.Id, ct);
-        // The Cancelled status is saved before the audit entry is written, and the audit is saved
-        // on its own.
-        await _db.SaveChangesAsync(ct);
-        await CampaignAdmin.AuditAsync(_db, u.Id, u.Merchant.DisplayName, d, ct);
-        await _db.SaveChangesAsync(ct);
-        return new Result<CampaignSummaryDto>(CampaignAdmin.MapSummary(u));
-    }
+    /// <summary>Hours between two marketing sends to the same person.</summary>
+    internal int CapHours => _options.FrequencyCapHours;
 
-    public async Task<string> RegisterClickAsync(Guid recipientId, CancellationToken ct)
+    public CampaignSettingsDto GetSettings() => new(
+        CapHours, _options.MaxRecipients, _options.SmsCostPerSegment,
+        _push.Enabled, _email.IsConfigured, _sms.IsConfigured,
+        $"{CampaignRules.QuietFromHour:00}:00–{CampaignRules.QuietToHour:00}:00 Asia/Dhaka");
+
+    public IReadOnlyList<CampaignTemplateDto> GetTemplates() => CampaignTemplates.All;
+
+    /// <summary>
+    /// Sizes a campaign before it exists: the same people and the same channel choice
+    /// <see cref="BuildRecipientsAsync"/> makes, counted instead of stored.
+    /// </summary>
+    public async Task<AudiencePreviewDto> PreviewAsync(AudiencePreviewInput input, CancellationToken ct)
     {
-        var r = await _db.PlatformCampaignRecipients.FindAsync([recipientId], ct);
-        if (r is null) return "/"; // unknown link — send to the home page but never error
-        var c = await _db.MerchantCampaigns.FindAsync([r.MerchantCampaignId], ct);
-        if (c is null) return "/";
-        // A click is counted only once per merchant campaign: the first one sets ClickedAtUtc and
-        // increments Clicks. Later clicks only redirect.
-        if (!c.ClickedAtUtc.HasValue)
+        var filter = input.Filter ?? new AudienceFilter();
+        if (CampaignAudience.Validate(filter) is { } invalid) throw new BusinessRuleException(invalid);
+        var now = DateTimeOffset.UtcNow;
+        var marketing = CampaignRules.IsMarketing(input.Category);
+        var (people, total) = await ListAsync(filter, now, 0, _options.MaxRecipients, ct);
+        var held = marketing && !input.IgnoreFrequencyCap
+            ? await RecentlyReachedAsync(people.Select(p => p.Key).ToList(), now, ct)
+            : [];
+
+        int push = 0, inApp = 0, email = 0, sms = 0, whatsApp = 0, unsubscribed = 0, capped = 0;
+        foreach (var p in people)
         {
-            c.ClickedAtUtc = DateTimeOffset.UtcNow;
-            c.Clicks += 1;
-            // The metric is written only when the campaign has a device.
-            if (c.DeviceId.HasValue)
-                await _metrics.WriteAsync(_db, c.MerchantId, c.DeviceId.Value, MetricCounterKeys.CampaignClick);
-            await _db.SaveChangesAsync(ct);
+            if (marketing && p.Unsubscribed) { unsubscribed++; continue; }
+            if (held.Contains(p.Key)) capped++;
+            var route = RouteOf(p, input.Channels, input.Fallback);
+            if (route.Push == ChannelOutcome.Pending) push++;
+            if (route.InApp == ChannelOutcome.Pending) inApp++;
+            if (route.Email == ChannelOutcome.Pending) email++;
+            if (route.Sms == ChannelOutcome.Pending) sms++;
+            if (route.WhatsApp == ChannelOutcome.Pending) whatsApp++;
         }
-        // A blank target URL falls back to the home page.
-        return string.IsNullOrWhiteSpace(c.TargetUrl) ? "/" : c.TargetUrl!;
+
+        // The longer of the two bodies sizes the SMS; without a body there is nothing to size.
+        int? segments = null;
+        decimal? cost = null;
+        if (input.Channels.HasFlag(CampaignChannels.Sms) && (input.BodyBn is not null || input.BodyEn is not null))
+        {
+            segments = Math.Max(SmsSegments.Count(input.BodyBn), SmsSegments.Count(input.BodyEn));
+            cost = segments.Value * sms * _options.SmsCostPerSegment;
+        }
+
+        return new AudiencePreviewDto(total, total > people.Count, push, inApp, email, sms, capped, unsubscribed,
+            segments, cost, CapHours, whatsApp);
     }
+
+    public async Task<PagedResult<AudienceMemberDto>> ListAudienceAsync(AudienceFilter filter, PageRequest page, CancellationToken ct)
+    {
+        filter ??= new AudienceFilter();
+        if (CampaignAudience.Validate(filter) is { } invalid) throw new BusinessRuleException(invalid);
+        var (people, total) = await ListAsync(filter, DateTimeOffset.UtcNow, page.Skip, page.NormalizedSize, ct);
+        return new(people.Select(p => new AudienceMemberDto(p.Key, p.Name, p.Email, p.Phone, p.BusinessName, p.PlanName,
+            p.Language, p.SignedUpAtUtc)).ToList(), total, page.NormalizedPage, page.NormalizedSize);
+    }
+
+    /// <summary>
+    /// Newest first. The page filter is a status name (any case); anything else lists every
+    /// campaign. Search matches the campaign name.
+    /// </summary>
+    public async Task<PagedResult<CampaignSummaryDto>> ListAsync(PageRequest page, CancellationToken ct)
+    {
+        var q = _db.OutreachCampaigns.AsNoTracking();
+        if (Enum.TryParse<PlatformCampaignStatus>(page.Filter, true, out var status) && Enum.IsDefined(status))
+            q = q.Where(c => c.Status == status);
+        foreach (var pat in SearchTerms.Patterns(page.Search ?? ""))
+            q = q.Where(c => EF.Functions.ILike(c.Name, pat, "\\"));
+        var total = await q.CountAsync(ct);
+        var rows = await q.OrderByDescending(c => c.CreatedAtUtc).ThenBy(c => c.Id)
+            .Skip(page.Skip).Take(page.NormalizedSize).ToListAsync(ct);
+        return new(await SummariesAsync(rows, ct), total, page.NormalizedPage, page.NormalizedSize);
+    }
+
+    public async Task<Result<CampaignDetailDto>> GetAsync(Guid id, CancellationToken ct)
+    {
+        var c = await _db.OutreachCampaigns.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct);
+        if (c is null) return Error.NotFound("Campaign not found.");
+        var summary = (await SummariesAsync([c], ct))[0];
+        // The in-app notices this campaign left that have been opened.
+        var key = InAppKey(c.Id);
+        var read = await _db.UserNotifications.IgnoreQueryFilters().AsNoTracking()
+            .CountAsync(n => n.DedupeKey == key && n.ReadAtUtc != null, ct);
+        var filter = JsonSerializer.Deserialize<AudienceFilter>(c.FilterJson, Json) ?? new AudienceFilter();
+        return new CampaignDetailDto(summary, filter, c.Fallback, c.TemplateKey, c.TitleBn, c.TitleEn, c.BodyBn, c.BodyEn,
+            c.LinkPath, c.OverrideQuietHours, c.IgnoreFrequencyCap, read);
+    }
+
+    /// <summary>A campaign written in one language goes out in it to everyone: an empty title or
+    /// body takes the other language's text.</summary>
+    private static CreateCampaignInput OneLanguageIsEnough(CreateCampaignInput input)
+    {
+        static string Pick(string? own, string? other) => string.IsNullOrWhiteSpace(own) ? other ?? "" : own;
+        return input with
+        {
+            TitleBn = Pick(input.TitleBn, input.TitleEn),
+            TitleEn = Pick(input.TitleEn, input.TitleBn),
+            BodyBn = Pick(input.BodyBn, input.BodyEn),
+            BodyEn = Pick(input.BodyEn, input.BodyBn),
+        };
+    }
+
+    /// <summary>What is wrong with a campaign before it is stored, or <c>null</c>.</summary>
+    private static string? Invalid(CreateCampaignInput input)
+    {
+        if (string.IsNullOrWhiteSpace(input.Name) || input.Name.Trim().Length > 200)
+            return "Give the campaign a name (up to 200 characters).";
+        if (input.Filter is null) return "Choose who the campaign goes to.";
+        if (CampaignAudience.Validate(input.Filter) is { } audience) return audience;
+        const CampaignChannels all = CampaignChannels.Push | CampaignChannels.InApp | CampaignChannels.Email | CampaignChannels.Sms | CampaignChannels.WhatsApp;
+        if (input.Channels == CampaignChannels.None || (input.Channels & ~all) != 0) return "Choose at least one channel.";
+        if (string.IsNullOrWhiteSpace(input.BodyBn)) return "Write the message.";
+        // Push, in-app and e-mail show a title; SMS and WhatsApp carry the body alone.
+        if ((input.Channels & (CampaignChannels.Push | CampaignChannels.InApp | CampaignChannels.Email)) != 0 && string.IsNullOrWhiteSpace(input.TitleBn))
+            return "Write a title.";
+        if (!CampaignRules.IsSafeLink(input.LinkPath)) return "The link must be a path inside the app, starting with /.";
+        if (new[] { input.TitleBn, input.TitleEn, input.BodyBn, input.BodyEn }.Any(CampaignRules.HasUnfilledPlaceholder))
+            return "Replace the [bracketed] text before sending.";
+        return null;
+    }
+
+    /// <summary>The keys among <paramref name="keys"/> that got a marketing send inside the cap window.</summary>
+    private async Task<HashSet<string>> RecentlyReachedAsync(List<string> keys, DateTimeOffset now, CancellationToken ct)
+    {
+        if (keys.Count == 0) return [];
+        var since = now.AddHours(-CapHours);
+        var found = await _db.PlatformCampaignRecipients.AsNoTracking()
+            .Where(r => r.IsMarketing && r.SentAtUtc != null && r.SentAtUtc >= since && keys.Contains(r.RecipientKey))
+            .Select(r => r.RecipientKey).Distinct().ToListAsync(ct);
+        return found.ToHashSet();
+    }
+
+    /// <summary>Each channel of one person: not asked for, pending, or skipped for want of a way
+    /// to reach them (the reasons go to the row's detail).</summary>
+    private sealed record Route(ChannelOutcome Push, ChannelOutcome InApp, ChannelOutcome Email, ChannelOutcome Sms,
+        ChannelOutcome WhatsApp, string? Detail);
+
+    private static Route RouteOf(Person p, CampaignChannels channels, bool fallback)
+    {
+        var phone = Msisdn.Normalize(p.Phone);
+        var reasons = new List<string>();
+        ChannelOutcome Pick(CampaignChannels channel, bool reachable, string why)
+        {
+            if (!channels.HasFlag(channel)) return ChannelOutcome.NotRequested;
+            if (reachable) return ChannelOutcome.Pending;
+            reasons.Add(why);
+            return ChannelOutcome.Skipped;
+        }
+
+        var push = Pick(CampaignChannels.Push, p.UserId is not null && p.HasDevice, "no push device");
+        // An in-app notice belongs to a shop, so an account without one has nowhere to show it.
+        var inApp = Pick(CampaignChannels.InApp, p.UserId is not null && p.BusinessId is not null, "no shop for in-app");
+        var email = Pick(CampaignChannels.Email, !string.IsNullOrWhiteSpace(p.Email), "no email");
+        var sms = Pick(CampaignChannels.Sms, phone is not null, "no phone");
+        var whatsApp = Pick(CampaignChannels.WhatsApp, phone is not null, "no phone for WhatsApp");
+
+        // SMS-only broadcasts: e-mail and push stand in for a person whose phone is missing or
+        // doesn't normalise.
+        if (fallback && channels == CampaignChannels.Sms && sms == ChannelOutcome.Skipped)
+        {
+            if (!string.IsNullOrWhiteSpace(p.Email)) email = ChannelOutcome.Pending;
+            if (p.UserId is not null && p.HasDevice) push = ChannelOutcome.Pending;
+        }
+
+        return new Route(push, inApp, email, sms, whatsApp, reasons.Count == 0 ? null : string.Join("; ", reasons));
+    }
+
+    /// <summary>
+    /// The recipient rows of a campaign that is starting: its audience as it stands now, capped at
+    /// the configured maximum. Marketing leaves out whoever opted out; a service notice does not.
+    /// </summary>
+    internal async Task<List<PlatformCampaignRecipient>> BuildRecipientsAsync(OutreachCampaign c, DateTimeOffset now, CancellationToken ct)
+    {
+        var filter = JsonSerializer.Deserialize<AudienceFilter>(c.FilterJson, Json) ?? new AudienceFilter();
+        var marketing = CampaignRules.IsMarketing(c.Category);
+        var (people, _) = await ListAsync(filter, now, 0, _options.MaxRecipients, ct);
+
+        var rows = new List<PlatformCampaignRecipient>(people.Count);
+        foreach (var p in people)
+        {
+            if (marketing && p.Unsubscribed) continue;
+            var route = RouteOf(p, c.Channels, c.Fallback);
+            var language = p.Language ?? "bn";
+            var vars = new CampaignText.Vars(p.BusinessName, p.PlanName,
+                p.EndsAtUtc is { } ends ? CampaignText.FormatDate(ends, language) : null, p.DaysInactive);
+            rows.Add(new PlatformCampaignRecipient
+            {
+                CampaignId = c.Id,
+                RecipientKey = p.Key,
+                UserId = p.UserId,
+                LeadId = p.LeadId,
+                Name = p.Name ?? "",
+                ToEmail = string.IsNullOrWhiteSpace(p.Email) ? null : p.Email,
+                ToPhone = Msisdn.Normalize(p.Phone),
+                BusinessId = p.BusinessId,
+                IsMarketing = marketing,
+                PushStatus = route.Push,
+                InAppStatus = route.InApp,
+                EmailStatus = route.Email,
+                SmsStatus = route.Sms,
+                WhatsAppStatus = route.WhatsApp,
+                Detail = route.Detail,
+                // WhatsApp goes by hand, so only the four sent channels keep a row open.
+                IsDone = route.Push != ChannelOutcome.Pending && route.InApp != ChannelOutcome.Pending
+                    && route.Email != ChannelOutcome.Pending && route.Sms != ChannelOutcome.Pending,
+                Language = language,
+                VarsJson = JsonSerializer.Serialize(vars, Json),
+            });
+        }
+
+        return rows;
+    }
+
+    private string AppUrl => _email.AppBaseUrl.TrimEnd('/');
+
+    /// <summary>What {renewLink} becomes: the billing page.</summary>
+    internal string RenewLink() => AppUrl + "/billing";
+
+    /// <summary>The tracked link of one recipient; the page behind it calls the public click endpoint.</summary>
+    internal string ClickLink(Guid recipientId) => AppUrl + "/outreach/click/" + ShortId.Encode(recipientId);
+
+    /// <summary>The opt-out link of one recipient; the page behind it posts to the public unsubscribe endpoint.</summary>
+    internal string UnsubLink(Guid recipientId) => AppUrl + "/outreach/unsubscribe/" + ShortId.Encode(recipientId);
+
+    /// <summary>
+    /// A text message (SMS or WhatsApp): the filled body, the recipient's tracked link and, on
+    /// marketing, the way to opt out.
+    /// </summary>
+    internal string SmsText(string template, string? name, CampaignText.Vars vars, string language, Guid recipientId, bool isMarketing)
+    {
+        var text = CampaignText.Fill(template, name, vars, language, RenewLink()) + "\n" + ClickLink(recipientId);
+        if (!isMarketing) return text;
+        return text + "\n" + (language == "bn" ? "বন্ধ করতে: " : "Stop: ") + UnsubLink(recipientId);
+    }
+
+    /// <summary>The dedupe key of a campaign's in-app notice: one per user per campaign.</summary>
+    internal static string InAppKey(Guid campaignId) => "campaign:" + campaignId.ToString("N");
+
+    /// <summary>Bangla unless the stored locale is English.</summary>
+    private static string LanguageOf(string? locale) =>
+        locale is not null && locale.StartsWith("en", StringComparison.OrdinalIgnoreCase) ? "en" : "bn";
+
+    /// <summary>Whole days from the last active day to today; <c>null</c> when never seen.</summary>
+    private static int? DaysSince(DateOnly lastActive, DateOnly today) =>
+        lastActive == default ? null : Math.Max(0, today.DayNumber - lastActive.DayNumber);
 
     private static IQueryable<PlatformCampaignRecipient> SearchRecipients(IQueryable<PlatformCampaignRecipient> q, string? search)
     {
@@ -92,61 +299,6 @@ public sealed partial class PlatformCampaignService : IPlatformCampaignService
                 || (r.ToEmail != null && EF.Functions.ILike(r.ToEmail, pat, "\\"))
                 || (r.ToPhone != null && EF.Functions.ILike(r.ToPhone, pat, "\\")));
         return q;
-    }
-
-    internal async Task<Result<CreateCampaignInput>> OfferAsync(CreateCampaignInput input, DateTimeOffset sendAt, CancellationToken ct)
-    {
-        if (!Enum.IsDefined(input.Action)) return Result<CreateCampaignInput>.Failure(Error.Invalid("Choose what to offer — a credit, data, or a free day."));
-
-        // Invalid amounts are rejected here, at creation.
-        OfferSpec? offer = null;
-        if (input.HasOffer)
-        {
-            // A null amount passes these patterns, so only amounts that are set are checked.
-            if (input.OfferCreditBdt is <= 0) return Result<CreateCampaignInput>.Failure(Error.Invalid("The milestone bonus could not be applied — check the amount."));
-            if (input.OfferDataMb is <= 0) return Result<CreateCampaignInput>.Failure(Error.Invalid("The milestone bonus could not be applied — check the amount."));
-            if (input.OfferFreeMonths is < 0 or > OfferSpec.MaxFreeMonths) return Result<CreateCampaignInput>.Failure(Error.Invalid("Free months must be between 1 and 3."));
-            offer = new OfferSpec(input.OfferFreeMonths, input.OfferDataMb, input.OfferCreditBdt);
-            // An offer with no free months, data or credit is rejected even when HasOffer is set.
-            if (offer.IsEmpty) return Result<CreateCampaignInput>.Failure(Error.Invalid("The milestone bonus could not be applied — check the amount."));
-        }
-
-        var channels = (input.EmailChannel ? CampaignChannels.Email : 0) | (input.SmsChannel ? CampaignChannels.Sms : 0) | (input.WhatsAppChannel ? CampaignChannels.WhatsApp : 0);
-
-        // Email sends return here, so the text-message checks below never apply to them.
-        if (input.Action is MerchantSendAction.Email)
-        {
-            var subject = input.Subject?.Trim();
-            if (string.IsNullOrEmpty(subject) || subject.Length > 200) return Result<CreateCampaignInput>.Failure(Error.Invalid("Give the email a name (up to 200 characters)."));
-            var html = input.HtmlBody?.Trim();
-            if (string.IsNullOrEmpty(html) || html.Length > 200_000) return Result<CreateCampaignInput>.Failure(Error.Invalid("Write something to send."));
-            return new(new CreateCampaignInput {
-                Action = input.Action, BundleCode = input.BundleCode, FreeDevice = input.FreeDevice,
-                OfferCreditBdt = input.OfferCreditBdt, OfferDataMb = input.OfferDataMb, OfferFreeMonths = input.OfferFreeMonths,
-                Subject = subject, HtmlBody = html, PlainBody = input.PlainBody,
-                BodyBn = input.BodyBn, BodyEn = input.BodyEn,
-                EmailChannel = input.EmailChannel, SmsChannel = input.SmsChannel, WhatsAppChannel = input.WhatsAppChannel,
-                Promo = input.Promo, Status = CampaignStatus.Scheduled, SendAt = sendAt, Segment = input.Segment,
-            });
-        }
-
-        var bn = input.BodyBn?.Trim();
-        if (input.SmsChannel && string.IsNullOrEmpty(bn)) return Result<CreateCampaignInput>.Failure(Error.Invalid("Choose the text people send by text message."));
-        var offering = input.Action is MerchantSendAction.Recharge or MerchantSendAction.Device or MerchantSendAction.FreeMonths;
-        // Any text body, even an empty one after trimming, needs an offering action and the link
-        // placeholder. Without a text body, this check is skipped.
-        if (bn is not null && (!offering || !WhatsAppGreeting.HasPlaceholder(bn)))
-            return Result<CreateCampaignInput>.Failure(Error.Invalid("Write a short message (320 characters). It must end in {link} — that is where the offer link goes."));
-
-        // Email-only fields are cleared so a text campaign never carries a subject or HTML body.
-        return new(new CreateCampaignInput {
-            Action = input.Action, BundleCode = input.BundleCode, FreeDevice = input.FreeDevice,
-            OfferCreditBdt = input.OfferCreditBdt, OfferDataMb = input.OfferDataMb, OfferFreeMonths = input.OfferFreeMonths,
-            Subject = null, HtmlBody = null, PlainBody = null,
-            BodyBn = bn, BodyEn = input.BodyEn,
-            EmailChannel = input.EmailChannel, SmsChannel = input.SmsChannel, WhatsAppChannel = input.WhatsAppChannel,
-            Promo = input.Promo, Status = CampaignStatus.Scheduled, SendAt = sendAt, Segment = input.Segment,
-        });
     }
 
     public async Task<PagedResult<CampaignWhatsAppRowDto>> ListWhatsAppAsync(Guid id, bool onlyUnsent, PageRequest page, CancellationToken ct)
@@ -200,24 +352,22 @@ public sealed partial class PlatformCampaignService : IPlatformCampaignService
 
     public async Task<bool> UnsubscribeAsync(Guid recipientId, CancellationToken ct)
     {
-        var r = await _db.PlatformCampaignRecipients.FindAsync([recipientId], ct);
+        var r = await _db.PlatformCampaignRecipients.AsNoTracking().FirstOrDefaultAsync(x => x.Id == recipientId, ct);
         if (r is null) return false;
-        // Repeat unsubscribes return true without further work.
-        if (r.Unsubscribed) return true;
-        r.Unsubscribed = true;
+        var now = DateTimeOffset.UtcNow;
 
-        // A user ID takes precedence; the lead is consulted only when there is no user.
+        // A user ID takes precedence; the lead is consulted only when there is no user. The opt-out
+        // lives on the profile or the lead, so a repeat unsubscribe finds it set and returns true
+        // without further work.
         if (r.UserId.HasValue)
         {
-            var u = await _db.Users.FindAsync([r.UserId.Value], ct);
-            // The notification is sent only when the user's flag actually changes from false to
-            // true.
-            if (u is not null && !u.MarketingUnsubscribed) { u.MarketingUnsubscribed = true; _db.Notifications.Add(new Notification(UserNotify.Title("campaignUnsubscribed"), UserNotify.Body("campaignUnsubscribed"), NotificationCategory.Platform, "marketing_unsubscribed", "User", u.Id, NotificationLink.Route("credentials"))); await _db.SaveChangesAsync(ct); }
+            var u = await _db.AccountProfiles.FirstOrDefaultAsync(p => p.UserId == r.UserId.Value, ct);
+            if (u is not null && u.MarketingUnsubscribedAtUtc is null) { u.MarketingUnsubscribedAtUtc = now; await _db.SaveChangesAsync(ct); }
         }
         else if (r.LeadId.HasValue)
         {
-            var l = await _db.Leads.FindAsync([r.LeadId.Value], ct);
-            if (l is not null) { l.MarketingUnsubscribed = true; await _db.SaveChangesAsync(ct); }
+            var l = await _db.SignupLeads.FindAsync([r.LeadId.Value], ct);
+            if (l is not null && l.MarketingUnsubscribedAtUtc is null) { l.MarketingUnsubscribedAtUtc = now; await _db.SaveChangesAsync(ct); }
         }
         return true;
     }
