@@ -27,6 +27,8 @@ public sealed class ProgramHost : IAsyncLifetime
     public WebApplicationFactory<Program> App { get; private set; } = null!;
     public HttpClient Owner { get; private set; } = null!;
     public Guid BusinessId { get; private set; }
+    public string CloudUrl { get; private set; } = "";
+    public const string OwnerPassword = "Str0ng!Passw0rd#2026";
     public const string OwnerEmail = "owner@shop.test";
 
     public string ConnectionString => new NpgsqlConnectionStringBuilder(Pg) { Database = Database }.ConnectionString;
@@ -43,6 +45,11 @@ public sealed class ProgramHost : IAsyncLifetime
             ["Sms:ApiKey"] = Sms.ApiKey,
             ["Sms:SenderId"] = Sms.SenderId,
         });
+        // On a real port, so that the desktop edition can use it as its cloud.
+        App.UseKestrel(o => o.Listen(IPAddress.Loopback, 0));
+        App.StartServer();
+        CloudUrl = App.Services.GetRequiredService<Microsoft.AspNetCore.Hosting.Server.IServer>().Features
+            .Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses.First();
         Owner = await SignUpAsync(App, "owner1", OwnerEmail);
         (await Owner.PostAsJsonAsync("api/onboarding/init", new { email = OwnerEmail, fullName = "Shop Owner" })).EnsureSuccessStatusCode();
         var business = await Json(await Owner.PostAsJsonAsync("api/businesses", new { name = "Corner Shop", type = 1 }));
@@ -60,7 +67,7 @@ public sealed class ProgramHost : IAsyncLifetime
     public static async Task<HttpClient> SignUpAsync(WebApplicationFactory<Program> app, string userName, string email)
     {
         var client = app.CreateClient();
-        const string password = "Str0ng!Passw0rd#2026";
+        const string password = OwnerPassword;
         (await client.PostAsJsonAsync("api/aegis/auth/register", new { userName, email, password })).EnsureSuccessStatusCode();
         var login = await Json(await client.PostAsJsonAsync("api/aegis/auth/login", new { userName, password }));
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
@@ -154,7 +161,7 @@ public sealed class ProgramJobsTests(ProgramHost host)
             if ((int)response.StatusCode >= 500)
                 failures.Add($"GET {path}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
         }
-        Assert.Empty(failures);
+        Assert.True(failures.Count == 0, string.Join("\n", failures));
     }
 
     [Fact]
@@ -167,8 +174,9 @@ public sealed class ProgramJobsTests(ProgramHost host)
     }
 }
 
-/// <summary>The desktop edition: the same program with Desktop:Enabled=true.</summary>
-public sealed class DesktopEditionJobsTests : IAsyncLifetime
+/// <summary>The desktop edition: the same program with Desktop:Enabled=true, its cloud the program above.</summary>
+[Collection(nameof(ProgramHost))]
+public sealed class DesktopEditionJobsTests(ProgramHost cloud) : IAsyncLifetime
 {
     private readonly string _database = "bp_desk_" + Guid.NewGuid().ToString("N")[..12];
     private WebApplicationFactory<Program> _app = null!;
@@ -180,20 +188,28 @@ public sealed class DesktopEditionJobsTests : IAsyncLifetime
         {
             ["ConnectionStrings:Default"] = new NpgsqlConnectionStringBuilder(ProgramHost.Pg) { Database = _database }.ConnectionString,
             ["Desktop:Enabled"] = "true",
+            ["Desktop:CloudApiUrl"] = cloud.CloudUrl,
             ["Desktop:LocalSecret"] = "desktop-test-secret",
         });
     }
 
     [Fact]
-    public async Task The_desktop_edition_serves_its_controllers_and_runs_unlicensed_until_a_key_is_activated()
+    public async Task The_desktop_edition_signs_in_to_its_cloud_and_stays_unlicensed_without_a_key()
     {
         var client = _app.CreateClient();
         var status = await ProgramHost.Json(await client.GetAsync("api/desktop/status"));
         Assert.Equal("desktop", status.GetProperty("flavor").GetString());
         Assert.False(status.GetProperty("license").GetProperty("valid").GetBoolean());
 
-        // A key that no licence server signed is refused, and the edition stays unlicensed.
-        await client.PostAsJsonAsync("api/desktop/license/activate", new { licenseKey = "NOT-A-REAL-KEY" });
+        // A key that no licence server signed is refused.
+        var refused = await ProgramHost.Json(await client.PostAsJsonAsync("api/desktop/license/activate", new { licenseKey = "NOT-A-REAL-KEY", deviceName = "Till 1" }));
+        Assert.False(refused.GetProperty("ok").GetBoolean());
+
+        // The cloud account signs in; the account holds no licence, so activation is refused there.
+        var outcome = await ProgramHost.Json(await client.PostAsJsonAsync("api/desktop/license/activate-account",
+            new { email = "owner1", password = ProgramHost.OwnerPassword, deviceName = "Till 1" }));
+        Assert.False(outcome.GetProperty("ok").GetBoolean());
+        Assert.True(outcome.GetProperty("code").GetString() is not ("sign_in" or "offline"), outcome.ToString());
         status = await ProgramHost.Json(await client.GetAsync("api/desktop/status"));
         Assert.False(status.GetProperty("license").GetProperty("valid").GetBoolean());
 
