@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging;
 namespace BusinessPlatform.Desktop.Sync;
 
 /// <summary>
-/// The owner's sync actions for a shop on this computer: link it to Cytanex Cloud (its data goes
+/// The owner's sync actions for a shop on this computer: link it to the cloud (its data goes
 /// up), bring a cloud shop down, unlink, merge with the cloud, check it against the cloud, and the
 /// status the sync page shows. The worker sends and pulls; this decides what is linked and how.
 /// Every cloud step needs a licence with cloud sync, the cloud sign-in, and the shop's owner.
@@ -33,8 +33,8 @@ public sealed class DesktopSyncManager(
     private const string NotEntitled = "Cloud sync is not active on this license.";
     private const string NotLicensed = "This device's license is not active.";
     private const string NotOwner = "Only the shop owner can do this.";
-    private const string NeedsSignIn = "Sign in to Cytanex Cloud first.";
-    private const string Offline = "Cytanex Cloud could not be reached. Check the internet connection.";
+    private const string NeedsSignIn = "Sign in to the cloud first.";
+    private const string Offline = "The cloud could not be reached. Check the internet connection.";
 
     /// <summary>A check that waits this long with changes unsent counts as behind.</summary>
     private static readonly TimeSpan BehindAfter = TimeSpan.FromMinutes(15);
@@ -147,12 +147,12 @@ public sealed class DesktopSyncManager(
         {
             state.SetLinked(businessId, false);
             await store.UndoRefusedLinkAsync(businessId, attempt, startedAt, CancellationToken.None);
-            return (false, Why(sent, "Cytanex Cloud refused to link this shop."));
+            return (false, Why(sent, "The cloud refused to link this shop."));
         }
 
         await store.SetLinkStateAsync(businessId, LinkStates.Active, null, ct);
         state.Nudge();
-        log.LogInformation("Shop {BusinessId} linked to Cytanex Cloud.", businessId);
+        log.LogInformation("Shop {BusinessId} linked to the cloud.", businessId);
         return (true, null);
     }
 
@@ -179,7 +179,7 @@ public sealed class DesktopSyncManager(
         var download = linked
             ? await cloud.DownloadSnapshotAsync(token!, licenseToken, businessId, file, ct)
             : await cloud.DownloadCopyAsync(token!, licenseToken, businessId, file, ct);
-        if (!download.Ok) return (false, Why(download, "Cytanex Cloud refused to send this shop."));
+        if (!download.Ok) return (false, Why(download, "The cloud refused to send this shop."));
 
         file.Position = 0;
         try
@@ -209,7 +209,7 @@ public sealed class DesktopSyncManager(
 
         var answer = await cloud.UnlinkAsync(ready.Token!, ready.License!, businessId, ct);
         if (!answer.Ok && answer.Status != HttpStatusCode.NotFound)
-            return (false, Why(answer, "Cytanex Cloud refused to unlink this shop."));
+            return (false, Why(answer, "The cloud refused to unlink this shop."));
 
         await store.RemoveLinkAsync(businessId, ct);
         state.SetLinked(businessId, false);
@@ -271,7 +271,7 @@ public sealed class DesktopSyncManager(
             else
                 await store.UnmarkUnfinishedMergesAsync(businessId, CancellationToken.None);
             if (link is null) await store.SetLinkStateAsync(businessId, LinkStates.NeedsMerge, Why(sent, "The merge failed."), ct);
-            return new MergeOutcome(false, Why(sent, "Cytanex Cloud refused the merge."));
+            return new MergeOutcome(false, Why(sent, "The cloud refused the merge."));
         }
 
         var result = sent.Value;
@@ -320,7 +320,7 @@ public sealed class DesktopSyncManager(
             file.Position = 0;
             preview = await cloud.PreviewMergeAsync(ready.Token!, ready.License!, businessId, file, ct);
         }
-        if (!preview.Ok || preview.Value is null) return (false, Why(preview, "Cytanex Cloud refused the check."), null);
+        if (!preview.Ok || preview.Value is null) return (false, Why(preview, "The cloud refused the check."), null);
 
         await reviews.SaveAsync(businessId, preview.Value.Duplicates ?? []);
         return (true, null, await reviews.ReviewAsync(businessId, ct));
@@ -349,7 +349,7 @@ public sealed class DesktopSyncManager(
         if (ready.Error is not null) return new VerifyReport(false, ready.Error);
 
         var remote = await cloud.SummaryAsync(ready.Token!, ready.License!, businessId, ct);
-        if (!remote.Ok || remote.Value is null) return new VerifyReport(false, Why(remote, "Cytanex Cloud refused the check."));
+        if (!remote.Ok || remote.Value is null) return new VerifyReport(false, Why(remote, "The cloud refused the check."));
         var (pending, _) = await store.CountsAsync(businessId, ct);
         var (checkedTables, rows) = await CompareAsync(businessId, remote.Value, ct);
         return new VerifyReport(true, null, rows.Count == 0 && pending == 0, checkedTables, pending, rows);
@@ -390,7 +390,7 @@ public sealed class DesktopSyncManager(
         var differs = (await store.GetMetaAsync(IntegrityKey(businessId), ct) ?? "")
             .Split(',', StringSplitOptions.RemoveEmptyEntries).Length;
         await store.SetMetaAsync(HealKey(businessId), JsonSerializer.Serialize(new HealResult(DateTimeOffset.UtcNow, 0, 0,
-            agreed.Value ? null : "This shop differs from Cytanex Cloud. Press Merge with cloud to settle it.", differs), Json), ct);
+            agreed.Value ? null : "This shop differs from the cloud. Press Merge with cloud to settle it.", differs), Json), ct);
         return true;
     }
 

@@ -61,7 +61,7 @@ public sealed partial class CourierDispatchService
                         invoice.Number, name, phone.Value.Number, address, input.CodAmount,
                         input.WeightKg, areaId, input.RedxAreaName, input.Note ?? "", ct),
                 CourierProvider.RedX => throw new CourierApiException("Choose the RedX delivery area."),
-                _ => throw new CourierApiException("Cytanex can send parcels to Steadfast, Pathao and RedX."),
+                _ => throw new CourierApiException("Parcels can be sent to Steadfast, Pathao and RedX only."),
             };
         }
         catch (CourierApiException e)
