@@ -44,8 +44,8 @@ public sealed class AppointmentService : IAppointmentService
     public async Task<IReadOnlyList<AppointmentListItem>> ListAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         var offset = (await BusinessClock.NowAsync(_db, ct)).Offset;
-        var lo = new DateTimeOffset(from.ToDateTime(TimeOnly.MinValue), offset);
-        var hi = new DateTimeOffset(to.AddDays(1).ToDateTime(TimeOnly.MinValue), offset);
+        var lo = new DateTimeOffset(from.ToDateTime(TimeOnly.MinValue), offset).ToUniversalTime();
+        var hi = new DateTimeOffset(to.AddDays(1).ToDateTime(TimeOnly.MinValue), offset).ToUniversalTime();
         return await ItemsAsync(_db.Appointments.AsNoTracking()
             .Where(a => a.ScheduledStartUtc >= lo && a.ScheduledStartUtc < hi)
             .OrderBy(a => a.ScheduledStartUtc).ThenBy(a => a.Token), ct);

@@ -35,7 +35,7 @@ public sealed class InstantSmsService(AppDbContext db, INotificationService noti
 
     public async Task<InstantSmsRuleDto> GetAsync(CancellationToken ct)
     {
-        var rule = await db.InstantSmsRules.AsNoTracking().FirstOrDefaultAsync(ct) ?? new InstantSmsRule();
+        var rule = await db.InstantSmsRules.AsNoTracking().OrderBy(r => r.Id).FirstOrDefaultAsync(ct) ?? new InstantSmsRule();
         return await ToDtoAsync(rule, ct);
     }
 
@@ -46,7 +46,7 @@ public sealed class InstantSmsService(AppDbContext db, INotificationService noti
         if (new[] { input.SaleBody, input.BookingBody, input.PaymentBody, input.OrderReadyBody }.Any(b => b is { Length: > 480 }))
             return Error.Validation("The message is too long.");
 
-        var rule = await db.InstantSmsRules.FirstOrDefaultAsync(ct);
+        var rule = await db.InstantSmsRules.OrderBy(r => r.Id).FirstOrDefaultAsync(ct);
         if (rule is null)
         {
             rule = new InstantSmsRule();
@@ -92,7 +92,7 @@ public sealed class InstantSmsService(AppDbContext db, INotificationService noti
 
     public async Task<int> RunAsync(DateTimeOffset nowUtc, CancellationToken ct)
     {
-        var rule = await db.InstantSmsRules.FirstOrDefaultAsync(ct);
+        var rule = await db.InstantSmsRules.OrderBy(r => r.Id).FirstOrDefaultAsync(ct);
         if (rule is null) return 0;
         var floor = nowUtc - LookBack;
         var due = new List<Pending>();
@@ -251,7 +251,7 @@ public sealed class InstantSmsService(AppDbContext db, INotificationService noti
         var since = DateTimeOffset.UtcNow.AddDays(-7);
         var week = await db.InstantSmsMessages.AsNoTracking()
             .Where(m => m.CreatedAtUtc >= since)
-            .GroupBy(_ => 1)
+            .GroupBy(_ => 1).OrderBy(g => g.Key)
             .Select(g => new
             {
                 Sent = g.Count(m => m.Status == InstantSmsStatus.Sent),

@@ -222,7 +222,10 @@ public sealed partial class ReportService
     {
         await ScopeBranchAsync(ct);
         var stores = StoreScope(warehouseId);
-        var cells = await _db.StockBalances.AsNoTracking().Where(b => stores.Contains(b.WarehouseId))
+        // A null store scope means no warehouse restriction.
+        var balances = _db.StockBalances.AsNoTracking();
+        if (stores != null) balances = balances.Where(b => stores.Contains(b.WarehouseId));
+        var cells = await balances
             .GroupBy(b => new { b.ProductId, b.VariantId })
             .Select(g => new
             {
@@ -347,7 +350,9 @@ public sealed partial class ReportService
         var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
         var cutoff = today.AddDays(-idleDays);
         var stores = StoreScope(null);
-        var onHand = await _db.StockBalances.AsNoTracking().Where(b => stores.Contains(b.WarehouseId))
+        var balances = _db.StockBalances.AsNoTracking();
+        if (stores != null) balances = balances.Where(b => stores.Contains(b.WarehouseId));
+        var onHand = await balances
             .GroupBy(b => b.ProductId)
             .Select(g => new { ProductId = g.Key, Qty = g.Sum(b => b.QtyBase), Value = g.Sum(b => b.QtyBase * b.MovingAvgCost), Received = g.Max(b => (DateOnly?)b.ReceivedOn) })
             .Where(x => x.Qty > 0)
@@ -382,8 +387,10 @@ public sealed partial class ReportService
         await ScopeBranchAsync(ct);
         var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
         var stores = StoreScope(warehouseId);
-        var lots = await _db.StockBalances.AsNoTracking()
-            .Where(b => b.QtyBase > 0 && stores.Contains(b.WarehouseId))
+        var held = _db.StockBalances.AsNoTracking();
+        if (stores != null) held = held.Where(b => stores.Contains(b.WarehouseId));
+        var lots = await held
+            .Where(b => b.QtyBase > 0)
             .ToListAsync(ct);
         // Lots with no expiry recorded are only counted: with no date there is no window.
         var missing = lots.Count(b => b.ExpiryDate is null);

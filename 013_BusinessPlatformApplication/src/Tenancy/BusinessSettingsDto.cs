@@ -27,7 +27,7 @@ public sealed record BusinessSettingsDto(
     decimal DefaultDiscountPercent,
     int DecimalPlaces,
     string CurrencyCode,
-    string LogoUrl,
+    string? LogoUrl,
     bool EnablePartyOpeningBalance = true,
     bool EnablePartyCreditLimit = true,
     bool EnablePartyPaymentTerms = true,

@@ -44,6 +44,9 @@ public sealed class ProgramHost : IAsyncLifetime
             ["Sms:BaseUrl"] = Sms.BaseUrl,
             ["Sms:ApiKey"] = Sms.ApiKey,
             ["Sms:SenderId"] = Sms.SenderId,
+            // The endpoint sweep alone sends hundreds of requests from one caller.
+            ["Aegis:RateLimit:RequestsPerMinute"] = "100000",
+            ["Aegis:RateLimit:LoginRequestsPerMinute"] = "1000",
         });
         // On a real port, so that the desktop edition can use it as its cloud.
         App.UseKestrel(o => o.Listen(IPAddress.Loopback, 0));
@@ -153,11 +156,13 @@ public sealed class ProgramJobsTests(ProgramHost host)
             .Distinct().ToList();
         Assert.True(endpoints.Count > 100, $"only {endpoints.Count} GET endpoints");
 
+        // A date range as a client sends it; endpoints that take none ignore it.
+        var range = $"?from={DateTime.UtcNow:yyyy-MM-dd}&to={DateTime.UtcNow:yyyy-MM-dd}";
         var failures = new List<string>();
         foreach (var path in endpoints)
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            using var response = await host.Owner.GetAsync(path, HttpCompletionOption.ResponseHeadersRead, cts.Token);
+            using var response = await host.Owner.GetAsync(path + range, HttpCompletionOption.ResponseHeadersRead, cts.Token);
             if ((int)response.StatusCode >= 500)
                 failures.Add($"GET {path}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
         }
