@@ -163,6 +163,7 @@ internal static class ApprovalDescriber
             }
             case ApprovalKind.PartyEdit:
             case ApprovalKind.PartyDelete:
+            case ApprovalKind.PartyBalanceAdjustment:
             {
                 // Parties carry no branch here, so no InReach gate applies and BranchId is the
                 // doer's pinned branch.

@@ -80,6 +80,7 @@ public sealed class PlatformUsersController(
                     || (p.FullName != null && EF.Functions.ILike(p.FullName, pattern, "\\"))
                     || (p.Phone != null && EF.Functions.ILike(p.Phone, pattern, "\\")))
                 .Select(p => p.UserId)
+                .OrderBy(id => id)
                 .Take(IdsPerWord)
                 .ToListAsync(ct);
             var shops = db.Businesses.IgnoreQueryFilters().AsNoTracking()
@@ -88,6 +89,7 @@ public sealed class PlatformUsersController(
                     .Union(db.BusinessMembers.IgnoreQueryFilters().AsNoTracking()
                         .Where(m => m.IsActive && shops.Any(b => b.Id == m.BusinessId))
                         .Select(m => m.AegisUserId))
+                    .OrderBy(id => id)
                     .Take(IdsPerWord)
                     .ToListAsync(ct))
                 .Distinct().ToList();

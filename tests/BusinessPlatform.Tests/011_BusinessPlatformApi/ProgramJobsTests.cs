@@ -47,6 +47,7 @@ public sealed class ProgramHost : IAsyncLifetime
             // The endpoint sweep alone sends hundreds of requests from one caller.
             ["Aegis:RateLimit:RequestsPerMinute"] = "100000",
             ["Aegis:RateLimit:LoginRequestsPerMinute"] = "1000",
+            ["Aegis:DefaultSuperAdmin:Password"] = PlatformJobsTests.SuperAdminPassword,
         });
         // On a real port, so that the desktop edition can use it as its cloud.
         App.UseKestrel(o => o.Listen(IPAddress.Loopback, 0));
