@@ -87,9 +87,9 @@ public sealed class LoggingEmailSender : IEmailSender
                     Purpose = Cut(tag?.Purpose, 60),
                     BusinessId = tag?.BusinessId,
                     ToAddress = Cut(messages[i].To.Address, 256),
-                    // Subjects of onboarding invites are not stored.
+                    // Subjects of onboarding invites are not stored (the column takes no null).
                     Subject = source == EmailLogSource.Account
-                        ? null
+                        ? ""
                         : Cut(messages[i].Subject, 200),
                     Success = i < results.Count && results[i],
                 });

@@ -82,6 +82,10 @@ public sealed class OfficeJobsTests(ProgramHost host)
         var owner = await ProgramHost.SignUpAsync(host.App, "smsowner", "smsowner@shop.test");
         (await owner.PostAsJsonAsync("api/onboarding/init", new { email = "smsowner@shop.test", fullName = "Sms Owner", phone = "01722333444" })).EnsureSuccessStatusCode();
         await host.Smtp.Messages.WaitForAsync(m => m.Recipients.Contains("smsowner@shop.test"), TimeSpan.FromSeconds(30));
+        // The mail log keeps the account mail's row, without its subject.
+        for (var i = 0; i < 50 && await host.CountAsync("SELECT count(*) FROM email_logs WHERE \"ToAddress\" = 'smsowner@shop.test' AND \"Subject\" = ''") == 0; i++)
+            await Task.Delay(200);
+        Assert.Equal(1, await host.CountAsync("SELECT count(*) FROM email_logs WHERE \"ToAddress\" = 'smsowner@shop.test' AND \"Subject\" = ''"));
 
         await ProgramHost.Json(await owner.PostAsJsonAsync("api/onboarding/verification/code", new { channel = 0 }));
         var sms = await host.Sms.Messages.WaitForAsync(m => m.To.EndsWith("1722333444"), TimeSpan.FromSeconds(30));
