@@ -9,9 +9,7 @@ public sealed partial class ReportService : IReportService
     public async Task<IReadOnlyList<StockLocationRow>> StockLocationsAsync(Guid? productId, CancellationToken ct)
     {
         await ScopeBranchAsync(ct);
-        var q = _db.StockBalances.AsNoTracking();
-        var scope = StoreScope(null);
-        if (scope is not null) q = q.Where(s => scope.Contains(s.WarehouseId));
+        var q = BalancesInScope(null);
         if (productId is not null) q = q.Where(s => s.ProductId == productId);
 
         // Balances are summed per product, variant and warehouse, then sums within ±0.0005 are

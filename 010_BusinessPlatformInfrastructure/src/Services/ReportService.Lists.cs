@@ -221,11 +221,7 @@ public sealed partial class ReportService
     public async Task<IReadOnlyList<StockSummaryRow>> StockSummaryAsync(Guid? warehouseId, CancellationToken ct, bool includeNeverStocked = false)
     {
         await ScopeBranchAsync(ct);
-        var stores = StoreScope(warehouseId);
-        // A null store scope means no warehouse restriction.
-        var balances = _db.StockBalances.AsNoTracking();
-        if (stores != null) balances = balances.Where(b => stores.Contains(b.WarehouseId));
-        var cells = await balances
+        var cells = await BalancesInScope(warehouseId)
             .GroupBy(b => new { b.ProductId, b.VariantId })
             .Select(g => new
             {
@@ -349,10 +345,7 @@ public sealed partial class ReportService
         await ScopeBranchAsync(ct);
         var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
         var cutoff = today.AddDays(-idleDays);
-        var stores = StoreScope(null);
-        var balances = _db.StockBalances.AsNoTracking();
-        if (stores != null) balances = balances.Where(b => stores.Contains(b.WarehouseId));
-        var onHand = await balances
+        var onHand = await BalancesInScope(null)
             .GroupBy(b => b.ProductId)
             .Select(g => new { ProductId = g.Key, Qty = g.Sum(b => b.QtyBase), Value = g.Sum(b => b.QtyBase * b.MovingAvgCost), Received = g.Max(b => (DateOnly?)b.ReceivedOn) })
             .Where(x => x.Qty > 0)
@@ -386,10 +379,7 @@ public sealed partial class ReportService
     {
         await ScopeBranchAsync(ct);
         var today = (await BusinessClock.TodayAsync(_db, ct)).Date;
-        var stores = StoreScope(warehouseId);
-        var held = _db.StockBalances.AsNoTracking();
-        if (stores != null) held = held.Where(b => stores.Contains(b.WarehouseId));
-        var lots = await held
+        var lots = await BalancesInScope(warehouseId)
             .Where(b => b.QtyBase > 0)
             .ToListAsync(ct);
         // Lots with no expiry recorded are only counted: with no date there is no window.

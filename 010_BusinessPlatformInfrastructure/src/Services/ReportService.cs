@@ -48,7 +48,8 @@ public sealed partial class ReportService : IReportService
 
     // Store lines from one warehouse, or one store — or none at all when a
     // van login names any other.
-    private IQueryable<Guid> StoreScope(Guid? warehouseId)
+    // Null means no warehouse restriction.
+    private IQueryable<Guid>? StoreScope(Guid? warehouseId)
     {
         // A van login ignores the branch filter entirely.
         if (_vanStore is { } store)
@@ -59,6 +60,14 @@ public sealed partial class ReportService : IReportService
             return _db.Warehouses.AsNoTracking().Where(w => w.Id == only).Select(w => w.Id);
         }
         return WarehouseRules.Scope(_db, _branch, warehouseId);
+    }
+
+    /// <summary>Stock balances within <see cref="StoreScope"/>: all of them where it sets no restriction.</summary>
+    private IQueryable<Domain.Inventory.StockBalance> BalancesInScope(Guid? warehouseId)
+    {
+        var balances = _db.StockBalances.AsNoTracking();
+        var stores = StoreScope(warehouseId);
+        return stores == null ? balances : balances.Where(b => stores.Contains(b.WarehouseId));
     }
 
     /// <summary>
