@@ -4,12 +4,14 @@ namespace BusinessPlatform.Storage;
 
 /// <summary>
 /// Objects as files under <see cref="StorageOptions.LocalRoot"/>, used when no bucket is
-/// configured. It signs no direct uploads.
+/// configured, and served by the program under <see cref="StorageOptions.LocalPublicUrl"/>. It signs
+/// no direct uploads.
 /// </summary>
 public sealed class LocalObjectStorage(IOptions<StorageOptions> options) : IObjectStorage
 {
     private readonly StorageOptions _options = options.Value;
     private readonly string _root = Path.GetFullPath(options.Value.LocalRoot);
+    private readonly string _publicUrl = options.Value.LocalPublicUrl.TrimEnd('/');
 
     public async Task PutAsync(string key, Stream content, string contentType, CancellationToken ct = default, string? cacheControl = null)
     {
@@ -43,7 +45,7 @@ public sealed class LocalObjectStorage(IOptions<StorageOptions> options) : IObje
         return Task.FromResult(removed);
     }
 
-    public string? PublicUrl(string key) => _options.UrlOf(key);
+    public string? PublicUrl(string key) => _options.UrlOf(key) ?? $"{_publicUrl}/{key.TrimStart('/')}";
 
     /// <summary>The file of <paramref name="key"/>; a key that climbs out of the root is refused.</summary>
     private string Resolve(string key)

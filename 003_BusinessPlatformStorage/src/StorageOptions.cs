@@ -21,6 +21,9 @@ public sealed class StorageOptions
     /// <summary>Folder the objects are written to when no bucket is configured.</summary>
     public string LocalRoot { get; set; } = "storage";
 
+    /// <summary>The path this program serves <see cref="LocalRoot"/> under; local objects' URLs while <see cref="PublicUrl"/> is empty.</summary>
+    public string LocalPublicUrl { get; set; } = "/media";
+
     /// <summary>Cache-Control stored with each object unless a put names its own.</summary>
     public string CacheControl { get; set; } = "public, max-age=31536000, immutable";
 

@@ -43,7 +43,7 @@ public sealed class DesktopChangeFeedService
         _snapshots.TenantTableNames().Where(t => !LocalTables.Contains(t));
 
     // Idempotent: a freshly added public table is covered after one startup, with no migration.
-    private const string TriggerFunction = """
+    private const string TriggerFunction = $"""
         CREATE OR REPLACE FUNCTION public.desktop_track_change() RETURNS trigger
         LANGUAGE plpgsql AS $fn$
         DECLARE
@@ -55,7 +55,7 @@ public sealed class DesktopChangeFeedService
             IF biz IS NULL THEN RETURN NULL; END IF;
             -- Wakes every device waiting on this shop (ChangeSignals). Sent at commit, and once per
             -- transaction for the same shop however many rows it touched.
-            PERFORM pg_notify('cytanex_changes', biz::text);
+            PERFORM pg_notify('{ChangeSignals.Channel}', biz::text);
             IF NOT EXISTS (
                 SELECT 1 FROM public.desktop_managed_businesses m WHERE m."BusinessId" = biz AND m."Mode" = 1) THEN
                 RETURN NULL;

@@ -111,9 +111,8 @@ public sealed class DesktopReleasesController(AppDbContext db, IObjectStorage st
                 : $"Version {input.Version} of this app already exists. Bump the version in desktop/package.json.",
                 StatusCodes.Status409Conflict);
 
-        // DesktopStoreUrls.Parse sets store through its out parameter, and the returned message is
-        // refused as-is.
-        var storeError = DesktopStoreUrls.Parse(input.StoreUrl, out var store);
+        // DesktopStoreUrls.Parse returns the link and hands out the message, which is refused as-is.
+        var store = DesktopStoreUrls.Parse(input.StoreUrl, out var storeError);
         if (storeError is not null) return Refuse(storeError);
         var tooLong = NotesTooLong(input.NotesEn, input.NotesBn);
         if (tooLong is not null) return Refuse(tooLong);
@@ -156,7 +155,7 @@ public sealed class DesktopReleasesController(AppDbContext db, IObjectStorage st
         // nothing from this call is saved.
         if (input.StoreUrl is not null)
         {
-            var storeError = DesktopStoreUrls.Parse(input.StoreUrl, out var store);
+            var store = DesktopStoreUrls.Parse(input.StoreUrl, out var storeError);
             if (storeError is not null) return Refuse(storeError);
             release.StoreUrl = store;
         }

@@ -1,6 +1,6 @@
 namespace BusinessPlatform.Api.Controllers;
 
 /// <summary>
-/// IsPublished may be null, and StoreUrl is null when omitted.
+/// NotesEn, NotesBn and IsPublished may be null (left unchanged), and StoreUrl is null when omitted.
 /// </summary>
-public sealed record UpdateDesktopReleaseInput(string NotesEn, string NotesBn, bool? IsPublished, string? StoreUrl = null);
+public sealed record UpdateDesktopReleaseInput(string? NotesEn, string? NotesBn, bool? IsPublished, string? StoreUrl = null);
