@@ -341,7 +341,7 @@ public sealed partial class SalesReturnService : ISalesReturnService
         if (ret is null) return Result.Failure(Error.NotFound("Sales return not found."));
         if (await _branch.GuardDocumentAsync(ret.BranchId, ct) is { } denied) return Result.Failure(denied);
         if (ret.Status == DocumentStatus.Cancelled) return Result.Failure(Error.Conflict("This return is already cancelled."));
-        if (ret.ExchangeInvoiceId is not null)
+        if (ret.ExchangeInvoiceId is not null && !ExchangeCancelScope.IsOpen)
             return Result.Failure(Error.Conflict("This return is part of an exchange. Cancel the exchange instead."));
         if (await ChangeWindow.CheckAsync(_db, ret.Date, ret.CreatedAtUtc, "return " + ret.Number, "cancelled", ct) is { } window)
             return Result.Failure(window);

@@ -36,7 +36,7 @@ public sealed partial class SalesService : ISalesService
         // concurrent calls cannot both finish the same delivery. The stage comparison depends on
         // the order of the enum's values.
         var updated = await _db.SalesInvoices
-            .Where(i => i.Id == id && i.Status != DocumentStatus.Cancelled && i.DeliveryStage != null && i.DeliveryStage < DeliveryStage.Returned)
+            .Where(i => i.Id == id && i.Status != DocumentStatus.Cancelled && i.DeliveryStage != null && i.DeliveryStage < DeliveryStage.Delivered)
             .ExecuteUpdateAsync(c => c.SetProperty(i => i.DeliveryStage, stage), ct);
 
         // Ids are unique, so zero rows means the sale was missing, deleted, never out for
