@@ -18,12 +18,14 @@ public sealed partial class ProfitPlanService
     private async Task<List<DayLedger>> LedgerByDayAsync(DateOnly from, DateOnly to, Guid? branch, CancellationToken ct)
     {
         if (to < from) return [];
+        // Entries with no branch belong to the default branch, as in branch performance.
+        var home = await _db.Branches.AsNoTracking().Where(b => b.IsDefault).Select(b => (Guid?)b.Id).FirstOrDefaultAsync(ct);
         var rows = await (
                 from l in _db.JournalLines.AsNoTracking()
                 join e in _db.JournalEntries.AsNoTracking() on l.JournalEntryId equals e.Id
                 join a in _db.Accounts.AsNoTracking() on l.AccountId equals a.Id
                 where e.IsPosted && e.Date >= @from && e.Date <= to
-                      && (branch == null || e.BranchId == branch)
+                      && (branch == null || (e.BranchId ?? home) == branch)
                       && (a.Type == AccountType.Income || a.Type == AccountType.Expense)
                 group l by new { e.Date, l.AccountId, a.Type, a.ControlType, a.Code } into g
                 select new
@@ -91,12 +93,13 @@ public sealed partial class ProfitPlanService
     {
         var start = windowFrom < first ? windowFrom : first;
         var end = windowTo.AddDays(-1) > last ? windowTo.AddDays(-1) : last;
+        var home = await _db.Branches.AsNoTracking().Where(b => b.IsDefault).Select(b => (Guid?)b.Id).FirstOrDefaultAsync(ct);
         var rows = await (
                 from l in _db.JournalLines.AsNoTracking()
                 join e in _db.JournalEntries.AsNoTracking() on l.JournalEntryId equals e.Id
                 join a in _db.Accounts.AsNoTracking() on l.AccountId equals a.Id
                 where e.IsPosted && e.Date >= start && e.Date <= end
-                      && (branch == null || e.BranchId == branch)
+                      && (branch == null || (e.BranchId ?? home) == branch)
                       && a.Type == AccountType.Expense
                 group l by new { l.AccountId, a.Name, a.ControlType, a.Type, a.Code, InWindow = e.Date >= windowFrom && e.Date < windowTo, InMonth = e.Date >= first && e.Date <= last } into g
                 select new { g.Key.AccountId, g.Key.Name, g.Key.ControlType, g.Key.Type, g.Key.Code, g.Key.InWindow, g.Key.InMonth, Net = g.Sum(x => x.Debit - x.Credit) })

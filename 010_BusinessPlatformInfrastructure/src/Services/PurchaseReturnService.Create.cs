@@ -82,7 +82,7 @@ public sealed partial class PurchaseReturnService
             RefundAccountId = input.RefundAccountId,
         };
 
-        decimal subTotal = 0, taxTotal = 0, damagedValue = 0;
+        decimal subTotal = 0, taxTotal = 0, damagedValue = 0, issuedCost = 0;
         var lineNo = 1;
         var taking = new Dictionary<ReturnItem, decimal>();
         foreach (var l in input.Lines)
@@ -145,6 +145,7 @@ public sealed partial class PurchaseReturnService
             var off = await _inventory.IssueLotsAsync(product.Id, l.VariantId, wh.Value, qtyBase, LotFilter.For(l.LotId, l.BatchNo),
                 StockMovementType.PurchaseReturn, AllocationTargetType.PurchaseReturn, ret.Id, line.Id, input.Date, ct);
             if (off.IsFailure) return off.Error;
+            issuedCost += Math.Abs(off.Value.CostAmount);
             line.BatchNo = off.Value.SingleBatchNo ?? line.BatchNo;
         }
 
@@ -202,6 +203,8 @@ public sealed partial class PurchaseReturnService
         }
         if (subTotal - damagedValue > 0.00005m)
             lines.Add(new JournalLineInput(await _journal.ResolveControlAccountAsync(ControlAccountType.Inventory, ct), 0, subTotal - damagedValue, null, "Goods sent back"));
+        // The stock left at its issued cost: inventory keeps that, the difference goes where the cancel puts it.
+        lines.AddRange(await ReturnUnwind.VarianceLinesAsync(_journal, subTotal - damagedValue - issuedCost, ct));
         if (damagedValue > 0.00005m)
             lines.Add(new JournalLineInput(await _journal.ResolveControlAccountAsync(ControlAccountType.InventoryDamage, ct), 0, damagedValue, null, "Damaged goods sent back"));
         if (taxTotal > 0.00005m)

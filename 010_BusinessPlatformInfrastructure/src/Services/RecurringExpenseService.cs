@@ -43,12 +43,13 @@ public sealed class RecurringExpenseService : IRecurringExpenseService
     {
         var (today, _) = await BusinessClock.TodayAsync(_db, ct);
         var scope = await _branch.GetAsync(ct);
-        var q = _db.RecurringExpenses.AsNoTracking();
+        var q = _db.RecurringExpenses.AsNoTracking().Where(r => !r.IsDeleted);
         if (scope.FilterBranchId is Guid only)
         {
-            // Query filters are skipped so rows without their own branch are still scoped by their
-            // account's branch, even when the account itself is filtered out.
-            var accounts = _db.FinancialAccounts.IgnoreQueryFilters().AsNoTracking();
+            // The soft-delete filter is skipped so rows without their own branch are still scoped by
+            // their account's branch, even when the account itself is deleted. EF skips it for the
+            // whole query, so q keeps to undeleted rows itself.
+            var accounts = _db.FinancialAccounts.IgnoreQueryFilters(["SoftDelete"]).AsNoTracking();
             q = q.Where(r =>
                 (r.BranchId != null && r.BranchId == only)
                 || (r.BranchId == null
@@ -59,7 +60,7 @@ public sealed class RecurringExpenseService : IRecurringExpenseService
         var rows = await (
             from r in q
             join c in _db.CashbookCategories.AsNoTracking() on r.CategoryId equals c.Id
-            join a in _db.FinancialAccounts.IgnoreQueryFilters().AsNoTracking() on r.FinancialAccountId equals a.Id
+            join a in _db.FinancialAccounts.IgnoreQueryFilters(["SoftDelete"]).AsNoTracking() on r.FinancialAccountId equals a.Id
             join b in _db.Branches.AsNoTracking() on r.BranchId equals b.Id into bj
             from b in bj.DefaultIfEmpty()
             orderby r.IsActive descending, r.NextDueDate, r.Name

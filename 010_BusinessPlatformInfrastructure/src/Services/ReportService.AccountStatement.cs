@@ -25,7 +25,6 @@ public sealed partial class ReportService
         // Several financial accounts may share a ledger account; Distinct keeps each ledger
         // account in the filter once.
         var ledgerIds = accounts.Select(a => a.LedgerAccountId).Distinct().ToList();
-        var accountIds = accounts.Select(a => a.Id).ToList();
 
         // transactions: all lines on these ledger accounts with date <= to
         var raw = await _db.JournalLines.AsNoTracking().Join(_db.JournalEntries.AsNoTracking(), jl => jl.JournalEntryId, je => je.Id, (jl, je) => new { jl, je })
@@ -36,14 +35,9 @@ public sealed partial class ReportService
             .ToListAsync(ct);
 
         // OpenBalance entries are the opening balances: exclude them from the B/F transaction sum
-        // and add the accounts' opening balances instead.
-        var journalledOpenings = raw
-            .Where(x => x.Source == JournalSource.Opening && x.SourceDocumentId.HasValue
-                && accountIds.Contains(x.SourceDocumentId.Value))
-            .Select(x => x.SourceDocumentId!.Value).ToHashSet();
-        // An opening balance counts only when no OpenBalance journal entry points at that account;
-        // otherwise it would be counted twice, once here and once in the ledger lines.
-        var periodOpening = accounts.Where(a => !journalledOpenings.Contains(a.Id)).Sum(a => a.OpeningBalance);
+        // and add the accounts' opening balances instead, so each opening counts once, journalled
+        // or not.
+        var periodOpening = accounts.Sum(a => a.OpeningBalance);
         var priorRaw = raw
             .Where(x => x.Date < from && x.Source != JournalSource.Opening)
             .Sum(x => x.In - x.Out);

@@ -307,7 +307,7 @@ public sealed partial class ReportService
         docs.AddRange((await _db.SalesInvoices.AsNoTracking()
                 .Where(i => i.PartyId == partyId && i.Date <= to && i.Status != DocumentStatus.Draft && i.Status != DocumentStatus.Cancelled)
                 .Select(i => new { i.Date, i.CreatedAtUtc, i.Number, i.GrandTotal, i.Id }).ToListAsync(ct))
-            .Select(i => (i.Date, i.CreatedAtUtc, "Sale", i.Number, i.GrandTotal, 0m, i.Id)));
+            .Select(i => (i.Date, i.CreatedAtUtc, "Sales Invoice", i.Number, i.GrandTotal, 0m, i.Id)));
         docs.AddRange((await _db.SalesReturns.AsNoTracking()
                 .Where(r => r.PartyId == partyId && r.Date <= to && r.Status != DocumentStatus.Draft && r.Status != DocumentStatus.Cancelled)
                 .Select(r => new { r.Date, r.CreatedAtUtc, r.Number, r.GrandTotal, r.Id }).ToListAsync(ct))
@@ -325,6 +325,17 @@ public sealed partial class ReportService
                 .Select(p => new { p.Date, p.CreatedAtUtc, p.Number, p.Amount, p.Direction, p.Id }).ToListAsync(ct))
             .Select(p => (p.Date, p.CreatedAtUtc, p.Direction == PaymentDirection.In ? "Receipt" : "Payment", p.Number,
                 p.Direction == PaymentDirection.Out ? p.Amount : 0m, p.Direction == PaymentDirection.In ? p.Amount : 0m, p.Id)));
+        // A waiver lowers what the party owes, or what is owed to them.
+        docs.AddRange((await _db.PartyWaivers.AsNoTracking()
+                .Where(w => w.PartyId == partyId && w.Date <= to && !w.IsCancelled)
+                .Select(w => new { w.Date, w.CreatedAtUtc, w.Number, w.Amount, w.Receivable, w.Id }).ToListAsync(ct))
+            .Select(w => (w.Date, w.CreatedAtUtc, "Waiver", w.Number, w.Receivable ? 0m : w.Amount, w.Receivable ? w.Amount : 0m, w.Id)));
+        // A balance adjustment is the party's line of its journal entry.
+        docs.AddRange((await _db.JournalLines.AsNoTracking()
+                .Where(l => l.PartyId == partyId && l.JournalEntry.Source == JournalSource.Opening && l.JournalEntry.Date <= to
+                    && (l.Memo == "Balance increased" || l.Memo == "Balance decreased"))
+                .Select(l => new { l.JournalEntry.Date, l.JournalEntry.CreatedAtUtc, l.JournalEntry.Number, l.Debit, l.Credit, l.JournalEntryId }).ToListAsync(ct))
+            .Select(l => (l.Date, l.CreatedAtUtc, "Balance Adjustment", l.Number, l.Debit, l.Credit, l.JournalEntryId)));
         var opening = party.OpeningBalance + docs.Where(d => d.Date < from).Sum(d => d.Debit - d.Credit);
         var running = opening;
         var rows = new List<StatementRow>();

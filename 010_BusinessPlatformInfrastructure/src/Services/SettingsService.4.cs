@@ -153,8 +153,7 @@ public sealed partial class SettingsService : ISettingsService
         if (input.EmiPlans is { } emiPlans)
         {
             // The plan list is replaced as a whole and stored sorted by months, e.g. 3/5% and 6/8%
-            // become "3;5;6;8", pairs flattened with one separator, so months must be unique to
-            // read it back unambiguously.
+            // become "3:5;6:8", the form ParseEmiPlans reads back.
             if (emiPlans.Count == 0 || emiPlans.Count > 12)
                 return Error.Validation("Offer between 1 and 12 EMI plans.");
             if (emiPlans.Any(p => p.Months is < 1 or > 60))
@@ -165,7 +164,7 @@ public sealed partial class SettingsService : ISettingsService
                 return Error.Validation("Each EMI plan needs its own number of months.");
 
             await SetAsync("emi.plans",
-                string.Join(';', emiPlans.OrderBy(p => p.Months).Select(p => $"{p.Months};{p.MarkupPercent}")), ct);
+                string.Join(';', emiPlans.OrderBy(p => p.Months).Select(p => $"{p.Months}:{p.MarkupPercent}")), ct);
         }
         if (input.FollowUpFreeDays is { } followUp)
             await SetAsync("doctor.followUpDays", followUp.ToString(System.Globalization.CultureInfo.InvariantCulture), ct);
