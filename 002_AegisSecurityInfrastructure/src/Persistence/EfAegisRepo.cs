@@ -275,7 +275,7 @@ public sealed class EfAegisRepo : IAegisRepo
         Dictionary<(string, string, string), AegisRoute> existingKeyed = existing
             .ToDictionary(r => (r.HttpMethod, r.Template, r.Area));
 
-        // This holds every key in the incoming batch. Stored routes missing from it are
+        // This holds every key in the incoming batch. Stored routes of its kind missing from it are
         // deactivated below.
         HashSet<(string, string, string)> liveKeys = new();
 
@@ -316,12 +316,14 @@ public sealed class EfAegisRepo : IAegisRepo
             }
         }
 
-        // Mark unmentioned routes as inactive (don't delete permission grants).
+        // Mark unmentioned routes of the batch's own kind (pages or discovered) as inactive
+        // (don't delete permission grants); the other kind's routes stay as they are.
+        bool pageBatch = routes.All(r => r.IsFrontend);
         foreach (AegisRoute route in existing)
         {
             // Routes are deactivated, never removed, so their permission rows survive and come
             // back into effect if the route is seen again.
-            if (!liveKeys.Contains((route.HttpMethod, route.Template, route.Area)))
+            if (route.IsFrontend == pageBatch && !liveKeys.Contains((route.HttpMethod, route.Template, route.Area)))
             {
                 route.IsActive = false;
             }

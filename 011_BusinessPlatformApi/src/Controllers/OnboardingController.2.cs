@@ -225,6 +225,23 @@ public sealed class OnboardingController : ControllerBase
         return Ok(new AvailabilityDto(emailTaken, phoneTaken));
     }
 
+    // The login name of the account that holds a mobile number — what the desktop
+    // edition's cloud sign-in turns a typed number into, since Aegis's login takes
+    // only a user name or an e-mail. An unknown (or shared) number answers 404.
+    [HttpPost("login-name")]
+    // Asked before there is a session, by the sign-in itself.
+    [AllowAnonymous]
+    [EnableRateLimiting("public-lookup")]
+    public async Task<IActionResult> LoginName([FromBody] LoginNameRequest input, CancellationToken ct)
+    {
+        var phone = PhoneIdentity.CanonicalBdMobile(input.Login);
+        var owners = phone is null ? Array.Empty<Guid>() : await _profiles.UserIdsByPhoneAsync(phone, ct);
+        var userName = owners.Count == 1
+            ? await _aegis.Users.AsNoTracking().Where(u => u.Id == owners[0]).Select(u => u.UserName).FirstOrDefaultAsync(ct)
+            : null;
+        return userName is null ? NotFound() : Ok(new LoginNameDto(userName));
+    }
+
     // Completes e-mail verification from the token the user received.
     [HttpPost("verify-email")]
     // Completed by a token the user received, so anonymous is the point.

@@ -28,6 +28,28 @@ public sealed class PlatformJobsTests(ProgramHost host)
     }
 
     [Fact]
+    public async Task Registering_the_front_ends_pages_and_syncing_the_routes_leave_each_others_routes_in_force()
+    {
+        var admin = host.App.CreateClient();
+        var login = await ProgramHost.Json(await admin.PostAsJsonAsync("api/aegis/auth/login",
+            new { userName = "superadmin", password = SuperAdminPassword }));
+        admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
+            login.GetProperty("tokens").GetProperty("accessToken").GetString());
+        var pages = new { routes = new[] { new { path = "/jobs/page-one", displayName = "Page one" }, new { path = "/jobs/page-two", displayName = "Page two" } } };
+
+        // Pages, then discovery, then pages again: both orders.
+        foreach (var step in new[] { "register-frontend", "sync", "register-frontend" })
+        {
+            Assert.Equal(HttpStatusCode.NoContent, (await admin.PostAsJsonAsync("api/aegis/routes/" + step, pages)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await host.Owner.PutAsJsonAsync("api/admin/platform/signup-policy", new { primary = "phone" })).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await host.Owner.GetAsync("api/admin/platform/ip-bans")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await host.Owner.GetAsync("api/admin/platform/audit-retention")).StatusCode);
+            var routes = await ProgramHost.Json(await admin.GetAsync("api/aegis/routes"));
+            Assert.Equal(2, routes.EnumerateArray().Count(r => r.GetProperty("template").GetString()!.StartsWith("/jobs/page-") && r.GetProperty("isActive").GetBoolean()));
+        }
+    }
+
+    [Fact]
     public async Task A_client_error_report_reaches_the_error_log_through_its_writer()
     {
         var message = "Checkout crashed " + Guid.NewGuid().ToString("N")[..8];

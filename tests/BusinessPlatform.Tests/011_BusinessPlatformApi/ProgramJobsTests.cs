@@ -224,6 +224,28 @@ public sealed class DesktopEditionJobsTests(ProgramHost cloud) : IAsyncLifetime
         Assert.Contains("LanHubDiscovery", workers);
     }
 
+    [Fact]
+    public async Task An_owner_signs_the_desktop_edition_in_with_their_verified_mobile_number()
+    {
+        var owner = await ProgramHost.SignUpAsync(cloud.App, "mobileowner", "mobileowner@shop.test");
+        (await owner.PostAsJsonAsync("api/onboarding/init", new { email = "mobileowner@shop.test", fullName = "Mobile Owner", phone = "01755524240" })).EnsureSuccessStatusCode();
+        await ProgramHost.Json(await owner.PostAsJsonAsync("api/onboarding/verification/code", new { channel = 0 }));
+        var sms = await cloud.Sms.Messages.WaitForAsync(m => m.To.EndsWith("1755524240"), TimeSpan.FromSeconds(30));
+        await ProgramHost.Json(await owner.PostAsJsonAsync("api/onboarding/verification/confirm", new { channel = 0, code = sms.Message[..6] }));
+
+        var found = await ProgramHost.Json(await cloud.App.CreateClient().PostAsJsonAsync("api/onboarding/login-name", new { login = "+880 1755-524240" }));
+        Assert.Equal("mobileowner", found.GetProperty("userName").GetString());
+
+        // The desktop edition answers the number as it answers the user name: past the sign-in, at the licence.
+        var client = _app.CreateClient();
+        var byName = await ProgramHost.Json(await client.PostAsJsonAsync("api/desktop/license/activate-account",
+            new { email = "mobileowner", password = ProgramHost.OwnerPassword, deviceName = "Till 2" }));
+        var byNumber = await ProgramHost.Json(await client.PostAsJsonAsync("api/desktop/license/activate-account",
+            new { email = "01755524240", password = ProgramHost.OwnerPassword, deviceName = "Till 2" }));
+        Assert.True(byNumber.GetProperty("code").GetString() is not ("sign_in" or "offline"), byNumber.ToString());
+        Assert.Equal(byName.GetProperty("code").GetString(), byNumber.GetProperty("code").GetString());
+    }
+
     public async Task DisposeAsync()
     {
         await _app.DisposeAsync();
