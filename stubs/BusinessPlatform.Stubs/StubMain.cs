@@ -2,6 +2,7 @@
 //   dotnet run --project stubs/BusinessPlatform.Stubs -- smtp [port] [user password] [--ssl]
 //   dotnet run --project stubs/BusinessPlatform.Stubs -- sms  [port] [apiKey senderId [balance]]
 //   dotnet run --project stubs/BusinessPlatform.Stubs -- push [port]
+//   dotnet run --project stubs/BusinessPlatform.Stubs -- courier [port]
 // It prints the settings that point the program at it, then each message it receives, until Ctrl+C.
 namespace BusinessPlatform.Stubs;
 
@@ -40,8 +41,17 @@ internal static class StubMain
                 Console.WriteLine($"CA: SSL_CERT_FILE={Environment.GetEnvironmentVariable("SSL_CERT_FILE")} (the program needs the same)");
                 stub = push;
                 break;
+            case "courier":
+                var courier = new CourierStub(port).Start();
+                courier.Parcels.OnAdded = c => Console.WriteLine(
+                    $"PARCEL {c.Courier} {c.ConsignmentId} ({c.Invoice}) to {c.Name} {c.Phone}, COD {c.Cod}: POST {courier.BaseUrl}/parcels/{c.ConsignmentId}/delivered|returned");
+                Print(courier.Settings);
+                Console.WriteLine($"Keys: Steadfast {courier.SteadfastApiKey} {courier.SteadfastSecretKey}; Pathao {courier.PathaoClientId} {courier.PathaoClientSecret} " +
+                    $"{courier.PathaoUsername} {courier.PathaoPassword} store {courier.PathaoStoreId}; RedX {courier.RedxAccessToken} store {courier.RedxPickupStoreId}");
+                stub = courier;
+                break;
             default:
-                Console.WriteLine("usage: smtp [port] [user password] [--ssl] | sms [port] [apiKey senderId [balance]] | push [port]");
+                Console.WriteLine("usage: smtp [port] [user password] [--ssl] | sms [port] [apiKey senderId [balance]] | push [port] | courier [port]");
                 return 2;
         }
 

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.Configuration;
 
 namespace BusinessPlatform.Infrastructure.Courier;
@@ -18,7 +19,12 @@ internal sealed record CourierCredentials(
     string? AccessToken    = null,
     string? RedxPickupStoreId = null,
     string? RedxPortalPhone   = null,
-    string? RedxPortalPassword = null);
+    string? RedxPortalPassword = null)
+{
+    /// <summary>The program's settings, where the clients read the couriers' addresses
+    /// (Couriers:Steadfast:BaseUrl, …); set by CourierSecrets when it reads the keys, never stored.</summary>
+    [JsonIgnore] public IConfiguration? Settings { get; init; }
+}
 
 /// <summary>
 /// Credentials at rest — AES-GCM under Couriers:CredentialKey, or else a key
@@ -28,9 +34,11 @@ public sealed class CourierSecrets
 {
     private const string Prefix = "v1:";
     private readonly byte[] _key;
+    private readonly IConfiguration _config;
 
     public CourierSecrets(IConfiguration config)
     {
+        _config = config;
         // A non-blank configured key wins; otherwise the key is derived, so stored values depend
         // on which setting was present when they were written.
         var configured = config["Couriers:CredentialKey"];
@@ -85,7 +93,7 @@ public sealed class CourierSecrets
             // Offsets 0, 12 and 28 must match the layout written by Protect. A wrong key or
             // altered data throws CryptographicException, which maps to null.
             aes.Decrypt(blob.AsSpan(0, 12), blob.AsSpan(28), blob.AsSpan(12, 16), cipher);
-            return JsonSerializer.Deserialize<CourierCredentials>(cipher);
+            return JsonSerializer.Deserialize<CourierCredentials>(cipher) is { } c ? c with { Settings = _config } : null;
         }
         catch (Exception ex) when (ex is CryptographicException or FormatException or JsonException) { return null; }
     }

@@ -11,7 +11,9 @@ internal sealed class PathaoClient(HttpClient http, Guid accountId, CourierCrede
     private static readonly ConcurrentDictionary<string, (string Token, DateTimeOffset Expires)> Tokens = new();
 
     private const string Name = "Pathao";
-    private string Base => c.Sandbox ? "https://courier-api-sandbox.pathao.com" : "https://api-hermes.pathao.com";
+    private string Base => c.Sandbox
+        ? c.Settings?["Couriers:Pathao:SandboxBaseUrl"] ?? "https://courier-api-sandbox.pathao.com"
+        : c.Settings?["Couriers:Pathao:BaseUrl"] ?? "https://api-hermes.pathao.com";
 
     // Pathao writes these counts as text, and they are how they are read back.
     internal static int? Num(JsonNode? n) => n is JsonValue a

@@ -12,7 +12,9 @@ namespace BusinessPlatform.Infrastructure.Courier;
 internal sealed class RedxClient(HttpClient http, CourierCredentials c)
 {
     private const string Name = "RedX";
-    private string Base => c.Sandbox ? "https://sandbox.redx.com.bd/v1.0.0-beta" : "https://openapi.redx.com.bd/v1.0.0-beta";
+    private string Base => c.Sandbox
+        ? c.Settings?["Couriers:RedX:SandboxBaseUrl"] ?? "https://sandbox.redx.com.bd/v1.0.0-beta"
+        : c.Settings?["Couriers:RedX:BaseUrl"] ?? "https://openapi.redx.com.bd/v1.0.0-beta";
 
     /// <summary>The courier's own count of the deliveries made to a phone number.</summary>
     private const string StatsUrl = "https://redx.com.bd/api/redx_se/admin/parcel/customer-success-return-rate";

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 
 internal sealed class SteadfastClient
 {
-    const string Base = "https://portal.packzy.com/api/v1";
+    string Base => c.Settings?["Couriers:Steadfast:BaseUrl"] ?? "https://portal.packzy.com/api/v1";
     const string Name = "Steadfast";
 
     readonly HttpClient http;

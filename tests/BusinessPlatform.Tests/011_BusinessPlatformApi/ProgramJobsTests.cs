@@ -13,8 +13,8 @@ using Npgsql;
 namespace BusinessPlatform.Tests.Api;
 
 /// <summary>
-/// The program as Program.cs joins it, on an empty database of its own, pointed at the SMTP and
-/// SMS stand-ins; one owner signs up, signs in, starts the trial and creates a business.
+/// The program as Program.cs joins it, on an empty database of its own, pointed at the SMTP, SMS
+/// and courier stand-ins; one owner signs up, signs in, starts the trial and creates a business.
 /// </summary>
 public sealed class ProgramHost : IAsyncLifetime
 {
@@ -24,6 +24,7 @@ public sealed class ProgramHost : IAsyncLifetime
     public readonly string Database = "bp_jobs_" + Guid.NewGuid().ToString("N")[..12];
     public SmtpStub Smtp { get; } = new SmtpStub().Start();
     public SmsGatewayStub Sms { get; } = new SmsGatewayStub("test-key", "TESTER").Start();
+    public CourierStub Couriers { get; } = new CourierStub().Start();
     public WebApplicationFactory<Program> App { get; private set; } = null!;
     public HttpClient Owner { get; private set; } = null!;
     public Guid BusinessId { get; private set; }
@@ -36,7 +37,7 @@ public sealed class ProgramHost : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await Admin($"CREATE DATABASE {Database}");
-        App = Start(new()
+        App = Start(new(Couriers.Settings)
         {
             ["ConnectionStrings:Default"] = ConnectionString,
             ["Email:Host"] = Smtp.Host,
@@ -105,6 +106,7 @@ public sealed class ProgramHost : IAsyncLifetime
         await App.DisposeAsync();
         Smtp.Dispose();
         Sms.Dispose();
+        Couriers.Dispose();
         NpgsqlConnection.ClearAllPools();
         await Admin($"DROP DATABASE IF EXISTS {Database} WITH (FORCE)");
     }
