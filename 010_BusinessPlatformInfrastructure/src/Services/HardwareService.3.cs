@@ -132,7 +132,9 @@ public sealed partial class HardwareService : IHardwareService
                 return Result.Failure(Error.Validation("This order has no transaction ID to check."));
             }
 
-            Result stock = await TakeStockAsync(order, c);
+            // An order placed in the store took its stock already; only one that has not takes it
+            // from the shelf here.
+            Result stock = order.StockTaken ? Result.Success() : await TakeStockAsync(order, c);
             if (stock.IsFailure)
             {
                 return stock;
@@ -348,8 +350,8 @@ public sealed partial class HardwareService : IHardwareService
                 return Result.Failure(Error.Conflict("This order can no longer be cancelled."));
             }
 
-            // A new order took no stock, so it is given back only when it had been taken, and the
-            // flag is cleared so it cannot be returned twice.
+            // Stock is given back only when it had been taken, and the flag is cleared so it
+            // cannot be returned twice.
             if (order.StockTaken)
             {
                 await ReturnStockAsync(order, c);

@@ -14,13 +14,19 @@ public sealed partial class HardwareService : IHardwareService
     {
         var why = Clean(reason, 500);
         if (why is null) return Error.Validation("Say why, so the customer knows what to fix.");
-        var result = await ChangeAsync(id, (order, _) =>
+        var result = await ChangeAsync(id, async (order, c) =>
         {
-            if (order.Status != HardwareOrderStatus.Pending) return Task.FromResult(Result.Failure(Error.Conflict("Only an order waiting for review can be rejected.")));
+            if (order.Status != HardwareOrderStatus.Pending) return Result.Failure(Error.Conflict("Only an order waiting for review can be rejected."));
+            // The stock the order took when it was placed goes back to the shelf, once.
+            if (order.StockTaken)
+            {
+                await ReturnStockAsync(order, c);
+                order.StockTaken = false;
+            }
             // Records who closed the order, why and when, in one place shared with other closing
             // paths.
             Close(order, HardwareOrderStatus.Rejected, why, actorUserId);
-            return Task.FromResult(Result.Success());
+            return Result.Success();
         }, ct);
 
         // A rejection pays no one, but it is still the moment the funnel ends.
@@ -161,8 +167,8 @@ public sealed partial class HardwareService : IHardwareService
     /// </summary>
     private static SortedDictionary<Guid, int> StockNeeds(HardwareOrder order)
     {
-        // Sorted by product id so every confirmation takes shelves in the same order, keeping
-        // concurrent confirmations from locking rows in opposite orders. Components of the same
+        // Sorted by product id so every order takes shelves in the same order, keeping
+        // concurrent orders from locking rows in opposite orders. Components of the same
         // product across lines are summed, e.g. 2 per unit on a 3-unit line plus 1 on another line
         // gives 7.
         var needs = new SortedDictionary<Guid, int>();
@@ -176,11 +182,11 @@ public sealed partial class HardwareService : IHardwareService
     {
         var costs = new Dictionary<Guid, decimal>();
 
-        // A confirmation can use the last units a shelf holds. A read cannot see that
-        // another agent has just confirmed theirs, so the write is the answer, not the read.
+        // An order can use the last units a shelf holds. A read cannot see that
+        // another has just taken theirs, so the write is the answer, not the read.
         foreach (var (productId, qty) in StockNeeds(order))
         {
-            // The decrement and the stock check are one conditional UPDATE, so two confirmations
+            // The decrement and the stock check are one conditional UPDATE, so two orders
             // racing for the last units cannot both succeed; an empty RETURNING set means the
             // shelf held fewer than qty.
             var left = await _db.Database.SqlQuery<ShelfRow>(
@@ -191,7 +197,7 @@ public sealed partial class HardwareService : IHardwareService
             if (left.Count == 0)
             {
                 var name = await _db.HardwareProducts.AsNoTracking().Where(p => p.Id == productId).Select(p => p.Name).FirstOrDefaultAsync(ct) ?? "an item";
-                return Result.Failure(Error.Conflict($"Not enough stock of {name} to confirm this order."));
+                return Result.Failure(Error.Conflict($"Not enough stock of {name} for this order."));
             }
             // Cost locked here, where the shelf was actually taken, not where the proposal was read.
             costs[productId] = left[0].CostPrice;

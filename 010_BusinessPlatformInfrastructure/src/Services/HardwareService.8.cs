@@ -288,18 +288,14 @@ public sealed partial class HardwareService : IHardwareService
                 // The document number is drawn inside the same transaction as the stock
                 // decrements.
                 order.Number = await NextOrderNumberAsync(token);
-                foreach (var (id, wanted) in need)
-                {
-                    // The condition Stock >= wanted sits in the WHERE clause, so the check and the
-                    // decrement are one statement. Two checkouts taking the last unit cannot both
-                    // succeed, and stock never goes below zero.
-                    var affected = await _db.HardwareProducts
-                        .Where(p => p.Id == id && p.StockOnHand >= wanted)
-                        .ExecuteUpdateAsync(s => s.SetProperty(p => p.StockOnHand, p => p.StockOnHand - wanted), token);
-                    // A zero affected rows is a loss of a concurrency race. This transaction rolls back with the order row.
-                    if (affected == 0)
-                        return Result.Failure(Error.Conflict($"{names[id]} ran out of stock while you were paying. Nothing was taken. Please try again."));
-                }
+                // The order takes its stock here, once, with its movements and costs. A failed
+                // take rolls this transaction back with the order row.
+                var taken = await TakeStockAsync(order, token);
+                if (taken.IsFailure)
+                    return taken;
+                // Marks the stock as taken, so confirming does not take it again and a cancel or
+                // rejection gives it back.
+                order.StockTaken = true;
                 _db.HardwareOrders.Add(order);
                 await _db.SaveChangesAsync(token);
                 return Result.Success();

@@ -13,9 +13,6 @@ public static class OutreachSwitches
     public const string CampaignEmailKey = "outreach.auto.campaign.email";
     public const string CampaignSmsKey = "outreach.auto.campaign.sms";
 
-    /// <summary>
-    /// The cap key is listed with the flags but is not read back into the loaded switches.
-    /// </summary>
     private static readonly string[] Keys =
     [
         LifecycleEmailKey, LifecycleSmsKey, CampaignEmailKey, CampaignSmsKey,
@@ -39,7 +36,8 @@ public static class OutreachSwitches
             Flag(LifecycleEmailKey, false),
             Flag(LifecycleSmsKey, false),
             Flag(CampaignEmailKey, false),
-            Flag(CampaignSmsKey, false));
+            Flag(CampaignSmsKey, false),
+            MarketingCap.Parse(rows.GetValueOrDefault("outreach.marketing.dailyCap")));
     }
 
     public static async Task SaveAsync(AppDbContext db, OutreachAutomationInput input, CancellationToken ct)
@@ -101,6 +99,7 @@ public static class OutreachSwitches
                 && l.Success)
             .GroupBy(_ => 1)
             .Select(g => new { Messages = g.Count(), Segments = g.Sum(l => l.Segments) })
+            .OrderBy(t => t.Messages) // one group at most; ordered because EF refuses First without it in Development
             .FirstOrDefaultAsync(ct);
 
         return new OutreachAutomationUsage(

@@ -63,8 +63,8 @@ public class OutreachMessage : AuditableEntity
 
     /// <summary>The snapshot label ("waiting 21 days") shown in the composer.
     /// Display only — the audience is resolved server-side from FilterJson,
-    /// never from this string.</summary>
-    public string Segment { get; set; }
+    /// never from this string. Null for a message sent to one account.</summary>
+    public string? Segment { get; set; }
 
     /// <summary>The rendered, tone-checked subject (empty for Push, truncated to
     /// <see cref="BusinessPlatform.Domain.Enums.OutreachTone.LimitSubject"/>). Stored
@@ -77,8 +77,8 @@ public class OutreachMessage : AuditableEntity
     /// <see cref="BusinessPlatform.Domain.Enums.OutreachTone.LimitBody"/> — so the
     /// preview the admin sees in the queue is byte-for-byte what was sent. That is
     /// a compliance property, not a nicety: a platform grading badge is marketing,
-    /// and what the admin audits must equal what went out.</summary>
-    public string Note { get; set; }
+    /// and what the admin audits must equal what went out. Null when no message was written.</summary>
+    public string? Note { get; set; }
 
     /// <summary>
     /// Rows are claimed only while Queued and NextAttemptAtUtc has passed.
