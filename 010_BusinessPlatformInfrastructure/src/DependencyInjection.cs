@@ -283,7 +283,7 @@ public static class DependencyInjection
         services.Configure<PushOptions>(config.GetSection("Push"));
         services.AddHttpClient("WebPushSender");
         services.AddScoped<WebPushSender>();
-        services.AddHttpClient("ExpoPushSender");
+        services.AddHttpClient("ExpoPushSender", c => c.BaseAddress = new Uri(config["Push:ExpoBaseUrl"] ?? "https://exp.host/"));
         services.AddScoped<IExpoPushSender, ExpoPushSender>();
         services.AddScoped<IPushSender, CompositePushSender>();
 
@@ -365,7 +365,11 @@ public static class DependencyInjection
         services.AddScoped<IConversionDestination, Ga4MeasurementClient>();
         services.AddHttpClient("ServerForwarderClient", c => c.Timeout = TimeSpan.FromSeconds(10));
         services.AddScoped<IConversionDestination, ServerForwarderClient>();
-        services.AddHttpClient("TikTokEventsClient", c => c.Timeout = TimeSpan.FromSeconds(10));
+        services.AddHttpClient("TikTokEventsClient", c =>
+        {
+            c.Timeout = TimeSpan.FromSeconds(10);
+            c.BaseAddress = new Uri(config["Marketing:TikTok:BaseUrl"] ?? "https://business-api.tiktok.com/");
+        });
         services.AddScoped<IConversionDestination, TikTokEventsClient>();
         services.AddSingleton<TrackingSettingsStore>();
         // The interface gives the same singleton store that the refresher hosted service updates.

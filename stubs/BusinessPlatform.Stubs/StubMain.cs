@@ -3,6 +3,8 @@
 //   dotnet run --project stubs/BusinessPlatform.Stubs -- sms  [port] [apiKey senderId [balance]]
 //   dotnet run --project stubs/BusinessPlatform.Stubs -- push [port]
 //   dotnet run --project stubs/BusinessPlatform.Stubs -- courier [port]
+//   dotnet run --project stubs/BusinessPlatform.Stubs -- drive [port] [clientId clientSecret]
+//   dotnet run --project stubs/BusinessPlatform.Stubs -- expo|meta|ga4|tiktok [port]
 // It prints the settings that point the program at it, then each message it receives, until Ctrl+C.
 namespace BusinessPlatform.Stubs;
 
@@ -50,8 +52,42 @@ internal static class StubMain
                     $"{courier.PathaoUsername} {courier.PathaoPassword} store {courier.PathaoStoreId}; RedX {courier.RedxAccessToken} store {courier.RedxPickupStoreId}");
                 stub = courier;
                 break;
+            case "drive":
+                var drive = new GoogleDriveStub(Arg(2) ?? "stub-client-id", Arg(3) ?? "stub-client-secret", port: port).Start();
+                drive.Uploads.OnAdded = f => Console.WriteLine($"DRIVE upload {f.Name} ({f.Content!.Length} bytes, md5 {f.Md5}) as {f.Id}");
+                drive.Revoked.OnAdded = t => Console.WriteLine($"DRIVE revoked {t}");
+                Print(drive.Settings);
+                stub = drive;
+                break;
+            case "expo":
+                var expo = new ExpoPushStub(port).Start();
+                expo.Messages.OnAdded = m => Console.WriteLine($"EXPO to {m.To} ({m.ChannelId}, {m.Priority ?? "-"}): {m.Title} / {m.Body} {m.Data}");
+                Print(expo.Settings);
+                stub = expo;
+                break;
+            case "meta":
+                var meta = new MetaGraphStub(port: port).Start();
+                meta.Events.OnAdded = e => Console.WriteLine($"META pixel {e.PixelId} {e.EventName} ({e.EventId}): {e.Json}");
+                Print(meta.Settings);
+                Console.WriteLine($"Spend for the insights: POST {meta.BaseUrl}/stub/spend with {{\"adAccountId\":\"123\",\"campaignId\":\"1\"," +
+                    $"\"campaignName\":\"summer_sale\",\"date\":\"{DateTime.UtcNow:yyyy-MM-dd}\",\"spend\":12.5,\"clicks\":3,\"impressions\":90}}");
+                stub = meta;
+                break;
+            case "ga4":
+                var ga4 = new Ga4MeasurementStub(port: port).Start();
+                ga4.Events.OnAdded = e => Console.WriteLine($"GA4 {e.Name} for {e.ClientId} (user {e.UserId ?? "-"}): {e.Params}");
+                Print(ga4.Settings);
+                stub = ga4;
+                break;
+            case "tiktok":
+                var tiktok = new TikTokEventsStub(port: port).Start();
+                tiktok.Events.OnAdded = e => Console.WriteLine($"TIKTOK pixel {e.PixelCode} {e.Event} ({e.EventId}): {e.Json}");
+                Print(tiktok.Settings);
+                stub = tiktok;
+                break;
             default:
-                Console.WriteLine("usage: smtp [port] [user password] [--ssl] | sms [port] [apiKey senderId [balance]] | push [port] | courier [port]");
+                Console.WriteLine("usage: smtp [port] [user password] [--ssl] | sms [port] [apiKey senderId [balance]] | push [port] | courier [port]"
+                    + " | drive [port] [clientId clientSecret] | expo|meta|ga4|tiktok [port]");
                 return 2;
         }
 

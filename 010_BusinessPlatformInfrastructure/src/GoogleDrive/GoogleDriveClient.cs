@@ -24,11 +24,11 @@ public sealed class GoogleDriveClient(IHttpClientFactory http, GoogleDriveOption
     // list or touch anything else in the owner's Drive.
     public const string Scope = "https://www.googleapis.com/auth/drive.file";
 
-    const string AuthUrl   = "https://accounts.google.com/o/oauth2/v2/auth";
-    const string TokenUrl  = "https://oauth2.googleapis.com/token";
-    const string RevokeUrl = "https://oauth2.googleapis.com/revoke";
-    const string Api       = "https://www.googleapis.com/drive/v3";
-    const string Upload    = "https://www.googleapis.com/upload/drive/v3/files";
+    string AuthUrl   => options.AuthUrl;
+    string TokenUrl  => options.TokenUrl;
+    string RevokeUrl => options.RevokeUrl;
+    string Api       => options.ApiUrl;
+    string Upload    => options.UploadUrl;
     const string FolderMime = "application/vnd.google-apps.folder";
     const string FileFields = "id,name,size,createdTime,md5Checksum,appProperties,trashed";
 

@@ -138,7 +138,7 @@ public sealed partial class AdCampaignService : IAdCampaignService
                                                    until = until.ToString("yyyy-MM-dd") });
 
         // One row per campaign per day.
-        var url = $"https://graph.facebook.com/{_meta.ApiVersion}/act_{_settings.Effective.MetaAdAccountId}/insights" +
+        var url = $"{_meta.BaseUrl}/{_meta.ApiVersion}/act_{_settings.Effective.MetaAdAccountId}/insights" +
                   "?level=campaign&time_increment=1&limit=500&fields=campaign_id,campaign_name,spend,clicks,impressions,account_currency" +
                   $"&time_range={Uri.EscapeDataString(range)}&access_token={Uri.EscapeDataString(MetaToken)}";
 

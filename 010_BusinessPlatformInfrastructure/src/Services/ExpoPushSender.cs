@@ -14,7 +14,8 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// </summary>
 public sealed class ExpoPushSender : IExpoPushSender
 {
-    static readonly Uri Endpoint = new("https://exp.host/--/api/v2/push/send");
+    // Relative to the HttpClient's address (Push:ExpoBaseUrl, https://exp.host/).
+    static readonly Uri Endpoint = new("--/api/v2/push/send", UriKind.Relative);
 
     /// <summary>
     /// Web defaults give camelCase names. Null members are left out of the JSON entirely, so a null

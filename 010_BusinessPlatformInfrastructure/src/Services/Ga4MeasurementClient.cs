@@ -18,6 +18,9 @@ public sealed class Ga4MarketingOptions
     public string? MeasurementId { get; set; }
     public string? ApiSecret { get; set; }
     public bool Debug { get; set; }
+
+    /// <summary>The Measurement Protocol's address (Marketing:Ga4:BaseUrl).</summary>
+    public string BaseUrl { get; set; } = "https://www.google-analytics.com";
 }
 
 public sealed class Ga4MeasurementClient : IConversionDestination
@@ -39,6 +42,7 @@ public sealed class Ga4MeasurementClient : IConversionDestination
             MeasurementId = live.Ga4MeasurementId,
             ApiSecret = live.Ga4ApiSecret,
             Debug = options.Value.Debug,
+            BaseUrl = options.Value.BaseUrl,
         };
         _log = log;
     }
@@ -163,8 +167,8 @@ public sealed class Ga4MeasurementClient : IConversionDestination
         }
 
         var endpoint = _options.Debug
-            ? "https://www.google-analytics.com/debug/mp/collect"
-            : "https://www.google-analytics.com/mp/collect";
+            ? $"{_options.BaseUrl}/debug/mp/collect"
+            : $"{_options.BaseUrl}/mp/collect";
         var url = $"{endpoint}" +
             $"?measurement_id={Uri.EscapeDataString(_options.MeasurementId!)}" +
             $"&api_secret={Uri.EscapeDataString(_options.ApiSecret!)}";

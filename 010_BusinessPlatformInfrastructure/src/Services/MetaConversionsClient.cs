@@ -19,6 +19,7 @@ public sealed class MetaConversionsClient : IConversionDestination
     private readonly IHttpClientFactory _http;
     private readonly TrackingSettings _settings;
     private readonly string _apiVersion;
+    private readonly string _baseUrl;
     private readonly ILogger<MetaConversionsClient> _log;
 
     public MetaConversionsClient(IHttpClientFactory http, IOptions<MetaMarketingOptions> options, ITrackingSettings settings,
@@ -27,6 +28,7 @@ public sealed class MetaConversionsClient : IConversionDestination
         _http = http;
         _settings = settings.Effective;
         _apiVersion = string.IsNullOrWhiteSpace(options.Value.ApiVersion) ? "v21.0" : options.Value.ApiVersion.Trim();
+        _baseUrl = options.Value.BaseUrl;
         _log = log;
     }
 
@@ -40,7 +42,7 @@ public sealed class MetaConversionsClient : IConversionDestination
     {
         if (!IsConfigured) return (false, "Meta pixel is not configured.");
 
-        var url = $"https://graph.facebook.com/{_apiVersion}/{Uri.EscapeDataString(_settings.MetaPixelId!.Trim())}/events" +
+        var url = $"{_baseUrl}/{_apiVersion}/{Uri.EscapeDataString(_settings.MetaPixelId!.Trim())}/events" +
                   $"?access_token={Uri.EscapeDataString(_settings.MetaAccessToken!.Trim())}";
         try
         {

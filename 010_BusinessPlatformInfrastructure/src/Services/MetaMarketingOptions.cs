@@ -19,6 +19,9 @@ public sealed class MetaMarketingOptions
     /// <summary>Graph API version — pinned so the payload contract doesn't drift under us.</summary>
     public string ApiVersion { get; set; } = "v21.0";
 
+    /// <summary>The Graph API's address (Marketing:Meta:BaseUrl).</summary>
+    public string BaseUrl { get; set; } = "https://graph.facebook.com";
+
     /// <summary>Optional test-event code — DO NOT set this in production.</summary>
     public string? TestEventCode { get; set; }
 }

@@ -22,7 +22,8 @@ namespace BusinessPlatform.Infrastructure.Services;
 public sealed partial class TikTokEventsClient : BusinessPlatform.Application.Marketing.IConversionDestination
 {
     private static readonly JsonSerializerOptions JsonOpts = new(JsonSerializerDefaults.Web);
-    private const string Endpoint = "https://business-api.tiktok.com/open_api/v1.3/event/track/";
+    // Relative to the HttpClient's address (Marketing:TikTok:BaseUrl, https://business-api.tiktok.com/).
+    private const string Endpoint = "open_api/v1.3/event/track/";
     private readonly IHttpClientFactory _http;
     private readonly TrackingSettings _settings;
     private readonly ILogger<TikTokEventsClient> _log;

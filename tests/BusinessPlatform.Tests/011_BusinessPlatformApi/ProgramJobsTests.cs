@@ -13,8 +13,8 @@ using Npgsql;
 namespace BusinessPlatform.Tests.Api;
 
 /// <summary>
-/// The program as Program.cs joins it, on an empty database of its own, pointed at the SMTP, SMS
-/// and courier stand-ins; one owner signs up, signs in, starts the trial and creates a business.
+/// The program as Program.cs joins it, on an empty database of its own, pointed at the SMTP, SMS,
+/// courier and Google Drive stand-ins; one owner signs up, signs in, starts the trial and creates a business.
 /// </summary>
 public sealed class ProgramHost : IAsyncLifetime
 {
@@ -25,6 +25,7 @@ public sealed class ProgramHost : IAsyncLifetime
     public SmtpStub Smtp { get; } = new SmtpStub().Start();
     public SmsGatewayStub Sms { get; } = new SmsGatewayStub("test-key", "TESTER").Start();
     public CourierStub Couriers { get; } = new CourierStub().Start();
+    public GoogleDriveStub Drive { get; } = new GoogleDriveStub().Start();
     public WebApplicationFactory<Program> App { get; private set; } = null!;
     public HttpClient Owner { get; private set; } = null!;
     public Guid BusinessId { get; private set; }
@@ -37,7 +38,7 @@ public sealed class ProgramHost : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await Admin($"CREATE DATABASE {Database}");
-        App = Start(new(Couriers.Settings)
+        App = Start(new(Couriers.Settings.Concat(Drive.Settings))
         {
             ["ConnectionStrings:Default"] = ConnectionString,
             ["Email:Host"] = Smtp.Host,
@@ -107,6 +108,7 @@ public sealed class ProgramHost : IAsyncLifetime
         Smtp.Dispose();
         Sms.Dispose();
         Couriers.Dispose();
+        Drive.Dispose();
         NpgsqlConnection.ClearAllPools();
         await Admin($"DROP DATABASE IF EXISTS {Database} WITH (FORCE)");
     }
