@@ -300,9 +300,15 @@ public sealed class AppointmentService : IAppointmentService
             var units = await _db.Products.AsNoTracking().Where(p => productIds.Contains(p.Id))
                 .ToDictionaryAsync(p => p.Id, p => p.BaseUnitId, token);
             if (productIds.Any(p => !units.ContainsKey(p))) return Error.Validation("An item on the bill was not found.");
+            // Each line earns its provider's commission at the provider's default rate.
+            var providerIds = appt.Lines.Select(l => l.ProviderId ?? appt.ProviderId).OfType<Guid>().Distinct().ToList();
+            var commission = await _db.ServiceProviders.AsNoTracking().Where(p => providerIds.Contains(p.Id))
+                .ToDictionaryAsync(p => p.Id, p => p.DefaultCommissionPercent, token);
             var lines = appt.Lines.OrderBy(l => l.CreatedAtUtc).ThenBy(l => l.Id)
                 .Select(l => new SalesLineInput(l.ProductId, null, units[l.ProductId], null!, l.Qty, l.Rate,
-                    DiscountPercent: payment.DiscountPercent, ServiceProviderId: l.ProviderId ?? appt.ProviderId, Note: l.Note,
+                    DiscountPercent: payment.DiscountPercent, ServiceProviderId: l.ProviderId ?? appt.ProviderId,
+                    CommissionPercent: (l.ProviderId ?? appt.ProviderId) is { } by && commission.TryGetValue(by, out var percent) ? percent : null,
+                    Note: l.Note,
                     RedeemPackId: redeem.TryGetValue(l.Id, out var pack) ? pack : null))
                 .ToList();
 

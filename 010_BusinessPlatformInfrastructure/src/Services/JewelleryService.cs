@@ -634,10 +634,9 @@ internal sealed partial class JewelleryService(
         {
             var receivable = await journal.ResolveControlAccountAsync(ControlAccountType.AccountsReceivable, ct);
             var payable = await journal.ResolveControlAccountAsync(ControlAccountType.AccountsPayable, ct);
-            // The set-off is posted against the purchase and not the invoice. Cancelling looks it
-            // up the same way, by purchase id, to reverse it, so both places must use the same
-            // target.
-            var posted = await journal.PostAsync(invoice.Date, JournalSource.Manual, AllocationTargetType.Purchase, purchaseId,
+            // The set-off is a voucher of its own, keyed (OldGoldContra, purchase id) so it never meets
+            // the purchase's own voucher. Cancelling reverses it by the same key.
+            var posted = await journal.PostAsync(invoice.Date, JournalSource.Manual, AllocationTargetType.OldGoldContra, purchaseId,
                 $"Old gold set against {invoice.Number}",
                 [
                     new JournalLineInput(payable, contra, 0m, partyId, "Old gold set against the bill"),
@@ -750,7 +749,7 @@ internal sealed partial class JewelleryService(
             // The reversal is dated by the books-lock rule. It starts from the invoice date, with
             // today passed in as well.
             var reversalDate = await BooksLock.ReversalDateAsync(db, inv.BusinessId, inv.Date, await TodayAsync(ct), ct);
-            var reversed = await journal.ReverseAsync(AllocationTargetType.Purchase, purchaseId, reversalDate,
+            var reversed = await journal.ReverseAsync(AllocationTargetType.OldGoldContra, purchaseId, reversalDate,
                 $"Old gold set against {inv.Number} undone", null, ct);
             if (reversed.IsFailure)
                 return reversed;

@@ -185,7 +185,23 @@ public sealed partial class SalesReturnService : ISalesReturnService
             subTotal += inclusive ? value - tax : value;
             taxTotal += tax;
 
-            if (product.IsService) continue;
+            if (product.IsService)
+            {
+                // A service's consumables go back in the share of the service returned, at the cost the bill issued them at.
+                if (invoice is not null)
+                {
+                    var soldLines = invoice.Lines.Where(x => x.ProductId == product.Id && x.VariantId == l.VariantId).ToList();
+                    var soldBase = soldLines.Sum(x => x.QtyBase);
+                    foreach (var used in (await ComboParts.IssuedAsync(_db, invoice.Id, ct)).Where(u => soldLines.Any(x => x.Id == u.LineId)))
+                    {
+                        var part = await _inventory.ApplyAsync(used.ProductId, used.VariantId, wh.Value, null, StockMovementType.SaleReturn,
+                            used.Qty * qtyBase / soldBase, used.Value, AllocationTargetType.SalesReturn, ret.Id, line.Id, input.Date, ct);
+                        if (part.IsFailure) return part.Error;
+                        restockCost += Math.Abs(part.Value.CostAmount);
+                    }
+                }
+                continue;
+            }
             if (l.Damaged) { damagedCost += cost; continue; }
             var back = await _inventory.ApplyAsync(product.Id, l.VariantId, wh.Value, line.BatchNo, StockMovementType.SaleReturn,
                 qtyBase, unitCost, AllocationTargetType.SalesReturn, ret.Id, line.Id, input.Date, ct);

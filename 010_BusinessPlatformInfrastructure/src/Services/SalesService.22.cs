@@ -1,6 +1,7 @@
 using BusinessPlatform.Application.Abstractions;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Inventory;
+using BusinessPlatform.Application.Jewellery;
 using BusinessPlatform.Application.Sales;
 using BusinessPlatform.Application.Tenancy;
 using BusinessPlatform.Domain.Catalog;
@@ -75,6 +76,9 @@ public sealed partial class SalesService : ISalesService
         var comboIds = products.Values.Where(p => p.Kind == ProductKind.Combo).Select(p => p.Id).ToList();
         var components = comboIds.Count == 0 ? []
             : await _db.ComboComponents.AsNoTracking().Where(c => comboIds.Contains(c.ComboProductId)).ToListAsync(ct);
+        var serviceIds = products.Values.Where(p => p.IsService).Select(p => p.Id).ToList();
+        var consumables = serviceIds.Count == 0 ? []
+            : await _db.ServiceConsumables.AsNoTracking().Where(c => serviceIds.Contains(c.ServiceProductId)).ToListAsync(ct);
 
         var consignment = await PrepareConsignmentAsync(input, settings, branchId, warehouseId, ct);
         if (consignment.IsFailure) return consignment.Error;
@@ -156,6 +160,24 @@ public sealed partial class SalesService : ISalesService
                 MakingType = l.MakingType,
                 MakingValue = l.MakingValue,
             };
+            // A gold line carries its weight, karat, rate and making, priced the way the gold quote prices it.
+            if (product.IsGold)
+            {
+                var piece = string.IsNullOrWhiteSpace(l.Serial) ? null : await GoldPricing.PieceAsync(_db, product.Id, l.Serial, ct);
+                var making = GoldPricing.Making(l.MakingType, l.MakingValue, piece, product);
+                if (making.IsFailure) return making.Error;
+                var rate = await GoldPricing.RateAsync(_db, input.Date, piece?.Karat ?? product.GoldKarat, ct,
+                    input.Date == (await BusinessClock.TodayAsync(_db, ct)).Date);
+                if (rate.IsFailure) return rate.Error;
+                var gold = GoldMath.Price(Math.Round(piece?.WeightRoti ?? qtyBase * Vori.RotiPerVori, 3, MidpointRounding.AwayFromZero),
+                    rate.Value.SellPerVori, making.Value.Type, making.Value.Value, piece?.ExtraCharge ?? 0m);
+                line.GoldWeightRoti = gold.WeightRoti;
+                line.GoldKarat = rate.Value.Karat;
+                line.GoldRatePerVori = gold.RatePerVori;
+                line.GoldValue = gold.GoldValue;
+                line.MakingAmount = gold.MakingAmount;
+                line.ExtraCharge = gold.ExtraCharge;
+            }
             // A consignment line leaves the consignor's lot, not the shop's stock.
             if (l.ConsignmentLotId is not null)
             {
@@ -232,14 +254,20 @@ public sealed partial class SalesService : ISalesService
             ? PriceGuard.Breaches(settings, guardLines, subTotal, taxableBase, inclusive).Select(b => b.Name).ToList()
             : [];
 
-        // ---- stock: every stocked line (a combo through its components) leaves the warehouse.
+        // ---- stock: every stocked line (a combo through its components, a service through its
+        // consumables) leaves the warehouse.
         var allowShort = input.AllowShortfall || replay;
         var shortfalls = new List<(Guid LineId, Guid ProductId, Guid? VariantId, decimal Qty, decimal UnitBase)>();
         foreach (var (l, product, line) in lineRows)
         {
-            if (product.IsService || product.IsPack || line.ConsignmentLotId is not null) continue;
+            if (product.IsPack || line.ConsignmentLotId is not null) continue;
             var issues = new List<(Guid ProductId, Guid? VariantId, decimal QtyBase, LotFilter Filter)>();
-            if (product.Kind == ProductKind.Combo)
+            if (product.IsService)
+            {
+                foreach (var c in consumables.Where(c => c.ServiceProductId == product.Id))
+                    issues.Add((c.ComponentProductId, c.ComponentVariantId, c.Qty * line.QtyBase, LotFilter.AutoPick));
+            }
+            else if (product.Kind == ProductKind.Combo)
             {
                 foreach (var c in components.Where(c => c.ComboProductId == product.Id))
                 {
@@ -262,8 +290,9 @@ public sealed partial class SalesService : ISalesService
                 if (issued.Value.ShortQtyBase > 0)
                     shortfalls.Add((line.Id, itemId, variantId, issued.Value.ShortQtyBase,
                         issued.Value.Takes.LastOrDefault().UnitCost));
-                if (product.Kind != ProductKind.Combo && issued.Value.SingleBatchNo is { } batchNo) line.BatchNo ??= batchNo;
+                if (!product.IsService && product.Kind != ProductKind.Combo && issued.Value.SingleBatchNo is { } batchNo) line.BatchNo ??= batchNo;
             }
+            if (product.IsService) continue;
 
             // Serial-tracked units are sold by their numbers.
             var serials = (l.Serials ?? []).Concat(string.IsNullOrWhiteSpace(l.Serial) ? [] : [l.Serial])
@@ -513,8 +542,9 @@ public sealed partial class SalesService : ISalesService
         // A parcel's revenue and cost wait in the delivery accounts until it is delivered.
         if (invoice.AwaitingDelivery)
             journalLines = await ApplyDeferredPostingAsync(invoice, journalLines, ct);
-        var posted = await _journal.PostAsync(input.Date, JournalSource.Auto, AllocationTargetType.SalesInvoice, invoice.Id,
-            "Sales invoice " + invoice.Number, journalLines, ct);
+        // A bill wholly covered by a pack moves nothing of its own, so it posts no voucher; the pack's release posts below.
+        var posted = journalLines.Count == 0 ? Result.Success() : await _journal.PostAsync(input.Date, JournalSource.Auto,
+            AllocationTargetType.SalesInvoice, invoice.Id, "Sales invoice " + invoice.Number, journalLines, ct);
         if (posted.IsFailure) return posted.Error;
 
         var recorded2 = await RecordPacksAsync(invoice, ordered, products, packs.Value, input.Date, ct);
@@ -671,8 +701,11 @@ public sealed partial class SalesService : ISalesService
             var delivery = await _journal.ReverseAsync(AllocationTargetType.SalesDelivery, inv.Id, on, "Cancelled delivery " + inv.Number, null, ct);
             if (delivery.IsFailure) return delivery;
         }
-        var reversed = await _journal.ReverseAsync(AllocationTargetType.SalesInvoice, inv.Id, on,
-            "Cancelled invoice " + inv.Number + (reason is null ? "" : " — " + reason), extra, ct);
+        // A bill wholly covered by a pack posted no voucher of its own, so there is none to reverse.
+        var reversed = !await _db.JournalEntries.AnyAsync(j => j.SourceDocumentType == AllocationTargetType.SalesInvoice && j.SourceDocumentId == inv.Id && !j.IsReversal, ct)
+            ? Result.Success()
+            : await _journal.ReverseAsync(AllocationTargetType.SalesInvoice, inv.Id, on,
+                "Cancelled invoice " + inv.Number + (reason is null ? "" : " — " + reason), extra, ct);
         if (reversed.IsFailure) return reversed;
 
         inv.Status = DocumentStatus.Cancelled;

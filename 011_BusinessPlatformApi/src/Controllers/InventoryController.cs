@@ -31,8 +31,9 @@ public sealed class InventoryController(IInventoryAdjustmentService adjustments,
     /// <summary>Read-only live serial register (audit GAP-2 P4.2) — every current in-hand serial with its
     /// warranty / lifecycle status. Warranty is COMPUTED at read (no stored column, no sweeper). Bounded.</summary>
     [HttpGet("serials/register")]
-    public async Task<IActionResult> SerialRegister([FromQuery] PageRequest page, CancellationToken ct) =>
-        Ok(await register.ListAsync(page, ct));
+    public async Task<IActionResult> SerialRegister([FromQuery] int page = 1, [FromQuery] int pageSize = 25,
+        [FromQuery] string? search = null, [FromQuery] string? filter = null, CancellationToken ct = default) =>
+        Ok(await register.ListAsync(new PageRequest(page, pageSize, search, filter), ct));
 
     /// <summary>Stock layers that carry an expiry date — counter-visible (plan 3.3/GAP-9). Positive in-hand lots
     /// fan out per lot for the expiry screen (dated and empty); a negative head pins to the oldest lot. Product name joined.</summary>

@@ -24,8 +24,10 @@ public sealed class ProductionController : TenantControllerBase
     public ProductionController(IProductionService production) { _production = production; }
 
     [HttpGet]
-    public async Task<IActionResult> List([FromQuery] PageRequest page, CancellationToken ct) =>
-        Ok(await _production.ListAsync(page, ct));
+    public async Task<IActionResult> List([FromQuery] int page = 1, [FromQuery] int pageSize = 25,
+        [FromQuery] string? search = null, [FromQuery] string? sort = null,
+        [FromQuery] DateOnly? from = null, [FromQuery] DateOnly? to = null, CancellationToken ct = default) =>
+        Ok(await _production.ListAsync(new PageRequest(page, pageSize, search, null, sort, from, to), ct));
 
     // The packaging template a build button loads, so the operator only
     // keys the volume.
