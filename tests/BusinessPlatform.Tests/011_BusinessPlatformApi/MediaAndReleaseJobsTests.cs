@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using BusinessPlatform.Storage;
@@ -46,7 +45,7 @@ public sealed class MediaAndReleaseJobsTests(ProgramHost host)
     [Fact]
     public async Task A_release_keeps_a_play_store_link_and_refuses_a_script_link()
     {
-        var admin = await SuperAdminAsync();
+        var admin = await host.SuperAdminAsync();
         var release = await CreateReleaseAsync(admin, "https://play.google.com/store/apps/details?id=shop.test");
         var id = release.GetProperty("id").GetGuid();
         Assert.Equal("https://play.google.com/store/apps/details?id=shop.test", release.GetProperty("storeUrl").GetString());
@@ -62,7 +61,7 @@ public sealed class MediaAndReleaseJobsTests(ProgramHost host)
     [Fact]
     public async Task A_release_is_published_and_unpublished_without_sending_its_notes()
     {
-        var admin = await SuperAdminAsync();
+        var admin = await host.SuperAdminAsync();
         var id = (await CreateReleaseAsync(admin, null)).GetProperty("id").GetGuid();
 
         var published = await ProgramHost.Json(await admin.PutAsJsonAsync($"api/admin/platform/desktop-releases/{id}", new { isPublished = true }));
@@ -73,16 +72,6 @@ public sealed class MediaAndReleaseJobsTests(ProgramHost host)
         var unpublished = await ProgramHost.Json(await admin.PutAsJsonAsync($"api/admin/platform/desktop-releases/{id}", new { isPublished = false }));
         Assert.False(unpublished.GetProperty("isPublished").GetBoolean());
         (await admin.DeleteAsync($"api/admin/platform/desktop-releases/{id}")).EnsureSuccessStatusCode();
-    }
-
-    private async Task<HttpClient> SuperAdminAsync()
-    {
-        var admin = host.App.CreateClient();
-        var login = await ProgramHost.Json(await admin.PostAsJsonAsync("api/aegis/auth/login",
-            new { userName = "superadmin", password = PlatformJobsTests.SuperAdminPassword }));
-        admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
-            login.GetProperty("tokens").GetProperty("accessToken").GetString());
-        return admin;
     }
 
     /// <summary>An unpublished phone-app release under a version no other test uses.</summary>

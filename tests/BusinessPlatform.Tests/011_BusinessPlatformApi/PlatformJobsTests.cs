@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 
 namespace BusinessPlatform.Tests.Api;
@@ -13,11 +12,7 @@ public sealed class PlatformJobsTests(ProgramHost host)
     [Fact]
     public async Task The_seeded_super_admin_signs_in_and_administers_the_platform_which_an_owner_may_not()
     {
-        var admin = host.App.CreateClient();
-        var login = await ProgramHost.Json(await admin.PostAsJsonAsync("api/aegis/auth/login",
-            new { userName = "superadmin", password = SuperAdminPassword }));
-        admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
-            login.GetProperty("tokens").GetProperty("accessToken").GetString());
+        var admin = await host.SuperAdminAsync();
 
         await ProgramHost.Json(await admin.GetAsync("api/admin/platform/overview"));
         var users = await ProgramHost.Json(await admin.GetAsync("api/admin/platform/users?search=owner1"));
@@ -30,11 +25,7 @@ public sealed class PlatformJobsTests(ProgramHost host)
     [Fact]
     public async Task Registering_the_front_ends_pages_and_syncing_the_routes_leave_each_others_routes_in_force()
     {
-        var admin = host.App.CreateClient();
-        var login = await ProgramHost.Json(await admin.PostAsJsonAsync("api/aegis/auth/login",
-            new { userName = "superadmin", password = SuperAdminPassword }));
-        admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
-            login.GetProperty("tokens").GetProperty("accessToken").GetString());
+        var admin = await host.SuperAdminAsync();
         var pages = new { routes = new[] { new { path = "/jobs/page-one", displayName = "Page one" }, new { path = "/jobs/page-two", displayName = "Page two" } } };
 
         // Pages, then discovery, then pages again: both orders.

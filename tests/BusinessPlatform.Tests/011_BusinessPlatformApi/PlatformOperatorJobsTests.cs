@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using BusinessPlatform.Application.Messaging;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,7 +11,7 @@ public sealed class PlatformOperatorJobsTests(ProgramHost host)
     [Fact]
     public async Task Outreach_to_one_account_to_a_segment_without_a_message_and_from_a_lifecycle_round_is_kept()
     {
-        var admin = await OperatorAsync();
+        var admin = await host.SuperAdminAsync();
         var due = await NewOwnerAsync("reach23c");
         var one = await NewOwnerAsync("reach23a");
         var group = await NewOwnerAsync("reach23b");
@@ -51,7 +50,7 @@ public sealed class PlatformOperatorJobsTests(ProgramHost host)
     [Fact]
     public async Task A_manual_sms_top_up_without_a_sender_number_adds_the_credits()
     {
-        var admin = await OperatorAsync();
+        var admin = await host.SuperAdminAsync();
         var owner = (await ProgramHost.Json(await host.Owner.GetAsync("api/aegis/auth/me"))).GetProperty("id").GetGuid();
         var before = (await ProgramHost.Json(await host.Owner.GetAsync("api/sms/balance"))).GetProperty("balance").GetInt32();
 
@@ -65,7 +64,7 @@ public sealed class PlatformOperatorJobsTests(ProgramHost host)
     [Fact]
     public async Task The_daily_marketing_cap_reads_back_as_saved()
     {
-        var admin = await OperatorAsync();
+        var admin = await host.SuperAdminAsync();
         try
         {
             await ProgramHost.Json(await admin.PutAsJsonAsync("api/admin/platform/outreach/automation", new { marketingDailyCap = 5 }));
@@ -81,7 +80,7 @@ public sealed class PlatformOperatorJobsTests(ProgramHost host)
     [Fact]
     public async Task A_hardware_order_takes_its_stock_once_and_gives_it_back_when_cancelled_or_rejected()
     {
-        var admin = await OperatorAsync();
+        var admin = await host.SuperAdminAsync();
         var name = "Scanner " + Guid.NewGuid().ToString("N")[..8];
         var product = await ProgramHost.Json(await admin.PostAsJsonAsync("api/admin/billing/hardware/products", new
         {
@@ -114,16 +113,6 @@ public sealed class PlatformOperatorJobsTests(ProgramHost host)
         Assert.Equal(8, await Stock());
         await ProgramHost.Json(await Close(await Order(), "reject"));
         Assert.Equal(8, await Stock());
-    }
-
-    private async Task<HttpClient> OperatorAsync()
-    {
-        var admin = host.App.CreateClient();
-        var login = await ProgramHost.Json(await admin.PostAsJsonAsync("api/aegis/auth/login",
-            new { userName = "superadmin", password = PlatformJobsTests.SuperAdminPassword }));
-        admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
-            login.GetProperty("tokens").GetProperty("accessToken").GetString());
-        return admin;
     }
 
     /// <summary>A new owner with a business of their own and no products; returns the user id.</summary>

@@ -81,6 +81,17 @@ public sealed class ProgramHost : IAsyncLifetime
         return client;
     }
 
+    /// <summary>A client signed in as the super admin that Aegis seeds.</summary>
+    public async Task<HttpClient> SuperAdminAsync()
+    {
+        var admin = App.CreateClient();
+        var login = await Json(await admin.PostAsJsonAsync("api/aegis/auth/login",
+            new { userName = "superadmin", password = PlatformJobsTests.SuperAdminPassword }));
+        admin.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
+            login.GetProperty("tokens").GetProperty("accessToken").GetString());
+        return admin;
+    }
+
     public static async Task<JsonElement> Json(HttpResponseMessage response)
     {
         var body = await response.Content.ReadAsStringAsync();

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static BusinessPlatform.Tests.Api.OwnerCalls;
 
 namespace BusinessPlatform.Tests.Api;
 
@@ -8,44 +9,44 @@ namespace BusinessPlatform.Tests.Api;
 [Collection(nameof(ProgramHost))]
 public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
 {
-    private static readonly string Today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+    private readonly OwnerCalls owner = new(host);
 
     [Fact]
     public async Task The_party_overview_and_statement_agree_with_the_balance_after_waivers_and_adjustments()
     {
-        var (product, unit) = await ProductAsync("Flour");
-        var vendor = await PartyAsync("Flour Mill", kind: 1);
+        var (product, unit) = await owner.ProductAsync("Flour");
+        var vendor = await owner.PartyAsync("Flour Mill", kind: 1);
         await BuyAsync(vendor, product, unit, 10, 50);
-        var customer = await PartyAsync("Hasan Store", kind: 0);
-        await PostAsync("api/sales/invoices", new
+        var customer = await owner.PartyAsync("Hasan Store", kind: 0);
+        await owner.PostAsync("api/sales/invoices", new
         {
             partyId = customer, date = Today, saleType = 1,
             lines = new[] { new { productId = product, unitId = unit, batchNo = "", qty = 3m, rate = 100m } },
         });
-        await PostAsync($"api/parties/{customer}/waive", new { amount = 25m, reason = 0, date = Today });
-        await PostAsync($"api/parties/{customer}/adjust-balance", new { amount = 200m, increase = true, date = Today });
-        await PostAsync($"api/parties/{vendor}/waive", new { amount = 10m, reason = 0, date = Today });
-        await PostAsync($"api/parties/{vendor}/adjust-balance", new { amount = 20m, increase = false, date = Today });
+        await owner.PostAsync($"api/parties/{customer}/waive", new { amount = 25m, reason = 0, date = Today });
+        await owner.PostAsync($"api/parties/{customer}/adjust-balance", new { amount = 200m, increase = true, date = Today });
+        await owner.PostAsync($"api/parties/{vendor}/waive", new { amount = 10m, reason = 0, date = Today });
+        await owner.PostAsync($"api/parties/{vendor}/adjust-balance", new { amount = 20m, increase = false, date = Today });
 
-        var totals = (await GetAsync($"api/parties/{customer}/overview")).GetProperty("totals");
+        var totals = (await owner.GetAsync($"api/parties/{customer}/overview")).GetProperty("totals");
         Assert.Equal(300m, totals.GetProperty("salesTotal").GetDecimal());
         Assert.Equal(1, totals.GetProperty("invoiceCount").GetInt32());
         Assert.Equal(25m, totals.GetProperty("waived").GetDecimal());
         Assert.Equal(475m, totals.GetProperty("currentBalance").GetDecimal());
-        Assert.Equal(475m, (await GetAsync($"api/reports/party-statement?partyId={customer}")).GetProperty("closingBalance").GetDecimal());
-        Assert.Equal(-510m, await BalanceAsync(vendor));
-        Assert.Equal(-510m, (await GetAsync($"api/reports/party-statement?partyId={vendor}")).GetProperty("closingBalance").GetDecimal());
+        Assert.Equal(475m, (await owner.GetAsync($"api/reports/party-statement?partyId={customer}")).GetProperty("closingBalance").GetDecimal());
+        Assert.Equal(-510m, await owner.BalanceAsync(vendor));
+        Assert.Equal(-510m, (await owner.GetAsync($"api/reports/party-statement?partyId={vendor}")).GetProperty("closingBalance").GetDecimal());
     }
 
     [Fact]
     public async Task The_recurring_expense_list_keeps_to_the_business_and_its_undeleted_rows()
     {
-        var category = (await PostAsync("api/cashbook/categories", new { name = "Rent " + Tag(), kind = 0 })).GetProperty("id").GetGuid();
-        var account = (await GetAsync("api/payments/accounts")).EnumerateArray().First().GetProperty("id").GetGuid();
+        var category = (await owner.PostAsync("api/cashbook/categories", new { name = "Rent " + Tag(), kind = 0 })).GetProperty("id").GetGuid();
+        var account = (await owner.GetAsync("api/payments/accounts")).EnumerateArray().First().GetProperty("id").GetGuid();
         var month = DateTime.UtcNow.ToString("yyyy-MM");
         object Row(string name) => new { name, categoryId = category, financialAccountId = account, amount = 900m, dayOfMonth = 5, startMonth = month, autoPost = false };
-        var kept = (await PostAsync("api/cashbook/recurring", Row("Shop rent " + Tag()))).GetProperty("id").GetGuid();
-        var gone = (await PostAsync("api/cashbook/recurring", Row("Old godown " + Tag()))).GetProperty("id").GetGuid();
+        var kept = (await owner.PostAsync("api/cashbook/recurring", Row("Shop rent " + Tag()))).GetProperty("id").GetGuid();
+        var gone = (await owner.PostAsync("api/cashbook/recurring", Row("Old godown " + Tag()))).GetProperty("id").GetGuid();
         (await host.Owner.DeleteAsync($"api/cashbook/recurring/{gone}")).EnsureSuccessStatusCode();
 
         var list = await host.Owner.GetStringAsync("api/cashbook/recurring");
@@ -75,18 +76,18 @@ public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
     [Fact]
     public async Task A_purchase_return_takes_inventory_off_the_ledger_at_the_cost_the_stock_left_at()
     {
-        var (product, unit) = await ProductAsync("Ghee");
-        var vendor = await PartyAsync("Ghee Supplier", kind: 1);
+        var (product, unit) = await owner.ProductAsync("Ghee");
+        var vendor = await owner.PartyAsync("Ghee Supplier", kind: 1);
         await BuyAsync(vendor, product, unit, 10, 50);
         await BuyAsync(vendor, product, unit, 10, 60);
         var gap = await InventoryLedgerAsync() - await StockValueAsync();
 
-        await PostAsync("api/purchases/returns", new
+        await owner.PostAsync("api/purchases/returns", new
         {
             partyId = vendor, date = Today,
             lines = new[] { new { productId = product, unitId = unit, batchNo = "", qty = 2m, rate = 60m } },
         });
-        Assert.Equal(18m, (await GetAsync("api/reports/stock-summary")).EnumerateArray()
+        Assert.Equal(18m, (await owner.GetAsync("api/reports/stock-summary")).EnumerateArray()
             .Where(r => r.GetProperty("productId").GetGuid() == product).Sum(r => r.GetProperty("qtyOnHand").GetDecimal()));
         Assert.Equal(gap, await InventoryLedgerAsync() - await StockValueAsync(), 2);
     }
@@ -94,14 +95,14 @@ public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
     [Fact]
     public async Task A_bank_statement_counts_a_journalled_opening_balance_once()
     {
-        var bank = (await PostAsync("api/payments/accounts", new
+        var bank = (await owner.PostAsync("api/payments/accounts", new
         {
             name = "City Bank " + Tag(), type = 1, accountNumber = "0011" + Tag(), openingBalance = 100_000m, isDefault = false,
         })).GetProperty("id").GetGuid();
-        var category = (await PostAsync("api/cashbook/categories", new { name = "Supplies " + Tag(), kind = 0 })).GetProperty("id").GetGuid();
-        var entry = await PostAsync("api/cashbook/entries", new { kind = 0, categoryId = category, financialAccountId = bank, date = Today, amount = 22_600m });
+        var category = (await owner.PostAsync("api/cashbook/categories", new { name = "Supplies " + Tag(), kind = 0 })).GetProperty("id").GetGuid();
+        var entry = await owner.PostAsync("api/cashbook/entries", new { kind = 0, categoryId = category, financialAccountId = bank, date = Today, amount = 22_600m });
 
-        var statement = await GetAsync($"api/reports/bank-statement?accountId={bank}");
+        var statement = await owner.GetAsync($"api/reports/bank-statement?accountId={bank}");
         Assert.Equal(77_400m, statement.GetProperty("closing").GetDecimal());
         await CancelAsync(entry); // the cashbook's totals stay as the other tests expect
     }
@@ -110,14 +111,14 @@ public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
     public async Task The_profit_plan_branch_row_counts_entries_with_no_branch_under_the_default_branch()
     {
         var month = DateTime.UtcNow.ToString("yyyy-MM");
-        var home = (await GetAsync("api/branches")).EnumerateArray().Single(b => b.GetProperty("isDefault").GetBoolean()).GetProperty("id").GetGuid();
-        async Task<decimal> DefaultBranchNetAsync() => (await GetAsync($"api/profit-plan/{month}")).GetProperty("branches").EnumerateArray()
+        var home = (await owner.GetAsync("api/branches")).EnumerateArray().Single(b => b.GetProperty("isDefault").GetBoolean()).GetProperty("id").GetGuid();
+        async Task<decimal> DefaultBranchNetAsync() => (await owner.GetAsync($"api/profit-plan/{month}")).GetProperty("branches").EnumerateArray()
             .Single(b => b.GetProperty("branchId").GetGuid() == home).GetProperty("netProfit").GetDecimal();
         var before = await DefaultBranchNetAsync();
 
-        var category = (await PostAsync("api/cashbook/categories", new { name = "Godown rent " + Tag(), kind = 0 })).GetProperty("id").GetGuid();
-        var cash = (await GetAsync("api/payments/accounts")).EnumerateArray().First(a => a.GetProperty("type").GetInt32() == 0).GetProperty("id").GetGuid();
-        var entry = await PostAsync("api/cashbook/entries", new
+        var category = (await owner.PostAsync("api/cashbook/categories", new { name = "Godown rent " + Tag(), kind = 0 })).GetProperty("id").GetGuid();
+        var cash = (await owner.GetAsync("api/payments/accounts")).EnumerateArray().First(a => a.GetProperty("type").GetInt32() == 0).GetProperty("id").GetGuid();
+        var entry = await owner.PostAsync("api/cashbook/entries", new
         {
             kind = 0, categoryId = category, financialAccountId = cash, date = Today, amount = 150m, ownerTopUp = new { amount = 150m },
         });
@@ -126,44 +127,18 @@ public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
     }
 
     private Task<JsonElement> CancelAsync(JsonElement entry) =>
-        PostAsync($"api/cashbook/entries/{entry.GetProperty("id").GetGuid()}/cancel", new { reason = "test done" });
-
-    private static string Tag() => Guid.NewGuid().ToString("N")[..6];
-
-    private async Task<(Guid Id, Guid UnitId)> ProductAsync(string name)
-    {
-        var tag = Tag();
-        var category = await PostAsync("api/catalog/categories", new { name = "Staples " + tag });
-        var unit = (await PostAsync("api/catalog/units", new { name = "Piece " + tag, symbol = "pc" + tag, kind = 1 })).GetProperty("id").GetGuid();
-        var product = await PostAsync("api/products", new
-        {
-            name = $"{name} {tag}", sku = "RM-" + tag, description = "Test item", categoryId = category.GetProperty("id").GetGuid(),
-            baseUnitId = unit, mrpPrice = 120m, wholesalePrice = 100m, salePrice = 110m,
-        });
-        return (product.GetProperty("id").GetGuid(), unit);
-    }
-
-    private async Task<Guid> PartyAsync(string name, int kind) =>
-        (await PostAsync("api/parties", new { name = $"{name} {Tag()}", kind })).GetProperty("id").GetGuid();
+        owner.PostAsync($"api/cashbook/entries/{entry.GetProperty("id").GetGuid()}/cancel", new { reason = "test done" });
 
     private Task<JsonElement> BuyAsync(Guid partyId, Guid productId, Guid unitId, decimal qty, decimal rate) =>
-        PostAsync("api/purchases", new { partyId, date = Today, purchaseType = 1, lines = new[] { new { productId, unitId, qty, rate } } });
-
-    private async Task<decimal> BalanceAsync(Guid partyId) =>
-        (await GetAsync($"api/parties/{partyId}")).GetProperty("balance").GetDecimal();
+        owner.PostAsync("api/purchases", new { partyId, date = Today, purchaseType = 1, lines = new[] { new { productId, unitId, qty, rate } } });
 
     private async Task<decimal> StockValueAsync() =>
-        (await GetAsync("api/reports/stock-summary")).EnumerateArray().Sum(r => r.GetProperty("stockValue").GetDecimal());
+        (await owner.GetAsync("api/reports/stock-summary")).EnumerateArray().Sum(r => r.GetProperty("stockValue").GetDecimal());
 
     private async Task<decimal> InventoryLedgerAsync()
     {
-        var inventory = (await GetAsync("api/accounting/accounts")).EnumerateArray()
+        var inventory = (await owner.GetAsync("api/accounting/accounts")).EnumerateArray()
             .Single(a => a.GetProperty("controlType").GetInt32() == 3).GetProperty("id").GetGuid();
-        return (await GetAsync($"api/reports/general-ledger?accountId={inventory}&from=2000-01-01")).GetProperty("closing").GetDecimal();
+        return (await owner.GetAsync($"api/reports/general-ledger?accountId={inventory}&from=2000-01-01")).GetProperty("closing").GetDecimal();
     }
-
-    private async Task<JsonElement> GetAsync(string path) => await ProgramHost.Json(await host.Owner.GetAsync(path));
-
-    private async Task<JsonElement> PostAsync(string path, object body) =>
-        await ProgramHost.Json(await host.Owner.PostAsJsonAsync(path, body));
 }
