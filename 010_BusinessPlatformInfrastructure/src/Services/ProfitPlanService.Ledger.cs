@@ -19,7 +19,7 @@ public sealed partial class ProfitPlanService
     {
         if (to < from) return [];
         // Entries with no branch belong to the default branch, as in branch performance.
-        var home = await _db.Branches.AsNoTracking().Where(b => b.IsDefault).Select(b => (Guid?)b.Id).FirstOrDefaultAsync(ct);
+        var home = (Guid?)await branchAccess.DefaultBranchIdAsync(ct);
         var rows = await (
                 from l in _db.JournalLines.AsNoTracking()
                 join e in _db.JournalEntries.AsNoTracking() on l.JournalEntryId equals e.Id
@@ -93,7 +93,7 @@ public sealed partial class ProfitPlanService
     {
         var start = windowFrom < first ? windowFrom : first;
         var end = windowTo.AddDays(-1) > last ? windowTo.AddDays(-1) : last;
-        var home = await _db.Branches.AsNoTracking().Where(b => b.IsDefault).Select(b => (Guid?)b.Id).FirstOrDefaultAsync(ct);
+        var home = (Guid?)await branchAccess.DefaultBranchIdAsync(ct);
         var rows = await (
                 from l in _db.JournalLines.AsNoTracking()
                 join e in _db.JournalEntries.AsNoTracking() on l.JournalEntryId equals e.Id

@@ -125,6 +125,7 @@ public sealed partial class SalesReturnService : ISalesReturnService
             return Error.Validation("A return can't be dated before the bill it comes back against.");
 
         decimal subTotal = 0, taxTotal = 0, restockCost = 0, damagedCost = 0;
+        List<ComboParts.ComboIssue>? issuedParts = null; // what the bill's service lines issued, read once when a service comes back
         var lineNo = 1;
         var serialBack = new List<(Product Product, Guid? VariantId, decimal Qty, List<string> Serials, bool WarrantyReplacement)>();
         var warrantyBack = new List<(Product Product, Guid? VariantId, decimal QtyBase, string? Serial)>();
@@ -192,7 +193,7 @@ public sealed partial class SalesReturnService : ISalesReturnService
                 {
                     var soldLines = invoice.Lines.Where(x => x.ProductId == product.Id && x.VariantId == l.VariantId).ToList();
                     var soldBase = soldLines.Sum(x => x.QtyBase);
-                    foreach (var used in (await ComboParts.IssuedAsync(_db, invoice.Id, ct)).Where(u => soldLines.Any(x => x.Id == u.LineId)))
+                    foreach (var used in (issuedParts ??= await ComboParts.IssuedAsync(_db, invoice.Id, ct)).Where(u => soldLines.Any(x => x.Id == u.LineId)))
                     {
                         var part = await _inventory.ApplyAsync(used.ProductId, used.VariantId, wh.Value, null, StockMovementType.SaleReturn,
                             used.Qty * qtyBase / soldBase, used.Value, AllocationTargetType.SalesReturn, ret.Id, line.Id, input.Date, ct);
