@@ -72,6 +72,6 @@ public sealed partial class ReportService : IReportService
 
         // With no matching invoices, the totals are zero and both picks are null.
         return new PeakHoursReport(from, to, cells, cells.Sum(c => c.Bills), cells.Sum(c => c.Sales),
-            busiestDay, peakHour);
+            peakHour, busiestDay);
     }
 }

@@ -371,13 +371,14 @@ public sealed partial class SalesService : ISalesService
             return Error.Validation("A sale to a walk-in customer must be paid in full. Select the customer to sell on credit.");
 
         // The customer's own advance settles what is left, when the business uses it. A booking or
-        // appointment checkout brings the advance it holds, which may already sit against older dues.
+        // appointment checkout brings the advance it holds, which may already sit against older dues;
+        // an exchange or an old-gold bill brings its own credit, limited by the sale itself.
         var creditApplied = Money.ToPoisha(Math.Max(0m, input.CreditApplied));
         if (creditApplied == 0 && settings.AutoUseCustomerCredit == true && party.Balance < 0 && !party.IsSystemWalkIn)
             creditApplied = Math.Round(Math.Min(-party.Balance, receivable), 2, MidpointRounding.ToZero);
         if (creditApplied > 0)
         {
-            if (party.IsSystemWalkIn || !input.IsCheckout && creditApplied > Math.Max(0m, -party.Balance) + 0.005m)
+            if (party.IsSystemWalkIn || !input.IsCheckout && !input.ClampCredit && creditApplied > Math.Max(0m, -party.Balance) + 0.005m)
                 return Error.Validation("This customer has no such advance to use.");
             creditApplied = Math.Min(creditApplied, receivable);
         }

@@ -41,6 +41,25 @@ public sealed class JewelleryAndServiceJobsTests(ProgramHost host)
     }
 
     [Fact]
+    public async Task A_gold_bill_that_takes_old_gold_saves_for_a_customer_who_owes_on_another_bill()
+    {
+        var (day, gold, vori) = await GoldItemAsync("18K");
+        var customer = await owner.PartyAsync("Owing gold buyer", kind: 0);
+        var (ring, ringUnit) = await owner.ProductAsync("Silver ring");
+        await owner.BuyAsync(ring, ringUnit, 1, 200);
+        await SellAsync(customer, new { productId = ring, unitId = ringUnit, batchNo = "", qty = 1m, rate = 340m });
+
+        await owner.PostAsync("api/jewellery/bills", new
+        {
+            sale = new { partyId = customer, date = day, saleType = 1, lines = new[] { new { productId = gold, unitId = vori, batchNo = "", qty = 1m, rate = 105000m } } },
+            oldGold = new[] { new { karat = "18K", weightRoti = 48m, cutPercent = 0m } },
+            clientRef = Guid.NewGuid(),
+        });
+        Assert.Equal(1m, await owner.StockAsync(gold));
+        Assert.Equal(340m + 60000m, await owner.BalanceAsync(customer));
+    }
+
+    [Fact]
     public async Task The_gold_report_lists_the_gold_a_bill_sold()
     {
         var (day, gold, vori) = await GoldItemAsync("21K");

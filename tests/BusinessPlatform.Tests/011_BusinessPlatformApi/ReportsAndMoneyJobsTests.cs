@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using BusinessPlatform.Domain.Enums;
 using static BusinessPlatform.Tests.Api.OwnerCalls;
 
 namespace BusinessPlatform.Tests.Api;
@@ -74,13 +75,14 @@ public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
     }
 
     [Fact]
-    public async Task A_purchase_return_takes_inventory_off_the_ledger_at_the_cost_the_stock_left_at()
+    public async Task A_purchase_return_takes_inventory_off_the_ledger_at_the_cost_the_stock_left_at_and_leaves_cash_alone()
     {
         var (product, unit) = await owner.ProductAsync("Ghee");
         var vendor = await owner.PartyAsync("Ghee Supplier", kind: 1);
         await BuyAsync(vendor, product, unit, 10, 50);
         await BuyAsync(vendor, product, unit, 10, 60);
-        var gap = await InventoryLedgerAsync() - await StockValueAsync();
+        var gap = await LedgerAsync(ControlAccountType.Inventory) - await StockValueAsync();
+        var cash = await LedgerAsync(ControlAccountType.CashAndBank);
 
         await owner.PostAsync("api/purchases/returns", new
         {
@@ -89,7 +91,8 @@ public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
         });
         Assert.Equal(18m, (await owner.GetAsync("api/reports/stock-summary")).EnumerateArray()
             .Where(r => r.GetProperty("productId").GetGuid() == product).Sum(r => r.GetProperty("qtyOnHand").GetDecimal()));
-        Assert.Equal(gap, await InventoryLedgerAsync() - await StockValueAsync(), 2);
+        Assert.Equal(gap, await LedgerAsync(ControlAccountType.Inventory) - await StockValueAsync(), 2);
+        Assert.Equal(cash, await LedgerAsync(ControlAccountType.CashAndBank));
     }
 
     [Fact]
@@ -126,6 +129,29 @@ public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
         await CancelAsync(entry);
     }
 
+    [Fact]
+    public async Task Peak_hours_names_the_busiest_hour_and_the_busiest_weekday_each_in_its_place()
+    {
+        var (product, unit) = await owner.ProductAsync("Tea");
+        await BuyAsync(await owner.PartyAsync("Tea Garden", kind: 1), product, unit, 10, 20);
+        var customer = await owner.PartyAsync("Tea Stall", kind: 0);
+        foreach (var (qty, utcHour) in new[] { (1m, 3), (3m, 4) })
+        {
+            var bill = await owner.PostAsync("api/sales/invoices", new
+            {
+                partyId = customer, date = Today, saleType = 1,
+                lines = new[] { new { productId = product, unitId = unit, batchNo = "", qty, rate = 100m } },
+            });
+            // Monday 1 January 2001, at 09:00 and 10:00 on the business's Dhaka clock.
+            await host.CountAsync($"WITH moved AS (UPDATE sales_invoices SET \"Date\" = '2001-01-01', \"CreatedAtUtc\" = '2001-01-01 0{utcHour}:00+00' " +
+                $"WHERE \"Id\" = '{bill.GetProperty("id").GetGuid()}' RETURNING 1) SELECT count(*) FROM moved");
+        }
+
+        var report = await owner.GetAsync("api/reports/peak-hours?from=2001-01-01&to=2001-01-01");
+        Assert.Equal(10, report.GetProperty("busiestHour").GetInt32());
+        Assert.Equal(1, report.GetProperty("busiestWeekday").GetInt32());
+    }
+
     private Task<JsonElement> CancelAsync(JsonElement entry) =>
         owner.PostAsync($"api/cashbook/entries/{entry.GetProperty("id").GetGuid()}/cancel", new { reason = "test done" });
 
@@ -135,10 +161,10 @@ public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
     private async Task<decimal> StockValueAsync() =>
         (await owner.GetAsync("api/reports/stock-summary")).EnumerateArray().Sum(r => r.GetProperty("stockValue").GetDecimal());
 
-    private async Task<decimal> InventoryLedgerAsync()
+    private async Task<decimal> LedgerAsync(ControlAccountType control)
     {
-        var inventory = (await owner.GetAsync("api/accounting/accounts")).EnumerateArray()
-            .Single(a => a.GetProperty("controlType").GetInt32() == 3).GetProperty("id").GetGuid();
-        return (await owner.GetAsync($"api/reports/general-ledger?accountId={inventory}&from=2000-01-01")).GetProperty("closing").GetDecimal();
+        var account = (await owner.GetAsync("api/accounting/accounts")).EnumerateArray()
+            .Single(a => a.GetProperty("controlType").GetInt32() == (int)control).GetProperty("id").GetGuid();
+        return (await owner.GetAsync($"api/reports/general-ledger?accountId={account}&from=2000-01-01")).GetProperty("closing").GetDecimal();
     }
 }

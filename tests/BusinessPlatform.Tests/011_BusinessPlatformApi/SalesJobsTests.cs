@@ -45,6 +45,40 @@ public sealed class SalesJobsTests(ProgramHost host)
     }
 
     [Fact]
+    public async Task An_exchange_saves_for_a_customer_who_owes_on_other_bills()
+    {
+        var (shirt, shirtUnit) = await owner.ProductAsync("Kurta");
+        var (cap, capUnit) = await owner.ProductAsync("Cap");
+        await owner.BuyAsync(shirt, shirtUnit, 10, 50);
+        await owner.BuyAsync(cap, capUnit, 10, 40);
+        var cash = await CashAccountAsync();
+        var customer = await owner.PartyAsync("Owing Customer");
+        await owner.PostAsync("api/sales/invoices", new
+        {
+            partyId = customer, date = Today, saleType = 1,
+            lines = new[] { new { productId = shirt, unitId = shirtUnit, batchNo = "", qty = 1m, rate = 340m } },
+        });
+        var bill = await owner.PostAsync("api/sales/invoices", new
+        {
+            partyId = customer, date = Today, saleType = 0,
+            lines = new[] { new { productId = shirt, unitId = shirtUnit, batchNo = "", qty = 2m, rate = 100m } },
+            payments = new[] { new { financialAccountId = cash, method = 0, amount = 200m } },
+        });
+        var drawer = await DrawerAsync(cash);
+
+        await owner.PostAsync($"api/sales/invoices/{bill.GetProperty("id").GetGuid()}/exchange", new
+        {
+            clientRef = Guid.NewGuid(), settlement = 1,
+            returnLines = new[] { new { productId = shirt, unitId = shirtUnit, batchNo = "", qty = 2m, rate = 100m } },
+            newLines = new[] { new { productId = cap, unitId = capUnit, batchNo = "", qty = 1m, rate = 80m } },
+        });
+        Assert.Equal(9m, await owner.StockAsync(shirt));
+        Assert.Equal(9m, await owner.StockAsync(cap));
+        Assert.Equal(drawer, await DrawerAsync(cash));
+        Assert.Equal(340m - 120m, await owner.BalanceAsync(customer));
+    }
+
+    [Fact]
     public async Task A_delivered_bill_refuses_a_later_stage()
     {
         var (id, unitId) = await owner.ProductAsync("Kettle");
