@@ -204,19 +204,9 @@ public sealed partial class PurchaseReturnService
         if (subTotal - damagedValue > 0.00005m)
             lines.Add(new JournalLineInput(await _journal.ResolveControlAccountAsync(ControlAccountType.Inventory, ct), 0, subTotal - damagedValue, null, "Goods sent back"));
         // The stock left at its issued cost: inventory keeps that, and the gap to the debit note's value is a
-        // gain (sent back above its cost) or a loss, as the container exchange posts it.
-        var variance = subTotal - damagedValue - issuedCost;
-        if (Math.Abs(variance) > 0.005m)
-        {
-            var inventory = await _journal.ResolveControlAccountAsync(ControlAccountType.Inventory, ct);
-            var varianceAccount = await _journal.ResolveControlAccountAsync(ControlAccountType.Shrinkage, ct);
-            lines.Add(variance > 0
-                ? new JournalLineInput(inventory, variance, 0m, null, "Cost difference on purchase return")
-                : new JournalLineInput(inventory, 0m, -variance, null, "Cost difference on purchase return"));
-            lines.Add(variance > 0
-                ? new JournalLineInput(varianceAccount, 0m, variance, null, "Purchase return gain")
-                : new JournalLineInput(varianceAccount, -variance, 0m, null, "Purchase return loss"));
-        }
+        // gain (sent back above its cost) or a loss, on the shrinkage account as the container exchange posts it.
+        lines.AddRange(await ReturnUnwind.VarianceLinesAsync(_journal, subTotal - damagedValue - issuedCost, ct,
+            ControlAccountType.Shrinkage, "Cost difference on purchase return"));
         if (damagedValue > 0.00005m)
             lines.Add(new JournalLineInput(await _journal.ResolveControlAccountAsync(ControlAccountType.InventoryDamage, ct), 0, damagedValue, null, "Damaged goods sent back"));
         if (taxTotal > 0.00005m)

@@ -177,25 +177,27 @@ internal static class ReturnUnwind
     }
 
     /// <summary>
-    /// The entries that offset a cancelled return's cost difference: one side on the inventory account, the other on
-    /// the second control account. A difference too small to matter needs no entries.
+    /// The entries that offset a return's cost difference: one side on the inventory account, the other on
+    /// the second control account (cash and bank for a cancelled return unless another is given). A difference
+    /// too small to matter needs no entries.
     /// </summary>
     public static async Task<List<JournalLineInput>> VarianceLinesAsync(
-        IJournalService journal, decimal variance, CancellationToken ct)
+        IJournalService journal, decimal variance, CancellationToken ct,
+        ControlAccountType other = ControlAccountType.CashAndBank, string memo = "Cost difference on cancelled return")
     {
         var lines = new List<JournalLineInput>();
         // A difference of half a cent or less needs no entries.
         if (Math.Abs(variance) <= 0.005m) return lines;
         var inventoryAccount = await journal.ResolveControlAccountAsync(ControlAccountType.Inventory, ct);
-        var moneyAccount = await journal.ResolveControlAccountAsync(ControlAccountType.CashAndBank, ct);
-        // A positive difference debits inventory and credits cash and bank. A negative one swaps
+        var otherAccount = await journal.ResolveControlAccountAsync(other, ct);
+        // A positive difference debits inventory and credits the other account. A negative one swaps
         // the sides, using its absolute amount, so both lines always balance.
         lines.Add(variance > 0
-            ? new JournalLineInput(inventoryAccount, variance, 0m, null, "Cost difference on cancelled return")
-            : new JournalLineInput(inventoryAccount, 0m, -variance, null, "Cost difference on cancelled return"));
+            ? new JournalLineInput(inventoryAccount, variance, 0m, null, memo)
+            : new JournalLineInput(inventoryAccount, 0m, -variance, null, memo));
         lines.Add(variance > 0
-            ? new JournalLineInput(moneyAccount, 0m, variance, null, "Cost difference on cancelled return")
-            : new JournalLineInput(moneyAccount, -variance, 0m, null, "Cost difference on cancelled return"));
+            ? new JournalLineInput(otherAccount, 0m, variance, null, memo)
+            : new JournalLineInput(otherAccount, -variance, 0m, null, memo));
         return lines;
     }
 
