@@ -51,6 +51,15 @@ public sealed class OwnerCalls(ProgramHost host)
         (await GetAsync("api/reports/stock-summary?includeNeverStocked=true")).EnumerateArray()
             .Where(r => r.GetProperty("productId").GetGuid() == productId).Sum(r => r.GetProperty("qtyOnHand").GetDecimal());
 
+    /// <summary>The business's first cash account.</summary>
+    public async Task<Guid> CashAccountAsync() =>
+        (await GetAsync("api/payments/accounts")).EnumerateArray().First(a => a.GetProperty("type").GetInt32() == 0).GetProperty("id").GetGuid();
+
+    /// <summary>What the account holds now.</summary>
+    public async Task<decimal> DrawerAsync(Guid account) =>
+        (await GetAsync("api/payments/accounts")).EnumerateArray()
+            .Single(a => a.GetProperty("id").GetGuid() == account).GetProperty("currentBalance").GetDecimal();
+
     public async Task<decimal> BalanceAsync(Guid partyId) =>
         (await GetAsync($"api/parties/{partyId}")).GetProperty("balance").GetDecimal();
 }

@@ -120,7 +120,7 @@ public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
         var before = await DefaultBranchNetAsync();
 
         var category = (await owner.PostAsync("api/cashbook/categories", new { name = "Godown rent " + Tag(), kind = 0 })).GetProperty("id").GetGuid();
-        var cash = (await owner.GetAsync("api/payments/accounts")).EnumerateArray().First(a => a.GetProperty("type").GetInt32() == 0).GetProperty("id").GetGuid();
+        var cash = await owner.CashAccountAsync();
         var entry = await owner.PostAsync("api/cashbook/entries", new
         {
             kind = 0, categoryId = category, financialAccountId = cash, date = Today, amount = 150m, ownerTopUp = new { amount = 150m },

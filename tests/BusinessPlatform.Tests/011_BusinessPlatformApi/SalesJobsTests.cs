@@ -17,7 +17,7 @@ public sealed class SalesJobsTests(ProgramHost host)
         var (pants, pantsUnit) = await owner.ProductAsync("Pants");
         await owner.BuyAsync(shirt, shirtUnit, 10, 50);
         await owner.BuyAsync(pants, pantsUnit, 10, 50);
-        var cash = await CashAccountAsync();
+        var cash = await owner.CashAccountAsync();
         var customer = await owner.PartyAsync("Rahim Traders");
         var bill = await owner.PostAsync("api/sales/invoices", new
         {
@@ -25,7 +25,7 @@ public sealed class SalesJobsTests(ProgramHost host)
             lines = new[] { new { productId = shirt, unitId = shirtUnit, batchNo = "", qty = 2m, rate = 100m } },
             payments = new[] { new { financialAccountId = cash, method = 0, amount = 200m } },
         });
-        var drawer = await DrawerAsync(cash);
+        var drawer = await owner.DrawerAsync(cash);
 
         var exchange = await owner.PostAsync($"api/sales/invoices/{bill.GetProperty("id").GetGuid()}/exchange", new
         {
@@ -33,14 +33,14 @@ public sealed class SalesJobsTests(ProgramHost host)
             returnLines = new[] { new { productId = shirt, unitId = shirtUnit, batchNo = "", qty = 1m, rate = 100m } },
             newLines = new[] { new { productId = pants, unitId = pantsUnit, batchNo = "", qty = 1m, rate = 150m } },
         });
-        Assert.Equal(drawer + 50m, await DrawerAsync(cash));
+        Assert.Equal(drawer + 50m, await owner.DrawerAsync(cash));
 
         var cancel = await host.Owner.PostAsJsonAsync(
             $"api/sales/invoices/{exchange.GetProperty("saleId").GetGuid()}/exchange/cancel", new { reason = "Wrong size" });
         Assert.Equal(HttpStatusCode.NoContent, cancel.StatusCode);
         Assert.Equal(8m, await owner.StockAsync(shirt));
         Assert.Equal(10m, await owner.StockAsync(pants));
-        Assert.Equal(drawer, await DrawerAsync(cash));
+        Assert.Equal(drawer, await owner.DrawerAsync(cash));
         Assert.Equal(0m, await owner.BalanceAsync(customer));
     }
 
@@ -51,7 +51,7 @@ public sealed class SalesJobsTests(ProgramHost host)
         var (cap, capUnit) = await owner.ProductAsync("Cap");
         await owner.BuyAsync(shirt, shirtUnit, 10, 50);
         await owner.BuyAsync(cap, capUnit, 10, 40);
-        var cash = await CashAccountAsync();
+        var cash = await owner.CashAccountAsync();
         var customer = await owner.PartyAsync("Owing Customer");
         await owner.PostAsync("api/sales/invoices", new
         {
@@ -64,7 +64,7 @@ public sealed class SalesJobsTests(ProgramHost host)
             lines = new[] { new { productId = shirt, unitId = shirtUnit, batchNo = "", qty = 2m, rate = 100m } },
             payments = new[] { new { financialAccountId = cash, method = 0, amount = 200m } },
         });
-        var drawer = await DrawerAsync(cash);
+        var drawer = await owner.DrawerAsync(cash);
 
         await owner.PostAsync($"api/sales/invoices/{bill.GetProperty("id").GetGuid()}/exchange", new
         {
@@ -74,7 +74,7 @@ public sealed class SalesJobsTests(ProgramHost host)
         });
         Assert.Equal(9m, await owner.StockAsync(shirt));
         Assert.Equal(9m, await owner.StockAsync(cap));
-        Assert.Equal(drawer, await DrawerAsync(cash));
+        Assert.Equal(drawer, await owner.DrawerAsync(cash));
         Assert.Equal(340m - 120m, await owner.BalanceAsync(customer));
     }
 
@@ -99,7 +99,7 @@ public sealed class SalesJobsTests(ProgramHost host)
     {
         var (item, unitId) = await owner.ProductAsync("Blanket");
         await owner.BuyAsync(item, unitId, 60, 50);
-        var cash = await CashAccountAsync();
+        var cash = await owner.CashAccountAsync();
         var guest = await owner.PartyAsync("Hotel Guest");
         await owner.PostAsync("api/sales/invoices", new
         {
@@ -122,11 +122,4 @@ public sealed class SalesJobsTests(ProgramHost host)
         Assert.Equal(3000m, invoice.GetProperty("grandTotal").GetDecimal());
         Assert.Equal(5500m + 3000m - 1000m - 1500m, await owner.BalanceAsync(guest));
     }
-
-    private async Task<Guid> CashAccountAsync() =>
-        (await owner.GetAsync("api/payments/accounts")).EnumerateArray().First(a => a.GetProperty("type").GetInt32() == 0).GetProperty("id").GetGuid();
-
-    private async Task<decimal> DrawerAsync(Guid account) =>
-        (await owner.GetAsync("api/payments/accounts")).EnumerateArray()
-            .Single(a => a.GetProperty("id").GetGuid() == account).GetProperty("currentBalance").GetDecimal();
 }

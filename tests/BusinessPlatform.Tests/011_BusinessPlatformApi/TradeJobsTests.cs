@@ -52,16 +52,15 @@ public sealed class TradeJobsTests(ProgramHost host)
         var invoiceId = (await SellAsync(id, unitId, customer, 2, 100)).GetProperty("id").GetGuid();
         Assert.Equal(200m, await owner.BalanceAsync(customer));
 
-        var cash = (await owner.GetAsync("api/payments/accounts")).EnumerateArray().First(a => a.GetProperty("type").GetInt32() == 0);
-        var account = cash.GetProperty("id").GetGuid();
+        var account = await owner.CashAccountAsync();
+        var drawer = await owner.DrawerAsync(account);
         await owner.PostAsync("api/payments", new
         {
             direction = 0, financialAccountId = account, method = 0, date = Today, amount = 200m, partyId = customer,
             allocations = new[] { new { targetType = 0, targetDocumentId = invoiceId, amount = 200m } },
         });
         Assert.Equal(0m, await owner.BalanceAsync(customer));
-        Assert.Equal(cash.GetProperty("currentBalance").GetDecimal() + 200m, (await owner.GetAsync("api/payments/accounts")).EnumerateArray()
-            .Single(a => a.GetProperty("id").GetGuid() == account).GetProperty("currentBalance").GetDecimal());
+        Assert.Equal(drawer + 200m, await owner.DrawerAsync(account));
         Assert.Equal(200m, (await owner.GetAsync($"api/sales/invoices/{invoiceId}")).GetProperty("paidAmount").GetDecimal());
     }
 
