@@ -43,12 +43,10 @@ public sealed partial class ReportService : IReportService
         var cells = buckets
             .GroupBy(b =>
             {
-                // Rebuild a UTC instant from the bucket's date and hour, then shift it by the
-                // offset. With +06:00, hour 2 becomes 08:00 the same day, while hour 20 rolls to
-                // 02:00 the next day and so changes the weekday.
-                var local = b.Date.ToDateTime(new TimeOnly(b.Hour, 0), DateTimeKind.Utc).Add(offset);
+                // The bucket's date is already on the company clock, so it gives the weekday; only the
+                // UTC hour moves by the offset, wrapping past midnight (with +06:00, hour 20 is 02:00).
                 // DayOfWeek casts to 0 for Sunday through 6 for Saturday.
-                return ((int)local.DayOfWeek, local.Hour);
+                return ((int)b.Date.DayOfWeek, new TimeOnly(b.Hour, 0).Add(offset).Hour);
             })
             .Select(g => new PeakHourCell(
                 g.Key.Item1, g.Key.Item2,

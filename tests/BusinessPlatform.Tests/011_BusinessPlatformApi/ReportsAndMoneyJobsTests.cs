@@ -135,21 +135,23 @@ public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
         var (product, unit) = await owner.ProductAsync("Tea");
         await BuyAsync(await owner.PartyAsync("Tea Garden", kind: 1), product, unit, 10, 20);
         var customer = await owner.PartyAsync("Tea Stall", kind: 0);
-        foreach (var (qty, utcHour) in new[] { (1m, 3), (3m, 4) })
+        foreach (var (qty, utcTime) in new[] { (1m, "2001-01-01 03:00"), (3m, "2001-01-01 04:00"), (1m, "2000-12-31 23:33") })
         {
             var bill = await owner.PostAsync("api/sales/invoices", new
             {
                 partyId = customer, date = Today, saleType = 1,
                 lines = new[] { new { productId = product, unitId = unit, batchNo = "", qty, rate = 100m } },
             });
-            // Monday 1 January 2001, at 09:00 and 10:00 on the business's Dhaka clock.
-            await host.CountAsync($"WITH moved AS (UPDATE sales_invoices SET \"Date\" = '2001-01-01', \"CreatedAtUtc\" = '2001-01-01 0{utcHour}:00+00' " +
+            // Monday 1 January 2001, at 09:00, 10:00 and (after local midnight) 05:33 on the business's Dhaka clock.
+            await host.CountAsync($"WITH moved AS (UPDATE sales_invoices SET \"Date\" = '2001-01-01', \"CreatedAtUtc\" = '{utcTime}+00' " +
                 $"WHERE \"Id\" = '{bill.GetProperty("id").GetGuid()}' RETURNING 1) SELECT count(*) FROM moved");
         }
 
         var report = await owner.GetAsync("api/reports/peak-hours?from=2001-01-01&to=2001-01-01");
         Assert.Equal(10, report.GetProperty("busiestHour").GetInt32());
         Assert.Equal(1, report.GetProperty("busiestWeekday").GetInt32());
+        Assert.Equal(new[] { (1, 5), (1, 9), (1, 10) }, report.GetProperty("cells").EnumerateArray()
+            .Select(c => (c.GetProperty("weekday").GetInt32(), c.GetProperty("hour").GetInt32())));
     }
 
     private Task<JsonElement> CancelAsync(JsonElement entry) =>
