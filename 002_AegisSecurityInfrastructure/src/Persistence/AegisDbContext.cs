@@ -89,14 +89,16 @@ public sealed class AegisMigrationHostedService : IHostedService
         var db = scope.ServiceProvider.GetRequiredService<AegisDbContext>();
 
         // Try migrations first, fallback to EnsureCreated if database provider doesn't support migrations
+        var migrating = false;
         try
         {
-            // An InvalidOperationException from this call or from MigrateAsync is treated as "no
-            // migrations support" and falls back to EnsureCreated below.
+            // An InvalidOperationException from this call is treated as "no migrations support"
+            // and falls back to EnsureCreated below; one from MigrateAsync propagates.
             var pending = await db.Database.GetPendingMigrationsAsync(ct);
             if (pending.Any())
             {
                 _log.LogInformation("Aegis: applying {Count} pending migrations.", pending.Count());
+                migrating = true;
                 await db.Database.MigrateAsync(ct);
             }
             else
@@ -108,7 +110,7 @@ public sealed class AegisMigrationHostedService : IHostedService
                 _log.LogInformation("Aegis: database is up-to-date.");
             }
         }
-        catch (InvalidOperationException)
+        catch (InvalidOperationException) when (!migrating)
         {
             // Fallback to EnsureCreated
             await db.Database.EnsureCreatedAsync(ct);
@@ -347,7 +349,7 @@ public sealed class AegisMigrationHostedService : IHostedService
                 DbProvider.MySql =>
                     $"SELECT COUNT(*) FROM information_schema.columns WHERE table_name='{table}' AND column_name='{column}' AND table_schema=DATABASE()",
                 DbProvider.Oracle =>
-                    $"SELECT COUNT(*) FROM user_tab_columns WHERE table_name=UPPER('{table}') AND column_name=UPPER('{column}')",
+                    $"SELECT COUNT(*) FROM user_tab_columns WHERE table_name='{table}' AND column_name='{column}'",
                 _ => throw new NotSupportedException($"Unknown provider: {provider}")
             };
 
