@@ -644,7 +644,7 @@ public sealed class EfAegisRepo : IAegisRepo
         if (replace)
         {
             List<RoutePolicy> existing = await _db.RoutePolicies.Where(rp => rp.RouteId == routeId).ToListAsync(ct);
-            _db.RoutePolicies.RemoveRange(existing);
+            _db.RoutePolicies.RemoveRange(existing.Where(rp => !policyIds.Contains(rp.PolicyId)));
         }
         // This reads stored rows from the database, so ids already linked are skipped.
         List<Guid> already = await _db.RoutePolicies.Where(rp => rp.RouteId == routeId).Select(rp => rp.PolicyId).ToListAsync(ct);
@@ -667,7 +667,7 @@ public sealed class EfAegisRepo : IAegisRepo
         if (replace)
         {
             List<MenuPolicy> existing = await _db.MenuPolicies.Where(mp => mp.MenuId == menuId).ToListAsync(ct);
-            _db.MenuPolicies.RemoveRange(existing);
+            _db.MenuPolicies.RemoveRange(existing.Where(mp => !policyIds.Contains(mp.PolicyId)));
         }
         // Stored links are read from the database so that ids already linked to the menu are not
         // added again.
@@ -690,7 +690,7 @@ public sealed class EfAegisRepo : IAegisRepo
         if (replace)
         {
             List<RolePolicy> existing = await _db.RolePolicies.Where(rp => rp.RoleId == roleId).ToListAsync(ct);
-            _db.RolePolicies.RemoveRange(existing);
+            _db.RolePolicies.RemoveRange(existing.Where(rp => !policyIds.Contains(rp.PolicyId)));
         }
         // Stored links are read from the database so that ids already linked to the role are not
         // added again.
