@@ -124,7 +124,7 @@ public sealed class Argon2idPasswordHasher : IPasswordHasher
         {
             // Base64 errors in the salt or hash segments throw, and the catch below turns them
             // into a malformed result.
-            parsed = new StoredHash(Convert.FromBase64String(parts[3]), Convert.FromBase64String(parts[4]), memory, iterations, parallelism);
+            parsed = new StoredHash(FromB64(parts[3]), FromB64(parts[4]), memory, iterations, parallelism);
             return true;
         }
         catch
@@ -132,6 +132,10 @@ public sealed class Argon2idPasswordHasher : IPasswordHasher
             return false;
         }
     }
+
+    /// <summary>Decodes base64 with or without trailing padding.</summary>
+    private static byte[] FromB64(string s) =>
+        Convert.FromBase64String(s.PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
 
     /// <summary>Recomputes Argon2id with the stored parameters and compares in constant time.</summary>
     private static bool Matches(string password, StoredHash stored)
