@@ -334,6 +334,9 @@ public sealed class DesktopController(
     if (ResetAttempts.Locked())
       return Refuse(429, "Too many tries. Wait 15 minutes and try again.");
 
+    // The try taken by Locked() is given back when this request ends, however it ends.
+    using var slot = new ResetSlot();
+
     var profile = await FindProfileAsync(input.Login ?? "", profiles, ct);
 
     // An unknown login counts toward the lockout like a wrong proof. Otherwise logins could be
@@ -456,13 +459,21 @@ public sealed class DesktopController(
     /// process. Restarting the process resets both.
     /// </summary>
     private static int _failures;
+    private static int _pending;
     private static DateTimeOffset _lockedUntil;
 
     public static bool Locked()
     {
       // _lockedUntil starts at its default of DateTimeOffset.MinValue, so resets are open until
       // the first lockout. The lock is lifted by time passing, not by Clear.
-      lock (Gate) { return DateTimeOffset.UtcNow < _lockedUntil; }
+      lock (Gate)
+      {
+        // Tries still being checked count as well, so a burst cannot pass five before any of
+        // them is counted as failed.
+        if (DateTimeOffset.UtcNow < _lockedUntil || _failures + _pending >= 5) return true;
+        _pending++;
+        return false;
+      }
     }
 
     public static void Failed()
@@ -485,6 +496,16 @@ public sealed class DesktopController(
       // runs only after a successful reset, and that cannot happen while Locked() is true.
       lock (Gate) { _failures = 0; }
     }
+
+    public static void Release()
+    {
+      lock (Gate) { _pending--; }
+    }
+  }
+
+  private sealed class ResetSlot : IDisposable
+  {
+    public void Dispose() => ResetAttempts.Release();
   }
 
   /// The businesses on the signed-in cloud account, with the ones this device already
