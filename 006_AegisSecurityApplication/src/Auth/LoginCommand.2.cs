@@ -74,8 +74,11 @@ public sealed class LoginHandler : IRequestHandler<LoginCommand, LoginResultDto>
 
         if (user.Status != Core.Enums.UserStatus.Active)
         {
+            var statusPasswordOk = await _hasher.VerifyAsync(cmd.Password, user.PasswordHash, ct);
             await _repo.AddAttemptAsync(attempt.Fail($"User status: {user.Status}"), ct);
             await _repo.SaveAsync(ct);
+            if (!statusPasswordOk)
+                throw new AegisAuthException("invalid_credentials", "Invalid credentials");
             throw new AegisAuthException("account_inactive", $"Account is {user.Status}.");
         }
 
