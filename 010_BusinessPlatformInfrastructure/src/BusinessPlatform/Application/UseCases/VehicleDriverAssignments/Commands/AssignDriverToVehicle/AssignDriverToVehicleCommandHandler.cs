@@ -53,10 +53,9 @@ public sealed class AssignDriverToVehicleCommandHandler(IUnitOfWork unitOfWork)
                 && vehicle.DefaultDriverUserId == request.DriverUserId)
             {
                 // Nothing has changed, so there is nothing to save. The commit just closes the
-                // transaction. This path returns the assignment id, while the normal path returns
-                // the vehicle id.
+                // transaction. Like the normal path, this path returns the vehicle id.
                 await transaction.CommitAsync(cancellationToken);
-                return ResponseModel<Guid>.Success(existingAssignment.Id);
+                return ResponseModel<Guid>.Success(request.VehicleId);
             }
 
             // In-place reassignment — Vehicle aggregate is the single source of truth
