@@ -35,7 +35,16 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
 
         // Apply filters
         if (query.Status != null)
-            baseQuery = baseQuery.Where(r => r.Status == ConvertToDemandBoardStatus(query.Status));
+        {
+            var status = ConvertToDemandBoardStatus(query.Status);
+            string? altStatus = query.Status switch
+            {
+                "已签收" => DemandBoardCollectionRequestStatus.Returned,
+                "异常" => DemandBoardCollectionRequestStatus.Cancelled,
+                _ => null
+            };
+            baseQuery = baseQuery.Where(r => r.Status == status || (altStatus != null && r.Status == altStatus));
+        }
 
         if (query.CustomerId != null)
             baseQuery = baseQuery.Where(r => r.EnterpriseId == query.CustomerId);
@@ -200,8 +209,10 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
 
     public async Task<Result<CashFlowInsightDto>> GetCashFlowInsightAsync(CancellationToken ct = default)
     {
+        var since = DateTimeOffset.UtcNow.AddDays(-30);
         var totalReceivable = _dbContext.DemandBoardCollectionRequests
-            .Where(r => r.ExpectedAmount.HasValue && r.Status == DemandBoardCollectionRequestStatus.Completed)
+            .Where(r => r.ExpectedAmount.HasValue && r.Status == DemandBoardCollectionRequestStatus.Completed
+                        && r.CreatedAtUtc >= since)
             .Sum(r => r.ExpectedAmount) ?? 0m;
 
         var insight = new CashFlowInsightDto(
