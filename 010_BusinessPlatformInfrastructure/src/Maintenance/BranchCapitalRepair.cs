@@ -91,10 +91,11 @@ public static class BranchCapitalRepair
             .ToListAsync(ct);
 
         // A cancelled top-up counts as not yet re-posted only while no live row's Note ends with
-        // its own marker. A cancelled re-post is therefore re-posted again, because nothing live
-        // carries its number.
+        // its own marker. A cancelled re-post is never a candidate itself; its original is
+        // re-posted again instead, so the capital is added back only once.
         var declined = entries
             .Where(e => e.CancelledAtUtc is not null
+                        && !e.Note.Contains(" (re-posted ")
                         && !entries.Any(o => o.CancelledAtUtc is null && o.Note.EndsWith(RepostMarker(e.Number))))
             .ToList();
 
