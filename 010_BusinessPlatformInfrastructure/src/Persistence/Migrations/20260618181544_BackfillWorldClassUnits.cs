@@ -54,7 +54,7 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
         protected override void Up(MigrationBuilder migrationBuilder)
         {
             // The doubled quotes in this verbatim string reach PostgreSQL as single double quotes.
-            // New ids are 950 (Restaurant) or 960 (Retail) plus ROW_NUMBER() over the title text,
+            // New ids are 950 (Restaurant) or 960 (Retail) plus ROW_NUMBER() - 1 over the title text,
             // so they follow alphabetical title order, not the order of the VALUES list. The
             // shared-unit ids are excluded from the locale source rows so that those originals are
             // never copied. poss_welcome takes any one row from a fixed id list, with no ORDER BY,
@@ -91,7 +91,7 @@ BEGIN
     -- ============================================================
     -- Step 2: Look up Restaurant track + its 3 courses.
     -- ============================================================
-    SELECT it.id, ict_r.id, wpl_r.id
+    SELECT ict_r.id, it.id, wpl_r.id
       INTO ct_r, it_r, wplaybook_r
       FROM content_tracks ict_r
       JOIN industry_tracks it ON it.content_track_id = ict_r.id
@@ -110,7 +110,7 @@ BEGIN
 
         -- Insert missing POS-shared units at fixed positive UUIDs.
         -- Stage 1: E-Service (both mSince/mBy + local TranslationService)
-        INSERT INTO ""{AllLocales}""
+        INSERT INTO learner_units
             (id, title_ct, slug, created_at, modified_at, subject,
              title_en_gb, title_en_us, title_el, title_cs, title_hr, title_hu,
              title_is, title_pt, title_sk, title_sl, title_sq, title_sr, title_no,
@@ -121,17 +121,17 @@ BEGIN
              title_sv_fi, title_sr_me, title_bs
         )
         SELECT
-            950 + ROW_NUMBER() OVER (ORDER BY s) AS id,
+            950 + ROW_NUMBER() OVER (ORDER BY s) - 1 AS id,
             s AS title_ct, s AS slug,
             NOW() AT TIME ZONE 'utc', NOW() AT TIME ZONE 'utc',
             'industry_unit',
-            v.title_en, v.title_en, v.title_el, v.title_cs, v.title_hr, v.title_hu,
-            v.title_is, v.title_pt, v.title_sk, v.title_sl, v.title_sq, v.title_sr, v.title_no,
-            v.title_ga, v.title_id, v.title_it, v.title_ja, v.title_ko, v.title_lt, v.title_lv,
-            v.title_mk, v.title_ms, v.title_mt, v.title_nl_nl, v.title_nl_be, v.title_pl,
-            v.title_pt_pt, v.title_ro, v.title_ru, v.title_sv, v.title_tr, v.title_uk,
-            v.title_zh, v.title_fi, v.title_fr, v.title_nl, v.title_sv_se, v.title_pt_br,
-            v.title_sv_fi, v.title_sr_me, v.title_bs
+            locale.title_en, locale.title_en, locale.title_el, locale.title_cs, locale.title_hr, locale.title_hu,
+            locale.title_is, locale.title_pt, locale.title_sk, locale.title_sl, locale.title_sq, locale.title_sr, locale.title_no,
+            locale.title_ga, locale.title_id, locale.title_it, locale.title_ja, locale.title_ko, locale.title_lt, locale.title_lv,
+            locale.title_mk, locale.title_ms, locale.title_mt, locale.title_nl_nl, locale.title_nl_be, locale.title_pl,
+            locale.title_pt_pt, locale.title_ro, locale.title_ru, locale.title_sv, locale.title_tr, locale.title_uk,
+            locale.title_zh, locale.title_fi, locale.title_fr, locale.title_nl, locale.title_sv_se, locale.title_pt_br,
+            locale.title_sv_fi, locale.title_sr_me, locale.title_bs
         FROM (VALUES
             ('Customer Experience & Service'),
             ('Safety, Security, GDPR & Industry Policies'),
@@ -146,7 +146,7 @@ BEGIN
                    sl.title_pt_pt, sl.title_ro, sl.title_ru, sl.title_sv, sl.title_tr, sl.title_uk,
                    sl.title_zh, sl.title_fi, sl.title_fr, sl.title_nl, sl.title_sv_se, sl.title_pt_br,
                    sl.title_sv_fi, sl.title_sr_me, sl.title_bs
-              FROM ""{AllLocales}"" sl WHERE sl.title_en_gb = v.title
+              FROM learner_units sl WHERE sl.title_en_gb = v.s
                   AND sl.id NOT IN (poss_gdpr, poss_eservice, poss_online, poss_welcome)
                   AND NOT EXISTS (
                       SELECT 1 FROM learner_units cl
@@ -170,8 +170,8 @@ BEGIN
            SET materials_order = mapped.target
           FROM (VALUES
                 (950, 900),  -- Customer Experience & Service
-                (951, 901),  -- Safety, Security, GDPR & Industry Policies
-                (952, 902),  -- Online Ordering as New Industry Service
+                (951, 902),  -- Online Ordering as New Industry Service
+                (952, 901),  -- Safety, Security, GDPR & Industry Policies
                 (953, 903)   -- Welcome Onboarding
               ) AS mapped(id, target)
          WHERE u.id = mapped.id;
@@ -182,7 +182,7 @@ BEGIN
     -- ============================================================
     -- Step 3: Same for Retail track.
     -- ============================================================
-    SELECT it.id, ict_t.id, wpl_t.id
+    SELECT ict_t.id, it.id, wpl_t.id
       INTO ct_t, it_t, wplaybook_t
       FROM content_tracks ict_t
       JOIN industry_tracks it ON it.content_track_id = ict_t.id
@@ -199,7 +199,7 @@ BEGIN
         SELECT COALESCE(MAX(materials_order), 0) INTO max_order
           FROM learner_units WHERE content_track_id = ct_t;
 
-        INSERT INTO ""{AllLocales}""
+        INSERT INTO learner_units
             (id, title_ct, slug, created_at, modified_at, subject,
              title_en_gb, title_en_us, title_el, title_cs, title_hr, title_hu,
              title_is, title_pt, title_sk, title_sl, title_sq, title_sr, title_no,
@@ -210,17 +210,17 @@ BEGIN
              title_sv_fi, title_sr_me, title_bs
         )
         SELECT
-            960 + ROW_NUMBER() OVER (ORDER BY s) AS id,
+            960 + ROW_NUMBER() OVER (ORDER BY s) - 1 AS id,
             s AS title_ct, s AS slug,
             NOW() AT TIME ZONE 'utc', NOW() AT TIME ZONE 'utc',
             'industry_unit',
-            v.title_en, v.title_en, v.title_el, v.title_cs, v.title_hr, v.title_hu,
-            v.title_is, v.title_pt, v.title_sk, v.title_sl, v.title_sq, v.title_sr, v.title_no,
-            v.title_ga, v.title_id, v.title_it, v.title_ja, v.title_ko, v.title_lt, v.title_lv,
-            v.title_mk, v.title_ms, v.title_mt, v.title_nl_nl, v.title_nl_be, v.title_pl,
-            v.title_pt_pt, v.title_ro, v.title_ru, v.title_sv, v.title_tr, v.title_uk,
-            v.title_zh, v.title_fi, v.title_fr, v.title_nl, v.title_sv_se, v.title_pt_br,
-            v.title_sv_fi, v.title_sr_me, v.title_bs
+            locale.title_en, locale.title_en, locale.title_el, locale.title_cs, locale.title_hr, locale.title_hu,
+            locale.title_is, locale.title_pt, locale.title_sk, locale.title_sl, locale.title_sq, locale.title_sr, locale.title_no,
+            locale.title_ga, locale.title_id, locale.title_it, locale.title_ja, locale.title_ko, locale.title_lt, locale.title_lv,
+            locale.title_mk, locale.title_ms, locale.title_mt, locale.title_nl_nl, locale.title_nl_be, locale.title_pl,
+            locale.title_pt_pt, locale.title_ro, locale.title_ru, locale.title_sv, locale.title_tr, locale.title_uk,
+            locale.title_zh, locale.title_fi, locale.title_fr, locale.title_nl, locale.title_sv_se, locale.title_pt_br,
+            locale.title_sv_fi, locale.title_sr_me, locale.title_bs
         FROM (VALUES
             ('Customer Experience & Service'),
             ('Safety, Security, GDPR & Industry Policies'),
@@ -235,7 +235,7 @@ BEGIN
                    sl.title_pt_pt, sl.title_ro, sl.title_ru, sl.title_sv, sl.title_tr, sl.title_uk,
                    sl.title_zh, sl.title_fi, sl.title_fr, sl.title_nl, sl.title_sv_se, sl.title_pt_br,
                    sl.title_sv_fi, sl.title_sr_me, sl.title_bs
-              FROM ""{AllLocales}"" sl WHERE sl.title_en_gb = v.title
+              FROM learner_units sl WHERE sl.title_en_gb = v.s
                   AND sl.id NOT IN (poss_gdpr, poss_eservice, poss_online, poss_welcome)
                   AND NOT EXISTS (
                       SELECT 1 FROM learner_units cl
@@ -256,8 +256,8 @@ BEGIN
            SET materials_order = mapped.target
           FROM (VALUES
                 (960, 900),
-                (961, 901),
-                (962, 902),
+                (961, 902),
+                (962, 901),
                 (963, 903)
               ) AS mapped(id, target)
          WHERE u.id = mapped.id;
