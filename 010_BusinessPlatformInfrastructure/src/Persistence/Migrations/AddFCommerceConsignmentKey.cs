@@ -38,7 +38,7 @@ UPDATE courier_consignments
 
             // Several rows may collide to ONE key here — collapse them to
             // one canonical row before installing the unique index,
-            // keeping the most-terminal outcome then the earliest row.
+            // keeping the most-terminal outcome then the latest row.
             migrationBuilder.Sql(@"
 DELETE FROM courier_consignments a USING courier_consignments b
  WHERE a.""Id"" <> b.""Id""
@@ -46,8 +46,8 @@ DELETE FROM courier_consignments a USING courier_consignments b
    AND a.""Courier"" = b.""Courier""
    AND a.""ConsignmentKey"" = b.""ConsignmentKey""
    AND (a.""OutcomeRank"" < b.""OutcomeRank""
-        OR (a.""OutcomeRank"" = b.""OutcomeRank"" AND a.""CreatedAtUtc"" <= b.""CreatedAtUtc""
-            AND a.""Id"" < b.""Id""))");
+        OR (a.""OutcomeRank"" = b.""OutcomeRank"" AND (a.""CreatedAtUtc"" < b.""CreatedAtUtc""
+            OR (a.""CreatedAtUtc"" = b.""CreatedAtUtc"" AND a.""Id"" < b.""Id""))))");
 
             // Made required only after the backfill has filled existing rows.
             migrationBuilder.AlterColumn<string>(
