@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace BusinessPlatform.Infrastructure.Persistence.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20261022065035_BarcodeSoftDelete")]
     public partial class BarcodeSoftDelete : Migration
     {
     }
