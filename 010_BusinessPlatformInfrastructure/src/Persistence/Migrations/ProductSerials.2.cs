@@ -55,7 +55,7 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
                 name: "IX_ProductSerials_CompanyId_ProductId",
                 table: "ProductSerials",
                 columns: new[] { "CompanyId", "ProductId" },
-                filter: "IsDeleted = false AND Status = 0");
+                filter: "\"IsDeleted\" = false AND \"Status\" = 0");
         }
 
         /// <inheritdoc />
