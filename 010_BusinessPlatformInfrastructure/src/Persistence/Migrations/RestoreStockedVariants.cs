@@ -33,6 +33,9 @@ restored AS (
        AND NOT EXISTS (SELECT 1 FROM product_variants o
                         WHERE o.""BusinessId"" = v.""BusinessId"" AND o.""IsDeleted"" = false
                           AND lower(o.""Sku"") = lower(v.""Sku"") AND o.""Id"" <> v.""Id"")
+       AND NOT EXISTS (SELECT 1 FROM product_variants d JOIN stocked ds ON ds.""VariantId"" = d.""Id""
+                        WHERE d.""BusinessId"" = v.""BusinessId"" AND d.""IsDeleted"" = true
+                          AND d.""Sku"" = v.""Sku"" AND d.""Id"" < v.""Id"")
     RETURNING v.""ProductId""
 )
 UPDATE products p
