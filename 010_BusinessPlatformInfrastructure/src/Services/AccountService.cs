@@ -71,11 +71,16 @@ public sealed class AccountService : IAccountService
         if (string.IsNullOrWhiteSpace(input.Name)) return Error.Validation("Account name is required.");
         var account = await _db.Accounts.FirstOrDefaultAsync(x => x.Id == id, ct);
         if (account is null) return Error.NotFound("Account not found.");
-        // Only direct self-reference is refused; a parent that is itself a descendant of this
-        // account passes and can form a cycle.
+        // A parent that is this account or one of its descendants is refused, so no cycle can form.
         if (input.ParentId == id) return Error.Validation("An account cannot be its own parent.");
         if (input.ParentId is { } pid && !await _db.Accounts.AnyAsync(a => a.Id == pid, ct))
             return Error.Validation("Parent account not found.");
+        var seen = new HashSet<Guid>();
+        for (var cursor = input.ParentId; cursor is { } cid && seen.Add(cid);)
+        {
+            cursor = await _db.Accounts.Where(a => a.Id == cid).Select(a => a.ParentId).FirstOrDefaultAsync(ct);
+            if (cursor == id) return Error.Validation("An account cannot be placed under one of its own sub-accounts.");
+        }
 
         account.Name = input.Name.Trim();
         account.IsActive = input.IsActive;
