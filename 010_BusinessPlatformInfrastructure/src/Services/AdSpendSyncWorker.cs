@@ -57,7 +57,7 @@ public sealed class AdSpendSyncWorker : BackgroundService
                     await svc.SyncMetaAsync(3, token);
                 }, stoppingToken);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
             {
                 _log.LogWarning(ex, "Scheduled ad spend sync failed");
             }
