@@ -251,9 +251,11 @@ public sealed partial class AffiliateService : IAffiliateService
 
         // Approving stamps the time the first time only, so a partner who is paused and then reinstated
         // still shows when they joined.
+        var statusChanged = false;
         if (input.Status is { } status && status != affiliate.Status)
         {
             affiliate.Status = status;
+            statusChanged = true;
             // A partner never approved before gets the current time; leaving approval keeps the
             // earlier time unchanged.
             affiliate.ApprovedAtUtc = status == AffiliateStatus.Approved
@@ -262,6 +264,14 @@ public sealed partial class AffiliateService : IAffiliateService
         }
 
         await _db.SaveChangesAsync(ct);
+        // A status change switches the partner's codes the same way as the status call does.
+        if (statusChanged)
+        {
+            var live = affiliate.Status == AffiliateStatus.Approved;
+            await _db.Coupons
+                .Where(c => c.AffiliateId == id && c.IsActive != live)
+                .ExecuteUpdateAsync(s => s.SetProperty(c => c.IsActive, live), ct);
+        }
         // The code shown is re-read after saving rather than taken from the input, since this
         // update never changes codes.
         var liveCode = await PrimaryCodeAsync(id, ct);
