@@ -375,7 +375,7 @@ public sealed partial class AffiliateService(AppDbContext db, IGeoIpResolver geo
                 for (int i = 0; i < 50 && !machineTaken; i++)
                 {
                     newCode = i == 0 ? machineHint : machineHint + "-" + CouponGenerator.Fresh();
-                    machineTaken = await db.Coupons.AnyAsync(c => c.Code == newCode && c.Id != coupon.Id, ct);
+                    machineTaken = !await db.Coupons.AnyAsync(c => c.Code == newCode && c.Id != coupon.Id, ct);
                 }
                 if (!machineTaken)
                     throw new AffiliateException("code_unavailable", "No available friendly link matches your name.");
@@ -385,7 +385,7 @@ public sealed partial class AffiliateService(AppDbContext db, IGeoIpResolver geo
                 for (int i = 0; i < 50 && !displayTaken; i++)
                 {
                     newDisplay = i == 0 ? displayHint : displayHint + "-" + CouponGenerator.Fresh();
-                    displayTaken = await db.Coupons.AnyAsync(c => c.DisplayCode == newDisplay && c.Id != coupon.Id, ct);
+                    displayTaken = !await db.Coupons.AnyAsync(c => c.DisplayCode == newDisplay && c.Id != coupon.Id, ct);
                 }
                 if (!displayTaken)
                     throw new AffiliateException("code_unavailable", "No available subscriber code matches your name.");
@@ -522,7 +522,8 @@ public sealed partial class AffiliateService(AppDbContext db, IGeoIpResolver geo
 
     public async Task EnsureAffiliateGrantedAsync(Guid userId, CancellationToken ct)
     {
-        var sub = await db.Subscriptions.FirstOrDefaultAsync(s => s.UserId == userId, ct);
+        var sub = await db.Subscriptions.Where(s => s.UserId == userId)
+            .OrderByDescending(s => s.CreatedAtUtc).FirstOrDefaultAsync(ct);
 
         // A live Stripe premium subscription is cancelled before the grant.
         if (sub is not null && sub.ProductCode == CatalogCodes.Premium && sub.PaymentProviderCode == CatalogCodes.PaymentStripeSubscriptions)
@@ -778,7 +779,7 @@ public sealed partial class AffiliateService(AppDbContext db, IGeoIpResolver geo
         if (q.QueueWorkHours is { } hours) clicks = clicks.Where(c => c.CreatedAtUtc >= now.AddHours(-hours));
         var clickRows = await clicks.GroupBy(c => c.AffiliateId).Select(g => new { AffiliateId = g.Key, Clicks = g.Count() }).ToDictionaryAsync(x => x.AffiliateId, x => x.Clicks, ct);
         foreach (var kv in clickRows)
-            totals[kv.Key] = (totals.TryGetValue(kv.Key, out var t) ? t : default) with { Clicks = kv.Value };
+            totals[kv.Key] = (totals.TryGetValue(kv.Key, out var t) ? t : default) with { AffiliateId = kv.Key, Clicks = kv.Value };
 
         var metric = q.SortKey.ToLowerInvariant();
         // "clicks" sorts by clicks only when a time window is set; otherwise it, and any unknown
