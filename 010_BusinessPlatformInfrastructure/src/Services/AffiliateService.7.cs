@@ -77,10 +77,10 @@ public sealed partial class AffiliateService : IAffiliateService
                 .ToListAsync(ct);
         var firstByLedger = fa.ToDictionary(k => (k.Item1, k.Item2), k => (Subdomain: k.Item3, CapturedAt: k.Item4, Utm: k.Item5));
 
-        // Duplicate hub/account pairs in the input make ToDictionary throw, even though the ledger
-        // keys above were de-duplicated.
-        var accountByRemote = accounts.ToDictionary(
-            a => new RemoteRef(a.HubId.ToString(), a.AccountId.ToString()));
+        // Duplicate hub/account pairs in the input collapse to their first occurrence, matching the
+        // de-duplicated ledger keys above.
+        var accountByRemote = accounts.GroupBy(
+            a => new RemoteRef(a.HubId.ToString(), a.AccountId.ToString())).ToDictionary(g => g.Key, g => g.First());
 
         var result = new List<AffiliateCustomerHitDto>();
         foreach (var c in rows)
