@@ -80,6 +80,8 @@ public sealed partial class AgentService(
         {
             // The query keeps every kind, including loans, but only BuyIn and SellOut add to the
             // till sums here. Other kinds affect only the counts.
+            if (t.WalletProvider != null && t.WalletProvider != WalletProvider.MPesa)
+                continue;
             switch (t.Kind)
             {
                 case AgentTxnKind.BuyIn:
@@ -125,6 +127,7 @@ public sealed partial class AgentService(
         {
             walletBuyIn += g.BuyIn;
             walletSellOut += g.SellOut;
+            walletLanritecCharge += g.LanritecCharge;
 
                 // Each wallet item starts with a zero opening. The opening balance comes only from
                 // the statement lookup below and goes into the wallet totals, not into the item.
