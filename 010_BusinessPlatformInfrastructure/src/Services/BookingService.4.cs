@@ -37,7 +37,7 @@ public sealed partial class BookingService : IBookingService
         // rather than clamped.
         var discountAmount = payment?.DiscountAmount ?? 0m;
         var discountPercent = payment?.DiscountPercent ?? 0m;
-        if (discountAmount < 0m || discountPercent < 0m || discountPercent > MaxExtraLines)
+        if (discountAmount < 0m || discountPercent < 0m || discountPercent > 100m)
             return Error.Validation("The discount must be between zero and the bill.");
         if (discountAmount > 0m && discountPercent > 0m)
             return Error.Validation("Give the discount as an amount or as a percent, not both.");
