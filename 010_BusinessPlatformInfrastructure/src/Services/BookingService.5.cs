@@ -78,8 +78,8 @@ public sealed partial class BookingService(AppDbContext db) : IBookingService
     }
 
     internal static bool IsDeparture(BookableResource r, TimeOnly? from) =>
-        r.CheckoutTime is { } t && from is { } f && -CheckoutTolerance <= f - t
-                                                  && f - t <= CheckoutTolerance;
+        r.CheckoutTime is { } t && from is { } f && -CheckoutTolerance <= f.ToTimeSpan() - t.ToTimeSpan()
+                                                  && f.ToTimeSpan() - t.ToTimeSpan() <= CheckoutTolerance;
 
     /// <summary>Departures are grouped by the change-over hour — an arrival this close to your checkout counts
     /// as the same turnover window.</summary>
@@ -98,7 +98,7 @@ public sealed partial class BookingService(AppDbContext db) : IBookingService
             .Select(b => new { b.Number, b.StartTime })
             .ToListAsync(ct);
         var clash = held.FirstOrDefault(b => {
-            var d = b.StartTime!.Value - from;
+            var d = b.StartTime!.Value.ToTimeSpan() - from.ToTimeSpan();
             return -CheckoutTolerance <= d && d <= CheckoutTolerance;   // grouped with an arrival within the window
         });
         return clash is null ? null : Error.Conflict($"“{resource.Name}” is already due out at {from:HH:mm} — booking #{clash.Number}.");
