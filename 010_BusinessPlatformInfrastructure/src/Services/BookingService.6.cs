@@ -33,6 +33,7 @@ public sealed class BookingService(BusinessPlatformDbContext db) : IBookingServi
 
         // Excluding self keeps an edited booking from counting against its own seats.
         var others = await DepartureBookings(rid, self, date, start)
+            .Where(b => b.StartTime == start)
             .Select(b => new { b.Units, b.SeatNos }).ToListAsync(ct);
 
         var booked = others.Sum(b => b.Units);
