@@ -93,8 +93,8 @@ public sealed partial class BusinessDataWipeService
        : "Other";
     }
 
-    /// <summary>One stored file: its storage key, image-variant JSON, URL and owner type.</summary>
-    private sealed record MediaRow(string StorageKey, string? VariantsJson, string? Url, string? OwnerType);
+    /// <summary>One stored file: its storage key, image-variant JSON, URL, owner type and kind.</summary>
+    private sealed record MediaRow(string StorageKey, string? VariantsJson, string? Url, string? OwnerType, BusinessPlatform.Domain.Enums.MediaKind Kind);
 
     /// <summary>One entry of a media row's image-variant JSON.</summary>
     internal sealed record ImageVariant(string Key);

@@ -279,7 +279,7 @@ public sealed partial class BusinessDataWipeService
         // The stored files, read now: the wipe empties these tables.
         var media = await MediaRowsAsync(businessId, ct);
         // Blob keys are taken before the transaction because the delete empties the rows that
-        // record them. A row adds its URL and each variant key.
+        // record them. A row adds its stored object keys and each variant key.
         var keys = media.Where(m => mediaTypes.Contains(m.OwnerType ?? "")).SelectMany(KeysOf).ToList();
 
         // The retrying strategy may run the lambda again, so all the work inside it has to stay
