@@ -288,7 +288,7 @@ public sealed partial class BusinessSnapshotService
             body.Append($"""
                 UPDATE {je.Temp} s SET "Memo" = regexp_replace(s."Memo", {OldNumberWord}, '\1' || r.new || '\2', 'g')
                 FROM merge_renumbered r
-                WHERE s.merge_state = 0 AND s."Memo" ~ ({OldNumberWord})
+                WHERE s.merge_state = 0 AND r.here IS NOT TRUE AND s."Memo" ~ ({OldNumberWord})
                   AND (s."SourceDocumentId" = r.id OR s."SourceDocumentId" IS NULL);
                 """);
             // Line memos follow the same rule through their parent entry's source document.
@@ -296,7 +296,7 @@ public sealed partial class BusinessSnapshotService
                 body.Append($"""
                     UPDATE {jl.Temp} l SET "Memo" = regexp_replace(l."Memo", {OldNumberWord}, '\1' || r.new || '\2', 'g')
                     FROM merge_renumbered r, {je.Temp} s
-                    WHERE l.merge_state = 0 AND l."JournalEntryId" = s."Id" AND l."Memo" ~ ({OldNumberWord})
+                    WHERE l.merge_state = 0 AND r.here IS NOT TRUE AND l."JournalEntryId" = s."Id" AND l."Memo" ~ ({OldNumberWord})
                       AND (s."SourceDocumentId" = r.id OR s."SourceDocumentId" IS NULL);
                     """);
         }
@@ -305,7 +305,7 @@ public sealed partial class BusinessSnapshotService
         foreach (var (dependent, (table, temp, columns)) in byName)
             if (columns.Contains("Reference") && types.TryGetValue(dependent, out var tc) && tc.Any(c => c.Udt == "uuid"))
                 body.Append($"""
-                    UPDATE {temp} s SET "Reference" = r.new FROM merge_renumbered r WHERE s.merge_state = 0 AND s."Reference" = r.old;
+                    UPDATE {temp} s SET "Reference" = r.new FROM merge_renumbered r WHERE s.merge_state = 0 AND r.here IS NOT TRUE AND s."Reference" = r.old;
                     """);
         if (body.Length > 0) await ExecAsync(conn, tx, body.ToString(), ct);
     }
