@@ -97,15 +97,15 @@ public sealed class CampaignService : ICampaignService
         // and is rejected as a conflict.
         await _db.SaveChangesAsync(ct);
 
-        var bulk = await _notifications.SendBulkAsync(
-            campaign.Channel, campaign.TemplateId.Value, audience.Select(p => p.Id).ToList(), campaign.Id, ct);
+        var bulk = await RevertToDraftOnErrorAsync(campaign, () => _notifications.SendBulkAsync(
+            campaign.Channel, campaign.TemplateId.Value, audience.Select(p => p.Id).ToList(), campaign.Id, ct));
 
         // If the bulk send itself fails, the campaign goes back to Draft so it can be dispatched
         // again.
         if (bulk.IsFailure)
         {
             campaign.Status = CampaignStatus.Draft;
-            await _db.SaveChangesAsync(ct);
+            await _db.SaveChangesAsync(CancellationToken.None);
             return Result.Failure<CampaignDto>(bulk.Error!);
         }
 
@@ -128,7 +128,7 @@ public sealed class CampaignService : ICampaignService
         // Zero sent and zero failed, as with an empty audience, counts as Completed rather than
         // Draft.
         campaign.Status = allFailed ? CampaignStatus.Draft : CampaignStatus.Completed;
-        await _db.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(CancellationToken.None);
 
         if (allFailed)
             return Error.Validation(bulk.Value.FirstError ?? "The campaign could not be sent to anyone.");
@@ -140,4 +140,18 @@ public sealed class CampaignService : ICampaignService
 
     /// <summary>The audience a campaign was built for, as stored in SegmentJson.</summary>
     private sealed record Segment(int? Kind);
+
+    private async Task<T> RevertToDraftOnErrorAsync<T>(Campaign campaign, Func<Task<T>> send)
+    {
+        try
+        {
+            return await send();
+        }
+        catch
+        {
+            campaign.Status = CampaignStatus.Draft;
+            await _db.SaveChangesAsync(CancellationToken.None);
+            throw;
+        }
+    }
 }
