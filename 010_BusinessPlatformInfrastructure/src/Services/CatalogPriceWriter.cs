@@ -78,14 +78,18 @@ internal static class CatalogPriceWriter
                 if (!variants.TryGetValue(variantId.Value, out var v) || v.ProductId != productId)
                     return Result.Failure(Error.Validation("One or more variants not found."));
                 if (sale is > 0m) v.PriceOverride = sale;
-                // A value differing from the lead card binds an override, an equal value binds none.
-                if (mrp is > 0m) v.MrpOverride = mrp == product.MrpPrice ? null : mrp;
+                // A value differing from the lead card's MRP after this batch binds an override, an
+                // equal value binds none.
+                var cardMrp = wanted.LastOrDefault(l => l.ProductId == productId && l.VariantId is null && l.Mrp is > 0m).Mrp ?? product.MrpPrice;
+                if (mrp is > 0m) v.MrpOverride = mrp == cardMrp ? null : mrp;
                 // Wholesale follows the card the same way: a differing value binds an override,
                 // a lead-card value binds none.
-                if (wholesale is > 0m) v.WholesalePriceOverride = wholesale == product.WholesalePrice ? null : wholesale;
+                var cardWholesale = wanted.LastOrDefault(l => l.ProductId == productId && l.VariantId is null && l.Wholesale is > 0m).Wholesale ?? product.WholesalePrice;
+                if (wholesale is > 0m) v.WholesalePriceOverride = wholesale == cardWholesale ? null : wholesale;
                 // Secondary is written only on a pack (secondary + factor > 1) with a positive value;
                 // a value equal to the lead card's secondary price binds no override.
-                if (secondary is > 0m && pack) v.SecondaryPriceOverride = secondary == product.SecondarySalePrice ? null : secondary;
+                var cardSecondary = wanted.LastOrDefault(l => l.ProductId == productId && l.VariantId is null && l.Secondary is > 0m).Secondary ?? product.SecondarySalePrice;
+                if (secondary is > 0m && pack) v.SecondaryPriceOverride = secondary == cardSecondary ? null : secondary;
             }
             else
             {
