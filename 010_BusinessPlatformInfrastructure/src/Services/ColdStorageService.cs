@@ -190,9 +190,9 @@ public sealed partial class ColdStorageService : IStorageService
         // BagsOut.
         var scheme = lot.BagsIn - lot.BagsOut;
         var rentBilled = releases.Where(r => r.Status != DocumentStatus.Cancelled).Sum(r => r.Rent);
-        // Rent for the whole delivery at the current rate, so the remaining figure is what the
-        // bags still inside would bill if all went out now.
-        var rentTotal = RentFor(lot.BagsIn, lot.RatePerBag);
+        // Rent already billed plus the bags still inside at the current rate, so the remaining
+        // figure is what the bags still inside would bill if all went out now.
+        var rentTotal = rentBilled + RentFor(scheme, lot.RatePerBag);
         var advanceOutstanding = advances.Where(a => a.Status != DocumentStatus.Cancelled).Sum(a => a.Outstanding);
 
         return new StorageLotDto(lot.Id, lot.Number, lot.PartyId, party?.Name ?? "", party?.Phone,
