@@ -19,7 +19,10 @@ public sealed partial class ConsignmentService : IConsignmentService
     public async Task<PagedResult<SettlementListItem>> GetSettlementsAsync(
         ConsignmentSettlementQuery query, CancellationToken ct)
     {
-        IQueryable<ConsignmentSettlement> q = db.ConsignmentSettlements.AsNoTracking();
+        var access = await db.EnsureCurrentBranchAccessAsync(ct);
+
+        IQueryable<ConsignmentSettlement> q = db.ConsignmentSettlements.AsNoTracking()
+            .Where(s => s.BranchId == access.SelectedBranchId);
 
         if (query.Status.HasValue)
             q = q.Where(s => s.Status == query.Status.Value);
