@@ -60,7 +60,7 @@ public sealed partial class ConsignmentService(
         // Sales and invoice lines are included because quantities and revenue are computed in
         // memory afterwards; newest date first, ties broken by number descending.
         var lots = await q
-            .Include(l => l.ConsignmentSales)
+            .Include(l => l.ConsignmentSales).ThenInclude(s => s.Lines)
             .Include(l => l.Consignments).ThenInclude(c => c.Lines)
             .OrderByDescending(l => l.Date)
             .ThenByDescending(l => l.Number)
