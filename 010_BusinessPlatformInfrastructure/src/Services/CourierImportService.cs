@@ -119,11 +119,22 @@ public sealed class CourierImportService : ICourierImportService
         // Sorting by the upper-cased key keeps the lock order the same across chunks. Rows
         // rejected by BuildRow are dropped from the sequence without changing the order of the
         // others.
+        // Rows sharing a ConsignmentKey are merged into one, keeping the row with the higher outcome rank.
+        var seen = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var r in rows.OrderBy(r => CanonicalKey(r.ConsignmentNo), StringComparer.Ordinal))
         {
             var row = BuildRow(r, batch, businessId, now, userId);
-            if (row is null) rejected++;
-            else data.Add(row);
+            if (row is null) { rejected++; continue; }
+            var rowKey = (string)row[4]!;
+            if (seen.TryGetValue(rowKey, out var at))
+            {
+                if ((int)row[18]! >= (int)data[at][18]!) data[at] = row;
+            }
+            else
+            {
+                seen[rowKey] = data.Count;
+                data.Add(row);
+            }
         }
 
         var written = data.Count == 0 ? 0 : await UpsertChunkAsync(data, ct);
@@ -436,7 +447,7 @@ public sealed class CourierImportService : ICourierImportService
         // Any status mentioning "partial" counts as Delivered, and it is checked before "return",
         // so "partially returned" is Delivered too.
         if (s.Contains("partial", StringComparison.Ordinal)) return CourierOutcome.Delivered;
-        if (s.Contains("deliver", StringComparison.Ordinal)) return CourierOutcome.Delivered;
+        if (s.Contains("deliver", StringComparison.Ordinal) && !s.Contains("out for", StringComparison.Ordinal)) return CourierOutcome.Delivered;
         if (s.Contains("return", StringComparison.Ordinal)) return CourierOutcome.Returned;
         if (s.Contains("cancel", StringComparison.Ordinal)) return CourierOutcome.Cancelled;
         if (s.Contains("refund", StringComparison.Ordinal)) return CourierOutcome.Refunded;
