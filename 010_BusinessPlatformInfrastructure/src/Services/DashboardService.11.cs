@@ -20,9 +20,9 @@ public sealed partial class DashboardService : IDashboardService
         // The profit period is the calendar year numbered fy, regardless of the month fm that
         // FyPeriod returns.
         var pFrom = new DateOnly(fy, 1, 1); var pTo = new DateOnly(fy, 12, 31);
-        // For example, asOf 2024-05-20 gives trendFrom 2023-06-20. The window starts on that day,
-        // not on the first of the month, so the oldest month is partial.
-        var trendFrom = asOf.AddMonths(-11);    // 12-month window ending with the viewed month
+        // For example, asOf 2024-05-20 gives trendFrom 2023-06-01. The window starts on the first
+        // of the month, so the oldest month is complete.
+        var trendFrom = new DateOnly(asOf.Year, asOf.Month, 1).AddMonths(-11);    // 12-month window ending with the viewed month
 
         // This is the profit-and-loss result for the whole period, despite the variable name.
         var purchase       = await RunProfitAndLossAsync(pFrom, pTo, ct);
@@ -114,7 +114,7 @@ public sealed partial class DashboardService : IDashboardService
             var ids = logs.Select(l => l.DeletedByUserId).Where(id => !string.IsNullOrWhiteSpace(id)).Distinct().ToList();
             var names = ids.Count == 0 ? new() : (await db.Users.AsNoTracking().Where(u => ids.Contains(u.Id)).Select(u => new { u.Id, u.DisplayName }).ToListAsync(c)).ToDictionary(x => x.Id, x => x.DisplayName);
             // This falls back to the raw id when the user is missing or has a blank display name.
-            string Resolve(string id) => names.TryGetValue(id, out var n) && !string.IsNullOrWhiteSpace(n) ? n : id;
+            string Resolve(string id) => id != null && names.TryGetValue(id, out var n) && !string.IsNullOrWhiteSpace(n) ? n : id;
             return logs.GroupBy(l => l.DeletedByUserId).Select(g => new DeletedByUser(
                 Resolve(g.Key), g.Key, g.Count(), g.Sum(l => l.Amount),
                 [.. g.GroupBy(l => l.Entity).Select(eg => new DeletedByKind(eg.Key, eg.Count(), eg.Sum(l => l.Amount))).OrderByDescending(k => k.Count).ThenBy(k => k.Kind)])
