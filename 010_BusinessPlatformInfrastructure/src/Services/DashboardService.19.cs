@@ -37,6 +37,7 @@ public sealed partial class DashboardService : IDashboardService
                 .ToListAsync(cc), c);
             var drawersTask = withDrawers
                 ? Tenancy.PinnedBranch.CompeteAsync((db, cc) => db.CashDrawers.AsNoTracking()
+                    .Where(d => _branch == null || d.BranchId == _branch)
                     .Where(d => d.Date >= from && d.Date <= to && d.Status != DocumentStatus.Cancelled && d.UpdatedBy != null)
                     .GroupBy(d => d.UpdatedBy)
                     .Select(g => new UserDrawer(g.Key, g.Max(x => x.Date), g.OrderByDescending(x => x.Date)
