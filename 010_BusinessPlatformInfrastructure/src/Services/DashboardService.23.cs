@@ -134,7 +134,7 @@ public sealed partial class DashboardService(AppDbContext db) : IDashboardServic
             // Gaps are ordered by their holder's largest absolute difference, then by count date.
             // The list is capped at 100 rows after sorting.
             var selected = gaps
-                .OrderBy(k => maxAbsByHolder[
+                .OrderByDescending(k => maxAbsByHolder[
                     holderByAccount.TryGetValue(k.FinancialAccountId, out var h) ? h : k.CreatedByUserId])
                 .ThenBy(k => k.CountDate)
                 .Take(DrawerGapListCap)
