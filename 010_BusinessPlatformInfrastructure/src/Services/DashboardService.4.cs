@@ -237,9 +237,9 @@ public sealed partial class DashboardService(AppDbContext db) : IDashboardServic
         var ds = await db.ProductExpenses.AsNoTracking()
             .Where(x => x.Status == DocumentStatus.Posted && x.Date >= from && x.Date <= to)
             .Select(x => new { x.Lines, x.Amount }).ToListAsync(ct);
-        // A product expense with lines is valued as the sum of its lines. One with no lines sums
-        // to 0, not null, so the fallback to Amount does not come into play for it.
-        return ds.Sum(x => (decimal?)x.Lines.Sum(l => l.Amount) ?? x.Amount);
+        // A product expense with lines is valued as the sum of its lines. One with no lines is
+        // valued at its Amount.
+        return ds.Sum(x => x.Lines.Any() ? x.Lines.Sum(l => l.Amount) : x.Amount);
     }
 
     private async Task<decimal> GeneralExpenseTotal(DateOnly from, DateOnly to, CancellationToken ct) =>
@@ -419,7 +419,7 @@ public sealed partial class DashboardService(AppDbContext db) : IDashboardServic
         {
             var stepEnd = days <= 14 ? d : d.AddDays((days <= 62 ? 7 : 30) - 1);
             var sl = sales.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).Sum(x => x.GrandTotal);
-            var pe = pex.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).Sum(x => (decimal?)x.Lines.Sum(l => l.Amount) ?? x.Amount);
+            var pe = pex.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).Sum(x => x.Lines.Any() ? x.Lines.Sum(l => l.Amount) : x.Amount);
             var ge = gex.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).Sum(x => x.Amount);
             var an = adjs.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).SelectMany(x => x.Lines).Sum(l => (l.CostUp ?? 0m) - (l.CostDown ?? 0m));
             var re = rets.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).Sum(x => x.NetTotal);
@@ -449,7 +449,7 @@ public sealed partial class DashboardService(AppDbContext db) : IDashboardServic
             decimal amt = kv.Key switch
             {
                 "Inventory Variance" => adjs.SelectMany(l => l).Sum(l => (l.CostUp ?? 0m) - (l.CostDown ?? 0m)),
-                _ => pexs.Sum(x => all.Any(a => a.Code == kv.Value && (a.Id == x.DefaultExpenseAccountId || a.Id == x.ResolvedExpenseAccountId)) ? (decimal?)x.Lines.Sum(l => l.Amount) ?? x.Amount : 0m)
+                _ => pexs.Sum(x => all.Any(a => a.Code == kv.Value && (a.Id == x.DefaultExpenseAccountId || a.Id == x.ResolvedExpenseAccountId)) ? (x.Lines.Any() ? x.Lines.Sum(l => l.Amount) : x.Amount) : 0m)
                     + gexs.Sum(x => all.Any(a => a.Code == kv.Value && (a.Id == x.AccountId || a.Id == x.ResolvedAccountId)) ? x.Amount : 0m),
             };
             // Colours are handed out in order of insertion and repeat after eight. They are
@@ -482,7 +482,7 @@ public sealed partial class DashboardService(AppDbContext db) : IDashboardServic
         {
             var stepEnd = d.AddMonths(1).AddDays(-1);
             var sl = sales.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).Sum(x => x.GrandTotal);
-            var pe = pex.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).Sum(x => (decimal?)x.Lines.Sum(l => l.Amount) ?? x.Amount);
+            var pe = pex.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).Sum(x => x.Lines.Any() ? x.Lines.Sum(l => l.Amount) : x.Amount);
             var ge = gex.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).Sum(x => x.Amount);
             var an = adjs.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).SelectMany(x => x.Lines).Sum(l => (l.CostUp ?? 0m) - (l.CostDown ?? 0m));
             var re = rets.Where(x => RangeHelpers.Contains(x.Date, d, stepEnd)).Sum(x => x.NetTotal);
@@ -612,26 +612,25 @@ public sealed partial class DashboardService(AppDbContext db) : IDashboardServic
             alloc[pid] = alloc.GetValueOrDefault(pid) + amt;
 
         // Bills are grouped per PartyId, not per supplier name, so two parties that share a name
-        // stay separate. Each value lists one age per bill, in the same order as the bills.
+        // stay separate. Each value lists one age per open bill, oldest bill first.
         var daysPer = bills.GroupBy(x => x.PartyId).ToDictionary(
             g => g.Key,
             g =>
             {
                 var fed = alloc.GetValueOrDefault(g.Key);
                 var total = g.Sum(x => x.GrandTotal);
-                return g.Select(x =>
+                var remaining = fed;
+                return g.OrderBy(x => x.Date).Select(x =>
                 {
-                    // The open slice of one bill is capped by the party's total billed minus
-                    // everything allocated to the party, so with bills of 100 and 50 and 120
-                    // allocated, each bill gets min(amount, 30). A bill whose own total is at most
-                    // the allocation scores 0, and so does any bill once allocations cover the
-                    // whole party.
-                    var open = Math.Min(x.GrandTotal, total - fed);
-                    // The result is the bill's age in days as at tComp, or 0 for a settled bill.
-                    // Because 0 also falls in the "0-30" bucket, settled bills are counted there
-                    // alongside fresh ones.
-                    return (x.GrandTotal <= fed) ? 0m : (open <= 0m ? 0m : (decimal)tComp.DayNumber - x.Date.DayNumber);
-                }).ToList();
+                    // The party's allocations settle its bills oldest first, so each bill's open
+                    // slice is what is left of it after the earlier bills have taken their share.
+                    var applied = Math.Min(x.GrandTotal, Math.Max(0m, remaining));
+                    remaining -= applied;
+                    var open = x.GrandTotal - applied;
+                    // The result is the bill's age in days as at tComp. Settled bills give no
+                    // age, so they fall in no bucket.
+                    return open <= 0m ? (decimal?)null : (decimal)tComp.DayNumber - x.Date.DayNumber;
+                }).Where(d => d.HasValue).Select(d => d!.Value).ToList();
             });
 
         var allDays = daysPer.Values.SelectMany(x => x).ToList(); // every outstanding bill's age, any duplicate supplier names
@@ -692,13 +691,13 @@ public sealed partial class DashboardService(AppDbContext db) : IDashboardServic
             g => g.Key,
             g =>
             {
-                var fed = alloc.GetValueOrDefault(g.Key);
-                var total = g.Sum(x => x.GrandTotal);
-                return g.Select(x =>
+                var remaining = alloc.GetValueOrDefault(g.Key);
+                return g.OrderBy(x => x.Date).Select(x =>
                 {
-                    var open = Math.Min(x.GrandTotal, total - fed);
-                    return (x.GrandTotal <= fed) ? 0m : (open <= 0m ? 0m : (decimal)tComp.DayNumber - x.Date.DayNumber);
-                }).ToList();
+                    var applied = Math.Min(x.GrandTotal, Math.Max(0m, remaining));
+                    remaining -= applied;
+                    return x.GrandTotal - applied <= 0m ? (decimal?)null : (decimal)tComp.DayNumber - x.Date.DayNumber;
+                }).Where(d => d.HasValue).Select(d => d!.Value).ToList();
             });
 
         var allDays = daysPer.Values.SelectMany(x => x).ToList();
@@ -794,13 +793,15 @@ public sealed partial class DashboardService(AppDbContext db) : IDashboardServic
             // with a positive balance.
             var rawInvoices = await PartySectionMapping.CreditSalesAsync(db, c.Id, CounterPartyKind.Customer, ct);
             var kept = new List<(decimal open, int days)>();
-            foreach (var x in rawInvoices)
+            var remaining = fed;
+            foreach (var x in rawInvoices.OrderBy(i => i.Date))
             {
-                // A customer's open amount per invoice is capped both by the invoice net of tax
-                // and by the invoice's TotalAmount less everything allocated to the customer. Each
-                // invoice is tested against the customer's whole allocation, not a running
-                // remainder.
-                var open = Math.Min(x.GrandTotal - x.TaxTotal, x.TotalAmount - fed);
+                // A customer's allocations settle its invoices oldest first. The open amount per
+                // invoice is capped both by the invoice net of tax and by the invoice's
+                // TotalAmount less the share of the allocation still left for it.
+                var applied = Math.Min(x.TotalAmount, Math.Max(0m, remaining));
+                remaining -= applied;
+                var open = Math.Min(x.GrandTotal - x.TaxTotal, x.TotalAmount - applied);
                 // Invoices that are settled or over-allocated are dropped entirely, so they affect
                 // neither the bill count nor the average age.
                 if (open <= 0m) continue;
@@ -950,7 +951,9 @@ public sealed partial class DashboardService(AppDbContext db) : IDashboardServic
          : d.ToString("MMM yyyy");
 
     private static async Task<int> CountPending<T>(IQueryable<T> q, CancellationToken ct) where T : class =>
-        await q.Where(x => EF.Property<DocumentStatus>(x, "Status") != DocumentStatus.Active).CountAsync(ct);
+        await q.Where(x => EF.Property<DocumentStatus>(x, "Status") != DocumentStatus.Active
+            && EF.Property<DocumentStatus>(x, "Status") != DocumentStatus.Posted
+            && EF.Property<DocumentStatus>(x, "Status") != DocumentStatus.Cancelled).CountAsync(ct);
 
     public async Task<BusinessTotalsDto> GetBusinessTotalsAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
     {
