@@ -24,8 +24,12 @@ public sealed partial class DashboardService(AppDbContext db) : IDashboardServic
     public async Task<DashboardResponse> GetAsync(CancellationToken ct)
     {
         var stockValue = await StockValueAsync(ct);
-        var lowStockCount = (await LowStockProductsAsync(ct)).Length;
-        var lowStockVariantCount = (await LowStockVariantsAsync(ct)).Length;
+        var lowStockCount = await db.Products.AsNoTracking()
+            .Where(p => p.ReorderLevel > 0 && p.IsActive)
+            .CountAsync(p => (db.StockBalances.Where(b => b.ProductId == p.Id).Sum(b => (decimal?)b.QtyBase) ?? 0m) <= p.ReorderLevel, ct);
+        var lowStockVariantCount = await db.ProductVariants.AsNoTracking()
+            .Where(v => v.ReorderLevelOverride != null && v.IsActive)
+            .CountAsync(v => (db.StockBalances.Where(b => b.VariantId == v.Id).Sum(b => (decimal?)b.QtyBase) ?? 0m) <= v.ReorderLevelOverride, ct);
         var topCredit = await TopCreditAsync(ct);
         var cashFlow = await CashFlowAsync(12, ct);
         var profit = await ProfitAsync(12, ct);
