@@ -41,7 +41,7 @@ public sealed partial class DashboardService(AppDbContext db, Persistence.ICurre
             ? 0m
             : (decimal?)(await db.JournalLines.AsNoTracking()
                 .Where(l => _branch == null || l.JournalEntry.BranchId == _branch || l.JournalEntry.BranchId == null)
-                .Where(l => cashIds.Contains(l.AccountId) && l.JournalEntry.Date >= from && l.JournalEntry.Date <= to)
+                .Where(l => cashIds.Contains(l.AccountId) && l.JournalEntry.Date <= to)
                 .SumAsync(l => (decimal?)l.Debit - (decimal?)l.Credit, ct)) ?? 0m;
 
         // (2) Receivables = total amount of POSTED installment plans (the committed money).
@@ -109,7 +109,7 @@ public sealed partial class DashboardService(AppDbContext db, Persistence.ICurre
         var perWeek = await db.UnitBookings.AsNoTracking()
             .Where(b => b.Status == UnitBookingStatus.Sold && b.SaleDate != null && b.SaleDate.Value >= start)
             .Where(b => _branch == null || b.BranchId == _branch)
-            .GroupBy(b => b.SaleDate!.Value.ToDateTime(TimeOnly.MinValue).Year * 100 +
+            .GroupBy(b => ISOWeek.GetYear(b.SaleDate!.Value.ToDateTime(TimeOnly.MinValue)) * 100 +
                           ISOWeek.GetWeekOfYear(b.SaleDate!.Value.ToDateTime(TimeOnly.MinValue)) / 1)
             .Select(gr => new { YearWeek = gr.Key, Count = gr.Count() })
             .ToListAsync(ct);
@@ -286,11 +286,11 @@ public sealed partial class DashboardService(AppDbContext db, Persistence.ICurre
         decimal R(string key, bool credit) => credit ? (rows.FirstOrDefault(r => r.Key == key)?.Credit ?? 0m) :
                                                          (rows.FirstOrDefault(r => r.Key == key)?.Debit  ?? 0m);
 
-        var assets = R("A", false) + R("A", true);
-        var liab   = R("L", false) + R("L", true);
+        var assets = R("A", false) - R("A", true);
+        var liab   = R("L", true) - R("L", false);
         // Paid investor equity is credit-normal; the committed layer moves either way (most accounts net
         // credit), so it's debit − credit.
-        var paidEquity = R("E", false) + R("E", true);
+        var paidEquity = R("E", true) - R("E", false);
         // The grouping only ever produces the keys "A", "L", "E" and "_RE". The "X" and "X0"
         // lookups therefore always resolve to 0, and only the "_RE" term can move `committed`.
         var committed  = (R("X", false) - R("X", true))
@@ -325,9 +325,9 @@ public sealed partial class DashboardService(AppDbContext db, Persistence.ICurre
         decimal R(string key, bool credit) => credit ? (rows.FirstOrDefault(r => r.Key == key)?.Credit ?? 0m) :
                                                          (rows.FirstOrDefault(r => r.Key == key)?.Debit  ?? 0m);
 
-        var assets = R("A", false) + R("A", true);
-        var liab   = R("L", false) + R("L", true);
-        var paidEquity = R("E", false) + R("E", true);
+        var assets = R("A", false) - R("A", true);
+        var liab   = R("L", true) - R("L", false);
+        var paidEquity = R("E", true) - R("E", false);
         var committed  = (R("X", false) - R("X", true))
                        + (R("_RE", true)  - R("_RE", false))
                        + (R("X0", true)  - R("X0", false));
@@ -373,7 +373,7 @@ public sealed partial class DashboardService(AppDbContext db, Persistence.ICurre
         // included for every user.
         var plans = db.InstallmentPlans.AsNoTracking()
             .Where(p => p.Status == InstallmentPlanStatus.Posted && !p.IsCancelled && !p.IsClosed)
-            .Where(p => !p.BranchId.HasValue || p.BranchId == _branch);
+            .Where(p => _branch == null || !p.BranchId.HasValue || p.BranchId == _branch);
         var rows = db.InstallmentInvoices.AsNoTracking()
             .Where(i => plans.Any(p => p.Id == i.InstallmentPlanId))
             .Where(i => _branch == null || i.BranchId == Guid.Empty || i.BranchId == _branch);
@@ -429,7 +429,7 @@ public sealed partial class DashboardService(AppDbContext db, Persistence.ICurre
         var weeks = await db.UnitBookings.AsNoTracking()
             .Where(b => b.Status == UnitBookingStatus.Sold && b.SaleDate != null && b.SaleDate.Value >= from)
             .Where(b => _branch == null || b.BranchId == _branch)
-            .GroupBy(b => b.SaleDate!.Value.ToDateTime(TimeOnly.MinValue).Year * 100 +
+            .GroupBy(b => ISOWeek.GetYear(b.SaleDate!.Value.ToDateTime(TimeOnly.MinValue)) * 100 +
                           ISOWeek.GetWeekOfYear(b.SaleDate!.Value.ToDateTime(TimeOnly.MinValue)) / 1)
             .Select(g => new { YearWeek = g.Key, Count = g.Count() })
             .ToListAsync(ct);
