@@ -24,7 +24,8 @@ internal static class EmiLedger
         CancellationToken ct, Guid? partyId = null)
     {
         var q = db.SalesInvoices.AsNoTracking()
-            .Where(i => i.EmiMonths != null && i.Status != DocumentStatus.Draft);
+            .Where(i => i.EmiMonths != null && i.EmiFirstDueDate != null
+                && i.Status != DocumentStatus.Draft);
         if (branch != null) q = q.Where(i => i.BranchId == branch);
         if (partyId is { } pid) q = q.Where(i => i.PartyId == pid);
         // Same half-paisa tolerance as Summarize, applied in SQL so settled loans never leave the
@@ -39,8 +40,7 @@ internal static class EmiLedger
             .ToListAsync(ct);
 
         // The null-forgiving operator relies on the query above having already kept only non-draft
-        // invoices with EMI months set; an invoice with no first due date still yields a null Emi
-        // here.
+        // invoices with EMI months and a first due date set, so Of never yields a null Emi here.
         return rows.Select(r => new EmiAccountDto(r.Inv.Id, r.Inv.Number, r.Inv.Date,
             r.Inv.PartyId, r.Party?.Name ?? "", r.Party?.Phone,
             r.Inv.GrandTotal, Of(r.Inv, today)!)).ToList();
