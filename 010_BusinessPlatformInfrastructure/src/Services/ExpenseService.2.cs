@@ -117,7 +117,7 @@ public sealed partial class ExpenseService : IExpenseService
       row.Note,
       row.Status,
       replacesId is { } prior && prior != doc.Id ? links.Of(prior) : null,
-      replacesId is { } succ && succ != doc.Id ? links.Of(succ) : null,
+      row.ReplacedByEntryId is { } succ && succ != id ? links.Of(succ) : null,
       row.CorrectedAtUtc,
       row.PartyId,
       correctsOn));
@@ -132,9 +132,9 @@ public sealed partial class ExpenseService : IExpenseService
       .Select(p => p.Document.ByKey)
       .ToListAsync(ct);
     var replaced = new HashSet<Guid>();
-    // A reversed entry is dropped from the replaced set, so it is removed only if it came earlier
-    // in the enumeration; rows are read in no fixed order.
-    foreach (var d in await _db.CashbookEntries.AsNoTracking().Where(r => ids.Contains(r.Id)).Select(r => new { r.Id, r.ReplacesEntryId, r.ReplacedByEntryId, r.Status }).ToListAsync(ct))
+    // A reversed entry is dropped from the replaced set; reversed rows are read last so every
+    // entry that marks them replaced has already been seen.
+    foreach (var d in await _db.CashbookEntries.AsNoTracking().Where(r => ids.Contains(r.Id)).OrderBy(r => r.Status == DocumentStatus.Reversed).Select(r => new { r.Id, r.ReplacesEntryId, r.ReplacedByEntryId, r.Status }).ToListAsync(ct))
     {
       if (d.Status == DocumentStatus.Reversed) { replaced.Remove(d.Id); continue; }
       if (d.ReplacesEntryId is { } prev && prev != d.Id) replaced.Add(prev);
