@@ -267,6 +267,7 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
             Amount = input.Amount, TaxAmount = input.TaxAmount, Note = input.Note,
             // U-3: düzeltme ZİNCİRİ — yeni tesis numarası YOK (ters kayıt eskinin aynı numarasında, hareketler aynı numaraya bağlı kalır).
             LedgerId = entry.LedgerId, PartyId = input.PartyId, InvoiceNumber = input.InvoiceNumber, PaymentMethod = CashbookRules.PaymentMethodFor(input.Kind!.Value),
+            JournalEntryId = entry.JournalEntryId, ReplacesEntryId = entry.Id,
         };
         var ownDocumentNumber = entry.Number;
         var lines = preview.Value.JournalLines.Select(l => new JournalLineInput(l.AccountCode,
