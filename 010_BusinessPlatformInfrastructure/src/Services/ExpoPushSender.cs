@@ -195,7 +195,7 @@ public sealed class ExpoPushSender : IExpoPushSender
                             ?? "The push service sent no answer for this phone."));
                 }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _log.LogWarning(ex, "Expo push delivery failed.");
                 for (var i = 0; i < batch.Length; i++)
