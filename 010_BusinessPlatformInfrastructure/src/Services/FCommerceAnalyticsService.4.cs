@@ -56,11 +56,11 @@ public sealed partial class FCommerceAnalyticsService : IFCommerceAnalyticsServi
             })
             .OrderBy(x => x.Y).ThenBy(x => x.M)
             .ToList();
-        // Keeps the latest twelve months, which is the most the seasonal step and the shown
-        // history use.
-        if (history.Count > 12) history = history.TakeLast(12).ToList();
+        // Keeps the latest twelve months for the shown history. The seasonal step uses every month,
+        // so a calendar month can gather more than one sample.
+        var shown = history.Count > 12 ? history.TakeLast(12).ToList() : history;
 
-        var historyDto = history.Select(h => new ForecastMonthDto(
+        var historyDto = shown.Select(h => new ForecastMonthDto(
             $"{h.Y}-{h.M:D2}", h.Cod, h.Delivered)).ToList();
 
         var todayDhaka = FCommerceAnalyticsService.ToDhakaDate(DateTimeOffset.UtcNow);
