@@ -157,7 +157,8 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
                 // The settled units are booked at the receipt cost, so any stock left over carries
                 // that cost; when the receipt only shrinks the hole, the old average remains.
                 avgAfter = balanceAfter > 0 ? unitCostForReceipt : movingAvg;
-                await RecordSettlementAsync(date, shortCost, sourceId, sourceType, ct);
+                await RecordSettlementAsync(date == default ? DateOnly.FromDateTime(DateTime.UtcNow) : date,
+                    shortCost, sourceId, sourceType, ct);
             }
             else if (balanceAfter > 0)
             {
@@ -184,7 +185,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
             // Shortfall issues are exempt.
             if (allowNegativeAtCost is null && type is StockMovementType.Sale or StockMovementType.ProductionUsed
                                              && expiryAfter is { } expiredAt
-                                             && expiredAt < date)
+                                             && expiredAt < (date == default ? DateOnly.FromDateTime(DateTime.UtcNow) : date))
             {
                 // The product name is fetched only to build the message, so a successful path does
                 // not pay for that query.
