@@ -60,7 +60,8 @@ public sealed class JournalService : IJournalService
 
         // One journal voucher per document.
         if (sourceType is { } st && sourceId is { } sid &&
-            await _db.JournalEntries.AnyAsync(j => j.SourceDocumentType == st && j.SourceDocumentId == sid && !j.IsReversal, ct))
+            (await _db.JournalEntries.AnyAsync(j => j.SourceDocumentType == st && j.SourceDocumentId == sid && !j.IsReversal, ct)
+             || _db.JournalEntries.Local.Any(j => j.SourceDocumentType == st && j.SourceDocumentId == sid && !j.IsReversal)))
             return Result.Success();   // already posted — idempotent
 
         // Balance is tested after rounding to the stored scale, so inputs like 0.00004 that round
