@@ -31,7 +31,7 @@ public sealed class LeaveService : ILeaveService
     {
         // The configured leave year, so the register and the balances quote the same window.
         var settings = await _attendance.GetSettingsAsync(ct);
-        var y = year ?? DateTime.UtcNow.Year;
+        var y = year ?? CurrentLeaveYear(settings.LeaveYearStartMonth);
         var (from, to) = LeaveYear(y, settings.LeaveYearStartMonth);
 
         var query = _db.LeaveRequests.AsNoTracking()
@@ -254,10 +254,10 @@ public sealed class LeaveService : ILeaveService
 
     public async Task<MyLeaveDto> MineAsync(int? year, CancellationToken ct)
     {
-        // The result is discarded. BalancesAsync and ListAsync below each fetch the settings again
-        // themselves.
-        await _attendance.GetSettingsAsync(ct);
-        var y = year ?? DateTime.UtcNow.Year;
+        // Only the leave-year start is used here. BalancesAsync and ListAsync below each fetch the
+        // settings again themselves.
+        var settings = await _attendance.GetSettingsAsync(ct);
+        var y = year ?? CurrentLeaveYear(settings.LeaveYearStartMonth);
 
         var me = await _db.Employees.AsNoTracking()
             .Where(e => e.AegisUserId == _user.UserId && e.IsActive)
@@ -283,7 +283,7 @@ public sealed class LeaveService : ILeaveService
     public async Task<LeaveBalancesDto> BalancesAsync(int? year, CancellationToken ct)
     {
         var settings = await _attendance.GetSettingsAsync(ct);
-        var y = year ?? DateTime.UtcNow.Year;
+        var y = year ?? CurrentLeaveYear(settings.LeaveYearStartMonth);
         var (from, to) = LeaveYear(y, settings.LeaveYearStartMonth);
 
         var employees = await _db.Employees.AsNoTracking()
@@ -369,6 +369,14 @@ public sealed class LeaveService : ILeaveService
         // year Y gives 1 April Y to 31 March Y+1, and the year label is the year in which the
         // window starts.
         return (from, from.AddYears(1).AddDays(-1));
+    }
+
+    /// <summary>The label year of the leave year today falls in: with a start month of 4, 15 Feb Y
+    /// gives Y-1 and 15 Apr Y gives Y.</summary>
+    internal static int CurrentLeaveYear(int startMonth)
+    {
+        var now = DateTime.UtcNow;
+        return now.Month < Math.Clamp(startMonth, 1, 12) ? now.Year - 1 : now.Year;
     }
 
     private static LeaveRequestDto ToDto(LeaveRequest r, string employeeName) => new(
