@@ -100,6 +100,6 @@ internal static class MatchedProduct
         return onDoc.GroupBy(x => x.Doc)
             .ToDictionary(
                 g => g.Key,
-                g => (g.Sum(x => x.Qty), g.Sum(x => Math.Max(0m, x.Qty - back.GetValueOrDefault((x.Doc, x.VariantId))))));
+                g => (g.Sum(x => x.Qty), g.Sum(x => Math.Min(x.Qty, back.GetValueOrDefault((x.Doc, x.VariantId))))));
     }
 }
