@@ -228,6 +228,16 @@ public sealed class OutreachDispatcher : IOutreachDispatcher
     /// </summary>
     private async Task<List<ClaimedMessage>> ClaimAsync(int batch, CancellationToken ct)
     {
+        // A row whose owner died on its last permitted attempt cannot be claimed again, so it is
+        // settled as Failed here instead of staying in Sending.
+        var leaseExpired = DateTimeOffset.UtcNow - LeaseTimeout;
+        await _db.OutreachMessages
+            .Where(m => m.Status == OutreachStatus.Sending && m.UpdatedAtUtc < leaseExpired && m.Attempts >= MaxAttempts)
+            .ExecuteUpdateAsync(s => s.SetProperty(m => m.Status, OutreachStatus.Failed)
+                .SetProperty(m => m.NextAttemptAtUtc, (DateTimeOffset?)null)
+                .SetProperty(m => m.Error, "The last attempt to send this message was interrupted, so it was not sent.")
+                .SetProperty(m => m.UpdatedAtUtc, DateTimeOffset.UtcNow), ct);
+
         // Not ExecuteSqlAsync: that returns only a count, and the claimed rows are needed.
         var connection = _db.Database.GetDbConnection();
         // The connection stays under the context's ownership and is not disposed here. It is only
