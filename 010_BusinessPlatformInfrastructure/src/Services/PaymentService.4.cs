@@ -138,6 +138,7 @@ public sealed partial class PaymentService : IPaymentService
         if (!isIn && account.DeferredCommission > 0)
         {
             await UnitOfWork.LockDocumentAsync(_db, "agent-float", account.Id, ct);
+            await _db.Entry(account).ReloadAsync(ct);
             // The release is worked out from the balance before and after this withdrawal, so it
             // has to run before CurrentBalance is reduced below.
             released = DeferredRechargeCommission.ReleaseFor(account.DeferredCommission, amount,
