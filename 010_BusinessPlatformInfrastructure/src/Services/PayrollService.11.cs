@@ -140,15 +140,12 @@ public sealed partial class PayrollService : IPayrollService
         Guid branchId, PayrollPeriod period, DateTime fromUtc, DateTime toUtc, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(period);
-        // Equal bounds are allowed and select a single weekday.
+        // Equal bounds are allowed and select a single day.
         if (fromUtc > toUtc) throw new ArgumentException("fromUtc must be <= toUtc.", nameof(fromUtc));
 
-        // .NET DayOfWeek: Sunday = 0 .. Saturday = 6 — matches the JS UI.
-        var fromDow = (int)fromUtc.DayOfWeek;
-        // The weekday window compares raw numbers without wrapping. For example, fromUtc on a
-        // Friday (5) and toUtc on a Monday (1) match no rows, even though fromUtc is earlier in
-        // time.
-        var toDow = (int)toUtc.DayOfWeek;
+        // Both bounds are compared as calendar dates, and both ends are inclusive.
+        var fromDate = fromUtc.Date;
+        var toDate = toUtc.Date;
 
         await using var db = new ClientAppDbContext(branchId);
         // Unlike GetUserSalaryAmountAsync, this filter does not check IsActive or the user, so it
@@ -158,10 +155,10 @@ public sealed partial class PayrollService : IPayrollService
                 // 1) the payroll row falls in any (year,month) covered by [From,To]
                 (p.Year > period.From.Year || (p.Year == period.From.Year && p.Month >= period.From.Month))
                 && (p.Year < period.To.Year || (p.Year == period.To.Year && p.Month <= period.To.Month))
-                // 2) its GeneratedAt falls inside the day-of-week window
+                // 2) its GeneratedAt falls inside the [fromUtc,toUtc] date window
                 && p.GeneratedAt != null
-                && ((int)p.GeneratedAt.Value.Date.DayOfWeek >= fromDow
-                    && (int)p.GeneratedAt.Value.Date.DayOfWeek <= toDow))
+                && (p.GeneratedAt.Value.Date >= fromDate
+                    && p.GeneratedAt.Value.Date <= toDate))
             .ToListAsync(ct)
             .ConfigureAwait(false);
 
