@@ -47,6 +47,9 @@ public sealed class PlatformCampaignDispatcher(
     /// </summary>
     private static readonly TimeSpan RetryDelay = TimeSpan.FromMinutes(10);
 
+    // The campaign claimed by the current start attempt, if the claim got that far.
+    private Guid? startingId;
+
     public async Task<int> TickAsync(int batchSize, CancellationToken ct)
     {
         // Order matters: campaigns started here get their recipients drained in this same tick,
@@ -82,12 +85,14 @@ public sealed class PlatformCampaignDispatcher(
                     // A retry starts from a clean tracker so rows from a failed attempt do not
                     // linger into the next one.
                     db.ChangeTracker.Clear();
+                    startingId = null;
                     // One timestamp serves the claim, the started time and recipient building, so
                     // they agree with each other.
                     var now = DateTimeOffset.UtcNow;
                     await using var tx = await db.Database.BeginTransactionAsync(ct);
 
                     var id = await ClaimCampaignAsync(now, ct);
+                    startingId = id;
                     // Nothing is due, so the empty transaction is rolled back and the loop ends.
                     if (id is null) { await tx.RollbackAsync(ct); return null; }
 
@@ -164,11 +169,13 @@ public sealed class PlatformCampaignDispatcher(
         var where = "Could not start: " + ex.Message;
         if (where.Length > 300) where = where[..300];
 
+        // Nothing was claimed, so there is no campaign to cancel.
+        if (startingId is not { } failedId) return;
+
         var now = DateTimeOffset.UtcNow;
-        // This uses the same due filter and ordering as the claim, so it targets the campaign that
-        // was first in line.
+        // This targets only the campaign that the failed attempt had claimed.
         await db.OutreachCampaigns
-            .Where(c => c.Status == PlatformCampaignStatus.Scheduled && c.ScheduledAtUtc <= now)
+            .Where(c => c.Id == failedId && c.Status == PlatformCampaignStatus.Scheduled && c.ScheduledAtUtc <= now)
             .OrderBy(c => c.ScheduledAtUtc)
             .ThenBy(c => c.Id)
             .Take(1)
