@@ -92,8 +92,8 @@ public sealed partial class PlatformCampaignService : BusinessPlatform.Applicati
         query = outcome?.Trim().ToLowerInvariant() switch
         {
             "sent" => query.Where(r => r.PushStatus == ChannelOutcome.Sent || r.InAppStatus == ChannelOutcome.Sent || r.EmailStatus == ChannelOutcome.Sent || r.SmsStatus == ChannelOutcome.Sent || r.WhatsAppStatus == ChannelOutcome.Sent),
-            "failed" => query.Where(r => r.PushStatus == ChannelOutcome.Failed || r.InAppStatus == ChannelOutcome.Failed || r.EmailStatus == ChannelOutcome.Failed || r.SmsStatus == ChannelOutcome.Failed),
-            "skipped" => query.Where(r => r.PushStatus == ChannelOutcome.Skipped || r.InAppStatus == ChannelOutcome.Skipped || r.EmailStatus == ChannelOutcome.Skipped || r.SmsStatus == ChannelOutcome.Skipped),
+            "failed" => query.Where(r => r.PushStatus == ChannelOutcome.Failed || r.InAppStatus == ChannelOutcome.Failed || r.EmailStatus == ChannelOutcome.Failed || r.SmsStatus == ChannelOutcome.Failed || r.WhatsAppStatus == ChannelOutcome.Failed),
+            "skipped" => query.Where(r => r.PushStatus == ChannelOutcome.Skipped || r.InAppStatus == ChannelOutcome.Skipped || r.EmailStatus == ChannelOutcome.Skipped || r.SmsStatus == ChannelOutcome.Skipped || r.WhatsAppStatus == ChannelOutcome.Skipped),
             "pending" => query.Where(r => !r.IsDone),
             "clicked" => query.Where(r => r.ClickedAtUtc != null),
             _ => query,
