@@ -22,8 +22,8 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
     {
         // The named demo accounts are a fixed test population, never outreach targets.
         var demoOwners = DemoAccounts.OwnerIds(_db);
-        // Demo owners are filtered only here; their businesses still enter the owner map but are
-        // never emitted because the profile is the entry point.
+        // Demo owners are filtered here; their businesses still enter the owner map but are
+        // also kept out of the orphan lookup below, so they are never emitted.
         var profiles = await _db.AccountProfiles.AsNoTracking()
             .Where(p => !demoOwners.Contains(p.UserId))
             .Select(p => new { p.UserId, p.Email, p.FullName, p.Phone, p.CreatedAtUtc })
@@ -125,7 +125,8 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
 
         // Owners with businesses but no profile row are looked up in the
         // directory instead.
-        var orphanIds = byOwner.Keys.Where(owner => !profileIds.Contains(owner)).ToList();
+        var orphanIds = byOwner.Keys.Where(owner => !profileIds.Contains(owner))
+            .Except(await demoOwners.ToListAsync(ct)).ToList();
         var orphans = orphanIds.Count == 0
             ? new Dictionary<Guid, DirectoryAccount>()
             : await _directory.GetAccountsAsync(orphanIds, ct);
