@@ -36,10 +36,10 @@ public sealed partial class ProductionService : IProductionService
         if (productId.HasValue)
         {
             // When the work-order filter is on, poi is already joined by workOrderJoin, so joining
-            // it again would repeat the alias. The product filter reuses that join.
+            // it again would repeat the alias. The product filter checks the receipt's own product.
             if (!workOrderId.HasValue)
-                productJoin = $"    JOIN production_order_items poi ON poi.id = r.production_order_item_id";
-            where += " AND poi.product_id = @productId";
+                productJoin = $"    LEFT JOIN production_order_items poi ON poi.id = r.production_order_item_id";
+            where += " AND r.product_id = @productId";
         }
 
         // The count uses the same joins and filter as the list, so total matches the rows that
