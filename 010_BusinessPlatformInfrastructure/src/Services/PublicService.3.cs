@@ -103,12 +103,12 @@ public sealed partial class PublicService : IPublicService
                         }, propertyName: groupValidationPropertyName));
 
                     // Check optionValues belong/targeted this group (by OptionSetId).
-                    var setId = await db.OptionSets.AsNoTracking()
-                        .Where(os => variantIds.Contains(os.ProductVariantId))
+                    var setIds = await db.OptionSets.AsNoTracking()
+                        .Where(os => os.ProductVariantId == line.ProductVariantId)
                         .Select(os => os.Id)
-                        .FirstOrDefaultAsync(ct);
-                    // Guid.Empty means no option set was found for these variants.
-                    if (setId == Guid.Empty)
+                        .ToListAsync(ct);
+                    // An empty list means no option set was found for this line's variant.
+                    if (setIds.Count == 0)
                     {
                         return Result.Failure<(IReadOnlyList<PricedLine>, decimal)>(Error.Validation(new[]
                         {
@@ -117,7 +117,7 @@ public sealed partial class PublicService : IPublicService
                     }
                     foreach (var id in selIds)
                     {
-                        var v = optionValues.FirstOrDefault(ov => ov.Id == id && ov.OptionSetId == setId);
+                        var v = optionValues.FirstOrDefault(ov => ov.Id == id && setIds.Contains(ov.OptionSetId));
                         if (v == null)
                             return Result.Failure<(IReadOnlyList<PricedLine>, decimal)>(Error.Validation(new[]
                             {
