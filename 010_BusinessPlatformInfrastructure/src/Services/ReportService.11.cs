@@ -27,13 +27,14 @@ public sealed partial class ReportService : IReportService
         // One row per ledger entry in the date range, excluding deleted transactions. The bank
         // code, account and cash flag come from the first credit entry of the same transaction. If
         // there is no credit entry, they fall back to their defaults, and IsCash is false.
-        // ApprovedAt is read with .Value, so an unapproved transaction in the range cannot be
-        // materialised.
+        // Unapproved transactions are excluded, so the .Value read on ApprovedAt always has a
+        // value.
         var ACS = await _db.Ledger
                                         .Include(a => a.Transaction)
                                         .Where(a => a.Transaction.Timestamp >= from
                                                     && a.Transaction.Timestamp <= to
-                                                    && !a.Transaction.IsDeleted)
+                                                    && !a.Transaction.IsDeleted
+                                                    && a.Transaction.ApprovedAt != null)
                                         .Select(a => new
                                         {
                                             TransactionID = a.TransactionId,
@@ -56,13 +57,15 @@ public sealed partial class ReportService : IReportService
                                         })
                                         .ToListAsync(ct);
 
-        // Closure entries are filtered by transaction type only, with no deleted check. Each entry
+        // Closure entries are filtered by transaction type, excluding deleted and unapproved ones. Each entry
         // becomes a settlement row for its own account. The conditional on SettlementAmount always
         // takes the amount here, because the Where clause already requires CLOSURE.
         var SR = await _db.Ledger
                                         .Where(a => a.Transaction.Timestamp >= from
                                                     && a.Transaction.Timestamp <= to
-                                                    && a.Transaction.TypeId == "CLOSURE")
+                                                    && a.Transaction.TypeId == "CLOSURE"
+                                                    && !a.Transaction.IsDeleted
+                                                    && a.Transaction.ApprovedAt != null)
                                         .Select(a => new
                                         {
                                             AccountId = a.Account!.Id,
