@@ -250,7 +250,7 @@ public sealed partial class ReportService(IDbConnectionFactory dbFactory) : IRep
             Credit     = g.Sum(i => i.CreditAmount),
             Upi        = g.Sum(i => i.UpiAmount),
             Loyalty    = g.Sum(i => i.LoyaltyAmount)
-        }).FirstAsync(ct);
+        }).FirstOrDefaultAsync(ct);
 
         // This uses the same filtered invoice query as the totals, so adding the terminal rows
         // gives back the overall count, discount and net total.
@@ -262,11 +262,11 @@ public sealed partial class ReportService(IDbConnectionFactory dbFactory) : IRep
         // left out. For example, Cash 500, Card 0 and Upi 200 give two rows, Cash then Upi.
         var paymentBreakdown = new (PaymentMethod method, decimal amount)[]
         {
-            (PaymentMethod.Cash,    summary.Cash),
-            (PaymentMethod.Card,    summary.Card),
-            (PaymentMethod.Credit,  summary.Credit),
-            (PaymentMethod.Upi,     summary.Upi),
-            (PaymentMethod.Loyalty, summary.Loyalty)
+            (PaymentMethod.Cash,    summary?.Cash ?? 0),
+            (PaymentMethod.Card,    summary?.Card ?? 0),
+            (PaymentMethod.Credit,  summary?.Credit ?? 0),
+            (PaymentMethod.Upi,     summary?.Upi ?? 0),
+            (PaymentMethod.Loyalty, summary?.Loyalty ?? 0)
         }.Select(p => new DayEndSalesPaymentRow(p.method, p.method.ToString(), p.amount))
          .Where(p => p.Amount > 0)
          .ToList();
@@ -314,7 +314,7 @@ WHERE h.invoice_date BETWEEN @from AND @to";
         // Only the fields named here go into the summary. Any other total computed above is not
         // carried into the result.
         return new DayEndSales(from, to, s, new DayEndSalesSummary(
-            summary.Bills, summary.Gross, summary.Discount, summary.Net, byTerminal, paymentBreakdown, topItems));
+            summary?.Bills ?? 0, summary?.Gross ?? 0, summary?.Discount ?? 0, summary?.Net ?? 0, byTerminal, paymentBreakdown, topItems));
     }
 
     /// <summary>
