@@ -29,7 +29,7 @@ public sealed partial class ReportService : IReportService
             .ToListAsync(ct);
 
         // Holds one entry per order item, not per order, so SaleCount counts items.
-        var sales = new List<(Guid ProductId, Guid? SupplierId, decimal Total)>();
+        var sales = new List<(Guid ProductId, Guid? SupplierId, decimal Total, decimal Qty)>();
 
         foreach (var o in orders)
         {
@@ -53,7 +53,7 @@ public sealed partial class ReportService : IReportService
                     // Example: quantity 3 at price 2.50 gives a subtotal of 7.50.
                     var subtotal = qty * price;
 
-                    sales.Add((productId, o.SupplierId, subtotal));
+                    sales.Add((productId, o.SupplierId, subtotal, qty));
                 }
             }
             catch (JsonException)
@@ -71,7 +71,7 @@ public sealed partial class ReportService : IReportService
                 g.Key.SupplierId,
                 SaleCount = g.Count(),
                 TotalRevenue = g.Sum(x => x.Total),
-                AvgUnitPrice = g.Count() == 0 ? 0m : g.Sum(x => x.Total) / g.Count()
+                AvgUnitPrice = g.Sum(x => x.Qty) == 0 ? 0m : g.Sum(x => x.Total) / g.Sum(x => x.Qty)
             })
             .OrderBy(x => x.TotalRevenue)
             .ToList();
