@@ -155,8 +155,8 @@ public sealed partial class ReportService : IReportService
                 var fittedAmt = intercept + slope * (i - startIdx);
                 if (fittedAmt <= 0) continue;
                 var ratio = (double)hist[i].Net / fittedAmt;
-                // Ratios above 3 or at or below 0 are dropped. A calendar month needs at least two
-                // surviving ratios to get a factor, and at least three factors are needed before
+                // Ratios above 3 or at or below 0 are dropped. A calendar month needs at least one
+                // surviving ratio to get a factor, and at least three factors are needed before
                 // seasonality is applied at all.
                 if (!double.IsFinite(ratio) || ratio <= 0 || ratio > 3) continue;
                 if (!byMonth.TryGetValue(hist[i].Month, out var list))
@@ -164,7 +164,7 @@ public sealed partial class ReportService : IReportService
                 list.Add(ratio);
             }
             foreach (var (key, list) in byMonth)
-                if (list.Count >= 2) seasonal[key] = list.Average();
+                if (list.Count >= 1) seasonal[key] = list.Average();
             useSeasonal = seasonal.Count >= 3;
         }
 
