@@ -81,8 +81,18 @@ public sealed partial class ReportService : IReportService
             .ToDictionaryAsync(x => x.Id, x => x.Name ?? "—", ct);
 
         // The overall target sums every target that overlaps the period, including company and
-        // branch targets, not only per-employee ones.
-        var sumTargetAmount = targetList.Sum(t => t.TargetAmount);
+        // branch targets, not only per-employee ones. Outside the self-only view, branch targets count
+        // only for this branch, and group or individual targets only for employees with sales here.
+        var branchEmpIds = byEmp.Select(x => x.Id).ToHashSet();
+        var totalTargets = (isSelfOnly && onlyEmployeeId is not null)
+            ? targetList
+            : targetList.Where(t =>
+                (t.TargetLevel == TargetLevel.Company && t.ScopeEntityId == null) ||
+                (t.TargetLevel == TargetLevel.Branch && t.ScopeEntityId == branchId) ||
+                ((t.TargetLevel == TargetLevel.Group || t.TargetLevel == TargetLevel.Individual) &&
+                    (branchEmpIds.Contains(t.ScopeEntityId) ||
+                     (t.PlasiyerIds != null && t.PlasiyerIds.Any(p => branchEmpIds.Contains(p)))))).ToList();
+        var sumTargetAmount = totalTargets.Sum(t => t.TargetAmount);
 
         return new SalesPersonReport(
             IsSelfOnly: isSelfOnly,
@@ -180,10 +190,10 @@ public sealed partial class ReportService : IReportService
         // Only group or individual targets with at least one listed plasiyer are split.
         foreach (var t in targetList.Where(t => t.TargetLevel is TargetLevel.Group or TargetLevel.Individual && t.PlasiyerIds is { Count: > 0 }))
         {
-            // The ScopeEntityId is removed from the plasiyer list, and the target is split evenly
+            // For group targets the ScopeEntityId is removed from the plasiyer list, and the target is split evenly
             // across the rest. For example, 9000 across 3 plasiyers gives 3000 each. If nobody
             // remains, the target is skipped.
-            var plasiyers = t.PlasiyerIds!.Where(p => p != t.ScopeEntityId).ToList();
+            var plasiyers = t.PlasiyerIds!.Where(p => t.TargetLevel == TargetLevel.Individual || p != t.ScopeEntityId).ToList();
             if (plasiyers.Count == 0) continue;
             var perPlasiyerAmount = t.TargetAmount / plasiyers.Count;
             // A quantity share exists only for itemized targets; otherwise 0 is added.
