@@ -243,9 +243,9 @@ public sealed partial class ReportService(AppDbContext db, ICurrentUser currentU
                     db, l.ProductId, l.UomId, l.OrderedQty, ct);
                 transOn.TryGetValue(l.ProductId, out var doneBefore);
                 // Example: stock 10, and a first line of 6 for product X takes cover 6. A second
-                // line of 8 for X then gives remain 8 - 6 = 2 and cover 2.
-                var remain = Math.Max(orderedBase - doneBefore, 0m);
-                var stock = onHand.GetValueOrDefault(l.ProductId);
+                // line of 8 for X then sees stock 10 - 6 = 4, remain 8 and cover 4.
+                var remain = Math.Max(orderedBase, 0m);
+                var stock = Math.Max(onHand.GetValueOrDefault(l.ProductId) - doneBefore, 0m);
                 var cover = Math.Min(stock, remain);
                 transOn[l.ProductId] = doneBefore + cover;
                 nmap.TryGetValue(l.ProductId, out var lineName);
