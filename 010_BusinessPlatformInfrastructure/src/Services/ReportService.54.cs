@@ -53,10 +53,15 @@ public sealed partial class ReportService : IReportService
         var adjs = rows.Where(r => r.ReferenceType == "adjustment_note").Select(r => r.ReferenceId!.Value).Distinct().ToList();
         var salesMap = await ResolveSalesOrdersAsync(sales, ct);
         var adjMap = await ResolveAdjustmentNotesAsync(adjs, ct);
-        var isnMap = await ResolveInvoiceSalesNotesAsync(isn, ct);
+        var soIsn = await db.Set<InvoiceSalesNote>().AsNoTracking()
+            .Where(n => sales.Contains((Guid)n.SalesOrderId))
+            .Select(n => new { n.Id, SOrderId = (Guid)n.SalesOrderId })
+            .ToListAsync(ct);
+        var soToIsn = soIsn.GroupBy(x => x.SOrderId).ToDictionary(g => g.Key, g => g.First().Id);
+        var isnMap = await ResolveInvoiceSalesNotesAsync(isn.Concat(soIsn.Select(x => x.Id)).Distinct().ToList(), ct);
         // This second invoice sales note lookup supplies the doc number, the linked sales order
-        // and the customer name. The lookup above is keyed the same way, but the "who" text reads
-        // it by the sales order's reference id.
+        // and the customer name. The lookup above also covers the notes of the listed sales
+        // orders, which the "who" text reaches through soToIsn.
         var isn2Map = await db.Set<InvoiceSalesNote>().AsNoTracking()
             .Where(n => isn.Contains(n.Id))
             .Select(n => new { n.Id, n.DocNumber, SOrderId = (Guid?)n.SalesOrderId, CName = n.Customer!.Name })
@@ -107,7 +112,7 @@ public sealed partial class ReportService : IReportService
             {
                 "sales_order" or "sales_return"
                     when salesMap.TryGetValue(r.ReferenceId!.Value, out var sord) =>
-                    $"sales order #{sord}" + (isnMap.TryGetValue(r.ReferenceId!.Value, out var isnNo) ? $" → {isnNo}" : null),
+                    $"sales order #{sord}" + (soToIsn.TryGetValue(r.ReferenceId!.Value, out var isnId) && isnMap.TryGetValue(isnId, out var isnNo) ? $" → {isnNo}" : null),
                 "goods_received_note" or "goods_received_note_return"
                     when grnMap.TryGetValue(r.ReferenceId!.Value, out var gd) =>
                     $"GRN #{gd.DocNumber}" + (poMap.TryGetValue(gd.PurchaseOrderId, out var poNo) ? $" · PO #{poNo}" : null),
