@@ -98,10 +98,12 @@ public sealed partial class ReportService
         var merged = rows.ToDictionary(r => r.Rate, r => (Tax: r.Tax, Gross: r.Gross));
         void Add(decimal amount, decimal tax, int sign)
         {
-            if (merged.TryGetValue(amount, out var existing))
-                merged[amount] = (existing.Tax + Math.Abs(tax) * sign, existing.Gross + Math.Abs(amount) * sign);
+            // Amount is the entry before its tax (the entry's total is Amount + TaxAmount).
+            var rate = Math.Round(Math.Abs(tax) * 100m / Math.Abs(amount), 2);
+            if (merged.TryGetValue(rate, out var existing))
+                merged[rate] = (existing.Tax + Math.Abs(tax) * sign, existing.Gross + Math.Abs(amount) * sign);
             else
-                merged[amount] = (Math.Abs(tax) * sign, Math.Abs(amount) * sign);
+                merged[rate] = (Math.Abs(tax) * sign, Math.Abs(amount) * sign);
         }
 
         foreach (var r in cashbookEntries)
