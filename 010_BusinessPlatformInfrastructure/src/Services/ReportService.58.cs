@@ -53,6 +53,7 @@ public sealed partial class ReportService : IReportService
             var retained = await _adjustments.RetainedFractionOfSalesAsync(id, ct);
             foreach (var l in rows)
             {
+                Add(l.VatRate, l.LineTotal, l.LineTax);
                 Subtract(byRate,
                     l.VatRate,
                     Decimal.Round(l.LineTotal * (1 - retained), 2, MidpointRounding.AwayFromZero),
