@@ -159,8 +159,8 @@ public sealed class ReportService(AppDbContext db) : IReportService
             .Select(i => new EmiCollectionRow(i.PaidAt.UtcDateTime, i.Amount))
             .ToListAsync(ct);
         var ready = new StockAgingBucketDto(
-            usage.Values.Where(u => u.DistinctDays > 0).Sum(x => x.QtySold),
-            usage.Values.Where(u => u.DistinctDays > 0).Sum(x => x.QtySold * x.AvgCost), "< ৭ দিন", "var(--accent-strong)");
+            usage.Values.Where(u => u.Days.Count > 0).Sum(x => x.QtySold),
+            usage.Values.Where(u => u.Days.Count > 0).Sum(x => x.QtySold * x.AvgCost), "< ৭ দিন", "var(--accent-strong)");
         return new InventoryAnalyticsReportDto(
             new ProductSelectionStatsDto(
                 score.OrderByDescending(u => u.DistinctDays).FirstOrDefault()?.QtySold ?? 0,
@@ -906,7 +906,8 @@ public sealed class ReportService(AppDbContext db) : IReportService
 
         var salesData = await db.SalesInvoices
             .AsNoTracking()
-            .Where(x => branchIds.Contains(x.BranchId) && x.CreatedAt >= startUtc && x.CreatedAt < effectiveTo)
+            .Where(x => branchIds.Contains(x.BranchId) && x.CreatedAt >= startUtc && x.CreatedAt < effectiveTo
+                        && (x.Status == SalesInvoiceStatus.Posted || x.Status == SalesInvoiceStatus.Paid))
             .GroupBy(x => x.BranchId)
             .Select(g => new { BranchId = g.Key, TotalSales = g.Sum(x => x.TotalAmount), BillCount = g.Count() })
             .ToListAsync(ct);
@@ -1001,9 +1002,10 @@ public sealed class ReportService(AppDbContext db) : IReportService
 
         var shiftIds = shifts.Select(s => s.Id).ToArray();
         // Invoices are matched by shift, not by date, so every invoice on a listed shift counts
-        // even if created outside the range; void invoices are included.
+        // even if created outside the range; void invoices are left out.
         var agg = await db.SalesInvoices.AsNoTracking()
-            .Where(i => i.ShiftId != null && shiftIds.Contains(i.ShiftId!.Value))
+            .Where(i => i.ShiftId != null && shiftIds.Contains(i.ShiftId!.Value)
+                        && i.Status != SalesInvoiceStatus.Void)
             .GroupBy(i => i.ShiftId!.Value)
             .Select(g => new { ShiftId = g.Key, Bills = g.Count(), Sales = g.Sum(x => x.TotalAmount) })
             .ToDictionaryAsync(x => x.ShiftId, ct);
