@@ -210,7 +210,7 @@ public sealed partial class ReportService(BusinessPlatform.Infrastructure.Data.A
             t.Sales += d.GrandTotal * a.Share;
             t.Discount += d.DiscountTotal * a.Share;
             if (!d.Void && d.Status != DocumentStatus.Pending) t.Owed += d.GrandTotal * a.Share;
-            if (d.Status == DocumentStatus.Cancelled) t.Cancelled += d.GrandTotal * (1 - a.Share);
+            if (d.Status == DocumentStatus.Cancelled) t.Cancelled += d.GrandTotal * a.Share;
         }
         foreach (var l in cashIn2)
         {
@@ -355,6 +355,7 @@ public sealed partial class ReportService(BusinessPlatform.Infrastructure.Data.A
                 || d.AllocationLines.Any(l => (l.TargetType == AllocationTargetType.SalesInvoice || l.TargetType == AllocationTargetType.SalesReceipt
                                                || l.TargetType == AllocationTargetType.PurchaseInvoice || l.TargetType == AllocationTargetType.PurchaseReturn)
                                               && l.Voucher.CashBankAccountId != null
+                                              && db.FinancialAccounts.Any(a => a.Id == l.Voucher.CashBankAccountId && a.Type == paymentType)
                                               && db.JournalLines.Any(j => j.EntryId == l.Voucher.LedgerEntryId && j.LedgerAccountId == l.Voucher.CashBankAccountId && j.Debit > 0)))
             .Select(d => new {
                 d.Id, d.Date, d.Number, Party = d.CustomerName ?? d.SupplierName ?? "—",
