@@ -348,9 +348,10 @@ public sealed partial class ReportService(AppDbContext db, IConfiguration config
     /// </summary>
     public async Task<IReadOnlyList<PartySummaryRow>> GetPartySummaryReportAsync(DateOnly lo, DateOnly hi, BusinessPlatform.Domain.Enums.PartyKind? kind, CancellationToken ct)
     {
-        // Only unfinalized bills are left out here, so cancelled bills still count toward sales.
+        // Unfinalized and cancelled bills are left out of sales.
         var sales = await db.SalesInvoices.AsNoTracking()
-            .Where(i => i.Date >= lo && i.Date <= hi && i.Outcome != BillOutcome.Unfinalized)
+            .Where(i => i.Date >= lo && i.Date <= hi && i.Outcome != BillOutcome.Unfinalized
+                        && i.Outcome != BillOutcome.Cancelled)
             .GroupBy(i => i.PartyId)
             .Select(g => new { Party = g.Key, Count = g.Count(), Total = g.Sum(i => i.GrandTotal) })
             .ToDictionaryAsync(g => g.Party, ct);
