@@ -8,8 +8,8 @@ namespace BusinessPlatform.Infrastructure.Services;
 ///
 /// <para>Lines are grouped by product and variant and each group's net is divided by its base
 /// quantity, so the rate is per base unit. Invoice-level discount, charges and round-off are
-/// shared across groups in proportion to their net. Whether tax was inclusive is inferred from
-/// the invoice totals; when it was not, the line discount is added back.</para>
+/// shared across groups in proportion to their net. No tax is added: the return puts its own
+/// tax on the rate the way the bill did, so an exclusive-tax rate stays before tax.</para>
 /// </summary>
 internal static class ReturnValuation
 {
@@ -24,22 +24,14 @@ internal static class ReturnValuation
             .Select(g => (Item: g.Key,
                           Qty: g.Sum(x => x.QtyBase),
                           Net: g.Sum(x => x.LineSubTotal),
-                          Tax: g.Sum(x => x.TaxAmount),
                           Disc: g.Sum(x => x.DiscountAmount)))
             .ToList();
 
         var sumNet = lines.Sum(i => i.Net);
-        var sumTax = lines.Sum(i => i.Tax);
         var sumExDisc = lines.Sum(i => i.Disc);
         // Invoice-level discount is whatever the total discount exceeds the summed line discounts,
         // floored at zero so larger line discounts never raise the rate.
         var invDisc = Math.Max(0m, inv.DiscountTotal - sumExDisc);
-        var withTax = sumNet + sumTax - invDisc + inv.ChargesTotal + inv.RoundOff;
-        var noTax = sumNet - invDisc + inv.ChargesTotal + inv.RoundOff;
-        // Tax counts as inclusive only when the invoice carries tax and the total without it is
-        // closer to GrandTotal. Example: net 100, tax 18, total 100 gives inclusive.
-        bool inclusive = sumTax > 0.005m &&
-                         Math.Abs(noTax - inv.GrandTotal) < Math.Abs(withTax - inv.GrandTotal);
 
         // Document-level adjustments per unit of net. Example: charges 10, round-off 0, invoice
         // discount 5 over net 100 gives 0.05, so each group gains 5% of its net.
@@ -49,6 +41,6 @@ internal static class ReturnValuation
             .Where(i => i.Qty > 0)
             .ToDictionary(
                 i => i.Item,
-                i => (i.Net + (inclusive ? 0m : i.Disc) + i.Net * docPerNet) / i.Qty);
+                i => (i.Net + i.Net * docPerNet) / i.Qty);
     }
 }
