@@ -18,8 +18,8 @@ public sealed partial class SalesService : ISalesService
     public async Task<Error?> CorrectSalesInvoiceAsync(Guid invoiceId, CorrectSalesInvoice input, CancellationToken ct = default)
     {
         // Goods that belong to a consignor must be cancelled, never corrected in place.
-        var sellsOthersGoods = input.Sale.Lines?.Any(l => l.ConsignmentLotId is not null)
-            ?? await _db.SalesInvoiceLines.AsNoTracking()
+        var sellsOthersGoods = (input.Sale.Lines?.Any(l => l.ConsignmentLotId is not null) ?? false)
+            || await _db.SalesInvoiceLines.AsNoTracking()
                 .AnyAsync(l => l.SalesInvoiceId == invoiceId && l.ConsignmentLotId != null, ct);
         if (sellsOthersGoods)
             return Error.Conflict(
