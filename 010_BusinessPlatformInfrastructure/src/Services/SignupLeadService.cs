@@ -356,7 +356,8 @@ public sealed class SignupLeadService : ISignupLeadService
             return Result.Success(new LeadContactResultDto(0, 0, noNumber.Count, null, null));
 
         using var tag = SmsLogScope.Begin(SmsLogSource.Platform);
-        var results = await _sms.SendBatchAsync(messages.Select(b => b.Sms).ToList(), ct);
+        var results = await UnclaimOnFailureAsync(() => _sms.SendBatchAsync(messages.Select(b => b.Sms).ToList(), ct),
+            messages.Select(m => m.Lead.Id).ToList(), claim);
 
         var sentIds = new List<Guid>();
         var failedIds = new List<Guid>();
@@ -404,6 +405,13 @@ public sealed class SignupLeadService : ISignupLeadService
         await _db.SignupLeads.Where(l => ids.Contains(l.Id) && l.LastContactedAtUtc == claim)
             .ExecuteUpdateAsync(u => u.SetProperty(l => l.LastContactedAtUtc, (DateTimeOffset?)null),
                 CancellationToken.None);
+    }
+
+    /// <summary>Runs the send; if it throws or is cancelled, the claim on the given leads is given back.</summary>
+    private async Task<T> UnclaimOnFailureAsync<T>(Func<Task<T>> send, List<Guid> ids, DateTimeOffset claim)
+    {
+        try { return await send(); }
+        catch { await UnclaimAsync(ids, claim); throw; }
     }
 
     private static Error? Validate(string? message)
