@@ -442,7 +442,7 @@ public sealed partial class SmsAdminService : ISmsAdminService
             IsActive = provider.IsActive,
             HasToken = !string.IsNullOrWhiteSpace(provider.Token),
             Sender = provider.Sender,
-            WidgetKey = provider.Sender,
+            WidgetKey = provider.WidgetKey,
         };
 
     private static decimal GetLatestSellRate(IEnumerable<BusinessPlatform.Domain.Catalog.SmsCreditSellUpdate> updates, DateTimeOffset now)
@@ -566,9 +566,9 @@ public sealed partial class SmsAdminService : ISmsAdminService
 
     public async Task<Result<SmsRateResponse>> GetRateAsync(CancellationToken ct)
     {
-        // The "current" rate is whichever row FirstAsync returns, with no ordering, while "latest"
+        // The "current" rate is the row with the newest EffectiveAsUtc, while "latest"
         // is the newest effective one. PendingChange is true whenever the two differ.
-        var current = await _db.SmsCreditSellUpdates.FirstAsync(ct);
+        var current = await _db.SmsCreditSellUpdates.OrderByDescending(u => u.EffectiveAsUtc).FirstAsync(ct);
         var latest = GetLatestSellRate(await _db.SmsCreditSellUpdates.ToListAsync(ct), DateTimeOffset.UtcNow);
         return Result.Ok(new SmsRateResponse
         {
@@ -594,7 +594,14 @@ public sealed partial class SmsAdminService : ISmsAdminService
             {
                 return Result.Fail<SmsCreditBalanceDto>("درگاه پیامک پیکربندی نشده است.");
             }
-            return Result.Ok(await factory.Provider.GetAccountBalanceAsync(ct));
+            var acc = await factory.Provider.GetAccountBalanceAsync(ct);
+            return Result.Ok(new SmsCreditBalanceDto
+            {
+                Balance = acc.Balance,
+                ProviderOk = true,
+                Cached = false,
+                FetchedAtUtc = DateTimeOffset.UtcNow,
+            });
         }
         catch (Exception)
         {
@@ -673,15 +680,15 @@ public sealed partial class SmsAdminService : ISmsAdminService
             Sell = rate, EffectiveAsUtc = now, Source = "admin", UpdatedBy = actorUserId,
         });
         // FirstAsync reads from the database before the new row is saved, so CurrentSellToman
-        // reflects a row that already existed. It throws when the table was empty before this
-        // call.
-        var current = await _db.SmsCreditSellUpdates.FirstAsync(ct);
+        // reflects a row that already existed. When the table was empty before this call, the
+        // new rate is reported.
+        var current = await _db.SmsCreditSellUpdates.FirstOrDefaultAsync(ct);
         await _db.SaveChangesAsync(ct);
 
 
         return Result.Ok(new SmsRateResponse
         {
-            CurrentSellToman = current.Sell,
+            CurrentSellToman = current?.Sell ?? rate,
             LatestSellToman = rate,
             PendingChange = false,
         });
