@@ -173,8 +173,14 @@ public sealed class StockShortfallService(
 
     public async Task<Result> ReviewAsync(Guid id, CancellationToken ct)
     {
+        var access = await branchAccess.GetAsync(ct);
+        var stores = WarehouseRules.Scope(db, access.FilterBranchId, null);
+        IQueryable<StockShortfall> query = db.StockShortfalls;
+        // A null stores means no store restriction for this caller.
+        if (stores is not null) query = query.Where(s => stores.Contains(s.WarehouseId));
+
         // This query is tracked on purpose, so the change below can be saved.
-        var shortfall = await db.StockShortfalls.FirstOrDefaultAsync(s => s.Id == id, ct);
+        var shortfall = await query.FirstOrDefaultAsync(s => s.Id == id, ct);
         if (shortfall is null) return Result.Failure(Error.NotFound("Stock shortfall not found."));
 
         // Idempotent — the first review wins; repeated calls don't overwrite it.
