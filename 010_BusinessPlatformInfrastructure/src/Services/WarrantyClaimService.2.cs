@@ -317,6 +317,12 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
 
         c.VendorRejected = false;
         c.RejectVoucherId = null;
+        // The unit only counted as back because of the refusal, so it is at the vendor again.
+        if (c.Status == WarrantyClaimStatus.BackFromVendor && !c.VendorUnitReceived)
+        {
+            c.Status = WarrantyClaimStatus.SentToVendor;
+            c.BackOn = null;
+        }
         return await SavedAsync(c, ct);
     }
 
