@@ -49,8 +49,8 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
             await _ctx.SaveChangesAsync(ct);
             try
             {
-                // Stays at its default when the claim has no variant, so the returned allocated
-                // quantity comes from a default ClaimStock.
+                // Stays null when the claim has no variant, so the returned allocated quantity
+                // is zero.
                 ClaimStock s = default;
                 string variant = "";
                 if (wc.VariantId.HasValue)
@@ -63,7 +63,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
                 var partyName = await _ctx.Parties.Where(x => x.Id == wc.PartyId).Select(x => x.Name).FirstOrDefaultAsync(ct) ?? "";
                 var product = await _ctx.Products.Where(x => x.Id == wc.ProductId).Select(x => x.Name).FirstOrDefaultAsync(ct) ?? "";
                 // Falls back to the claim id as text when numbering returned no number.
-                return Result<WarrantyClaimDto>.Ok(new WarrantyClaimDto(wc.Id, number ?? wc.Id.ToString(), wc.Status, wc.ReceivedOn, wc.ExpectedOn, partyName, product, variant, wc.Serial, wc.Fault, "", wc.DispatchInvoiceId, "", s.AllocatedQty, wc.RowVersion));
+                return Result<WarrantyClaimDto>.Ok(new WarrantyClaimDto(wc.Id, number ?? wc.Id.ToString(), wc.Status, wc.ReceivedOn, wc.ExpectedOn, partyName, product, variant, wc.Serial, wc.Fault, "", wc.DispatchInvoiceId, "", s?.AllocatedQty ?? 0, wc.RowVersion));
             }
             finally
             {
@@ -107,9 +107,9 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
             // The line must have a positive quantity, and its movement must be a non-draft sales
             // return.
             if (recordingSource.Quantity <= 0 || recordingSource.Movement?.Kind != BusinessPlatform.Domain.Enums.StockMovementKind.Sales || !(recordingSource.Movement?.SalesReturn ?? false) || recordingSource.Movement?.Status == BusinessPlatform.Domain.Enums.DocumentStatus.Draft) return Result<WarrantyClaimDto>.Invalid("Select a positive confirmed outward sales-return stock line.");
-            // Only allocations whose claim is not in Received status are candidates. The earliest
+            // Only allocations whose claim is in Received status are candidates. The earliest
             // of them by AllocatedAt is taken below.
-            var alloc = await _ctx.ClaimStockAllocations.Where(a => a.CompanyId == _tenant.CompanyId && a.BranchId == _tenant.BranchId && a.StockMovementId == input.StockMovementId && a.StockMovementLineNumber == input.MovementLineNumber && !_ctx.Claims.Any(w => w.Id == a.ClaimId && w.Status == WarrantyClaimStatus.Received)).ToListAsync(ct);
+            var alloc = await _ctx.ClaimStockAllocations.Where(a => a.CompanyId == _tenant.CompanyId && a.BranchId == _tenant.BranchId && a.StockMovementId == input.StockMovementId && a.StockMovementLineNumber == input.MovementLineNumber && _ctx.Claims.Any(w => w.Id == a.ClaimId && w.Status == WarrantyClaimStatus.Received)).ToListAsync(ct);
             if (alloc.Count == 0) return Result<WarrantyClaimDto>.NotFound("Claim not found.");
             row = alloc.MinBy(a => a.AllocatedAt)!;
             claim = await _ctx.Claims.FirstAsync(w => w.Id == row.ClaimId, ct);
@@ -124,7 +124,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
             if (!string.IsNullOrWhiteSpace(input.Serial))
                 try { serializedMatch = ExactSerialMatches.One(wm!.ResolvedSerialResults, input.Serial.Trim()).SalesInvoiceLineId; }
                 catch (BusinessPlatform.Application.CommandRejectedException ex) { return Result<WarrantyClaimDto>.Invalid(ex.Message); }
-            else if (wm!.ResolvedSerialResults.Count == 0 && wm.Quantity == 1 && (wm.HasConfirmedSerials || product.TrackSerial))
+            else if (wm is not null && wm.ResolvedSerialResults.Count == 0 && wm.Quantity == 1 && (wm.HasConfirmedSerials || product.TrackSerial))
                 return Result<WarrantyClaimDto>.Invalid("Serial not found in the recorded warranty evidence.");
             // Checks the sales-return conditions again on the loaded movement before party,
             // variant and quantity are read from it.
@@ -153,9 +153,9 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
                 return Result<WarrantyClaimDto>.Invalid("Quantity evidence is not an unserialised full-quantity recording.");
             if (claim.Status != WarrantyClaimStatus.Received) return Result<WarrantyClaimDto>.Conflict("Claim has already been dispatched.");
             var totalAllocated = await _ctx.ClaimStockAllocations.Where(a => a.ClaimId == row.ClaimId).SumAsync(a => a.AllocatedQty, ct);
-            // A return quantity above the claim's total allocation means the allocation was made
+            // A return quantity below the claim's total allocation means the allocation was made
             // against a larger quantity than the line now holds.
-            if (verifiedQuantity > totalAllocated) return Result<WarrantyClaimDto>.Invalid("Stock return quantity was reduced after allocation; void and link again to rebase the ledger.");
+            if (verifiedQuantity < totalAllocated) return Result<WarrantyClaimDto>.Invalid("Stock return quantity was reduced after allocation; void and link again to rebase the ledger.");
             var gross = await _ctx.ClaimStockAllocations.Where(a => a.CompanyId == _tenant.CompanyId && a.BranchId == _tenant.BranchId && a.ReceiptMovementId == row.ReceiptMovementId && a.ReceiptMovementLineNumber == row.ReceiptMovementLineNumber).SumAsync(a => a.AllocatedQty, ct);
             var receipt = await _ctx.Movements.AsNoTracking().FirstAsync(m => m.Id == row.ReceiptMovementId, ct);
             // Location falls back to the tenant default, then to an empty Guid. Single() throws
