@@ -55,6 +55,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
             // sale.
             var matches = await _db.WarrantyRecords.AsNoTracking()
                 .Where(w => w.Serial != null && w.Serial.ToUpper() == typed)
+                .Where(w => input.ProductId == null || w.ProductId == input.ProductId)
                 .Where(w => _db.SalesInvoices.Any(i => i.Id == w.SalesInvoiceId &&
                                                        (int)i.Status != (int)DocumentStatus.Cancelled))
                 .OrderByDescending(w => w.StartDate)
