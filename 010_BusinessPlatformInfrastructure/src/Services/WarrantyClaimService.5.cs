@@ -36,6 +36,7 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
         // it can differ from the rows if claims change between the two calls.
         var total = await q.CountAsync(ct);
         var rows = await q
+            .OrderByDescending(c => c.ReportedAt).ThenBy(c => c.Id)
             .Skip(page.Skip).Take(page.Take)
             .ToListAsync(ct);
 
