@@ -73,11 +73,11 @@ internal static class ApprovalDescriber
                     .FirstOrDefaultAsync(ct);
                 if (doc is null) return null;
                 if (!InReach(doc.BranchId)) return Denied;
-                // The summary shows old → new from the requested CorrectPayment, but Amount stays
-                // the stored amount. For example, stored 1200 and requested 1500 gives "৳1,200 →
-                // ৳1,500" with Amount 1200.
+                // The summary shows old → new from the requested CorrectPayment, and Amount is the
+                // larger of the two. For example, stored 1200 and requested 1500 gives "৳1,200 →
+                // ৳1,500" with Amount 1500.
                 var amount = input is CorrectPayment cp ? $"{Money(doc.Amount)} → {Money(cp.Payment.Amount)}" : Money(doc.Amount);
-                return new Described(Join($"Correct {doc.Number}", doc.Party, amount), doc.Amount, doc.BranchId);
+                return new Described(Join($"Correct {doc.Number}", doc.Party, amount), input is CorrectPayment cp2 ? Math.Max(doc.Amount, cp2.Payment.Amount) : doc.Amount, doc.BranchId);
             }
             case ApprovalKind.MoneyMovementCorrection:
             {
@@ -88,7 +88,7 @@ internal static class ApprovalDescriber
                 if (doc is null) return null;
                 if (!InReach(doc.BranchId)) return Denied;
                 var amount = input is CorrectMoneyMovement cmm ? $"{Money(doc.Amount)} → {Money(cmm.Amount)}" : Money(doc.Amount);
-                return new Described(Join($"Correct {doc.Number}", null, amount), doc.Amount, doc.BranchId);
+                return new Described(Join($"Correct {doc.Number}", null, amount), input is CorrectMoneyMovement cmm2 ? Math.Max(doc.Amount, cmm2.Amount) : doc.Amount, doc.BranchId);
             }
             case ApprovalKind.SalesEdit:
             case ApprovalKind.SalesDelete:
