@@ -187,7 +187,7 @@ public sealed class ApprovalsController(
             // becomes the row's DecisionNote.
             outcome = Result.Failure(Error.Conflict(ex.Message));
         }
-        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+        catch (Exception)
         {
             // An opaque 500 would leave the row stuck at Approved, so it is reported as a failure.
             outcome = Result.Failure(Error.Conflict("This could not be confirmed. Open the record to see whether it was done; ask again if it was not."));
@@ -210,8 +210,8 @@ public sealed class ApprovalsController(
         // changes.
         await db.ApprovalRequests.Where(r => r.Id == id)
             .ExecuteUpdateAsync(s => s.SetProperty(r => r.Status, ApprovalStatus.Failed)
-                .SetProperty(r => r.DecisionNote, Truncate(outcome.Error.Message, 1024)), ct);
-        await NotifyRequesterAsync(id, ct);
+                .SetProperty(r => r.DecisionNote, Truncate(outcome.Error.Message, 1024)), CancellationToken.None);
+        await NotifyRequesterAsync(id, CancellationToken.None);
         return ApiResults.Problem(outcome.Error);
     }
 
