@@ -49,7 +49,7 @@ public static class ErrorDescriber
         {
             var req = http.Request;
             entry.Method ??= Clip(req.Method, 10);
-            entry.Path ??= Clip(req.Path.Value, 300);
+            entry.Path ??= Clip((http.GetEndpoint() as Microsoft.AspNetCore.Routing.RouteEndpoint)?.RoutePattern.RawText, 300);
             // A status below 400 on a response not yet started is likely to change, so it is left
             // out.
             entry.StatusCode ??= http.Response.HasStarted || http.Response.StatusCode >= 400
