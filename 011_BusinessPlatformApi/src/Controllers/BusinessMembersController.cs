@@ -239,6 +239,23 @@ public sealed class BusinessMembersController : TenantControllerBase
         // True when the sign-in was created by this add, or only moments ago and never used.
         var wasUnverified = false;
 
+        if (input.BranchId is Guid wanted)
+        {
+            // Only active branches of this business can be chosen, and the check happens before
+            // the pin may replace the choice.
+            var okBranch = await _db.Branches.AnyAsync(b => b.Id == wanted && b.IsActive, ct);
+            if (!okBranch) return Result.Failure<LocalMember>(Error.Validation("Pick an active branch."));
+        }
+
+        var roleName = await ResolveAssignableRoleNameAsync(input.RoleName, input.Role, ct);
+        if (roleName is null)
+            return Result.Failure<LocalMember>(Error.Validation(
+                $"'{input.RoleName}' is not an assignable business role."));
+
+        // The chosen role may need a higher plan. The refusal is returned as-is.
+        if (await MemberRoleAssignment.PlanRefusalAsync(roleName, _entitlements, _user.UserId, ct) is { } refusal)
+            return Result.Failure<LocalMember>(refusal);
+
         AegisUser? aegisUser;
         // A login with a password takes the find-or-create path. Otherwise only an existing
         // account can be linked by e-mail.
@@ -361,23 +378,6 @@ public sealed class BusinessMembersController : TenantControllerBase
                 aegisUser.DisplayName = input.FullName.Trim();
         }
 
-        if (input.BranchId is Guid wanted)
-        {
-            // Only active branches of this business can be chosen, and the check happens before
-            // the pin may replace the choice.
-            var okBranch = await _db.Branches.AnyAsync(b => b.Id == wanted && b.IsActive, ct);
-            if (!okBranch) return Result.Failure<LocalMember>(Error.Validation("Pick an active branch."));
-        }
-
-        var roleName = await ResolveAssignableRoleNameAsync(input.RoleName, input.Role, ct);
-        if (roleName is null)
-            return Result.Failure<LocalMember>(Error.Validation(
-                $"'{input.RoleName}' is not an assignable business role."));
-
-        // The chosen role may need a higher plan. The refusal is returned as-is.
-        if (await MemberRoleAssignment.PlanRefusalAsync(roleName, _entitlements, _user.UserId, ct) is { } refusal)
-            return Result.Failure<LocalMember>(refusal);
-
         // Runs only after every refusal above, so a refused add never changes the account's role.
         await SetAegisRoleAsync(aegisUser.Id, roleName, ct);
 
@@ -499,7 +499,7 @@ public sealed class BusinessMembersController : TenantControllerBase
     public async Task<IActionResult> Update(Guid id, [FromBody] UpdateMemberInput input, CancellationToken ct)
     {
         var member = await _db.BusinessMembers.FirstOrDefaultAsync(m => m.Id == id, ct);
-        if (member is null) return ApiResults.Problem(Error.NotFound("Member not found."));
+        if (member is null || await OutsidePinAsync(member, ct)) return ApiResults.Problem(Error.NotFound("Member not found."));
 
         var ownerUserId = await _db.Businesses.Where(b => b.Id == _tenant.BusinessId)
             .Select(b => b.OwnerUserId).FirstOrDefaultAsync(ct);
@@ -540,7 +540,7 @@ public sealed class BusinessMembersController : TenantControllerBase
     public async Task<IActionResult> Remove(Guid id, CancellationToken ct)
     {
         var member = await _db.BusinessMembers.FirstOrDefaultAsync(m => m.Id == id, ct);
-        if (member is null) return ApiResults.Problem(Error.NotFound("Member not found."));
+        if (member is null || await OutsidePinAsync(member, ct)) return ApiResults.Problem(Error.NotFound("Member not found."));
 
         var ownerUserId = await _db.Businesses.Where(b => b.Id == _tenant.BusinessId)
             .Select(b => b.OwnerUserId).FirstOrDefaultAsync(ct);
@@ -640,6 +640,13 @@ public sealed class BusinessMembersController : TenantControllerBase
         // account owns no business.
         if (!await OwnsAnyBusinessAsync(userId, ct))
             await MemberRoleAssignment.DropOwnerRoleAsync(_aegis, userId, ct);
+    }
+
+    /// <summary>True when the caller is pinned to one shop and this member isn't in it.</summary>
+    private async Task<bool> OutsidePinAsync(BusinessMember m, CancellationToken ct)
+    {
+        if ((await _branch.GetAsync(ct)).PinnedBranchId is not { } p) return false;
+        return m.BranchId != p && !(m.BranchId is null && p == await _branch.DefaultBranchIdAsync(ct));
     }
 
     private Task<bool> OwnsAnyBusinessAsync(Guid userId, CancellationToken ct)
