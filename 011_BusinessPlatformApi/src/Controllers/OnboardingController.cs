@@ -55,10 +55,10 @@ public sealed class OnboardingController(ISender sender) : ControllerBase
     }
 
     /// <summary>
-    /// Anonymous and not rate limited, so it answers for any email or phone; either parameter may
+    /// Anonymous, under the Auth rate limit, so it answers for any email or phone; either parameter may
     /// be null to check just the other.
     /// </summary>
-    [HttpGet("availability"), AllowAnonymous]
+    [HttpGet("availability"), AllowAnonymous, EnableRateLimiting(RateLimitPolicies.Auth)]
     public async Task<ActionResult<AvailabilityDto>> Availability(
         [FromQuery] string? email, [FromQuery] string? phone, CancellationToken ct) =>
         Ok(await sender.Send(new CheckIdentityAvailabilityQuery(email, phone), ct));
