@@ -68,7 +68,10 @@ public sealed class DeviceLimitSessionPolicy : IAegisSessionPolicy
             // Group by device identity; a row without one stands for its own family.
             // Newest activity first so "signed in here just now" beats a stale row.
             var devices = refreshTokens
-                .Where(t => t.IsActive)
+                .Where(t => t.IsActive
+                    && (t.DeviceId is null
+                        || (!t.DeviceId.StartsWith("imp:", StringComparison.Ordinal)
+                            && !t.DeviceId.StartsWith(LanHubDevicePrefix, StringComparison.Ordinal))))
                 .GroupBy(t => t.DeviceId ?? ("anon:" + (t.FamilyId ?? t.Id)))
                 .Select(g => new
                 {
