@@ -50,7 +50,7 @@ public sealed record ImpersonationLogFilter(
     bool ActiveOnly);
 
 /// <summary>
-/// Runs for any mutating request whose token belongs to a support
+/// Runs for any request whose token belongs to a support
 /// session and applies the standing rules of support access before a
 /// controller ever sees the request.
 ///
@@ -90,8 +90,8 @@ public sealed class ImpersonationGuardFilter : IAsyncActionFilter
     {
         var http = context.HttpContext;
 
-        // Reads and anonymous requests skip every check below.
-        if (!IsMutation(http.Request.Method) || http.User?.Identity?.IsAuthenticated != true)
+        // Anonymous requests skip every check below.
+        if (http.User?.Identity?.IsAuthenticated != true)
         {
             await next();
             return;
@@ -121,6 +121,12 @@ public sealed class ImpersonationGuardFilter : IAsyncActionFilter
             context.Result = Unauthorized(
                 "support_session_ended",
                 "This support session has ended. Return to the console and start a new one.");
+            return;
+        }
+
+        if (!IsMutation(http.Request.Method))
+        {
+            await next();
             return;
         }
 
@@ -185,7 +191,7 @@ public sealed class ImpersonationGuardFilter : IAsyncActionFilter
                 status,
                 businessId,
                 http.Connection.RemoteIpAddress?.ToString(),
-                http.RequestAborted);
+                CancellationToken.None);
         }
     }
 
