@@ -220,6 +220,7 @@ public static class OpenOrderSplit
 
         var keptLines = new JsonArray();
         var movedLines = new JsonArray();
+        var left = new Dictionary<string, decimal>(want);
         foreach (var node in lines)
         {
             // Phone lines with no string line key have no match in the cart and are left off both
@@ -233,7 +234,8 @@ public static class OpenOrderSplit
             var qty = Qty(l);
             // Capped at the line's own quantity, because several phone lines may share one cart
             // key and each may hold less than the amount moved.
-            var take = Math.Min(want.GetValueOrDefault(index), qty);
+            var take = Math.Min(left.GetValueOrDefault(index), qty);
+            left[index] = left.GetValueOrDefault(index) - take;
             var stay = qty - take;
             if (stay > 0)
             {
