@@ -61,6 +61,15 @@ public class AegisSchemaOnPostgresTests
                 await repo.AddRoleAsync(role);
                 await repo.AddUserAsync(user);
                 await repo.SaveAsync();
+
+                // Replacing a role's policies with a list that keeps a linked one keeps that link.
+                var policy = new AegisPolicy { Id = Guid.NewGuid(), Name = "office", DisplayName = "Office", Effect = "Allow", Combinator = "All" };
+                await repo.AddPolicyAsync(policy);
+                await repo.AssignRolePoliciesAsync(role.Id, [policy.Id], replace: false);
+                await repo.SaveAsync();
+                await repo.AssignRolePoliciesAsync(role.Id, [policy.Id], replace: true);
+                await repo.SaveAsync();
+                Assert.Equal(policy.Id, Assert.Single((await repo.GetRolePoliciesAsync())[role.Id]).Id);
                 first = await scope.ServiceProvider.GetRequiredService<ITokenService>().IssueAsync(user, "device-1", "10.0.0.1", "tests");
             }
 

@@ -89,6 +89,14 @@ public class AegisApplicationRulesTests
     }
 
     [Fact]
+    public async Task An_inactive_account_is_named_only_to_someone_holding_its_password()
+    {
+        _user.Status = UserStatus.Suspended;
+        Assert.Equal("invalid_credentials", await FailedLogin("wrong"));
+        Assert.Equal("account_inactive", await FailedLogin("right"));
+    }
+
+    [Fact]
     public async Task Mfa_sign_in_needs_the_second_factor_and_a_recovery_code_works_once()
     {
         _otp.On["GenerateSecret"] = _ => "SECRET";
