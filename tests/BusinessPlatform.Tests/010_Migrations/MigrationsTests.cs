@@ -1,6 +1,8 @@
 using BusinessPlatform.Infrastructure.Persistence;
 using BusinessPlatform.Infrastructure.Tenancy;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql;
 
 namespace BusinessPlatform.Tests.Migrations;
@@ -45,6 +47,32 @@ public class MigrationsTests
         finally
         {
             await Admin($"DROP DATABASE IF EXISTS {migrated} WITH (FORCE); DROP DATABASE IF EXISTS {created} WITH (FORCE);");
+        }
+    }
+
+    [Fact]
+    public async Task Consignment_key_migration_collapses_numbers_differing_in_case_to_the_latest_row()
+    {
+        string database = "bp_mig_" + Guid.NewGuid().ToString("N");
+        await Admin($"CREATE DATABASE {database}");
+        try
+        {
+            await using var db = Context(database);
+            var migrator = db.GetService<IMigrator>();
+            await migrator.MigrateAsync("20260925042641_AddDueReminderSms");
+            // The same consignment imported twice; the earlier row has the higher id.
+            await Run(database, """
+                INSERT INTO courier_consignments ("Id", "BusinessId", "Courier", "ConsignmentNo", "PhoneValid", "Outcome", "OutcomeRank",
+                    "CodAmount", "DeliveryCharge", "CodCharge", "CreatedAtUtc", "CreatedByUserId")
+                VALUES ('00000000-0000-0000-0000-000000000002', '00000000-0000-0000-0000-00000000000b', 1, 'ab1', false, 0, 0, 0, 0, 0, '2026-09-01', '00000000-0000-0000-0000-000000000000'),
+                       ('00000000-0000-0000-0000-000000000001', '00000000-0000-0000-0000-00000000000b', 1, 'AB1', false, 0, 0, 0, 0, 0, '2026-09-02', '00000000-0000-0000-0000-000000000000')
+                """);
+            await migrator.MigrateAsync("20260925135526_AddFCommerceConsignmentKey");
+            Assert.Equal(["AB1"], await db.Database.SqlQueryRaw<string>("""SELECT "ConsignmentNo" AS "Value" FROM courier_consignments""").ToListAsync());
+        }
+        finally
+        {
+            await Admin($"DROP DATABASE IF EXISTS {database} WITH (FORCE)");
         }
     }
 
