@@ -186,7 +186,7 @@ public sealed class WebPushSender : IPushSender
                 result = new PushDeviceResult("web", label, false,
                     "This browser's subscription expired and was removed. Turn notifications on again there.");
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _log.LogWarning(ex, "Web push delivery failed for subscription {SubscriptionId}.", sub.Id);
                 lock (failed)
