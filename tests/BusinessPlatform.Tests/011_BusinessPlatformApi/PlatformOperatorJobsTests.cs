@@ -45,6 +45,12 @@ public sealed class PlatformOperatorJobsTests(ProgramHost host)
         using (var scope = host.App.Services.CreateScope())
             await scope.ServiceProvider.GetRequiredService<IOutreachDispatcher>().DrainAsync(100, default);
         Assert.Equal(1, await host.CountAsync($"SELECT count(*) FROM outreach_messages WHERE \"RecipientUserId\" = '{group}' AND \"Segment\" = 'no_products' AND \"Status\" = 2"));
+
+        // A send whose worker died on its last attempt is settled as failed, not left sending.
+        Assert.Equal(1, await host.CountAsync($"WITH died AS (UPDATE outreach_messages SET \"Status\" = 1, \"Attempts\" = 3, \"UpdatedAtUtc\" = now() - interval '1 hour' WHERE \"RecipientUserId\" = '{group}' AND \"Segment\" = 'no_products' RETURNING 1) SELECT count(*) FROM died"));
+        using (var scope = host.App.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IOutreachDispatcher>().DrainAsync(100, default);
+        Assert.Equal(1, await host.CountAsync($"SELECT count(*) FROM outreach_messages WHERE \"RecipientUserId\" = '{group}' AND \"Segment\" = 'no_products' AND \"Status\" = 3"));
     }
 
     [Fact]

@@ -93,6 +93,25 @@ public class CommerceSumsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_forecast_over_two_years_of_deliveries_applies_the_seasons()
+    {
+        await using var db = Db();
+        // Two years of deliveries before the June ones, so each calendar month is seen more than once.
+        db.CourierConsignments.AddRange(Enumerable.Range(0, 24).Select(i => new CourierConsignment
+        {
+            BusinessId = _biz, Courier = CourierProvider.Steadfast, ConsignmentNo = $"H{i}", ConsignmentKey = $"H{i}", PhoneNormalized = "P9",
+            Outcome = CourierOutcome.Delivered, CodAmount = 12000m, DeliveryCharge = 60m, CodCharge = 5m,
+            OrderedAt = new DateTimeOffset(2023, 6, 15, 6, 0, 0, TimeSpan.Zero).AddMonths(i),
+        }));
+        await db.SaveChangesAsync();
+
+        var forecast = await new FCommerceAnalyticsService(db).ForecastAsync(default);
+
+        Assert.Equal(12, forecast.History.Count);
+        Assert.True(forecast.Seasonal);
+    }
+
+    [Fact]
     public async Task An_expense_moves_its_account_once_and_its_cancel_moves_it_back()
     {
         await using var db = Db();
