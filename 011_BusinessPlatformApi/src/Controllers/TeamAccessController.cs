@@ -5,6 +5,7 @@ using Aegis.Security.Core.Entities.Joins;
 using Aegis.Security.Infrastructure.Persistence;
 using BusinessPlatform.Api.Common;
 using BusinessPlatform.Api.Security;
+using BusinessPlatform.Application.Branches;
 using BusinessPlatform.Application.Common;
 using BusinessPlatform.Application.Subscriptions;
 using BusinessPlatform.Application.Security;
@@ -34,7 +35,8 @@ public sealed class TeamAccessController(
     IAegisCache cache,
     ICurrentUser user,
     ITenantContext tenant,
-    IEntitlementService entitlements) : TenantControllerBase
+    IEntitlementService entitlements,
+    IBranchAccess branch) : TenantControllerBase
 {
     private readonly AppDbContext _db = db;
     private readonly AegisDbContext _aegis = aegis;
@@ -123,7 +125,7 @@ public sealed class TeamAccessController(
         Guid id, [FromBody] UpdateMemberAccessInput input, CancellationToken ct)
     {
         var member = await _db.BusinessMembers.FirstOrDefaultAsync(m => m.Id == id, ct);
-        if (member is null)
+        if (member is null || await OutsidePinAsync(member, ct))
             return ApiResults.Problem(Error.NotFound("Member not found."));
 
         var ownerUserId = await _db.Businesses
@@ -252,6 +254,13 @@ public sealed class TeamAccessController(
             .ToList();
 
         return (grantable, planLocked, plan.IsActiveAccess && plan.Features.Contains("policies"));
+    }
+
+    /// <summary>True when the caller is pinned to one shop and this member isn't in it.</summary>
+    private async Task<bool> OutsidePinAsync(BusinessMember m, CancellationToken ct)
+    {
+        if ((await branch.GetAsync(ct)).PinnedBranchId is not { } p) return false;
+        return m.BranchId != p && !(m.BranchId is null && p == await branch.DefaultBranchIdAsync(ct));
     }
 
     private async Task<List<AegisRole>> AssignableRolesAsync(CancellationToken ct)
