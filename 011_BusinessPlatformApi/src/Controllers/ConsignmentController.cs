@@ -59,7 +59,7 @@ public sealed class ConsignmentController : TenantControllerBase
     /// than passed on.
     /// </summary>
     [HttpPost("lots/{id:guid}/cancel")]
-    public async Task<IActionResult> CancelLot(Guid id, [FromBody] CancelDocument input, CancellationToken ct = default)
+    public async Task<IActionResult> CancelLot(Guid id, [FromBody] CancelDocument? input, CancellationToken ct = default)
         => (await _consignment.CancelLotAsync(id, input ?? new(null), ct)).ToNoContent();
 
     // Preview first — confirm the keep/pay split before anything is committed.
@@ -108,7 +108,7 @@ public sealed class ConsignmentController : TenantControllerBase
     /// As with lots, an empty body becomes a cancel document with no reason.
     /// </summary>
     [HttpPost("settlements/{id:guid}/cancel")]
-    public async Task<IActionResult> CancelSettlement(Guid id, [FromBody] CancelDocument input,
+    public async Task<IActionResult> CancelSettlement(Guid id, [FromBody] CancelDocument? input,
         CancellationToken ct = default)
         => (await _consignment.CancelSettlementAsync(id, input ?? new(null), ct)).ToNoContent();
 
@@ -125,7 +125,7 @@ public sealed class ConsignmentController : TenantControllerBase
     /// Cancelling an advance needs no payment permission here, unlike recording one.
     /// </summary>
     [HttpPost("advances/{id:guid}/cancel")]
-    public async Task<IActionResult> CancelAdvance(Guid id, [FromBody] CancelDocument input,
+    public async Task<IActionResult> CancelAdvance(Guid id, [FromBody] CancelDocument? input,
         CancellationToken ct = default)
         => (await _consignment.CancelAdvanceAsync(id, input ?? new(null), ct)).ToNoContent();
 
