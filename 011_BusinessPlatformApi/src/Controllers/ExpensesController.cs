@@ -94,7 +94,7 @@ public sealed class ExpensesController : TenantControllerBase
     /// with a null reason.
     /// </summary>
     [HttpPost("entries/{id:guid}/cancel")]
-    public async Task<IActionResult> CancelEntry(Guid id, [FromBody] CancelDocument input, CancellationToken ct) =>
+    public async Task<IActionResult> CancelEntry(Guid id, [FromBody] CancelDocument? input, CancellationToken ct) =>
         ApiResults.ToOk(await _expenses.CancelAsync(id, input?.Reason, ct));
 
     /// <summary>
