@@ -42,4 +42,32 @@ public sealed class ApprovalJobsTests(ProgramHost host)
 
         await ProgramHost.Json(await host.Owner.PutAsJsonAsync("api/approvals/policy", new { enabled = Array.Empty<string>() }));
     }
+
+    [Fact]
+    public async Task A_staff_payment_correction_waits_for_the_owner_at_the_larger_requested_amount()
+    {
+        var group = ApprovalKind.PaymentCorrection.GroupName();
+        await ProgramHost.Json(await host.Owner.PutAsJsonAsync("api/approvals/policy", new { enabled = new[] { group } }));
+        var staff = await ProgramHost.SignUpAsync(host.App, "correctstaff", "correctstaff@shop.test");
+        staff.DefaultRequestHeaders.Add("X-Business-Id", host.BusinessId.ToString());
+        await ProgramHost.Json(await host.Owner.PostAsJsonAsync("api/members",
+            new { role = 2, permissions = 1 | 2 | 16 | 32, email = "correctstaff@shop.test" })); // Manager with payments
+        var owner = new OwnerCalls(host);
+        var account = await owner.CashAccountAsync();
+        var party = await owner.PartyAsync("Rafiq Store");
+        var paid = await owner.PostAsync("api/payments", new { direction = 0, financialAccountId = account, method = 0, date = OwnerCalls.Today, amount = 1200m, partyId = party });
+
+        var asked = await staff.PostAsJsonAsync($"api/payments/{paid.GetProperty("id").GetGuid()}/correct", new
+        {
+            payment = new { direction = 0, financialAccountId = account, method = 0, date = OwnerCalls.Today, amount = 1500m, partyId = party, clientRef = Guid.NewGuid() },
+            reason = "typed short",
+        });
+        Assert.Equal(HttpStatusCode.Conflict, asked.StatusCode);
+        var approvalId = (await asked.Content.ReadFromJsonAsync<System.Text.Json.JsonElement>()).GetProperty("approvalId").GetGuid();
+        var inbox = await ProgramHost.Json(await host.Owner.GetAsync("api/approvals"));
+        var row = inbox.GetProperty("items").EnumerateArray().Single(r => r.GetProperty("id").GetGuid() == approvalId);
+        Assert.Equal(1500m, row.GetProperty("amount").GetDecimal());
+
+        await ProgramHost.Json(await host.Owner.PutAsJsonAsync("api/approvals/policy", new { enabled = Array.Empty<string>() }));
+    }
 }
