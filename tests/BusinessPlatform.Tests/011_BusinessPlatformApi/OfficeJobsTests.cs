@@ -36,6 +36,15 @@ public sealed class OfficeJobsTests(ProgramHost host)
     }
 
     [Fact]
+    public async Task A_staff_login_refused_for_an_unknown_role_leaves_no_sign_in_behind()
+    {
+        var refused = await host.Owner.PostAsJsonAsync("api/members",
+            new { role = 2, permissions = 1, roleName = "No Such Role", login = "orphan1@shop.test", password = ProgramHost.OwnerPassword });
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Equal(0, await host.CountAsync("SELECT count(*) FROM aegis.\"Users\" WHERE \"NormalizedEmail\" = 'ORPHAN1@SHOP.TEST'"));
+    }
+
+    [Fact]
     public async Task An_expense_is_recorded_against_a_money_account_and_shows_in_the_cashbook()
     {
         var accounts = await ProgramHost.Json(await host.Owner.GetAsync("api/payments/accounts"));
@@ -57,6 +66,19 @@ public sealed class OfficeJobsTests(ProgramHost host)
         await ProgramHost.Json(await host.Owner.PostAsJsonAsync($"api/cashbook/entries/{entry.GetProperty("id").GetGuid()}/cancel", new { reason = "typo" }));
         summary = await ProgramHost.Json(await host.Owner.GetAsync("api/cashbook/entries/summary?kind=0"));
         Assert.Equal(0m, summary.GetProperty("total").GetDecimal());
+    }
+
+    [Fact]
+    public async Task An_account_cannot_be_moved_under_its_own_sub_account()
+    {
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        async Task<Guid> Add(string code, Guid? parentId) => (await ProgramHost.Json(await host.Owner.PostAsJsonAsync(
+            "api/accounting/accounts", new { code = code + tag, name = "Office " + code, type = 0, parentId }))).GetProperty("id").GetGuid();
+        var top = await Add("T", null);
+        var grandchild = await Add("G", await Add("C", top));
+
+        var moved = await host.Owner.PutAsJsonAsync($"api/accounting/accounts/{top}", new { code = "T" + tag, name = "Office T", type = 0, parentId = grandchild });
+        Assert.Equal(HttpStatusCode.BadRequest, moved.StatusCode);
     }
 
     [Fact]

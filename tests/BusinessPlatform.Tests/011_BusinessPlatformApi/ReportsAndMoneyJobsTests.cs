@@ -111,6 +111,20 @@ public sealed class ReportsAndMoneyJobsTests(ProgramHost host)
     }
 
     [Fact]
+    public async Task The_vat_return_files_a_taxed_income_entry_under_its_tax_rate()
+    {
+        var category = (await owner.PostAsync("api/cashbook/categories", new { name = "Repairs " + Tag(), kind = 1 })).GetProperty("id").GetGuid();
+        var entry = await owner.PostAsync("api/cashbook/entries", new
+        {
+            kind = 1, categoryId = category, financialAccountId = await owner.CashAccountAsync(), date = Today, amount = 1000m, taxAmount = 37m,
+        });
+        var row = (await owner.GetAsync($"api/reports/vat-return?from={Today}&to={Today}")).GetProperty("outputByRate").EnumerateArray()
+            .Single(r => r.GetProperty("rate").GetDecimal() == 3.7m);
+        Assert.Equal((1000m, 37m), (row.GetProperty("taxableValue").GetDecimal(), row.GetProperty("taxAmount").GetDecimal()));
+        await CancelAsync(entry);
+    }
+
+    [Fact]
     public async Task The_profit_plan_branch_row_counts_entries_with_no_branch_under_the_default_branch()
     {
         var month = DateTime.UtcNow.ToString("yyyy-MM");

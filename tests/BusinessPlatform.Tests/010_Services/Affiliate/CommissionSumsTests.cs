@@ -80,6 +80,23 @@ public class CommissionSumsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_partner_suspended_through_the_partner_edit_has_their_code_switched_off()
+    {
+        await using var db = Db();
+        var svc = new AffiliateService(db, new NoCache(), NullLogger<AffiliateService>.Instance);
+        UpsertAffiliateInput Edit(AffiliateStatus? status) => new("Salma", "salma@shop.test", null, null, null, null, null, null,
+            PayoutMethod.Bkash, null, null, null, status);
+        var partner = (await svc.CreateAsync(Edit(null), default)).Value;
+        Task<bool> Live() => db.Coupons.Where(c => c.AffiliateId == partner.Id).Select(c => c.IsActive).SingleAsync();
+        Assert.True(await Live());
+
+        await svc.UpdateAsync(partner.Id, Edit(AffiliateStatus.Suspended), default);
+        Assert.False(await Live());
+        await svc.UpdateAsync(partner.Id, Edit(AffiliateStatus.Approved), default);
+        Assert.True(await Live());
+    }
+
+    [Fact]
     public async Task Agent_summary_splits_cash_float_and_dsr_by_kind()
     {
         await using var db = Db();

@@ -146,6 +146,23 @@ public class SaleAndReturnTests : IAsyncLifetime
         }
     }
 
+    [Fact]
+    public async Task A_return_against_a_line_discount_comes_back_at_the_discounted_price()
+    {
+        // 4 × 100 less 10% on the line, plus 10% VAT on 360: 396.
+        SalesInvoiceDto sale;
+        await using (var db = Db()) sale = AssertOk(await Sales(db).CreateAsync(new CreateSalesInvoice(_customer, _wh, _today, SaleType.Credit,
+            [new SalesLineInput(_rice, null, _unit, "", 4, 100m, DiscountPercent: 10m)]), default));
+        Assert.Equal((40m, 36m, 396m), (sale.DiscountTotal, sale.TaxTotal, sale.GrandTotal));
+
+        // Asked back at the list price, one comes back at the 90 the bill charged for it, + 9 VAT.
+        SalesReturnDto ret;
+        await using (var db = Db())
+            ret = AssertOk(await Returns(db).CreateAsync(new CreateSalesReturn(null, null, sale.Id, _today,
+                [new SalesReturnLineInput(_rice, null, _unit, null, 1, 100m)]), default));
+        Assert.Equal((90m, 9m, 99m), (ret.SubTotal, ret.TaxTotal, ret.GrandTotal));
+    }
+
     [Theory]
     // More than is in stock; a walk-in who doesn't pay in full; more paid than the bill.
     [InlineData(11, 418, false, ErrorKind.Conflict)]
