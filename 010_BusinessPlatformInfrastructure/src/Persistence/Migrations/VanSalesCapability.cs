@@ -40,7 +40,7 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
             migrationBuilder.Sql(BackfillSql);
 
             // The vehicle module's tables (AppDbContext.Vehicles.cs), in the shape the model gives
-            // them. VanSalesCapability.2.cs beside this file creates them in another program's
+            // them. VanSalesCapability.PreferredVehicle.cs beside this file creates them in another program's
             // shape (its own "Users" column, plate length, foreign key and indexes) and stays out.
             migrationBuilder.CreateTable(
                 name: "Vehicles",

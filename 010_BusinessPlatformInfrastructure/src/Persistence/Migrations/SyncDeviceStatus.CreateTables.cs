@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace BusinessPlatform.Infrastructure.Persistence.Migrations
 {
     /// <summary>
-    /// SyncDeviceStatus.cs and SyncDeviceStatus.2.cs beside this file touch
+    /// SyncDeviceStatus.cs and SyncDeviceStatus.InfrastructureDevice.cs beside this file touch
     /// "DeviceRegistrations"/"Infrastructure_Device" tables that this database does not have, so
     /// they stay out of the build; the per-device sync status table is created here.
     /// </summary>
