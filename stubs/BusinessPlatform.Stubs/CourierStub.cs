@@ -1,4 +1,4 @@
-// Stand-in for the three courier APIs that part 010's SteadfastClient, PathaoClient and RedxClient
+// Stand-in for the three courier APIs that BusinessPlatform.Infrastructure's SteadfastClient, PathaoClient and RedxClient
 // call (settings Couriers:Steadfast:BaseUrl, Couriers:Pathao:BaseUrl and :SandboxBaseUrl,
 // Couriers:RedX:BaseUrl and :SandboxBaseUrl), one server with a path per courier:
 //   /steadfast  POST /create_order, GET /status_by_invoice/{invoice}, /status_by_cid/{id}, /get_balance,
@@ -67,7 +67,7 @@ public sealed class CourierStub(int port = 0) : IDisposable
 
     public Received<CourierStubParcel> Parcels { get; } = new();
 
-    /// <summary>The settings that point part 010's courier clients at this stand-in (as configuration keys).</summary>
+    /// <summary>The settings that point BusinessPlatform.Infrastructure's courier clients at this stand-in (as configuration keys).</summary>
     public IReadOnlyDictionary<string, string?> Settings => new Dictionary<string, string?>
     {
         ["Couriers:Steadfast:BaseUrl"] = BaseUrl + "/steadfast",

@@ -1,4 +1,4 @@
-// Stand-in for Expo's push service that part 010's ExpoPushSender posts to (setting Push:ExpoBaseUrl):
+// Stand-in for Expo's push service that BusinessPlatform.Infrastructure's ExpoPushSender posts to (setting Push:ExpoBaseUrl):
 // POST /--/api/v2/push/send with a JSON array of at most 100 messages (or one message), each
 // {to, title, body, data, channelId, priority, sound}. It answers {"data": [ticket, ...]} in the
 // order of the messages: {"status":"ok","id"} for a token of the form ExponentPushToken[...] or
@@ -23,7 +23,7 @@ public sealed partial class ExpoPushStub(int port = 0) : IDisposable
     public string BaseUrl => $"http://127.0.0.1:{Port}/";
     public Received<ExpoStubMessage> Messages { get; } = new();
 
-    /// <summary>The setting that points part 010 at this stand-in (as a configuration key).</summary>
+    /// <summary>The setting that points BusinessPlatform.Infrastructure at this stand-in (as a configuration key).</summary>
     public IReadOnlyDictionary<string, string?> Settings => new Dictionary<string, string?> { ["Push:ExpoBaseUrl"] = BaseUrl };
 
     public ExpoPushStub Start()

@@ -1,4 +1,4 @@
-// Stand-in for the GA4 Measurement Protocol that part 010's Ga4MeasurementClient posts to (setting
+// Stand-in for the GA4 Measurement Protocol that BusinessPlatform.Infrastructure's Ga4MeasurementClient posts to (setting
 // Marketing:Ga4:BaseUrl): POST /mp/collect?measurement_id=&api_secret= with {client_id, user_id,
 // timestamp_micros, events: [{name, params}]}, and the same at /debug/mp/collect. Like GA4 it
 // answers /mp/collect with 204 whatever it is given, keeping the events sent with its own
@@ -20,7 +20,7 @@ public sealed class Ga4MeasurementStub(string measurementId = "G-STUB12345", str
     public string BaseUrl => $"http://127.0.0.1:{Port}";
     public Received<Ga4StubEvent> Events { get; } = new();
 
-    /// <summary>The Marketing:Ga4 settings that point part 010 at this stand-in (as configuration keys).</summary>
+    /// <summary>The Marketing:Ga4 settings that point BusinessPlatform.Infrastructure at this stand-in (as configuration keys).</summary>
     public IReadOnlyDictionary<string, string?> Settings => new Dictionary<string, string?>
     {
         ["Marketing:Ga4:BaseUrl"] = BaseUrl,

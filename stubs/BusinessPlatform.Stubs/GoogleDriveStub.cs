@@ -1,4 +1,4 @@
-// Stand-in for Google's OAuth 2.0 server and the Drive v3 API as part 010's GoogleDriveClient calls
+// Stand-in for Google's OAuth 2.0 server and the Drive v3 API as BusinessPlatform.Infrastructure's GoogleDriveClient calls
 // them (settings GoogleDrive:ClientId, ClientSecret, AuthUrl, TokenUrl, RevokeUrl, ApiUrl, UploadUrl).
 // GET /o/oauth2/v2/auth is the consent step: for its own client id it sends the browser back to
 // redirect_uri with a one-time code and the state. POST /token trades that code (authorization_code,
@@ -72,7 +72,7 @@ public sealed class GoogleDriveStub(string clientId = "stub-client-id", string c
     /// <summary>Each refresh token a revoke ended.</summary>
     public Received<string> Revoked { get; } = new();
 
-    /// <summary>The GoogleDrive settings that point part 010 at this stand-in (as configuration keys).</summary>
+    /// <summary>The GoogleDrive settings that point BusinessPlatform.Infrastructure at this stand-in (as configuration keys).</summary>
     public IReadOnlyDictionary<string, string?> Settings => new Dictionary<string, string?>
     {
         ["GoogleDrive:ClientId"] = clientId,

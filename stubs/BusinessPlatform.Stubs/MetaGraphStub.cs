@@ -1,4 +1,4 @@
-// Stand-in for the two Meta Graph API calls of part 010 (setting Marketing:Meta:BaseUrl): the
+// Stand-in for the two Meta Graph API calls of BusinessPlatform.Infrastructure (setting Marketing:Meta:BaseUrl): the
 // Conversions API, POST /{version}/{pixel id}/events?access_token= with {"data": [event, ...]}, that
 // MetaConversionsClient sends to, and the ad insights, GET /{version}/act_{ad account}/insights,
 // that AdCampaignService's spend sync reads. It is no ad service: for its own pixel id and access
@@ -31,7 +31,7 @@ public sealed class MetaGraphStub(string pixelId = "1234567890", string accessTo
     public string AccessToken => accessToken;
     public Received<MetaStubEvent> Events { get; } = new();
 
-    /// <summary>The Marketing:Meta settings that point part 010 at this stand-in (as configuration keys).</summary>
+    /// <summary>The Marketing:Meta settings that point BusinessPlatform.Infrastructure at this stand-in (as configuration keys).</summary>
     public IReadOnlyDictionary<string, string?> Settings => new Dictionary<string, string?>
     {
         ["Marketing:Meta:BaseUrl"] = BaseUrl,

@@ -1,4 +1,4 @@
-// Stand-in for the BulkSMS BD HTTP gateway that part 009's BulkSmsBdSender calls (settings
+// Stand-in for the BulkSMS BD HTTP gateway that BusinessPlatform.Sms's BulkSmsBdSender calls (settings
 // Sms:BaseUrl, Sms:ApiKey, Sms:SenderId): POST/GET /api/smsapi (api_key, senderid, number as a
 // comma-separated list, message), /api/smsapimany (api_key, senderid, messages = JSON [{to, message}])
 // and GET /api/getBalanceApi?api_key=. It checks the key and sender id, validates the numbers,
@@ -35,7 +35,7 @@ public sealed class SmsGatewayStub(string apiKey, string senderId, decimal balan
 
     public Received<SmsStubMessage> Messages { get; } = new();
 
-    /// <summary>The Sms settings that point part 009 at this stand-in (as configuration keys).</summary>
+    /// <summary>The Sms settings that point BusinessPlatform.Sms at this stand-in (as configuration keys).</summary>
     public IReadOnlyDictionary<string, string?> Settings => new Dictionary<string, string?>
     {
         ["Sms:Provider"] = "bulksmsbd",

@@ -1,4 +1,4 @@
-// Stand-in for the SMTP submission server that part 008's SmtpEmailSender (MailKit) sends through
+// Stand-in for the SMTP submission server that BusinessPlatform.Email's SmtpEmailSender (MailKit) sends through
 // (settings Email:Host, Email:Port, Email:UseSsl, Email:User, Email:Password). It speaks SMTP on
 // 127.0.0.1 with STARTTLS (or implicit TLS when made with implicitTls), using the throwaway CA of
 // StubCertificates; with a user set it requires AUTH PLAIN/LOGIN with that user and password.
@@ -45,7 +45,7 @@ public sealed class SmtpStub : IDisposable
     public int Port { get; private set; }
     public Received<SmtpStubMessage> Messages { get; } = new();
 
-    /// <summary>The Email settings that point part 008 at this stand-in (as configuration keys).</summary>
+    /// <summary>The Email settings that point BusinessPlatform.Email at this stand-in (as configuration keys).</summary>
     public IReadOnlyDictionary<string, string?> Settings => new Dictionary<string, string?>
     {
         ["Email:Host"] = Host,

@@ -1,4 +1,4 @@
-// Stand-in for the TikTok Events API that part 010's TikTokEventsClient posts to (setting
+// Stand-in for the TikTok Events API that BusinessPlatform.Infrastructure's TikTokEventsClient posts to (setting
 // Marketing:TikTok:BaseUrl): POST /open_api/v1.3/event/track/ with the header Access-Token and
 // {event_source, event_source_id, data: [{event, event_time, event_id, user, ...}], test_event_code}.
 // Like TikTok it answers HTTP 200 with a body code: 0 "OK" when the token and the pixel code are its
@@ -20,7 +20,7 @@ public sealed class TikTokEventsStub(string pixelCode = "STUBPIXEL123", string a
     public string BaseUrl => $"http://127.0.0.1:{Port}/";
     public Received<TikTokStubEvent> Events { get; } = new();
 
-    /// <summary>The settings that point part 010 at this stand-in (as configuration keys).</summary>
+    /// <summary>The settings that point BusinessPlatform.Infrastructure at this stand-in (as configuration keys).</summary>
     public IReadOnlyDictionary<string, string?> Settings => new Dictionary<string, string?>
     {
         ["Marketing:TikTok:BaseUrl"] = BaseUrl,

@@ -15,7 +15,7 @@ using BusinessPlatform.Infrastructure.Tenancy;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 
-namespace BusinessPlatform.Tests.Services.Missing;
+namespace BusinessPlatform.Tests.Services;
 
 /// <summary>
 /// The party book (a waiver settles the oldest bills first and its cancel gives back exactly that;

@@ -141,7 +141,7 @@ public sealed class ProgramJobsTests(ProgramHost host)
         Assert.True(await host.CountAsync("SELECT count(*) FROM aegis.\"Routes\"") > 0);
         Assert.True(await host.CountAsync("SELECT count(*) FROM plans") > 0);
 
-        // Every hosted service that part 011 holds is registered and none has failed.
+        // Every hosted service that BusinessPlatform.Api holds is registered and none has failed.
         var running = host.App.Services.GetServices<IHostedService>().ToList();
         var own = typeof(BusinessPlatform.Api.Common.AppDbMigratorHostedService).Assembly.GetTypes()
             .Where(t => typeof(IHostedService).IsAssignableFrom(t) && !t.IsAbstract && !t.Namespace!.EndsWith(".Desktop"));

@@ -5,7 +5,7 @@ using AccessInfo = BusinessPlatform.Application.Branches.BranchAccess;
 using DrawerRules = BusinessPlatform.Infrastructure.Services.BranchAccess;
 using Xunit;
 
-namespace BusinessPlatform.Tests.Services.AtoF;
+namespace BusinessPlatform.Tests.Services;
 
 /// <summary>Booking status moves and cash-drawer reach, the two gates staff hit before money moves.</summary>
 public class BookingAndDrawerRulesTests

@@ -3,7 +3,7 @@ using System.Text;
 using BusinessPlatform.Application.Desktop;
 using Xunit;
 
-namespace BusinessPlatform.Tests.Services.AtoF;
+namespace BusinessPlatform.Tests.Services;
 
 /// <summary>The offline licence token: only a token signed by the licence key, unaltered, is read.</summary>
 public class DesktopLicenseTokenTests

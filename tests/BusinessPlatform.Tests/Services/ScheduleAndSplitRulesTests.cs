@@ -1,7 +1,7 @@
 using BusinessPlatform.Infrastructure.Services;
 using Xunit;
 
-namespace BusinessPlatform.Tests.Services.QtoZ;
+namespace BusinessPlatform.Tests.Services;
 
 /// <summary>The due day of a recurring expense, the road rule of a stock transfer, and the
 /// split of an advance over the months it pays for.</summary>
