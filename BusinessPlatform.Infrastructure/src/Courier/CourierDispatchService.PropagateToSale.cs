@@ -28,7 +28,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
     {
         // Only consignments matched to a sale carry — firm stock/suspense matches don't touch one.
         if (row.MatchedInvoiceId is not { } invoiceId) return;
-        // New vocabulary (P44): Ready ⇒ OUT_FOR_DELIVERY, Delivered ⇒ DELIVERED, Returned ⇒ RETURNED.
+        // New vocabulary: Ready ⇒ OUT_FOR_DELIVERY, Delivered ⇒ DELIVERED, Returned ⇒ RETURNED.
         var stage = row.Outcome switch
         {
             CourierOutcome.Shipped => DeliveryStage.Shipped,

@@ -6,13 +6,13 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace BusinessPlatform.Infrastructure.Persistence.Migrations
 {
     /// <summary>
-    /// v2.7.3 — Block 2-B data backfill for VPS: prepends GDPR + Online Ordering
+    /// Data backfill for VPS: prepends GDPR + Online Ordering
     /// + Welcome materials units to every track where applicable, renumbers
-    /// downstream materials_order so the final course→track walk in Block 2-C
+    /// downstream materials_order so the final course→track walk
     /// moves them cleanly.
     ///
     /// Context: VPS dev DB was seeded BEFORE the world-class course v2 JSON
-    /// (240 units, 80 per track) was provisioned. The Block-1 world-class
+    /// (240 units, 80 per track) was provisioned. The world-class
     /// content page is keyed by learner_units.title_ct (unique), so a direct
     /// JSON→DB walk would orphan Customer Experience on Restaurant/Retail
     /// (30/80 = 37.5% match). The agreed fix is:
@@ -26,10 +26,10 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
     ///     copies (3 GDPR/Safety + 1 Online Ordering + 1 Welcome) and leave
     ///     their existing 27 industry-specific copies in place.
     ///
-    /// This data-only migration covers Step 1 of the five-step plan:
+    /// This data-only migration covers:
     /// prepend the extra units + renumber materials_order. UUIDs move to
-    /// the distinct positive band [900, 999] so the runtime walk in Block
-    /// 2-C can be extended with `fixedMaterialsOrder` overrides if the
+    /// the distinct positive band [900, 999] so the runtime walk
+    /// can be extended with `fixedMaterialsOrder` overrides if the
     /// product call changes.
     ///
     /// Idempotent. Safe to re-run. Only touches Restaurant + Retail tracks.

@@ -18,7 +18,7 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
         /// </summary>
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // V2.8.x PR3 - WhatsApp канал кампаний: статус доставки per-recipient.
+            // WhatsApp канал кампаний: статус доставки per-recipient.
             migrationBuilder.AddColumn<short>(
                 name: "WhatsAppStatus",
                 table: "platform_campaign_recipients",

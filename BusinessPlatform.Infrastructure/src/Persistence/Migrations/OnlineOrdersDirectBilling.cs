@@ -114,7 +114,7 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
                 nullable: true);
 
             // ── Backfill ─────────────────────────────────────────────────────
-            // Orders confirmed against the pre-016 flow already carry their bill
+            // Orders confirmed against the earlier flow already carry their bill
             // as an invoice. Re-point each one at that invoice (status → Invoiced)
             // so it never sits in "Confirmed" with no way to finish it.
             migrationBuilder.Sql(

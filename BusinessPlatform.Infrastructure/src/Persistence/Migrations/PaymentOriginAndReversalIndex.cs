@@ -27,7 +27,7 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
             // Backfill: a receipt/disbursement raised together with the document
             // (PaymentRecordingService.RecordOnCreateAsync) has no plan and is
             // bound to exactly one document allocation — its document id is
-            // exactly the origin document (D2). The 1-minute window + same
+            // exactly the origin document. The 1-minute window + same
             // tenant are the accepted heuristic: a payment allocated to several
             // documents or long after its document keeps OriginDocumentId NULL
             // (unknown origin, never falsely bound).

@@ -10,7 +10,7 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 namespace BusinessPlatform.Infrastructure.Persistence.Migrations
 {
     /// <summary>
-    /// v2.8.2 — Serial-Rückgabe relational stampeln. Diese Spalte an den
+    /// Serial-Rückgabe relational stampeln. Diese Spalte an den
     /// Serials referenziert den Return, über den die Serial zurück ins Lager
     /// eingebucht wurde.
     /// Bestehende Serials bekommen keinen Stempel.
