@@ -109,12 +109,12 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
             // match.
             undisp = undisp.Where(_ => false);
         }
-        var joinedFlight = from c in cons
+        var consInvoices = from c in cons
                            join inv in db.SalesInvoices.AsNoTracking()
                                on c.MatchedInvoiceId equals (Guid?)inv.Id
                            select new { c, inv };
-        if (query.From is { } tableFrom) { undisp = undisp.Where(i => i.Date >= tableFrom); joinedFlight = joinedFlight.Where(x => x.inv.Date >= tableFrom); }
-        if (query.To   is { } tableTo)   { undisp = undisp.Where(i => i.Date <= tableTo);   joinedFlight = joinedFlight.Where(x => x.inv.Date <= tableTo); }
+        if (query.From is { } tableFrom) { undisp = undisp.Where(i => i.Date >= tableFrom); consInvoices = consInvoices.Where(x => x.inv.Date >= tableFrom); }
+        if (query.To   is { } tableTo)   { undisp = undisp.Where(i => i.Date <= tableTo);   consInvoices = consInvoices.Where(x => x.inv.Date <= tableTo); }
 
         // A left join keeps invoices that have no party, leaving the customer fields null.
         var undispRows = from inv in undisp
@@ -153,7 +153,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
                              SortTime = inv.CreatedAtUtc,
                          };
 
-        var consRows = from m in joinedFlight
+        var consRows = from m in consInvoices
                        join p in db.Parties.AsNoTracking() on m.inv.PartyId equals p.Id into pj
                        from p in pj.DefaultIfEmpty()
                        select new FlatDeliveryRow

@@ -136,13 +136,13 @@ public sealed class AuditChangeSet
 
         foreach (var property in Columns.GetOrAdd(entry.Metadata, ResolveColumns))
         {
-            var property_ = entry.Property(property.Name);
+            var propertyEntry = entry.Property(property.Name);
             // An added row has no prior value and a deleted row no later one, so each side is
             // forced to null rather than read.
             var oldValue = entry.State == EntityState.Added ? null
-                : property_.OriginalValue;
+                : propertyEntry.OriginalValue;
             var newValue = entry.State == EntityState.Deleted ? null
-                : property_.CurrentValue;
+                : propertyEntry.CurrentValue;
             // Equals compares boxed values, so a decimal 1.0 and 1.00 count as equal and are
             // skipped.
             if (entry.State == EntityState.Modified
