@@ -209,7 +209,7 @@ public static class DependencyInjection
         services.AddScoped<ICourierImportService, CourierImportService>();
         services.AddSingleton<CourierSecrets>();
         // The named client caps each courier request at 15 seconds.
-        services.AddHttpClient("couriers", c => c.Timeout = TimeSpan.FromSeconds(15));
+        services.AddHttpClient(CourierHttp.ClientName, c => c.Timeout = TimeSpan.FromSeconds(15));
         services.AddScoped<ICourierDispatchService, CourierDispatchService>();
         services.AddScoped<IFCommerceAnalyticsService, FCommerceAnalyticsService>();
         services.AddScoped<IStockTransferService, StockTransferService>();
@@ -406,7 +406,7 @@ public static class DependencyInjection
         services.AddSingleton<GoogleDriveClient>();
         // Redirects are not followed automatically, so a redirect reaches the caller as its own
         // response. The five-minute timeout is there for large uploads.
-        services.AddHttpClient("google-drive", c => c.Timeout = TimeSpan.FromMinutes(5))
+        services.AddHttpClient(GoogleDriveClient.HttpClientName, c => c.Timeout = TimeSpan.FromMinutes(5))
             .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });
         services.AddScoped<GoogleDriveBackupService>();
         services.AddScoped<DesktopChangeFeedService>();

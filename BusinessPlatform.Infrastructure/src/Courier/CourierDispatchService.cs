@@ -46,7 +46,7 @@ public sealed partial class CourierDispatchService : ICourierDispatchService
         _scopes = scopes;
     }
 
-    private HttpClient Http => _httpFactory.CreateClient("couriers");
+    private HttpClient Http => _httpFactory.CreateClient(CourierHttp.ClientName);
 
     /// <summary>
     /// Returns null when the user may use the courier API, otherwise the Forbidden error the caller

@@ -21,8 +21,8 @@ internal static class PurchasesModelConfig
         {
             e.ToTable("purchase_order_lines");
             // Precision 18,6 gives 12 integer digits and 6 decimals, e.g. 2.5 is kept as 2.500000.
-            e.Property(x => x.Qty).HasPrecision(18, 6);
-            e.Property(x => x.QtyBase).HasPrecision(18, 6);
+            e.Property(x => x.Qty).HasPrecision(18, Qty);
+            e.Property(x => x.QtyBase).HasPrecision(18, Qty);
             // Precision 7,4 caps the rate at 999.9999, e.g. 15.5 is stored as 15.5000.
             e.Property(x => x.TaxRate).HasPrecision(7, 4);
             e.HasIndex(x => new { x.BusinessId, x.PurchaseOrderId });
@@ -55,8 +55,8 @@ internal static class PurchasesModelConfig
         b.Entity<PurchaseLine>(e =>
         {
             e.ToTable("purchase_lines");
-            e.Property(x => x.Qty).HasPrecision(18, 6);
-            e.Property(x => x.QtyBase).HasPrecision(18, 6);
+            e.Property(x => x.Qty).HasPrecision(18, Qty);
+            e.Property(x => x.QtyBase).HasPrecision(18, Qty);
             e.Property(x => x.LandedUnitCost).HasPrecision(18, 6);
             e.Property(x => x.TaxRate).HasPrecision(7, 4);
             e.Property(x => x.BatchNo).HasMaxLength(64);
@@ -80,8 +80,8 @@ internal static class PurchasesModelConfig
         b.Entity<PurchaseReturnLine>(e =>
         {
             e.ToTable("purchase_return_lines");
-            e.Property(x => x.Qty).HasPrecision(18, 6);
-            e.Property(x => x.QtyBase).HasPrecision(18, 6);
+            e.Property(x => x.Qty).HasPrecision(18, Qty);
+            e.Property(x => x.QtyBase).HasPrecision(18, Qty);
             e.Property(x => x.TaxRate).HasPrecision(7, 4);
             e.Property(x => x.BatchNo).HasMaxLength(64);
             e.HasIndex(x => new { x.BusinessId, x.PurchaseReturnId });

@@ -30,8 +30,8 @@ internal static class SalesModelConfig
             e.ToTable("quotation_lines");
             // Precision 18, scale 6 leaves 12 integer digits. For example, 2.5 is stored as
             // 2.500000, and a seventh fractional digit is rounded by the database.
-            e.Property(x => x.Qty).HasPrecision(18, 6);
-            e.Property(x => x.QtyBase).HasPrecision(18, 6);
+            e.Property(x => x.Qty).HasPrecision(18, Qty);
+            e.Property(x => x.QtyBase).HasPrecision(18, Qty);
             // Precision 7, scale 4 allows values up to 999.9999. A 15.5 percent rate is stored as
             // 15.5000.
             e.Property(x => x.TaxRate).HasPrecision(7, 4);
@@ -60,7 +60,7 @@ internal static class SalesModelConfig
             // Exchange and job lookups — partial, only invoices that carry the link.
             e.HasIndex(x => new { x.BusinessId, x.ExchangeOfInvoiceId }).HasFilter("\"ExchangeOfInvoiceId\" IS NOT NULL");
             e.HasIndex(x => new { x.BusinessId, x.JobId }).HasFilter("\"JobId\" IS NOT NULL");
-            // B1 — close-time idempotency (client invoiceNumber).
+            // Close-time idempotency (client invoiceNumber).
             e.HasIndex(x => new { x.BusinessId, x.ClientRef }).IsUnique().HasFilter("\"ClientRef\" IS NOT NULL");
             e.HasIndex(x => new { x.BusinessId, x.PartyId, x.Date });
             e.HasIndex(x => new { x.BusinessId, x.Date });
@@ -74,12 +74,12 @@ internal static class SalesModelConfig
             // Scale 4 keeps markups like 12.3456 percent exact. Values of 100000 or more do not
             // fit precision 9.
             e.Property(x => x.EmiMarkupPercent).HasPrecision(9, 4).IsRequired();
-            // B2 — the two per-stage delivery filtered indexes.
+            // The two per-stage delivery filtered indexes.
             e.HasIndex(x => new { x.BusinessId, x.DeliveryStage })
                 .HasFilter("\"DeliveryStage\" IN (1,2,3)").HasDatabaseName("ix_sales_invoices_out_for_delivery");
             e.HasIndex(x => new { x.BusinessId, x.DeliveredOn })
                 .HasFilter("\"DeliveryStage\" = 4").HasDatabaseName("ix_sales_invoices_delivered_on");
-            // B3 — invoice carries the serialised deferred posting.
+            // Invoice carries the serialised deferred posting.
             e.Property(x => x.DeferredPosting).HasColumnType("text");
             e.Property(x => x.CouponCode).HasMaxLength(40);
             // The enum is stored as a smallint number, so reordering its members changes the
@@ -104,8 +104,8 @@ internal static class SalesModelConfig
         b.Entity<SalesInvoiceLine>(e =>
         {
             e.ToTable("sales_invoice_lines");
-            e.Property(x => x.Qty).HasPrecision(18, 6);
-            e.Property(x => x.QtyBase).HasPrecision(18, 6);
+            e.Property(x => x.Qty).HasPrecision(18, Qty);
+            e.Property(x => x.QtyBase).HasPrecision(18, Qty);
             e.Property(x => x.TaxRate).HasPrecision(7, 4);
             e.Property(x => x.BatchNo).HasMaxLength(64);
             e.Property(x => x.Note).HasMaxLength(200);
@@ -142,8 +142,8 @@ internal static class SalesModelConfig
         b.Entity<SalesReturnLine>(e =>
         {
             e.ToTable("sales_return_lines");
-            e.Property(x => x.Qty).HasPrecision(18, 6);
-            e.Property(x => x.QtyBase).HasPrecision(18, 6);
+            e.Property(x => x.Qty).HasPrecision(18, Qty);
+            e.Property(x => x.QtyBase).HasPrecision(18, Qty);
             e.Property(x => x.TaxRate).HasPrecision(7, 4);
             e.Property(x => x.BatchNo).HasMaxLength(64);
             e.HasIndex(x => new { x.BusinessId, x.SalesReturnId });
@@ -221,7 +221,7 @@ internal static class SalesModelConfig
         b.Entity<WarrantyRecord>(e =>
         {
             e.ToTable("warranty_records");
-            e.Property(x => x.Qty).HasPrecision(18, 6);
+            e.Property(x => x.Qty).HasPrecision(18, Qty);
             e.Property(x => x.Serial).HasMaxLength(120);
             e.HasIndex(x => new { x.BusinessId, x.SalesInvoiceId });
             // This index is not unique, so the same serial can appear on several records.
