@@ -11,7 +11,7 @@ using Aegis.Security.Core.Models;
 
 namespace Aegis.Security.Infrastructure.Services;
 
-/// <summary>Routes typed events to cache-invalidation handlers (§3 step 9).</summary>
+/// <summary>Routes typed events to cache-invalidation handlers.</summary>
 public sealed class DomainEventDispatcher : IDomainEventDispatcher
 {
     private readonly IAegisCache _cache; private readonly ILogger<DomainEventDispatcher> _log;

@@ -12,7 +12,7 @@ using Aegis.Security.Core.Models;
 namespace Aegis.Security.Infrastructure.Services;
 
 /// <summary>
-/// Builds a per-user menu tree from <see cref="AegisMenu"/> (§3 step 8). A node is
+/// Builds a per-user menu tree from <see cref="AegisMenu"/>. A node is
 /// shown when (1) the user holds any required permission (or none is required), and
 /// (2) the user has at least one required role (or no role restriction). Branches that
 /// end up with no Url and no children are pruned. Cached 5 minutes; invalidated via the
@@ -51,13 +51,13 @@ public sealed class MenuBuilder : IMenuBuilder
         // because the tree is walked down from the roots through visible nodes only.
         var visible = all.Where(m =>
         {
-            // (1) permission - any of the (possibly multiple, §34.14) required permissions, or none.
+            // (1) permission - any of the (possibly multiple) required permissions, or none.
             bool hasPerms = m.MenuPermissions.Count > 0 || !string.IsNullOrEmpty(m.RequiredPermission);
             bool hasRoles = m.MenuRoles.Count > 0;
             // A node with neither restriction is always shown.
             if (!hasPerms && !hasRoles) return true;
 
-            // OR within each axis (§34.14 multi-grant links): shown if the user holds ANY required
+            // OR within each axis (multi-grant links): shown if the user holds ANY required
             // permission AND ANY required role.
             bool permOk = !hasPerms
                 || (!string.IsNullOrEmpty(m.RequiredPermission) && perms.Contains(m.RequiredPermission))

@@ -9,7 +9,7 @@ using Aegis.Security.Core.Entities;
 namespace Aegis.Security.Infrastructure.Services;
 
 /// <summary>
-/// No-op default (§6.3). Logs but does not deliver — host registers a real
+/// No-op default. Logs but does not deliver — host registers a real
 /// implementation that mails the reset link to let the user finish the reset.
 /// </summary>
 public sealed class NullPasswordResetNotifier : IPasswordResetNotifier

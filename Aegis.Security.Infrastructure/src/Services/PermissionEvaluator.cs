@@ -12,7 +12,7 @@ using Aegis.Security.Core.Models;
 
 namespace Aegis.Security.Infrastructure.Services;
 
-/// <summary>Resolves a user's effective permission set (§3 step 5) with a cached permission→index dictionary (§1.7).</summary>
+/// <summary>Resolves a user's effective permission set with a cached permission→index dictionary.</summary>
 public sealed class PermissionEvaluator : IPermissionEvaluator
 {
     private readonly IAegisRepo _repo;
@@ -56,7 +56,7 @@ public sealed class PermissionEvaluator : IPermissionEvaluator
     }
 
     /// <summary>
-    /// String-level resolver (per §2.8): fetches the permission names via the repository and
+    /// String-level resolver: fetches the permission names via the repository and
     /// caches the resulting HashSet for 30 minutes.
     /// </summary>
     public async Task<IReadOnlySet<string>> GetEffectiveStringsAsync(Guid userId, CancellationToken ct = default)
@@ -85,7 +85,7 @@ public sealed class PermissionEvaluator : IPermissionEvaluator
     public Task InvalidateAllAsync(CancellationToken ct = default) =>
         _cache.RemoveByPrefixAsync("aegis:perms:", ct);
 
-    /// <summary>Deterministic hash for the permission set version stamp (§1.7).</summary>
+    /// <summary>Deterministic hash for the permission set version stamp.</summary>
     public static string HashPermissions(IEnumerable<string> permissions)
     {
         // Sorting makes the hash independent of input order. Duplicates are kept, so ["a","a"] and
