@@ -46,7 +46,7 @@ public sealed class RouteDiscoveryService : IRouteDiscoveryService
         var moduleCache = new Dictionary<string, AegisModule>(StringComparer.OrdinalIgnoreCase);
         // This holds only the permissions created in this pass. It keeps a name from being added
         // twice before save, and it is the set that gets granted to SuperAdmin.
-        var allPerms    = new List<AegisPermission>();
+        var newPerms    = new List<AegisPermission>();
 
         foreach (var endpoint in _endpoints.Endpoints.OfType<RouteEndpoint>())
         {
@@ -92,7 +92,7 @@ public sealed class RouteDiscoveryService : IRouteDiscoveryService
                     var perm = await _repo.GetPermissionByNameAsync(name, ct);
                     // The repository lookup may not see unsaved additions, so the in-memory list
                     // is checked as well. Only this name check is case-sensitive.
-                    if (perm is null && !allPerms.Any(p => p.Name == name))
+                    if (perm is null && !newPerms.Any(p => p.Name == name))
                     {
                         perm = new AegisPermission
                         {
@@ -104,7 +104,7 @@ public sealed class RouteDiscoveryService : IRouteDiscoveryService
                             IsSystem    = false,
                         };
                         await _repo.AddPermissionAsync(perm, ct);
-                        allPerms.Add(perm);
+                        newPerms.Add(perm);
                     }
                 }
             }
@@ -159,14 +159,14 @@ public sealed class RouteDiscoveryService : IRouteDiscoveryService
         await _repo.SaveAsync(ct);
 
         // grant all newly-discovered perms to SuperAdmin
-        if (allPerms.Count > 0)
+        if (newPerms.Count > 0)
         {
             // Only permissions created in this pass are granted. Permissions that already existed
             // are never re-granted here.
             var sa = await _repo.GetRoleByNameAsync("SuperAdmin", ct);
             if (sa is not null)
             {
-                foreach (var perm in allPerms)
+                foreach (var perm in newPerms)
                     if (!sa.RolePermissions.Any(rp => rp.PermissionId == perm.Id))
                         sa.RolePermissions.Add(new RolePermission
                         {

@@ -63,7 +63,7 @@ public sealed class PolicyEvaluator : IPolicyEvaluator
             return new PolicyEvaluationResult(PolicyDecision.Allow, Array.Empty<string>(), Array.Empty<string>());
 
         var denies = new List<string>();
-        var allows = new List<string>();
+        var unmatchedAllows = new List<string>();
 
         // Priority ordering only sets the order of names in the two result lists. The decision
         // does not depend on it, because every policy is visited and any single entry in either
@@ -90,17 +90,17 @@ public sealed class PolicyEvaluator : IPolicyEvaluator
             else if (!match)
             {
                 // An allow rule whose rule-chain didn't match fails the check.
-                allows.Add(policy.Name); // record as the failing-allow policy for diagnostics
+                unmatchedAllows.Add(policy.Name); // record as the failing-allow policy for diagnostics
             }
         }
 
         // Any matching deny wins; otherwise if any allow failed to match, deny.
-        var decision = (denies.Count > 0 || allows.Count > 0)
+        var decision = (denies.Count > 0 || unmatchedAllows.Count > 0)
             ? PolicyDecision.Deny
             : PolicyDecision.Allow;
 
         // The lists are returned even when the decision is Allowed; they are empty in that case.
-        return new PolicyEvaluationResult(decision, denies, allows);
+        return new PolicyEvaluationResult(decision, denies, unmatchedAllows);
     }
 
     /// <summary>

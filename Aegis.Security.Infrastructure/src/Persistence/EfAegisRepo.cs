@@ -284,27 +284,27 @@ public sealed class EfAegisRepo : IAegisRepo
             liveKeys.Add((r.HttpMethod, r.Template, r.Area));
             // A matching stored route keeps its Id and existing grants. Only the discovery fields
             // are overwritten from the incoming instance.
-            if (existingKeyed.TryGetValue((r.HttpMethod, r.Template, r.Area), out AegisRoute? existing_))
+            if (existingKeyed.TryGetValue((r.HttpMethod, r.Template, r.Area), out AegisRoute? stored))
             {
                 // Re-seen routes are reactivated and record the latest discovery time.
-                existing_.LastSeenAt = r.LastSeenAt;
-                existing_.IsActive = true;
-                existing_.AllowAnonymous = r.AllowAnonymous;
-                existing_.ControllerType = r.ControllerType;
-                existing_.ControllerName = r.ControllerName;
-                existing_.ActionName = r.ActionName;
-                existing_.DisplayName = r.DisplayName;
-                existing_.AssemblyName = r.AssemblyName;
+                stored.LastSeenAt = r.LastSeenAt;
+                stored.IsActive = true;
+                stored.AllowAnonymous = r.AllowAnonymous;
+                stored.ControllerType = r.ControllerType;
+                stored.ControllerName = r.ControllerName;
+                stored.ActionName = r.ActionName;
+                stored.DisplayName = r.DisplayName;
+                stored.AssemblyName = r.AssemblyName;
                 // Default permissions are considered only when the signature changes. Even then
                 // they are copied only onto a route that has none, so grants already set on the
                 // route are never replaced.
-                if (existing_.Signature != r.Signature)
+                if (stored.Signature != r.Signature)
                 {
-                    existing_.Signature = r.Signature;
+                    stored.Signature = r.Signature;
                     // Copy any new default permissions supplied by the discoverer.
-                    if (existing_.RoutePermissions.Count == 0)
+                    if (stored.RoutePermissions.Count == 0)
                     {
-                        foreach (RoutePermission rp in r.RoutePermissions) existing_.RoutePermissions.Add(rp);
+                        foreach (RoutePermission rp in r.RoutePermissions) stored.RoutePermissions.Add(rp);
                     }
                 }
             }
