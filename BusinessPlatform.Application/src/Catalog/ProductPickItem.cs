@@ -73,11 +73,11 @@ public sealed record ProductPickItem(
     // tile's B tab. Null when the variant has no own price row / no
     // configured secondary price; the sale line never fabricates one.
     decimal? SecondaryPrice = null,
-    // Brand name for the product-search supplementary line (slice S1) —
+    // Brand name for the product-search supplementary line —
     // null when the product has no brand. Optional named argument so the
     // other positional projections that build this record need no change.
     string? BrandName = null,
-    // The product's sale unit packs (A9 slice B3) — the nested per-(product,
+    // The product's sale unit packs — the nested per-(product,
     // unit) list. An UNTRACKED product's per-variant pack set reads Ctx.Packs
     // (resource-v2); for a TRACKED product Ctx.Packs stays null (not the
     // base/null-variant resource) so EVERY tracked variant — including the
@@ -87,21 +87,21 @@ public sealed record ProductPickItem(
     // to complete the pack menu.
     IReadOnlyList<PackUnitDto>? PackUnits = null,
     // Category trade cost at priority CUSTOMER_TYPE > SUPPLIER > generic
-    // (finding-2 — wholesale customers price off the supplier's category
+    // (wholesale customers price off the supplier's category
     // rate). Key "" holds the generic rate. Null when value-filtered out
     // (below threshold) or unresolvable — the POS client then falls back to
     // its stored CategoryCostPriceJson blob.
     IReadOnlyDictionary<string, decimal>? TradeCostRates = null,
-    // Warranty (Round 5 r5-1) — sale-time only.
+    // Warranty — sale-time only.
     WarrantyUnit WarrantyUnit = WarrantyUnit.None,
     int WarrantyDuration = 0,
-    // Warehouse location — supplementary search line (RC-B R-4). Null when
+    // Warehouse location — supplementary search line. Null when
     // the variant has no location on file.
     string? Location = null,
-    // Leaf category NAME (r5-2 add-on) — terminal display breadcrumb. The
+    // Leaf category NAME — terminal display breadcrumb. The
     // other six ProductPickItem ctor call sites take the default null.
     string? CategoryName = null,
-    // Per-variant effective cost-floor (R52-naaj) — the INCLUSIVE floor
+    // Per-variant effective cost-floor — the INCLUSIVE floor
     // (net cost after trade discount × (1+tax) + margin) the POS pump
     // enforces; absent the aggregator recomputes it client-side in a
     // different (net or pre-tax) space. Defaulted/optional named args so
@@ -110,19 +110,19 @@ public sealed record ProductPickItem(
     // CONTAINER_CREDIT_PER_LPG setting, only when the container path
     // resolved it (defensive — the POS uses its own loaded copy).
     decimal ContainerFloorCredit = 0m,
-    // k91u — the product's stamped `Fits` model list. Resolved ONLY for the
+    // The product's stamped `Fits` model list. Resolved ONLY for the
     // Auto Parts tenant by SaleCatalogService.FillFitsAsync — null for every
     // other tenant / non-autoparts product, so the global sale-card chip
     // and suggest pickers (which act when a row's Fits is non-empty) are a
     // strict no-op everywhere else. Trimmed, ≤100 chars, null if empty.
     string? Fits = null,
-    // Modifier v2a (B4-L) — the product's scale-barcode prefix code. Null
+    // Modifier v2a — the product's scale-barcode prefix code. Null
     // falls back to the POS's local 50/90 convention. Defaulted named arg
     // like Fits: the six other ctor call sites stay untouched.
     string? ScaleCode = null,
-    // v3.0-7 pack product. IsPack drives POS pack detail + sell-from-pack;
-    // the pack's own Session-type redemption quota (Step 5) rides here too —
-    // it is NOT a service entitlement (docs/packs-prepaid-design.md E-1).
+    // Pack product. IsPack drives POS pack detail + sell-from-pack;
+    // the pack's own Session-type redemption quota rides here too —
+    // it is NOT a service entitlement.
     bool IsPack = false,
     int? PackSessions = null,
     int? PackValidDays = null,
@@ -131,8 +131,8 @@ public sealed record ProductPickItem(
     // "covers" reference. Optional positional arg, default null, end-of-signature
     // — mirrors Fits/ScaleCode/IsPack, so the many untouched call sites stay no-op.
     Guid? PackCoversProductId = null,
-    // v3.0-7 canonical-symbol completion — the live symbol S of the base unit (drives
-    // the line's qty chip "N × S", quote EFR B3) and the secondary unit (default PC when
+    // Canonical-symbol completion — the live symbol S of the base unit (drives
+    // the line's qty chip "N × S") and the secondary unit (default PC when
     // no valid secondary, matching the "1 S = f base" construction). Both filled by the
     // aggregator via the same IUnitRepository batch the pack-unit symbols use; default
     // null so the many untouched ctor call sites stay no-op.

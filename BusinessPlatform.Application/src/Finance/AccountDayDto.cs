@@ -7,7 +7,7 @@ namespace BusinessPlatform.Application.Finance;
 /// identical screen and download). Self-sufficient: every In/Out movement is
 /// an enriched, "why" line, never an anonymous total. Money always says what
 /// it IS (кассовая книга), never who ran the machine — the human is the
-/// HOLDER (App #32).</summary>
+/// HOLDER.</summary>
 /// <param name="Opening">Balance at the start of the day (prior activity).</param>
 /// <param name="In">Cash/offset inflows that day, signed positive.</param>
 /// <param name="Out">Outflows that day, signed negative.</param>
@@ -16,7 +16,7 @@ namespace BusinessPlatform.Application.Finance;
 /// <param name="HolderUserId">The operator BEHIND an employee cash account
 /// (Kind == StaffHolder / PersonalCard only) — null for every system account
 /// and for a warehouse Касса. Money says what it
-/// IS; the operator identifies as a TAG (App #32), never as the account's
+/// IS; the operator identifies as a TAG, never as the account's
 /// identity. Read on demand from <see cref="BusinessPlatform.Domain.Entities.Finance.StaffCashHolder"/>,
 /// the register's own XOR record.</param>
 /// <param name="HolderWarehouseId">The WAREHOUSE BEHIND a per-warehouse cash
@@ -24,8 +24,7 @@ namespace BusinessPlatform.Application.Finance;
 /// including a legacy <c>WarehouseId</c>-bearing cash row whose display
 /// still names the warehouse via <see cref="AccountName"/>. Mirrors
 /// <c>HolderUserId</c>'s posture: money says what it IS — the warehouse name is
-/// its account name (v2.4.0) — and the managing worker identifies as a TAG
-/// (App #32).</param>
+/// its account name — and the managing worker identifies as a TAG.</param>
 public sealed record AccountDayDto(
     Guid AccountId,
     string AccountName,

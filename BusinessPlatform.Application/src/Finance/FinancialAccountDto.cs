@@ -4,8 +4,7 @@ namespace BusinessPlatform.Application.Finance;
 
 /// <summary>
 /// Un compte de caisse — espèces ou électronique (Wave Money…) — d'une agence, tel que la
-/// couche Application le voit ; la couche Web le mappe juste vers son propre view model
-/// (Blueprint v2, §3.1, CDC §3.2.6).
+/// couche Application le voit ; la couche Web le mappe juste vers son propre view model.
 /// </summary>
 public sealed record FinancialAccountDto(
     Guid Id,

@@ -1,7 +1,7 @@
 namespace BusinessPlatform.Application.Finance;
 
 /// <summary>
-/// Ce que peut voir et faire l'utilisateur courant sur les rapprochements de caisse (CDC §3.2.6) —
+/// Ce que peut voir et faire l'utilisateur courant sur les rapprochements de caisse —
 /// vue pure d'un snapshot de permissions, elle ne charge rien. <see cref="SeesAllAccounts"/> : le
 /// caissier ne voit que ses comptes espèce assignés, l'agence tous les comptes ;
 /// <see cref="MayBook"/> : saisir ou mettre à jour un rapprochement (le caissier le jour même,

@@ -3,7 +3,7 @@ using BusinessPlatform.Domain.Enums;
 namespace BusinessPlatform.Application.Finance;
 
 /// <summary>
-/// Où en est le contrôle de caisse pour les comptes de caisse ACTIFS d'un jour (CDC §3.2.6). Vue
+/// Où en est le contrôle de caisse pour les comptes de caisse ACTIFS d'un jour. Vue
 /// pure sur <see cref="CashMatchService.GetOverviewAsync"/> — qui a déjà résolu son propre calendrier
 /// de jours ouvrés (<see cref="CashMatchService.WorkDayCalendar"/>) pour calculer le prédécesseur et
 /// l'attendu en chaîne : cette vue n'a plus besoin de calculer aucun attendu, elle se contente de

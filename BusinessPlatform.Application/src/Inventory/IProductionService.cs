@@ -2,7 +2,7 @@ using BusinessPlatform.Application.Common;
 
 namespace BusinessPlatform.Application.Inventory;
 
-/// <summary>Production runs (egg §U): recipe, create and cancel.</summary>
+/// <summary>Production runs: recipe, create and cancel.</summary>
 public interface IProductionService
 {
     /// <summary>

@@ -2,7 +2,7 @@ using BusinessPlatform.Application.Common;
 
 namespace BusinessPlatform.Application.Inventory;
 
-/// <summary>Rows of the product-wide serial register (gold §14.4.11):
+/// <summary>Rows of the product-wide serial register:
 /// lines with a serial number set; pure read.</summary>
 public interface ISerialRegisterService
 {

@@ -2,7 +2,7 @@ using BusinessPlatform.Application.Common;
 
 namespace BusinessPlatform.Application.Inventory;
 
-/// <summary>Per-batch expiry (egg §T): each open stock layer's own expiry
+/// <summary>Per-batch expiry: each open stock layer's own expiry
 /// date, with the product's at-risk window and due-date state attached.
 /// Stock is still one combined number per product — this shows how that
 /// number splits across dates. Product-wide, not warehouse-scoped.</summary>

@@ -2,7 +2,7 @@ using BusinessPlatform.Application.Common;
 
 namespace BusinessPlatform.Application.Inventory;
 
-/// <summary>Inter-branch transfers (egg §V): dispatch stock to another
+/// <summary>Inter-branch transfers: dispatch stock to another
 /// warehouse, and receive it there possibly short or damaged.</summary>
 public interface IStockTransferService
 {
@@ -11,18 +11,18 @@ public interface IStockTransferService
     /// </summary>
     Task<PagedResult<TransferListItem>> ListAsync(PageRequest page, CancellationToken ct);
 
-    /// <summary>Dispatch stock to another warehouse (§V-1). Atomic: stock leaves
+    /// <summary>Dispatch stock to another warehouse. Atomic: stock leaves
     /// the source and the transfer is recorded together, and can never go
-    /// negative. Needs inventory access in both warehouses (§V-3).</summary>
+    /// negative. Needs inventory access in both warehouses.</summary>
     Task<Result<TransferDto>> CreateAsync(CreateTransfer input, CancellationToken ct);
 
-    /// <summary>One transfer with each line's received/deficit figures (§V-4),
+    /// <summary>One transfer with each line's received/deficit figures,
     /// for the receiving-branch book view and the receive form.</summary>
     Task<Result<TransferDetailDto>> GetAsync(Guid id, CancellationToken ct);
 
-    /// <summary>Book the arrival at the destination warehouse (§V-2). Atomic;
+    /// <summary>Book the arrival at the destination warehouse. Atomic;
     /// only the first receipt plus exactly one deficit entry per affected line
-    /// go in — repeats are refused. Destination warehouse users only (§V-3).</summary>
+    /// go in — repeats are refused. Destination warehouse users only.</summary>
     Task<Result<TransferDetailDto>> ReceiveAsync(Guid id, ReceiveTransfer input, CancellationToken ct);
 
     /// <summary>Cancel a dispatch that was sent by mistake (owner/manager;

@@ -40,7 +40,7 @@ public interface IJewelleryService
     Task<Result<OldGoldQuote>> QuoteOldGoldAsync(IReadOnlyList<OldGoldInput> input, CancellationToken ct);
 
     /// <summary>Ring up a gold bill: validates each line and piece, then
-    /// posts ONE ordinary SalesInvoice. Race-safe (§14.4.6) and idempotent.</summary>
+    /// posts ONE ordinary SalesInvoice. Race-safe and idempotent.</summary>
     Task<Result<JewelleryBillResult>> SellAsync(JewelleryBillInput input, CancellationToken ct);
 
     /// <summary>Cancel a same-day gold bill (owner/manager): marks the
@@ -48,6 +48,6 @@ public interface IJewelleryService
     Task<Result> CancelBillAsync(Guid invoiceId, CancelDocument input, CancellationToken ct);
 
     /// <summary>Shift totals and expected cash for the gold bills in a date
-    /// range (§14.4.1). Read-only.</summary>
+    /// range. Read-only.</summary>
     Task<Result<JewelleryDayReport>> ReportAsync(DateOnly from, DateOnly to, CancellationToken ct);
 }

@@ -2,7 +2,7 @@ using BusinessPlatform.Application.Sales;
 
 namespace BusinessPlatform.Application.Jobs;
 
-/// <summary>Generate the bill invoice for a job from its Spent lines (the Spent→Billed gesture, FR-2).</summary>
+/// <summary>Generate the bill invoice for a job from its Spent lines (the Spent→Billed gesture).</summary>
 public sealed record CreateJobBill(
     DateOnly Date,
     IReadOnlyList<JobBillLine> Lines,

@@ -5,7 +5,7 @@ using BusinessPlatform.Domain.Jobs;
 namespace BusinessPlatform.Application.Jobs;
 
 /// <summary>
-/// Job & case-file engine (egg §J): per-client cases that accumulate the
+/// Job & case-file engine: per-client cases that accumulate the
 /// buyer's disbursed expenses, closed later with a service charge for one
 /// consolidated bill. Posting reuses the sales engine (an SD voucher, no
 /// stock). Net balance follows the egg.
@@ -19,7 +19,7 @@ public interface IJobService
         PageRequest page, JobStatus? status, Guid? partyId, CancellationToken ct);
 
     /// <summary>Parties with at least one job — the new-entry modal's client
-    /// autocomplete (egg §J-11.3.2).</summary>
+    /// autocomplete.</summary>
     Task<IReadOnlyList<JobClientRow>> ClientsAsync(CancellationToken ct);
 
     /// <summary>Account heads already carried by at least one job line — the

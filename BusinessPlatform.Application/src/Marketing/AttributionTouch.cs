@@ -1,8 +1,8 @@
 namespace BusinessPlatform.Application.Marketing;
 
 /// <summary>
-/// Eén attributie-raak uit de 5-deel-cookie (W-155) — herbruikbaar binnen BC Marketing
-/// (W-171 bron/campagne-rapport) en voor later cross-BC hergebruik (visie: attributie over
+/// Eén attributie-raak uit de 5-deel-cookie — herbruikbaar binnen BC Marketing
+/// (bron/campagne-rapport) en voor later cross-BC hergebruik (visie: attributie over
 /// funnel/Project Manager/Presentation heen). De Application-laag kent de cookie-codering niet.
 /// </summary>
 public sealed record AttributionTouch(

@@ -1,8 +1,8 @@
 namespace BusinessPlatform.Application.Marketing;
 
 /// <summary>
-/// Wijzigbare marketing-tracking-instellingen (W-151) + tijdelijke API-token voor
-/// de server-side Meta- en GA4-verzendingen (W-152).
+/// Wijzigbare marketing-tracking-instellingen + tijdelijke API-token voor
+/// de server-side Meta- en GA4-verzendingen.
 /// </summary>
 public sealed record SaveTrackingSettingsInput(string? GtmId, string? MetaPixelId, string? MetaAccessToken,
     string? MetaTestEventCode, string? Ga4MeasurementId, string? Ga4ApiSecret, bool ForwarderEnabled,

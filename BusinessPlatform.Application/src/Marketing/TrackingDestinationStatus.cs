@@ -1,7 +1,7 @@
 namespace BusinessPlatform.Application.Marketing;
 
 /// <summary>
-/// De verzendstatus van één tracking-bestemming (W-161) voor het dashboard: geconfigureerd,
+/// De verzendstatus van één tracking-bestemming voor het dashboard: geconfigureerd,
 /// bron van de configuratie, verzonden en mislukte verzendingen in de laatste 30 dagen,
 /// de laatste geslaagde verzending en de laatste fout.
 /// </summary>

@@ -37,12 +37,12 @@ public interface IAccountMailer
     /// generic line).</summary>
     Task<bool> SendPaymentRejectedAsync(string toEmail, string name, string planName, string reason, CancellationToken ct);
 
-    /// <summary>Desktop (Avionic / Nexpos) activation lifeline (Module 8.5 §11): an approved payment minted one fresh seat-1 offline
+    /// <summary>Desktop (Avionic / Nexpos) activation lifeline: an approved payment minted one fresh seat-1 offline
     /// licence — sent to the operator <b>and</b> each member e-mail saved on the payment. <paramref name="product"/> picks the
     /// install-and-activate copy (Avionic → the .NET "See Your Business" installer; Nexpos → the Electron pairing flow).</summary>
     Task<bool> SendDesktopLicenseAsync(string toEmail, string name, string planName, string licenseKey, DesktopLicenseMailProduct product, CancellationToken ct);
 
-    /// <summary>T-minus renewal heads-up (Module 8.5 §3.2) — <paramref name="daysLeft"/> is the bucket this e-mail stands for (7 / 3 /
+    /// <summary>T-minus renewal heads-up — <paramref name="daysLeft"/> is the bucket this e-mail stands for (7 / 3 /
     /// 1), not necessarily the exact number of days until the period end the job evaluated against: the bucket and the number in
     /// the sentence may legitimately differ by hours (a run that fires the moment the day turns over, a server whose UTC clock
     /// lags the operator's local clock). Once-per-day cache key on the other side — see <c>RenewalReminderJobs</c>.</summary>

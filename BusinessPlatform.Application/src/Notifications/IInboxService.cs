@@ -2,7 +2,7 @@ using BusinessPlatform.Application.Common;
 
 namespace BusinessPlatform.Application.Notifications;
 
-/// <summary>The right-sidebar inbox (Module 8.10 §5): who'd slip through a purely order-scoped cashier gate, so the bell count and
+/// <summary>The right-sidebar inbox: who'd slip through a purely order-scoped cashier gate, so the bell count and
 /// the driver's app both read from here. <b>Shared</b> (no branch stamp — a delivery driver serves orders from several branches),
 /// and per-recipient: listing/marking one's own inbox is open to any signed-in user (the resolver's scope guarantee is
 /// all-or-nothing, so the shape's entitlement gate would lock everyone — including the very drivers the rows are FOR — out);
@@ -34,7 +34,7 @@ public interface IInboxService
     /// <summary>Remove one from this caller's inbox only (own rows) — other recipients of the same message still see theirs.</summary>
     Task<Result> DeleteAsync(Guid id, CancellationToken ct);
 
-    /// <summary>Clear every inbox row the caller is allowed to remove (Module 8.10 §5; the drivers' dropdown "Clear all"):
+    /// <summary>Clear every inbox row the caller is allowed to remove (the drivers' dropdown "Clear all"):
     /// their own, plus the station's castable ones for a cashier/admin. Returns how many were removed — a resolver whose scope
     /// matches nothing still removes 0, never everything or a 403.</summary>
     Task<int> ClearAllAsync(CancellationToken ct);
@@ -55,17 +55,17 @@ public interface IInboxService
     /// </summary>
     Task<Result> UnsubscribeExpoPushAsync(string token, CancellationToken ct);
 
-    /// <summary>The Module 8.10 §6 desktop lifeline: record that this desktop is online (upsert on its unique <c>DeviceId</c> — a
+    /// <summary>The desktop lifeline: record that this desktop is online (upsert on its unique <c>DeviceId</c> — a
     /// re-install transfers the row, never a second one), at least 2 minutes since the last beat — <c>SalesQueries.WaitForDevice</c>
     /// waits up to 150s and has it land after the click, so the budget guarantees one beat inside that window on EVERY print, not
     /// only when the desktop happens to be starting up. Cheap no-op otherwise — the print path calls it blind.</summary>
     Task<Result> HeartbeatDesktopAsync(SaveDesktopDevice input, CancellationToken ct);
 
-    /// <summary>The driver's notification-test picker (Module 8.10 §5): the signed-in user's <b>own</b> registered devices — what
+    /// <summary>The driver's notification-test picker: the signed-in user's <b>own</b> registered devices — what
     /// the dropdown pre-selects — and, for a cashier/admin, every station's. Scope is read from who's asking, never a parameter.</summary>
     Task<IReadOnlyList<PushDeviceDto>> ListDevicesAsync(CancellationToken ct);
 
-    /// <summary>Notification test ladder (Module 8.10 §5):
+    /// <summary>Notification test ladder:
     /// (a) <b>mobile relay</b> — if the target user has a NATIVE Expo token, Cloudflare holds its own service key (push never left
     ///     the Worker), so BACKEND's <c>backend:graph</c> edge doesn't reach it: the in-app <see cref="Channels.IMobileRelay"/>
     ///     forwards through to Cloudflare, which holds that token, delivers the real push, and writes the same inbox row there;

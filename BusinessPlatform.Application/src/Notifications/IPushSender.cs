@@ -1,6 +1,6 @@
 namespace BusinessPlatform.Application.Notifications;
 
-/// <summary>Browser <b>Web Push</b> transport (Module 8.10 §5) — the middle rung of the ladder, between the realtime socket and the
+/// <summary>Browser <b>Web Push</b> transport — the middle rung of the ladder, between the realtime socket and the
 /// inbox-only fallback. Delivery is best-effort and grey: it never throws (a push service that's gone, a bad receipt or an
 /// unconfigured VAPID key must not fail the print/hold/start/complete transaction that triggered it — the inbox row was already
 /// written next to it), and it REFUSES to run when VAPID is unconfigured rather than invent keys.

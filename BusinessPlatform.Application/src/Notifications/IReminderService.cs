@@ -17,7 +17,7 @@ public interface IReminderService
     /// <see cref="BusinessPlatform.Domain.Enums.ReminderKind.TrackOrder"/> (Module 8.3).</summary>
     Task<Result<ReminderDto>> CreateAsync(CreateReminder input, CancellationToken ct);
 
-    /// <summary>Operator-only: delete a reminder. #11-10 — a plain today-date check: a reminder dated in the past is
+    /// <summary>Operator-only: delete a reminder. A plain today-date check: a reminder dated in the past is
     /// frozen and can't be deleted (a delete is DateOnly-level by nature, so widening it to timestampable authority
     /// recognition can't be bypassed today — a tomorrow-dated reminder is still deletable before then).</summary>
     Task<Result> DeleteAsync(Guid id, CancellationToken ct);

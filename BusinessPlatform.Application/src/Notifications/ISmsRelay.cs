@@ -7,7 +7,7 @@ namespace BusinessPlatform.Application.Notifications;
 /// enrol-mode send endpoint (<c>api.sms-gateway.app</c> paths, Bearer <b>enrol</b> key carried as they always do, payload the
 /// .NET convention the app actually parses: <c>{textMessage:{text},phoneNumbers}</c>); this relay then fans the Viber-capable
 /// pairs out as plain device-initiated <c>POST</c>s — no Android
-/// client ships with the product (Module 8.1 Ground Truth §1), and there is no platform-side SMS credential to store or build on.
+/// client ships with the product, and there is no platform-side SMS credential to store or build on.
 ///
 /// Availability/back-off, the gateway's HATEOAS URLs and the optional relay key all live on the tenant's Module 8.1
 /// <c>PublicLinksSettings</c> sub-document, because the device is reachable without a login. The platform-wide Viber master switch

@@ -10,9 +10,9 @@ public interface IPackService
     /// ones — the POS's question; the customer page asks the other, "is my file current?".</summary>
     Task<IReadOnlyList<CustomerPackDto>> ForCustomerAsync(Guid partyId, bool openOnly, CancellationToken ct);
 
-    /// <summary>The packs agreed to be valid at the WEIGHER's own register (Module 8.4 §5) and not yet run out — the weigh gate's read
+    /// <summary>The packs agreed to be valid at the WEIGHER's own register and not yet run out — the weigh gate's read
     /// side: none → weigh and sell, one → that, several → the customer is asked which one. Includes fully-consumed packs the agreement
-    /// still covers (coverage keeps counting draw-downs per covered unit — §5.g); an expired pack is excluded (its covering set stays,
+    /// still covers (coverage keeps counting draw-downs per covered unit); an expired pack is excluded (its covering set stays,
     /// but only on the driver's own BALANCE page, as a settled file).</summary>
     Task<IReadOnlyList<CustomerPackDto>> RedeemableAsync(Guid partyId, Guid productId, CancellationToken ct);
 

@@ -6,7 +6,7 @@ namespace BusinessPlatform.Application.Parties;
 /// <summary>
 /// Customers and suppliers. Neither is a table in this product's model — they're derived views
 /// over the same ledger (project memory: "Party = Customer/Supplier" is one entity with two views),
-/// so creating one only requires a track (Bengali Rule #13) and never writes a journal entry.
+/// so creating one only requires a track and never writes a journal entry.
 /// </summary>
 public interface IPartyService
 {
@@ -19,7 +19,7 @@ public interface IPartyService
     /// </summary>
     Task<Result<PartyDto>> GetAsync(Guid id, CancellationToken ct);
 
-    /// <summary>Parties that share a primary phone — the Customers page's duplicate banner (Module 8.5 §7). The same number is no
+    /// <summary>Parties that share a primary phone — the Customers page's duplicate banner. The same number is no
     /// longer blocked at save time (customers file one another's cash), so rows still double, and on deployments where this went
     /// live after rows had been created they can overlap historical rows, not only each other. Reads the <c>Phone</c> natural key
     /// only — nid/card_no/referrer/mobile_no (V0) and nominee_phone/reference_phone (Module 9 extended columns) aren't indexed
@@ -39,7 +39,7 @@ public interface IPartyService
     Task<Result<PartyDto>> UpdateAsync(Guid id, SaveParty input, CancellationToken ct);
 
     /// <summary>Hard-deletes a party that has no receipts and no sales. The generic repository's
-    /// <c>IsRemovable</c> blocks deletion once the party is referenced (missing-item-reconciliation #3), so the
+    /// <c>IsRemovable</c> blocks deletion once the party is referenced, so the
     /// reference check still happens up-front against the actual transactions; <see cref="BusinessPlatform.Domain.Auth.AuthErrors.Forbidden"/> for
     /// non-operators either way (destructive). A record with transaction history is archived (<c>IsActive = false</c>) instead.</summary>
     Task<Result<PartyDeleteResult>> DeleteAsync(Guid id, CancellationToken ct);
@@ -123,7 +123,7 @@ public interface IPartyService
     /// <summary>Module 9.2 (Customer Khata Details): the last-75-day totals (money in / money out / profit-loss) and last-10 sales/receipt rows
     /// backing a party's khata card. Composed per tab from the emitted double-entry ledger (A/R-A/P delta + sales/purchases profit-estimate
     /// crossing the window boundary), not persisted statements — see <see cref="PartyKhataSummary"/>'s remarks — because no snapshot
-    /// table holds the statement-style row set this feature needs as DISPLAY data, and the period-lock incident (#59, closed meaning)
+    /// table holds the statement-style row set this feature needs as DISPLAY data, and the period-lock incident
     /// already established the events below the ledger carry the real accounting truth — what this view shows is derived, same stance.</summary>
     Task<Result<PartyKhataSummary>> KhataSummaryAsync(Guid id, CancellationToken ct);
 

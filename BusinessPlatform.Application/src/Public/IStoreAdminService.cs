@@ -21,7 +21,7 @@ public interface IStoreAdminService
 
     /// <summary>Every non-service product this business owns, with the two visibility flags — spec says list-only-controls-
     /// discoverability, so an operator's act to flip one is explicit and this is the read side they're flipping from.
-    /// <paramref name="search"/> filters by name/barcode (Bengali Rule #18: every .NET-table read is a bounded seek, never a
+    /// <paramref name="search"/> filters by name/barcode (every .NET-table read is a bounded seek, never a
     /// whole-catalogue scan).</summary>
     Task<PagedResult<StoreProductRow>> ProductsAsync(string? search, bool onlyListed, int page, int pageSize, CancellationToken ct);
 

@@ -1,22 +1,20 @@
 namespace BusinessPlatform.Application.Public;
 
-/// <summary>Tenant-owner view of the public-links settings (Plan 52 §S2
-/// + Plan 54 virality polish).</summary>
+/// <summary>Tenant-owner view of the public-links settings.</summary>
 /// <param name="HeroImageUrl">Custom hero background URL; NULL = theme
-/// default (Plan 54 S2/T12).</param>
-/// <param name="HeroTitle">Custom hero headline; NULL = brand name
-/// (Plan 54 S2).</param>
+/// default.</param>
+/// <param name="HeroTitle">Custom hero headline; NULL = brand name.</param>
 /// <param name="ThemeFont">Preset key ("system" / "serif" / "mono" /
-/// "rounded"); NULL = per-store theme picks (Plan 54 S2/T13).</param>
+/// "rounded"); NULL = per-store theme picks.</param>
 /// <param name="CardStyle">Flat-list card corner shape ("rounded" /
-/// "sharp" / "soft"); NULL = rounded (Plan 54 S2).</param>
+/// "sharp" / "soft"); NULL = rounded.</param>
 /// <param name="BrandColor">Optional CSS colour override (hex); NULL
 /// = theme default applies.</param>
 /// <param name="Discoverable">Whether paying-tenant storefronts may
-/// feature this store on the next-gen Explore page (Plan 54 S8/T18).</param>
+/// feature this store on the next-gen Explore page.</param>
 /// <param name="District/Thana/Area/AddressLine">Optional store
-/// location for Explore discovery filtering — district-first hierarchy
-/// (Plan 59-2); outlet-level so a multi-outlet tenant can tag each
+/// location for Explore discovery filtering — district-first hierarchy;
+/// outlet-level so a multi-outlet tenant can tag each
 /// branch.</param>
 public sealed record PublicLinksSettingsDto(
     string? Slug,
@@ -45,10 +43,10 @@ public sealed record StoreProductRow(
     string? ImageUrl,
     bool ShowInStore,
     bool IsActive,
-    // Plan 54 S4 — true when the product has variants, so the admin
+    // True when the product has variants, so the admin
     // store grid can mark it "Has variants".
     bool HasVariants = false,
-    // Plan 58 A3 — true when the product is a combo, so the admin store
+    // True when the product is a combo, so the admin store
     // grid can mark it "Combo".
     bool IsCombo = false);
 

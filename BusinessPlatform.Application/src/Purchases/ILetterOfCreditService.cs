@@ -6,7 +6,7 @@ using BusinessPlatform.Domain.Purchases;
 
 namespace BusinessPlatform.Application.Purchases;
 
-/// <summary>Module 9.13.B — the LC's lifecycle (headline #4, operator REVERSED): issuance creates nothing; the events are
+/// <summary>The LC's lifecycle (operator REVERSED): issuance creates nothing; the events are
 /// the margin paid and those businesses-only purchase bills dispatching (each BILL holds ONE LC). The warehouse's goods-in stays the
 /// ordinary purchase — it happens anyway when the delayed goods (ETA days/weeks later) arrive. Each event is one API call the
 /// operator enters as it happens — a <b>default journal entry posted immediately</b>, connected to the bill's Inventory and
@@ -31,17 +31,17 @@ public interface ILetterOfCreditService
 
     /// <summary>Edit master data (LC no, amount, margin ask, issue date, the operator's own supplier) — only on a StatusOfService
     /// or Issued LC (once a BILL holds it, the monetary fields are the journal's provenance).
-    /// Free text aside, every reference goes through <c>RequireRefAsync</c> (business-first, Bengali Rule #6, implementation audit 2026-07-04).</summary>
+    /// Free text aside, every reference goes through <c>RequireRefAsync</c> (business-first).</summary>
     Task<Result<LcDto>> UpdateAsync(Guid id, UpdateLc input, CancellationToken ct);
 
     /// <summary>Ship the goods: Issued → Shipped, date stamped (editable later via <see cref="UpdateAsync"/>'s UpdateChallan equivalent).
     /// No journal — the shipping date alone drives maturity tracking (Module 9.13.C).</summary>
     Task<Result<LcDto>> ShipAsync(Guid id, DateOnly? on, CancellationToken ct);
 
-    /// <summary>Pay the LC's own margin: Issued/Shipped → Paid (headline #5, operator sequencing — the default first is now
+    /// <summary>Pay the LC's own margin: Issued/Shipped → Paid (operator sequencing — the default first is now
     /// real money out, ON the LC's own settlement date (the LC issue date) so the statement's since-date totals can't go
     /// backwards even when this is recorded later): DR 2120 LC Margin Held / CR 1010 Cash (a [LC Margin] group entry).
-    /// Once per LC; <see cref="PayLcMargin.Amount"/> defaults to the LC's own margin ask (headline #3, margin-OUT knob).</summary>
+    /// Once per LC; <see cref="PayLcMargin.Amount"/> defaults to the LC's own margin ask (margin-OUT knob).</summary>
     Task<Result<LcDto>> PayMarginAsync(Guid id, PayLcMargin input, CancellationToken ct);
 
     /// <summary>Retire the LC — Paid/Shipped → Retired, once the operator sees it has been fully de'd (finance's own LC book,
@@ -49,16 +49,16 @@ public interface ILetterOfCreditService
     /// a matured-but-unpaid LC isn't done being handled yet. Optional terminal note, sibling of the undo flows' own cancel reasons.</summary>
     Task<Result<LcDto>> RetireAsync(Guid id, RetireLc input, CancellationToken ct);
 
-    /// <summary>Add ONE charge leg (DISCOUNTS/Module 9.13.B) — another bank combine/process charge the LC's own head/debit receipt carries the
+    /// <summary>Add ONE charge leg — another bank combine/process charge the LC's own head/debit receipt carries the
     /// tax on. Each call books cost → <c>LcProcessCharge</c> under the LC's OWN bill's vendor, keyed the stable X3010/X3020
     /// entity code (1→X3010, 2→X3010+X3020, 3+→X3010 again — 3+ NOT stacked, an operator entry permission, filed as a note — the F56/F57
-    /// residency rule generalised one class up, #10 of the 2026-06-27 LC business-model version): ONE div per code for this LC+party, <see cref="UpdateLcDiv.Quantity"/> bumped on a repeat
+    /// residency rule generalised one class up): ONE div per code for this LC+party, <see cref="UpdateLcDiv.Quantity"/> bumped on a repeat
     /// call (built what you billed once, not once per mistake — same rule as <c>IDiCompletion</c>). Cumulative per the operator's own FAQ
     /// (a second combine FEE on top, not a replacement) — nothing clamps a fee stacked past the margin ask, and like the margin
     /// itself the operator sees, it's still their own arrangement, not an arbitrary rule enforced here.</summary>
     Task<Result<LcDto>> ChargeAsync(Guid id, AddLcCharge input, CancellationToken ct);
 
-    /// <summary>Cancel ONE LC step (DISCOUNTS/Module 9.13.B) in isolation — operator (2026-06-26, #51): "cancelling these steps is the
+    /// <summary>Cancel ONE LC step in isolation — operator (2026-06-26): "cancelling these steps is the
     /// only concern, interrupting the LC state or status or moving it back to the previous step should not be initiated by it".
     /// Valid only on a terminal step (StatusOfService/Cancelled) whose next step has already been cancelled, the way a bill's PR-chain
     /// line must already be 0/_/Cancelled before its own PO cancels; cancelling the root URC step alone also cancels every DI beneath it
@@ -73,7 +73,7 @@ public interface ILetterOfCreditService
 
     /// <summary>Link ONE operator-owned purchase BILL to this LC (operator's 2026-07-19 flow — issue with the URC + margin,
     /// create the BILLs later): the bill has no LC credit of its own until linked, so nobody is forced to name an LC at bill creation
-    /// time (ask #13). Re-links the bill's own inventory lines into <see cref="Domain.Purchases.Purchase.LcId"/> AND re-points every
+    /// time. Re-links the bill's own inventory lines into <see cref="Domain.Purchases.Purchase.LcId"/> AND re-points every
     /// existing <see cref="Inventory.InventoryMovement"/> row for those lines (operator, 2026-07-23): every stock event from original
     /// receipt through any later challan/PO/RV — matched by product+variant+reference, the same composite identity <see cref="UnlinkBillAsync"/>
     /// reverses — to this LC, not just the original receipt row.

@@ -3,10 +3,10 @@ using BusinessPlatform.Application.Sales;
 
 namespace BusinessPlatform.Application.Purchases;
 
-/// <summary>A standalone post-delivery supplier return (Module 9.13.B / 9.13.C / 9.1) —
+/// <summary>A standalone post-delivery supplier return —
 /// decoupled from the purchase-sale chain (Operator confirmed: daily-physical-count exports omit the chain and the return must entry naturally).
 /// The order-sale v7 guard applies unmodified via <see cref="Reversing.PurchaseCancelRules"/>' own
-/// <c>SalesOnLineInTheLedger</c> clause (already written, never called until this feature, per <c>20260625LineageSpec.md</c> §7):
+/// <c>SalesOnLineInTheLedger</c> clause (already written, never called until this feature):
 /// a return against a sold-through lot is blocked — the "purchase freeze vs the return" resolution recorded on v7.</summary>
 public interface IPurchaseReturnService
 {
@@ -31,6 +31,6 @@ public interface IPurchaseReturnService
     /// holds (their frozen Accepted Value, accepted-value ascending, clamped per LC; never this LC's own URC or Acceptance credit — repetition visits the next
     /// sufficient untouched credit, not the one due) and
     /// the residual against THIS LC's still-open rows in the same order (never deeper than the rows' own Accepted Value).
-    /// Once ALL of this LC's own rows reach their URC Refunded terminal the LC itself flips Paid → Refunded (Bengali Rule #13).</summary>
+    /// Once ALL of this LC's own rows reach their URC Refunded terminal the LC itself flips Paid → Refunded.</summary>
     Task<Result<PurchaseReturnDto>> CreateAsync(CreatePurchaseReturn input, CancellationToken ct);
 }

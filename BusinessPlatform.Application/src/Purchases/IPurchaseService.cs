@@ -19,7 +19,7 @@ public interface IPurchaseService
     Task<PagedResult<PurchaseListItem>> ListAsync(PageRequest page, CancellationToken ct);
 
     /// <summary>Cancel a purchase: reverse its own journal and put the received stock back out (two-leg offset) —
-    /// the purchase-side twin of <see cref="ISalesService.CancelAsync"/> (reversing/SPEC-VS-IMPL-PROBE.md check #37).
+    /// the purchase-side twin of <see cref="ISalesService.CancelAsync"/>.
     /// For an inventory-consumption bill the reversal gives the consumed units back instead (its journal is DR
     /// operating account / CR sundry creditor, not stock/AP).</summary>
     Task<Result> CancelAsync(Guid id, CancelDocument input, CancellationToken ct);
@@ -35,7 +35,7 @@ public interface IPurchaseService
     /// storage location immediately (no separate "receive" step).</summary>
     Task<Result<PurchaseDto>> CreateAsync(CreatePurchase input, CancellationToken ct);
 
-    /// <summary>Update an existing purchase (Bengali Rule #23): stock is re-COUNTED, not reversed and re-entered (Module 9.13.A/9.13.C/9.13.E) —
+    /// <summary>Update an existing purchase: stock is re-COUNTED, not reversed and re-entered —
     /// a changed Received, or a changed timely/tardy War Zone split with only the delta between the
     /// old and new Timely amounts, or a changed UnitsReceived (F50), lands as ±delta one-leg
     /// lines (<c>Reference = "PURCHASE:&lt;id&gt;"</c>), and the journal is voided+recut only when its inputs

@@ -1,13 +1,13 @@
 namespace BusinessPlatform.Application.Reports;
 
-// The day-end close summary (frozen day budget §7 + legacy day-end expand
+// The day-end close summary (legacy day-end expand
 // parts): category-wise sales, account-wise summary, the seller's report,
-// the day-to-day cash-count match (frozen day budget §6.2) — read models.
+// the day-to-day cash-count match — read models.
 
-/// One category-wise fuel sales line — frozen day budget §7(1).
+/// One category-wise fuel sales line.
 public sealed record DayEndCategoryAmount(string Name, int Count, decimal Amount);
 
-/// One account-wise summary row — frozen day budget §7(2).
+/// One account-wise summary row.
 public sealed record DayEndAccountRow(Guid AccountId, string Name, decimal In, decimal Out);
 
 /// One seller-report row — legacy seller report expand: the cashier's own
@@ -18,7 +18,7 @@ public sealed record DayEndAccountRow(Guid AccountId, string Name, decimal In, d
 public sealed record DayEndSellerRow(string Key, string Name, int Bills, decimal Sales, decimal Discount,
     decimal Collected, decimal DueGiven, decimal Returns, int Cancelled, decimal DueCollected);
 
-/// The day-to-day cash-count match — frozen day budget §6.2 (the legacy
+/// The day-to-day cash-count match (the legacy
 /// day-end cash-match report). `Matched`/`Mismatched`/`NotCounted` are the
 /// whole day's totals; `Rows` is one line per active account.
 public sealed record DayEndCashMatch(int Matched, int Mismatched, int NotCounted, IReadOnlyList<DayEndCountRow> Rows);

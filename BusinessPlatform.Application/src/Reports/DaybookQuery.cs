@@ -7,7 +7,7 @@ namespace BusinessPlatform.Application.Reports;
 /// Payment Method filter/summary (ODR_IR_026).</summary>
 public sealed record DocPaymentLeg(string Account, PaymentMethod Method, decimal Amount);
 
-/// <summary>One document row on the Daybook (FR-052). A superseded document
+/// <summary>One document row on the Daybook. A superseded document
 /// keeps its row and carries links to what replaced it.</summary>
 public sealed record DaybookRow(
     DateOnly Date, string DocType, string Number, string Detail, decimal Amount,

@@ -5,14 +5,14 @@ using BusinessPlatform.Domain.Enums;
 namespace BusinessPlatform.Application.Reports;
 
 /// <summary>
-/// The report engine (BRD §15.2). Every report is on-demand parameterised
-/// computation over the source documents — nothing is stored separately
-/// (BUILD_PLAN ADR-16). Each report is its own use case, added alongside the
-/// documents it summarises; most need accounting and build with Phase 2.
+/// The report engine. Every report is on-demand parameterised
+/// computation over the source documents — nothing is stored separately.
+/// Each report is its own use case, added alongside the
+/// documents it summarises; most need accounting.
 ///
 /// The monetary reports — trial balance and the asset/liability schedules —
 /// read the signed balance of every account ASOF a date, from the same structural compare of aggregate
-/// debit and credit movements the header balances use ((ADR-21)). All three
+/// debit and credit movements the header balances use. All three
 /// belong to the Reports menu.
 /// </summary>
 public interface IReportService
@@ -41,7 +41,7 @@ public interface IReportService
     Task<SalesByChannelReport> SalesByChannelAsync(DateOnly from, DateOnly to, CancellationToken ct);
 
     /// <summary>
-    /// BRD §5.8 FR-4.8 / FR-7.5: the commission summary — who is owed
+    /// The commission summary — who is owed
     /// commission, under the per-sale snapshot settlement actually pays (a
     /// later rate change or a swapped share can't rewrite it), with a
     /// per-sale drill-down on the same basis. Voided sales drop out of
@@ -50,11 +50,11 @@ public interface IReportService
     /// </summary>
     Task<CommissionReport> CommissionReportAsync(DateOnly from, DateOnly to, CancellationToken ct);
     /// <summary>
-    /// BRD §11.5: a paging variant of <see cref="CommissionReportAsync"/>,
+    /// A paging variant of <see cref="CommissionReportAsync"/>,
     /// paging the flat referrer-per-line rows (<c>referrer.kind == Employee</c>)
     /// rather than whole sales, so pagination count always matches the rows it
     /// returns. Optionally narrowed to one employee (profile "View Sales"
-    /// wiring, BUILD_PLAN §"Platform polish").
+    /// wiring).
     /// </summary>
     Task<ReferralCommissionReport> ReferralCommissionAsync(DateOnly from, DateOnly to, Guid? referrerId, int page, int pageSize, CancellationToken ct);
     /// <summary>
@@ -73,20 +73,20 @@ public interface IReportService
     /// </summary>
     Task<ProfitAndLossReport> ProfitAndLossAsync(DateOnly from, DateOnly to, CancellationToken ct);
     /// <summary>
-    /// BRD §5.2: the daily closing report — one day, or a date range against
+    /// The daily closing report — one day, or a date range against
     /// per-day open/close rows, optionally narrowed to a single salesperson.
-    /// Everything derives from the existing ledger (BRD §5.2.3), nothing
+    /// Everything derives from the existing ledger, nothing
     /// stored afresh.
     /// </summary>
     Task<DayEndReport> DayEndAsync(DateOnly from, DateOnly to, string? sellerKey, bool isSelfOnly, DashboardScope scope, CancellationToken ct);
 
     /// <summary>
-    /// BRD §5.3: resolves a named date period (<c>"","Today","Yesterday","This-Week","Last-Week","This-Month","Last-Month","This-Year","Last-Year"</c>) to a concrete (from, to, firstDayOfWeek) range anchored at <paramref name="anchor"/>. Returns <c>null</c> for an unrecognised <paramref name="period"/> so the web edge can leave a caller's explicit dates untouched rather than overriding them with nothing.
+    /// Resolves a named date period (<c>"","Today","Yesterday","This-Week","Last-Week","This-Month","Last-Month","This-Year","Last-Year"</c>) to a concrete (from, to, firstDayOfWeek) range anchored at <paramref name="anchor"/>. Returns <c>null</c> for an unrecognised <paramref name="period"/> so the web edge can leave a caller's explicit dates untouched rather than overriding them with nothing.
     /// </summary>
     Task<(DateOnly From, DateOnly To, DayOfWeek FirstDayOfWeek)?> PeriodAsync(string period, DateOnly anchor, CancellationToken ct);
 
     /// <summary>
-    /// BRD §5.5: one day of business — every posted employee transaction (sale,
+    /// One day of business — every posted employee transaction (sale,
     /// expense, payroll, commission payment) as a flat chronological listing,
     /// joined to whoever rang it, with a live running balance across the day.
     /// Every row resolves to an edit route through the entity its <c>DocumentId</c>
@@ -103,9 +103,9 @@ public interface IReportService
     /// </summary>
     Task<DocumentRegisterReport> PurchaseReportAsync(DateOnly from, DateOnly to, bool taxableOnly, CancellationToken ct);
     /// <summary>
-    /// BRD §8.7 / FR-1.13, FR-1.14: the side register behind a sale-return or
+    /// The side register behind a sale-return or
     /// purchase-return — every return in a date range, with value and cash-refund
-    /// totals. BUILD_PLAN NEXT batch #1: grouping how money moved into recovered
+    /// totals. Grouping how money moved into recovered
     /// (to account) vs cash-handled (credit-note refund / goods swap), else a
     /// refund-spike is invisible here.
     /// </summary>
@@ -115,7 +115,7 @@ public interface IReportService
     /// </summary>
     Task<AllTxnReport> AllTransactionsAsync(DateOnly from, DateOnly to, CancellationToken ct);
 
-    /// <summary>BRD §L.1: the already-converted/par order(s) behind one recorded order's
+    /// <summary>The already-converted/par order(s) behind one recorded order's
     /// conversion link — see <see cref="IReportService.RelatedDocumentsAsync"/>. Returns
     /// empty, not an error, for an order that carries no live link (not yet converted,
     /// cancelled, or never had one).</summary>
@@ -150,8 +150,8 @@ public interface IReportService
     Task<DiscountReport> DiscountReportAsync(DateOnly from, DateOnly to, CancellationToken ct);
 
     /// <summary>
-    /// The per-account transaction listing behind the CASH/BANK Cashbook pages
-    /// (BRD §17.2): one account's rows within the window, the balance carried
+    /// The per-account transaction listing behind the CASH/BANK Cashbook pages:
+    /// one account's rows within the window, the balance carried
     /// in from before <paramref name="from"/>, and each row's running balance.
     /// <paramref name="asset"/> picks the cash accounts (true) or the bank ones (false);
     /// an account is cash when its class is <see cref="AccountType.Cash"/> — one
@@ -163,36 +163,36 @@ public interface IReportService
     /// balance column is that account's own posting running total.
     /// </summary>
     Task<AccountStatementReport> AccountStatementAsync(bool asset, DateOnly from, DateOnly to, CancellationToken ct, Guid? accountId = null);
-    /// <summary>BRD §19.5 + §20.9: current on-hand per product/variant/warehouse — the
+    /// <summary>Current on-hand per product/variant/warehouse — the
     /// single-SQL weighted-average query; value = qty × cost, uniformly. One row per
-    /// storage bin when warehouse locations are enabled and tracking isn't warehouse-wide
-    /// (BRD §22.9), else one warehouse-wide row each.</summary>
+    /// storage bin when warehouse locations are enabled and tracking isn't warehouse-wide,
+    /// else one warehouse-wide row each.</summary>
     /// <summary>
     /// <paramref name="warehouseId"/> scopes the listing to one warehouse — the
     /// warehouse page's visibility contract ("this warehouse's stock, not the
     /// whole business") must hold at the data layer, not as a cosmetic header.
     /// <paramref name="includeNeverStocked"/> widens the default "on-hand only"
-    /// view to include items never counted in this warehouse — BRD FR-7.21's
+    /// view to include items never counted in this warehouse — a
     /// view-all mode, so an empty shelf is distinguishable from an item that never
     /// existed here. Qty/value stay 0; <c>IsPhantom</c> marks the never-stocked
     /// rows.
     /// </summary>
     Task<IReadOnlyList<StockSummaryRow>> StockSummaryAsync(Guid? warehouseId, CancellationToken ct, bool includeNeverStocked = false);
 
-    /// <summary>BRD §22.14 / FR-14.15: where does one product sit right now — every
-    /// bin's on-hand for one product across its variants, BRD §22.12's queryable map
+    /// <summary>Where does one product sit right now — every
+    /// bin's on-hand for one product across its variants, a queryable map
     /// in spreadsheet form. The "Where's my item?" search; works equally well for a
     /// counter cashier, a stock keeper, or an owner.</summary>
     Task<IReadOnlyList<StockLocationRow>> StockLocationsAsync(Guid? productId, CancellationToken ct);
 
-    /// <summary>BRD §22.16 / FR-14.14: the stock-by-location summary — one row per bin
+    /// <summary>The stock-by-location summary — one row per bin
     /// holding stock, with how many distinct products each holds and how much stock
     /// sits there (absolute, and value at cost). In a dense store a bin holds many
     /// SKUs; this is the at-a-glance shelf view, narrowable to one warehouse.</summary>
     Task<StockByLocationReport> StockByLocationAsync(Guid? warehouseId, CancellationToken ct);
 
     /// <summary>
-    /// BRD §5 / FR-1.15: every stock movement, in either direction, for one
+    /// Every stock movement, in either direction, for one
     /// product — the recorded-adjustments-only list this page used to be, never
     /// showing stock taken out. <paramref name="type"/> narrows to one kind —
     /// the most common ask here is just <see cref="Domain.Enums.StockMovementType.Adjustment"/>,
@@ -202,37 +202,37 @@ public interface IReportService
     Task<PagedResult<StockMovementRow>> StockMovementsAsync(Guid? productId, Guid? warehouseId, Domain.Enums.StockMovementType? type, DateOnly? from, DateOnly? to, PageRequest page, CancellationToken ct);
 
     /// <summary>
-    /// BRD §5 / FR-1.15 + NEXT batch #1's "login-attributed history": the same
+    /// The "login-attributed history": the same
     /// movement ledger as <see cref="StockMovementsAsync"/>, but cursor-paged
-    /// (BRD §20.8's cap) and optionally narrowed to one user via the shared
+    /// (capped) and optionally narrowed to one user via the shared
     /// <see cref="StockHistoryOptions"/> contract — so the report, the product
     /// page's recent stock, and the warehouse page never drift in which
     /// movements they treat as in scope.
     /// </summary>
     Task<StockHistoryFeed> StockHistoryAsync(Guid? productId, Guid? warehouseId, Domain.Enums.StockMovementType? type, DateOnly from, DateOnly to, string? cursor, int pageSize, CancellationToken ct, Guid? byUserId = null);
 
-    /// <summary>BRD §17.6 + §20.9: the receivables (or payables) ageing schedule as at a
+    /// <summary>The receivables (or payables) ageing schedule as at a
     /// date — outstanding documents bucketed by days overdue, against NetReceivables/Payables.</summary>
     Task<AgeingReport> AgeingAsync(bool receivables, DateOnly asOf, CancellationToken ct);
 
-    /// <summary>BRD §20.9: expiry-tracked (pharmacy) stock ranked by days to expiry — expired,
+    /// <summary>Expiry-tracked (pharmacy) stock ranked by days to expiry — expired,
     /// near-expiry (within <paramref name="withinDays"/> when given), or all; on hand only.</summary>
     Task<ExpiryReport> ExpiryAsync(int? withinDays, Guid? warehouseId, CancellationToken ct);
-    /// <summary>BRD §20.9: in-stock products with no sale in the last <paramref name="idleDays"/>
+    /// <summary>In-stock products with no sale in the last <paramref name="idleDays"/>
     /// days — dead stock, locked in cash that isn't moving.</summary>
     Task<SlowStockReport> SlowStockAsync(int idleDays, CancellationToken ct);
-    /// <summary>BRD §22.13: peak selling hours — the store-local hour (0–23) when sales are
+    /// <summary>Peak selling hours — the store-local hour (0–23) when sales are
     /// heaviest, by sales head, value, or the cashier on duty.</summary>
     Task<PeakHoursReport> PeakHoursAsync(DateOnly from, DateOnly to, CancellationToken ct);
-    /// <summary>BRD §22.13: per-product sales performance and margin — quantity, revenue, COGS
+    /// <summary>Per-product sales performance and margin — quantity, revenue, COGS
     /// and gross profit over <paramref name="from"/>–<paramref name="to"/>, with purchase/stock value.</summary>
     /// <summary>
     /// The product performance table behind the reports index's "Product
-    /// Performance" tile (BRD §5) — per-product sales quantity, revenue, cost
+    /// Performance" tile — per-product sales quantity, revenue, cost
     /// of goods sold, gross profit, margin %, plus purchase value and current
     /// stock value — over one date range, sortable by any of those columns
     /// (<paramref name="sortBy"/>). Reads ledger movements, not the Stock header
-    /// balance — qty/value "as at to" (BRD §5.3's day-end-closing shape: to's
+    /// balance — qty/value "as at to" (the day-end-closing shape: to's
     /// own day included, matching "here's what we had at day-end"). Lives on
     /// the same report service as <see cref="ProductAnalysisAsync"/>, not
     /// beside <see cref="ProductPerformanceReport"/>'s neighbours, because
@@ -253,22 +253,22 @@ public interface IReportService
     /// </summary>
     Task<ProductAnalysisDto?> ProductAnalysisAsync(Guid productId, int months, CancellationToken ct);
     /// <summary>
-    /// The category performance page (BRD §5 "Category Performance", reports
+    /// The category performance page ("Category Performance", reports
     /// index tile) — per-category sales revenue, cost, profit, margin, plus a
     /// current stock-value tile, over one date range; Already Built — Category Sales
     /// Performance. Reads ledger movements, not the
-    /// Stock header balance — qty/value "as at to" (BRD §5.3's day-end-closing
+    /// Stock header balance — qty/value "as at to" (the day-end-closing
     /// shape). Per-category rows are linear; only the three header summary
     /// totals go through <c>RepricedAsync</c>'s weighted-average continuity —
     /// the same shape as <see cref="ProductPerformanceAsync"/>. Lives on the
     /// same report service as <see cref="ProductPerformanceAsync"/> for the
-    /// same reason that one does (one business-local clock, BRD §22.13.2's
+    /// same reason that one does (one business-local clock, the
     /// service-locates-one-BusinessContext).
     /// </summary>
     Task<CategoryPerformanceReport> CategoryPerformanceAsync(DateOnly from, DateOnly to, CancellationToken ct);
 
     /// <summary>
-    /// BRD §5 "Branch Performance" — per-warehouse-bin sales revenue, cost, and
+    /// "Branch Performance" — per-warehouse-bin sales revenue, cost, and
     /// profit over one date range, graded by staffing and flagged a liability or
     /// quiet. Lives on the same report service as the product/category/discount
     /// reports: "today" is resolved by the service itself, not passed down from a
@@ -277,7 +277,7 @@ public interface IReportService
     Task<BranchPerformanceReport> BranchPerformanceAsync(DateOnly from, DateOnly to, CancellationToken ct);
 
     /// <summary>
-    /// BRD §5 "Counter & Shift Performance" — per-(counter, shift) sales, net
+    /// "Counter & Shift Performance" — per-(counter, shift) sales, net
     /// discount given, and invoice count over one date range. Lives on the same
     /// report service as <see cref="BranchPerformanceAsync"/> for the same reason:
     /// "today" is resolved by the service itself (the business-local clock), not
@@ -287,25 +287,25 @@ public interface IReportService
     Task<CounterShiftReport> CounterShiftsAsync(DateOnly from, DateOnly to, CancellationToken ct);
 
     /// <summary>
-    /// BRD §5 "Online Store" report — Already Built — Online Store module (distinct from the
+    /// "Online Store" report — Already Built — Online Store module (distinct from the
     /// sales-channel column the main sales tables already carry).
     /// </summary>
     Task<OnlineStoreReport> OnlineStoreAsync(DateOnly from, DateOnly to, CancellationToken ct);
     /// <summary>
-    /// BRD §5 "EMI" report — Already Built — EMI module, using the shared definition of an
+    /// "EMI" report — Already Built — EMI module, using the shared definition of an
     /// instalment's due date, paid-date, and status (<c>EmiInstalmentMath</c>).
     /// </summary>
     Task<EmiReport> EmiAsync(DateOnly from, DateOnly to, CancellationToken ct);
     /// <summary>
-    /// BRD §5 / NEXT batch #2 "Smarter ordering and stock": trailing 30-day sales
+    /// "Smarter ordering and stock": trailing 30-day sales
     /// velocity per product/variant (a short trailing window, not a long-run
-    /// average) plus a coarse reorder flag (out of stock now — BUILD_PLAN ADR-24
+    /// average) plus a coarse reorder flag (out of stock now — this
     /// keeps the model simple). A Back Office report page points at it; nothing
     /// here touches posting or the Stock header balance.
     /// </summary>
     Task<SalesForecastDto> SalesForecastAsync(CancellationToken ct);
     /// <summary>
-    /// The top-parties report (BRD §5.2 "Debtors/Creditors report", reports index
+    /// The top-parties report ("Debtors/Creditors report", reports index
     /// tiles "Top Ten Customers"/"Top Ten Suppliers") — parties ranked by total
     /// net business over one date range; Already Built — Top party
     /// performance report — see <see cref="TopPartiesReport"/>. Counts posted
@@ -323,13 +323,13 @@ public interface IReportService
     Task<TopPartiesReport> TopPartiesAsync(bool customers, DateOnly from, DateOnly to, CancellationToken ct);
 
     /// <summary>
-    /// BRD §5.2.1 "Receivable & Payable" — the accounts-board pages (5.2.1.1 Debtors, 5.2.1.2 Net Receivable) and the Creditor/Appointee→Payable Balance tile (5.2.1.3, 5.2.1.4). A population, not a range: "balance due to us (resp. from us) once opening + sales/purchases − returns − cash" — read party's own posted <c>Customers</c>/<c>Suppliers</c> account balance (Ledger Core ADR-21), not a recomputation from source documents. "Today" is the service's own business-local clock, never the caller's. "Current" is still the observed cutoff — see
+    /// "Receivable & Payable" — the accounts-board pages (Debtors, Net Receivable) and the Creditor/Appointee→Payable Balance tile. A population, not a range: "balance due to us (resp. from us) once opening + sales/purchases − returns − cash" — read party's own posted <c>Customers</c>/<c>Suppliers</c> account balance, not a recomputation from source documents. "Today" is the service's own business-local clock, never the caller's. "Current" is still the observed cutoff — see
     /// <see cref="PartyBalancesReport"/>'s doc LIMITATION.
     /// </summary>
     Task<PartyBalancesReport> PartyBalancesAsync(CancellationToken ct);
 
     /// <summary>
-    /// BRD §5.2.1 "Creditors & Payable" (Appointee ≡ Creditor) / "Debtors &
+    /// "Creditors & Payable" (Appointee ≡ Creditor) / "Debtors &
     /// Receivable" (Customer) — the right sidebar's year-end balance about a
     /// date, against that party's creation date, and a period turnover over a
     /// chosen window. A population, not a range's own turnover — see
@@ -338,33 +338,33 @@ public interface IReportService
     /// </summary>
     Task<PartySummaryReport> PartySummaryAsync(PartyKind? kind, DateOnly from, DateOnly to, bool activeOnly, CancellationToken ct);
 
-    /// <summary>BRD §7.6/FR-4.7: one party's ledger statement — Already Built — the Customer
+    /// <summary>One party's ledger statement — Already Built — the Customer
     /// Profile and Appointee Profile modal's "Account Summary" over a date
-    /// window. NOT BRD §5.2.1/§7.6's own D/C-convention population report
+    /// window. NOT the D/C-convention population report
     /// (<see cref="PartyBalancesAsync"/>).
     /// <para>
     /// <paramref name="maxRows"/> caps the returned window at the most recent N
     /// entries (after the ascending sort, before the running-balance walk — so
     /// "most recent" is the true service order, not chunk/pager order); null
-    /// (BRD §5.3.2/§7.8/FR-4.8's own ask) leaves the uncapped ledger the
+    /// leaves the uncapped ledger the
     /// existing reports path always saw, unchanged. Only <c>PartyDrilldown</c>'s
-    /// Profile-modal path (BRD §7.8/FR-4.8's 50-row preview) ever passes a cap
+    /// Profile-modal path (its 50-row preview) ever passes a cap
     /// today; every other caller keeps null.
     /// </para>
     /// </summary>
     Task<PartyStatement> PartyStatementAsync(Guid partyId, DateOnly from, DateOnly to, CancellationToken ct, int? maxRows = null);
 
-    // --- Statutory reports (BRD §5, §5.2.2 operating & financial) ---
+    // --- Statutory reports (operating & financial) ---
 
-    /// <summary>Balance Sheet as at a date — every posted asset/liability/equity account's signed balance (Ledger Core ADR-21), grouped and totalled one level up. BRD §5.2.2.1.</summary>
+    /// <summary>Balance Sheet as at a date — every posted asset/liability/equity account's signed balance, grouped and totalled one level up.</summary>
     Task<BalanceSheetReport> BalanceSheetAsync(DateOnly asOf, CancellationToken ct);
 
-    /// <summary>One account's own postings over a window — every posted line against <paramref name="accountId"/>, in ledger order and running-balanced from the account's own normal side. BRD §5.2.2.2/2.3. Requires an active, company-owned account; otherwise empty.</summary>
+    /// <summary>One account's own postings over a window — every posted line against <paramref name="accountId"/>, in ledger order and running-balanced from the account's own normal side. Requires an active, company-owned account; otherwise empty.</summary>
     Task<GeneralLedgerReport?> GeneralLedgerAsync(Guid accountId, DateOnly from, DateOnly to, CancellationToken ct);
 
-    /// <summary>VAT (Output − Input) over a sales/purchase register window, with a per-rate split for a return. BRD §5.2.2.4.1.</summary>
+    /// <summary>VAT (Output − Input) over a sales/purchase register window, with a per-rate split for a return.</summary>
     Task<VatReturnReport> VatReturnAsync(DateOnly from, DateOnly to, CancellationToken ct);
 
-    /// <summary>Cash Flow over a window's cash/bank accounts — direct method, from the ledger's own postings; purchases net of the settling counter-account, else opening + inflows − outflows. BRD §5.2.2.4.2.</summary>
+    /// <summary>Cash Flow over a window's cash/bank accounts — direct method, from the ledger's own postings; purchases net of the settling counter-account, else opening + inflows − outflows.</summary>
     Task<CashFlowReport> CashFlowAsync(DateOnly from, DateOnly to, CancellationToken ct);
 }

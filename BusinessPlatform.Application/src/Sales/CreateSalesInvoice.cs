@@ -34,14 +34,14 @@ public sealed record CreateSalesInvoice(
     Guid? RecurringInvoiceId = null,         // set by the recurring runner to link generated docs
     Guid? SalesPersonId = null,              // overrides the party's default sales person on this doc
     Guid? ClientRef = null,                  // idempotency key: a retried POST returns the same document
-    string? CouponCode = null,               // optional coupon to apply & record as a redemption (v2.7 #104)
-    Guid? StorefrontOrderId = null,          // checkout only: the storefront cart to mark Converted on commit (v2.7 #105)
-    Guid? CounterId = null,                  // the till/counter this sale is rung up at (v2.7 #123)
-    int? EmiMonths = null,                   // checkout only: the customer's EMI plan → an EMI sale type (v2.7 #125)
-    DateOnly? EmiFirstDueDate = null,        // first-Saturday anchor for the EMI due dates (v2.7 #125)
-    bool ForDelivery = false,                // checkout only: testing / home delivery — snapshot ride on, free delivery (v2.7 #156)
-    decimal CreditApplied = 0,               // e-commerce store-credit voucher value applied (v2.8.2 #196)
-    bool IsWholesale = false,                // bulk buyer — uses the tenant's wholesale price list instead of MRP (v2.8.2 #201)
+    string? CouponCode = null,               // optional coupon to apply & record as a redemption
+    Guid? StorefrontOrderId = null,          // checkout only: the storefront cart to mark Converted on commit
+    Guid? CounterId = null,                  // the till/counter this sale is rung up at
+    int? EmiMonths = null,                   // checkout only: the customer's EMI plan → an EMI sale type
+    DateOnly? EmiFirstDueDate = null,        // first-Saturday anchor for the EMI due dates
+    bool ForDelivery = false,                // checkout only: testing / home delivery — snapshot ride on, free delivery
+    decimal CreditApplied = 0,               // e-commerce store-credit voucher value applied
+    bool IsWholesale = false,                // bulk buyer — uses the tenant's wholesale price list instead of MRP
     // v2.8.2: server-side credit-limit guard. Every effective-price client (POS, e-commerce,
     // offline queue) runs bills through this same invoice route now, so the limit is enforced
     // HERE instead of a client gate — a retried POST and a synced offline bill can't bypass it.
@@ -76,7 +76,7 @@ public sealed record CreateSalesInvoice(
     [JsonIgnore] public bool IsCheckout { get; init; }        // route-set: POST /sales/checkout
 
     /// <summary>Checkout-only: a short walk-out (Payments summing less than the grand total) is allowed and the
-    /// difference recorded as the customer's debt (an underpaid bill) — v2.8.2 #200. Route-set from the explicit
+    /// difference recorded as the customer's debt (an underpaid bill). Route-set from the explicit
     /// <c>allowUnderpayment</c> flag on POST /sales/checkout body / the offline queue (UI gates the toggle through
     /// <c>ShortfallMath.isAllowed</c>, which requires a linked customer).</summary>
     [JsonIgnore] public bool AllowShortfall { get; init; }
@@ -88,7 +88,7 @@ public sealed record CreateSalesInvoice(
     // rejected straight (see Sales.Validate). Route-set like IsCheckout — never read from JSON.
     [System.Text.Json.Serialization.JsonIgnore]
     public bool ClampCredit { get; init; }       // route-set: POST /sales/invoice
-    // Optional Rx fields (v2.8.2 #252 — prescription data snapshot on the bill):
+    // Optional Rx fields (prescription data snapshot on the bill):
     // the offline queue had these (`ox*`) but online checkout dropped them. Validated + clamped
     // like Notes.
     public string? RxDoctor { get; init; }

@@ -1,7 +1,7 @@
 namespace BusinessPlatform.Application.Sales;
 
 /// <summary>
-/// V10 a7k.50 — suppresses the staff-only credit-limit guard on the customer-side
+/// Suppresses the staff-only credit-limit guard on the customer-side
 /// "request a delivery" path. A customer picked an installment plan and just needs the
 /// order placed; credit-worthiness is decided administratively afterwards.
 /// POS / B2B keep the guard.

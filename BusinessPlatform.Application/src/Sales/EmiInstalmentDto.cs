@@ -1,7 +1,7 @@
 namespace BusinessPlatform.Application.Sales;
 
 /// <summary>
-/// a6i.70 (Step 3) — one scheduled EMI instalment, returned by the preview endpoint
+/// One scheduled EMI instalment, returned by the preview endpoint
 /// so the admin sale form can show the due dates + amounts before saving.
 /// </summary>
 public sealed record EmiInstalmentDto(

@@ -7,7 +7,7 @@ using BusinessPlatform.Domain.Sales;
 namespace BusinessPlatform.Application.Sales;
 
 /// <summary>
-/// a6i.70 (Step 3) — EMI / installment plan carried on a POS cart. A markup is
+/// EMI / installment plan carried on a POS cart. A markup is
 /// spread over equal monthly instalments.
 /// </summary>
 public sealed record EmiPlanDto(int Months, decimal MarkupPercent);

@@ -18,7 +18,7 @@ public interface ISalesReturnService
     /// </summary>
     Task<Result> CancelAsync(Guid id, CancelDocument input, CancellationToken ct);
 
-    /// <summary>Post a §6.12 sale return. Returns to sale land in the
+    /// <summary>Post a sale return. Returns to sale land in the
     /// sale's own location with the same costing origin and refund; other
     /// condition returns remain stock-out and require their configured account.</summary>
     Task<Result<SalesReturnDto>> CreateAsync(CreateSalesReturn input, CancellationToken ct);

@@ -2,7 +2,7 @@ using BusinessPlatform.Application.Common;
 
 namespace BusinessPlatform.Application.Sales;
 
-/// <summary>Salesman van trips (BRD §8.5.1) — load, top up, settle or cancel.</summary>
+/// <summary>Salesman van trips — load, top up, settle or cancel.</summary>
 public interface IVanTripService
 {
     /// <summary>

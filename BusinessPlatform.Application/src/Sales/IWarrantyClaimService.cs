@@ -2,10 +2,10 @@ using BusinessPlatform.Application.Common;
 
 namespace BusinessPlatform.Application.Sales;
 
-/// <summary>Warranty claims desk — BRD §8.10.</summary>
+/// <summary>Warranty claims desk.</summary>
 public interface IWarrantyClaimService
 {
-    /// <summary>FR-9.7 typeahead — case-insensitive serial-/product-/code-substring matches, then
+    /// <summary>Typeahead — case-insensitive serial-/product-/code-substring matches, then
     /// party name/phone matches.</summary>
     Task<IReadOnlyList<WarrantyLookupItem>> LookupAsync(string query, CancellationToken ct);
 
@@ -18,7 +18,7 @@ public interface IWarrantyClaimService
     // --- Intake ---
     Task<Result<WarrantyClaimDto>> CreateAsync(CreateWarrantyClaim input, CancellationToken ct);
 
-    // --- Handoff / return (BRD §8.10.2) ---
+    // --- Handoff / return ---
     Task<Result<WarrantyClaimDto>> SendToVendorAsync(Guid id, SendClaimToVendor input, CancellationToken ct);
     /// <summary>
     /// Replacing from stock resolves a claim from the shop's own stock without waiting on the
@@ -42,6 +42,6 @@ public interface IWarrantyClaimService
     Task<Result<WarrantyClaimDto>> RejectAsync(Guid id, RejectClaim input, CancellationToken ct);
 
     /// <summary>Admin-only — reverses the most recent completed step and
-    /// restores the claim to its previous status (BRD §20.11 RBAC).</summary>
+    /// restores the claim to its previous status.</summary>
     Task<Result<WarrantyClaimDto>> UndoStepAsync(Guid id, UndoClaimStep input, CancellationToken ct);
 }

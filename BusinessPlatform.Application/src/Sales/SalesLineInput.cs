@@ -29,7 +29,7 @@ public sealed record SalesLineInput(
     string? Serial = null,
     decimal ContainerQty = 0,
     IReadOnlyList<ComboVariantPick>? ComboVariants = null,
-    /// <summary>Optional pick of a specific lot (SOP-11 overrides FEFO when supplied).</summary>
+    /// <summary>Optional pick of a specific lot (overrides FEFO when supplied).</summary>
     Guid? LotId = null,
     /// <summary>Multi-serial picks — for serial-tracked products AND for component lines under a serialised combo. Length must equal Qty.</summary>
     IReadOnlyList<string>? Serials = null,

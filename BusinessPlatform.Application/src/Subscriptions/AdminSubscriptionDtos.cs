@@ -11,11 +11,11 @@ namespace BusinessPlatform.Application.Subscriptions;
 
 /// <summary>
 /// One subscriptions LIST row: the Subscription plus its owner identity, plan
-/// identity, effective cycles+amount (resolved via the §H effective-cycle
+/// identity, effective cycles+amount (resolved via the effective-cycle
 /// rule in AdminSubscriptionService — never re-implemented here), the
 /// derived Monthly-Recurring-Revenue the list shows (0 for non-ACTIVE — a
 /// PAST_DUE/SUSPENDED subscription contributes no revenue), and the real
-/// payment totals (BILLING_MIGRATION_SPEC §4.8: sum/count/last of its own
+/// payment totals (sum/count/last of its own
 /// Orders' Payments — kept on the list row, never the detail endpoint).
 /// Named Admin* because PlatformAccounts has its own SubscriptionDto for the
 /// caller's own billing page.
@@ -40,18 +40,18 @@ public sealed record AdminSubscriptionDto(
     int PaymentCount,
     DateTimeOffset? LastPaymentAtUtc,
     DateTimeOffset CreatedAtUtc,
-    // Non-null only for a LifetimeDeal (BILLING_MIGRATION_SPEC §4.8 — runs
+    // Non-null only for a LifetimeDeal (runs
     // parallel to, never instead of, the unified columns above); null for
     // every other Subscription, so one projection serves both.
     AdminLifetimeDto? Lifetime = null,
-    // DTO_BUSINESS_SPEC §4.26 — the email-derived device-freshness proxy
+    // The email-derived device-freshness proxy
     // (max MachineFingerprint.LastValidatedAtUtc over this owner's LIVE
     // licences, one query); null when the owner has no License recorded.
     DateTimeOffset? LastActiveAtUtc = null);
 
 /// <summary>
-/// §18 Files&amp;Gallery — the cloud-NEXUS entitlement carried on the
-/// lifetime licence (ADR-015). One row per LifetimeDeal Subscription; the
+/// Files&amp;Gallery — the cloud-NEXUS entitlement carried on the
+/// lifetime licence. One row per LifetimeDeal Subscription; the
 /// Web7 BackendSyncGate consumes CloudOn.
 /// </summary>
 public sealed record AdminLifetimeDto(
@@ -62,7 +62,7 @@ public sealed record AdminLifetimeDto(
     DateTimeOffset? CloudUntilUtc);
 
 /// <summary>
-/// MANAGE view: one Subscription plus its real payment history (§H.1 — every
+/// MANAGE view: one Subscription plus its real payment history (every
 /// Stripe-confirmed payment across every Order of the owner, never a localAt
 /// append log).
 /// </summary>

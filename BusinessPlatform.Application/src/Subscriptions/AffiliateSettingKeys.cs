@@ -1,14 +1,14 @@
 namespace BusinessPlatform.Application.Subscriptions;
 
 /// <summary>
-/// BRD §20.16: the affiliate programme's configuration, read from the shared
-/// <c>settings</c> store (BUILD_PLAN ADR-12) — admin-tunable without a deploy,
-/// per ADR-4. The one place the keys are named.
+/// The affiliate programme's configuration, read from the shared
+/// <c>settings</c> store — admin-tunable without a deploy.
+/// The one place the keys are named.
 /// </summary>
 public static class AffiliateSettingKeys
 {
     /// <summary>Turns payouts on/off. New affiliates always enrol; an off switch stops
-    /// the per-sub payout row forming (Q11 — no flood of missed work).</summary>
+    /// the per-sub payout row forming (no flood of missed work).</summary>
     public const string Enabled = "affiliate.enabled";
 
     /// <summary>Kept for a deployment: the programme may start paying before it is
@@ -28,7 +28,7 @@ public static class AffiliateSettingKeys
     public const string DiscountPercent = "affiliate.discount_percent";
 
     /// <summary>Monthly/Quarterly/Yearly — which fee ticks the per-referral discount
-    /// down. Never lifetime (BRD §20.16).</summary>
+    /// down. Never lifetime.</summary>
     public const string DiscountCycle = "affiliate.discount_cycle";
     /// <summary>
     /// Accrued commission stays unpaid until it reaches this amount.

@@ -1,8 +1,8 @@
 namespace BusinessPlatform.Application.Tenancy;
 
 /// <summary>
-/// The catalog the Team &amp; Access console builds its editor from (§6 v2
-/// exit): the three seeded role templates, every permission the API knows (grouped by its dotted
+/// The catalog the Team &amp; Access console builds its editor from:
+/// the three seeded role templates, every permission the API knows (grouped by its dotted
 /// module prefix), and which modules are grantable / locked. Served by <c>GET api/access/catalog</c>.
 /// </summary>
 public sealed record TeamAccessCatalogDto(

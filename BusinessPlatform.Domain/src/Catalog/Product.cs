@@ -156,7 +156,7 @@ public class Product : TenantSoftDeleteEntity
     /// </summary>
     public decimal ContainerValue { get; set; }
 
-    /// <summary>Variants attach to the base product only — sub-SKUs are always based on a base (§4.4).</summary>
+    /// <summary>Variants attach to the base product only — sub-SKUs are always based on a base.</summary>
     public ICollection<ProductUnit> Units { get; set; } = [];
     /// <summary>
     /// Units, variants, barcodes and combo lines all hang off this base product.

@@ -2,7 +2,7 @@ using BusinessPlatform.Domain.Common;
 
 namespace BusinessPlatform.Domain.Catalog;
 
-/// <summary>A barcode row always attaches to the base product; <see cref="UnitId"/> indicates the packaging level it encodes and <see cref="VariantId"/> optionally narrows the sub-SKU (§4.4).</summary>
+/// <summary>A barcode row always attaches to the base product; <see cref="UnitId"/> indicates the packaging level it encodes and <see cref="VariantId"/> optionally narrows the sub-SKU.</summary>
 public class ProductBarcode : TenantSoftDeleteEntity
 {
     /// <summary>

@@ -16,7 +16,7 @@ namespace BusinessPlatform.Domain.Marketing;
 /// SAME string from the URL at hit time).
 ///
 /// Control-plane (no tenant filter) — platform-wide costing data, read only by
-/// the /admin/marketing report (Phase 4.3), never shipped to any tenant.
+/// the /admin/marketing report, never shipped to any tenant.
 /// </summary>
 public class AdCampaignSpend : EntityBase
 {

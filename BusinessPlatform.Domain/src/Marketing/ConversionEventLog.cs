@@ -3,7 +3,7 @@ using BusinessPlatform.Domain.Common;
 namespace BusinessPlatform.Domain.Marketing;
 
 /// <summary>
-/// The server-confirmed half of a marketing conversion (v2.8.6, Phase 2.4).
+/// The server-confirmed half of a marketing conversion.
 /// <para>
 /// Browser Pixel/GA4 only fires when the browser still has ad blockers, consent
 /// and a stable network — exactly the signal quality loss a paid-ads optimiser

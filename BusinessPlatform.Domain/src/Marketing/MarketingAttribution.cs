@@ -3,7 +3,7 @@ using BusinessPlatform.Domain.Common;
 namespace BusinessPlatform.Domain.Marketing;
 
 /// <summary>
-/// Session-level acquisition attribution (platform marketing phase 2). One row
+/// Session-level acquisition attribution. One row
 /// per capturing visitor (cookie-stable <c>visitorId</c>), UPSERTED on every
 /// anonymous marketing hit so <c>LastSeenAtUtc</c> updates without multiplying
 /// rows per pageview — same discipline as MarketingIdentity.
@@ -20,12 +20,12 @@ public class MarketingAttribution : EntityBase
     public Guid UserId { get; set; }
 
     /// <summary>Cookie-stable acquisition identity — the upsert key, NOT null-lookup
-    /// (review-rev #26b: SQL NULL ≠ NULL comparison semantics matter here). Stored as
+    /// (SQL NULL ≠ NULL comparison semantics matter here). Stored as
     /// a string (UUID-as-TEXT matching AspNetUsers.Id) rather than a typed Guid because
     /// of one genuine EF provider difference: generic <c>IEntityTypeConfiguration&lt;T&gt;</c>
     /// configs apply regardless of which provider assembly the DbContext is compiled
     /// against, and <c>Guid</c> isn't a type Pomelo's <c>MySqlDbType</c> covers at all
-    /// (review-rev #26b actual prod error — "The store type could not be inferred for
+    /// (actual prod error — "The store type could not be inferred for
     /// System.Guid") — while Npgsql's <c>NpgsqlDbType</c> DOES cover Guid natively.
     /// Picking the one lowest-common-denominator type that works on BOTH providers
     /// avoids maintaining parallel Npgsql/MySQL-specific configurations for a single

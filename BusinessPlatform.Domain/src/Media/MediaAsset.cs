@@ -38,7 +38,7 @@ public class MediaAsset : TenantSoftDeleteEntity
     /// Pixel height; null for files that aren't images.
     /// </summary>
     public int? Height { get; set; }
-    /// <summary>JSON map of width→public URL for responsive images (Img.md §9.3); null for non-images.</summary>
+    /// <summary>JSON map of width→public URL for responsive images; null for non-images.</summary>
     public string? VariantsJson { get; set; }
     /// <summary>Optional owner link so an asset can be replaced when re-uploaded (e.g. the company logo).</summary>
     public string? OwnerType { get; set; }

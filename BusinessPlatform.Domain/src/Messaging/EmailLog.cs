@@ -4,7 +4,7 @@ namespace BusinessPlatform.Domain.Messaging;
 
 /// <summary>
 /// Every transactional OTP / welcome / alert email attempt (success or failure),
-/// recorded by SmtpEmailSender (review-rev #34). Control-plane rows keyed by
+/// recorded by SmtpEmailSender. Control-plane rows keyed by
 /// purpose + recipient + outcome only — body text NEVER logged (the OTP arrives
 /// as a raw 6-digit code in the BODY for Sign-up/Forgot-password). Background
 /// marketing/announcement mail does NOT go through this path on purpose: it HAS
@@ -26,7 +26,7 @@ public class EmailLog : EntityBase
     /// <c>AsyncLocal</c> stamp (no IEmailSender interface change).</summary>
     public string? Purpose { get; set; }
     /// <summary>The booking-code holder behind the send — null for individual-user
-    /// emails (booking/sale/payment comms, [Aegis #17], go to the recipient
+    /// emails (booking/sale/payment comms go to the recipient
     /// individually, not their company's account).</summary>
     public Guid? BusinessId { get; set; }
     /// <summary>

@@ -4,7 +4,7 @@ using BusinessPlatform.Domain.Enums;
 namespace BusinessPlatform.Domain.Messaging;
 
 /// <summary>
-/// One short-lived verification code (§7.1). Platform application data —
+/// One short-lived verification code. Platform application data —
 /// tenantless (Aegis identity is), so AuditableEntity, not TenantEntity. Only a
 /// salted+peppered CSPRNG hash is ever stored (<see cref="OtpHasher"/>), never
 /// the plaintext; the challenge id alone is useless without the customer's

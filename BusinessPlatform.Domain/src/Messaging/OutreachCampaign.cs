@@ -3,7 +3,7 @@ using BusinessPlatform.Domain.Common;
 namespace BusinessPlatform.Domain.Messaging;
 
 /// <summary>
-/// Platform-admin broadcast campaign (Phase 3): one row per broadcast, fanned
+/// Platform-admin broadcast campaign: one row per broadcast, fanned
 /// out into one <see cref="PlatformCampaignRecipient"/> per matched account.
 /// <para>
 /// <c>AuditableEntity</c>, NOT <c>TenantEntity</c> — same reasoning as
@@ -65,7 +65,7 @@ public class OutreachCampaign : AuditableEntity
     /// </summary>
     public bool IgnoreFrequencyCap { get; set; }
     /// <summary>Bilingual custom title/body — used when TemplateKey = "custom".
-    /// Phase 2 custom-message renderer uses these instead of the catalog lookup.</summary>
+    /// The custom-message renderer uses these instead of the catalog lookup.</summary>
     public string TitleBn { get; set; } = "";
     /// <summary>
     /// English title for custom messages; the Bn/En pairs are read only when TemplateKey is

@@ -24,12 +24,12 @@ namespace BusinessPlatform.Domain.Messaging;
 /// no "re-run the query at send time" path, the send loop only ever reads recipient rows.
 /// </para>
 /// <para>
-/// <b>Recipient kind</b> (follow-up review A-9, NOT BACKFILLED for pre-v2 rows):
+/// <b>Recipient kind</b> (NOT BACKFILLED for pre-v2 rows):
 /// SMS-specific opts (quiet hours/dnd/frequency-cap/marketing-consent/retry) are
 /// keyed on account membership, not on KIND = marketing vs support — the
 /// send-loop consumes only UserId/BusinessId/IsMarketing/ToPhone. BUT the send
-/// loop picks Support-vs-Marketing PER CHANNEL instead (follow-up #5, review
-/// S-2): the canary extraction made <see cref="OutreachCampaign.Category"/> a per-campaign
+/// loop picks Support-vs-Marketing PER CHANNEL instead:
+/// the canary extraction made <see cref="OutreachCampaign.Category"/> a per-campaign
 /// constant, so a DND'd SMS channel no longer restricted the email/push
 /// delivery sitting on the SAME recipient row. Only the three displayed
 /// channels (email/sms/whatsapp) read it; the hidden push-C2DM delivery
@@ -38,7 +38,7 @@ namespace BusinessPlatform.Domain.Messaging;
 /// second row per recipient, or the campaign performance grid undercounts.
 /// </para>
 /// <para>
-/// New-signup + paid-upsell bonus SMS (Phase 7) are NOT recipient rows — they're
+/// New-signup + paid-upsell bonus SMS are NOT recipient rows — they're
 /// <c>OutreachMessage</c> audit rows with no path to create recipients, so they
 /// have no quiet-hours/dnd/frequency-cap from this entity in the first place;
 /// see <c>MessageSendService</c>'s doc comment for how they bypass those on
@@ -57,7 +57,7 @@ public class PlatformCampaignRecipient : EntityBase
     /// <summary>Aegis user id — set for clientele audiences (the user's email/phone
     /// live on Aegis, copied here as ToEmail/ToPhone for fast worker reads).</summary>
     public Guid? UserId { get; set; }
-    /// <summary>Sales-lead id (Phase 5+) — set for platform-lead audiences.</summary>
+    /// <summary>Sales-lead id — set for platform-lead audiences.</summary>
     public Guid? LeadId { get; set; }
     /// <summary>Snapshot of the recipient's name at resolve time (e.g. email greeting).</summary>
     public string Name { get; set; }
@@ -121,8 +121,8 @@ public class PlatformCampaignRecipient : EntityBase
     /// terminally Skipped) — once true the worker never re-picks the row.</summary>
     public bool IsDone { get; set; }
     /// <summary>Stamped when the first real delivery event (Sent/Delivered) lands for
-    /// this recipient — what the admin launch-funnel CTR denominator counts (review-
-    /// round3 #11): CTR = ClickedAt / SentAtOrDelivered across the campaign.</summary>
+    /// this recipient — what the admin launch-funnel CTR denominator counts:
+    /// CTR = ClickedAt / SentAtOrDelivered across the campaign.</summary>
     public DateTimeOffset? SentAtUtc { get; set; }
     /// <summary>Stamped on the first click — the funnel numerator.</summary>
     public DateTimeOffset? ClickedAtUtc { get; set; }

@@ -36,15 +36,15 @@ public class SmsTopUpOrder : AuditableEntity
     public string CurrencyCode { get; set; } = "BDT";
     /// <summary>The number the top-up was sent from — required from a buyer (an
     /// operator's manual top-up may have none), and the sender
-    /// may send SEVERAL wallet payments under this one reference (2.8.2.96 #9;
-    /// the old "exactly one payment per reference" rule was rejected).</summary>
+    /// may send SEVERAL wallet payments under this one reference (the old
+    /// "exactly one payment per reference" rule was rejected).</summary>
     public string? SenderMsisdn { get; set; }
     /// <summary>Optional — not every wallet app captures a TRX ID on every
-    /// transfer type (Bug 10); the audit tooling falls back to a
+    /// transfer type; the audit tooling falls back to a
     /// screenshot or amount-only comparison when this is blank.</summary>
     public string? TrxId { get; set; }
     /// <summary>Payment screenshot, optional but no longer treated as required
-    /// (§8.6) — the amount is entered manually, no automated extraction
+    /// — the amount is entered manually, no automated extraction
     /// exists yet.</summary>
     public string? ScreenshotUrl { get; set; }
     /// <summary>

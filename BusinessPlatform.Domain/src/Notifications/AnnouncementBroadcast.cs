@@ -3,7 +3,7 @@ using BusinessPlatform.Domain.Common;
 namespace BusinessPlatform.Domain.Notifications;
 
 /// <summary>
-/// One platform-admin announcement (Phase 2.3). Stored in the control-plane
+/// One platform-admin announcement. Stored in the control-plane
 /// database — no tenant global query filter — matching
 /// <see cref="BusinessPlatform.Domain.Admin.PlatformScheduledTask"/>, because the
 /// broadcast is created from <c>/admin/*</c> with no tenant context and fans out

@@ -15,7 +15,7 @@ public enum InstantSmsStatus { Queued, Sent, Failed, Skipped }
 
 /// <summary>One auto-SMS (or one auto-SMS attempt if <see cref="Status"/>=Skipped/Failed)
 /// per business event. Drives both the dedupe (a single Sale is one SMS — re-saves of the
-/// same document don't re-fire) and the soft guardrail (§14.1: when credits run out we
+/// same document don't re-fire) and the soft guardrail (when credits run out we
 /// still record that the event <em>would</em> have sent, so the panel keeps telling the
 /// truth about what happened on a customer's till while the wallet was empty). The
 /// matching <c>NotificationLog</c> is the actual SMS-send record; this entity is the

@@ -5,7 +5,7 @@ namespace BusinessPlatform.Domain.Notifications;
 /// <summary>
 /// Per-tenant master control for the Instant SMS service. Created lazily the first time the
 /// user visits Tools → Instant SMS. <see cref="BookingSinceUtc"/> records the wall clock at
-/// which booking-arrival SMS was turned on (review-rev #51) so only SMS that happen AFTER that
+/// which booking-arrival SMS was turned on so only SMS that happen AFTER that
 /// moment send — the per-event <see cref="NotificationLog"/> NotBefore then enforces it;
 /// the two events are gated independently because a newly-launched shipment (booking) is a
 /// different announcement than a sender who started booking (booking-arrival SMS).
@@ -26,7 +26,7 @@ public class InstantSmsRule : TenantEntity
     public bool PaymentEnabled { get; set; }
     /// <summary>Method-B order-ready trigger flips this on. The cashier toggles per-sale via the
     /// SMS panel's "Customer waiting" switch, so the complex-order alert and the retail Sale SMS
-    /// use the same Instant-SMS balance but different prompts (Code Audit MEDIUM 2.8.2 #23 split).</summary>
+    /// use the same Instant-SMS balance but different prompts.</summary>
     public bool OrderReadyEnabled { get; set; }
     /// <summary>Method-B "customer waiting" SMS body. Null/blank = the built-in Bengali/English
     /// retail-desk fallback. Editable via the same "Edit the message" textarea the other events use.</summary>
@@ -50,7 +50,7 @@ public class InstantSmsRule : TenantEntity
     /// <summary>Editable message templates. Placeholders {BIZ} {PARTY} {AMOUNT} {REF}
     /// {OLD} {NEW} {METHOD} {BALANCE} {REMINDER} replaced at send time. Null/blank = built-in
     /// fallback in BuildBody. Booking has no {AMOUNT}/{METHOD} — the Booking event is a
-    /// delivery-arrival notice on our platform (review-rev #51), fired when the tracking
+    /// delivery-arrival notice on our platform, fired when the tracking
     /// status flips to Received; the sender/courier's actual shipment SMS (their own
     /// "booking happened" alert) is out of Cytanex scope.</summary>
     public string? SaleBody { get; set; }
@@ -64,7 +64,7 @@ public class InstantSmsRule : TenantEntity
     /// Language of the built-in fallback bodies; defaults to Bengali.
     /// </summary>
     public string Language { get; set; } = "bn";
-    /// <summary>§14.1 review-rev #2.8: structured per-tenant escalation banner shown in the Tools →
+    /// <summary>Structured per-tenant escalation banner shown in the Tools →
     /// Instant SMS panel when a send fails for a reason the customer can only fix (policy /
     /// credits / SIM / provider backend). Distinct from <see cref="NotificationLog"/>'s
     /// per-message Error column: that's a feed that gets long; this is a single "current state"

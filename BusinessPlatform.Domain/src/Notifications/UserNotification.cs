@@ -41,6 +41,6 @@ public class UserNotification : TenantEntity
     /// path race-safe and exactly-once per qualifying event.</summary>
     public string? DedupeKey { get; set; }
     /// <summary>Set on announcement copies only — groups the users who received
-    /// the same broadcast and powers "your last announcement reached N" (Phase 2.3).</summary>
+    /// the same broadcast and powers "your last announcement reached N".</summary>
     public Guid? BroadcastId { get; set; }
 }
