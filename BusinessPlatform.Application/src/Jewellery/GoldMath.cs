@@ -30,8 +30,8 @@ public static class GoldMath
         decimal making = type switch
         {
             MakingType.Percent        => R2(gold * makingValue / 100m),
-            MakingType.PerVori        => R2(weightRoti * makingValue / 96m),
-            MakingType.PerGram        => R2(weightRoti * 0.1215m * makingValue),
+            MakingType.PerVori        => R2(weightRoti * makingValue / Vori.RotiPerVori),
+            MakingType.PerGram        => R2(weightRoti * Vori.GramsPerRoti * makingValue),
             _                         => R2(makingValue),
         };
         // A negative extra charge is treated as zero, so it can never lower the line price.
