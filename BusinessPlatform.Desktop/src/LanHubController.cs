@@ -10,8 +10,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BusinessPlatform.Desktop;
 
 /// <summary>
-/// Turning Wi-Fi sharing on and off, and handing a phone or tablet its key
-/// (docs/desktop_lan_sync_plan.md §6.2-§6.3).
+/// Turning Wi-Fi sharing on and off, and handing a phone or tablet its key.
 ///
 /// This is the only part of the hub that the login protects. Every route acts
 /// on one shop at a time, and only for that shop's owner.

@@ -9,7 +9,7 @@ using Microsoft.Extensions.Hosting;
 namespace BusinessPlatform.Api.Common;
 
 /// <summary>
-/// Fires due campaigns (F1 scheduled send). Every pass finds Scheduled campaigns whose
+/// Fires due campaigns. Every pass finds Scheduled campaigns whose
 /// fire time has passed, claims each by moving it back to Draft, and dispatches it through
 /// ICampaignService.DispatchAsync. The table is read without a tenant filter (no
 /// HttpContext here), so the fire is detected cross-tenant and then dispatched per row
@@ -97,7 +97,7 @@ public sealed class ScheduledCampaignHostedService : BackgroundService
             if (claimed == 0)
                 continue;
 
-            // Send-on-date (F1): a campaign whose owner's plan has no messaging feature
+            // Send-on-date: a campaign whose owner's plan has no messaging feature
             // stays in Draft instead of firing with a capability the plan never sold.
             var smsOk = await entitlements.HasFeatureAsync(row.OwnerUserId, "sms", ct);
             // Either feature is enough. The marketing check runs only when sms is missing.

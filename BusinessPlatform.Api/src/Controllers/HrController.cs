@@ -322,7 +322,7 @@ public sealed class HrController(IEmployeeService employees, IAttendanceService 
     public async Task<IActionResult> MyPayslips(CancellationToken ct)
         => Ok(await _payroll.MyPayslipsAsync(ct));
 
-    // ---- Deductions / advance pool (PAYROLL.md §8) ----
+    // ---- Deductions / advance pool ----
     [HttpGet("payroll/deductions")]
     public async Task<IActionResult> PayrollDeductions(CancellationToken ct)
         => Ok(await _payroll.DeductionsAsync(ct));

@@ -9,8 +9,7 @@ namespace BusinessPlatform.Api.Controllers;
 // Bulk-import migration tool (parties/items/combos) — gated by the coarse feature
 // kill-switch (a company without `import_data` gets `plan.feature_required`). The
 // per-scope `*.import` permission is still required (seeded parallel to `reports.view`,
-// mirroring the reports pattern). Button-level gating — not tab/page visibility
-// (production-infra/STANDARDS.md N1).
+// mirroring the reports pattern). Button-level gating — not tab/page visibility.
 [RequiresFeature("import_data")]
 public sealed class ImportController(IImportService import) : TenantControllerBase
 {

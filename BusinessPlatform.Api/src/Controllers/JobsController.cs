@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace BusinessPlatform.Api.Controllers;
 
-/// <summary>Jobs — client-scoped live work (SSOT §23.3). Disbursements are running costs; Bill posts one
+/// <summary>Jobs — client-scoped live work. Disbursements are running costs; Bill posts one
 /// richer completion invoice; Open Jobs bucket.</summary>
 [ApiController]
 [Route("api/jobs")]
@@ -20,17 +20,17 @@ public sealed class JobsController(IJobService jobs) : TenantControllerBase
     public async Task<IActionResult> List([FromQuery] int page = 1, [FromQuery] int pageSize = 25, [FromQuery] string? search = null, [FromQuery] string? filter = null, [FromQuery] string? sort = null, [FromQuery] DateOnly? from = null, [FromQuery] DateOnly? to = null, [FromQuery] JobStatus? status = null, [FromQuery] Guid? partyId = null, CancellationToken ct = default) =>
         Ok(await jobs.ListAsync(new PageRequest(page, pageSize, search, filter, sort, from, to), status, partyId, ct));
 
-    /// <summary>Client reference picker for the job-open form (audit GAP-12/H9) — non-voided Job Card invoices grouped by party, newest works-entry first; bounded at 500 clients / 25 each.</summary>
+    /// <summary>Client reference picker for the job-open form — non-voided Job Card invoices grouped by party, newest works-entry first; bounded at 500 clients / 25 each.</summary>
     [HttpGet("clients")]
     public async Task<IActionResult> Clients(CancellationToken ct) =>
         Ok(await jobs.ClientsAsync(ct));
 
-    /// <summary>Saved job-head (lead counsel) picker for the job-open form (audit GAP-13) — distinct trimmed names from recorded jobs, alphabetical.</summary>
+    /// <summary>Saved job-head (lead counsel) picker for the job-open form — distinct trimmed names from recorded jobs, alphabetical.</summary>
     [HttpGet("heads")]
     public async Task<IActionResult> Heads(CancellationToken ct) =>
         Ok(await jobs.HeadsAsync(ct));
 
-    /// <summary>Job detail — header plus disbursement register (Spec 22: source invoice, master totals).</summary>
+    /// <summary>Job detail — header plus disbursement register (source invoice, master totals).</summary>
     [HttpGet("{id:guid}")]
     public async Task<IActionResult> Get(Guid id, CancellationToken ct) =>
         ApiResults.ToOk(await jobs.GetAsync(id, ct));
@@ -45,34 +45,34 @@ public sealed class JobsController(IJobService jobs) : TenantControllerBase
     public async Task<IActionResult> Update(Guid id, [FromBody] UpdateJob input, CancellationToken ct) =>
         ApiResults.ToOk(await jobs.UpdateAsync(id, input, ct));
 
-    /// <summary>Posts a disbursement invoice — VAT-free running cost, normal Sales in the books (plan 3.4.9).</summary>
+    /// <summary>Posts a disbursement invoice — VAT-free running cost, normal Sales in the books.</summary>
     [HttpPost("{id:guid}/disbursements")]
     public async Task<IActionResult> Disburse(Guid id, [FromBody] RecordDisbursement input, CancellationToken ct) =>
         ApiResults.ToOk(await jobs.DisburseAsync(id, input, ct));
 
-    /// <summary>Voids one disbursement (delta 17.2) — the journal Void negates its master total; writes one
-    /// JOB.DisbursementCancel event and refreshes the audit chain (audit GAP-6 (b)).</summary>
+    /// <summary>Voids one disbursement — the journal Void negates its master total; writes one
+    /// JOB.DisbursementCancel event and refreshes the audit chain.</summary>
     [HttpPost("{id:guid}/disbursements/{disbursementId:guid}/cancel")]
     public async Task<IActionResult> CancelDisbursement(Guid id, Guid disbursementId, [FromBody] CancelDocument input, CancellationToken ct) =>
         ApiResults.ToOk(await jobs.CancelDisbursementAsync(id, disbursementId, input, ct));
 
-    /// <summary>Completion bill — one richer invoice billed to the job's client with VAT applied (plan 3.4.9);
+    /// <summary>Completion bill — one richer invoice billed to the job's client with VAT applied;
     /// events segregate disb/billed in the register; marks the job Completed.</summary>
     [HttpPost("{id:guid}/bill")]
     public async Task<IActionResult> Bill(Guid id, [FromBody] CreateJobBill input, CancellationToken ct) =>
         ApiResults.ToOk(await jobs.BillAsync(id, input, ct));
 
-    /// <summary>Closes the job permanently (plan 3.4.7.5) — requires no live disbursements (Law 43).</summary>
+    /// <summary>Closes the job permanently — requires no live disbursements.</summary>
     [HttpPost("{id:guid}/close")]
     public async Task<IActionResult> Close(Guid id, [FromBody] CloseJob input, CancellationToken ct) =>
         ApiResults.ToOk(await jobs.CloseAsync(id, input, ct));
 
-    /// <summary>Reopens a Closed job back to Completed (plan 3.4.7.5).</summary>
+    /// <summary>Reopens a Closed job back to Completed.</summary>
     [HttpPost("{id:guid}/reopen")]
     public async Task<IActionResult> Reopen(Guid id, CancellationToken ct) =>
         ApiResults.ToOk(await jobs.ReopenAsync(id, ct));
 
-    /// <summary>Cancels the job (Cancelled); requires no live disbursements (Law 43), not the same as delete.</summary>
+    /// <summary>Cancels the job (Cancelled); requires no live disbursements, not the same as delete.</summary>
     [HttpPost("{id:guid}/cancel")]
     public async Task<IActionResult> Cancel(Guid id, [FromBody] CancelDocument input, CancellationToken ct) =>
         ApiResults.ToOk(await jobs.CancelAsync(id, input, ct));

@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace BusinessPlatform.Api.Controllers;
 
 /// <summary>
-/// E-Learning progress (law 8/29). Progress is the CALLER's own — keyed to the caller's
+/// E-Learning progress. Progress is the CALLER's own — keyed to the caller's
 /// own employee, verified server-side (a caller can never read or write another member's progress);
 /// the team view shows every member's progress and stays manager-gated.
 /// No module mount — a basic system tool, never plan-gated.

@@ -9,12 +9,12 @@ using Registration = BusinessPlatform.Application.Onboarding.RegisterOrganizatio
 
 namespace BusinessPlatform.Api.Controllers;
 
-// B1/B2/B3 client endpoints: init, email verify, SMS code+confirm.
+// Client endpoints: init, email verify, SMS code+confirm.
 [ApiController]
 [Route("api/onboarding"), Authorize, RequireModule(BusinessModules.Map.Onboarding)]
 public sealed class OnboardingController(ISender sender) : ControllerBase
 {
-    /// <summary>B1: called once, just after the owner's account is created.</summary>
+    /// <summary>Called once, just after the owner's account is created.</summary>
     [HttpPost("init")]
     public async Task<ActionResult<OnboardingInitResult>> Init(OnboardingInitRequest request, CancellationToken ct)
     {
@@ -25,7 +25,7 @@ public sealed class OnboardingController(ISender sender) : ControllerBase
         return Ok(result);
     }
 
-    /// <summary>B1: confirms the owner's email address (one-time token mailed at registration).</summary>
+    /// <summary>Confirms the owner's email address (one-time token mailed at registration).</summary>
     [HttpPost("verify-email"), AllowAnonymous, EnableRateLimiting(RateLimitPolicies.Auth)]
     public async Task<ActionResult> VerifyEmail(VerifyEmailRequest request, CancellationToken ct)
     {
@@ -35,7 +35,7 @@ public sealed class OnboardingController(ISender sender) : ControllerBase
         return NoContent();
     }
 
-    /// <summary>B2/B3: step 1 - (re)issue and send a one-time code over the chosen channel.</summary>
+    /// <summary>Step 1 - (re)issue and send a one-time code over the chosen channel.</summary>
     [HttpPost("verification/code")]
     public async Task<ActionResult> SendCode(VerificationCodeRequest request, CancellationToken ct)
     {
@@ -45,7 +45,7 @@ public sealed class OnboardingController(ISender sender) : ControllerBase
         return NoContent();
     }
 
-    /// <summary>B2/B3: step 2 - submit the code from the chosen channel.</summary>
+    /// <summary>Step 2 - submit the code from the chosen channel.</summary>
     [HttpPost("verification/confirm")]
     public async Task<ActionResult> ConfirmCode(VerificationConfirmRequest request, CancellationToken ct)
     {

@@ -7,8 +7,8 @@ using Microsoft.AspNetCore.RateLimiting;
 namespace BusinessPlatform.Api.Controllers;
 
 /// <summary>
-/// The customer-facing, tokenised, read-only endpoints (Build Guide §6.7
-/// "Public share pages"). Anonymous — the secret is the unguessable token,
+/// The customer-facing, tokenised, read-only endpoints
+/// ("Public share pages"). Anonymous — the secret is the unguessable token,
 /// not a login; the service answers not-found for an unknown or revoked one,
 /// deliberately without saying which.
 /// </summary>

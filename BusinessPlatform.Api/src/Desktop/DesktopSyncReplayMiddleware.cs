@@ -87,7 +87,7 @@ public sealed class DesktopSyncReplayMiddleware
             context.Response.Headers["X-Cytanex-Sync"] = "applied";
             return Task.CompletedTask;
         });
-        // Y14: attribute the write and any AI call it triggers to the real desktop operator.
+        // Attribute the write and any AI call it triggers to the real desktop operator.
         // Never trust the body for this; the tenant middleware has not run yet on this path.
         Guid? actor = command.ActorUserId is { } candidate
             && await ReplayActor.IsActiveMemberAsync(context.RequestServices.GetRequiredService<AppDbContext>(), command.BusinessId, candidate, context.RequestAborted)
@@ -97,12 +97,12 @@ public sealed class DesktopSyncReplayMiddleware
         // replayed write runs on behalf of the verified operator. With no verified operator there
         // is no scope at all.
         using var onBehalfOf = actor is { } operatorId ? OnBehalfOf.Begin(operatorId) : null;
-        // X5: a replay applies that device's own groups, edits and deletes offline, so every id
+        // A replay applies that device's own groups, edits and deletes offline, so every id
         // the command could have introduced is its own despite never having been sent over the
         // wire, and otherwise fails this server's ownership check.
         var scope = new ReplayEntityIdScope(command.Ids, command.Numbers);
         context.Items[ScopeItem] = scope;
-        // X4, X15: one receipt per replayed command, written in the shared, tenant-counted
+        // One receipt per replayed command, written in the shared, tenant-counted
         // transaction with the business rows themselves.
         using (EntityIds.Begin(scope))
         using (SyncCommitHooks.Begin(new ReplayReceiptHook(command.CommandId, command.BusinessId)))
@@ -116,7 +116,7 @@ public sealed class DesktopSyncReplayMiddleware
 
     public async Task InvokeAsync(HttpContext context)
     {
-        // Y2: the whole backlog in one round trip, in order, each change still its own
+        // The whole backlog in one round trip, in order, each change still its own
         // idempotent command. Off until both desktop and Cloud are known to agree on it.
         if (HttpMethods.IsPost(context.Request.Method)
             && context.Request.Path.Equals("/api/desktop-sync/replay-batch", StringComparison.OrdinalIgnoreCase)
@@ -170,7 +170,7 @@ public sealed class DesktopSyncReplayMiddleware
             await receiver.TouchAsync(command.BusinessId, CancellationToken.None);
     }
 
-    /// <summary>Y2. The conversion is per item, exactly as for a lone command; the batch stops at the first item that does not apply.</summary>
+    /// <summary>The conversion is per item, exactly as for a lone command; the batch stops at the first item that does not apply.</summary>
     private async Task ReplayBatchAsync(HttpContext context)
     {
         if (context.Request.ContentLength is > MaxBatchBytes)

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BusinessPlatform.Api.Desktop;
 
 /// <summary>
-/// Lets Y14 choose the user a replayed change is attributed to.
+/// Chooses the user a replayed change is attributed to.
 ///
 /// The body's claimed user is never enough: it is inside the encrypted, replayable envelope, so a
 /// shop could learn it once and pin every later action of that user on the desktop.  Only an id this

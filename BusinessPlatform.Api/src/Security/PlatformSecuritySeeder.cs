@@ -184,9 +184,9 @@ public sealed class PlatformSecuritySeeder : IHostedService
         await EnsureMenuAsync(db, "bp-accounting",    "Accounting",       "book",             "/accounting",    60,  "Accounting.ViewAccounts", ct);
         await EnsureMenuAsync(db, "bp-capital-assets","Capital & Assets", "landmark",         "/capital-assets",61,  "Accounting.ViewAccounts", ct);
         await EnsureMenuAsync(db, "bp-profit-plan",   "Profit target",    "target",           "/profit-plan",   62,  "Reports.View",        ct);
-        // v5e-8: the service layer (RO/RMA/KOT).
+        // The service layer (RO/RMA/KOT).
         await EnsureMenuAsync(db, "bp-services",      "Services",         "scissors",         "/services",      14,  "Service.View",   ct);
-        // v5e-8b: appointments — per-day queue with resources.
+        // Appointments — per-day queue with resources.
         await EnsureMenuAsync(db, "bp-booking",       "Bookings",         "calendar",         "/booking",       15,  "Booking.View",   ct);
         await EnsureMenuAsync(db, "bp-agent",         "Agent Banking",    "smartphone",       "/agent",         16,  "Agent.View",    ct);
         await EnsureMenuAsync(db, "bp-recurring",     "Recurring Billing", "repeat",          "/recurring",     17,  "Recurring.View",  ct);
@@ -444,7 +444,7 @@ public sealed class PlatformSecuritySeeder : IHostedService
         ("PUT", "api/products/{id:guid}", "Product.Update"),
         ("DELETE", "api/products/{id:guid}", "Product.Delete"),
 
-        // v5b-2 + v5b-3 + v5b-4: combos reuse Product.* (no Combo.* permission family).
+        // Combos reuse Product.* (no Combo.* permission family).
         ("GET", "api/combos", "Product.List"),
         ("GET", "api/combos/{id:guid}", "Product.Read"),
 
@@ -749,7 +749,7 @@ public sealed class PlatformSecuritySeeder : IHostedService
         ("POST", "api/storage/lots/{id:guid}/advance", "Sales.Create"),
         ("POST", "api/storage/lots/{id:guid}/cancel", "Sales.Cancel"),
 
-        // v5e-1: the inter-branch transfer.
+        // The inter-branch transfer.
         ("GET", "api/inventory/transfers", "Inventory.View"),
         ("POST", "api/inventory/transfers", "Inventory.Transfer"),
         ("GET", "api/inventory/transfers/incoming-count", "Inventory.View"),
@@ -757,7 +757,7 @@ public sealed class PlatformSecuritySeeder : IHostedService
         ("POST", "api/inventory/transfers/{id:guid}/receive", "Inventory.Transfer"),
         ("POST", "api/inventory/transfers/{id:guid}/cancel", "Inventory.Transfer"),
 
-        // v5e-16: finished goods made from stock already on hand — a stock movement, so
+        // Finished goods made from stock already on hand — a stock movement, so
         // Inventory.*.
         ("GET", "api/inventory/production", "Inventory.View"),
         ("GET", "api/inventory/production/recipe", "Inventory.View"),
@@ -765,7 +765,7 @@ public sealed class PlatformSecuritySeeder : IHostedService
         ("POST", "api/inventory/production", "Inventory.Adjust"),
         ("POST", "api/inventory/production/{id:guid}/cancel", "Inventory.Adjust"),
 
-        // v5e-8: the workshop/service layer — providers, consumables, commissions, appointments.
+        // The workshop/service layer — providers, consumables, commissions, appointments.
         ("GET", "api/services/providers", "Service.View"),
         ("GET", "api/services/providers/{id:guid}", "Service.View"),
         ("GET", "api/services/providers/{id:guid}/referrer-rules", "Service.View"),
@@ -785,7 +785,7 @@ public sealed class PlatformSecuritySeeder : IHostedService
         ("POST", "api/services/appointments/{id:guid}/checkout", "Service.Manage"),
         ("GET", "api/services/orders", "Service.View"),
 
-        // v5e-8b: appointments — the receptionist's queue, resource management, booking.
+        // Appointments — the receptionist's queue, resource management, booking.
         ("GET", "api/services/appointments/queue", "Service.View"),
         ("PUT", "api/services/appointments/{id:guid}/lines", "Service.Manage"),
         ("POST", "api/services/appointments/{id:guid}/advance", "Service.Manage"),
@@ -815,7 +815,7 @@ public sealed class PlatformSecuritySeeder : IHostedService
         // Commission rates: Agent.Settings, apart from the tellers' Agent.Manage.
         ("PUT", "api/agent/settings", "Agent.Settings"),
 
-        // v5e-13: recurring sales templates.
+        // Recurring sales templates.
         ("GET", "api/recurring", "Recurring.View"),
         ("GET", "api/recurring/due-count", "Recurring.View"),
         // The membership candidates and their count — rides Recurring.View like the list.
@@ -878,7 +878,7 @@ public sealed class PlatformSecuritySeeder : IHostedService
         ("POST", "api/hr/payroll/{id:guid}/payslips/{payslipId:guid}/lines", "Hr.Payroll"),
         ("DELETE", "api/hr/payroll/{id:guid}/payslips/{payslipId:guid}/lines/{lineId:guid}", "Hr.Payroll"),
 
-        // Notifications (v5e-12): templates, sends and logs.
+        // Notifications: templates, sends and logs.
         ("GET", "api/notifications/templates", "Notification.View"),
         ("POST", "api/notifications/templates", "Notification.Manage"),
         ("PUT", "api/notifications/templates/{id:guid}", "Notification.Manage"),
@@ -986,7 +986,7 @@ public sealed class PlatformSecuritySeeder : IHostedService
         ("POST", "api/cashbook/recurring/{id:guid}/record", "Expense.Create"),
         ("POST", "api/cashbook/recurring/{id:guid}/skip", "Expense.Create"),
 
-        // v5e-18: Parameters registry — Parameter.Manage gates the editor routes.
+        // Parameters registry — Parameter.Manage gates the editor routes.
         ("POST", "api/parameters", "Parameter.Manage"),
         ("PUT", "api/parameters/{id:guid}", "Parameter.Manage"),
         ("DELETE", "api/parameters/{id:guid}", "Parameter.Manage"),
@@ -1348,7 +1348,7 @@ public sealed class PlatformSecuritySeeder : IHostedService
         ("PUT", "api/admin/affiliates/access", "Affiliate.Manage"),
         ("GET", "api/admin/affiliates/customers", "Affiliate.Manage"),
 
-        // Chart of accounts, capital and assets (v5e-7): Accounting.* permissions.
+        // Chart of accounts, capital and assets: Accounting.* permissions.
         ("GET", "api/accounting/accounts", "Accounting.ViewAccounts"),
         // The same GL-account pick-list for report readers.
         ("GET", "api/accounting/accounts", "Reports.View"),

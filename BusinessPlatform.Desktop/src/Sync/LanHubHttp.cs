@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace BusinessPlatform.Desktop.Sync;
 
 /// <summary>
-/// The LAN hub, client side (item 456): one request, one answer, nothing persistent.
+/// The LAN hub, client side: one request, one answer, nothing persistent.
 ///
 /// Every request carries the device and business ids in headers and is signed with the device key
 /// together with a timestamp and a nonce. Every answer's signature is verified against the same key
@@ -18,7 +18,7 @@ namespace BusinessPlatform.Desktop.Sync;
 public sealed class LanHubHttp
 {
     /// <summary>
-    /// A snapshot is WHOLE-business and one transfer (item 458), so it gets a far longer limit than an
+    /// A snapshot is WHOLE-business and one transfer, so it gets a far longer limit than an
     /// ordinary call.
     /// </summary>
     private static readonly TimeSpan SnapshotTimeout = TimeSpan.FromMinutes(30);
@@ -42,7 +42,7 @@ public sealed class LanHubHttp
     /// <summary>
     /// Try the hosts we know, in order, and return the first that answers at all. "Answers" means a TCP
     /// connection and an answer that verifies — a signed 401 or 409 is still an answer: the host was
-    /// there and stopped us (427), so trying the next host would just get the same refusal twice.
+    /// there and stopped us, so trying the next host would just get the same refusal twice.
     /// </summary>
     public async Task<LanHubResult> SendAsync(LanHubLink link, HttpMethod method, string pathAndQuery,
         byte[]? body, LanHubCallKind kind, TimeSpan timeout, CancellationToken ct)
@@ -84,7 +84,7 @@ public sealed class LanHubHttp
 
     /// <summary>
     /// One whole-business file: save the body first, verify afterwards, delete on any negative outcome
-    /// (item 458) — a stranger's half-written file must not survive where an operator might import it.
+    /// — a stranger's half-written file must not survive where an operator might import it.
     /// </summary>
     public async Task<LanHubResult> DownloadSnapshotAsync(LanHubLink link, string deviceName, string destinationFile,
         CancellationToken ct)
@@ -144,7 +144,7 @@ public sealed class LanHubHttp
         var auth = LanHubSigning.SignRequest(key, method.Method, pathAndQuery, _identity.DeviceId, link.BusinessId, ts,
             nonce, payload);
 
-        // IPv6 literals are only valid inside brackets in a URI (item 466). `Contains(':')` alone would also
+        // IPv6 literals are only valid inside brackets in a URI. `Contains(':')` alone would also
         // bracket a host already written that way, which is not valid either.
         var uriHost = host.Contains(':') && !host.StartsWith('[') ? "[" + host + "]" : host;
         using var request = new HttpRequestMessage(method, $"http://{uriHost}:{link.Port}{pathAndQuery}");
@@ -252,7 +252,7 @@ public sealed class LanHubHttp
             _log.LogWarning("An answer from {Host} was not signed by the hub; ignored.", reply.Host);
             return null;
         }
-        // The hash the hub announced must match the bytes that arrived (item 458).
+        // The hash the hub announced must match the bytes that arrived.
         if (success && fileSha256 != null &&
             !string.Equals(fileSha256, reply.Headers.GetValueOrDefault("X-Cytanex-Lan-Body-Sha256"),
                 StringComparison.OrdinalIgnoreCase))
@@ -278,7 +278,7 @@ public sealed class LanHubHttp
 
     private long NowMs() => _clock.GetUtcNow().ToUnixTimeMilliseconds();
 
-    /// <summary>The hub's clock is the sync cursor's clock (424) — adopt it rather than two scales.</summary>
+    /// <summary>The hub's clock is the sync cursor's clock — adopt it rather than two scales.</summary>
     private static long? ClockSkew(byte[] body)
     {
         try
