@@ -54,7 +54,7 @@ namespace BusinessPlatform.Api.Common
             // The hour is read in the same business-day offset as today, so each slot becomes due
             // by local clock time rather than by UTC.
             int hour = (DateTimeOffset.UtcNow + BusinessDayOffset).Hour;
-            var txtmsgs = new List<(DayEndSummary.Figures Figures, string Text)>();
+            var smsDigests = new List<(DayEndSummary.Figures Figures, string Text)>();
             foreach (var slot in new[] { DayEndSummary.Slot.Midday, DayEndSummary.Slot.Evening })
             {
                 // Both slots share one dedupe key per day. ClaimAsync, which takes the slot, is
@@ -91,11 +91,11 @@ namespace BusinessPlatform.Api.Common
                     {
                         // At most one digest is produced per business per slot, because the claim
                         // above has already skipped any repeat.
-                        txtmsgs.Add((business, DayEndSummary.SmsText(business, slot, 2)));
+                        smsDigests.Add((business, DayEndSummary.SmsText(business, slot, 2)));
                     }
                 }
             }
-            return txtmsgs;
+            return smsDigests;
         }
     }
 }

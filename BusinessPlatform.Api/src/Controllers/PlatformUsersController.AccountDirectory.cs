@@ -130,10 +130,10 @@ public sealed class PlatformUsersController(
             rows = rows.Where(t => t.Type == type).ToList();
         }
 
-        var page2 = rows.Skip((page - 1) * pageSize).Take(pageSize).Select(t => t.Id).ToList();
-        var items = page2.Count == 0
+        var pageIds = rows.Skip((page - 1) * pageSize).Take(pageSize).Select(t => t.Id).ToList();
+        var items = pageIds.Count == 0
             ? new List<PlatformUserRowDto>()
-            : await RowsAsync(page2, ct);
+            : await RowsAsync(pageIds, ct);
         return Ok(new PlatformUsersPageDto(items, rows.Count, page, pageSize, counts));
     }
 
