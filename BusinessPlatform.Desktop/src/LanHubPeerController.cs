@@ -127,7 +127,7 @@ public sealed class LanHubPeerController(
             var deviceName = DeviceName(body);
             // A fresh 16-byte salt for each pairing means re-pairing the same device produces a
             // different device key.
-            var salt = RandomNumberGenerator.GetBytes(16);
+            var salt = RandomNumberGenerator.GetBytes(LanHubSigning.SaltBytes);
 
             // The store keeps the device key only in protected form.
             var deviceKey = LanHubSigning.DeriveDeviceKey(peer.Key, salt, peer.BusinessId, peer.DeviceId);

@@ -192,7 +192,7 @@ public sealed class OwnerApprovalFilter(ApprovalKind kind, AppDbContext db, ITen
         // The credit-limit gate is switched off for the trial so a correction is judged the same
         // way the executor will judge it once approved; the flag is reset in the finally below,
         // even when the handler throws.
-        await ((DbContext)db).Database.CreateExecutionStrategy().ExecuteAsync(async () =>
+        await db.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
         {
             // The executor saves under a suppressed gate — without that here, a
             // correction the limit refuses would be judged (and rejected) at the

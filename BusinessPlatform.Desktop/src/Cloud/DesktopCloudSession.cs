@@ -266,7 +266,7 @@ internal static class CloudSmsAccess
                 continue;
             }
 
-            return (result as CloudResult<T>, result.Ok ? null : result.Error ?? result.Title ?? "Cytanex Cloud refused the request.");
+            return (result, result.Ok ? null : result.Error ?? result.Title ?? "Cytanex Cloud refused the request.");
         }
 
         // Reached only if both attempts continue, which the attempt check above never allows; it

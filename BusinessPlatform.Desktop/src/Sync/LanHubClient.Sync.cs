@@ -129,7 +129,7 @@ public sealed class LanHubClient
             return null;
         }
         // The pairing key must decode to exactly 32 bytes.
-        if (keyBytes.Length != 32)
+        if (keyBytes.Length != LanHubSigning.KeyBytes)
         {
             return null;
         }
@@ -191,7 +191,7 @@ public sealed class LanHubClient
             {
                 using var doc = JsonDocument.Parse(hi.Body);
                 var root = doc.RootElement;
-                if (root.TryGetProperty("hubOwnerUserId", out var ohm) && ohm.TryGetGuid(out var ownerId))
+                if (root.TryGetProperty("hubOwnerUserId", out var hubOwner) && hubOwner.TryGetGuid(out var ownerId))
                 {
                     hubOwnerUserId = ownerId;
                 }
@@ -214,7 +214,7 @@ public sealed class LanHubClient
                         var salt = Base64Url.DecodeFromChars(ks.GetString()!);
                         // The salt is used only at exactly 16 bytes; otherwise no device key is
                         // derived and the join is refused below.
-                        if (salt.Length == 16)
+                        if (salt.Length == LanHubSigning.SaltBytes)
                         {
                             deviceKey = LanHubSigning.DeriveDeviceKey(
                                 parsed.Key, salt, parsed.BusinessId, _identity.DeviceId);
