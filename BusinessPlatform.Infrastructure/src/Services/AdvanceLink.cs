@@ -9,7 +9,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// <summary>
 /// Clears WalletAdvanceSettlement links once the cash Payment/CancellationWaiver that
 /// funded them is removed (reversed/voided/deleted). Per booking only ONE settlement is
-/// active (F13 supersedes), so clearing the link simply lets the booking/visit report its
+/// active, so clearing the link simply lets the booking/visit report its
 /// own advance rather than the gone wallet row or a void payment.
 /// </summary>
 internal static class AdvanceLink
@@ -33,7 +33,7 @@ internal static class AdvanceLink
                         (waiverId != null && b.AdvanceSettledWaiverId == waiverId))
             .ToListAsync(ct);
 
-        // F18: reduce the recorded amount by the value returned to the wallet, and clear
+        // Reduce the recorded amount by the value returned to the wallet, and clear
         // the link to the removed payment or waiver.
         foreach (var x in bookings.Cast<IHoldsAdvance>().Concat(appts))
         {

@@ -16,7 +16,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BusinessPlatform.Infrastructure.Services;
 
 /// <summary>
-/// Hotel / lodge / guest-house / club room, table &amp; space bookings (Phase 4.2). A
+/// Hotel / lodge / guest-house / club room, table &amp; space bookings. A
 /// <see cref="BookableResource"/> is something bookable — a room (<b>Room</b>), a shared
 /// dorm or felucca, or a <b>shared departure</b> like a safari (<b>Fleet</b>), an event
 /// <b>Hall</b>, a <b>Court</b>, a coaching/study <b>Chair</b>; one type, one module. The

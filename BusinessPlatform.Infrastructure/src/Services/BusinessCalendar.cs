@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BusinessPlatform.Infrastructure.Services;
 
 /// <summary>
-/// One tenant's "what day is it" policy (hr §1.19). Days off are **data**, not a calendar: the weekly
+/// One tenant's "what day is it" policy. Days off are **data**, not a calendar: the weekly
 /// off, plus any dated holiday / company off, which are operative single dates in
 /// <c>hr.scheduleRestriction</c> and never tied to the weekday. The weekly off defaults to Friday when
 /// the tenant has never saved one (<see cref="DefaultWeeklyOff"/>).
@@ -52,8 +52,8 @@ public static class BusinessCalendar
     }
 
     /// <summary>
-    /// Refuses a weekly off that closes every day of the week — a shift has to fit *somewhere*
-    /// (hr §7.2 P1-2215). <c>null</c> when it is acceptable.
+    /// Refuses a weekly off that closes every day of the week — a shift has to fit *somewhere*.
+    /// <c>null</c> when it is acceptable.
     /// </summary>
     public static string? Validate(IReadOnlyCollection<DayOfWeek> days)
         => days.Distinct().Count() >= 7 ? "At least one day of the week must be open." : null;
@@ -79,9 +79,9 @@ public static class BusinessCalendar
     }
 
     /// <summary>
-    /// The closed report period containing <paramref name="anchor"/> (hr §4.1): the calendar day, that
+    /// The closed report period containing <paramref name="anchor"/>: the calendar day, that
     /// day's week as the tenant's weeks run, the month, the half-year, or the year. Dates are operative
-    /// (the piece contributes *to* its date, hr §1.19), so there is no timezone here. Returns null for a
+    /// (the piece contributes *to* its date), so there is no timezone here. Returns null for a
     /// period this does not know.
     /// </summary>
     public static readonly string[] Periods = ["day", "week", "month", "halfYear", "year"];

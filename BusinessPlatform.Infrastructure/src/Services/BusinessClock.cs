@@ -5,8 +5,8 @@ using Microsoft.EntityFrameworkCore;
 namespace BusinessPlatform.Infrastructure.Services;
 
 /// <summary>
-/// Reports "now" in the tenant's local time (hr §1.12) rather than UTC or server time
-/// (P1-2002): a tenant late in the evening must already see its own date, whatever zone the server
+/// Reports "now" in the tenant's local time rather than UTC or server time:
+/// a tenant late in the evening must already see its own date, whatever zone the server
 /// runs in. Daylight saving is the point — a fixed offset would be wrong half the year.
 ///
 /// UTC stays the stored truth everywhere — every <c>CreatedAt</c> is a <c>DateTimeOffset</c> UTC. Only

@@ -10,9 +10,9 @@ using Microsoft.EntityFrameworkCore;
 namespace BusinessPlatform.Infrastructure.Services;
 
 /// <summary>
-/// Which people a campaign reaches: the account profiles join (Businesses.md §3) and the
+/// Which people a campaign reaches: the account profiles join and the
 /// shops they run, read through <c>AppDbContext</c> so every query keeps the business/account
-/// filters (Businesses.md §6.1).
+/// filters.
 /// One set of predicates for two questions — how big the list is, and who it holds — so
 /// a preview can never describe a different list to the one that is sent.
 /// </summary>
@@ -20,7 +20,7 @@ internal static class CampaignAudience
 {
     /// <summary>
     /// Which of the two audiences a filter draws. Accounts (the default) are the people who chose to
-    /// register; leads are the abandoned sign-ups read from <see cref="SignupLead"/> (Messaging.md §4).
+    /// register; leads are the abandoned sign-ups read from <see cref="SignupLead"/>.
     /// </summary>
     public const string SourceAccounts = "accounts";
     /// <summary>
@@ -82,7 +82,7 @@ internal static class CampaignAudience
 
         // A lead is a sign-up that never finished, so it has no plan, no activity and no licence —
         // only when, how they came in, and whether they left a phone or an email to reach
-        // (Messaging.md §3.3). Say that here rather than return a silent zero.
+        // Say that here rather than return a silent zero.
         if (IsLeads(f) && (f.PlanCodes is { Count: > 0 } || f.BillingCycles is { Count: > 0 } || f.Lifecycle is not null ||
                            f.InactiveDays is not null || f.Adoption is not null || f.Licence is not null ||
                            f.CloudSyncExpiringDays is not null || f.UsedChannels is { Count: > 0 }))
@@ -112,7 +112,7 @@ internal static class CampaignAudience
 
     /// <summary>
     /// The people a lead audience holds: <c>users</c> the abandoned-signup reconciler wrote that never
-    /// registered, read straight off <see cref="SignupLead"/> (Messaging.md §4.1). Every row is a person —
+    /// registered, read straight off <see cref="SignupLead"/>. Every row is a person —
     /// there is no "which product" to answer for, because no product was asked for.
     /// </summary>
     public static IQueryable<SignupLead> Leads(AppDbContext db, AudienceFilter f)

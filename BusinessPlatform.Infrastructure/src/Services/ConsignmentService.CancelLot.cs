@@ -13,7 +13,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 /// <summary>
 /// Consignment — goods a broker holds FOR a farmer and sells on the farmer's
-/// behalf (KC10). Operator-reported, the same model as Purchase -&gt; Sales: no
+/// behalf. Operator-reported, the same model as Purchase -&gt; Sales: no
 /// goods enter the system at receipt; the stock came in through the existing
 /// transfer + production flow, which can allocate a run to a lot.
 ///

@@ -81,7 +81,7 @@ public sealed partial class ConsignmentService(
             .GroupBy(sl => sl.ConsignmentLotId)
             .ToDictionary(g => g.Key, g => g.Sum(sl => sl.LineSum));
 
-        // #354: остаток/проданное по партии — сумма по lot-строкам накладных.
+        // остаток/проданное по партии — сумма по lot-строкам накладных.
         var qty = lots.ToDictionary(l => l.Id, l => new
         {
             LotId = l.Id,
@@ -91,7 +91,7 @@ public sealed partial class ConsignmentService(
             Wasted = l.Consignments.SelectMany(c => c.Lines).Sum(cl => cl.QuantityWasted)
         });
 
-        // #354: выплата по партии (для значка «выплачена» в списке).
+        // выплата по партии (для значка «выплачена» в списке).
         var pattis = await db.Pattis.AsNoTracking()
             .Where(p => p.SalesShareAmount > 0 && p.CommissionPayout == 0)
             .Select(p => new { p.Id, p.ConsignmentLotId, p.Number })

@@ -225,7 +225,7 @@ public sealed partial class DashboardService(AppDbContext db, Persistence.ICurre
 
     /// <summary>
     /// Income-statement totals from the POSTED ledger over a date range — the one place this math lives
-    /// (the profitability cards use it now; the Income Statement report converges on it in Phase 4).
+    /// (the profitability cards use it now; the Income Statement report converges on it).
     ///
     /// <para>Revenue = Σ credit − Σ debit over revenue accounts; Expenses = Σ debit − Σ credit over expense
     /// accounts. Year-open/reversal entries never hit revenue/expense rows, so entry-type filtering is
@@ -362,7 +362,7 @@ public sealed partial class DashboardService(AppDbContext db, Persistence.ICurre
     }
 
     /// <summary>
-    /// CR-2, rescoped: (current invoiced balance, past-due portion) = UNSETTLED POSTED installment PLANS.
+    /// (current invoiced balance, past-due portion) = UNSETTLED POSTED installment PLANS.
     /// The installment PLAN is the payment-schedule truth (the portal shows paid/pending amounts and the
     /// posting path marks plans settled) — deriving it from individual invoice statuses drifted.
     /// Branch isolation keeps the exact shape of the code it replaces (plans AND invoice rows).

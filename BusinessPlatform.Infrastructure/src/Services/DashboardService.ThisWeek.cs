@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
-/// <summary>EF-backed dashboard service. #672.</summary>
+/// <summary>EF-backed dashboard service.</summary>
 public sealed partial class DashboardService : IDashboardService
 {
     private async Task<PayThisWeek> PayThisWeekUncached(DateOnly asOf, bool withCash, CancellationToken ct)
@@ -14,7 +14,7 @@ public sealed partial class DashboardService : IDashboardService
         // The window ends seven days after asOf, and PayPlan.Build receives both ends.
         var to = asOf.AddDays(7);
 
-        // H31: tenant-scoped context
+        // Tenant-scoped context
         var billsTask = Q((db, cc) => db.Purchases.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
             .Where(p => (p.Status == DocumentStatus.Confirmed || p.Status == DocumentStatus.PartiallyPaid || p.Status == DocumentStatus.PartiallyReturned)
@@ -29,7 +29,7 @@ public sealed partial class DashboardService : IDashboardService
 
         var bills = await billsTask;
 
-        // Terms live on the Party master only. H31: tenant-scoped context.
+        // Terms live on the Party master only. Tenant-scoped context.
         var partyIds = bills.Select(b => b.PartyId).Distinct().ToList();
         // The terms query is skipped when no bills are open, which avoids an empty Contains list.
         Dictionary<Guid, PartyTerms> terms = partyIds.Count == 0
@@ -49,11 +49,11 @@ public sealed partial class DashboardService : IDashboardService
 
     private async Task<ReceivedThisWeek> ReceivedThisWeekUncached(DateOnly asOf, CancellationToken ct)
     {
-        // Receipts Sat–Fri (#439 week divergence).
+        // Receipts Sat–Fri.
         var dow = ((int)asOf.DayOfWeek - (int)DayOfWeek.Saturday + 7) % 7;
         var from = asOf.AddDays(-dow);
 
-        // H31: tenant-scoped context
+        // Tenant-scoped context
         var grouped = await Q(async (db, cc) => await db.Payments.AsNoTracking()
             .Where(x => _branch == null || x.BranchId == _branch)
             .Where(r => r.Direction == PaymentDirection.In && r.PartyId != null
@@ -68,7 +68,7 @@ public sealed partial class DashboardService : IDashboardService
             return new ReceivedThisWeek(from, asOf, 0m, 0, 0, Array.Empty<ReceivedRow>());
 
         var ids = grouped.Select(p => p.PartyId).ToList();
-        // H31: tenant-scoped context
+        // Tenant-scoped context
         var names = await Q(async (db, cc) => await db.PartiesForDocuments.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, p => p.Name, cc), ct);
         // Parties whose receipts net to zero or below are left out of both the rows and the
         // totals.

@@ -20,11 +20,11 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// ters (düzeltme) ve muaf (ödeme gideri metni). Takip no üretilmez; belge ekleri Rule-A'ya uyar.
 /// </summary>
 public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IBranchAccess branches, ICurrentUser? currentUser = null,
-    // CODEX#19 D7: belge numarası tesis jetonuyla (CashbookService ile aynı).
+    // Belge numarası tesis jetonuyla (CashbookService ile aynı).
     INumberingService? numbering = null)
     : IExpenseService
 {
-    // CODEX#23 D7: undercommit-yalnız tesis (boşluklar kabul). ledgerId verilmezse kaydın
+    // Undercommit-yalnız tesis (boşluklar kabul). ledgerId verilmezse kaydın
     // kendi tesisi baz alınır (per-ledger).
     private Task<string> NextNumberAsync(string scope, CancellationToken ct, Guid? ledgerId = null)
         => numbering?.NextAsync(scope, ledgerId, ct) ?? Task.FromResult(scope + "-REZERV-YOK");
@@ -53,7 +53,7 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
                     CorrectedAtUtc: x.Entry.CorrectedAtUtc, OwnerId: x.Entry.PartyId)).ToList()));
     }
 
-    // U-11: tek gider otomatik yüklenir (kırmızı yalnız kayıt durumu artık değilse).
+    // Tek gider otomatik yüklenir (kırmızı yalnız kayıt durumu artık değilse).
     public async Task<Result<CashbookEntryDto>> GetAsync(Guid id, CancellationToken ct)
     {
         // FirstAsync throws when no entry has this id or when its category is gone, so callers get
@@ -75,7 +75,7 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
     {
         // Zero and negative amounts are rejected before any database read.
         if (input.Amount <= 0) return Result<CashbookEntryPreview>.Failure(Error.Validation("Tutar sıfırdan büyük olmalı."));
-        // U-3: gider; tür ve tahsis mantıksal zorunludur; tahsis sadece ödenebilir evraka.
+        // Gider; tür ve tahsis mantıksal zorunludur; tahsis sadece ödenebilir evraka.
         if (input.Kind is CashbookKind.OwnerDrawing or CashbookKind.OwnerContribution or CashbookKind.PaymentMethodChange)
             return Result<CashbookEntryPreview>.Failure(Error.Validation("Ödeme sayfasından kısıtlı belge türü seçilemez."));
         // This runs after the restricted-kind check. A null kind matches none of those patterns,
@@ -132,7 +132,7 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
         var preview = await PreviewAsync(input, ct);
         if (!preview.IsSuccess) return Result<CashbookEntryDto>.Failure(preview.Error!);
 
-        // F-8 — avans ödemesi: tedarikçi "Verilen Avanslar" (104.01) → Ödeme Gideri
+        // Avans ödemesi: tedarikçi "Verilen Avanslar" (104.01) → Ödeme Gideri
         // olarak kaydedilmez (o iki sütunu biçimsel net eder, gider yazmaz); kapatmada
         // /gider-oku okunan Ödeme Gideri satırıyla mahsup edilir.
         if (input.Kind == CashbookKind.SupplierPayment &&
@@ -151,7 +151,7 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
             TaxAmount = input.TaxAmount,
             Note = input.Note,
             LedgerId = preview.Value!.Branch!.Id,
-            // U-3: evrak numarası tedarikçi cari hareketine kopyalanır ("açık evrakların takibi").
+            // Evrak numarası tedarikçi cari hareketine kopyalanır ("açık evrakların takibi").
             PartyId = input.PartyId,
             InvoiceNumber = input.InvoiceNumber,
             PaymentMethod = CashbookRules.PaymentMethodFor(input.Kind!.Value),
@@ -167,7 +167,7 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
         // The entry is tracked before posting so its id can be referenced by the period mutation
         // and the allocation. Nothing is committed until the saves below.
         db.CashbookEntries.Add(entry);
-        var op = CashbookRules.OperationTypeFor(input.Kind!.Value);   // review T3: üretici→Ödeme/Tahsilat birleşimi
+        var op = CashbookRules.OperationTypeFor(input.Kind!.Value);   // üretici→Ödeme/Tahsilat birleşimi
         var batch = new JournalBatchInput(entry.Number, entry.Date, op, "Gider", lines, entry.Note);
         var seal = preview.Value.UnlockSecurityDocument;
         var posted = await PostSealedJournalAsync(batch, seal, SourceSnap(entry.CategoryId, null, null),
@@ -176,7 +176,7 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
         entry.JournalEntryId = posted.Value;
         // Hesap-bazlı yeniden oluşturma (ters→notlu clone, ödenmemiş belgeler kapatma
         // satırı olmadan kayıtlı kalır); dönüş: bu kaydın artık hâlâ tutulan kapatma
-        // miktarı — DÜZELTME akışı aynısı (U-14 ödenmemiş belge resurrection'ı).
+        // miktarı — DÜZELTME akışı aynısı (ödenmemiş belge resurrection'ı).
         var carry = await ApplyAllocationAsync(input.AllocateToDocumentId, entry, batch,
             SourceSnap(entry.CategoryId, null, null), ct);
         await PartyWarning.EnsureAsync(db, entry.PartyId, ct);
@@ -265,7 +265,7 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
             Number = entry.Number, Kind = input.Kind!.Value, CategoryId = input.CategoryId,
             FinancialAccountId = input.FinancialAccountId, Date = preview.Value!.Date,
             Amount = input.Amount, TaxAmount = input.TaxAmount, Note = input.Note,
-            // U-3: düzeltme ZİNCİRİ — yeni tesis numarası YOK (ters kayıt eskinin aynı numarasında, hareketler aynı numaraya bağlı kalır).
+            // Düzeltme ZİNCİRİ — yeni tesis numarası YOK (ters kayıt eskinin aynı numarasında, hareketler aynı numaraya bağlı kalır).
             LedgerId = entry.LedgerId, PartyId = input.PartyId, InvoiceNumber = input.InvoiceNumber, PaymentMethod = CashbookRules.PaymentMethodFor(input.Kind!.Value),
             JournalEntryId = entry.JournalEntryId, ReplacesEntryId = entry.Id,
         };
@@ -286,8 +286,8 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
         entry.Status = DocumentStatus.Corrected;
         entry.ReplacedByEntryId = save.Id;
         entry.CorrectedAtUtc = DateTimeOffset.UtcNow;
-        // Yön tersliğinde clone'daki numara-UQ çakışması (CODEX#20 driftinin aynası,
-        // P1#7) YALNIZ kaydedene dönüşür — unit-of-work iç commit etmez.
+        // Yön tersliğinde clone'daki numara-UQ çakışması
+        // YALNIZ kaydedene dönüşür — unit-of-work iç commit etmez.
         var carry = await ApplyAllocationAsync(input.AllocateToDocumentId, save, batch,
             SourceSnap(save.CategoryId, null, null), ct);
         await PartyWarning.EnsureAsync(db, save.PartyId, ct);
@@ -307,19 +307,19 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
         if (entry is null) return Result<CashbookEntryDto>.Failure(Error.NotFound("Gider bulunamadı."));
         if (entry.Status != DocumentStatus.Final)
             return Result<CashbookEntryDto>.Failure(Error.Conflict("Düzeltildi veya ters çevrilmiş gider silinemez."));
-        // H2: belge aktarımda soluksa/bozuksa → fiziksel silme ÖNCESİ aktarım ışığı tüm
+        // Belge aktarımda soluksa/bozuksa → fiziksel silme ÖNCESİ aktarım ışığı tüm
         // reddedilen silmelerin ortak ilkesidir (belge silinmesi kopya sesinin aksi: kaynak
         // artmalı — UPSERT ilk kopyadan sonra insert değil update döndürür).
         if (entry.JournalEntryId is not null && await LedgerExportService.WantsExportAsync(db, entry.JournalEntryId, ct))
             return Result<CashbookEntryDto>.Failure(Error.Conflict("Belge aktarımda — önce 'Aktarıma Yeniden Dene'."));
         // The reconciliation flag is computed once and used both by the deletion guard and by the
         // supplier check below.
-        var blocked = await ReconciliationGuard.IsBlockedAsync(db, entry.JournalEntryId, ct);       // H-1; A2: gider sıra üretmez → numara serbest
+        var blocked = await ReconciliationGuard.IsBlockedAsync(db, entry.JournalEntryId, ct);       // gider sıra üretmez → numara serbest
         var guard = LedgerMutationGuard.For(entry.LedgerId, LedgerMutationGuard.Deletion, blocked,
-            entry.JournalEntryId is not null);                                                      // disamButu=false (CODEX#20 P1#5)
+            entry.JournalEntryId is not null);                                                      // disamButu=false
         var guardError = await guard.CheckAsync(db, ct);
         if (guardError is not null) return Result<CashbookEntryDto>.Failure(guardError);
-        // K-1: ödeme gideri artık tedarikçi iadesi de olabilir (Ürün Alındı) — cari yüzlerse
+        // Ödeme gideri artık tedarikçi iadesi de olabilir (Ürün Alındı) — cari yüzlerse
         // mutabakatlı (kilitli) dönemde fiziksel ALMA → kapalı dönemde düzeltme yolu.
         if (blocked && entry.JournalEntryId is not null)
         {
@@ -332,13 +332,13 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
         }
         // Kalem okumasından ÖNCE (kapatma satırı, bu kayda AIT hareket satırı) —
         // kalemden bağımsız kaynak dışlaması; cascade günceli düşürür (hareketler
-        // artık kayıt bağımlı — No4).
+        // artık kayıt bağımlı).
         await AllocationService.ClearBySourceAsync(db, entry.Id, ct);
-        // CODEX#20 P1#12: gider (kasa/tedarikçi) silinince muhasebe kaydı da silinir —
+        // Gider (kasa/tedarikçi) silinince muhasebe kaydı da silinir —
         // BankDailyClose.
         await JournalCleanup.RemoveAsync(db, entry.JournalEntryId, ct);
         db.CashbookEntries.Remove(entry);
-        await uow.SaveChangesAsync(ct);                                              // LD-3 cascade içinde
+        await uow.SaveChangesAsync(ct);                                              // cascade içinde
         // The category name is empty because the entry has just been removed. The status is
         // reported as it was before the delete.
         return Result<CashbookEntryDto>.Success(new CashbookEntryDto(
@@ -362,7 +362,7 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
         var guardError = await guard.CheckAsync(db, ct);
         if (guardError is not null) return Result<CashbookEntryDto>.Failure(guardError);
         // Kalem okumasından ÖNCE — yalnız bu kaydın (ters+clone) satırları elenir;
-        // diğer hareketler açık kalır (kayıt bazlı bağ, LD-3).
+        // diğer hareketler açık kalır (kayıt bazlı bağ).
         await AllocationService.ClearBySourceAsync(db, entry.Id, ct);
         // An entry with no journal only changes status, and no correction batch is posted.
         if (entry.JournalEntryId is not null)
@@ -396,7 +396,7 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
         var guard = LedgerMutationGuard.For(entry.LedgerId, LedgerMutationGuard.Exemption, blocked);
         var guardError = await guard.CheckAsync(db, ct);
         if (guardError is not null) return Result<CashbookEntryDto>.Failure(guardError);
-        // H1: zaten muaf/←bağlı/iade kaydı/düzeltilmiş → dokunma (muafiyet tüketildiyse
+        // Zaten muaf/←bağlı/iade kaydı/düzeltilmiş → dokunma (muafiyet tüketildiyse
         // uygulayıcı aynı kaydı ikinci kez bantlamasın; iade/düzeltmeye eklenen "muaf"
         // metni D7 doğrulatmasını da bozardı).
         if (entry.Status != DocumentStatus.Final)
@@ -413,7 +413,7 @@ public sealed partial class ExpenseService(IAppDbContext db, IUnitOfWork uow, IB
             .AnyAsync(e => e.ReplacesEntryId == entry.Id && e.Kind == CashbookKind.CashIncome, ct);
         if (refunded || entry.Note?.Contains("İADE:", StringComparison.Ordinal) == true)
             return Result<CashbookEntryDto>.Failure(Error.Conflict("İadesi kaydedilmiş ödeme muaf olarak işaretlenemez."));
-        // H1: iki tıklama — yarış yazımı P-1 tetikleyicisince yakalanır (çift-muaf son tur).
+        // İki tıklama — yarış yazımı P-1 tetikleyicisince yakalanır (çift-muaf son tur).
         entry.Note = $"{entry.Note} [FATURASIZ/MUAF]".Trim();
         // The database raises SQL state P0027 when a concurrent write has already linked or
         // refunded this entry. That case is turned into a conflict instead of an exception.

@@ -9,9 +9,9 @@ using Microsoft.EntityFrameworkCore;
 namespace BusinessPlatform.Infrastructure.Services;
 
 /// <summary>
-/// Leave — requests, the balance, and the portal's "my leave" view (ADR-0008). The sums live here,
+/// Leave — requests, the balance, and the portal's "my leave" view. The sums live here,
 /// not on the entity: a request's <see cref="LeaveRequest.Days"/> is booked up front, yet only an
-/// <i>approved</i> request reduces the balance (DESIGN-HRMS §7.3).
+/// <i>approved</i> request reduces the balance.
 /// </summary>
 public sealed class LeaveService : ILeaveService
 {
@@ -49,8 +49,8 @@ public sealed class LeaveService : ILeaveService
     }
 
     /// <summary>
-    /// Files a request for the signed-in user's own employee record (ADR-0032) — the portal's
-    /// "Apply for leave" and the dashboard's one-click (ADR-0033).
+    /// Files a request for the signed-in user's own employee record — the portal's
+    /// "Apply for leave" and the dashboard's one-click.
     /// </summary>
     public async Task<Result<LeaveRequestDto>> CreateMineAsync(CreateMyLeaveRequest input, CancellationToken ct)
     {
@@ -103,7 +103,7 @@ public sealed class LeaveService : ILeaveService
             return Error.Validation("Those dates contain no working days.");
         }
 
-        // No two pending-or-approved requests may share a day (DESIGN-HRMS §7.3).
+        // No two pending-or-approved requests may share a day.
         var overlaps = await _db.LeaveRequests.AnyAsync(r =>
             r.EmployeeId == input.EmployeeId
             && (r.Status == LeaveStatus.Pending || r.Status == LeaveStatus.Approved)
@@ -206,7 +206,7 @@ public sealed class LeaveService : ILeaveService
     /// Approval stamps the leave onto the roll — one <see cref="AttendanceStatus.Leave"/> row per
     /// working day — so the day drops out of the payroll's unrecorded pile.
     /// <para>
-    /// A day already carrying a punch or a manual status is HR's known to overwrite (ADR-0008).
+    /// A day already carrying a punch or a manual status is HR's known to overwrite.
     /// Weekly-off days are skipped: they're already paid rest.
     /// </para>
     /// </summary>

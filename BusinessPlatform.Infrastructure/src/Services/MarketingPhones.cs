@@ -4,10 +4,10 @@ using Microsoft.EntityFrameworkCore;
 namespace BusinessPlatform.Infrastructure.Services;
 
 /// <summary>
-/// BP-6748 — OTP-gate for every bulk MARKETING SMS. An outbound promotional /
+/// OTP-gate for every bulk MARKETING SMS. An outbound promotional /
 /// personal-contact SMS must only ever reach a mobile number that the person
 /// PROVED they own: SSL OTP-verified at sign-up
-/// (<c>AccountProfile.PhoneVerifiedAtUtc</c>, BP-6716).
+/// (<c>AccountProfile.PhoneVerifiedAtUtc</c>).
 /// </summary>
 public static class MarketingPhones
 {

@@ -25,20 +25,20 @@ namespace BusinessPlatform.Infrastructure.Services;
 /// the tenant query filter explicitly because those entities are not themselves tenant scoped.
 ///
 /// Calculation rules (confirmed with the owner):
-///  - every active employee is paid for a payroll period, salaried or commission/task (decision 14)
+///  - every active employee is paid for a payroll period, salaried or commission/task
 ///  - a salaried employee owes units in a given day only if an attendance row exists for them that day
 ///  - salaried amount per month = round(CurrentSalary * scheduled_units_in_period
 ///    / structured_scheduled_units_for_the_month, 2), split per component by the components'
-///    weight ratio so the whole breakdown adds back to the component row (§7.2, decision 15)
+///    weight ratio so the whole breakdown adds back to the component row
 ///  - un-attended assigned days then deduct the employee's ScheduleDeviationDeductionMode amount —
 ///    the defaulted employee override, else the catalog policy's — only for days on or after the
 ///    employee's JoinedDate; Hours pays the unit rate, Days pays the structured day rate
 ///  - commission/task employees are paid recorded production. "Quantity per day" means the task
 ///    count recorded for that employee on each work day — matching how the commission
-///    report measures the same activity (§9.1 fix A in the HR MVP plan);
+///    report measures the same activity;
 ///    never additional-quantity arithmetic
 ///  - ordinary absences are unpaid but do NOT displace commission/task pieces already recorded that
-///    day (§9.5): DayStatus tells the two apart, and list officers are banned from recording work
+///    day: DayStatus tells the two apart, and list officers are banned from recording work
 ///    on a day the schedule marks absent outright — kept as defence in depth, since commission
 ///    earnings are still paid on weighted quantity rather than scheduled presence
 /// </summary>
@@ -67,7 +67,7 @@ public sealed partial class PayrollService : IPayrollService
         _user = user;
     }
 
-    // ---- payroll is a whole-business function (decision 7) ------------------------------------
+    // ---- payroll is a whole-business function ------------------------------------
     // Only the holding-level owner scope opens or runs a payroll. A branch head must not see the
     // rows, so each payroll entry point states its own rule here.
     private Error? WholeBusinessOnly() =>
@@ -91,7 +91,7 @@ public sealed partial class PayrollService : IPayrollService
     // Unpaid dates only matter while a presence contract still owns the month. Pre-fetch the
     // batch once (per-day queries would multiply DB round trips across the month). The result
     // stays available to preview, run, and export, but the table is intentionally not persisted
-    // by them (§6.11).
+    // by them.
     private async Task<Dictionary<Guid, Dictionary<DateOnly, decimal>>> UnpaidDaysAsync(List<Guid> ids, DateOnly from, DateOnly to, CancellationToken ct)
     {
         // Approved unpaid leave, one whole day per calendar day of the request inside the range.
@@ -133,7 +133,7 @@ public sealed partial class PayrollService : IPayrollService
         _db.PayslipLines.Remove(line);
         Retotal(run);
         var saved = await ConcurrencySafeSave.SaveGuardedAsync(_db, RaceMessage, ct);
-        return saved.IsFailure ? (Error)saved.Error! : await GetAsync(runId, ct);
+        return saved.IsFailure ? saved.Error! : await GetAsync(runId, ct);
     }
 
     private async Task<Result<PayrollRun>> LoadDraftAsync(Guid runId, CancellationToken ct)

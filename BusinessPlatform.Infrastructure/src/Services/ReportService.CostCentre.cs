@@ -8,8 +8,8 @@ using Npgsql;
 namespace BusinessPlatform.Infrastructure.Services;
 
 /// <summary>
-/// Reporting service. Phase 2 priority: Cost Centre Report + Inward Register.
-/// Phase 3: filters expanded to support Department / Area / Group / Team dimensions
+/// Reporting service. Priority: Cost Centre Report + Inward Register.
+/// Filters expanded to support Department / Area / Group / Team dimensions
 /// in addition to Business Unit + Site. Each report sends only the filters its SP
 /// actually uses; the rest are echoed back unchanged.
 /// </summary>

@@ -38,7 +38,7 @@ public sealed partial class ReportService : IReportService
         if (isSelfOnly && onlyEmployeeId is not null)
         {
             var me = onlyEmployeeId.Value;
-            // B2: Plasiyer tek kalemi aldıysa o satır da "kendi" kategoriye girsin (header veya line mismatch'i engelle).
+            // Plasiyer tek kalemi aldıysa o satır da "kendi" kategoriye girsin (header veya line mismatch'i engelle).
             linesQ = linesQ.Where(l =>
                     l.Invoice!.AssignedEmployeeId == me ||
                     l.AssignedEmployeeId == me);
@@ -176,7 +176,7 @@ public sealed partial class ReportService : IReportService
         else if (isSelfOnly && myEmployeeId is not null)
         {
             var me = myEmployeeId.Value;
-            // B2: Satır firmasının atandığı plasiyer olabilir — onu da içeri al (header/line mismatch engeli).
+            // Satır firmasının atandığı plasiyer olabilir — onu da içeri al (header/line mismatch engeli).
             raw = raw.Where(x =>
                 x.EmployeeId == me ||
                 // Plasiyerin faturasındaki header'da atanmış olabilir — B2 ile tutarlı olsun

@@ -50,7 +50,7 @@ public sealed partial class SalesService : ISalesService
         if (returns.Count == 0) return Array.Empty<SalesInvoiceReturnDto>();
         var returnIds = returns.Select(r => r.Id).ToList();
 
-        // PR #13 — per-sales-return (sum of ContainerQty*ContainerValue, sum of ContainerQty)
+        // Per-sales-return (sum of ContainerQty*ContainerValue, sum of ContainerQty)
         // from indexed child lines, not per-invoice full-load aggregates.
         var containers = await _db.SalesReturnLines.AsNoTracking()
             .Where(l => returnIds.Contains(l.SalesReturnId) && l.ContainerQty > 0)
@@ -63,7 +63,7 @@ public sealed partial class SalesService : ISalesService
             })
             .ToDictionaryAsync(x => x.Id, x => (Value: x.Value, Qty: x.Qty), ct);
 
-        // PR #2 — RefundAccountName resolved in one batch (null-safe).
+        // RefundAccountName resolved in one batch (null-safe).
         var accountIds = returns.Where(r => r.RefundAccountId != null).Select(r => r.RefundAccountId!.Value).Distinct().ToList();
         // Query filters are bypassed, so the business is matched by hand. This still finds an
         // account the filters would hide, such as one that has since been archived.

@@ -12,7 +12,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 
 public sealed partial class SettingsService : ISettingsService
 {
-    // Per-tenant settings, defaulted when unset. Spec §3.3 is honoured
+    // Per-tenant settings, defaulted when unset. The spec is honoured
     // by gating, not blocking: data rows persist regardless.
     public async Task<BusinessSettingsDto> GetAsync(CancellationToken ct = default)
     {
@@ -98,7 +98,7 @@ public sealed partial class SettingsService : ISettingsService
             Bool(map, "price.blockBelowCost", false),
             Bool(map, "feature.requireBillForReturns", false),
             Dec(map, "price.minProfitPercent", 0m),
-            // Cash register (Epic H): whether the drawer may go negative.
+            // Cash register: whether the drawer may go negative.
             Bool(map, "cash.allowNegative", false),
             // EMI: the stored switch wins; otherwise the tier-defaulted
             // predicate above decides.
@@ -116,11 +116,11 @@ public sealed partial class SettingsService : ISettingsService
             // `GetAsync` is enough — a caller never re-derives a default.
             BusinessCalendar.Parse(map.GetValueOrDefault("hr.weeklyOffDays"),
                 map.ContainsKey("hr.weeklyOffDays")),
-            // Expiry-killer (spec §8.4): how many days ahead to list near-expiry
+            // Expiry-killer: how many days ahead to list near-expiry
             // products. "inv.expiryAlertDays" is nullable so a Pharmacy that
             // never touches it still reaches the 30-day clinical default.
             ExpiryAlert.Parse(map.GetValueOrDefault("inv.expiryAlertDays")),
-            // Doctor follow-up interval (spec §8.3). The Rx save prescribes a
+            // Doctor follow-up interval. The Rx save prescribes a
             // date this many days out; 0 turns the auto-follow-up off. 7 — not
             // the expiry window's 30 — because a chronic patient who gets no
             // nudge at all just quietly stops coming back.
@@ -135,30 +135,30 @@ public sealed partial class SettingsService : ISettingsService
             // later, surprise-driven event. The owner has to consciously
             // decide to opt in.
             ParseCreditPolicy(Str(map, "party.creditLimitPolicy", "")),
-            // Epic H round 5: split payment + the automatic advance-balance
+            // Split payment + the automatic advance-balance
             // offset. Both default on; a tenant built before the key existed
             // stays on the same default, so nothing reclassifies retroactively.
             Bool(map, "txn.splitPayment", true),
             Bool(map, "txn.autoUseCustomerCredit", true),
-            // Epic H round 5: per-tenant opt-in for the wholesale
+            // Per-tenant opt-in for the wholesale
             // trade-cost rollup, defaulted per business type.
             Bool(map, "trade.costs.enabled",
                 TradeCostDefaults.OnFor(b?.Type)),
             TradeCostDefaults.Parse(
                 map.GetValueOrDefault("trade.costs"), b?.Type),
-            // Cost-of-delivery rollup (spec §11 Tier B). FOLLOWS POS-PROFIT —
+            // Cost-of-delivery rollup. FOLLOWS POS-PROFIT —
             // a cost bar only ever reaches a screen that already shows margin,
             // never an SR/Cashier floor. No new flag, no new key.
             Bool(map, "pos.showProfit", false),
             // Only the owner, and only once profit display is on.
             showProfit && IsOwner(b),
-            // G-8: production / jobs gates. Both default OFF.
+            // Production / jobs gates. Both default OFF.
             Bool(map, "feature.production", false),
             Bool(map, "feature.jobs", false),
             // Foreign currency: defaults on only for import/customs businesses.
             Bool(map, "feature.foreignCurrency",
                 b is not null && b.Type == BusinessType.ImportExport),
-            // Consignment (spec §18.1). OFF by default — the seeded types
+            // Consignment. OFF by default — the seeded types
             // never register memo stock. Charge heads are a versioned JSON
             // text setting so a head can be deactivated without deleting it.
             Bool(map, "consignment.enabled", false),

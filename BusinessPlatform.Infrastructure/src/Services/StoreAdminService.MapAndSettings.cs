@@ -13,7 +13,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BusinessPlatform.Infrastructure.Services;
 
-/// <summary>Owner-side storefront admin — settings + the order queue (DESIGN §9.4). Tenant
+/// <summary>Owner-side storefront admin — settings + the order queue. Tenant
 /// queries are scoped by the AppDbContext query filter implicitly except the slug-uniqueness
 /// check, which runs over IgnoreQueryFilters.</summary>
 public sealed partial class StoreAdminService : IStoreAdminService

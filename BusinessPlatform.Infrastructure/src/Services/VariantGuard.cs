@@ -12,7 +12,7 @@ namespace BusinessPlatform.Infrastructure.Services;
 internal static class VariantGuard
 {
     /// <summary>
-    /// First invariant-44 break in <paramref name="lines"/>: the product name
+    /// First invariant break in <paramref name="lines"/>: the product name
     /// for a product that has variants but whose line carries no active
     /// variant of that product, or for a variant id on a product without
     /// variants that is unknown or belongs to a different product. Null if clean.

@@ -13,7 +13,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BusinessPlatform.Infrastructure.Services;
 
 /// <summary>
-/// VAT settlement (Phase 23e). A company settles input against output with the State once
+/// VAT settlement. A company settles input against output with the State once
 /// a month, and the filing exists only to support that number.
 /// </summary>
 /// <remarks>
