@@ -119,7 +119,7 @@ public sealed partial class DashboardService : IDashboardService
     /// Entries with v of zero or less are dropped before averaging, which avoids dividing by zero.
     /// An empty input gives 0. For example, (10,8) and (5,5) give (0.2+0)/2 = 0.1.
     /// </summary>
-    internal static double siz(IEnumerable<(double v, double b)> xs)
+    internal static double MeanRelativeError(IEnumerable<(double v, double b)> xs)
     {
         var xs2 = xs.Where(x => x.v > 0).ToList();
         return xs2.Count == 0 ? 0 : xs2.Average(x => Math.Abs(x.v - x.b) / x.v);

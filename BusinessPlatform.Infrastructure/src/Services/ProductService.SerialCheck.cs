@@ -12,7 +12,7 @@ public sealed partial class ProductService : IProductService
     /// <summary>
     /// A line's serial / IMEI numbers must match its whole-unit quantity exactly.
     /// </summary>
-    internal static Result snf(string name, decimal qty, IReadOnlyList<string>? list)
+    internal static Result CheckOpeningSerials(string name, decimal qty, IReadOnlyList<string>? list)
     {
         // A line with no numbers passes unchecked, whatever its quantity.
         if (list is null || list.Count == 0) return Result.Success();

@@ -167,14 +167,14 @@ public sealed partial class ProductService : IProductService
             return Result.Failure(Error.Validation("Enter the serial numbers against the opening stock they belong to."));
         // This runs even when only variants hold serials, with the product's own opening quantity
         // and list.
-        var main = snf(input.Name, input.OpeningStockQty, input.OpeningSerials);
+        var main = CheckOpeningSerials(input.Name, input.OpeningStockQty, input.OpeningSerials);
         if (main.IsFailure) return main;
         foreach (var v in input.Variants ?? Array.Empty<SaveProductVariant>())
         {
             if (v.OpeningSerials is not { Count: > 0 }) continue;
             if (v.OpeningStockQty <= 0m)
                 return Result.Failure(Error.Validation($"{input.Name} {v.VariantName}: serial numbers need an opening quantity."));
-            var checkedVariant = snf($"{input.Name} {v.VariantName}", v.OpeningStockQty, v.OpeningSerials);
+            var checkedVariant = CheckOpeningSerials($"{input.Name} {v.VariantName}", v.OpeningStockQty, v.OpeningSerials);
             if (checkedVariant.IsFailure) return checkedVariant;
         }
         return Result.Success();

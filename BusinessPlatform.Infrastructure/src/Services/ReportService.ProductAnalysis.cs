@@ -349,15 +349,14 @@ public sealed partial class ReportService : IReportService
                 g.Amt))
             .ToList();
 
-        // Demand forecast — weighted recent velocity + seasonality
-        // (concept §5.10, §5.33, §9.14).
+        // Demand forecast — weighted recent velocity + seasonality.
         // Exponentially recency-weighted average over the last 4 months
         // (0.6^(age from newest: 3,2,1,0)), NOT a naïve simple average —
         // recent months carry the most weight. Deliberately a
         // lightweight analytical estimate, not a real ML model: no hooks
         // exist for promotions/holidays/supplier lead times, so forcing
         // one here would be dishonest about what the data can support.
-        var mse4 = monthly
+        var recentMonths = monthly
             .Where((_, i) => i >= monthly.Count - 4)
             .TakeLast(4)
             .ToList();
@@ -368,7 +367,7 @@ public sealed partial class ReportService : IReportService
         string confidenceKey;
         // Fewer than two months gives no spread to measure. Because months is clamped to at least
         // 3, the window normally holds 4 or 3 points.
-        if (mse4.Count < 2)
+        if (recentMonths.Count < 2)
         {
             forecastQty = 0m;
             confidencePct = 0d;
@@ -376,14 +375,14 @@ public sealed partial class ReportService : IReportService
         }
         else
         {
-            int n = mse4.Count;
+            int n = recentMonths.Count;
             // Weight i is 0.6^(n-1-i), so the newest month (i = n-1) gets 1 and each older month
             // gets 0.6 times the weight of the month after it.
             var weights = Enumerable.Range(0, n)
                 .Select(i => Math.Pow(0.6, n - 1 - i))
                 .ToList();
             double weightSum = weights.Sum();
-            double wmaX100 = mse4.Select((m, i) => (double)m.Qty * weights[i]).Sum();
+            double wmaX100 = recentMonths.Select((m, i) => (double)m.Qty * weights[i]).Sum();
             // Example with monthly qty 10, 20, 30, 40 (oldest first): the weights are 0.216, 0.36,
             // 0.6 and 1, summing to 2.176. The weighted sum is 67.36, so the forecast is about
             // 30.96 per month.
@@ -393,12 +392,12 @@ public sealed partial class ReportService : IReportService
             // Consistency → confidence: more confident (higher) when
             // monthly qty barely varies. Coefficient of variation over
             // the same window.
-            double mean = (double)mse4.Average(m => m.Qty);
+            double mean = (double)recentMonths.Average(m => m.Qty);
             // A non-positive mean means the window netted to zero or below (returns outweighed
             // sales). The cv is forced to 0 rather than dividing by it.
             double cv = mean <= 0d
                 ? 0d
-                : Math.Sqrt(mse4.Average(m => Math.Pow((double)m.Qty - mean, 2))) / mean;
+                : Math.Sqrt(recentMonths.Average(m => Math.Pow((double)m.Qty - mean, 2))) / mean;
             // Clamped to 0..99. A cv of 1 or more yields 0, and perfectly flat months give 99,
             // never 100.
             confidencePct = Math.Max(0d, Math.Min(99d, 100d * (1d - cv)));

@@ -499,11 +499,11 @@ public sealed partial class SalesReturnService : ISalesReturnService
         // This is materialised once because it is scanned again for every group.
         var backList = back.ToList();
         return taken
-            .GroupBy(t => (t.Batch, sns: sns(t.Batch, t.On)))    // unbatched layers share one bucket
-            .Select(g => (g.Key.Batch, On: g.Max(x => x.On), Expiry: g.Min(x => x.Expiry), Qty: g.Sum(x => x.Qty), Cost: g.Sum(x => x.Cost), g.Key.sns))
+            .GroupBy(t => (t.Batch, dateKey: BatchDateKey(t.Batch, t.On)))    // unbatched layers share one bucket
+            .Select(g => (g.Key.Batch, On: g.Max(x => x.On), Expiry: g.Min(x => x.Expiry), Qty: g.Sum(x => x.Qty), Cost: g.Sum(x => x.Cost), g.Key.dateKey))
             .OrderBy(t => !t.Expiry.HasValue).ThenBy(t => t.Expiry).ThenBy(t => t.On).ThenBy(t => t.Batch, StringComparer.Ordinal)
             .Reverse()
-            .Select(t => { var b = backList.Where(x => x.Batch == t.Batch && sns(x.Batch, x.On) == t.sns).ToList();
+            .Select(t => { var b = backList.Where(x => x.Batch == t.Batch && BatchDateKey(x.Batch, x.On) == t.dateKey).ToList();
                 return new ReturnLot(t.Batch, t.On, t.Expiry, t.Qty, t.Cost, b.Sum(x => x.Qty), b.Sum(x => x.Cost)); })
             .ToList();
     }
@@ -511,7 +511,7 @@ public sealed partial class SalesReturnService : ISalesReturnService
     /// An empty batch maps every date to MinValue, so all unbatched layers fall into one group.
     /// Batched layers are keyed by their receipt date.
     /// </summary>
-    internal static DateOnly sns(string batch, DateOnly on) => batch.Length == 0 ? DateOnly.MinValue : on;
+    internal static DateOnly BatchDateKey(string batch, DateOnly on) => batch.Length == 0 ? DateOnly.MinValue : on;
     private sealed class ReturnLot    // tuples can't be mutated in place
     {
         public ReturnLot(string batchNo, DateOnly receivedOn, DateOnly? expiryDate, decimal qty, decimal cost, decimal backQty, decimal backCost)

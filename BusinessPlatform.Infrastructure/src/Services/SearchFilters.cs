@@ -57,13 +57,13 @@ public static class SearchFilters
             if (byCodeTotal > 0) return (byCode, byCodeTotal, false);
         }
 
-        var qq = Products(q, db, query);
-        var total = await qq.CountAsync(ct);
+        var strict = Products(q, db, query);
+        var total = await strict.CountAsync(ct);
         // An empty or wordless query is never retried loosely, because the loose tier would add no
         // filter.
-        if (total > 0 || SearchTerms.Words(query).Count == 0) return (qq, total, false);
-        var loose2 = Products(q, db, query, loose: true);
-        return (loose2, await loose2.CountAsync(ct), true);
+        if (total > 0 || SearchTerms.Words(query).Count == 0) return (strict, total, false);
+        var loose = Products(q, db, query, loose: true);
+        return (loose, await loose.CountAsync(ct), true);
     }
 
     /// <summary>Exactness rank for result ordering: full-phrase matches (0) first, then
