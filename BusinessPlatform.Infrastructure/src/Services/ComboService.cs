@@ -166,7 +166,7 @@ public sealed class ComboService(AppDbContext db, ICurrentUser currentUser, IEnt
         var dtos = new List<ComboComponentDto>(comps.Count);
         foreach (var x in comps)
         {
-            var (partStock, partCost) = stock.ByKey.GetValueOrDefault((x.ComponentProductId, (Guid?)x.ComponentVariantId));
+            var (partStock, partCost) = stock.ByKey.GetValueOrDefault((x.ComponentProductId, x.ComponentVariantId));
             cost += partCost * x.Qty;
             // Guards the division in CanMake; saved recipes are validated to positive quantities,
             // but rows already stored are not rechecked here.

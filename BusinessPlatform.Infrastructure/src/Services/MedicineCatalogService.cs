@@ -26,7 +26,7 @@ public sealed class MedicineCatalogService : IMedicineCatalogService
         // "Paracetamol" but not "Calpara". Like the pattern, it is escaped so user-typed %, _ and
         // \ match literally.
         var prefix = Escape(q) + "%";
-        var f = _db.Medicines.AsNoTracking() as IQueryable<Domain.Catalog.Medicine>;
+        var f = _db.Medicines.AsNoTracking();
         foreach (var p in SearchTerms.Patterns(q))
         {
             // Copies the loop value into a local before it is captured in the query. Each added

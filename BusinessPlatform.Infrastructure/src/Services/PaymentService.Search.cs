@@ -65,7 +65,7 @@ public sealed partial class PaymentService : IPaymentService
 
         // Party names and replacement links are looked up for the current page only, after it has
         // been loaded.
-        var names = await ResolvePartyNamesAsync(items.Select(r => (Guid?)r.PartyId), ct);
+        var names = await ResolvePartyNamesAsync(items.Select(r => r.PartyId), ct);
         var links = new Dictionary<Guid, DocumentLink>();
         foreach (var linked in items.SelectMany(r => new[] { r.ReplacesPaymentId, r.ReplacedByPaymentId }).OfType<Guid>().Distinct())
             if (await LinkAsync(linked, ct) is { } link) links[linked] = link;

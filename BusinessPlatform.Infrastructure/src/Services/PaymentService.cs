@@ -143,7 +143,7 @@ public sealed partial class PaymentService : IPaymentService
     private async Task<Result<PaymentDto>> UndoBounceChargeCoreAsync(Guid id, CancellationToken ct)
     {
         // The charge is a movement of the party balance, so the party is locked first.
-        var partyLock = await _db.Payments.AsNoTracking().Where(x => x.Id == id).Select(x => (Guid?)x.PartyId).FirstOrDefaultAsync(ct);
+        var partyLock = await _db.Payments.AsNoTracking().Where(x => x.Id == id).Select(x => x.PartyId).FirstOrDefaultAsync(ct);
         if (partyLock is { } onParty)
         {
             await UnitOfWork.LockDocumentAsync(_db, "party", onParty, ct);

@@ -93,7 +93,7 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
             // Tags the send with its source so the email log can tell outreach apart.
             using (EmailLogScope.Begin(EmailLogSource.Marketing, "outreach"))
             {
-            var ok0 = await _sender.SendAsync(new EmailMessage
+            var ok = await _sender.SendAsync(new EmailMessage
             {
                 To = new EmailAddress(row.ToEmail, row.ToName),
                 Subject = rendered.Subject,
@@ -101,7 +101,6 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
             }, ct);
             // The attempt is recorded whether or not it succeeded. A refused message is still
             // saved as Failed with its reason and reported back, rather than returned as an error.
-            var ok = ok0;
 
             row.Attempts = 1;
             row.Status = ok ? OutreachStatus.Sent : OutreachStatus.Failed;
@@ -252,7 +251,7 @@ public sealed partial class PlatformOutreachService : IPlatformOutreachService
         // Everything here is measured from now, which is passed in, so the ladder's timing rules
         // can be checked against any chosen moment.
         var age    = now - s.SignedUpAtUtc;
-        var inFlow = age <= TimeSpan.FromDays(30);
+        var inFlow = age <= TimeSpan.FromDays(OnboardingWindowDays);
         var paying = s.SubStatus is SubscriptionStatus.Active;
 
         // A trial nudge outranks the quieter ones.

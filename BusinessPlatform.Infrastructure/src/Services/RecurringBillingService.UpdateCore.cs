@@ -21,7 +21,7 @@ public sealed partial class RecurringBillingService : IRecurringBillingService
     private async Task<Result<RecurringDto>> UpdateCoreAsync(Guid id, UpdateRecurring input, CancellationToken ct)
     {
         var gate = await EnsureFeatureAsync(ct);
-        if (gate.IsFailure) return (Error)gate.Error;
+        if (gate.IsFailure) return gate.Error;
 
         // Checked here, as the document forms check it: a negative rate would
         // otherwise write a negative bill.
@@ -81,7 +81,7 @@ public sealed partial class RecurringBillingService : IRecurringBillingService
         // Runs even when the cycle fields come from the stored plan, so changing only the interval
         // still re-checks them.
         var cycle = CheckCycle(input.Interval, intervalCount, billOnDay);
-        if (cycle.IsFailure) return (Error)cycle.Error;
+        if (cycle.IsFailure) return cycle.Error;
         (intervalCount, billOnDay) = cycle.Value;
 
         var nextRunDate = input.NextRunDate;

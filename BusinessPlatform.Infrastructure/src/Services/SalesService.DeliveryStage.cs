@@ -28,7 +28,7 @@ public sealed partial class SalesService : ISalesService
         // The branch lookup returns null for an unknown id, so the guard runs before existence is
         // known; not-found is reported after the update instead.
         var guardError = await _branch.GuardDocumentAsync(
-            await _db.SalesInvoices.AsNoTracking().Where(i => i.Id == id).Select(i => (Guid?)i.BranchId).FirstOrDefaultAsync(ct),
+            await _db.SalesInvoices.AsNoTracking().Where(i => i.Id == id).Select(i => i.BranchId).FirstOrDefaultAsync(ct),
             ct);
         if (guardError is not null) return Result.Failure(guardError.Value);
 

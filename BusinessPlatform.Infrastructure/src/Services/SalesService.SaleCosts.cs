@@ -62,7 +62,7 @@ public sealed partial class SalesService : ISalesService
                     ? os : 0m,
                 l.ConsignmentLotId, null, l.ConsignmentAmount, l.Note, l.PackAmount, l.RedeemedPackId,
                 null, l.ReferrerCommissionPercent, l.ReferrerCommission)).ToList(),
-            ((AuditableEntity)inv).CreatedAtUtc, ((AuditableEntity)inv).CreatedByUserId,
+            inv.CreatedAtUtc, inv.CreatedByUserId,
             createdByName, payments, inv.RoundOff, inv.ChargesLabel, channelName,
             inv.ChangeAmount, inv.SettledOutstanding, channelIsOnline, channelUrl,
             inv.RewardPointsEarned, inv.RewardRedeemed, inv.ReturnedTotal, inv.ReturnSettled,

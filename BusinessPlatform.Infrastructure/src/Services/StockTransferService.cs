@@ -417,8 +417,7 @@ public sealed partial class StockTransferService : IStockTransferService
 
     await _db.SaveChangesAsync(ct);
 
-    var detail = await DetailAsync(t, ct);
-    return detail;
+    return await DetailAsync(t, ct);
   }
 
   // ---------------------------------------------------------------------------
@@ -539,8 +538,7 @@ public sealed partial class StockTransferService : IStockTransferService
 
     await _db.SaveChangesAsync(ct);
 
-    var detail = await DetailAsync(t, ct);
-    return detail;
+    return await DetailAsync(t, ct);
   }
 
   public async Task<int> IncomingCountAsync(CancellationToken ct)

@@ -244,8 +244,7 @@ public sealed partial class StoreAdminService : IStoreAdminService
             // business's orders run one at a time.
             await StorefrontStock.LockAsync(_db, _db.CurrentBusinessId, token);
 
-            var r = await ApplyOrderEditAsync(id, input, token);
-            return r;
+            return await ApplyOrderEditAsync(id, input, token);
         }, ct);
 
     public Task<Result<StorefrontOrderDto>> DeliverAsync(Guid id, DeliverStorefrontOrder input, CancellationToken ct) =>

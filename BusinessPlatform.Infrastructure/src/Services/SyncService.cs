@@ -321,6 +321,6 @@ public sealed class SyncService : ISyncService
         await q.OrderBy(e => e.UpdatedAtUtc)
          .Take(take)
          .OrderByDescending(e => e.UpdatedAtUtc)
-         .Select(e => (DateTimeOffset?)e.UpdatedAtUtc)
+         .Select(e => e.UpdatedAtUtc)
          .FirstOrDefaultAsync();
 }
