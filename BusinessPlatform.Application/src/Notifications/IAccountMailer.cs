@@ -8,7 +8,7 @@ namespace BusinessPlatform.Application.Notifications;
 /// </summary>
 public interface IAccountMailer
 {
-    /// <summary>Verification link for a self-registered account (Module 8.5 onboarding). Includes the expiry hours so the mail can
+    /// <summary>Verification link for a self-registered account (onboarding). Includes the expiry hours so the mail can
     /// say "valid for 24 hours".</summary>
     Task<bool> SendEmailVerificationAsync(string toEmail, string name, string verifyUrl, int expiryHours, CancellationToken ct);
 

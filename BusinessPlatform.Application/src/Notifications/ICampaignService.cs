@@ -3,7 +3,7 @@ using BusinessPlatform.Application.Common;
 namespace BusinessPlatform.Application.Notifications;
 
 /// <summary>
-/// Module 9.3 — campaigns over the templated message log. A campaign groups many sends so the report answers "how many got it,
+/// Campaigns over the templated message log. A campaign groups many sends so the report answers "how many got it,
 /// how many didn't, which were marketing vs due reminders".
 /// </summary>
 public interface ICampaignService

@@ -3,7 +3,7 @@ using BusinessPlatform.Application.Common;
 namespace BusinessPlatform.Application.Notifications;
 
 /// <summary>
-/// Module 9.3 — the due-reminder engine, modelled on Module 8.2's reminders: ONE site rule (auto-run days, send hour, items,
+/// The due-reminder engine, modelled on the customer-payment reminders: ONE site rule (auto-run days, send hour, items,
 /// days-threshold) that's previewed before sending and driven by a daily cron.
 /// </summary>
 public interface IDueReminderService

@@ -3,7 +3,7 @@ using BusinessPlatform.Application.Common;
 namespace BusinessPlatform.Application.Notifications;
 
 /// <summary>
-/// Module 9.6 — the instant transaction SMS, modelled on the due reminders: ONE site rule (event switches + send hour + a live
+/// The instant transaction SMS, modelled on the due reminders: ONE site rule (event switches + send hour + a live
 /// message per event), a site switch the platform flips (SMS only fires once it sends), one autorun per store per day, and a log.
 /// The accent in the rule's own comment follows its single use site — the sale is the point being messaged (<c>ForSaleAsync</c>).
 /// </summary>

@@ -2,7 +2,7 @@ using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Application.Notifications;
 
-/// <summary>Outbound transport for messages and reminders (Module 8.2). A single abstraction so the concrete gateway
+/// <summary>Outbound transport for messages and reminders. A single abstraction so the concrete gateway
 /// (SMS provider, SMTP, WhatsApp Business API) can be wired up later without changing any caller. Sends are best-effort and
 /// <b>never throw</b> — a provider outage or an unwired transport must not fail the business operation that triggered the message
 /// (recording an offline payment, completing a delivery …). Callers either ignore the result or use it only for display.</summary>

@@ -3,10 +3,10 @@ using BusinessPlatform.Domain.Enums;
 
 namespace BusinessPlatform.Application.Notifications;
 
-/// <summary>Neighbourly SMS messaging (Module 8.2) — manual sends, the in-app/offline-handoff sender, templates with
+/// <summary>Neighbourly SMS messaging — manual sends, the in-app/offline-handoff sender, templates with
 /// <c>{name}</c>-style tokens, the per-party message history and the send log. The automated reminder engine
-/// ships separately in Module 9.3; for now any transport that isn't an in-app notification still records an
-/// offline WhatsApp/SMS handoff (WhatsApp-first policy, Module 8.7).</summary>
+/// ships separately; for now any transport that isn't an in-app notification still records an
+/// offline WhatsApp/SMS handoff (WhatsApp-first policy).</summary>
 public interface INotificationService
 {
     // ── templates ──────────────────────────────────────────────────────────────
@@ -22,7 +22,7 @@ public interface INotificationService
     /// </summary>
     Task<Result<TemplateDto>> UpdateTemplateAsync(Guid id, UpsertTemplate input, CancellationToken ct);
 
-    /// <summary>Idempotently (Module 9.2) seed the five reminder templates the due-reminder engine looks up by
+    /// <summary>Idempotently seed the five reminder templates the due-reminder engine looks up by
     /// <see cref="BusinessPlatform.Domain.Notifications.ReminderTemplates"/> name — first server run / site-switch flip.
     /// Never duplicates or overwrites a template that already exists.</summary>
     Task<Result<int>> SeedDefaultTemplatesAsync(CancellationToken ct);
@@ -53,7 +53,7 @@ public interface INotificationService
         IReadOnlyList<Guid> partyIds, Guid? campaignId, CancellationToken ct);
 
     /// <summary>Send <i>ad-hoc</i> text (no template, no log template) to each of the given parties over the batch transport —
-    /// the SMS composer (Module 8.2 in practice / 9.3 in spec). Every recipient's kind derives from <paramref name="body"/> (a
+    /// the SMS composer. Every recipient's kind derives from <paramref name="body"/> (a
     /// reminder prefix wins, else manual); <paramref name="extraTokens"/> fill any <c>{token}</c> the body still has after the
     /// built-in per-party resolution; and the whole batch shares ONE campaign row. Failures are counted, never thrown.</summary>
     Task<Result<BulkSendResult>> SendBulkBodyAsync(NotificationChannel channel, NotificationKind kind, string body,

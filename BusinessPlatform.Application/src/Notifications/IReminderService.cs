@@ -2,19 +2,19 @@ using BusinessPlatform.Application.Common;
 
 namespace BusinessPlatform.Application.Notifications;
 
-/// <summary>Per-account customer-payment reminders (Module 8.2) — scheduling, listing and deleting.</summary>
+/// <summary>Per-account customer-payment reminders — scheduling, listing and deleting.</summary>
 public interface IReminderService
 {
     /// <summary>The reminder list, newest first.</summary>
     Task<IReadOnlyList<ReminderDto>> ListAsync(CancellationToken ct);
 
     /// <summary>Reminders scoped to one party (e.g. that party's transaction-history UI), newest first — a focused
-    /// fetch with squarely defined semantics, per Module 8.2's own DoD.</summary>
+    /// fetch with squarely defined semantics.</summary>
     Task<IReadOnlyList<ReminderDto>> ListForPartyAsync(Guid partyId, CancellationToken ct);
 
     /// <summary>Schedule a reminder. <see cref="CreateReminder.ActionNote"/> is only meaningful for
     /// <see cref="BusinessPlatform.Domain.Enums.ReminderKind.ClearWarning"/> and
-    /// <see cref="BusinessPlatform.Domain.Enums.ReminderKind.TrackOrder"/> (Module 8.3).</summary>
+    /// <see cref="BusinessPlatform.Domain.Enums.ReminderKind.TrackOrder"/>.</summary>
     Task<Result<ReminderDto>> CreateAsync(CreateReminder input, CancellationToken ct);
 
     /// <summary>Operator-only: delete a reminder. A plain today-date check: a reminder dated in the past is

@@ -1,7 +1,7 @@
 namespace BusinessPlatform.Application.Notifications;
 
 /// <summary>
-/// Delivers SMS over the phone's <b>SIM</b> by handing the (templated) messages to a platform gateway — the Module 8.1 SMS-gateway
+/// Delivers SMS over the phone's <b>SIM</b> by handing the (templated) messages to a platform gateway — the SMS-gateway
 /// relay. This isn't a wire-up of a third-party SMS provider: the tenant's store operator installs the off-the-shelf
 /// <b>SMS Gateway for Android</b> app on a spare phone, switches it to the <i>local server</i> and points it at this platform's
 /// enrol-mode send endpoint (<c>api.sms-gateway.app</c> paths, Bearer <b>enrol</b> key carried as they always do, payload the
@@ -9,7 +9,7 @@ namespace BusinessPlatform.Application.Notifications;
 /// pairs out as plain device-initiated <c>POST</c>s — no Android
 /// client ships with the product, and there is no platform-side SMS credential to store or build on.
 ///
-/// Availability/back-off, the gateway's HATEOAS URLs and the optional relay key all live on the tenant's Module 8.1
+/// Availability/back-off, the gateway's HATEOAS URLs and the optional relay key all live on the tenant's
 /// <c>PublicLinksSettings</c> sub-document, because the device is reachable without a login. The platform-wide Viber master switch
 /// is the batch's only deliberate omission: SMS is the non-Viber fallback and must work while that master is off.
 ///

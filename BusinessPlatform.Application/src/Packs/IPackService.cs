@@ -1,7 +1,7 @@
 namespace BusinessPlatform.Application.Packs;
 
 /// <summary>
-/// Module 8.4 — the library seat. Read side for the Packs page's per-customer expander, plus the nightly expiry sweep. Managing a pack
+/// The library seat. Read side for the Packs page's per-customer expander, plus the nightly expiry sweep. Managing a pack
 /// itself (record · register user · top up) rides the existing stock endpoints — a managed pack IS a stock movement.
 /// </summary>
 public interface IPackService
@@ -16,7 +16,7 @@ public interface IPackService
     /// but only on the driver's own BALANCE page, as a settled file).</summary>
     Task<IReadOnlyList<CustomerPackDto>> RedeemableAsync(Guid partyId, Guid productId, CancellationToken ct);
 
-    /// <summary>The nightly sweep entry point: every un-expired pack whose window has closed, its unused balance taken back
-    /// (Module 8.4). Returns what it moved so the job's log line says the library is current.</summary>
+    /// <summary>The nightly sweep entry point: every un-expired pack whose window has closed, its unused balance taken back.
+    /// Returns what it moved so the job's log line says the library is current.</summary>
     Task<PackExpiryResult> ExpireDueAsync(CancellationToken ct);
 }

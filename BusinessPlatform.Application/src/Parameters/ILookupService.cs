@@ -2,7 +2,7 @@ using BusinessPlatform.Application.Common;
 
 namespace BusinessPlatform.Application.Parameters;
 
-/// <summary>Module 9.1 (Platform Setup) — the omnibus lookup codebook (country, district, upazila, union, signup types and
+/// <summary>The omnibus lookup codebook (country, district, upazila, union, signup types and
 /// company/MoU/customer groups all live here under different <c>Type</c> keys; historically there was no single place to list,
 /// rename, weight, disable, delete or create a new type, so every new lookup was a schema change — this normalises that, by
 /// table, behind one tiny module).</summary>

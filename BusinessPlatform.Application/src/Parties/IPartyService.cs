@@ -66,13 +66,13 @@ public interface IPartyService
     /// </summary>
     Task<Result<PartyDto>> SetKhataAsync(Guid id, SetPartyKhata input, CancellationToken ct);
 
-    /// <summary>Module 9.1 (Platform Setup) — the master's Address+ Location block. Sets
+    /// <summary>The master's Address+ Location block. Sets
     /// <see cref="BusinessPlatform.Domain.Parties.Party.Address"/> and <see cref="BusinessPlatform.Domain.Parties.Party.LocationLabel"/> without
     /// touching the balance (the same guarantee <see cref="SetKhataAsync"/> gives: this is a master-data correction, not a ledger
     /// movement). Both are free text today, no lookup FK — see the entity's own remarks.</summary>
     Task<Result<PartyDto>> SetAddressAsync(Guid id, SetPartyAddress input, CancellationToken ct);
 
-    /// <summary>Module 8.3 — waive up to the whole unpaid balance of one or more sales for a party, in one shot
+    /// <summary>Waive up to the whole unpaid balance of one or more sales for a party, in one shot
     /// (per-item false-complement, merged and shown by the operator before saving). Unrestricted; a repeat
     /// waiver on an already-waived sale is just summed onto the same per-sale total. Stamps <c>PriceVerified</c> on
     /// each receipt and logs one append-only <c>PartyWaiver</c> per sale per part (F1/F2: a waiver without its
@@ -81,25 +81,25 @@ public interface IPartyService
     /// max, not the formula's naive sum — see <c>WaivePartyBalanceCommandHandler</c>.</summary>
     Task<Result<PartyWaiverDto>> WaiveAsync(Guid id, WaivePartyBalance input, CancellationToken ct);
 
-    /// <summary>Module 8.4 — the party's summed unapplied customer credit (<see cref="BusinessPlatform.Domain.Sales.CustomerCredit"/>
+    /// <summary>The party's summed unapplied customer credit (<see cref="BusinessPlatform.Domain.Sales.CustomerCredit"/>
     /// rows), returned or waiver-return remainders still held. The party delete block reports it alongside outstanding balances so
     /// an operator can't dismiss the customer vanishing without accounting for store credit extended to them; 0 of course when
     /// there isn't any (or the customer only ever spent theirs).</summary>
     Task<decimal> CreditHeldAsync(Guid partyId, CancellationToken ct);
 
-    /// <summary>Module 8.3 — undo a prior waiver: restores exactly what the original waiver took away (the original
+    /// <summary>Undo a prior waiver: restores exactly what the original waiver took away (the original
     /// per-item <c>UnpaidBefore − PaidAfter</c> composition, stored on the waiver itself, not recomputed — see
     /// <c>WaiverCancellationSplit</c>) and stamps the sale's receipts Cancelled; the original <c>PartyWaiver</c> row
     /// stays. Irreversible against subsequent payments — the handler re-checks that what's still unpaid on each sale
     /// at the time of cancellation can hold the restored amount, or it's refused (data-labeled) rather than silently
-    /// leaving the ledger negative. Plugged into <c>TransactionHistoryService</c> (Module 8.7): a waiver can be
+    /// leaving the ledger negative. Plugged into <c>TransactionHistoryService</c>: a waiver can be
     /// cancelled straight from the party's own row in the unified transaction history, so a waiver is no longer
     /// forward-only.</summary>
     Task<Result<PartyWaiverDto>> CancelWaiverAsync(Guid waiverId, string reason, CancellationToken ct);
 
-    /// <summary>Module 8.3 — one recorded waiver by its id.</summary>
+    /// <summary>One recorded waiver by its id.</summary>
     Task<Result<PartyWaiverDto>> GetWaiverAsync(Guid waiverId, CancellationToken ct);
-    /// <summary>The operator's collection board (Module 9.1): parties sorted by <i>actual unpaid balance</i> via
+    /// <summary>The operator's collection board: parties sorted by <i>actual unpaid balance</i> via
     /// <see cref="BusinessPlatform.Domain.Parties.Party.IsGenuinelyOutstanding"/> — the single rule
     /// <c>WaivePartyBalanceCommandHandler</c> already uses to decide what to waive, now centralised on the entity itself rather
     /// than re-inlined here, so a <c>Party.Balance &gt; 0</c> "closed" shadow and a <c>Balance &gt; 0 AND
@@ -108,7 +108,7 @@ public interface IPartyService
     /// (one profile page, no limit invented); the customer rows page own their own cap on this endpoint.</summary>
     Task<CollectionList> CollectionListAsync(CancellationToken ct, int? take = null);
 
-    /// <summary>What the operator owes back out (Module 9.1): parties whose <see cref="BusinessPlatform.Domain.Parties.Party.Balance"/> still
+    /// <summary>What the operator owes back out: parties whose <see cref="BusinessPlatform.Domain.Parties.Party.Balance"/> still
     /// holds a positive customer credit (<see cref="BusinessPlatform.Domain.Parties.Party.AdvanceAmount"/>). <paramref name="take"/>:
     /// <see langword="null"/> (the unforced default) = unbounded — one profile page, no limit invented — <see cref="CollectionListAsync"/>'s
     /// contract.</summary>
@@ -120,14 +120,14 @@ public interface IPartyService
     /// (the correction is the exact negative ledger).</summary>
     Task<ContainerHoldings> ContainerHoldingsAsync(Guid? partyId, CancellationToken ct);
 
-    /// <summary>Module 9.2 (Customer Khata Details): the last-75-day totals (money in / money out / profit-loss) and last-10 sales/receipt rows
+    /// <summary>Customer Khata Details: the last-75-day totals (money in / money out / profit-loss) and last-10 sales/receipt rows
     /// backing a party's khata card. Composed per tab from the emitted double-entry ledger (A/R-A/P delta + sales/purchases profit-estimate
     /// crossing the window boundary), not persisted statements — see <see cref="PartyKhataSummary"/>'s remarks — because no snapshot
     /// table holds the statement-style row set this feature needs as DISPLAY data, and the period-lock incident
     /// already established the events below the ledger carry the real accounting truth — what this view shows is derived, same stance.</summary>
     Task<Result<PartyKhataSummary>> KhataSummaryAsync(Guid id, CancellationToken ct);
 
-    /// <summary>Module 8.1 Per-Customer pricing: a party's item-level rate overrides, optionally filtered to just their
+    /// <summary>Per-Customer pricing: a party's item-level rate overrides, optionally filtered to just their
     /// variant-level rates (<paramref name="includeVariants"/> = false → master rows only, the former Price List's density).</summary>
     Task<IReadOnlyList<PartyItemRateDto>> ListItemRatesAsync(Guid partyId, bool includeVariants, CancellationToken ct);
 
@@ -135,7 +135,7 @@ public interface IPartyService
     /// new, delete removed) — the sync-based "one save" flow.</summary>
     Task<Result> SetItemRatesAsync(Guid partyId, IReadOnlyList<PartyItemRateDto> rates, CancellationToken ct);
 
-    /// <summary>Module 8.1 Per-Customer pricing phase 3: pin a party to a customer price tier (Dealer/Wholesale/Retail/MRP) or
+    /// <summary>Per-Customer pricing: pin a party to a customer price tier (Dealer/Wholesale/Retail/MRP) or
     /// clear the pin (null) — sale-time lookup honors this ahead of the default tier chain. Parties only.</summary>
     Task<Result<PartyDto>> SetPriceTierAsync(Guid partyId, SetPartyPriceTier input, CancellationToken ct);
 }

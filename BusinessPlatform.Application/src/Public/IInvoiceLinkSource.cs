@@ -2,7 +2,7 @@ using BusinessPlatform.Application.Common;
 
 namespace BusinessPlatform.Application.Public;
 
-/// <summary>A receipt/bill's public link token (Module 8.1 "one link frame") — the SAME stateless, sale/purchase-scoped
+/// <summary>A receipt/bill's public link token ("one link frame") — the SAME stateless, sale/purchase-scoped
 /// signed token the order page uses, whose public resolver reads the csrf page's already-public
 /// <c>Module81InvoicePublic</c> projection. An alternate reading of that token when no order exists for the same id — neither is
 /// a weaker check than the other.</summary>

@@ -3,7 +3,7 @@ using BusinessPlatform.Application.Common;
 namespace BusinessPlatform.Application.Public;
 
 /// <summary>
-/// Module 8.1 — mints and reads the Bill Viewer's shareable signed links for a saved sale/purchase. The backend never sends
+/// Mints and reads the Bill Viewer's shareable signed links for a saved sale/purchase. The backend never sends
 /// e-mail, so the frontend builds its WhatsApp/SMS handoff text client-side from the URL this issues.
 ///
 /// <b>Stateless by design</b>: the page it links to must stay anonymous, so the token itself carries the bound id and its expiry.

@@ -2,7 +2,7 @@ using BusinessPlatform.Application.Common;
 
 namespace BusinessPlatform.Application.Public;
 
-/// <summary>Module 8.1 — the public side: anonymous, shareable, read-only customer-facing pages, resolved purely from the
+/// <summary>The public side: anonymous, shareable, read-only customer-facing pages, resolved purely from the
 /// unguessable codes the page itself already holds (a token, a slug, a phone number, a warranty code). No <c>/public</c>
 /// sales-order/purchase-order/csrf_token/shop_list monkeypatch was observed in any served bundle
 /// (<c>Module81-LiveProbe-Findings.md</c>); no existing endpount in this codebase ever laundered a shop-session token onto a
@@ -16,7 +16,7 @@ public interface IPublicService
     /// Returns <see cref="Error.NotFound"/> for a forged, expired or trashed target.</summary>
     Task<Result<PublicInvoicePage>> InvoiceAsync(string token, CancellationToken ct);
 
-    /// <summary>Module 8.1's public page family root — <paramref name="slug"/> is the
+    /// <summary>The public page family root — <paramref name="slug"/> is the
     /// unguessable per-business code (SPEC's own word "slug", not a guessable storeId); a slug that doesn't resolve to an
     /// ACTIVE, non-trashed business answers the *exact* same not-found as a bad invoice token (no store fingerprinting by
     /// probing slugs). Deliberately not guessing WHAT `/public/shop_info.php` exposes — only what the customer-facing

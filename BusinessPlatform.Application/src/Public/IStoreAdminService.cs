@@ -3,7 +3,7 @@ using BusinessPlatform.Domain.Sales;
 
 namespace BusinessPlatform.Application.Public;
 
-/// <summary>Module 8.1 — the owning business's own side of the Online Shop page family: their store's delivery/tax settings
+/// <summary>The owning business's own side of the Online Shop page family: their store's delivery/tax settings
 /// (the public storefront READS these, never stores a second set), per-item visibility, and order intake/accept/complete.
 /// Every read here is operator-scoped automatically by #6's filters — no method takes a tenant id.</summary>
 public interface IStoreAdminService
@@ -46,9 +46,9 @@ public interface IStoreAdminService
     /// that the per-line tax and unit price together can't (see <see cref="BusinessPlatform.Domain.Sales.StorefrontOrder.ApplyCharges"/>).</summary>
     Task<Result<StorefrontOrderDto>> UpdateChargesAsync(Guid id, UpdateStorefrontOrderCharges input, CancellationToken ct);
 
-    /// <summary>Seasons this order into a real quotation (Cost Note's clone flow, Module 8.7) — see
+    /// <summary>Seasons this order into a real quotation (Cost Note's clone flow) — see
     /// <see cref="BusinessPlatform.Application.Sales.IQuotationService"/>'s header for the own-schema decision (NOT
-    /// Module 8.5's SavedCartRow).</summary>
+    /// SavedCartRow).</summary>
     Task<Result<StorefrontOrderDto>> ToQuotationAsync(Guid id, CancellationToken ct);
 
     /// <summary>One received order with its surrounding context, for the operator's order screen.</summary>

@@ -35,7 +35,7 @@ public interface ILetterOfCreditService
     Task<Result<LcDto>> UpdateAsync(Guid id, UpdateLc input, CancellationToken ct);
 
     /// <summary>Ship the goods: Issued → Shipped, date stamped (editable later via <see cref="UpdateAsync"/>'s UpdateChallan equivalent).
-    /// No journal — the shipping date alone drives maturity tracking (Module 9.13.C).</summary>
+    /// No journal — the shipping date alone drives maturity tracking.</summary>
     Task<Result<LcDto>> ShipAsync(Guid id, DateOnly? on, CancellationToken ct);
 
     /// <summary>Pay the LC's own margin: Issued/Shipped → Paid (operator sequencing — the default first is now

@@ -26,7 +26,7 @@ public interface IPurchaseReturnService
     /// rows (document + ledger state).</summary>
     Task<Result> CancelAsync(Guid id, CancelDocument input, CancellationToken ct);
 
-    /// <summary>Module 9.13.B (LC Margin): total cash actually sent back / received back across the stock's possessions, detailed
+    /// <summary>LC Margin: total cash actually sent back / received back across the stock's possessions, detailed
     /// by its explicit <c>LcRefundMart</c> line choice (operator): records a CREDIT against OTHER open LCs the same supplier
     /// holds (their frozen Accepted Value, accepted-value ascending, clamped per LC; never this LC's own URC or Acceptance credit — repetition visits the next
     /// sufficient untouched credit, not the one due) and

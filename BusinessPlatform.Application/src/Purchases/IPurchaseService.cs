@@ -5,7 +5,7 @@ using BusinessPlatform.Domain.Payments;
 namespace BusinessPlatform.Application.Purchases;
 
 /// <summary>
-/// Single-step cash/credit purchase (Module 9.13.A): create a purchase and stock
+/// Single-step cash/credit purchase: create a purchase and stock
 /// is received onto a storage location (main warehouse by default) immediately.
 /// </summary>
 public interface IPurchaseService
@@ -24,14 +24,14 @@ public interface IPurchaseService
     /// operating account / CR sundry creditor, not stock/AP).</summary>
     Task<Result> CancelAsync(Guid id, CancelDocument input, CancellationToken ct);
 
-    /// <summary>Headline cards for the single-step purchase register (Module 9.13.A+): purchase value this calendar month plus open
+    /// <summary>Headline cards for the single-step purchase register: purchase value this calendar month plus open
     /// dues from the supplier subledger (<c>Balance &gt; 0</c> — the positive balance the operator owes for received goods).</summary>
     Task<PurchaseSummaryDto> SummaryAsync(CancellationToken ct);
 
     /// <summary>A purchase header plus its ledger lines, or not found.</summary>
     Task<Result<PurchaseDto>> GetAsync(Guid id, CancellationToken ct);
 
-    /// <summary>Create a purchase (Module 9.13.A): stock is received onto the chosen
+    /// <summary>Create a purchase: stock is received onto the chosen
     /// storage location immediately (no separate "receive" step).</summary>
     Task<Result<PurchaseDto>> CreateAsync(CreatePurchase input, CancellationToken ct);
 
