@@ -22,7 +22,7 @@ public interface IPartyService
     /// <summary>Parties that share a primary phone — the Customers page's duplicate banner. The same number is no
     /// longer blocked at save time (customers file one another's cash), so rows still double, and on deployments where this went
     /// live after rows had been created they can overlap historical rows, not only each other. Reads the <c>Phone</c> natural key
-    /// only — nid/card_no/referrer/mobile_no (V0) and nominee_phone/reference_phone (Module 9 extended columns) aren't indexed
+    /// only — nid/card_no/referrer/mobile_no (V0) and nominee_phone/reference_phone (extended columns) aren't indexed
     /// for duplicates today; extending <c>PartyDuplicateChecker</c>'s field set is a deliberate future widening, not an omission.</summary>
     Task<IReadOnlyList<DuplicatePhoneGroup>> DuplicatePhonesAsync(CancellationToken ct);
 

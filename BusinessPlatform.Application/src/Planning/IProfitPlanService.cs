@@ -17,7 +17,7 @@ public interface IProfitPlanService
 
     /// <summary>Upsert this month+split's target (superseding close inserts a new <c>EnteredAt</c> row). A negative amount and an
     /// out-of-range month are both refused — a closing month's own plan is never a write here: created by the month close's
-    /// inheritance chain, amendable only via the Module 9 period-amendment lane; supersede sets a split's row back to its
+    /// inheritance chain, amendable only via the period-amendment lane; supersede sets a split's row back to its
     /// <b>effective target</b>, never to blank (append-only), so <c>A = T</c> holds by construction on every split. The threshold
     /// guard rides whatever this method writes (this MONTH-1 or the <c>ApplyProfitThreshold</c> cascade).</summary>
     Task<Result<ProfitTargetDto>> SaveAsync(DateOnly month, Guid? branchId, SaveProfitTarget input, CancellationToken ct);
