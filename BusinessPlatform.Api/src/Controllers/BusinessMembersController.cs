@@ -499,7 +499,7 @@ public sealed class BusinessMembersController : TenantControllerBase
     public async Task<IActionResult> Update(Guid id, [FromBody] UpdateMemberInput input, CancellationToken ct)
     {
         var member = await _db.BusinessMembers.FirstOrDefaultAsync(m => m.Id == id, ct);
-        if (member is null || await OutsidePinAsync(member, ct)) return ApiResults.Problem(Error.NotFound("Member not found."));
+        if (member is null || await OutsidePinAsync(_branch, member, ct)) return ApiResults.Problem(Error.NotFound("Member not found."));
 
         var ownerUserId = await _db.Businesses.Where(b => b.Id == _tenant.BusinessId)
             .Select(b => b.OwnerUserId).FirstOrDefaultAsync(ct);
@@ -540,7 +540,7 @@ public sealed class BusinessMembersController : TenantControllerBase
     public async Task<IActionResult> Remove(Guid id, CancellationToken ct)
     {
         var member = await _db.BusinessMembers.FirstOrDefaultAsync(m => m.Id == id, ct);
-        if (member is null || await OutsidePinAsync(member, ct)) return ApiResults.Problem(Error.NotFound("Member not found."));
+        if (member is null || await OutsidePinAsync(_branch, member, ct)) return ApiResults.Problem(Error.NotFound("Member not found."));
 
         var ownerUserId = await _db.Businesses.Where(b => b.Id == _tenant.BusinessId)
             .Select(b => b.OwnerUserId).FirstOrDefaultAsync(ct);
@@ -643,10 +643,10 @@ public sealed class BusinessMembersController : TenantControllerBase
     }
 
     /// <summary>True when the caller is pinned to one shop and this member isn't in it.</summary>
-    private async Task<bool> OutsidePinAsync(BusinessMember m, CancellationToken ct)
+    internal static async Task<bool> OutsidePinAsync(IBranchAccess branch, BusinessMember m, CancellationToken ct)
     {
-        if ((await _branch.GetAsync(ct)).PinnedBranchId is not { } p) return false;
-        return m.BranchId != p && !(m.BranchId is null && p == await _branch.DefaultBranchIdAsync(ct));
+        if ((await branch.GetAsync(ct)).PinnedBranchId is not { } p) return false;
+        return m.BranchId != p && !(m.BranchId is null && p == await branch.DefaultBranchIdAsync(ct));
     }
 
     private Task<bool> OwnsAnyBusinessAsync(Guid userId, CancellationToken ct)

@@ -125,7 +125,7 @@ public sealed class TeamAccessController(
         Guid id, [FromBody] UpdateMemberAccessInput input, CancellationToken ct)
     {
         var member = await _db.BusinessMembers.FirstOrDefaultAsync(m => m.Id == id, ct);
-        if (member is null || await OutsidePinAsync(member, ct))
+        if (member is null || await BusinessMembersController.OutsidePinAsync(branch, member, ct))
             return ApiResults.Problem(Error.NotFound("Member not found."));
 
         var ownerUserId = await _db.Businesses
@@ -254,13 +254,6 @@ public sealed class TeamAccessController(
             .ToList();
 
         return (grantable, planLocked, plan.IsActiveAccess && plan.Features.Contains("policies"));
-    }
-
-    /// <summary>True when the caller is pinned to one shop and this member isn't in it.</summary>
-    private async Task<bool> OutsidePinAsync(BusinessMember m, CancellationToken ct)
-    {
-        if ((await branch.GetAsync(ct)).PinnedBranchId is not { } p) return false;
-        return m.BranchId != p && !(m.BranchId is null && p == await branch.DefaultBranchIdAsync(ct));
     }
 
     private async Task<List<AegisRole>> AssignableRolesAsync(CancellationToken ct)
