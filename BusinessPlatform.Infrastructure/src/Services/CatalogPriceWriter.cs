@@ -55,6 +55,10 @@ internal static class CatalogPriceWriter
         // with a factor of 1 is not a pack, so a secondary price on a non-pack is dropped.
         bool IsPack(Product p) => p.SecondaryUnitId is not null && p.SecondaryUnitFactor > 1m;
 
+        // The last positive value this batch gives a product's lead card, or null when it gives none.
+        decimal? CardAfterBatch(Guid productId, Func<Line, decimal?> value) =>
+            wanted.Where(l => l.ProductId == productId && l.VariantId is null).Select(value).LastOrDefault(x => x is > 0m);
+
         // Pack prices only land on the item's own non-base ProductUnit rows, so a price for any
         // other unit is ignored. Loaded only when a lead-card line carries packs.
         var packIds = wanted.Where(l => l.VariantId is null && l.Packs is { Count: > 0 })
@@ -80,16 +84,13 @@ internal static class CatalogPriceWriter
                 if (sale is > 0m) v.PriceOverride = sale;
                 // A value differing from the lead card's MRP after this batch binds an override, an
                 // equal value binds none.
-                var cardMrp = wanted.LastOrDefault(l => l.ProductId == productId && l.VariantId is null && l.Mrp is > 0m).Mrp ?? product.MrpPrice;
-                if (mrp is > 0m) v.MrpOverride = mrp == cardMrp ? null : mrp;
+                if (mrp is > 0m) v.MrpOverride = mrp == (CardAfterBatch(productId, l => l.Mrp) ?? product.MrpPrice) ? null : mrp;
                 // Wholesale follows the card the same way: a differing value binds an override,
                 // a lead-card value binds none.
-                var cardWholesale = wanted.LastOrDefault(l => l.ProductId == productId && l.VariantId is null && l.Wholesale is > 0m).Wholesale ?? product.WholesalePrice;
-                if (wholesale is > 0m) v.WholesalePriceOverride = wholesale == cardWholesale ? null : wholesale;
+                if (wholesale is > 0m) v.WholesalePriceOverride = wholesale == (CardAfterBatch(productId, l => l.Wholesale) ?? product.WholesalePrice) ? null : wholesale;
                 // Secondary is written only on a pack (secondary + factor > 1) with a positive value;
                 // a value equal to the lead card's secondary price binds no override.
-                var cardSecondary = wanted.LastOrDefault(l => l.ProductId == productId && l.VariantId is null && l.Secondary is > 0m).Secondary ?? product.SecondarySalePrice;
-                if (secondary is > 0m && pack) v.SecondaryPriceOverride = secondary == cardSecondary ? null : secondary;
+                if (secondary is > 0m && pack) v.SecondaryPriceOverride = secondary == (CardAfterBatch(productId, l => l.Secondary) ?? product.SecondarySalePrice) ? null : secondary;
             }
             else
             {
