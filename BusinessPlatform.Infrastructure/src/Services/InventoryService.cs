@@ -52,6 +52,8 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
 
         var batch = batchNo ?? string.Empty;
         var tenantId = tenant.BusinessId;
+        // The movement's date, or today when the date is unset.
+        var movementDay = date == default ? DateOnly.FromDateTime(DateTime.UtcNow) : date;
 
         StockBalance? existing;
         DateOnly lotDay;
@@ -62,12 +64,12 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
             // The layer keeps its first arrival day; a brand-new unbatched layer takes the
             // movement's date, or today when the date is unset.
             lotDay = existing?.ReceivedOn
-                     ?? (date == default ? DateOnly.FromDateTime(DateTime.UtcNow) : date);
+                     ?? movementDay;
         }
         else if (receivedOn.HasValue || qtyBaseDelta > 0)
         {
             // A receipt, or an issue keyed to one lot, names the day of its layer.
-            lotDay = receivedOn ?? (date == default ? DateOnly.FromDateTime(DateTime.UtcNow) : date);
+            lotDay = receivedOn ?? movementDay;
             // Lots of one batch are told apart by arrival day, so a receipt on a new day opens a
             // new layer rather than adding to an older one.
             existing = await FindLayerAsync(productId, variantId, warehouseId, batch, lotDay, ct);
@@ -157,8 +159,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
                 // The settled units are booked at the receipt cost, so any stock left over carries
                 // that cost; when the receipt only shrinks the hole, the old average remains.
                 avgAfter = balanceAfter > 0 ? unitCostForReceipt : movingAvg;
-                await RecordSettlementAsync(date == default ? DateOnly.FromDateTime(DateTime.UtcNow) : date,
-                    shortCost, sourceId, sourceType, ct);
+                await RecordSettlementAsync(movementDay, shortCost, sourceId, sourceType, ct);
             }
             else if (balanceAfter > 0)
             {
@@ -185,7 +186,7 @@ public sealed class InventoryService(AppDbContext db, ITenantContext tenant, IJo
             // Shortfall issues are exempt.
             if (allowNegativeAtCost is null && type is StockMovementType.Sale or StockMovementType.ProductionUsed
                                              && expiryAfter is { } expiredAt
-                                             && expiredAt < (date == default ? DateOnly.FromDateTime(DateTime.UtcNow) : date))
+                                             && expiredAt < movementDay)
             {
                 // The product name is fetched only to build the message, so a successful path does
                 // not pay for that query.
