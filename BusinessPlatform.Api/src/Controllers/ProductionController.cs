@@ -4,7 +4,6 @@ using BusinessPlatform.Api.Security;
 using BusinessPlatform.Application.Inventory;
 using BusinessPlatform.Application.Sales;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.ModelBinding;
 
 namespace BusinessPlatform.Api.Controllers;
 
@@ -56,6 +55,6 @@ public sealed class ProductionController : TenantControllerBase
     /// A missing body is allowed: input?.Reason passes a null reason instead of failing the call.
     /// </summary>
     [HttpPost("{id:guid}/cancel")]
-    public async Task<IActionResult> Cancel(Guid id, [FromBody(EmptyBodyBehavior = EmptyBodyBehavior.Allow)] CancelDocument? input, CancellationToken ct) =>
+    public async Task<IActionResult> Cancel(Guid id, [FromBody] CancelDocument? input, CancellationToken ct) =>
         ApiResults.ToOk(await _production.CancelAsync(id, input?.Reason, ct));
 }
