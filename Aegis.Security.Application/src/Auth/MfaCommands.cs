@@ -25,13 +25,15 @@ public sealed class SetupMfaHandler : IRequestHandler<SetupMfaCommand, MfaSetupD
         IOptions<AegisOptions> opts) { _repo = repo; _otp = otp; _user = user; _opts = opts.Value; }
 
     /// <summary>
-    /// Each call overwrites any existing secret and recovery codes. If MFA is already enabled, the
-    /// old authenticator and recovery codes stop working at once.
+    /// Each call overwrites any pending secret and recovery codes. While MFA is enabled, setup is
+    /// refused, so the live authenticator and recovery codes cannot be replaced without a code.
     /// </summary>
     public async Task<MfaSetupDto> Handle(SetupMfaCommand req, CancellationToken ct)
     {
         var userId = _user.UserId ?? throw new AegisAuthException("unauthenticated", "Not signed in.");
         var user = await _repo.GetUserAsync(userId, ct) ?? throw new AegisNotFoundException("User", userId);
+        if (user.TwoFactorEnabled)
+            throw new AegisAuthException("mfa_already_enabled", "MFA is already enabled.");
 
         var secret = _otp.GenerateSecret();
         var uri = _otp.GenerateProvisioningUri(_opts.Jwt.Issuer, user.UserName, secret);

@@ -82,10 +82,10 @@ public sealed class JwtTokenService : ITokenService
         if (stored.RevokedAt is { } revokedAt)
         {
             // A legitimate *concurrent* refresh reaches here with a token that was just
-            // rotated. Tightly bounded: Rotated only (a user/admin revocation must never be
-            // "recovered" by an inbound refresh), already replaced by a child, and recent.
+            // rotated, possibly before the winner recorded its child. Tightly bounded: Rotated
+            // only (a user/admin revocation must never be "recovered" by an inbound refresh),
+            // and recent.
             bool benignRace = stored.RevokedReason == "Rotated"
-                && !string.IsNullOrEmpty(stored.ReplacedByTokenHash)
                 && _clock.UtcNow - revokedAt < RotationGrace;
             // Anything outside the narrow race window, including user or admin revocations, ends
             // the whole session.
@@ -133,8 +133,7 @@ public sealed class JwtTokenService : ITokenService
         TokenPair newPair = await IssueCoreAsync(user, ip, userAgent, stored.DeviceId,
             deviceName ?? stored.DeviceName, stored.FamilyId ?? stored.Id, ct);
 
-        // Setting ReplacedByTokenHash is what lets a late duplicate refresh be treated as a benign
-        // race instead of reuse.
+        // ReplacedByTokenHash records the rotation chain.
         await _repo.SetReplacedByAsync(hash, HashToken(newPair.RefreshToken), ct);
 
         return newPair;

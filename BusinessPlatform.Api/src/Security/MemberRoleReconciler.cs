@@ -17,7 +17,7 @@ namespace BusinessPlatform.Api.Security;
 /// <summary>
 /// On startup, under a cluster-wide lock, converges the persisted Aegis role
 /// assignments of active staff members: the Owner grant is removed from any staff
-/// account that does not own a business, and a staff account holding several
+/// account that does not own a non-deleted business, and a staff account holding several
 /// assignable roles is trimmed to the single role named on its member row.
 /// Permission caches of every changed account are evicted afterwards.
 /// </summary>
@@ -75,6 +75,7 @@ public sealed class MemberRoleReconciler : IHostedService
 		var emailUserIds = await db.Businesses
 			.AsNoTracking()
 			.IgnoreQueryFilters()
+			.Where(b => !b.IsDeleted)
 			.Select(b => b.OwnerUserId)
 			.Distinct()
 			.ToListAsync(ct);
@@ -122,7 +123,7 @@ public sealed class MemberRoleReconciler : IHostedService
 		foreach (var group in allUserRoles.GroupBy(ur => ur.UserId))
 		{
 			var uid = group.Key;
-			// Accounts that own a business are skipped entirely, keeping both their Owner grant
+			// Accounts that own a non-deleted business are skipped entirely, keeping both their Owner grant
 			// and all assignable roles.
 			if (emailUserIdSet.Contains(uid)) continue;
 

@@ -194,9 +194,9 @@ public sealed class DesktopSyncCaptureMiddleware
                 request.Method, request.Path, localRow);
             return null;
         }
-        // The rewritten path drops any fourth segment. The query string is captured separately and
+        // A four-segment path keeps its third segment. The query string is captured separately and
         // is unaffected.
-        return "/api/members/" + cloudRow;
+        return "/api/members/" + (parts.Length == 4 ? parts[2] + "/" : "") + cloudRow;
     }
 }
 

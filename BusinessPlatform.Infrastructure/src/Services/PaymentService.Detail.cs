@@ -22,15 +22,16 @@ public sealed partial class PaymentService : IPaymentService
     /// </summary>
     private async Task<Result<PaymentDto>> DtoAsync(Guid id, CancellationToken ct)
     {
-        // Only the listed columns are read, untracked. FirstAsync throws when no payment has this
-        // id, so a missing id surfaces as an exception rather than a failed Result.
+        // Only the listed columns are read, untracked. A missing id is a not-found Result, as in
+        // the other lookups here.
         var projected = await _db.Payments.AsNoTracking().Where(x => x.Id == id)
             .Select(x => new
             {
                 x.Id, x.Number, x.Direction, x.PartyId, x.FinancialAccountId, x.Method, x.Date, x.Amount,
                 x.AllocatedAmount, x.Reference, x.Status, x.ChequeNo, x.ChequeBank, x.ChequeDate,
                 x.ChequeStatus, x.ReplacesPaymentId, x.ReplacedByPaymentId
-            }).FirstAsync(ct);
+            }).FirstOrDefaultAsync(ct);
+        if (projected is null) return Error.NotFound("Payment not found.");
         // Both replacement links are resolved in one call. Either id may be null when the payment
         // has no such link.
         return Result.Success(new PaymentDto(
@@ -49,6 +50,8 @@ public sealed partial class PaymentService : IPaymentService
         var p = await _db.Payments.AsNoTracking().Include(x => x.Allocations).FirstOrDefaultAsync(x => x.Id == id, ct);
         if (p is null) return Error.NotFound("Payment not found.");
         if (await _branch.GuardDocumentAsync(p.BranchId, ct) is { } denied) return denied;
+        // A van seller sees only the van's cash bag, as in the list.
+        if ((await _branch.GetAsync(ct)).Van is { } van && p.FinancialAccountId != van.CashAccountId) return Error.NotFound("Payment not found.");
 
         var party = p.PartyId is { } pid
             ? await _db.Parties.AsNoTracking().Where(x => x.Id == pid).Select(x => new { x.Name, x.Phone, x.AddressLine }).FirstOrDefaultAsync(ct)

@@ -105,6 +105,10 @@ public class AegisApplicationRulesTests
         await new SetupMfaHandler(_repo.Object, _otp.Object, _ctx.Object, Opts).Handle(new SetupMfaCommand(), default);
         Assert.False((await Login().Handle(new LoginCommand("alice", "right"), default)).MfaRequired);
         await new EnableMfaHandler(_repo.Object, _otp.Object, _ctx.Object, _events.Object).Handle(new EnableMfaCommand("123456"), default);
+        // While enabled, setup cannot swap the live secret without a code.
+        Assert.Equal("mfa_already_enabled", await Refused(() =>
+            new SetupMfaHandler(_repo.Object, _otp.Object, _ctx.Object, Opts).Handle(new SetupMfaCommand(), default)));
+        Assert.Equal("SECRET", _user.TwoFactorSecret);
 
         var challenge = await Login().Handle(new LoginCommand("alice", "right"), default);
         Assert.True(challenge.MfaRequired);
@@ -157,5 +161,19 @@ public class AegisApplicationRulesTests
         var ex = await Assert.ThrowsAsync<AegisValidationException>(run);
         Assert.Equal(new[] { failing }, ex.Errors.Keys);
         Assert.False(reached);
+    }
+
+    [Theory]
+    [InlineData("Str0ng!Passw", true)]
+    [InlineData("str0ng!passw", false)]
+    [InlineData("Strong!Passw", false)]
+    [InlineData("Str0ngPassw1", false)]
+    public async Task A_password_reset_takes_the_same_password_rules_as_registration(string password, bool accepted)
+    {
+        var behavior = new ValidationBehavior<ResetPasswordCommand, MediatR.Unit>([new ResetPasswordCommandValidator(Opts)]);
+        var run = () => behavior.Handle(new ResetPasswordCommand("token", password), _ => Task.FromResult(MediatR.Unit.Value), default);
+
+        if (accepted) await run();
+        else Assert.Equal(new[] { "NewPassword" }, (await Assert.ThrowsAsync<AegisValidationException>(run)).Errors.Keys);
     }
 }

@@ -3,6 +3,7 @@ using Aegis.Security.AspNetCore.Bootstrap;
 using Aegis.Security.Core.Abstractions;
 using Aegis.Security.Core.Entities;
 using Aegis.Security.Core.Entities.Joins;
+using Aegis.Security.Core.Exceptions;
 using Aegis.Security.Core.Models;
 using Aegis.Security.Core.Options;
 using Aegis.Security.Infrastructure.Authorization;
@@ -97,6 +98,29 @@ public class AegisSignInRulesTests
         using var otherKeys = new SigningKeyProvider(Options.Create(new AegisOptions()));
         var forged = await Tokens(otherKeys).IssueAsync(user, null, null, null);
         Assert.False((await new JsonWebTokenHandler().ValidateTokenAsync(forged.AccessToken, bearer.TokenValidationParameters)).IsValid);
+    }
+
+    [Fact]
+    public async Task A_refresh_racing_a_rotation_whose_child_is_not_yet_recorded_is_refused_without_ending_the_session()
+    {
+        // The first tab has just rotated the token but not yet recorded its replacement.
+        var rotated = new RefreshToken
+        {
+            Id = Guid.NewGuid(), UserId = Guid.NewGuid(), TokenHash = JwtTokenService.HashToken("raw"), JwtId = "j1",
+            FamilyId = Guid.NewGuid(), ExpiresAt = DateTimeOffset.UtcNow.AddDays(1),
+            RevokedAt = DateTimeOffset.UtcNow.AddSeconds(-1), RevokedReason = "Rotated",
+        };
+        var familyRevoked = false;
+        var repo = Fake<IAegisRepo>.New();
+        repo.On["GetRefreshTokenAsync"] = _ => rotated;
+        repo.On["RevokeTokenFamilyAsync"] = repo.On["RevokeAllForUserAsync"] = _ => { familyRevoked = true; return null; };
+        var tokens = new JwtTokenService(Options.Create(new AegisOptions()), Fake<ISigningKeyProvider>.New().Object,
+            repo.Object, Fake<IPermissionEvaluator>.New().Object, new SystemAegisClock());
+
+        var refused = await Assert.ThrowsAsync<AegisAuthException>(() => tokens.RefreshAsync("raw", null, null));
+
+        Assert.Equal("invalid_refresh", refused.Code);
+        Assert.False(familyRevoked);
     }
 
     /// <summary>Rules are "type operator attribute value", joined by '|'; null = no policy on the route.</summary>

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace BusinessPlatform.Tests.Api;
 
@@ -33,6 +35,27 @@ public sealed class OfficeJobsTests(ProgramHost host)
         var stranger = await ProgramHost.SignUpAsync(host.App, "stranger2", "stranger2@shop.test");
         stranger.DefaultRequestHeaders.Add("X-Business-Id", host.BusinessId.ToString());
         Assert.Equal(HttpStatusCode.Forbidden, (await stranger.GetAsync("api/members")).StatusCode);
+    }
+
+    [Fact]
+    public async Task At_start_an_account_whose_only_business_was_deleted_loses_the_owner_grant()
+    {
+        var former = await ProgramHost.SignUpAsync(host.App, "formerowner1", "formerowner1@shop.test");
+        (await former.PostAsJsonAsync("api/onboarding/init", new { email = "formerowner1@shop.test", fullName = "Former Owner" })).EnsureSuccessStatusCode();
+        var shop = await ProgramHost.Json(await former.PostAsJsonAsync("api/businesses", new { name = "Closed Shop", type = 1 }));
+        const string ownerGrants = "SELECT count(*) FROM aegis.\"UserRoles\" ur JOIN aegis.\"Roles\" r ON r.\"Id\" = ur.\"RoleId\" "
+            + "JOIN aegis.\"Users\" u ON u.\"Id\" = ur.\"UserId\" WHERE r.\"NormalizedName\" = 'OWNER' AND u.\"NormalizedUserName\" = 'FORMEROWNER1'";
+        Assert.Equal(1, await host.CountAsync(ownerGrants));
+
+        await using (var connection = new Npgsql.NpgsqlConnection(host.ConnectionString))
+        {
+            await connection.OpenAsync();
+            await new Npgsql.NpgsqlCommand("UPDATE businesses SET \"IsDeleted\" = true WHERE \"Id\" = @id", connection)
+                { Parameters = { new("id", shop.GetProperty("id").GetGuid()) } }.ExecuteNonQueryAsync();
+        }
+        await host.App.Services.GetServices<IHostedService>().OfType<BusinessPlatform.Api.Security.MemberRoleReconciler>().Single().StartAsync(default);
+
+        Assert.Equal(0, await host.CountAsync(ownerGrants));
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 using static BusinessPlatform.Tests.Api.OwnerCalls;
 
@@ -62,6 +64,22 @@ public sealed class TradeJobsTests(ProgramHost host)
         Assert.Equal(0m, await owner.BalanceAsync(customer));
         Assert.Equal(drawer + 200m, await owner.DrawerAsync(account));
         Assert.Equal(200m, (await owner.GetAsync($"api/sales/invoices/{invoiceId}")).GetProperty("paidAmount").GetDecimal());
+    }
+
+    [Fact]
+    public async Task A_van_seller_cannot_open_a_payment_outside_his_cash_bag()
+    {
+        var paid = await owner.PostAsync("api/payments", new
+        {
+            direction = 0, financialAccountId = await owner.CashAccountAsync(), method = 0, date = Today, amount = 50m,
+            partyId = await owner.PartyAsync("Karim Traders"),
+        });
+        var seller = await ProgramHost.SignUpAsync(host.App, "vanseller1", "vanseller1@shop.test");
+        seller.DefaultRequestHeaders.Add("X-Business-Id", host.BusinessId.ToString());
+        await ProgramHost.Json(await host.Owner.PostAsJsonAsync("api/members",
+            new { role = 2, permissions = 1 | 2 | 16 | 32, roleName = "SalesRep", email = "vanseller1@shop.test" }));
+
+        Assert.Equal(HttpStatusCode.NotFound, (await seller.GetAsync($"api/payments/{paid.GetProperty("id").GetGuid()}")).StatusCode);
     }
 
     private Task<JsonElement> SellAsync(Guid productId, Guid unitId, Guid partyId, decimal qty, decimal rate) =>

@@ -1,5 +1,11 @@
 using BusinessPlatform.Application.Desktop;
 using BusinessPlatform.Desktop.Sync;
+using BusinessPlatform.Domain.Common;
+using BusinessPlatform.Infrastructure.Persistence;
+using BusinessPlatform.Infrastructure.Tenancy;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
 
 namespace BusinessPlatform.Tests.Desktop;
@@ -68,6 +74,26 @@ public class DesktopSyncStoreTests : IAsyncLifetime
 
         await _store.UndoRefusedLinkAsync(_shop, attempt, startedAt, default);
         Assert.Equal([first.CommandId, second.CommandId], await PendingAsync());
+    }
+
+    [Fact]
+    public async Task A_member_sub_route_change_goes_to_the_same_sub_route_under_the_cloud_member_row()
+    {
+        Guid local = Guid.NewGuid(), cloud = Guid.NewGuid();
+        await _store.SetUserMapAsync(_shop, Guid.NewGuid(), Guid.NewGuid(), local, cloud);
+        var state = new DesktopSyncState();
+        state.SetLinked(_shop, true);
+        string? pushedTo = null;
+        var capture = new DesktopSyncCaptureMiddleware(_ => { pushedTo = ((CaptureHook)SyncCommitHooks.Current!).WithActor().Path; return Task.CompletedTask; },
+            state, _store, NullLogger<DesktopSyncCaptureMiddleware>.Instance);
+        var http = new DefaultHttpContext { RequestServices = new ServiceCollection().AddSingleton<ICurrentUser>(new FixedTenantContext(_shop, Guid.NewGuid())).BuildServiceProvider() };
+        http.Request.Method = "PUT";
+        http.Request.Path = $"/api/members/roles/{local}";
+        http.Request.Headers["X-Business-Id"] = _shop.ToString();
+
+        await capture.InvokeAsync(http);
+
+        Assert.Equal($"/api/members/roles/{cloud}", pushedTo);
     }
 
     [Fact]

@@ -108,6 +108,21 @@ public class PersistenceRulesTests
     }
 
     [Fact]
+    public void A_save_adding_more_rows_than_the_audit_budget_is_marked_truncated()
+    {
+        using var db = Db(BizA, User);
+        var tenant = new FixedTenantContext(BizA, User);
+        var changes = new AuditChangeSet();
+        var stamps = new AuditableEntitySaveChangesInterceptor(tenant, tenant, new NoCache(), new BranchPostingState(), changes);
+        for (var i = 0; i < 61; i++) db.Add(new Party { Name = "Imported " + i });
+
+        stamps.SavingChanges(Saving(db), default);
+
+        Assert.Equal(60, changes.Changes.Count);
+        Assert.True(changes.Truncated);
+    }
+
+    [Fact]
     public void A_commit_is_refused_while_a_stock_settlement_is_unposted()
     {
         using var db = Db(BizA);

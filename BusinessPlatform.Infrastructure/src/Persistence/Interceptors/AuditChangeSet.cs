@@ -119,10 +119,9 @@ public sealed class AuditChangeSet
         if (!_changes.TryGetValue(key, out var change)
             && _changes.Count >= MaxRecords)
         {
-            // Added rows past the budget are dropped without setting the flag; only a skipped
-            // change or delete counts as truncation.
-            if (entry.State != EntityState.Added)
-                _truncated = true;
+            // Any row past the budget, added, changed or deleted, is dropped and marks the set
+            // truncated.
+            _truncated = true;
             return;
         }
 
