@@ -32,19 +32,19 @@ internal static class PackSize
     /// <paramref name="qty"/> of <paramref name="unitId"/> in the product's base unit.
     /// </summary>
     /// <remarks>
-    /// The product's own conversion is what maps a pack onto the base unit. The document's figure only takes over
-    /// where it is materially different from that conversion, so rounding noise alone never replaces it.
+    /// The product's own conversion is what maps a pack onto the base unit. The document's figure is used only
+    /// where it is that conversion itself, i.e. where it filled the catalogue's gap in <see cref="Resolve"/>.
     /// </remarks>
     public static decimal ToBase(
         IReadOnlyDictionary<(Guid ProductId, Guid? VariantId, Guid UnitId), decimal>? perUnitOnDocument,
         Guid productId, Guid? variantId, Guid unitId, decimal qty, UnitConverter conv)
     {
-        // Kept as the result unless the document's rate differs by more than 0.0001 per pack.
+        // Kept as the result unless the converter is the document's own rate.
         var ours = conv.ToBase(qty);
-        // E.g. a catalogue box of 12: a document rate of 12.00005 keeps 12, but a rate of 10 turns
-        // 3 boxes into 30, rounded to 6 dp.
+        // E.g. a catalogue box of 12 keeps 12 whatever the document says (a rate of 10 never turns
+        // 3 boxes into 30); an undeclared unit at a document rate of 10 gives 30, rounded to 6 dp.
         return perUnitOnDocument != null && perUnitOnDocument.TryGetValue((productId, variantId, unitId), out var perUnit)
-            && Math.Abs(perUnit - conv.ToBase(1m)) > 0.0001m
+            && conv == new UnitConverter(perUnit, false)
             ? Math.Round(qty * perUnit, 6)
             : ours;
     }

@@ -93,11 +93,11 @@ public sealed partial class ProductService : IProductService
                 ev.Sku = sku;
                 ev.VariantName = row.VariantName.Trim();
                 ev.AttributesJson = attrs;
-                ev.PriceOverride = row.PriceOverride;
                 // Where the price fields aren't part of this submission, the
                 // stored values stay put rather than being wiped.
                 if (row.PricesIncluded)
                 {
+                    ev.PriceOverride = row.PriceOverride;
                     ev.MrpOverride = row.MrpOverride;
                     ev.WholesalePriceOverride = row.WholesalePriceOverride;
                     ev.CostPriceOverride = row.CostPriceOverride;

@@ -126,8 +126,12 @@ public sealed partial class PublicService : IPublicService
             compStock[k] -= held.GetValueOrDefault(k);
 
         // Free stock is what is on hand less what open web orders already hold, never below zero.
-        decimal Free(Guid productId, Guid? variantId) =>
-            Math.Max(0m, onHand.GetValueOrDefault((productId, variantId)) - held.GetValueOrDefault((productId, variantId)));
+        // A combo without variants holds no stock of its own: it has as many as its scarcest component makes.
+        decimal Free(Guid productId, Guid? variantId) => variantId is null && comboIds.Contains(productId)
+            ? components.Where(c => c.ComboProductId == productId && c.Qty > 0)
+                .Select(c => Math.Max(0m, Math.Floor(compStock.GetValueOrDefault((c.ComponentProductId, c.ComponentVariantId)) / c.Qty)))
+                .DefaultIfEmpty(0m).Min()
+            : Math.Max(0m, onHand.GetValueOrDefault((productId, variantId)) - held.GetValueOrDefault((productId, variantId)));
         var products = rows.Select(p =>
         {
             if (!p.HasVariants)

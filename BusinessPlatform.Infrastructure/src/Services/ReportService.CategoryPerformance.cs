@@ -34,10 +34,10 @@ public sealed partial class ReportService : IReportService
                 Cogs      = g.Sum(x => x.CogsAmount),
             }).ToListAsync(ct);
 
-        // ─ Returns leg: credit/cash/exchange returns from sales ─
+        // ─ Returns leg: credit/cash/exchange returns from sales (drafts never posted) ─
         var returnLines = await _db.SalesReturnLines.AsNoTracking()
             .Where(x => _branch == null || _db.SalesReturns.Any(r => r.Id == x.SalesReturnId && r.BranchId == _branch))
-            .Where(l => l.SalesReturn.Date >= from && l.SalesReturn.Date <= to)
+            .Where(l => l.SalesReturn.Date >= from && l.SalesReturn.Date <= to && l.SalesReturn.Status != DocumentStatus.Draft)
             .GroupBy(l => l.ProductId)
             .Select(g => new
             {

@@ -649,11 +649,17 @@ internal static class SerialLedger
     public static async Task ReceiveTransferAsync(AppDbContext db, Guid transferId, Guid to, IReadOnlyDictionary<(Guid ProductId, Guid? VariantId), decimal> arrived, CancellationToken ct)
     {
         var rows = await db.ProductSerials.Where(x => x.TransferId == transferId && x.Status == SerialStatus.InTransit).OrderBy(x => x.Serial).ToListAsync(ct);
+        // What a product-wide arrival still has left for the product's next variant group.
+        var productWideLeft = new Dictionary<Guid, int>();
         foreach (var grp in rows.GroupBy(r => (r.ProductId, r.VariantId)))
         {
             // When the exact (product, variant) key is missing, arrivals for every variant of the
-            // product are summed. The floor turns 2.5 arrived into 2 intact units.
-            var intact = (int)Math.Floor(arrived.TryGetValue(grp.Key, out var a) ? a : arrived.Where(kv => kv.Key.ProductId == grp.Key.ProductId).Sum(kv => kv.Value));
+            // product are summed, once: the variant groups share that count. The floor turns 2.5
+            // arrived into 2 intact units.
+            var exact = arrived.TryGetValue(grp.Key, out var a);
+            var intact = exact ? (int)Math.Floor(a)
+                : productWideLeft.TryGetValue(grp.Key.ProductId, out var left) ? left
+                : (int)Math.Floor(arrived.Where(kv => kv.Key.ProductId == grp.Key.ProductId).Sum(kv => kv.Value));
             foreach (var row in grp)
             {
                 // Units are taken in serial order. Example: 3 in transit with 2 arrived puts the
@@ -661,6 +667,7 @@ internal static class SerialLedger
                 if (intact-- > 0) { row.Status = SerialStatus.InStock; row.WarehouseId = to; }
                 else row.Status = SerialStatus.WrittenOff;
             }
+            if (!exact) productWideLeft[grp.Key.ProductId] = Math.Max(0, intact);
         }
     }
 

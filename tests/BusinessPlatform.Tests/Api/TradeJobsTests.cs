@@ -23,6 +23,29 @@ public sealed class TradeJobsTests(ProgramHost host)
     }
 
     [Fact]
+    public async Task A_variant_edit_without_its_price_cells_keeps_the_variants_sale_price()
+    {
+        var tag = Tag();
+        var category = (await owner.PostAsync("api/catalog/categories", new { name = "Shop " + tag })).GetProperty("id").GetGuid();
+        var unitId = (await owner.PostAsync("api/catalog/units", new { name = "Piece " + tag, symbol = "pc" + tag, kind = 0 })).GetProperty("id").GetGuid();
+        object Body(object variant) => new
+        {
+            name = "Shirt " + tag, sku = "SKU-" + tag, description = "Test item", categoryId = category, baseUnitId = unitId,
+            mrpPrice = 120m, wholesalePrice = 100m, salePrice = 110m, hasVariants = true, variants = new[] { variant },
+        };
+        var id = (await owner.PostAsync("api/products", Body(new
+        {
+            sku = "SKU-" + tag + "-R", variantName = "Red", attributesJson = "{}", priceOverride = 150m, pricesIncluded = true,
+        }))).GetProperty("id").GetGuid();
+        var variantId = (await owner.GetAsync($"api/products/{id}")).GetProperty("variants")[0].GetProperty("id").GetGuid();
+
+        await owner.PutAsync($"api/products/{id}", Body(new { id = variantId, sku = "SKU-" + tag + "-R", variantName = "Red Shirt", attributesJson = "{}" }));
+        var variant = (await owner.GetAsync($"api/products/{id}")).GetProperty("variants")[0];
+        Assert.Equal("Red Shirt", variant.GetProperty("variantName").GetString());
+        Assert.Equal(150m, variant.GetProperty("priceOverride").GetDecimal());
+    }
+
+    [Fact]
     public async Task A_purchase_from_a_vendor_raises_the_stock()
     {
         var (id, unitId) = await owner.ProductAsync("Soybean Oil");

@@ -6,6 +6,7 @@ using BusinessPlatform.Application.Inventory;
 using BusinessPlatform.Application.Parties;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Enums;
+using BusinessPlatform.Domain.Inventory;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Sales;
 using BusinessPlatform.Infrastructure.Persistence;
@@ -141,6 +142,27 @@ public class PartyAndStockBooksTests : IAsyncLifetime
         await using var read = Db();
         var layer = await read.StockBalances.SingleAsync(s => s.ProductId == soap.Id);
         Assert.Equal((10m, 5m), (layer.QtyBase, layer.MovingAvgCost));
+    }
+
+    [Fact]
+    public async Task A_transfer_counted_in_per_product_lands_no_more_serials_than_arrived_across_its_variants()
+    {
+        await using var db = Db();
+        Guid phone = Guid.NewGuid(), red = Guid.NewGuid(), blue = Guid.NewGuid(), transfer = Guid.NewGuid(), shop = Guid.NewGuid();
+        ProductSerial Sent(string serial, Guid variant) => new()
+        {
+            BusinessId = _biz, ProductId = phone, VariantId = variant, Serial = serial, Status = SerialStatus.InTransit, TransferId = transfer, ReceivedOn = Day,
+        };
+        db.ProductSerials.AddRange(Sent("A1", red), Sent("A2", red), Sent("B1", blue), Sent("B2", blue));
+        await db.SaveChangesAsync();
+        var receive = typeof(StockTransferService).Assembly.GetType("BusinessPlatform.Infrastructure.Services.SerialLedger")!.GetMethod("ReceiveTransferAsync")!;
+
+        // Four went out on a line with no variant; three arrived.
+        await (Task)receive.Invoke(null, [db, transfer, shop, new Dictionary<(Guid, Guid?), decimal> { [(phone, null)] = 3m }, CancellationToken.None])!;
+        await db.SaveChangesAsync();
+
+        var statuses = await db.ProductSerials.Where(x => x.TransferId == transfer).Select(x => x.Status).ToListAsync();
+        Assert.Equal((3, 1), (statuses.Count(x => x == SerialStatus.InStock), statuses.Count(x => x == SerialStatus.WrittenOff)));
     }
 
     private PartyService Parties(AppDbContext db) =>

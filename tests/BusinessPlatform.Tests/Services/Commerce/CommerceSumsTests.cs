@@ -14,6 +14,8 @@ using BusinessPlatform.Domain.Booking;
 using BusinessPlatform.Domain.Catalog;
 using BusinessPlatform.Domain.Courier;
 using BusinessPlatform.Domain.Enums;
+using BusinessPlatform.Domain.Inventory;
+using BusinessPlatform.Domain.Tenancy;
 using BusinessPlatform.Domain.Operations;
 using BusinessPlatform.Domain.Parties;
 using BusinessPlatform.Domain.Payments;
@@ -109,6 +111,32 @@ public class CommerceSumsTests : IAsyncLifetime
 
         Assert.Equal(12, forecast.History.Count);
         Assert.True(forecast.Seasonal);
+    }
+
+    [Fact]
+    public async Task A_combo_on_the_store_page_is_in_stock_as_far_as_its_components_are()
+    {
+        await using var db = Db();
+        var unit = new Unit { BusinessId = _biz, Name = "Piece", Symbol = "pc" };
+        var shelf = new Category { BusinessId = _biz, Name = "Gifts" };
+        var soap = new Product { BusinessId = _biz, Name = "Soap", BaseUnitId = unit.Id, CategoryId = shelf.Id };
+        var kit = new Product { BusinessId = _biz, Name = "Bath kit", BaseUnitId = unit.Id, CategoryId = shelf.Id, Kind = ProductKind.Combo, ShowInStore = true, SalePrice = 90m };
+        var shop = new Warehouse { BusinessId = _biz, Name = "Shop", IsDefault = true };
+        db.AddRange(unit, shelf, soap, kit, shop,
+            new Business { Id = _biz, Name = "Gift Shop", OwnerUserId = Guid.NewGuid(), PublicSlug = "gift-" + _name[^8..] },
+            new BusinessSetting { BusinessId = _biz, Key = "store.enabled", Value = "true" },
+            new ComboComponent { BusinessId = _biz, ComboProductId = kit.Id, ComponentProductId = soap.Id, Qty = 2m },
+            new StockBalance { BusinessId = _biz, ProductId = soap.Id, WarehouseId = shop.Id, BatchNo = "", ReceivedOn = Day, QtyBase = 7m });
+        await db.SaveChangesAsync();
+        var store = new PublicService(db, Stub<IEntitlementService>.Create(), Stub<ISalesService>.Create(),
+            Stub<BusinessPlatform.Application.Tenancy.ISettingsService>.Create(), Stub<INumberingService>.Create(),
+            Stub<BusinessPlatform.Application.Public.IPublicLinkTokens>.Create(), Stub<BusinessPlatform.Application.Notifications.IPushSender>.Create());
+
+        var page = await store.StoreAsync("gift-" + _name[^8..], null, null, 1, default);
+
+        Assert.True(page.IsSuccess, page.Error.Message);
+        var listed = Assert.Single(page.Value.Products);
+        Assert.Equal((true, 3m), (listed.InStock, listed.StockQty));   // seven soaps make three kits of two
     }
 
     [Fact]

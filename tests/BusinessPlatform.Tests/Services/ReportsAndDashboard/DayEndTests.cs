@@ -80,6 +80,28 @@ public class DayEndTests : IAsyncLifetime
         Assert.Equal(150m, report.Sellers.Sum(s => s.Sales));
     }
 
+    [Fact]
+    public async Task A_draft_return_takes_nothing_off_its_categorys_sales()
+    {
+        await using var db = Db();
+        var unit = new Unit { BusinessId = Biz, Name = "Piece", Symbol = "pc" };
+        var shelf = new Category { BusinessId = Biz, Name = "Tea" };
+        var tea = new Product { BusinessId = Biz, Name = "Tea", BaseUnitId = unit.Id, CategoryId = shelf.Id };
+        var party = new Party { BusinessId = Biz, Name = "Karim", Kind = PartyKind.Customer, IsActive = true };
+        var store = new Warehouse { BusinessId = Biz, Name = "Back", IsActive = true };
+        var bill = new SalesInvoice { BusinessId = Biz, Number = "S-TEA", PartyId = party.Id, WarehouseId = store.Id, Date = Day, GrandTotal = 50m, SubTotal = 50m };
+        bill.Lines.Add(new SalesInvoiceLine { BusinessId = Biz, ProductId = tea.Id, UnitId = unit.Id, Qty = 5m, QtyBase = 5m, Rate = 10m, LineTotal = 50m, CogsAmount = 30m });
+        var draft = new SalesReturn { BusinessId = Biz, Number = "SR-TEA", PartyId = party.Id, WarehouseId = store.Id, Date = Day, Status = DocumentStatus.Draft, GrandTotal = 20m };
+        draft.Lines.Add(new SalesReturnLine { BusinessId = Biz, ProductId = tea.Id, UnitId = unit.Id, Qty = 2m, QtyBase = 2m, Rate = 10m, LineTotal = 20m, CogsAmount = 12m });
+        db.AddRange(unit, shelf, tea, party, store, bill, draft);
+        await db.SaveChangesAsync();
+
+        var report = await new ReportService(db, Stub<IBranchAccess>.Create(), Stub<IUserDirectory>.Create()).CategoryPerformanceAsync(Day, Day, default);
+
+        var row = Assert.Single(report.Rows, r => r.CategoryId == shelf.Id);
+        Assert.Equal((5m, 50m, 30m), (row.QtySold, row.Revenue, row.Cogs));
+    }
+
     private static async Task Admin(string sql)
     {
         await using var conn = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(Server) { Database = "postgres" }.ConnectionString);

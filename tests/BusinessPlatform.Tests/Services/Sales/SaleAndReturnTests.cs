@@ -180,6 +180,21 @@ public class SaleAndReturnTests : IAsyncLifetime
         Assert.Equal((10m, 0m, 0m), await BooksAsync());
     }
 
+    [Fact]
+    public void A_return_measures_a_catalogued_pack_by_the_catalogue_not_the_documents_rate()
+    {
+        Guid piece = Guid.NewGuid(), box = Guid.NewGuid();
+        var rice = new Product { Name = "Rice", BaseUnitId = piece };
+        var units = new List<ProductUnit> { new() { ProductId = rice.Id, UnitId = box, ConversionToBase = 12m } };
+        var onDocument = new Dictionary<(Guid, Guid?, Guid), decimal> { [(rice.Id, null, box)] = 10m };
+        var packSize = typeof(UnitConverter).Assembly.GetType("BusinessPlatform.Infrastructure.Services.PackSize")!;
+
+        var conv = packSize.GetMethod("Resolve")!.Invoke(null, [onDocument, rice, units, null, box])!;
+        var baseQty = (decimal)packSize.GetMethod("ToBase")!.Invoke(null, [onDocument, rice.Id, null, box, 3m, conv])!;
+
+        Assert.Equal(36m, baseQty);
+    }
+
     private static T AssertOk<T>(Result<T> r)
     {
         Assert.True(r.IsSuccess, r.IsFailure ? r.Error.Message : null);
