@@ -40,7 +40,15 @@ public sealed class RegisterUserCommandValidator : AbstractValidator<RegisterUse
         // Length and character-class rules come from options, so the accepted passwords change
         // with configuration; the 256 cap is fixed. Any non-letter, non-digit character, including
         // a space, counts as a symbol.
-        RuleFor(x => x.Password)
+        RuleFor(x => x.Password).PasswordRules(p);
+    }
+}
+
+/// <summary>The password rules that registration and a reset share.</summary>
+internal static class PasswordRuleExtensions
+{
+    public static IRuleBuilderOptions<T, string> PasswordRules<T>(this IRuleBuilder<T, string> rule, PasswordOptions p) =>
+        rule
             .NotEmpty().MinimumLength(p.MinLength).MaximumLength(256)
             .Must(pw => !p.RequireMixedCase || (pw.Any(char.IsUpper) && pw.Any(char.IsLower)))
                 .WithMessage("Password must contain upper and lower case letters.")
@@ -48,7 +56,6 @@ public sealed class RegisterUserCommandValidator : AbstractValidator<RegisterUse
                 .WithMessage("Password must contain at least one digit.")
             .Must(pw => !p.RequireSymbol || pw.Any(c => !char.IsLetterOrDigit(c)))
                 .WithMessage("Password must contain at least one symbol.");
-    }
 }
 
 public sealed class RegisterUserHandler : IRequestHandler<RegisterUserCommand, UserDto>

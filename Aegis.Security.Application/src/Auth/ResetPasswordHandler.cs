@@ -13,18 +13,10 @@ public sealed class ResetPasswordCommandValidator : AbstractValidator<ResetPassw
 {
     public ResetPasswordCommandValidator(IOptions<AegisOptions> opts)
     {
-        var p = opts.Value.Password;
         RuleFor(x => x.Token).NotEmpty();
         // The length and character-class rules come from configuration, as at registration, and
         // the 256 cap keeps hashing input bounded.
-        RuleFor(x => x.NewPassword)
-            .NotEmpty().MinimumLength(p.MinLength).MaximumLength(256)
-            .Must(pw => !p.RequireMixedCase || (pw.Any(char.IsUpper) && pw.Any(char.IsLower)))
-                .WithMessage("Password must contain upper and lower case letters.")
-            .Must(pw => !p.RequireDigit || pw.Any(char.IsDigit))
-                .WithMessage("Password must contain at least one digit.")
-            .Must(pw => !p.RequireSymbol || pw.Any(c => !char.IsLetterOrDigit(c)))
-                .WithMessage("Password must contain at least one symbol.");
+        RuleFor(x => x.NewPassword).PasswordRules(opts.Value.Password);
     }
 }
 
