@@ -174,7 +174,7 @@ public sealed partial class AffiliateService : IAffiliateService
     /// </summary>
     public async Task<AffiliateProgramKpis> GetProgramKpisAsync(CancellationToken ct)
     {
-        var partnerRows = await _ownerDb.AffiliateLinks
+        var partnerRows = await _ownerDb.AffiliatePartners
             .AsNoTracking()
             .GroupBy(_ => 1)
             .Select(g => new

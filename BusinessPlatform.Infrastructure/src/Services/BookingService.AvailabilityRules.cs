@@ -32,11 +32,11 @@ public sealed partial class BookingService(AppDbContext db) : IBookingService
         var rid = resource.Id;
         // A held booking whose check-out is missing or not after its check-in counts as a single
         // day, so it stays in the result only if it starts on or after the new start. Only
-        // Pending, Confirmed and CheckedIn bookings can clash here.
+        // Pending, Reserved, Confirmed and CheckedIn bookings can clash here.
         var all = await _db.Bookings.AsNoTracking()
             .Where(b => b.ResourceId == rid && b.Id != self && b.CheckIn < end
-                        && (b.Status == BookingStatus.Pending || b.Status == BookingStatus.Confirmed
-                            || b.Status == BookingStatus.CheckedIn)
+                        && (b.Status == BookingStatus.Pending || b.Status == BookingStatus.Reserved
+                            || b.Status == BookingStatus.Confirmed || b.Status == BookingStatus.CheckedIn)
                         && (b.CheckOut != null && b.CheckOut > b.CheckIn
                             ? b.CheckOut > start
                             : b.CheckIn >= start))

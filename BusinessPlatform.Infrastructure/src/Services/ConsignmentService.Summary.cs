@@ -46,13 +46,13 @@ public sealed partial class ConsignmentService : IConsignmentService
         {
             var pid = principalId.Value;
             // Credit minus debit on the principals account gives the balance owed to consignors,
-            // for example 500 credited and 120 paid out gives 380. The join exists only to reach
-            // the entry's branch, and no date range applies, so this is always the balance to
-            // date.
+            // for example 500 credited and 120 paid out gives 380. The join reaches the entry's
+            // branch and keeps posted entries only, as the statement does, and no date range
+            // applies, so this is always the balance to date.
             dovuto = await _db.JournalLines.AsNoTracking()
                 .Join(_db.JournalEntries.AsNoTracking(), l => l.JournalEntryId, je => je.Id,
                     (l, je) => new { l, je })
-                .Where(x => x.l.AccountId == pid && (branch == null || x.je.BranchId == branch))
+                .Where(x => x.l.AccountId == pid && x.je.IsPosted && (branch == null || x.je.BranchId == branch))
                 .SumAsync(x => (decimal?)(x.l.Credit - x.l.Debit), ct) ?? 0;
         }
 

@@ -116,20 +116,22 @@ public sealed partial class DashboardService(AppDbContext db, Persistence.ICurre
 
         // Actually-posted entries — the ledger is the current source of truth.
         var periodEnd = DateOnly.FromDateTime(DateTime.Today.AddDays(1));
-        // Earned is every credit on qualifying entries, whatever the account. It covers only
+        // Earned is every credit on revenue accounts of qualifying entries. It covers only
         // entries that are not reversed, have a fiscal year, and were posted from `start` up to
         // and including today.
         var earned = await db.JournalEntries.AsNoTracking()
             .Where(e => !e.IsReversed && e.PostingDate >= start && e.PostingDate < periodEnd && e.FiscalYearId != null)
             .Where(e => _branch == null || e.BranchId == _branch || (_homeNull && e.BranchId == null))
             .SelectMany(e => e.Lines)
+            .Where(l => l.Account.AccountType == AccountType.Revenue)
             .SumAsync(l => (decimal?)l.Credit, ct) ?? 0m;
-        // Collected applies the same entry filter as earned but sums debits, so the two figures
-        // cover exactly the same set of entries.
+        // Collected applies the same entry filter as earned but sums debits on the financial
+        // accounts' ledger rows (money received).
         var collected = await db.JournalEntries.AsNoTracking()
             .Where(e => !e.IsReversed && e.PostingDate >= start && e.PostingDate < periodEnd && e.FiscalYearId != null)
             .Where(e => _branch == null || e.BranchId == _branch || (_homeNull && e.BranchId == null))
             .SelectMany(e => e.Lines)
+            .Where(l => db.FinancialAccounts.Any(a => a.LedgerAccountId == l.AccountId))
             .SumAsync(l => (decimal?)l.Debit, ct) ?? 0m;
 
         // Ledger-as-one-source: the values driving this view.

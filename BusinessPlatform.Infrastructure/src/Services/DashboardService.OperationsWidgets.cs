@@ -979,7 +979,7 @@ public sealed partial class DashboardService(AppDbContext db) : IDashboardServic
             + (decimal?)(await db.GeneralExpenses.AsNoTracking()
             .Where(x => x.Status == DocumentStatus.Posted && (defFrom == default || x.Date >= defFrom) && x.Date <= tComp &&
                 (x.SourceRentalSlotNo != null || x.SourceRentalPeriodFrom != null || x.SourceRentalPeriodTo != null))
-            .SumAsync(x => (decimal?)x.Lines.Sum(l => (decimal?)l.Amount) ?? x.Amount, ct));
+            .SumAsync(x => (decimal?)x.Lines.Sum(l => (decimal?)l.Amount) ?? x.Amount, ct) ?? 0m);
 
         // 4. PROFIT ALLOCATION (Amanat / Zaat Partner)
         var partnerShare = await db.StockBalances.AsNoTracking()

@@ -442,11 +442,12 @@ public sealed class ReportService(AppDbContext db) : IReportService
     {
         var fromUtc = DhakaClock.DhakaDayStartUtc(from);
         var toExclusiveUtc = DhakaClock.DhakaDayStartUtc(to.AddDays(1));
-        // Every invoice status is included here, including void ones, unlike most other sales
+        // Every invoice status but void is included here, unlike most other sales
         // queries in this service.
         var lines = await (from l in db.SalesInvoiceLines
                            join inv in db.SalesInvoices on l.SalesInvoiceId equals inv.Id
                            where inv.CreatedAt >= fromUtc && inv.CreatedAt < toExclusiveUtc
+                                 && inv.Status != SalesInvoiceStatus.Void
                            select new { l.ProductId, l.VariantId, Qty = l.Quantity, Revenue = l.LineTotal, Cogs = l.CostTotal })
             .ToListAsync(ct);
 
@@ -824,7 +825,7 @@ public sealed class ReportService(AppDbContext db) : IReportService
                                })
             .ToListAsync(ct);
         // Only posted or paid invoices count here, unlike GetProductPerformanceAsync, which takes
-        // every invoice status.
+        // every invoice status except void.
         var salesByProduct = saleLines
             .GroupBy(x => x.ProductId)
             .ToDictionary(g => g.Key, g => new

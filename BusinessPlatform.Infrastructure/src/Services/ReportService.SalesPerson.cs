@@ -228,9 +228,10 @@ public sealed partial class ReportService : IReportService
             .Select(g =>
             {
                 var (empId, itemId) = g.Key;
-                var displayEmpId = employees.ContainsKey(empId) ? (Guid?)empId : (Guid?)null;
+                var displayEmpId = employees.ContainsKey(empId) || (isSelfOnly && myEmployeeId is not null && employeeFilter is null) ? (Guid?)empId : (Guid?)null;
                 // Groups whose employee has no loaded name are dropped by the null filter that
-                // follows.
+                // follows. A self-only view without a filter keeps them: they are other employees'
+                // lines on the user's own invoices, shown without the name.
                 if (displayEmpId is null) return null!;
                 return new
                 {

@@ -178,12 +178,12 @@ internal static class ReturnUnwind
 
     /// <summary>
     /// The entries that offset a return's cost difference: one side on the inventory account, the other on
-    /// the second control account (cash and bank for a cancelled return unless another is given). A difference
+    /// the second control account (inventory shrinkage unless another is given; no money moves). A difference
     /// too small to matter needs no entries.
     /// </summary>
     public static async Task<List<JournalLineInput>> VarianceLinesAsync(
         IJournalService journal, decimal variance, CancellationToken ct,
-        ControlAccountType other = ControlAccountType.CashAndBank, string memo = "Cost difference on cancelled return")
+        ControlAccountType other = ControlAccountType.Shrinkage, string memo = "Cost difference on cancelled return")
     {
         var lines = new List<JournalLineInput>();
         // A difference of half a cent or less needs no entries.

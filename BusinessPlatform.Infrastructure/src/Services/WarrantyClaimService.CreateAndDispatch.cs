@@ -165,19 +165,19 @@ internal sealed partial class WarrantyClaimService : IWarrantyClaimService
                 _ctx.Set<ClaimStock>().Where(x => x.CompanyId == _tenant.CompanyId && x.BranchId == _tenant.BranchId && x.VariantId == recordingSource.VariantId && x.LocationId == locationId),
                 [], ct)).Single().Entity;
             // The receipt scope only applies on Npgsql and when the receipt line already has
-            // allocations. Its key is built from a fixed prefix followed by the company id.
-            AuditLedger.Affects? quantityScope = null; if (_ctx.Database.IsNpgsql() && gross > 0) quantityScope = _ledger.LiveExact(Guid.Parse($"00000000-0000-0000-0003-{_tenant.CompanyId:N}"), receipt.Kind.ToString(), row.ReceiptMovementId, range: new AuditLedger.InstantRange(receipt.Number, receipt.Number));
+            // allocations. Its key is built from a fixed prefix followed by the last 12 hex digits
+            // of the company id.
+            AuditLedger.Affects? quantityScope = null; if (_ctx.Database.IsNpgsql() && gross > 0) quantityScope = _ledger.LiveExact(Guid.Parse($"00000000-0000-0000-0003-{_tenant.CompanyId.ToString("N")[^12..]}"), receipt.Kind.ToString(), row.ReceiptMovementId, range: new AuditLedger.InstantRange(receipt.Number, receipt.Number));
             using (quantityScope)
             {
                 // Counts only non-voided allocations on the same receipt line made no later than
                 // this allocation, so later replacements cannot cover this return.
                 var consumed = await _ctx.ClaimStockAllocations.Where(a => a.CompanyId == _tenant.CompanyId && a.BranchId == _tenant.BranchId && a.ReceiptMovementId == row.ReceiptMovementId && a.ReceiptMovementLineNumber == row.ReceiptMovementLineNumber && !a.IsVoided && a.AllocatedAt <= row.AllocatedAt).SumAsync(a => a.AllocatedQty, ct);
                 await VerifyHistoryAsync("receipt receipt");
-                // Rejects when the gross allocation plus this return is more than the consumed
-                // total.
-                if (gross + verifiedQuantity > consumed) return Result<WarrantyClaimDto>.Invalid("Supplier replacement quantity is missing, short, already consumed, or precedes this stock return.");
+                // Rejects when this return is more than the consumed total that can cover it.
+                if (verifiedQuantity > consumed) return Result<WarrantyClaimDto>.Invalid("Supplier replacement quantity is missing, short, already consumed, or precedes this stock return.");
             }
-            AuditLedger.Affects? scope = null; if (_ctx.Database.IsNpgsql()) scope = _ledger.LiveExact(Guid.Parse($"00000000-0000-0000-0003-{_tenant.CompanyId:N}"), recordingSource.Movement!.Kind.ToString(), recordingSource.Movement.Id, range: new AuditLedger.InstantRange(recordingSource.Movement.Number, recordingSource.Movement.Number));
+            AuditLedger.Affects? scope = null; if (_ctx.Database.IsNpgsql()) scope = _ledger.LiveExact(Guid.Parse($"00000000-0000-0000-0003-{_tenant.CompanyId.ToString("N")[^12..]}"), recordingSource.Movement!.Kind.ToString(), recordingSource.Movement.Id, range: new AuditLedger.InstantRange(recordingSource.Movement.Number, recordingSource.Movement.Number));
             using (scope)
             {
                 // Sums non-voided allocations of other claims on the same return line, so one

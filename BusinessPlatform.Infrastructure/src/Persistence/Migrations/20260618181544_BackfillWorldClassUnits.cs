@@ -46,10 +46,11 @@ namespace BusinessPlatform.Infrastructure.Persistence.Migrations
         /// title_ct is missing, RAISE EXCEPTION aborts the whole block and nothing is written. A
         /// track that is not found, or whose content track is flagged deleted by a customer admin,
         /// is only skipped with a NOTICE, so one missing track does not stop the other. For each
-        /// track the order of steps matters. max_order is read before the insert. Existing units at
-        /// or above it are then shifted by 4. Finally the new ids are pinned to 900–903 by id. The
-        /// NOT EXISTS guard skips titles already on the track, so a rerun inserts nothing new. An
-        /// empty track yields max_order 0 through COALESCE.
+        /// track the order of steps matters. max_order is read before the insert. If any unit was
+        /// inserted, existing units at or above it are then shifted by 4. Finally the new ids are
+        /// pinned to 900–903 by id. The NOT EXISTS guard skips titles already on the track, so a
+        /// rerun inserts nothing new and shifts nothing. An empty track yields max_order 0 through
+        /// COALESCE.
         /// </summary>
         protected override void Up(MigrationBuilder migrationBuilder)
         {
@@ -160,7 +161,8 @@ BEGIN
         UPDATE learner_units
            SET materials_order = materials_order + 4
          WHERE content_track_id = ct_r
-           AND materials_order >= max_order;
+           AND materials_order >= max_order
+           AND inserted > 0;
 
         GET DIAGNOSTICS renumbered = ROW_COUNT;
 
@@ -248,7 +250,8 @@ BEGIN
         UPDATE learner_units
            SET materials_order = materials_order + 4
          WHERE content_track_id = ct_t
-           AND materials_order >= max_order;
+           AND materials_order >= max_order
+           AND inserted > 0;
 
         GET DIAGNOSTICS renumbered = ROW_COUNT;
 

@@ -155,6 +155,18 @@ public class ConsignmentAndCashMatchTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task The_summary_owes_consignors_only_what_posted_entries_credit()
+    {
+        await using var db = Db();
+        var payable = await db.Accounts.Where(a => a.ControlType == ControlAccountType.ConsignorPayable).Select(a => a.Id).SingleAsync();
+        var draft = new JournalEntry { BusinessId = Biz, Number = "JE-DRAFT", Date = _today, Memo = "Draft", IsPosted = false };
+        draft.Lines.Add(new JournalLine { BusinessId = Biz, JournalEntry = draft, AccountId = payable, Credit = 500, PartyId = _consignor, LineNo = 1 });
+        db.JournalEntries.Add(draft);
+        await db.SaveChangesAsync();
+        Assert.Equal(6000m, (await Service(db).SummaryAsync(null, null, default)).OwedToConsignors);
+    }
+
+    [Fact]
     public async Task Cash_match_counts_against_the_days_expected_figure()
     {
         await using var db = Db();

@@ -51,7 +51,8 @@ public class SaleAndReturnTests : IAsyncLifetime
             new() { BusinessId = Biz, Code = code, Name = code, Type = AccountType.Asset, NormalBalance = NormalBalance.Debit, ControlType = control, IsControl = true, IsActive = true };
         var cashLedger = Acc("1000", ControlAccountType.CashAndBank);
         db.Accounts.AddRange(cashLedger, Acc("1100", ControlAccountType.AccountsReceivable), Acc("1200", ControlAccountType.Inventory),
-            Acc("2100", ControlAccountType.OutputTax), Acc("4000", ControlAccountType.Sales), Acc("5000", ControlAccountType.Cogs));
+            Acc("2100", ControlAccountType.OutputTax), Acc("4000", ControlAccountType.Sales), Acc("5000", ControlAccountType.Cogs),
+            Acc("5100", ControlAccountType.Shrinkage));
         var wh = new Warehouse { BusinessId = Biz, Name = "Shop", IsDefault = true };
         var unit = new Unit { BusinessId = Biz, Name = "Piece", Symbol = "pc" };
         var rice = new Product { BusinessId = Biz, Name = "Rice", BaseUnitId = unit.Id, CostPrice = 50, SalePrice = 100 };
@@ -143,6 +144,34 @@ public class SaleAndReturnTests : IAsyncLifetime
             // Every voucher nets out: the sale, the return and their reversals.
             Assert.Equal(0m, await db.JournalLines.SumAsync(l => l.Debit - l.Credit));
             Assert.Equal((4, 2), (await db.JournalEntries.CountAsync(), await db.JournalEntries.CountAsync(j => j.IsReversal)));
+        }
+    }
+
+    [Fact]
+    public async Task A_cancelled_return_whose_goods_leave_at_another_cost_moves_no_money()
+    {
+        // One comes back at 50; three more come in at 150 and nine are sold, so most of it leaves dearer.
+        SalesInvoiceDto sale;
+        SalesReturnDto ret;
+        await using (var db = Db()) sale = AssertOk(await Sales(db).CreateAsync(Sale(4, 0), default));
+        await using (var db = Db())
+            ret = AssertOk(await Returns(db).CreateAsync(new CreateSalesReturn(null, null, sale.Id, _today,
+                [new SalesReturnLineInput(_rice, null, _unit, null, 1, 100m)]), default));
+        await using (var db = Db())
+        {
+            Assert.True((await Inventory(db).ApplyAsync(_rice, null, _wh, null, StockMovementType.OpeningStock, 3, 150,
+                null, null, null, _today, default)).IsSuccess);
+            await db.SaveChangesAsync();
+        }
+        await using (var db = Db()) AssertOk(await Sales(db).CreateAsync(Sale(9, 0), default));
+
+        await using (var db = Db()) Assert.True((await Returns(db).CancelAsync(ret.Id, new CancelDocument(), default)).IsSuccess);
+        await using (var db = Db())
+        {
+            var cash = await db.Accounts.Where(a => a.ControlType == ControlAccountType.CashAndBank).Select(a => a.Id).SingleAsync();
+            var shrink = await db.Accounts.Where(a => a.ControlType == ControlAccountType.Shrinkage).Select(a => a.Id).SingleAsync();
+            Assert.Equal(0m, await db.JournalLines.Where(l => l.AccountId == cash).SumAsync(l => l.Debit - l.Credit));
+            Assert.NotEqual(0m, await db.JournalLines.Where(l => l.AccountId == shrink).SumAsync(l => l.Debit - l.Credit));
         }
     }
 
